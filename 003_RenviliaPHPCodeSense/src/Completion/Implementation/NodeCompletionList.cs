@@ -1,0 +1,569 @@
+using System;
+using System.Buffers;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Renvilia.PHP.CodeSense.Collections;
+using Renvilia.PHP.CodeSense.Completion;
+using Renvilia.PHP.CodeSense.Completion.Implementation;
+using Renvilia.PHP.CodeSense.Parser;
+using Renvilia.PHP.CodeSense.Tables;
+using Renvilia.PHP.CodeSense.Tables.Implementation;
+using Renvilia.PHP.ControlFlow;
+using Renvilia.PHP.Nodes;
+using Renvilia.PHP.Nodes.Tables;
+using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Utilities;
+
+namespace Renvilia.PHP.CodeSense.Completion.Implementation
+{
+    /// <summary>
+    /// List associating PHP language nodes with their display text representation.
+    /// </summary>
+    public sealed class NodeCompletionList : IReadOnlyList<NodeItem>
+    {
+        private int _version;
+        private int _count;
+
+        /// <summary>
+        /// Gets the node item at the given index.
+        /// </summary>
+        NodeItem IReadOnlyList<NodeItem>.this[int b] => _array[b];
+        int IReadOnlyCollection<NodeItem>.Count => _count;
+
+        IEnumerator<NodeItem> IEnumerable<NodeItem>.GetEnumerator() => Nodes.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => Nodes.GetEnumerator();
+
+        public IReadOnlyList<NodeItem> Nodes => new ArraySegment<NodeItem>(_array, 0, _count);
+
+        private NodeItem[] _array = ArrayPool<NodeItem>.Shared.Rent(64);
+
+        /// <summary>
+        /// Whether the namespace contains a qualified name.
+        /// </summary>
+        private static bool IsInNamespace(Name[] b, QualifiedName f)
+        {
+            // A qualified name with fewer namespace segments than the prefix can never lie inside
+            // it; an empty prefix matches every name.
+            if (f.Namespaces.Length < b.Length)
+            {
+                return false;
+            }
+
+            for (int k = 0; k < b.Length; k++)
+            {
+                if (b[k] != f.Namespaces[k])
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        private static Name[] ResolveNamespace(Name[] b, NamingContext f)
+        {
+            // A leading "namespace" segment means relative to the current namespace, so it is
+            // replaced by that namespace's segments. For example, with current namespace A\B and
+            // input namespace\C, the result is A\B\C.
+            if (b.Length != 0 && b[0].Value == "namespace")
+            {
+                // With no naming context or no current namespace, the prefix resolves against the
+                // global namespace.
+                Name[] k = f?.CurrentNamespace.HasValue == true ? f.CurrentNamespace.Value.Namespaces : Name.EmptyNames;
+                Name[] m = new Name[k.Length + b.Length - 1];
+                Array.Copy(k, m, k.Length);
+                Array.Copy(b, 1, m, k.Length, b.Length - 1);
+                b = m;
+            }
+
+            return b;
+        }
+
+        public void Clear()
+        {
+            // Bumping the version makes a PopulateNodes running on another thread fail its final
+            // check instead of returning a list it no longer owns.
+            Interlocked.Increment(ref _version);
+            // Cleared slots drop their references so the pooled array does not keep nodes alive.
+            Array.Clear(_array, 0, _count);
+            _count = 0;
+        }
+
+        private void Add(NodeItem b)
+        {
+            ref NodeItem[] f = ref _array;
+            if (_count == f.Length)
+            {
+                // Growth doubles the rented size, and the old buffer goes back to the shared pool.
+                // Pool buffers may be larger than requested, so Length, not the requested size, is
+                // the capacity.
+                NodeItem[] k = ArrayPool<NodeItem>.Shared.Rent(f.Length * 2);
+                Array.Copy(f, k, f.Length);
+                ArrayPool<NodeItem>.Shared.Return(f);
+                f = k;
+            }
+            f[_count++] = b;
+        }
+
+        private void Except(HashSet<string> b)
+        {
+            if (b != null && b.Count != 0)
+            {
+                // Walking backwards lets a removed slot be filled from the tail without skipping
+                // an unchecked item. Order is not kept, so sorting happens afterwards.
+                for (int f = _count - 1; f >= 0; f--)
+                {
+                    if (b.Contains(_array[f].DisplayText))
+                    {
+                        // The last live item moves into the hole and the count shrinks, which is
+                        // O(1) per removal.
+                        _array[f] = _array[--_count];
+                    }
+                }
+            }
+        }
+
+        public int PopulateNodes(IEnumerable<INode> b, ICodeSenseNodeInfo f, NodeCompletionList.DuplicityHandling k, bool m = false)
+        {
+            if (b == null)
+            {
+                throw new ArgumentNullException("nodes");
+            }
+            if (f == null)
+            {
+                throw new ArgumentNullException("ctx");
+            }
+            QualifiedName n = QualifiedName.Parse(f.ElementName, false);
+            // The version taken here is compared after filling. Any Clear or PopulateNodes in
+            // between makes this call throw rather than return mixed results.
+            int o = Interlocked.Increment(ref _version);
+            // The old count and buffer are kept so that leftover references past the new count can
+            // be cleared when the same buffer is reused.
+            int t = _count;
+            NodeItem[] s = _array;
+            _count = 0;
+            // This combined usage flag outside a type declaration asks only for namespace names
+            // under the typed prefix, not their members.
+            if (f.Usage == (CompletionUsage.UsageClassConstant | CompletionUsage.UsageUse) && !f.Context.IsInTypeDeclaration)
+            {
+                PopulateNamespaces(b, f, n.Namespaces);
+            }
+            else if (n.IsFullyQualifiedName)
+            {
+                PopulateNamespacedNodes(b, f, n.Namespaces, true);
+            }
+            else if (n.Namespaces.Length != 0)
+            {
+                PopulateNamespacedNodes(b, f, n.Namespaces, false);
+            }
+            else if (f.Usage == CompletionUsage.UsageType && !f.Context.IsInTypeDeclaration)
+            {
+                PopulateDefault(b, f);
+            }
+            else if ((f.Usage & CompletionUsage.UsageNamespace) == CompletionUsage.UsageNamespace)
+            {
+                PopulateDefault(b, f);
+            }
+            else
+            {
+                PopulateDefault(b, f);
+            }
+
+            // Exclusion and sorting run on the final contents, so the namespace entries appended
+            // after the parallel pass are covered too.
+            FinalizeList(f, m);
+            if (o != _version)
+            {
+                throw new InvalidOperationException("Collection was modified by a different thread");
+            }
+            // Clearing only applies when the buffer was not replaced; a grown buffer holds nothing
+            // stale beyond the count.
+            if (s == _array && t > _count)
+            {
+                // Math.Min guards against an old count larger than the buffer.
+                Array.Clear(s, _count, Math.Min(t, s.Length) - _count);
+            }
+            return o;
+        }
+
+        private void PopulateNamespaces(IEnumerable<INode> b, ICodeSenseNodeInfo f, Name[] k)
+        {
+            Name[] prefix = k;
+            // The dictionary acts as a concurrent set, so each child namespace is suggested once
+            // no matter how many symbols live in it.
+            ConcurrentDictionary<Name, bool> rootnamespaces = new ConcurrentDictionary<Name, bool>();
+            _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+            {
+                if (n is INodeWithQualifiedName t)
+                {
+                    QualifiedName qn = t.QualifiedName;
+                    // The symbol needs at least one namespace segment beyond the prefix; the next
+                    // segment is the child namespace to offer.
+                    if (qn.Namespaces.Length > prefix.Length && IsInNamespace(prefix, qn))
+                    {
+                        rootnamespaces[qn.Namespaces[prefix.Length]] = true;
+                    }
+                }
+            });
+            // Namespace items are appended after the parallel pass through the single-threaded
+            // Add, because ParallelCollect owns the buffer during collection.
+            foreach (Name ns in rootnamespaces.Keys)
+            {
+                Add(new NodeItem(ns.Value, new NamespaceNode(new QualifiedName(ns)), NodeItem.Flags.None));
+            }
+        }
+
+        private void PopulateNamespacedNodes(IEnumerable<INode> b, ICodeSenseNodeInfo f, Name[] k, bool m)
+        {
+            Name[] prefix = k;
+            NamingContext naming = f.Context.Naming;
+            Name[] currentns = (naming.CurrentNamespace.GetValueOrDefault().Namespaces) ?? Name.EmptyNames;
+            ConcurrentDictionary<Name, bool> rootnamespaces = new ConcurrentDictionary<Name, bool>();
+            // In the fully qualified case, members directly under the prefix and members in deeper
+            // namespaces are both added, each marked to be inserted fully qualified.
+            if (m)
+            {
+                _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+                {
+                    NodeKind node_kind = n.Kind;
+                    if (NodeItemExtensions.TryGetAliasKind(node_kind, out var aliaskind))
+                    {
+                        if (n is INodeWithQualifiedName t)
+                        {
+                            QualifiedName qn = t.QualifiedName;
+                            // These names are language constructs rather than functions, so
+                            // offering them with a leading backslash would produce invalid code.
+                            if (aliaskind == AliasKind.Function && qn.IsSimpleName && s_cannotBeFqn.Contains(qn.Name))
+                            {
+                                return;
+                            }
+                            if (IsInNamespace(prefix, qn))
+                            {
+                                if (qn.Namespaces.Length > prefix.Length)
+                                {
+                                    rootnamespaces[qn.Namespaces[prefix.Length]] = true;
+                                }
+                                add.Invoke(new NodeItem(qn.Name.Value, n, NodeItem.Flags.FullyQualify));
+                            }
+                        }
+                    }
+                });
+            }
+            else
+            {
+                // A relative prefix is appended to the current namespace unless it starts with
+                // "namespace", which ResolveNamespace expands instead. For example, current A and
+                // prefix B give A\B.
+                Name[] currentns_prefix = prefix[0].Equals("namespace") ? ResolveNamespace(prefix, naming) : ArrayUtils.Concat(currentns, prefix);
+                _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+                {
+                    NodeKind node_kind = n.Kind;
+                    if (NodeItemExtensions.TryGetAliasKind(node_kind, out AliasKind aliaskind))
+                    {
+                        if (n is INodeWithQualifiedName t)
+                        {
+                            QualifiedName qn = t.QualifiedName;
+                            Name[] ns_prefix = currentns_prefix;
+                            NodeItem.Flags flags = NodeItem.Flags.None;
+                            // If the first typed segment is an import alias of the matching kind,
+                            // the alias target replaces it. For example, alias X for A\B and input
+                            // X\C give A\B\C.
+                            if (naming.TryGetAlias(prefix[0], aliaskind, out var aliased_ns))
+                            {
+                                ns_prefix = EnumerationUtils.Concat(aliased_ns.Namespaces.AsSpan(), aliased_ns.Name, prefix.AsSpan(1));
+                                flags |= NodeItem.Flags.IsAliased;
+                            }
+                            if (IsInNamespace(ns_prefix, qn))
+                            {
+                                // Only direct members are offered by name; symbols in deeper
+                                // namespaces contribute just their next namespace segment.
+                                if (qn.Namespaces.Length == ns_prefix.Length)
+                                {
+                                    add.Invoke(new NodeItem(qn.Name.Value, n, flags));
+                                }
+                                else
+                                {
+                                    rootnamespaces[qn.Namespaces[ns_prefix.Length]] = true;
+                                }
+                            }
+                        }
+                    }
+                });
+            }
+            if (rootnamespaces.Count != 0)
+            {
+                foreach (Name ns in rootnamespaces.Keys)
+                {
+                    Add(new NodeItem(ns.Value, new NamespaceNode(new QualifiedName(ns)), NodeItem.Flags.None));
+                }
+            }
+        }
+
+        private readonly static HashSet<Name> s_cannotBeFqn = new HashSet<Name>()
+        {
+            new Name("require"),
+            new Name("require_once"),
+            new Name("include"),
+            new Name("include_once"),
+        };
+
+        private void PopulateDefault(IEnumerable<INode> b, ICodeSenseNodeInfo f)
+        {
+            ICodeSenseNodeInfo ctx = f;
+            // A missing naming context is treated as the global namespace with no aliases.
+            NamingContext naming = ctx.Context.Naming ?? new NamingContext(default(QualifiedName?));
+            ConcurrentDictionary<Name, bool> namespaces = new ConcurrentDictionary<Name, bool>();
+            ConcurrentDictionary<Name, bool> namespaces_from_aliases = new ConcurrentDictionary<Name, bool>();
+            Name[] currentns = naming.CurrentNamespace.GetValueOrDefault().Namespaces ?? Name.EmptyNames;
+            NamingContextLookup naminglookup = NamingContextLookup.Create(naming);
+            // Alias names are offered as namespace suggestions only outside keyword or constant
+            // contexts, and for type usage only inside a type declaration.
+            if (naming.Aliases != null && naming.Aliases.Count != 0 && (ctx.Usage & CompletionUsage.KeywordOrConstant) == CompletionUsage.None && ((ctx.Usage & CompletionUsage.UsageType) == CompletionUsage.None || ctx.Context.IsInTypeDeclaration))
+            {
+                foreach (Alias item in naming.Aliases.Keys)
+                {
+                    namespaces_from_aliases[item.Name] = true;
+                }
+            }
+            _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+            {
+                NodeKind node_kind = n.Kind;
+                NodeItem.Flags flags = NodeItem.Flags.None;
+                string text;
+                if ((node_kind & NodeKind.AnyNamespaceMember) != NodeKind.None)
+                {
+                    // Parameter contexts want variables spelled with their "$" sigil.
+                    if ((node_kind & NodeKind.VariableLike) != NodeKind.None && (ctx.Usage == CompletionUsage.UsageParameters || ctx.Usage == CompletionUsage.UsageFunctionParameterType))
+                    {
+                        text = "$" + ((IHasName)n).Name;
+                    }
+                    else
+                    {
+                        text = ((IHasName)n).Name;
+                    }
+                }
+                else if ((node_kind & NodeKind.SymbolName) != NodeKind.None)
+                {
+                    QualifiedName qn = ((ITableWithQualifiedName)(INodeWithQualifiedName)n).QualifiedName;
+                    text = qn.Name.Value;
+                    if (qn.Namespaces.Length > currentns.Length && IsInNamespace(currentns, qn))
+                    {
+                        namespaces[qn.Namespaces[currentns.Length]] = true;
+                    }
+                    // An aliased symbol is offered under its alias, and that alias is then removed
+                    // from the plain alias suggestions so it is not listed twice.
+                    if (NodeItemExtensions.TryGetAliasKind(node_kind, out var aliaskind) && naminglookup.HasAlias(aliaskind, qn, out Name id))
+                    {
+                        flags |= NodeItem.Flags.IsAliased;
+                        add.Invoke(new NodeItem(id.Value, n, flags));
+                        namespaces_from_aliases.TryRemove(id, out _);
+                        // When the alias equals the symbol's own name, the plain entry would
+                        // duplicate the one just added, so it is skipped.
+                        if (qn.Name.Equals(id))
+                        {
+                            return;
+                        }
+                    }
+                }
+                else if ((node_kind & NodeKind.VariableLike) != NodeKind.None)
+                {
+                    text = "$" + ((IHasName)n).Name;
+                }
+                else if ((node_kind & NodeKind.Executable) != NodeKind.None)
+                {
+                    text = ((IHasName)n).Name;
+                }
+                else if ((node_kind & NodeKind.LabelStatement) == NodeKind.LabelStatement)
+                {
+                    text = ((IHasName)n).Name + ":";
+                }
+                else if ((node_kind & NodeKind.StaticMethodName) == NodeKind.StaticMethodName)
+                {
+                    text = ((IHasName)n).Name;
+                }
+                else if (node_kind == NodeKind.File)
+                {
+                    // Files are shown by their file name only, without the directory part.
+                    text = PathUtils.GetFileName(((IHasName)n).Name.AsSpan()).ToString();
+                }
+                else
+                {
+                    return;
+                }
+                add(new NodeItem(text, n, flags));
+            });
+            // A namespace reached both through a symbol and through an alias is merged into one
+            // entry by the set.
+            int num = namespaces.Count + namespaces_from_aliases.Count;
+            if (num > 0)
+            {
+                HashSet<Name> hashSet = new HashSet<Name>(num);
+                hashSet.UnionWith(namespaces.Keys);
+                hashSet.UnionWith(namespaces_from_aliases.Keys);
+                foreach (Name item in hashSet)
+                {
+                    Add(new NodeItem(item.Value, new NamespaceNode(new QualifiedName(item)), NodeItem.Flags.None));
+                }
+            }
+        }
+
+        private void FinalizeList(ICodeSenseNodeInfo b, bool f)
+        {
+            Except(b.Except);
+            if (f)
+            {
+                // The sort is case-insensitive by display text and then by the first namespace
+                // levels. EqualitySimple is passed only as the comparer; its equality rule does
+                // not affect ordering.
+                Array.Sort(_array, 0, _count, NodeItemComparer.EqualitySimple);
+            }
+        }
+
+        #region NodeItemComparer
+
+        /// <summary>
+        /// Node comparator that defines how unique Keys are build.
+        /// </summary>
+        abstract class NodeItemComparer : IEqualityComparer<NodeItem>, IComparer<NodeItem>
+        {
+            public readonly ObjectPool<HashSet<NodeItem>> HashSetPool;
+
+            public abstract bool Equals(NodeItem b, NodeItem f);
+
+            protected NodeItemComparer()
+            {
+                HashSetPool = new ObjectPool<HashSet<NodeItem>>(
+                    new ObjectPool<HashSet<NodeItem>>.Factory(() => new HashSet<NodeItem>(this)),
+                    new ObjectPool<HashSet<NodeItem>>.FreeContract((o) => o.Clear())
+                );
+            }
+
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            private static int Compare(string b, string f) => string.Compare(b, f, StringComparison.OrdinalIgnoreCase);
+
+            public int Compare(NodeItem b, NodeItem f)
+            {
+                // Only the first three namespace segments break ties; names that differ only
+                // deeper compare as equal.
+                const int Levels = 3;
+                string k = b.DisplayText, m = f.DisplayText;
+                int n = Compare(k, m);
+                if (n != 0)
+                {
+                    return n;
+                }
+                if (b.Node is INodeWithQualifiedName o && f.Node is INodeWithQualifiedName t)
+                {
+                    Name[] @as = o.QualifiedName.Namespaces;
+                    Name[] qs = t.QualifiedName.Namespaces;
+                    for (int i = 0; i < Levels; i++)
+                    {
+                        if (i < @as.Length)
+                        {
+                            if (i < qs.Length)
+                            {
+                                Name x = @as[i], y = qs[i];
+                                // The hash check is only a shortcut. Segments with different
+                                // hashes that compare equal ignoring case fall through to the next
+                                // level.
+                                if (x.GetHashCode() != y.GetHashCode() && (n = Compare(x.Value, y.Value)) != 0)
+                                {
+                                    return n;
+                                }
+                            }
+                            else
+                            {
+                                // When the common segments match, the shorter namespace sorts
+                                // first.
+                                return 1;
+                            }
+                        }
+                        else
+                        {
+                            if (i < qs.Length)
+                            {
+                                return -1;
+                            }
+                            break;
+                        }
+                    }
+                }
+                return n;
+            }
+
+            /// <summary>
+            /// Precedence makes this the text hash XOR (kind AND 447), so only the kind bits in
+            /// that mask affect the hash.
+            /// </summary>
+            public int GetHashCode(NodeItem b) => StringComparer.Ordinal.GetHashCode(b.DisplayText) ^ (int)b.Node.Kind & 447;
+
+            /// <summary>Equality comparator of nodes that compares node references.</summary>
+            public static readonly NodeItemComparer EqualitySimple = new ComparerSimple();
+
+            /// <summary>Equality comparator that compares nodes based on their DisplayText values.</summary>
+            public static readonly NodeItemComparer EqualityDisplay = new ComparerDisplay();
+
+            /// <summary>Equality comparator that is more narrow that DisplayName.</summary>
+            public static readonly NodeItemComparer EqualityFullName = new ComparerFullName();
+
+            /// <summary>Equality comparator of nodes that ignores node details.</summary>
+            internal sealed class ComparerSimple : NodeItemComparer
+            {
+                public override bool Equals(NodeItem b, NodeItem f) => b.Node == f.Node;
+            }
+
+            /// <summary>Equality comparator of nodes based on their DisplayText values. That means,
+            /// that can cointain different nodes (not the same node definition) that represent the same display text.
+            /// NodeItems representing the same object has to be also accounted as equal.</summary>
+            internal class ComparerDisplay : NodeItemComparer
+            {
+                public override bool Equals(NodeItem b, NodeItem f) => (b.Node.Kind & NodeKind.HiddenAttributes) == (f.Node.Kind & NodeKind.HiddenAttributes) && string.Equals(b.DisplayText, f.DisplayText, StringComparison.Ordinal);
+            }
+
+            /// <summary>More narrow comparison of two nodes by their DisplayText value and FullName value.</summary>
+            internal sealed class ComparerFullName : ComparerDisplay
+            {
+                public override bool Equals(NodeItem b, NodeItem f) => base.Equals(b, f) && EqualsFQN(b.Node as INodeWithQualifiedName, f.Node as INodeWithQualifiedName);
+
+                private static bool EqualsFQN(INodeWithQualifiedName b, INodeWithQualifiedName f) => b == f || (b != null && f != null && EqualsFQN(b.QualifiedName, f.QualifiedName));
+
+                private static bool EqualsFQN(QualifiedName b, QualifiedName f)
+                {
+                    Name[] @as = b.Namespaces, qs = f.Namespaces;
+                    if (@as.Length != qs.Length)
+                    {
+                        return false;
+                    }
+                    for (int i = 0; i < @as.Length; i++)
+                    {
+                        // Differing hashes reject quickly before the full QualifiedName
+                        // comparison.
+                        if (@as[i].GetHashCode() != qs[i].GetHashCode())
+                        {
+                            return false;
+                        }
+                    }
+                    return b.Equals(f);
+                }
+            }
+        }
+
+        #endregion
+
+        public enum DuplicityHandling
+        {
+            /// <summary>Attempt to simplify the list (remove duplicities from result) without removing
+            /// more result items as possible. The default choice.</summary>
+            Simple,
+            /// <summary>Remove duplicit element by display text value.</summary>
+            Display,
+            /// <summary>Remove duplicit element by display text and full name.</summary>
+            FullName
+        }
+    }
+}

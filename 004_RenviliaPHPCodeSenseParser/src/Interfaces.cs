@@ -1,0 +1,112 @@
+using Renvilia.PHP.Text;
+using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
+using Renvilia.PHP.Nodes.Project;
+using Renvilia.PHP.Nodes;
+using QualifiedName = Renvilia.PHP.Syntax.QualifiedName;
+using System;
+using System.Collections.Generic;
+
+namespace Renvilia.PHP.CodeSense.Parser
+{
+	public interface INodeInfo
+    {
+        IFileInfo File { get; }
+
+        ILangElement Scope { get; }
+
+        string ElementName { get; }
+
+        Span ElementSpan { get; }
+
+        NodeKind NodeKind { get;  }
+
+        IList<QualifiedName> TypeNames { get; }
+    }
+
+	/// <summary>
+	/// Adds to INodeInfo the parse context and usage details that completion needs.
+	/// </summary>
+	public interface ICodeSenseNodeInfo : INodeInfo
+    {
+	    CodeSenseContext Context { get; }
+
+		NodeUsage Usage { get; }
+
+        Expression IsMemberOf { get; }
+
+        Expression ArrayExpression { get; }
+
+        Span NameSpan { get; }
+
+        string[] Expected { get; }
+
+        HashSet<string> Except { get; }
+
+        ICodeSenseNodeInfo With(INodeInfo other);
+	}
+
+	/// <summary>
+	/// Flags are combined; composite values carry their category bit, so testing IsDeclaration or
+	/// IsTypeMember matches every declaration or member kind.
+	/// </summary>
+	[Flags]
+    public enum NodeUsage : uint
+    {
+        None = 0x0u,
+
+        New = 0x1,
+        Throw = 0x2,
+        /// <summary>
+        /// Both New and Throw are set, so a ThrowNew value also passes a test for either flag
+        /// alone.
+        /// </summary>
+        ThrowNew = New | Throw,
+        InstanceOf = 0x4,
+        Extends = 0x8,
+        Implements = 0x10,
+        Local = 0x20,
+
+        /// <summary>
+        /// Each member kind carries IsTypeMember, so comparing with HasFlag(StaticTypeMember) also
+        /// requires that bit.
+        /// </summary>
+        StaticTypeMember = 0x40 | IsTypeMember,
+        InstanceTypeMember = 0x80 | IsTypeMember,
+        StaticField = 0x100 | IsTypeMember,
+
+        LocalVariable = 0x200,
+        GlobalVariable = 0x400,
+        Label = 0x800,
+
+        Keyword = 0x1000,
+
+        FunctionDeclaration = IsDeclaration | 0x2000,
+        TypeDeclaration = IsDeclaration | 0x4000,
+        NamespaceDeclaration = IsDeclaration | 0x8000,
+        ConstDeclaration = IsDeclaration | 0x10000,
+        FieldDeclaration = IsDeclaration | 0x20000,
+        ParameterDeclaration = IsDeclaration | 0x40000,
+
+        PropertyHookDeclaration = IsDeclaration | 0x80000,
+
+        AsIdentifier = 0x100000,
+        Use = 0x200000,
+
+        /// <summary>
+        /// A shared category bit, included in each declaration kind above.
+        /// </summary>
+        IsDeclaration = 0x400000,
+        PHPDoc = 0x800000,
+        IsTypeMember = 0x1000000,
+        AttributeName = 0x2000000,
+        ArrayIndex = 0x4000000,
+		TraitAdaptationName = 0x8000000,
+		Path = 0x10000000,
+		String = 0x20000000,
+		TypeHint = 0x40000000,
+    }
+
+
+   
+}

@@ -1,0 +1,44 @@
+using Renvilia.Text.Snippets;
+using System;
+
+namespace Renvilia.PHP.DocComments.Catalog
+{
+    /// <summary>
+    /// Declares Description of a tag.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
+    public class DocEntryTagAttribute : Attribute
+    {
+        /// <summary>
+        /// Tag name.
+        /// </summary>
+        public string TagName { get; }
+
+        /// <summary>
+        /// Optional URI of the tag definition/documentation.
+        /// </summary>
+        public string Uri { get; }
+
+        /// <summary>
+        /// Snippet definition used when listed in code completion.
+        /// </summary>
+        public SnippetDefinition Snippet { get; }
+
+        /// <summary>
+        /// Creates tag definition.
+        /// </summary>
+        /// <param name="tagname">Tag name of the definition.</param>
+        /// <param name="snippet">Optional snippet in TexMate format of the tag used for code completion.</param>
+        /// <param name="uri">Optional URI to the tag definition.</param>
+        public DocEntryTagAttribute(string tagname, string snippet = null, string uri = null)
+        {
+            // AllowMultiple lets one class declare several tags. Inherited is false, so derived
+            // classes get none of these.
+            this.TagName = tagname;
+            // The snippet text is converted once, when the attribute is constructed, so code
+            // completion reads the parsed definition.
+            this.Snippet = SnippetDefinition.FromTexMate(snippet);
+            this.Uri = uri;
+        }
+    }
+}

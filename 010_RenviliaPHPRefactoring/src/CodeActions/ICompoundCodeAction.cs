@@ -1,0 +1,54 @@
+using Renvilia.PHP.CodeSense.Parser;
+using System;
+using System.Collections.Generic;
+
+namespace Renvilia.PHP.Refactoring.CodeActions
+{
+    /// <summary>
+    /// Code action whose result is several replacements rather than one.
+    /// </summary>
+    public interface ICompoundCodeAction : ICodeAction
+    {
+        /// <summary>
+        /// Hides the single-replacement Apply; callers must go through this interface to get the
+        /// real edits.
+        /// </summary>
+        new IEnumerable<TextReplacement> Apply(TokensBuffer tokens, int position);
+    }
+
+    /// <summary>
+    /// Unlike SimpleCodeAction, title is not null-checked here.
+    /// </summary>
+    sealed class SimpleCompoundCodeAction : ICompoundCodeAction
+    {
+        public string Title { get; }
+
+        public CodeActionInfo Info { get; }
+
+        public Text.Span AppliableSpan { get; }
+
+        public SimpleCompoundCodeAction(string title, CodeActionInfo info, Text.Span appliableSpan, Func<TokensBuffer, IEnumerable<TextReplacement>> func)
+        {
+            Title = title;
+            Info = info;
+            AppliableSpan = appliableSpan;
+            _getReplacementFunc = func ?? throw new ArgumentNullException(nameof(func));
+        }
+
+        #region ICompoundCodeAction
+
+        readonly Func<TokensBuffer, IEnumerable<TextReplacement>> _getReplacementFunc;
+
+        public bool IsAppliable(TokensBuffer tokens, int position) => AppliableSpan.IsValid;
+
+        IEnumerable<TextReplacement> ICompoundCodeAction.Apply(TokensBuffer tokens, int position) => _getReplacementFunc(tokens);
+
+        /// <summary>
+        /// The single-replacement form has no meaning for a compound action and always returns
+        /// Invalid.
+        /// </summary>
+        TextReplacement ICodeAction.Apply(TokensBuffer tokens, int position) => TextReplacement.Invalid;
+
+        #endregion
+    }
+}

@@ -1,0 +1,10 @@
+namespace Renvilia.PHP.WebPISetup
+{
+    class QuietWebPILogger : IWebPILogger
+    {
+        public void LogMessage(string line)
+        {
+
+        }
+    }
+}

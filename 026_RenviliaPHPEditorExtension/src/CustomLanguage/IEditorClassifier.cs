@@ -1,0 +1,13 @@
+namespace Renvilia.PHP.Editor.Extension.CustomLanguage
+{
+    /// <summary>
+    /// Classifier of words.
+    /// </summary>
+    public interface IEditorClassifier
+    {
+        /// <summary>
+        /// classification (WordColors)
+        /// </summary>
+        EditorWordColor[] GetColors(string classifier);
+    }
+}

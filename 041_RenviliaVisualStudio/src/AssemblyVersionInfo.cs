@@ -1,0 +1,17 @@
+using System;
+
+/// <summary>
+/// Build and version constants for the package; the full Version is the stable number with the
+/// suffix appended.
+/// </summary>
+internal class AssemblyVersionInfo
+{
+    public const string VersionNumber = "1.88.18463";
+    public const string VSMajorVersion = "17";
+    private const string VSVersionSuffix = "2022";
+    public const string VSVersion = "17.0";
+    public const string StableVersion = "1.88.18463";
+    public const string Version = "1.88.18463.2022";
+
+    public static readonly DateTime BuildDate = new DateTime(2026, 2, 6);
+}

@@ -1,0 +1,33 @@
+using System.ComponentModel.Composition;
+using Microsoft.VisualStudio.Language.Intellisense;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.Utilities;
+
+namespace PHP.VisualStudio.Language.MEF
+{
+    [Export(typeof(ISuggestedActionsSourceProvider))]
+    [ContentType("Phalanger")]
+    [Name("Code Suggested Actions")]
+    internal sealed class PhpCodeSuggestionsProvider : ISuggestedActionsSourceProvider
+    {
+        #region ISuggestedActionsSourceProvider Members
+
+        /// <summary>
+        /// General code quick actions; forwards to the language editor's provider.
+        /// </summary>
+        public ISuggestedActionsSource CreateSuggestedActionsSource(ITextView textView, ITextBuffer textBuffer)
+        {
+            // Returns null only when both arguments are null; if just one is null, it is still
+            // passed on.
+            if (textBuffer == null && textView == null)
+            {
+                return null;
+            }
+
+            return PHP.VisualStudio.Language.Editor.PhpCodeSuggestionsProvider.CreateTagger(textView, textBuffer);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,3 @@
+namespace Renvilia.VisualStudio.Shell.LanguageClient.Protocol
+{
+}

@@ -1,0 +1,15 @@
+using System.Text.Json.Serialization;
+namespace Renvilia.LanguageServer.Protocol
+{
+    class DocumentHighlight
+    {
+        [JsonPropertyName("range")]
+        public Range Range { get; set; }
+
+        /// <summary>
+        /// Serialized as "number"; when null it is written as null.
+        /// </summary>
+        [JsonPropertyName("number")]
+        public int? Number { get; set; }
+    }
+}

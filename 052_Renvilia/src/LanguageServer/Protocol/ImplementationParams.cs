@@ -1,0 +1,6 @@
+using System.Text.Json.Serialization;
+
+namespace Renvilia.LanguageServer.Protocol
+{
+    class ImplementationParams : TextDocumentPositionParams { }
+}

@@ -1,0 +1,30 @@
+namespace Renvilia.PHP.LSP.Protocol.Renvilia;
+
+/// <summary>
+/// Language of an embedded artifact.
+/// </summary>
+internal enum PhpArtifactLanguage
+{
+    /// <summary>
+    /// Numbered from 1, so 0 is not a defined value.
+    /// </summary>
+    PHP = 1,
+    JavaScript = 2,
+    CSS = 3,
+    Blade = 4,
+}
+
+/// <summary>
+/// Kind of location of an embedded artifact.
+/// </summary>
+internal enum PhpArtifactLocationKind
+{
+    /// <summary>
+    /// Numbered from 1, so 0 is not a defined value.
+    /// </summary>
+    HTML = 1,
+    HtmlAttribute = 2,
+    Style = 3,
+    Script = 4,
+    HTMLComment = 5,
+}

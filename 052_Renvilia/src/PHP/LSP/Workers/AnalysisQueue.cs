@@ -1,0 +1,26 @@
+using Renvilia.PHP.LanguageServer.Project;
+using Renvilia.PHP.LanguageServer.Text;
+using Renvilia.PHP.LSP;
+using Renvilia.PHP.Nodes.Project;
+using PHP.VisualStudio.Language.Nodes;
+using PHP.VisualStudio.Language.Nodes.Ast;
+using PHP.VisualStudio.Language.Nodes.Project;
+
+namespace Renvilia.PHP.LSP.Workers
+{
+    /// <summary>
+    /// Runs analysis for queued files; items that are not GlobalCodeNode are silently skipped.
+    /// </summary>
+    sealed class AnalysisQueue : QueueBase<IFileInfo>
+    {
+        public IProjectAnalysis Analysis { get; }
+
+        protected override void Invoke(IFileInfo p)
+        {
+            if (p is GlobalCodeNode node)
+            {
+                Analysis.AnalyseNode(node);
+            }
+        }
+    }
+}

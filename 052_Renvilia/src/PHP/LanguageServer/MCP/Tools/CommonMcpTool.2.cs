@@ -1,0 +1,1 @@
+namespace Renvilia.PHP.LanguageServer.MCP.Tools;

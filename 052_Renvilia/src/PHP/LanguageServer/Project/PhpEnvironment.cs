@@ -1,0 +1,58 @@
+using System;
+using Renvilia.PHP.Nodes.Environments;
+
+namespace Renvilia.PHP.LanguageServer.Project
+{
+    /// <summary>
+    /// Immutable environment of workspace or single file sources.
+    /// Invariant for project/file content translation.
+    /// </summary>
+    class PhpEnvironment : IPhpEnvironment
+    {
+        /// <summary>
+        /// Identifier of the PHP environment.
+        /// </summary>
+        public PhpEnvironmentId Id { get; set; }
+
+        /// <summary>
+        /// Gets value determining whether we interpret "&lt;?" as PHP opening tag.
+        /// </summary>
+        public ShortOpenTagEnum ShortOpenTags { get; set; }
+
+        /// <summary>
+        /// PHP configuration options for the dynamic context.
+        /// Can be null.
+        /// </summary>
+        public IPhpConfiguration Configuration => null;
+
+        /// <summary>
+        /// Returns this when the version is unchanged; otherwise it returns a copy, which keeps
+        /// instances immutable.
+        /// </summary>
+        public PhpEnvironment WithPhpVersion(Version version)
+        {
+            if (Id.RuntimeVersion != version)
+            {
+                var id = Id;
+                // Id is assigned to a local first; this only leaves the original unchanged if the
+                // identifier type is copied on assignment.
+                id.RuntimeVersion = version;
+                return new PhpEnvironment { ShortOpenTags = ShortOpenTags, Id = id };
+            }
+            return this;
+        }
+
+        /// <summary>
+        /// Like WithPhpVersion, a new instance is created only when the value actually changes.
+        /// </summary>
+        public PhpEnvironment WithShortOpenTags(ShortOpenTagEnum v)
+        {
+            if (ShortOpenTags != v)
+            {
+                return new PhpEnvironment { Id = Id, ShortOpenTags = v };
+            }
+
+            return this;
+        }
+    }
+}

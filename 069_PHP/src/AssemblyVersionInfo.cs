@@ -1,0 +1,17 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Security;
+using System.Security.Permissions;
+
+internal class AssemblyVersionInfo
+{
+    public const string VersionNumber = "1.88.18463";
+    public const string VSMajorVersion = "17";
+    private const string VSVersionSuffix = "2022";
+    public const string VSVersion = AssemblyVersionInfo.VSMajorVersion + ".0";
+    public const string StableVersion = VersionNumber;
+
+    public const string Version = VersionNumber + "." + VSVersionSuffix;
+
+    public static readonly DateTime BuildDate = new DateTime(2026, 2, 6);
+}
