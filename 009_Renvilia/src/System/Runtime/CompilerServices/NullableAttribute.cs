@@ -9,6 +9,8 @@ namespace System.Runtime.CompilerServices
         AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
+
         public NullableAttribute(byte x)
         {
             // A single flag is stored as a one-element array so both constructors share the same
