@@ -1,0 +1,67 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Renvilia.PHP.Composer;
+using Xunit;
+
+namespace Renvilia.Tests.Composer
+{
+    public class ComposerControllerExtensionsTests
+    {
+        sealed class RootPackage : IRootPackage { }
+
+        sealed class Controller : IComposerController
+        {
+            public IRootPackage RootPackage { get; set; }
+
+            public event EventHandler FinishedRefresh;
+
+            public bool HasSubscribers => FinishedRefresh != null;
+
+            public void Refresh(IRootPackage root)
+            {
+                RootPackage = root;
+                FinishedRefresh?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        [Fact]
+        public async Task ReadRootPackageIsReturnedAtOnce()
+        {
+            var root = new RootPackage();
+            var controller = new Controller { RootPackage = root };
+
+            Assert.Same(root, await controller.GetRootPackageAsync());
+            Assert.False(controller.HasSubscribers);
+        }
+
+        [Fact]
+        public async Task MissingRootPackageIsAwaitedUntilTheRefreshFinishes()
+        {
+            var controller = new Controller();
+            var pending = controller.GetRootPackageAsync();
+
+            Assert.False(pending.IsCompleted);
+            Assert.True(controller.HasSubscribers);
+
+            var root = new RootPackage();
+            controller.Refresh(root);
+
+            Assert.Same(root, await pending);
+            Assert.False(controller.HasSubscribers);
+        }
+
+        [Fact]
+        public async Task CancelledWaitGivesNull()
+        {
+            var controller = new Controller();
+            using var cts = new CancellationTokenSource();
+            var pending = controller.GetRootPackageAsync(cts.Token);
+
+            cts.Cancel();
+
+            Assert.Null(await pending);
+            Assert.False(controller.HasSubscribers);
+        }
+    }
+}
