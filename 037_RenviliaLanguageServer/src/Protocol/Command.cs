@@ -235,8 +235,8 @@ namespace Renvilia.LanguageServer.Protocol
                     first is bool bool1 && second is bool bool2 ? bool1 == bool2 :
                     first is int int1 && second is int int2 ? int1 == int2 :
                     first is long long1 && second is long long2 ? long1 == long2 :
-                    first is Renvilia.LanguageServer.Protocol.Range range1 && second is Renvilia.LanguageServer.Protocol.Range range2 ? range1.Equals(range2) :
-                    first is Renvilia.PHP.Text.Span span1 && second is Renvilia.PHP.Text.Span span2 ? span1.Equals(span2) :
+                    first is global::Renvilia.LanguageServer.Protocol.Range range1 && second is global::Renvilia.LanguageServer.Protocol.Range range2 ? range1.Equals(range2) :
+                    first is global::Renvilia.PHP.Text.Span span1 && second is global::Renvilia.PHP.Text.Span span2 ? span1.Equals(span2) :
                     object.Equals(first, second);
         }
     }

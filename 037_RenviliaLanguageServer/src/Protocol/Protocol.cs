@@ -557,10 +557,10 @@ public struct Position : IJsonSerializable, IEquatable<Position>, IComparable<Po
     /// <summary>
     /// Line maps to Line and Column to Character, in both directions.
     /// </summary>
-    public static implicit operator Position(Renvilia.PHP.Errors.ShortPosition p)
+    public static implicit operator Position(global::Renvilia.PHP.Errors.ShortPosition p)
         => new(p.Line, p.Column);
 
-    public static implicit operator Renvilia.PHP.Errors.ShortPosition(Position p) => new(p.Line, p.Character);
+    public static implicit operator global::Renvilia.PHP.Errors.ShortPosition(Position p) => new(p.Line, p.Character);
 
     /// <summary>
     /// The character is shifted by 8 bits before the XOR, so distinct positions can collide: 256:0
@@ -672,12 +672,12 @@ public struct Range : IJsonSerializable, IEquatable<Range>
     /// <summary>
     /// Column maps to Character; the end stays on the start line.
     /// </summary>
-    public Range(Renvilia.PHP.Errors.ShortPosition start, int length)
+    public Range(global::Renvilia.PHP.Errors.ShortPosition start, int length)
         : this(new Position(start.Line, start.Column), new Position(start.Line, start.Column + length))
     {
     }
 
-    public Range(Renvilia.PHP.Errors.ShortPosition start, Renvilia.PHP.Errors.ShortPosition end)
+    public Range(global::Renvilia.PHP.Errors.ShortPosition start, global::Renvilia.PHP.Errors.ShortPosition end)
         : this(new Position(start.Line, start.Column), new Position(end.Line, end.Column))
     {
     }

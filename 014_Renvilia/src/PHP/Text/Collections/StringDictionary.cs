@@ -67,7 +67,11 @@ namespace Renvilia.PHP.Text.Collections
         /// </summary>
         static int GetHashCodeOrdinalIgnoreCase(ReadOnlySpan<char> a)
         {
-            return string.GetHashCode(a, StringComparison.OrdinalIgnoreCase);
+            // netstandard2.0 has no span overload of string.GetHashCode; upper-casing each character
+            // matches what OrdinalIgnoreCase compares.
+            int hash = 0;
+            foreach (var c in a) hash = unchecked(hash * 31 + char.ToUpperInvariant(c));
+            return hash;
         }
 
         public bool TryGetValue(ReadOnlySpan<char> key, out TValue value)
@@ -97,7 +101,7 @@ namespace Renvilia.PHP.Text.Collections
             return false;
         }
 
-        bool Add(ReadOnlySpan<char> key, TValue value, bool overwrite = false) => Add(key, StringComparison.Ordinal, value, overwrite);
+        bool Add(ReadOnlySpan<char> key, TValue value, bool overwrite = false) => Add(key, _comparison, value, overwrite);
 
         /// <summary>
         /// Returns false only when an equal key exists and overwrite is not set.
@@ -159,6 +163,7 @@ namespace Renvilia.PHP.Text.Collections
 
         public TValue this[string key]
         {
+            get => TryGetValue(key, out var value) ? value : throw new KeyNotFoundException(key);
             set => Add(key.AsSpan(), value, overwrite: true);
         }
 
@@ -200,7 +205,7 @@ namespace Renvilia.PHP.Text.Collections
 
         public bool IsReadOnly => false;
 
-        public void Add(string key, TValue value) => Add(key, StringComparison.Ordinal, value);
+        public void Add(string key, TValue value) => Add(key, _comparison, value);
         public void Add(string key, StringComparison comparison, TValue value)
         {
             if (false == Add(key.AsSpan(), comparison, value))
