@@ -3,7 +3,7 @@ using System;
 using System.Text;
 using QualifiedName = Renvilia.PHP.Syntax.QualifiedName;
 using QualifiedNameRef = Renvilia.PHP.Syntax.QualifiedNameRef;
-using NameRef = Renvilia.PHP.Syntax.NameRef;
+using NameRef = Renvilia.PHP.Syntax.Ast.NameRef;
 using Name = Renvilia.PHP.Syntax.Name;
 
 namespace Renvilia.PHP.Blade

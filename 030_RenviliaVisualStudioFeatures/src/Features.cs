@@ -37,6 +37,26 @@ namespace Renvilia.VisualStudio.Features
         VSCode = 16,
 
         /// <summary>
+        /// Activated by verified license data in the language server.
+        /// </summary>
+        Commercial0002 = 32,
+
+        /// <summary>
+        /// The language server running outside VS Code.
+        /// </summary>
+        StandaloneLSP = 64,
+
+        /// <summary>
+        /// Language server features that need verified license data.
+        /// </summary>
+        AiFeatures = Commercial0002,
+
+        /// <summary>
+        /// Language server features of the paid plan.
+        /// </summary>
+        ProgramPlus = Commercial0002,
+
+        /// <summary>
         /// This feature is available for all users.
         /// </summary>
         Free = Community | Personal | Commercial | Trial | VSCode,
@@ -122,6 +142,20 @@ namespace Renvilia.VisualStudio.Features
             Uri = uri;
             Availability = availability;
         }
+
+        /// <summary>
+        /// A feature with a short description of what it does.
+        /// </summary>
+        public PhpFeature(string tag, string uri, LicenseFeatureLevel availability, string description)
+            : this(tag, uri, availability)
+        {
+            Description = description;
+        }
+
+        /// <summary>
+        /// Short description of the feature, if any.
+        /// </summary>
+        public string Description { get; }
 
         /// <summary>
         /// Tries to get the resource with feature title.

@@ -637,10 +637,10 @@ namespace Renvilia.Html
                 c = Read();
                 // We got to the end of the text.
                 if (c == -1) return HtmlTokenCategory.AttributeValue;
-            } while (!Char.IsWhiteSpace((char)c));
-            // Found whitespace, get back.
+            } while (!Char.IsWhiteSpace((char)c) && c != EndTag);
+            // Found whitespace or the end of the tag, get back.
             innerState = HtmlState.InTag;
-            // The whitespace is left unread so ParseInTag can return it as InTagWhitespace.
+            // The character is left unread so ParseInTag can return it as InTagWhitespace or EndTag.
             Back();
             return HtmlTokenCategory.AttributeValue;
         }
@@ -841,17 +841,17 @@ namespace Renvilia.Html
             // Check "</script" OR "</style"
             if (Read('/') && Read('s'))
             {
+                // The code before the closing tag is this token; the closing tag is left for the
+                // next call, which takes the branch above.
                 if (Read("cript"))
                 {
                     Back("</script".Length);
-                    specialTag = false;
-                    return ParseOutsideOfTag();
+                    return HtmlTokenCategory.Text;
                 }
                 if (Read("tyle"))
                 {
                     Back("</style".Length);
-                    specialTag = false;
-                    return ParseOutsideOfTag();
+                    return HtmlTokenCategory.Text;
                 }
             }
 

@@ -7,23 +7,23 @@ namespace Renvilia.PHP.Syntax.Ast
     /// <summary>
     /// List of field declaration.
     /// </summary>
-    public sealed class FieldDeclList : TypeMemberDecl
+    public sealed partial class FieldDeclList : TypeMemberDecl
     {
         /// <summary>
         /// List of fields declaration that belongs together.
         /// </summary>
-        public IReadOnlyList<FieldDecl> Fields => throw new NotSupportedException();
+        public IReadOnlyList<FieldDecl> Fields => _fields;
     }
 
     /// <summary>
     /// Represents a field declaration.
     /// </summary>
-    public sealed class FieldDecl : LangElement, IReadOnlyList<FieldDecl>
+    public sealed partial class FieldDecl : LangElement, IReadOnlyList<FieldDecl>
     {
         /// <summary>
         /// Field name.
         /// </summary>
-        public VariableName Name => throw new NotSupportedException();
+        public VariableName Name => _name;
 
         #region IEnumerator<FieldDecl>
 
@@ -33,20 +33,19 @@ namespace Renvilia.PHP.Syntax.Ast
         /// </summary>
         IEnumerator<FieldDecl> IEnumerable<FieldDecl>.GetEnumerator()
         {
-            throw new NotSupportedException();
+            yield return this;
         }
         IEnumerator IEnumerable.GetEnumerator()
         {
-            throw new NotSupportedException();
+            yield return this;
         }
 
         /// <summary>
-        /// Always 1: a field acts as a one-item list of itself, though enumerating or indexing it
-        /// throws.
+        /// Always 1: a field acts as a one-item list of itself.
         /// </summary>
         int IReadOnlyCollection<FieldDecl>.Count => 1;
 
-        FieldDecl IReadOnlyList<FieldDecl>.this[int aa] => throw new NotSupportedException();
+        FieldDecl IReadOnlyList<FieldDecl>.this[int aa] => aa == 0 ? this : throw new ArgumentOutOfRangeException(nameof(aa));
 
         #endregion
     }

@@ -2,13 +2,13 @@ using System;
 
 namespace Renvilia.PHP.Syntax.Ast
 {
-    public class FormalParam : LangElement
+    public partial class FormalParam : LangElement
     {
-        public virtual VariableNameRef Name => throw new NotSupportedException();
+        public virtual VariableNameRef Name => _name;
         /// <summary>
-        /// Virtual with a false default; a derived parameter may report true.
+        /// Whether the parameter is a promoted constructor property (has a visibility or <c>readonly</c>).
         /// </summary>
-        public virtual bool IsConstructorProperty => false;
+        public virtual bool IsConstructorProperty => (_flags & Flags.IsConstructorProperty) != 0;
     }
     public partial struct Signature
     {

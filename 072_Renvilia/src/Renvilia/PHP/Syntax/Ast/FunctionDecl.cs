@@ -2,11 +2,11 @@ using System;
 
 namespace Renvilia.PHP.Syntax.Ast
 {
-    public sealed class FunctionDecl : Statement, ILangElement
+    public sealed partial class FunctionDecl : Statement, ILangElement
     {
         /// <summary>
-        /// Reading Name always throws NotSupportedException; callers must not rely on it.
+        /// Name of the function as written.
         /// </summary>
-        public Renvilia.PHP.Syntax.Ast.NameRef Name => throw new NotSupportedException();
+        public Renvilia.PHP.Syntax.Ast.NameRef Name => _name;
     }
 }

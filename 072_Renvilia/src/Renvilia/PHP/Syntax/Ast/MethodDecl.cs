@@ -2,12 +2,12 @@ using System;
 
 namespace Renvilia.PHP.Syntax.Ast
 {
-    public sealed class MethodDecl : TypeMemberDecl, ILangElement
+    public sealed partial class MethodDecl : TypeMemberDecl, ILangElement
     {
         /// <summary>
-        /// Both Name and Signature always throw NotSupportedException when read.
+        /// Name of the method as written, and its parameters.
         /// </summary>
-        public Renvilia.PHP.Syntax.Ast.NameRef Name => throw new NotSupportedException();
-        public Renvilia.PHP.Syntax.Ast.Signature Signature => throw new NotSupportedException();
+        public Renvilia.PHP.Syntax.Ast.NameRef Name => _name;
+        public Renvilia.PHP.Syntax.Ast.Signature Signature => _signature;
     }
 }

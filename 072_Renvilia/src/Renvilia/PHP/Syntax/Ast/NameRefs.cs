@@ -1,0 +1,144 @@
+using System;
+using Renvilia.PHP.Text;
+
+namespace Renvilia.PHP.Syntax.Ast
+{
+    /// <summary>
+    /// A simple name with its position in the source code.
+    /// </summary>
+    public readonly struct NameRef : IEquatable<NameRef>
+    {
+        /// <summary>Position of the name.</summary>
+        public Span Span { get; }
+
+        /// <summary>The name.</summary>
+        public Name Name { get; }
+
+        public NameRef(Span span, Name name)
+        {
+            Span = span;
+            Name = name;
+        }
+
+        public NameRef(Span span, string name)
+            : this(span, new Name(name))
+        {
+        }
+
+        public bool Equals(NameRef other) => Span == other.Span && Name.Equals(other.Name);
+
+        public override bool Equals(object obj) => obj is NameRef other && Equals(other);
+
+        public override int GetHashCode() => Span.GetHashCode() ^ Name.GetHashCode();
+
+        public override string ToString() => Name.ToString();
+    }
+
+    /// <summary>
+    /// A qualified name as it was written and as it was resolved through the naming context.
+    /// </summary>
+    public readonly struct TranslatedQualifiedName
+    {
+        /// <summary>The resolved name with the position of the written one.</summary>
+        public QualifiedNameRef Name { get; }
+
+        /// <summary>The name as it was written.</summary>
+        public QualifiedName OriginalName { get; }
+
+        /// <summary>
+        /// Name in the global namespace used when <see cref="Name"/> does not exist
+        /// (unqualified function and constant names in a namespace).
+        /// </summary>
+        public QualifiedName? FallbackName { get; }
+
+        /// <summary>Position of the name.</summary>
+        public Span Span => Name.Span;
+
+        public TranslatedQualifiedName(QualifiedName name, Span nameSpan)
+            : this(name, nameSpan, name, null)
+        {
+        }
+
+        public TranslatedQualifiedName(QualifiedName name, Span nameSpan, QualifiedName originalName, QualifiedName? fallbackName)
+        {
+            Name = new QualifiedNameRef(nameSpan, name);
+            OriginalName = originalName;
+            FallbackName = fallbackName;
+        }
+
+        public override string ToString() => Name.ToString();
+    }
+}
+
+namespace Renvilia.PHP.Syntax
+{
+    /// <summary>
+    /// A qualified name with its position in the source code.
+    /// </summary>
+    public readonly struct QualifiedNameRef : IEquatable<QualifiedNameRef>
+    {
+        /// <summary>Position of the name.</summary>
+        public Span Span { get; }
+
+        /// <summary>The name.</summary>
+        public QualifiedName QualifiedName { get; }
+
+        /// <summary>Whether a name is set.</summary>
+        public bool HasValue => Span.IsValid || !string.IsNullOrEmpty(QualifiedName.Name.Value) || QualifiedName.Namespaces.Length != 0;
+
+        public QualifiedNameRef(Span span, QualifiedName name)
+        {
+            Span = span;
+            QualifiedName = name;
+        }
+
+        public QualifiedNameRef(Span span, Name name, Name[] namespaces)
+            : this(span, new QualifiedName(name, namespaces))
+        {
+        }
+
+        public QualifiedNameRef(Span span, Name name, Name[] namespaces, bool fullyQualified)
+            : this(span, new QualifiedName(name, namespaces, fullyQualified))
+        {
+        }
+
+        public bool Equals(QualifiedNameRef other) => Span == other.Span && QualifiedName.Equals(other.QualifiedName);
+
+        public override bool Equals(object obj) => obj is QualifiedNameRef other && Equals(other);
+
+        public override int GetHashCode() => Span.GetHashCode() ^ QualifiedName.GetHashCode();
+
+        public override string ToString() => QualifiedName.ToString();
+    }
+
+    /// <summary>
+    /// A variable name with its position in the source code.
+    /// </summary>
+    public readonly struct VariableNameRef : IEquatable<VariableNameRef>
+    {
+        /// <summary>Position of the name.</summary>
+        public Span Span { get; }
+
+        /// <summary>The name.</summary>
+        public VariableName Name { get; }
+
+        public VariableNameRef(Span span, VariableName name)
+        {
+            Span = span;
+            Name = name;
+        }
+
+        public VariableNameRef(Span span, string name)
+            : this(span, new VariableName(name))
+        {
+        }
+
+        public bool Equals(VariableNameRef other) => Span == other.Span && Name.Equals(other.Name);
+
+        public override bool Equals(object obj) => obj is VariableNameRef other && Equals(other);
+
+        public override int GetHashCode() => Span.GetHashCode() ^ Name.GetHashCode();
+
+        public override string ToString() => Name.ToString();
+    }
+}
