@@ -32,5 +32,16 @@ namespace Renvilia.PHP.Blade
         /// The `use` directive block.
         /// </summary>
         Use,
+
+        /// <summary>
+        /// The name of a directive, <c>@name</c>; its inner span holds the name without the <c>@</c>.
+        /// It is the <see cref="Keyword"/> block under the name the parser gives it.
+        /// </summary>
+        Directive = Keyword,
+
+        /// <summary>
+        /// PHP code to project, the <see cref="PHP"/> block under the name its consumers give it.
+        /// </summary>
+        Code = PHP,
     }
 }

@@ -324,7 +324,7 @@ namespace Renvilia.PHP.Blade
                                 i = i + 2;
                                 continue;
                             }
-                            else if (expected == BladeTokenType.EOL && InitializeHtmlState(ref state, x) == HtmlState.ValueNotQuoted)
+                            else if (expected == BladeTokenType.EOL && InitializeHtmlState(ref state, x) == HtmlState.NoQuoteAttributeValue)
                             {
                                 // we're in HTML tag and attribute does not expect text
                                 // do not consume
@@ -360,7 +360,7 @@ namespace Renvilia.PHP.Blade
                     case '{':
                         // While an echo or comment is open the HTML state is not consulted,
                         // because text inside them is not HTML.
-                        if (at < 0 && (expected != BladeTokenType.EOL || InitializeHtmlState(ref state, x) != HtmlState.ValueNotQuoted))
+                        if (at < 0 && (expected != BladeTokenType.EOL || InitializeHtmlState(ref state, x) != HtmlState.NoQuoteAttributeValue))
                         {
                             // The longer openers are tried first, so "{{{" and "{{--" are not
                             // taken as "{{".
@@ -448,7 +448,7 @@ namespace Renvilia.PHP.Blade
                             continue;
                         }
                         else if (expected == BladeTokenType.EOL && at < 0 && x > 0 && char.IsWhiteSpace(state.source[x - 1]) &&
-                            InitializeHtmlState(ref state, x) == HtmlState.TagName &&
+                            InitializeHtmlState(ref state, x) == HtmlState.InTag &&
                             IsComponentTagName(GetHtmlTagCurrentName(ref state)) &&
                             TryConsumeAttribute(state.source, ref i, out var attrspan, out var valspan))
                         {

@@ -14,6 +14,11 @@ namespace Renvilia.PHP.Syntax
         Function,
         /// <summary><c>use const A\B;</c></summary>
         Constant,
+        /// <summary>Other names of <see cref="Type"/>: a class or a namespace alias.</summary>
+        Class = Type,
+        Namespace = Type,
+        /// <summary>Other name of <see cref="Constant"/>.</summary>
+        Const = Constant,
     }
 
     /// <summary>

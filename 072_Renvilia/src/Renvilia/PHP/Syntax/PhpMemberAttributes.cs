@@ -82,5 +82,7 @@ namespace Renvilia.PHP.Syntax
         public static bool IsInterface(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Interface) != 0;
         public static bool IsTrait(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Trait) != 0;
         public static bool IsEnum(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Enum) != 0;
+        /// <summary>A class: neither an interface, a trait nor an enum.</summary>
+        public static bool IsClass(this PhpMemberAttributes attrs) => (attrs & (PhpMemberAttributes.Interface | PhpMemberAttributes.Trait | PhpMemberAttributes.Enum)) == 0;
     }
 }

@@ -63,6 +63,16 @@ namespace Renvilia.PHP.Text
         /// <summary>
         /// Whether <paramref name="position"/> lies within the span, its end excluded.
         /// </summary>
+        /// <summary>
+        /// The part of this span from <paramref name="start"/> (relative to <see cref="Start"/>) to its end.
+        /// </summary>
+        public Span Slice(int start) => new Span(Start + start, Length - start);
+
+        /// <summary>
+        /// The part of this span from <paramref name="start"/> (relative to <see cref="Start"/>) of the given length.
+        /// </summary>
+        public Span Slice(int start, int length) => new Span(Start + start, length);
+
         public bool Contains(int position) => IsValid && position >= Start && position < End;
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace Renvilia.PHP.Text
         /// <summary>
         /// Gets the text of <paramref name="span"/> in <paramref name="text"/>.
         /// </summary>
-        public static ReadOnlySpan<char> AsSpan(string text, Span span) => text.AsSpan(span.Start, span.Length);
+        public static ReadOnlySpan<char> AsSpan(this string text, Span span) => text.AsSpan(span.Start, span.Length);
 
         /// <summary>
         /// Gets the text of <paramref name="span"/> in <paramref name="text"/>.

@@ -43,7 +43,7 @@ namespace Renvilia.PHP.Ast.DocBlock
     /// <summary>
     /// Enumerates the entries of a doc block linked list that are of type <typeparamref name="T"/>.
     /// </summary>
-    public struct DocBlockEntriesEnumerator<T> where T : IDocEntry
+    public struct DocBlockEntriesEnumerator<T>
     {
         IDocEntry _next;
         T _current;

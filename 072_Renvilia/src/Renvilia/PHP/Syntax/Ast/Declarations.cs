@@ -311,8 +311,10 @@ namespace Renvilia.PHP.Syntax.Ast
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitFormalParam(this);
     }
 
-    public sealed partial class FunctionDecl
+    public sealed partial class FunctionDecl : INamedFunctionDeclaration
     {
+        IBlockStatement IFunctionDeclaration.Body => Body;
+
         readonly NameRef _name;
 
         public FunctionDecl(Span span, bool isConditional, PhpMemberAttributes memberAttributes, NameRef name, Signature signature, TypeRef returnType, BlockStmt body, Span headingSpan)
@@ -363,8 +365,10 @@ namespace Renvilia.PHP.Syntax.Ast
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitFunctionDecl(this);
     }
 
-    public sealed partial class MethodDecl
+    public sealed partial class MethodDecl : INamedFunctionDeclaration
     {
+        IBlockStatement IFunctionDeclaration.Body => Body;
+
         readonly NameRef _name;
         readonly Signature _signature;
 

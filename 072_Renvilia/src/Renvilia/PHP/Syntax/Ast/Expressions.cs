@@ -850,27 +850,125 @@ namespace Renvilia.PHP.Syntax.Ast
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitConditionalEx(this);
     }
 
-    /// <summary>An expression in parentheses, or in <c>{...}</c> inside a string.</summary>
-    public sealed class EncapsedExpression : Expression
+    /// <summary>
+    /// An expression enclosed in delimiters: parentheses, <c>{$...}</c> or <c>${...}</c> in a string,
+    /// or the quotes of an interpolated string or heredoc.
+    /// </summary>
+    public abstract class EncapsedExpression : Expression
     {
-        public override Operations Operation => Operations.Parenthesis;
-
-        public Expression Expression { get; }
-
-        /// <summary>The opening token: <c>(</c>, <c>{$</c> or <c>${</c>.</summary>
-        public Tokens OpenToken { get; }
-
-        /// <summary>The closing token.</summary>
-        public Tokens CloseToken => OpenToken == Tokens.T_LPAREN ? Tokens.T_RPAREN : Tokens.T_RBRACE;
-
-        public EncapsedExpression(Span span, Expression expression, Tokens openToken)
+        protected EncapsedExpression(Span span, Expression expression)
             : base(span)
         {
             Expression = expression;
-            OpenToken = openToken;
         }
 
+        public override Operations Operation => Operations.Parenthesis;
+
+        /// <summary>The enclosed expression.</summary>
+        public Expression Expression { get; }
+
+        /// <summary>The opening token.</summary>
+        public abstract Tokens OpenToken { get; }
+
+        /// <summary>The closing token.</summary>
+        public abstract Tokens CloseToken { get; }
+
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitEncapsedExpression(this);
+
+        /// <summary>Creates the enclosure opened by <paramref name="openToken"/>.</summary>
+        public static EncapsedExpression Create(Span span, Expression expression, Tokens openToken)
+        {
+            switch (openToken)
+            {
+                case Tokens.T_LPAREN:
+                    return new ParenthesisExpression(span, expression);
+                case Tokens.T_LBRACE:
+                case Tokens.T_CURLY_OPEN:
+                case Tokens.T_DOLLAR_OPEN_CURLY_BRACES:
+                    return new BracesExpression(span, expression, openToken);
+                case Tokens.T_DOUBLE_QUOTES:
+                case Tokens.T_BACKQUOTE:
+                    return new DoubleQuotedExpression(span, expression, openToken);
+                case Tokens.T_START_HEREDOC:
+                    return new HereDocExpression(span, expression);
+                default:
+                    throw new ArgumentException(nameof(openToken));
+            }
+        }
+
+        /// <summary><c>(expr)</c></summary>
+        public sealed class ParenthesisExpression : EncapsedExpression
+        {
+            public ParenthesisExpression(Span span, Ast.Expression expression)
+                : base(span, expression)
+            {
+            }
+
+            public override Tokens OpenToken => Tokens.T_LPAREN;
+
+            public override Tokens CloseToken => Tokens.T_RPAREN;
+        }
+
+        /// <summary><c>{$expr}</c> or <c>${expr}</c> in a string.</summary>
+        public sealed class BracesExpression : EncapsedExpression
+        {
+            readonly Tokens _openToken;
+
+            public BracesExpression(Span span, Ast.Expression expression, Tokens openToken)
+                : base(span, expression)
+            {
+                _openToken = openToken;
+            }
+
+            public override Tokens OpenToken => _openToken;
+
+            public override Tokens CloseToken => Tokens.T_RBRACE;
+        }
+
+        /// <summary>The quotes or labels of a string with interpolated parts.</summary>
+        public abstract class StringEncapsedExpression : EncapsedExpression
+        {
+            protected StringEncapsedExpression(Span span, Ast.Expression expression)
+                : base(span, expression)
+            {
+            }
+
+            /// <summary>Text of the opening delimiter: <c>"</c>, <c>`</c>, <c>&lt;&lt;&lt;LABEL</c> or <c>&lt;&lt;&lt;'LABEL'</c>.</summary>
+            public string OpenLabel { get; internal set; }
+
+            /// <summary>Text of the closing delimiter.</summary>
+            public string CloseLabel { get; internal set; }
+        }
+
+        /// <summary><c>"...$x..."</c>, or <c>`...`</c></summary>
+        public sealed class DoubleQuotedExpression : StringEncapsedExpression
+        {
+            readonly Tokens _quote;
+
+            public DoubleQuotedExpression(Span span, Ast.Expression expression, Tokens quote)
+                : base(span, expression)
+            {
+                _quote = quote;
+                OpenLabel = CloseLabel = ((char)quote).ToString();
+            }
+
+            public override Tokens OpenToken => _quote;
+
+            public override Tokens CloseToken => _quote;
+        }
+
+        /// <summary>A heredoc or nowdoc.</summary>
+        public sealed class HereDocExpression : StringEncapsedExpression
+        {
+            public HereDocExpression(Span span, Ast.Expression expression)
+                : base(span, expression)
+            {
+            }
+
+            public override Tokens OpenToken => Tokens.T_START_HEREDOC;
+
+            public override Tokens CloseToken => Tokens.T_END_HEREDOC;
+        }
     }
 
     #endregion
@@ -1142,8 +1240,10 @@ namespace Renvilia.PHP.Syntax.Ast
     /// <summary>
     /// A closure, <c>function (params) use (vars) { ... }</c>.
     /// </summary>
-    public class LambdaFunctionExpr : Expression
+    public class LambdaFunctionExpr : Expression, ILambdaExpression
     {
+        IBlockStatement IFunctionDeclaration.Body => Body;
+
         public override Operations Operation => Operations.Closure;
 
         /// <summary>Parameters and whether the result is returned by reference.</summary>

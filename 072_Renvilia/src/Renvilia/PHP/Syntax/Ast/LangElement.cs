@@ -40,6 +40,40 @@ namespace Renvilia.PHP.Syntax.Ast
     {
     }
 
+    /// <summary>A block of statements.</summary>
+    public interface IBlockStatement : IStatement
+    {
+        /// <summary>The statements.</summary>
+        IList<Statement> Statements { get; }
+    }
+
+    /// <summary>A function, method or closure.</summary>
+    public interface IFunctionDeclaration : ILangElement
+    {
+        /// <summary>Parameters.</summary>
+        Signature Signature { get; }
+
+        /// <summary>Return type, or <c>null</c>.</summary>
+        TypeRef ReturnType { get; }
+
+        /// <summary>The body, <c>null</c> for abstract methods and arrow functions.</summary>
+        IBlockStatement Body { get; }
+    }
+
+    /// <summary>A function or method, which has a name.</summary>
+    public interface INamedFunctionDeclaration : IFunctionDeclaration
+    {
+        /// <summary>The name as written.</summary>
+        NameRef Name { get; }
+    }
+
+    /// <summary>A closure or arrow function.</summary>
+    public interface ILambdaExpression : IFunctionDeclaration, IExpression
+    {
+        /// <summary>Whether declared <c>static</c>.</summary>
+        bool IsStatic { get; }
+    }
+
     /// <summary>
     /// Base of nodes with a set of custom properties.
     /// </summary>

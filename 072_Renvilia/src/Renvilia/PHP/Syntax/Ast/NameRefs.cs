@@ -14,6 +14,12 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>The name.</summary>
         public Name Name { get; }
 
+        /// <summary>No name.</summary>
+        public static NameRef Invalid => new NameRef(Span.Invalid, default(Name));
+
+        /// <summary>Whether a name is set.</summary>
+        public bool HasValue => Span.IsValid || !string.IsNullOrEmpty(Name.Value);
+
         public NameRef(Span span, Name name)
         {
             Span = span;
@@ -33,7 +39,10 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public override string ToString() => Name.ToString();
     }
+}
 
+namespace Renvilia.PHP.Syntax
+{
     /// <summary>
     /// A qualified name as it was written and as it was resolved through the naming context.
     /// </summary>
@@ -68,10 +77,6 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public override string ToString() => Name.ToString();
     }
-}
-
-namespace Renvilia.PHP.Syntax
-{
     /// <summary>
     /// A qualified name with its position in the source code.
     /// </summary>
@@ -85,6 +90,9 @@ namespace Renvilia.PHP.Syntax
 
         /// <summary>Whether a name is set.</summary>
         public bool HasValue => Span.IsValid || !string.IsNullOrEmpty(QualifiedName.Name.Value) || QualifiedName.Namespaces.Length != 0;
+
+        /// <summary>No name.</summary>
+        public static QualifiedNameRef Invalid => new QualifiedNameRef(Span.Invalid, default(QualifiedName));
 
         public QualifiedNameRef(Span span, QualifiedName name)
         {

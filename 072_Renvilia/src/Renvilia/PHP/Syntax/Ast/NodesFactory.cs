@@ -581,10 +581,11 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public virtual LangElement Literal(Span span, double value, ReadOnlySpan<char> originalValue) => Ast.Literal.Create(span, value, originalValue);
 
-        public virtual LangElement StringEncapsedExpression(Span span, LangElement expression, Tokens openDelimiter) => EncapsedExpression(span, expression, openDelimiter);
+        public virtual LangElement StringEncapsedExpression(Span span, LangElement expression, Tokens openDelimiter)
+            => SetParentOf(Ast.EncapsedExpression.Create(span, (Expression)expression, openDelimiter), expression);
 
         public virtual LangElement EncapsedExpression(Span span, LangElement expression, Tokens openDelimiter)
-            => SetParentOf(new EncapsedExpression(span, (Expression)expression, openDelimiter), expression);
+            => SetParentOf(Ast.EncapsedExpression.Create(span, (Expression)expression, openDelimiter), expression);
 
         public virtual LangElement Concat(Span span, IEnumerable<LangElement> expressions)
         {

@@ -95,9 +95,11 @@ namespace Renvilia.PHP.Syntax.Ast
     }
 
     /// <summary><c>{ statements }</c>, or the statements of an alternative syntax block.</summary>
-    public sealed class BlockStmt : Statement
+    public sealed class BlockStmt : Statement, IBlockStatement
     {
         public Statement[] Statements { get; }
+
+        IList<Statement> IBlockStatement.Statements => Statements;
 
         public BlockStmt(Span span, IList<Statement> statements)
             : base(span)

@@ -29,6 +29,23 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>Whether <c>null</c> is allowed.</summary>
         public virtual bool IsNullable => false;
 
+        /// <summary>The namespace the type reference is written in, <c>null</c> in the global code.</summary>
+        public NamespaceDecl ContainingNamespace
+        {
+            get
+            {
+                for (var e = ContainingElement; e != null; e = e.ContainingElement)
+                {
+                    if (e is NamespaceDecl ns)
+                    {
+                        return ns.IsAnonymous ? null : ns;
+                    }
+                }
+
+                return null;
+            }
+        }
+
         public override string ToString() => QualifiedName?.ToString() ?? string.Empty;
     }
 

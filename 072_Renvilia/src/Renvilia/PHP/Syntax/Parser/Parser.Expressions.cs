@@ -991,7 +991,8 @@ namespace Renvilia.PHP.Syntax
         /// </summary>
         LangElement ParseInterpolated(Tokens open, Tokens close)
         {
-            var start = Next().Span.Start;
+            var openToken = Next();
+            var start = openToken.Span.Start;
             var parts = new List<LangElement>();
             while (Kind != close && Kind != Tokens.EOF)
             {
@@ -1061,7 +1062,7 @@ namespace Renvilia.PHP.Syntax
                             Next();
                             var e = ParseExpression();
                             Expect(Tokens.T_RBRACE, "'}'");
-                            parts.Add(_factory.StringEncapsedExpression(SpanFrom(partStart), e, Tokens.T_CURLY_OPEN));
+                            parts.Add(_factory.EncapsedExpression(SpanFrom(partStart), e, Tokens.T_CURLY_OPEN));
                             break;
                         }
 
@@ -1087,7 +1088,7 @@ namespace Renvilia.PHP.Syntax
                             }
 
                             Expect(Tokens.T_RBRACE, "'}'");
-                            parts.Add(_factory.StringEncapsedExpression(SpanFrom(partStart), e, Tokens.T_DOLLAR_OPEN_CURLY_BRACES));
+                            parts.Add(_factory.EncapsedExpression(SpanFrom(partStart), e, Tokens.T_DOLLAR_OPEN_CURLY_BRACES));
                             break;
                         }
 
@@ -1096,20 +1097,39 @@ namespace Renvilia.PHP.Syntax
                 }
             }
 
-            Expect(close, close == Tokens.T_END_HEREDOC ? "end of heredoc" : $"'{(char)close}'");
+            var closeToken = Expect(close, close == Tokens.T_END_HEREDOC ? "end of heredoc" : $"'{(char)close}'");
             var span = SpanFrom(start);
+            var contentSpan = Span.FromBounds(openToken.Span.End, Math.Max(openToken.Span.End, closeToken.Span.Start));
 
+            LangElement content;
             if (parts.Count == 0)
             {
-                return _factory.Literal(span, (object)string.Empty, default);
+                content = _factory.Literal(open == Tokens.T_START_HEREDOC ? contentSpan : span, (object)string.Empty, default);
             }
-
-            if (parts.Count == 1 && parts[0] is StringLiteral single)
+            else if (parts.Count == 1 && parts[0] is StringLiteral single)
             {
-                return _factory.Literal(span, (object)single.Value, default);
+                content = _factory.Literal(open == Tokens.T_START_HEREDOC ? contentSpan : span, (object)single.Value, default);
+            }
+            else
+            {
+                content = _factory.Concat(open == Tokens.T_BACKQUOTE ? span : contentSpan, parts);
             }
 
-            return _factory.Concat(span, parts);
+            // heredocs keep their labels; a double-quoted string keeps its quotes when it has
+            // interpolated parts (a plain one is a literal)
+            if (open == Tokens.T_START_HEREDOC || open == Tokens.T_DOUBLE_QUOTES && !(content is StringLiteral))
+            {
+                var encapsed = _factory.StringEncapsedExpression(span, content, open);
+                if (encapsed is EncapsedExpression.StringEncapsedExpression labels)
+                {
+                    labels.OpenLabel = openToken.Text.TrimEnd('\r', '\n');
+                    labels.CloseLabel = closeToken.Text.Trim();
+                }
+
+                return encapsed;
+            }
+
+            return content;
         }
 
         #endregion
