@@ -263,11 +263,11 @@ namespace Renvilia.PHP.Syntax.Ast
         readonly VariableNameRef _name;
 
         public FormalParam(Span span, VariableName name)
-            : this(span, name, Span.Invalid, null, Flags.Default, null)
+            : this(span, new VariableNameRef(Span.Invalid, name), null, Flags.Default, null, PhpMemberAttributes.None)
         {
         }
 
-        public FormalParam(Span span, VariableName name, Span nameSpan, TypeRef typeOpt, Flags flags, Expression initValue)
+        public FormalParam(Span span, string name, Span nameSpan, TypeRef typeOpt, Flags flags, Expression initValue)
             : this(span, new VariableNameRef(nameSpan, name), typeOpt, flags, initValue, PhpMemberAttributes.None)
         {
         }
@@ -449,6 +449,9 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>The type declaring the field.</summary>
         public TypeDecl ContainingType => (ContainingElement as TypeMemberDecl)?.ContainingType;
 
+        /// <summary>PHPDoc block of the field, or of the declaration list it is in.</summary>
+        public IDocBlock PHPDoc => this.GetPHPDoc() ?? (ContainingElement as IAstNode).GetPHPDoc();
+
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitFieldDecl(this);
     }
 
@@ -530,8 +533,8 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public Expression Initializer { get; }
 
-        /// <summary>PHPDoc block of the constant.</summary>
-        public IDocBlock PHPDoc => this.GetPHPDoc();
+        /// <summary>PHPDoc block of the constant, or of the declaration list it is in.</summary>
+        public IDocBlock PHPDoc => this.GetPHPDoc() ?? (ContainingElement as IAstNode).GetPHPDoc();
     }
 
     /// <summary>A class constant.</summary>

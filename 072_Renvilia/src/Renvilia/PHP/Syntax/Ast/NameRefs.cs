@@ -14,6 +14,9 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>The name.</summary>
         public Name Name { get; }
 
+        /// <summary>The name text.</summary>
+        public string Value => Name.Value;
+
         /// <summary>No name.</summary>
         public static NameRef Invalid => new NameRef(Span.Invalid, default(Name));
 
@@ -129,6 +132,9 @@ namespace Renvilia.PHP.Syntax
 
         /// <summary>The name.</summary>
         public VariableName Name { get; }
+
+        /// <summary>The name text, without <c>$</c>.</summary>
+        public string Value => Name.Value;
 
         public VariableNameRef(Span span, VariableName name)
         {

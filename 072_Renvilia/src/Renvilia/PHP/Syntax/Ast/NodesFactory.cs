@@ -289,7 +289,11 @@ namespace Renvilia.PHP.Syntax.Ast
         public virtual LangElement DeclList(Span span, PhpMemberAttributes attributes, IReadOnlyList<LangElement> decls, TypeRef type)
         {
             LangElement list;
-            if (decls.Count != 0 && decls[0] is ClassConstantDecl)
+            if (decls.Count != 0 && decls[0] is GlobalConstantDecl)
+            {
+                list = new GlobalConstDeclList(span, decls.Cast<GlobalConstantDecl>().ToList());
+            }
+            else if (decls.Count != 0 && decls[0] is ClassConstantDecl)
             {
                 list = new ConstDeclList(span, attributes, decls.Cast<ClassConstantDecl>().ToList(), type);
             }

@@ -280,12 +280,9 @@ namespace Renvilia.PHP.Syntax
 
         Statement ParseTypeDecl(int start, IDocBlock doc, List<LangElement> attributes)
         {
-            var modifiers = ParseModifiers(out _);
+            // the heading starts at the first modifier, after the attributes
             var headingStart = Current.Span.Start;
-            if (attributes == null)
-            {
-                headingStart = start;
-            }
+            var modifiers = ParseModifiers(out _);
 
             PhpMemberAttributes kind;
             if (Accept(Tokens.T_CLASS)) kind = PhpMemberAttributes.None;

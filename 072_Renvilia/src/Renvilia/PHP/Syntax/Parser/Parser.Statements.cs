@@ -45,7 +45,18 @@ namespace Renvilia.PHP.Syntax
                 ParseStatementInto(statements);
             }
 
+            AddTrailingDocComment(statements);
             return statements;
+        }
+
+        /// <summary>A doc comment at the end of a block documents no statement; it is kept as a <see cref="PHPDocStmt"/>.</summary>
+        void AddTrailingDocComment(List<Statement> statements)
+        {
+            var doc = TakeDocComment(_pos);
+            if (doc != null)
+            {
+                statements.Add((Statement)_factory.PHPDoc(doc.Span, doc));
+            }
         }
 
         /// <summary><c>{ statements }</c></summary>
@@ -666,7 +677,7 @@ namespace Renvilia.PHP.Syntax
         Statement ParseGlobalConstants(IDocBlock doc)
         {
             var start = Next().Span.Start; // const
-            var list = new List<GlobalConstantDecl>();
+            var list = new List<LangElement>();
             do
             {
                 var name = ExpectIdentifier();
@@ -679,7 +690,7 @@ namespace Renvilia.PHP.Syntax
             while (Accept(Tokens.T_COMMA));
             ExpectSemicolon();
 
-            var decl = new GlobalConstDeclList(SpanFrom(start), list);
+            var decl = (Statement)_factory.DeclList(SpanFrom(start), PhpMemberAttributes.None, list, null);
             SetDocComment(decl, doc);
             return decl;
         }

@@ -39,6 +39,9 @@ namespace Renvilia.PHP.Syntax
         readonly List<Token> _tokens = new List<Token>();
         int _pos;
 
+        /// <summary>Position of the first token of the text, comments and open tag included.</summary>
+        int _textStart;
+
         /// <summary>Naming context of the code being parsed.</summary>
         NamingContext _naming;
 
@@ -77,7 +80,7 @@ namespace Renvilia.PHP.Syntax
             ParseTopStatements(statements);
 
             var end = _tokens[_tokens.Count - 1].Span.End;
-            var code = _factory.GlobalCode(new Span(0, end), statements.ToArray(), _naming);
+            var code = _factory.GlobalCode(Span.FromBounds(_textStart, Math.Max(_textStart, end)), statements.ToArray(), _naming);
             return code;
         }
 
@@ -102,13 +105,22 @@ namespace Renvilia.PHP.Syntax
         void ReadTokens(ITokenProvider<SemanticValueType, Span> lexer)
         {
             int lastEnd = 0;
+            _textStart = -1;
             for (; ; )
             {
                 var kind = (Tokens)lexer.GetNextToken();
+                if (_textStart < 0)
+                {
+                    var first = lexer.TokenPosition;
+                    _textStart = first.IsValid ? first.Start : 0;
+                    lastEnd = _textStart;
+                }
+
                 if (kind == Tokens.EOF || (int)kind < 0)
                 {
                     var span = lexer.TokenPosition;
-                    _tokens.Add(new Token { Kind = Tokens.EOF, Span = new Span(Math.Max(lastEnd, span.IsValid ? span.Start : 0), 0), Text = string.Empty });
+                    _tokens.Add(new Token { Kind = Tokens.EOF, Span = new Span(Math.Max(lastEnd, span.IsValid ? span.Start : 0), 0), Text = string.Empty, DocComment = lexer.DocComment });
+                    lexer.DocComment = null;
                     break;
                 }
 
@@ -145,6 +157,7 @@ namespace Renvilia.PHP.Syntax
 
         /// <summary>
         /// Joins the tokens of a written name, <c>A\B</c>, <c>\A</c>, <c>namespace\A</c>, into one name token.
+        /// A keyword before <c>\</c> stays a keyword (<c>extends\A</c>), except the soft ones.
         /// </summary>
         void MergeNames()
         {
@@ -167,7 +180,8 @@ namespace Renvilia.PHP.Syntax
                     kind = Tokens.T_NAME_RELATIVE;
                     last = i + 2;
                 }
-                else if (IsIdentifier(t) && t.Kind != Tokens.EOF && i + 1 < _tokens.Count && Adjacent(i, i + 1) && SeparatorAndIdentifier(i + 1))
+                else if ((t.Kind == Tokens.T_STRING || t.Kind == Tokens.T_ENUM || t.Kind == Tokens.T_READONLY || t.Kind == Tokens.T_MATCH)
+                    && i + 1 < _tokens.Count && Adjacent(i, i + 1) && SeparatorAndIdentifier(i + 1))
                 {
                     kind = Tokens.T_NAME_QUALIFIED;
                     last = i + 2;
@@ -271,7 +285,12 @@ namespace Renvilia.PHP.Syntax
             {
                 Next();
             }
-            else if (Kind != Tokens.EOF)
+            else if (Kind == Tokens.EOF)
+            {
+                // the statement is kept
+                ReportError(Current.Span, "unexpected end of file, expecting ';'");
+            }
+            else
             {
                 throw Unexpected("';'");
             }
@@ -563,6 +582,8 @@ namespace Renvilia.PHP.Syntax
 
                 ParseStatementInto(statements);
             }
+
+            AddTrailingDocComment(statements);
         }
 
         Statement ParseNamespace()
@@ -602,14 +623,8 @@ namespace Renvilia.PHP.Syntax
                         ParseStatementInto(statements);
                     }
 
-                    if (Kind == Tokens.EOF)
-                    {
-                        ReportError(Current.Span, "unexpected end of file, expecting '}'");
-                    }
-                    else
-                    {
-                        Next();
-                    }
+                    AddTrailingDocComment(statements);
+                    ExpectClosingBrace();
 
                     bodySpan = SpanFrom(bodyStart);
                 }
@@ -626,6 +641,11 @@ namespace Renvilia.PHP.Syntax
                     while (Kind != Tokens.EOF && !(Kind == Tokens.T_NAMESPACE && (IsName(Peek()) || Peek() == Tokens.T_LBRACE)) && Kind != Tokens.T_HALT_COMPILER)
                     {
                         ParseStatementInto(statements);
+                    }
+
+                    if (Kind == Tokens.EOF)
+                    {
+                        AddTrailingDocComment(statements);
                     }
 
                     bodySpan = SpanFrom(bodyStart);
