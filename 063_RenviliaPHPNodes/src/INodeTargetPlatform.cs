@@ -1,5 +1,5 @@
 using System;
-using Renvilia.PHP.Nodes.Providers;
+using Renvilia.PHP.Nodes.Environments;
 
 namespace Renvilia.PHP.Nodes
 {

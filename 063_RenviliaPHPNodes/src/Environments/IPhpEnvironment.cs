@@ -1,0 +1,128 @@
+using System.Collections.Generic;
+
+namespace Renvilia.PHP.Nodes.Environments
+{
+    /// <summary>
+    /// A PHP environment a project runs in.
+    /// </summary>
+    public interface IPhpEnvironment
+    {
+        /// <summary>
+        /// Kind, host and PHP version of the environment.
+        /// </summary>
+        PhpEnvironmentId Id { get; }
+
+        /// <summary>
+        /// The PHP configuration, or <c>null</c> if not known.
+        /// </summary>
+        IPhpConfiguration Configuration { get; }
+    }
+
+    /// <summary>
+    /// Configuration of the PHP of an environment.
+    /// </summary>
+    public interface IPhpConfiguration
+    {
+        /// <summary>
+        /// <c>short_open_tag</c>, or <c>null</c> if not known.
+        /// </summary>
+        bool? AllowShortTags { get; }
+
+        /// <summary>
+        /// The loaded extensions.
+        /// </summary>
+        IList<string> Extensions { get; }
+
+        /// <summary>
+        /// Path of <c>php.ini</c>, or <c>null</c>.
+        /// </summary>
+        string PhpIniFile { get; }
+
+        /// <summary>
+        /// Path of the PHP error log, or <c>null</c>.
+        /// </summary>
+        string PhpErrorLogFile { get; }
+    }
+
+    /// <summary>
+    /// Kind of a PHP environment: the kind of application, or the host it runs in.
+    /// </summary>
+    public enum EnvironmentType
+    {
+        Web,
+        Console,
+        WebService,
+        Library,
+        Windows,
+
+        /// <summary>
+        /// PHP command line.
+        /// </summary>
+        CLI,
+
+        IIS,
+
+        /// <summary>
+        /// A server on another machine.
+        /// </summary>
+        Remote,
+
+        /// <summary>
+        /// A server on this machine.
+        /// </summary>
+        Local,
+
+        /// <summary>
+        /// The development PHP shipped with the tools.
+        /// </summary>
+        PHPDev,
+
+        /// <summary>
+        /// The PHP built-in web server on a virtual localhost address.
+        /// </summary>
+        VirtualLocalhost,
+
+        /// <summary>
+        /// A running instance of a server.
+        /// </summary>
+        Instance,
+
+        GUI,
+
+        dotNET,
+
+        /// <summary>
+        /// No server, only the built-in functions of PHP (language server).
+        /// </summary>
+        BuiltInFunctions,
+
+        WebApplication = Web,
+        ConsoleApplication = Console,
+    }
+
+    /// <summary>
+    /// Where the output of an environment comes from.
+    /// </summary>
+    public enum EnvironmentOutputSource
+    {
+        /// <summary>
+        /// Standard output and error of the process.
+        /// </summary>
+        ProcessOutput,
+
+        /// <summary>
+        /// Messages of the environment.
+        /// </summary>
+        Normal,
+
+        /// <summary>
+        /// Errors of the environment.
+        /// </summary>
+        Error,
+
+        /// <summary>
+        /// The PHP error log.
+        /// </summary>
+        PhpLog,
+    }
+}

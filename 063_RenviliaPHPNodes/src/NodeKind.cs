@@ -1,0 +1,121 @@
+using System;
+
+namespace Renvilia.PHP.Nodes
+{
+    /// <summary>
+    /// Kind of a node of the code model, as flags.
+    /// The symbol kind (<see cref="MaskSymbolKind"/>) is one of <see cref="Namespace"/>,
+    /// <see cref="Type"/>, <see cref="Function"/>, <see cref="Constant"/> or <see cref="Field"/>
+    /// (a variable); <see cref="Member"/> marks a member of a type, so a method is
+    /// <c>Function | Member</c>. The other bits refine the kind.
+    /// </summary>
+    [Flags]
+    public enum NodeKind
+    {
+        None = 0,
+
+        Namespace = 1 << 0,
+
+        /// <summary>
+        /// A class, interface, trait or enum.
+        /// </summary>
+        Type = 1 << 1,
+
+        Function = 1 << 2,
+
+        Constant = 1 << 3,
+
+        /// <summary>
+        /// A variable or a property.
+        /// </summary>
+        Field = 1 << 4,
+
+        /// <summary>
+        /// Member of a type.
+        /// </summary>
+        Member = 1 << 5,
+
+        Keyword = 1 << 6,
+
+        /// <summary>
+        /// A referenced library or project.
+        /// </summary>
+        Reference = 1 << 7,
+
+        /// <summary>
+        /// The node stands for an expression, e.g. a call.
+        /// </summary>
+        Expression = 1 << 8,
+
+        /// <summary>
+        /// Local variable of a routine.
+        /// </summary>
+        Local = 1 << 9,
+
+        Parameter = 1 << 10 | Field,
+
+        Global = 1 << 11,
+
+        /// <summary>
+        /// <c>$this</c>.
+        /// </summary>
+        This = 1 << 12 | Field,
+
+        ReadOnly = 1 << 13,
+
+        Statement = 1 << 14,
+
+        Label = 1 << 15,
+
+        /// <summary>
+        /// A template type name or a type alias declared in PHPDoc.
+        /// </summary>
+        TemplateTypeName = 1 << 16 | Type,
+
+        DocTag = 1 << 17,
+
+        File = 1 << 18,
+
+        /// <summary>
+        /// An alias of another node.
+        /// </summary>
+        NameIsAlias = 1 << 19,
+
+        /// <summary>
+        /// Magic (PHPDoc <c>@method</c>, <c>@property</c>, magic constants).
+        /// </summary>
+        Magic = 1 << 20,
+
+        /// <summary>
+        /// A WordPress hook name.
+        /// </summary>
+        WPHook = 1 << 21,
+
+        MaskSymbolKind = Namespace | Type | Function | Constant | Field,
+
+        Class = Type,
+        TypeDecl = Type,
+        FunctionDecl = Function,
+        Const = Constant,
+        GlobalConstant = Constant,
+
+        Method = Function | Member,
+        MethodDecl = Function,
+        Property = Field | Member,
+        FieldDecl = Field,
+        ReadOnlyField = Field | Member | ReadOnly,
+        ClassConstant = Constant | Member,
+        ClassConstDecl = Constant,
+        TypeAlias = TemplateTypeName,
+
+        Variable = Field | Local,
+        LocalVariable = Variable,
+        GlobalVariable = Field | Global,
+        ThisVariable = This,
+
+        /// <summary>
+        /// Any member: method, property or class constant.
+        /// </summary>
+        MethodPropertyConst = Member,
+    }
+}
