@@ -28,17 +28,17 @@ namespace Renvilia.PHP.DocComments.Catalog
         /// Creates tag definition.
         /// </summary>
         /// <param name="tagname">Tag name of the definition.</param>
-        /// <param name="snippet">Optional snippet in TexMate format of the tag used for code completion.</param>
-        /// <param name="uri">Optional URI to the tag definition.</param>
-        public DocEntryTagAttribute(string tagname, string snippet = null, string uri = null)
+        /// <param name="documentation">Optional snippet in TexMate format of the tag used for code completion.</param>
+        /// <param name="link">Optional URI to the tag definition.</param>
+        public DocEntryTagAttribute(string tagname, string documentation = null, string link = null)
         {
             // AllowMultiple lets one class declare several tags. Inherited is false, so derived
             // classes get none of these.
             this.TagName = tagname;
             // The snippet text is converted once, when the attribute is constructed, so code
             // completion reads the parsed definition.
-            this.Snippet = SnippetDefinition.FromTexMate(snippet);
-            this.Uri = uri;
+            this.Snippet = SnippetDefinition.FromTexMate(documentation);
+            this.Uri = link;
         }
     }
 }

@@ -124,6 +124,14 @@ namespace Renvilia.PHP.DocComments.Parser
             this.isByRef = isByRef;
             this.isOptional = isOptional;
         }
+
+        /// <summary>
+        /// An item without a name.
+        /// </summary>
+        public NameElementPair(TElement type)
+            : this(null, Span.Invalid, type)
+        {
+        }
     }
 
     /// <summary>

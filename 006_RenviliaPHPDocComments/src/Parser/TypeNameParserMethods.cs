@@ -270,7 +270,7 @@ internal static class TypeNameParserMethods<TElement, TArgument>
 									name.Equals("never".AsSpan(), StringComparison.Ordinal))
 								{
 									elementName = name;
-									elementNameSpan = new Text.Span(elementNameSpan.End - name.Length, name.Length);
+									elementNameSpan = new PHP.Text.Span(elementNameSpan.End - name.Length, name.Length);
 								}
 							}
 
@@ -374,7 +374,7 @@ internal static class TypeNameParserMethods<TElement, TArgument>
 
 						// "$this" is mapped to the reserved type name "static", and the span
 						// includes the '$', one character before the identifier.
-						element = factory.Factory.Type(factory.Argument, span, nameof(PHPDocBlock.ReservedTypeNames.@static).AsSpan(), typeArguments);
+						element = factory.Factory.Type(factory.Argument, span, nameof(Syntax.Ast.ReservedTypeRef.ReservedType.@static).AsSpan(), typeArguments);
 
 						if (entireSpan.IsValid)
 						{
@@ -751,7 +751,7 @@ internal static class TypeNameParserMethods<TElement, TArgument>
 							if (lexer.TryConsume(TypeNameToken.GT, out var end))
 							{
 								// Template type must be resolved to "parameterBound" if found function implementation is from "parameterScope" with provided "parameterKey"
-								span = Text.Span.FromBounds(span.Start, end.Span.End);
+								span = PHP.Text.Span.FromBounds(span.Start, end.Span.End);
 								return factory.Factory.TemplateType(factory.Argument, span, parameterBound, parameterScope, lexer.GetTokenValue(typeKey.Span).Trim("\"'".AsSpan()), typeKey.Span);
 							}
 						}
@@ -892,7 +892,7 @@ internal static class TypeNameParserMethods<TElement, TArgument>
 
 		if (start < end)
 		{
-			token = lexer.GetTokenValue(Text.Span.FromBounds(start, end));
+			token = lexer.GetTokenValue(PHP.Text.Span.FromBounds(start, end));
 			return true;
 		}
 
@@ -953,7 +953,7 @@ internal static class TypeNameParserMethods<TElement, TArgument>
 		{
 			lexer.TryConsume(TypeNameToken.Whitespace, out _);
 
-			Text.Span varVarSpan = Text.Span.FromBounds((dollar.Span.Length > 0) ? dollar.Span.Start : varia.Span.Start, varia.Span.End); // include $ for ($vars instanceof TArg)
+			PHP.Text.Span varVarSpan = PHP.Text.Span.FromBounds((dollar.Span.Length > 0) ? dollar.Span.Start : varia.Span.Start, varia.Span.End); // include $ for ($vars instanceof TArg)
 			var varNameStartPosition = dollar.Span.Length > 0 ? dollar.Span.Start : varia.Span.Start;
 			var varName = lexer.GetTokenValue(varVarSpan);
 

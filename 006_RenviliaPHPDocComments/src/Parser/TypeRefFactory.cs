@@ -73,7 +73,7 @@ namespace Renvilia.PHP.DocComments.Parser
                 {
                     return new PrimitiveTypeRef(span, prim);
                 }
-                else if (ReservedTypeRef.ReservedTypes.TryGetValue(qname.Name, out var reserved))
+                else if (Enum.TryParse<ReservedTypeRef.ReservedType>(qname.Name.Value, ignoreCase: true, out var reserved))
                 {
                     return new ReservedTypeRef(span, reserved);
                 }
@@ -144,7 +144,7 @@ namespace Renvilia.PHP.DocComments.Parser
             // becomes one MultipleTypeRef of three items instead of nested pairs.
             if (left is MultipleTypeRef xleft) // flatten union
             {
-                items = ArrayUtils.Concat(xleft.MultipleTypes, right);
+                items = ArrayUtils.Concat(xleft.MultipleTypes.ToArray(), right);
             }
             else
             {
@@ -160,7 +160,7 @@ namespace Renvilia.PHP.DocComments.Parser
 
             if (left is MultipleTypeRef xleft) // flatten
             {
-                items = ArrayUtils.Concat(xleft.MultipleTypes, right);
+                items = ArrayUtils.Concat(xleft.MultipleTypes.ToArray(), right);
             }
             else
             {

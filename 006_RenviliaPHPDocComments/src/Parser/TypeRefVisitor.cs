@@ -85,7 +85,7 @@ namespace Renvilia.PHP.DocComments.Parser
 
         public override void VisitPrimitiveTypeRef(PrimitiveTypeRef x)
         {
-            _result.Push(_factory.Type(_factoryArgument, x.Span, x.SimpleName.Value.AsSpan(), null));
+            _result.Push(_factory.Type(_factoryArgument, x.Span, x.PrimitiveTypeName.ToString().AsSpan(), null));
         }
 
         public override void VisitNullableTypeRef(NullableTypeRef x)
@@ -99,7 +99,7 @@ namespace Renvilia.PHP.DocComments.Parser
 
             // The first item seeds the result and each later one is folded in from the left, so
             // A|B|C becomes Union(Union(A, B), C). An empty list pushes default.
-            for (int i = 0; i < x.MultipleTypes.Length; i++)
+            for (int i = 0; i < x.MultipleTypes.Count; i++)
             {
                 var item = this.Visit(x.MultipleTypes[i]);
                 union = (i == 0)
@@ -114,7 +114,7 @@ namespace Renvilia.PHP.DocComments.Parser
         {
             var intersection = default(TElement);
 
-            for (int i = 0; i < x.MultipleTypes.Length; i++)
+            for (int i = 0; i < x.MultipleTypes.Count; i++)
             {
                 var item = this.Visit(x.MultipleTypes[i]);
                 intersection = (i == 0)

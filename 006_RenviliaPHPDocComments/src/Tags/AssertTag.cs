@@ -25,12 +25,22 @@ namespace Renvilia.PHP.DocComments.Tags
         /// <summary>
         /// Assert type is true or is false.
         /// </summary>
-        public bool IsIfTrue => Name.EndsWith("-assert-if-true", StringComparison.Ordinal);
+        public virtual bool IsIfTrue => Name.EndsWith("-assert-if-true", StringComparison.Ordinal);
         /// <summary>
         /// Both checks are ordinal and case-sensitive. Both are false for the plain phpstan-assert
         /// and psalm-assert names.
         /// </summary>
-        public bool IsIfFalse => Name.EndsWith("-assert-if-false", StringComparison.Ordinal);
+        public virtual bool IsIfFalse => Name.EndsWith("-assert-if-false", StringComparison.Ordinal);
+
+        /// <summary>
+        /// Asserts the type of <c>$this</c> after the call (<c>@phpstan-self-out</c>).
+        /// </summary>
+        public virtual bool IsThisOut => false;
+
+        /// <summary>
+        /// Asserts the type of <c>$this</c> before the call (<c>@psalm-if-this-is</c>).
+        /// </summary>
+        public virtual bool IsThisAssert => false;
 
         public AssertTag() : base() { }
     }

@@ -12,5 +12,10 @@ namespace Renvilia.PHP.DocComments.Tags
         protected override bool AllowsVariableName => false;
 
         protected override bool ExtendedTypeNameSyntax => true;
+
+        /// <summary>
+        /// The tag requires the using class to extend or implement the type.
+        /// </summary>
+        public abstract bool IsRequire { get; }
     }
 }

@@ -1,5 +1,6 @@
 using Renvilia.PHP.DocComments.Parser;
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
 using System;
 
 namespace Renvilia.PHP.DocComments.Tags
@@ -15,7 +16,7 @@ namespace Renvilia.PHP.DocComments.Tags
         /// <summary>
         /// Gets optional function name reference.
         /// </summary>
-        public NameRef FunctionName => new NameRef(new Text.Span(_functionNamePos, _functionName.Length), _functionName);
+        public NameRef FunctionName => new NameRef(new PHP.Text.Span(_functionNamePos, _functionName.Length), _functionName);
 
         /// <summary>
         /// Reads one word as the function name; if none is found the name becomes empty and its

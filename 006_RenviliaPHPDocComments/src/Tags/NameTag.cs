@@ -1,5 +1,6 @@
 using Renvilia.PHP.DocComments.Catalog;
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Text;
 using System;
 
 namespace Renvilia.PHP.DocComments.Tags

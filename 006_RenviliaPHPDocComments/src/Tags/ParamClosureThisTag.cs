@@ -22,6 +22,6 @@ namespace Renvilia.PHP.DocComments.Tags
         /// The stored type is synthesized and does not occur in the source, so no source span is
         /// reported.
         /// </summary>
-        public override Text.Span TypeNameSpan => Span.Invalid;
+        public override PHP.Text.Span TypeNameSpan => Span.Invalid;
     }
 }

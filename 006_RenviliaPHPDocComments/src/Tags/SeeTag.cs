@@ -3,6 +3,7 @@
 using Renvilia.PHP.DocComments.Catalog;
 using Renvilia.PHP.DocComments.Parser;
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using System;
 
@@ -112,7 +113,7 @@ namespace Renvilia.PHP.DocComments.Tags
                                 // right after "::", giving completion a caret position.
                                 var fqn_token = parser.State.CurrentToken;
                                 var fqn_token_span = parser.GetSpan(fqn_token);
-                                member = new NameRef(new Span(fqn_token_span.End, 0), Name.EmptyBaseName);
+                                member = new NameRef(new Span(fqn_token_span.End, 0), Syntax.Name.EmptyBaseName);
                             }
 
                             parser.TryConsume("()".AsSpan());

@@ -2,6 +2,7 @@
 
 using Renvilia.PHP.DocComments.Parser;
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using System;
 
@@ -14,7 +15,7 @@ namespace Renvilia.PHP.DocComments.Tags
     public abstract class TypeAliasTag : TypeVarDescTag
     {
         /// <summary>
-        /// Null or empty means no identifier, and then Identifier is default.
+        /// Null or empty means no identifier, and then Identifier is NameRef.Invalid.
         /// </summary>
         string? _identifier;
         int _identifierStart;
@@ -42,17 +43,17 @@ namespace Renvilia.PHP.DocComments.Tags
             {
                 if (!string.IsNullOrEmpty(_identifier))
                 {
-                    return new NameRef(new Text.Span(_identifierStart, _identifier!.Length), _identifier);
+                    return new NameRef(new PHP.Text.Span(_identifierStart, _identifier!.Length), _identifier);
                 }
 
-                return default;
+                return NameRef.Invalid;
             }
         }
 
         /// <summary>
         /// A later call overwrites an earlier one, so an "as" alias replaces the imported name.
         /// </summary>
-        protected void StoreIdentifier(Text.Span span, ReadOnlySpan<char> identifier)
+        protected void StoreIdentifier(PHP.Text.Span span, ReadOnlySpan<char> identifier)
         {
             _identifier = identifier.ToString();
             _identifierStart = span.Start;

@@ -23,11 +23,12 @@ namespace Renvilia.PHP.Syntax.Comparison
         /// </summary>
         public static bool IsSame(this CallSignature call, CallSignature other)
         {
-            // Two empty signatures are equal. An empty one never equals a non-empty one, so
-            // Parameters is read only when both are non-empty.
+            // Two empty signatures are equal unless only one is a first-class callable "f(...)".
+            // An empty one never equals a non-empty one, so Parameters is read only when both are
+            // non-empty.
             if (call.IsEmpty)
             {
-                return other.IsEmpty;
+                return other.IsEmpty && call.IsCallableConvert == other.IsCallableConvert;
             }
             else if (other.IsEmpty)
             {

@@ -309,6 +309,9 @@ namespace Renvilia.PHP.Syntax.Ast
         public IDocBlock PHPDoc => this.GetPHPDoc();
 
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitFormalParam(this);
+
+        public static FormalParam Create(Span span, VariableNameRef name, TypeRef typeOpt, Flags flags, Expression initValue)
+            => new FormalParam(span, name, typeOpt, flags, initValue, PhpMemberAttributes.None);
     }
 
     public sealed partial class FunctionDecl : INamedFunctionDeclaration

@@ -231,6 +231,8 @@ namespace Renvilia.PHP.Syntax.Ast
             IsByRef = 1,
             /// <summary><c>...$x</c>.</summary>
             IsUnpack = 2,
+            /// <summary>The <c>...</c> of a first-class callable, <c>f(...)</c>.</summary>
+            IsCallableConvert = 4,
         }
 
         /// <summary>The value.</summary>
@@ -246,6 +248,9 @@ namespace Renvilia.PHP.Syntax.Ast
 
         /// <summary>Whether the argument is passed by reference.</summary>
         public bool Ampersand => (_flags & Flags.IsByRef) != 0;
+
+        /// <summary>Whether the argument is the <c>...</c> of a first-class callable, <c>f(...)</c>.</summary>
+        public bool IsCallableConvert => (_flags & Flags.IsCallableConvert) != 0;
 
         /// <summary>Whether the argument is named.</summary>
         public bool IsNamedArgument => Name.HasValue;
@@ -278,7 +283,7 @@ namespace Renvilia.PHP.Syntax.Ast
         }
 
         /// <summary>The arguments.</summary>
-        public CallSignature CallSignature { get; }
+        public CallSignature CallSignature { get; set; }
 
         /// <summary>Position of the function or method name (or of the expression giving it).</summary>
         public abstract Span NameSpan { get; }
@@ -642,6 +647,8 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>Whether written with brackets.</summary>
         public bool IsShortSyntax { get; }
 
+        public static ArrayEx CreateArray(Span span, IList<ArrayItem> items, bool isShortSyntax) => new ArrayEx(span, items, isShortSyntax);
+
         public ArrayEx(Span span, IList<ArrayItem> items, bool isShortSyntax, bool isList = false)
             : base(span)
         {
@@ -697,10 +704,23 @@ namespace Renvilia.PHP.Syntax.Ast
     #region Operators
 
     /// <summary>A binary operation.</summary>
-    public sealed class BinaryEx : Expression
+    public interface IBinaryExpression : IExpression
+    {
+        /// <summary>The left operand.</summary>
+        IExpression Left { get; }
+
+        /// <summary>The right operand.</summary>
+        IExpression Right { get; }
+    }
+
+    /// <summary>A binary operation.</summary>
+    public sealed class BinaryEx : Expression, IBinaryExpression
     {
         readonly Operations _operation;
         public override Operations Operation => _operation;
+
+        IExpression IBinaryExpression.Left => LeftExpr;
+        IExpression IBinaryExpression.Right => RightExpr;
 
         public Expression LeftExpr { get; }
         public Expression RightExpr { get; }

@@ -102,6 +102,23 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>Calls the visitor's method for this element's kind.</summary>
         public abstract void VisitMe(TreeVisitor visitor);
 
+        /// <summary>The type declaration containing this element, the element itself when it is a type; <c>null</c> outside types.</summary>
+        public TypeDecl ContainingType
+        {
+            get
+            {
+                for (ILangElement e = this; e != null; e = e.ContainingElement)
+                {
+                    if (e is TypeDecl type)
+                    {
+                        return type;
+                    }
+                }
+
+                return null;
+            }
+        }
+
         /// <summary>The source unit of the tree containing this element, <c>null</c> outside a tree.</summary>
         public virtual SourceUnit ContainingSourceUnit
         {
@@ -127,6 +144,9 @@ namespace Renvilia.PHP.Syntax.Ast
     {
         /// <summary>PHPDoc block of the node, or <c>null</c>.</summary>
         public static IDocBlock GetPHPDoc(this IAstNode node) => node?.Properties.GetProperty(typeof(IDocBlock)) as IDocBlock;
+
+        /// <summary>The entries of the PHPDoc block that are <typeparamref name="T"/>, none for <c>null</c>.</summary>
+        public static DocBlockEntriesEnumerator<T> OfType<T>(this IDocBlock phpdoc) => new DocBlockEntriesEnumerator<T>(phpdoc?.Entries);
 
         /// <summary>Sets or removes (<c>null</c>) the PHPDoc block of the node.</summary>
         public static void SetPHPDoc(this IAstNode node, IDocBlock phpdoc)

@@ -41,6 +41,9 @@ namespace Renvilia.PHP.Syntax.Ast
         public override int GetHashCode() => Span.GetHashCode() ^ Name.GetHashCode();
 
         public override string ToString() => Name.ToString();
+
+        /// <summary>The name without its position.</summary>
+        public static explicit operator Name(NameRef nameRef) => nameRef.Name;
     }
 }
 
@@ -136,6 +139,9 @@ namespace Renvilia.PHP.Syntax
         /// <summary>The name text, without <c>$</c>.</summary>
         public string Value => Name.Value;
 
+        /// <summary>Whether a name is set.</summary>
+        public bool HasValue => !string.IsNullOrEmpty(Name.Value);
+
         public VariableNameRef(Span span, VariableName name)
         {
             Span = span;
@@ -154,5 +160,8 @@ namespace Renvilia.PHP.Syntax
         public override int GetHashCode() => Span.GetHashCode() ^ Name.GetHashCode();
 
         public override string ToString() => Name.ToString();
+
+        /// <summary>The name, without its position.</summary>
+        public static implicit operator VariableName(VariableNameRef nameRef) => nameRef.Name;
     }
 }

@@ -126,9 +126,13 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>Parenthesized expression.</summary>
         Parenthesis,
 
+        /// <summary>Output of a value (<c>echo</c>) written as an expression.</summary>
+        Echo,
+
         // aliases used by callers:
         Lambda = Closure,
         Function_Arrow = ArrowFunc,
         ArrowFunction = ArrowFunc,
+        Assign = AssignValue,
     }
 }

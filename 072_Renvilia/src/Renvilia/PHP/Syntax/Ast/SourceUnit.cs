@@ -71,7 +71,13 @@ namespace Renvilia.PHP.Syntax
         /// <summary>Parses the text into <see cref="Ast"/>.</summary>
         /// <param name="factory">Creates the nodes.</param>
         /// <param name="errors">Receives the errors; may be <c>null</c>.</param>
-        public abstract void Parse(INodesFactory<LangElement, Span> factory, IErrorSink<Span> errors);
+        public virtual void Parse(INodesFactory<LangElement, Span> factory, IErrorSink<Span> errors) => Parse(factory, errors, null);
+
+        /// <summary>Parses the text into <see cref="Ast"/>; units whose parser recovers from syntax errors take <paramref name="recovery"/>.</summary>
+        /// <param name="factory">Creates the nodes.</param>
+        /// <param name="errors">Receives the errors; may be <c>null</c>.</param>
+        /// <param name="recovery">How to go on after a syntax error; may be <c>null</c>.</param>
+        public virtual void Parse(INodesFactory<LangElement, Span> factory, IErrorSink<Span> errors, IErrorRecovery recovery) => throw new NotSupportedException();
 
         /// <summary>Releases the text.</summary>
         public abstract void Close();

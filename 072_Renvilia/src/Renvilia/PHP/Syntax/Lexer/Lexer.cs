@@ -20,7 +20,7 @@ namespace Renvilia.PHP.Syntax
     /// <see cref="RestoreCompressedState"/> after <see cref="Initialize"/> with the next line continue comments,
     /// strings and heredocs that span lines.
     /// </remarks>
-    public sealed class Lexer : ITokenProvider<SemanticValueType, Span>, IDisposable
+    public sealed partial class Lexer : ITokenProvider<SemanticValueType, Span>, IDisposable
     {
         /// <summary>
         /// States of the lexer.

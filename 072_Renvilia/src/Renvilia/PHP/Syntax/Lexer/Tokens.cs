@@ -254,5 +254,19 @@ namespace Renvilia.PHP.Syntax
         T_PARAM = 428,
         T_PROPERTY = 429,
         T_EXCEPTION = 430,
+
+        // token classes of the template (Twig) lexers: the colouring classes and the expected tokens
+        // reported when a template tag cannot be parsed
+        T_Operator = 431,
+        T_Keyword = 432,
+        T_Punctuation = 433,
+        T_Text = 434,
+        T_T = 435,
+        T_TEXT = 436,
+        T_COMMENT_END = 437,
+        T_PRINT_END = 438,
+        T_BLOCK_END = 439,
+        T_VERBATIM = 440,
+        START_INLINE_BLOCK = 441,
     }
 }
