@@ -51,6 +51,11 @@ namespace Renvilia.Twig.Parser
 
         States InitialState { get; }
 
+		/// <summary>
+		/// Semantic value of the last token; settable, so wrapping providers can pass it on.
+		/// </summary>
+		new ValueType TokenValue { get; set; }
+
     }
 
 }

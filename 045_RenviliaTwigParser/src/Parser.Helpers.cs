@@ -558,8 +558,8 @@ namespace Renvilia.Twig.Parser
             // Registers name => [$this, 'block_name'] so the block can be dispatched by name.
             var blockMatch = _factory.ArrayItemValue(Span.Invalid,
                 Literal(Span.Invalid, name, $"'{name}'"),
-                Array(Span.Invalid, Item(Span.Invalid, key: null, ThisVariable(Span.Invalid)),
-                    Item(Span.Invalid, key: null, Literal(Span.Invalid, "block_" + name, $"'block_{name}'"))));
+                Array(Span.Invalid, Item(Span.Invalid, keyOpt: null, ThisVariable(Span.Invalid)),
+                    Item(Span.Invalid, keyOpt: null, Literal(Span.Invalid, "block_" + name, $"'block_{name}'"))));
             TwigAstUtils.AddPositionInfo(blockMatch, position);
             _template.BlockMatches.Add(blockMatch);
         }

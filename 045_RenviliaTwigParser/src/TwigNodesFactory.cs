@@ -22,7 +22,7 @@ namespace Renvilia.Twig.Parser
         private sealed class DummySourceUnit : SourceUnit
         {
             public DummySourceUnit()
-                : base("dummy.twig", Encoding.UTF8, LineBreaks.Create(string.Empty))
+                : base("dummy.twig", Encoding.UTF8, Renvilia.PHP.Text.LineBreaks.Create(string.Empty))
             {
 
             }

@@ -77,7 +77,7 @@ namespace Renvilia.Twig.Parser
             var statement = new List<LangElement>();
             // An empty result stays the plain string ''; any other value is wrapped as markup with
             // the environment charset, so captured HTML is not escaped again.
-            statement.Add(SingleSet(position, variable, _factory.ConditionalEx(position,
+            statement.Add(SingleSet(position, variable, (Expression)_factory.ConditionalEx(position,
                 (BinaryOperation(
                     position, Operations.Identical, Literal(position, string.Empty, "''"),
                     BinaryOperation(position, Operations.Assign, Variable(position, "tmp", null), value).Expression)),
@@ -183,7 +183,7 @@ namespace Renvilia.Twig.Parser
         private void AddMacro(Span position, string name, Span nameSpan, List<Tuple<string, Expression>> parametersOpt, Span parametersSpan, List<LangElement> body)
         {
             // closure (added argument __varargs__)
-            var varArgsParam = _factory.Parameter(position, new VariableNameRef(position, "__varargs__"), null, FormalParam.Flags.IsVariadic, null);
+            var varArgsParam = _factory.Parameter(position, new VariableNameRef(position, "__varargs__"), null, Renvilia.PHP.Syntax.Ast.FormalParam.Flags.IsVariadic, null);
             var varArgsArrayItem = Item(Span.Invalid, Literal(Span.Invalid, "varargs", "\"varargs\""), Variable(Span.Invalid, "__varargs__", null));
             FormalParam[] parameters;
             ArrayItem[] varargs; 

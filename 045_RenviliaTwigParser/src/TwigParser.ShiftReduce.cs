@@ -16,7 +16,7 @@ namespace Renvilia.Twig.Parser
         /// Shows the enum member name when the terminal has one. Otherwise the enum's ToString
         /// returns the bare number, and the terminal is shown as the character with that code.
         /// </summary>
-        protected override string TerminalToString(int terminal) => ((Tokens)terminal).ToString() != terminal.ToString() ? ((Tokens)terminal).ToString() : CharToString((char)terminal);
+        protected override string TerminalToString(int terminal) => ((TwigTokens)terminal).ToString() != terminal.ToString() ? ((TwigTokens)terminal).ToString() : CharToString((char)terminal);
         protected override int ErrorToken => 257;
         protected override int EofToken => 0;
         protected override Span InvalidPosition => Span.Invalid;
@@ -66,7 +66,8 @@ namespace Renvilia.Twig.Parser
         /// <summary>
         /// Reports the terminals the current state's table accepts as the expected tokens. If the
         /// state is out of range or has no table, it reports a fixed list of tokens instead.
-        /// Returning false means no recovery is attempted after the report.
+        /// Returning false leaves the recovery to the base parser, which resumes at the end of the
+        /// broken tag.
         /// </summary>
         protected override bool ErrorRecovery(int token, int state)
         {
@@ -238,12 +239,12 @@ namespace Renvilia.Twig.Parser
             return _factory.ActualParameter(position, value, ActualParam.Flags.Default, null);
         }
 
-        private FormalParam FormalParam(Span position, string name, TypeRef type, Expression initial)
+        private FormalParam FormalParam(Span position, string name, TypeRef type = null, Expression initial = null)
         {
             return _factory.Parameter(position, new VariableNameRef(position, name), type, global::Renvilia.PHP.Syntax.Ast.FormalParam.Flags.Default, initial, PhpMemberAttributes.Public, null);
         }
 
-        private Expression Call(Span position, string name, LangElement parent, params ActualParam[] parameters)
+        private Expression Call(Span position, string name, LangElement parent = null, params ActualParam[] parameters)
         {
             return (Expression)_factory.Call(position, new TranslatedQualifiedName(new QualifiedName(new Name(name)), position), new CallSignature(parameters.ToList(), Span.Invalid), parent);
         }

@@ -18,6 +18,19 @@ namespace Renvilia.PHP.Syntax.Ast
 
         /// <summary>Kind of the expression.</summary>
         public abstract Operations Operation { get; }
+
+        /// <summary>The type of the expression found by the code analysis, as the bits of a type mask (0 when not analysed).</summary>
+        public ulong TypeInfoValue { get; set; }
+    }
+
+    /// <summary>An assignment: <see cref="Target"/> gets <see cref="RValue"/>.</summary>
+    public interface IAssignmentEx : IExpression
+    {
+        /// <summary>The assigned variable, field, item or list.</summary>
+        IExpression Target { get; }
+
+        /// <summary>The value.</summary>
+        IExpression RValue { get; }
     }
 
     /// <summary>
@@ -792,8 +805,11 @@ namespace Renvilia.PHP.Syntax.Ast
     }
 
     /// <summary><c>$x = value</c>, <c>$x += value</c>, ...; <c>[$a, $b] = value</c>.</summary>
-    public sealed class ValueAssignEx : AssignEx
+    public sealed class ValueAssignEx : AssignEx, IAssignmentEx
     {
+        IExpression IAssignmentEx.Target => LValue;
+        IExpression IAssignmentEx.RValue => RValue;
+
         readonly Operations _operation;
         public override Operations Operation => _operation;
 
@@ -811,8 +827,11 @@ namespace Renvilia.PHP.Syntax.Ast
     }
 
     /// <summary><c>$x =&amp; $y</c>.</summary>
-    public sealed class RefAssignEx : AssignEx
+    public sealed class RefAssignEx : AssignEx, IAssignmentEx
     {
+        IExpression IAssignmentEx.Target => LValue;
+        IExpression IAssignmentEx.RValue => RValue;
+
         public override Operations Operation => Operations.AssignRef;
 
         public Expression RValue { get; }
