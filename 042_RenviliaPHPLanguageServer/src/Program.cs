@@ -61,7 +61,7 @@ namespace Renvilia.PHP.LanguageServer
                 messageWriter.WriteTelemetry(TelemetryParams.Exception(error));
 
                 // That does not seem a logger service, but an entity that is controled by the client's side.
-                messageWriter.WriteMessage("Internal Error, please report it to https://support.example/tools-docs/issues \n" + error.Message + "\n" + error.StackTrace, MessageType.MtLog);
+                messageWriter.WriteMessage("Internal Error, please report it to https://support.example/tools-docs/issues \n" + error.Message + "\n" + error.StackTrace, MessageType.Log);
 
                 // Rethrow
                 throw;

@@ -118,62 +118,6 @@ public partial class PhpLanguageServer : CommonLanguageServer, ITextDocumentFact
 
     }
 
-    IEnumerable<Diagnostic> GetDiagnostics(ErrorBucket.FileErrors errors, IConventionContext conventionContext)
-    {
-        var unit = errors.GetUserData<PHP.LanguageServer.Text.PhpSourceUnit>();
-        ITextSnap snapshot = unit?.TextSnapshot;
-
-        var severityConfigurationService = new SeverityConfigurationService(conventionContext);
-
-        foreach (var error in errors.WhichShouldBeIncluded())
-        {
-            var diagnostic = error.GetDiagnostics();
-
-            // --- Apply editorconfig severity overrides ---
-            var resolvedSeverity = severityConfigurationService.ResolveSeverity(error);
-            // A null result keeps the diagnostic's built-in severity; an override of None removes
-            // the diagnostic.
-            if (resolvedSeverity.HasValue)
-            {
-                if (resolvedSeverity.Value == Renvilia.PHP.Syntax.DiagnosticSeverity.None)
-                {
-                    // Suppress this diagnostic entirely
-                    continue;
-                }
-
-                diagnostic.Severity = ConvertDiagnosticSeverity(resolvedSeverity.Value);
-            }
-            // --- End editorconfig severity ---
-
-            if (error is Renvilia.PHP.ControlFlow.Analysis.Errors.CommonError ce && ce.Span.IsValid)
-            {
-                var span = LanguageServer.Utils.SpanUtils.GetSourceSpan(unit, ce.Span, snapshot);
-                diagnostic.Range = snapshot.TextMapping.MapToSourceRange(span);
-            }
-
-            if (error.DiagnosticChildren != null && error.DiagnosticChildren.Count != 0)
-            {
-                var relatedInformation = new List<DiagnosticRelatedInformation>();
-                // The children are copied first so the loop does not iterate the live collection.
-                foreach (var item in error.DiagnosticChildren.ToArray())
-                {
-                    var diagItem = item.Diagnostic;
-
-                    if (item.Diagnostic is Renvilia.PHP.ControlFlow.Analysis.Errors.CommonError itemError && itemError.Span.IsValid)
-                    {
-                        var span = LanguageServer.Utils.SpanUtils.GetSourceSpan(unit, itemError.Span, snapshot);
-                        diagItem.Range = snapshot.TextMapping.MapToSourceRange(span);
-                    }
-
-                    relatedInformation.Add(diagItem);
-                }
-                diagnostic.RelatedInformation = relatedInformation.ToArray();
-            }
-
-            yield return diagnostic;
-        }
-    }
-
     [RpcMethod("textDocument/prepareRename")]
     Renvilia.LanguageServer.Protocol.Range? ProcessPrepareRename(PrepareRenameParams @params, CancellationToken cancellation)
     {

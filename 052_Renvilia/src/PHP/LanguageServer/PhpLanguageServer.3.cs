@@ -80,7 +80,7 @@ namespace Renvilia.PHP.LanguageServer
             return true;
         }
 
-        ValueTask IWorker.PollAsync()
+        ValueTask PollAsync()
         {
             // Each poll first pushes pending diagnostics for at most 16 files in the main project
             // and any temporary project, then handles at most one queued request.

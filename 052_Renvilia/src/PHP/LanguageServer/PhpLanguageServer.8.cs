@@ -56,9 +56,9 @@ namespace Renvilia.PHP.LanguageServer
                     OnSendDiagnostics(cancellation);
                 });
 
-            // response: GetDiagnostics() -> PublishDiagnosticsParams[]
+            // response: GetWorkspaceDiagnostics() -> PublishDiagnosticsParams[]
             RegisterRequest("workspace/diagnostics", CommonRpcContext.Reader.JsonElement, CommonRpcContext.Writer.IEnumerablePublishDiagnosticsParams,
-                (_, cancellation) => GetDiagnostics(cancellation));
+                (_, cancellation) => GetWorkspaceDiagnostics(cancellation));
 
             // request: executeCommand(ExecuteCommandParams) -> any
             RegisterRequest("workspace/executeCommand", RpcContext.Reader.ExecuteCommandParams, CommonRpcContext.Writer.Object, ExecuteCommand);
