@@ -19,6 +19,12 @@ namespace Renvilia.PHP.Editor.Extension
         IPhpEditorCodeSense = 4,
         IPhpEditorValidator = 8,
         IPhpEditorSnippets = 16,
+
+        /// <summary>
+        /// Word colours come from classifiers; block triggers come from block splitters.
+        /// </summary>
+        Colors = IEditorClassifier,
+        Triggers = IEditorBlocks,
     }
 }
 

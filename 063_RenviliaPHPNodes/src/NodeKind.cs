@@ -91,6 +91,11 @@ namespace Renvilia.PHP.Nodes
         /// </summary>
         WPHook = 1 << 21,
 
+        /// <summary>
+        /// A function node made from a callable type reference (a lambda's signature).
+        /// </summary>
+        TypeRefNode = 1 << 22 | Function,
+
         MaskSymbolKind = Namespace | Type | Function | Constant | Field,
 
         Class = Type,

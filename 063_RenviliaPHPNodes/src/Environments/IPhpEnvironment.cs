@@ -16,6 +16,19 @@ namespace Renvilia.PHP.Nodes.Environments
         /// The PHP configuration, or <c>null</c> if not known.
         /// </summary>
         IPhpConfiguration Configuration { get; }
+
+        /// <summary>
+        /// Runs a script with the PHP of this environment.
+        /// </summary>
+        /// <param name="scriptPath">Path to the script to be executed.</param>
+        /// <param name="scriptArguments">Additional arguments of the script.</param>
+        /// <param name="env">Additional environment variables.</param>
+        IPhpProcess RunScript(string scriptPath, string scriptArguments = null, IEnumerable<KeyValuePair<string, string>> env = null);
+
+        /// <summary>
+        /// Checks the environment and lists its issues (none when it is ready).
+        /// </summary>
+        IEnumerable<IEnvironmentIssue> Validate();
     }
 
     /// <summary>

@@ -115,6 +115,11 @@ namespace Renvilia.PHP.Nodes.Frameworks
         /// Starts Composer in the project directory.
         /// </summary>
         INewProjectComposerSession CreateComposerSession();
+
+        /// <summary>
+        /// Shows the progress of the project creation.
+        /// </summary>
+        void UpdateStatus(string status);
     }
 
     /// <summary>

@@ -187,5 +187,10 @@ namespace Renvilia.PHP.Nodes.Project
         /// Calls <paramref name="callback"/> after each file of the project is analysed.
         /// </summary>
         void RegisterOnSourceFileAnalysed(Action<IFileInfo> callback);
+
+        /// <summary>
+        /// Writes a message to the project's log.
+        /// </summary>
+        void LogMessage(string message);
     }
 }

@@ -298,6 +298,11 @@ namespace Renvilia.PHP.Nodes.Project
         {
             Automatic = 0,
             Manual = 1,
+
+            /// <summary>
+            /// Paths are not mapped: the server sees the local paths.
+            /// </summary>
+            NoPathMapping = 2,
         }
 
         public static PropertyKey<DebugMappingMethodEnum> DebugMappingMethod = new PropertyKey<DebugMappingMethodEnum>(nameof(DebugMappingMethod), defaultValueFactory: () => DebugMappingMethodEnum.Automatic);

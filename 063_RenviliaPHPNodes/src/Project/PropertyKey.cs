@@ -69,15 +69,15 @@ namespace Renvilia.PHP.Nodes.Project
         /// The value is captured once, so every DefaultValue read returns that same instance,
         /// including a shared array.
         /// </summary>
-        public PropertyKey(string key, Action<T> validateFunc, T defaultValue)
-            : this(key, validateFunc, () => defaultValue)
+        public PropertyKey(string key, Action<T> validator, T defaultValue)
+            : this(key, validator, () => defaultValue)
         {
         }
 
         /// <summary>
         /// Initializes a new instance of <see cref="PropertyKey{T}"/>.
         /// </summary>
-        public PropertyKey(string key, Action<T> validateFunc = null, Func<T> defaultValueFactory = null)
+        public PropertyKey(string key, Action<T> validator = null, Func<T> defaultValueFactory = null)
         {
             if (string.IsNullOrEmpty(key))
             {
@@ -86,7 +86,7 @@ namespace Renvilia.PHP.Nodes.Project
 
             _key = key;
             _defaultValueFactory = defaultValueFactory;
-            _validateFunc = validateFunc;
+            _validateFunc = validator;
         }
 
         public bool Equals(IPropertyKey other) => this == other;

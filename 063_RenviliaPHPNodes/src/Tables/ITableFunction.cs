@@ -5,7 +5,7 @@ namespace Renvilia.PHP.Nodes.Tables
     /// <summary>
     /// A function or a method, as the analysis sees it.
     /// </summary>
-    public interface ITableFunction : ITableWithTypeArguments
+    public interface ITableFunction : ITableWithTypeArguments, ITableWithQualifiedName
     {
         /// <summary>
         /// Number of declared parameters.

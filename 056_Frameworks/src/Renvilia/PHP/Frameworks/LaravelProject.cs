@@ -167,18 +167,18 @@ namespace Renvilia.PHP.Frameworks
                 await composer.InstallPackageAsync("barryvdh", "laravel-ide-helper", true, cancellationToken);
             }
 
-            // Settings are set without saving here, so writing them out is left to the host.
+            // Settings go to the project settings, not the user's.
             if (!string.IsNullOrEmpty(host.ProjectDir))
             {
                 // Laravel serves requests from its "public" folder, so that becomes the web root.
-                host.Settings.SetProperty(ProjectProperties.WebRoot, "public", saveContent: false);
+                host.Settings.SetProperty(ProjectProperties.WebRoot, "public", user: false);
 
                 // Laravel gives you hints
                 const string relativePathToRouter = "vendor/laravel/framework/src/Illuminate/Foundation/resources/server.php";
                 // The router setting is written only if the installed framework ships this file.
                 if (System.IO.File.Exists(Path.Combine(host.ProjectDir, relativePathToRouter)))
                 {
-                    host.Settings.SetProperty(ProjectProperties.PHPDevRouting, relativePathToRouter, saveContent: false);
+                    host.Settings.SetProperty(ProjectProperties.PHPDevRouting, relativePathToRouter, user: false);
                 }
             }
         }
