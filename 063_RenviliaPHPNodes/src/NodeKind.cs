@@ -96,6 +96,21 @@ namespace Renvilia.PHP.Nodes
         /// </summary>
         TypeRefNode = 1 << 22 | Function,
 
+        /// <summary>
+        /// A type written by its name.
+        /// </summary>
+        DirectTypeRef = 1 << 23,
+
+        /// <summary>
+        /// A string naming a class, <c>class-string&lt;T&gt;</c> (and the interface, trait, enum strings).
+        /// </summary>
+        ClassStringTypeRef = 1 << 24,
+
+        /// <summary>
+        /// A string naming a function, <c>callable-string</c>.
+        /// </summary>
+        CallableTypeRef = 1 << 25,
+
         MaskSymbolKind = Namespace | Type | Function | Constant | Field,
 
         Class = Type,

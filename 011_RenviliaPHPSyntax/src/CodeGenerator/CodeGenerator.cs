@@ -1740,7 +1740,7 @@ namespace Renvilia.PHP.Syntax.CodeGenerator
             }
             Signature(x.Signature);
 
-            if (x.UseParams != null && x.UseParams.Length != 0)
+            if (x.UseParams != null && x.UseParams.Count != 0)
             {
                 Space();
                 Token(Tokens.T_USE);

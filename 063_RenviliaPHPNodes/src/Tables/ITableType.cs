@@ -7,7 +7,7 @@ namespace Renvilia.PHP.Nodes.Tables
     /// <summary>
     /// A class, interface, trait or enum, as the analysis sees it.
     /// </summary>
-    public interface ITableType : ITableWithQualifiedName
+    public interface ITableType : ITableWithQualifiedName, ITypeContext
     {
         /// <summary>
         /// The base class, or <see cref="QualifiedNameSpec.Empty"/>.

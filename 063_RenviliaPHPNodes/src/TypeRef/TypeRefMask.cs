@@ -10,7 +10,7 @@ namespace Renvilia.PHP.Nodes.TypeRef
     /// subclasses (<see cref="IncludesSubclasses"/>).
     /// </summary>
     [DebuggerDisplay("{ToString(),nq}")]
-    public readonly struct TypeRefMask : IEquatable<TypeRefMask>
+    public struct TypeRefMask : IEquatable<TypeRefMask>
     {
         /// <summary>
         /// Number of bits that select types, so a context holds at most this many types.
@@ -63,7 +63,7 @@ namespace Renvilia.PHP.Nodes.TypeRef
         /// </summary>
         public static TypeRefMask[] EmptyArray => Renvilia.PHP.Syntax.EmptyArray<TypeRefMask>.Instance;
 
-        readonly ulong _mask;
+        ulong _mask;
 
         public TypeRefMask(ulong mask)
         {
@@ -117,12 +117,30 @@ namespace Renvilia.PHP.Nodes.TypeRef
         /// <summary>
         /// The types come from a type hint or a documented type, not from analysis of the code.
         /// </summary>
-        public bool IsHint => (_mask & IsHintFlag) != 0;
+        public bool IsHint
+        {
+            readonly get => (_mask & IsHintFlag) != 0;
+            set => _mask = value ? _mask | IsHintFlag : _mask & ~IsHintFlag;
+        }
+
+        /// <summary>
+        /// Marks the types as coming from a hint.
+        /// </summary>
+        public void SetIsHint() => _mask |= IsHintFlag;
 
         /// <summary>
         /// The object types stand for themselves and their subclasses.
         /// </summary>
-        public bool IncludesSubclasses => (_mask & IncludesSubclassesFlag) != 0;
+        public bool IncludesSubclasses
+        {
+            readonly get => (_mask & IncludesSubclassesFlag) != 0;
+            set => _mask = value ? _mask | IncludesSubclassesFlag : _mask & ~IncludesSubclassesFlag;
+        }
+
+        /// <summary>
+        /// Marks the object types as standing for their subclasses too.
+        /// </summary>
+        public void SetIncludesSubclasses() => _mask |= IncludesSubclassesFlag;
 
         public TypeRefMask WithHintFlag => new TypeRefMask(_mask | IsHintFlag);
 

@@ -1171,6 +1171,44 @@ namespace Renvilia.PHP.Syntax.Ast
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitShellEx(this);
     }
 
+    /// <summary><c>assert(expression)</c> as a language construct; the assertion holds after it.</summary>
+    public sealed class AssertEx : Expression
+    {
+        public override Operations Operation => Operations.Assert;
+
+        /// <summary>The asserted condition.</summary>
+        public Expression CodeEx { get; }
+
+        public AssertEx(Span span, Expression codeEx)
+            : base(span)
+        {
+            CodeEx = codeEx;
+        }
+
+        public override void VisitMe(TreeVisitor visitor) => visitor.VisitAssertEx(this);
+    }
+
+    /// <summary>A character of a string literal, <c>"abc"[0]</c>.</summary>
+    public sealed class StringLiteralDereferenceEx : Expression
+    {
+        public override Operations Operation => Operations.StringLiteralDereference;
+
+        /// <summary>The string literal.</summary>
+        public Expression StringExpr { get; }
+
+        /// <summary>The offset.</summary>
+        public Expression KeyExpr { get; }
+
+        public StringLiteralDereferenceEx(Span span, Expression stringExpr, Expression keyExpr)
+            : base(span)
+        {
+            StringExpr = stringExpr;
+            KeyExpr = keyExpr;
+        }
+
+        public override void VisitMe(TreeVisitor visitor) => visitor.VisitStringLiteralDereferenceEx(this);
+    }
+
     /// <summary><c>yield</c>, <c>yield value</c>, <c>yield key =&gt; value</c>.</summary>
     public sealed class YieldEx : Expression
     {
@@ -1289,7 +1327,7 @@ namespace Renvilia.PHP.Syntax.Ast
         public Signature Signature { get; }
 
         /// <summary>Variables of the <c>use</c> clause, or <c>null</c>.</summary>
-        public FormalParam[] UseParams { get; }
+        public IList<FormalParam> UseParams { get; }
 
         /// <summary>Return type, or <c>null</c>.</summary>
         public TypeRef ReturnType { get; }

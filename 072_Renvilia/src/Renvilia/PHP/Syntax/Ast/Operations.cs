@@ -129,6 +129,12 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>Output of a value (<c>echo</c>) written as an expression.</summary>
         Echo,
 
+        /// <summary><c>assert(expression)</c> as a language construct.</summary>
+        Assert,
+
+        /// <summary>Character of a string literal, <c>"abc"[0]</c>.</summary>
+        StringLiteralDereference,
+
         // aliases used by callers:
         Lambda = Closure,
         Function_Arrow = ArrowFunc,

@@ -110,10 +110,19 @@ namespace Renvilia.PHP.Syntax.Ast
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitBlockStmt(this);
     }
 
+    /// <summary>A statement made of an expression.</summary>
+    public interface IExpressionStatement : IStatement
+    {
+        /// <summary>The expression.</summary>
+        IExpression Expression { get; }
+    }
+
     /// <summary><c>expr;</c></summary>
-    public sealed class ExpressionStmt : Statement
+    public sealed class ExpressionStmt : Statement, IExpressionStatement
     {
         public Expression Expression { get; }
+
+        IExpression IExpressionStatement.Expression => Expression;
 
         public ExpressionStmt(Span span, Expression expression)
             : base(span)

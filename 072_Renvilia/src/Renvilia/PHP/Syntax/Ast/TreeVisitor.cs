@@ -46,7 +46,7 @@ namespace Renvilia.PHP.Syntax
             }
         }
 
-        void VisitCallSignature(CallSignature signature) => VisitList(signature.Parameters);
+        protected void VisitCallSignature(CallSignature signature) => VisitList(signature.Parameters);
 
         void VisitSignature(Signature signature) => VisitList(signature.FormalParams);
 
@@ -460,6 +460,14 @@ namespace Renvilia.PHP.Syntax
         public virtual void VisitIncludingEx(IncludingEx x) => VisitElement(x.Target);
 
         public virtual void VisitShellEx(ShellEx x) => VisitElement(x.Command);
+
+        public virtual void VisitAssertEx(AssertEx x) => VisitElement(x.CodeEx);
+
+        public virtual void VisitStringLiteralDereferenceEx(StringLiteralDereferenceEx x)
+        {
+            VisitElement(x.StringExpr);
+            VisitElement(x.KeyExpr);
+        }
 
         public virtual void VisitYieldEx(YieldEx x)
         {
