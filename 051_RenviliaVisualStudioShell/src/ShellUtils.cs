@@ -562,7 +562,7 @@ namespace Renvilia.VisualStudio.Shell
 			if (Microsoft.VisualStudio.ErrorHandler.Failed(project.OpenItemWithSpecific(id, 0, ref editorType, "", ref logicalView, new System.IntPtr(-1), out var frame)))
 			{
 				Guid EmptyGuid = Guid.Empty;
-				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(project.ReopenItem(VSConstants.VSITEMID_ROOT, ref editorType, "", ref EmptyGuid, new System.IntPtr(-1), ref frame)))
+				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(project.ReopenItem(VSConstants.VSITEMID_ROOT, ref editorType, "", ref EmptyGuid, new System.IntPtr(-1), out frame)))
 				{
 					if (frame != null)
 					{

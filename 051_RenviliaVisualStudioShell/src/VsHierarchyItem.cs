@@ -608,5 +608,12 @@ namespace Renvilia.VisualStudio.Shell
 
             return true;
         }
+
+        /// <summary>
+        /// The same item of the same hierarchy (as <see cref="SelectionUtils.SaveSelection"/> looks items up in lists).
+        /// </summary>
+        public override bool Equals(object obj) => obj is VsHierarchyItem other && other._vsitemid == _vsitemid && ReferenceEquals(other._hier, _hier);
+
+        public override int GetHashCode() => unchecked((int)_vsitemid) ^ (_hier?.GetHashCode() ?? 0);
     }
 }

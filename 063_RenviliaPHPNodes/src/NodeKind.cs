@@ -137,5 +137,18 @@ namespace Renvilia.PHP.Nodes
         /// Any member: method, property or class constant.
         /// </summary>
         MethodPropertyConst = Member,
+
+        ClassConst = ClassConstant,
+        GotoLabel = Label,
+
+        /// <summary>
+        /// A file path (include, require).
+        /// </summary>
+        Path = File,
+
+        /// <summary>
+        /// A magic constant (<c>__FILE__</c>, <c>__LINE__</c>, ...).
+        /// </summary>
+        PseudoConstant = Magic,
     }
 }

@@ -1,5 +1,6 @@
 using Renvilia.VisualStudio.Resources;
 using Renvilia.VisualStudio.Shell.LanguageClient.Protocol;
+using Range = Renvilia.VisualStudio.Shell.LanguageClient.Protocol.Range;
 using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Threading;
 using StreamJsonRpc;

@@ -147,7 +147,7 @@ namespace Renvilia.VisualStudio.Shell.LanguageClient
 
             // If the result, its capabilities or its sync options are missing, the expression is
             // null, which is not None, so documents are still hooked.
-            if (connection.InitializeResult?.capabilities?.textDocumentSync?.change.GetValueOrDefault() != TextDocumentSyncKind.None)
+            if (connection.InitializeResult?.capabilities?.textDocumentSync?.change != TextDocumentSyncKind.None)
             {
                 connection.HookTextDocuments(await Manager.GetDocumentsAsync());
             }

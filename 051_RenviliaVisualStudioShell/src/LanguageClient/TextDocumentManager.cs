@@ -88,8 +88,8 @@ namespace Renvilia.VisualStudio.Shell.LanguageClient
 
             // required information
             ErrorHandler.ThrowOnFailure(_rdt.GetDocumentInfo(
-                cookie: cookie,
-                pdwFlags: out _,
+                docCookie: cookie,
+                pgrfRDTFlags: out _,
                 pdwReadLocks: out _,
                 pdwEditLocks: out _,
                 pbstrMkDocument: out var document_moniker,

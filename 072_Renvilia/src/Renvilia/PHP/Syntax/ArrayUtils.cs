@@ -82,7 +82,7 @@ namespace Renvilia.PHP.Syntax
         /// <summary>
         /// The items as an array: the same instance when it already is one, an empty array for <c>null</c>.
         /// </summary>
-        public static T[] AsArray<T>(IEnumerable<T> items)
+        public static T[] AsArray<T>(this IEnumerable<T> items)
         {
             if (items == null) return EmptyArray<T>.Instance;
             if (items is T[] array) return array;

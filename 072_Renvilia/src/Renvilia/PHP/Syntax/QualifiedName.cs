@@ -72,6 +72,15 @@ namespace Renvilia.PHP.Syntax
         public bool IsReservedClassName => IsSimpleName && Name.IsReservedClassName;
 
         /// <summary>
+        /// Whether the name is <c>self</c>, <c>parent</c> or <c>static</c> respectively, without a namespace.
+        /// </summary>
+        public bool IsSelfClassName => IsSimpleName && Name.IsSelfClassName;
+
+        public bool IsParentClassName => IsSimpleName && Name.IsParentClassName;
+
+        public bool IsStaticClassName => IsSimpleName && Name.IsStaticClassName;
+
+        /// <summary>
         /// Whether the name is a built-in type such as <c>int</c>, <c>array</c> or <c>mixed</c>.
         /// </summary>
         public bool IsPrimitiveTypeName => IsSimpleName && System.Array.IndexOf(s_primitiveTypes, this) >= 0;

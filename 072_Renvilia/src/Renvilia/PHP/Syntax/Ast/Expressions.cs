@@ -470,6 +470,11 @@ namespace Renvilia.PHP.Syntax.Ast
             Name = name;
         }
 
+        public DirectClassConstUse(Span span, TypeRef targetType, Span nameSpan, string name)
+            : this(span, targetType, new VariableNameRef(nameSpan, name))
+        {
+        }
+
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitDirectClassConstUse(this);
     }
 

@@ -16,7 +16,7 @@ namespace Renvilia.PHP.Syntax.Ast
     /// <summary>
     /// A syntax element with a position in the source code.
     /// </summary>
-    public interface ILangElement : IAstNode
+    public interface ILangElement : IAstNode, ITreeNode
     {
         /// <summary>Element's span in the source code.</summary>
         Span Span { get; }

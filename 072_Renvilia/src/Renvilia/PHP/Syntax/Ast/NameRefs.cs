@@ -123,6 +123,8 @@ namespace Renvilia.PHP.Syntax
         public override int GetHashCode() => Span.GetHashCode() ^ QualifiedName.GetHashCode();
 
         public override string ToString() => QualifiedName.ToString();
+
+        public static implicit operator QualifiedName(QualifiedNameRef nameRef) => nameRef.QualifiedName;
     }
 
     /// <summary>

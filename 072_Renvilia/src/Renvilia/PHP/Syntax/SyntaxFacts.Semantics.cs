@@ -1,0 +1,91 @@
+using Renvilia.PHP.Syntax.Ast;
+
+namespace Renvilia.PHP.Syntax
+{
+    public static partial class SyntaxFacts
+    {
+        /// <summary>
+        /// The visibility part of the modifiers (public, protected or private).
+        /// </summary>
+        public static PhpMemberAttributes Visibility(PhpMemberAttributes attributes) => attributes.Visibility();
+
+        /// <summary>
+        /// The visibility keyword of the modifiers.
+        /// </summary>
+        public static string VisibilityString(PhpMemberAttributes attributes) => attributes.VisibilityString();
+
+        /// <summary>
+        /// Whether the expression is <c>A::class</c>; <paramref name="tref"/> gets <c>A</c>.
+        /// </summary>
+        public static bool IsClassConstUse(IExpression expression, out TypeRef tref)
+        {
+            if (expression is PseudoClassConstUse pseudo && pseudo.Type == PseudoClassConstUse.Types.Class)
+            {
+                tref = pseudo.TargetType;
+                return true;
+            }
+
+            tref = null;
+            return false;
+        }
+
+        /// <summary>
+        /// The token of a magic constant (<c>__LINE__</c>, <c>__CLASS__</c>, ...).
+        /// </summary>
+        public static Tokens GetPseudoConstUseToken(PseudoConstUse.Types type)
+        {
+            switch (type)
+            {
+                case PseudoConstUse.Types.Line: return Tokens.T_LINE;
+                case PseudoConstUse.Types.File: return Tokens.T_FILE;
+                case PseudoConstUse.Types.Dir: return Tokens.T_DIR;
+                case PseudoConstUse.Types.Class: return Tokens.T_CLASS_C;
+                case PseudoConstUse.Types.Trait: return Tokens.T_TRAIT_C;
+                case PseudoConstUse.Types.Method: return Tokens.T_METHOD_C;
+                case PseudoConstUse.Types.Function: return Tokens.T_FUNC_C;
+                case PseudoConstUse.Types.Namespace: return Tokens.T_NS_C;
+                default: return Tokens.T_PROPERTY_C;
+            }
+        }
+
+        /// <summary>
+        /// The property a hook belongs to: a property declaration or a promoted constructor parameter.
+        /// </summary>
+        public static bool TryGetPropertyDesc(PropertyHookDecl hook, out VariableNameRef name, out TypeRef type)
+        {
+            switch (hook?.ContainingElement)
+            {
+                case PropertyDecl property:
+                    name = property.Name;
+                    type = property.Type;
+                    return true;
+                case FormalParam parameter:
+                    name = parameter.Name;
+                    type = parameter.TypeHint;
+                    return true;
+                default:
+                    name = default;
+                    type = null;
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Whether the element runs only under a condition: it is within a branch of an <c>if</c>; <paramref name="condition"/> gets the nearest one.
+        /// </summary>
+        public static bool IsConditional(ILangElement element, out Expression condition)
+        {
+            for (var e = element; e != null; e = e.ContainingElement)
+            {
+                if (e.ContainingElement is ConditionalStmt branch && branch.Statement == e && branch.Condition != null)
+                {
+                    condition = branch.Condition;
+                    return true;
+                }
+            }
+
+            condition = null;
+            return false;
+        }
+    }
+}
