@@ -20,5 +20,25 @@ namespace Renvilia.PHP.DocComments
         /// The entries of type <typeparamref name="T"/>, none if <paramref name="phpdoc"/> is <c>null</c>.
         /// </summary>
         public static DocBlockEntriesEnumerator<T> OfType<T>(IDocBlock phpdoc) => new DocBlockEntriesEnumerator<T>(phpdoc?.Entries);
+
+        /// <summary>
+        /// The <c>@return</c> tag, or <c>null</c>.
+        /// </summary>
+        public static Tags.ReturnTag GetReturn(this IDocBlock phpdoc) => phpdoc.GetElementOfType<Tags.ReturnTag>();
+
+        /// <summary>
+        /// The summary, or <c>null</c> if there is no doc block.
+        /// </summary>
+        public static string GetSummary(this IDocBlock phpdoc) => phpdoc?.Summary;
+
+        /// <summary>
+        /// Whether the doc block only refers to the documentation of the overridden member: <c>@inheritDoc</c> or <c>{@inheritDoc}</c>.
+        /// </summary>
+        public static bool IsInheritDoc(this IDocBlock phpdoc)
+        {
+            return phpdoc != null && (
+                phpdoc.GetElementOfType<Tags.InheritDocTag>() != null ||
+                (phpdoc.Summary != null && phpdoc.Summary.IndexOf("{@inheritdoc}", System.StringComparison.OrdinalIgnoreCase) >= 0));
+        }
     }
 }

@@ -22,6 +22,25 @@ namespace Renvilia.VisualStudio.Shell
         }
 
         /// <summary>
+        /// Drops the directory separators at the end of the path, except the one of a root (<c>C:\</c>, <c>\</c>).
+        /// </summary>
+        public static string EnsureNoTrailingSlash(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                return path;
+            }
+
+            var trimmed = path.TrimEnd('\\', '/');
+            if (trimmed.Length == 0 || trimmed[trimmed.Length - 1] == ':')
+            {
+                return trimmed + path[trimmed.Length];
+            }
+
+            return trimmed;
+        }
+
+        /// <summary>
         /// Gets <paramref name="fullPath"/> relative to the folder <paramref name="basePath"/>, with backslashes;
         /// a path on another root is returned whole.
         /// </summary>

@@ -27,6 +27,8 @@ namespace Renvilia.PHP.Syntax.Comparison
             nameof(ArrayEx.IsShortSyntax),
             nameof(IfStmt.IsSimpleSyntax),
             nameof(ItemUse.IsBraces),
+            nameof(BlockStmt.OpeningToken),
+            nameof(BlockStmt.ClosingToken),
             nameof(EncapsedExpression.StringEncapsedExpression.OpenLabel),
             nameof(EncapsedExpression.StringEncapsedExpression.CloseLabel),
             nameof(LangElement.ContainingElement),

@@ -45,7 +45,7 @@ namespace Renvilia.PHP.Nodes.Tables
         /// <summary>
         /// Gets the type expected for the parameter at <paramref name="index"/>.
         /// </summary>
-        TypeRefMask GetExpectedParamType(ITypeRefContext ctx, int index, ICallSiteContext binding);
+        TypeRefMask GetExpectedParamType(ITypeRefContext ctx, int index, ICallSiteContext binding = null);
 
         bool IsParamByRef(int index);
 

@@ -26,7 +26,7 @@ namespace Renvilia.PHP.Nodes.Tables
         /// <summary>
         /// Gets the type of the variable; <paramref name="declared"/> asks for the declared type only.
         /// </summary>
-        TypeRefMask GetExpectedType(ITypeRefContext ctx, ICallSiteContext binding, bool declared);
+        TypeRefMask GetExpectedType(ITypeRefContext ctx, ICallSiteContext binding, bool declared = false);
     }
 
     /// <summary>

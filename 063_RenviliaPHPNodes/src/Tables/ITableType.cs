@@ -35,7 +35,7 @@ namespace Renvilia.PHP.Nodes.Tables
         /// Gets the method declared by the type or inherited; <paramref name="visited"/> holds the
         /// types already searched, to stop cycles.
         /// </summary>
-        ITableFunction GetMethod(Name name, HashSet<QualifiedName> visited);
+        ITableFunction GetMethod(Name name, HashSet<QualifiedName> visited = null);
 
         ITableVar GetField(VariableName name);
 

@@ -1,4 +1,3 @@
-using Renvilia.Utilities;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -384,7 +383,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 			// A value that is not absolute or fails the physical check is replaced with
 			// %WINDIR%\Temp\<PhpName>_errors.log, e.g. PhpName php74 gives php74_errors.log in the
 			// Windows Temp folder.
-			if (toset == null || !Utils.IsAbsoluteFilePath(toset.GetTrimmedValue(), ensurePhysical: true))
+			if (toset == null || !Utils.IsAbsoluteFilePath(toset.GetTrimmedValue(), isFile: true))
 			{
 				var logPath = Path.Combine(Environment.ExpandEnvironmentVariables(@"%WINDIR%\Temp\"), phpName + "_errors.log");
 				toset = new PHPIniSetting("error_log", Utils.DoubleQuotesWrap(logPath), "PHP");
@@ -408,7 +407,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 		private static PHPIniSetting GetToApplySessionPath(PHPIniFile file)
 		{
 			var toset = file.GetSetting("session.save_path");
-			if (toset == null || !Utils.IsAbsoluteFilePath(toset.GetTrimmedValue(), ensurePhysical: false)) // can be e.g. "tcp://localhost:6379"
+			if (toset == null || !Utils.IsAbsoluteFilePath(toset.GetTrimmedValue(), isFile: false)) // can be e.g. "tcp://localhost:6379"
 			{
 				var tmpPath = Environment.ExpandEnvironmentVariables(@"%WINDIR%\Temp\");
 				toset = new PHPIniSetting("session.save_path", Utils.DoubleQuotesWrap(tmpPath), "Session");
@@ -420,7 +419,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 		private static PHPIniSetting GetToApplyUploadTmpDir(PHPIniFile file)
 		{
 			var toset = file.GetSetting("upload_tmp_dir");
-			if (toset == null || !Utils.IsAbsoluteFilePath(toset.GetTrimmedValue(), ensurePhysical: false))
+			if (toset == null || !Utils.IsAbsoluteFilePath(toset.GetTrimmedValue(), isFile: false))
 			{
 				var tmpPath = Environment.ExpandEnvironmentVariables(@"%WINDIR%\Temp\");
 				toset = new PHPIniSetting("upload_tmp_dir", Utils.DoubleQuotesWrap(tmpPath), "PHP");
@@ -821,7 +820,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 					Resources.ConfigIssueErrorLogRecommend, 
 					PHPConfigIssue.Indexes.ErrorLog);
 			}
-			else if (!Utils.IsAbsoluteFilePath(errorLog.GetTrimmedValue(), ensurePhysical: true))
+			else if (!Utils.IsAbsoluteFilePath(errorLog.GetTrimmedValue(), isFile: true))
 			{
 				configIssue = new PHPConfigIssue(
 					"error_log", 
@@ -914,7 +913,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 					Resources.ConfigIssueSessionPathNotSet, Resources.ConfigIssueSessionPathRecommend, 
 					PHPConfigIssue.Indexes.SessionPath);
 			}
-			else if (!Utils.IsAbsoluteFilePath(sessionPath.GetTrimmedValue(), ensurePhysical: false))
+			else if (!Utils.IsAbsoluteFilePath(sessionPath.GetTrimmedValue(), isFile: false))
 			{
 				configIssue = new PHPConfigIssue("session.save_path", sessionPath.GetTrimmedValue(), recommendedValue,
 					Resources.ConfigIssueSessionPathNotCorrect, Resources.ConfigIssueSessionPathRecommend, 
@@ -935,7 +934,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 					Resources.ConfigIssueUploadDirNotSet, Resources.ConfigIssueUploadDirRecommend, 
 					PHPConfigIssue.Indexes.UploadTemporaryDir);
 			}
-			else if (!Utils.IsAbsoluteFilePath(uploadTmpDir.GetTrimmedValue(), ensurePhysical: false))
+			else if (!Utils.IsAbsoluteFilePath(uploadTmpDir.GetTrimmedValue(), isFile: false))
 			{
 				configIssue = new PHPConfigIssue("upload_tmp_dir", uploadTmpDir.GetTrimmedValue(), recommendedValue,
 					Resources.ConfigIssueUploadDirNotCorrect, Resources.ConfigIssueUploadDirRecommend, 
@@ -1498,7 +1497,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 				string recommendedPath;
 				// An absolute path that passes the physical check is kept; anything else is
 				// rebuilt in the extension directory by file name. The result is always quoted.
-				if (Utils.IsAbsoluteFilePath(path, ensurePhysical: true))
+				if (Utils.IsAbsoluteFilePath(path, isFile: true))
 				{
 					recommendedPath = path;
 				}

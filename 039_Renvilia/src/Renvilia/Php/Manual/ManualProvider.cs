@@ -16,6 +16,11 @@ namespace Renvilia.PHP.Manual
     public class ManualProvider
     {
         /// <summary>
+        /// Name of the edition read when no name is given.
+        /// </summary>
+        public const string DefaultBookName = "default";
+
+        /// <summary>
         /// Returns a manual instance of the given edition.
         /// </summary>
         /// <param name="as">Manual edition.</param>
@@ -65,7 +70,9 @@ namespace Renvilia.PHP.Manual
         /// <summary>
         /// Lists all available PHP manual editions.
         /// </summary>
-        public static IEnumerable<string> GetBookNames()
+        public static string[] GetBookNames() => new List<string>(EnumerateBookNames()).ToArray();
+
+        static IEnumerable<string> EnumerateBookNames()
         {
             foreach (var resourceName in typeof(ManualProvider).Assembly.GetManifestResourceNames())
             {

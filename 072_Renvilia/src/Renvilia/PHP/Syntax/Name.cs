@@ -35,6 +35,9 @@ namespace Renvilia.PHP.Syntax
         public static readonly Name StaticClassName = new Name("static");
         public static readonly Name ParentClassName = new Name("parent");
 
+        /// <summary><c>__clone</c>.</summary>
+        public static Name CloneName => SpecialMethodNames.Clone;
+
         /// <summary>
         /// Names of the magic methods.
         /// </summary>

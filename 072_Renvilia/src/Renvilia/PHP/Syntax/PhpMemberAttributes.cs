@@ -48,8 +48,11 @@ namespace Renvilia.PHP.Syntax
         /// <summary>The type is declared more than once, e.g. conditionally.</summary>
         Ambiguous = 8192,
 
+        /// <summary>A type whose members are provided at run time (the code model marks it; no syntax sets it).</summary>
+        Magic = 16384,
+
         /// <summary>Every bit.</summary>
-        All = VisibilityMask | Static | Abstract | Final | ReadOnly | Const | InterfaceOrTraitOrEnum | AllVisibility2 | Ambiguous,
+        All = VisibilityMask | Static | Abstract | Final | ReadOnly | Const | InterfaceOrTraitOrEnum | AllVisibility2 | Ambiguous | Magic,
 
         /// <summary>Any attributes match; the same as <see cref="All"/>.</summary>
         Matching = All,
@@ -82,6 +85,7 @@ namespace Renvilia.PHP.Syntax
         public static bool IsInterface(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Interface) != 0;
         public static bool IsTrait(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Trait) != 0;
         public static bool IsEnum(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Enum) != 0;
+        public static bool IsMagic(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Magic) != 0;
         /// <summary>A class: neither an interface, a trait nor an enum.</summary>
         public static bool IsClass(this PhpMemberAttributes attrs) => (attrs & (PhpMemberAttributes.Interface | PhpMemberAttributes.Trait | PhpMemberAttributes.Enum)) == 0;
     }

@@ -127,6 +127,11 @@ namespace Renvilia.PHP.Syntax
         }
 
         /// <summary>
+        /// The same name, fully qualified or not.
+        /// </summary>
+        public QualifiedName WithFullyQualified(bool fullyQualified) => new QualifiedName(Name, _namespaces, fullyQualified);
+
+        /// <summary>
         /// Parses a name like <c>\A\B\C</c>; a leading <c>\</c> makes it fully qualified.
         /// </summary>
         public static QualifiedName Parse(string name, bool fullyQualified = false) => Parse(name.AsSpan(), fullyQualified);

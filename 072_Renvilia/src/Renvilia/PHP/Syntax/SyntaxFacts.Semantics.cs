@@ -49,6 +49,43 @@ namespace Renvilia.PHP.Syntax
         }
 
         /// <summary>
+        /// The token of a binary operator; <see cref="Tokens.EOF"/> for other operations.
+        /// </summary>
+        public static Tokens GetBinaryOperatorToken(Operations operation)
+        {
+            switch (operation)
+            {
+                case Operations.Or: return Tokens.T_BOOLEAN_OR;
+                case Operations.And: return Tokens.T_BOOLEAN_AND;
+                case Operations.Xor: return Tokens.T_LOGICAL_XOR;
+                case Operations.Coalesce: return Tokens.T_COALESCE;
+                case Operations.BitOr: return Tokens.T_PIPE;
+                case Operations.BitXor: return Tokens.T_CARET;
+                case Operations.BitAnd: return Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG;
+                case Operations.Equal: return Tokens.T_IS_EQUAL;
+                case Operations.NotEqual: return Tokens.T_IS_NOT_EQUAL;
+                case Operations.Identical: return Tokens.T_IS_IDENTICAL;
+                case Operations.NotIdentical: return Tokens.T_IS_NOT_IDENTICAL;
+                case Operations.Spaceship: return Tokens.T_SPACESHIP;
+                case Operations.LessThan: return Tokens.T_LT;
+                case Operations.GreaterThan: return Tokens.T_GT;
+                case Operations.LessThanOrEqual: return Tokens.T_IS_SMALLER_OR_EQUAL;
+                case Operations.GreaterThanOrEqual: return Tokens.T_IS_GREATER_OR_EQUAL;
+                case Operations.Concat: return Tokens.T_DOT;
+                case Operations.ShiftLeft: return Tokens.T_SL;
+                case Operations.ShiftRight: return Tokens.T_SR;
+                case Operations.Add: return Tokens.T_PLUS;
+                case Operations.Sub: return Tokens.T_MINUS;
+                case Operations.Mul: return Tokens.T_MUL;
+                case Operations.Div: return Tokens.T_SLASH;
+                case Operations.Mod: return Tokens.T_PERCENT;
+                case Operations.InstanceOf: return Tokens.T_INSTANCEOF;
+                case Operations.Pow: return Tokens.T_POW;
+                default: return Tokens.EOF;
+            }
+        }
+
+        /// <summary>
         /// The property a hook belongs to: a property declaration or a promoted constructor parameter.
         /// </summary>
         public static bool TryGetPropertyDesc(PropertyHookDecl hook, out VariableNameRef name, out TypeRef type)

@@ -121,7 +121,7 @@ namespace Renvilia.PHP.Syntax
         /// <summary>
         /// The argument given by name <paramref name="name"/>, else the positional argument at <paramref name="index"/>.
         /// </summary>
-        public static Expression GetParamExpr(this CallSignature signature, int index, string name) => signature.Parameters.GetParamExpr(index, name);
+        public static Expression GetParamExpr(this CallSignature signature, int index, string name = null) => signature.Parameters.GetParamExpr(index, name);
 
         /// <summary>
         /// The whole extent of an element: its span together with its attributes and, for a member

@@ -94,6 +94,24 @@ namespace Renvilia.PHP.Manual.Model
         /// Indicates a tentative type.
         /// </summary>
         TentativeType = 1 << 17,
+
+        /// <summary>The member is deprecated.</summary>
+        Obsolete = 1 << 18,
+
+        /// <summary>The method is the class constructor.</summary>
+        Constructor = 1 << 19,
+
+        // Names the code model uses for the bits above.
+        Public = 0,
+        Constant = IsConstant,
+        ReadOnly = IsReadOnly,
+        Readonly = IsReadOnly,
+        Interface = IsInterface,
+        Trait = IsTrait,
+        Enum = IsEnum,
+        /// <summary>A method declared by a PHPDoc <c>@method</c> tag.</summary>
+        PhpDocMethod = IsFromDocBlock,
+        Virtual = IsFromDocBlock,
     }
 
     /// <summary>

@@ -268,6 +268,12 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>Whether the argument is named.</summary>
         public bool IsNamedArgument => Name.HasValue;
 
+        /// <summary>Whether the argument has a value (it is not the <c>...</c> of a first-class callable).</summary>
+        public bool Exists => Expression != null;
+
+        /// <summary>No arguments.</summary>
+        public static ActualParam[] EmptyArray => EmptyArray<ActualParam>.Instance;
+
         public ActualParam(Span span, Expression expression)
             : this(span, expression, Flags.Default, null)
         {
@@ -595,11 +601,44 @@ namespace Renvilia.PHP.Syntax.Ast
             => new DoubleLiteral(span, value) { SourceText = originalValue.IsEmpty ? null : originalValue.ToString() };
     }
 
+    /// <summary>
+    /// How a number literal is written in the source.
+    /// </summary>
+    [Flags]
+    public enum NumberLiteralFlags
+    {
+        None = 0,
+
+        /// <summary>Digits are separated by underscores (<c>1_000</c>, PHP 7.4).</summary>
+        UnderscoreInNumber = 1,
+
+        /// <summary>Octal number with the explicit <c>0o</c> prefix (<c>0o17</c>, PHP 8.1).</summary>
+        OctalNotationEx = 2,
+    }
+
+    static class NumberLiteralFlagsExtensions
+    {
+        public static NumberLiteralFlags FromSourceText(string text)
+        {
+            var flags = NumberLiteralFlags.None;
+            if (text != null)
+            {
+                if (text.IndexOf('_') >= 0) flags |= NumberLiteralFlags.UnderscoreInNumber;
+                var digits = text.TrimStart('-', '+');
+                if (digits.Length > 1 && digits[0] == '0' && (digits[1] == 'o' || digits[1] == 'O')) flags |= NumberLiteralFlags.OctalNotationEx;
+            }
+
+            return flags;
+        }
+    }
+
     public sealed class LongIntLiteral : Literal
     {
         public override Operations Operation => Operations.IntLiteral;
         public long Value { get; }
         public LongIntLiteral(Span span, long value) : base(span) { Value = value; }
+        /// <summary>How the number is written, read from <see cref="Literal.SourceText"/>.</summary>
+        public NumberLiteralFlags Flags => NumberLiteralFlagsExtensions.FromSourceText(SourceText);
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitLongIntLiteral(this);
     }
 
@@ -608,10 +647,12 @@ namespace Renvilia.PHP.Syntax.Ast
         public override Operations Operation => Operations.DoubleLiteral;
         public double Value { get; }
         public DoubleLiteral(Span span, double value) : base(span) { Value = value; }
+        /// <summary>How the number is written, read from <see cref="Literal.SourceText"/>.</summary>
+        public NumberLiteralFlags Flags => NumberLiteralFlagsExtensions.FromSourceText(SourceText);
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitDoubleLiteral(this);
     }
 
-    public sealed class StringLiteral : Literal
+    public sealed class StringLiteral : Literal, IStringLiteralValue
     {
         public override Operations Operation => Operations.StringLiteral;
         public string Value { get; }
@@ -619,6 +660,9 @@ namespace Renvilia.PHP.Syntax.Ast
 
         /// <summary>Creates a string literal.</summary>
         public static StringLiteral Create(Span span, string value) => new StringLiteral(span, value);
+
+        /// <summary>The value of the literal.</summary>
+        public override string ToString() => Value;
 
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitStringLiteral(this);
     }
@@ -653,7 +697,7 @@ namespace Renvilia.PHP.Syntax.Ast
     /// <summary>
     /// <c>array(...)</c>, <c>[...]</c>; with <see cref="Operations.List"/> the target of a destructuring assignment, <c>list(...)</c>.
     /// </summary>
-    public sealed class ArrayEx : VarLikeConstructUse
+    public sealed class ArrayEx : VarLikeConstructUse, IArrayExpression
     {
         readonly Operations _operation;
 
@@ -705,6 +749,9 @@ namespace Renvilia.PHP.Syntax.Ast
         /// <summary>Whether the value is spread (<c>...$x</c>).</summary>
         public bool IsSpreadItem { get; }
 
+        /// <summary>Whether the item is an empty place of a list, <c>list($a, , $b)</c>.</summary>
+        public bool IsDefault => Value == null && Index == null;
+
         public ArrayItem(Span span, Expression index, Expression value, bool isByRef = false, bool isSpread = false)
             : base(span)
         {
@@ -722,6 +769,18 @@ namespace Renvilia.PHP.Syntax.Ast
     #region Operators
 
     /// <summary>A binary operation.</summary>
+    /// <summary>An array literal, <c>[...]</c> or <c>array(...)</c>.</summary>
+    public interface IArrayExpression : IExpression
+    {
+        /// <summary>The items.</summary>
+        ArrayItem[] Items { get; }
+    }
+
+    /// <summary>A string literal; <see cref="object.ToString"/> gives its value.</summary>
+    public interface IStringLiteralValue : IExpression
+    {
+    }
+
     public interface IBinaryExpression : IExpression
     {
         /// <summary>The left operand.</summary>
@@ -742,6 +801,11 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public Expression LeftExpr { get; }
         public Expression RightExpr { get; }
+
+        /// <summary>
+        /// The operator's token; <c>and</c>, <c>or</c> give the tokens of <c>&amp;&amp;</c>, <c>||</c>.
+        /// </summary>
+        public Tokens Token => SyntaxFacts.GetBinaryOperatorToken(_operation);
 
         public BinaryEx(Span span, Operations operation, Expression leftExpr, Expression rightExpr)
             : base(span)

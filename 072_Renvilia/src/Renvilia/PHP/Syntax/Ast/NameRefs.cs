@@ -43,7 +43,7 @@ namespace Renvilia.PHP.Syntax.Ast
         public override string ToString() => Name.ToString();
 
         /// <summary>The name without its position.</summary>
-        public static explicit operator Name(NameRef nameRef) => nameRef.Name;
+        public static implicit operator Name(NameRef nameRef) => nameRef.Name;
     }
 }
 

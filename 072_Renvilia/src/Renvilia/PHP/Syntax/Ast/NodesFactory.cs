@@ -446,7 +446,17 @@ namespace Renvilia.PHP.Syntax.Ast
             return SetParentOf(block, block.Statements);
         }
 
-        public virtual LangElement ColonBlock(Span span, IEnumerable<LangElement> statements, Tokens endToken) => Block(span, statements);
+        public virtual LangElement ColonBlock(Span span, IEnumerable<LangElement> statements, Tokens endToken)
+        {
+            var block = Block(span, statements);
+            if (block is BlockStmt b)
+            {
+                b.OpeningToken = Tokens.T_COLON;
+                b.ClosingToken = endToken;
+            }
+
+            return block;
+        }
 
         public virtual LangElement ExpressionStmt(Span span, LangElement expression) => SetParentOf(new ExpressionStmt(span, (Expression)expression), expression);
 
@@ -467,7 +477,7 @@ namespace Renvilia.PHP.Syntax.Ast
         public virtual LangElement If(Span span, LangElement condOpt, Span condSpan, LangElement body, LangElement elseOpt)
         {
             var conditions = new List<ConditionalStmt>();
-            var first = new ConditionalStmt(Span.FromBounds(span.Start, body.Span.IsValid ? body.Span.End : span.End), (Expression)condOpt, (Statement)body);
+            var first = new ConditionalStmt(Span.FromBounds(span.Start, body.Span.IsValid ? body.Span.End : span.End), (Expression)condOpt, (Statement)body) { ParenthesesSpan = condSpan };
             SetParent(condOpt, first);
             SetParent(body, first);
             conditions.Add(first);
@@ -487,14 +497,14 @@ namespace Renvilia.PHP.Syntax.Ast
         }
 
         public virtual LangElement While(Span span, LangElement cond, Span condSpan, LangElement body)
-            => SetParentOf(SetParentOf(new WhileStmt(span, WhileStmt.Type.While, (Expression)cond, (Statement)body), cond), body);
+            => SetParentOf(SetParentOf(new WhileStmt(span, WhileStmt.Type.While, (Expression)cond, (Statement)body) { ParenthesesSpan = condSpan }, cond), body);
 
         public virtual LangElement Do(Span span, LangElement body, LangElement cond, Span condSpan)
-            => SetParentOf(SetParentOf(new WhileStmt(span, WhileStmt.Type.Do, (Expression)cond, (Statement)body), cond), body);
+            => SetParentOf(SetParentOf(new WhileStmt(span, WhileStmt.Type.Do, (Expression)cond, (Statement)body) { ParenthesesSpan = condSpan }, cond), body);
 
         public virtual LangElement For(Span span, IEnumerable<LangElement> init, IEnumerable<LangElement> cond, IEnumerable<LangElement> action, Span condSpan, LangElement body)
         {
-            var f = new ForStmt(span, ToList<Expression>(init), ToList<Expression>(cond), ToList<Expression>(action), (Statement)body);
+            var f = new ForStmt(span, ToList<Expression>(init), ToList<Expression>(cond), ToList<Expression>(action), (Statement)body) { ConditionSpan = condSpan };
             SetParentOf(f, f.InitExList);
             SetParentOf(f, f.CondExList);
             SetParentOf(f, f.ActionExList);

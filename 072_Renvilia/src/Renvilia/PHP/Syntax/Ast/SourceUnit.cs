@@ -21,6 +21,9 @@ namespace Renvilia.PHP.Syntax
         /// <summary>Path of the file.</summary>
         public string FilePath { get; }
 
+        /// <summary>Properties attached to the unit (the project it belongs to, the text snapshot, ...).</summary>
+        public IPropertyCollection PropertyCollection => this;
+
         /// <summary>Encoding of the file.</summary>
         public Encoding Encoding { get; }
 

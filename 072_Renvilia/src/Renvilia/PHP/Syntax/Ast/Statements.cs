@@ -101,6 +101,12 @@ namespace Renvilia.PHP.Syntax.Ast
 
         IList<Statement> IBlockStatement.Statements => Statements;
 
+        /// <summary>Token opening the block: <c>{</c>, or <c>:</c> of an alternative syntax block.</summary>
+        public Tokens OpeningToken { get; internal set; } = Tokens.T_LBRACE;
+
+        /// <summary>Token closing the block: <c>}</c>, or the <c>endxxx</c> keyword of an alternative syntax block.</summary>
+        public Tokens ClosingToken { get; internal set; } = Tokens.T_RBRACE;
+
         public BlockStmt(Span span, IList<Statement> statements)
             : base(span)
         {
@@ -203,6 +209,9 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public Statement Statement { get; }
 
+        /// <summary>Span of the parenthesized condition, invalid for <c>else</c>.</summary>
+        public Span ParenthesesSpan { get; internal set; } = Span.Invalid;
+
         public ConditionalStmt(Span span, Expression condition, Statement statement)
             : base(span)
         {
@@ -220,9 +229,13 @@ namespace Renvilia.PHP.Syntax.Ast
         {
             While,
             Do,
+            DoCond = Do,
         }
 
         public Type LoopType { get; }
+
+        /// <summary>Span of the parenthesized condition.</summary>
+        public Span ParenthesesSpan { get; internal set; } = Span.Invalid;
 
         public Expression CondExpr { get; }
 
@@ -247,6 +260,9 @@ namespace Renvilia.PHP.Syntax.Ast
         public List<Expression> CondExList { get; }
 
         public List<Expression> ActionExList { get; }
+
+        /// <summary>Span of the condition expressions in the header.</summary>
+        public Span ConditionSpan { get; internal set; } = Span.Invalid;
 
         public Statement Body { get; }
 
@@ -317,6 +333,9 @@ namespace Renvilia.PHP.Syntax.Ast
         public Expression SwitchValue { get; }
 
         public SwitchItem[] SwitchItems { get; }
+
+        /// <summary>Span of the parenthesized switch value.</summary>
+        public Span ParenthesesSpan { get; internal set; } = Span.Invalid;
 
         public SwitchStmt(Span span, Expression switchValue, IList<SwitchItem> switchItems)
             : base(span)

@@ -94,6 +94,9 @@ namespace Renvilia.PHP.Syntax.Ast
             @null,
             @false,
             @true,
+
+            // alias used by callers:
+            Never = never,
         }
 
         /// <summary>The type.</summary>
@@ -147,6 +150,11 @@ namespace Renvilia.PHP.Syntax.Ast
             self,
             parent,
             @static,
+
+            // aliases used by callers:
+            Self = self,
+            Parent = parent,
+            Static = @static,
         }
 
         /// <summary>The reserved type.</summary>

@@ -14,6 +14,7 @@ namespace Renvilia.PHP.Syntax
 
         // one-character tokens
         T_SEMI = 59,              // ;
+        SEMI = T_SEMI,
         T_COMMA = 44,             // ,
         T_LPAREN = 40,            // (
         T_RPAREN = 41,            // )

@@ -531,7 +531,7 @@ namespace Renvilia.PHP.Syntax
         Statement ParseSwitch()
         {
             var start = Next().Span.Start; // switch
-            var (value, _) = ParseParenthesized();
+            var (value, valueSpan) = ParseParenthesized();
             bool colon = Kind == Tokens.T_COLON;
             if (colon) Next(); else Expect(Tokens.T_LBRACE, "'{'");
             Accept(Tokens.T_SEMI);
@@ -574,7 +574,9 @@ namespace Renvilia.PHP.Syntax
 
             Expect(end, colon ? "'endswitch'" : "'}'");
             if (colon) ExpectSemicolon();
-            return (Statement)_factory.Switch(SpanFrom(start), value, items);
+            var switchStmt = _factory.Switch(SpanFrom(start), value, items);
+            if (switchStmt is SwitchStmt s) s.ParenthesesSpan = valueSpan;
+            return (Statement)switchStmt;
         }
 
         Statement ParseTry()
