@@ -105,6 +105,51 @@ namespace Renvilia.PHP.CodeSense.Parser
 		Path = 0x10000000,
 		String = 0x20000000,
 		TypeHint = 0x40000000,
+
+        /// <summary>
+        /// A type name is expected, e.g. inside a type declaration.
+        /// </summary>
+        Type = 0x80000000,
+
+        /// <summary>
+        /// A class after <c>extends</c>.
+        /// </summary>
+        TypeReference = Extends,
+
+        /// <summary>
+        /// An interface after <c>implements</c> or in an interface header.
+        /// </summary>
+        ITypeReference = Implements,
+
+        // names the completion (003) tests, for the values above
+        Instantiation = New,
+        Exception = Throw,
+        Instanceof = InstanceOf,
+        Class = Extends,
+        Interface = Implements,
+        Attributes = AttributeName,
+        LabelGoTo = Label,
+        Trait = Use,
+        TraitAdaptation = TraitAdaptationName,
+        Declaration = IsDeclaration,
+        MemberAccess = IsTypeMember,
+
+        /// <summary>
+        /// Bits that, with <see cref="MemberAccess"/>, make <see cref="StaticTypeMember"/> (<c>A::</c>),
+        /// <see cref="InstanceTypeMember"/> (<c>$a-&gt;</c>) and <see cref="StaticField"/> (<c>A::$</c>).
+        /// </summary>
+        Static = 0x40,
+        Property = 0x80,
+        VariableProperty = 0x100,
+        VarPropertyName = StaticField,
+
+        /// <summary>
+        /// Bits that, with <see cref="Declaration"/>, make <see cref="FunctionDeclaration"/>,
+        /// <see cref="NamespaceDeclaration"/> and <see cref="PropertyHookDeclaration"/>.
+        /// </summary>
+        Override = 0x2000,
+        Namespace = 0x8000,
+        PropertyHook = 0x80000,
     }
 
 

@@ -141,7 +141,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                 yield return new KeyValuePair<string, BaseRule>("isMemberOf", new SymbolsRule("expression ->", (Func<Expression, object, Expression>)((expr, objOperator) => expr)));
                 // For "} ->" the expression inside the braces is not rebuilt. It is replaced by an
                 // indirect variable use with an empty name and an invalid span.
-                yield return new KeyValuePair<string, BaseRule>("isMemberOf", new SymbolsRule("} ->", (Func<string, object, Expression>)((brace, objOperator) => new IndirectVarUse(Span.Invalid, 1, (Expression)StringLiteral.Create(Span.Invalid, string.Empty), (Expression)null))));
+                yield return new KeyValuePair<string, BaseRule>("isMemberOf", new SymbolsRule("} ->", (Func<string, object, Expression>)((brace, objOperator) => new IndirectVarUse(Span.Invalid, (Expression)StringLiteral.Create(Span.Invalid, string.Empty), (Expression)null))));
                 yield return new KeyValuePair<string, BaseRule>("isStaticMemberOf", new SymbolsRule("expression ::", (Func<Expression, object, TypeRef>)((expr, opStaticSpan) =>
                 {
                     GlobalConstUse con;
@@ -163,7 +163,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                 // it.
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("isStaticMemberOf T_VARIABLE@", (TypeRef tref, string name, Span namePos) =>
                     AstNodeText.SetText(new DirectStFldUse(Span.Combine(tref.Span, namePos),
-                        tref, new VariableNameRef(namePos, name.Substring(1))),
+                        tref, new VariableName(name.Substring(1)), namePos),
                         AstNodeText.GetText(tref) + name)));
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("isStaticMemberOf identifier@ ()", (Func<TypeRef, string, Span, List<ActualParam>, DirectStMtdCall>)((tref, fncname, fncnamePos, ps) =>
                 {
@@ -176,7 +176,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                 // member. Only the span and the text include the target expression.
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("isMemberOf identifier@ ()", (Func<Expression, string, Span, List<ActualParam>, DirectFcnCall>)((expr, name, namePos, ps) =>
                 {
-                    return AstNodeText.SetText(DirectFcnCall.Create(Span.Combine(expr.Span, namePos), name, new CallSignature(ps.AsArray(), Span.Invalid)), AstNodeText.GetText(expr) + name + "()");
+                    return AstNodeText.SetText(new DirectFcnCall(Span.Combine(expr.Span, namePos), new TranslatedQualifiedName(new QualifiedName(new Name(name)), namePos), new CallSignature(ps.AsArray(), Span.Invalid)), AstNodeText.GetText(expr) + name + "()");
                 })));
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("isMemberOf? T_VARIABLE@ ()@", (Func<Expression, string, Span, List<ActualParam>, Span, IndirectFcnCall>)((expr, name, namePos, ps, psPos) =>
                 {
@@ -210,7 +210,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("isMemberOf T_VARIABLE@", (Func<Expression, string, Span, IndirectVarUse>)((expr, name, namePos) =>
                 {
                     return AstNodeText.SetText(new IndirectVarUse(Span.Combine(expr.Span, namePos),
-                        1, (Expression)StringLiteral.Create(expr.Span, name.Substring(1)), expr),
+                        (Expression)StringLiteral.Create(expr.Span, name.Substring(1)), expr),
                         AstNodeText.GetText(expr) + name);
                 })));
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("T_VARIABLE@", (Func<string, Span, DirectVarUse>)((name, namePos) =>
@@ -219,7 +219,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                 })));
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("QualifiedName@ ()@", (Func<QualifiedNameInfo, Span, List<ActualParam>, Span, DirectFcnCall>)((qname, qnamePos, ps, psPos) =>
                 {
-                    return AstNodeText.SetText(DirectFcnCall.Create(Span.Combine(qnamePos, psPos), qname.QualifiedName.TranslateFunctionName(qnamePos, _ctx.Naming), new CallSignature(ps.AsArray(), psPos)), QualifiedNameString(TranslateTypeName(qname)) + "()");
+                    return AstNodeText.SetText(new DirectFcnCall(Span.Combine(qnamePos, psPos), qname.QualifiedName.TranslateFunctionName(qnamePos, _ctx.Naming), new CallSignature(ps.AsArray(), psPos)), QualifiedNameString(TranslateTypeName(qname)) + "()");
                 })));
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("QualifiedName@ lookup", (Func<QualifiedNameInfo, Span, string, Expression>)((qname, qnamePos, lookup) =>
                 {
@@ -707,10 +707,10 @@ namespace Renvilia.PHP.CodeSense.Parser
             // it is a global name with no namespaces.
             if (currentNs.HasValue && (currentNs.Value.Namespaces.Length != 0))
             {
-                return new QualifiedName(new Name(name), currentNs.Value.Namespaces, global: true);
+                return new QualifiedName(new Name(name), currentNs.Value.Namespaces, true);
             }
 
-            return new QualifiedName(new Name(name), Name.EmptyNames, global: true);
+            return new QualifiedName(new Name(name), Name.EmptyNames, true);
         }
 
         /// <summary>

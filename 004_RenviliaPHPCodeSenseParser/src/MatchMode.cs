@@ -18,5 +18,17 @@ namespace Renvilia.PHP.CodeSense.Parser
 		/// Default modes.
 		/// </summary>
         Default = CaretMode | IgnoreWhitespace,
+
+        /// <summary>
+        /// The name of the called function at its exact position (signature help, named arguments).
+        /// </summary>
+        CallableName = MouseMode,
+        MatchHierarchy = MouseMode,
+
+        /// <summary>
+        /// A file path: the portion at the caret when completing, or the whole path.
+        /// </summary>
+        NodeNameInside = CompletionMode,
+        FileNameOnly = CaretMode,
     };
 }

@@ -1,5 +1,4 @@
 using Renvilia.PHP.CodeSense.Parser.Rules;
-using Renvilia.PHP.Parser;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Text;
 using System;

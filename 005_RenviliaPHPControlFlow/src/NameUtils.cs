@@ -129,7 +129,7 @@ namespace Renvilia.PHP.ControlFlow
             return QualifiedName.Parse(name, fullyQualified);
         }
 
-        public static QualifiedNameSpec MakeQualifiedNameSpec(string name, NamingContext naming)
+        public static QualifiedNameSpec MakeQualifiedNameSpec(this string name, NamingContext naming)
         {
             if (string.IsNullOrEmpty(name)) return QualifiedNameSpec.Empty;
             var hasparams = false;
@@ -193,7 +193,7 @@ namespace Renvilia.PHP.ControlFlow
         /// <param name="itemUse">The expression to check.</param>
         /// <param name="varname">Gets the name of the variable.</param>
         /// <returns>Whether the expression is a global variable.</returns>
-        public static bool TryGetGlobalVarName(ItemUse/*!*/itemUse, out VariableName varname)
+        public static bool TryGetGlobalVarName(this ItemUse/*!*/itemUse, out VariableName varname)
         {
             if (IsGlobalVar(itemUse) && itemUse.Index is StringLiteral _literal)
             {
@@ -258,7 +258,7 @@ namespace Renvilia.PHP.ControlFlow
         /// </summary>
         /// <param name="itemUse">The expression to check.</param>
         /// <returns>Whether the expression is a global variable.</returns>
-        public static bool IsGlobalVar(ItemUse/*!*/itemUse)
+        public static bool IsGlobalVar(this ItemUse/*!*/itemUse)
         {
             // A GLOBALS access that is itself a member of another expression, such as
             // $obj->GLOBALS, is not the superglobal.
@@ -397,7 +397,7 @@ namespace Renvilia.PHP.ControlFlow
                 // Intersection types join with '&', unions with '|'.
                 var op = mref is IntersectionTypeRef ? "&" : "|";
 
-                for (int i = 0; i < types.Length; i++)
+                for (int i = 0; i < types.Count; i++)
                 {
                     if (i != 0)
                     {

@@ -115,6 +115,7 @@ namespace Renvilia.PHP.Nodes
 
         Class = Type,
         TypeDecl = Type,
+        ClassDecl = Type,
         FunctionDecl = Function,
         Const = Constant,
         GlobalConstant = Constant,
@@ -150,5 +151,35 @@ namespace Renvilia.PHP.Nodes
         /// A magic constant (<c>__FILE__</c>, <c>__LINE__</c>, ...).
         /// </summary>
         PseudoConstant = Magic,
+
+        /// <summary>Marked <c>@internal</c>: not part of the public API of its package.</summary>
+        Internal = 1 << 26,
+
+        /// <summary>Not offered in completion or navigation (e.g. marked to be ignored).</summary>
+        Ignore = 1 << 27,
+
+        /// <summary>Deprecated.</summary>
+        Deprecated = 1 << 28,
+
+        /// <summary>The constructor of a class.</summary>
+        Constructor = 1 << 29 | Method,
+
+        /// <summary>An abstract method.</summary>
+        AbstractMethod = 1 << 30 | Method,
+
+        /// <summary>A final method.</summary>
+        FinalMethod = 1 << 31 | Method,
+
+        // Names the code model (008) uses for the kinds above.
+        Undefined = None,
+        Hidden = Ignore,
+        ClassMember = Member,
+        TypeConstant = ClassConstant,
+        BuiltinConstant = ClassConstant,
+        Source = Reference,
+        TypeExt = Type,
+        StaticMtd = Method,
+        FieldDeconstruct = Property,
+        SimpleVariable = Variable,
     }
 }

@@ -30,7 +30,7 @@ namespace Renvilia.PHP.CodeSense.Parser.Implementation {
 				if (this._isMemberOf != null) {
 					return AstNodeText.GetText(this._isMemberOf) + "->" + this.ElementName;
 				} else if (!string.IsNullOrEmpty(this._qname.Name.Value)) {
-					return this._qname.ToString(new Name(this.ElementName));
+					return this._qname.ToString(new Name(this.ElementName), false);
 				}
 				return this.ElementName;
 			}

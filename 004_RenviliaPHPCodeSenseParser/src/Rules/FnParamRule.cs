@@ -1,4 +1,3 @@
-using Renvilia.PHP.CodeSense.Parser.Attributes;
 using Renvilia.PHP.Text;
 using System.Diagnostics;
 using Renvilia.PHP.Syntax.Ast;

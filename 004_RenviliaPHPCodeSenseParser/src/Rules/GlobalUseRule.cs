@@ -1,6 +1,5 @@
 using Renvilia.PHP.Syntax;
 using System.Collections.Generic;
-using Renvilia.PHP.CodeSense.Parser.Attributes;
 
 namespace Renvilia.PHP.CodeSense.Parser.Rules
 {

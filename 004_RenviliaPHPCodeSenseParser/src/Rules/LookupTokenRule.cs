@@ -1,5 +1,4 @@
 using Renvilia.PHP.Syntax;
-using Renvilia.PHP.CodeSense.Parser.Attributes;
 
 namespace Renvilia.PHP.CodeSense.Parser.Rules
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Renvilia.PHP.Syntax;
-using Renvilia.PHP.CodeSense.Parser.Attributes;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.Text;
 using System.Diagnostics;
@@ -168,7 +167,7 @@ namespace Renvilia.PHP.CodeSense.Parser.Rules
 						startPos = token.Span;
 					pos = index;
 				}
-				else if ((!expectIdentifier || !firstIteration) && token.Token == Tokens.T_NS_SEPARATOR)
+				else if ((!expectIdentifier || firstIteration) && token.Token == Tokens.T_NS_SEPARATOR)
 				{
 					expectIdentifier = true;
 					if (!startPos.IsValid)

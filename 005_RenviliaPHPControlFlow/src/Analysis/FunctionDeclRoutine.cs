@@ -1,6 +1,5 @@
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Nodes.Visitor;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 
@@ -59,7 +58,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
             {
                 TypeAliasRef alias = TypeAliasRef.Create(type.Tag, NamingCtx, this);
                 tmask = alias.IsImportedType
-                    ? ctx.GetImportedTypeMask(SourceUnit.PropertyCollection.GetProperty<Nodes.Project.IProject>()?.Tables, alias, null)
+                    ? ctx.GetImportedTypeMask(SourceUnit.PropertyCollection.GetProperty<PHP.Nodes.Project.IProject>()?.Tables, alias, null)
                     : ctx.GetTypeMask(alias, null);
                 return true;
             }

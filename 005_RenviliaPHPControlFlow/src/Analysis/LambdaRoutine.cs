@@ -5,7 +5,6 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Nodes.Visitor;
 
 namespace Renvilia.PHP.ControlFlow.Analysis
 {
@@ -130,7 +129,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
             {
                 TypeAliasRef alias = TypeAliasRef.Create(type.Tag, NamingCtx, this);
                 tmask = alias.IsImportedType
-                    ? ctx.GetImportedTypeMask(SourceUnit.PropertyCollection.GetProperty<Nodes.Project.IProject>()?.Tables, alias, null)
+                    ? ctx.GetImportedTypeMask(SourceUnit.PropertyCollection.GetProperty<PHP.Nodes.Project.IProject>()?.Tables, alias, null)
                     : ctx.GetTypeMask(alias, null);
                 return true;
             }

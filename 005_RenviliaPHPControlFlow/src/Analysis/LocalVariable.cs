@@ -28,6 +28,14 @@ namespace Renvilia.PHP.ControlFlow.Analysis
             /// masking with 7 gives back 2.
             /// </summary>
             VarTypeMask = 7, // can be shifted by flags (8, 16, ...)
+
+            Normal = LocalVariable,
+            Local = LocalVariable,
+            Global = GlobalVariable,
+            Param = Parameter,
+            Use = UseParameter,
+            StaticVarInit = StaticVariable,
+            ComponentAttribute = BladeComponentAttribute,
         }
 
         /// <summary>
@@ -46,6 +54,11 @@ namespace Renvilia.PHP.ControlFlow.Analysis
             /// The parameter or property has an ascociated declared constructor property.
             /// </summary>
             IsConstructorProperty = 1 << 3,
+
+            /// <summary>
+            /// Same as <see cref="IsConstructorProperty"/>: a promoted constructor parameter.
+            /// </summary>
+            Promoted = IsConstructorProperty,
 
             /// <summary>
             /// The declared variable is an alias of a global variable declared with <c>global</c> keyword in a local scope.

@@ -5,7 +5,6 @@ using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Nodes.Visitor;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.DocComments.Tags;
@@ -154,7 +153,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         /// <param name="usage">The use of the expected return type.</param>
         /// <remarks>Use <see cref="ExpectedRoutineDocType.IsOverridenParameter(ExpectedRoutineDocType, int)"/> to confirm that the expected types is
         /// suitable for the given parameter in the declared signature of the routine.</remarks>
-        public static ExpectedRoutineDocType GetRoutineDocType(this IRoutine routine, Nodes.Tables.ITables tables, ExpectedRoutineDocType.RoutineDocUse usage = ExpectedRoutineDocType.RoutineDocUse.Any)
+        public static ExpectedRoutineDocType GetRoutineDocType(this IRoutine routine, PHP.Nodes.Tables.ITables tables, ExpectedRoutineDocType.RoutineDocUse usage = ExpectedRoutineDocType.RoutineDocUse.Any)
         {
             // Only methods resolve through the tables. Functions use their declaration, and all
             // other routines use only their PHPDoc.

@@ -16,5 +16,10 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         /// In the case a query position is for example in the first parameter, state is calculated before the first parameter is visited.
         /// </summary>
         BeforeContainingStatement,
+
+        /// <summary>
+        /// Same as <see cref="IncludeContainingStatement"/>: the state after the element.
+        /// </summary>
+        AfterContainingStatement = IncludeContainingStatement,
     }
 }

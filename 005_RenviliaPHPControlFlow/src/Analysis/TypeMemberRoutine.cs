@@ -3,7 +3,6 @@ using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments.Tags;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Nodes.Visitor;
 using Renvilia.PHP.Syntax;
 
 namespace Renvilia.PHP.ControlFlow.Analysis
@@ -88,7 +87,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
                 // The call-site binding is passed through here, so call-site type arguments can
                 // take part in resolving the template.
                 tmask = alias.IsImportedType
-                    ? ctx.GetImportedTypeMask(SourceUnit.PropertyCollection.GetProperty<Nodes.Project.IProject>()?.Tables, alias, binding)
+                    ? ctx.GetImportedTypeMask(SourceUnit.PropertyCollection.GetProperty<PHP.Nodes.Project.IProject>()?.Tables, alias, binding)
                     : ctx.GetTypeMask(alias, binding);
                 return true;
             }

@@ -27,6 +27,10 @@ namespace Renvilia.PHP.ControlFlow.Nodes
             /// </summary>
             Default,
             /// <summary>
+            /// Same as <see cref="Default"/>: the type applies whatever the call results in.
+            /// </summary>
+            Always = Default,
+            /// <summary>
             /// This type is applied if the original expression evaulated to true
             /// </summary>
             IfTrue,

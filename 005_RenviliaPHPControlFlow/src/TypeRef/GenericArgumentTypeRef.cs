@@ -24,17 +24,33 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         public bool IsPrimitiveType => false;
         public bool IsLambda => false;
         public bool IsGenericArgument => true;
+        public bool IsTemplateArgument => true;
 
         public ITypeRef BoundArgument { get; }   // can be NULL
 
         public IEnumerable<object> Keys => throw new InvalidOperationException();
+        public KeyValuePair<TypeRefElementKey, TypeRefMask>[] ArrayItems => null;
         public TypeRefMask ElementType => default(TypeRefMask);
+        TypeRefMask[] ITypeRef.TypeArguments => EmptyArray<TypeRefMask>.Instance;
         public TypeRefMask LambdaReturnType => throw new InvalidOperationException();
         public LambdaFunctionExpr LambdaFunctionExpr => throw new InvalidOperationException();
 
         public PhpDataType TypeCode => PhpDataType.Undefined;
 
-        public ITypeRef Transfer(ITypeRefContext source, ITypeRefContext target) => this;
+        public ITypeRef Transfer(ITypeRefContext source, ITypeRefContext target, int nested = 0) => this;
+
+        public bool IsAssignableFrom(ITypeRefContext typeCtx, TypeRefMask tmask, IAstNode expression, object classGraphObj, ref TypeRefBinding binding)
+        {
+            if (tmask.IsVoid)
+            {
+                return true;
+            }
+
+            // the argument takes the given type; a bound argument accepts only what its bound accepts
+            binding.BindTemplateType(Name, typeCtx, tmask);
+
+            return BoundArgument == null || BoundArgument.IsAssignableFrom(typeCtx, tmask, expression, classGraphObj, ref binding);
+        }
 
         #endregion
 

@@ -20,7 +20,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
     /// A lambda or callable type reference.
     /// Contains information about lambda signature.
     /// </summary>
-    public sealed class LambdaTypeRef : ITypeRef, IEquatable<LambdaTypeRef>, ICallableTypeRef
+    public sealed class LambdaTypeRef : ITypeRef, IEquatable<LambdaTypeRef>, ICallableTypeRef, IFunctionNode
     {
         ITypeRefContext TypeRefContext { get; }
 

@@ -2,7 +2,6 @@ using System.Linq;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.PHPDocBlock;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 

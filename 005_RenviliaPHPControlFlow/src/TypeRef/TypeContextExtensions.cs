@@ -25,7 +25,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         /// Context of a syntax element: the class it is declared in, and the template types of the
         /// PHPDoc around it (class, routine, file). <c>null</c> gives <see cref="EmptyTypeContext"/>.
         /// </summary>
-        public static ITypeContext Create(ILangElement element) => element != null ? new ElementContext(element) : EmptyTypeContext;
+        public static ITypeContext Create(this ILangElement element) => element != null ? new ElementContext(element) : EmptyTypeContext;
 
         sealed class EmptyContext : ITypeContext
         {

@@ -151,12 +151,31 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
                 return e.MoveNext() ? e.Current : null;
             }
 
-            public IEnumerable<QualifiedName> SelectQualifiedNames()
+            public QualifiedName[] SelectQualifiedNames()
+            {
+                var names = new List<QualifiedName>();
+                foreach (var t in this)
+                {
+                    names.Add(t.QualifiedName);
+                }
+
+                return names.ToArray();
+            }
+
+            /// <summary>
+            /// Whether one of the types is the class <paramref name="qname"/>.
+            /// </summary>
+            public bool Any(QualifiedName qname)
             {
                 foreach (var t in this)
                 {
-                    yield return t.QualifiedName;
+                    if (t.QualifiedName == qname)
+                    {
+                        return true;
+                    }
                 }
+
+                return false;
             }
 
             public Enumerator GetEnumerator() => new Enumerator(_ctx, _mask);
@@ -585,6 +604,62 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         }
 
         /// <summary>
+        /// Type of the elements of the arrays in <paramref name="mask"/> under the given key: an array that lists the key
+        /// (<c>array{key: T}</c>) gives its type for it. Element types that cannot be known (objects, mixed) are any type,
+        /// or are merged as <c>mixed</c> with the known ones when <paramref name="combination"/> is <see cref="MixedCombination.Mixed"/>.
+        /// </summary>
+        public TypeRefMask GetElementType(TypeRefMask mask, MixedCombination combination, string key = null)
+        {
+            if (mask.IsAnyType)
+            {
+                return TypeRefMask.AnyType;
+            }
+
+            var result = default(TypeRefMask);
+            var unknown = false;
+            foreach (var t in GetTypes(mask))
+            {
+                if (t.IsArray)
+                {
+                    var element = t.ElementType;
+                    if (key != null && t.ArrayItems != null)
+                    {
+                        foreach (var item in t.ArrayItems)
+                        {
+                            if (item.Key.Matches(key))
+                            {
+                                element = item.Value;
+                                break;
+                            }
+                        }
+                    }
+
+                    result |= element;
+                }
+                else if (t.TypeCode == PhpDataType.String)
+                {
+                    result |= GetStringTypeMask();
+                }
+                else if (t.TypeCode != PhpDataType.Null)
+                {
+                    unknown = true;
+                }
+            }
+
+            if (unknown)
+            {
+                if (combination != MixedCombination.Mixed || result.IsVoid)
+                {
+                    return TypeRefMask.AnyType;
+                }
+
+                result = this.MergeMixedAware(result, TypeRefMask.AnyType);
+            }
+
+            return result.IsVoid ? TypeRefMask.AnyType : result;
+        }
+
+        /// <summary>
         /// Replaces the template types of the mask by their bounds (<c>@template T of Foo</c>).
         /// A template type without a bound is kept when <paramref name="keepUnconstrained"/> is set,
         /// otherwise it becomes any type.
@@ -663,6 +738,177 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         public bool IsTypeArgument(TypeRefMask mask) => Has(mask, _typeArgs);
 
         public bool IsPrimitiveType(TypeRefMask mask) => Has(mask, _primitives);
+
+        /// <summary>
+        /// Whether the mask has numbers; <paramref name="numbers"/> gets them (int, float).
+        /// </summary>
+        public bool IsNumber(TypeRefMask mask, out TypeRefMask numbers) => IsPart(mask, _ints | _doubles, out numbers);
+
+        /// <summary>
+        /// Whether the mask has arrays; <paramref name="arrays"/> gets them.
+        /// </summary>
+        public bool IsArray(TypeRefMask mask, out TypeRefMask arrays) => IsPart(mask, _arrays, out arrays);
+
+        /// <summary>
+        /// Whether the mask has objects; <paramref name="objects"/> gets them.
+        /// </summary>
+        public bool IsObject(TypeRefMask mask, out TypeRefMask objects) => IsPart(mask, _objects, out objects);
+
+        bool IsPart(TypeRefMask mask, ulong part, out TypeRefMask result)
+        {
+            result = mask.IsAnyType ? default : (TypeRefMask)((ulong)mask & part);
+            return !result.IsVoid;
+        }
+
+        /// <summary>
+        /// Whether a value of the mask may be used as an array key: int or string, or a type PHP converts to one (bool, float, null).
+        /// Any type, mixed and template types may be.
+        /// </summary>
+        public bool IsArrayKey(TypeRefMask mask) => mask.IsVoidOrAnyType || Has(mask, _ints | _strings | _bools | _doubles | _nulls | _mixeds | _typeArgs);
+
+        #endregion
+
+        #region Strings
+
+        /// <summary>
+        /// The type of the empty string, <c>''</c>.
+        /// </summary>
+        public TypeRefMask GetEmptyStringTypeMask() => GetTypeMask(EmptyStringTypeRef);
+
+        /// <summary>
+        /// The string types of the mask (<c>string</c>, <c>class-string&lt;T&gt;</c>, literals, ...).
+        /// </summary>
+        public TypeRefEnumerable GetStringTypes(TypeRefMask mask) => new TypeRefEnumerable(this, mask.IsAnyType ? default : (TypeRefMask)((ulong)mask & _strings));
+
+        #endregion
+
+        #region Template types
+
+        /// <summary>
+        /// The bounds (<c>@template T of Foo</c>) of the template types in the mask.
+        /// With <paramref name="includeInherited"/>, bounds that are template types themselves add their bounds too.
+        /// </summary>
+        public TypeRefMask TypeArgumentsConstraints(TypeRefMask mask, bool includeInherited = false)
+        {
+            var result = default(TypeRefMask);
+            var visited = 0UL;
+            var pending = mask.IsAnyType ? 0UL : (ulong)mask & _typeArgs;
+
+            while (pending != 0)
+            {
+                visited |= pending;
+
+                var e = GetTypes((TypeRefMask)pending).GetEnumerator();
+                pending = 0;
+                while (e.MoveNext())
+                {
+                    if (e.Current is ITemplateTypeRef targ && !targ.OfType.IsVoidOrAnyType)
+                    {
+                        result |= targ.OfType;
+
+                        if (includeInherited)
+                        {
+                            pending |= (ulong)targ.OfType & _typeArgs & ~visited;
+                        }
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Replaces the template types of the mask by their bounds; see <see cref="WithTypeArgumentsConstraints"/>.
+        /// </summary>
+        public TypeRefMask ReplaceTypeArgumentsConstraints(TypeRefMask mask, bool keepUnconstrained) => WithTypeArgumentsConstraints(mask, keepUnconstrained);
+
+        /// <summary>
+        /// Fits the type arguments given to a class to its declaration: a class that declares no template types takes none,
+        /// one that declares fewer takes the last ones (the element type of <c>array&lt;K, V&gt;</c>-like lists), missing ones are any type.
+        /// </summary>
+        public static TypeRefMask[] CorrectTypeArguments(QualifiedName qname, ITypeRefContext ctx, TypeRefMask[] typeArgs, PHP.Nodes.Tables.ITableType typeInfo)
+        {
+            if (typeArgs == null || typeArgs.Length == 0 || !(typeInfo is PHP.Nodes.Tables.ITableWithTypeArguments generic))
+            {
+                return typeArgs;
+            }
+
+            var declared = 0;
+            foreach (var talias in generic.TypeArguments ?? Array.Empty<TypeAliasRef>())
+            {
+                if (talias.IsTemplateTypeArgument)
+                {
+                    declared++;
+                }
+            }
+
+            if (declared == 0 || declared == typeArgs.Length)
+            {
+                return declared == 0 ? Array.Empty<TypeRefMask>() : typeArgs;
+            }
+
+            var corrected = new TypeRefMask[declared];
+            for (int i = 0; i < declared; i++)
+            {
+                var source = typeArgs.Length - declared + i;
+                corrected[i] = source >= 0 ? typeArgs[source] : TypeRefMask.AnyType;
+            }
+
+            return corrected;
+        }
+
+        #endregion
+
+        #region Reserved and indirect class names
+
+        /// <summary>
+        /// The type named by <c>self</c>, <c>static</c> or <c>parent</c> in the given type context.
+        /// </summary>
+        public TypeRefMask GetTypeMaskOfReservedClassName(SyntaxAst.ReservedTypeRef.ReservedType type, ITypeContext types)
+        {
+            switch (type)
+            {
+                case SyntaxAst.ReservedTypeRef.ReservedType.self:
+                    return GetTypeMask(new QualifiedName(Name.SelfClassName), types);
+                case SyntaxAst.ReservedTypeRef.ReservedType.parent:
+                    return GetTypeMask(new QualifiedName(Name.ParentClassName), types);
+                default:
+                    return GetTypeMask(QualifiedName.Static, types);
+            }
+        }
+
+        /// <summary>
+        /// The types an indirect class name (<c>new $x</c>, <c>$x::foo()</c>) stands for: a string literal names the class,
+        /// <c>class-string&lt;T&gt;</c> gives <c>T</c>, an object gives its class; with <paramref name="object_semantic"/> the value is an instance
+        /// rather than a class name, so its own type is kept.
+        /// </summary>
+        public TypeRefMask GetTypeMaskFromIndirectType(SyntaxAst.IndirectTypeRef indirect, ITypeContext types, bool object_semantic)
+        {
+            var expr = indirect.ClassNameVar;
+            if (expr is SyntaxAst.StringLiteral literal && !string.IsNullOrEmpty(literal.Value))
+            {
+                return GetTypeMask(QualifiedName.Parse(literal.Value, true), types);
+            }
+
+            var tmask = expr != null ? (TypeRefMask)expr.TypeInfoValue : default;
+            if (tmask.IsVoidOrAnyType)
+            {
+                return TypeRefMask.AnyType;
+            }
+
+            if (object_semantic)
+            {
+                return tmask;
+            }
+
+            var result = GetObjectsFromMask(tmask);
+            foreach (var t in GetStringTypes(tmask))
+            {
+                result |= t is IStringLikeTypeRef stringLike ? stringLike.TypeArgument : TypeRefMask.AnyType;
+            }
+
+            return result.IsVoid ? TypeRefMask.AnyType : result;
+        }
 
         #endregion
 

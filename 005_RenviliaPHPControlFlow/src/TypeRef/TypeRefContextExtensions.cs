@@ -371,6 +371,61 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
             return mask.IsAnyType || (mask.IsSingleType && ctx.IsMixed(mask));
         }
 
+        /// <summary>
+        /// Whether the mask is any type or just <c>mixed</c> in the given context.
+        /// </summary>
+        public static bool IsMixedOnly(this TypeRefMask mask, ITypeRefContext ctx) => ctx.IsMixedOnly(mask);
+
+        /// <summary>
+        /// The parent type a trait requires of the classes using it (<c>@phpstan-require-extends Foo</c>), or any type.
+        /// </summary>
+        public static TypeRefMask ResolveTraitParentTypeMask(this ITypeRefContext ctx, TypeDecl trait)
+        {
+            var tag = DocComments.DocCommentExtensions.GetElementOfType<DocComments.Tags.RequireExtendsTag>(trait?.PHPDoc);
+            if (tag != null && !string.IsNullOrEmpty(tag.TypeName))
+            {
+                var tmask = ctx.GetTypeMask(tag.TypeName.AsSpan(), trait.GetNamingContext(), TypeContextExtensions.Create(trait));
+                if (!tmask.IsVoid)
+                {
+                    return tmask;
+                }
+            }
+
+            return TypeRefMask.AnyType;
+        }
+
+        /// <summary>
+        /// An array of the type arguments' element type (the last argument); see <see cref="TypeRefContext.GetArrayTypeMask(TypeRefMask[])"/>.
+        /// </summary>
+        public static TypeRefMask GetArrayTypeMask(this ITypeRefContext ctx, TypeRefMask[] typeArgs)
+        {
+            return ctx is TypeRefContext tctx
+                ? tctx.GetArrayTypeMask(typeArgs)
+                : ctx.GetArrayTypeMask(typeArgs != null && typeArgs.Length != 0 ? typeArgs[typeArgs.Length - 1] : TypeRefMask.AnyType);
+        }
+
+        /// <summary>
+        /// An array with the given known items (<c>array{a: int, b: string}</c>); see <see cref="TypeRefContext.GetArrayTypeMask(NameElementPair{TypeRefMask}[])"/>.
+        /// </summary>
+        public static TypeRefMask GetArrayTypeMask(this ITypeRefContext ctx, NameElementPair<TypeRefMask>[] items)
+        {
+            if (ctx is TypeRefContext tctx)
+            {
+                return tctx.GetArrayTypeMask(items);
+            }
+
+            var element = default(TypeRefMask);
+            if (items != null)
+            {
+                foreach (var item in items)
+                {
+                    element |= item.type;
+                }
+            }
+
+            return ctx.GetArrayTypeMask(element.IsVoid ? TypeRefMask.AnyType : element);
+        }
+
         // https://www.jetbrains.com/help/phpstorm/using-phpdoc.html#ArrayShape
         public static bool TryGetArrayShapeTypeMask(this TypeRefContext ctx, Analysis.IRoutine/*!*/routine, ICallSiteContext bindingOpt, IAttributeElement/*!*/attr, out TypeRefMask tmask)
         {

@@ -32,5 +32,12 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Dynamic
 
         public bool Equals(DynamicPropertyKey other) =>
             this.PropertyName == other.PropertyName && this.ClassName == other.ClassName;
+
+        public override int GetHashCode() => ClassName.GetHashCode() ^ (PropertyName.Value?.GetHashCode() ?? 0);
+
+        /// <summary>
+        /// A key names both the class and the property; a default key names neither.
+        /// </summary>
+        public bool IsValid => !ClassName.IsEmpty() && !string.IsNullOrEmpty(PropertyName.Value);
     }
 }

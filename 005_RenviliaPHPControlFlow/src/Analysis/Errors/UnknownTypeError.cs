@@ -5,6 +5,8 @@ using System;
 
 namespace Renvilia.PHP.ControlFlow.Analysis.Errors
 {
+    using TypeRef = Renvilia.PHP.Syntax.Ast.TypeRef;
+
     public class UnknownTypeError : CommonError
     {
         public TypeRef TypeRef { get; private set; }

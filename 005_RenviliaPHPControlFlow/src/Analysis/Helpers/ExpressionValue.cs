@@ -101,7 +101,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <summary>
         /// Gets value of a given expression an additionaly processes <see cref="ValuePropertyKey"/> attached property for storage of previously computed or transient values.
         /// </summary>
-        public static bool TryGetValue(IExpression expr, out object value)
+        public static bool TryGetValue(this IExpression expr, out object value)
         {
             if (expr == null)
             {

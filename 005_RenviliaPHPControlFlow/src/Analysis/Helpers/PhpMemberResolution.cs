@@ -1,23 +1,17 @@
 #nullable enable
 #pragma warning disable CS1591
 
-using Renvilia.PHP.ControlFlow.Analysis.Resolution;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.Nodes;
-using Renvilia.PHP.ControlFlow.Nodes.Builder;
-using Renvilia.PHP.ControlFlow.Resolution;
-using Renvilia.PHP.ControlFlow.Resolution.Helpers;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Ontology;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.TranslatedSyntaxVisitor;
 using Renvilia.PHP.Text;
 using System;
 using System.Collections.Generic;
@@ -40,7 +34,7 @@ public static partial class PhpMemberResolution
         public readonly ClassRefNode CallingClass;
         public readonly ClassRefNode DeclaringClass;
         public readonly MixinFlags MixinFlags;
-        public ResolvedMember(TMember member, ClassRefNode callingClass, ClassRefNode declaringClass, MixinFlags mixinFlags)
+        public ResolvedMember(TMember member, ClassRefNode callingClass = null, ClassRefNode declaringClass = null, MixinFlags mixinFlags = default)
         {
             Member = member;
             CallingClass = callingClass;
@@ -272,7 +266,7 @@ public static partial class PhpMemberResolution
             else
             {
                 if (ofType.IsUninitialized)
-                    ofType = ctx.AsObjectTypeMask(ofTypeRef, routine, graph, implicitTypes: true);
+                    ofType = ctx.AsObjectTypeMask(ofTypeRef, routine, graph, object_semantic: true);
                 // Inside a trait, self and static can denote any class that uses the trait.
                 if (ofType.IsAnyType && ofTypeRef is ReservedTypeRef reservedTypeRef && routine.TypeCtx is { MemberAttributes: var mattrs } && mattrs.IsTrait())
                 {
@@ -381,7 +375,7 @@ public static partial class PhpMemberResolution
             // still sees some candidates.
             if (list.Count <= startedWith && invalidMembers.Count != 0)
             {
-                list.AddRange(invalidMembers.AsSpan());
+                list.AddRange(invalidMembers);
             }
 
             return new ResolveMemberResult(anyTypeResolved, list.Count - startedWith, magicAccessor, isDynamicClass);

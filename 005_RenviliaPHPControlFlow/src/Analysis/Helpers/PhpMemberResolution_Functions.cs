@@ -1,17 +1,13 @@
 #nullable enable
 #pragma warning disable CS1591
 
-using Renvilia.PHP.ControlFlow.Analysis.Resolution;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.Nodes;
-using Renvilia.PHP.ControlFlow.Resolution;
-using Renvilia.PHP.ControlFlow.Resolution.Helpers;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Ontology;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using System.Collections.Generic;
@@ -41,7 +37,7 @@ public static partial class PhpMemberResolution
                    IsValidMethodCall(arg.Item1!, arg.Item2!, info.Member, info.MixinFlags, arg.Item3, arg.Item4), (routine, graph, staticTypeRef, callSignature), out var invalid))
             {
                 // none of the members is valid, keep them all
-                members.AddRange(invalid.AsSpan());
+                members.AddRange(invalid);
             }
         }
 

@@ -71,7 +71,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                 ExpressionValue.SetValue(x, RemoveScheme(unit.FilePath));
             }
 
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
             return true;
         }
 
@@ -101,7 +101,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         public static bool HandleDirConst(PseudoConstUse x, TypeRefContext typeCtx, IRoutine routine)
         {
             // Only the type is set here; the directory text itself comes from TryGetDirConst.
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
             return true;
         }
 
@@ -115,7 +115,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         public static bool HandleLineConst(PseudoConstUse x, TypeRefContext typeCtx, IRoutine routine)
         {
             // Only the type is known at this point; no line value is recorded.
-            x.TypeInfoValue = typeCtx.GetIntTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetIntTypeMask());
             return true;
         }
 
@@ -128,7 +128,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <returns><bool>True</bool> if construct has been handled.</returns>
         public static bool HandleNamespaceConst(PseudoConstUse x, TypeRefContext typeCtx, IRoutine routine)
         {
-            var ns = x.ContainingNamespace;
+            var ns = x.LookupContainingElement<NamespaceDecl>();
             // Code outside any namespace, or in a namespace with no qualified name, yields the
             // empty string rather than null.
             var nsValue = ns == null || !ns.QualifiedName.HasValue
@@ -136,7 +136,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                 : ns.QualifiedName.QualifiedName.NamespacePhpName;
 
             ExpressionValue.SetValue(x, nsValue);
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
 
             return true;
         }
@@ -152,7 +152,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         {
             // The type is set before the routine kind is checked, so even the unhandled branch
             // leaves a string type on the node.
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
 
             string value;
             if (routine.Element is FunctionDecl f)
@@ -191,7 +191,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <returns><bool>True</bool> if construct has been handled.</returns>
         public static bool HandleMethodConst(PseudoConstUse x, TypeRefContext typeCtx, IRoutine routine)
         {
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
 
             string value;
             // A method with no containing type context falls through to the function and lambda
@@ -230,7 +230,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <returns><bool>True</bool> if construct has been handled.</returns>
         public static bool HandlePropertyConst(PseudoConstUse x, TypeRefContext typeCtx, IRoutine routine)
         {
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
 
             // Only property hooks whose property can be resolved produce a name; anywhere else the
             // construct is reported as not handled.
@@ -252,7 +252,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <returns><bool>True</bool> if construct has been handled.</returns>
         public static bool HandleClassConst(PseudoConstUse x, TypeRefContext typeCtx, IRoutine routine)
         {
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
 
             if (routine.TypeCtx != null)
             {
@@ -279,7 +279,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <returns><bool>True</bool> if construct has been handled.</returns>
         public static bool HandleTraitConst(PseudoConstUse x, TypeRefContext typeCtx, IRoutine routine)
         {
-            x.TypeInfoValue = typeCtx.GetStringTypeMask();
+            x.TypeInfoValue = (ulong)(typeCtx.GetStringTypeMask());
 
             // Only trait members get a value; inside a class or outside any type this returns
             // false.

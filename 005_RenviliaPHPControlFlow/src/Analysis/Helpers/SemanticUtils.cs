@@ -81,7 +81,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
             }
 
             // [\Deprecated]
-            if (AstExtensions.GetAttributes(element.Properties).HasAttribute("Deprecated", out var attr))
+            if (AstExtensions.GetAttributes(element).HasAttribute("Deprecated", out var attr))
             {
                 // The reason is taken from the first positional argument or the named argument
                 // "reason"; any non-string or unknown value leaves it null.
@@ -155,6 +155,31 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <summary>
         /// Determines whether specified type is <c>static</c>.
         /// </summary>
+        /// <summary>
+        /// Whether the type is <c>null</c>, <c>false</c> or <c>true</c> (pseudo types allowed in unions only).
+        /// </summary>
+        public static bool IsNullPseudoType(this TypeRef t) => t is PrimitiveTypeRef pt && pt.PrimitiveTypeName == PrimitiveTypeRef.PrimitiveType.@null;
+
+        public static bool IsFalsePseudoType(this TypeRef t) => t is PrimitiveTypeRef pt && pt.PrimitiveTypeName == PrimitiveTypeRef.PrimitiveType.@false;
+
+        public static bool IsTruePseudoType(this TypeRef t) => t is PrimitiveTypeRef pt && pt.PrimitiveTypeName == PrimitiveTypeRef.PrimitiveType.@true;
+
+        /// <summary>
+        /// Span of the property name without the leading <c>$</c> (<c>A::$x</c> is written with it, <c>$a-&gt;x</c> without).
+        /// </summary>
+        public static Text.Span PropertyNameSpan(this VariableNameRef name)
+        {
+            var length = name.Name.Value?.Length ?? 0;
+            return name.Span.IsValid && name.Span.Length == length + 1
+                ? new Text.Span(name.Span.Start + 1, length)
+                : name.Span;
+        }
+
+        /// <summary>
+        /// Whether the method is declared <c>static</c>.
+        /// </summary>
+        public static bool IsStatic(this MethodDecl method) => method.Modifiers.IsStatic();
+
         public static bool IsStatic(this TypeRef returnType) => returnType.IsReservedType(ReservedTypeRef.ReservedType.Static, lookupOriginalType: true, out _);
 
         /// <summary>
@@ -217,7 +242,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <summary>
         /// Determines whether element has <c>@return never</c> or throws exception.
         /// </summary>
-        public static bool NeverReturns(IDocBlock phpdoc)
+        public static bool NeverReturns(this IDocBlock phpdoc)
         {
             if (phpdoc != null)
             {
@@ -249,7 +274,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <summary>
         /// Determines whether element has <c>NoReturn</c> attribute.
         /// </summary>
-        public static bool NeverReturns(IReadOnlyList<IAttributeGroup> attributes)
+        public static bool NeverReturns(this IReadOnlyList<IAttributeGroup> attributes)
         {
             // The attribute counts only when it is used with no arguments.
             return attributes.HasAttribute("NoReturn", out var attr) && attr.CallSignature.IsEmpty;
@@ -471,7 +496,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <summary>
         /// Determines whether a parenthesis element is unnecessary and may be removed.
         /// </summary>
-        public static bool IsUnnecessary(this EncapsedExpression.ParenthesisExpression expr, Nodes.Environments.PhpEnvironmentId environment)
+        public static bool IsUnnecessary(this EncapsedExpression.ParenthesisExpression expr, PHP.Nodes.Environments.PhpEnvironmentId environment)
         {
             bool IsArrowFunctionCallable()
             {

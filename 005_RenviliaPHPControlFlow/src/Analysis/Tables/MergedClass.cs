@@ -1,5 +1,4 @@
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Reflection;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;

@@ -11,7 +11,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Tables
         /// <summary>
         /// For each IMergedTableNode it iterates all nodes and enumerates applies expected contract.
         /// </summary>
-        public static bool TryGetNodeContract<TContract>(object node, out TContract contract) where TContract : class
+        public static bool TryGetNodeContract<TContract>(this object node, out TContract contract) where TContract : class
         {
             // A node that itself implements the contract is returned before looking inside a
             // merged node.

@@ -17,12 +17,14 @@ using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Comparison;
-using Renvilia.PHP.Syntax.Extensions;
 using Renvilia.PHP.Syntax.Helpers;
 using Renvilia.PHP.Text;
 
 namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
 {
+    using TypeRef = Renvilia.PHP.Syntax.Ast.TypeRef;
+    using PrimitiveTypeRef = Renvilia.PHP.Syntax.Ast.PrimitiveTypeRef;
+
     /// <summary>
     /// Implements analysis of given CFG.
     /// </summary>
@@ -244,7 +246,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     {
                         if (ret.Expression != null)
                         {
-                            var actual = ret.Expression.TypeInfoValue;
+                            var actual = (TypeRefMask)ret.Expression.TypeInfoValue;
                             // Only calls whose name can be found (a direct function call or a
                             // static method call) are reported; other void expressions are passed
                             // over.
@@ -363,6 +365,36 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     span = new Text.Span(Routine.BodySpan.Start, 3);
                 }
                 AddError(Err.TooManyTypesForTypeInferring, span, Routine.Name.QualifiedName.Name.Value);
+            }
+        }
+
+        /// <summary>
+        /// Reports the local variables and the parameters of a function that are never read. The
+        /// variables of the global code are globals, they are not checked.
+        /// </summary>
+        void CheckVarsUse()
+        {
+            if (RoutineHelpers.IsGlobal(Routine))
+            {
+                return;
+            }
+
+            var common = State.Common;
+            var locals = common.Table.LocalVariables;
+            for (int i = 0; i < locals.Length; i++)
+            {
+                if (common.IsUnused(i))
+                {
+                    var v = locals[i];
+                    if (v.Type == LocalVariable.VarType.LocalVariable)
+                    {
+                        AddError(Err.UnusedVariable, v.Name.Span, v.Name.Name.Value);
+                    }
+                    else if (v.Type == LocalVariable.VarType.Parameter && !v.IsConstructorProperty)
+                    {
+                        AddError(new UnusedParameterError(v.Name.Span, v.Name.Name));
+                    }
+                }
             }
         }
 
@@ -766,6 +798,92 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         {
             CheckTargetEnvironment(sink, callCtx.Function as INodePlatform, NodeKind.Function, fncName, element);
             CheckCallSignature_WellKnown(sink, callCtx.Function, fncName, callCtx);
+        }
+
+        /// <summary>
+        /// Checks the arguments of well-known functions: the literal pattern of the <c>preg_*</c> functions must have its delimiters and known modifiers.
+        /// </summary>
+        void CheckCallSignature_WellKnown(ICommonErrorSink sink, ITableFunction function, QualifiedNameRef fncName, FunctionCallContext callCtx)
+        {
+            var name = fncName.QualifiedName.Name.Value;
+            if (name == null || !name.StartsWith("preg_", StringComparison.OrdinalIgnoreCase) || name.Equals("preg_quote", StringComparison.OrdinalIgnoreCase) || name.Equals("preg_last_error", StringComparison.OrdinalIgnoreCase) || name.Equals("preg_last_error_msg", StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
+            if (callCtx.Parameters.Length != 0 && callCtx.Parameters[0].Expression is StringLiteral pattern && !callCtx.Parameters[0].IsNamedArgument &&
+                TryGetPCREPatternError(pattern.Value, out var message, out var offset))
+            {
+                sink.Add(new PCREPatternError(pattern.Span, message, offset));
+            }
+        }
+
+        /// <summary>
+        /// Finds what PHP reports for a pattern: a missing or alphanumeric delimiter, no ending delimiter, an unknown modifier.
+        /// </summary>
+        static bool TryGetPCREPatternError(string pattern, out string message, out int? offset)
+        {
+            var start = 0;
+            while (start < pattern.Length && char.IsWhiteSpace(pattern[start])) start++;
+
+            if (start >= pattern.Length)
+            {
+                message = "Empty regular expression";
+                offset = null;
+                return true;
+            }
+
+            var delimiter = pattern[start];
+            if (char.IsLetterOrDigit(delimiter) || delimiter == '\\')
+            {
+                message = "Delimiter must not be alphanumeric or backslash";
+                offset = start;
+                return true;
+            }
+
+            var closing = delimiter == '(' ? ')' : delimiter == '[' ? ']' : delimiter == '{' ? '}' : delimiter == '<' ? '>' : delimiter;
+            var depth = 1;
+            var end = -1;
+            for (int i = start + 1; i < pattern.Length; i++)
+            {
+                var c = pattern[i];
+                if (c == '\\')
+                {
+                    i++;
+                }
+                else if (c == closing && --depth == 0)
+                {
+                    end = i;
+                    break;
+                }
+                else if (c == delimiter && closing != delimiter)
+                {
+                    depth++;
+                }
+            }
+
+            if (end < 0)
+            {
+                message = closing == delimiter
+                    ? $"No ending delimiter '{delimiter}' found"
+                    : $"No ending matching delimiter '{closing}' found";
+                offset = null;
+                return true;
+            }
+
+            for (int i = end + 1; i < pattern.Length; i++)
+            {
+                if ("imsxuADSUXJn\r\n ".IndexOf(pattern[i]) < 0)
+                {
+                    message = $"Unknown modifier '{pattern[i]}'";
+                    offset = i;
+                    return true;
+                }
+            }
+
+            message = null;
+            offset = null;
+            return false;
         }
 
         protected override void CheckMissingMandatoryParam(ICommonErrorSink sink, ITableFunction function, QualifiedNameRef fncName, ulong missingMask)
@@ -1208,7 +1326,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
 
         protected override void CheckAssignment(VarLikeConstructUse lValue, Expression rValue, Operations op)
         {
-            if (rValue.TypeInfoValue.IsVoid && TryGetFunctionName(rValue as FunctionCall, out var fnName))
+            if (((TypeRefMask)rValue.TypeInfoValue).IsVoid && TryGetFunctionName(rValue as FunctionCall, out var fnName))
             {
                 AddError(Err.VoidAssigned, fnName.Span, fnName.Name.Value);
             }
@@ -1242,7 +1360,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             // check intersection types
             if (tref is IntersectionTypeRef)
             {
-                for (int i = 0; i < types.Length; i++)
+                for (int i = 0; i < types.Count; i++)
                 {
                     if (types[i] is INamedTypeRef named)
                     {

@@ -7,7 +7,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         /// <summary>
         /// Convert branch to its negative version.
         /// </summary>
-        public static ConditionBranch NegativeBranch(ConditionBranch branch)
+        public static ConditionBranch NegativeBranch(this ConditionBranch branch)
         {
             // Negation assumes opposite branches are stored as opposite signed values, so zero
             // maps to itself.

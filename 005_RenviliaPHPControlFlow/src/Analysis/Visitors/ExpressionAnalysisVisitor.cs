@@ -106,6 +106,8 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         {
             Array,
             Foreach,
+
+            Normal = Array,
         }
 
         #region Binary & Unary Operations
@@ -889,7 +891,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     }
                 }
 
-                x.TypeInfoValue = (ulong)TypeRefContext.GetArrayTypeMask(types);
+                x.TypeInfoValue = (ulong)TypeRefContext.GetArrayTypeMask(types.ToArray());
             }
         }
 
@@ -1195,14 +1197,14 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         public override void VisitValueAssignEx(ValueAssignEx x)
         {
             x.TypeInfoValue = (ulong)VisitAssignEx(
-                x.LValue, x.RValue, x.Operation
+                x.LValue as VarLikeConstructUse, x.RValue, x.Operation
             );
         }
 
         public override void VisitRefAssignEx(RefAssignEx x)
         {
             x.TypeInfoValue = (ulong)VisitAssignEx(
-                x.LValue, x.RValue, x.Operation
+                x.LValue as VarLikeConstructUse, x.RValue, x.Operation
             );
 
             // force variable as reference
@@ -1796,7 +1798,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
 
                     switch (item.Value)
                     {
-                        case VariableUse varUse:
+                        case SimpleVarUse varUse:
                             // do not check variable existence as we are using the var in LHS where it may not exist
                             HandleAssignmentOperation(varUse, itemLtype, access.RValueSpan, Operations.AssignValue, ExpressionValue.UnknownValue);
                             break;
@@ -2182,7 +2184,9 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                         if (string.IsNullOrEmpty(docVar.Name.Value) && !string.IsNullOrEmpty(ignore.Text) && ignore.Text[0] == '$')
                         {
                             // e.g. @ignore $_GET - we don't want to change the type of $_GET
-                            var varSpan = ignore.Text.AsSpan(1).Split(" .:-\t\n").FirstOrEmpty();
+                            var varText = ignore.Text.AsSpan(1);
+                            var varEnd = varText.IndexOfAny(" .:-\t\n".AsSpan());
+                            var varSpan = varEnd < 0 ? varText : varText.Slice(0, varEnd);
                             // The name is the first word after '$', cut at a space, '.', ':', '-',
                             // tab or newline.
                             docVar.Name = new VariableName(varSpan.ToString());
@@ -2195,7 +2199,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                         if (trace.Expression is Expression expression)
                         {
                             // Pretend that the expression had a hint type - do not flow the type to following expressions
-                            expression.TypeInfoValue = ((TypeRefMask)expression.TypeInfoValue).WithHintFlag;
+                            expression.TypeInfoValue = (ulong)(((TypeRefMask)expression.TypeInfoValue).WithHintFlag);
                         }
                     }
                 }

@@ -23,6 +23,11 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         ToFalse = -1,
 
         Default = AnyResult,
+
+        /// <summary>
+        /// The expression is evaluated for its value, not as a condition of a branch.
+        /// </summary>
+        ForBody = AnyResult,
     }
 
     /// <summary>

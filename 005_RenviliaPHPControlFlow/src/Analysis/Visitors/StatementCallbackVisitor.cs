@@ -2,7 +2,6 @@ using Renvilia.PHP.ControlFlow.Graph;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Query;
-using Renvilia.PHP.Syntax.Reflection;
 using Renvilia.PHP.Text;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.IO;
 
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Text;
 using Renvilia.PHP.Text;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
@@ -25,11 +24,13 @@ using Renvilia.PHP.ControlFlow.Analysis.Dynamic;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.ControlFlow.Nodes;
-using RoutineHelpers = Renvilia.PHP.ControlFlow.Analysis.Helpers.RoutineHelpers;
+using RoutineHelpers = Renvilia.PHP.ControlFlow.Analysis.RoutineHelpers;
 
 
 namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
 {
+    using ClassTypeRef = Renvilia.PHP.ControlFlow.TypeRef.ClassTypeRef;
+
     internal class TablesAnalysisVisitor : ExpressionAnalysisVisitor, ICommonErrorSink, IAnalysisVisitor
     {
         #region Fields
@@ -413,7 +414,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                         var ret = locals.ReturnType;
                         // The included file's return type belongs to that file's type context and
                         // is imported into this one.
-                        x.TypeInfoValue = TypeRefContext.AddToContext(locals.TypeRefContext, ret);
+                        x.TypeInfoValue = (ulong)(TypeRefContext.AddToContext(locals.TypeRefContext, ret));
                     }
                 }
             }
@@ -576,7 +577,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                                 var mask = TypeRefContext.GetTypeMask(yield_tag.TypeName.AsSpan(), NameUtils.GetNamingContext(phpdoc), t, t);
                                 if (!mask.IsVoid)
                                 {
-                                    x.TypeInfoValue = mask;
+                                    x.TypeInfoValue = (ulong)mask;
                                     break;
                                 }
                             }
@@ -587,7 +588,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
 
             // When the yielded value gives no type, the yield expression takes the yield type of
             // the Generator declared as the routine's documented return type.
-            var current_type = x.TypeInfoValue;
+            var current_type = (TypeRefMask)x.TypeInfoValue;
             if (current_type.IsVoidOrAnyType)
             {
                 var dt = RoutineHelpers.GetRoutineDocType(Routine, Tables, ExpectedRoutineDocType.RoutineDocUse.Return);
@@ -597,7 +598,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     {
                         if (!yieldVar.IsVoidOrAnyType)
                         {
-                            x.TypeInfoValue = yieldVar;
+                            x.TypeInfoValue = (ulong)yieldVar;
                         }
                     }
                 }
@@ -711,7 +712,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         /// <param name="name">The short Qualified Name of the method being called.</param>
         /// <param name="ofType">The class type the method is called on.</param>
         /// <param name="__call">Overload of <c>__call</c> being used.</param>
-        protected virtual void CheckMethodCalledViaMagic(Renvilia.PHP.Syntax.NameRef name, TypeRefMask ofType, PhpMemberResolution.ResolvedMember<ITableFunction> __call)
+        protected virtual void CheckMethodCalledViaMagic(NameRef name, TypeRefMask ofType, PhpMemberResolution.ResolvedMember<ITableFunction> __call)
         {
         }
 
@@ -774,7 +775,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         {
         }
 
-        protected virtual void CheckGetterSetterPropertyUse(in TypeRefMask ofType, in VariableNameRef name, bool isStaticAccess, Access access, PhpMemberResolution.ResolvedMember<ITableFunction> __get, TypeRefMask __get_type)
+        protected virtual void CheckGetterSetterPropertyUse(TypeRefMask ofType, VariableNameRef name, bool isStaticAccess, Access access, PhpMemberResolution.ResolvedMember<ITableFunction> __get, TypeRefMask __get_type)
         {
         }
 
@@ -966,7 +967,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                 }
             }
 
-            var targetType = varuse.TypeInfoValue;
+            var targetType = (TypeRefMask)varuse.TypeInfoValue;
             // Nothing can be resolved from an untyped target.
             if (targetType.IsVoidOrAnyType)
             {
@@ -1225,7 +1226,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             {
                 case PseudoClassConstUse.Types.Class:
                     //
-                    constant.TypeInfoValue = TypeRefContext.GetStringTypeMask();
+                    constant.TypeInfoValue = (ulong)(TypeRefContext.GetStringTypeMask());
 
                     //
                     if (constant.TargetType is INamedTypeRef tref)
@@ -1234,7 +1235,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     }
                     break;
                 default:
-                    constant.TypeInfoValue = TypeRefMask.AnyType;
+                    constant.TypeInfoValue = (ulong)TypeRefMask.AnyType;
                     break;
             }
         }
@@ -2097,7 +2098,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                                     resolvedResultType |= callableTypeRef.LambdaReturnType;
                                     HandleCallSignature(
                                         this,
-                                        new FunctionCallContext(Tables, EnvironmentId, callableTypeRef, TypeRefContext, fcn.CallSignature.Parameters),
+                                        new FunctionCallContext(Tables, EnvironmentId, (ITableFunction)callableTypeRef, TypeRefContext, fcn.CallSignature.Parameters),
                                         new QualifiedNameRef(fcn.NameSpan, QualifiedName.Callable));
                                 }
                             }
@@ -2196,7 +2197,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             CheckUseVar(p);
         }
 
-        protected override TypeRefMask HandleLambdaReturnType(LambdaFunctionExpr lambda, in TypeRefMask expectedTypeMask)
+        protected override TypeRefMask HandleLambdaReturnType(LambdaFunctionExpr lambda, TypeRefMask expectedTypeMask)
         {
             // Without a lambda handler, the lambda's return type is any.
             TypeRefMask returnType = _handleLambdaExpr != null ? _handleLambdaExpr(TypeRefContext, expectedTypeMask, AnalysisContext, Routine, this.State, lambda) : TypeRefMask.AnyType;
@@ -2371,7 +2372,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             return null;
         }
 
-        protected override bool? HandleIsAssignable(TypeRefMask type, in TypeRefMask ofType, Renvilia.PHP.Syntax.Ast.TypeRef ofTypeRef)
+        protected override bool? HandleIsAssignable(TypeRefMask type, TypeRefMask ofType, Renvilia.PHP.Syntax.Ast.TypeRef ofTypeRef)
         {
             // The subclass flag is cleared so the exact match compares types only; hinted types
             // never match exactly. A null result means undecided, after unknown object types have
@@ -2493,7 +2494,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     if (resolveResult.MagicAccessor.HasValue && resolveResult.MembersFound == 0 && type.IsVoidOrAnyType)
                     {
                         // Should return type of the <get> method
-                        var analysisContext = new AnalysisContext() { Flags = RoutineFlags.AllowNewFlowCreation };
+                        var analysisContext = new AnalysisContext();
                         type = resolveResult.MagicAccessor.Member.GetReturnType(TypeRefContext, resolveResult.MagicAccessor.CreateBinding(), ref analysisContext);
                         CheckGetterSetterPropertyUse(ofType, new VariableNameRef(varNameSpan, varname), ofTypeRef != null, access, resolveResult.MagicAccessor, type);
                     }

@@ -195,7 +195,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             graph.Visit(visitor);
             return new State()
             {
-                UnreachableBlocks = visitor._lazyUnreachableBlocks ?? EmptyArray<Block>.Instance,
+                UnreachableBlocks = (IEnumerable<Block>)visitor._lazyUnreachableBlocks ?? EmptyArray<Block>.Instance,
                 IsExitUnreachable = visitor._exitUnreachable,
                 Throws = visitor._throws,
                 ExitsWithoutReturn = visitor._exitsWithoutReturn,

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
-using Renvilia.PHP.ControlFlow.TypeRef.Graphs;
+using Graphs = Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;

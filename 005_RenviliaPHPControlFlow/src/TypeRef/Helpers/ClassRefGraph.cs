@@ -124,7 +124,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         {
             if (qnames == null) throw new ArgumentNullException();
 
-            qnames.ForEach(AddNodeVoid);
+            foreach (var qname in qnames) AddNodeVoid(qname);
         }
 
         private ClassRefNode TryGetNode(QualifiedName qname)
@@ -630,7 +630,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
             if (qnames == null) throw new ArgumentNullException(nameof(qnames));
 
             //
-            var nodes = qnames.SelectToArray(qname => this[qname]);
+            var nodes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(qnames, qname => this[qname]));
 
             //
             return this.GetAssignableFrom(nodes, includemixins);

@@ -5,6 +5,7 @@ using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Syntax;
 using System.Collections.Generic;
 using System.Linq;
+using Renvilia.PHP.Nodes.TypeRef;
 using Nodes_TypeRef = Renvilia.PHP.Nodes.TypeRef;
 
 namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers

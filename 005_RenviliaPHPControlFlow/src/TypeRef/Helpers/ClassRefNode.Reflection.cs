@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Renvilia.PHP.ControlFlow;
-using Renvilia.PHP.ControlFlow.TypeRef.Graphs;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;

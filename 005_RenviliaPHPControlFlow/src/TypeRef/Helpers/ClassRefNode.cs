@@ -8,10 +8,7 @@ using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.OverloadResolution;
-using Renvilia.PHP.Parser;
 using Renvilia.PHP.Syntax;
-using Renvilia.PHP.Tokens;
 using Renvilia.PHP.Utilities;
 using System.Diagnostics.CodeAnalysis;
 using Renvilia.PHP.ControlFlow.Nodes;
@@ -374,7 +371,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
                     if (className.Member == null && current.QualifiedName.Namespaces.Length == 0)
                     {
                         var method = current.TypeInfo.GetMethod(current.QualifiedName.Name);
-                        if (method is ITableTypeMember member && (member.MemberAttributes & Flags.MethodAttributes.IsAbstract) == 0)
+                        if (method is ITableTypeMember member && (member.MemberAttributes & PhpMemberAttributes.Abstract) == 0)
                         {
                             className = new MemberValue<ITableFunction>(current, method);
                         }

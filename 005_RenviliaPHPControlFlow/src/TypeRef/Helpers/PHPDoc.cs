@@ -9,8 +9,8 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using Renvilia.PHP.ControlFlow.Collections;
-using Renvilia.PHP.Nodes.TypeRef.NodeDefs;
 using Renvilia.PHP.DocComments;
+using Renvilia.PHP.Text.Collections;
 
 namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
 {
@@ -204,7 +204,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <returns>Type mask encoding the type specification given.</returns>
         public static TypeRefMask GetTypeMask(
             ITypeRefContext typeCtx,
-            string tname, NamingContext naming, ITypeContext types, ICallSiteContext binding, bool fullyQualified = false)
+            string tname, NamingContext naming, ITypeContext types, ICallSiteContext binding = null, bool fullyQualified = false)
             => GetTypeMask(typeCtx, tname.AsSpan(), naming, types, binding, fullyQualified);
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <returns>Type mask encoding the type specification given.</returns>
         public static TypeRefMask GetTypeMask(
             ITypeRefContext typeCtx,
-            ReadOnlySpan<char> tname, NamingContext naming, ITypeContext types, ICallSiteContext binding, bool fullyQualified = false)
+            ReadOnlySpan<char> tname, NamingContext naming, ITypeContext types, ICallSiteContext binding = null, bool fullyQualified = false)
             => TypeRefMaskParser.GetTypeMask(typeCtx, tname, naming, types, binding, fullyQualified);
 
         #endregion
@@ -360,6 +360,24 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// The <c>@template</c> tags of the element's own doc block, in the order they are written.
+        /// </summary>
+        public static IEnumerable<TemplateTag> TemplateVars(IAstNode context)
+        {
+            var phpdoc = context.GetPHPDoc();
+            if (phpdoc != null)
+            {
+                foreach (var entry in phpdoc)
+                {
+                    if (entry is TemplateTag tag)
+                    {
+                        yield return tag;
+                    }
+                }
+            }
         }
 
         public static ExtendsTag GetExtendsTag(IDocBlock phpdoc)

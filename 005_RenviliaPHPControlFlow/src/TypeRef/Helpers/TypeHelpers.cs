@@ -231,7 +231,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <summary>
         /// Returns <c>true</c> if given type can be implicitly parsed into a string (when no strict types enabled).
         /// </summary>
-        internal static bool IsImplicitConversionToString(TypeRefMask fromtype, TypeRefContext ctx, ClassRefGraph graph)
+        internal static bool IsImplicitConversionToString(this TypeRefMask fromtype, TypeRefContext ctx, ClassRefGraph graph)
         {
             // Primitive bits other than arrays must remain. An array-only mask gives zero after
             // the masking and does not count as string-convertible. A mask such as int|array still
@@ -252,7 +252,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <summary>
         /// Returns <c>true</c> if given type can be strictly parsed into a string (when strict types enabled).
         /// </summary>
-        internal static bool IsStrictConversionToString(TypeRefMask fromtype, TypeRefContext ctx, ClassRefGraph graph)
+        internal static bool IsStrictConversionToString(this TypeRefMask fromtype, TypeRefContext ctx, ClassRefGraph graph)
         {
             return
                 ctx.IsString(fromtype) ||
@@ -354,7 +354,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <summary>
         /// Returns <c>true</c> if given type can be called as a function.
         /// </summary>
-        internal static bool IsCallable(TypeRefMask type, TypeRefContext ctx, ClassRefGraph graph)
+        internal static bool IsCallable(this TypeRefMask type, TypeRefContext ctx, ClassRefGraph graph)
         {
             if (ctx.IsLambda(type) ||
                 ctx.IsString(type) ||

@@ -252,10 +252,5 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
 
             return "template-type";
         }
-
-        string ITypeNameFactory<string, TArgument>.Offset(TArgument arg, string type, Span span, Span offsetSpan, ReadOnlySpan<char> offsetExpr)
-        {
-            return type + "[" + offsetExpr.ToString() + "]";
-        }
     }
 }

@@ -174,7 +174,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         string ITypeNameFactory<string, TArgument>.ConditionalReturn(TArgument arg, Span span, ConditionOperation<string> operation, bool? conditionResult, string @true, string @false)
         {
             // When isOperand is null, the literal operand is written in its place.
-            return operation.identifier.ToString() + " " + operation.@operator + " " + (operation.isOperand ?? operation.literalOperand.ToString()) + " ? " + @true + " : " + @false;
+            return operation.identifier.ToString() + " " + operation.@operator.ToString() + " " + (operation.isOperand ?? operation.literalOperand.ToString()) + " ? " + @true + " : " + @false;
         }
 
         string ITypeNameFactory<string, TArgument>.Nullable(TArgument arg, Span span, string element)

@@ -110,7 +110,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// </summary>
         static bool CanBeTemplateTypeName(QualifiedName qname)
             => qname.IsFullyQualifiedName
-                ? (qname.Name.IsEmpty == false && qname.Name.Value[0] == 'T')
+                ? (qname.Name.IsEmpty() == false && qname.Name.Value[0] == 'T')
                 : qname.IsSimpleName && !qname.IsReservedClassName;
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
             // translate alias; if the identifier is not qualified; do not resolve if identifier is already fullyqualified:
             if (arg.naming != null && !qname.IsFullyQualifiedName && !qname.IsReservedClassName)
             {
-                qname = qname.TranslateAlias(AliasKind.Type, arg.naming.Aliases, arg.naming.CurrentNamespace);
+                qname = QualifiedName.TranslateAlias(qname, AliasKind.Type, arg.naming.Aliases, arg.naming.CurrentNamespace);
             }
 
             // An empty name after alias translation cannot be looked up, so it becomes any type

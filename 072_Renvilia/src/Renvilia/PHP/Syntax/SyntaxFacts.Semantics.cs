@@ -17,7 +17,7 @@ namespace Renvilia.PHP.Syntax
         /// <summary>
         /// Whether the expression is <c>A::class</c>; <paramref name="tref"/> gets <c>A</c>.
         /// </summary>
-        public static bool IsClassConstUse(IExpression expression, out TypeRef tref)
+        public static bool IsClassConstUse(this IExpression expression, out TypeRef tref)
         {
             if (expression is PseudoClassConstUse pseudo && pseudo.Type == PseudoClassConstUse.Types.Class)
             {

@@ -293,7 +293,16 @@ namespace Renvilia.PHP.Syntax.Ast
     /// <summary>
     /// Base of calls.
     /// </summary>
-    public abstract class FunctionCall : VarLikeConstructUse
+    /// <summary>
+    /// A call of a function or a method.
+    /// </summary>
+    public interface IFcnCall : IExpression
+    {
+        /// <summary>The arguments.</summary>
+        CallSignature CallSignature { get; }
+    }
+
+    public abstract class FunctionCall : VarLikeConstructUse, IFcnCall
     {
         protected FunctionCall(Span span, CallSignature callSignature)
             : base(span)

@@ -1,0 +1,28 @@
+namespace Renvilia.PHP.ControlFlow.Analysis.Errors
+{
+    /// <summary>
+    /// Group of an <see cref="ErrorInfo"/>; the group determines how the message is presented.
+    /// </summary>
+    public enum ErrorGroup
+    {
+        /// <summary>
+        /// A problem in the code, reported as is.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
+        /// A problem with the code's compatibility with the targeted PHP version or platform.
+        /// </summary>
+        Compatibility,
+
+        /// <summary>
+        /// Marks a region of code to be shown differently (e.g. faded out), not a problem.
+        /// </summary>
+        Outlining,
+
+        /// <summary>
+        /// A suggestion how to improve the code.
+        /// </summary>
+        Suggestion,
+    }
+}
