@@ -150,6 +150,22 @@ namespace Renvilia.PHP.CodeSense.Parser
         Override = 0x2000,
         Namespace = 0x8000,
         PropertyHook = 0x80000,
+
+        // names code sense (003) tests, for the values above
+        Constant = Keyword,
+        KeywordOrConstant = Keyword,
+        PathName = Path,
+        TypeName = TypeHint,
+        UsageType = TypeHint,
+        ClassName = Class,
+        Statement = Label,
+        QualifiedName = Use,
+        UsageUse = Use,
+        UsageNamespace = Namespace,
+        UsageClassConstant = StaticTypeMember,
+        UsageParameters = ParameterDeclaration,
+        UsageFunctionParameterType = ParameterDeclaration | TypeHint,
+        VariableName = StaticTypeMember,
     }
 
 

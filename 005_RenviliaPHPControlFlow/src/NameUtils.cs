@@ -282,7 +282,7 @@ namespace Renvilia.PHP.ControlFlow
         /// <summary>
         /// Determines whether given expression is direct usage of a variable named <c>_SERVER</c>.
         /// </summary>
-        public static bool IsServerVar(IExpression/*!*/varuse)
+        public static bool IsServerVar(this IExpression/*!*/varuse)
         {
             return IsDirectVarUse(varuse, "_SERVER");
         }
@@ -290,7 +290,7 @@ namespace Renvilia.PHP.ControlFlow
         /// <summary>
         /// Determines whether given expression is direct usage of a variable named <c>GLOBALS</c>.
         /// </summary>
-        public static bool IsGlobalsVar(IExpression/*!*/varuse)
+        public static bool IsGlobalsVar(this IExpression/*!*/varuse)
         {
             return IsDirectVarUse(varuse, "GLOBALS");
         }

@@ -27,6 +27,16 @@ namespace Renvilia.PHP.DocComments
         public static Tags.ReturnTag GetReturn(this IDocBlock phpdoc) => phpdoc.GetElementOfType<Tags.ReturnTag>();
 
         /// <summary>
+        /// Whether the doc block has an <c>@ignore</c> tag (the element is to be left out of the documentation and completion).
+        /// </summary>
+        public static bool HasIgnoreTag(this IDocBlock phpdoc) => phpdoc.GetElementOfType<Tags.IgnoreTag>() != null;
+
+        /// <summary>
+        /// Whether the doc block has an <c>@internal</c> tag.
+        /// </summary>
+        public static bool HasInternalTag(this IDocBlock phpdoc) => phpdoc.GetElementOfType<Tags.InternalTag>() != null;
+
+        /// <summary>
         /// The summary, or <c>null</c> if there is no doc block.
         /// </summary>
         public static string GetSummary(this IDocBlock phpdoc) => phpdoc?.Summary;

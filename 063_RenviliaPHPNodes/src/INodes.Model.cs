@@ -68,7 +68,7 @@ namespace Renvilia.PHP.Nodes
     /// Node that has a fully qualified name. It adds no member to <see cref="ITableWithQualifiedName"/>,
     /// so nodes that are both (functions, constants) have one <c>QualifiedName</c>.
     /// </summary>
-    public interface INodeWithQualifiedName : ITableWithQualifiedName
+    public interface INodeWithQualifiedName : INode, ITableWithQualifiedName
     {
     }
 

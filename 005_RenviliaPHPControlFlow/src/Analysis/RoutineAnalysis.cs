@@ -14,7 +14,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
     /// <summary>
     /// Creates the analysis of a routine.
     /// </summary>
-    public static class State
+    public static partial class State
     {
         /// <summary>
         /// Prepares the type and error analysis of <paramref name="routine"/>: its locals, its control flow graph and the checks.
@@ -116,18 +116,43 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         }
 
         /// <summary>
+        /// Analyses the routine and gets the state of its locals at <paramref name="position"/>: the state the flow brings there
+        /// (the last one when the flow passes more times), or the state at the exit when the flow does not reach the position.
+        /// </summary>
+        internal LocalsState AnalyseStateAt(int position, StateAtMode mode, LocalsState callState)
+        {
+            LocalsState result = null;
+            StatementCallbackVisitor.InstallCallbackAt(ControlFlowGraph, Routine.BodySpan, position, () => result = _visitor.State.Clone(), mode);
+
+            _visitor.State = CreateInitialState(callState);
+            _visitor.VisitCFG(ControlFlowGraph);
+
+            return result ?? _visitor.State ?? CreateInitialState(callState);
+        }
+
+        /// <summary>
         /// The state at the start of the routine: parameters have their declared types, <c>$this</c> the containing class,
         /// global and static variables and the <c>use</c> variables of a lambda are defined; other locals are not.
         /// </summary>
         LocalsState CreateInitialState(LocalsState callState)
         {
             var state = new LocalsState(Table);
+            InitVariables(Routine, Table, state, callState);
+            return state;
+        }
+
+        /// <summary>
+        /// Sets the variables defined at the start of the routine in <paramref name="state"/>, see <see cref="CreateInitialState"/>.
+        /// </summary>
+        internal static void InitVariables(IRoutine Routine, LocalsTable Table, LocalsState state, LocalsState callState)
+        {
+            var TypeRefContext = Table.TypeRefContext;
 
             if (Routine.Element is GlobalCode)
             {
                 // variables of the global code may come from included files
                 state.SetAllInitialized();
-                return state;
+                return;
             }
 
             foreach (var v in Table.LocalVariables)
@@ -136,7 +161,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
                 switch (v.Type)
                 {
                     case LocalVariable.VarType.Parameter:
-                        state.SetVar(name, GetParameterType(name));
+                        state.SetVar(name, GetParameterType(Routine, TypeRefContext, name));
                         break;
 
                     case LocalVariable.VarType.ThisVariable:
@@ -154,14 +179,12 @@ namespace Renvilia.PHP.ControlFlow.Analysis
                         break;
                 }
             }
-
-            return state;
         }
 
         /// <summary>
         /// Type of a parameter: its <c>@param</c> type, else its type hint, else any type; a variadic parameter is an array of it.
         /// </summary>
-        TypeRefMask GetParameterType(VariableName name)
+        static TypeRefMask GetParameterType(IRoutine Routine, TypeRefContext TypeRefContext, VariableName name)
         {
             var parameters = Routine.Signature.FormalParams;
             if (parameters != null)

@@ -21,5 +21,20 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         /// Same as <see cref="IncludeContainingStatement"/>: the state after the element.
         /// </summary>
         AfterContainingStatement = IncludeContainingStatement,
+
+        /// <summary>
+        /// The state after the element (<see cref="IncludeContainingStatement"/>).
+        /// </summary>
+        Default = IncludeContainingStatement,
+
+        /// <summary>
+        /// The state before the statement containing the element (<see cref="BeforeContainingStatement"/>), e.g. for an incomplete member access.
+        /// </summary>
+        Previous = BeforeContainingStatement,
+
+        /// <summary>
+        /// The state after the element, where a variable has got its value (<see cref="IncludeContainingStatement"/>).
+        /// </summary>
+        ResolveVariableClosure = IncludeContainingStatement,
     }
 }

@@ -53,8 +53,9 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
 
         /// <summary>
         /// The call is a first-class callable creation, <c>f(...)</c>; no arguments are passed.
+        /// Set by the caller from the call signature (<see cref="CallSignature.IsCallableConvert"/>).
         /// </summary>
-        public bool IsCallableConvert => Array.Exists(Parameters, p => p.IsCallableConvert);
+        public bool IsCallableConvert { get; set; }
 
         public FunctionCallContext(ITables tables, PhpEnvironmentId environment, ITableFunction function, TypeRefContext typeCtx, ActualParam[] parameters, ClassRefNode callingClass = null, ClassRefNode declaringClass = null)
         {
@@ -62,6 +63,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
             Environment = environment;
             Function = function ?? throw new ArgumentNullException(nameof(function));
             Parameters = parameters ?? EmptyArray<ActualParam>.Instance;
+            IsCallableConvert = Array.Exists(Parameters, p => p.IsCallableConvert);
             SelfType = callingClass;
             CallerType = declaringClass;
 

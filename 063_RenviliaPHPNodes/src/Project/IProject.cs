@@ -191,6 +191,12 @@ namespace Renvilia.PHP.Nodes.Project
         /// <summary>
         /// Writes a message to the project's log.
         /// </summary>
+        /// <summary>
+        /// Whether the framework hooked nothing into the session (no <see cref="Custom"/> data, no callbacks),
+        /// so the project need not keep it.
+        /// </summary>
+        bool IsEmpty { get; }
+
         void LogMessage(string message);
     }
 }

@@ -670,7 +670,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
             if (s_checkroutines.TryGetValue(name, out var action))
             {
                 // analyze call signature first:
-                analysis.HandleCallSignature(analysis, new FunctionCallContext(analysis.Tables, analysis.EnvironmentId, fn, analysis.TypeRefContext, expr.CallSignature.Parameters, null, null), qname);
+                analysis.HandleCallSignature(analysis, new FunctionCallContext(analysis.Tables, analysis.EnvironmentId, fn, analysis.TypeRefContext, expr.CallSignature.Parameters, null, null) { IsCallableConvert = expr.CallSignature.IsCallableConvert }, qname);
 
                 // delegate
                 return action(analysis, expr, name, expr.CallSignature.Parameters ?? ActualParam.EmptyArray, branch);

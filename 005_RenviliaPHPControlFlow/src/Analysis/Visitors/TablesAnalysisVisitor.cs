@@ -1611,7 +1611,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
         private TypeRefMask HandleFunctionCall(ICommonErrorSink sink, PhpMemberResolution.ResolvedMember<ITableFunction> info, QualifiedNameRef fncName, IExpression element, CallSignature callsignature, bool isConstructor = false, ConditionBranch branch = ConditionBranch.AnyResult, Access access = default)
         {
             // prepare context:
-            var callCtx = new FunctionCallContext(Tables, EnvironmentId, info.Member, TypeRefContext, callsignature.Parameters, info.CallingClass, info.DeclaringClass);
+            var callCtx = new FunctionCallContext(Tables, EnvironmentId, info.Member, TypeRefContext, callsignature.Parameters, info.CallingClass, info.DeclaringClass) { IsCallableConvert = callsignature.IsCallableConvert };
 
             // parameters:
             HandleCallSignature(sink, callCtx, fncName);

@@ -248,7 +248,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <param name="paramIndex">0-based index of the parameter. Used as a backup option in case the variable name is not gonna match in untyped languages.</param>
         /// <param name="paramName">Exact name of the parameter.</param>
         /// <returns><c>@param</c> tag or <c>null</c>.</returns>
-        public static ParamTag GetParamTag(IDocBlock phpdoc, int paramIndex, VariableName paramName)
+        public static ParamTag GetParamTag(this IDocBlock phpdoc, int paramIndex, VariableName paramName)
         {
             ParamTag tag = null;
 

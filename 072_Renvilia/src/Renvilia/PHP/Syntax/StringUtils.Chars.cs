@@ -18,5 +18,10 @@ namespace Renvilia.PHP.Syntax
 
             return count;
         }
+
+        /// <summary>
+        /// Upper-cases an ASCII letter; other characters are returned unchanged.
+        /// </summary>
+        public static char ToUpperAsciiInvariant(char ch) => ch >= 'a' && ch <= 'z' ? (char)(ch - ('a' - 'A')) : ch;
     }
 }

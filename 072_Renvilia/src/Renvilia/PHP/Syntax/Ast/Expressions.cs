@@ -880,6 +880,9 @@ namespace Renvilia.PHP.Syntax.Ast
 
         /// <summary>The target.</summary>
         public Expression LValue { get; }
+
+        /// <summary>The assigned value.</summary>
+        public abstract Expression RValue { get; }
     }
 
     /// <summary><c>$x = value</c>, <c>$x += value</c>, ...; <c>[$a, $b] = value</c>.</summary>
@@ -892,7 +895,7 @@ namespace Renvilia.PHP.Syntax.Ast
         public override Operations Operation => _operation;
 
         /// <summary>The value.</summary>
-        public Expression RValue { get; }
+        public override Expression RValue { get; }
 
         public ValueAssignEx(Span span, Operations operation, Expression lValue, Expression rValue)
             : base(span, lValue)
@@ -912,7 +915,7 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public override Operations Operation => Operations.AssignRef;
 
-        public Expression RValue { get; }
+        public override Expression RValue { get; }
 
         public RefAssignEx(Span span, Expression lValue, Expression rValue)
             : base(span, lValue)
