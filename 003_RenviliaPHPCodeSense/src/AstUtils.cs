@@ -12,5 +12,22 @@ namespace Renvilia.PHP.CodeSense
         /// `$a-&gt;this`) does not count.
         /// </summary>
         internal static bool IsThisVariable(this Expression expr) => expr is DirectVarUse use && use.IsMemberOf == null && use.VarName.IsThisVariableName;
+
+        /// <summary>
+        /// Position where the expression starts in the text, including the expression it is a member of (the `$a` of `$a-&gt;b`).
+        /// </summary>
+        internal static int ExpressionStart(this Expression expr)
+        {
+            int start = expr.Span.Start;
+            for (var x = (expr as VarLikeConstructUse)?.IsMemberOf; x != null; x = (x as VarLikeConstructUse)?.IsMemberOf)
+            {
+                if (x.Span.IsValid && x.Span.Start < start)
+                {
+                    start = x.Span.Start;
+                }
+            }
+
+            return start;
+        }
     }
 }

@@ -24,6 +24,6 @@ namespace Renvilia.PHP.CodeSense
         /// <summary>
         /// Determines wheter the node is applicable in context indicated by <paramref name="info"/>.
         /// </summary>
-        public static bool IsApplicableIn(this IKeywordNode node, Parser.ICodeSenseNodeInfo info) => node.IsApplicableIn(info.Context.RoutineElement, info.Context.TypeDecl) || (info.Expected != null && info.Expected.IndexOf(node.Name, StringComparer.Ordinal) >= 0);
+        public static bool IsApplicableIn(this IKeywordNode node, Parser.ICodeSenseNodeInfo info) => node.IsApplicableIn(info.Context.RoutineElement, info.Context.TypeDecl) || (info.Expected != null && Array.IndexOf(info.Expected, node.Name) >= 0);
     }
 }

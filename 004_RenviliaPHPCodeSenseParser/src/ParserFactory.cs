@@ -753,7 +753,7 @@ namespace Renvilia.PHP.CodeSense.Parser
         /// Attempt to resolve the cone span of the file path fragment the position is at.
         /// Navigate in both directions to find the types of fragmens to get the correct context.
         /// </summary>
-        public static bool TryMatchFilePath(IFileInfo file, TokensBuffer tokens, int position, int tindex, string relative_path, MatchMode mode, out ICodeSenseNodeInfo node)
+        public static bool TryMatchFilePath(this IFileInfo file, TokensBuffer tokens, int position, int tindex, string relative_path, MatchMode mode, out ICodeSenseNodeInfo node)
         {
             if (relative_path != null && tokens != null && tokens[tindex].Token == Tokens.T_CONSTANT_ENCAPSED_STRING)
             {

@@ -163,6 +163,15 @@ namespace Renvilia.PHP.CodeSense.Parser
         }
 
         /// <summary>
+        /// Whether the name, used inside a namespace, also stands for the global function or constant of the same name:
+        /// a simple name that is not fully qualified, with a current namespace.
+        /// </summary>
+        public static bool HasFallbackName(this QualifiedName qname, NamingContext naming)
+        {
+            return qname.IsSimpleName && !qname.IsFullyQualifiedName && naming != null && naming.CurrentNamespace.HasValue;
+        }
+
+        /// <summary>
         /// Gets <see cref="QualifiedName"/> with respect to given namespace where it is called from.
         /// Used to resolve qualified names.
         /// </summary>

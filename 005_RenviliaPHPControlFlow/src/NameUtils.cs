@@ -124,7 +124,7 @@ namespace Renvilia.PHP.ControlFlow
         /// <summary>
         /// Creates qualified name from string.
         /// </summary>
-        public static QualifiedName MakeQualifiedName(string name, bool fullyQualified)
+        public static QualifiedName MakeQualifiedName(this string name, bool fullyQualified)
         {
             return QualifiedName.Parse(name, fullyQualified);
         }

@@ -78,7 +78,7 @@ namespace Renvilia.PHP.ControlFlow
         /// The path of a <c>file://</c> URI, or the given path if it is not one.
         /// On Windows (<c>file:///C:/...</c>) the slash before the drive letter is removed too.
         /// </summary>
-        public static string TrimFileScheme(string path)
+        public static string TrimFileScheme(this string path)
         {
             if (path != null && path.StartsWith(FileScheme, StringComparison.OrdinalIgnoreCase))
             {

@@ -123,7 +123,7 @@ namespace Renvilia.PHP.Nodes
     /// <summary>
     /// Declaration of a variable or a property.
     /// </summary>
-    public interface IVariableNode : INode, IHasName
+    public interface IVariableNode : INode, IHasName, ITableVar
     {
         /// <summary>
         /// The keyword that declares it (<c>var</c>, <c>global</c>, <c>static</c>), or <c>null</c>.

@@ -205,5 +205,36 @@ namespace Renvilia.PHP.Nodes
         NamedArgument = NamedArg,
         ConstantField = NamedArg,
         LabelStatement = NamedArg,
+        // Names refactoring (010) uses: kinds of the searched node, of names in strings, and hint masks.
+        UNKNOWN = None,
+        VariableName = Field | Expression,
+        FieldConstructUse = Field,
+        PropertyVarLikeConstructUse = Member,
+        GENERIC_METHOD = Method,
+        InterfaceDecl = Type | Statement,
+        GlobalConstantDecl = GlobalConstant,
+        GlobalConstUse_GlobalConstUse = GlobalConstant,
+        CONSTANT_NAME = ClassConstant,
+        ClassConstUse_ClassConstUse = ClassConstant,
+        TypeReference = ClassStringTypeRef,
+        ClassName = TypeReference,
+        StringTypeName = ClassStringTypeRef,
+        Attribute = ClassStringTypeRef,
+        Array = CallableTypeRef,
+        STRING_LITERAL = DirectTypeRef,
+        STRING_LITERAL_TYPE_METHOD_NAME = ClassStringTypeRef | CallableTypeRef,
+        STRING_LITERAL_ANY = STRING_LITERAL | STRING_LITERAL_TYPE_METHOD_NAME,
+        KindMask = MaskSymbolKind | Member | STRING_LITERAL_ANY,
+        AnyMask = ~None,
+        AllByNameKind = AnyMask,
+        /// <summary>A use of a global constant searched as written (not a declaration).</summary>
+        GlobalConstUse = Expression,
+        /// <summary>An unqualified function or constant name that falls back to the global one.</summary>
+        LocalIsUnqualified = Global,
+        PseudoConstUse = LocalIsUnqualified,
+        /// <summary>A private property.</summary>
+        Property_PrivateFlag = Internal,
+        PrivateFieldNotMarkedReadOnly = Property_PrivateFlag,
+        WithAlias = NameIsAlias,
     }
 }

@@ -38,7 +38,7 @@ namespace Renvilia.PHP.CodeSense.Completion
         /// <summary>
         /// Creates new bound element.
         /// </summary>
-        public BoundNode(INode node, ICallSiteContext binding)
+        public BoundNode(INode node, ICallSiteContext binding = null)
         {
             this.OriginalNode = node ?? throw new ArgumentNullException(nameof(node));
             // A null binding becomes the shared empty context, so IsValid is false only for

@@ -39,6 +39,20 @@ namespace Renvilia.PHP.CodeSense.Completion
             /// The inserted text differs from the name of the item.
             /// </summary>
             ExplicitInsertionText = 0x04,
+
+            /// <summary>
+            /// The item is listed under a leading namespace separator and may be inserted fully qualified.
+            /// </summary>
+            FullyQualify = 0x08,
+
+            /// <summary>
+            /// The item is reached through an import alias of the naming context.
+            /// </summary>
+            IsAliased = 0x10,
+
+            /// <summary>Names the language server uses for the flags above.</summary>
+            AllowFQN = FullyQualify,
+            ImportedAlias = IsAliased,
         }
 
         #endregion

@@ -375,7 +375,7 @@ namespace Renvilia.PHP.CodeSense.DebugInlines
             if (parameters is null) { return; }
             for (var i = 0; i < parameters.Length; ++i)
             {
-                Visit(parameters[i]);
+                VisitElement(parameters[i]);
             }
         }
     }

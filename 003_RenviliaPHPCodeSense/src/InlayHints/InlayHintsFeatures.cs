@@ -29,6 +29,10 @@ namespace Renvilia.PHP.CodeSense.InlayHints
         /// </summary>
         InferedPropertyType = 1 << 8,
 
+        InferedReturnType = ReturnTypeHint,
+
+        InferedReturnTypeAnonymous = AnonymousFnReturnTypeHint,
+
 
         // Don't display type hints for variables that are initialized by literals
         SuppressVariableTypesFromLiterals = 1 << 10,

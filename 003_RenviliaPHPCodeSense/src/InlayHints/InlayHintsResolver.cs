@@ -7,7 +7,6 @@ using System.Threading;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.ControlFlow.Analysis.Search;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
@@ -19,12 +18,11 @@ using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Resources;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Name;
 using Renvilia.PHP.Syntax.Query;
 using Renvilia.PHP.Text;
+using static Renvilia.PHP.Syntax.Name;
 
 namespace Renvilia.PHP.CodeSense.InlayHints
 {
@@ -171,7 +169,7 @@ namespace Renvilia.PHP.CodeSense.InlayHints
                 if (!NoReturnsFlagsProperty.TryGet(routine.Element, out var neverReturns) || !neverReturns.NoReturnFlags.MayNeverReturn())
                 {
                     return locals.TypeRefContext.ToString(locals.GetResolvedResultType(routine),
-                        useGenerics: true, markAsNullable: true, forceNullTypeAsNullable: false, IsPhp7(project) ?? false
+                        preferShortTypeNames: true, displayOnlyObjType: false, phpDocArrayTypes: true, IsPhp7(project) ?? false
                             ? TypeRefContext.NullTypeSyntax.NullableType
                             : TypeRefContext.NullTypeSyntax.KeywordNull,
                         routine.NamingCtx,
@@ -228,7 +226,7 @@ namespace Renvilia.PHP.CodeSense.InlayHints
                             {
                                 if (param.TypeHint == null)
                                 {
-                                    if (Analysis.State.HasInferredType(param, out var ctx, out var mask))
+                                    if (State.HasInferredType(param, out var ctx, out var mask))
                                     {
                                         if (!mask.IsVoidOrAnyType)
                                         {
@@ -256,7 +254,7 @@ namespace Renvilia.PHP.CodeSense.InlayHints
                     // only handle "get" hooks
                     if (hookType == null)
                     {
-                        if (routine.Name.QualifiedName.Name.Equals(NameUtils.SpecialNames.@get))
+                        if (routine.Name.QualifiedName.Name.Equals(Renvilia.PHP.ControlFlow.NameUtils.SpecialNames.@get))
                         {
                             if (propertyRef.Span.IntersectsWith(span) && routine.Element.ContainingElement != null)
                             {
@@ -279,7 +277,7 @@ namespace Renvilia.PHP.CodeSense.InlayHints
                 var tables = _tablesProvider.Invoke(project);
                 var graph = ClassRefGraph.Get(tables);
 
-                foreach (var element in routine.Element.ElementsInScope())
+                foreach (var element in routine.Element.ElementsInScope<ILangElement>())
                 {
                     if (element is IExpression expr)
                     {
@@ -499,7 +497,7 @@ namespace Renvilia.PHP.CodeSense.InlayHints
 
                             foreach (var expr in attribute.ElementsInScope<IExpression>())
                             {
-                                HandleExpression(inlays, span, project, routine, expr, features, null, tables, graph, TypeContextExtensions.Create(attribute), NameUtils.GetNamingContext(attribute));
+                                HandleExpression(inlays, span, project, routine, expr, features, null, tables, graph, TypeContextExtensions.Create(attribute), Renvilia.PHP.ControlFlow.NameUtils.GetNamingContext(attribute));
                             }
                         }
                     }
@@ -608,7 +606,7 @@ namespace Renvilia.PHP.CodeSense.InlayHints
                 return;
             }
 
-            var label = ctx.ToString(assignment.RValue.TypeInfoValue, useGenerics: true, markAsNullable: true, forceNullTypeAsNullable: false, TypeRefContext.NullTypeSyntax.KeywordNull, naming, default(TypeRefContext.QualifiedNameToStringType), maxLength: 3);
+            var label = ctx.ToString(assignment.RValue.TypeInfoValue, preferShortTypeNames: true, displayOnlyObjType: false, phpDocArrayTypes: true, TypeRefContext.NullTypeSyntax.KeywordNull, naming, default(TypeRefContext.QualifiedNameToStringType), maxLength: 3);
             // Labels longer than 32 characters are cut to their first 28 plus "...", so a long
             // union such as a 40-character type string shows as 31 characters in the editor.
             if (label.Length > 32)

@@ -117,9 +117,10 @@ namespace Renvilia.PHP.ControlFlow.Analysis
 
         /// <summary>
         /// Analyses the routine and gets the state of its locals at <paramref name="position"/>: the state the flow brings there
-        /// (the last one when the flow passes more times), or the state at the exit when the flow does not reach the position.
+        /// (the last one when the flow passes more times), or the state at the exit when the flow does not reach the position;
+        /// <paramref name="expression"/>, if given, is evaluated in that state and its type kept in it.
         /// </summary>
-        internal LocalsState AnalyseStateAt(int position, StateAtMode mode, LocalsState callState)
+        internal LocalsState AnalyseStateAt(Expression expression, int position, StateAtMode mode, LocalsState callState)
         {
             LocalsState result = null;
             StatementCallbackVisitor.InstallCallbackAt(ControlFlowGraph, Routine.BodySpan, position, () => result = _visitor.State.Clone(), mode);
@@ -127,7 +128,17 @@ namespace Renvilia.PHP.ControlFlow.Analysis
             _visitor.State = CreateInitialState(callState);
             _visitor.VisitCFG(ControlFlowGraph);
 
-            return result ?? _visitor.State ?? CreateInitialState(callState);
+            result ??= _visitor.State ?? CreateInitialState(callState);
+
+            if (expression != null)
+            {
+                // the expression may be made apart from the routine's tree (e.g. by the completion parser): evaluate it in the state
+                _visitor.State = result;
+                _visitor.VisitElement(expression);
+                result.SetExpressionType(expression, (TypeRefMask)expression.TypeInfoValue);
+            }
+
+            return result;
         }
 
         /// <summary>

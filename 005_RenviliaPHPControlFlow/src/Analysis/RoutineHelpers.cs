@@ -100,6 +100,14 @@ namespace Renvilia.PHP.ControlFlow.Analysis
             return routine is LambdaRoutine;
         }
 
+        /// <summary>
+        /// Whether the routine is a lambda function; <paramref name="lambda"/> gives it, with its enclosing routine.
+        /// </summary>
+        public static bool IsLambda(this IRoutine routine, out ILambdaRoutine lambda)
+        {
+            return (lambda = routine as LambdaRoutine) != null;
+        }
+
         public static bool IsPropertyHook(this IRoutine routine)
         {
             return routine is PropertyHookRoutine;

@@ -30,6 +30,32 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         }
 
         /// <summary>
+        /// Gets the type the analysis inferred for the parameter: its type in the locals table kept on the routine that declares it
+        /// (a lambda analysed within its caller, or an analysed routine). <c>false</c> if the routine has not been analysed.
+        /// </summary>
+        public static bool HasInferredType(FormalParam param, out TypeRefContext ctx, out TypeRefMask mask)
+        {
+            for (var element = param?.ContainingElement; element != null; element = element.ContainingElement)
+            {
+                if (element is LangElement e && e.GetProperty<LocalsTable>() is LocalsTable table)
+                {
+                    ctx = table.TypeRefContext;
+                    mask = table.GetVarType(param.Name.Name);
+                    return true;
+                }
+
+                if (element is IFunctionDeclaration)
+                {
+                    break;
+                }
+            }
+
+            ctx = null;
+            mask = default;
+            return false;
+        }
+
+        /// <summary>
         /// Analyses <paramref name="routine"/> and gets the state of its locals at <paramref name="position"/>.
         /// The types of the expressions met on the way, <paramref name="expression"/> among them, are kept in the state and on the expressions.
         /// </summary>
@@ -37,7 +63,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         public static LocalsState AnalyseStateAt(Expression expression, int position, IRoutine routine, ITables tables, StateAtMode mode = StateAtMode.Default)
         {
             var analysis = new RoutineAnalysis(routine, tables, default(ErrorAnalysisSettings), null, default(AnalysisContext), tables);
-            return analysis.AnalyseStateAt(position, mode, null);
+            return analysis.AnalyseStateAt(expression, position, mode, null);
         }
     }
 }

@@ -5,11 +5,11 @@ using Renvilia.PHP.Syntax;
 namespace Renvilia.PHP.ControlFlow.TypeRef
 {
     /// <summary>
-    /// A type with a call signature: a closure or a <c>callable(...)</c> type.
+    /// A type with a call signature: a closure or a <c>callable(...)</c> type; it is also the function node of the closure.
     /// </summary>
-    public interface ICallableTypeRef : ITypeRef
+    public interface ICallableTypeRef : ITypeRef, Renvilia.PHP.Nodes.IFunctionNode
     {
-        int ParamsCount { get; }
+        new int ParamsCount { get; }
 
         string GetParameterName(int index);
 

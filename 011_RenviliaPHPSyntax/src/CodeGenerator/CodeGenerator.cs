@@ -41,18 +41,23 @@ namespace Renvilia.PHP.Syntax.CodeGenerator
                 return;
             }
 
-            OutputBetween(_lastToken, token);
-
-            // "+" followed by "+1" (or "-" by "-1") would read as an increment
-            if ((_lastChar == '+' || _lastChar == '-') && value[0] == _lastChar)
+            // "+" followed by "+1" (or "-" by "-1") would read as an increment, and two words would run together
+            if (((_lastChar == '+' || _lastChar == '-') && value[0] == _lastChar) || (IsWordChar(_lastChar) && IsWordChar(value[0])))
             {
                 Whitespace(" ");
             }
+
+            OutputBetween(_lastToken, token);
 
             Output(token, value);
             _lastToken = token;
             _lastChar = value[value.Length - 1];
         }
+
+        static bool IsWordChar(char ch) => char.IsLetterOrDigit(ch) || ch == '_';
+
+        /// <summary>Writes a token; <paramref name="value"/> defaults to the token's text.</summary>
+        public void ProcessToken(Tokens token, string value = null) => Token(token, value);
 
         /// <summary>Writes whitespace; the next token then follows no token directly (<see cref="OutputBetween"/> gets <c>0</c>).</summary>
         protected void Whitespace(string value)
@@ -320,11 +325,29 @@ namespace Renvilia.PHP.Syntax.CodeGenerator
             }
         }
 
-        /// <summary>Writes the heading and the body of a type; <paramref name="name"/> is <c>false</c> for an anonymous class.</summary>
-        void TypeDeclaration(TypeDecl x, bool name)
+        /// <summary>Writes the heading and the body of a type.</summary>
+        void TypeDeclaration(TypeDecl x)
+        {
+            VisitTypeDeclHeader(x, null);
+            Space();
+            Token(Tokens.T_LBRACE);
+            foreach (var member in x.Members)
+            {
+                NewLine();
+                VisitElement(member);
+            }
+            NewLine();
+            Token(Tokens.T_RBRACE);
+        }
+
+        /// <summary>
+        /// Writes the heading of a type, up to its opening brace: attributes, modifiers, keyword, name (<paramref name="nameOpt"/>,
+        /// by default the type's own; none for an anonymous class), base class and interfaces.
+        /// </summary>
+        public void VisitTypeDeclHeader(TypeDecl x, string nameOpt)
         {
             var attrs = x.MemberAttributes;
-            if (name)
+            if (!(x is AnonymousTypeDecl))
             {
                 Attributes(x);
                 Modifiers(attrs & (PhpMemberAttributes.Abstract | PhpMemberAttributes.Final | PhpMemberAttributes.ReadOnly), false);
@@ -334,7 +357,7 @@ namespace Renvilia.PHP.Syntax.CodeGenerator
                     : (attrs & PhpMemberAttributes.Enum) != 0 ? Tokens.T_ENUM
                     : Tokens.T_CLASS);
                 Space();
-                Name(x.Name.Name.Value);
+                Name(nameOpt ?? x.Name.Name.Value);
 
                 var backingType = x.GetEnumBackingType();
                 if (backingType != null)
@@ -361,56 +384,76 @@ namespace Renvilia.PHP.Syntax.CodeGenerator
                 Space();
                 CommaList(x.ImplementsList);
             }
-
-            Space();
-            Token(Tokens.T_LBRACE);
-            foreach (var member in x.Members)
-            {
-                NewLine();
-                VisitElement(member);
-            }
-            NewLine();
-            Token(Tokens.T_RBRACE);
         }
 
-        public override void VisitTypeDecl(TypeDecl x) => TypeDeclaration(x, !(x is AnonymousTypeDecl));
+        public override void VisitTypeDecl(TypeDecl x) => TypeDeclaration(x);
 
         public override void VisitNamedTypeDecl(NamedTypeDecl x) => VisitTypeDecl(x);
 
         public override void VisitAnonymousTypeDecl(AnonymousTypeDecl x) => VisitTypeDecl(x);
 
-        public override void VisitFunctionDecl(FunctionDecl x)
-        {
-            Attributes(x);
-            Token(Tokens.T_FUNCTION);
-            Space();
-            if (x.Signature.AliasReturn) Token(Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG);
-            Name(x.Name.Name.Value);
-            Signature(x.Signature);
-            ReturnType(x.ReturnType);
-            Body(x.Body);
-        }
+        public override void VisitFunctionDecl(FunctionDecl x) => VisitRoutineDecl(x, x.Signature, x.Body, x.Name, x.ReturnType);
 
         public override void VisitMethodDecl(MethodDecl x)
         {
-            Attributes(x);
             var inInterface = x.ContainingType != null && (x.ContainingType.MemberAttributes & PhpMemberAttributes.Interface) != 0;
             // interface methods are abstract without saying so
-            Modifiers(inInterface ? x.Modifiers & ~PhpMemberAttributes.Abstract : x.Modifiers, true);
-            Token(Tokens.T_FUNCTION);
-            Space();
-            if (x.Signature.AliasReturn) Token(Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG);
-            Name(x.Name.Name.Value);
-            Signature(x.Signature);
-            ReturnType(x.ReturnType);
+            VisitRoutineDecl(x, x.Signature, x.Body, x.Name, x.ReturnType, inInterface ? x.Modifiers & ~PhpMemberAttributes.Abstract : x.Modifiers);
+        }
 
-            if (x.Body != null)
+        /// <summary>
+        /// Writes a function, a method (<paramref name="element"/> is a <see cref="MethodDecl"/>: its visibility is written) or a closure
+        /// (no <paramref name="nameOpt"/>; an arrow function's <paramref name="body"/> is its expression). A <c>null</c> body writes a semicolon
+        /// after the signature.
+        /// </summary>
+        protected virtual void VisitRoutineDecl(LangElement element, Signature signature, LangElement body, NameRef nameOpt = default(NameRef),
+            TypeRef returnTypeOpt = null, PhpMemberAttributes modifiers = default(PhpMemberAttributes), IList<FormalParam> useParams = null)
+        {
+            Attributes(element);
+            if (element is MethodDecl)
             {
-                Body(x.Body);
+                Modifiers(modifiers, true);
+            }
+            else if ((modifiers & PhpMemberAttributes.Static) != 0)
+            {
+                Token(Tokens.T_STATIC);
+                Space();
+            }
+
+            bool arrow = element is ArrowFunctionExpr;
+            bool named = !string.IsNullOrEmpty(nameOpt.Value);
+            Token(arrow ? Tokens.T_FN : Tokens.T_FUNCTION);
+            if (named || signature.AliasReturn) Space();
+            if (signature.AliasReturn) Token(Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG);
+            if (named) Name(nameOpt.Value);
+            Signature(signature);
+
+            if (useParams != null && useParams.Count != 0)
+            {
+                Space();
+                Token(Tokens.T_USE);
+                Space();
+                Token(Tokens.T_LPAREN);
+                CommaList(useParams);
+                Token(Tokens.T_RPAREN);
+            }
+
+            ReturnType(returnTypeOpt);
+
+            if (body == null)
+            {
+                Semicolon();
+            }
+            else if (arrow)
+            {
+                Space();
+                Token(Tokens.T_DOUBLE_ARROW);
+                Space();
+                VisitElement(body);
             }
             else
             {
-                Semicolon();
+                Body((Statement)body);
             }
         }
 
@@ -1722,48 +1765,8 @@ namespace Renvilia.PHP.Syntax.CodeGenerator
             VisitElement(x.Expression);
         }
 
-        public override void VisitLambdaFunctionExpr(LambdaFunctionExpr x)
-        {
-            Attributes(x);
-            if (x.IsStatic)
-            {
-                Token(Tokens.T_STATIC);
-                Space();
-            }
-
-            bool arrow = x is ArrowFunctionExpr;
-            Token(arrow ? Tokens.T_FN : Tokens.T_FUNCTION);
-            if (x.Signature.AliasReturn)
-            {
-                Space();
-                Token(Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG);
-            }
-            Signature(x.Signature);
-
-            if (x.UseParams != null && x.UseParams.Count != 0)
-            {
-                Space();
-                Token(Tokens.T_USE);
-                Space();
-                Token(Tokens.T_LPAREN);
-                CommaList(x.UseParams);
-                Token(Tokens.T_RPAREN);
-            }
-
-            ReturnType(x.ReturnType);
-
-            if (arrow)
-            {
-                Space();
-                Token(Tokens.T_DOUBLE_ARROW);
-                Space();
-                VisitElement(x.Expression);
-            }
-            else
-            {
-                Body(x.Body);
-            }
-        }
+        public override void VisitLambdaFunctionExpr(LambdaFunctionExpr x) =>
+            VisitRoutineDecl(x, x.Signature, x is ArrowFunctionExpr ? (LangElement)x.Expression : x.Body, default(NameRef), x.ReturnType, x.Modifiers & PhpMemberAttributes.Static, x.UseParams);
 
         #endregion
 

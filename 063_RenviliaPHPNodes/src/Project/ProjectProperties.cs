@@ -334,7 +334,9 @@ namespace Renvilia.PHP.Nodes.Project
             None = 0,
             KebabCase = 1,
             Original = 2,
-            Both = KebabCase | Original
+            Both = KebabCase | Original,
+            Kebab = KebabCase,
+            OrigianlCase = Original,
         }
 
         /// <summary>

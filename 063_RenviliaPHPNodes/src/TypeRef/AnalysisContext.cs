@@ -57,5 +57,20 @@ public struct AnalysisContext
         /// Do not continue with intermediate analysis (like deducting static whole program data).
         /// </summary>
         ShallowAnalysis = 4,
+
+        /// <summary>
+        /// The analysis is run only to infer a type (e.g. the return type of a function without a declared one).
+        /// </summary>
+        GetInferredType = 8,
+
+        /// <summary>
+        /// The routine is analysed on demand to read its type information; no errors are reported.
+        /// </summary>
+        AnalysisOnly = 16,
+
+        /// <summary>
+        /// Class constants declared in the analysed code are evaluated too.
+        /// </summary>
+        EnableAnaliseLocalClassConstants = 32,
     }
 }

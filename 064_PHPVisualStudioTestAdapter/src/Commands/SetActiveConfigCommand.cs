@@ -25,7 +25,7 @@ namespace PHP.VisualStudio.TestAdapter.Commands
 
 		protected override void QueryStatus(OleMenuCommand olemenu)
 		{
-			string filename = ShellUtils.SelectedFileHierarchyNode();
+			string filename = PHPUnitHelper.SelectedFileHierarchyNode();
 			olemenu.Visible = olemenu.Enabled = _package.SolutionDir != null && PHPUnitHelper.IsConfigFile(filename);
 			// Checked marks the selected config as the one currently active.
 			olemenu.Checked = olemenu.Visible && IsActiveConfigFile(filename);
@@ -35,7 +35,7 @@ namespace PHP.VisualStudio.TestAdapter.Commands
 		{
 			// Takes whatever node is selected now; QueryStatus is what keeps this limited to
 			// config files.
-			_package.PHPUnitConfigFile = ShellUtils.SelectedFileHierarchyNode();
+			_package.PHPUnitConfigFile = PHPUnitHelper.SelectedFileHierarchyNode();
 		}
 	}
 }

@@ -21,14 +21,14 @@ namespace PHP.VisualStudio.TestAdapter.Commands
 
 		protected override void QueryStatus(OleMenuCommand olemenu)
 		{
-			string filename = ShellUtils.SelectedFileHierarchyNode();
+			string filename = PHPUnitHelper.SelectedFileHierarchyNode();
 			// Shown only while a solution is open and the selected item is a PHPUnit config file.
 			olemenu.Visible = olemenu.Enabled = _package.SolutionDir != null && PHPUnitHelper.IsConfigFile(filename);
 		}
 		
 		protected override void DoCommand(OleMenuCommand olemenu)
 		{
-			using (var dlg = new PHP.VisualStudio.TestAdapter.Dialogs.PHPUnitConfigDialog(ShellUtils.SelectedFileHierarchyNode()))
+			using (var dlg = new PHP.VisualStudio.TestAdapter.Dialogs.PHPUnitConfigDialog(PHPUnitHelper.SelectedFileHierarchyNode()))
 			{
 				dlg.ShowDialog(Renvilia.VisualStudio.Shell.MainWinWrapper.DTEWindow);
 			}

@@ -1,6 +1,7 @@
 using Renvilia.PHP.TestAdapter.PHPUnit;
 using Renvilia.VisualStudio.Shell;
 using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TestWindow.Extensibility;
 using System;

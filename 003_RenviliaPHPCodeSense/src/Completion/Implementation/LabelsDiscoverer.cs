@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Renvilia.PHP.ControlFlow.Elements;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Query;
 

@@ -24,7 +24,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             if (scope is GlobalCode x)
                 visitor.VisitGlobalCode(x);
             else
-                scope.VisitMe(visitor);
+                (scope as ITreeNode)?.VisitMe(visitor);
 
             return visitor._labels;
         }

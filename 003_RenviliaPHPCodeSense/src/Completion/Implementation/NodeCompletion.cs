@@ -8,7 +8,6 @@ using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
-using Renvilia.PHP.ControlFlow.Analysis.LocalVariable;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.CodeSense.Tables.Implementation;
@@ -761,7 +760,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         {
             var result = new Renvilia.PHP.ControlFlow.Collections.ValueList<INode>(8);
 
-            result.Add(new PseudoConstNode(PseudoConstUse.Types.Directory, tables as ISummaryTables, info.Context));
+            result.Add(new PseudoConstNode(PseudoConstUse.Types.Dir, tables as ISummaryTables, info.Context));
             result.Add(new PseudoConstNode(PseudoConstUse.Types.File, tables as ISummaryTables, info.Context));
             result.Add(new PseudoConstNode(PseudoConstUse.Types.Line, tables as ISummaryTables, info.Context));
 

@@ -18,6 +18,7 @@ using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Utilities;
 
+using CompletionUsage = Renvilia.PHP.CodeSense.Parser.NodeUsage;
 namespace Renvilia.PHP.CodeSense.Completion.Implementation
 {
     /// <summary>
@@ -402,7 +403,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             int num = namespaces.Count + namespaces_from_aliases.Count;
             if (num > 0)
             {
-                HashSet<Name> hashSet = new HashSet<Name>(num);
+                HashSet<Name> hashSet = new HashSet<Name>();
                 hashSet.UnionWith(namespaces.Keys);
                 hashSet.UnionWith(namespaces_from_aliases.Keys);
                 foreach (Name item in hashSet)

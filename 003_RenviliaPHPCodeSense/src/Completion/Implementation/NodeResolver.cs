@@ -23,6 +23,7 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Comparison;
 using Renvilia.PHP.Syntax.Query;
+using Renvilia.PHP.Syntax.CodeGenerator;
 using Renvilia.PHP.Text;
 
 namespace Renvilia.PHP.CodeSense.Completion.Implementation
@@ -47,18 +48,18 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             //
-            if (info.NodeKind == CodeSenseEnums.Kind.Path)
+            if (info.NodeKind == NodeKind.Path)
             {
                 return ResolvePathNode(info);
             }
             // Names that are not members are resolved in global or local scope.
-            if ((info.NodeKind & CodeSenseEnums.Kind.PropertyOrTypeMember) == 0)
+            if ((info.NodeKind & NodeKind.Member) == 0)
             {
                 return ResolveLocalNodes(tables, info);
             }
 
             //
-            if (info.Usage == CodeSenseEnums.UsageFlags.TraitAdaptationNames)
+            if (info.Usage == NodeUsage.TraitAdaptationName)
             {
                 var tuse = info.Context.TypeDecl.TypeMemberAtPosition(info.Context.Position) as TraitsUse;
                 if (tuse != null)
@@ -94,7 +95,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             // collect results based on structured types:
-            if (((info.NodeKind & CodeSenseEnums.Kind.Property) == CodeSenseEnums.Kind.Property))
+            if (((info.NodeKind & NodeKind.Property) == NodeKind.Property))
             {
                 foreach (var obj in structuredObjects)
                 {
@@ -145,7 +146,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
 
                             // 1) resolve named argument:
                             if (argumentPlace == ExpectedArgumentPlace.ArgumentPlace.PARAM &&
-                                CodeSenseTokensFacts.MaybeNamedArgument(tokens, caretPosition - 1, wrapped: false, out namedArgCommaIndex, out namedArgTokenInternalIndex, out varRef))
+                                CodeSenseTokensFacts.MaybeNamedArgument(tokens, caretPosition - 1, mustbevalid: false, out namedArgCommaIndex, out namedArgTokenInternalIndex, out varRef))
                             {
                                 // Named-argument suggestions are skipped when a predicate filters
                                 // expected expressions, because parameter names are never
@@ -235,13 +236,13 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                                             }
                                         }
 
-                                        result.Add(new Tables.Implementation.ExpectedArgumentNode(arg.GenerateCode(info.Context.Naming))
+                                        result.Add(new Tables.Implementation.ExpectedArgumentNode(((ILangElement)arg).GenerateCode(info.Context.Naming))
                                         {
                                             NodeSpan = arg.Properties.GetProperty<INodeSpan>(),
                                             Summary = arg.Properties.GetProperty<string>(),
                                         });
 
-                                        if (arg is ConstantUse)
+                                        if (arg is GlobalConstUse or ClassConstUse)
                                         {
                                             // produce constant names exclusively:
                                             exclusive = true;
@@ -255,7 +256,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             // suggest declare(strict_types=1); after the first opening tag
-            if (CodeSenseTokensFacts.IsAfterFirstOpeningTag(tokens, caretPosition) && info.Usage != CodeSenseEnums.UsageFlags.PHPdocTag && expectedExpressionPredicate == null)
+            if (CodeSenseTokensFacts.IsAfterFirstOpeningTag(tokens, caretPosition) && info.Usage != NodeUsage.PHPDoc && expectedExpressionPredicate == null)
             {
                 result.Add(new Tables.Implementation.ExpectedArgumentNode("declare"));
                 result.Add(new Tables.Implementation.ExpectedArgumentNode("declare(strict_types=1);"));
@@ -274,7 +275,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             base_paths = EmptyArray<string>.Instance;
             relative_path = string.Empty;
 
-            if (info == null || info.NodeKind != CodeSenseEnums.Kind.Path || string.IsNullOrEmpty(info.ElementName))
+            if (info == null || info.NodeKind != NodeKind.Path || string.IsNullOrEmpty(info.ElementName))
             {
                 return false;
             }
@@ -328,7 +329,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         {
             IReadOnlyList<string> roots;
             string relpath;
-            if (info.Usage == CodeSenseEnums.UsageFlags.TypeName && CollectPossibleBasePaths(info, out roots, out relpath))
+            if (info.Usage == NodeUsage.Path && CollectPossibleBasePaths(info, out roots, out relpath))
             {
                 foreach (var root in roots)
                 {
@@ -371,12 +372,12 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         }
 
         /// <summary>
-        /// When it's invoked (and only then) <see cref="CodeSenseEnums.Kind.Path"/> contents is expected to be a script path. 
+        /// When it's invoked (and only then) <see cref="NodeKind.Path"/> contents is expected to be a script path. 
         /// Resolves its absolute path.
         /// </summary>
         static IReadOnlyList<BoundNode> ResolvePathNode(ICodeSenseNodeInfo info)
         {
-            if (info == null || info.NodeKind != CodeSenseEnums.Kind.Path || string.IsNullOrEmpty(info.ElementName))
+            if (info == null || info.NodeKind != NodeKind.Path || string.IsNullOrEmpty(info.ElementName))
             {
                 return EmptyArray<BoundNode>.Instance;
             }
@@ -430,14 +431,14 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                             // A method name is resolved through trait lookup only when exactly one
                             // trait is used. With several traits, the method must be qualified
                             // with "::".
-                            if (traits.Length == 1 && (info.NodeKind & CodeSenseEnums.Kind.MethodOrFunction) == CodeSenseEnums.Kind.MethodOrFunction)
+                            if (traits.Length == 1 && (info.NodeKind & NodeKind.Method) == NodeKind.Method)
                             {
                                 var method = trait.GetMethod(name);
                                 MergedTableNode<MergedFunction, ITableFunction>.SplitToList(method, result); // All trait methods can be overriden
                             }
 
                             // Insteadof cannot be overriden since they are explicit
-                            if ((info.NodeKind & CodeSenseEnums.Kind.Type) != 0)
+                            if ((info.NodeKind & NodeKind.Type) != 0)
                             {
                                 // The typed name is translated through the current aliases and
                                 // namespace before it is compared with the trait's qualified name.
@@ -451,7 +452,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     }
                 }
             }
-            else if ((info.NodeKind & CodeSenseEnums.Kind.MethodOrFunction) == CodeSenseEnums.Kind.MethodOrFunction)
+            else if ((info.NodeKind & NodeKind.Method) == NodeKind.Method)
             {
                 // Explicit "Trait::method" names restrict the lookup to those traits.
                 foreach (var qname in explicitInsteadofs)
@@ -576,7 +577,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                 {
                     // A type name resolves to constructors only at "new". Otherwise it adds
                     // nothing callable.
-                    if (((info.Usage & CodeSenseEnums.UsageFlags.Instantiation) != 0))
+                    if (((info.Usage & NodeUsage.New) != 0))
                     {
                         ResolveConstructor(ref result, graph, type);
                     }
@@ -636,7 +637,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             var qname = info.ElementName.MakeQualifiedName(false);
 
             //
-            if ((info.NodeKind & CodeSenseEnums.Kind.Function) != 0)
+            if ((info.NodeKind & NodeKind.Function) != 0)
             {
                 var fname = qname.TranslateFunctionName(info.ElementSpan, info.Context.Naming);
                 var function = PhpMemberResolution.GetFunction(tables, null, fname, out _);
@@ -685,7 +686,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             // type
-            if ((info.NodeKind & CodeSenseEnums.Kind.Type) != 0)
+            if ((info.NodeKind & NodeKind.Type) != 0)
             {
                 if (qname.IsReservedClassName)
                 {
@@ -725,7 +726,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                         }
                     }
                     else if (qname.IsSimpleName &&  // is single identifier
-                        info.Usage == CodeSenseEnums.UsageFlags.PHPdocTag &&  // eg: @template T
+                        info.Usage == NodeUsage.PHPDoc &&  // eg: @template T
                         TryGetTemplateTypeName(info, out var tempTNode))             // is known template name from scope
                     {
                         //
@@ -737,9 +738,9 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                         // Outside a type declaration, a namespace name is used as written, with
                         // aliases allowed. Otherwise it is translated through uses and
                         // self/parent.
-                        if (info.Usage == CodeSenseEnums.UsageFlags.NamespaceName && !info.Context.IsInTypeDeclaration)
+                        if (info.Usage == NodeUsage.Use && !info.Context.IsInTypeDeclaration)
                         {
-                            name = new QualifiedName(qname.Name, qname.Namespaces, aliased: true);
+                            name = new QualifiedName(qname.Name, qname.Namespaces, fullyQualified: true);
                         }
                         else
                         {
@@ -753,7 +754,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             // constant
-            if ((info.NodeKind & CodeSenseEnums.Kind.Constant) != 0)
+            if ((info.NodeKind & NodeKind.Constant) != 0)
             {
                 var pseudoConstUsageType = ParserFactory.IsPseudoConstant(qname);
 
@@ -780,9 +781,9 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
 
             if (qname.IsSimpleName)
             {
-                if ((info.NodeKind & CodeSenseEnums.Kind.Keyword) != 0 && globals != null)
+                if ((info.NodeKind & NodeKind.Keyword) != 0 && globals != null)
                 {
-                    var keywords = info.Usage == CodeSenseEnums.UsageFlags.PHPdocTag ? globals.PHPDocKeywords : globals.Keywords;
+                    var keywords = info.Usage == NodeUsage.PHPDoc ? globals.PHPDocKeywords : globals.Keywords;
                     result.AddRange(keywords.Where(node => string.Equals(node.Name, info.ElementName, StringComparison.OrdinalIgnoreCase)));
                     // When no keyword matches, a "@Name" tag is tried as a class whose doc block
                     // carries an annotation tag.
@@ -802,7 +803,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     }
                 }
 
-                if ((info.NodeKind & CodeSenseEnums.Kind.Label) != 0)
+                if ((info.NodeKind & NodeKind.Label) != 0)
                 {
                     var label = LabelsDiscoverer.GetLabelsAt(info.Context.RoutineElement).FirstOrDefault(lbl => lbl.Label == info.ElementName);
                     if (label != null)
@@ -811,7 +812,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     }
                 }
 
-                if ((info.NodeKind & CodeSenseEnums.Kind.Variable) != 0)
+                if ((info.NodeKind & NodeKind.Variable) != 0)
                 {
                     // $variable
                     var routine = info.Context.Routine;
@@ -830,7 +831,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
 
             // A string argument may name something the called function expects, so such a string
             // resolves to matching expected values.
-            if (info.Usage == CodeSenseEnums.UsageFlags.StringArgument)
+            if (info.Usage == NodeUsage.String)
             {
                 var expectedExpression = StringLiteral.Create(Text.Span.Invalid, info.ElementName);
                 CollectExpectedNodes(result, info, out var exclusive, false, expr => expr.IsSame(expectedExpression));
@@ -884,13 +885,13 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
         }
 
-        static System.Span<BoundNode> ResolveMemberNodes(IDynamicTables tables, ClassRefNode type, ICodeSenseNodeInfo info, ClassRefGraph graph, bool isStaticMember)
+        static System.ReadOnlySpan<BoundNode> ResolveMemberNodes(IDynamicTables tables, ClassRefNode type, ICodeSenseNodeInfo info, ClassRefGraph graph, bool isStaticMember)
         {
             Renvilia.PHP.ControlFlow.Collections.ValueList<BoundNode> result = default;
             Renvilia.PHP.ControlFlow.Collections.ValueList<BoundNode> result_protected = default;
 
             // result:
-            if ((info.NodeKind & CodeSenseEnums.Kind.Property) == CodeSenseEnums.Kind.Property)
+            if ((info.NodeKind & NodeKind.Property) == NodeKind.Property)
             {
                 // resolve field access, starting in type node:
                 var var = type.ResolveField(new VariableName(info.ElementName), graph);
@@ -951,12 +952,12 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             //
-            if ((info.NodeKind & (CodeSenseEnums.Kind.PropertyOrTypeMember | CodeSenseEnums.Kind.Constant)) == (CodeSenseEnums.Kind.PropertyOrTypeMember | CodeSenseEnums.Kind.Constant))
+            if ((info.NodeKind & (NodeKind.Member | NodeKind.Constant)) == (NodeKind.Member | NodeKind.Constant))
             {
                 // Resolve pseudo class constants:
                 if (ParserFactory.IsClassPseudoConstant(info.ElementName))
                 {
-                    result.Add(BoundNode.Create(new Tables.Implementation.PseudoClassConstNode(PseudoClassConstUse.Types.Static, tables as ISummaryTables, type.QualifiedName)));
+                    result.Add(BoundNode.Create(new Tables.Implementation.PseudoClassConstNode(PseudoClassConstUse.Types.Class, tables as ISummaryTables, type.QualifiedName)));
                 }
                 else
                 {
@@ -972,7 +973,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             // Resolve instance or static method:
-            if ((info.NodeKind & CodeSenseEnums.Kind.MethodOrFunction) == CodeSenseEnums.Kind.MethodOrFunction)
+            if ((info.NodeKind & NodeKind.Method) == NodeKind.Method)
             {
                 // resolve method
                 var methodsPool = ListPool<PhpMemberResolution.ResolvedMember<ITableFunction>>.s_Pool;
@@ -1176,7 +1177,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         protected static void GetIsMemberOf(ClassRefGraph graph, INodesCollection tables, ICodeSenseNodeInfo info, StateAtMode mode, out ClassRefNode[] nodes, out StructuredObjectNode[] structuredObjects)
         {
             // Only member lookups are valid here. Anything else breaks the contract and throws.
-            if ((info.NodeKind & CodeSenseEnums.Kind.PropertyOrTypeMember) == 0)
+            if ((info.NodeKind & NodeKind.Member) == 0)
             {
                 throw new System.ArgumentException();
             }
@@ -1243,13 +1244,12 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     }
                 }
 
-                // Returns an array from a Select call, so it relies on an extension conversion in
-                // scope. Each object type is bound with its type arguments, so generic members
+                // Returns an array of the Select results. Each object type is bound with its type arguments, so generic members
                 // resolve against the concrete arguments.
                 ClassRefNode[] resolve(TypeRefContext ctx, TypeRefMask objmask)
                 {
                     // bound node
-                    return ctx.GetObjectTypes(objmask).Select(_tref => graph[_tref.QualifiedName].Bind(graph, ctx, _tref.TypeArguments));
+                    return ctx.GetObjectTypes(objmask).Select(_tref => graph[_tref.QualifiedName].Bind(graph, ctx, _tref.TypeArguments)).ToArray();
                 }
             }
             else if (info.TypeNames != null)

@@ -28,6 +28,11 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
             TypeString = type;
         }
 
+        /// <summary>
+        /// The key without quotes.
+        /// </summary>
+        public string Key => _key.StringKey;
+
         #region INode
 
         /// <summary>
@@ -36,6 +41,8 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
         public string Name => Replacement;
 
         public NodeKind Kind => NodeKind.VariableKey;
+
+        public virtual string Summary => null;
 
         #endregion
 

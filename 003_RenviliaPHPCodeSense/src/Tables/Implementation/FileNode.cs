@@ -10,7 +10,7 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
     /// <summary>
     /// The INode representing a php file.
     /// </summary>
-    internal sealed class FileNode : INodeWithSpan, INodeWithCompletionText, INodeSpan
+    internal sealed class FileNode : INode, INodeWithSpan, INodeWithCompletionText, INodeSpan
     {
         #region INode
 

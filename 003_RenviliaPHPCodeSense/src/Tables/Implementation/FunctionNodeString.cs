@@ -13,7 +13,7 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
     /// Wraps a function node so that completion inserts the function name as a quoted string
     /// literal, while every other member delegates to the wrapped node.
     /// </summary>
-    class FunctionNodeString : IFunctionNode
+    class FunctionNodeString : IFunctionNode, INodeWithCompletionText, INodeWithParameterAttributes
     {
         readonly IFunctionNode _function;
 
@@ -40,6 +40,8 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
         public bool ReturnsByRef => _function.ReturnsByRef;
 
         public NoReturnFlags NoReturnFlags => _function.NoReturnFlags;
+
+        public bool? IsPure => _function.IsPure;
 
         public int ParamsCount => _function.ParamsCount;
 
@@ -69,7 +71,10 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
 
         /// <inheritdoc/>
         public bool GetParameterAttributes(int index, out IReadOnlyList<IAttributeGroup>? attrs)
-            => _function.GetParameterAttributes(index, out attrs);
+        {
+            attrs = null;
+            return _function is INodeWithParameterAttributes f && f.GetParameterAttributes(index, out attrs);
+        }
 
         /// <inheritdoc/>
         public string GetParameterInitValue(int index) => _function.GetParameterInitValue(index);

@@ -112,7 +112,7 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
                         var thint = this.GetParameterType(i, TypeHintKind.Declared);
                         if (thint.HasValue)
                         {
-                            sb.Append(tctx.ToString(thint.GetTypeMask(tctx), syntax: TypeRefContext.NullTypeSyntax.PreferQuestionMark, naming: _ctx.Naming));
+                            sb.Append(tctx.ToString(thint.GetTypeMask(tctx), preferShortTypeNames: true, nullTypeSyntax: TypeRefContext.NullTypeSyntax.PreferQuestionMark, naming: _ctx.Naming));
                             sb.Append(' ');
                         }
 
@@ -149,7 +149,7 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
                 {
                     sb.Append(':');
                     sb.Append(' ');
-                    sb.Append(tctx.ToString(rhint.GetTypeMask(tctx), syntax: TypeRefContext.NullTypeSyntax.PreferQuestionMark, naming: _ctx.Naming));
+                    sb.Append(tctx.ToString(rhint.GetTypeMask(tctx), preferShortTypeNames: true, nullTypeSyntax: TypeRefContext.NullTypeSyntax.PreferQuestionMark, naming: _ctx.Naming));
                 }
 
                 return sb.ToString();

@@ -7,7 +7,6 @@ using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.ValueNotations;
 
 namespace Renvilia.PHP.CodeSense.Tables.Implementation
 {

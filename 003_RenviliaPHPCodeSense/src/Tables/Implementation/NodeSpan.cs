@@ -31,5 +31,18 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
         public string LibraryName => null;
 
         public ShortPosition Position => new ShortPosition(new Text.TextPoint(_unit, _span.Start));
+
+        public ShortPosition PositionInFile => Position;
+
+        public PositionRange RangeInFile => new PositionRange(Position, _span.Length);
+
+        public bool IsPseudoCode() => false;
+
+        public bool IsPseudoCode(out string code, out int line, out int col)
+        {
+            code = null;
+            line = col = 0;
+            return false;
+        }
     }
 }

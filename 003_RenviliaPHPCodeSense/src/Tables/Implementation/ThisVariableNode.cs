@@ -5,11 +5,8 @@ using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Directory = Renvilia.PHP.CodeSense.Tables.Core.Directory;
 using Renvilia.PHP.ControlFlow.TypeRef;
-using Renvilia.PHP.CodeSense.Tables.UsersFiles.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Visitors;
-using ParameterInfo = Renvilia.PHP.Nodes.Tables.ParameterInfo;
 using Renvilia.PHP.DocComments.Tags;
 
 namespace Renvilia.PHP.CodeSense.Tables.Implementation

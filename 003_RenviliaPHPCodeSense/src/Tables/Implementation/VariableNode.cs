@@ -6,12 +6,10 @@ using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Directory = Renvilia.PHP.CodeSense.Tables.Core.Directory;
-using ParameterInfo = Renvilia.PHP.Nodes.Tables.ParameterInfo;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments.Tags;
-using Renvilia.PHP.CodeSense.Tables.UsersFiles;
+using Renvilia.PHP.Ast.DocBlock;
 
 namespace Renvilia.PHP.CodeSense.Tables.Implementation
 {
@@ -181,6 +179,11 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
         #endregion
 
         #region INode
+
+        /// <summary>
+        /// Gets the variable name without the leading <c>$</c>.
+        /// </summary>
+        public string Name => _name.Value;
 
         /// <summary>
         /// Gets summary HTML.

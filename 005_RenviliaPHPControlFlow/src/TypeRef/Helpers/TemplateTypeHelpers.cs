@@ -15,7 +15,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <summary>
         /// Template type variables defined by PHPDoc fined in current context (based on the element's scope).
         /// </summary>
-        public static TemplateTypesEnumerable TemplateTypeVars(ILangElement context) => new TemplateTypesEnumerable(context);
+        public static TemplateTypesEnumerable TemplateTypeVars(this ILangElement context) => new TemplateTypesEnumerable(context);
 
         /// <summary>
         /// Gets value indicating the identifier represents a template type parameter in given context based on the element's scope.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel;
-using Renvilia.VisualStudio.TestAdapter;
 
 namespace PHP.VisualStudio.TestAdapter.TestExplorer
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using Renvilia.VisualStudio.TestAdapter;
 
 namespace PHP.VisualStudio.TestAdapter.TestExplorer
 {
@@ -53,7 +52,7 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
                     {
                         // Paths under the config folder become relative, e.g.
                         // "C:\p\tests\ATest.php" with configDir "C:\p" gives "tests\ATest.php".
-                        x = x.Substring(configDir.Length).TrimStart('\\');
+                        x = x.Substring(configDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     }
 
                     // replace all separators into normal windows

@@ -7,7 +7,6 @@ using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
 using System.IO;
 using PHP.VisualStudio.TestAdapter;
-using Renvilia.VisualStudio.Utilities;
 using Renvilia.VisualStudio.Resources;
 
 namespace PHP.VisualStudio.TestAdapter.TestExplorer

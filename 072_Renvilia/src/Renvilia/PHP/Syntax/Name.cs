@@ -31,6 +31,9 @@ namespace Renvilia.PHP.Syntax
         /// </summary>
         public static readonly Name[] EmptyNames = Array.Empty<Name>();
 
+        /// <summary>Compares name strings the way names compare (case-insensitively).</summary>
+        public static StringComparer Comparer => StringComparer.OrdinalIgnoreCase;
+
         public static readonly Name SelfClassName = new Name("self");
         public static readonly Name StaticClassName = new Name("static");
         public static readonly Name ParentClassName = new Name("parent");

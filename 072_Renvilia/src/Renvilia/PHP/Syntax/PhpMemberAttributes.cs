@@ -79,6 +79,10 @@ namespace Renvilia.PHP.Syntax
         }
 
         public static bool IsStatic(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Static) != 0;
+
+        public static bool IsPrivate(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.VisibilityMask) == PhpMemberAttributes.Private;
+
+        public static bool IsProtected(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.VisibilityMask) == PhpMemberAttributes.Protected;
         public static bool IsAbstract(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Abstract) != 0;
         public static bool IsFinal(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.Final) != 0;
         public static bool IsReadOnly(this PhpMemberAttributes attrs) => (attrs & PhpMemberAttributes.ReadOnly) != 0;

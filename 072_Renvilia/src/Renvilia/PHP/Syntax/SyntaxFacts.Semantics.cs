@@ -15,6 +15,11 @@ namespace Renvilia.PHP.Syntax
         public static string VisibilityString(PhpMemberAttributes attributes) => attributes.VisibilityString();
 
         /// <summary>
+        /// Whether the modifiers contain <c>static</c>.
+        /// </summary>
+        public static bool IsStatic(PhpMemberAttributes attributes) => attributes.IsStatic();
+
+        /// <summary>
         /// Whether the expression is <c>A::class</c>; <paramref name="tref"/> gets <c>A</c>.
         /// </summary>
         public static bool IsClassConstUse(this IExpression expression, out TypeRef tref)

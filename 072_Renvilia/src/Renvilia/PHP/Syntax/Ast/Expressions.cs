@@ -566,9 +566,16 @@ namespace Renvilia.PHP.Syntax.Ast
     #region Literals
 
     /// <summary>
+    /// A literal expression (number, string, boolean, null).
+    /// </summary>
+    public interface ILiteral : IExpression
+    {
+    }
+
+    /// <summary>
     /// Base of literals.
     /// </summary>
-    public abstract class Literal : Expression
+    public abstract class Literal : Expression, ILiteral
     {
         protected Literal(Span span)
             : base(span)

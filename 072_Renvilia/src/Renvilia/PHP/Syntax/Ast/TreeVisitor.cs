@@ -17,7 +17,7 @@ namespace Renvilia.PHP.Syntax
         }
 
         /// <summary>Visits the elements of a list.</summary>
-        protected void VisitList<T>(IEnumerable<T> list) where T : ILangElement
+        public void VisitList<T>(IEnumerable<T> list) where T : ILangElement
         {
             if (list != null)
             {

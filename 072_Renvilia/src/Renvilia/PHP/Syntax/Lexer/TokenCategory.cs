@@ -41,6 +41,7 @@ namespace Renvilia.PHP.Syntax
         String = StringLiteral,
         VariableName = Variable,
         InlineHtml = Html,
+        HtmlText = Html,
         OperatorDelimiter = Delimiter,
         CurlyBrace = Delimiter,
         Punctuation = Delimiter,

@@ -55,6 +55,15 @@ namespace PHP.VisualStudio.TestAdapter
         }
 
         /// <summary>
+        /// Makes a test name fit as the last part of a fully qualified test name, where dots separate
+        /// the parts: the dots of the name (as in Pest descriptions) become underscores.
+        /// </summary>
+        public static string NormalizeTestNameForFQN(this string name)
+        {
+            return name.Replace('.', '_');
+        }
+
+        /// <summary>
         /// Trims occurences of @prefix at start of string @str.
         /// </summary>
         public static string TrimStart(this string str, string prefix)
