@@ -219,7 +219,7 @@ public class ContextProvider
     }
     public bool IsSupportedContext(ICodeSenseNodeInfo a)
     {
-        const Usages RequiredUsages = Usages.Expression;
+        const NodeUsage RequiredUsages = NodeUsage.Local;
 
         // Only positions whose usage includes an expression are reranked.
         return a is not null && (a.Usage & RequiredUsages) != 0;

@@ -2,7 +2,9 @@ using System;
 using Renvilia.PHP.CodeSense.Completion;
 using System.Collections.Generic;
 using Renvilia.PHP.CodeSense.Parser;
+#if NETCOREAPP3_0_OR_GREATER
 using System.Runtime.Loader;
+#endif
 using System.Reflection;
 
 namespace Renvilia.IntelliPhp.DeepRerank;
@@ -18,14 +20,16 @@ public class ModelRunner : IDisposable
         _modelLoader = modelLoader;
 
         // The handler must be removed in Dispose, or the default load context keeps this runner
-        // alive.
+        // alive. The event exists from .NET Core 3.0 on; on other frameworks the default resolution applies.
+#if NETCOREAPP3_0_OR_GREATER
         AssemblyLoadContext.Default.ResolvingUnmanagedDll += ResolvingUnmanagedDll;
+#endif
     }
 
     private nint ResolvingUnmanagedDll(Assembly callingAssembly, string name)
     {
         // Returning zero defers to the runtime's default native library resolution.
-        return nint.Zero;
+        return IntPtr.Zero;
     }
 
     public IReadOnlyList<DeepRerankResult.Item> Predict(ICodeSenseNodeInfo info, IReadOnlyList<NodeItem> items)
@@ -52,6 +56,8 @@ public class ModelRunner : IDisposable
 
     public void Dispose()
     {
+#if NETCOREAPP3_0_OR_GREATER
         AssemblyLoadContext.Default.ResolvingUnmanagedDll -= ResolvingUnmanagedDll;
+#endif
     }
 }

@@ -216,10 +216,10 @@ namespace Renvilia.PHP.Nodes
     public interface ITypeNodeEx : ITypeNode
     {
         /// <param name="visited">Types already listed, to stop cycles of traits; may be <c>null</c>.</param>
-        IEnumerable<IMethodNode> GetMethods(HashSet<QualifiedName> visited, TypeMemberFilter filter);
+        IEnumerable<IMethodNode> GetMethods(HashSet<QualifiedName> visited = null, TypeMemberFilter filter = TypeMemberFilter.DefaultFlags);
 
-        IEnumerable<IFieldNode> GetFields(HashSet<QualifiedName> visited, TypeMemberFilter filter);
+        IEnumerable<IFieldNode> GetFields(HashSet<QualifiedName> visited = null, TypeMemberFilter filter = TypeMemberFilter.DefaultFlags);
 
-        IEnumerable<IConstantNode> GetConstants(HashSet<QualifiedName> visited, TypeMemberFilter filter);
+        IEnumerable<IConstantNode> GetConstants(HashSet<QualifiedName> visited = null, TypeMemberFilter filter = TypeMemberFilter.DefaultFlags);
     }
 }

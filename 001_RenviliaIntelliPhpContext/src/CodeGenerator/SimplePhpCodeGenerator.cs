@@ -4,6 +4,7 @@ extern alias original_tokens;
 using System.Text;
 using original::Renvilia.PHP.Syntax;
 using Ast = original::Renvilia.PHP.Syntax.Ast;
+using NameRef = original::Renvilia.PHP.Syntax.Ast.NameRef;
 using PhpTokens = original_tokens::Renvilia.PHP.Syntax.Tokens;
 
 namespace Renvilia.IntelliPhp.Context.CodeGenerator

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using original::Renvilia.PHP.Syntax;
 using original::Renvilia.PHP.Syntax.Ast;
+using CharSpan = original::Renvilia.PHP.Text.CharSpan;
 using PhpTokens = original_tokens::Renvilia.PHP.Syntax.Tokens;
 
 namespace Renvilia.IntelliPhp.Context.PredictionValidator

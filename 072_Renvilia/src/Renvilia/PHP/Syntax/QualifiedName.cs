@@ -300,7 +300,7 @@ namespace Renvilia.PHP.Syntax
         /// <summary>
         /// The name followed by a member access: <c>A\B::member</c> or, for an instance member, <c>A\B-&gt;member</c>.
         /// </summary>
-        public string ToString(Name? memberName, bool instance)
+        public string ToString(Name? memberName, bool instance = false)
         {
             var str = ToString();
             return memberName.HasValue ? str + (instance ? "->" : "::") + memberName.Value.Value : str;

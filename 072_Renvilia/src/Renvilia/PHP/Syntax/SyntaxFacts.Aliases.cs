@@ -15,5 +15,19 @@ namespace Renvilia.PHP.Syntax
                 default: return Tokens.EOF;
             }
         }
+
+        /// <summary>
+        /// The keyword that follows <c>use</c> in an import of the given kind: <c>"function"</c>, <c>"const"</c>;
+        /// an empty string for a type import.
+        /// </summary>
+        public static string GetAliasKindText(this AliasKind kind)
+        {
+            switch (kind)
+            {
+                case AliasKind.Function: return "function";
+                case AliasKind.Constant: return "const";
+                default: return string.Empty;
+            }
+        }
     }
 }

@@ -100,6 +100,11 @@ namespace Renvilia.PHP.Syntax
         /// <summary>No name.</summary>
         public static QualifiedNameRef Invalid => new QualifiedNameRef(Span.Invalid, default(QualifiedName));
 
+        /// <summary>The parts of <see cref="QualifiedName"/>.</summary>
+        public Name Name => QualifiedName.Name;
+        public Name[] Namespaces => QualifiedName.Namespaces;
+        public bool IsFullyQualifiedName => QualifiedName.IsFullyQualifiedName;
+
         public QualifiedNameRef(Span span, QualifiedName name)
         {
             Span = span;

@@ -230,6 +230,7 @@ namespace Renvilia.PHP.Syntax.Ast
             While,
             Do,
             DoCond = Do,
+            DoWhile = Do,
         }
 
         public Type LoopType { get; }
@@ -659,6 +660,12 @@ namespace Renvilia.PHP.Syntax.Ast
             Alias = alias;
             HasSeparateAlias = hasSeparateAlias;
             Kind = kind;
+        }
+
+        /// <summary>An import whose alias is written at <paramref name="aliasSpan"/> (invalid when none is written).</summary>
+        public SimpleUse(Span span, Span aliasSpan, Span nameSpan, Alias alias, QualifiedName name)
+            : this(span, new QualifiedNameRef(nameSpan, name), new NameRef(aliasSpan, alias.Name), aliasSpan.IsValid, alias.Kind)
+        {
         }
     }
 

@@ -28,7 +28,7 @@ namespace Renvilia.PHP.Syntax
             }
         }
 
-        void VisitAttributes(LangElement element)
+        protected void VisitAttributes(LangElement element)
         {
             var attrs = element.GetAttributes();
             for (int i = 0; i < attrs.Count; i++)
