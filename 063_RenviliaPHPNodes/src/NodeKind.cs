@@ -232,6 +232,8 @@ namespace Renvilia.PHP.Nodes
         /// <summary>An unqualified function or constant name that falls back to the global one.</summary>
         LocalIsUnqualified = Global,
         PseudoConstUse = LocalIsUnqualified,
+        /// <summary>An import of the searched name also matches an import of the bare (global) name.</summary>
+        StrictImport = LocalIsUnqualified,
         /// <summary>A private property.</summary>
         Property_PrivateFlag = Internal,
         PrivateFieldNotMarkedReadOnly = Property_PrivateFlag,

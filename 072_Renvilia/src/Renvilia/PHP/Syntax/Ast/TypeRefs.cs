@@ -104,6 +104,9 @@ namespace Renvilia.PHP.Syntax.Ast
 
         public override QualifiedName? QualifiedName => new QualifiedName(new Name(PrimitiveTypeName.ToString()));
 
+        /// <summary>The type name, e.g. <c>int</c>.</summary>
+        public Name SimpleName => new Name(PrimitiveTypeName.ToString());
+
         public override bool IsNullable => PrimitiveTypeName == PrimitiveType.@null || PrimitiveTypeName == PrimitiveType.mixed;
 
         public PrimitiveTypeRef(Span span, PrimitiveType type)

@@ -1,0 +1,42 @@
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+
+namespace Renvilia.VisualStudio.Shell
+{
+    /// <summary>
+    /// Access to the IDE's own registry hive.
+    /// </summary>
+    public static class Registry
+    {
+        /// <summary>
+        /// Path of the IDE's configuration hive below HKEY_CURRENT_USER, such as
+        /// "Software\Microsoft\VisualStudio\17.0_1234abcd_Config".
+        /// </summary>
+        public static string LocalRegConfig
+        {
+            get
+            {
+                using (var root = VSRegistry.RegistryRoot(__VsLocalRegistryType.RegType_Configuration, false))
+                {
+                    var name = root.Name;
+                    // RegistryKey.Name starts with the hive name, e.g. "HKEY_CURRENT_USER\".
+                    return name.Substring(name.IndexOf('\\') + 1);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads a value of a key in the configuration hive; <paramref name="name"/> null reads the
+        /// key's default value. Returns null when the key or the value does not exist.
+        /// </summary>
+        /// <param name="key">Path relative to the hive, e.g. @"\Packages\{guid}\".</param>
+        public static object GetConfigRegistryValue(string key, string name)
+        {
+            using (var root = VSRegistry.RegistryRoot(__VsLocalRegistryType.RegType_Configuration, false))
+            using (var subkey = root.OpenSubKey(key.Trim('\\'), false))
+            {
+                return subkey?.GetValue(name);
+            }
+        }
+    }
+}
