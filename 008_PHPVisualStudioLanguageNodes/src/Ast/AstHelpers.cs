@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Renvilia.PHP.ControlFlow;
+using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.ControlFlow.NameUtils;
+using static Renvilia.PHP.ControlFlow.NameUtils;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Nodes;
@@ -15,11 +16,10 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.CodeGenerator;
 using Renvilia.PHP.Syntax.Comparison;
-using Renvilia.PHP.Syntax.Lexer;
+using static Renvilia.PHP.Syntax.Lexer;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
-using PHP.VisualStudio.Language.Services;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.DocComments.Tags;
@@ -290,7 +290,44 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <summary>
         /// Checks whether the element is <c>define('name', value)</c>.
         /// </summary>
-        public static bool IsDefineCall(LangElement element, out QualifiedNameRef constname, out Expression constvalue)
+        /// <summary>
+        /// Gets the span of the method modifiers (<c>public static</c>): the heading before the <c>function</c> keyword.
+        /// Without the source text, the whole heading before the name.
+        /// </summary>
+        internal static Span ModifiersSpan(this MethodDecl method)
+        {
+            var heading = method.HeadingSpan;
+            var name = method.NameSpan;
+            if (!heading.IsValid || !name.IsValid || name.Start <= heading.Start)
+            {
+                return heading;
+            }
+
+            if (method.ContainingSourceUnit is CodeSourceUnit unit && unit.Code != null &&
+                heading.Start >= unit.PositionShift && name.Start - unit.PositionShift <= unit.Code.Length)
+            {
+                // positions include the shift of a text cut out of a larger one
+                var text = unit.Code.Substring(heading.Start - unit.PositionShift, name.Start - heading.Start);
+                var fn = text.LastIndexOf("function", StringComparison.OrdinalIgnoreCase);
+                if (fn >= 0)
+                {
+                    var end = fn;
+                    while (end > 0 && char.IsWhiteSpace(text[end - 1])) end--;
+                    return Span.FromBounds(heading.Start, heading.Start + end);
+                }
+            }
+
+            return Span.FromBounds(heading.Start, name.Start);
+        }
+
+        /// <summary>
+        /// Whether the method is a PHP 5 style constructor, i.e. one named <c>__construct</c>.
+        /// </summary>
+        public static bool IsPhp5Constructor(this MethodDecl method) => method.Name.Name == Renvilia.PHP.Syntax.Name.SpecialMethodNames.Construct;
+
+        public static bool IsDefineCall(LangElement element) => IsDefineCall(element, out _, out _);
+
+        public static bool IsDefineCall(this LangElement element, out QualifiedNameRef constname, out Expression constvalue)
         {
             if (element is DirectFcnCall fcall && fcall.IsFunctionCall(SpecialNames.define, out ActualParam[] parameters))
             {
@@ -844,7 +881,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 
         #region Helpers to find out whether the definition is a polyfill
 
-        internal static bool TryResolveDeclarationCondition(ILangElement element, out IExpression conditionExpression)
+        internal static bool TryResolveDeclarationCondition(this ILangElement element, out IExpression conditionExpression)
         {
             for (var p = element.ContainingElement; p != null; p = p.ContainingElement)
             {

@@ -13,24 +13,16 @@ using Renvilia.PHP.DocComments.Tags;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Environments;
-using Renvilia.PHP.Nodes.MemberPath;
-using Renvilia.PHP.Nodes.Navigation;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Parser;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
-using PHP.VisualStudio.Language.Image;
-using PHP.VisualStudio.Language.Navigation;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project;
 using static Renvilia.PHP.ControlFlow.TypeRef.TypeRefContext;
-using INamespaceNode = PHP.VisualStudio.Language.Navigation.INamespaceNode;
-using IType = Renvilia.PHP.Nodes.TypeRef.IType;
 using ITypeNode = Renvilia.PHP.Nodes.ITypeNode;
 using LangElement = Renvilia.PHP.Syntax.Ast.LangElement;
-using Location = Renvilia.PHP.Text.Location;
 
 namespace PHP.VisualStudio.Language.Nodes.Ast
 {
@@ -152,7 +144,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
                     return tname.Substring(1);
                 }
 
-                if (tname.IsKnownType()) { return tname; }
+                if (PHPDoc.IsKnownType(tname)) { return tname; }
 
                 if (tname.IndexOf('\\') < 0)
                 {

@@ -885,9 +885,9 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 		/// Self and parent come from the enclosing type node, so lambdas and methods share their
 		/// class's type context.
 		/// </summary>
-		TypeRefMask ITypeContext.GetSelfTypeRef(ITypeRefContext/*!*/ctx) => (this.Scope as ITypeNode).Create().GetSelfTypeRef(ctx);
+		TypeRefMask ITypeContext.GetSelfTypeRef(ITypeRefContext/*!*/ctx) => TypeContextExtensions.Create(this.Scope as ITypeNode).GetSelfTypeRef(ctx);
 
-		TypeRefMask ITypeContext.GetParentTypeRef(ITypeRefContext/*!*/ctx) => (this.Scope as ITypeNode).Create().GetParentTypeRef(ctx);
+		TypeRefMask ITypeContext.GetParentTypeRef(ITypeRefContext/*!*/ctx) => TypeContextExtensions.Create(this.Scope as ITypeNode).GetParentTypeRef(ctx);
 
 		bool ITypeContext.TryGetTypeArgument(ITypeRefContext/*!*/ctx, Name name, ICallSiteContext binding, out TypeRefMask tmask)
 		{
@@ -902,7 +902,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 			}
 
 			// delegate to inherited type context
-			return (this.Scope as ITypeNode).Create().TryGetTypeArgument(ctx, name, binding, out tmask);
+			return TypeContextExtensions.Create(this.Scope as ITypeNode).TryGetTypeArgument(ctx, name, binding, out tmask);
 		}
 
 		#endregion

@@ -1,7 +1,6 @@
 using System;
 using PHP.VisualStudio.Language.Ast;
 using Renvilia.PHP.Ast.DocBlock;
-using Renvilia.PHP.Collections;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.ControlFlow.Collections;
@@ -51,7 +50,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <summary>
         /// Provides context for type analysis and <see cref="IType"/> resolution.
         /// </summary>
-        protected ITypeContext TypeContext => (this.Scope as ITypeNode).Create();
+        protected ITypeContext TypeContext => TypeContextExtensions.Create(this.Scope as ITypeNode);
 
         /// <summary>
         /// Create new instance of <see cref="ConstantNode"/>.

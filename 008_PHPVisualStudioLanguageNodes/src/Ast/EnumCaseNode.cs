@@ -36,7 +36,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <summary>
         /// An enum case name is a bare, unqualified name built from the declaration's identifier.
         /// </summary>
-        public EnumCaseNode(EnumCaseDecl decl, TypeNode scope) : base(decl, new QualifiedNameRef(decl.Name.Span, new QualifiedName(decl.Name.Name)), decl.Expression, decl.GetPHPDoc(), scope)
+        public EnumCaseNode(EnumCaseDecl decl, TypeNode scope) : base(decl, new QualifiedNameRef(decl.Name.Span, new QualifiedName(new Name(decl.Name.Name.Value))), decl.Expression, decl.GetPHPDoc(), scope)
         {
         }
 

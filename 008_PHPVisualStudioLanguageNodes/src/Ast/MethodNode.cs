@@ -1,4 +1,5 @@
 using Renvilia.PHP.Ast.DocBlock;
+using Renvilia.PHP.DocComments;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
@@ -9,6 +10,7 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes.Helpers;
+using PHP.VisualStudio.Language.Nodes.Common;
 
 namespace PHP.VisualStudio.Language.Nodes.Ast
 {

@@ -2,6 +2,7 @@ using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.ControlFlow;
 
 namespace PHP.VisualStudio.Language.Nodes.Ast
 {

@@ -86,7 +86,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
             var razor = new ConstantOrProperty
             {
                 Name = this.Name,
-                Attributes = this.MemberAttributes.AsMemberAttributes() | Manual.Model.MemberAttributes.Static | Manual.Model.MemberAttributes.ReadOnly,
+                Attributes = this.MemberAttributes.AsMemberAttributes() | Renvilia.PHP.Manual.Model.MemberAttributes.Static | Renvilia.PHP.Manual.Model.MemberAttributes.ReadOnly,
                 Summary = Summary.AsLocalizedString("en"),
                 Type = this.KnownType,
             };

@@ -48,7 +48,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <summary>
         /// The expected type is always AnyType, whatever the context or declared flag.
         /// </summary>
-        public TypeRefMask GetExpectedType(ITypeRefContext ctx, bool declared)
+        public TypeRefMask GetExpectedType(ITypeRefContext ctx, ICallSiteContext binding, bool declared = false)
         {
             return TypeRefMask.AnyType;
         }

@@ -1,6 +1,6 @@
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
-using Renvilia.PHP.CodeSense;
+using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
@@ -147,7 +147,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 
                 // A call site with a known self type walks from that type, so the search starts at
                 // the class that was actually called.
-                if (binding is IFunctionCallContext fc && fc.SelfType != null)
+                if (binding is Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext fc && fc.SelfType != null)
                 {
                     graph = fc.Graph;
                     typeref = fc.SelfType;

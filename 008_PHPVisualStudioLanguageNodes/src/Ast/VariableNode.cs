@@ -85,7 +85,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
     }
 
     [System.Diagnostics.DebuggerDisplay("var {TypeNode.Name,nq}::${Name,nq}")]
-    internal abstract class FieldNode : VariableNode, IFieldNode, ISerializableModel<Manual.Model.ConstantOrProperty>
+    internal abstract class FieldNode : VariableNode, IFieldNode, INodeWithDocBlock, ISerializableModel<Renvilia.PHP.Manual.Model.ConstantOrProperty>
     {
         /// <summary>
         /// Fields are always created with a TypeNode scope (see the constructor), so this cast
@@ -330,16 +330,16 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 
         #region ISerializableModel
 
-        public Manual.Model.ConstantOrProperty Serialize()
+        public Renvilia.PHP.Manual.Model.ConstantOrProperty Serialize()
         {
             var typectx = new TypeRefContext();
             // Passes declared as true so serialization does not depend on dynamic assignments
             // found elsewhere in the project.
             var typeMask = this.GetExpectedType(typectx, null, true);
-            var razor = new Manual.Model.ConstantOrProperty
+            var razor = new Renvilia.PHP.Manual.Model.ConstantOrProperty
             {
                 Name = this.Name,
-                Attributes = this.MemberAttributes.AsMemberAttributes() | Manual.Model.MemberAttributes.Static,
+                Attributes = this.MemberAttributes.AsMemberAttributes() | Renvilia.PHP.Manual.Model.MemberAttributes.Static,
                 Summary = this.Summary.AsLocalizedString("en"),
                 Type = typeMask.IsAnyType || typeMask.IsVoid != false ? null : typectx.ToString(typeMask, true, false, true, default, null, default, 3),
                 SeeAlso = (this.PHPDocBlock?.GetElementOfType<SeeTag>())?.Text,

@@ -81,8 +81,8 @@ namespace PHP.VisualStudio.Language.Nodes.Builtin
                 new LibraryFunctionNode("require_once", () => PhpManual.function_require_once, parameters: new LibraryFunctionNode.ParameterNode[] { new LibraryFunctionNode.ParameterNode("path", PHPDoc.String) }, scope: scope),
                 new LibraryFunctionNode("clone", () => PhpManual.function_clone, scope: scope, parameters: new LibraryFunctionNode.ParameterNode[]
                 {
-                    new LibraryFunctionNode.ParameterNode("object", "object", typeData: null, passedByReference: false, defaultValue: null, hasDefault: false),
-                    new LibraryFunctionNode.ParameterNode("withProperties", PHPDoc.ArrayTypeName, typeData: null, passedByReference: false, defaultValue: string.Empty, hasDefault: false)
+                    new LibraryFunctionNode.ParameterNode("object", "object", originalTypeHint: null, reserved1: false, initvalue: null),
+                    new LibraryFunctionNode.ParameterNode("withProperties", PHPDoc.ArrayTypeName, originalTypeHint: null, reserved1: false, initvalue: null)
                 })
             };
         }

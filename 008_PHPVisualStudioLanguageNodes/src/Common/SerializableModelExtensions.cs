@@ -6,7 +6,6 @@ using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
-using Renvilia.PHP.ControlFlow.TypeRef.Resolvers;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Manual.Model;
 using Renvilia.PHP.Nodes;

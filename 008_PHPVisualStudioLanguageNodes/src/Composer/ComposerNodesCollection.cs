@@ -249,7 +249,7 @@ namespace PHP.VisualStudio.Language.Nodes.Composer
                 {
                     // GetOrAdd keeps an entry another thread added first, so on a forced update an
                     // existing entry is not replaced by the newly parsed model.
-                    result = _composer_json_cache.GetOrAdd(dir, static (_dir, _model) => new ComposerJsonNode(_model, _dir), model);
+                    result = _composer_json_cache.GetOrAdd(dir, _dir => new ComposerJsonNode(model, _dir));
                     return true;
                 }
                 else

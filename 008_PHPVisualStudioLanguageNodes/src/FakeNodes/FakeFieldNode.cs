@@ -33,6 +33,8 @@ namespace PHP.VisualStudio.Language.Nodes.FakeNodes
 
         public virtual string InitialValue => null;
 
+        public virtual bool HasTypeHint => false;
+
         public virtual string Summary => null;
 
         public NodeKind Kind => NodeKind.Field;

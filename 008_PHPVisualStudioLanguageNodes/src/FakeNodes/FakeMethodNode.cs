@@ -54,6 +54,8 @@ namespace PHP.VisualStudio.Language.Nodes.FakeNodes
 
         public virtual NoReturnFlags NoReturnFlags => NoReturnFlags.None;
 
+        public virtual bool? IsPure => null;
+
         public virtual TypeAliasRef[] TypeArguments => TypeAliasRef.EmptyArray;
 
         public virtual string Summary => null;

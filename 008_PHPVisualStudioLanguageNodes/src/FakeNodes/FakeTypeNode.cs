@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
@@ -80,8 +81,8 @@ namespace PHP.VisualStudio.Language.Nodes.FakeNodes
 
         public virtual bool TryGetTypeArgument(ITypeRefContext context, Name name, ICallSiteContext? callSite, out TypeRefMask mask)
         {
-            // TryFind signals a match with a non-negative index.
-            if (TypeArguments.TryFind(name, out var typeArgument) >= 0)
+            // TryFind signals a match by returning true.
+            if (TypeArguments.TryFind(name, out var typeArgument))
             {
                 // An imported type argument cannot be resolved here, so it widens to any type;
                 // other arguments resolve without a call site, ignoring the one passed in.

@@ -13,11 +13,9 @@ using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Comparison;
-using Renvilia.PHP.Syntax.ExpressionTraits;
 using Renvilia.PHP.Syntax.Query;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes.Ast;
-using PHP.VisualStudio.Language.Nodes.Compilations;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project;
 using System;
@@ -132,7 +130,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             {
                 return false;
             }
-            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext call, int pindex, ref TypeRefMask tmask)
+            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext call, int pindex, ref TypeRefMask tmask)
             {
                 return false;
             }
@@ -533,6 +531,8 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
 
                 public PhpMemberAttributes MemberAttributes => default;
 
+                public string Name => _entry.Name.Value;
+
                 public Name MemberName => new Name(Name);
 
                 public QualifiedName MemberOf => s_CI_Controller;
@@ -543,7 +543,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
 
                 public string Summary => null;
 
-                public NodeKind Kind => NodeKinds.Field;
+                public NodeKind Kind => NodeKind.Field;
 
                 public TypeRefMask GetExpectedType(ITypeRefContext ctx, ICallSiteContext binding, bool declared = false)
                 {
@@ -553,7 +553,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                     // fields, the name is used unchanged.
                     if (types != null && types.Length != 0)
                     {
-                        var tmask = 0UL;
+                        TypeRefMask tmask = 0UL;
 
                         for (int i = 0; i < types.Length; i++)
                         {
@@ -621,9 +621,9 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                     {
                         var fields = new List<IFieldNode>();
 
-                        foreach (var field in _fields.EnumerateNodes())
+                        foreach (var @field in _fields.EnumerateNodes())
                         {
-                            fields.Add(new FakeCIFieldNode(_fields.Project, field));
+                            fields.Add(new FakeCIFieldNode(_fields.Project, @field));
                         }
 
                         fields.Add(_fake_dbutil);
@@ -656,7 +656,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
 
                 public string Summary => null;
 
-                public NodeKind Kind => NodeKinds.ClassDecl;
+                public NodeKind Kind => NodeKind.ClassDecl;
 
                 public string Name => QualifiedName.ToString();
 

@@ -81,7 +81,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             {
                 return false;
             }
-            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext call, int pindex, ref TypeRefMask tmask)
+            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext call, int pindex, ref TypeRefMask tmask)
             {
                 return false;
             }

@@ -68,7 +68,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                 return false;
             }
 
-            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext fncCall, int pindex, ref TypeRefMask tmask)
+            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext fncCall, int pindex, ref TypeRefMask tmask)
             {
                 var function = fncCall.Function;
                 if (function is IAliasedNode aliased)

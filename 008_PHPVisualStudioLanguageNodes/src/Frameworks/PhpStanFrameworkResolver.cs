@@ -334,7 +334,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                             // alias whose value was a nested map gets a null definition. Tags with
                             // an empty TypeName are dropped.
                             typeDefs = aliases
-                                .Select(pair => new TypeAliasTag(pair.Key, pair.Value as string))
+                                .Select(pair => new TypeTag(pair.Key, pair.Value as string))
                                 .Where(tag => !string.IsNullOrEmpty(tag.TypeName))
                                 .ToArray();
                         }

@@ -546,7 +546,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
 
                         // The stack reverses the order of the arguments and of the operands of
                         // '|', so the collected expressions come out in reverse source order.
-                        while (stack.TryPop(out var expr))
+                        while (stack.Count != 0 && stack.Pop() is var expr)
                         {
                             // argumentsSet('name')
                             if (expr is DirectFcnCall fncall && fncall.FullName.OriginalName.Name.Equals("argumentsSet"))
@@ -760,7 +760,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             }
 
             // never resolved
-            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext call, int pindex, ref TypeRefMask tmask) => false;
+            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext call, int pindex, ref TypeRefMask tmask) => false;
 
             static TypeRefMask MergeTypeRefMask(TypeRefContext ctx, TypeRefMask previous, TypeRefMask inferred)
             {

@@ -12,8 +12,6 @@ using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
-using Peachpie.Library.RegularExpressions;
-using PHP.VisualStudio.Language.Execution;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
 

@@ -6,8 +6,6 @@ using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 using Renvilia.PHP.ControlFlow.Collections;
-using Renvilia.PHP.ControlFlow.Model;
-using Renvilia.PHP.ControlFlow.Model.Helpers;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
@@ -179,7 +177,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             /// Infers the type of the closure passed as the first argument of Closure::bind(), so
             /// that $this inside it takes the type of $newThis.
             /// </summary>
-            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext fncCall, int pindex, ref TypeRefMask tmask)
+            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext fncCall, int pindex, ref TypeRefMask tmask)
             {
                 var func = fncCall.Function;
                 // An aliased function is analysed through its original; the cast throws if that
@@ -308,6 +306,25 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             #endregion
 
             #region IWellKnownSemanticProvider
+
+            /// <summary>
+            /// A string argument of compact() names a local variable of the routine containing the call.
+            /// </summary>
+            bool IWellKnownSemanticProvider.TryResolveSymbol(StringLiteral literal, out NodeKind kind, out ILangElement memberOf)
+            {
+                if (literal.ContainingElement is ActualParam arg && arg.ContainingElement is DirectFcnCall call &&
+                    call.SimpleName.Equals(NameUtils.SpecialNames.compact.Name) &&
+                    SyntaxFacts.IsValidIdentifier(literal.Value.AsSpan(), false))
+                {
+                    kind = NodeKind.Variable;
+                    memberOf = (ILangElement)call.LookupContainingElement<IFunctionDeclaration>() ?? call.LookupContainingElement<GlobalCode>();
+                    return true;
+                }
+
+                kind = NodeKind.Undefined;
+                memberOf = null;
+                return false;
+            }
 
             public event EventHandler<FrameworksChangedEventArgs> FrameworksChanged;
 

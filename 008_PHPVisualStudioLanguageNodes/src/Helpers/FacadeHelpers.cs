@@ -1,9 +1,7 @@
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
-using Renvilia.PHP.Phar;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Peachpie.Library.RegularExpressions;
 
 namespace PHP.VisualStudio.Language.Nodes.Helpers
 {

@@ -7,6 +7,7 @@ using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using PHP.VisualStudio.Language.Nodes.Library;
 using System;
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Renvilia.PHP;
 using Renvilia.PHP.ControlFlow.Analysis;
-using Renvilia.PHP.ControlFlow.Analysis.JobSystem;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
@@ -257,12 +256,27 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         /// <summary>
         /// Check whether the given function is marked as ignored in PHPDoc (@ignore).
         /// </summary>
-        public static bool IsIgnored(BaseFunctionNode node) => node.Element.GetPHPDoc().HasIgnoreTag() || IsPolyfill(node);
+        /// <summary>
+        /// The constant of the given name (case-sensitive, as PHP constants are), or <c>null</c>.
+        /// </summary>
+        public static IConstantNode FirstOrDefault(this IEnumerable<IConstantNode> constants, string name) => constants?.FirstOrDefault(c => c.Name == name);
+
+        /// <summary>
+        /// The field of the given name (case-sensitive, as PHP properties are), or <c>null</c>.
+        /// </summary>
+        public static IFieldNode FirstOrDefault(this IEnumerable<IFieldNode> fields, string name) => fields?.FirstOrDefault(f => f.Name == name);
+
+        /// <summary>
+        /// The method of the given name (case-insensitive, as PHP method names are), or <c>null</c>.
+        /// </summary>
+        public static IMethodNode FirstOrDefault(this IEnumerable<IMethodNode> methods, QualifiedName name) => methods?.FirstOrDefault(m => name.Name.Equals(m.MemberName));
+
+        public static bool IsIgnored(this BaseFunctionNode node) => node.Element.GetPHPDoc().HasIgnoreTag() || IsPolyfill(node);
 
         /// <summary>
         /// Check whether the given type or namespace is marked as ignored in PHPDoc (@ignore).
         /// </summary>
-        public static bool IsIgnored(TypeNode node) => node.PHPDocBlock.HasIgnoreTag() || IsPolyfill(node);
+        public static bool IsIgnored(this TypeNode node) => node.PHPDocBlock.HasIgnoreTag() || IsPolyfill(node);
 
         static bool IsPolyfill(BaseFunctionNode node)
         {

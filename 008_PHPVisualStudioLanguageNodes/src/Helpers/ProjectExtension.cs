@@ -1,6 +1,6 @@
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.ControlFlow.NameUtils;
+using static Renvilia.PHP.ControlFlow.NameUtils;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Environments;
@@ -247,49 +247,49 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 					// A minor above the newest known one is treated as the newest release of that
 					// major.
 					if (minor >= 5)
-						features = (LanguageFeatures.Php85 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php85Set;
 
 					else if (minor == 4)
-						features = (LanguageFeatures.Php84 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php84Set;
 
 					else if (minor == 3)
-						features = (LanguageFeatures.Php83 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php83Set;
 
 					else if (minor == 2)
-						features = (LanguageFeatures.Php82 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php82Set;
 
 					else if (minor == 1)
-						features = (LanguageFeatures.Php81 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php81Set;
 
 					else
-						features = (LanguageFeatures.Php80 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php80Set;
 
 					return true;
 
 				case 7:
 					if (minor >= 4)
-						features = (LanguageFeatures.Php74 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php74Set;
 
 					else if (minor == 3)
-						features = (LanguageFeatures.Php73 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php73Set;
 
 					else if (minor == 2)
-						features = (LanguageFeatures.Php72 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php72Set;
 
 					else if (minor == 1)
-						features = (LanguageFeatures.Php71 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php71Set;
 
 					else
-						features = (LanguageFeatures.Php70 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php70Set;
 
 					return true;
 
 				case 5:
 					if (minor >= 6)
-						features = (LanguageFeatures.Php56 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php56Set;
 
 					else if (minor == 5)
-						features = (LanguageFeatures.Php55 << 1) - LanguageFeatures.Basic;
+						features = LanguageFeatures.Php55Set;
 
 					else
 						features = LanguageFeatures.Basic;

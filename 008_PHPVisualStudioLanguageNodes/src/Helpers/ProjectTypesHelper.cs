@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Renvilia.PHP.Analysis;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
+using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.TypeRef;

@@ -1,11 +1,13 @@
 #nullable enable
 using System;
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using System.Collections.Generic;
 using System.Linq;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments;
+using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
@@ -27,7 +29,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         /// <param name="naming"></param>
         /// <param name="binding">For getting the substituted type.</param>
         /// <returns></returns>
-        public static string HeaderString(this ITypeNode node, bool fullName, bool includeInheritance, bool templateTypeArgs = false,
+        public static string HeaderString(ITypeNode node, bool fullName, bool includeInheritance = false, bool templateTypeArgs = false,
             NamingContext? naming = null, ICallSiteContext? binding = null)
         {
             string? text = null;
@@ -75,7 +77,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             return ObjectPool.ObjectPoolsExtensions.GetStringAndFree(sb);
         }
 
-        public static QualifiedNameSpec GetQualifiedNameSpec(this ITypeNode tnode)
+        public static QualifiedNameSpec GetQualifiedNameSpec(ITypeNode tnode)
         {
             if (tnode == null) throw new ArgumentNullException(nameof(tnode));
 

@@ -1,4 +1,3 @@
-using Renvilia.PHP.Code;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
@@ -31,6 +30,8 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         public string VariableKeyword => _field.VariableKeyword;
 
         public string InitialValue => _field.InitialValue;
+
+        public bool HasTypeHint => _field.HasTypeHint;
 
         /// <summary>
         /// The call site is translated through the alias binding first, so the type is resolved

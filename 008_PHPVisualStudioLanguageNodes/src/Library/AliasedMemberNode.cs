@@ -90,9 +90,11 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             public bool TryBindTemplateType(Name name, ITypeRefContext ctx, out TypeRefMask tref)
             {
                 // Assumes the trait node carries type arguments; the cast throws if it does not.
-                var i = ((ITableWithTypeArguments)_trait_typeNode).TypeArguments.TryFind(name, out var alias);
+                var traitArgs = ((ITableWithTypeArguments)_trait_typeNode).TypeArguments;
+                var i = Array.FindIndex(traitArgs, a => a.Name.Equals(name));
                 if (i >= 0)
                 {
+                    var alias = traitArgs[i];
                     // Explicit arguments bind by position, e.g. trait<T, U> used with one argument
                     // gives T from typeargs[0], and U falls to its declared default.
                     if (i < _trait_typeArgs.Length)
@@ -105,7 +107,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
                     {
                         // Passing this as the call-site context lets a default that refers to
                         // other template arguments resolve through the same binding.
-                        tref = ctx.GetTypeMask(alias.TypeSpec.Value.AsSpan(), alias.Naming, alias.TypeContext, callsite_ctx: this);
+                        tref = ctx.GetTypeMask(alias.TypeSpec.Value.AsSpan(), alias.Naming, alias.TypeContext, binding: this);
                     }
                     else
                     {
@@ -148,6 +150,35 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             this._trait_typeNameNaming = traitTypeNameNaming;
         }
 
+        /// <summary>
+        /// Gets the binding to call the trait member with: template arguments of the trait are bound to the type arguments written
+        /// where the trait is used (<c>@use Trait&lt;A&gt;</c>), the rest falls back to <paramref name="binding"/>.
+        /// </summary>
+        protected ICallSiteContext TransferBindingContext(ICallSiteContext binding) =>
+            TransferBindingContext(_new_containingType, _trait_typeNode, _trait_typeName, _trait_typeNameNaming, Member, binding);
+
+        internal static ICallSiteContext TransferBindingContext(ITypeNode containingType, ITypeNode traitTypeNode, QualifiedNameSpec traitTypeName, NamingContext traitTypeNameNaming, ITableTypeMember member, ICallSiteContext binding)
+        {
+            if (containingType == null || traitTypeNode == null)
+            {
+                return binding;
+            }
+
+            var ctx = new TypeRefContext();
+            var typeargs = TypeRefMask.EmptyArray;
+            if (traitTypeName.TypeSpec.HasValue)
+            {
+                var mask = ctx.GetTypeMask(traitTypeName, traitTypeNameNaming, containingType, binding);
+                foreach (var t in ((ITypeRefContext)ctx).GetObjectTypes(mask))
+                {
+                    typeargs = t.TypeArguments ?? typeargs;
+                    break;
+                }
+            }
+
+            return new TraitMemberCallContext(containingType, traitTypeNode, typeargs, ctx, member, binding);
+        }
+
         protected abstract ITableTypeMember Member { get; }
 
         /// <summary>
@@ -161,7 +192,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 
         public abstract INode Original { get; }
 
-        public override string Name => Member.Name;
+        public override string Name => Member.MemberName.Value;
 
         public override NodeKind Kind => Original.Kind;
 

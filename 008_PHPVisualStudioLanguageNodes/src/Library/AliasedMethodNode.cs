@@ -79,7 +79,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             // the original so the full declared hint is reported.
             if (kind != TypeHintKind.Complete && _new_return != null)
             {
-                return new TypeHintValue(_new_return.GetValueOrDefault().ToString(), null);
+                return new TypeHintValue(_new_return.GetValueOrDefault().ToString(), null, null);
             }
 
             var result = _method.GetReturnType(kind);

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 namespace PHP.VisualStudio.Language.Nodes.Library
 {
     ///<summary>Represents an aliased type node.</summary>
-    internal sealed class AliasedTypeNode : IAliasedTypeNode, IClassWithMixins
+    internal sealed class AliasedTypeNode : IAliasedTypeNode, IClassWithMixins, INodeWithSpan, INodeWithHelp
     {
         public ITypeNode Original { get; }
 

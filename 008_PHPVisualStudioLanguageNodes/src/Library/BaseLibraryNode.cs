@@ -44,21 +44,21 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         {
             if (string.IsNullOrEmpty(name))
             {
-                return Name.EmptyBaseName;
+                return Renvilia.PHP.Syntax.Name.EmptyBaseName;
             }
 
             if (name[0] == '_')
             {
-                if (Name.SpecialMethodNames.Construct.Equals(name))
-                    return Name.SpecialMethodNames.Construct;
-                if (Name.SpecialMethodNames.Tostring.Equals(name))
-                    return Name.SpecialMethodNames.Tostring;
-                if (Name.SpecialMethodNames.Get.Equals(name))
-                    return Name.SpecialMethodNames.Get;
-                if (Name.SpecialMethodNames.Set.Equals(name))
-                    return Name.SpecialMethodNames.Set;
-                if (Name.SpecialMethodNames.Call.Equals(name))
-                    return Name.SpecialMethodNames.Call;
+                if (Renvilia.PHP.Syntax.Name.SpecialMethodNames.Construct.Equals(name))
+                    return Renvilia.PHP.Syntax.Name.SpecialMethodNames.Construct;
+                if (Renvilia.PHP.Syntax.Name.SpecialMethodNames.Tostring.Equals(name))
+                    return Renvilia.PHP.Syntax.Name.SpecialMethodNames.Tostring;
+                if (Renvilia.PHP.Syntax.Name.SpecialMethodNames.Get.Equals(name))
+                    return Renvilia.PHP.Syntax.Name.SpecialMethodNames.Get;
+                if (Renvilia.PHP.Syntax.Name.SpecialMethodNames.Set.Equals(name))
+                    return Renvilia.PHP.Syntax.Name.SpecialMethodNames.Set;
+                if (Renvilia.PHP.Syntax.Name.SpecialMethodNames.Call.Equals(name))
+                    return Renvilia.PHP.Syntax.Name.SpecialMethodNames.Call;
             }
 
             return new Name(Intern(name));

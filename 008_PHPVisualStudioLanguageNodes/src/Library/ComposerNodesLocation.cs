@@ -1,4 +1,5 @@
 using Renvilia.PHP.Nodes;
+using Renvilia.PHP.Syntax;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using System.IO;
 

@@ -14,7 +14,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         private QualifiedName _fqn;
         public override QualifiedName QualifiedName => _fqn;
 
-        public LibraryFunctionNode(Manual.Model.Function node, BaseNode scope) : base(node, scope) { }
+        public LibraryFunctionNode(Renvilia.PHP.Manual.Model.Function node, BaseNode scope) : base(node, scope) { }
 
         public LibraryFunctionNode(
             // required,
@@ -24,11 +24,11 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             string? returnType = null,
             Func<string>? returnSummary = null,
             string? extension = null,
-            string? phpversion = null,
-            string? deprecatedversion = null,
+            string? sinceVersion = null,
+            string? untilVersion = null,
             BaseNode? scope = null,
             ParameterNode[]? parameters = null)
-        : base(name, summary, returnType, returnSummary, extension, phpversion, deprecatedversion, scope, parameters) { }
+        : base(name, summary, returnType, returnSummary, extension, sinceVersion, untilVersion, scope, parameters) { }
 
         /// <summary>
         /// Called from the base constructor before this constructor body runs, so it must not

@@ -62,7 +62,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             public bool IsByRef => (_flags & ParameterNodeFlags.IsByRef) != 0;
             public bool IsVarArg => (_flags & ParameterNodeFlags.IsVarArg) != 0;
 
-            public static ParameterNode Parse(Manual.Model.FunctionParameter p, LibraryFunctionNodeBase parent)
+            public static ParameterNode Parse(Renvilia.PHP.Manual.Model.FunctionParameter p, LibraryFunctionNodeBase parent)
                 => new()
                 {
                     Name = parent.Intern(p.Name),
@@ -112,7 +112,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         /// StoreName runs first, before any other state is set, because derived overrides such as
         /// the qualified-name cache must be ready for later calls.
         /// </summary>
-        protected LibraryFunctionNodeBase(Manual.Model.Function node, BaseNode scope) : base(scope)
+        protected LibraryFunctionNodeBase(Renvilia.PHP.Manual.Model.Function node, BaseNode scope) : base(scope)
         {
             StoreName(node.Name);
 
@@ -169,7 +169,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             TypeArguments = CollectTypeArguments(node);
         }
 
-        private TypeAliasRef[] CollectTypeArguments(Manual.Model.Member node)
+        private TypeAliasRef[] CollectTypeArguments(Renvilia.PHP.Manual.Model.Member node)
         {
             var typeArguments = node.TypeArguments;
             if (typeArguments == null || typeArguments.Length == 0)
@@ -211,7 +211,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 
             // Compatibility comes from an available version range and a deprecation version; if no
             // info can be created, the item counts as available in any version.
-            _compatibility = LibraryNodeCompatibility.TryCreate(new Manual.Model.CompatibilityInfo() { AvailableVersionRange = phpversion, DeprecatedFrom = deprecatedversion }) ?? LibraryNodeCompatibility.AnySingleton;
+            _compatibility = LibraryNodeCompatibility.TryCreate(new Renvilia.PHP.Manual.Model.CompatibilityInfo() { AvailableVersionRange = phpversion, DeprecatedFrom = deprecatedversion }) ?? LibraryNodeCompatibility.AnySingleton;
 
             _annotatedReturnType = Intern(returnType);
             _parameters = parameters ?? [];
@@ -353,7 +353,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             return _parameters[index].InitValue;
         }
 
-        public TypeRefMask GetReturnType(ITypeRefContext ctx, ICallSiteContext? binding, ref AnalysisContext? state)
+        public TypeRefMask GetReturnType(ITypeRefContext ctx, ICallSiteContext? binding, ref AnalysisContext state)
         {
             var rtype = this.GetReturnType();   // resolved out of "return" or "@return"
             if (rtype.HasValue)

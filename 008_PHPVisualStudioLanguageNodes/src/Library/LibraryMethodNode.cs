@@ -46,11 +46,11 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         /// Creates either <see cref="LibraryMethodNode"/> or a doc-block implementation of it
         /// if the source function node is a doc-block method.
         /// </summary>
-        public static LibraryMethodNode Create(Manual.Model.Function node, BaseNode scope)
+        public static LibraryMethodNode Create(Renvilia.PHP.Manual.Model.Function node, BaseNode scope)
         {
             // Doc-block methods get a distinct subclass so that IsFromDocBlock and related
             // behavior can differ while sharing the rest of the deserialization.
-            if ((node.Attributes & Manual.Model.MemberAttributes.PhpDocMethod) != 0)
+            if ((node.Attributes & Renvilia.PHP.Manual.Model.MemberAttributes.PhpDocMethod) != 0)
             {
                 return new PhpDocLibraryMethodNode(node, scope);
             }
@@ -69,14 +69,14 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         /// <summary>
         /// Deserializes a new instance of <see cref="LibraryMethodNode"/>.
         /// </summary>
-        protected LibraryMethodNode(Manual.Model.Function node, BaseNode scope) : base(node, scope)
+        protected LibraryMethodNode(Renvilia.PHP.Manual.Model.Function node, BaseNode scope) : base(node, scope)
         {
             _modifiers = node.Attributes.AsPhpMemberAttributes();
-            if ((node.Attributes & Manual.Model.MemberAttributes.Abstract) != 0)
+            if ((node.Attributes & Renvilia.PHP.Manual.Model.MemberAttributes.Abstract) != 0)
             {
                 Kind |= NodeKind.AbstractMethod;
             }
-            if ((node.Attributes & Manual.Model.MemberAttributes.Final) != 0)
+            if ((node.Attributes & Renvilia.PHP.Manual.Model.MemberAttributes.Final) != 0)
             {
                 Kind |= NodeKind.FinalMethod;
             }

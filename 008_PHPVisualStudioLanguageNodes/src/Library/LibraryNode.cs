@@ -4,11 +4,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
-using Renvilia.Collections;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.Manual.Model;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.NodeVisitors;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Syntax;
@@ -19,7 +17,6 @@ using Renvilia.Text.Compression;
 
 using PHP.VisualStudio.Language.Nodes.Builtin;
 using PHP.VisualStudio.Language.Nodes.Helpers;
-using Renvilia.PHP.Nodes.Typed;
 
 namespace PHP.VisualStudio.Language.Nodes.Library
 {

@@ -104,8 +104,8 @@ namespace PHP.VisualStudio.Language.Nodes.Library
                 foreach (var entry in root.ClassAliases)
                 {
                     //find if the entry is really alias
-                    var aliasName = QualifiedName.Parse(entry.Alias, globalFallback: true);
-                    var className = QualifiedName.Parse(entry.ClassName, globalFallback: true);
+                    var aliasName = QualifiedName.Parse(entry.Alias, true);
+                    var className = QualifiedName.Parse(entry.ClassName, true);
 
                     ITypeNode origClass;
                     if (namedTypes.TryGetValue(className, out origClass))
@@ -237,7 +237,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 
         IEnumerable<LaravelPathData> ILaravelFramework.Paths => LaravelPathData.EmptyArray;
 
-        bool ILaravelFramework.TryGetModelAttributes(QualifiedName modelQN, out IReadOnlyList<(string Name, string Type)> attributes)
+        bool ILaravelFramework.TryGetModelAttributes(QualifiedName modelQN, out IReadOnlyList<(string column, string type)> attributes)
         {
             attributes = null;
             return false;

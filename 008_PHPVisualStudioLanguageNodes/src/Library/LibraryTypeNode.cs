@@ -14,6 +14,8 @@ using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.CodeGenerator;
 using PHP.VisualStudio.Language.Nodes.Common;
 using PHP.VisualStudio.Language.Nodes.Helpers;
+using TypeHelpers = PHP.VisualStudio.Language.Nodes.Helpers.TypeHelpers;
+using Renvilia.PHP.CodeSense.Parser;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -15,7 +15,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 	/// Library global variable node.
 	/// </summary>
 	[System.Diagnostics.DebuggerDisplay("${Name,nq}")]
-	public class LibraryVariableNode : BaseLibraryNode, IVariableNode, ITableVar
+	public class LibraryVariableNode : BaseLibraryNode, IVariableNode, ITableVar, INodeWithTypeString
 	{
 		readonly string _type;
 
@@ -68,8 +68,8 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 
 	public class BuiltinVariableNode : LibraryVariableNode
 	{
-		public BuiltinVariableNode(string name, string type, Func<string> summary, string phpversion = null, string deprecatedversion = null)
-			: base(name, type, summary, null, phpversion, deprecatedversion)
+		public BuiltinVariableNode(string name, string type, Func<string> summary, string sinceVersion = null, string untilVersion = null)
+			: base(name, type, summary, null, sinceVersion, untilVersion)
 		{
 		}
 

@@ -116,7 +116,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         /// <summary>
         /// Static method as instance method.
         /// </summary>
-        sealed class ExtensionMethodNode : IMethodNode
+        sealed class ExtensionMethodNode : IMethodNode, IAliasedNode
         {
             readonly IMethodNode _original;
 

@@ -54,7 +54,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 					// apcu extension functions
 					if (LibraryNodesProvider.Instance.TryGetBook("apcu", out var apcu))
 					{
-						function = apcu.GetFunction(qname);
+						function = ((Renvilia.PHP.Nodes.Tables.ITables)apcu).GetFunction(qname);
 					}
 				}
 			}

@@ -37,6 +37,10 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// The updated file contains errors. This value can be combined with the other flags, since
         /// each one is a separate bit; for example Updated | ChangedInEditor is 10.
         /// </summary>
-        ContainsErrors = 16
+        ContainsErrors = 16,
+
+        AddNode = Added,
+
+        UpdateNode = Updated,
     }
 }

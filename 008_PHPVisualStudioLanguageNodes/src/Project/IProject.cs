@@ -1,11 +1,6 @@
-using Renvilia.Collections;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.CodeCompletion;
-using Renvilia.PHP.Nodes.CodeDom;
-using Renvilia.PHP.Nodes.CodeDom.CodeAnalysis;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.PHP.Nodes.TableEntries;
 using Renvilia.PHP.Nodes.Tables;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Library;

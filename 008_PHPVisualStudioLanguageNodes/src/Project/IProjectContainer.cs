@@ -1,11 +1,8 @@
-using Renvilia.Collections;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.CodeDom.CodeAnalysis;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
-using Renvilia.PHP.Nodes.TableEntries;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using PHP.VisualStudio.Language.Nodes.Library;
@@ -18,7 +15,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
     /// Provides fine control of standard PHP project. 
     /// Orchestrator of management of PHP project structure of files, code, namespaces including nodes storage management.
     /// </summary>
-    public interface IProjectContainer : ICommonProjectContainer, IDynamicTables, ISummaryTables
+    public interface IProjectContainer : ICommonProjectContainer, IDynamicTables, ISummaryTables, IGlobalNodesCollection
     {
         /// <summary>
         /// Analysis-related structures and methods.

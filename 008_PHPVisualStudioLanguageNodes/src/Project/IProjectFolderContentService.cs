@@ -1,5 +1,4 @@
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.Threading;
 using System;
 using System.Collections.Generic;
 

@@ -11,10 +11,10 @@ using Renvilia.PHP.ControlFlow.Analysis.Dynamic;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.Nodes;
-using Renvilia.PHP.ControlFlow.Nodes.SymbolAccess;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments;
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Project;
@@ -470,7 +470,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             return false;
         }
 
-        bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext call, int pindex, ref TypeRefMask tmask)
+        bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext call, int pindex, ref TypeRefMask tmask)
         {
             if (EnterRecursionCheck())
             {
@@ -583,7 +583,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                     if (traitUsers != null && traitUsers.Length != 0)
                     {
                         result = result.Length != 0
-                            ? result.Concat(traitUsers)
+                            ? ArrayUtils<ITableType>.Concat(result, traitUsers)
                             : traitUsers;
                     }
                 }
@@ -748,7 +748,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// <summary>
         /// Loads prepared model attributes from the <c>_ide_json.php</c>
         /// </summary>
-        bool ILaravelFramework.TryGetModelAttributes(QualifiedName modelQN, out IReadOnlyList<(string, string)> attributes)
+        bool ILaravelFramework.TryGetModelAttributes(QualifiedName modelQN, out IReadOnlyList<(string column, string type)> attributes)
         {
             List<(string, string)> items = null;
 

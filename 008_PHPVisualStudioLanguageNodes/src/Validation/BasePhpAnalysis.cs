@@ -6,15 +6,11 @@ using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.ControlFlow.Analysis.Semantics;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Manual;
-using Renvilia.PHP.Nodes.Analysis;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.PHP.Nodes.Visitors;
 using Renvilia.PHP.Text;
-using Renvilia.PHP.Text.Line;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
@@ -32,7 +28,7 @@ using Text = Renvilia.PHP.Text;
 namespace PHP.VisualStudio.Language.Nodes.Validation
 {
     
-    internal class BasePhpAnalysis : TreeVisitor, Renvilia.PHP.ControlFlow.Analysis.Errors.ICommonErrorObserver, Renvilia.PHP.Errors.IErrorSink<Text.Span>
+    internal class BasePhpAnalysis : TreeVisitor, ICommonErrorObserver, Renvilia.PHP.Errors.IErrorSink<Text.Span>
     {
         #region Fields
 
@@ -49,7 +45,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
         #region ICommonErrorObserver
 
-        void Renvilia.PHP.ControlFlow.Analysis.Errors.ICommonErrorObserver.OnError(Renvilia.PHP.ControlFlow.Analysis.Errors.CommonError error) => HandleError(error);
+        void ICommonErrorObserver.OnError(Renvilia.PHP.ControlFlow.Analysis.Errors.CommonError error) => HandleError(error);
 
         void IErrorSink<Text.Span>.Error(Text.Span span, Renvilia.PHP.Errors.ErrorInfo info, params string[] argsOpt) => HandleError(CommonError.Create(span, info, argsOpt));
 
@@ -214,7 +210,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                                 string expected_path = Path.Combine(rule_root, rule.Path, fqn_prefix.Substring(rule.Prefix.Length) + ".php");
                                 // When the file name is not a valid class name, an empty base name
                                 // is passed in place of a renamed class.
-                                HandleError(new PsrClassNameMissmatchError(className.Span, fqn, TypeHelpers.IsValidClassName(filename) ? new QualifiedName(new Name(filename.ToString()), fqn.Namespaces) : new QualifiedName(Name.EmptyBaseName), expected_path)
+                                HandleError(new PsrClassNameMissmatchError(className.Span, fqn, Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers.IsValidClassName(filename) ? new QualifiedName(new Name(filename.ToString()), fqn.Namespaces) : new QualifiedName(Name.EmptyBaseName), expected_path)
                                     .WithSuggestion(filename.ToString()));
                             }
                         }
@@ -583,7 +579,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                 {
                     if (!(namedtype is TranslatedTypeRef ttr && ttr.OriginalType is ReservedTypeRef))
                     {
-                        HandleError(new UnknownTypeError(namedtype).WithSeverity(ErrorSeverity.Suggestion));
+                        HandleError(new UnknownTypeError(namedtype).WithSeverity(Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.Suggestion));
                     }
                 }
             }

@@ -570,8 +570,8 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
             // simple similar types
             // null, bool, int, float, string, array
-            if (@base.TypeRefOptional is PrimitiveTypeRef pbase &&
-                @override.TypeRefOptional is PrimitiveTypeRef poverride &&
+            if (@base.TypeRefOptional is Renvilia.PHP.Syntax.Ast.PrimitiveTypeRef pbase &&
+                @override.TypeRefOptional is Renvilia.PHP.Syntax.Ast.PrimitiveTypeRef poverride &&
                 pbase.PrimitiveTypeName == poverride.PrimitiveTypeName)
             {
                 return true;
@@ -727,6 +727,13 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
                 return false;
             }
+
+            /// <summary>
+            /// Members are the same when their names match (case-insensitively) and they are of the same kind.
+            /// </summary>
+            public bool Equals(MemberName other) => Name.Equals(other.Name) && Type == other.Type;
+
+            public override int GetHashCode() => Name.GetHashCode() ^ (Type?.GetHashCode() ?? 0);
         }
 
         private readonly struct MemberInfo

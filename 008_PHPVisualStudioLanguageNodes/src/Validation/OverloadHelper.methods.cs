@@ -158,6 +158,30 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
             AddBaseMember(m, isTraitUse, ignored, out existing);
         }
 
+        /// <summary>
+        /// Records a member inherited from a base type or brought in by a trait use. <paramref name="existing"/> gets the
+        /// member of the same name recorded before. A trait member replaces it; a member of a base type further up does not,
+        /// the one known from the type below stays.
+        /// </summary>
+        void AddBaseMember<TMember>(TMember m, TraitsUse isTraitUse, bool ignored, out TMember existing) where TMember : class, ITableTypeMember
+        {
+            var name = MemberName.Create(m);
+            if (_members.TryGetValue(name, out var member))
+            {
+                existing = member.MemberNode as TMember;
+                if (isTraitUse == null)
+                {
+                    return;
+                }
+            }
+            else
+            {
+                existing = null;
+            }
+
+            _members[name] = new MemberInfo(m, ignored);
+        }
+
         #endregion
 
         #region TraitUse & FinalizeTrait

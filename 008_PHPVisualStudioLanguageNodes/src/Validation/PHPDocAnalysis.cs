@@ -11,6 +11,8 @@ using Span = Renvilia.PHP.Text.Span;
 using Renvilia.PHP.DocComments.Tags;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
+using ErrorInfo = Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorInfo;
+using ErrorSeverity = Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments;
 using PHP.VisualStudio.Language.Nodes.Resources;

@@ -34,6 +34,29 @@ namespace PHP.VisualStudio.Language.Nodes.Composer.Model
         public IReadOnlyList<PackageModel> PackagesDev { get; set; }
 
         /// <summary>
+        /// Finds an installed package by its name ("vendor/name", case-insensitive) in <see cref="Packages"/> and <see cref="PackagesDev"/>.
+        /// </summary>
+        public bool HasPackage(string name, out PackageModel package)
+        {
+            foreach (var list in new[] { Packages, PackagesDev })
+            {
+                if (list == null) continue;
+
+                for (int i = 0; i < list.Count; i++)
+                {
+                    if (string.Equals(list[i]?.Name, name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        package = list[i];
+                        return true;
+                    }
+                }
+            }
+
+            package = null;
+            return false;
+        }
+
+        /// <summary>
         ///List of configuration options.
         /// <see cref="ConfigModel"/>
         /// </summary>

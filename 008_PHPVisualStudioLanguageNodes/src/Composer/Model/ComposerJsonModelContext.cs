@@ -16,6 +16,6 @@ namespace PHP.VisualStudio.Language.Nodes.Composer.Model
         /// more than one context under concurrent first access.
         /// </summary>
         public static ComposerJsonModelContext Instance
-            => s_Instance ??= new ComposerJsonModelContext(ComposerJsonModel.s_Options);
+            => s_Instance ??= new ComposerJsonModelContext(global::PHP.VisualStudio.Language.Nodes.Composer.Model.ComposerJsonModel.s_Options);
     }
 }

@@ -12,7 +12,6 @@ using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.CodeGenerator;
 using Renvilia.PHP.Syntax.Query;
 using Renvilia.PHP.Text;
-using Peachpie.Library.RegularExpressions;
 using PHP.VisualStudio.Language.Ast;
 using Renvilia.PHP.Blade;
 using Renvilia.PHP.Blade.Keywords;
@@ -27,11 +26,8 @@ using Renvilia.Text;
 using IFileInfo = Renvilia.PHP.Nodes.Project.IFileInfo;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Builtin;
-using PHP.VisualStudio.Language.Nodes.Collections;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel;
-using PHP.VisualStudio.Language.Nodes.NodeVisitors;
 using PHP.VisualStudio.Language.Nodes.Project;
-using PHP.VisualStudio.Language.Nodes.TypeRef;
 
 namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
 {
@@ -218,7 +214,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
                             if (fileName.Equals(t.QualifiedName.Name.Value.AsSpan(), StringComparison.OrdinalIgnoreCase) &&
                                 t.IsClass && !t.IsAbstract)
                             {
-                                if (t.BaseClassName != null)
+                                if (t.BaseClassName.HasValue)
                                 {
                                     // The Livewire check runs against the relative path that still
                                     // starts with "livewire". A path such as "livewire/Counter" is

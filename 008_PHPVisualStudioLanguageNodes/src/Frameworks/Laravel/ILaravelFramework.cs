@@ -1,4 +1,3 @@
-using Renvilia.PHP.Parser;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using PHP.VisualStudio.Language.Nodes.Library;

@@ -85,7 +85,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                     if (!model.IsEmpty)
                         _files[norm] = model;
                 }
-            }, searchPattern: _ide_json);
+            }, filter: _ide_json);
             if (_files.Count > 0 && !_disposed)
             {
                 FireChanged();
@@ -168,7 +168,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                                 changed = true;
                             }
                         }
-                    }, e.FullPath, searchPattern: _ide_json);
+                    }, e.FullPath, filter: _ide_json);
                 }
             }
             if (changed)

@@ -6,7 +6,6 @@ using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Completion;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Generators;
 using Renvilia.PHP.Nodes.TypeRef;

@@ -247,7 +247,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
             if (firstArgument is StringLiteral { Value: { Length: >0 } value })
             {
                 var result = new List<IExpression>();
-                foreach (var meta in this._project.Collect(p => p.Views, true))
+                foreach (var meta in this._project.Collect((IBladeComponentsProvider p) => p.Views, true))
                 {
                     if (meta.KebabCaseId == value || meta.OriginalCaseId == value)
                     {
@@ -294,14 +294,14 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                 // The class node is bound with the instance's type arguments, so generic fields
                 // resolve against the concrete arguments.
                 ClassRefNode r = graph[it.QualifiedName].Bind(graph, typeCtx, it.TypeArguments);
-                var fields = from f in GetFields(r) where PassesFilter(f, filter) select f;
+                var fields = from f in GetAllFields(r) where MatchesFieldsFilter(f, filter) select f;
                 // Only fetch "all", with any casing, adds fields from base types. Otherwise only
                 // the class's own fields are listed.
                 if (string.Equals(filter?.fetch, "all", StringComparison.OrdinalIgnoreCase))
                 {
                     foreach (var it2 in graph.GetBaseTypes(r))
                     {
-                        fields = fields.Concat(from f in GetFields(it2) where PassesFilter(f, filter) select f);
+                        fields = fields.Concat(from f in GetAllFields(it2) where MatchesFieldsFilter(f, filter) select f);
                     }
                 }
 
@@ -385,13 +385,13 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
 
                 // The kebab-case entry is always added. Whether it is shown depends on the Kebab
                 // flag in the project's component display setting, read when the filter runs.
-                result.Add(AsNameExpr(kebabCaseId, meta, (_, _f) => _f.Project.GetSetting(ProjectProperties.Laravel_ComponentDisplay).HasFlag(ProjectProperties.LaravelComponentDisplay.Kebab)));
+                result.Add(CreateBladeComponentExpression(kebabCaseId, meta, (_, _f) => _f.Project.GetSetting(ProjectProperties.Laravel_ComponentDisplay).HasFlag(ProjectProperties.LaravelComponentDisplay.Kebab)));
 
                 // A second entry in original case is added only when the two ids differ by more
                 // than letter case, so ids that differ only in case give one entry.
                 if (!string.Equals(kebabCaseId, originalCaseId, StringComparison.OrdinalIgnoreCase))
                 {
-                    result.Add(AsNameExpr(originalCaseId, meta, (_, _f) => _f.Project.GetSetting(ProjectProperties.Laravel_ComponentDisplay).HasFlag(ProjectProperties.LaravelComponentDisplay.OrigianlCase)));
+                    result.Add(CreateBladeComponentExpression(originalCaseId, meta, (_, _f) => _f.Project.GetSetting(ProjectProperties.Laravel_ComponentDisplay).HasFlag(ProjectProperties.LaravelComponentDisplay.OrigianlCase)));
                 }
             }
 

@@ -189,7 +189,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                 }
             }
 
-            return result ?? EmptyArray<IExpression>.Instance;
+            return (IReadOnlyList<IExpression>)result ?? EmptyArray<IExpression>.Instance;
         }
 
         /// <summary>Returns the route parameter names for the given route &#8212; used to autocomplete the parameters of
@@ -304,7 +304,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                 }
             }
 
-            return result ?? EmptyArray<IExpression>.Instance;
+            return (IReadOnlyList<IExpression>)result ?? EmptyArray<IExpression>.Instance;
         }
 
         /// <summary>Returns <c>.env</c> variables as expressions.</summary>
@@ -402,7 +402,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
             // * <path.lang>
 
             var packageLangPathData = _paths.GetNode(new LaravelPathKey(LaravelPathKey.PathType.Lang));
-            foreach (var pair in packageLangPathData?.Paths ?? LaravelPathData.EmptyArray)
+            foreach (var pair in packageLangPathData.Paths ?? LaravelPathData.EmptyArray)
             {
                 try
                 {
@@ -573,7 +573,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                 }
             }
 
-            return result ?? EmptyArray<IExpression>.Instance;
+            return (IReadOnlyList<IExpression>)result ?? EmptyArray<IExpression>.Instance;
         }
     }
 }

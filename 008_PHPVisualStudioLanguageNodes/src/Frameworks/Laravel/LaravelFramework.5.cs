@@ -2,7 +2,6 @@ using Renvilia.PHP.Blade.Keywords;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.ControlFlow.Analysis.TypeAnalysis;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
@@ -269,7 +268,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                     if (firstParam != null)
                     {
                         // Artificial CFG patch, Storage::disk(...) with the passed expression is of type FilesystemAdapter
-                        var call = new DirectStMtdCall(Span.Invalid, new ClassTypeRef(Span.Invalid, s_Illuminate_Support_Facades_Storage), new NameRef(Span.Invalid, "disk"), new CallSignature(new[] { new ActualParam(Span.Invalid, firstParam) }, Span.Invalid));
+                        var call = new DirectStMtdCall(Span.Invalid, new Renvilia.PHP.Syntax.Ast.ClassTypeRef(Span.Invalid, s_Illuminate_Support_Facades_Storage), new NameRef(Span.Invalid, "disk"), new CallSignature(new[] { new ActualParam(Span.Invalid, firstParam) }, Span.Invalid));
                         // Storage::fake returns nothing useful here, so the call always returns 0.
                         // The value of this callback is this side effect: later Storage::disk
                         // calls with the same disk expression get FilesystemAdapter.
@@ -376,7 +375,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
             return false;
         }
 
-        bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext fncCall, int pindex, ref TypeRefMask tmask)
+        bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext fncCall, int pindex, ref TypeRefMask tmask)
         {
             var function = fncCall.Function;
             // An aliased function is resolved to its original first, so the member name and

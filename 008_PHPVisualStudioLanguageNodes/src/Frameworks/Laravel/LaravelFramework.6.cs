@@ -15,7 +15,6 @@ using System.Linq;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.Nodes.Project;
-using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel.API;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Blade;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel.Model;
 using PHP.VisualStudio.Language.Nodes.Builtin;

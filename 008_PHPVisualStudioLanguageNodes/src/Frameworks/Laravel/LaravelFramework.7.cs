@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Renvilia.PHP.Blade;
-using Renvilia.PHP.Blade.Ast;
 using Renvilia.PHP.CodeSense;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow;
@@ -15,13 +14,11 @@ using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.Graph;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.DocComments.ObjectPool;
-using Renvilia.PHP.Graph;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Generators;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
-using Renvilia.PHP.Serialization;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Comparison;
@@ -545,7 +542,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                     && file.Has(FoundSpecialElements.View_StMtdCall | FoundSpecialElements.Laravel_loadFrom_MtdCall))
                 {
                     foreach (var call in node.Ast.ElementsOfType<FunctionCall>(
-                        filter: element => element is IStatement || element is FunctionCall || element is IFunctionDeclaration))
+                        predicate: element => element is IStatement || element is FunctionCall || element is IFunctionDeclaration))
                     {
                         if (call is DirectStMtdCall
                             {
@@ -620,7 +617,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
 
                 if (file is not null && file.Has(FoundSpecialElements.configurePackage_Mtd)
                     && node.Types.Length == 1
-                    && node.Types[0] is { IsClass: true, BaseClassName: not null })
+                    && node.Types[0] is { IsClass: true, BaseClassName.HasValue: true })
                 {
                     if (node.Types[0].GetMethod(LaravelFrameworkExtensions.s_configurePackage) is MethodNode { ParamsCount: 1 } configureMethod
                         && configureMethod.GetParameterType(0).TypeRefOptional is INamedTypeRef { } configureParam

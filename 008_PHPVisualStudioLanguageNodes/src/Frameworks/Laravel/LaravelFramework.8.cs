@@ -4,9 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow;
-using Renvilia.PHP.ControlFlow.Analysis.ResolvedCfg;
 using Renvilia.PHP.ControlFlow.Collections;
-using Renvilia.PHP.ControlFlow.Expressions;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.DocComments.ObjectPool;
@@ -16,21 +14,14 @@ using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Generators;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
-using Renvilia.PHP.Nodes.Visitors;
-using Renvilia.PHP.OutputVisitor;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Ast.DirectiveStatements;
 using Renvilia.PHP.Syntax.Query;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Ast;
-using PHP.VisualStudio.Language.Errors;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Blade;
-using PHP.VisualStudio.Language.Nodes.Frameworks.Blade.Lexer;
 using PHP.VisualStudio.Language.Nodes.Project;
-using static Renvilia.PHP.ControlFlow.Analysis.ResolvedCfg.ResolvedCfgZoneVisitor;
-using Directive = PHP.VisualStudio.Language.Nodes.Frameworks.Blade.Directive;
 
 namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
 {

@@ -10,8 +10,6 @@ using PHP.VisualStudio.Language.Nodes.Frameworks.Blade;
 using PHP.VisualStudio.Language.Nodes.Generators;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
-using Renvilia.PHP.ControlFlow.Code.Expressions;
-using Renvilia.PHP.ControlFlow.Code.Statements;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Generators;
@@ -20,8 +18,6 @@ using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Blade;
-using Renvilia.PHP.Blade.Composer;
-using Renvilia.PHP.Blade.Components;
 using Renvilia.PHP.Blade.Keywords;
 using Renvilia.PHP.CodeSense.Completion;
 using Renvilia.PHP.CodeSense.Parser;
@@ -29,11 +25,9 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Comparison;
 using Renvilia.PHP.Syntax.Query;
-using Renvilia.PHP.Nodes.Bga;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.Bootstrap;
 using Renvilia.PHP.ControlFlow.Nodes;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel.Model;
 
@@ -205,7 +199,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
 
                 // return [ "xxx" => "yyy" ];
 
-                foreach (var elem in unit.Ast.Statements.Reverse())
+                foreach (var elem in Enumerable.Reverse(unit.Ast.Statements))
                 {
                     if (elem is JumpStmt jmp)
                     {

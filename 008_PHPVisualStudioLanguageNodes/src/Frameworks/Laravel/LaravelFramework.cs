@@ -6,12 +6,8 @@ using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Generators;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.PHP.Nodes.Symbols;
-using Renvilia.PHP.Nodes.TypeSystem;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Reflection;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Visitor;
 using Renvilia.PHP.Syntax;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -196,7 +192,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
             }
         }
 
-        bool ILaravelFramework.TryGetModelAttributes(QualifiedName modelQN, out IReadOnlyList<(string columnName, string columnType)>? attributes)
+        bool ILaravelFramework.TryGetModelAttributes(QualifiedName modelQN, out IReadOnlyList<(string column, string type)>? attributes)
         {
             // A model with no cached entry reports false and a null list.
             var value = _modelAttributesCache?.GetNode(modelQN);

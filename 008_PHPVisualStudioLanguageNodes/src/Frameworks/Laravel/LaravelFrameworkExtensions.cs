@@ -19,7 +19,6 @@ using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Comparison;
-using Renvilia.PHP.Syntax.Names;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Helpers;
@@ -284,7 +283,7 @@ public static class LaravelFrameworkExtensions
         return true;
     }
 
-    public static bool IsViewClass(QualifiedName qn)
+    public static bool IsViewClass(this QualifiedName qn)
     {
         var name = qn.Name;
         if (name.Equals(s_Illuminate_Support_Facades_View.Name))
@@ -338,7 +337,7 @@ public static class LaravelFrameworkExtensions
 
     public static TypeRefMask GetBuilderTypeMask(ITypeRefContext ctx, ITypeContext types, ICallSiteContext? binding, TypeRefMask tModelTypeMask)
     {
-        return ctx.GetTypeMask(s_Illuminate_Database_Eloquent_Builder, types, binding, tModelTypeMask);
+        return ctx.GetTypeMask(s_Illuminate_Database_Eloquent_Builder, types, binding, new[] { tModelTypeMask });
     }
 
     /// <summary>

@@ -343,9 +343,9 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
 
             void IExpectedArgumentsProvider.CollectBasePaths(IFileInfo file, ISet<string> paths, string qname) { }
 
-            IReadOnlyList<IExpression> IExpectedArgumentsProvider.GetExpectedArguments(ExpectedArgumentContext ctx, ExpectedArgumentPlace place, IExpression expr, ICallSiteContext site)
+            IReadOnlyList<IExpression> IExpectedArgumentsProvider.GetExpectedArguments(IRoutine currentRoutine, ITableFunction function, ExpectedArgumentPlace place, IExpression expr, ICallSiteContext site)
             {
-                if (_expectedArgumentRules.TryGetValue(ArgumentRule.Create(ctx.Function, place), out var cb))
+                if (_expectedArgumentRules.TryGetValue(ArgumentRule.Create(function, place), out var cb))
                 {
                     // A callback that returns null still yields an empty list, never null.
                     return cb(expr) ?? [];
@@ -368,7 +368,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
                 return false;
             }
 
-            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, IFunctionCallContext x, int lambdaParamIndex, ref TypeRefMask phase)
+            bool ICfgAnalysisExtension.TryGetExpectedLambdaType(TypeRefContext ctx, Renvilia.PHP.ControlFlow.TypeRef.IFunctionCallContext x, int lambdaParamIndex, ref TypeRefMask phase)
             {
                 // Only the callback passed as the second argument is typed. Its parameter types
                 // come from the bundled hook's declared types, and its return type is left as any
@@ -400,6 +400,8 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
             #endregion
 
             #region IWellKnownSemanticProvider
+
+            bool IWellKnownSemanticProvider.TryResolveSymbol(StringLiteral literal, out NodeKind kind, out ILangElement memberOf) => TryResolveSymbol(literal, out kind, out memberOf, out _);
 
             public bool TryResolveSymbol(StringLiteral stringLiteral, out NodeKind wellKnownType, out ILangElement? symbol, out string? text)
             {

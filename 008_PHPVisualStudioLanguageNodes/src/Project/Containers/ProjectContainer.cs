@@ -4,7 +4,6 @@ using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Builtin;
 using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Project;
@@ -24,7 +23,6 @@ using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Library;
 using PHP.VisualStudio.Language.Nodes.Manual;
-using PHP.VisualStudio.Language.Nodes.Project.Analysis;
 using PHP.VisualStudio.Language.Nodes.Resources;
 using System;
 using System.Collections.Concurrent;
@@ -46,7 +44,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Containers
     /// </summary>
     /// <remarks>Default implementation of the <see cref="IProject"/> interface.</remarks>
     [DebuggerDisplay("Project: {" + nameof(ProjectName) + "}")]
-    public abstract class ProjectContainer : IProjectContainer
+    public abstract class ProjectContainer : IProjectContainer, IPropertyCollection, ITypeInheritanceGraph, IProjectAnalysisDriver
     {
         #region Fields
 
@@ -365,7 +363,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Containers
                     // loser's FolderContentService is created and then dropped without being
                     // disposed. Callers must read the field afterwards rather than use their own
                     // instance.
-                    Interlocked.CompareExchange(ref _contentservice, new FolderContentService(this.ProjectDir, this.ContentServiceCanWatch), null);
+                    Interlocked.CompareExchange<IProjectFolderContentService>(ref _contentservice, new FolderContentService(this.ProjectDir, this.ContentServiceCanWatch), null);
                 }
 
                 return this._contentservice;
@@ -1113,7 +1111,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Containers
 
         T IPropertyCollection.GetProperty<T>() => _properties.GetProperty<T>();
 
-        T IPropertyCollection.GetPropertyOfType<T>() => _properties.GetPropertyOfType<T>();
+        public T GetPropertyOfType<T>() => _properties.GetPropertyOfType<T>();
 
         bool IPropertyCollection.TryGetProperty(object key, out object? value) => _properties.TryGetProperty(key, out value);
 
@@ -1146,6 +1144,8 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Containers
         /// </summary>
         /// <seealso cref="OpenedNode.TimerCommand.Execute"/>
         private DateTime _cooldown = DateTime.UtcNow;
+
+        public virtual ErrorAnalysisSettings.Flags WarningFlags(SourceUnit unit) => ErrorAnalysisSettings.Flags.All;
 
         public virtual void UpdateAnalysisErrors(IFileInfo node, CommonError[] erritems) { }
 

@@ -57,6 +57,8 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Helpers
 
         QualifiedName Renvilia.PHP.Nodes.Tables.ITableTypeMember.MemberOf => _key.ClassName;
 
+        public Name MemberName => new Name(_key.PropertyName.Value);
+
         /// <summary>
         /// Translates the merged mask from the class's own type context into the caller's context.
         /// </summary>
@@ -68,6 +70,8 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Helpers
         #endregion
 
         #region INode
+
+        public string Name => _key.PropertyName.Value;
 
         public string Summary => null;
 

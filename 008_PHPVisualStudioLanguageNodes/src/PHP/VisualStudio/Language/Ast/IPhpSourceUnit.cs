@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Nodes.Tables;
-using Renvilia.PHP.PSR.Autoloading;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;

@@ -11,6 +11,7 @@ using Renvilia.PHP.Syntax.Query;
 using Renvilia.PHP.Text;
 using Renvilia.PHP.Utilities;
 using System;
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using System.Collections.Generic;
 using System.Linq;
 using Renvilia.PHP.ControlFlow.Collections;

@@ -1,0 +1,17 @@
+using System.Text;
+using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
+
+namespace PHP.VisualStudio.Language.Ast
+{
+    /// <summary>
+    /// A PHP file in memory that is parsed into an AST (see <see cref="SourceUnitProvider"/>).
+    /// </summary>
+    public class AstSourceUnit : CodeSourceUnit
+    {
+        public AstSourceUnit(string code, string fileName, LanguageFeatures features, Lexer.LexicalStates initialState = Lexer.LexicalStates.INITIAL)
+            : base(code, fileName, Encoding.UTF8, initialState, features)
+        {
+        }
+    }
+}
