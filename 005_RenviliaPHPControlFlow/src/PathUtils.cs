@@ -33,12 +33,12 @@ namespace Renvilia.PHP.ControlFlow
         /// <summary>
         /// The file name: the part after the last slash.
         /// </summary>
-        public static ReadOnlySpan<char> GetFileName(ReadOnlySpan<char> path) => path.Slice(LastIndexOfSlash(path) + 1);
+        public static ReadOnlySpan<char> GetFileName(this ReadOnlySpan<char> path) => path.Slice(LastIndexOfSlash(path) + 1);
 
         /// <summary>
         /// The file name without its extension.
         /// </summary>
-        public static ReadOnlySpan<char> GetFileNameWithoutExtension(ReadOnlySpan<char> path) => TrimExtension(GetFileName(path));
+        public static ReadOnlySpan<char> GetFileNameWithoutExtension(this ReadOnlySpan<char> path) => TrimExtension(GetFileName(path));
 
         /// <summary>
         /// The path without the extension of its file name.
@@ -59,16 +59,16 @@ namespace Renvilia.PHP.ControlFlow
         /// <summary>
         /// The directory of the path, without the trailing slash; empty if the path has no directory.
         /// </summary>
-        public static string GetDirectoryName(ReadOnlySpan<char> path)
+        public static ReadOnlySpan<char> GetDirectoryName(this ReadOnlySpan<char> path)
         {
             var slash = LastIndexOfSlash(path);
-            return slash > 0 ? path.Slice(0, slash).ToString() : string.Empty;
+            return slash > 0 ? path.Slice(0, slash) : ReadOnlySpan<char>.Empty;
         }
 
         /// <summary>
         /// The directory of the path, without the trailing slash; empty if the path has no directory.
         /// </summary>
-        public static ReadOnlyMemory<char> GetDirectoryName(ReadOnlyMemory<char> path)
+        public static ReadOnlyMemory<char> GetDirectoryName(this ReadOnlyMemory<char> path)
         {
             var slash = LastIndexOfSlash(path.Span);
             return slash > 0 ? path.Slice(0, slash) : ReadOnlyMemory<char>.Empty;
@@ -92,6 +92,41 @@ namespace Renvilia.PHP.ControlFlow
             }
 
             return path;
+        }
+
+        /// <summary>
+        /// The path of a <c>file://</c> URI, or the given path if it is not one (see <see cref="TrimFileScheme(string)"/>).
+        /// </summary>
+        public static ReadOnlySpan<char> TrimFileScheme(this ReadOnlySpan<char> path)
+            => path.StartsWith(FileScheme.AsSpan(), StringComparison.OrdinalIgnoreCase) ? TrimFileScheme(path.ToString()).AsSpan() : path;
+
+        /// <summary>
+        /// The path of a <c>file://</c> URI, or the given path if it is not one (see <see cref="TrimFileScheme(string)"/>).
+        /// </summary>
+        public static ReadOnlyMemory<char> TrimFileScheme(this ReadOnlyMemory<char> path)
+            => path.Span.StartsWith(FileScheme.AsSpan(), StringComparison.OrdinalIgnoreCase) ? TrimFileScheme(path.ToString()).AsMemory() : path;
+
+        /// <summary>
+        /// The path without trailing slashes.
+        /// </summary>
+        public static ReadOnlySpan<char> TrimSlash(this ReadOnlySpan<char> path) => path.TrimEnd("/\\".AsSpan());
+
+        /// <summary>
+        /// The path without trailing slashes.
+        /// </summary>
+        public static string TrimSlash(this string path) => path?.TrimEnd('/', '\\');
+
+        /// <summary>
+        /// Whether the path ends with the whole segments of <paramref name="suffix"/> (either kind of slash, ordinal case-insensitive).
+        /// </summary>
+        public static bool EndsWithPath(this ReadOnlySpan<char> path, ReadOnlySpan<char> suffix)
+        {
+            if (path.Length < suffix.Length || !IsEqual(path.Slice(path.Length - suffix.Length), suffix, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            return path.Length == suffix.Length || IsSlash(path[path.Length - suffix.Length - 1]) || (suffix.Length != 0 && IsSlash(suffix[0]));
         }
 
         /// <summary>
@@ -140,7 +175,7 @@ namespace Renvilia.PHP.ControlFlow
         /// <summary>
         /// Position of the first whole segment of <paramref name="path"/> equal to <paramref name="segment"/>, or <c>-1</c>.
         /// </summary>
-        public static int IndexOfPathSegment(ReadOnlySpan<char> path, ReadOnlySpan<char> segment, StringComparison comparison)
+        public static int IndexOfPathSegment(this ReadOnlySpan<char> path, ReadOnlySpan<char> segment, StringComparison comparison)
         {
             var segments = EnumerateSegments(path);
             while (segments.MoveNext())

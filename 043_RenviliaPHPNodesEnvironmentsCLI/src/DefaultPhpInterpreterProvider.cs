@@ -33,7 +33,7 @@ namespace Renvilia.PHP.Nodes.Environments.CLI
                     var version = PhpVersion.ParseVersion(FileVersionInfo.GetVersionInfo(php_exe_path).ProductVersion);
                     // Projects with OutputType "console" get the CLI host; all others get the
                     // built-in web server host.
-                    return string.Equals(folder.Settings.GetProperty<string>(new PropertyKey<string>("OutputType", null, null)), "console", StringComparison.OrdinalIgnoreCase)
+                    return string.Equals(folder.Settings.GetProperty<string>(new PropertyKey<string>("OutputType")), "console", StringComparison.OrdinalIgnoreCase)
                         ? new PhpEnvironmentId(EnvironmentType.CLI, ProjectProperties.KnownHost.CLI, "PHP", version, php_exe_path)
                         : new PhpEnvironmentId(EnvironmentType.PHPDev, ProjectProperties.KnownHost.PHPDev, "PHP", version, php_exe_path);
                 }

@@ -60,7 +60,7 @@ namespace Renvilia.PHP.Nodes.Environments.CLI
             // key.
             using (var hklm = Environment.Is64BitOperatingSystem
                 ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                : Registry.LocalMachine)
+                : Microsoft.Win32.Registry.LocalMachine)
             using (var key = hklm.OpenSubKey(@"SOFTWARE\xampp"))
             {
                 xampp_home = key?.GetValue("Install_Dir") as string;
@@ -213,7 +213,7 @@ namespace Renvilia.PHP.Nodes.Environments.CLI
                     var php_exe_path = Path.Combine(Path.GetDirectoryName(WebPIRenviliaFeed.GetProductInstalledPath(f)), PhpExe);
 
                     // Non-development feed builds are marked default; the file may not exist yet.
-                    lst.Add(new PhpExecutable(php_exe_path, f.GetPhpVersion(), File.Exists(php_exe_path), f.Is64Bit(), is_default: !f.IsDevelopment(), development: f.IsDevelopment()));
+                    lst.Add(new PhpExecutable(php_exe_path, f.GetPhpVersion(), File.Exists(php_exe_path), f.Is64Bit(), isPreferred: !f.IsDevelopment(), isDevelopment: f.IsDevelopment()));
                 }
             }
 

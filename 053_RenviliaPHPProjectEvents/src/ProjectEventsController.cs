@@ -21,6 +21,10 @@ namespace Renvilia.PHP.ProjectEvents
         /// </summary>
         NoAction,
         Canceled,
+        /// <summary>
+        /// Returned when the action has no command to run.
+        /// </summary>
+        EmptyCommand,
     }
 
     /// <summary>

@@ -9,8 +9,14 @@ namespace Renvilia.PHP.ControlFlow.Nodes
     /// <summary>
     /// Provides extension methods for <see cref="IClassWithMixins"/>.
     /// </summary>
-    static class ClassWithMixinsExtensions
+    public static class ClassWithMixinsExtensions
     {
+        /// <summary>
+        /// Collects the mixins without a call-site binding and without a calling class.
+        /// </summary>
+        public static void CollectMixins(this IClassWithMixins withmixins, List<MixinClassRefNode> result, ClassRefGraph graph)
+            => withmixins.CollectMixins(result, graph, EmptyCallSiteContext.GetOrCreate(), null);
+
         /// <summary>
         /// Behaves like the base CollectMixins overload, then applies additionalflags through With
         /// to each mixin this call appended.

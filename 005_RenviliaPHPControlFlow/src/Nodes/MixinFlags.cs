@@ -32,5 +32,28 @@ namespace Renvilia.PHP.ControlFlow.Nodes
         RequireImplements = 32,
 
         CompleteMask = CompleteAsInstanceMember | CompleteAsStaticMember,
+
+        /// <summary>
+        /// Which members of the mixin class are brought in; all three together bring every member.
+        /// </summary>
+        Methods = 64,
+
+        Constants = 128,
+
+        Properties = 256,
+
+        /// <summary>
+        /// The mixin type is resolved from a doc comment tag (@mixin, @phpstan-require-*).
+        /// </summary>
+        Resolve = 512,
+
+        /// <summary>
+        /// The mixin states a required relation (@phpstan-require-extends/-implements) rather than a @mixin.
+        /// </summary>
+        Relation = 1024,
+
+        RelationFromExtends = RequireExtends,
+
+        RelationFromImplements = RequireImplements,
     }
 }

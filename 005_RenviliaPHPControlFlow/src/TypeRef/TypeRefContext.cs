@@ -664,7 +664,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         /// A template type without a bound is kept when <paramref name="keepUnconstrained"/> is set,
         /// otherwise it becomes any type.
         /// </summary>
-        public TypeRefMask WithTypeArgumentsConstraints(TypeRefMask mask, bool keepUnconstrained)
+        public TypeRefMask WithTypeArgumentsConstraints(TypeRefMask mask, bool keepUnconstrained = false)
         {
             if (mask.IsAnyType || ((ulong)mask & _typeArgs) == 0)
             {

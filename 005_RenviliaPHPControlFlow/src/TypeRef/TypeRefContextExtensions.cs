@@ -14,6 +14,24 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
 {
     public static partial class TypeRefContextExtensions
     {
+        /// <summary>
+        /// Whether the mask has arrays; <paramref name="arrays"/> gets them (any type has none).
+        /// </summary>
+        public static bool IsArray(this ITypeRefContext ctx, TypeRefMask mask, out TypeRefMask arrays)
+        {
+            arrays = mask.IsAnyType ? default : ctx.GetArraysFromMask(mask);
+            return !arrays.IsVoid;
+        }
+
+        /// <summary>
+        /// Whether the mask has objects; <paramref name="objects"/> gets them (any type has none).
+        /// </summary>
+        public static bool IsObject(this ITypeRefContext ctx, TypeRefMask mask, out TypeRefMask objects)
+        {
+            objects = mask.IsAnyType ? default : ctx.GetObjectsFromMask(mask);
+            return !objects.IsVoid;
+        }
+
         public static TypeRefMask GetTypeMask(
             this ITypeRefContext ctx,
             ReadOnlySpan<char> typename,

@@ -147,5 +147,9 @@ namespace Renvilia.PHP.WebPiFeed
         IIS = 0x03,
         IISExpress = 0x04,
         CGI = 0x05,
+
+        // Names of the two servers in the WebPI product feed
+        iis_web_server = IIS,
+        IISExpress10 = IISExpress,
     }
 }

@@ -55,5 +55,14 @@ namespace Renvilia.VisualStudio.Resources {
                 return ResourceManager.GetString("ErrorSavingFile", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Exited with code {0}..
+        /// </summary>
+        public static string Output_ExitedWithCode {
+            get {
+                return ResourceManager.GetString("Output_ExitedWithCode", resourceCulture);
+            }
+        }
     }
 }

@@ -27,6 +27,12 @@ namespace Renvilia.PHP.Nodes.TypeRef
             }
         }
 
+        /// <summary>
+        /// Whether the binding carries nothing: <c>null</c> or an <see cref="ICallSiteContext2"/> reporting an empty binding.
+        /// </summary>
+        public static bool IsEmptyBinding(this ICallSiteContext binding)
+            => binding == null || (binding as ICallSiteContext2)?.IsEmptyBinding == true;
+
         public static ICallSiteContext WithBindingFallback(this ICallSiteContext callsite, ICallSiteContext fallback_binding)
         {
             // Skips a null fallback, a self-reference, or a fallback reporting an empty binding.

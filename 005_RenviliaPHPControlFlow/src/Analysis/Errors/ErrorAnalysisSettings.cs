@@ -47,6 +47,11 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
             StrictTypes = 1 << 4,
 
             /// <summary>
+            /// Type errors (Err.TypeError) are reported in files with <c>declare(strict_types = 1)</c>.
+            /// </summary>
+            ReportTypeErrors = StrictTypes,
+
+            /// <summary>
             /// Flag values must stay distinct powers of two, because the properties test them with
             /// HasFlag.
             /// </summary>
@@ -55,11 +60,16 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
             ReportUnnecessaryParentheses = 1 << 6,
 
             /// <summary>
+            /// Whether calls of undefined functions are reported.
+            /// </summary>
+            ReportUndefinedFunction = 1 << 7,
+
+            /// <summary>
             /// All omits StrictUninitializedVarsValidation, StrictTypes and
             /// ReportUnnecessaryParentheses, so callers must OR those in explicitly, e.g. All |
             /// StrictTypes = 0x3B.
             /// </summary>
-            All = ReportUnknown | EnableCodeValidation | ClassInheritanceValidation | ReportUnknownProperties,
+            All = ReportUnknown | EnableCodeValidation | ClassInheritanceValidation | ReportUnknownProperties | ReportUndefinedFunction,
         }
 
         /// <summary>
@@ -114,6 +124,8 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
         /// <summary>
         /// Whether we should report unnecessary parentheses.
         /// </summary>
+        public bool ReportUndefinedFunction => _flags.HasFlag(Flags.ReportUndefinedFunction);
+
         public bool ReporntUnnecessaryParentheses => _flags.HasFlag(Flags.ReportUnnecessaryParentheses);
     }
 }

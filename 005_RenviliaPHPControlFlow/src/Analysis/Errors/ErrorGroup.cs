@@ -24,5 +24,10 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
         /// A suggestion how to improve the code.
         /// </summary>
         Suggestion,
+
+        /// <summary>
+        /// A problem in a PHPDoc comment.
+        /// </summary>
+        PhpDoc,
     }
 }

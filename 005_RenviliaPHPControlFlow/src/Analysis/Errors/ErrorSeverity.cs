@@ -10,10 +10,25 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
         /// severe.
         /// </summary>
         Hint = -1,
+
+        /// <summary>
+        /// A suggestion to the user: reported as a <see cref="Hint"/>.
+        /// </summary>
+        Suggestion = Hint,
         /// <summary>
         /// Message. It does not mean problem. It can be displayed to the user.
         /// </summary>
         Message = 0,
+
+        /// <summary>
+        /// Informational message, the same as <see cref="Message"/>.
+        /// </summary>
+        Information = Message,
+
+        /// <summary>
+        /// Short name of <see cref="Information"/>.
+        /// </summary>
+        Info = Message,
 
         /// <summary>
         /// Warning is less server problem of the code.

@@ -150,7 +150,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// <summary>
         /// Gets value of a given expression.
         /// </summary>
-        public static object GetValue(IExpression expr)
+        public static object GetValue(this IExpression expr)
         {
             return TryGetValue(expr, out var value) ? value : UnknownValue;
         }

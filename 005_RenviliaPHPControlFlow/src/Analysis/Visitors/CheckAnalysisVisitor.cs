@@ -1463,6 +1463,11 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                         return;
                     }
 
+                    if (!_settings.ReportUndefinedFunction)
+                    {
+                        return;
+                    }
+
                     // report error:
                     var err = AddError(new UnknownFunctionError(name, null));
                     // An unqualified call that matches a method of the enclosing class suggests

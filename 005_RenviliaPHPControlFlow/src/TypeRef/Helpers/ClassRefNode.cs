@@ -239,6 +239,11 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         }
 
         /// <summary>
+        /// Binds the node to a single type argument.
+        /// </summary>
+        public ClassRefNode Bind(ClassRefGraph graph, TypeRefContext ctx, TypeRefMask typeArg) => Bind(graph, ctx, new[] { typeArg });
+
+        /// <summary>
         /// Uses information from passed binding.
         /// </summary>
         public ClassRefNode Bind(ClassRefGraph graph, TypeRefContext ctx, TypeRefMask[] typeArgs)

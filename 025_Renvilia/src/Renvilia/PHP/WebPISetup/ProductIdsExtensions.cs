@@ -4,10 +4,10 @@ namespace Renvilia.PHP.WebPISetup
 {
     internal static class ProductIdsExtensions
     {
-        public static string GetString(this ProductIds productId) => productId switch
+        public static string GetString(this WebPiFeed.ProductIds productId) => productId switch
         {
-            ProductIds.iis_web_server => "IIS-WebServer",
-            ProductIds.IISExpress10 => "IISExpress10",
+            WebPiFeed.ProductIds.iis_web_server => "IIS-WebServer",
+            WebPiFeed.ProductIds.IISExpress10 => "IISExpress10",
             _ => productId.ToString(),
         };
     }

@@ -137,6 +137,13 @@ namespace Renvilia.PHP.Syntax
         public static QualifiedName Parse(string name, bool fullyQualified = false) => Parse(name.AsSpan(), fullyQualified);
 
         /// <summary>
+        /// Parses a name like <see cref="Parse(string, bool)"/>; with <paramref name="nsSeparatorSupport"/> a <c>/</c>
+        /// separates the parts too (<c>dir/Name</c>, as frameworks name classes by their path).
+        /// </summary>
+        public static QualifiedName Parse(string name, bool nsSeparatorSupport, bool fullyQualified = false)
+            => Parse(nsSeparatorSupport ? name.Replace('/', Separator) : name, fullyQualified);
+
+        /// <summary>
         /// Parses a name like <c>\A\B\C</c>; a leading <c>\</c> makes it fully qualified.
         /// </summary>
         public static QualifiedName Parse(ReadOnlySpan<char> name, bool fullyQualified = false)

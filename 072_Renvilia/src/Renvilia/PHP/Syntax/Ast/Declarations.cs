@@ -488,7 +488,7 @@ namespace Renvilia.PHP.Syntax.Ast
     /// <summary>
     /// A property hook, <c>get { }</c>, <c>set(T $value) =&gt; expr;</c>.
     /// </summary>
-    public sealed class PropertyHookDecl : LangElement
+    public sealed class PropertyHookDecl : LangElement, IFunctionDeclaration
     {
         /// <summary><c>get</c> or <c>set</c>.</summary>
         public NameRef Name { get; }
@@ -515,6 +515,12 @@ namespace Renvilia.PHP.Syntax.Ast
             Signature = signature;
             Body = body;
         }
+
+        /// <summary>A hook declares no return type.</summary>
+        TypeRef IFunctionDeclaration.ReturnType => null;
+
+        /// <summary>The block body; <c>null</c> for a short (<c>=&gt;</c>) hook.</summary>
+        IBlockStatement IFunctionDeclaration.Body => Body as IBlockStatement;
 
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitPropertyHookDecl(this);
     }

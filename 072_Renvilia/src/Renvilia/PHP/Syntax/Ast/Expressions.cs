@@ -324,6 +324,9 @@ namespace Renvilia.PHP.Syntax.Ast
     {
         public override Operations Operation => Operations.DirectCall;
 
+        /// <summary>The namespace the element is written in, <c>null</c> in the global code.</summary>
+        public NamespaceDecl ContainingNamespace => ContainingElement?.LookupContainingElement<NamespaceDecl>();
+
         /// <summary>The resolved name, the written one and the global fallback.</summary>
         public TranslatedQualifiedName FullName { get; }
 
@@ -431,6 +434,9 @@ namespace Renvilia.PHP.Syntax.Ast
     public sealed class GlobalConstUse : Expression
     {
         public override Operations Operation => Operations.GlobalConstUse;
+
+        /// <summary>The namespace the element is written in, <c>null</c> in the global code.</summary>
+        public NamespaceDecl ContainingNamespace => ContainingElement?.LookupContainingElement<NamespaceDecl>();
 
         /// <summary>The resolved name, the written one and the global fallback.</summary>
         public TranslatedQualifiedName FullName { get; }
@@ -721,6 +727,9 @@ namespace Renvilia.PHP.Syntax.Ast
 
         /// <summary>The items; an item is <c>null</c> where a list skips a position.</summary>
         public ArrayItem[] Items { get; }
+
+        /// <summary>Whether the array has any item.</summary>
+        public bool HasItems => Items.Length != 0;
 
         /// <summary>Whether written with brackets.</summary>
         public bool IsShortSyntax { get; }

@@ -140,5 +140,7 @@ namespace Renvilia.PHP.Syntax.Ast
         Function_Arrow = ArrowFunc,
         ArrowFunction = ArrowFunc,
         Assign = AssignValue,
+        ConcatEx = ConcatN,
+        FcnCall = DirectCall,
     }
 }

@@ -605,6 +605,9 @@ namespace Renvilia.PHP.Syntax.Ast
     /// <summary><c>use A\B as C, D;</c>, <c>use function ...</c>, <c>use const ...</c>, <c>use A\{B, C}</c>.</summary>
     public sealed class UseStatement : Statement
     {
+        /// <summary>The namespace the element is written in, <c>null</c> in the global code.</summary>
+        public NamespaceDecl ContainingNamespace => ContainingElement?.LookupContainingElement<NamespaceDecl>();
+
         /// <summary>The imports.</summary>
         public UseBase[] Uses { get; }
 
