@@ -201,6 +201,12 @@ namespace Renvilia.PHP.Nodes
         Executable = Keyword | DocTag | Magic | Expression,
         StaticMethodName = Label,
         HiddenAttributes = Internal | Ignore | Deprecated,
+
+        /// <summary>A polyfill (a function declared only when it does not exist yet) is hidden like an ignored node.</summary>
+        PolyfillFunc = Ignore,
+
+        /// <summary>A property not declared but assigned at run time; like the magic (@property) ones.</summary>
+        DynamicProperty = Magic,
         NamedArg = Label | Reference,
         NamedArgument = NamedArg,
         ConstantField = NamedArg,

@@ -39,6 +39,11 @@ namespace Renvilia.PHP.DocComments.Catalog
             }
         }
 
+        /// <summary>
+        /// The declarations of the known tags, one per tag name.
+        /// </summary>
+        public IEnumerable<DocEntryTagAttribute> Tags => _tags.Values.Select(tag => tag.Value);
+
         static int Depth(Type type)
         {
             int depth = 0;

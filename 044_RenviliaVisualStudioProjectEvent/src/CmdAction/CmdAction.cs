@@ -4,7 +4,6 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvilia.PHP.Debugger;
 using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.ProjectEvents;
@@ -188,7 +187,7 @@ namespace Renvilia.VisualStudio.ProjectEvents.CmdAction
                     // A non-zero exit after cancellation is reported as Canceled rather than Fail.
                     return exitcode == 0
                         ? ProjectActionResult.Success
-                        : (ct.IsCancellationRequested ? ProjectActionResult.Canceled : ProjectActionResult.Fail);
+                        : (ct.IsCancellationRequested ? ProjectActionResult.Canceled : ProjectActionResult.Failure);
                 }
             }
 

@@ -115,7 +115,7 @@ namespace Renvilia.VisualStudio.ProjectEvents.DocumentSaveEvent
                     {
                         return Controller.InvokeAsync(
                             binding: binding,
-                            parameters: new[] { new KeyValuePair<string, string>(FilesParameterName, concatfiles) }
+                            additionalParameters: new[] { new KeyValuePair<string, string>(FilesParameterName, concatfiles) }
                         );
                     });
                 }

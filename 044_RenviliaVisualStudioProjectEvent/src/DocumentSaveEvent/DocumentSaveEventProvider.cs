@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvilia.PHP.ProjectEvents;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;

@@ -18,6 +18,11 @@ namespace Renvilia.PHP.Nodes.Environments
         IPhpConfiguration Configuration { get; }
 
         /// <summary>
+        /// Starts and stops the environment's server, or <c>null</c> where the environment runs on its own.
+        /// </summary>
+        IPhpEnvironmentLauncher Launcher { get; }
+
+        /// <summary>
         /// Runs a script with the PHP of this environment.
         /// </summary>
         /// <param name="scriptPath">Path to the script to be executed.</param>

@@ -28,11 +28,17 @@ namespace Renvilia.VisualStudio.Feedback
 
         public string Name => _name;
 
-        public void Dispose()
+        public void Dispose() => Finish();
+
+        public void Finish(IDictionary<string, string> properties = null)
         {
-            // Elapsed time runs from construction to disposal, measured in UTC seconds; disposing
-            // twice reports the metric twice because nothing guards against it.
-            _telemetry.TrackMetric(_name, (DateTime.UtcNow - _start).TotalSeconds, _properties);
+            // Elapsed time runs from construction to finishing or disposal, measured in UTC seconds;
+            // finishing twice reports the metric twice because nothing guards against it. Properties
+            // passed here win over those given at construction.
+            var merged = new Dictionary<string, string>();
+            if (_properties != null) foreach (var kv in _properties) merged[kv.Key] = kv.Value;
+            if (properties != null) foreach (var kv in properties) merged[kv.Key] = kv.Value;
+            _telemetry.TrackMetricAsync(_name, (DateTime.UtcNow - _start).TotalSeconds, merged);
         }
     }
 }

@@ -410,9 +410,9 @@ namespace Renvilia.VisualStudio.Feedback
         const int MaxMessagesCount = 1000;
 
         /// <summary>
-        /// URL for feedback online application.
+        /// URL for feedback online application; settable so a host or test can point it elsewhere.
         /// </summary>
-        const string ApiUrl = @"https://api.vendor.example/license/Feedback.aspx";
+        internal static string ApiUrl { get; set; } = @"https://api.vendor.example/license/Feedback.aspx";
 
         /// <summary>
         /// Set once at construction; the "run-time" tag is measured from it.

@@ -23,6 +23,11 @@ namespace Renvilia.PHP.Nodes.Environments.Apache
         /// </summary>
         public IList<string> Extensions => Array.Empty<string>();
 
+        /// <summary>
+        /// Apache is started and stopped on its own: no launcher.
+        /// </summary>
+        public IPhpEnvironmentLauncher Launcher => null;
+
         public string PhpIniFile => null;
 
         public string PhpErrorLogFile => null;

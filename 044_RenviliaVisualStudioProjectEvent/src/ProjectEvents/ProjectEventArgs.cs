@@ -1,0 +1,11 @@
+using System;
+
+namespace Renvilia.VisualStudio.ProjectEvents.ProjectEvents
+{
+    /// <summary>
+    /// Arguments of a project or solution build event.
+    /// </summary>
+    public class ProjectEventArgs : EventArgs
+    {
+    }
+}
