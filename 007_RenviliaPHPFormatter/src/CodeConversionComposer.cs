@@ -46,14 +46,13 @@ namespace Renvilia.PHP.Formatter
                 base.ConsumeToken(Tokens.T_COMMA, ",", Span.Invalid);
             }
 
-            if (head is GlobalConstUse guc)
+            if (head is GlobalConstUse || head is BoolLiteral || head is NullLiteral)
             {
                 var trueConstant = QualifiedName.True;
                 var falseConstant = QualifiedName.False;
                 var nullConstant = QualifiedName.Null;
 
-                // Matches are case-sensitive against the stored names, so only text equal to those
-                // names is re-cased.
+                // Names match whatever their case, so TRUE, True and true are all re-cased.
                 if (trueConstant.Name.Equals(text) || falseConstant.Name.Equals(text))
                 {
                     text = ApplyCasing(text, _settings.GetSettingValue<Casing>(KnownSettings.BooleanConstantCasing));

@@ -19,10 +19,10 @@ namespace Renvilia.PHP.Formatter
             _settings = settings;
             // Capacity starts at the source length, since formatted output is expected to be
             // roughly the input's size.
-            _result = new StringBuilder(tokens.Source.Length);
+            _result = new StringBuilder(tokens.Source.TextLength);
         }
 
-        public override void VisitElement(LangElement element)
+        public override void VisitElement(ILangElement element)
         {
             // Child elements can be null, so null is skipped here instead of dispatching on it.
             if (element != null)

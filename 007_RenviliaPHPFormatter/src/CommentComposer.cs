@@ -6,7 +6,7 @@ using Renvilia.PHP.Formatter.Settings;
 using Renvilia.PHP.Formatter.Visitor;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Formatter.Helpers;
-using Renvilia.PHP.Syntax.Lexer;
+using static Renvilia.PHP.Syntax.Lexer;
 
 namespace Renvilia.PHP.Formatter
 {

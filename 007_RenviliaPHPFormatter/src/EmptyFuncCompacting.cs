@@ -80,7 +80,7 @@ namespace Renvilia.PHP.Formatter
                 else if (token.IsComment() && !_beforeLbrace)
                 {
                     // dump all tokens into the base .ConsumeToken
-                    _previousTokens.Foreach(x => base.ConsumeToken(x.token, x.text, x.Item3));
+                    _previousTokens.ForEach(x => base.ConsumeToken(x.token, x.text, x.Item3));
                     // Once flushed, the held tokens must not be replayed again by a later '}'.
                     _previousTokens.Clear();
                     _compacting = false;

@@ -1,6 +1,7 @@
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Formatter.Visitor;
+using Renvilia.PHP.Formatter.Helpers;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Visitor;
 using System.Linq;
 using Renvilia.PHP.Text;
 
@@ -12,13 +13,13 @@ namespace Renvilia.PHP.Formatter
         /// Set from extends in a type header or use in a closure, cleared at "{" or implements.
         /// </summary>
         bool _beforeImplements = false;
-        public ExtendsImplementsUseComposer(IFormattingComposer composer, ITreeContext context) : base(composer, context)
+        public ExtendsImplementsUseComposer(IFormattingComposer composer, ITreeContext context, IWhiteSpaceService ws) : base(composer, context, ws)
         {
         }
 
         public override void ConsumeToken(Tokens token, string text, Span position)
         {
-            _beforeImplements |= (_context.IsInTypeDeclHeader(out _) && token == Tokens.T_EXTENDS) || (_context.IsIn<LambdaFunctionExpr>() && token == Tokens.T_USE);
+            _beforeImplements |= (Context.IsInTypeDeclHeader(out _) && token == Tokens.T_EXTENDS) || (Context.IsIn<LambdaFunctionExpr>() && token == Tokens.T_USE);
       
             // Cleared after the set so one token ends the span; implements itself starts on a new
             // line.
@@ -30,7 +31,7 @@ namespace Renvilia.PHP.Formatter
                 && !_startLine 
                 && token.IsWhitespace() 
                 && text.Contains('\n')
-                && (_context.IsInTypeDeclHeader(out _) || _context.IsIn<LambdaFunctionExpr>())) 
+                && (Context.IsInTypeDeclHeader(out _) || Context.IsIn<LambdaFunctionExpr>())) 
             {
                  base.ConsumeToken(Tokens.T_WHITESPACE, " ", Span.Invalid);
                  return;

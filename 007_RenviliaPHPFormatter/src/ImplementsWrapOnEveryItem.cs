@@ -70,7 +70,7 @@ namespace Renvilia.PHP.Formatter
         public override bool IsContainedInTargetElement(IAstNode node, out LangElement containingElement)
         {
             // it can be class declaration or 'new' statement
-            containingElement = Context.Get<TypeDecl>() ?? Context.Get<NewEx>();
+            containingElement = (LangElement)Context.Get<TypeDecl>() ?? Context.Get<NewEx>();
             return containingElement != null;
         }
 

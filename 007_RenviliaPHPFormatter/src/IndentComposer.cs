@@ -5,7 +5,6 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using Renvilia.PHP.Formatter;
-using Renvilia.PHP.DocComments.DocTags;
 using System.Diagnostics;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Formatter.Helpers;
@@ -397,7 +396,7 @@ namespace Renvilia.PHP.Formatter
 
             // A body ending in a line break is followed by the closing tag's line, which needs the
             // same indent.
-            if (text.Length > 0 && text[text.Length - 1].IsNewLineCharacter())
+            if (text.Length > 0 && NewLinesUtils.IsNewLineCharacter(text[text.Length - 1]))
             {
                 result.Append(indentation); // Add the indent before close tag line
             }

@@ -20,7 +20,7 @@ namespace Renvilia.PHP.Formatter
         /// Statement or member that owned the previous non-whitespace token; a new line is only
         /// considered when this changes.
         /// </summary>
-        private Ast.LangElement _statement;
+        private Syntax.Ast.LangElement _statement;
         /// <summary>
         /// True when the previous token was the closing brace of a closure, so the following token
         /// stays on the same line.

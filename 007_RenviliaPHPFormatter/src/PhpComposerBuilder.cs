@@ -1,4 +1,3 @@
-using Renvilia.PHP.Formatter.Processors;
 using Renvilia.PHP.Formatter.Settings;
 using Renvilia.PHP.Formatter.Visitor;
 using Renvilia.PHP.Syntax;
@@ -201,7 +200,7 @@ namespace Renvilia.PHP.Formatter
                 // The property is looked up by name and exact type on the concrete processor, so
                 // Next must be a public settable property declared as ITokenComposer.
                 var prop = _lastProcessor.GetType().GetProperty(
-                    nameof(ITokenComposer.Next),
+                    "Next",
                     typeof(ITokenComposer));
                 if (prop != null)
                 {
@@ -210,7 +209,7 @@ namespace Renvilia.PHP.Formatter
                 else
                 {
                     throw new ArgumentException(
-                        $"Processor {_lastProcessor.GetType()} does not have the {nameof(ITokenComposer.Next)} property."
+                        $"Processor {_lastProcessor.GetType()} does not have the {"Next"} property."
                     );
                 }
             }

@@ -58,6 +58,9 @@ namespace Renvilia.PHP.Formatter
                 (token != Tokens.T_CASE || _lookbackToken1 == Tokens.T_LPAREN) &&
                 token != Tokens.T_EQ &&
                 (_lookbackToken1 != Tokens.T_EQ || token.IsEndLine(text)) &&
+                token != Tokens.T_DOUBLE_ARROW &&
+                (_lookbackToken1 != Tokens.T_DOUBLE_ARROW || token.IsEndLine(text)) &&
+                (token != Tokens.T_CLOSE_TAG || !_skippedToken.IsWhitespace()) &&
                 (_lookbackToken1 != Tokens.T_SEMI || token.IsEndLine(text)) &&
                 (_lookbackToken1 != Tokens.T_RBRACKET || token.IsEndLine(text) || !(_previousNode is AttributeGroup)) &&
                 token != Tokens.T_END_HEREDOC &&
@@ -66,7 +69,7 @@ namespace Renvilia.PHP.Formatter
                 (token != Tokens.T_CONTINUE || _lookbackToken1 == Tokens.T_LPAREN) &&
                 (token != Tokens.T_BREAK || _lookbackToken1 == Tokens.T_LPAREN) &&
                 (!_lookbackToken1.IsType(_previousNode) ||
-                    (token != Tokens.T_VARIABLE_NAME && token != Tokens.T_NAME_FULLY_QUALIFIED && token != Tokens.T_NAME_RELATIVE && token != Tokens.T_NAME_QUALIFIED)) &&
+                    (token != Tokens.T_VARIABLE_NAME && token != Tokens.T_NAME_FULLY_QUALIFIED && token != Tokens.T_NAME_RELATIVE && token != Tokens.T_NAME_QUALIFIED && token != Tokens.T_ELLIPSIS && !token.IsAmpersand())) &&
                 (_lookbackToken1 != Tokens.T_COMMA || token.IsEndLine(text)) &&
                 (!_lookbackToken1.IsKeyword() || token.IsEndLine(text) || token.IsDelimiter()) &&
                 !(_lookbackToken1 == Tokens.T_RPAREN && !token.IsEndLine(text) && token != Tokens.T_COLON && token != Tokens.T_SEMI &&
@@ -93,11 +96,19 @@ namespace Renvilia.PHP.Formatter
                 !spaceWithin(token, text, currentNode, position) &&
                 !spaceBeforeParen(token, text, currentNode, position);
 
-            if (!keepSpacing)
+            // Same-line whitespace between two words (names, keywords, variables) is never dropped, or they would merge.
+            bool separateWords = !_startLine && _skippedToken.IsWhitespace() && IsWordEnd(_lookbackText1) && IsWordStart(text);
+
+            if (!keepSpacing || separateWords)
             {
                 // Reached only when the pair may take a space. Any clause here still suppresses
                 // it; _startLine is last, so the first token on a line never gets a leading space.
-                bool noSpace =
+                bool noSpace = !separateWords && (
+                    (_lookbackToken1 == Tokens.T_CLOSE_TAG && token == Tokens.T_INLINE_HTML) ||
+                    (token == Tokens.T_LBRACE && _lookbackToken1 == Tokens.T_NS_SEPARATOR) ||
+                    // a space before the closing label would go into the heredoc's last line
+                    token == Tokens.T_END_HEREDOC ||
+                    (_lookbackToken1 == Tokens.T_END_HEREDOC && (token.IsDelimiter() || token == Tokens.T_COMMA || token.IsRightParenthesis())) ||
                     (_lookbackToken1.IsComment() && _lookbackText1.LastCharacter() == ' ' && token == Tokens.T_INLINE_HTML) ||
                     ((token == Tokens.T_RBRACKET || token == Tokens.T_RPAREN) && _lookbackToken1.IsKeyword()) ||
                     (token == Tokens.T_LPAREN && _lookbackToken1.IsKeyword() && !TreeContextExtensions.IsInLambdaFunctionHeader(Context) &&
@@ -107,7 +118,7 @@ namespace Renvilia.PHP.Formatter
                             Context.IsInFunctionDeclHeader(out _))) ||
                     token == default(Tokens) ||
                     (_lookbackToken1 == Tokens.T_QUESTION && token == Tokens.T_COLON) ||
-                    (_lookbackToken1 == Tokens.T_STRING && token == Tokens.T_LBRACE) ||
+                    (_lookbackToken1 == Tokens.T_STRING && token == Tokens.T_LBRACE && !(currentNode is TypeDecl || currentNode is BlockStmt || currentNode is NewEx || currentNode is TraitAdaptationBlock)) ||
                     (_lookbackToken1 == Tokens.T_LBRACE && (Context.IsIn<UseStatement>() || Context.IsIn<EncapsedExpression.BracesExpression>())) ||
                     (_lookbackToken1 == Tokens.T_ARROW && token == Tokens.T_LPAREN && !_settings.GetSettingValue(KnownSettings.SpaceBeforeParenthesesInArrowFunctions)) ||
                     (token == Tokens.T_LPAREN && IsIn<Statement>(currentNode, position) && !_settings.GetSettingValue(KnownSettings.SpaceBeforeParenthesesInControlStatements)) ||
@@ -120,7 +131,7 @@ namespace Renvilia.PHP.Formatter
                     (_lookbackToken1 == Tokens.T_EQ && !_skippedToken.IsWhitespace() && token.IsAmpersand()) ||
                     (_whitespaceAddedBeforeLookbackToken1 && _lookbackToken1.IsAmpersand() && Context.IsIn<RefAssignEx>()) ||
                     (_lookbackToken1 == Tokens.T_LBRACE && token == Tokens.T_RBRACE && (Context.IsIn<MethodDecl>() || Context.IsIn<FunctionDecl>())) ||
-                    _startLine;
+                    _startLine);
 
                 // The flag records whether a space was emitted before the token that becomes
                 // _lookbackToken1 after this call; the RefAssignEx clause above reads it one token
@@ -155,6 +166,12 @@ namespace Renvilia.PHP.Formatter
             _skippedToken = default(Tokens);
             _skippedTokenText = string.Empty;
         }
+
+        static bool IsWordEnd(string text) => !string.IsNullOrEmpty(text) && IsWordChar(text[text.Length - 1]);
+
+        static bool IsWordStart(string text) => !string.IsNullOrEmpty(text) && (IsWordChar(text[0]) || text[0] == '$');
+
+        static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '\\' || c > 127;
 
         /// <summary>
         /// Returns true when the settings ask for a space before "(" in a call, or in a function or

@@ -314,7 +314,8 @@ namespace Renvilia.PHP.Formatter
                         ? NewLine
                         : " ";
             }
-            else if (!_startLine && !_whitespace.Contains('\n') && !_whitespace.Contains('\r'))
+            // A token right after an open tag (e.g. '<?php } ?>' in a template) stays on the tag's line.
+            else if (!_startLine && !_lookbackToken1.IsOpenTag() && !_whitespace.Contains('\n') && !_whitespace.Contains('\r'))
             {
                 if (token == Tokens.T_OPEN_CURLY && IsValidStatement() || // Open brace for blocks independents of other scope (if, case, try-catch, foreach, for, while).
                     (token == Tokens.T_CLOSE_CURLY &&

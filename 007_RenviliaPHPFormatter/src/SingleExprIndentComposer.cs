@@ -69,7 +69,7 @@ namespace Renvilia.PHP.Formatter
                         throw new InvalidOperationException(nameof(scope));
                     }
 
-                    var start = scope.Span.Start;
+                    var start = ((ITreeNode)scope).Span.Start;
 
                     // When this chain was already counted through the previous scope, it adds
                     // nothing more. The first matching scope is always counted.

@@ -1,6 +1,6 @@
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Formatter.Visitor;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Visitor;
 using Renvilia.PHP.Text;
 using System.Linq;
 

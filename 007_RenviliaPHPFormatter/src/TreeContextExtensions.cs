@@ -83,7 +83,7 @@ namespace Renvilia.PHP.Formatter
             {
                 if (item is IExpression || item is UseStatement || item is PropertyDecl)
                 {
-                    var span = item.Span;
+                    var span = ((ITreeNode)item).Span;
 
                     // An invalid span counts as not single-line.
                     return (span.IsValid && TextUtils.GetLineFromPosition(context.LineBreaks, span.Start) == TextUtils.GetLineFromPosition(context.LineBreaks, span.End));
@@ -210,7 +210,7 @@ namespace Renvilia.PHP.Formatter
             }
             if (el is IssetEx isset)
             {
-                return isset.VarList;
+                return System.Linq.Enumerable.ToArray(isset.VarList);
             }
             if (el is EmptyEx empty)
             {
@@ -273,7 +273,7 @@ namespace Renvilia.PHP.Formatter
         public static int ContextLevel(this ITreeContext context)
         {
             VerifyContext(context);
-            return context.Scope.Count(n => n is DummyInsideBlockStmt);
+            return context.Scope.Count(n => n is DummyInsideBlockStmt inside && inside.OriginalBlock != null);
         }
 
         /// <summary>
@@ -403,13 +403,13 @@ namespace Renvilia.PHP.Formatter
                 targetType = sfu.TargetType;
             }
 
-            var cntu = vlcu as ClassConstUse;
+            var cntu = (Expression)vlcu as ClassConstUse;
             if (cntu != null)
             {
                 targetType = cntu.TargetType;
             }
 
-            var pccu = vlcu as PseudoClassConstUse;
+            var pccu = (Expression)vlcu as PseudoClassConstUse;
             if (pccu != null)
             {
                 targetType = pccu.TargetType;

@@ -74,7 +74,14 @@ namespace Renvilia.PHP.Formatter
         /// <summary>
         /// Common update of state.
         /// </summary>
-        public virtual void ConsumeToken(Renvilia.PHP.Syntax.Tokens token, string text, Span position)
+        public virtual void ConsumeToken(Renvilia.PHP.Syntax.Tokens token, string text, Span position) => ConsumeTokenCore(token, text, position);
+
+        /// <summary>
+        /// Passes a token that has no source position (one this composer adds) on, with the common update of state.
+        /// </summary>
+        protected void ConsumeToken(Renvilia.PHP.Syntax.Tokens token, string text) => ConsumeTokenCore(token, text, Span.Invalid);
+
+        void ConsumeTokenCore(Renvilia.PHP.Syntax.Tokens token, string text, Span position)
         {
             // The lookback fields are assigned before the wrapped composer is called, so code
             // running after this call reads the token just consumed, not the previous one.

@@ -6,9 +6,7 @@ using Renvilia.PHP.Refactoring;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
-using Renvilia.PHP.Nodes.TypeSystem.Types;
-using Renvilia.PHP.Nodes.TypeSystem;
-using Renvilia.PHP.Nodes.TypeSystem.Types.Impl;
+using TextSpan = Renvilia.PHP.Text.Span;
 
 namespace Renvilia.PHP.Refactoring
 {

@@ -26,7 +26,7 @@ namespace Renvilia.PHP.Refactoring
             _members = members ?? throw new ArgumentNullException(nameof(members));
             // The union is built once at construction; scopes changed afterwards are not reflected
             // in it.
-            _memberOf = new HashSet<QualifiedName>(1);
+            _memberOf = new HashSet<QualifiedName>();
             if (members.Count > 0)
             {
                 foreach (MemberSearchContext.MemberScope memberScope in members.Values)

@@ -1,4 +1,5 @@
 using Renvilia.PHP.Text;
+using TextSpan = Renvilia.PHP.Text.Span;
 using System.Collections.Generic;
 
 namespace Renvilia.PHP.Refactoring

@@ -39,7 +39,7 @@ namespace Renvilia.PHP.Refactoring
                         if (!members.TryGetValue(p.MemberName, out MemberScope storedScope))
                         {
                             //this is just an initialization
-                            storedScope = new MemberScope(new HashSet<QualifiedName>(1));
+                            storedScope = new MemberScope(new HashSet<QualifiedName>());
                         }
                         // UnionWith adds to the stored set in place and returns a new scope over
                         // that same set.
@@ -106,7 +106,7 @@ namespace Renvilia.PHP.Refactoring
                 {
                     // An empty MemberOf makes the scope IsEmpty, meaning the declaring type is
                     // unknown.
-                    members[methodName] = new MemberScope(memberOf: new HashSet<QualifiedName>(0), privateMatch: node.IsPrivate());
+                    members[methodName] = new MemberScope(memberOf: new HashSet<QualifiedName>(), privateMatch: node.IsPrivate());
                 }
             }
             return new FindMemberSearchContext<Name>(members);
@@ -140,7 +140,7 @@ namespace Renvilia.PHP.Refactoring
                 {
                     //No prior information; but we know we are accessing 'tdecl.fieldName'; this can only be a valid php code when accessing protected member from a derived class or public/'magic' member.
                     //private member wouldn't comply as we would know about it..
-                    members[new VariableName(node.ElementName)] = new MemberScope(new HashSet<QualifiedName>(0), privateMatch: node.IsPrivate());
+                    members[new VariableName(node.ElementName)] = new MemberScope(new HashSet<QualifiedName>(), privateMatch: node.IsPrivate());
                 }
             }
             return new FindMemberSearchContext<VariableName>(members);

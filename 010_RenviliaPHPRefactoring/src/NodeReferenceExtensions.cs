@@ -164,7 +164,7 @@ namespace Renvilia.PHP.Refactoring
             if (node.Element is DirectFcnCall fcall)
             {
                 var oldname = fcall.FullName.OriginalName;
-                qname.Namespaces = oldname.Namespaces;
+                qname = new QualifiedName(qname.Name, oldname.Namespaces, qname.IsFullyQualifiedName);
                 qname = qname.WithFullyQualified(oldname.IsFullyQualifiedName);
             }
             else if (node.UseElement is SimpleUse simple_use)
@@ -177,7 +177,7 @@ namespace Renvilia.PHP.Refactoring
                 }
 
                 var origqname = simple_use.QualifiedName;
-                qname.Namespaces = origqname.Namespaces;
+                qname = new QualifiedName(qname.Name, origqname.Namespaces, qname.IsFullyQualifiedName);
                 qname = qname.WithFullyQualified(origqname.IsFullyQualifiedName);
             }
 
@@ -266,7 +266,7 @@ namespace Renvilia.PHP.Refactoring
                 // rename the constant, keep its namespace
                 var fqn = const_use.FullName.OriginalName;
                 // Only the last segment changes: NS\OLD renamed to NEW gives NS\NEW.
-                fqn.Name = new Name(newname);
+                fqn = new QualifiedName(new Name(newname), fqn.Namespaces, fqn.IsFullyQualifiedName);
                 return ToString(fqn);
             }
 
@@ -330,7 +330,7 @@ namespace Renvilia.PHP.Refactoring
                 dcolonSuffix = null;
             }
 
-            qn.Name = new Name(newTypeName);
+            qn = new QualifiedName(new Name(newTypeName), qn.Namespaces, qn.IsFullyQualifiedName);
             if (dcolonSuffix == null && qn.IsSimpleName && !qn.IsFullyQualifiedName)
             {
                 return string.Format("{0}{1}{2}", q, qn.Name.Value, q);

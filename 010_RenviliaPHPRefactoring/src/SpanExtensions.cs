@@ -17,5 +17,18 @@ namespace Renvilia.PHP.Refactoring
             // A position equal to End still counts as included.
             return (span.Start <= pos && span.End >= pos);
         }
+
+        /// <summary>
+        /// The smallest span covering all valid <paramref name="spans"/>; invalid when there is none.
+        /// </summary>
+        public static Span Combine(this ReadOnlySpan<Span> spans)
+        {
+            var result = Span.Invalid;
+            foreach (var span in spans)
+            {
+                result = Span.Combine(result, span);
+            }
+            return result;
+        }
     }
 }

@@ -68,9 +68,9 @@ namespace Renvilia.PHP.Formatter.Blade
 
             using (var stackScope = StackPool<BladeBlockOpening>.Scoped(out var stack))
             {
-                foreach (var token in BladeLexer.Tokenize(text, keepTriviaTokens: false))
+                foreach (var token in BladeLexer.Tokenize(text))
                 {
-                    if (token.Token == BladeTokenType.BladeDirective)
+                    if (token.Token == BladeTokenType.Tag)
                     {
                         // e.g. @if (foo)
                         var tokenText = text.AsSpan(token.Span).Trim("@ ".AsSpan());

@@ -136,5 +136,26 @@ namespace Renvilia.PHP.Formatter.Helpers
             // Failed to find an item that satisfies the condition.
             return false;
         }
+
+        /// <summary>Gets a string of <paramref name="count"/> spaces; empty for zero or a negative count.</summary>
+        public static string SpaceString(this int count) => count > 0 ? new string(' ', count) : string.Empty;
+
+        /// <summary>
+        /// Whether <paramref name="node"/> is the key of an item of the array initializer; <paramref name="index"/> is the position of that item.
+        /// </summary>
+        public static bool ContainsIndex(this ArrayEx arr, IAstNode node, out int index)
+        {
+            var items = arr.Items;
+            for (index = 0; index < items.Length; index++)
+            {
+                if (node != null && items[index]?.Index == node)
+                {
+                    return true;
+                }
+            }
+
+            index = -1;
+            return false;
+        }
     }
 }

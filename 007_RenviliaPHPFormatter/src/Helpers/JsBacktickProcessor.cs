@@ -99,7 +99,7 @@ namespace Renvilia.PHP.Formatter.Helpers
         /// <param name="data">Local text that correspond to the file position.</param>
         /// <param name="offset">Correspond to the starting position of the text.</param>
         /// <returns>The same instance.</returns>
-        public JsBacktickProcessor Initialize(string data, int offset)
+        public JsBacktickProcessor Initialize(string data, int offset = 0)
         {
             return Initialize(data, 0, data.Length, offset);
         }

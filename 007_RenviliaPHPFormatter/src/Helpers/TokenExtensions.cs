@@ -324,7 +324,7 @@ namespace Renvilia.PHP.Formatter.Helpers
             return false;
         }
 
-        public static bool IsCommentDirective(ReadOnlySpan<char> comment, string directive)
+        public static bool IsCommentDirective(this ReadOnlySpan<char> comment, string directive)
         {
             var index = comment.IndexOf(directive.AsSpan(), StringComparison.OrdinalIgnoreCase);
 
@@ -371,6 +371,31 @@ namespace Renvilia.PHP.Formatter.Helpers
                 case Tokens.T_SL_EQUAL:
                 case Tokens.T_SR_EQUAL:
                 case Tokens.T_XOR_EQUAL: return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Whether the token is the <c>&amp;</c> operator (reference or bitwise and).
+        /// </summary>
+        public static bool IsAmpersand(this Tokens token)
+            => token == Tokens.T_AMPERSAND_FOLLOWED_BY_VAR_OR_VARARG || token == Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG;
+
+        /// <summary>
+        /// Whether the token is a type cast, e.g. <c>(int)</c>.
+        /// </summary>
+        public static bool IsCast(this Tokens token)
+        {
+            switch (token)
+            {
+                case Tokens.T_INT_CAST:
+                case Tokens.T_DOUBLE_CAST:
+                case Tokens.T_STRING_CAST:
+                case Tokens.T_ARRAY_CAST:
+                case Tokens.T_OBJECT_CAST:
+                case Tokens.T_BOOL_CAST:
+                case Tokens.T_UNSET_CAST: return true;
             }
 
             return false;

@@ -15,6 +15,7 @@ namespace Renvilia.PHP.Formatter.Settings
         Wrapping,
         Conversions,
         BlankLines,
+        None,
     }
 
     /// <summary>

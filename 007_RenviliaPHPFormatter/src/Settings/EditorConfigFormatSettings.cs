@@ -6,6 +6,7 @@ using Renvilia.PHP.Refactoring.CodeActions;
 using PHP.VisualStudio.Language.Nodes;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.Utils.EditorConfig;
+using Renvilia.PHP.Syntax;
 
 namespace Renvilia.PHP.Formatter.Settings;
 

@@ -346,7 +346,7 @@ namespace Renvilia.PHP.Formatter.Settings
         public static IFormatSettings With(this IFormatSettings parent, IConventionContext conventions)
         {
             return (conventions == null)
-                ? new FormatSettings(parent, asRoot: true)
+                ? new FormatSettings(parent)
                 : new EditorConfigFormatSettings(conventions, parent);
         }
 
@@ -485,7 +485,7 @@ namespace Renvilia.PHP.Formatter.Settings
                     { "crlf", NewLineType.CRLF },
                 };
 
-        public static bool TryGetNewLineType(string newline, out NewLineType type)
+        public static bool TryGetNewLineType(this string newline, out NewLineType type)
         {
             // Null is looked up as an empty string, so it simply fails to match instead of
             // throwing.
@@ -599,7 +599,7 @@ namespace Renvilia.PHP.Formatter.Settings
             }
         }
 
-        public static bool IsCodeActionRecommended(string conventionValue)
+        public static bool IsCodeActionRecommended(this string conventionValue)
         {
             // Only the force and auto-fix severities count as recommended, compared ignoring case;
             // a null value never matches either.

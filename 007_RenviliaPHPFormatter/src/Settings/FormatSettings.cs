@@ -14,7 +14,7 @@ namespace Renvilia.PHP.Formatter.Settings;
 /// <summary>
 /// Layered settings: local values override Parent. Keys are compared ordinal and case-insensitive.
 /// </summary>
-public class FormatSettings : IFormatSettings, IFormatCodeActions
+public class FormatSettings : IFormatSettings, IFormatCodeActions, IEnumerable<KeyValuePair<string, object>>
 {
     /// <summary>
     /// Instances built with this mask skip feature filtering in TryGetSettingValue.

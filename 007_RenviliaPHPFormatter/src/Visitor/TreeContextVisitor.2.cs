@@ -1,7 +1,7 @@
 using System;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Ast.TraitsUse;
+using static Renvilia.PHP.Syntax.Ast.TraitsUse;
 
 namespace Renvilia.PHP.Formatter.Visitor;
 
@@ -17,7 +17,7 @@ public class TreeContext : ITreeContext
     /// <summary>
     /// Both LineBreaks and SourceUnit are null when no GlobalCode was given.
     /// </summary>
-    public Text.ILineBreaks LineBreaks => _ast?.ContainingSourceUnit;
+    public Text.ILineBreaks LineBreaks => _ast?.ContainingSourceUnit?.LineBreaks;
 
     public global::PHP.VisualStudio.Language.Ast.IPhpSourceUnit SourceUnit => _ast?.ContainingSourceUnit as global::PHP.VisualStudio.Language.Ast.IPhpSourceUnit;
 

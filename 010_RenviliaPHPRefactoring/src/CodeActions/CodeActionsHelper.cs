@@ -35,7 +35,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
             var nonblankindex = 0;
             // The first non-blank line is skipped when measuring, since it usually starts mid-line
             // after its caller's text; only later lines set the common minimum.
-            foreach (var line in code.AsSpan().SplitLines(false))
+            foreach (var line in code.AsSpan().SplitLines())
             {
                 if (!line.IsWhiteSpace())
                 {
@@ -56,7 +56,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
 
             var sb = DocComments.ObjectPool.StringBuilderPool.Allocate();
             nonblankindex = 0;
-            foreach (var line in code.AsSpan().SplitLines(false))
+            foreach (var line in code.AsSpan().SplitLines())
             {
                 // Lines are joined with "\n" only after the first non-blank line, so leading blank
                 // lines are dropped while later blank lines stay as empty lines.
@@ -348,6 +348,77 @@ namespace Renvilia.PHP.Refactoring.CodeActions
             }
 
             return true;
+        }
+        /// <summary>
+        /// Finds the only top-level statement of the constructor body that is <c>$this->name = $name;</c>,
+        /// so the property can be promoted to the constructor parameter <paramref name="name"/>.
+        /// Fails when the property is assigned from <c>$name</c> more than once.
+        /// </summary>
+        public static bool TryFindSingleAssignmentThatCanbePromoted(MethodDecl ctor, VariableName name, out IAssignmentEx assignment)
+        {
+            assignment = null;
+
+            if (ctor?.Body == null)
+            {
+                return false;
+            }
+
+            foreach (var stmt in ctor.Body.Statements)
+            {
+                if (stmt is IExpressionStatement { Expression: IAssignmentEx assign } &&
+                    assign is ValueAssignEx &&
+                    assign.Target is DirectVarUse { IsMemberOf: DirectVarUse { IsMemberOf: null } self } field && self.VarName.IsThisVariableName &&
+                    field.VarName == name &&
+                    assign.RValue is DirectVarUse { IsMemberOf: null } value && value.VarName == name)
+                {
+                    if (assignment != null)
+                    {
+                        // assigned twice
+                        assignment = null;
+                        return false;
+                    }
+
+                    assignment = assign;
+                }
+            }
+
+            return assignment != null;
+        }
+
+        /// <summary>
+        /// Offers moving the property declaration <paramref name="field"/> into the constructor parameter <paramref name="param"/>:
+        /// the parameter gets the property modifiers (and its type when the parameter has none), the declaration and
+        /// the <paramref name="assignment"/> statement are removed.
+        /// </summary>
+        public static void ConstructorPropertyPromotion(IList<ICodeAction> actions, FormalParam param, FieldDecl field, IAssignmentEx assignment)
+        {
+            // a property with a default value, or declared together with others, stays as it is
+            if (field.Initializer != null || field.ContainingElement is not FieldDeclList list || list.Fields.Count != 1)
+            {
+                return;
+            }
+
+            var stmt = assignment.LookupContainingElement<IStatement>();
+            if (stmt == null)
+            {
+                return;
+            }
+
+            actions.Add(new SimpleCompoundCodeAction("Promote to constructor property", KnownCodeActions.ConstructorPropertyPromotion, field.Span, tokens =>
+            {
+                var modifiers = list.Modifiers.VisibilityString() + (list.Modifiers.IsReadOnly() ? " readonly " : " ");
+                if (param.TypeHint == null && list.Type != null)
+                {
+                    modifiers += tokens.GetText(list.Type) + " ";
+                }
+
+                return new[]
+                {
+                    TextReplacement.Remove(list.Span),
+                    TextReplacement.Insert(modifiers, param.Span.Start),
+                    TextReplacement.Remove(stmt.Span),
+                };
+            }));
         }
     }
 }

@@ -239,7 +239,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
         /// <summary>
         /// Gets optional code actions information.
         /// </summary>
-        public CodeActionInfo Info => _Info ?? new CodeActionInfo("ErrorFixCodeAction", CodeActionType.QuickFix, isPreffered: false);
+        public CodeActionInfo Info => _Info ?? new CodeActionInfo("ErrorFixCodeAction", CodeActionType.QuickFix, preferred: false);
         /// <summary>
         /// Null means the default quick-fix info is built on each read of Info.
         /// </summary>

@@ -3,43 +3,6 @@ using Renvilia.PHP.CodeSense.Parser;
 namespace Renvilia.PHP.Refactoring.CodeActions
 {
     /// <summary>
-    /// Abstract contract that represents concrete active refactoring that can be applied.
-    /// </summary>
-    public interface ICodeAction
-    {
-        /// <summary>
-        /// Gets the short title of the code action.
-        /// Represents the first line of the code action's documentation.
-        /// </summary>
-        string Title { get; }
-
-        /// <summary>
-        /// Gets the type of code action.
-        /// </summary>
-        CodeActionInfo Info { get; }
-
-        /// <summary>
-        /// Gets the appliable span where the code action is active.
-        /// </summary>
-        Text.Span AppliableSpan { get; }
-
-        /// <summary>
-        /// Gets the document text replacement that can be applied on given token buffer.
-        /// </summary>
-        /// <param name="tokens">Current token buffer of the active document.</param>
-        /// <param name="position">Position in the buffer.</param>
-        /// <returns>Returns suggested document replacement.</returns>
-        TextReplacement Apply(TokensBuffer tokens, int position);
-
-        /// <summary>
-        /// Determines whether this code action is active on given <paramref name="tokens"/> buffer.
-        /// </summary>
-        /// <param name="tokens">Current token buffer of the active document.</param>
-        /// <param name="position">Position in the buffer.</param>
-        bool IsAppliable(TokensBuffer tokens, int position);
-    }
-
-    /// <summary>
     /// Simple code action implementation based on given delegate.
     /// </summary>
     class SimpleCodeAction : ICodeAction

@@ -5,18 +5,6 @@ using System.Collections.Generic;
 namespace Renvilia.PHP.Refactoring.CodeActions
 {
     /// <summary>
-    /// Code action whose result is several replacements rather than one.
-    /// </summary>
-    public interface ICompoundCodeAction : ICodeAction
-    {
-        /// <summary>
-        /// Hides the single-replacement Apply; callers must go through this interface to get the
-        /// real edits.
-        /// </summary>
-        new IEnumerable<TextReplacement> Apply(TokensBuffer tokens, int position);
-    }
-
-    /// <summary>
     /// Unlike SimpleCodeAction, title is not null-checked here.
     /// </summary>
     sealed class SimpleCompoundCodeAction : ICompoundCodeAction

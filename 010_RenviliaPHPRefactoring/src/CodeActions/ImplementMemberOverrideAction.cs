@@ -1,3 +1,4 @@
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
@@ -12,6 +13,7 @@ using PHP.VisualStudio.Language.Nodes.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TypeHelpers = Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers;
 using PHP.VisualStudio.Language.Nodes;
 using Renvilia.PHP.Text;
 
@@ -46,6 +48,8 @@ namespace Renvilia.PHP.Refactoring.CodeActions
         {
             return Replacement;
         }
+
+        public bool IsAppliable(TokensBuffer tokens, int position) => true;
 
         #endregion
 
@@ -176,10 +180,10 @@ namespace Renvilia.PHP.Refactoring.CodeActions
             {
                 // The header keeps every modifier except abstract, so the stub is a concrete
                 // method with full type hints.
-                headerstring = method.HeaderString(withReturnType: true, TypeHintKind.All, TypeHintKind.All, withFormalParamsTypeHints: true, isNullable: false, isReference: false, membermask: ~PhpMemberAttributes.Abstract, isNamed: true, tostring: false, codeStyle: true, withConstructorPromote: false, maxWidth: int.MaxValue, naming, TypeRefContext.QualifiedNameToStringType.__Null);
+                headerstring = method.HeaderString(functionKeyword: true, TypeHintKind.All, TypeHintKind.All, showInitialValue: true, braceOptionalArgs: false, phpDocSyntax: false, modifiersMask: ~PhpMemberAttributes.Abstract, modifiersEnablePublicKeyword: true, containingClass: false, functionName: true, templateTypeArgs: false, splitParametersMaxLineLength: int.MaxValue, naming, TypeRefContext.QualifiedNameToStringType.Default);
                 text.AppendLine($"{tabString}{headerstring} {{");           // {
                 // An abstract prototype has no parent body to forward to, so its stub stays empty.
-                if (SyntaxFacts.IsAbstract(prototype.MemberAttributes) == false)
+                if (prototype.MemberAttributes.IsAbstract() == false)
                 {
                     var returntype = method.GetReturnType();
                     // The call is prefixed with "return" only when a value can come back; never,
@@ -187,7 +191,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
                     var return_ = (returntype.HasValue && !TypeHelpers.IsNever(returntype) && !TypeHelpers.IsVoid(returntype) && prototype.MemberName != Name.SpecialMethodNames.Construct) ? "return " : null;
                     // The forwarding call is built from the header without type hints or
                     // modifiers, giving the call form "parent::name(...)".
-                    text.AppendLine(tabString + tabString + return_ + "parent::" + method.HeaderString(withReturnType: false, TypeHintKind.None, TypeHintKind.None, withFormalParamsTypeHints: false, isNullable: false, isReference: true, membermask: PhpMemberAttributes.None, isNamed: false, tostring: false, codeStyle: true, withConstructorPromote: false, maxWidth: int.MaxValue, naming: null, TypeRefContext.QualifiedNameToStringType.__Null) + ";");
+                    text.AppendLine(tabString + tabString + return_ + "parent::" + method.HeaderString(functionKeyword: false, TypeHintKind.None, TypeHintKind.None, showInitialValue: false, braceOptionalArgs: false, phpDocSyntax: true, modifiersMask: PhpMemberAttributes.None, modifiersEnablePublicKeyword: false, containingClass: false, functionName: true, templateTypeArgs: false, splitParametersMaxLineLength: int.MaxValue, naming: null, TypeRefContext.QualifiedNameToStringType.Default) + ";");
                 }
                 text.AppendLine($"{tabString}}}");                          // }
             }

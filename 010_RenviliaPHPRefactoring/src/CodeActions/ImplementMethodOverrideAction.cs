@@ -1,3 +1,4 @@
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
@@ -199,7 +200,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
                     var returnType = prototype.GetReturnType();
                     // "return" is omitted for void, never and constructors, where returning the
                     // parent's result would be invalid or meaningless.
-                    builder.AppendLine(tabString+tabString + (returnType.HasValue && !returnType.IsNever() && !returnType.IsVoid() && prototype.Name != AstExtension.ConstructorName ? "return " : null) + "parent::" + prototype.HeaderString(
+                    builder.AppendLine(tabString+tabString + (returnType.HasValue && !returnType.IsNever() && !returnType.IsVoid() && !Name.SpecialMethodNames.Construct.Equals(prototype.Name) ? "return " : null) + "parent::" + prototype.HeaderString(
                         false,
                         TypeHintKind.Nothing,
                         TypeHintKind.Nothing,

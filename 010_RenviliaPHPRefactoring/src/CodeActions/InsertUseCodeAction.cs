@@ -175,7 +175,7 @@ internal class InsertUseCodeAction : SortUsesCodeAction, ICodeAction
                             insertIndex = i;
                         }
                         else if (result == 0
-                            && items[i].Alias.Kind.GetAliasKindText() == _insertUseData.Keyword)
+                            && items[i].Kind.GetAliasKindText() == _insertUseData.Keyword)
                         {
                             // Returns true with an invalid replacement; the caller passes that on,
                             // so nothing is inserted.

@@ -1,21 +1,13 @@
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.ControlFlow;
-using Renvilia.PHP.Nodes.Collections;
-using Renvilia.PHP.Nodes.Expressions;
-using Renvilia.PHP.Nodes.Expressions.Concrete;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.PHP.Nodes.Scopes;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.Properties;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Text;
-using Renvilia.PHP.Tokens;
 using Renvilia.PHP.Utilities;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Ast;
-using PHP.VisualStudio.Language.Nodes.Expressions;
-using PHP.VisualStudio.Language.Nodes.Expressions.Concrete;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using System;
 using System.Collections.Concurrent;
@@ -193,6 +185,12 @@ namespace Renvilia.PHP.Refactoring.CodeActions
         #region ReplaceArrow.cs
 
         public static readonly CodeActionInfo ReplaceWithArrowFn = new CodeActionInfo(nameof(ReplaceWithArrowFn), CodeActionType.RefactorInline);
+
+        /// <summary>`clone $x` followed by property assignments becomes `clone($x, [...])`.</summary>
+        /// <summary>A property assigned from the constructor parameter of the same name becomes a promoted constructor property.</summary>
+        public static readonly CodeActionInfo ConstructorPropertyPromotion = new CodeActionInfo(nameof(ConstructorPropertyPromotion), CodeActionType.Refactor);
+
+        public static readonly CodeActionInfo ReplaceWithCloneWith = new CodeActionInfo(nameof(ReplaceWithCloneWith), CodeActionType.RefactorInline);
 
         #endregion
 

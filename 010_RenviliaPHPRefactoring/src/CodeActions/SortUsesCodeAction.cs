@@ -157,7 +157,7 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
         // so a shorter name sorts first.
         if ((flags & SortUsesFlags.ByLength) != 0)
         {
-            return (a.StringLength(AstExtension.QualifiedNamePartsFlags.All) - b.StringLength(AstExtension.QualifiedNamePartsFlags.All));
+            return (a.ToString().Length - b.ToString().Length);
         }
 
         return 0;

@@ -28,6 +28,12 @@ public struct TextReplacement
         NewText = null,
     };
 
+    /// <summary>Inserts <paramref name="text"/> at <paramref name="position"/>.</summary>
+    public static TextReplacement Insert(string text, int position) => new TextReplacement { Span = new Span(position, 0), NewText = text };
+
+    /// <summary>Removes the text of <paramref name="span"/>.</summary>
+    public static TextReplacement Remove(Span span) => new TextReplacement { Span = span, NewText = string.Empty };
+
     /// <summary>Performs text replacement on given text.</summary>
     public string Apply(string text) => text.Substring(0, Span.Start) + NewText + text.Substring(Span.End);
 

@@ -59,7 +59,7 @@ namespace Renvilia.PHP.Refactoring.Helpers
 
         #region Constants: "FOO", define("BAR", ..), define("CLASSNAME::CONSTANTNAME", ..), define("\\Namespace1\\Namespace2\\CLASSNAME::CONSTANTNAME" ..)
 
-        public static DynamicConstInfo GetConstInfo(DirectFcnCall x)
+        public static DynamicConstInfo GetConstInfo(this DirectFcnCall x)
         {
             // The lambda receives the literal, its unquoted value and the index of "::" within
             // that value (-1 when absent).
@@ -90,7 +90,7 @@ namespace Renvilia.PHP.Refactoring.Helpers
 
         #region Types: "CLASSNAME::CONSTANTNAME"
 
-        public static DynamicTypeInfo GetTypeInfo(DirectFcnCall x)
+        public static DynamicTypeInfo GetTypeInfo(this DirectFcnCall x)
         {
             return GetDynamicInfo(x, new Func<StringLiteral, string, int, DynamicTypeInfo>((strLit, name, sep) => // string with expected position of "::" separator OR -1 when there is none
             {

@@ -125,7 +125,7 @@ namespace Renvilia.PHP.Refactoring.Helpers
         {
             // Any binary expression matches, not only equality operators; true requires both
             // operands to be present.
-            if (expr != null && expr.Operation == Operations.BinaryExpression && expr is IBinaryExpression ex)
+            if (expr != null && expr is IBinaryExpression ex)
             {
                 lvalue = ex.Left;
                 rvalue = ex.Right;
@@ -189,6 +189,18 @@ namespace Renvilia.PHP.Refactoring.Helpers
             }
 
             return true;
+        }
+        /// <summary>
+        /// The type declaration containing <paramref name="node"/> (a doc block: the type it is in), or null.
+        /// </summary>
+        public static TypeDecl GetContainingType(this ILangElement node)
+        {
+            if (node is LangElement element)
+            {
+                return element.ContainingType;
+            }
+
+            return node?.LookupContainingElement<TypeDecl>();
         }
     }
 }

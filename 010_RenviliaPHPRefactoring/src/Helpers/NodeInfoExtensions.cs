@@ -1,4 +1,5 @@
 using Renvilia.PHP.CodeSense.Parser;
+using Renvilia.PHP.Nodes;
 
 namespace Renvilia.PHP.Refactoring.Helpers
 {

@@ -45,7 +45,7 @@ namespace Renvilia.PHP.Refactoring.Helpers
                                 element.Span,
                                 file,
                                 element,
-                                echo: true, virt: true, skiplex: false, top: false);
+                                safe: true, isDeclaration: true, hasDollarPrefix: false, aliasedName: false);
                     }
                 }
             }

@@ -1,3 +1,4 @@
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +8,6 @@ using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.PHP.Parser;
 using Renvilia.PHP.Refactoring.Helpers;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
@@ -94,6 +94,11 @@ namespace Renvilia.PHP.Refactoring.Visitors
         /// Gets the current type context (Class or interface).
         /// </summary>
         public TypeDecl TypeContext => _current_tdecl;
+
+        /// <summary>
+        /// Gets the current method, or null outside a method body (and inside a closure).
+        /// </summary>
+        public MethodDecl MethodContext => _current_fn as MethodDecl;
 
         public NamespaceDecl NamespaceContent => _current_ns;
 
@@ -687,6 +692,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
         protected enum TypeNameMatch
         {
             False = 0,
+            None = False,
             Safe = 1,
             Possible = 2,
         }

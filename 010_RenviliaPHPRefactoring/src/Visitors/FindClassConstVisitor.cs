@@ -1,5 +1,4 @@
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Parser;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Refactoring.Helpers;

@@ -22,6 +22,10 @@ namespace Renvilia.PHP.Refactoring.Visitors
     /// </summary>
     internal sealed class FindFieldVisitor : FindReferenceVisitor, ITypeNameFactory<int, Span>
     {
+        /// <summary>A field type reference (declaration) keeps its '$'; an instance access (->name) has none, a static one (::$name) has it.</summary>
+        NodeReference AddReference(Span span, ILangElement element, TypeNameMatch match, bool flagFieldType = false, bool flagIsInstance = false, string identifier = null)
+            => AddReference(span, element, match, flagFieldType, hasDollarPrefix: flagFieldType || !flagIsInstance, name: identifier);
+
         private readonly FindMemberSearchContext<VariableName> _searchContext;
 
         private bool IsMatch(string name, out MemberSearchContext.MemberScope scope) => IsMatch(new VariableName(name), out scope);
@@ -253,7 +257,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                     // Item name spans are relative to the parsed type string, so they are shifted
                     // by the start of that string in the document. For example, a key at 4 in a
                     // type starting at 120 maps to 124.
-                    var span = new Span(offset.Start + item.nameSpan.Start, item.nameSpan.Length);
+                    var keySpan = new Span(offset.Start + item.nameSpan.Start, item.nameSpan.Length);
                     var varType = false;
                     // A leading '$' marks an instance-style key. It is removed from both the name
                     // and the span, so the reported range covers only the bare identifier.
@@ -261,7 +265,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                     {
                         varType = true;
                         name = name.Slice(1);
-                        span = span.Slice(1);
+                        keySpan = keySpan.Slice(1);
                     }
 
                     if (name.Length != 0 && IsMatch(name.ToString(), out var scope))
@@ -269,7 +273,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                         // The shape does not tie the key to a declaring class, so the match is
                         // only ever reported as possible. The owner is the doc block currently
                         // being visited.
-                        AddReference(span, _current_phpdoc_scope, TypeNameMatch.Possible, flagFieldType: true, flagIsInstance: varType, identifier: name.ToString());
+                        AddReference(keySpan, _current_phpdoc_scope, TypeNameMatch.Possible, flagFieldType: true, flagIsInstance: varType, identifier: name.ToString());
                     }
                 }
             }

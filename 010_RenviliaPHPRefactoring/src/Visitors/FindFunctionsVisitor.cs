@@ -17,6 +17,9 @@ namespace Renvilia.PHP.Refactoring.Visitors
     /// </summary>
     internal sealed class FindFunctionsVisitor : FindAliasedReferenceVisitor
     {
+        NodeReference AddReference(Text.Span span, ILangElement element, TypeNameMatch match, bool isDeclaration = false, bool is_aliased = false)
+            => AddReference(span, element, match, isDeclaration, aliasedName: is_aliased);
+
         public override AliasKind AliasKind => AliasKind.Function;
 
         public FindFunctionsVisitor(INodeInfo node, ITypeProvider types)

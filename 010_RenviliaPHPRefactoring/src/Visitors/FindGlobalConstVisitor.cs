@@ -11,6 +11,8 @@ using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.DocComments.Parser;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
+using static Renvilia.PHP.ControlFlow.NameUtils;
+using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 
 namespace Renvilia.PHP.Refactoring.Visitors
 {
@@ -21,6 +23,10 @@ namespace Renvilia.PHP.Refactoring.Visitors
     /// </summary>
     internal sealed class FindGlobalConstVisitor : FindAliasedReferenceVisitor, ITypeNameFactory<int, Span>
     {
+        /// <summary>A define() call is a declaration only where it is declared here; a reference matched by its qualified name is marked aliased, and the matching text becomes its name.</summary>
+        NodeReference AddReference(Span span, ILangElement element, TypeNameMatch match, bool isDefine, bool isDeclaredHere, bool isMatchedQName = false, string optMatchingText = null)
+            => AddReference(span, element, match, isDefine || isDeclaredHere, aliasedName: isMatchedQName, name: optMatchingText);
+
         public override AliasKind AliasKind { get { return AliasKind.Constant; } }
 
         public FindGlobalConstVisitor(INodeInfo node, ITypeProvider types)

@@ -17,6 +17,9 @@ namespace Renvilia.PHP.Refactoring.Visitors
     /// </summary>
     internal sealed class FindImplementationsVisitor : FindReferenceVisitor
     {
+        NodeReference AddReference(Span span, ILangElement element, TypeNameMatch match, bool isDeclaredHere)
+            => AddReference(span, element, match, isDeclaration: isDeclaredHere);
+
         #region Members
 
         readonly INodeInfo _node;

@@ -158,7 +158,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                     {
                         var fullname = NameUtils.FullTypeName(x);
                         var methodName = new Name(tag.MethodName);
-                        var match = TypeNameMatches(scope, new[] { fullname }, alternateName: methodName);
+                        var match = TypeNameMatches(scope, new[] { fullname }, methodName: methodName);
                         if (match != TypeNameMatch.False)
                         {
                             AddReference(methodName, tag.MethodNameSpan, phpdoc, match, true, aliasedName: scope.AliasedName);
@@ -196,7 +196,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                 // merely contains "::" is ignored.
                 if (IsMatch(methodName, out scope) && SyntaxFacts.IsValidIdentifier(typeName, true))
                 {
-                    var match = TypeNameMatches(scope, new[] { ToFullName(QualifiedName.Parse(typeName, true)) }, alternateName: methodName);
+                    var match = TypeNameMatches(scope, new[] { ToFullName(QualifiedName.Parse(typeName, true)) }, methodName: methodName);
                     if (match != TypeNameMatch.False)
                     {
                         AddReference(methodName, x.Span, x, match, false, aliasedName: scope.AliasedName);

@@ -74,9 +74,9 @@ namespace Renvilia.PHP.Refactoring.Visitors
                         // parent::call();
                         if (directstmtcall != null && method.Name.Name.Equals(directstmtcall.MethodName.Name))
                         {
-                            // ignoreNameMatch: true because the method name was compared just
+                            // Only the types are compared, the method name was compared just
                             // above; covers parent:: and self:: as well as named classes.
-                            match = TypeNameMatches(method.ContainingType.QualifiedName, ToFullName(directstmtcall.TargetType), ignoreNameMatch: true);
+                            match = TypeNameMatches(method.ContainingType.QualifiedName, ToFullName(directstmtcall.TargetType));
                             break;
                         }
 

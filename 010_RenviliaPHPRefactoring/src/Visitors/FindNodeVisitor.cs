@@ -42,7 +42,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
         internal static bool IsEchoKeyword(EchoStmt x)
         {
             // avoid finding even "echo" keyword
-            return !x.IsHtmlCode && x.Span.IsValid && x.Parameters.Count > 0 && null != x.Parameters[0] &&
+            return !x.IsHtmlCode && x.Span.IsValid && x.Parameters.Length > 0 && null != x.Parameters[0] &&
                    x.Parameters[0].Span.Start >= x.Span.Start + "echo".Length;
         }
 
@@ -71,7 +71,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
         {
             FindNodeVisitor visitor = new FindNodeVisitor(file, position, types, translateAliases);
 
-            visitor.Visit(file.Ast);
+            visitor.VisitElement(file.Ast);
 
             return visitor._result;
         }
@@ -219,7 +219,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                         kind |= NodeKind.NameIsAlias;
                         // The alias is scoped to the namespace holding the use, or to the whole
                         // file outside any namespace.
-                        translatedin = ttref.ContainingNamespace ?? _file.Ast;
+                        translatedin = (ILangElement)ttref.ContainingNamespace ?? _file.Ast;
                     }
                 }
             }
@@ -418,7 +418,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                                 kind |= NodeKind.NameIsAlias;
 
                                 // keep original (with original alias)
-                                alias_container = x.ContainingNamespace ?? this._file.Ast;
+                                alias_container = (ILangElement)x.ContainingNamespace ?? this._file.Ast;
                                 name = names.OriginalName;
                             }
                         }
@@ -928,7 +928,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                 else
                 {
                     //  retain the alias name in corresponding (staement's containing element) namespace
-                    var alias_container = stmt.ContainingNamespace ?? this._file.Ast;
+                    var alias_container = (ILangElement)stmt.ContainingNamespace ?? this._file.Ast;
                     // Alias renaming is scoped to the namespace holding the use, or the file
                     // outside any namespace.
                     _result = new NodeInfo(_file, alias_container, use.Alias.Name.Value, use.AliasSpan, nodeKind | NodeKind.NameIsAlias);
@@ -1016,7 +1016,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
 
                             // convert back to the original (in source code) name with its original alias
                             qname = x.FullName.OriginalName;
-                            alias_container = x.ContainingNamespace ?? this._file.Ast;
+                            alias_container = (ILangElement)x.ContainingNamespace ?? this._file.Ast;
                         }
                     }
                     else if (x.FullName.FallbackName != null)
@@ -1398,7 +1398,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
             {
                 switch (entry)
                 {
-                    case TypeVarDescTag typeVarDescTag:
+                    case TypeVarDescTag typeVarDescTag when typeVarDescTag is not TypeAliasTag:
                         {
                             // [?Type ]$variable
                             var varTag = typeVarDescTag.Variable;
@@ -1682,7 +1682,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                 else
                 {
                     kind |= NodeKind.NameIsAlias;
-                    alias_container = this.NamespaceContent ?? this._file.Ast;
+                    alias_container = (ILangElement)this.NamespaceContent ?? this._file.Ast;
                 }
             }
 

@@ -524,7 +524,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
             {
                 // Built-in type keywords match only a simple target, compared case-insensitively,
                 // since PHP type keywords ignore case.
-                if (identifier.IsKnownType())
+                if (Renvilia.PHP.ControlFlow.TypeRef.Helpers.PHPDoc.IsKnownType(identifier))
                 {
                     // search only in simple names
                     if (_qname.IsSimpleName)

@@ -16,6 +16,8 @@ namespace Renvilia.PHP.Refactoring.Visitors
     /// </summary>
     internal class FindValueVisitor : FindReferenceVisitor
     {
+        NodeReference AddReference(Text.Span span, ILangElement element) => AddReference(span, element, TypeNameMatch.Safe);
+
         readonly string _category;
         readonly string _value;
 

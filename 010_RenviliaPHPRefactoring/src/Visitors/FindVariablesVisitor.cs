@@ -22,6 +22,10 @@ namespace Renvilia.PHP.Refactoring.Visitors
     /// </summary>
     internal sealed class FindVariablesVisitor : FindReferenceVisitor, ITypeNameFactory<int, Span>
     {
+        /// <summary>A safe reference; the span covers the '$' when it is longer than the variable name.</summary>
+        NodeReference AddReference(Span span, ILangElement element, bool definition = false)
+            => AddReference(span, element, TypeNameMatch.Safe, definition, hasDollarPrefix: span.Length > _node.ElementName.Length);
+
         private readonly INodeInfo _node;
 
         public FindVariablesVisitor(INodeInfo node, ITypeProvider types)
@@ -193,7 +197,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                 // $variable, #variable
                 foreach (var tag in phpdoc.OfType<TypeVarDescTag>())
                 {
-                    if (tag is ParamTag paramTag && paramTag.Variable == _node.ElementName)
+                    if (tag is ParamTag paramTag && paramTag.Variable.Value == _node.ElementName)
                     {
                         AddReference(paramTag.VariableNameSpan, phpdoc);
                     }
@@ -204,7 +208,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                         // which is where the "$name" identifier is reported.
                         TypeNameParser.Parse(returnTag.TypeName.AsSpan(), this, returnTag.TypeNameSpan, out _);
                     }
-                    else if (tag is AssertTag assertTag && assertTag.Variable == _node.ElementName)
+                    else if (tag is AssertTag assertTag && assertTag.Variable.Value == _node.ElementName)
                     {
                         AddReference(tag.VariableNameSpan, phpdoc);
                     }
@@ -278,7 +282,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
             // name through use(...) cannot see the variable, so its body is skipped. Static
             // anonymous functions are still walked.
             if (x != _node.Scope && !matched && _node.NodeKind == NodeKind.Parameter &&
-                    x.Operation != Operations.AnonymousFunctionStaticUse)
+                    !x.Modifiers.IsStatic())
             {
                 return;
             }

@@ -1,6 +1,7 @@
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
+using NodeInfoKind = Renvilia.PHP.Nodes.NodeKind;
 
 namespace Renvilia.PHP.Refactoring.Visitors
 {
@@ -58,7 +59,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
         {
             // Imports of another kind, such as a function import when a class is searched, are
             // skipped.
-            if (alias.Alias.Kind != AliasKind)
+            if (alias.Kind != AliasKind)
             {
                 return;
             }

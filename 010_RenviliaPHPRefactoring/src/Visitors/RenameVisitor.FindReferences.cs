@@ -94,7 +94,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
             _references.AddRange(collection);
         }
 
-        protected NodeReference AddReference(Span span, ILangElement element, TypeNameMatch match, bool isDeclaration, bool hasDollarPrefix = false, UseBase useelement = null, bool aliasedName = false, string name = null)
+        protected NodeReference AddReference(Span span, ILangElement element, TypeNameMatch match, bool isDeclaration = false, bool hasDollarPrefix = false, UseBase useelement = null, bool aliasedName = false, string name = null)
         {
             // A reference is marked safe only if every bit of TypeNameMatch.Safe is set in the
             // match.

@@ -132,7 +132,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
             this._span = span;
         }
 
-        public override void VisitElement(LangElement element)
+        public override void VisitElement(ILangElement element)
         {
             // After the first error the rest of the tree is skipped, so Elements keeps only what
             // was gathered before it.
@@ -178,7 +178,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                     }
                 }
 
-                this.RememberElement(element);
+                this.RememberElement((LangElement)element);
 
                 // Descends only while the element is at least as long as the selection; smaller
                 // elements are taken whole.

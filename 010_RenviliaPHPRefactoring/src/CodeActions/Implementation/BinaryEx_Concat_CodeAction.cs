@@ -6,7 +6,6 @@ using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes.Project;
 using Renvilia.PHP.CodeSense.Parser;
-using Renvilia.PHP.CodeSense.Parser.Interpolation;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Refactoring.Helpers;
 using Renvilia.PHP.Syntax;

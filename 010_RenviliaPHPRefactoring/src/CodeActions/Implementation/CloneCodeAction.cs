@@ -51,7 +51,7 @@ class CloneCodeAction : CodeActionProvider<UnaryEx>
         {
             // continue with all assignments 
             var statements = block.Statements;
-            var at = statements.IndexOf(stmt);
+            var at = statements.IndexOf((Statement)stmt);
             if (at >= 0)
             {
                 // Tracks the last matching assignment; empty statements between assignments are

@@ -1,10 +1,11 @@
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using System;
 using System.Collections.Generic;
 using System.Text;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.ControlFlow.NameUtils;
+using static Renvilia.PHP.ControlFlow.NameUtils;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Refactoring.Helpers;
 using Renvilia.PHP.CodeSense.Parser;

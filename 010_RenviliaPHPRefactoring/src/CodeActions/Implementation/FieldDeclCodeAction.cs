@@ -5,7 +5,9 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
+using PHP.VisualStudio.Language.Nodes.Helpers;
 using System.Collections.Generic;
+using Renvilia.PHP.Text;
 
 namespace Renvilia.PHP.Refactoring.CodeActions.Implementation;
 

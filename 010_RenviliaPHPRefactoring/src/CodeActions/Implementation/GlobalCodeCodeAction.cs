@@ -99,7 +99,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                             {
                                 if (source.Ast.Statements.Last() is EchoStmt es && es.IsHtmlCode)
                                 {
-                                    if (es.Parameters.Count == 1 && es.Parameters[0] is StringLiteral str)
+                                    if (es.Parameters.Length == 1 && es.Parameters[0] is StringLiteral str)
                                     {
                                         if (!string.IsNullOrWhiteSpace(str.Value))
                                         {

@@ -10,7 +10,6 @@ using Renvilia.PHP.Refactoring.Helpers;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Comparison;
-using Renvilia.PHP.Syntax.Graph;
 using Renvilia.PHP.Syntax.Query;
 using Renvilia.PHP.Text;
 

@@ -5,7 +5,6 @@ using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 using Renvilia.PHP.Refactoring.Helpers;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Graph;
 using Renvilia.PHP.Text;
 
 namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
@@ -20,7 +19,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
             // convert to fn()
             if (func.Body != null && func.Body.Statements.Length == 1 &&
                 func.Body.Statements[0] is JumpStmt { Type: JumpStmt.Types.Return, Expression: not null } jmpExpr &&
-                SemanticUtils.IsPhpVersionOrHigher(project, phpmajor: 7, phpminor: 4) != false &&
+                SemanticUtils.IsPhpVersionOrHigher(project, 7, 4) != false &&
                 Span.FromBounds(func.Span.Start, jmpExpr.Expression.Span.Start).IntersectsWith(range))
             {
                 // A static closure inside an attribute, constant declaration or parameter default
@@ -34,7 +33,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
 
             // Callable syntax:
             if (func.Body != null && func.Body.Statements.Length == 1 &&
-                SemanticUtils.IsPhpVersionOrHigher(project, phpmajor: 8, phpminor: 1) != false)
+                SemanticUtils.IsPhpVersionOrHigher(project, 8, 1) != false)
             {
                 // pattern:
                 //   fn / function (...) [use] {

@@ -15,7 +15,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
     {
         public override void Resolve(IList<ICodeAction> result, global::PHP.VisualStudio.Language.Nodes.Project.IProjectContainer project, PseudoConstUse element, Span range)
         {
-            if (element.HasInvalidLetterCasingFlag())
+            if (AstHelpers.HasInvalidLetterCasingFlag(element))
             {
                 var span = element.Span;
                 if (span.IntersectsWith(range))

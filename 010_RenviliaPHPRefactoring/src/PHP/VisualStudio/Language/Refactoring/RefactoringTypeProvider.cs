@@ -92,7 +92,7 @@ namespace PHP.VisualStudio.Language.Refactoring
                     if (!expressionType.IsVoidOrAnyType)
                     {
                         TypeRefContext.TypeRefEnumerable enumeratedTypes = locals.TypeRefContext.GetObjectTypes(expressionType);
-                        if (enumeratedTypes.Any())
+                        if (System.Linq.Enumerable.Any(enumeratedTypes))
                         {
                             //return name of the class
                             return enumeratedTypes.SelectQualifiedNames();
