@@ -121,7 +121,7 @@ namespace Renvilia.VisualStudio.Shell
         /// <param name="exception">Exception to be tracked.</param>
         /// <param name="properties">Additional properties to be associated with the exception.</param>
         /// <param name="metrics">Additional metrics to be associated with the exception.</param>
-        public static void TrackException(Exception exception, IDictionary<string, string> properties = null, IDictionary<string, double> metrics = null)
+        public static void TrackException(this Exception exception, IDictionary<string, string> properties = null, IDictionary<string, double> metrics = null)
         {
             void TrackExceptionAsync()
             {

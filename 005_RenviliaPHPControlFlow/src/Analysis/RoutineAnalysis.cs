@@ -62,6 +62,59 @@ namespace Renvilia.PHP.ControlFlow.Analysis
     {
         readonly CheckAnalysisVisitor _visitor;
 
+        /// <summary>
+        /// State of the last analysis of a routine, by its declaration.
+        /// </summary>
+        sealed class AnalysisState
+        {
+            public int Version;
+            public LocalsTable Table;
+            public bool Pending;
+        }
+
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<LangElement, AnalysisState> s_states =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<LangElement, AnalysisState>();
+
+        readonly int _version;
+
+        /// <summary>
+        /// Whether the routine has been completely analysed against the tables of the given version.
+        /// </summary>
+        /// <param name="routine">The routine.</param>
+        /// <param name="version">Version of the tables (<see cref="ITables.Version"/>).</param>
+        /// <param name="table">The locals of the completed analysis, or <c>null</c>.</param>
+        /// <param name="pending">The analysis of that version has started and not completed yet (it runs, or waits for its 2nd pass).</param>
+        public static bool IsAnalysed(IRoutine routine, int version, out LocalsTable table, out bool pending)
+        {
+            if (routine?.Element != null && s_states.TryGetValue(routine.Element, out var state) && state.Version == version)
+            {
+                table = state.Table;
+                pending = state.Pending;
+                return table != null && !pending;
+            }
+
+            table = null;
+            pending = false;
+            return false;
+        }
+
+        /// <summary>
+        /// Whether the analysis of the routine has started and not completed yet (it waits for its 2nd pass).
+        /// </summary>
+        public static bool IsAnalysisPending(IRoutine routine)
+            => routine?.Element != null && s_states.TryGetValue(routine.Element, out var state) && state.Pending;
+
+        void SetState(bool pending)
+        {
+            if (Routine.Element != null)
+            {
+                var state = s_states.GetOrCreateValue(Routine.Element);
+                state.Version = _version;
+                state.Pending = pending;
+                state.Table = pending ? null : Table;
+            }
+        }
+
         public IRoutine Routine { get; }
 
         /// <summary>
@@ -80,6 +133,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         {
             Routine = routine;
             TypeRefContext = new TypeRefContext();
+            _version = tables?.Version ?? 0;
 
             LocalsTable.CollectLocals(routine, tables, null, out var variables, out var hasYield, out _, out _);
             Table = new LocalsTable(TypeRefContext, variables, hasYield);
@@ -98,10 +152,12 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         /// <returns>Whether the routine was analysed.</returns>
         public bool AnalyseRoutine(bool isLambda, out bool need2ndPass, LocalsState callState = null, TypeRefMask expectedLambdaType = default)
         {
+            SetState(pending: true);
             _visitor.State = CreateInitialState(isLambda ? callState : null);
             _visitor.VisitCFG(ControlFlowGraph);
 
             need2ndPass = _visitor.Requires2ndPass;
+            SetState(pending: need2ndPass);
             return true;
         }
 
@@ -113,6 +169,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
             _visitor.Signalize2ndPass();
             _visitor.State = CreateInitialState(null);
             _visitor.VisitCFG(ControlFlowGraph);
+            SetState(pending: false);
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using Renvilia.VisualStudio.Shell.OutputWindow;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 
 namespace Renvilia.VisualStudio.Profiler.OutputPane
 {

@@ -2,6 +2,7 @@ using System;
 using Renvilia.PHP.Profiler.Cachegrind.Model;
 using Renvilia.VisualStudio.Profiler.ViewWindow;
 using Renvilia.VisualStudio.Profiler.ViewWindow.DetailsControl;
+using FunctionsControl = Renvilia.VisualStudio.Profiler.ViewWindow.FunctionsControl;
 
 namespace Renvilia.VisualStudio.Profiler.Presentation
 {

@@ -3,7 +3,7 @@ using Renvilia.PHP.Profiler.Cachegrind.Model;
 using Renvilia.VisualStudio.Profiler.OutputPane;
 using Renvilia.VisualStudio.Profiler.ViewWindow;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using PHP.Project.Immutable.Profiler;
 using System;
 using System.ComponentModel.Composition;

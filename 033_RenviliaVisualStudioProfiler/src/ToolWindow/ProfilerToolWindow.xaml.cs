@@ -11,7 +11,7 @@ using System.Windows.Input;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TextManager.Interop;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.VisualStudio.Shell.OutputWindow;
 using Renvilia.VisualStudio.Resources;
 using Renvilia.VisualStudio.Profiler.ViewWindow;

@@ -13,7 +13,7 @@ namespace Renvilia.VisualStudio.Profiler.ViewWindow
     /// Adapts a loaded cachegrind file to the flame graph view; node objects handed back by the
     /// view are the FnCallSite instances this model created.
     /// </summary>
-    class CachegrindFlameGraphModel : FlameGraphModel
+    class CachegrindFlameGraphModel
     {
         readonly ICachegrindFile _file;
 
@@ -37,27 +37,27 @@ namespace Renvilia.VisualStudio.Profiler.ViewWindow
         /// <summary>
         /// Gets root nodes of the flame graph.
         /// </summary>
-        public override IEnumerable<FlameGraphElement> GetRootElements()
+        public IEnumerable<FlameGraphElement> GetRootElements()
         {
             // A root's weight is its self cost plus the cost of every outgoing call; a root with
             // no calls weighs just its self cost.
-            return _file.Roots.Select(x => ToElement(x, x.SelfCost + x.Calls.Sum(call => call.Cost)));
+            return _file.Roots.Select(x => ToElement(x, x.SelfCost + x.EnumerateCalls(_file).Sum(call => call.Cost)));
         }
 
         /// <summary>
         /// Gets children of a specified node.
         /// </summary>
-        public override IEnumerable<FlameGraphElement> GetChildElements(object node)
+        public IEnumerable<FlameGraphElement> GetChildElements(object node)
         {
             // A child is weighted by the cost of that particular call, not by the callee's total,
             // so a function called from several places splits its weight.
-            return ((FnCallSite)node).Calls.Select(x => ToElement(x.Callee, x.Cost));
+            return ((FnCallSite)node).EnumerateCalls(_file).Select(x => ToElement(x.Callee, x.Cost));
         }
 
         /// <summary>
         /// Gets text representation of a node.
         /// </summary>
-        public override string GetLabel(object node)
+        public string GetLabel(object node)
         {
             return Labels.GetFullLabel((FnCallSite)node);
         }
@@ -65,7 +65,7 @@ namespace Renvilia.VisualStudio.Profiler.ViewWindow
         /// <summary>
         /// Gets the time in seconds of given weight.
         /// </summary>
-        public override double ValueToSeconds(long weight)
+        public double ValueToSeconds(long weight)
         {
             return _file.TimeToSeconds((double)weight);
         }
@@ -73,7 +73,7 @@ namespace Renvilia.VisualStudio.Profiler.ViewWindow
         /// <summary>
         /// Gets the total memory usage of the file.
         /// </summary>
-        public override long GetMemoryUsage()
+        public long GetMemoryUsage()
         {
             return _file.Memory_Bytes();
         }

@@ -326,7 +326,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// <param name="phpdoc">PHPDoc to search the tag in. Can be <c>null</c>.</param>
         /// <param name="varname">Variable name.</param>
         /// <returns><c>@global</c> description or <c>null</c>.</returns>
-        public static TypeVarDescTag GetGlobalTag(IDocBlock phpdoc, VariableName varname)
+        public static TypeVarDescTag GetGlobalTag(this IDocBlock phpdoc, VariableName varname)
         {
             if (phpdoc != null)
             {
@@ -387,7 +387,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
             return phpdoc?.GetElementOfType<ExtendsTag>();
         }
 
-        public static QualifiedNameSpec GetTraitUseSpec(IDocBlock phpdoc, QualifiedName qn)
+        public static QualifiedNameSpec GetTraitUseSpec(this IDocBlock phpdoc, QualifiedName qn)
         {
             // Unlike the other lookups, phpdoc must not be null here.
             foreach (var utag in phpdoc.OfType<UseTag>())

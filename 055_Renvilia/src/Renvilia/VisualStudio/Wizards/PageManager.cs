@@ -11,6 +11,9 @@ using System.Xml;
 using EnvDTE;
 using Microsoft.VsWizards.ImportProjectFolderWizard;
 using Microsoft.VSWizards;
+using PHP.Publish;
+using Renvilia.VisualStudio.Shell;
+using Renvilia.VisualStudio.Wizards.ImportProjectWizard;
 
 namespace Renvilia.VisualStudio.Wizards
 {
@@ -105,6 +108,31 @@ namespace Renvilia.VisualStudio.Wizards
 		}
 
 		#endregion // Private Properties
+
+		#region Public Properties
+
+		/// <summary>
+		/// The page choosing the source folder, local or remote; created on first use.
+		/// </summary>
+		public SourcePage SourcePage => sourcePage ?? (sourcePage = new SourcePage(this, parent));
+
+		/// <summary>
+		/// The page downloading a remote source; created on first use.
+		/// </summary>
+		public DownloadRemotePage DownloadRemotePage => downloadRemotePage ?? (downloadRemotePage = new DownloadRemotePage(this, parent));
+
+		/// <summary>
+		/// The publish service reading remote folders; null where publishing is not installed.
+		/// </summary>
+		public IPublishService PublishService => GetService<IPublishService>();
+
+		public T GetService<T>() where T : class => Services.GetService<T>();
+
+		public void TrackEvent(string eventName) => Services.Telemetry?.TrackEvent(eventName);
+
+		public void TrackException(Exception exception) => TrackHelpers.TrackException(exception);
+
+		#endregion // Public Properties
 
 		#region Private Methods
 
@@ -261,6 +289,8 @@ namespace Renvilia.VisualStudio.Wizards
 		#region Fields
         private ArrayList pageList;
 		private PhpWizardPage firstPage;
+		private SourcePage sourcePage;
+		private DownloadRemotePage downloadRemotePage;
 		
 		/// <summary>
 		/// Used to store a reference to the parent form so we don't have

@@ -86,6 +86,11 @@ namespace Renvilia.PHP.Syntax
         public bool IsToStringName => Equals(SpecialMethodNames.Tostring);
         public bool IsCloneName => Equals(SpecialMethodNames.Clone);
 
+        /// <summary>
+        /// A name made by the parser, not written in the code (<c>class@anonymous#...</c>); no PHP identifier contains <c>@</c>.
+        /// </summary>
+        public bool IsGenerated => Value != null && Value.IndexOf('@') >= 0;
+
         #endregion
 
         public bool Equals(Name other) => string.Equals(Value, other.Value, StringComparison.OrdinalIgnoreCase);

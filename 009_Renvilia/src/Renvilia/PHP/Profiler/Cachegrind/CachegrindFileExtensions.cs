@@ -11,7 +11,7 @@ namespace Renvilia.PHP.Profiler.Cachegrind
         /// <summary>
         /// Get the value of time in seconds based on the format.
         /// </summary>
-        public static double TimeToSeconds(ICachegrindFile model, double timeValue)
+        public static double TimeToSeconds(this ICachegrindFile model, double timeValue)
         {
             // Only the "Time_(10ns)" event unit is recognised; it must be the first event because
             // the first summary number is read as time. Any other unit yields 0.0, not -1.

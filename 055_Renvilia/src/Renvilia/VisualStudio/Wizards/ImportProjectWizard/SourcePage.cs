@@ -237,7 +237,7 @@ namespace Renvilia.VisualStudio.Wizards.ImportProjectWizard
                     // each time the remote source is selected.
                     if (comboProfiles.Items.Count <= 1)
                     {
-                        var profile = PublishService.ShowPublishDialog(PublishProject, createNewProfile: true, addslndirectory: false, selectprofile: null);
+                        var profile = PublishService.ShowPublishDialog(PublishProject, createNewProfile: true, publishOnFinish: false, selectedProfile: null);
                         UpdateRemoteProfiles(profile);
                     }
                 })
@@ -580,8 +580,8 @@ namespace Renvilia.VisualStudio.Wizards.ImportProjectWizard
             return PublishService.ShowPublishDialog(
                 PublishProject,
                 createNewProfile: createNewProfile,
-                addslndirectory: false,
-                selectprofile: PublishProject.LastUsedProfileName);
+                publishOnFinish: false,
+                selectedProfile: PublishProject.LastUsedProfileName);
         }
 
         private void comboProfiles_SelectedIndexChanged(object sender, EventArgs e)
@@ -638,6 +638,8 @@ namespace Renvilia.VisualStudio.Wizards.ImportProjectWizard
         /// This returns an empty array, never null.
         /// </summary>
         public string[] GetExplicitDirectories() => new string[0];
+
+        public System.Threading.Tasks.Task<string[]> GetExplicitDirectoriesAsync() => System.Threading.Tasks.Task.FromResult(GetExplicitDirectories());
     }
 
     internal static class WizardPageHelpers
