@@ -22,7 +22,7 @@ namespace Renvilia.PHP.CodeSense.Completion
     public static class SpecializedArgumentsCompletion
     {
         /// <summary>Converts given literal to expression with starting summary.</summary>
-        public static IExpression AsExpr(string value, INodeSpan span = null, string summary = null, CompletionListedDelegate displayCallback = null)
+        public static IExpression AsExpr(this string value, INodeSpan span = null, string summary = null, CompletionListedDelegate displayCallback = null)
         {
             // The literal carries no source position; any span given is attached as a property so
             // the suggestion can point back to its origin.

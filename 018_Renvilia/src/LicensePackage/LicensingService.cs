@@ -257,7 +257,7 @@ namespace Renvilia.LicensePackage
             // is requested even when a dialog is showing.
             if (packageLicense.KeyIsBlacklisted)
             {
-                AboutDialogController.Instance.ShowActivation(package, Resources.keyBlacklistedMessage, commercial: false);
+                AboutDialogController.Instance.ShowActivation(package, Resources.keyBlacklistedMessage, showState: false);
                 return;
             }
 
@@ -266,7 +266,7 @@ namespace Renvilia.LicensePackage
 
             if (packageLicense.Reactivate)
             {
-                AboutDialogController.Instance.ShowActivation(package, Resources.reactivationNeeded, commercial: false);
+                AboutDialogController.Instance.ShowActivation(package, Resources.reactivationNeeded, showState: false);
                 return;
             }
 
@@ -274,7 +274,7 @@ namespace Renvilia.LicensePackage
             {
                 switch (packageLicense.TrialLicenseState)
                 {
-                    case TrialState.TrialOn:
+                    case TrialState.Valid:
 
                         var daysRemains = packageLicense.TrialDaysRemain;
                         // Fires once when three or fewer days remain; the flag is set before
@@ -302,7 +302,7 @@ namespace Renvilia.LicensePackage
                             if (LastUnregisteredNotification != lastUnregisteredNotification)
                             {
                                 LastUnregisteredNotification = lastUnregisteredNotification;
-                                AboutDialogController.Instance.ShowWelcome(package, firstTime: true);
+                                AboutDialogController.Instance.ShowWelcome(package, isRegistration: true);
                             }
                         }
                         break;
@@ -329,7 +329,7 @@ namespace Renvilia.LicensePackage
                                 }
                                 else
                                 {
-                                    AboutDialogController.Instance.ShowActivation(package, null, commercial: true);
+                                    AboutDialogController.Instance.ShowActivation(package, null, showState: true);
                                 }
                             }
                         }
@@ -338,7 +338,7 @@ namespace Renvilia.LicensePackage
             }
             else if (keyActivated && !packageLicense.LicenseEnabled())
             {
-                AboutDialogController.Instance.ShowActivation(package, null, commercial: true);
+                AboutDialogController.Instance.ShowActivation(package, null, showState: true);
             }
         }
 
@@ -429,7 +429,7 @@ namespace Renvilia.LicensePackage
             var package = FindPackage(packageGuid);
             if (package != null)
             {
-                AboutDialogController.Instance.ShowActivation(package, messageText, commercial: false);
+                AboutDialogController.Instance.ShowActivation(package, messageText, showState: false);
             }
 
             // True only when the package exists and its license is enabled at this point; an

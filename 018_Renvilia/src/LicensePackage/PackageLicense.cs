@@ -1186,7 +1186,7 @@ namespace Renvilia.LicensePackage
                 var types = new[] {
                         typeof(PackageLicense), // our assembly, maybe replaced by an older version
                         typeof(object), // microsoft core
-                        typeof(PHP.VisualStudio.Language.Immutable.ILicensingService), // maybe we are faster then our language service that is usually loaded and we are in the same directory
+                        typeof(global::PHP.VisualStudio.Language.Immutable.ILicensingService), // maybe we are faster then our language service that is usually loaded and we are in the same directory
                         typeof(EnvDTE.DTE), // visual studio itself, definetly loaded
                     };
 

@@ -4,7 +4,6 @@ using Renvilia.LicensePackage.Utils;
 using Renvilia.VisualStudio.Features;
 using Renvilia.VisualStudio.Licensing;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Features;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudioTools;
 using System;
@@ -24,7 +23,7 @@ namespace Renvilia.LicensePackage.UI
     /// </summary>
     internal partial class AboutDialog : DialogWindowVersioningWorkaround, IActivationService
     {
-        public Renvilia.VisualStudio.Licensing.PackageInfo PackageInfo { get; }
+        public Renvilia.LicensePackage.PackageInfo PackageInfo { get; }
 
         // Using a DependencyProperty as the backing store for WindowTitle.  This enables animation, styling, binding, etc...
         static readonly DependencyProperty WindowTitleProperty =
@@ -88,7 +87,7 @@ namespace Renvilia.LicensePackage.UI
 
         public ICommand MouseDoubleClickCommand { get; }
 
-        internal AboutDialog(Renvilia.VisualStudio.Licensing.PackageInfo packageInfo)
+        internal AboutDialog(Renvilia.LicensePackage.PackageInfo packageInfo)
         {
             // binding required for certain properties
             this.DataContext = this;

@@ -1,6 +1,6 @@
 using Renvilia.VisualStudio.Licensing;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using System.Threading.Tasks;
 using System.Windows;
 

@@ -1,4 +1,3 @@
-using Renvilia.VisualStudio.Toolbox;
 using System.Threading.Tasks;
 
 namespace Renvilia.LicensePackage.UI

@@ -1,4 +1,3 @@
-using Renvilia.VisualStudioTools;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Navigation;

@@ -8,7 +8,7 @@ namespace Renvilia.LicensePackage.UI
     using System.Windows.Controls;
     using Renvilia.VisualStudio.Licensing;
     using Renvilia.VisualStudio.Resources;
-    using Renvilia.VisualStudio.Shell.Services;
+    using static Renvilia.VisualStudio.Shell.Services;
     partial class LicenseState : UserControl, IAboutDialogContent, IAboutDialogAction
     {
         public string BuyUrl
@@ -157,7 +157,7 @@ namespace Renvilia.LicensePackage.UI
             }
             else if (license.IsKeyActivated())
             {
-                LicenseIcon = license.LicenseEnabled() ? LicenseIcon.Accept : LicenseIcon.Alert;
+                LicenseIcon = license.LicenseEnabled() ? LicenseIcon.Unlocked : LicenseIcon.Alert;
 
                 if (license.SubscriptionValidTo is DateTime validTo)
                 {

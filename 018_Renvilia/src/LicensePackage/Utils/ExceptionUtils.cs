@@ -1,4 +1,4 @@
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 
 namespace Renvilia.LicensePackage.Utils
 {

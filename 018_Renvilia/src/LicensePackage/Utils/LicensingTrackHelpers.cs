@@ -1,5 +1,5 @@
 using Renvilia.VisualStudio.Features;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using System.Collections.Generic;
 using System.Globalization;
 

@@ -71,7 +71,7 @@ namespace Renvilia.VisualStudio.Licensing
         /// </summary>
         /// <param name="feature">The feature to check.</param>
         /// <returns>Value indicating whether the feature is available.</returns>
-        internal static bool IsFeatureAvailable(PhpFeature feature) => (feature.Availability & PhpFeatureAvailability.FreeAndTrial) != 0 || IsPackageRegistered(PhpProjectPkgGuid);
+        internal static bool IsFeatureAvailable(PhpFeature feature) => feature.Availability.IsCommunity() || IsPackageRegistered(PhpProjectPkgGuid);
 
         /// <summary>
         /// Removes all the license related values from the registry.

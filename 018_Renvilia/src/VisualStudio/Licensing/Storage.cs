@@ -5,6 +5,7 @@ namespace Renvilia.VisualStudio.Licensing
     internal abstract class LicenseStorage : IDisposable
     {
         public T GetValue<T>( string key ) => TryGetValue<T>(key, out var value) ? value : default;
+        public T GetValue<T>( string key, T defaultValue ) => TryGetValue<T>(key, out var value) ? value : defaultValue;
         public abstract bool TryGetValue<T>( string key, out T value );
         public abstract void DeleteValue( string key );
         public abstract void SetValue<T>( string key, T value );

@@ -48,7 +48,8 @@ namespace Renvilia.LicensePackage.UI.NotifyWindow
             TextBlock.Inlines.Clear();
             TextBlock.Text = string.Empty;
 
-            for (int i = 0, last = 0; i < format.Length; i++)
+            int last = 0;
+            for (int i = 0; i < format.Length; i++)
             {
                 var start = i;
 
