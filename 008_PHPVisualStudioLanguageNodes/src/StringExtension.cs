@@ -80,6 +80,21 @@ namespace PHP.VisualStudio.Language.Nodes
         /// </summary>
         public static string ToSnakeCase(this string text) => string.IsNullOrEmpty(text) ? text : ToWords(text).Replace(' ', '_');
 
+        /// <summary>
+        /// The id of a Blade view or component in kebab case: <paramref name="prefix"/> followed by the segments of
+        /// <paramref name="rawname"/> (separated by <c>/</c>) joined by <c>.</c>, each in kebab case (<c>UserProfile</c> gives <c>user-profile</c>).
+        /// </summary>
+        public static string LaravelViewKebabCase(string prefix, string rawname)
+        {
+            var segments = (rawname ?? string.Empty).Split('/');
+            for (int i = 0; i < segments.Length; i++)
+            {
+                segments[i] = ToWords(segments[i]).Replace(' ', '-');
+            }
+
+            return prefix + string.Join(".", segments);
+        }
+
         /// <summary>Words separated by underscores or dashes joined, each with its first character in upper case: <c>first_name</c> gives <c>FirstName</c>.</summary>
         static string ToStudly(string text)
         {

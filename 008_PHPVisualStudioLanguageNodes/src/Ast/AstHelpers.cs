@@ -32,6 +32,108 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
     public static class AstHelpers
     {
         /// <summary>
+        /// Whether the expression may stand where PHP wants a constant expression (constant, property and parameter
+        /// initializers, attribute arguments): literals, constants, class constants, arrays and operators over them,
+        /// and <c>new</c> with such arguments. <paramref name="invalid"/> gets the parts that may not.
+        /// </summary>
+        public static bool IsConstantExpression(this IExpression expr, out LangElement[] invalid)
+        {
+            var list = new List<LangElement>();
+            CollectNonConstant(expr as Expression, list);
+            invalid = list.ToArray();
+            return list.Count == 0;
+        }
+
+        static void CollectNonConstant(Expression expr, List<LangElement> invalid)
+        {
+            switch (expr)
+            {
+                case null:
+                case Literal _:
+                case GlobalConstUse _:
+                case ClassConstUse _:
+                case PseudoConstUse _:
+                    return;
+                case ArrayEx array:
+                    foreach (var item in array.Items)
+                    {
+                        if (item == null) continue;
+                        CollectNonConstant(item.Index, invalid);
+                        CollectNonConstant(item.Value, invalid);
+                    }
+                    return;
+                case BinaryEx binary:
+                    CollectNonConstant(binary.LeftExpr, invalid);
+                    CollectNonConstant(binary.RightExpr, invalid);
+                    return;
+                case UnaryEx unary:
+                    CollectNonConstant(unary.Expr, invalid);
+                    return;
+                case ConcatEx concat:
+                    foreach (var e in concat.Expressions) CollectNonConstant(e, invalid);
+                    return;
+                case ConditionalEx conditional:
+                    CollectNonConstant(conditional.CondExpr, invalid);
+                    CollectNonConstant(conditional.TrueExpr, invalid);
+                    CollectNonConstant(conditional.FalseExpr, invalid);
+                    return;
+                case ItemUse item:
+                    CollectNonConstant(item.Array, invalid);
+                    CollectNonConstant(item.Index, invalid);
+                    return;
+                case NewEx @new:
+                    foreach (var p in @new.CallSignature.Parameters) CollectNonConstant(p.Expression, invalid);
+                    return;
+                default:
+                    invalid.Add(expr);
+                    return;
+            }
+        }
+
+        /// <summary>
+        /// The doc comment written right above the statement: the one attached to it, otherwise the last doc comment
+        /// of the file that ends before the statement with only white space between them; <c>null</c> if none.
+        /// </summary>
+        public static IDocBlock GuessPHPDocAbove(this IStatement stmt)
+        {
+            if (stmt == null) return null;
+            if (stmt.GetPHPDoc() is IDocBlock attached) return attached;
+
+            var unit = stmt.LookupContainingElement<GlobalCode>()?.ContainingSourceUnit;
+            if (unit is IDocBlocksContainer container && container.PhpDocBlocks is { } blocks)
+            {
+                for (int i = blocks.Count - 1; i >= 0; i--)
+                {
+                    var end = blocks[i].Extent.End;
+                    if (end <= stmt.Span.Start)
+                    {
+                        var code = (unit as CodeSourceUnit)?.Code;
+                        return code == null || string.IsNullOrWhiteSpace(code.Substring(end, stmt.Span.Start - end)) ? blocks[i] : null;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// The primitive type of the literal's value; <c>(PrimitiveType)(-1)</c> for a literal of none of them.
+        /// </summary>
+        public static PrimitiveTypeRef.PrimitiveType GetLiteralPrimitiveType(this Literal literal)
+        {
+            switch (literal)
+            {
+                case LongIntLiteral _: return PrimitiveTypeRef.PrimitiveType.@int;
+                case DoubleLiteral _: return PrimitiveTypeRef.PrimitiveType.@float;
+                case StringLiteral _:
+                case BinaryStringLiteral _: return PrimitiveTypeRef.PrimitiveType.@string;
+                case BoolLiteral _: return PrimitiveTypeRef.PrimitiveType.@bool;
+                case NullLiteral _: return PrimitiveTypeRef.PrimitiveType.@null;
+                default: return (PrimitiveTypeRef.PrimitiveType)(-1);
+            }
+        }
+
+        /// <summary>
         /// Creates a source unit.
         /// </summary>
         public static void CreateUnit(IProjectContainer project, string code, string fname, ErrorSink errors, LexicalStates initialState, out AstSourceUnit unit, out PhpNodesFactory factory)
@@ -231,7 +333,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <remarks>
         /// If nested source units are implemented, the filename should be resolved to the root source unit.
         /// </remarks>
-        public static bool TryResolveFilePath(ILangElement expr, out string rootPathOrUri)
+        public static bool TryResolveFilePath(this ILangElement expr, out string rootPathOrUri)
         {
             // LangElement keeps its source unit directly; any other element has to walk up to its
             // GlobalCode first.
@@ -924,7 +1026,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <summary>
         /// Gets value if given syntax node corresponds to <c>if (!function_exists('name')) { function name() {} }</c>
         /// </summary>
-        internal static bool IsFunctionPolyfillCondition(IExpression condition, QualifiedName qname)
+        internal static bool IsFunctionPolyfillCondition(this IExpression condition, QualifiedName qname)
         {
             // Only simple, unqualified function names are treated as polyfills, and the first call
             // argument must be a string literal equal to that name.
@@ -939,11 +1041,11 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <summary>
         /// Gets value if given syntax node corresponds to <c>if (!class_exists('name')) { class name {} }</c>
         /// </summary>
-        internal static bool IsClassPolyfillCondition(IExpression condition, QualifiedName qname)
+        internal static bool IsClassPolyfillCondition(this IExpression condition, QualifiedName qname)
         {
             // Conditions joined with || are searched recursively on both sides, so a guard like
             // !class_exists('A') || !interface_exists('A') matches either name.
-            if (condition.Operation == Operations.LogicOr && condition is BinaryEx binary)
+            if (condition.Operation == Operations.Or && condition is BinaryEx binary)
             {
                 return
                     IsClassPolyfillCondition(binary.RightExpr, qname) ||

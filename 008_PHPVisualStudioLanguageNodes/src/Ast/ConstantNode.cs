@@ -3,6 +3,7 @@ using PHP.VisualStudio.Language.Ast;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Environments;
+using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.DocComments;
@@ -322,6 +323,11 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
     /// </summary>
     internal sealed class ClassConstantNode : ConstantNode, ITableTypeMember
     {
+        public ClassConstantNode(ClassConstantDecl decl, TypeNode scope)
+            : base(decl, new QualifiedNameRef(decl.Name.Span, new QualifiedName(new Name(decl.Name.Name.Value))), decl.Initializer, decl.GetPHPDoc(), scope)
+        {
+        }
+
         /// <summary>
         /// The class constant element.
         /// </summary>

@@ -81,8 +81,8 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 
             // The define() call is wrapped as a global constant declaration so callers see one
             // node shape for both forms.
-            var x = new Renvilia.PHP.Syntax.Ast.GlobalConstantDecl(element.Span, true, name, element.Span, initializer);
-            AddNode(new ConstantNode(x, phpdoc, _scope));
+            var x = new Renvilia.PHP.Syntax.Ast.GlobalConstantDecl(element.Span, true, new VariableNameRef(element.Span, name), initializer);
+            AddNode(new ConstantNode(x, new QualifiedNameRef(element.Span, QualifiedName.Parse(name, true)), initializer, phpdoc, _scope));
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
                         // define('A') with one argument still adds a constant, with a null
                         // initializer.
                         Expression initializer = (arglist.Length >= 2) ? arglist[1].Expression : null;
-                        PHPDocBlock phpdoc = AstHelpers.GetPHPDoc(x);
+                        PHPDocBlock phpdoc = x.GetPHPDoc() as PHPDocBlock;
                         AddConstantNode(name_strLit, name_strLit.Value, initializer, phpdoc);
                     }
                 }

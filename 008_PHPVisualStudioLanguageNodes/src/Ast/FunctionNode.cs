@@ -1,6 +1,7 @@
 using System;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis;
+using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Syntax;

@@ -289,7 +289,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
                 TypeArguments = this.GetTypeArgumentsName(),
                 Attributes = this.MemberAttributes.AsMemberAttributes() | Renvilia.PHP.Manual.Model.MemberAttributes.Virtual,
                 Parameters = _tag.Parameters.GetFunctionParametersModel(),
-                Uri = NodeHelpers.TryGetPosition(_tag.Span, TypeNode.GlobalCode.ContainingSourceUnit, out int line, out int _)
+                Uri = NodeHelpers.TryGetPosition(_tag.Span, TypeNode.GlobalCode.ContainingSourceUnit.LineBreaks, out int line, out int _)
                     ? $"#{line}"
                     : null,
             };

@@ -100,8 +100,8 @@ namespace PHP.VisualStudio.Language.Nodes.Common
         /// Model::active() resolves there.
         /// </summary>
         public EloquentScopeMethodNode(IMethodNode method) : base(method, AsLocalScopeName(method.Name),
-            memberAttributes: PhpMemberAttributes.Static,
-            memberOf: LaravelFrameworkExtensions.s_Illuminate_Database_Query_Builder)
+            newMemberAttributes: PhpMemberAttributes.Static,
+            newMemberOf: LaravelFrameworkExtensions.s_Illuminate_Database_Query_Builder)
         {
         }
 

@@ -92,7 +92,7 @@ namespace PHP.VisualStudio.Language.Nodes.Common
                     foreach (var prop in properties)
                     {
                         nodes.Add(
-                            new EloquentModelFieldNode(TypeNode.QualifiedName, prop.name, prop.nativeType, null));
+                            new EloquentModelFieldNode(TypeNode.QualifiedName, prop.Property, prop.PropertyType, null));
                     }
 
                     if (TypeNode is ITypeNodeEx typeNodeEx)
@@ -170,10 +170,10 @@ namespace PHP.VisualStudio.Language.Nodes.Common
                             var prop = resolvedProperties[i];
                             // Columns with a null or empty name are skipped. They produce no
                             // where-method and do not enter the hash.
-                            if (!string.IsNullOrEmpty(prop.name))
+                            if (!string.IsNullOrEmpty(prop.Property))
                             {
-                                nodes.Add(new EloquentWhereMethodNode(prop.name, prop.nativeType, TypeNode));
-                                hash ^= StringComparer.Ordinal.GetHashCode(prop.name);
+                                nodes.Add(new EloquentWhereMethodNode(prop.Property, prop.PropertyType, TypeNode));
+                                hash ^= StringComparer.Ordinal.GetHashCode(prop.Property);
                             }
                         }
                     }

@@ -424,7 +424,7 @@ namespace PHP.VisualStudio.Language.Nodes.Composer
                 // indexing of the packages located next to the project
                 // may cause break, e.g. indexing of Illuminate/Console from another place,
                 // when we are indexing current project which contains this dependency
-                foreach (var projectroot in project.ProjectRootDirectories(includeSubfolders: true))
+                foreach (var projectroot in project.ProjectRootDirectories())
                 {
                     if (projectroot.AsSpan().IsSubPath(packageInstallPath, out var _, StringComparison.InvariantCultureIgnoreCase))
                     {

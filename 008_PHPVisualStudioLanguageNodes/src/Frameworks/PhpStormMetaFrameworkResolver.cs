@@ -440,11 +440,11 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                         else if (expr is DirectClassConstUse cconstexpr)
                         {
                             // Take class name and constant name, treat the rest as string
-                            if (cconstexpr.TargetType is INamedTypeRef cname && !cconstexpr.Name.IsClass())
+                            if (cconstexpr.TargetType is INamedTypeRef cname && !cconstexpr.Name.Name.Value.Equals("class", StringComparison.OrdinalIgnoreCase))
                             {
                                 foreach (var kv in ArrayMap.Items)
                                 {
-                                    if (kv.Index is DirectClassConstUse kk && kk.Name == cconstexpr.Name)
+                                    if (kv.Index is DirectClassConstUse kk && kk.Name.Name.Equals(cconstexpr.Name.Name))
                                     {
                                         if (kk.TargetType is INamedTypeRef cname_other && cname.ClassName == cname_other.ClassName)
                                         {
@@ -883,7 +883,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
 
                                 if (paramz.Length == 1 && paramz[0].Expression is StringLiteral defaultPhpType)
                                 {
-                                    return new MapReturnType(key, ArrayEx.CreateArray(Span.Invalid, new[] { ArrayItem.CreateValueItem(
+                                    return new MapReturnType(key, ArrayEx.CreateArray(Span.Invalid, new[] { new ArrayItem(Span.Invalid, 
                                         StringLiteral.Create(Span.Invalid, string.Empty),                       // default value/case
                                         defaultPhpType
                                         ) }, true));

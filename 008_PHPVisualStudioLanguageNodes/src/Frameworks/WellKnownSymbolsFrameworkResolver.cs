@@ -112,6 +112,27 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             #region ICfgAnalysisExtension
 
             /// <summary>
+            /// The type of <c>array_map($callback, $array, ...)</c>: an array of what the callback returns;
+            /// void when the callback's return type is not known.
+            /// </summary>
+            static TypeRefMask _array_map_result(TypeRefContext ctx, CallSignature signature)
+            {
+                var args = signature.Parameters;
+                if (args.Length < 2 || args[0].Expression == null)
+                {
+                    return default;
+                }
+
+                TypeRefMask elements = default;
+                foreach (var t in ctx.GetTypes((TypeRefMask)args[0].Expression.TypeInfoValue))
+                {
+                    if (t.IsLambda) elements |= t.LambdaReturnType;
+                }
+
+                return elements.IsVoidOrAnyType ? default : ctx.GetArrayTypeMask(elements);
+            }
+
+            /// <summary>
             /// Returns true only when it set tmask; on false the caller keeps its own inference and
             /// tmask is left as passed in.
             /// </summary>

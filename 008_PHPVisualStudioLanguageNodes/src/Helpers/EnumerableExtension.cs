@@ -84,6 +84,40 @@ namespace System.Collections.Generic
         }
 
         /// <summary>
+        /// Maps each item and keeps the results that satisfy <paramref name="predicate"/>; <c>null</c> gives an empty array.
+        /// </summary>
+        public static TResult[] SelectToArray<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector, Func<TResult, bool> predicate)
+        {
+            var result = new List<TResult>();
+            foreach (var item in items ?? Enumerable.Empty<T>())
+            {
+                var value = selector(item);
+                if (predicate(value)) result.Add(value);
+            }
+
+            return result.Count == 0 ? Renvilia.PHP.Syntax.EmptyArray<TResult>.Instance : result.ToArray();
+        }
+
+        /// <summary>
+        /// Maps each item of the span into a new array.
+        /// </summary>
+        public static TResult[] SelectToArray<T, TResult>(this ReadOnlySpan<T> items, Func<T, TResult> selector)
+        {
+            if (items.IsEmpty)
+            {
+                return Renvilia.PHP.Syntax.EmptyArray<TResult>.Instance;
+            }
+
+            var result = new TResult[items.Length];
+            for (int i = 0; i < result.Length; i++)
+            {
+                result[i] = selector(items[i]);
+            }
+
+            return result;
+        }
+
+        /// <summary>
         /// Maps each item with a selector that takes a state argument, into a new array.
         /// </summary>
         public static TResult[] SelectToArray<T, TState, TResult>(this IReadOnlyList<T> items, Func<T, TState, TResult> selector, TState state)
@@ -183,6 +217,47 @@ namespace System.Collections.Generic
             }
 
             return sb;
+        }
+
+        /// <summary>
+        /// The items that are not <c>null</c>.
+        /// </summary>
+        public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> source) where T : class
+        {
+            foreach (var item in source)
+            {
+                if (item != null) yield return item;
+            }
+        }
+
+        /// <summary>
+        /// Calls <paramref name="action"/> for every item.
+        /// </summary>
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source)
+            {
+                action(item);
+            }
+        }
+
+        /// <summary>
+        /// Makes the collection hold the given items: removes the ones no longer there and adds the new ones,
+        /// so observers are notified only of the changes.
+        /// </summary>
+        public static void UpdateList<T>(this System.Collections.ObjectModel.ObservableCollection<T> list, IEnumerable<T> items)
+        {
+            var newitems = items as ICollection<T> ?? items.ToList();
+
+            for (int i = list.Count - 1; i >= 0; i--)
+            {
+                if (!newitems.Contains(list[i])) list.RemoveAt(i);
+            }
+
+            foreach (var item in newitems)
+            {
+                if (!list.Contains(item)) list.Add(item);
+            }
         }
     }
 }

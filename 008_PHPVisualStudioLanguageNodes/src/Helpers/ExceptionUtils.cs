@@ -8,7 +8,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         /// Works for both references and nullable values; the exception names the type, not the
         /// parameter.
         /// </summary>
-        public static void ThrowIfNull<T>(T value)
+        public static void ThrowIfNull<T>(this T value)
         {
             if (value is null) ThrowNull<T>();
         }

@@ -229,7 +229,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 var returnHint = func.GetReturnType(returnTypeHint & ~TypeHintKind.UnknownType);
                 if (returnHint.HasValue)
                 {
-                    returnString = Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers.ToString(returnHint, null, binding, displayOnlyObjType: !phpDocSyntax, phpDocArrayTypes: phpDocSyntax, naming: naming, fqnType);
+                    returnString = Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers.ToString(returnHint, null, binding, consolidateArrays: !phpDocSyntax, targetNamingContext: naming, fqnType: fqnType);
                 }
                 else if ((returnTypeHint & TypeHintKind.UnknownType) != 0)
                 {
@@ -370,7 +370,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 var hint = newTypeHint ?? func.GetParameterType(parameter, typeHintKind);
                 if (hint.HasValue)
                 {
-                    typeString = Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers.ToString(hint, null, binding, displayOnlyObjType: !phpDocSyntax, phpDocArrayTypes: phpDocSyntax, naming: naming, fqnType);
+                    typeString = Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers.ToString(hint, null, binding, consolidateArrays: !phpDocSyntax, targetNamingContext: naming, fqnType: fqnType);
                 }
                 else if (typeHintKind.IsAnyTypeHint())
                 {
@@ -486,7 +486,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             // can be empty.
             if (returnHint.HasValue || !string.IsNullOrWhiteSpace(returnSummary))
             {
-                string returnTypeName = TypeHelpers.ToString(returnHint, null, null, displayOnlyObjType: false, phpDocArrayTypes: true, naming: naming, fqnType: TypeRefContext.QualifiedNameToStringType.Name);
+                string returnTypeName = Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers.ToString(returnHint, null, null, consolidateArrays: false, targetNamingContext: naming, fqnType: TypeRefContext.QualifiedNameToStringType.Name);
                 string summaryTag = " @return " + returnTypeName;
 
                 NodeHelpers.GenerateDocCommentSummary(lines, indent, summaryTag, returnSummary);

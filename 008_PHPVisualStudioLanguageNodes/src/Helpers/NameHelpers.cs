@@ -126,7 +126,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         /// Gets the full qualified name of the function, concatenation of the containing namespace and the function name.
         /// </summary>
         /// <returns>The full qualified name.</returns>
-        public static QualifiedName GetQualifiedName(this FunctionDecl f) => f.Name.Name.MakeQualifiedName(f.ContainingNamespace);
+        public static QualifiedName GetQualifiedName(this FunctionDecl f) => NameUtils.MakeQualifiedName(f.Name.Name, f.ContainingNamespace);
 
         /// <summary>
         /// Checks if the given name starts with given prefix (case insensitive).

@@ -47,7 +47,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             {
                 return FunctionHelpers.HeaderString(
                         f,
-                        returnTypes: TypeHintKind.TypeHint | TypeHintKind.DocBlock,
+                        returnTypeHint: TypeHintKind.TypeHint | TypeHintKind.DocBlock,
                         templateTypeArgs: templateTypeArgs,
                         naming: naming,
                         binding: binding);
@@ -72,7 +72,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 // header.
                 if (!expectedType.IsAnyType && !expectedType.IsVoid)
                 {
-                    code.Append(ctx.ToString(expectedType, postfixQmark: true, naming: naming, qNameToString: TypeRefContext.QualifiedNameToStringType.ShortNames));
+                    code.Append(ctx.ToString(expectedType, true, nullTypeSyntax: TypeRefContext.NullTypeSyntax.QuestionMarkPrefix, naming: naming, fqnType: TypeRefContext.QualifiedNameToStringType.ShortNames));
                     code.Append(' ');
                 }
 
@@ -114,7 +114,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 if (o.KnownType != null)
                 {
                     // intentionaly "NameHelpers.ShortenNames" only instead of "TypeHelpers.HeaderString"
-                    code.Append(NameHelpers.ShortenNames(o.KnownType, naming, alias: true, global: true, leadingBackslash: true));
+                    code.Append(NameHelpers.ShortenNames(o.KnownType, naming, fullyQualified: true));
                     code.Append(' ');
                 }
 
@@ -128,7 +128,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 
                 // A constant's evaluated value is preferred when one can be taken; otherwise the
                 // text from KnownValue is used.
-                initialValue = (o as ITableConstant).TryGetValue(out object k) ? k.ValueToString() : o.KnownValue;
+                initialValue = (o as ITableConstant).TryGetValue(out object k) ? AstHelpers.ValueToString(k) : o.KnownValue;
             }
             else
             {
@@ -270,6 +270,11 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         /// The method of the given name (case-insensitive, as PHP method names are), or <c>null</c>.
         /// </summary>
         public static IMethodNode FirstOrDefault(this IEnumerable<IMethodNode> methods, QualifiedName name) => methods?.FirstOrDefault(m => name.Name.Equals(m.MemberName));
+
+        /// <summary>
+        /// The function of the given qualified name (case-insensitive, as PHP function names are), or <c>null</c>.
+        /// </summary>
+        public static IFunctionNode FirstOrDefault(this IEnumerable<IFunctionNode> functions, QualifiedName name) => functions?.FirstOrDefault(f => f.QualifiedName == name);
 
         public static bool IsIgnored(this BaseFunctionNode node) => node.Element.GetPHPDoc().HasIgnoreTag() || IsPolyfill(node);
 
@@ -442,12 +447,12 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                         yield return t;
                     }
 
-                    r.References.Foreach(todo.Enqueue);
+                    r.References.ForEach(todo.Enqueue);
                 }
             }
         }
 
-        public static Dictionary<QualifiedName, TNode> ToDictionarySafe<TNode>(this IList<TNode> nodes) where TNode : INodeWithQualifiedName
+        public static Dictionary<QualifiedName, TNode> ToDictionarySafe<TNode>(this IList<TNode> nodes) where TNode : ITableWithQualifiedName
         {
             // Later nodes with the same qualified name overwrite earlier ones instead of throwing;
             // a null list gives an empty dictionary.
@@ -467,7 +472,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         public static bool TryGetPosition(this BaseAstNode node, out int line, out int col)
         {
             line = col = 0;
-            return node != null && TryGetPosition(node.Span, node.GlobalCode.ContainingSourceUnit, out line, out col);
+            return node != null && TryGetPosition(node.Span, node.GlobalCode.ContainingSourceUnit.LineBreaks, out line, out col);
         }
 
         public static bool TryGetPosition(Renvilia.PHP.Text.Span span, ILineBreaks lines, out int line, out int col)
@@ -497,7 +502,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         public static bool TryMapToSource(this ISpanMapping mapping, Span span, out PositionRange range)
         {
             // Both ends must map; if either fails the range is left as default.
-            if (mapping != null && mapping.TryMapToSource(span.Start, out var start) && mapping.TryMapToSource(span.End, out var end))
+            if (mapping != null && mapping.TryMapToSource(span.Start, out ShortPosition start) && mapping.TryMapToSource(span.End, out ShortPosition end))
             {
                 range = new PositionRange(start, end);
                 return true;

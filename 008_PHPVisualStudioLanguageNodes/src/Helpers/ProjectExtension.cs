@@ -58,7 +58,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 				{
 					// Static methods count as matches too, so a name that resolves only to a
 					// static method is still returned.
-					return type.GetMethod(new Name(methodname), includesStatic: true, graph).Member;
+					return type.GetMethod(new Name(methodname), false, graph).Member;
 				}
 			}
 
@@ -85,7 +85,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 				var type = graph[t.QualifiedName];
 				if (type.Exists)
 				{
-					var func = type.GetMethod(new Name(methodname), includesStatic: true, graph).Member;
+					var func = type.GetMethod(new Name(methodname), false, graph).Member;
 					if (func != null)
 					{
 						return func;
@@ -116,7 +116,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 					{
 						// Only __invoke is looked up here; an object that has it is what makes the
 						// value callable.
-						var func = type.GetMethod(SpecialNames.__invoke, includesStatic: true, graph, flags: false).Member;
+						var func = type.GetMethod(SpecialNames.__invoke, false, graph).Member;
 						if (func != null)
 						{
 							return func;

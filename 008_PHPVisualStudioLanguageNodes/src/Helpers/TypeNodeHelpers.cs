@@ -19,6 +19,19 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 {
     public static class TypeNodeHelpers
     {
+        /// <summary>
+        /// The node an aliased type node stands for (following aliases of aliases); the node itself otherwise.
+        /// </summary>
+        public static ITypeNode Original(this ITypeNode node)
+        {
+            while (node is IAliasedTypeNode aliased && aliased.Original != null && aliased.Original != node)
+            {
+                node = aliased.Original;
+            }
+
+            return node;
+        }
+
         public static string HeaderString(this ITypeNode tnode, bool fullyQualified, bool includeInheritence, bool includeTypeArguments = false, NamingContext naming = null, Renvilia.PHP.Nodes.TypeRef.ICallSiteContext callSiteContext = null)
         {
             string str;

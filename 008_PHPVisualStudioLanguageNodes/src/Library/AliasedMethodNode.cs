@@ -18,6 +18,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         protected readonly IMethodNode _method;
         private readonly ITypeNode _new_containingType;
         private readonly QualifiedName? _new_return;
+        private readonly QualifiedName? _new_memberOf;
 
         // Trait injection info:
         private readonly QualifiedNameSpec _trait_typeName;
@@ -31,11 +32,13 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             // info
             ITypeNode traitTypeNode = null,
             QualifiedNameSpec traitTypeName = default,
-            NamingContext traitTypeNameNaming = null)
+            NamingContext traitTypeNameNaming = null,
+            QualifiedName? newMemberOf = null)
             : base((method as BaseNode)?.Scope)
         {
             _method = method;
             _new_return = newReturn;
+            _new_memberOf = newMemberOf;
             _new_containingType = newContainingType;
             _trait_typeNode = traitTypeNode;
             _trait_typeName = traitTypeName;
@@ -148,9 +151,9 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         /// Without a new containing type the method is reported as a member of its original
         /// declaring type.
         /// </summary>
-        public QualifiedName MemberOf => (_new_containingType != null)
+        public QualifiedName MemberOf => _new_memberOf ?? ((_new_containingType != null)
             ? _new_containingType.QualifiedName // injected into new type
-            : _method.MemberOf;                 // inherited/native methods
+            : _method.MemberOf);                // inherited/native methods; a given new MemberOf wins
 
         /// <summary>
         /// Type context traversal for type argument binding.

@@ -237,7 +237,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             if (ReferenceEquals(at, this))
                 atLine = lines.Count;
 
-            var header = this.HeaderString(true, TypeHintKind.Original, TypeHintKind.Original, true, false, false, ~PhpMemberAttributes.None, namingContext: naming);
+            var header = this.HeaderString(true, TypeHintKind.Original, TypeHintKind.Original, true, false, false, ~PhpMemberAttributes.None, naming: naming);
 
             var hasbody = true;
             // Methods of interfaces and abstract methods emit a declaration ending in a semicolon
@@ -552,7 +552,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             LocalsState? state,
             ICallSiteContext? binding,
             List<PostFlowAssertion>? assertions)
-            => FlowTroughBehavior.PostFlow(this, hasreturn: false, hastags: _annotations != null, routine, state, binding, assertions);
+            => FlowTroughBehavior.PostFlow(this, hasGlobalTag: false, hasAssertTag: _annotations != null, routine, state, binding, assertions);
 
         #endregion
 

@@ -491,9 +491,9 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             {
                 var ctx = new TypeRefContext();
                 var tmask = PHPDoc.GetTypeMask(ctx, _mixins, null, this, binding.With(caller), false);
-                // Expanding self and parent here binds them to this type before object types are
-                // pulled out of the mask.
-                tmask = ctx.WithTypeArgumentsConstraints(tmask, expandSelfParent: true);
+                // self and parent are bound to this type by GetTypeMask (types: this); template
+                // types are replaced by their bounds before object types are pulled out of the mask.
+                tmask = ctx.WithTypeArgumentsConstraints(tmask);
 
                 foreach (var cref in ctx.GetObjectTypes(tmask))
                 {

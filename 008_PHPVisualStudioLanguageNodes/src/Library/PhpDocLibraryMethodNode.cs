@@ -18,7 +18,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
         {
             // Output includes the return type, for example "Library (@method): " followed by the
             // header.
-            return $"Library (@method): {FunctionHelpers.HeaderString(this, returnType: true)}";
+            return $"Library (@method): {FunctionHelpers.HeaderString(this, returnTypeHint: TypeHintKind.AnyTypeHint)}";
         }
     }
 }

@@ -370,7 +370,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             if (analysed != null)
             {
                 // only produce errors available:
-                if (context.Flags.HasFlag(AnalysisContext.Flag.DoNotAnalyseFurther))
+                if (context.Flags.HasFlag(AnalysisContext.ContextFlags.ShallowAnalysis))
                     return true;
 
                 // The depth limits apply only to routines that already have results: beyond 4

@@ -139,7 +139,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                     s_recursion.Value++;
                     try
                     {
-                        var ctx2 = new AnalysisContext { Flags = AnalysisContext.ContextFlags.InferReturnType };
+                        var ctx2 = new AnalysisContext { Flags = AnalysisContext.ContextFlags.GetInferredType };
                         table = project.Analysis.EnsureRoutineAnalysed(r, ref ctx2);
                     }
                     finally

@@ -148,7 +148,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             // reference knows the class.
             if (type == null && _project.HasComposerPackages && LibraryNodesProvider.Instance.TryGetComposerBook(out LibraryNode vendors))
             {
-                type = vendors.GetClass(qname);
+                type = ((ITables)vendors).GetClass(qname);
             }
 
             return type;
@@ -691,7 +691,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                 // is present.
                 if (serviceName.IndexOf('\\') >= 0)
                 {
-                    serviceClass = serviceName.MakeQualifiedName(isFullyQualifiedName: true);
+                    serviceClass = serviceName.MakeQualifiedName(fullyQualified: true);
                     serviceAlias = null;
                     return true;
                 }

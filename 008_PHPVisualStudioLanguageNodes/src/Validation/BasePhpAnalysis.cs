@@ -137,7 +137,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                         // allowed before declaration
                         continue;
 
-                    case EchoStmt {IsHtmlCode: true, Parameters.Count: 1} html when
+                    case EchoStmt {IsHtmlCode: true, Parameters.Length: 1} html when
                         // HTML comment or shebang line before the declaration
                         html.Parameters[0] is StringLiteral literal && (literal.Value.StartsWith("<!--") || literal.Value.StartsWith("#!")):
                         continue;
@@ -827,7 +827,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
             }
 
             var types = x.MultipleTypes;
-            for (int i = 0; i < types.Length; i++)
+            for (int i = 0; i < types.Count; i++)
             {
                 if (types[i] is PrimitiveTypeRef tref)
                 {
@@ -873,7 +873,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
         public override void VisitUnaryEx(UnaryEx x)
         {
             Operations op = x.Operation; 
-            if (op == Operations.Unset_)
+            if (op == Operations.UnsetCast)
             {
                 CheckUnsetCast(x);
             }
@@ -1170,7 +1170,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
             else if (tref is MultipleTypeRef unionRef)
             {
                 var multiple = unionRef.MultipleTypes;
-                for (int i = 0; i < multiple.Length; i++)
+                for (int i = 0; i < multiple.Count; i++)
                 {
                     if (IsStatic(multiple[i]))
                     {

@@ -14,6 +14,7 @@ using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using ErrorInfo = Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorInfo;
 using ErrorSeverity = Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
+using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.DocComments;
 using PHP.VisualStudio.Language.Nodes.Resources;
 using Renvilia.PHP.DocComments.Parser;
@@ -450,7 +451,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
                 if (e is DataProviderTag providerTag)
                 {
-                    if (phpdoc.GetContainingType() is TypeDecl type)
+                    if (phpdoc.LookupContainingElement<TypeDecl>() is TypeDecl type)
                     {
                         // Missing providers are not reported in traits or interfaces, as the
                         // method may come from the using or implementing class.
@@ -520,6 +521,16 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
             suggestion = null;
             return null;
+        }
+
+        /// <summary>
+        /// Finds the data provider method <paramref name="name"/> in the type, its base types, traits or mixins.
+        /// </summary>
+        static bool ResolveDataProviderMethod(TypeDecl type, Name name, ClassRefGraph graph, out ClassRefNode typeNode, out ITableFunction method)
+        {
+            typeNode = graph[type.QualifiedName];
+            method = typeNode.Exists ? typeNode.GetMethod(name, false, graph).Member : null;
+            return method != null;
         }
     }
 }

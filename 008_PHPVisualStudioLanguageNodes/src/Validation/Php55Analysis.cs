@@ -65,7 +65,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                 {
                     foreach (var use in guse.Uses)
                     {
-                        ReportAlias(use.Alias.Kind, use.Span);
+                        ReportAlias(use.Kind, use.Span);
                     }
                 }
             }

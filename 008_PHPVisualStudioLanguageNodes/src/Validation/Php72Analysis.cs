@@ -3,6 +3,7 @@ using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using System;
+using System.Linq;
 
 namespace PHP.VisualStudio.Language.Nodes.Validation
 {
@@ -89,7 +90,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
         public override void VisitIssetEx(IssetEx x)
         {
-            CheckTrailingComma(x.Span, x.VarList);
+            CheckTrailingComma(x.Span, x.VarList.ToArray());
             base.VisitIssetEx(x);
         }
 

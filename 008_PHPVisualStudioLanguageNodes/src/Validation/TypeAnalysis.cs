@@ -192,7 +192,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                     CheckTypeHint(nullable.TargetType);
                     break;
 
-                case IMultipleTypeRef multiple:
+                case MultipleTypeRef multiple:
                     foreach (var tr in multiple.MultipleTypes) CheckTypeHint(tr);
                     break;
             }

@@ -103,7 +103,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
             {
                 for (int i = 0; i < use.Uses.Length; i++)
                 {
-                    if (SyntaxFacts.AliasEquals(use.Uses[i].Alias, alias))
+                    if (new Alias(use.Uses[i].Alias.Name, use.Uses[i].Kind).Equals(alias))
                     {
                         use.UseAlias(i);
                     }

@@ -3,6 +3,7 @@ using Renvilia.IntelliPhp.Context;
 using Renvilia.IntelliPhp.Context.PredictionValidator;
 using Renvilia.IntelliPhp.ModelInference;
 using Renvilia.IntelliPhp.ModelInference.Utils;
+using Renvilia.PHP.Syntax;
 using Renvilia.Text.Snippets;
 using Renvilia.VisualStudio.IntelliPhp.Helpers;
 using PHP.VisualStudio.Language.Editor.ComposeLens;
@@ -108,9 +109,9 @@ namespace Renvilia.VisualStudio.IntelliPhp
                 foreach (var prediction in sortedFilteredPredictionsList)
                 {
                     var result1 = prediction.AsSnippet(out var placeholders);
-                    // Validation uses the plain text, with placeholders left out, and the suffix
-                    // stripped.
-                    var validator = new SimplePredictionValidator(context, result1.GetPlainText(false), stripSuffix: true);
+                    // Validation uses the plain text, with placeholders left out, and drops a
+                    // prediction that repeats the code after the cursor.
+                    var validator = new SimplePredictionValidator(context, result1.GetPlainText(false), duplicateFilter: true);
                     if (validator.Validate(out var errorMessage))
                     {
                         // The score is confidence as a percent, so 0.87 becomes 87. In the snippet

@@ -838,7 +838,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
                     return KnownBladeKeywords.Keywords
                         .Concat(
                             EnumerateAliases(a => a.aliasKind == BladeAliasKey.Kind.directive || a.aliasKind == BladeAliasKey.Kind.ifDirective)
-                                .Select(a => new BladeKeywordMeta(a.Alias.alias, null, null, null, isConditional: a.Alias.aliasKind == BladeAliasKey.Kind.ifDirective))
+                                .Select(a => new BladeKeywordMeta(a.Alias.alias, null, null, null, isIfDirective: a.Alias.aliasKind == BladeAliasKey.Kind.ifDirective))
                         );
                 }
             }

@@ -55,7 +55,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                                 // The attributes are read lazily from the component class on first
                                 // use. PublicationOnly lets concurrent readers compute the value
                                 // in parallel, and one result is kept.
-                                list.Add(new BladeComponentMeta(BladeComponentMeta.BladeComponentType.Component, null, v.name, tableVars: new(() => GetAttributesFromClass(_project, classQN), LazyThreadSafetyMode.PublicationOnly)));
+                                list.Add(new BladeComponentMeta(BladeComponentMeta.BladeComponentType.ViewComponent, null, v.name, lazyAttributes: new(() => GetAttributesFromClass(_project, classQN), LazyThreadSafetyMode.PublicationOnly)));
                             }
                         }
 
@@ -88,8 +88,8 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                 return _ide_json.IsEmpty
                     ? BladeKeywordMeta.EmptyArray
                     : _ide_json.Enumerate(static m => m.blade?.directives)
-                        .Select(static d => new BladeKeywordMeta(d.name))
-                        .Concat(_ide_json.Enumerate(static m => m.blade?.ifDirectives).SelectMany(static d => (IEnumerable<BladeKeywordMeta>)new BladeKeywordMeta[] { new(d.name, ends: true), new("else" + d.name), new("end" + d.name) }));
+                        .Select(static d => new BladeKeywordMeta(d.name, null))
+                        .Concat(_ide_json.Enumerate(static m => m.blade?.ifDirectives).SelectMany(static d => (IEnumerable<BladeKeywordMeta>)new BladeKeywordMeta[] { new(d.name, null, isIfDirective: true), new("else" + d.name, null), new("end" + d.name, null) }));
             }
         }
 

@@ -120,6 +120,7 @@ public static class LaravelFrameworkExtensions
     internal static readonly QualifiedName s_App_Models_User = MakeQN("App", "Models", "User");
     internal static readonly QualifiedName s_Illuminate_Foundation_Auth_User = MakeQN("Illuminate", "Foundation", "Auth", "User");
     internal static readonly QualifiedName s_Illuminate_Database_Eloquent_Attributes_UseFactory = MakeQN("Illuminate", "Database", "Eloquent", "Attributes", "UseFactory");
+    internal static readonly QualifiedName s_Illuminate_Database_Eloquent_Factories_HasFactory = MakeQN("Illuminate", "Database", "Eloquent", "Factories", "HasFactory");
     internal static readonly QualifiedName s_Illuminate_Database_Migrations_Migration = MakeQN("Illuminate", "Database", "Migrations", "Migration");
     static readonly Name[] s_namespace_Database_Factories = { new("Database"), new("Factories") };
 
@@ -386,7 +387,7 @@ public static class LaravelFrameworkExtensions
                     var returnType = getMethod.GetReturnType(tcontext, null, ref actx);
 
                     if (!returnType.IsVoidOrAnyType)
-                        return tcontext.ToString(returnType, includePrefix: true);
+                        return tcontext.ToString(returnType, false, fqnType: TypeRefContext.QualifiedNameToStringType.FQN);
                 }
 
                 // `public static function castUsing(array $arguments): CastsAttributes` ?
@@ -422,7 +423,7 @@ public static class LaravelFrameworkExtensions
         }
     }
 
-    static QualifiedName ResolveModelFactory(INodesCollection tables, QualifiedName modelQN)
+    internal static QualifiedName ResolveModelFactory(ITables tables, QualifiedName modelQN)
     {
         QualifiedName factoryQN;
 

@@ -387,7 +387,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
                         {
 
                             phase = ctx.GetTypeMask(LambdaTypeRef.Create(ctx, TypeRefMask.AnyType, default,
-                                hook.Params.Select(p => new NameElementPair<TypeRefMask>(p.variable?.TrimStart('$'), Span.Invalid, ctx.GetTypeMask(p.type.AsSpan()), false, false, false)).ToArray()));
+                                hook.Params.Select(p => new NameElementPair<TypeRefMask>(p.variable?.TrimStart('$'), Span.Invalid, ctx.GetTypeMask(p.type.AsSpan(), null, null), false, false, false)).ToArray()));
 
                             return true;
                         }
@@ -416,7 +416,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
                     return true;
                 }
 
-                wellKnownType = NodeKind.Unknown;
+                wellKnownType = NodeKind.Undefined;
                 symbol = null;
                 text = null;
                 return false;

@@ -251,7 +251,8 @@ namespace PHP.VisualStudio.Language.Ast
                             Span.Invalid,
                             new VariableNameRef(Span.Invalid, string.Empty),
                             (TypeRef)null,
-                            FormalParam.Flags.IsVariadic));
+                            FormalParam.Flags.IsVariadic,
+                            null));
                 }
             }
         }
@@ -362,7 +363,7 @@ namespace PHP.VisualStudio.Language.Ast
             // Here name.IsClass() lets through any letter casing. Anything other than exactly
             // "class", such as Foo::CLASS, is flagged after being turned into a pseudo class
             // constant.
-            if ((_features & LanguageFeatures.Php55Set) != 0 && name.IsClass())
+            if ((_features & LanguageFeatures.Php55Set) != 0 && name.Value.Equals("class", StringComparison.OrdinalIgnoreCase))
             {
                 var result = new PseudoClassConstUse(span, tref, PseudoClassConstUse.Types.Class, nameSpan);
 
@@ -708,7 +709,7 @@ namespace PHP.VisualStudio.Language.Ast
             this.AnalyzeSignature(member, member.Signature);
 
             // mark method as returning static (if it has proper return type)
-            if (member.ReturnType == null || member.ReturnType is ReservedTypeRef reserved && reserved.Type == ReservedTypeRef.ReservedType.Self || (member.ReturnType is TranslatedTypeRef returntype && node.ImplementsList.Any(returntype.ClassName)))
+            if (member.ReturnType == null || member.ReturnType is ReservedTypeRef reserved && reserved.Type == ReservedTypeRef.ReservedType.Self || (member.ReturnType is TranslatedTypeRef returntype && node.ImplementsList.Any(i => i.ClassName == returntype.ClassName)))
             {
                 if (member.Body != null && SemanticUtils.ReturnsStatic(member.Body.ElementsInScope<JumpStmt>()))
                 {
