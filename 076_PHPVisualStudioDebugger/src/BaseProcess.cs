@@ -1,8 +1,6 @@
-using Debugger;
 using Microsoft.VisualStudio.Threading;
 using PHP.Debugger.Protocols;
 using PHP.Debugger.Server;
-using PHP.VisualStudio.Debugger.Definitions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,9 +1,7 @@
-using Renvilia.PHP.Debug;
 using PHP.Project;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudio.Debugger.Interop;
-using Microsoft.VisualStudio.Debugger.Interop.Internal;
 using Microsoft.VisualStudio.Threading;
 using System;
 using System.Collections.Concurrent;
@@ -17,7 +15,6 @@ using System.Threading.Tasks;
 using PHP.VisualStudio.Debugger.XDebug;
 using System.IO;
 using System.Xml;
-using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.Utils;
 
 namespace PHP.VisualStudio.Debugger
@@ -224,6 +221,15 @@ namespace PHP.VisualStudio.Debugger
             lock (_socketLock)
             {
                 var cmd = new RunCmd(GetAndIncTransactionId());
+                cmd.Send(_socket);
+            }
+        }
+
+        public override void Break()
+        {
+            lock (_socketLock)
+            {
+                var cmd = new BreakCmd(GetAndIncTransactionId());
                 cmd.Send(_socket);
             }
         }
@@ -605,7 +611,7 @@ namespace PHP.VisualStudio.Debugger
                 IFeedbackService.LogEntry(logException, "PHP.Debugger.PhpProcess", e.ToString());
                 if (logException)
                 {
-                    e.TrackException();
+                    TrackHelpers.TrackException(e);
                 }
             }
             finally
@@ -635,7 +641,7 @@ namespace PHP.VisualStudio.Debugger
             }
             catch (Exception ex)
             {
-                ex.TrackException();
+                TrackHelpers.TrackException(ex);
             }
 
             _process_Exited(this, EventArgs.Empty);
@@ -971,7 +977,7 @@ namespace PHP.VisualStudio.Debugger
             else if (xmlEl.Name.Equals("error", StringComparison.OrdinalIgnoreCase))
             {
                 int.TryParse(xmlEl.GetAttribute("code"), out int code);
-                result = new PhpEvaluationResult(this, xmlEl.InnerText, info.Property, info.Frame, code: code);
+                result = new PhpEvaluationResult(this, xmlEl.InnerText, info.Property, info.Frame, errorCode: code);
             }
             info.Completion(result);
         }
@@ -1403,7 +1409,7 @@ namespace PHP.VisualStudio.Debugger
             {
                 var iline = lines.ChildNodes[i];
                 var expr = $"[{i}]";
-                var child = new PhpEvaluationResult(this, iline.Attributes["lineno"].Value, 0, "int", info.Expression + expr, expr);
+                var child = new PhpEvaluationResult(this, iline.Attributes["lineno"].Value, 0, "int", info.Expression + expr, expr, null, null, false, 0, info.Frame);
                 resultChildren.Add(child);
             }
 
@@ -2017,7 +2023,7 @@ namespace PHP.VisualStudio.Debugger
                 {
                     EvaluateTextInternal(
                         "eval(" +
-                        AstHelpers.ValueToString(modifiedExpression) + ");",
+                        Utils.ValueToString(modifiedExpression) + ");",
                         frame,
                         (result) => completion(string.IsNullOrEmpty(result.ExceptionText)));
                 }
@@ -2153,7 +2159,7 @@ namespace PHP.VisualStudio.Debugger
                 // cache the result
                 prefix = "_RenviliaDebuggerTools::$ec = ";
             }
-            modifiedText = prefix + "eval(" + AstHelpers.ValueToString(wrappedEval) + ");";
+            modifiedText = prefix + "eval(" + Utils.ValueToString(wrappedEval) + ");";
             return true;
         }
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
 using System.Runtime.InteropServices;
-using PHP.Debugger.Communication;
-using PHP.VisualStudio.PhpLanguage;
 
 namespace PHP.VisualStudio.Debugger.DebugEngine
 {

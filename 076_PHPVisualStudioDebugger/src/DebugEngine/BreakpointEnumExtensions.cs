@@ -1,6 +1,5 @@
 using System;
 using Microsoft.VisualStudio.Debugger.Interop;
-using PHP.Debugger.Communication;
 
 namespace PHP.VisualStudio.Debugger.DebugEngine
 {

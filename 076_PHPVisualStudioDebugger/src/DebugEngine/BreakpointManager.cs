@@ -1,4 +1,3 @@
-using PHP.Debugger.Communication;
 using System.Collections.Generic;
 using System.Diagnostics;
 

@@ -47,7 +47,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
         int IDebugExpression2.EvaluateSync(enum_EVALFLAGS dwFlags, uint dwTimeout, IDebugEventCallback2 pExprCallback,
             out IDebugProperty2 ppResult) {
             AutoResetEvent completion = new AutoResetEvent(false);
-            Communication.PhpEvaluationResult result = null;
+            PhpEvaluationResult result = null;
             // The callback sets result before signalling, so a non-null result after the wait
             // means the callback ran in time.
             _frame.Thread.GetDebuggedThread().Process.GetProperty(_expression, _global ? null : _frame.StackFrame, (obj) => { result = obj; completion.Set(); });

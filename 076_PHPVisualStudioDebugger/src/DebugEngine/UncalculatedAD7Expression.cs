@@ -35,7 +35,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
         /// as code before the completion event is sent.
         /// </summary>
         int IDebugExpression2.EvaluateAsync(enum_EVALFLAGS dwFlags, IDebugEventCallback2 pExprCallback) {
-            Action<Communication.PhpEvaluationResult> exprEvaluated = (obj) => {
+            Action<PhpEvaluationResult> exprEvaluated = (obj) => {
                 _frame.Engine.Send(
                     new AD7ExpressionEvaluationCompleteEvent(
                         this,
@@ -46,7 +46,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
             };
 
             // when the variable is reported as invisible, evaluate the expression as code instead
-            Action<Communication.PhpEvaluationResult> falsePositively = (obj) => {
+            Action<PhpEvaluationResult> falsePositively = (obj) => {
                 if (obj != null && obj.ErrorCode == InvisibleVariableErrorCode) {
                     evaluateExpression(dwFlags, exprEvaluated, true);
                 }
@@ -77,10 +77,10 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
             }
         }
 
-        private Communication.PhpEvaluationResult EvaluateAndWait(enum_EVALFLAGS dwFlags, uint dwTimeout, bool forceEval) {
+        private PhpEvaluationResult EvaluateAndWait(enum_EVALFLAGS dwFlags, uint dwTimeout, bool forceEval) {
             AutoResetEvent completion = new AutoResetEvent(false);
-            Communication.PhpEvaluationResult result = null;
-            Action<Communication.PhpEvaluationResult> exprEvaluated = (obj) => { result = obj; completion.Set(); };
+            PhpEvaluationResult result = null;
+            Action<PhpEvaluationResult> exprEvaluated = (obj) => { result = obj; completion.Set(); };
 
             evaluateExpression(dwFlags, exprEvaluated, forceEval);
 
@@ -103,7 +103,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
         /// Expressions starting with "." skip property lookup and the side-effect check and go
         /// straight to EvaluateText.
         /// </summary>
-        private void evaluateExpression(enum_EVALFLAGS dwFlags, Action<Communication.PhpEvaluationResult> exprEvaluated, bool forceEval = false) {
+        private void evaluateExpression(enum_EVALFLAGS dwFlags, Action<PhpEvaluationResult> exprEvaluated, bool forceEval = false) {
             if (!IsInternalCommand(_expression)) {
                 PhpExpressionInfo expinfo = new PhpExpressionInfo(_expression);
                 // Unless forced, invalid expressions and those that convert to a property name are
@@ -118,7 +118,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
                 // The side-effect check applies only to expressions evaluated as code, forced
                 // retries included. The error result is returned without running anything.
                 if ((dwFlags & enum_EVALFLAGS.EVAL_NOSIDEEFFECTS) != 0 && expinfo.HasSideEfects) {
-                    exprEvaluated(new Communication.PhpEvaluationResult(_frame.Thread.GetDebuggedThread().Process, "This expression causes side effects and will not be evaluated",
+                    exprEvaluated(new PhpEvaluationResult(_frame.Thread.GetDebuggedThread().Process, "This expression causes side effects and will not be evaluated",
                         _expression, _frame.StackFrame, true, 0));
                     return;
                 }
