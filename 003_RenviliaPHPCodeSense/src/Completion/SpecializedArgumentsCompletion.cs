@@ -49,6 +49,19 @@ namespace Renvilia.PHP.CodeSense.Completion
             return expr;
         }
 
+        /// <summary>
+        /// Attaches completion data to an argument expression; a non-empty snippet is inserted
+        /// instead of the expression's code.
+        /// </summary>
+        public static IExpression WithArgumentsCompletion(IExpression expr, INodeSpan span, string summary, CompletionListedDelegate displayCallback, Renvilia.Text.Snippets.SnippetDefinition snippet)
+        {
+            if (span != null) expr.Properties.SetProperty(span);
+            if (!string.IsNullOrEmpty(summary)) expr.Properties.SetProperty(summary);
+            if (displayCallback != null) expr.Properties.SetProperty(displayCallback);
+            if (!snippet.IsEmpty) expr.Properties.SetProperty(snippet);
+            return expr;
+        }
+
         /// <summary>Converts given literal to expression with starting summary.</summary>
         public static IExpression AsExpr(IHasName node) =>
             AsExpr(value: node.Name, span: node is INodeWithSpan withspan ? withspan.NodeSpan : default, summary: node is IHasSummary hassummary && hassummary.TryGetSummary(out var value) ? value : default);

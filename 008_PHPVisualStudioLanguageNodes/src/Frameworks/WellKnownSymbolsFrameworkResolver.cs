@@ -5,6 +5,7 @@ using Renvilia.PHP.CodeSense.Completion.Implementation;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
+using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.Nodes;
 using Renvilia.PHP.ControlFlow.TypeRef;

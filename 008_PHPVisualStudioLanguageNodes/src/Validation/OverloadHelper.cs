@@ -326,10 +326,10 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
         {
             return FunctionHelpers.HeaderString(
                 m,
-                includequalifiers: false,
+                functionKeyword: false,
                 TypeHintKind.None,
                 TypeHintKind.None,
-                break_lines: true,
+                splitParametersMaxLineLength: 0,
                 naming: naming);
         }
 
@@ -447,14 +447,11 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                         FunctionHelpers.ParameterString(
                             @base,
                             newsignature_sb,
-                            i: j,
+                            parameter: j,
                             TypeHintKind.None,
-                            include_default_value: true,
-                            include_ref_modifier: false,
+                            showInitialValue: true,
                             naming: @override.Naming,
-                            prepend_namespace: default,
-                            aliases: null,
-                            default);
+                            fqnType: default);
                     }
 
                     suggestion = new OverrideCheckSuggestion { Span = span, NewText = StringBuilderPool.GetStringAndFree(newsignature_sb) };
@@ -470,12 +467,10 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                         newtype,
                         i,
                         TypeHintKind.None,
-                        include_default_value: true,
-                        include_ref_modifier: false,
+                        showInitialValue: true,
                         naming: @override.Naming,
-                        prepend_namespace: default,
-                        aliases: null,
-                        expectedtype: @base.GetParameterType(i, TypeHintKind.None));
+                        fqnType: default,
+                        newTypeHint: @base.GetParameterType(i, TypeHintKind.None));
 
                     suggestion = new OverrideCheckSuggestion { Span = @override.GetSignature().FormalParams[i]?.Span ?? Span.Invalid, NewText = StringBuilderPool.GetStringAndFree(newtype) };
                     return false;
@@ -504,12 +499,9 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                         newtype,
                         i,
                         TypeHintKind.None,
-                        include_default_value: false,
-                        include_ref_modifier: false,
+                        showInitialValue: false,
                         naming: @override.Naming,
-                        prepend_namespace: default,
-                        aliases: null,
-                        expectedtype: default);
+                        fqnType: default);
 
                     newtype.Append(' ');
                     newtype.Append('=');

@@ -350,7 +350,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
             return new UnimplementedAbstractMethodsError.MethodOverrideStub
             {
-                FunctionHeader = memberVisibilityDescription + FunctionHelpers.HeaderString(method, includequalifiers: true, TypeHintKind.None, TypeHintKind.None, break_lines: true, naming: this._type.TypeDecl.GetNamingContext()),
+                FunctionHeader = memberVisibilityDescription + FunctionHelpers.HeaderString(method, functionKeyword: true, TypeHintKind.None, TypeHintKind.None, splitParametersMaxLineLength: 0, naming: this._type.TypeDecl.GetNamingContext()),
                 FunctionName = new Name(method.Name)
             };
         }

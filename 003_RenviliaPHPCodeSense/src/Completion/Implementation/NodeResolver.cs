@@ -240,6 +240,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                                         {
                                             NodeSpan = arg.Properties.GetProperty<INodeSpan>(),
                                             Summary = arg.Properties.GetProperty<string>(),
+                                            Snippet = arg.Properties.GetProperty<Renvilia.Text.Snippets.SnippetDefinition>(),
                                         });
 
                                         if (arg is GlobalConstUse or ClassConstUse)

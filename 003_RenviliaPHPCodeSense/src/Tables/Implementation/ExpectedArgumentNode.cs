@@ -9,7 +9,7 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
     /// Node representing a single argument expected at the current position - or a number of arguments.
     /// </summary>
     [DebuggerDisplay("{Replacement,nq}")]
-    public sealed class ExpectedArgumentNode : INode, IHasName, INodeWithSpan, INodeWithCompletionText
+    public sealed class ExpectedArgumentNode : INode, IHasName, INodeWithSpan, INodeWithCompletionText, INodeWithSnippet
     {
         /// <summary>
         /// One stored string backs both Name and Replacement, so the displayed label and the
@@ -41,6 +41,9 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
 
         /// <inheritdoc />
         public string Replacement => _value;
+
+        /// <inheritdoc />
+        public Renvilia.Text.Snippets.SnippetDefinition Snippet { get; set; }
 
         /// <inheritdoc />
         public Span ReplacementSpan => Span.Invalid;

@@ -41,11 +41,11 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
         /// </summary>
         public BladeComponentMeta(
             BladeComponentType type,
-            string ns,
-            string rawName,
+            string searchPrefix,
+            string filePath,
             QualifiedName? className = null,
-            string filePath = null,
-            ShortPosition filePosition = default,
+            string fileName = null,
+            ShortPosition position = default,
             Lazy<IEnumerable<ITableVar>> lazyAttributes = null,
             Lazy<IEnumerable<ITableFunction>> actions = null,
             Lazy<IEnumerable<BladeSectionMeta>> sections = null,
@@ -54,11 +54,11 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
         {
             this.attributes = null;
             this.type = type;
-            this.ns = ns;
-            this.rawname = rawName;
+            this.ns = searchPrefix;
+            this.rawname = filePath;
             this.className = className;
-            this.filePath = filePath;
-            this.filePosition = filePosition;
+            this.filePath = fileName;
+            this.filePosition = position;
             this.lazyAttributes = lazyAttributes;
             this.actions = actions;
             this.sections = sections;
@@ -110,9 +110,9 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
         /// A null argument keeps the current value, so this cannot clear a namespace or a name.
         /// Lazy sources and any attributes already materialized carry over.
         /// </summary>
-        public BladeComponentMeta With(BladeComponentType? type = default, string ns = null, string rawname = null) => new BladeComponentMeta(
+        public BladeComponentMeta With(BladeComponentType? type = default, string searchPrefix = null, string rawname = null) => new BladeComponentMeta(
             type ?? this.Type,
-            ns ?? this.Namespace,
+            searchPrefix ?? this.Namespace,
             rawname ?? this.RawName,
             this.ClassName,
             this.FilePath,
@@ -123,7 +123,8 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
             this.LazyExtends,
             this.LazySummary)
             {
-                Attributes = this.Attributes
+                Attributes = this.Attributes,
+                Route = this.Route
             };
 
         /// <summary>
@@ -140,7 +141,8 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
         {
             Attributes = keepAttributes && this.LazyAttributes != null
                 ? GetAttributes().ToArray()
-                : null
+                : null,
+            Route = this.Route
         };
 
         [JsonPropertyName("className")]
@@ -154,6 +156,9 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
 
         public CompletionItem[] Attributes { readonly get => this.attributes; set => this.attributes = value; }
 
+        [JsonPropertyName("route")]
+        public Laravel.LaravelRoute Route { readonly get; set; }
+
         public struct CompletionItem
         {
             [JsonPropertyName("name")]
@@ -161,6 +166,9 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
 
             [JsonPropertyName("summary")]
             public string Summary { get; set; }
+
+            [JsonPropertyName("type")]
+            public QualifiedName? Type { get; set; }
 
             /// <summary>
             /// Nodes without a name give a null Name, and nodes without a summary give a null

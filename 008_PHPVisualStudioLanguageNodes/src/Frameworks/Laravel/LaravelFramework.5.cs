@@ -55,7 +55,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                                 // The attributes are read lazily from the component class on first
                                 // use. PublicationOnly lets concurrent readers compute the value
                                 // in parallel, and one result is kept.
-                                list.Add(new BladeComponentMeta(BladeComponentMeta.BladeComponentType.ViewComponent, null, v.name, lazyAttributes: new(() => GetAttributesFromClass(_project, classQN), LazyThreadSafetyMode.PublicationOnly)));
+                                list.Add(new BladeComponentMeta(BladeComponentMeta.BladeComponentType.ViewComponent, null, v.name, lazyAttributes: new(() => GetViewVariables(_project, classQN), LazyThreadSafetyMode.PublicationOnly)));
                             }
                         }
 

@@ -236,8 +236,8 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
                 }
 
                 return SpecializedArgumentsCompletion.WithArgumentsCompletion(
-                    SpecializedArgumentsCompletion.AsExpr(h.name, GetHookDefinitionLocation(h), h.description, Texts.WordPressHook, default, null),
-                    null, null, null, custom, null);
+                    SpecializedArgumentsCompletion.AsExpr(h.name, GetHookDefinitionLocation(h), h.description),
+                    null, null, null, custom);
             }
 
             /// <summary>
@@ -256,7 +256,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
                     {
                         foreach (var alias in item.aliases)
                         {
-                            list.Add(SpecializedArgumentsCompletion.AsExpr(alias, GetHookDefinitionLocation(item), item.description, Texts.WordPressHook, default, null));
+                            list.Add(SpecializedArgumentsCompletion.AsExpr(alias, GetHookDefinitionLocation(item), item.description));
                         }
                     }
                 }
@@ -325,13 +325,12 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
                                 new LambdaFunctionExpr(Span.Invalid, Span.Invalid,
                                     new Signature(false, hook.Params.Select(p => new FormalParam(Span.Invalid, new VariableName(p.variable!.TrimStart('$')))).AsArray(), Span.Invalid),
                                     null,
-                                    new BlockStmt(Span.Invalid, null),
-                                    null),
+                                    null,
+                                    new BlockStmt(Span.Invalid, null)),
                                 null,
                                 hook.long_description ?? hook.description,
                                 null,
-                                snippet,
-                                null),
+                                snippet),
                         ];
                     }
 
