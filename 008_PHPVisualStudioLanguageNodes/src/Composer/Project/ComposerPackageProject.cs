@@ -156,7 +156,12 @@ namespace PHP.VisualStudio.Language.Nodes.Composer.Project
             }
 
             var code = File.ReadAllText(path);
-            var unit = CodeSourceUnit.ParseCode(code, path, features: folder.LanguageFeatures);
+            // parsed as the project parses its files, so the unit records its declared types
+            var errors = new ErrorSink();
+            AstHelpers.CreateUnit(folder, code, path, errors, Lexer.LexicalStates.INITIAL, out var unit, out var factory);
+            unit.Parse(factory, errors);
+            AstHelpers.FinalizeSourceUnitProperties(unit, folder, factory, null);
+            factory.Dispose();
             if (unit.Ast != null)
             {
                 folder.UpdateNode(GlobalCodeNode.GetNode(unit.Ast), code, ContainerUpdateFlags.Added);

@@ -44,7 +44,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Containers
     /// </summary>
     /// <remarks>Default implementation of the <see cref="IProject"/> interface.</remarks>
     [DebuggerDisplay("Project: {" + nameof(ProjectName) + "}")]
-    public abstract class ProjectContainer : IProjectContainer, IPropertyCollection, ITypeInheritanceGraph, IProjectAnalysisDriver
+    public abstract class ProjectContainer : IProjectContainer, IPropertyCollection, ITypeInheritanceGraph, IProjectAnalysisDriver, IProjectBackgroundWorkerFactory
     {
         #region Fields
 

@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Linq;
+using PHP.VisualStudio.Language;
+using PHP.VisualStudio.Language.Nodes.Ast;
+using PHP.VisualStudio.Language.Nodes.Builtin;
+using PHP.VisualStudio.Language.Nodes.Project;
+using PHP.VisualStudio.Language.Nodes.Project.Containers;
+using Renvilia.PHP.ControlFlow.Analysis.Tables;
+using Renvilia.PHP.Syntax;
+using Xunit;
+
+namespace Renvilia.Tests.CodeModel
+{
+    public class CodeModelTests
+    {
+        sealed class TestProject : ProjectContainer
+        {
+            readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cm-" + Guid.NewGuid().ToString("N"))).FullName;
+
+            public override string ProjectName => "test";
+            public override string ProjectDir => _dir;
+            protected override bool ContentServiceCanWatch => false;
+
+            public void AddFile(string fname, string code)
+            {
+                var errors = new ErrorSink();
+                AstHelpers.CreateUnit(this, code, fname, errors, Lexer.LexicalStates.INITIAL, out var unit, out var factory);
+                unit.Parse(factory, errors);
+                AstHelpers.FinalizeSourceUnitProperties(unit, this, factory, null);
+                factory.Dispose();
+                UpdateNode(GlobalCodeNode.GetNode(unit.Ast), code, ContainerUpdateFlags.None);
+            }
+        }
+
+        [Fact]
+        public void AClassIsResolvedWithItsBaseAndInterfacesAcrossFiles()
+        {
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/Shape.php", "<?php namespace App; interface Shape { function area(): float; }");
+            project.AddFile(project.ProjectDir + "/Base.php", "<?php namespace App; abstract class Base { public $name; function describe() { return $this->name; } }");
+            project.AddFile(project.ProjectDir + "/Circle.php", "<?php namespace App; class Circle extends Base implements Shape { function area(): float { return 3.14; } }");
+
+            var circle = project.Tables.GetClass(QualifiedName.Parse("App\\Circle", true));
+            Assert.NotNull(circle);
+            Assert.Equal("App\\Base", circle.BaseClassName.QualifiedName.ToString());
+            Assert.Equal(new[] { "App\\Shape" }, circle.Implements.Select(i => i.QualifiedName.ToString()));
+
+            var shape = project.Tables.GetClass(circle.Implements[0].QualifiedName);
+            Assert.True(shape.IsInterface);
+            Assert.NotNull(shape.GetMethod(new Name("area")));
+
+            var baseClass = project.Tables.GetClass(circle.BaseClassName.QualifiedName);
+            Assert.True(baseClass.IsAbstract);
+            Assert.NotNull(baseClass.GetMethod(new Name("DESCRIBE")));   // method names ignore case
+            Assert.NotNull(baseClass.GetField(new VariableName("name")));
+            Assert.NotNull(circle.GetMethod(new Name("area")));
+            Assert.Null(circle.GetMethod(new Name("missing")));
+
+            // the inheritance graph links the subclass back from its base class and its interface
+            var graph = (ITypeInheritanceGraph)project;
+            Assert.Contains(graph.GetSubTypes(QualifiedName.Parse("App\\Base", true)), t => t.QualifiedName.ToString() == "App\\Circle");
+            Assert.Contains(graph.GetSubTypes(QualifiedName.Parse("App\\Shape", true)), t => t.QualifiedName.ToString() == "App\\Circle");
+
+            project.RemoveNode(project.ProjectDir + "/Circle.php");
+            Assert.Null(project.Tables.GetClass(QualifiedName.Parse("App\\Circle", true)));
+        }
+
+        [Fact]
+        public void TheManualLibraryGivesAFunctionSignature()
+        {
+            Assert.True(LibraryNodesProvider.Instance.TryGetBook(LibraryNodesProvider.DefaultBookName, out var manual));
+
+            var strReplace = manual.Functions.Single(f => f.Name == "str_replace");
+            Assert.Equal(4, strReplace.ParamsCount);
+            Assert.Equal(3, strReplace.RequiredParamsCount);
+            Assert.Equal(new[] { "search", "replace", "subject", "count" }, Enumerable.Range(0, 4).Select(strReplace.GetParameterName));
+            Assert.Equal("null", strReplace.GetParameterInitValue(3));
+
+            Assert.Contains(manual.Types, t => t.Name == "Exception");
+        }
+
+        [Fact]
+        public void PestIsRecognisedOnceItsTestSuiteClassIsDeclared()
+        {
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/tests/ExampleTest.php", "<?php test('x', function () { expect(true)->toBeTrue(); });");
+            Assert.DoesNotContain(project.Frameworks, f => f.Name == "PestFramework");
+
+            project.AddFile(project.ProjectDir + "/vendor/pestphp/pest/src/TestSuite.php", "<?php namespace Pest; final class TestSuite { }");
+            Assert.Contains(project.Frameworks, f => f.Name == "PestFramework");
+        }
+    }
+}
