@@ -30,7 +30,7 @@ namespace Renvilia.PHP.Refactoring
         /// While, For, Foreach, If, and switch can end with ':' instead of matching braces.
         /// In this case, the span of the ending token is provided.
         /// </summary>
-        internal static bool IsColonBlock(Statement body, Tokens expectedClosingToken, out Span closingTokenSpan)
+        internal static bool IsColonBlock(this Statement body, Tokens expectedClosingToken, out Span closingTokenSpan)
         {
             // For a colon block, the closing keyword such as endwhile is taken to start at the
             // block's end, and its length is the keyword text's length.
@@ -53,7 +53,7 @@ namespace Renvilia.PHP.Refactoring
             return false;
         }
 
-        internal static bool IsColonBlock(SwitchStmt body, out Span closingTokenSpan)
+        internal static bool IsColonBlock(this SwitchStmt body, out Span closingTokenSpan)
         {
             if (body.ClosingToken == Tokens.T_ENDSWITCH)
             {

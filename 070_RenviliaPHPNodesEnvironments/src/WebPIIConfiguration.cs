@@ -65,6 +65,42 @@ namespace Renvilia.PHP.Nodes.Environments
             }
         }
 
+        /// <summary>
+        /// Whether the web server (IIS) is installed on this machine.
+        /// </summary>
+        public static bool IsIISInstalled
+        {
+            get
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                {
+                    return key?.GetValue("MajorVersion") != null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The issue of a missing web server; IIS is fixed by turning its Windows feature on, IIS
+        /// Express has to be installed by the user.
+        /// </summary>
+        public IEnvironmentIssue InstallIIS(bool iisExpress)
+            => iisExpress
+                ? new FeedIssue("IIS Express is not installed.", "Install IIS Express to run the project with it.", IssueFlags.None, null)
+                : new FeedIssue("IIS is not installed.", "The Windows feature Internet Information Services is turned on.", IssueFlags.None, host => EnableWindowsFeatureAsync(host, "IIS-WebServerRole"));
+
+        /// <summary>
+        /// The issue of the missing CGI (FastCGI) feature of IIS, fixed by turning it on.
+        /// </summary>
+        public IEnvironmentIssue InstallCGI()
+            => new FeedIssue("The CGI feature of IIS is not installed.", "IIS runs PHP through FastCGI; the Windows feature IIS-CGI is turned on.", IssueFlags.None, host => EnableWindowsFeatureAsync(host, "IIS-CGI"));
+
+        static async Task EnableWindowsFeatureAsync(IElevatedHost host, string feature)
+        {
+            var exitCode = await host.ExecuteCommandAsync(Environment.SystemDirectory, "dism.exe", new[] { "/online", "/enable-feature", "/featurename:" + feature, "/all", "/norestart" });
+            if (exitCode != 0)
+                throw new InvalidOperationException($"Turning the Windows feature {feature} on failed ({exitCode}).");
+        }
+
         sealed class FeedIssue : BaseSimpleEnvironmentIssue
         {
             public FeedIssue(string text, string description, IssueFlags flags, Func<IElevatedHost, Task> fixAsync)

@@ -211,7 +211,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
             controlvar = null;
 
             // if/else-if/.../else -> switch
-            if (@if.Conditions.Else == null)
+            if (@if.Conditions[0].Else == null)
             {
                 return false;
             }
@@ -295,7 +295,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
         {
             // Returns null for an empty chain.
             ConditionalStmt condition = null;
-            foreach (var item in conditions)
+            for (var item = conditions; item != null; item = item.Else)
             {
                 condition = item;
             }

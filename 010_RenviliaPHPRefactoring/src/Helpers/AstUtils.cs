@@ -53,6 +53,14 @@ namespace Renvilia.PHP.Refactoring.Helpers
             return buffer.GetText(span);
         }
 
+        public static string GetText(this ILangElement element, TokensBuffer buffer) => buffer.GetText(element);
+
+        /// <summary>
+        /// Span of the branch's keyword and parenthesized condition, <c>if (...)</c>.
+        /// </summary>
+        public static Span HeaderSpan(this ConditionalStmt cond)
+            => Span.FromBounds(cond.Span.Start, cond.ParenthesesSpan.IsValid ? cond.ParenthesesSpan.End : cond.Span.Start);
+
         /// <summary>
         /// Returns the index of the promoted constructor parameter named pname, or -1 when fn is
         /// null, not a constructor, pname is empty or no match exists.
@@ -87,7 +95,7 @@ namespace Renvilia.PHP.Refactoring.Helpers
         /// <summary>
         /// Checks whether given statement is an expression statement only, or block with its index 0 being an expression.
         /// </summary>
-        public static IExpression IsSingleExpression(IStatement stmt)
+        public static IExpression IsSingleExpression(this IStatement stmt)
         {
             if (stmt is IExpressionStatement exprstmt)
             {
@@ -107,7 +115,7 @@ namespace Renvilia.PHP.Refactoring.Helpers
         /// <summary>
         /// Checks if given expression is an assignment, and returns left-hand expression and right-hand expression.
         /// </summary>
-        public static bool IsAssignment(IExpression expr, out IExpression lvalue, out IExpression rvalue)
+        public static bool IsAssignment(this IExpression expr, out IExpression lvalue, out IExpression rvalue)
         {
             // Compound assignments such as "+=" are not matched, only plain value assignment.
             if (expr.Operation == Operations.AssignValue && expr is IAssignmentEx ex)
@@ -121,7 +129,7 @@ namespace Renvilia.PHP.Refactoring.Helpers
             return false;
         }
 
-        public static bool IsEqualityComparison(IExpression expr, out IExpression lvalue, out IExpression rvalue)
+        public static bool IsEqualityComparison(this IExpression expr, out IExpression lvalue, out IExpression rvalue)
         {
             // Any binary expression matches, not only equality operators; true requires both
             // operands to be present.

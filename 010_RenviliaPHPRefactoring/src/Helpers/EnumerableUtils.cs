@@ -41,5 +41,26 @@ namespace Renvilia.PHP.Refactoring.Helpers
 
             return false;
         }
+
+        public static TResult[] SelectToArray<T, TResult>(this IReadOnlyList<T> items, Func<T, TResult> selector)
+        {
+            var result = new TResult[items.Count];
+            for (int i = 0; i < result.Length; i++)
+            {
+                result[i] = selector(items[i]);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Concatenates two enumerations, either of which may be <c>null</c>.
+        /// </summary>
+        public static IEnumerable<T> ConcatSafe<T>(this IEnumerable<T> first, IEnumerable<T> second)
+        {
+            if (second == null) return first ?? Array.Empty<T>();
+            if (first == null) return second;
+            return System.Linq.Enumerable.Concat(first, second);
+        }
     }
 }

@@ -1229,10 +1229,10 @@ namespace Renvilia.PHP.Refactoring.Visitors
 
             foreach (var cond in x.Conditions)
             {
-                // The first condition of the list is matched by reference against the list object
-                // itself to choose "if"; later conditions with a condition are "elseif", and one
+                // The first condition of the list is matched by reference against the first of the list
+                // to choose "if"; later conditions with a condition are "elseif", and one
                 // without is "else".
-                string keyword = (object)cond == (object)x.Conditions ? "if" : (cond.Condition != null ? "elseif" : "else");
+                string keyword = (object)cond == (object)x.Conditions[0] ? "if" : (cond.Condition != null ? "elseif" : "else");
                 if (IsIn(new Span(cond.Span.Start, keyword.Length)))
                 {
                     // find the whole elseif (it is a else { if {} } construct):

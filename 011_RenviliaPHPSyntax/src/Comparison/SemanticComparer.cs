@@ -50,6 +50,10 @@ namespace Renvilia.PHP.Syntax.Comparison
                 return true;
             }
 
+            // a name written through an alias is the same as the resolved name written out
+            if (x is TranslatedTypeRef tx) x = new ClassTypeRef(tx.Span, tx.ClassName);
+            if (y is TranslatedTypeRef ty) y = new ClassTypeRef(ty.Span, ty.ClassName);
+
             if (x == null || y == null || x.GetType() != y.GetType())
             {
                 return false;
@@ -87,6 +91,11 @@ namespace Renvilia.PHP.Syntax.Comparison
             if (obj == null)
             {
                 return 0;
+            }
+
+            if (obj is TranslatedTypeRef translated)
+            {
+                obj = new ClassTypeRef(translated.Span, translated.ClassName);
             }
 
             int hash = obj.GetType().GetHashCode();

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Permissions;
 
 namespace Renvilia.PHP.Nodes.Environments.IIS
@@ -152,6 +153,34 @@ namespace Renvilia.PHP.Nodes.Environments.IIS
 		}
 
 		public IPhpEnvironmentLauncher Launcher => this;
+
+		/// <summary>
+		/// Scripts run through the web server only.
+		/// </summary>
+		public IPhpProcess RunScript(string scriptPath, string scriptArguments = null, IEnumerable<KeyValuePair<string, string>> env = null)
+			=> throw new NotSupportedException();
+
+		/// <summary>
+		/// The extensions that php.ini enables; empty when it cannot be read.
+		/// </summary>
+		public IList<string> Extensions
+		{
+			get
+			{
+				try
+				{
+					var phpIni = SiteConfig.IsValidated
+						? SiteConfig.GetSiteConfig().GetPHPIniSettings()
+						: new PhpPureConfiguration(PhpExePath, true).GetPHPIniSettings();
+
+					return phpIni.Extensions.Where(e => e.Enabled).Select(e => e.Name).ToList();
+				}
+				catch (Exception)
+				{
+					return Array.Empty<string>();
+				}
+			}
+		}
 
 		public bool IsInstalled => IsPhpInstalled;
 

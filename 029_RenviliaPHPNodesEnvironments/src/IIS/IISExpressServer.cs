@@ -1,4 +1,5 @@
 using PHP.Debugger.Server;
+using PHP.VisualStudio.ServerCommon;
 using System;
 using System.Diagnostics;
 using System.Linq;

@@ -113,7 +113,7 @@ namespace Renvilia.PHP.Nodes.Environments.IIS
             return new IISServerConfiguration(instance, siteName, virtualPath);
         }
 
-        public static IISServerConfiguration? GetConfig(bool iisExpress) => GetConfig(iisExpress, null, null);
+        public static IISServerConfiguration? GetConfig(bool requireIISExpressPhp) => GetConfig(requireIISExpressPhp, null, null);
 
         /// <summary>
         /// Application path and virtual path are joined and the trailing slash dropped, e.g. "/app"
@@ -122,7 +122,7 @@ namespace Renvilia.PHP.Nodes.Environments.IIS
         public IISServerConfiguration? GetSiteConfig(string siteName, string applicationPath, string virtualPath)
             => GetConfig(IsExpress, siteName, PathUtils.EnsureNoTrailingSlash(applicationPath + virtualPath));
 
-        public static Task<IISServerConfiguration?> GetConfigAsync(bool iisExpress) => GetConfigAsync(iisExpress, null, null);
+        public static Task<IISServerConfiguration?> GetConfigAsync(bool requireIISExpressPhp) => GetConfigAsync(requireIISExpressPhp, null, null);
 
         public Task<IISServerConfiguration?> GetSiteConfigAsync(string siteName, string applicationPath, string virtualPath)
             => GetConfigAsync(IsExpress, siteName, PathUtils.EnsureNoTrailingSlash(applicationPath + virtualPath));

@@ -72,5 +72,11 @@ public struct AnalysisContext
         /// Class constants declared in the analysed code are evaluated too.
         /// </summary>
         EnableAnaliseLocalClassConstants = 32,
+
+        /// <summary>
+        /// The name 010's RefactoringTypeProvider uses (after the issue the flag was added for) when it analyses the
+        /// routine of an element for its locals, as <c>ProjectTypesHelper</c> does with <see cref="EnableAnaliseLocalClassConstants"/>.
+        /// </summary>
+        github783 = EnableAnaliseLocalClassConstants,
     }
 }

@@ -862,6 +862,12 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
         public static readonly ErrorInfo
             UnnecessaryParentheses = new ErrorInfo(7102, "UnnecessaryParentheses", ErrorSeverity.Hint, ErrorGroup.Suggestion);
 
+        /// <summary>
+        /// <c>7103</c> RedundantClosingTag Redundant closing tag ?> at the end of the file.
+        /// </summary>
+        public static readonly ErrorInfo
+            RedundantClosingTag = new ErrorInfo(7103, "RedundantClosingTag", ErrorSeverity.Hint, ErrorGroup.Suggestion);
+
         #region Removing unnecessary symbols: ?, !, @, ::
 
         /// <summary>

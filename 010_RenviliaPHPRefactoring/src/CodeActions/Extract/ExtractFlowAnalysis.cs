@@ -6,6 +6,7 @@ using Renvilia.PHP.ControlFlow.Graph;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
+using Renvilia.PHP.Refactoring.Helpers;
 using Renvilia.PHP.Text;
 
 namespace Renvilia.PHP.Refactoring.CodeActions.Extract

@@ -25,7 +25,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
         {
             // Matches exactly one if and one plain else with no further branches, where each
             // branch is a single assignment to the same target.
-            if (expr.Conditions is { Else: { Else: null, Condition: null } elseStmt, Condition: not null } conditionals &&
+            if (expr.Conditions[0] is { Else: { Else: null, Condition: null } elseStmt, Condition: not null } conditionals &&
                 // refuse to convert if the condition is too long
                 conditionals.Condition.Span.Length < 128 &&
                 // and both statements shall have a single assingment
@@ -44,7 +44,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                 }));
             }
 
-            if (expr.Conditions.Else != null && expr.Conditions.Condition != null && expr.Conditions.HeaderSpan().IntersectsWith(range))
+            if (expr.Conditions[0].Else != null && expr.Conditions[0].Condition != null && expr.Conditions[0].HeaderSpan().IntersectsWith(range))
             {
                 // Skipped when this if is the statement of the last branch of an outer if, so the
                 // outer chain is the one offered for conversion.
@@ -225,7 +225,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                 list.Sort((a, b) => b.Item1.Start - a.Item1.Start);
                 foreach (var item in list)
                 {
-                    result.Replace(item.Item1.Start, item.Item1.Length, item.Item2);
+                    result.Remove(item.Item1.Start, item.Item1.Length).Insert(item.Item1.Start, item.Item2);
                 }
 
                 return result.GetStringAndFree();
@@ -263,7 +263,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
             {
                 // add `break`
                 var synth = new JumpStmt(Span.Invalid, JumpStmt.Types.Break, null);
-                statements = statements.Concat(synth);
+                statements = ArrayUtils.Concat(statements, synth);
 
                 return new ControlFlowGraph(statements).IsReachable(synth);
             }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using IIS.AdministrationSlim.Version;
 using Renvilia.VisualStudio.Shell;
 
 #nullable enable

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using IIS.AdministrationSlim.Version;
 using Renvilia.VisualStudio.Shell;
 
 #nullable enable

@@ -197,7 +197,7 @@ namespace PHP.VisualStudio.Language.Refactoring
                         {
                             // When the method is aliased in the user class it is reachable there
                             // only under another name, so that user cannot match under this name.
-                            if (!methodName.HasValue || !traitUser.IsMethodAliased(memberOf, methodName.Value, out _))
+                            if (!methodName.HasValue || !TypeNodeHelpers.IsMethodAliased(traitUser, memberOf, methodName.Value, out _))
                             {
                                 if (traitUser.QualifiedName == typeHint || IsSameMemberOf(visited, traitUser.QualifiedName, typeHint, methodName, traverseTypeHierarchy, true))
                                 {
@@ -213,7 +213,7 @@ namespace PHP.VisualStudio.Language.Refactoring
                     {
                         foreach (ITableType traitUser in hintNode.GetTraitUsers(_graph))
                         {
-                            if (!methodName.HasValue || !traitUser.IsMethodAliased(typeHint, methodName.Value, out _))
+                            if (!methodName.HasValue || !TypeNodeHelpers.IsMethodAliased(traitUser, typeHint, methodName.Value, out _))
                             {
                                 if (memberOf == traitUser.QualifiedName || IsSameMemberOf(visited, memberOf, traitUser.QualifiedName, methodName, traverseTypeHierarchy, true))
                                 {

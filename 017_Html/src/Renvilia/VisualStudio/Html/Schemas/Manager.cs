@@ -9,7 +9,7 @@ namespace Renvilia.VisualStudio.Html.Schemas
     /// Schema files are found once at construction; their contents are parsed lazily on first
     /// request.
     /// </summary>
-    public sealed class Manager
+    public sealed partial class Manager
     {
         private List<LoadedSchemaFile> schemaFiles;
 

@@ -91,6 +91,17 @@ namespace Renvilia.VisualStudio.Html.Schemas
     }
 
     /// <summary>
+    /// Slots of an element type's values, which an ElementType stores by ElementPropertyNames: the
+    /// type is empty where slot 3 reads "true" and a map where slot 8 is set (the scope lookups of
+    /// SchemaElement.IsContainer read the same slots).
+    /// </summary>
+    internal enum ElementTypeProperty : int
+    {
+        IsEmpty = 3,
+        IsMap = 8,
+    }
+
+    /// <summary>
     /// Numeric values are fixed per member; reordering would change which property each one reads.
     /// </summary>
     public enum SchemaItemProperty : int

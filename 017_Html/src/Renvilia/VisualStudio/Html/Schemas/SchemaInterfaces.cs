@@ -27,6 +27,12 @@ namespace Renvilia.VisualStudio.Html.Schemas
         IHtmlItemDescription Description { get; }
         string GetPropertyValue(ElementProperty prop);
         bool PropertyValueEquals(ElementProperty prop, string value, bool ignoreCase);
+        bool IsContainer();
+        ICollection<IHtmlElement> GetChildren();
+        IHtmlElement GetChild(string name);
+        ICollection<IHtmlAttribute> GetAttributes();
+        IHtmlAttribute GetAttribute(string name);
+        IHtmlSchema GetSchemaItem();
     }
 
     public interface IHtmlItemDescription

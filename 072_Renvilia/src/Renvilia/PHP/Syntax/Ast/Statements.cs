@@ -196,7 +196,15 @@ namespace Renvilia.PHP.Syntax.Ast
         {
             Conditions = conditions;
             IsSimpleSyntax = isSimpleSyntax;
+
+            for (int i = 0; i < conditions.Count; i++)
+            {
+                conditions[i].Else = i + 1 < conditions.Count ? conditions[i + 1] : null;
+            }
         }
+
+        /// <summary>The branches in order, <c>if</c> first.</summary>
+        public IEnumerable<ConditionalStmt> FlatternConditions() => Conditions;
 
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitIfStmt(this);
     }
@@ -208,6 +216,9 @@ namespace Renvilia.PHP.Syntax.Ast
         public Expression Condition { get; }
 
         public Statement Statement { get; }
+
+        /// <summary>The next branch of the same <c>if</c>, <c>null</c> on the last; set by <see cref="IfStmt"/>.</summary>
+        public ConditionalStmt Else { get; internal set; }
 
         /// <summary>Span of the parenthesized condition, invalid for <c>else</c>.</summary>
         public Span ParenthesesSpan { get; internal set; } = Span.Invalid;
@@ -237,6 +248,9 @@ namespace Renvilia.PHP.Syntax.Ast
 
         /// <summary>Span of the parenthesized condition.</summary>
         public Span ParenthesesSpan { get; internal set; } = Span.Invalid;
+
+        /// <summary>Span of the <c>while</c> keyword (after the body in <c>do ... while</c>).</summary>
+        public Span WhileSpan { get; internal set; } = Span.Invalid;
 
         public Expression CondExpr { get; }
 
@@ -337,6 +351,12 @@ namespace Renvilia.PHP.Syntax.Ast
 
         /// <summary>Span of the parenthesized switch value.</summary>
         public Span ParenthesesSpan { get; internal set; } = Span.Invalid;
+
+        /// <summary>The closing token, <c>}</c> or <c>endswitch</c>.</summary>
+        public Tokens ClosingToken { get; internal set; } = Tokens.T_RBRACE;
+
+        /// <summary>Span of <see cref="ClosingToken"/>.</summary>
+        public Span ClosingTokenSpan { get; internal set; } = Span.Invalid;
 
         public SwitchStmt(Span span, Expression switchValue, IList<SwitchItem> switchItems)
             : base(span)

@@ -111,7 +111,8 @@ namespace Renvilia.PHP.Syntax
                 _conditionalDepth--;
             }
 
-            return (Statement)_factory.ColonBlock(SpanFrom(start), statements, endToken);
+            // the block ends where its closing keyword (endxxx, else, elseif) starts
+            return (Statement)_factory.ColonBlock(Span.FromBounds(start, System.Math.Max(start, Current.Span.Start)), statements, endToken);
         }
 
         Statement ParseStatement(IDocBlock doc, out bool docTaken)
@@ -157,22 +158,26 @@ namespace Renvilia.PHP.Syntax
 
                 case Tokens.T_WHILE:
                     {
-                        Next();
+                        var whileSpan = Next().Span;
                         var (cond, condSpan) = ParseParenthesized();
                         var body = Kind == Tokens.T_COLON
                             ? ParseEndBlock(Tokens.T_ENDWHILE)
                             : ParseInnerStatement();
-                        return (Statement)_factory.While(SpanFrom(start), cond, condSpan, body);
+                        var whileStmt = _factory.While(SpanFrom(start), cond, condSpan, body);
+                        if (whileStmt is WhileStmt w) w.WhileSpan = whileSpan;
+                        return (Statement)whileStmt;
                     }
 
                 case Tokens.T_DO:
                     {
                         Next();
                         var body = ParseInnerStatement();
-                        Expect(Tokens.T_WHILE, "'while'");
+                        var whileSpan = Expect(Tokens.T_WHILE, "'while'").Span;
                         var (cond, condSpan) = ParseParenthesized();
                         ExpectSemicolon();
-                        return (Statement)_factory.Do(SpanFrom(start), body, cond, condSpan);
+                        var doStmt = _factory.Do(SpanFrom(start), body, cond, condSpan);
+                        if (doStmt is WhileStmt w) w.WhileSpan = whileSpan;
+                        return (Statement)doStmt;
                     }
 
                 case Tokens.T_FOR:
@@ -572,10 +577,15 @@ namespace Renvilia.PHP.Syntax
                 items.Add(_factory.Case(SpanFrom(itemStart), caseValue, block));
             }
 
-            Expect(end, colon ? "'endswitch'" : "'}'");
+            var endSpan = Expect(end, colon ? "'endswitch'" : "'}'").Span;
             if (colon) ExpectSemicolon();
             var switchStmt = _factory.Switch(SpanFrom(start), value, items);
-            if (switchStmt is SwitchStmt s) s.ParenthesesSpan = valueSpan;
+            if (switchStmt is SwitchStmt s)
+            {
+                s.ParenthesesSpan = valueSpan;
+                s.ClosingToken = end;
+                s.ClosingTokenSpan = endSpan;
+            }
             return (Statement)switchStmt;
         }
 

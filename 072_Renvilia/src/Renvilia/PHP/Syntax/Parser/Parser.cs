@@ -537,7 +537,13 @@ namespace Renvilia.PHP.Syntax
                 if (name.IsStaticClassName) return _factory.ReservedTypeReference(t.Span, ReservedTypeRef.ReservedType.@static);
             }
 
-            return _factory.TypeReference(t.Span, Resolve(written, AliasKind.Type));
+            if (QualifiedName.TryTranslateAlias(written, AliasKind.Type, _naming.Aliases, _naming.CurrentNamespace, out var translated))
+            {
+                // a name resolved through an alias keeps the name as written
+                return _factory.TranslatedTypeReference(t.Span, translated, _factory.TypeReference(t.Span, written));
+            }
+
+            return _factory.TypeReference(t.Span, translated);
         }
 
         /// <summary>Creates the type reference of a name in a type declaration (also primitive types).</summary>
