@@ -4,7 +4,7 @@ using Renvilia.PHP.Formatter.Visitor;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
-using PHP.Project.CommonUtils;
+using static PHP.Project.CommonUtils;
 using System;
 using System.IO;
 using System.Linq;
@@ -41,7 +41,7 @@ namespace PHP.Utils
                     var echoStmt = (EchoStmt)statements[0];
                     // "echo a, b" has two parameters, so it is rejected as not a single
                     // expression.
-                    if (echoStmt.Parameters.Count == 1)
+                    if (echoStmt.Parameters.Length == 1)
                     {
                         result = echoStmt.Parameters[0];
                         return ParseCode.OK;

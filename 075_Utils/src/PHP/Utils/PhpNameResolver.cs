@@ -3,7 +3,7 @@ using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Providers;
 using System.Linq;
 using Renvilia.PHP.Syntax;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 
 namespace PHP.Utils
 {

@@ -1,0 +1,194 @@
+using System.Collections.Generic;
+using System.Linq;
+using Renvilia.PHP.CodeSense.Parser;
+using Renvilia.PHP.Errors;
+using Renvilia.PHP.Refactoring;
+using Renvilia.PHP.Refactoring.CodeActions;
+using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
+using Renvilia.PHP.Text;
+using Renvilia.Text.Snapshot;
+using Xunit;
+
+namespace Renvilia.Tests.Refactoring
+{
+    public class RefactoringTests
+    {
+        sealed class IgnoreErrors : IErrorSink<Span>
+        {
+            public void Error(Span span, ErrorInfo info, params string[] argsOpt) { }
+        }
+
+        static GlobalCode Parse(string code)
+            => CodeSourceUnit.ParseCode(code, "/src/file.php", new IgnoreErrors(), null, LanguageFeatures.Latest, Lexer.LexicalStates.INITIAL, 0).Ast;
+
+        static TokensBuffer Tokens(string code)
+            => new TokensBuffer(TextSnapFactory.CreateTextSnapshot(null, code), LanguageFeatures.Latest);
+
+        static Span SpanOf(string code, string text) => new Span(code.IndexOf(text), text.Length);
+
+        /// <summary>Applies the replacements from the last to the first, as the server does.</summary>
+        static string ApplyAll(string code, IEnumerable<TextReplacement> edits)
+        {
+            foreach (var edit in edits.OrderByDescending(e => e.Span.Start))
+            {
+                code = edit.Apply(code);
+            }
+            return code;
+        }
+
+        [Fact]
+        public void ExtractFunctionMovesExpressionIntoNewFunction()
+        {
+            var code = "<?php\nfunction f($a) {\n    return $a * 2 + 1;\n}\n";
+            var selection = SpanOf(code, "$a * 2");
+
+            Assert.True(RefactoringFactory.TryGetExtractCodeAction(Parse(code), selection, out var action));
+            Assert.IsNotType<IExtractConstantCodeAction>(action);
+
+            var edits = action.Apply(Tokens(code), selection.Start).ToList();
+            Assert.Equal(2, edits.Count);
+
+            var result = ApplyAll(code, edits);
+            Assert.Contains("function __new_func_name__($a) {\n    return $a * 2;\n}\n", result);
+            Assert.Contains("return __new_func_name__($a) + 1;", result);
+            Assert.Equal("__new_func_name__", action.Placeholder);
+        }
+
+        [Fact]
+        public void ExtractConstantInClassDeclaresClassConstant()
+        {
+            var code = "<?php\nclass A {\n    function f() {\n        return 42;\n    }\n}\n";
+            var selection = SpanOf(code, "42");
+
+            Assert.True(RefactoringFactory.TryGetExtractCodeAction(Parse(code), selection, out var action));
+            var extract = Assert.IsAssignableFrom<IExtractConstantCodeAction>(action);
+
+            var result = ApplyAll(code, extract.Apply(Tokens(code), selection.Start));
+            Assert.Contains("const __new_const_name__ = 42;", result);
+            Assert.Contains("return self::__new_const_name__;", result);
+        }
+
+        [Fact]
+        public void ExtractIsNotOfferedForBooleanLiteral()
+        {
+            var code = "<?php\n$x = true;\n";
+
+            Assert.False(RefactoringFactory.TryGetExtractCodeAction(Parse(code), SpanOf(code, "true"), out var action));
+            Assert.Null(action);
+        }
+
+        [Fact]
+        public void ExtractIsNotOfferedForEmptySelection()
+        {
+            var code = "<?php\n$x = 1 + 2;\n";
+
+            Assert.False(RefactoringFactory.TryGetExtractCodeAction(Parse(code), new Span(code.IndexOf('1'), 0), out _));
+        }
+
+        [Fact]
+        public void InsertUseAddsUseStatement()
+        {
+            var code = "<?php\nuse B\\Y;\n\nnew X();\n";
+            var position = code.IndexOf("use");
+
+            var action = RefactoringFactory.GetInsertUseCodeAction("", position, QualifiedName.Parse("A\\X", true), AliasKind.Type, SortUsesFlags.Default);
+            var edit = action.Apply(Tokens(code), position);
+
+            Assert.True(edit.IsValid);
+            Assert.Contains("use A\\X;", edit.Apply(code));
+            Assert.Contains("use B\\Y;", edit.Apply(code));
+        }
+
+        [Fact]
+        public void InsertUseOfExistingNameGivesNoEdit()
+        {
+            var code = "<?php\nuse A\\X;\n\nnew X();\n";
+            var position = code.IndexOf("use");
+
+            var action = RefactoringFactory.GetInsertUseCodeAction("", position, QualifiedName.Parse("A\\X", true), AliasKind.Type, SortUsesFlags.Default);
+
+            Assert.False(action.Apply(Tokens(code), position).IsValid);
+        }
+
+        [Fact]
+        public void SortUsesOrdersUseStatements()
+        {
+            var code = "<?php\nuse B\\Y;\nuse A\\X;\n\nnew X(new Y());\n";
+            var position = code.IndexOf("use");
+
+            var action = RefactoringFactory.GetSortUsesCodeAction(SortUsesFlags.Default);
+            var tokens = Tokens(code);
+            Assert.True(action.IsAppliable(tokens, position));
+
+            var result = action.Apply(tokens, position).Apply(code);
+            Assert.True(result.IndexOf("use A\\X;") < result.IndexOf("use B\\Y;"));
+        }
+
+        [Fact]
+        public void SortUsesNeedsTwoUses()
+        {
+            var code = "<?php\nuse A\\X;\n\nnew X();\n";
+
+            Assert.False(RefactoringFactory.GetSortUsesCodeAction().IsAppliable(Tokens(code), code.IndexOf("use")));
+        }
+
+        [Fact]
+        public void RemoveUnusedUsesDropsUnusedAlias()
+        {
+            var code = "<?php\nuse A\\X;\nuse B\\Y;\n\nnew Y();\n";
+
+            Assert.True(RefactoringFactory.TryGetRemoveUnusedUsesCodeAction(Parse(code), SortUsesFlags.RemoveUnused, out var action, out var span));
+            Assert.True(span.IsValid);
+
+            var result = action.Apply(Tokens(code), code.IndexOf("use")).Apply(code);
+            Assert.DoesNotContain("A\\X", result);
+            Assert.Contains("use B\\Y;", result);
+        }
+
+        [Fact]
+        public void RemoveUnusedUsesNotOfferedWhenAllUsed()
+        {
+            var code = "<?php\nuse B\\Y;\n\nnew Y();\n";
+
+            Assert.False(RefactoringFactory.TryGetRemoveUnusedUsesCodeAction(Parse(code), SortUsesFlags.RemoveUnused, out _, out _));
+        }
+
+        [Fact]
+        public void PropertyAssignedInConstructorIsPromoted()
+        {
+            var code = "<?php\nclass A {\n    private int $x;\n    function __construct($x) {\n        $this->x = $x;\n    }\n}\n";
+            var type = Parse(code).Statements.OfType<TypeDecl>().Single();
+            var list = type.Members.OfType<FieldDeclList>().Single();
+            var ctor = type.Members.OfType<MethodDecl>().Single();
+            var param = ctor.Signature.FormalParams[0];
+
+            Assert.True(CodeActionsHelper.TryFindSingleAssignmentThatCanbePromoted(ctor, param.Name, out var assignment));
+
+            var actions = new List<ICodeAction>();
+            CodeActionsHelper.ConstructorPropertyPromotion(actions, param, list.Fields[0], assignment);
+            var action = Assert.IsAssignableFrom<ICompoundCodeAction>(Assert.Single(actions));
+
+            var result = ApplyAll(code, action.Apply(Tokens(code), list.Span.Start));
+            Assert.Contains("function __construct(private int $x)", result);
+            Assert.DoesNotContain("$this->x = $x;", result);
+            Assert.DoesNotContain("private int $x;", result);
+        }
+
+        [Fact]
+        public void PropertyAssignedTwiceIsNotPromoted()
+        {
+            var code = "<?php\nclass A {\n    private $x;\n    function __construct($x) {\n        $this->x = $x;\n        $this->x = $x;\n    }\n}\n";
+            var ctor = Parse(code).Statements.OfType<TypeDecl>().Single().Members.OfType<MethodDecl>().Single();
+
+            Assert.False(CodeActionsHelper.TryFindSingleAssignmentThatCanbePromoted(ctor, ctor.Signature.FormalParams[0].Name, out _));
+        }
+
+        [Fact]
+        public void TextReplacementInsertAndRemove()
+        {
+            Assert.Equal("abXc", TextReplacement.Insert("X", 2).Apply("abc"));
+            Assert.Equal("ac", TextReplacement.Remove(new Span(1, 1)).Apply("abc"));
+        }
+    }
+}
