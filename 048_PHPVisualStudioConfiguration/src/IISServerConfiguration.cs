@@ -5,8 +5,8 @@ using System.IO;
 using Microsoft.VisualStudioTools;
 using IIS.AdministrationSlim;
 using AppHostAdminLibrary;
-using Web.Management.PHP;
-using Web.Management.PHP.Config;
+using Renvilia.PHP.Config.IISExpress;
+using Renvilia.PHP.Nodes.Environments.Config;
 using PHP.VisualStudio.Configuration.Version;
 
 namespace PHP.VisualStudio.Configuration
@@ -57,7 +57,9 @@ namespace PHP.VisualStudio.Configuration
             if (_server == null)
             {
                 _server = new ServerManager(IsExpress);
-                _mgmtUnitWrapper = new ServerManagerWrapper(_server, _site, _virtualDir);
+                // The PHP handlers are read through the configuration API, over the same file.
+                var configPath = IsExpress ? Path.Combine(((IisExpressVersion)_version).IisDirectory, "config", "applicationhost.config") : null;
+                _mgmtUnitWrapper = new ServerManagerWrapper(configPath != null ? new Microsoft.Web.Administration.ServerManager(configPath) : new Microsoft.Web.Administration.ServerManager(), IsExpress, _site, _virtualDir);
             }
         }
 
@@ -118,7 +120,7 @@ namespace PHP.VisualStudio.Configuration
         {
             try
             {
-                IISConfigHelper.RegisterPHPWithIIS(phpExe, makeRecommendedPhpIniSettings);
+                IISConfigHelper.RegisterPHPWithIIS(null, phpExe, makeRecommendedPhpIniSettings, out _);
             }
             catch (ArgumentException)
             {

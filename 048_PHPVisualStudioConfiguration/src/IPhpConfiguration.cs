@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using Web.Management.PHP.Config;
+using Renvilia.PHP.Nodes.Environments.Config;
 
 namespace PHP.VisualStudio.Configuration
 {

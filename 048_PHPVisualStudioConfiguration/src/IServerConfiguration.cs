@@ -1,5 +1,6 @@
 using System.Collections.Generic;
-using Web.Management.PHP.Config;
+using Renvilia.PHP.Config.IISExpress;
+using Renvilia.PHP.Nodes.Environments.Config;
 
 namespace PHP.VisualStudio.Configuration
 {

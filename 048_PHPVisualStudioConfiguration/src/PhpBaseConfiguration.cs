@@ -2,7 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Web.Management.PHP;
+using System.Linq;
+using Renvilia.PHP.Nodes.Environments.Config;
 using Web.Management.PHP.Config;
 
 namespace PHP.VisualStudio.Configuration
@@ -60,7 +61,8 @@ namespace PHP.VisualStudio.Configuration
         {
             get
             {
-                return ConfigHelper.UserSettings;
+                // The php.ini settings by name; the last of a repeated name wins, as PHP reads them.
+                return ConfigHelper.GetPHPIniFile().Settings.GroupBy(s => s.Name).ToDictionary(g => g.Key, g => g.Last().GetTrimmedValue());
             }
         }
 
@@ -70,13 +72,13 @@ namespace PHP.VisualStudio.Configuration
         /// </summary>
         protected static void RaiseException(string id)
         {
-            var message = Resources.ResourceManager.GetString(id);
+            var message = Renvilia.PHP.Nodes.Environments.Config.Resources.ResourceManager.GetString(id);
             throw new PhpConfigurationException(id, message);
         }
 
         public IList<PHPConfigIssue> GetConfigIssues()
         {
-            RemoteObjectCollection<PHPConfigIssue> configIssues = null;
+            IList<PHPConfigIssue> configIssues = null;
             try
             {
                 configIssues = ConfigHelper.ValidateConfiguration();
@@ -96,7 +98,8 @@ namespace PHP.VisualStudio.Configuration
         {
             try
             {
-                ConfigHelper.ApplyRecommendedSettings(configIssueIndexes);
+                // No elevated host: php.ini is written by this process.
+                ConfigHelper.ApplyRecommendedSettings(configIssueIndexes.Cast<int>().ToList(), null);
             }
             catch (FileNotFoundException)
             {
@@ -113,7 +116,7 @@ namespace PHP.VisualStudio.Configuration
             string result = null;
             try
             {
-                result = ConfigHelper.AddExtension(extensionPath);               
+                result = ConfigHelper.AddExtension(extensionPath, null);               
             }
             catch (FileNotFoundException)
             {
@@ -141,7 +144,7 @@ namespace PHP.VisualStudio.Configuration
         {
             try
             {
-                ConfigHelper.UpdateExtensions(extensions);
+                ConfigHelper.UpdateExtensions(extensions, null);
             }
             catch (FileNotFoundException)
             {
@@ -175,7 +178,7 @@ namespace PHP.VisualStudio.Configuration
         {
             try
             {
-                ConfigHelper.AddOrUpdatePHPIniSettings(settings);
+                ConfigHelper.AddOrUpdatePHPIniSettings(settings, null);
             }
             catch (FileNotFoundException)
             {
@@ -191,7 +194,7 @@ namespace PHP.VisualStudio.Configuration
         {
             try
             {
-                ConfigHelper.RemovePHPIniSetting(setting);
+                ConfigHelper.RemovePHPIniSetting(setting, null);
             }
             catch (FileNotFoundException)
             {

@@ -1,4 +1,4 @@
-using Web.Management.PHP.Config;
+using Renvilia.PHP.Nodes.Environments.Config;
 
 namespace PHP.VisualStudio.Configuration
 {

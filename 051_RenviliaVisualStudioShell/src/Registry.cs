@@ -38,5 +38,30 @@ namespace Renvilia.VisualStudio.Shell
                 return subkey?.GetValue(name);
             }
         }
+
+        /// <summary>
+        /// Reads a value stored by <see cref="SetUserValue{T}"/> in the IDE's user settings hive;
+        /// <paramref name="defaultValue"/> where it is missing or of another type.
+        /// </summary>
+        public static T GetUserValue<T>(string name, T defaultValue, out bool exists)
+        {
+            using (var root = VSRegistry.RegistryRoot(__VsLocalRegistryType.RegType_UserSettings, false))
+            {
+                var value = root?.GetValue(name);
+                exists = value != null;
+                return value is T typed ? typed : defaultValue;
+            }
+        }
+
+        /// <summary>
+        /// Stores a value in the IDE's user settings hive, kept across sessions.
+        /// </summary>
+        public static void SetUserValue<T>(string name, T value)
+        {
+            using (var root = VSRegistry.RegistryRoot(__VsLocalRegistryType.RegType_UserSettings, true))
+            {
+                root?.SetValue(name, value);
+            }
+        }
     }
 }

@@ -28,5 +28,8 @@ namespace Microsoft.VisualStudioTools
         /// Runs the function on the UI thread; the task completes with its result.
         /// </summary>
         public abstract Task<T> InvokeAsync<T>(Func<T> func);
+
+        /// <summary>Runs the asynchronous <paramref name="func"/> on the UI thread and waits for its result.</summary>
+        public abstract T InvokeTaskSync<T>(Func<Task<T>> func);
     }
 }

@@ -46,6 +46,15 @@ namespace Microsoft.VisualStudioTools
                 });
             }
 
+            public override T InvokeTaskSync<T>(Func<Task<T>> func)
+            {
+                return _factory.Run(async () =>
+                {
+                    await _factory.SwitchToMainThreadAsync();
+                    return await func();
+                });
+            }
+
             public override Task InvokeAsync(Action action) => InvokeAsync(() => { action(); return true; });
 
             public override Task<T> InvokeAsync<T>(Func<T> func)

@@ -136,12 +136,16 @@ namespace Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Handlers
             {
                 editorTree.UpdateCompleted += OnNewTree;
                 editorTree.ArtifactsChanged += OnArtifactsChanged;
+                editorTree.Closing += OnTreeClose;
             }
         }
 
         public HtmlEditorTree EditorTree { get; }
         public IContentType ContentType { get; }
         public LanguageBlockCollection LanguageBlocks { get; }
+
+        /// <summary>The generator of this language's projection buffer, made on first use.</summary>
+        protected BufferGenerator BufferGenerator => _generator ?? (_generator = CreateBufferGenerator());
 
         protected abstract void BuildLanguageBlockCollection();
 
@@ -156,9 +160,20 @@ namespace Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Handlers
         {
         }
 
+        /// <summary>The tree is going away: stop listening to it.</summary>
+        protected virtual void OnTreeClose(object sender, EventArgs e)
+        {
+            if (EditorTree != null)
+            {
+                EditorTree.UpdateCompleted -= OnNewTree;
+                EditorTree.ArtifactsChanged -= OnArtifactsChanged;
+                EditorTree.Closing -= OnTreeClose;
+            }
+        }
+
         public virtual void UpdateBuffer(bool force)
         {
-            (_generator ?? (_generator = CreateBufferGenerator()))?.UpdateBuffer(force);
+            BufferGenerator?.UpdateBuffer(force);
         }
     }
 }

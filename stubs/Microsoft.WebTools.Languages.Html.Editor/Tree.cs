@@ -43,6 +43,14 @@ namespace Microsoft.WebTools.Languages.Html.Editor.Tree
         /// <summary>Raised when the artifacts have been found again.</summary>
         public event EventHandler<EventArgs> ArtifactsChanged;
 
+        /// <summary>Raised when the document closes.</summary>
+        public event EventHandler<EventArgs> Closing;
+
+        public void Close()
+        {
+            Closing?.Invoke(this, EventArgs.Empty);
+        }
+
         public void Build()
         {
             TextSnapshot = TextBuffer.CurrentSnapshot;

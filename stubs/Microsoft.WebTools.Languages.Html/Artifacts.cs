@@ -1,6 +1,5 @@
 // Stand-in: the artifacts of the web tools' HTML library (ranges of a document that hold server code,
 // e.g. "<?php ... ?>"); only the members that the parts call.
-using System.Collections.Generic;
 using System.Linq;
 using Microsoft.WebTools.Languages.Shared.Text;
 
@@ -73,23 +72,18 @@ namespace Microsoft.WebTools.Languages.Html.Artifacts
     /// </summary>
     public class ArtifactCollection : TextRangeCollection<IArtifact>
     {
-        private readonly List<IArtifactProcessor> _processors = new List<IArtifactProcessor>();
-
         public ArtifactCollection(IArtifactProcessor artifactProcessor)
         {
-            if (artifactProcessor != null)
-            {
-                _processors.Add(artifactProcessor);
-            }
+            ArtifactProcessors = artifactProcessor != null ? new[] { artifactProcessor } : new IArtifactProcessor[0];
         }
 
-        public IEnumerable<IArtifactProcessor> ArtifactProcessors => _processors;
+        public IArtifactProcessor[] ArtifactProcessors { get; private set; }
 
         /// <summary>Replaces the artifacts with those the processors find in <paramref name="text"/>.</summary>
         public void Build(ITextProvider text)
         {
             Clear();
-            foreach (var processor in _processors.Where(p => p.IsReady))
+            foreach (var processor in ArtifactProcessors.Where(p => p.IsReady))
             {
                 processor.GetArtifacts(text, this);
             }

@@ -59,6 +59,7 @@ namespace Microsoft.WebTools.Languages.Shared.Text
         None = 0,
         Leading = 1,
         After = 2,
+        LeftSeparator = 4,
     }
 
     /// <summary>

@@ -131,9 +131,8 @@ namespace Renvilia.PHP.Refactoring.Helpers
 
         public static bool IsEqualityComparison(this IExpression expr, out IExpression lvalue, out IExpression rvalue)
         {
-            // Any binary expression matches, not only equality operators; true requires both
-            // operands to be present.
-            if (expr != null && expr is IBinaryExpression ex)
+            // Only == and === match; true requires both operands to be present.
+            if (expr != null && expr is IBinaryExpression ex && (ex.Operation == Operations.Equal || ex.Operation == Operations.Identical))
             {
                 lvalue = ex.Left;
                 rvalue = ex.Right;

@@ -147,7 +147,7 @@ namespace Renvilia.LanguageServer.JsonRpc
         /// <summary>
         /// Reads a string; other values give their JSON text and null gives null.
         /// </summary>
-        public static string ReadString(JsonElement element) => element.ValueKind switch
+        public static string ReadString(this JsonElement element) => element.ValueKind switch
         {
             JsonValueKind.String => element.GetString(),
             JsonValueKind.Null or JsonValueKind.Undefined => null,
@@ -157,7 +157,7 @@ namespace Renvilia.LanguageServer.JsonRpc
         /// <summary>
         /// Reads a number, or a string holding one.
         /// </summary>
-        public static int ReadInt(JsonElement element) => element.ValueKind == JsonValueKind.String
+        public static int ReadInt(this JsonElement element) => element.ValueKind == JsonValueKind.String
             ? int.Parse(element.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture)
             : element.GetInt32();
 
@@ -175,6 +175,11 @@ namespace Renvilia.LanguageServer.JsonRpc
 
             return Span.Invalid;
         }
+
+        /// <summary>
+        /// Reads <c>{"line": ..., "character": ...}</c>.
+        /// </summary>
+        public static Position ReadPosition(this JsonElement element) => element.Deserialize(CommonRpcContext.Reader.Position);
 
         public static ClientUri ReadClientUri(JsonElement element) => new ClientUri(ReadString(element));
 

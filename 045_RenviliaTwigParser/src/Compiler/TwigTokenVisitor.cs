@@ -27,7 +27,7 @@ namespace Renvilia.Twig.Parser.Compiler
 
 	{
 
-		public TwigTokenVisitor(TreeContext initialContext, ITokenComposer composer, ISourceTokenProvider tokenProvider)
+		public TwigTokenVisitor(TreeContext initialContext, ITokenComposer composer, ISourceTokenProvider tokenProvider = null)
 
 			: base(initialContext, composer, tokenProvider)
 

@@ -83,4 +83,35 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
             return Next(celt, rgelt, out celtFetched);
         }
     }
+
+    class AD7ThreadEnum : AD7Enum<IDebugThread2, IEnumDebugThreads2>, IEnumDebugThreads2
+    {
+        public AD7ThreadEnum(IDebugThread2[] threads) : base(threads)
+        {
+        }
+
+        public int Next(uint celt, IDebugThread2[] rgelt, ref uint celtFetched)
+        {
+            return Next(celt, rgelt, out celtFetched);
+        }
+    }
+
+    class AD7FrameInfoEnum : AD7Enum<FRAMEINFO, IEnumDebugFrameInfo2>, IEnumDebugFrameInfo2
+    {
+        public AD7FrameInfoEnum(FRAMEINFO[] frames) : base(frames)
+        {
+        }
+
+        public int Next(uint celt, FRAMEINFO[] rgelt, ref uint celtFetched)
+        {
+            return Next(celt, rgelt, out celtFetched);
+        }
+    }
+
+    class AD7PropertyInfoEnum : AD7Enum<DEBUG_PROPERTY_INFO, IEnumDebugPropertyInfo2>, IEnumDebugPropertyInfo2
+    {
+        public AD7PropertyInfoEnum(DEBUG_PROPERTY_INFO[] properties) : base(properties)
+        {
+        }
+    }
 }

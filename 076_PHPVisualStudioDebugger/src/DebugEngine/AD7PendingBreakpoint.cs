@@ -204,8 +204,8 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
 
         private void AddBreakpoint(string documentName, string functionName, uint lineNum, bool isInPhar) {
             lock (_boundBreakpoints) {
-                PhpBreakpoint bp = _engine.Process.AddBreakPoint(functionName, documentName: documentName, lineNo: lineNum, enabled: _enabled,
-                               conditionText: _bpRequestInfo.bpCondition.bstrCondition,
+                PhpBreakpoint bp = _engine.Process.AddBreakPoint(functionName, filename: documentName, lineNo: lineNum, enabled: _enabled,
+                               condition: _bpRequestInfo.bpCondition.bstrCondition,
                                conditionKind: _bpRequestInfo.bpCondition.styleCondition.ToPhp(),
                                passCountKind: _bpRequestInfo.bpPassCount.stylePassCount.ToPhp(),
                                passCount: _bpRequestInfo.bpPassCount.dwPassCount,

@@ -156,7 +156,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
             //       case "a": break;
             //       case "b": continue; <- incorrect behavior after conversion
 
-            return AddBreakLevel(code, CodeSourceUnit.ParseCode(code, "_").Ast);
+            return AddBreakLevel(code, CodeSourceUnit.ParseCode(code, "_", initialState: Lexer.LexicalStates.ST_IN_SCRIPTING).Ast);
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
         /// <returns><c>False</c> iff code would have no break / continue statements.</returns>
         private static bool WouldHaveReachableBreak(string code)
         {
-            var ast = CodeSourceUnit.ParseCode(code, "_").Ast;
+            var ast = CodeSourceUnit.ParseCode(code, "_", initialState: Lexer.LexicalStates.ST_IN_SCRIPTING).Ast;
 
             return WouldHaveReachableBreak(ast?.Statements);
         }

@@ -88,18 +88,20 @@ namespace Renvilia.PHP.Config.IISExpress
         }
 
         /// <summary>
-        /// Makes the named handler the first one of the site, so it runs .php files.
+        /// Makes the handler, given by its name or its executable, the first one of the site, so it
+        /// runs .php files.
         /// </summary>
         public void SelectPHPHandler(string handlerName)
         {
             EnsurePHPIsRegistered();
 
-            var handler = _server.GetHandlers().FirstOrDefault(h => IsPhpHandler(h) && string.Equals((string)h["name"], handlerName, StringComparison.OrdinalIgnoreCase));
+            var handler = _server.GetHandlers().FirstOrDefault(h => IsPhpHandler(h) &&
+                (string.Equals((string)h["name"], handlerName, StringComparison.OrdinalIgnoreCase) || string.Equals(GetExecutable(h), handlerName, StringComparison.OrdinalIgnoreCase)));
             if (handler == null)
                 throw new InvalidOperationException(string.Format("The handler '{0}' is not registered.", handlerName));
 
             var handlers = _server.GetHandlersToChange();
-            handlers.FirstOrDefault(h => string.Equals((string)h["name"], handlerName, StringComparison.OrdinalIgnoreCase))?.Delete();
+            handlers.FirstOrDefault(h => string.Equals((string)h["name"], (string)handler["name"], StringComparison.OrdinalIgnoreCase))?.Delete();
 
             var selected = handlers.CreateElement();
             foreach (var name in new[] { "name", "path", "verb", "modules", "scriptProcessor", "resourceType", "requireAccess" })

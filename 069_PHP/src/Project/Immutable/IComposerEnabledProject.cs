@@ -17,9 +17,10 @@ namespace PHP.Project.Immutable
         /// Downloads and installs a module via composer and adds the module to autoload.php.
         /// </summary>
         /// <param name="packageName">Module's name.</param>
-        /// <param name="versionRange">Module's version.</param>
+        /// <param name="versionRange">Module's version; null takes the version Composer picks.</param>
+        /// <param name="development">Whether the module is a development requirement.</param>
         /// <returns>Whether operation has succeeded.</returns>
-        Task<bool> InstallModuleAsync(string packageName, string versionRange, bool development);
+        Task<bool> InstallModuleAsync(string packageName, string versionRange = null, bool development = false);
 
         /// <summary>
         /// Updates installed modules.

@@ -22,7 +22,7 @@ namespace Renvilia.PHP.Text
         /// <summary>
         /// Gets the decimal text of <paramref name="number"/>; small numbers share one string instance.
         /// </summary>
-        public static string GetNumeral(int number)
+        public static string GetNumeral(this int number)
             => number >= -1 && number <= 10
                 ? s_numerals[number + 1]
                 : number.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -1306,8 +1306,13 @@ namespace Renvilia.PHP.Syntax.Ast
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitStringLiteralDereferenceEx(this);
     }
 
+    /// <summary>An expression that makes its function a generator: <see cref="YieldEx"/> or <see cref="YieldFromEx"/>.</summary>
+    public interface IYieldLikeEx
+    {
+    }
+
     /// <summary><c>yield</c>, <c>yield value</c>, <c>yield key =&gt; value</c>.</summary>
-    public sealed class YieldEx : Expression
+    public sealed class YieldEx : Expression, IYieldLikeEx
     {
         public override Operations Operation => Operations.Yield;
 
@@ -1326,7 +1331,7 @@ namespace Renvilia.PHP.Syntax.Ast
     }
 
     /// <summary><c>yield from expr</c>.</summary>
-    public sealed class YieldFromEx : Expression
+    public sealed class YieldFromEx : Expression, IYieldLikeEx
     {
         public override Operations Operation => Operations.Yield;
 

@@ -11,6 +11,7 @@ namespace Renvilia.PHP.Syntax
         END = EOF,
         T_END = EOF,
         T_EOF = EOF,
+        EndOfFile = EOF,
 
         // one-character tokens
         T_SEMI = 59,              // ;
@@ -63,6 +64,8 @@ namespace Renvilia.PHP.Syntax
         T_CLOSE_CURLY = T_RBRACE,
         T_EQUAL = T_EQ,
         T_DOUBLE_QUOTE = T_DOUBLE_QUOTES,
+        T_LGREATER = T_LT,
+        T_GREATER = T_GT,
 
         // tokens of the PHP language
         /// <summary>A character that starts no token.</summary>

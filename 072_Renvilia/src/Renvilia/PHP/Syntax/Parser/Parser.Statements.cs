@@ -463,6 +463,12 @@ namespace Renvilia.PHP.Syntax
                 elseOpt = _factory.If(Span.FromBounds(b.start, end), b.cond, b.condSpan, b.body, elseOpt);
             }
 
+            // the else branch starts at its keyword, as the other branches do
+            if (branches[branches.Count - 1].cond == null && elseOpt is IfStmt ifStmt && ifStmt.Conditions[ifStmt.Conditions.Count - 1] is { Condition: null } elseBranch)
+            {
+                elseBranch.Span = Span.FromBounds(branches[branches.Count - 1].start, elseBranch.Span.End);
+            }
+
             return (Statement)elseOpt;
         }
 
