@@ -133,6 +133,13 @@ namespace Renvilia.PHP.CodeSense.Parser
         TraitAdaptation = TraitAdaptationName,
         Declaration = IsDeclaration,
         MemberAccess = IsTypeMember,
+        // names the language server (052) uses, for the values above
+        NamespaceUse = Use,
+        Include = Path,
+        Require = Path | Keyword,
+        Inherits = Extends | Implements,
+        DocComment = PHPDoc,
+        ClassDocComment = PHPDoc | Type,
 
         /// <summary>
         /// Bits that, with <see cref="MemberAccess"/>, make <see cref="StaticTypeMember"/> (<c>A::</c>),

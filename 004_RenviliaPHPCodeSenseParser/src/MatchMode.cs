@@ -30,5 +30,23 @@ namespace Renvilia.PHP.CodeSense.Parser
         /// </summary>
         NodeNameInside = CompletionMode,
         FileNameOnly = CaretMode,
+        /// <summary>
+        /// Names the editor (073) uses for the modes above: caret matching for navigation and
+        /// peek, the called name for signature help and F1, completion matching for completion.
+        /// </summary>
+        EnclosingOrPrevious = CaretMode,
+        PositionInclusive = IgnoreWhitespace,
+        NodeStartToNodeEnd = Default,
+        NameOrVariable = Default,
+        /// <summary>
+        /// Names the language server (052) uses: the name under the mouse for hover, the caret
+        /// position for navigation.
+        /// </summary>
+        NameMatch = MouseMode,
+        PointAndCallback = Default,
+        MethodCall = CallableName,
+        StrictMatch = IgnoreWhitespace,
+        Accurate = CallableName,
+        DefaultExtended = Default | CompletionMode,
     };
 }

@@ -57,6 +57,21 @@ namespace Renvilia.VisualStudio.Features
         ProgramPlus = Commercial0002,
 
         /// <summary>
+        /// Level of the features of the PHP language server that require a license.
+        /// </summary>
+        ProgramZend = Commercial0002,
+
+        /// <summary>
+        /// No level.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
+        /// The levels that make a feature free (a free edition has it).
+        /// </summary>
+        FreeMask = Community | VSCode,
+
+        /// <summary>
         /// This feature is available for all users.
         /// </summary>
         Free = Community | Personal | Commercial | Trial | VSCode,
@@ -146,7 +161,7 @@ namespace Renvilia.VisualStudio.Features
         /// <summary>
         /// A feature with a short description of what it does.
         /// </summary>
-        public PhpFeature(string tag, string uri, LicenseFeatureLevel availability, string description)
+        public PhpFeature(string tag, string uri, LicenseFeatureLevel availability = LicenseFeatureLevel.Free, string description = null)
             : this(tag, uri, availability)
         {
             Description = description;

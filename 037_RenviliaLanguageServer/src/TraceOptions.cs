@@ -8,5 +8,6 @@ namespace Renvilia.LanguageServer
         Off = 0,
         Messages = 1,
         Verbose = 2,
+        Message = Messages,
     }
 }

@@ -85,6 +85,18 @@ namespace Renvilia.Html
             CData,
             Operator,
             InTagWhitespace,
+            /// <summary>The <c>&lt;!DOCTYPE ...&gt;</c> declaration.</summary>
+            DoctypePreamble,
+            /// <summary>The opening quote of an attribute value.</summary>
+            AttributeValueStart,
+            /// <summary>The closing quote of an attribute value.</summary>
+            AttributeValueEnd,
+
+            // names the language server (052) uses for the categories above
+            OpenTag = StartTag,
+            TagAttributeName = AttributeName,
+            WhiteSpace = InTagWhitespace,
+            InTagText = Text,
         }
 
         #endregion

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Renvilia.VisualStudio.Shell
 {
@@ -19,6 +21,54 @@ namespace Renvilia.VisualStudio.Shell
             }
 
             return path + "\\";
+        }
+
+        /// <summary>
+        /// Appends a forward slash unless the path already ends with one, as URL paths need
+        /// (<c>public/www</c> gives <c>public/www/</c>); <c>null</c> and empty paths are returned as they are.
+        /// </summary>
+        public static string EnsureTrailingSlash(string path)
+        {
+            if (string.IsNullOrEmpty(path) || path[path.Length - 1] == '/')
+            {
+                return path;
+            }
+
+            return path + "/";
+        }
+
+        /// <summary>
+        /// Merges two sets of environment variables, names compared without case so that <c>Path</c>
+        /// and <c>PATH</c> give one entry. A variable of <paramref name="subEnvironment"/> replaces the
+        /// base one, except the ones named in <paramref name="keysToAppend"/>, whose value is appended
+        /// to the base value after a <c>;</c>.
+        /// </summary>
+        public static IEnumerable<KeyValuePair<string, string>> MergeEnvironments(
+            IEnumerable<KeyValuePair<string, string>> baseEnvironment,
+            IEnumerable<KeyValuePair<string, string>> subEnvironment,
+            IEnumerable<string> keysToAppend)
+        {
+            var append = new HashSet<string>(keysToAppend ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+            foreach (var item in baseEnvironment)
+            {
+                result[item.Key] = item.Value;
+            }
+
+            foreach (var item in subEnvironment)
+            {
+                if (append.Contains(item.Key) && result.TryGetValue(item.Key, out var baseValue) && !string.IsNullOrEmpty(baseValue))
+                {
+                    result[item.Key] = baseValue.TrimEnd(';') + ";" + item.Value;
+                }
+                else
+                {
+                    result[item.Key] = item.Value;
+                }
+            }
+
+            return result;
         }
 
         /// <summary>

@@ -25,6 +25,10 @@ namespace Renvilia.PHP.ProjectEvents
         /// Returned when the action has no command to run.
         /// </summary>
         EmptyCommand,
+        /// <summary>
+        /// Returned when the binding lacks a parameter that the action needs.
+        /// </summary>
+        InvalidParameters,
     }
 
     /// <summary>

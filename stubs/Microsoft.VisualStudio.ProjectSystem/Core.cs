@@ -220,6 +220,11 @@ namespace Microsoft.VisualStudio.ProjectSystem
 
     public interface IUnconfiguredProjectServices
     {
+        /// <summary>
+        /// The IDE object that hosts the project (its hierarchy).
+        /// </summary>
+        object HostObject { get; }
+
         IProjectThreadingService ThreadingPolicy { get; }
 
         ConfiguredProject ActiveConfiguredProject { get; }

@@ -1,11 +1,20 @@
 // Stand-in: only the members that the project calls.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Microsoft.VisualStudioTools
 {
     public static class CommonUtils
     {
+        /// <summary>
+        /// The path with one directory separator at its end.
+        /// </summary>
+        public static string EnsureEndSeparator(string path)
+            => path.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) || path.EndsWith(Path.AltDirectorySeparatorChar.ToString(), StringComparison.Ordinal)
+                ? path
+                : path + Path.DirectorySeparatorChar;
+
         /// <summary>
         /// True when both paths name the same directory: full paths compared without case, trailing
         /// separators ignored.
@@ -19,6 +28,90 @@ namespace Microsoft.VisualStudioTools
                 Path.GetFullPath(path1).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
                 Path.GetFullPath(path2).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
                 StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Drops the directory separators at the end of the path, except the one of a root
+        /// (<c>C:\</c>).
+        /// </summary>
+        public static string TrimEndSeparator(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return path;
+
+            var trimmed = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (trimmed.Length == 0 || trimmed[trimmed.Length - 1] == Path.VolumeSeparatorChar)
+                return path.Substring(0, Math.Min(path.Length, trimmed.Length + 1));
+
+            return trimmed;
+        }
+
+        /// <summary>
+        /// The folder that contains the file or folder <paramref name="path"/>.
+        /// </summary>
+        public static string GetParent(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return path;
+
+            return Path.GetDirectoryName(TrimEndSeparator(path)) ?? string.Empty;
+        }
+
+        /// <summary>
+        /// True when <paramref name="path"/> is <paramref name="root"/> or lies under it; full paths
+        /// compared without case.
+        /// </summary>
+        public static bool IsSubpathOf(string root, string path)
+        {
+            if (string.IsNullOrEmpty(root) || string.IsNullOrEmpty(path))
+                return false;
+
+            var fullRoot = TrimEndSeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar;
+            var fullPath = TrimEndSeparator(Path.GetFullPath(path)) + Path.DirectorySeparatorChar;
+            return fullPath.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The path with backslashes, without "." segments and with ".." segments folded where a
+        /// segment precedes them; a relative path stays relative. No trailing separator is added.
+        /// </summary>
+        public static string NormalizePath(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return path;
+
+            var separators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            var rooted = path.Length > 0 && Array.IndexOf(separators, path[0]) >= 0;
+            var parts = new List<string>();
+            foreach (var part in path.Split(separators))
+            {
+                if (part.Length == 0 || part == ".")
+                    continue;
+                if (part == ".." && parts.Count > 0 && parts[parts.Count - 1] != ".." && !parts[parts.Count - 1].EndsWith(":"))
+                {
+                    parts.RemoveAt(parts.Count - 1);
+                    continue;
+                }
+                parts.Add(part);
+            }
+
+            var result = string.Join("\\", parts);
+            if (rooted)
+                result = "\\" + result;
+            else if (parts.Count == 1 && parts[0].EndsWith(":"))
+                result += "\\";
+            return result;
+        }
+
+        /// <summary>
+        /// <see cref="NormalizePath"/> with a trailing backslash, for folders.
+        /// </summary>
+        public static string NormalizeDirectoryPath(string path)
+        {
+            var result = NormalizePath(path);
+            if (string.IsNullOrEmpty(result) || result.EndsWith("\\"))
+                return result;
+            return result + "\\";
         }
     }
 }

@@ -119,6 +119,12 @@ namespace Microsoft.WebTools.Languages.Shared.Editor.Formatting
 
 namespace Microsoft.WebTools.Languages.Shared.Editor.Controller
 {
+    /// <summary>Exported with [ContentType]: command targets to put on a view of that content.</summary>
+    public interface IControllerFactory
+    {
+        IEnumerable<ICommandTarget> GetControllers(ITextView textView, ITextBuffer textBuffer);
+    }
+
     /// <summary>The views open on a text buffer, the one last focused first.</summary>
     public sealed class TextViewData
     {

@@ -49,6 +49,10 @@ namespace Renvilia.PHP.CodeSense.Completion
             /// The item is reached through an import alias of the naming context.
             /// </summary>
             IsAliased = 0x10,
+            /// <summary>
+            /// The node's own completion text is not used; the display text is inserted instead.
+            /// </summary>
+            DontCompleteText = 0x20,
 
             /// <summary>Names the language server uses for the flags above.</summary>
             AllowFQN = FullyQualify,

@@ -57,5 +57,33 @@ namespace Renvilia.PHP.CodeSense.InlayHints
         /// unless set separately.
         /// </summary>
         All = ReturnTypeHint | AnonymousFnReturnTypeHint | NamedParameter | ParameterByRef | DefaultParameters | TraceTypes | InferedParameterType | InferedPropertyType | NamedParameterTooltipFromSummary,
+
+        /// <summary>Hints at arguments unpacked into the parameters (<c>...$args</c>).</summary>
+        Spread = 1 << 14,
+
+        /// <summary>Declared types of typed class constants.</summary>
+        TypedConstants = 1 << 15,
+
+        /// <summary>Local variables bound by reference.</summary>
+        LocalRefs = 1 << 16,
+
+        // Names the language server (052) uses for the kinds above (its settings and hint kinds).
+        Parameters = NamedParameter,
+        ArgumentNames = NamedParameter,
+        ByReference = ParameterByRef,
+        ByRef = ParameterByRef,
+        ParameterReferenceHints = ParameterByRef,
+        SuppressNameMatchingWithValue = SuppressParameterNameMatchingArgument,
+        AssignedVariables = VariableTypes,
+        LocalsTypes = VariableTypes,
+        LocalTypes = VariableTypes,
+        SuppressAssignmentFromLiterals = SuppressVariableTypesFromLiterals,
+        LambdaParameters = InferedParameterType,
+        ParameterTypeHints = InferedParameterType,
+        LocalsProps = InferedPropertyType,
+        FunctionReturnTypeNamed = ReturnTypeHint,
+        FunctionReturnTypeAnonymous = AnonymousFnReturnTypeHint,
+        ReturnTypeHints = ReturnTypeHint,
+        ReturnTypes = ReturnTypeHint | AnonymousFnReturnTypeHint,
     }
 }

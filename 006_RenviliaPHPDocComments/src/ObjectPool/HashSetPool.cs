@@ -18,6 +18,11 @@ namespace Renvilia.PHP.DocComments.ObjectPool
             static sb => sb.Clear());
 
         /// <summary>
+        /// The shared pool itself (Allocate/Free).
+        /// </summary>
+        public static PHP.Utilities.ObjectPool<HashSet<T>> Shared => s_Pool;
+
+        /// <summary>
         /// Gets <see cref="HashSet{T}"/> from the pool.
         /// </summary>
         public static HashSet<T> Allocate()

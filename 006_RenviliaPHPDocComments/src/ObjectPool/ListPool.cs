@@ -18,6 +18,11 @@ namespace Renvilia.PHP.DocComments.ObjectPool
             static sb => sb.Clear());
 
         /// <summary>
+        /// The shared pool itself (Allocate/Free).
+        /// </summary>
+        public static Renvilia.PHP.Utilities.ObjectPool<List<T>> Shared => s_Pool;
+
+        /// <summary>
         /// Gets <see cref="List{T}"/> from the pool.
         /// </summary>
         public static List<T> Allocate()

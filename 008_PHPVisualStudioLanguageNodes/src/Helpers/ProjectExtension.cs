@@ -30,6 +30,53 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 		}
 
 		/// <summary>
+		/// Resolves an expression that names a callable: a string "Class::method" or "Class@method",
+		/// an array [Class::class or 'Class' or $object, 'method'], or a variable holding an object
+		/// with __invoke (variables need the project container's analysis).
+		/// </summary>
+		public static bool TryResolveCallable(this IProject project, ILangElement expr, out ITableFunction? callable)
+		{
+			callable = null;
+			switch (expr)
+			{
+				case StringLiteral str:
+					var value = str.Value;
+					int sep = value.IndexOf("::", StringComparison.Ordinal);
+					int sepLength = 2;
+					if (sep < 0)
+					{
+						sep = value.IndexOf('@');
+						sepLength = 1;
+					}
+					if (sep > 0)
+					{
+						callable = TryResolveCallable(project, value.AsSpan(0, sep), value.Substring(sep + sepLength));
+					}
+					break;
+
+				case ArrayEx array when array.Items.Length == 2 && array.Items[1]?.Value is StringLiteral method:
+					switch (array.Items[0]?.Value)
+					{
+						case DirectClassConstUse classConst when classConst.Name.Value.Equals("class", StringComparison.OrdinalIgnoreCase) && classConst.TargetType.QualifiedName.HasValue:
+							callable = TryResolveCallable(project, classConst.TargetType.QualifiedName.Value, method.Value);
+							break;
+						case StringLiteral className:
+							callable = TryResolveCallable(project, className.Value.AsSpan(), method.Value);
+							break;
+						case DirectVarUse instance when project is IProjectContainer container:
+							callable = TryResolveCallable(container, instance, method.Value);
+							break;
+					}
+					break;
+
+				case DirectVarUse variable when project is IProjectContainer container:
+					callable = TryResolveCallable(container, variable);
+					break;
+			}
+			return callable != null;
+		}
+
+		/// <summary>
 		/// An empty span returns null before parsing, so QualifiedName.Parse never sees empty
 		/// input.
 		/// </summary>

@@ -38,9 +38,43 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// each one is a separate bit; for example Updated | ChangedInEditor is 10.
         /// </summary>
         ContainsErrors = 16,
+        /// <summary>
+        /// The content equals the file as saved on disk (the editor buffer is not dirty).
+        /// </summary>
+        ContentAsSaved = 32,
 
         AddNode = Added,
 
         UpdateNode = Updated,
+
+        /// <summary>
+        /// References of the file (declarations other files use) are updated too.
+        /// </summary>
+        UpdateReferences = 64,
+
+        /// <summary>
+        /// The table of indirectly included files is rebuilt.
+        /// </summary>
+        RehashIndirectIncludeTable = 128,
+
+        /// <summary>
+        /// The node is taken even when the container sees no change of its content.
+        /// </summary>
+        Force = 256,
+
+        /// <summary>
+        /// The file is being parsed; its content is not final yet.
+        /// </summary>
+        Parsing = 512,
+
+        /// <summary>
+        /// The content comes from the file on disk, not from an editor.
+        /// </summary>
+        Static = 1024,
+
+        // Names the language server (052) uses for the values above.
+        DonotUpdateUnchangedFile = ContainsErrors,
+        Parsed = Updated,
+        UpdateMask = Added | Updated,
     }
 }

@@ -49,6 +49,11 @@ namespace Renvilia.LanguageServer.Protocol
         /// Extension, the diagnostic is ignored.
         /// </summary>
         Ignored = -1,//Extension
+
+        /// <summary>
+        /// No severity: the diagnostic is turned off (same as <see cref="Ignored"/>).
+        /// </summary>
+        None = Ignored,
         
         /// <summary>
         /// Reports an error.

@@ -94,5 +94,17 @@ namespace PHP.Publish
 
             return Task.FromResult(true);
         }
+
+        public Task<bool> PutFilesAsync(string relativeDir, IEnumerable<PublishFileInfo> files, CancellationToken cancellation)
+        {
+            Directory.CreateDirectory(GetPath(relativeDir));
+            foreach (var file in files)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                File.Copy(file.FullPath, GetPath(relativeDir, file.Name), true);
+            }
+
+            return Task.FromResult(true);
+        }
     }
 }

@@ -166,5 +166,47 @@ namespace PHP.Publish
 
             return true;
         }
+
+        /// <summary>
+        /// Creates the folder and its parents; a folder that exists already answers with an error,
+        /// which is ignored.
+        /// </summary>
+        private async Task MakeDirectoryAsync(string relativeDir, CancellationToken cancellation)
+        {
+            var path = string.Empty;
+            foreach (var part in relativeDir.Replace('\\', '/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                path = path.Length == 0 ? part : path + "/" + part;
+                try
+                {
+                    using (await SendAsync(GetUri(path), WebRequestMethods.Ftp.MakeDirectory, cancellation).ConfigureAwait(false)) { }
+                }
+                catch (WebException ex) when (ex.Response is FtpWebResponse response && response.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
+                {
+                }
+            }
+        }
+
+        public async Task<bool> PutFilesAsync(string relativeDir, IEnumerable<PublishFileInfo> files, CancellationToken cancellation)
+        {
+            await MakeDirectoryAsync(relativeDir, cancellation).ConfigureAwait(false);
+            foreach (var file in files)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                var request = CreateRequest(GetUri(relativeDir, file.Name), WebRequestMethods.Ftp.UploadFile);
+                using (cancellation.Register(request.Abort))
+                {
+                    using (var source = File.OpenRead(file.FullPath))
+                    using (var target = await request.GetRequestStreamAsync().ConfigureAwait(false))
+                    {
+                        await source.CopyToAsync(target, 81920, cancellation).ConfigureAwait(false);
+                    }
+
+                    using (await request.GetResponseAsync().ConfigureAwait(false)) { }
+                }
+            }
+
+            return true;
+        }
     }
 }

@@ -29,5 +29,10 @@ namespace PHP.Publish
         /// Deletes the given files, and folders with all their content, of <paramref name="relativeDir"/>.
         /// </summary>
         Task<bool> DeleteFilesAsync(string relativeDir, IEnumerable<PublishFileInfo> files, CancellationToken cancellation);
+
+        /// <summary>
+        /// Uploads the given local files to <paramref name="relativeDir"/>, creating the folder when it is missing.
+        /// </summary>
+        Task<bool> PutFilesAsync(string relativeDir, IEnumerable<PublishFileInfo> files, CancellationToken cancellation);
     }
 }

@@ -34,7 +34,7 @@ namespace Renvilia.PHP.Nodes.Environments
     /// <summary>
     /// Launches the web server of an environment.
     /// </summary>
-    public interface IWebEnvironmentLauncher : IPhpEnvironmentLauncher
+    public interface IWebEnvironmentLauncher : IPhpEnvironmentLauncher, IPathMappingProvider
     {
         KillOnStopEnum KillOnStop { get; }
 

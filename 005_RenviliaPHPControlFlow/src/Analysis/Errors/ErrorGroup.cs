@@ -29,5 +29,15 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
         /// A problem in a PHPDoc comment.
         /// </summary>
         PhpDoc,
+
+        /// <summary>
+        /// A syntax error reported by the parser.
+        /// </summary>
+        Parser,
+
+        /// <summary>
+        /// Not an error (hints that only carry a code action).
+        /// </summary>
+        NoError = None,
     }
 }

@@ -51,6 +51,15 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
         /// Suppressed takes the implicit value 4, above FatalError, so any threshold comparison by
         /// value ranks it highest.
         /// </summary>
-        Suppressed
+        Suppressed,
+
+        // Names the language server (052) uses for the severities above.
+        Notice = Hint,
+        RuntimeError = Error,
+        Fatal = FatalError,
+        /// <summary>The convention turns the error off.</summary>
+        Off = Suppressed,
+        None = Suppressed,
+        Passed = Suppressed,
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 
@@ -35,6 +36,20 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Tables
 
             // Contract is null here, whether the node is merged or not.
             return false;
+        }
+
+        /// <summary>
+        /// The nodes a table entry stands for: the nodes of an IMergedTableNode, the entry itself
+        /// when it is a node, and nothing for <c>null</c>.
+        /// </summary>
+        public static IEnumerable<INode> Split(this object node)
+        {
+            if (node is IMergedTableNode mergedNode)
+            {
+                return mergedNode.Nodes;
+            }
+
+            return node is INode single ? new[] { single } : System.Array.Empty<INode>();
         }
     }
 }

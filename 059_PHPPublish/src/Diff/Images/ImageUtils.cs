@@ -495,7 +495,7 @@ namespace PHP.Publish.Diff.Images
         public string DpiYStr => Math.Ceiling(DpiY).ToString();
         public int BitsPerPixel { get; set; }
         public int ColorChannelsPerPixel { get; set; }
-        public ImageFormat ImageFormat { get; set; }
+        public System.Drawing.Imaging.ImageFormat ImageFormat { get; set; }
         public string ImageFormatStr => ImageFormat.ToString();
         public double Size { get; set; }
         public string SizeStr => FileUtils.ToFileSize(Size);

@@ -13,5 +13,14 @@ namespace PHP.VisualStudio.Language.Ast
             : base(code, fileName, Encoding.UTF8, initialState, features)
         {
         }
+
+        /// <summary>
+        /// Gets the current text of the unit: the code it was created from, unless a derived unit knows a newer text.
+        /// </summary>
+        public virtual bool TryGetSnapshot(out string snapshot)
+        {
+            snapshot = Code;
+            return snapshot != null;
+        }
     }
 }

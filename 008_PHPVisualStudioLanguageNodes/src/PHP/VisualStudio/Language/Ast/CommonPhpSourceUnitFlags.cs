@@ -32,5 +32,10 @@ namespace PHP.VisualStudio.Language.Ast
         /// there are syntax errors in the source file.
         /// </summary>
         HasSyntaxErrors = 0b0000_0100,
+
+        // Names the language server (052) uses for the flags above.
+        None = 0,
+        StrictTypes = HasStrictTypes,
+        IncompleteAstFlag = HasIncompleteAst,
     }
 }
