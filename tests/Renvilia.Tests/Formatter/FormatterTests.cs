@@ -8,8 +8,7 @@ using Xunit;
 
 namespace Renvilia.Tests.Formatter
 {
-    // Pending: 007 does not build yet (it needs 008 and 010). PhpFormatter (PHP reformatting) is not written yet,
-    // so these go through the parts of 007 that run already: Blade block indentation and the settings.
+    // Blade block indentation and the settings; PHP reformatting is in PhpFormatterTests.
     public class FormatterTests
     {
         static FormatSettings Settings(bool insertSpaces = true, int tabSize = 4)

@@ -8,7 +8,6 @@ using Xunit;
 
 namespace Renvilia.Tests.Formatter
 {
-    // Pending: 007 does not build yet (it needs 008 and 010); these run against the scratch build of 007.
     public class PhpFormatterTests
     {
         static string Format(string code, FormatSettings settings = null)
@@ -274,6 +273,14 @@ namespace Renvilia.Tests.Formatter
             var code = "<?php\nfunction h(int...$a, string   &$b): void\n{\n}\n";
 
             Assert.Equal("<?php\nfunction h(int ...$a, string &$b): void\n{\n}\n", Format(code));
+        }
+
+        [Fact]
+        public void AlternativeSyntaxBodiesAreIndentedAndTheirEndKeywordsAligned()
+        {
+            var code = "<?php\nif ($a):\necho 1;\n  elseif ($b):\n echo 2;\nelse:\n      echo 3;\n      endif;\nwhile ($a):\n$a--;\n    endwhile;\n";
+
+            Assert.Equal("<?php\nif ($a):\n    echo 1;\nelseif ($b):\n    echo 2;\nelse:\n    echo 3;\nendif;\nwhile ($a):\n    $a--;\nendwhile;\n", Format(code));
         }
     }
 }

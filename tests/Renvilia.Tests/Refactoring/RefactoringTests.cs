@@ -1,5 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using PHP.VisualStudio.Language;
+using PHP.VisualStudio.Language.Nodes.Ast;
+using PHP.VisualStudio.Language.Nodes.Project;
+using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Refactoring;
@@ -182,6 +188,105 @@ namespace Renvilia.Tests.Refactoring
             var ctor = Parse(code).Statements.OfType<TypeDecl>().Single().Members.OfType<MethodDecl>().Single();
 
             Assert.False(CodeActionsHelper.TryFindSingleAssignmentThatCanbePromoted(ctor, ctor.Signature.FormalParams[0].Name, out _));
+        }
+
+        /// <summary>The one action of the kind offered at the start of <paramref name="at"/>, or <c>null</c>.</summary>
+        static ICodeAction CodeActionAt(string code, string at, CodeActionInfo kind)
+            => RefactoringFactory.GetCodeActions(null, Parse(code), new Span(code.IndexOf(at), 0)).SingleOrDefault(a => a.Info.Equals(kind));
+
+        [Fact]
+        public void IfElseAssigningOneVariableIsReplacedWithConditionalExpression()
+        {
+            var code = "<?php\nif ($a > 1) {\n    $x = 1;\n} else {\n    $x = 2;\n}\n";
+
+            var action = CodeActionAt(code, "if", KnownCodeActions.ReplaceWithConditionalExpression);
+
+            Assert.Equal("<?php\n$x = ($a > 1) ? 1 : 2;\n", action.Apply(Tokens(code), code.IndexOf("if")).Apply(code));
+        }
+
+        [Fact]
+        public void IfChainOfEqualityTestsBecomesSwitchWithItsBreakOneLevelUp()
+        {
+            var code = "<?php\nwhile (1) {\n    if ($a == 1) {\n        echo 'one';\n    } elseif ($a === 2) {\n        break;\n    } else {\n        echo 'many';\n    }\n}\n";
+
+            var action = CodeActionAt(code, "if", KnownCodeActions.ReplaceWithSwitch);
+
+            Assert.Equal(
+                "<?php\nwhile (1) {\n    switch ($a) {\n        case 1:\n            echo 'one';\n            break;\n        case 2:\n            break 2;\n" +
+                "        default:\n            echo 'many';\n            break;\n    }\n}\n",
+                action.Apply(Tokens(code), code.IndexOf("if")).Apply(code).Replace("\r\n", "\n"));
+        }
+
+        [Fact]
+        public void SwitchIsNotOfferedForAConditionThatIsNoEqualityTest()
+        {
+            var code = "<?php\nif ($a > 1) {\n    echo 1;\n} else {\n    echo 2;\n}\n";
+
+            Assert.Null(CodeActionAt(code, "if", KnownCodeActions.ReplaceWithSwitch));
+        }
+
+        [Fact]
+        public void LongArraySyntaxIsReplacedWithBrackets()
+        {
+            var code = "<?php\n$a = array(1, 2);\n";
+
+            var action = CodeActionAt(code, "array", KnownCodeActions.ShortArraySyntax);
+
+            Assert.Equal("<?php\n$a = [1, 2];\n", action.Apply(Tokens(code), code.IndexOf("array")).Apply(code));
+        }
+
+        sealed class TestProject : ProjectContainer
+        {
+            readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rf-" + Guid.NewGuid().ToString("N"))).FullName;
+
+            public override string ProjectName => "test";
+            public override string ProjectDir => _dir;
+            protected override bool ContentServiceCanWatch => false;
+
+            public GlobalCodeNode AddFile(string fname, string code)
+            {
+                var errors = new ErrorSink();
+                AstHelpers.CreateUnit(this, code, fname, errors, Lexer.LexicalStates.INITIAL, out var unit, out var factory);
+                unit.Parse(factory, errors);
+                AstHelpers.FinalizeSourceUnitProperties(unit, this, factory, null);
+                factory.Dispose();
+                UpdateNode(GlobalCodeNode.GetNode(unit.Ast), code, ContainerUpdateFlags.None);
+                return GlobalCodeNode.GetNode(unit.Ast);
+            }
+        }
+
+        [Fact]
+        public void ImplementAbstractMembersAddsStubsBeforeTheClosingBrace()
+        {
+            var code = "<?php\nnamespace App;\nabstract class Shape {\n    abstract public function area(int $scale): float;\n    public function name(): string { return 'x'; }\n}\n" +
+                "interface Named {\n    function label(): string;\n}\nclass Circle extends Shape implements Named {\n}\n";
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/Circle.php", code);
+            var circle = (TypeNode)project.Tables.GetClass(QualifiedName.Parse("App\\Circle", true));
+
+            var actions = ImplementMemberOverrideAction.ResolveMethodOverrideActions(circle, false).ToDictionary(a => a.Prototype.MemberName.Value);
+
+            var result = actions["area"].Apply(Tokens(code), 0).Apply(code).Replace("\r\n", "\n");
+            Assert.EndsWith("class Circle extends Shape implements Named {\n\n    public function area(int $scale): float {\n    }\n}\n", result);
+            Assert.Contains("public function label(): string {\n    }", actions["label"].Replacement.NewText.Replace("\r\n", "\n"));
+            // a method with a body is overridden by a call to the parent
+            Assert.Contains("return parent::name();", actions["name"].Replacement.NewText);
+        }
+
+        [Fact]
+        public void ControlKeywordsAreFoundWhereTheyAreWritten()
+        {
+            var code = "<?php\nwhile ($a):\n  if ($a) { echo 1; } else { echo 2; }\n  switch ($a):\n  case 1: break;\n  endswitch;\nendwhile;\ndo { $a--; } while ($a);\n";
+            var project = new TestProject();
+            var file = project.AddFile(project.ProjectDir + "/loops.php", code);
+
+            foreach (var (keyword, position) in new[] { ("else", code.IndexOf("else")), ("endswitch", code.IndexOf("endswitch")), ("endwhile", code.IndexOf("endwhile")), ("while", code.LastIndexOf("while")) })
+            {
+                var node = RefactoringFactory.FindNodeAt(file, position + 1, null);
+
+                Assert.Equal(keyword, node.ElementName);
+                Assert.Equal(new Span(position, keyword.Length), node.ElementSpan);
+            }
         }
 
         [Fact]
