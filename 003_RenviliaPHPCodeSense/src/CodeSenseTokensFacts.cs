@@ -86,7 +86,7 @@ namespace Renvilia.PHP.CodeSense
         /// <param name="index">Index where to start.</param>
         /// <returns>Index of method identifier (also a keyword which behaves like identifier when used as method name: eval).</returns>
         /// <remarks>Inaccurate and not very fast as it's called often, could be optimized using declarations index.</remarks>
-        public static int FindSignatureStart(TokensBuffer tokens, int index)
+        public static int FindSignatureStart(this TokensBuffer tokens, int index)
         {
             int dummy; IExpression dummyarg; ExpectedArgumentPlace.ArgumentPlace dummyplace;
             return FindSignatureStart(tokens, index, out dummy, out dummyarg, out dummyplace);
@@ -100,7 +100,7 @@ namespace Renvilia.PHP.CodeSense
         /// <param name="index">Index where to start.</param>
         /// <returns>Index of method identifier (also a keyword which behaves like identifier when used as method name: eval).</returns>
         /// <remarks>Inaccurate and not very fast as it's called often, could be optimized using declarations index.</remarks>
-        public static int FindSignatureStart(TokensBuffer tokens, int index, out int pindex, out IExpression firstArgument, out ExpectedArgumentPlace.ArgumentPlace pplace)
+        public static int FindSignatureStart(this TokensBuffer tokens, int index, out int pindex, out IExpression firstArgument, out ExpectedArgumentPlace.ArgumentPlace pplace)
         {
             int lparenIndex;
             if (!FindArgumentPlace(tokens, index, out lparenIndex, out pindex, out firstArgument, out pplace))
@@ -403,7 +403,7 @@ namespace Renvilia.PHP.CodeSense
 
 
         public static bool MaybeNamedArgument(
-            TokensBuffer tokens,
+            this TokensBuffer tokens,
             int pos,
             bool mustbevalid,
             out int signatureStart,

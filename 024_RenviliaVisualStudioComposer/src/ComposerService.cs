@@ -6,7 +6,7 @@ namespace Renvilia.VisualStudio.Composer
     /// <summary>
     /// Composer support in the IDE; keeps the set of projects currently open in the solution.
     /// </summary>
-    sealed class ComposerService : IComposerServiceInternal
+    sealed class ComposerService : IComposerServiceInternal, IComposerService
     {
         readonly HashSet<IVsHierarchy> _projects = new HashSet<IVsHierarchy>();
 

@@ -63,5 +63,29 @@ namespace Renvilia.VisualStudio.Shell
                 root?.SetValue(name, value);
             }
         }
+
+        /// <summary>
+        /// Checks that the value <paramref name="name"/> of the user settings key <paramref name="key"/> is <paramref name="value"/>:
+        /// returns true when it was; otherwise stores <paramref name="value"/> and returns false (so the caller's one-time work runs once per value).
+        /// </summary>
+        public static bool EnsureRegistryValue(string key, string name, int value)
+        {
+            using (var root = VSRegistry.RegistryRoot(__VsLocalRegistryType.RegType_UserSettings, true))
+            using (var subkey = root?.CreateSubKey(key))
+            {
+                if (subkey == null)
+                {
+                    return false;
+                }
+
+                if (subkey.GetValue(name) is int current && current == value)
+                {
+                    return true;
+                }
+
+                subkey.SetValue(name, value);
+                return false;
+            }
+        }
     }
 }

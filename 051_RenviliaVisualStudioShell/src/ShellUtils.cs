@@ -110,7 +110,7 @@ namespace Renvilia.VisualStudio.Shell
 			return null;
 		}
 
-		public static global::PHP.Project.IPhpProject GetPhpProjectInner(IVsHierarchy project)
+		public static global::PHP.Project.IPhpProject GetPhpProjectInner(this IVsHierarchy project)
 		{
 			var projectHolder = project as global::PHP.Project.IPhpProjectHolder;
 			if (projectHolder != null)
@@ -138,7 +138,7 @@ namespace Renvilia.VisualStudio.Shell
 			}
 		}
 
-		public static Project GetProject(IVsHierarchy hierarchy)
+		public static Project GetProject(this IVsHierarchy hierarchy)
 		{
 			object val;
 			if (ErrorHandler.Failed(hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out val)))
@@ -327,7 +327,7 @@ namespace Renvilia.VisualStudio.Shell
 			return res;
 		}
 
-		public static bool IsProjectOfKind(IVsHierarchy hierarchy, Guid kind)
+		public static bool IsProjectOfKind(this IVsHierarchy hierarchy, Guid kind)
 		{
 			if (hierarchy == null)
 			{

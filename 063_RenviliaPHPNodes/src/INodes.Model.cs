@@ -56,7 +56,7 @@ namespace Renvilia.PHP.Nodes
     /// <summary>
     /// Node that knows where it is declared.
     /// </summary>
-    public interface INodeWithSpan
+    public interface INodeWithSpan : INode
     {
         /// <summary>
         /// Where the node is declared, or <c>null</c>.
@@ -89,7 +89,7 @@ namespace Renvilia.PHP.Nodes
     /// <summary>
     /// Declaration of a class, interface, trait or enum.
     /// </summary>
-    public interface ITypeNode : INode, IHasName, ITableType, ITableWithQualifiedName, ITableWithTypeArguments, ITypeContext
+    public interface ITypeNode : INode, IHasName, ITableType, ITableWithQualifiedName, ITableWithTypeArguments, ITypeContext, INodeWithQualifiedName
     {
         /// <summary>
         /// <summary>

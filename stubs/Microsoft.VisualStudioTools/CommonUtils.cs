@@ -113,5 +113,38 @@ namespace Microsoft.VisualStudioTools
                 return result;
             return result + "\\";
         }
+
+        /// <summary>
+        /// The full path of <paramref name="relativePath"/> taken from the folder <paramref name="root"/>.
+        /// </summary>
+        public static string GetAbsoluteFilePath(string root, string relativePath)
+        {
+            return Path.GetFullPath(Path.Combine(root, relativePath));
+        }
+
+        /// <summary>
+        /// A URI of the path; a folder path gets a trailing separator so that relative URIs resolve
+        /// under it. An invalid path throws <see cref="ArgumentException"/> naming
+        /// <paramref name="throwParameterName"/>.
+        /// </summary>
+        public static Uri MakeUri(string path, bool isDirectory, UriKind kind, string throwParameterName = "path")
+        {
+            try
+            {
+                if (isDirectory && !string.IsNullOrEmpty(path) && !path.EndsWith("/") && !path.EndsWith("\\"))
+                {
+                    path += path.Contains("/") ? "/" : "\\";
+                }
+                return new Uri(path, kind);
+            }
+            catch (UriFormatException ex)
+            {
+                throw new ArgumentException("Path was invalid", throwParameterName, ex);
+            }
+            catch (ArgumentException ex)
+            {
+                throw new ArgumentException("Path was invalid", throwParameterName, ex);
+            }
+        }
     }
 }

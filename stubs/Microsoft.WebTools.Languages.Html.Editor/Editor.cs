@@ -87,7 +87,19 @@ namespace Microsoft.WebTools.Languages.Html.Editor.ContentType.Handlers
     /// <summary>The plain HTML content type: no artifacts, no command targets of its own.</summary>
     public class HtmlContentTypeHandler : Def.IContentTypeHandler
     {
-        public virtual ArtifactCollection CreateArtifactCollection() => new ArtifactCollection(null);
+        /// <summary>The editor tree of the document, once <see cref="Init"/> has run.</summary>
+        public HtmlEditorTree EditorTree { get; private set; }
+
+        /// <summary>The language buffers of the document, where an editor hosts it.</summary>
+        public Projection.ProjectionBufferManager ProjectionBufferManager => Projection.ProjectionBufferManager.FromTextBuffer(EditorTree?.TextBuffer);
+
+        /// <summary>Attaches the handler to the editor tree of its document.</summary>
+        public virtual void Init(HtmlEditorTree editorTree)
+        {
+            EditorTree = editorTree;
+        }
+
+        public virtual ArtifactCollection CreateArtifactCollection() => new ArtifactCollection((IArtifactProcessor)null);
 
         public virtual ICommandTarget GetCommandTargetOfLocation(ITextView textView, int position) => null;
     }

@@ -54,6 +54,8 @@ namespace Microsoft.WebTools.Languages.Html.Editor.Projection
             IProjectionBuffer = projectionBuffer;
         }
 
+        private string _text = string.Empty;
+
         public ITextBuffer DiskBuffer { get; }
         public IProjectionBuffer IProjectionBuffer { get; }
 
@@ -63,8 +65,16 @@ namespace Microsoft.WebTools.Languages.Html.Editor.Projection
         /// Makes the buffer read <paramref name="text"/>, where each mapping's range shows the document's
         /// text at its source range (tracked as the document changes).
         /// </summary>
+        /// <summary>Maps the text set last anew.</summary>
+        public void SetMappings(ProjectionMapping[] mappings)
+        {
+            SetTextAndMappings(_text, mappings);
+        }
+
         public void SetTextAndMappings(string text, ProjectionMapping[] mappings)
         {
+            _text = text ?? string.Empty;
+            text = _text;
             var snapshot = DiskBuffer.CurrentSnapshot;
             var spans = new List<object>();
             int position = 0;

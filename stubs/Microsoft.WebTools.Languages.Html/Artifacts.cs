@@ -53,7 +53,7 @@ namespace Microsoft.WebTools.Languages.Html.Artifacts
 
         /// <summary>Whether <paramref name="position"/> lies in the artifact; its end counts where edits after it belong to it.</summary>
         public bool Contains(int position) =>
-            position >= Start && (position < End || (position == End && (ContentInclusion & AdditionalContentInclusion.After) != 0));
+            position >= Start && (position < End || (position == End && (ContentInclusion & (AdditionalContentInclusion.After | AdditionalContentInclusion.Outside)) != 0));
     }
 
     public interface IArtifactProcessor
@@ -75,6 +75,11 @@ namespace Microsoft.WebTools.Languages.Html.Artifacts
         public ArtifactCollection(IArtifactProcessor artifactProcessor)
         {
             ArtifactProcessors = artifactProcessor != null ? new[] { artifactProcessor } : new IArtifactProcessor[0];
+        }
+
+        public ArtifactCollection(System.Collections.Generic.IEnumerable<IArtifactProcessor> artifactProcessors)
+        {
+            ArtifactProcessors = artifactProcessors.Where(p => p != null).ToArray();
         }
 
         public IArtifactProcessor[] ArtifactProcessors { get; private set; }

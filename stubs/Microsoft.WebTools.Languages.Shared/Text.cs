@@ -60,6 +60,7 @@ namespace Microsoft.WebTools.Languages.Shared.Text
         Leading = 1,
         After = 2,
         LeftSeparator = 4,
+        Outside = 8,
     }
 
     /// <summary>

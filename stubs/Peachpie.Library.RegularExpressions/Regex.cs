@@ -86,6 +86,16 @@ namespace Peachpie.Library.RegularExpressions
                 throw new RegexParseException(null, ex.Message);
             }
         }
+
+        /// <summary>
+        /// Names of the groups of the pattern; a group without a name is named by its number.
+        /// </summary>
+        public string[] GetGroupNames() => _regex.GetGroupNames();
+
+        /// <summary>
+        /// All matches of the pattern in <paramref name="input"/>.
+        /// </summary>
+        public MatchCollection Matches(string input) => new MatchCollection(_regex, _regex.Matches(input));
     }
 
     /// <summary>

@@ -24,10 +24,12 @@ namespace Renvilia.PHP.CodeSense.InlayHints
 
         InferedParameterType = 1 << 7,
 
-        /// <summary>
-        /// Bit 9 is not assigned.
-        /// </summary>
         InferedPropertyType = 1 << 8,
+
+        /// <summary>
+        /// Requested by the editor together with any other hint kind; no hint collector reads it yet.
+        /// </summary>
+        BooleanValues = 1 << 9,
 
         InferedReturnType = ReturnTypeHint,
 

@@ -152,7 +152,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// <summary>
         /// Shared routine to finalize source unit properties after the parse.
         /// </summary>
-        public static void FinalizeSourceUnitProperties(IPropertyCollection props, IProjectContainer project, PhpNodesFactory sink, CommonError[] errors)
+        public static void FinalizeSourceUnitProperties(this IPropertyCollection props, IProjectContainer project, PhpNodesFactory sink, CommonError[] errors)
         {
             if (project != null)
             {

@@ -65,6 +65,31 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         }
 
         /// <summary>
+        /// Like <see cref="AwaitZero()"/>; the returned task is cancelled when
+        /// <paramref name="cancellation"/> is, while the count is still above zero.
+        /// </summary>
+        public Task<bool> AwaitZero(CancellationToken cancellation)
+        {
+            var task = AwaitZero();
+            if (task.IsCompleted || !cancellation.CanBeCanceled)
+            {
+                return task;
+            }
+
+            var result = new TaskCompletionSource<bool>();
+            var registration = cancellation.Register(() => result.TrySetCanceled());
+            task.ContinueWith(t =>
+            {
+                registration.Dispose();
+                if (t.IsCanceled) result.TrySetCanceled();
+                else if (t.IsFaulted) result.TrySetException(t.Exception.InnerExceptions);
+                else result.TrySetResult(t.Result);
+            }, TaskScheduler.Default);
+
+            return result.Task;
+        }
+
+        /// <summary>
         /// Pending waiters see cancellation rather than completion.
         /// </summary>
         public void Dispose()

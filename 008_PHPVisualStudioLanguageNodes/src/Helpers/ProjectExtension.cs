@@ -225,7 +225,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 		/// <param name="env">Environment instance.</param>
 		/// <param name="shortOpenTagOption">Whether the short open tags option is on or off.</param>
 		/// <returns><see cref="LanguageFeatures"/>.</returns>
-		public static LanguageFeatures GetLanguageFeaturesForEnvironment(IPhpEnvironment env, bool? shortOpenTagOption)
+		public static LanguageFeatures GetLanguageFeaturesForEnvironment(this IPhpEnvironment env, bool? shortOpenTagOption)
 		{
 			LanguageFeatures languageFeatures = LanguageFeatures.None;
 			// This is the short-tag value used when env is null; a null option then counts as off.

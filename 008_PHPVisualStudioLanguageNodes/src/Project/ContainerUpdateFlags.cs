@@ -42,6 +42,16 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// The content equals the file as saved on disk (the editor buffer is not dirty).
         /// </summary>
         ContentAsSaved = 32,
+        /// <summary>
+        /// The file is analysed again even when its content did not change.
+        /// </summary>
+        Reanalyse = 64,
+        /// <summary>
+        /// The time the file was last read is set to the time of the file on disk.
+        /// </summary>
+        UpdateLastReadTime = 128,
+        /// <summary>Name the editor uses for <see cref="ContainsErrors"/>.</summary>
+        HasSyntaxError = ContainsErrors,
 
         AddNode = Added,
 

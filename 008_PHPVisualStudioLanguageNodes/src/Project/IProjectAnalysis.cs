@@ -39,6 +39,17 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// Analyses global code directly instead of through a routine.
         /// </summary>
         void AnalyseNode(GlobalCodeNode node);
+
+        /// <summary>
+        /// Marks every file to be analysed again (vendor files only when
+        /// <paramref name="includevendor"/> is set); the files are queued later.
+        /// </summary>
+        void ReanalyseAll(bool includevendor);
+
+        /// <summary>
+        /// Queues the files marked dirty for analysis; false when there was nothing to queue.
+        /// </summary>
+        bool EnqueueDirty();
     }
 
     /// <summary>

@@ -81,6 +81,11 @@ namespace Renvilia.PHP.Nodes.Project
     public interface IPharProject : IProject
     {
         /// <summary>
+        /// Content of the entry at <paramref name="path"/> inside the archive, or <c>null</c>.
+        /// </summary>
+        string GetPharEntryContent(string path);
+
+        /// <summary>
         /// Full path of the archive.
         /// </summary>
         string PharFilePath { get; }

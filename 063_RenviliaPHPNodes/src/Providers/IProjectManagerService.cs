@@ -21,6 +21,11 @@ namespace Renvilia.PHP.Nodes.Providers
         /// Gets the file of a project with the given full path, or <c>null</c>.
         /// </summary>
         IFileInfo TryGetFileInfo(string filename);
+
+        /// <summary>
+        /// Gets whether <paramref name="project"/> is a PHP project (and not, for example, a folder of another project type).
+        /// </summary>
+        bool IsPhpProject(IProject project);
     }
 
     /// <summary>

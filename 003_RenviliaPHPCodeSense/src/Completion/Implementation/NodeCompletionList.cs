@@ -564,7 +564,11 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             /// <summary>Remove duplicit element by display text value.</summary>
             Display,
             /// <summary>Remove duplicit element by display text and full name.</summary>
-            FullName
+            FullName,
+            /// <summary>Of elements with the same display text, keep the first one.</summary>
+            First,
+            /// <summary>Of elements with the same display text, keep the last one.</summary>
+            Last,
         }
     }
 }

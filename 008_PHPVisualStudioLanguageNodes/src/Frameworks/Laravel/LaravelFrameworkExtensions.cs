@@ -571,7 +571,7 @@ public static class LaravelFrameworkExtensions
         return null;
     }
 
-    public static bool IsEloquentModel(ITables tables, QualifiedName fqn, QualifiedName baseclass, bool istrait)
+    public static bool IsEloquentModel(this ITables tables, QualifiedName fqn, QualifiedName baseclass, bool istrait)
     {
         // A direct Model base class answers without building the class graph.
         if (baseclass == s_Illuminate_Database_Eloquent_Model) // speeding up

@@ -9,7 +9,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 namespace PHP.Project
 {
-    internal static class Utils
+    public static class Utils
     {
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern int IdnToUnicode(
@@ -289,7 +289,7 @@ namespace PHP.Project
         /// Returns false when the folder is missing and could not be created; any exception from
         /// creating it is swallowed.
         /// </summary>
-        internal static bool EnsureFolder(string folder)
+        public static bool EnsureFolder(string folder)
         {
             bool exists = true;
             try

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Text;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
+using Renvilia.PHP.Text;
 
 namespace PHP.VisualStudio.Language.Ast
 {
@@ -12,6 +14,14 @@ namespace PHP.VisualStudio.Language.Ast
         public AstSourceUnit(string code, string fileName, LanguageFeatures features, Lexer.LexicalStates initialState = Lexer.LexicalStates.INITIAL)
             : base(code, fileName, Encoding.UTF8, initialState, features)
         {
+        }
+
+        /// <summary>
+        /// Gives the unit an empty syntax tree instead of parsing its code (a valid state for a file that cannot be parsed yet).
+        /// </summary>
+        public void SetEmptyAst()
+        {
+            Ast = new GlobalCode(new Span(0, 0), new List<Statement>(), this);
         }
 
         /// <summary>

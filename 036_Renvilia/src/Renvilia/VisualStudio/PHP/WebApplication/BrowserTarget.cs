@@ -134,7 +134,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                 }
                 else
                 {
-                    dbgInfo.dlo = (uint)DEBUG_LAUNCH_OPERATION.DLO_LaunchBrowser;
+                    dbgInfo.dlo = (uint)_DEBUG_LAUNCH_OPERATION3.DLO_LaunchBrowser;
                     dbgInfo.bstrExe = strUrl;
                     dbgInfo.LaunchFlags = (uint) grfLaunch | DBGLAUNCH_AttachToIE; 
                 }
@@ -218,7 +218,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                     // Specify script/mixed mode debugging ourselves if Silverlight debugging is enabled
                     if (!alwaysUseCreateProcess && IsSilverlightDebuggingEnabled)
                     {
-                        dbgInfo.dlo = (uint)DEBUG_LAUNCH_OPERATION.DLO_LaunchBrowser;
+                        dbgInfo.dlo = (uint)_DEBUG_LAUNCH_OPERATION3.DLO_LaunchBrowser;
                         dbgInfo.bstrExe = redirectUrlPage;
                         // We need tell the debugger which script engine to use
                         dbgInfo.bstrOptions = "*";
@@ -305,7 +305,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                 foreach (IVsDocumentPreviewer previewer in defaultBrowsers)
                 {
                     string defBrowserPath = previewer.Path;
-                    string defBrowserArgs = previewer.Arguments;
+                    string browserArgs = previewer.Arguments;
 
                     // Quotes are stripped first; otherwise EndsWith would see the closing quote
                     // and the type would be Unknown.
@@ -319,7 +319,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                     // With several default browsers, each gets its own target without debugging
                     // and without JavaScript debugging. Only the last call's browserLaunchedOnUrl
                     // is kept.
-                    AddBrowserLaunchTarget(grfLaunch, strUrl, debugTargetInfos, browserType, defBrowserPath, defBrowserArgs, true, false, out browserLaunchedOnUrl);
+                    AddBrowserLaunchTarget(grfLaunch, strUrl, debugTargetInfos, browserType, defBrowserPath, browserArgs, true, false, out browserLaunchedOnUrl);
                 }
                 return;
             }

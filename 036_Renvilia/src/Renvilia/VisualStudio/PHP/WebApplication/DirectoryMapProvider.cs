@@ -12,7 +12,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
     /// Base for the providers that turn a remote script path into local/remote folder pairs.
     /// _projectFolder is the local web root with no trailing separator.
     /// </summary>
-    internal abstract class DirectoryMapProvider : IDirectoryMapProvider
+    public abstract class DirectoryMapProvider : IDirectoryMapProvider
     {
         protected readonly IProjectFolder _project;
         protected readonly string _projectFolder;

@@ -12,7 +12,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
     /// Reads launch-related settings from project storage on demand; nothing is cached, so each
     /// property returns the value stored at the time of the call.
     /// </summary>
-    internal struct LaunchSettings
+    public struct LaunchSettings
     {
         readonly string/*!*/_projectDir;
         readonly IProjectSettingsStorage/*!*/_storage;
@@ -37,7 +37,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             // throws even when the action is Url and this value is then unused.
             string serverTSUrl = ServerRootUrlTS;
 
-            if (this.StartAction == ProjectProperties.StartActionEnum.Url)
+            if (this.StartAction == ProjectProperties.StartActionEnum.StartUrl)
             {
                 return Utils.ValidateAbsoluteUrl(_storage.GetProperty<string>(ProjectProperties.StartUrl) ?? string.Empty);
             }

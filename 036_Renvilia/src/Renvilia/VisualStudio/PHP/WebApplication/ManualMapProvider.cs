@@ -59,7 +59,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 
                 // Trailing separators are trimmed on both sides so that prefix matching does not
                 // depend on whether the user typed a final slash.
-                ret.Add(new DirectoryMap(localPath: CommonUtils.TrimEndSeparator(localPath), remoteUri: CommonUtils.TrimEndSeparator(remotePath)));
+                ret.Add(new DirectoryMap(CommonUtils.TrimEndSeparator(localPath), CommonUtils.TrimEndSeparator(remotePath)));
             }
 
             return ret;

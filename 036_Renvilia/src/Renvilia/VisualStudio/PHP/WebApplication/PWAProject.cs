@@ -518,20 +518,20 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                 // add command only as placeholder, overriden below by handler
                 oleService.AddCommand(new OleMenuCommand(null, Commands.SetAsStartupFile) { Supported = true, Visible = false, Enabled = false });
 
-                CommandID cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.SETSTARTPAGE);
+                CommandID cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.SETASSTARTPAGE);
                 oleService.AddCommand(new OleMenuCommand(new EventHandler(this.CmdSetAsStartPage), cmd) { Supported = true, Visible = true, Enabled = true });
 
                 // publish commands only when PWA
                 if (!IsWapProject(this))
                 {
                     // add command only as placeholder, overriden below by handler
-                    cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.PublishSelection);
+                    cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.PUBLISHCTX);
                     // Registered hidden and disabled; UpdateIDECommands makes them visible and
                     // enabled when an item of this project is selected.
                     oleService.AddCommand(new OleMenuCommand(new EventHandler(this.CmdPublish), cmd) { Supported = true, Visible = false, Enabled = false });
 
                     // add command only as placeholder, overriden below by handler
-                    cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.Publish);
+                    cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.PUBLISH);
                     oleService.AddCommand(new OleMenuCommand(new EventHandler(this.CmdPublish), cmd) { Supported = true, Visible = false, Enabled = false });
                 }
             }
@@ -642,7 +642,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                 bool isSolutionBuilding = Utils.IsSolutionBuilding();
 
                 // enable 'Set as Startup Page' or disable in other cases
-                CommandID cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.SETSTARTPAGE);
+                CommandID cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.SETASSTARTPAGE);
                 OleMenuCommand menuCmd = (OleMenuCommand)oleService.FindCommand(cmd);
                 if (menuCmd != null)
                 {
@@ -671,7 +671,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                 }
                 
                 // Enable or Disable Publish Commands
-                cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.PublishSelection);
+                cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.PUBLISHCTX);
                 menuCmd = (OleMenuCommand)oleService.FindCommand(cmd);
                 if (menuCmd != null)
                 {
@@ -680,7 +680,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                     menuCmd.Enabled = !isSolutionBuilding;
                 }
 
-                cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.Publish);
+                cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.PUBLISH);
                 menuCmd = (OleMenuCommand)oleService.FindCommand(cmd);
                 if (menuCmd != null)
                 {
@@ -691,7 +691,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             else
             {
                 // enable 'Set as Startup Page' or disable in other cases
-                CommandID cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.SETSTARTPAGE);
+                CommandID cmd = new CommandID(VSConstants.VSStd2K, (int)VSConstants.VSStd2KCmdID.SETASSTARTPAGE);
                 OleMenuCommand menuCmd = (OleMenuCommand)oleService.FindCommand(cmd);
                 if (menuCmd != null)
                 {
@@ -739,7 +739,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 
                 // The page is written before the start action is switched to use it.
                 Project.Settings.SetProperty<string>(ProjectProperties.SpecificPage, fileRelativeUrl, false);
-                Project.Settings.SetProperty<ProjectProperties.StartActionEnum>(ProjectProperties.StartAction, ProjectProperties.StartActionEnum.UseSpecificPage, false);
+                Project.Settings.SetProperty<ProjectProperties.StartActionEnum>(ProjectProperties.StartAction, ProjectProperties.StartActionEnum.SpecificPage, false);
             }
         }
 
@@ -1133,8 +1133,8 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                     VSConstants.VSStd97CmdID command = (VSConstants.VSStd97CmdID)prgCmds[i].cmdID;
                     switch (command)
                     {
-                        case VSConstants.VSStd97CmdID.StartPageView:
-                        case VSConstants.VSStd97CmdID.ViewProjectDesignerView:
+                        case VSConstants.VSStd97CmdID.ShowStartPage:
+                        case VSConstants.VSStd97CmdID.ViewForm:
                             prgCmds[i].cmdf = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_INVISIBLE | OLECMDF.OLECMDF_DEFHIDEONCTXTMENU);
                             return VSConstants.S_OK;
                     }

@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Linq;
 using System.Security.Permissions;
 using System.Windows.Forms;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using PHP.Project;
 using PHP.VisualStudio.Configuration;
 

@@ -183,7 +183,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 			
 			// If the issues wizard is cancelled, the call returns before any server process is
 			// started.
-			if (!Services.ProjectCreatorService.OpenIssuesWizard(_project.Environment, debug ? IssueFlags.DebuggerOnly : 0, null, forceWhenWarnings: true))
+			if (!Services.ProjectCreatorService.OpenIssuesWizard(_project.Environment, debug ? IssueFlags.DebuggerOnly : 0, null))
 				return VSConstants.S_FALSE;
 
 			// -1 marks "no server process". The debug target then gets an empty process GUID and
@@ -227,9 +227,9 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 					{
 						PhpDebugger.Initialize(port, null, 0, null);
 					}
-					// The host process ties the debug session to the server pid. KillMonitor
-					// decides whether stopping the debugger also ends that process.
-					processGuid = PhpDebugger.CreateHostProcess(pid, XdebugIdeKey, DirectoryMapProvider.Create(this._project, this._env), true, (_env.KillOnStop & KillOnStop.KillMonitor) != 0).ProcessGuid;
+					// The host process ties the debug session to the server pid. Stopping the
+					// debugger also ends that process when the environment controls its server.
+					processGuid = PhpDebugger.CreateHostProcess(pid, XdebugIdeKey, DirectoryMapProvider.Create(this._project, this._env), true, _env.KillOnStop == KillOnStopEnum.ControlledByEnvironment).ProcessGuid;
 				}
 				else
 				{
@@ -237,7 +237,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 				}
 
 				// Setup the debug engine.
-				VsDebugTargetInfo4 info = SetupPhpDebugEngine(processGuid, (_env.KillOnStop & KillOnStop.KillLaunchProcess) != 0);
+				VsDebugTargetInfo4 info = SetupPhpDebugEngine(processGuid, _env.KillOnStop == KillOnStopEnum.Process);
 				infos.Add(info);
 
 				// The session parameter is added only when a browser will actually open the URL.
