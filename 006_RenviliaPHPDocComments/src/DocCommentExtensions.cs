@@ -19,7 +19,7 @@ namespace Renvilia.PHP.DocComments
         /// <summary>
         /// The entries of type <typeparamref name="T"/>, none if <paramref name="phpdoc"/> is <c>null</c>.
         /// </summary>
-        public static DocBlockEntriesEnumerator<T> OfType<T>(IDocBlock phpdoc) => new DocBlockEntriesEnumerator<T>(phpdoc?.Entries);
+        public static DocBlockEntriesEnumerator<T> OfType<T>(this IDocBlock phpdoc) => new DocBlockEntriesEnumerator<T>(phpdoc?.Entries);
 
         /// <summary>
         /// The <c>@return</c> tag, or <c>null</c>.
@@ -35,6 +35,11 @@ namespace Renvilia.PHP.DocComments
         /// Whether the doc block has an <c>@internal</c> tag.
         /// </summary>
         public static bool HasInternalTag(this IDocBlock phpdoc) => phpdoc.GetElementOfType<Tags.InternalTag>() != null;
+
+        /// <summary>
+        /// Whether the doc block has an <c>@internal</c> tag; the tag is given back.
+        /// </summary>
+        public static bool HasInternalTag(this IDocBlock phpdoc, out Tags.InternalTag tag) => (tag = phpdoc.GetElementOfType<Tags.InternalTag>()) != null;
 
         /// <summary>
         /// The summary, or <c>null</c> if there is no doc block.

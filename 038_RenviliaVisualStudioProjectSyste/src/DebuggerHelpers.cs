@@ -1,4 +1,5 @@
 using Microsoft.VisualStudio.ProjectSystem.Debug;
+using Microsoft.VisualStudio.ProjectSystem.VS.Debug;
 
 namespace Renvilia.VisualStudio.ProjectSystem
 {

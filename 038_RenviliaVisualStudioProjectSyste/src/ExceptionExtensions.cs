@@ -76,5 +76,14 @@ namespace Renvilia.VisualStudio.ProjectSystem
 
             return message;
         }
+
+        /// <summary>
+        /// Records a failure of a debug target provider in the feedback log, with the messages of
+        /// the exception and its inner one; the caller rethrows it.
+        /// </summary>
+        public static void HandlerExceptionFromLaunchDebugTargetProvider(this Exception ex)
+        {
+            Renvilia.VisualStudio.Shell.Services.IFeedbackService?.LogEntry(true, "LaunchDebugTargetProvider", ex.GetAggregateMessage());
+        }
     }
 }

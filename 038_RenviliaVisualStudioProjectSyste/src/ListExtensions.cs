@@ -25,5 +25,13 @@ namespace Renvilia.VisualStudio.ProjectSystem
 
             return true;
         }
+
+        /// <summary>
+        /// True for a null or empty collection.
+        /// </summary>
+        public static bool IsNullOrEmpty<T>(this ICollection<T> collection)
+        {
+            return collection == null || collection.Count == 0;
+        }
     }
 }

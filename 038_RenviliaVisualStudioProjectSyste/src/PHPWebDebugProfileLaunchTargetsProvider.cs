@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks;
-using Renvilia.PHP.Nodes.Project.ProjectProperties;
+using static Renvilia.PHP.Nodes.Project.ProjectProperties;
 using Renvilia.VisualStudio.ProjectSystem.Debugger;
 using Renvilia.VisualStudio.ProjectSystem.Wrappers;
 using Microsoft.VisualStudio.ProjectSystem;
@@ -36,8 +36,8 @@ namespace Renvilia.VisualStudio.ProjectSystem
 
         public Task<IReadOnlyList<IDebugLaunchSettings>> QueryDebugTargetsAsync(DebugLaunchOptions launchOptions, ILaunchProfile profile)
         {
-            // JavaScript debugging is always off for these launches.
-            return WebProjectLauncher.QueryDebugTargetsAsync(launchOptions, profile, configureJavascript: false);
+            // These profiles (PHPDev, IISExpress, Custom, CLI) launch with their own settings.
+            return WebProjectLauncher.QueryDebugTargetsAsync(launchOptions, profile, useProjectEnvironment: false);
         }
 
         public bool SupportsProfile(ILaunchProfile profile)

@@ -36,8 +36,8 @@ namespace Renvilia.VisualStudio.ProjectSystem
 
         public Task<IReadOnlyList<IDebugLaunchSettings>> QueryDebugTargetsAsync(DebugLaunchOptions launchOptions, ILaunchProfile profile)
         {
-            // Always start in web browser
-            return WebProjectLauncher.QueryDebugTargetsAsync(launchOptions, profile, startInWebBrowser: true);
+            // The "Project" profile launches with the project's own settings and environment.
+            return WebProjectLauncher.QueryDebugTargetsAsync(launchOptions, profile, useProjectEnvironment: true);
         }
 
         public bool SupportsProfile(ILaunchProfile profile)

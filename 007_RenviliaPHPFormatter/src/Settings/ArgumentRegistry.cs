@@ -72,7 +72,12 @@ namespace Renvilia.PHP.Formatter.Settings
 
         Alphabetic,
 
-        ByLength
+        ByLength,
+
+        /// <summary>
+        /// Alphabetic, with PHP's own (global) classes, functions and constants first.
+        /// </summary>
+        AlphabeticallyPhpFirst
     }
 
     public enum MultilineExpression

@@ -427,7 +427,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// </summary>
         public static bool IsPhp5Constructor(this MethodDecl method) => method.Name.Name == Renvilia.PHP.Syntax.Name.SpecialMethodNames.Construct;
 
-        public static bool IsDefineCall(LangElement element) => IsDefineCall(element, out _, out _);
+        public static bool IsDefineCall(this LangElement element) => IsDefineCall(element, out _, out _);
 
         public static bool IsDefineCall(this LangElement element, out QualifiedNameRef constname, out Expression constvalue)
         {

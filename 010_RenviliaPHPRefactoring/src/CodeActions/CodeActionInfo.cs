@@ -34,11 +34,18 @@ namespace Renvilia.PHP.Refactoring.CodeActions
         /// </summary>
         public readonly bool IsPreferred;
 
-        public CodeActionInfo(string id, CodeActionType type = CodeActionType.Refactor, bool preferred = false)
+        /// <summary>
+        /// The action may change what the code does, so it is not applied without the user's consent
+        /// (not a quick fix, not a hint).
+        /// </summary>
+        public readonly bool IsUnsafe;
+
+        public CodeActionInfo(string id, CodeActionType type = CodeActionType.Refactor, bool preferred = false, bool @unsafe = false)
         {
             Id = id ?? throw new ArgumentNullException(nameof(id));
             Type = type;
             IsPreferred = preferred;
+            IsUnsafe = @unsafe;
             // Computed once from id, so every instance with the same Id has the same
             // ConventionName.
             ConventionName = "php_" + id.ToSnakeCase();

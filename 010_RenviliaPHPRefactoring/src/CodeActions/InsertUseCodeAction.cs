@@ -51,8 +51,12 @@ internal class InsertUseCodeAction : SortUsesCodeAction, ICodeAction
             {
                 int result = Compare(uses[i], _insertUseData, _flags);
                 // An equal result means the same keyword group and an equal name, so nothing is
-                // inserted.
-                if (result == 0) return TextReplacement.Invalid; // Duplicate of existing usage:
+                // inserted; with AutoImportCandidatesFirst only an identical use is a duplicate, and
+                // the new one goes before a use of the same rank.
+                if (result == 0 && ((_flags & SortUsesFlags.AutoImportCandidatesFirst) == 0 || uses[i].IsSameSimpleUseAs(_insertUseData)))
+                {
+                    return TextReplacement.Invalid; // Duplicate of existing usage:
+                }
 
                 // Compare group uses with usage
                 if (TryAddToGroupUse(uses[i], out var groupTextChange))
@@ -62,8 +66,29 @@ internal class InsertUseCodeAction : SortUsesCodeAction, ICodeAction
 
                 // The first existing use that sorts after the new one receives it in front,
                 // followed by the indentation for the moved line.
-                if (result > 0)
+                if (result >= 0)
                 {
+                    // With NewLineBetweenSections a use that sorts before another keyword section
+                    // stays in its own: after the last use of its section, or followed by a blank
+                    // line when it opens the section.
+                    if (IsOtherSection(uses[i]))
+                    {
+                        if (i > 0 && !IsOtherSection(uses[i - 1]))
+                        {
+                            return new TextReplacement
+                            {
+                                NewText = "\n" + _insertUseData.LeadingText + codeText,
+                                Span = new Span(uses[i - 1].Span.End, 0)
+                            };
+                        }
+
+                        return new TextReplacement
+                        {
+                            NewText = codeText + "\n\n" + _insertUseData.LeadingText,
+                            Span = new Span(uses[i].Span.Start, 0)
+                        };
+                    }
+
                     // Insert try before usage:
                     return new TextReplacement
                     {
@@ -75,13 +100,21 @@ internal class InsertUseCodeAction : SortUsesCodeAction, ICodeAction
         }
 
         // When no use follows it, or no uses were found, the statement goes on a new line at the
-        // position given to the constructor.
+        // position given to the constructor; a new last section gets a blank line before it.
         return new TextReplacement
         {
-            NewText = "\n" + _insertUseData.LeadingText + codeText,
+            NewText = (uses.Length != 0 && IsOtherSection(uses[uses.Length - 1]) ? "\n\n" : "\n") + _insertUseData.LeadingText + codeText,
             Span = _insertUseData.Span
         };
     }
+
+    /// <summary>
+    /// With <see cref="SortUsesFlags.NewLineBetweenSections"/>, whether <paramref name="usedata"/> is in
+    /// another keyword section (class, function, const) than the inserted use.
+    /// </summary>
+    bool IsOtherSection(UseData usedata) =>
+        (_flags & SortUsesFlags.NewLineBetweenSections) != 0 &&
+        !string.Equals(usedata.Keyword ?? string.Empty, _insertUseData.Keyword ?? string.Empty, StringComparison.OrdinalIgnoreCase);
 
     private bool TryAddToGroupUse(UseData usedata, out TextReplacement replacement)
     {
@@ -147,7 +180,7 @@ internal class InsertUseCodeAction : SortUsesCodeAction, ICodeAction
             // use \An\Exist\{Group, Some, Part\Help}; insert = use \An\Exist\Part\InnerGroup;
             // use function \My\{foo, bar}; insert = use function \My\bar;
 
-            if (string.IsNullOrEmpty(usedata.Keyword) // use \My\{Class} or
+            if ((string.IsNullOrEmpty(usedata.Keyword) && (_flags & SortUsesFlags.DistinguishUsePrefixes) == 0) // use \My\{Class} or
                 || usedata.Keyword == _insertUseData.Keyword) // use function \My\{func} and use function \My\func2
             {
                 // if QualifiedName.Namespaces.Length==1 => PHP Parse error: syntax error, unexpected '{' (uses must be begin with leading or at least 2 namespaces)

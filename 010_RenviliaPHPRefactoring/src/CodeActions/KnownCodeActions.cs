@@ -228,7 +228,10 @@ namespace Renvilia.PHP.Refactoring.CodeActions
 
         #region SwitchToMatch.cs
 
-        public static readonly CodeActionInfo SwitchToMatch = new CodeActionInfo(nameof(SwitchToMatch), CodeActionType.Refactor);
+        /// <summary>
+        /// Unsafe: match compares strictly where switch compares loosely, and throws when no arm matches.
+        /// </summary>
+        public static readonly CodeActionInfo SwitchToMatch = new CodeActionInfo(nameof(SwitchToMatch), CodeActionType.Refactor, @unsafe: true);
 
         #endregion
 

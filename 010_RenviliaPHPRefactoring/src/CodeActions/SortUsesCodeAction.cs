@@ -126,42 +126,59 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
     /// <param name="flags">Comparison options.</param>
     protected static int Compare(QualifiedName a, QualifiedName b, SortUsesFlags flags)
     {
-        if ((flags & SortUsesFlags.Alphabetic) != 0)
+        // Global names (PHP's own classes, functions and constants) go first or last, whatever the
+        // direction.
+        if ((flags & (SortUsesFlags.SortByPhpFunctionsAndConstants | SortUsesFlags.BuiltinTypesLast)) != 0)
         {
-            // Walks the parts pairwise; past its last namespace a name yields its own Name, then
-            // an empty name. So for a = A\B and b = A\B\C, step 2 compares "B" with "B" and step 3
-            // compares "" with "C", and the shorter name sorts first.
-            for (int index = 0; ; index += 1)
+            var globals = (a.Namespaces.Length == 0).CompareTo(b.Namespaces.Length == 0);
+            if (globals != 0)
             {
-                var aname = (index < a.Namespaces.Length) ? a.Namespaces[index] :
-                    (index == a.Namespaces.Length) ? a.Name : Name.EmptyBaseName;
-
-                var bname = (index < b.Namespaces.Length) ? b.Namespaces[index] :
-                    (index == b.Namespaces.Length) ? b.Name : Name.EmptyBaseName;
-
-                // Both names ran out together with every part equal, so they count as equal and
-                // ByLength is never consulted.
-                if (string.IsNullOrEmpty(aname.Value) && string.IsNullOrEmpty(bname.Value)) return 0;
-
-                // Without CaseSensitive both parts are lower-cased and then compared ordinally, so
-                // "apple" and "Apple" compare equal.
-                var comparison = flags.IsCaseSensitive()
-                    ? string.Compare(aname.Value ?? string.Empty, bname.Value ?? string.Empty, StringComparison.Ordinal)
-                    : string.Compare((aname.Value ?? string.Empty).ToLowerInvariant(), (bname.Value ?? string.Empty).ToLowerInvariant(), StringComparison.Ordinal);
-
-                if (comparison != 0) return comparison;
+                return (flags & SortUsesFlags.SortByPhpFunctionsAndConstants) != 0 ? -globals : globals;
             }
         }
 
-        // Reached only when Alphabetic is off. The result is the difference in full string length,
-        // so a shorter name sorts first.
-        if ((flags & SortUsesFlags.ByLength) != 0)
+        // ByLength counts only when Alphabetic is off: a shorter name sorts first, and names of one
+        // length are ordered alphabetically.
+        var comparison = (flags & SortUsesFlags.Alphabetic) == 0 && (flags & SortUsesFlags.ByLength) != 0
+            ? a.ToString().Length - b.ToString().Length
+            : 0;
+
+        if (comparison == 0)
         {
-            return (a.ToString().Length - b.ToString().Length);
+            comparison = CompareAlphabetic(a, b, flags);
         }
 
-        return 0;
+        return (flags & SortUsesFlags.Descending) != 0 ? -comparison : comparison;
     }
+
+    static int CompareAlphabetic(QualifiedName a, QualifiedName b, SortUsesFlags flags)
+    {
+        // Walks the parts pairwise; past its last namespace a name yields its own Name, then
+        // an empty name. So for a = A\B and b = A\B\C, step 2 compares "B" with "B" and step 3
+        // compares "" with "C", and the shorter name sorts first.
+        for (int index = 0; ; index += 1)
+        {
+            var aname = (index < a.Namespaces.Length) ? a.Namespaces[index] :
+                (index == a.Namespaces.Length) ? a.Name : Name.EmptyBaseName;
+
+            var bname = (index < b.Namespaces.Length) ? b.Namespaces[index] :
+                (index == b.Namespaces.Length) ? b.Name : Name.EmptyBaseName;
+
+            // Both names ran out together with every part equal, so they count as equal.
+            if (string.IsNullOrEmpty(aname.Value) && string.IsNullOrEmpty(bname.Value)) return 0;
+
+            var comparison = CompareText(aname.Value, bname.Value, flags);
+            if (comparison != 0) return comparison;
+        }
+    }
+
+    /// <summary>
+    /// Without CaseSensitive both texts are lower-cased and then compared ordinally, so "apple" and
+    /// "Apple" compare equal.
+    /// </summary>
+    static int CompareText(string a, string b, SortUsesFlags flags) => flags.IsCaseSensitive()
+        ? string.Compare(a ?? string.Empty, b ?? string.Empty, StringComparison.Ordinal)
+        : string.Compare((a ?? string.Empty).ToLowerInvariant(), (b ?? string.Empty).ToLowerInvariant(), StringComparison.Ordinal);
 
     private static void Sort(UseData[] uses, SortUsesFlags flags)
     {
@@ -186,6 +203,13 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
             comparison = Compare(a.QualifiedName, b.QualifiedName, flags);
         }
 
+        // With ResolutionFirst the resolved name decides first and the alias breaks the tie; an
+        // empty alias sorts first.
+        if (comparison == 0 && (flags & SortUsesFlags.ResolutionFirst) != 0)
+        {
+            comparison = CompareText(a.Alias.Name.Value, b.Alias.Name.Value, flags);
+        }
+
         return comparison;
     }
 
@@ -200,6 +224,12 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
 
         int sectionKeyword = 0;
 
+        // Organizing while sorting drops any repeated simple use, not only the adjacent ones.
+        var organize = IsSortUsesAction && (_flags & SortUsesFlags.OrganizeWhenSortUses) != 0;
+        var blankLineBetweenSections = (_flags & SortUsesFlags.NewLineBetweenSections) != 0
+            || (IsSortUsesAction && (_flags & SortUsesFlags.ApplyPsrStyleWhenSortUses) != 0);
+        var written = organize ? new List<UseData>(uses.Count) : null;
+
         UseData lastWritten = default;
         for (int i = 0; i < uses.Count; i++)
         {
@@ -211,14 +241,15 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
                 // Only a simple use that is identical to the one just written is skipped. Equal
                 // uses that are not adjacent, and any group use, are kept.
                 if (lastWritten.IsSameSimpleUseAs(use)) continue; // Do not include duplicates
+                if (written != null && written.Exists(w => w.IsSameSimpleUseAs(use))) continue;
 
                 // change section: function, const, class
                 var currentSectionKeyword = KeywordOrder(use.Keyword);
                 if (currentSectionKeyword != sectionKeyword)
                 {
-                    // With NewLineBetweenSections a blank line separates keyword groups, but never
-                    // before the first use written.
-                    if (str.Length != 0 && (_flags & SortUsesFlags.NewLineBetweenSections) != 0)
+                    // With NewLineBetweenSections (or PSR style while sorting) a blank line
+                    // separates keyword groups, but never before the first use written.
+                    if (str.Length != 0 && blankLineBetweenSections)
                     {
                         str.AppendLine();
                     }
@@ -235,6 +266,7 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
                 str.AppendLine(tokens.GetText(use.Span).Trim());
 
                 lastWritten = use;
+                written?.Add(use);
             }
         }
 

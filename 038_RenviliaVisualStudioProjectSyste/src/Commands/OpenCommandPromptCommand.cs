@@ -166,7 +166,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Commands
 					{
 						// Opening the issue wizard may let the user repair the environment; if it
 						// is cancelled the whole command is cancelled.
-						if (!VisualStudio.Shell.Services.ProjectCreatorService.OpenIssuesWizard(phpProject.Environment, issues: IssueFlags.Valid))
+						if (!VisualStudio.Shell.Services.ProjectCreatorService.OpenIssuesWizard(phpProject.Environment, IssueFlags.Valid))
 						{
 							throw new OperationCanceledException();
 						}

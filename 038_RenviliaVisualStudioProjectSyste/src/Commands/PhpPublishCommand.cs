@@ -64,7 +64,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Commands
 			var publishableProject = await GetPublishableProjectAsync();
 
 			// The last used profile is opened and connects right away.
-			publishableService.ShowRemoteExplorer(publishableProject, publishableProject.LastUsedProfileName, autoConnect: true);
+			publishableService.ShowRemoteExplorer(publishableProject, publishableProject.LastUsedProfileName, true);
 
 			return true;
 		}

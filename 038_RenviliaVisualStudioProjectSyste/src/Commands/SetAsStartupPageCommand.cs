@@ -66,7 +66,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Commands
 				// Update current project startup settings.
 				phpProject.Settings.SetProperty(ProjectProperties.SpecificPage, url);
 				// The page is stored first, then the start action is switched to use it.
-				phpProject.Settings.SetProperty(ProjectProperties.StartAction, ProjectProperties.StartActionEnum.CURRENT_FILE);
+				phpProject.Settings.SetProperty(ProjectProperties.StartAction, ProjectProperties.StartActionEnum.SpecificPage);
 				return true;
 			}
 

@@ -14,7 +14,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Commands
     /// to projects with the "PHPWEbApp" capability, and Order(500) ranks it among other handlers
     /// exported for the same group.
     /// </summary>
-    [ExportCommandGroup(VSConstants.CMDSETID.Standard2K_string)]
+    [ExportCommandGroup(VSConstants.CMDSETID.StandardCommandSet2K_string)]
     [AppliesTo("PHPWEbApp")]
     [Order(500)]
     internal class VSStd2KCommandSetHandler : BaseAsyncCommandSetHandler

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.IO;
-using Renvilia.VisualStudio.ProjectSystem.Wrappers;
 using Microsoft.Win32;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.ProjectSystem.Debug;
@@ -14,6 +13,10 @@ using PHP.Project;
 
 namespace Renvilia.VisualStudio.ProjectSystem.Debugger
 {
+    // Inside the namespace, so its GetService<Interface, Service> wins over the shell's
+    // GetService<Service, Interface>.
+    using Renvilia.VisualStudio.ProjectSystem.Wrappers;
+
     /// <summary>
     /// Helper class to build launch settings for browsers
     /// </summary>

@@ -2,7 +2,7 @@ using System;
 using Microsoft.VisualStudio.ProjectSystem;
 using PHP.Project;
 using PHP.VisualStudio.Debugger;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.VisualStudio.PHP.WebApplication;
 using Renvilia.VisualStudio.Shell;
 using Microsoft.VisualStudio.ProjectSystem.VS.Debug;
@@ -52,7 +52,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
         {
             // Debug issues are included only when debugging. A declined wizard aborts the run with
             // OperationCanceledException.
-            if (!ProjectCreatorService.OpenIssuesWizard(environment, debugPhp ? IssueFlags.BuildAction | IssueFlags.DebugIssue : IssueFlags.BuildAction, null, requireConfirmation: true))
+            if (!ProjectCreatorService.OpenIssuesWizard(environment, debugPhp ? IssueFlags.BuildAction | IssueFlags.DebuggerOnly : IssueFlags.BuildAction, null))
             {
                 throw new OperationCanceledException("Project run was cancelled.");
             }
@@ -144,16 +144,17 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
                     await PhpDebugger.InitializeAsync(envLauncher.XdebugPort, null, 0, null);
                 }
 
-                // Host-process termination follows the Developement flag, while TERMINATE_ON_STOP
-                // below follows ForServer.
-                processGuid = PhpDebugger.CreateHostProcess(serverProcessId, ideKey, mapProvider, true, envLauncher.KillOnStop.HasFlag(LaunchOptions.Developement)).ProcessGuid;
+                // The host process ends the server's processes when the environment controls its
+                // server (the built-in server), while TERMINATE_ON_STOP below is set when the
+                // debugged process itself is to be ended.
+                processGuid = PhpDebugger.CreateHostProcess(serverProcessId, ideKey, mapProvider, true, envLauncher.KillOnStop == KillOnStopEnum.ControlledByEnvironment).ProcessGuid;
             }
             else
             {
                 processGuid = Guid.Empty;
             }
 
-            return DebugLaunchHelpers.SetupPhpDebugLaunch(launchOptions, processGuid: processGuid, killProcessOnStop: envLauncher.KillOnStop.HasFlag(LaunchOptions.ForServer));
+            return DebugLaunchHelpers.SetupPhpDebugLaunch(launchOptions, processGuid: processGuid, killProcessOnStop: envLauncher.KillOnStop == KillOnStopEnum.Process);
         }
 
 
@@ -168,7 +169,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
             // AbsoluteUri is returned unchanged.
             if (debugPhp && envLauncher.RequiresXdebugQueryParameter)
             {
-                webLaunchUrl = Utils.AppendQueryToUrl(launchUrl.AbsoluteUri, "XDEBUG_SESSION_START=" + XdebugIdeKey);
+                webLaunchUrl = global::PHP.Project.Utils.AppendQueryToUrl(launchUrl.AbsoluteUri, "XDEBUG_SESSION_START=" + XdebugIdeKey);
             }
 
             return webLaunchUrl;

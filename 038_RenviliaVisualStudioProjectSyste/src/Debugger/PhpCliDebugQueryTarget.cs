@@ -10,7 +10,7 @@ using Renvilia.VisualStudio.Shell;
 using Renvilia.PHP.Nodes.Environments;
 using Microsoft.VisualStudio.ProjectSystem.VS.Debug;
 using Microsoft.VisualStudio.Shell.Interop;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.VisualStudio.ProjectSystem;

@@ -1,6 +1,6 @@
 using Renvilia.VisualStudio.PHP.WebApplication;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudio.ProjectSystem.Debug;
 using Microsoft.VisualStudio.ProjectSystem.VS.Debug;
 using Microsoft.VisualStudio.Shell;
@@ -70,7 +70,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
                 // Every failure, including one from the query, aborts the PHP debugger and is
                 // shown rather than rethrown.
                 global::PHP.VisualStudio.Debugger.PhpDebugger.Abort();
-                Utils.ShowErrorMessage(_serviceProvider, String.Format(Resources.UnableToStartDebugging, ex.Message));
+                global::PHP.Project.Utils.ShowErrorMessage(_serviceProvider, String.Format(Resources.UnableToStartDebugging, ex.Message));
             }
         }
 

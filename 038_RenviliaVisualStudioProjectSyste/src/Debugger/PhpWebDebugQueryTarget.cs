@@ -3,7 +3,7 @@ using Renvilia.PHP.Nodes.Project;
 using Renvilia.VisualStudio.PHP.WebApplication;
 using Renvilia.VisualStudio.ProjectSystem.Wrappers;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudio.ProjectSystem.Debug;
 using Microsoft.VisualStudio.ProjectSystem.VS.Debug;
 using Microsoft.VisualStudio.Shell.Interop;

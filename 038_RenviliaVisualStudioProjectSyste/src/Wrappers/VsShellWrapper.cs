@@ -27,7 +27,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Wrappers
                 // The UI-thread check only applies while nothing is cached. After that the cached
                 // path can be read from any thread.
                 ThreadHelper.ThrowIfNotOnUIThread(nameof(GetVsLocalAppDataPath));
-                Shell.GetProperty((int)__VSSPROPID5.VSSPROPID_LocalAppDataDir, out var localAppData);
+                Shell.GetProperty((int)__VSSPROPID4.VSSPROPID_LocalAppDataDir, out var localAppData);
                 if (localAppData != null)
                 {
                     if (localAppData is string localAppDataPath)

@@ -108,7 +108,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser
             return selected;
         }
 
-        public static string[] SplitSelection(string selectedBrowsers)
+        public static string[] SplitSelection(this string selectedBrowsers)
         {
             // Empty parts are dropped, so leading, trailing or doubled separators add no entries.
             return selectedBrowsers.Split(_selectionSeparatorArray, StringSplitOptions.RemoveEmptyEntries);

@@ -1,12 +1,15 @@
 using System;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks.Dataflow;
-using Renvilia.VisualStudio.ProjectSystem.Wrappers;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Web.Application;
 
 namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser
 {
+    // Inside the namespace, so its GetService<Interface, Service> wins over the shell's
+    // GetService<Service, Interface>.
+    using Renvilia.VisualStudio.ProjectSystem.Wrappers;
+
     /// <summary>
     /// Keeps track of the currently selected IBrowserInformation object.
     /// </summary>
