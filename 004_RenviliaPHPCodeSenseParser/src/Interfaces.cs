@@ -140,6 +140,10 @@ namespace Renvilia.PHP.CodeSense.Parser
         Inherits = Extends | Implements,
         DocComment = PHPDoc,
         ClassDocComment = PHPDoc | Type,
+        /// <summary>A class name that is not a type hint: after <c>new</c>, so its constructor applies.</summary>
+        NoTypeName = New,
+        /// <summary>A plain name with no particular usage.</summary>
+        Name = None,
 
         /// <summary>
         /// Bits that, with <see cref="MemberAccess"/>, make <see cref="StaticTypeMember"/> (<c>A::</c>),

@@ -46,6 +46,11 @@ namespace Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor.Def
     {
     }
 
+    /// <summary>A content type handler whose documents hold code inside the HTML.</summary>
+    public interface IContainedCodeContentTypeHandler
+    {
+    }
+
     /// <summary>A content type handler that gives the HTML editor the code ranges of its documents.</summary>
     public interface IRazorContentTypeHandler
     {

@@ -41,6 +41,11 @@ namespace Renvilia.PHP.DocComments.Tags
         public virtual string TypeName { get; protected set; }
 
         /// <summary>
+        /// The type name as it is written, <c>null</c> if there is none.
+        /// </summary>
+        public string GetTypeNameString() => TypeName;
+
+        /// <summary>
         /// Position of <see cref="TypeName"/> in the document, invalid if there is none.
         /// </summary>
         public virtual Span TypeNameSpan => _typeNameSpan;

@@ -32,6 +32,19 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             return node;
         }
 
+        /// <summary>
+        /// The node an aliased node stands for (following aliases of aliases); the node itself otherwise.
+        /// </summary>
+        public static INode Original(this INode node)
+        {
+            while (node is IAliasedNode aliased && aliased.Original != null && aliased.Original != node)
+            {
+                node = aliased.Original;
+            }
+
+            return node;
+        }
+
         public static string HeaderString(this ITypeNode tnode, bool fullyQualified, bool includeInheritence, bool includeTypeArguments = false, NamingContext naming = null, Renvilia.PHP.Nodes.TypeRef.ICallSiteContext callSiteContext = null)
         {
             string str;

@@ -24,7 +24,8 @@ internal class InsertUseCodeAction : SortUsesCodeAction, ICodeAction
             Span = new Span(position, 0),
             Keyword = kind.GetAliasKindText(),
             QualifiedName = qname,
-            QualifiedNameSpan = Span.Invalid
+            QualifiedNameSpan = Span.Invalid,
+            Alias = Syntax.Ast.NameRef.Invalid
         };
     }
 

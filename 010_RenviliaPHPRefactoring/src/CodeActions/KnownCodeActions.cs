@@ -97,6 +97,13 @@ namespace Renvilia.PHP.Refactoring.CodeActions
 
         #endregion
 
+        #region ExtractInterface
+
+        [Description("Copies the public methods of the class into a new interface file and adds the interface to the class.")]
+        public static readonly CodeActionInfo ExtractInterface = new CodeActionInfo(nameof(ExtractInterface), CodeActionType.RefactorExtract);
+
+        #endregion
+
         #region Extract Constant (selection)
 
         [Description("Add constant declaration.")]

@@ -370,6 +370,7 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
             var t = tokens[tindex];
             if (t.IsComment) { spanend = tokens[tindex].Span.End; tindex++; continue; }
             if (t.IsWhitespace) { spanend = tokens[tindex].Span.End; tindex++; continue; }
+            if (t.Token == default) return false; // end of text right after the last use
 
             usedata.LeadingText = tokens.GetText(Span.FromBounds(linestart, spanend)).Trim();
             spanstart = tokens[tindex].Span.Start;
@@ -531,7 +532,7 @@ internal class SortUsesCodeAction : ISortUsesCodeAction, ICodeAction
                 return true;
             }
 
-            name = default;
+            name = NameRef.Invalid; // default(NameRef) has a valid empty span, so it would count as an alias
             return false;
         }
 

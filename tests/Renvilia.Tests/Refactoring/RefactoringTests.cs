@@ -140,6 +140,27 @@ namespace Renvilia.Tests.Refactoring
         }
 
         [Fact]
+        public void SortUsesDescendingPutsPhpNamesFirstAndSeparatesSections()
+        {
+            var code = "<?php\nuse A\\X;\nuse function C\\f;\nuse Exception;\nuse function strlen;\nuse B\\Y;\n";
+            var flags = SortUsesFlags.Descending | SortUsesFlags.SortByPhpFunctionsAndConstants | SortUsesFlags.ApplyPsrStyleWhenSortUses;
+
+            var result = RefactoringFactory.GetSortUsesCodeAction(flags).Apply(Tokens(code), code.IndexOf("use")).Apply(code).Replace("\r\n", "\n");
+
+            Assert.Equal("<?php\nuse Exception;\nuse B\\Y;\nuse A\\X;\n\nuse function strlen;\nuse function C\\f;\n", result);
+        }
+
+        [Fact]
+        public void SortUsesByLengthOrdersNamesOfOneLengthAlphabetically()
+        {
+            var code = "<?php\nuse A\\Long\\Name;\nuse B\\Y;\nuse A\\X;\n";
+
+            var result = RefactoringFactory.GetSortUsesCodeAction(SortUsesFlags.SortByNamespaceLength).Apply(Tokens(code), code.IndexOf("use")).Apply(code).Replace("\r\n", "\n");
+
+            Assert.Equal("<?php\nuse A\\X;\nuse B\\Y;\nuse A\\Long\\Name;\n", result);
+        }
+
+        [Fact]
         public void RemoveUnusedUsesDropsUnusedAlias()
         {
             var code = "<?php\nuse A\\X;\nuse B\\Y;\n\nnew Y();\n";

@@ -31,6 +31,11 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
         /// <inheritdoc />
         public string Summary { get; set; }
 
+        /// <summary>
+        /// What kind of value is expected (shown as the detail of the completion item); <c>null</c> when not known.
+        /// </summary>
+        public string Category { get; set; }
+
         /// <inheritdoc />
         public NodeKind Kind => NodeKind.Expression;
 

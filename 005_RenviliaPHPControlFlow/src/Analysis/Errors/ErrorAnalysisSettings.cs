@@ -70,6 +70,17 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
             /// StrictTypes = 0x3B.
             /// </summary>
             All = ReportUnknown | EnableCodeValidation | ClassInheritanceValidation | ReportUnknownProperties | ReportUndefinedFunction,
+
+            /// <summary>
+            /// The file is analysed in the background while it is edited.
+            /// </summary>
+            Async = 1 << 8,
+
+            /// <summary>
+            /// Reports of symbols that are not found (undefined classes and functions), which are
+            /// only reliable when every file of the project is known.
+            /// </summary>
+            MissingDependency = ReportUnknown | ReportUndefinedFunction,
         }
 
         /// <summary>

@@ -48,6 +48,19 @@ public static partial class PhpMemberResolution
     /// Tries the namespaced name first, then the global fallback name; isdefined reports only the
     /// main tables, and the table of undefined symbols is consulted last.
     /// </summary>
+    /// <summary>
+    /// The method <paramref name="name"/> of the type <paramref name="typeName"/> (its bases
+    /// included, as the type resolves it); isdefined tells whether the type is in the main tables,
+    /// the table of undefined symbols is consulted when it is not.
+    /// </summary>
+    public static ITableFunction? GetMethod(ITables tables, ITables? tablesWithUndefinedSymbols, QualifiedName typeName, Name name, ref bool isdefined)
+    {
+        var type = tables.GetClass(typeName);
+        isdefined = type is not null;
+        type ??= tablesWithUndefinedSymbols?.GetClass(typeName);
+        return type?.GetMethod(name);
+    }
+
     public static ITableFunction? GetFunction(this ITables tables, ITables? tablesWithUndefinedSymbols, TranslatedQualifiedName name, out bool isdefined)
     {
         var fallbackNameUsed = false;

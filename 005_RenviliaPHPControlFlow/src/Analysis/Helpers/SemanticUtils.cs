@@ -21,6 +21,19 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
     public static class SemanticUtils
     {
         /// <summary>
+        /// Whether <c>new</c> can create an instance of the type: a class that is not abstract
+        /// (interfaces, traits and enums cannot be instantiated).
+        /// </summary>
+        public static bool IsInstantiable(ITableType type) =>
+            type != null && !type.IsAbstract && !type.IsInterface && !type.IsTrait && !type.IsEnum;
+
+        /// <summary>
+        /// Whether the type can stand on the right side of <c>instanceof</c>: any type but a trait,
+        /// of which no object is an instance.
+        /// </summary>
+        public static bool CanBeAnInstanceOf(ITableType type) => type != null && !type.IsTrait;
+
+        /// <summary>
         /// Finds an attribute by its simple name.
         /// </summary>
         public static bool HasAttribute(this IReadOnlyList<IAttributeGroup> attributes, string simpleAttributeName, out IAttributeElement attribute)

@@ -64,6 +64,9 @@ namespace Renvilia.PHP.Syntax
 
         /// <summary>What code is read with when nothing is set.</summary>
         Default = Latest,
+
+        /// <summary>Features a single document may set on top of its project's (the size-dependent ones); the parser has none.</summary>
+        BitLengthFlags = None,
     }
 
     public static class LanguageFeaturesExtensions

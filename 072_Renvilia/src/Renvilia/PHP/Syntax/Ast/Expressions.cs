@@ -300,6 +300,9 @@ namespace Renvilia.PHP.Syntax.Ast
     {
         /// <summary>The arguments.</summary>
         CallSignature CallSignature { get; }
+
+        /// <summary>The span of the called name.</summary>
+        Span NameSpan { get; }
     }
 
     public abstract class FunctionCall : VarLikeConstructUse, IFcnCall
@@ -1362,8 +1365,13 @@ namespace Renvilia.PHP.Syntax.Ast
         public override void VisitMe(TreeVisitor visitor) => visitor.VisitThrowEx(this);
     }
 
+    /// <summary>A <c>match</c> expression (<see cref="MatchEx"/>).</summary>
+    public interface IMatchEx : IExpression
+    {
+    }
+
     /// <summary><c>match (value) { conds =&gt; expr, default =&gt; expr }</c>.</summary>
-    public sealed class MatchEx : Expression
+    public sealed class MatchEx : Expression, IMatchEx
     {
         public override Operations Operation => Operations.Match;
 
