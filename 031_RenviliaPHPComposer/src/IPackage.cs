@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Renvilia.PHP.Composer
 {
     /// <summary>
@@ -16,5 +18,35 @@ namespace Renvilia.PHP.Composer
         string Version { get; }
 
         PackageFlags Flags { get; }
+
+        /// <summary>The version constraint the parent's composer.json requests, or null when it does not list the package.</summary>
+        string RequestedVersionRange { get; }
+
+        string Description { get; }
+
+        IEnumerable<string> Keywords { get; }
+
+        /// <summary>The authors' names; null when the package names none.</summary>
+        IEnumerable<string> Authors { get; }
+
+        /// <summary>The folder the package is installed in.</summary>
+        string TargetPath { get; }
+
+        /// <summary>The path of the package's composer.json.</summary>
+        string Path { get; }
+
+        bool IsListedInParentPackageJson { get; }
+
+        /// <summary>Listed in composer.json but not installed.</summary>
+        bool IsMissing { get; }
+
+        /// <summary>Listed under require-dev.</summary>
+        bool IsDevDependency { get; }
+
+        /// <summary>Listed under suggest.</summary>
+        bool IsSuggestedDependency { get; }
+
+        /// <summary>Replaced by another installed package.</summary>
+        bool IsReplaced { get; }
     }
 }

@@ -26,6 +26,22 @@ namespace Renvilia.VisualStudio.Shell
         }
 
         /// <summary>
+        /// Path of the IDE's user settings hive below HKEY_CURRENT_USER, such as
+        /// "Software\Microsoft\VisualStudio\17.0_1234abcd".
+        /// </summary>
+        public static string LocalRegUser
+        {
+            get
+            {
+                using (var root = VSRegistry.RegistryRoot(__VsLocalRegistryType.RegType_UserSettings, false))
+                {
+                    var name = root.Name;
+                    return name.Substring(name.IndexOf('\\') + 1);
+                }
+            }
+        }
+
+        /// <summary>
         /// Reads a value of a key in the configuration hive; <paramref name="name"/> null reads the
         /// key's default value. Returns null when the key or the value does not exist.
         /// </summary>

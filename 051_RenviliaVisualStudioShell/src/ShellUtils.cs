@@ -261,6 +261,27 @@ namespace Renvilia.VisualStudio.Shell
 			return message;
 		}
 
+		/// <summary>
+		/// Shows the tool window of type <typeparamref name="TType"/>, having the package that
+		/// registers it create the window on first use; <paramref name="toolWindowPane"/> is the
+		/// window's pane, or null when no package provides the window.
+		/// </summary>
+		public static void ShowToolWindow<TType>(out TType toolWindowPane) where TType : ToolWindowPane
+		{
+			ThreadHelper.ThrowIfNotOnUIThread();
+			toolWindowPane = null;
+			var shell = Services.IVsUIShell;
+			var windowGuid = typeof(TType).GUID;
+			if (shell != null && ErrorHandler.Succeeded(shell.FindToolWindow((uint)__VSFINDTOOLWIN.FTW_fForceCreate, ref windowGuid, out var frame)) && frame != null)
+			{
+				if (ErrorHandler.Succeeded(frame.GetProperty((int)__VSFPROPID.VSFPROPID_DocView, out var view)))
+				{
+					toolWindowPane = view as TType;
+				}
+				ErrorHandler.ThrowOnFailure(frame.Show());
+			}
+		}
+
 		public static bool IsPackageInstalled(string packageGuid)
 		{
 			try

@@ -146,5 +146,53 @@ namespace Microsoft.VisualStudioTools
                 throw new ArgumentException("Path was invalid", throwParameterName, ex);
             }
         }
+
+        /// <summary>The URI of the path (relative or absolute).</summary>
+        public static Uri MakeUri(string path, bool isDirectory)
+        {
+            return MakeUri(path, isDirectory, UriKind.RelativeOrAbsolute);
+        }
+
+        /// <summary>
+        /// The path of <paramref name="file"/> relative to the folder <paramref name="fromDirectory"/>,
+        /// with "..\" where the file is outside it; the full path when the two are on different roots.
+        /// </summary>
+        public static string GetRelativeFilePath(string fromDirectory, string file)
+        {
+            var fromUri = new Uri(EnsureEndSeparator(Path.GetFullPath(fromDirectory)));
+            var toUri = new Uri(Path.GetFullPath(file));
+            if (fromUri.Scheme != toUri.Scheme || !string.Equals(Path.GetPathRoot(fromUri.LocalPath), Path.GetPathRoot(toUri.LocalPath), StringComparison.OrdinalIgnoreCase))
+            {
+                return toUri.LocalPath;
+            }
+            var relative = Uri.UnescapeDataString(fromUri.MakeRelativeUri(toUri).ToString());
+            return relative.Replace('/', Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>Whether the text is a path that the file system accepts (no invalid characters, not empty).</summary>
+        public static bool IsValidPath(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+            {
+                return false;
+            }
+            try
+            {
+                Path.GetFullPath(path);
+                return true;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+            catch (NotSupportedException)
+            {
+                return false;
+            }
+            catch (PathTooLongException)
+            {
+                return false;
+            }
+        }
     }
 }

@@ -36,6 +36,9 @@ namespace Microsoft.WebTools.Languages.Shared.Text
         public virtual int Length { get; protected set; }
         public virtual int End => Start + Length;
 
+        /// <summary>Whether <paramref name="range"/> lies wholly inside this range.</summary>
+        public bool Contains(ITextRange range) => range.Start >= Start && range.End <= End;
+
         public static TextRange FromBounds(int start, int end) => new TextRange(start, end - start);
 
         /// <summary>The common part of two ranges; an empty range at the later start where they do not meet.</summary>

@@ -27,7 +27,7 @@ namespace Renvilia.PHP.LanguageServer.FileSystem
                     // files:
                     foreach (string file in Directory.EnumerateFiles(localPath))
                     {
-                        entries.Add(new FileSystemEntry(file, isFile: true));
+                        entries.Add(new FileSystemEntry(file, isfile: true));
                     }
 
                     // directories:
@@ -42,7 +42,7 @@ namespace Renvilia.PHP.LanguageServer.FileSystem
                             dir = linkTarget;
                         }
 
-                        entries.Add(new FileSystemEntry(dir, isFile: false));
+                        entries.Add(new FileSystemEntry(dir, isfile: false));
                     }
                 }
                 catch { }

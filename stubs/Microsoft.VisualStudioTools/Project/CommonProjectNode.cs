@@ -59,17 +59,6 @@ namespace Microsoft.VisualStudioTools.Project
 
         public IServiceProvider ServiceProvider => _serviceProvider;
 
-        /// <summary>The folder the items are relative to: the ProjectHome property, else the project folder.</summary>
-        public string ProjectHome
-        {
-            get
-            {
-                var home = GetProjectProperty(ProjectFileConstants.ProjectHome);
-                if (string.IsNullOrEmpty(home)) return ProjectFolder;
-                return CommonUtils.EnsureEndSeparator(Path.GetFullPath(Path.Combine(ProjectFolder ?? string.Empty, home)));
-            }
-        }
-
         public override string FullPathToChildren => ProjectHome;
 
         /// <summary>The automation object's VSProject, when the automation object has one.</summary>

@@ -21,7 +21,7 @@ namespace Microsoft.VisualStudioTools.Project
             get
             {
                 var include = ItemNode.GetMetadata("Include");
-                var home = (ProjectMgr as CommonProjectNode)?.ProjectHome ?? ProjectMgr.ProjectFolder ?? string.Empty;
+                var home = ProjectMgr.ProjectHome ?? string.Empty;
                 return Path.IsPathRooted(include) ? include : Path.GetFullPath(Path.Combine(home, include));
             }
         }
@@ -80,7 +80,7 @@ namespace Microsoft.VisualStudioTools.Project
             get
             {
                 var include = ItemNode.GetMetadata("Include");
-                var home = (ProjectMgr as CommonProjectNode)?.ProjectHome ?? ProjectMgr.ProjectFolder ?? string.Empty;
+                var home = ProjectMgr.ProjectHome ?? string.Empty;
                 return CommonUtils.EnsureEndSeparator(Path.GetFullPath(Path.Combine(home, include)));
             }
         }

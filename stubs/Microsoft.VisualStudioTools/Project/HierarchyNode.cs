@@ -45,34 +45,11 @@ namespace Microsoft.VisualStudioTools.Project
 
         public HierarchyNode NextSibling { get; set; }
 
-        public HierarchyNode PreviousSibling
-        {
-            get
-            {
-                if (Parent == null) return null;
-                HierarchyNode prev = null;
-                for (var n = Parent.FirstChild; n != null && n != this; n = n.NextSibling) prev = n;
-                return prev;
-            }
-        }
-
         public IEnumerable<HierarchyNode> AllChildren
         {
             get
             {
                 for (var n = FirstChild; n != null; n = n.NextSibling) yield return n;
-            }
-        }
-
-        public IEnumerable<HierarchyNode> AllDescendants
-        {
-            get
-            {
-                foreach (var child in AllChildren)
-                {
-                    yield return child;
-                    foreach (var d in child.AllDescendants) yield return d;
-                }
             }
         }
 
@@ -123,15 +100,6 @@ namespace Microsoft.VisualStudioTools.Project
             }
         }
 
-        public HierarchyNode FindImmediateChildByName(string caption)
-        {
-            foreach (var child in AllChildren)
-            {
-                if (string.Equals(child.Caption, caption, StringComparison.OrdinalIgnoreCase)) return child;
-            }
-            return null;
-        }
-
         protected virtual NodeProperties CreatePropertiesObject() => null;
 
         /// <summary>
@@ -177,18 +145,12 @@ namespace Microsoft.VisualStudioTools.Project
 
         public virtual string GetEditLabel() => null;
 
-        public virtual int SetEditLabel(string label) => VSConstants.E_NOTIMPL;
-
         protected virtual ImageMoniker GetIconMoniker(bool open) => default(ImageMoniker);
-
-        public ImageMoniker GetIconMonikerInternal(bool open) => GetIconMoniker(open);
 
         /// <summary>Runs the node's default action (open, expand ...); nothing by default.</summary>
         protected virtual void DoDefaultAction()
         {
         }
-
-        internal void DoDefaultActionInternal() => DoDefaultAction();
 
         internal virtual int ExecCommandOnNode(Guid cmdGroup, uint cmd, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
             => (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;

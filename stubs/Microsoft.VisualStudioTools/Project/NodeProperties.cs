@@ -52,8 +52,6 @@ namespace Microsoft.VisualStudioTools.Project
         /// <summary>The name shown at the top of the Properties window.</summary>
         public virtual string GetClassName() => Node.Caption;
 
-        public virtual string GetComponentName() => Node.Caption;
-
         public int GetProjectItem(out IVsHierarchy pHier, out uint pItemid)
         {
             pHier = Node.ProjectMgr;
@@ -80,12 +78,6 @@ namespace Microsoft.VisualStudioTools.Project
 
         [Browsable(false)]
         public string FullPath => Node.ProjectMgr.ProjectFolder;
-
-        [Browsable(false)]
-        public string ProjectFile => Node.ProjectMgr.ProjectFile;
-
-        [Browsable(false)]
-        public string URL => Node.ProjectMgr.Url;
     }
 
     /// <summary>The browse object of a file.</summary>
@@ -102,9 +94,6 @@ namespace Microsoft.VisualStudioTools.Project
 
         [SRCategory(SR.Misc), SRDisplayName(SR.FullPath), SRDescription(SR.FullPathDescription)]
         public string FullPath => Node.Url;
-
-        [Browsable(false)]
-        public string Extension => Path.GetExtension(Node.Caption);
 
         /// <summary>The build action from the item type: Compile, Content or None.</summary>
         [Browsable(false)]

@@ -44,7 +44,6 @@ namespace Microsoft.VisualStudioTools.Project
             BuildProject = MSBuild.ProjectCollection.GlobalProjectCollection.LoadProject(fileName);
             try
             {
-                ProjectTypeGuids(fileName);
                 var node = CreateProject();
                 if ((flags & (uint)__VSCREATEPROJFLAGS.CPF_CLONEFILE) != 0 && !string.IsNullOrEmpty(location))
                 {

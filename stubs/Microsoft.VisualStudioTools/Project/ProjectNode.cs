@@ -107,6 +107,17 @@ namespace Microsoft.VisualStudioTools.Project
         public string ProjectFolder
             => _buildProject == null ? null : CommonUtils.EnsureEndSeparator(Path.GetDirectoryName(_buildProject.FullPath));
 
+        /// <summary>The folder the items are relative to: the ProjectHome property, else the project folder.</summary>
+        public string ProjectHome
+        {
+            get
+            {
+                var home = GetProjectProperty(ProjectFileConstants.ProjectHome);
+                if (string.IsNullOrEmpty(home)) return ProjectFolder;
+                return CommonUtils.EnsureEndSeparator(Path.GetFullPath(Path.Combine(ProjectFolder ?? string.Empty, home)));
+            }
+        }
+
         public override string Url => FileName;
 
         public override string Caption
@@ -114,6 +125,7 @@ namespace Microsoft.VisualStudioTools.Project
 
         public override Guid ItemTypeGuid => VSConstants.GUID_ItemType_VirtualFolder;
 
+        /// <summary>Whether the project file has changes that are not saved.</summary>
         public bool IsDirty => _isDirty;
 
         public virtual void SetProjectFileDirty(bool value) => _isDirty = value;
@@ -125,19 +137,10 @@ namespace Microsoft.VisualStudioTools.Project
         {
             var collection = MSBuild.ProjectCollection.GlobalProjectCollection;
             BuildProject = collection.LoadProject(fileName);
+            CurrentConfig = BuildProject.CreateProjectInstance();
             ReferenceContainer = CreateReferenceContainerNode();
             if (ReferenceContainer != null) AddChild(ReferenceContainer);
             ProcessReferences();
-        }
-
-        public void SetCurrentConfiguration(string configName, string platformName)
-        {
-            if (_buildProject == null) return;
-            _buildProject.SetGlobalProperty(ProjectFileConstants.Configuration, configName);
-            _buildProject.SetGlobalProperty(ProjectFileConstants.Platform, platformName);
-            _buildProject.ReevaluateIfNecessary();
-            _propertiesCache.Clear();
-            CurrentConfig = _buildProject.CreateProjectInstance();
         }
 
         /// <summary>
@@ -160,18 +163,11 @@ namespace Microsoft.VisualStudioTools.Project
         {
             if (propertyName == null) throw new ArgumentNullException(nameof(propertyName));
             if (_buildProject == null) throw new InvalidOperationException("The project is not loaded.");
-            var oldValue = GetProjectProperty(propertyName, resetCache: true);
-            if (string.Equals(oldValue, propertyValue, StringComparison.Ordinal)) return;
+            if (string.Equals(GetProjectProperty(propertyName, resetCache: true), propertyValue, StringComparison.Ordinal)) return;
             _buildProject.SetProperty(propertyName, propertyValue ?? string.Empty);
             _propertiesCache[propertyName] = propertyValue;
             SetProjectFileDirty(true);
-            OnProjectPropertyChanged(propertyName, oldValue, propertyValue);
         }
-
-        public event EventHandler<ProjectPropertyChangedArgs> OnProjectPropertyChangedEvent;
-
-        protected virtual void OnProjectPropertyChanged(string propertyName, string oldValue, string newValue)
-            => OnProjectPropertyChangedEvent?.Invoke(this, new ProjectPropertyChangedArgs(propertyName, oldValue, newValue));
 
         /// <summary>Registers the COM categories of the browse and automation objects.</summary>
         protected virtual void InitializeCATIDs()
@@ -198,9 +194,6 @@ namespace Microsoft.VisualStudioTools.Project
 
         protected virtual Guid[] GetConfigurationDependentPropertyPages() => new Guid[0];
 
-        public Guid[] GetPropertyPages(bool configurationDependent)
-            => configurationDependent ? GetConfigurationDependentPropertyPages() : GetConfigurationIndependentPropertyPages();
-
         /// <summary>
         /// The status of a command sent to the project itself; not handled unless a derived
         /// project says so.
@@ -211,28 +204,12 @@ namespace Microsoft.VisualStudioTools.Project
             return QueryStatusResult.NOTSUPPORTED;
         }
 
-        public QueryStatusResult QueryStatusCommand(Guid cmdGroup, uint cmd, out bool handled)
-            => QueryStatusCommandFromOleCommandTarget(cmdGroup, cmd, out handled);
-
-        /// <summary>Services of the project; otherwise those of the site.</summary>
+        /// <summary>The services of the project's site; a derived project adds its own.</summary>
         public virtual int QueryService(ref Guid guidService, out object result)
         {
-            result = null;
-            if (_site == null) return VSConstants.E_UNEXPECTED;
-            foreach (var type in new[] { typeof(SVsSolution), typeof(SVsShell), typeof(SVsUIShell) })
-            {
-                if (type.GUID == guidService)
-                {
-                    result = _site.GetService(type);
-                    return result != null ? VSConstants.S_OK : VSConstants.E_NOINTERFACE;
-                }
-            }
-            return VSConstants.E_NOINTERFACE;
+            result = _site?.GetService(guidService);
+            return _site == null ? VSConstants.E_UNEXPECTED : result != null ? VSConstants.S_OK : VSConstants.E_NOINTERFACE;
         }
-
-        public object GetService(Type serviceType) => _site?.GetService(serviceType);
-
-        public HierarchyNode NodeFromItemId(uint itemId) => ItemIdMap[itemId];
 
         /// <summary>Finds the node whose full path is <paramref name="path"/>.</summary>
         public HierarchyNode FindNodeByFullPath(string path)
@@ -242,13 +219,6 @@ namespace Microsoft.VisualStudioTools.Project
                 if (node.Url != null && string.Equals(Path.GetFullPath(node.Url).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) return node;
             }
             return null;
-        }
-
-        public virtual void Save()
-        {
-            if (_buildProject == null) return;
-            _buildProject.Save();
-            SetProjectFileDirty(false);
         }
 
         #region IVsHierarchy
@@ -354,20 +324,6 @@ namespace Microsoft.VisualStudioTools.Project
         }
 
         #endregion
-    }
-
-    public class ProjectPropertyChangedArgs : EventArgs
-    {
-        public ProjectPropertyChangedArgs(string propertyName, string oldValue, string newValue)
-        {
-            PropertyName = propertyName;
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public string PropertyName { get; }
-        public string OldValue { get; }
-        public string NewValue { get; }
     }
 
     /// <summary>Names of the well-known elements and properties of a project file.</summary>

@@ -46,30 +46,6 @@ namespace Microsoft.VisualStudioTools.Project
             }
         }
 
-        /// <summary>Adds a reference chosen in the Add Reference dialog.</summary>
-        public virtual ReferenceNode AddReferenceFromSelectorData(VSCOMPONENTSELECTORDATA selectorData)
-        {
-            ReferenceNode node;
-            switch (selectorData.type)
-            {
-                case VSCOMPONENTTYPE.VSCOMPONENTTYPE_Project:
-                    node = CreateProjectReferenceNode(selectorData);
-                    break;
-                case VSCOMPONENTTYPE.VSCOMPONENTTYPE_File:
-                case VSCOMPONENTTYPE.VSCOMPONENTTYPE_ComPlus:
-                    node = new AssemblyReferenceNode(ProjectMgr, selectorData.bstrFile);
-                    break;
-                default:
-                    return null;
-            }
-            if (node != null && node.CanAddReferenceInternal())
-            {
-                AddChild(node);
-                return node;
-            }
-            return null;
-        }
-
         protected virtual ProjectReferenceNode CreateProjectReferenceNode(ProjectElement element)
             => new ProjectReferenceNode(ProjectMgr, element);
 
@@ -109,13 +85,6 @@ namespace Microsoft.VisualStudioTools.Project
                 }
             }
             return true;
-        }
-
-        internal bool CanAddReferenceInternal()
-        {
-            if (CanAddReference(out var errorHandler)) return true;
-            errorHandler?.Invoke();
-            return false;
         }
     }
 

@@ -45,10 +45,6 @@ public static partial class PhpMemberResolution
     }
 
     /// <summary>
-    /// Tries the namespaced name first, then the global fallback name; isdefined reports only the
-    /// main tables, and the table of undefined symbols is consulted last.
-    /// </summary>
-    /// <summary>
     /// The method <paramref name="name"/> of the type <paramref name="typeName"/> (its bases
     /// included, as the type resolves it); isdefined tells whether the type is in the main tables,
     /// the table of undefined symbols is consulted when it is not.
@@ -61,6 +57,10 @@ public static partial class PhpMemberResolution
         return type?.GetMethod(name);
     }
 
+    /// <summary>
+    /// Tries the namespaced name first, then the global fallback name; isdefined reports only the
+    /// main tables, and the table of undefined symbols is consulted last.
+    /// </summary>
     public static ITableFunction? GetFunction(this ITables tables, ITables? tablesWithUndefinedSymbols, TranslatedQualifiedName name, out bool isdefined)
     {
         var fallbackNameUsed = false;

@@ -177,16 +177,22 @@ namespace Renvilia.LanguageServer.Protocol
 
     static class CodeActionKind
     {
+        // code action kinds of the protocol
+        public const string QuickFix = "quickfix";
+        public const string Refactor = "refactor";
+        public const string SourceFixAll = "source.fixAll";
+        public const string OrganizeImports = "source.organizeImports";
+
         /// <summary>
         /// Any type not listed maps to "quickfix".
         /// </summary>
-        public static string From(Renvilia.PHP.Refactoring.CodeActions.CodeActionType a)
+        public static string From(global::Renvilia.PHP.Refactoring.CodeActions.CodeActionType a)
         {
             switch (a)
             {
                 case global::Renvilia.PHP.Refactoring.CodeActions.CodeActionType.Refactor: return "refactor";
-                case global::Renvilia.PHP.Refactoring.CodeActions.CodeActionType.ExtractMethod: return "refactor.extract";
-                case global::Renvilia.PHP.Refactoring.CodeActions.CodeActionType.InlineMethod: return "refactor.inline";
+                case global::Renvilia.PHP.Refactoring.CodeActions.CodeActionType.RefactorExtract: return "refactor.extract";
+                case global::Renvilia.PHP.Refactoring.CodeActions.CodeActionType.RefactorInline: return "refactor.inline";
                 default: return "quickfix";
             }
         }

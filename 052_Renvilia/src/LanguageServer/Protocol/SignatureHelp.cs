@@ -36,7 +36,7 @@ namespace Renvilia.LanguageServer.Protocol
             return
                 Label == other?.Label &&
                 Documentation == other?.Documentation &&
-                Renvilia.PHP.Syntax.ArrayUtils.Equals(Parameters, other?.Parameters);
+                global::Renvilia.PHP.Syntax.ArrayUtils.Equals(Parameters, other?.Parameters);
         }
 
         /// <summary>

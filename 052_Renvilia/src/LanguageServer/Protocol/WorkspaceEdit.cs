@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using PHP.VisualStudio.Language.Nodes;
 using Renvilia.PHP.DocComments.ObjectPool;
+using Renvilia.PHP.LanguageServer;
 
 namespace Renvilia.LanguageServer.Protocol
 {
@@ -24,7 +25,7 @@ namespace Renvilia.LanguageServer.Protocol
             Changes = new Dictionary<string, TextEdit[]>(capacity: 1, comparer: UriComparer) { { uri, edits } };
         }
 
-        public WorkspaceEdit(object[] documentChanges)
+        public WorkspaceEdit(params object[] documentChanges)
         {
             // Only documentChanges carries edits in this form; changes stays null.
             Changes = null;

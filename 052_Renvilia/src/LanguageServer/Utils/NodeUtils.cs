@@ -46,6 +46,8 @@ using Location = Renvilia.LanguageServer.Protocol.Location;
 using Range = Renvilia.LanguageServer.Protocol.Range;
 using TokenInfo = Renvilia.PHP.CodeSense.Parser.TokenInfo;
 using TokensBuffer = Renvilia.PHP.CodeSense.Parser.TokensBuffer;
+using CodeSenseUsage = Renvilia.PHP.CodeSense.Parser.NodeUsage;
+using ProjectTypesHelper = PHP.VisualStudio.Language.Refactoring.RefactoringTypeProvider;
 
 namespace Renvilia.LanguageServer.Utils
 {
@@ -544,7 +546,7 @@ namespace Renvilia.LanguageServer.Utils
         /// Nodes with this kind bit are treated as compiler-internal and are never preferred in
         /// results.
         /// </summary>
-        public static bool IsUserVisible(INode node)
+        public static bool IsUserVisible(this INode node)
         {
             return (node.Kind & (NodeKind)16384) == 0;
         }
@@ -575,7 +577,7 @@ namespace Renvilia.LanguageServer.Utils
 
                 if (item.OriginalNode is ITableTypeMember iTableTypeMember)
                 {
-                    if (!TypeHelpers.IsVisible(iTableTypeMember, iTableTypeMember.MemberOf, info.Context.TypeDecl, null, ClassRefGraph.Get((ITables)nodes)))
+                    if (!global::Renvilia.PHP.ControlFlow.TypeRef.Helpers.TypeHelpers.IsVisible(iTableTypeMember, iTableTypeMember.MemberOf, info.Context.TypeDecl, null, ClassRefGraph.Get((ITables)nodes)))
                     {
                         invisible.Add(item);
                         continue;
@@ -762,9 +764,10 @@ namespace Renvilia.LanguageServer.Utils
                 INodeSpan nodeSpan = (node as INodeWithSpan)?.NodeSpan;
                 if (nodeSpan != null)
                 {
-                    if (nodeSpan is PharNodeSpan)
+                    // entries of a PHAR archive are named by their "phar://" path already
+                    if (nodeSpan.FileName != null && nodeSpan.FileName.StartsWith(PharProjectContainer.PharFileScheme, StringComparison.OrdinalIgnoreCase))
                     {
-                        return "phar://" + nodeSpan.FileName.Replace('\\', '/');
+                        return nodeSpan.FileName.Replace('\\', '/');
                     }
 
                     if (nodeSpan.IsPseudoCode())
@@ -949,7 +952,7 @@ namespace Renvilia.LanguageServer.Utils
         /// code-sense lookup, and last a variable used as a callable. The context out value carries
         /// the file, unit, naming and element span for the caller.
         /// </summary>
-        public static IReadOnlyList<BoundNode> ResolveNode(this TextDocumentPositionParams request, ProjectContainer container, out ICodeSenseNodeInfo info, out SimpleNodeContext context, MatchMode mode, bool includeConstructors, bool skipUnrelatedNodes)
+        public static IReadOnlyList<BoundNode> ResolveNode(this TextDocumentPositionParams request, ProjectContainer container, out ICodeSenseNodeInfo info, out SimpleNodeContext context, MatchMode mode = MatchMode.Default, bool includeConstructors = false, bool skipUnrelatedNodes = false)
         {
             info = null;
             context = new SimpleNodeContext
@@ -1029,7 +1032,7 @@ namespace Renvilia.LanguageServer.Utils
             INodeSpan span = null;
             foreach (ITypeNode type in node.Types)
             {
-                if (global::PHP.VisualStudio.Language.Nodes.Helpers.NodeHelpers.TryGetNodeSpan(type, ref span) && (Position)span.PositionInFile == request.Position)
+                if (global::PHP.VisualStudio.Language.Nodes.Helpers.NodeHelpers.TryGetNodeSpan(type, out span) && (Position)span.PositionInFile == request.Position)
                 {
                     item = ((ITableType)type).ToTypeHierarchyItem();
                     return true;
@@ -1287,7 +1290,7 @@ namespace Renvilia.LanguageServer.Utils
         /// Searches for references in the files of the scope, minus the search-excluded paths.
         /// Entire-workspace scope searches from the root project instead of the given container.
         /// </summary>
-        public static IEnumerable<NodeReference> ResolveReferences(INodeInfo info, IWorkspaceHost host, ProjectContainer container, ProjectTypesHelper types, ResolveScope scope, bool forReference = true)
+        public static IEnumerable<NodeReference> ResolveReferences(this INodeInfo info, IWorkspaceHost host, ProjectContainer container, ProjectTypesHelper types, ResolveScope scope, bool forReference = true)
         {
             if (info == null || info.NodeKind == NodeKind.None)
             {
@@ -1365,7 +1368,10 @@ namespace Renvilia.LanguageServer.Utils
         {
             if (node is INodePlatform nodePlatform && environment != null)
             {
-                switch (nodePlatform.CheckTargetPlatform(environment.Id, out version, out message, out replacement))
+                // The platform data carries no replacement of a deprecated element.
+                var environmentId = environment.Id;
+                replacement = null;
+                switch (nodePlatform.CheckTargetPlatform(ref environmentId, out version, out message))
                 {
                     case TargetPlatformResult.Deprecated:
                     case TargetPlatformResult.DeprecatedInCustomLibrary:
@@ -1482,7 +1488,7 @@ namespace Renvilia.LanguageServer.Utils
             return new DocumentSymbol
             {
                 name = namespaceDecl.QualifiedName.QualifiedName.NamespacePhpName,
-                selectionRange = mapping.MapToSourceRange(SyntaxFacts.NameSpan((ILangElement)namespaceDecl), false, false),
+                selectionRange = mapping.MapToSourceRange(namespaceDecl.QualifiedName.Span, false, false),
                 range = mapping.MapToSourceRange(SyntaxFacts.EntireSpan((ILangElement)namespaceDecl), false, false),
                 kind = SymbolKind.Namespace,
                 children = EmptyArray<DocumentSymbol>.Instance
@@ -1543,7 +1549,7 @@ namespace Renvilia.LanguageServer.Utils
             PhpSourceUnit sourceUnit = info.Context.Routine.SourceUnit as PhpSourceUnit;
             Range item = sourceUnit.TextMapping.MapToSourceRange(((INodeInfo)info).ElementSpan, false, false);
             TypeRefContext typeRefContext = new TypeRefContext();
-            TypeRefMask expectedType = variable.GetExpectedType(typeRefContext, EmptyCallSiteContext.GetOrCreate(), useInitOnly: false);
+            TypeRefMask expectedType = variable.GetExpectedType(typeRefContext, EmptyCallSiteContext.GetOrCreate());
             return new TypeHierarchyItem
             {
                 Name = info.ToString(),
@@ -1563,7 +1569,7 @@ namespace Renvilia.LanguageServer.Utils
         public static TypeRefContext.TypeRefEnumerable EnumerateTypeHierarchyTypes(this TypeHierarchyItem item, out TypeRefContext context, out TypeRefMask mask)
         {
             context = new TypeRefContext();
-            mask = TypeRefMaskParser.GetTypeMask(context, item.Data.AsSpan(), null, TypeContextExtensions.EmptyTypeContext, null, isRvalue: false, ulong.MaxValue);
+            mask = TypeRefMaskParser.GetTypeMask(context, item.Data.AsSpan(), null, TypeContextExtensions.EmptyTypeContext, null, fullyQualified: true);
             return context.GetTypes(mask);
         }
 
@@ -1641,8 +1647,8 @@ namespace Renvilia.LanguageServer.Utils
         {
             if (node is ITypeNodeEx typeNodeEx)
             {
-                IEnumerable<INode> nodes = global::PHP.VisualStudio.Language.Nodes.EnumerableExtension.ConcatSafe<INode>(
-                    global::PHP.VisualStudio.Language.Nodes.EnumerableExtension.ConcatSafe<INode>(
+                IEnumerable<INode> nodes = global::Renvilia.PHP.LanguageServer.EnumerationUtils.ConcatSafe<INode>(
+                    global::Renvilia.PHP.LanguageServer.EnumerationUtils.ConcatSafe<INode>(
                         typeNodeEx.GetMethods(null, (TypeMemberFilter)1),
                         typeNodeEx.GetFields(null, (TypeMemberFilter)1)),
                     typeNodeEx.GetConstants(null, (TypeMemberFilter)1));
@@ -1685,7 +1691,7 @@ namespace Renvilia.LanguageServer.Utils
         /// Prefixes member names with their first containing type name. Kinds that match the listed
         /// case labels return the bare name.
         /// </summary>
-        public static string GetSymbolFqn(INodeInfo n)
+        public static string GetSymbolFqn(this INodeInfo n)
         {
             string typeName = (((n.NodeKind & (NodeKind)512) != 0 && n.TypeNames != null && n.TypeNames.Count != 0) ? n.TypeNames[0].ToString() : null);
             string name = n.ElementName;
@@ -1782,7 +1788,7 @@ namespace Renvilia.LanguageServer.Utils
                 }
                 else
                 {
-                    string text = context.ToString(returnType, includeAliased: true, nameTrim: false, allowNull: true, TypeRefContext.NullTypeSyntax.PreferNullable, naming, hoverFullParameterTypeName ? TypeRefContext.QualifiedNameToStringType.Name : TypeRefContext.QualifiedNameToStringType.ShortName);
+                    string text = context.ToString(returnType, true, false, true, TypeRefContext.NullTypeSyntax.PreferNullable, naming, hoverFullParameterTypeName ? TypeRefContext.QualifiedNameToStringType.Name : TypeRefContext.QualifiedNameToStringType.ShortName);
                     if (!string.IsNullOrEmpty(text))
                     {
                         signature.Append(": ");
@@ -1980,7 +1986,7 @@ namespace Renvilia.LanguageServer.Utils
         /// Finds the node for a declaration by matching elements by reference within its file. The
         /// result is null when nothing matches.
         /// </summary>
-        public static INode GetNode(IFunctionDeclaration declaration)
+        public static INode GetNode(this IFunctionDeclaration declaration)
         {
             GlobalCode globalCode = ((ILangElement)declaration)?.LookupContainingElement<GlobalCode>();
             if (globalCode == null)

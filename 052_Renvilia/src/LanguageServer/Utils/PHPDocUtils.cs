@@ -1,5 +1,4 @@
 using Renvilia.PHP.Ast.DocBlock;
-using Renvilia.PHP.Ast.DocBlock.Visitors;
 using Renvilia.PHP.DocComments.Tags;
 using Renvilia.PHP.DocComments.Text;
 using Renvilia.PHP.Nodes.TypeRef;
@@ -28,19 +27,19 @@ namespace Renvilia.LanguageServer.Utils
         /// <summary>
         /// Converts type reference into PHPDoc type names - used by phpstan with "short" namings.
         /// </summary>
-        public static string ToPHPDocTypeName(Renvilia.PHP.ControlFlow.TypeRef.TypeRefContext ctx, TypeRefMask t, NamingContext naming, bool fqn = false)
+        public static string ToPHPDocTypeName(this Renvilia.PHP.ControlFlow.TypeRef.TypeRefContext ctx, TypeRefMask t, NamingContext naming, bool fqn = false)
         {
-            return ctx.ToString(t, shortNames: true, docNames: true, shortGenerics: false, nullTypeSyntax: Renvilia.PHP.ControlFlow.TypeRef.TypeRefContext.NullTypeSyntax.Mark, naming: naming);
+            return ctx.ToString(t, preferShortTypeNames: true, phpDocArrayTypes: true, nullTypeSyntax: Renvilia.PHP.ControlFlow.TypeRef.TypeRefContext.NullTypeSyntax.Mark, naming: naming);
         }
 
         /// <summary>
         /// Encodes the PHP type reference in a PHPDoc compatible way.
         /// </summary>
-        public static string ToPHPDocTypeName(TypeRef a, bool nullable, NamingContext naming, bool fqn = false)
+        public static string ToPHPDocTypeName(this TypeRef a, bool nullable, NamingContext naming, bool fqn = false)
         {
             // Union members are joined with '|' and intersections with '&'. Each member is
             // rendered without the outer nullable flag, so "?A|B" keeps no "|null".
-            if (a is MultipleTypeRef mt && mt.MultipleTypes.Length > 0)
+            if (a is MultipleTypeRef mt && mt.MultipleTypes.Count > 0)
             {
                 return string.Join(a is IntersectionTypeRef ? '&' : '|', mt.MultipleTypes.Select(t => ToPHPDocTypeName(t, false, naming, fqn)));
             }

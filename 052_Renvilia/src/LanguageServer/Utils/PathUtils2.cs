@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Renvilia.PHP.ControlFlow;
+using Renvilia.PHP.Syntax;
 
 namespace Renvilia.LanguageServer.Utils
 {
@@ -13,7 +14,7 @@ namespace Renvilia.LanguageServer.Utils
         /// A manual URI always counts as metadata; otherwise the "$Metadata$" marker may appear
         /// anywhere in the string, matched case-insensitively.
         /// </summary>
-        public static bool IsMetadataUri(string uri) => uri != null && (IsManualUri(uri) || uri.IndexOf("$Metadata$", StringComparison.OrdinalIgnoreCase) >= 0);
+        public static bool IsMetadataUri(this string uri) => uri != null && (IsManualUri(uri) || uri.IndexOf("$Metadata$", StringComparison.OrdinalIgnoreCase) >= 0);
         public static bool IsManualUri(string uri) => uri != null && uri.StartsWith("phpmanual://", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
@@ -193,9 +194,9 @@ namespace Renvilia.LanguageServer.Utils
         /// <summary>
         /// The .phar check ignores case, but the Blade check is case-sensitive.
         /// </summary>
-        public static bool IsPharFile(string path) => path != null && path.EndsWithOrdinalIgnoreCase(".phar");
+        public static bool IsPharFile(this string path) => path != null && path.EndsWithOrdinalIgnoreCase(".phar");
 
-        public static bool IsBladeFile(string path) => IsBladeFile(path.AsSpan());
+        public static bool IsBladeFile(this string path) => IsBladeFile(path.AsSpan());
 
         public static bool IsBladeFile(ReadOnlySpan<char> path) => path.EndsWith(".blade.php".AsSpan(), StringComparison.Ordinal);
 

@@ -284,6 +284,37 @@ namespace Renvilia.LanguageServer.Utils
             }
         }
 
+        /// <summary>
+        /// Drops the edits that touch a code artifact embedded in an HTML tag, attribute, script,
+        /// style or comment: reflowing that text would move the embedded code. Edits around
+        /// artifacts in plain HTML content pass.
+        /// </summary>
+        public static IEnumerable<TextEdit> FilterUnwantedEdits(this IEnumerable<TextEdit> edits, PhpArtifact[] artifacts, ITextSnap snapshot)
+        {
+            foreach (var edit in edits)
+            {
+                var start = GetPos(edit.Range.Start, snapshot);
+                var end = GetPos(edit.Range.End, snapshot);
+
+                bool unwanted = false;
+                foreach (var artifact in artifacts)
+                {
+                    if (artifact.locationKind != PhpArtifactLocationKind.HTML &&
+                        artifact.locationKind != PhpArtifactLocationKind.Unknown &&
+                        start <= artifact.outerSpan.End && end >= artifact.outerSpan.Start)
+                    {
+                        unwanted = true;
+                        break;
+                    }
+                }
+
+                if (!unwanted)
+                {
+                    yield return edit;
+                }
+            }
+        }
+
         public static IEnumerable<TextEdit> IgnoreEditsRanges(this IEnumerable<TextEdit> edits, Range[] ignoredRanges)
         {
             ignoredRanges ??= Array.Empty<Range>();

@@ -31,6 +31,11 @@ public enum AutoImportOption
     AutoImportAndCreateGroups = 4,
 
     /// <summary>
+    /// Automatically import type into file, each use statement on a new line.
+    /// </summary>
+    NewLine = 5,
+
+    /// <summary>
     /// Automatically imports types into file as specified in config.
     /// </summary>
     Default = AutoImport,
@@ -49,4 +54,8 @@ public enum PhpDocColorMode
     Default = 0,
     Simple = 1,
     Disable = 2,
+    /// <summary>
+    /// The default mode colors the types inside doc comments fully.
+    /// </summary>
+    Vivid = Default,
 }

@@ -27,4 +27,15 @@ internal enum CompletionFlags
     ShowDeprecated = 64,
     StrikethroughDeprecated = 128,
     GenerateDocBlock = 256,
+
+    /// <summary>
+    /// The bits of the parentheses/snippet style (InsertParentheses .. InsertFunctionBodySnippet).
+    /// </summary>
+    MaskParentheses = InsertFunctionBodySnippet,
+    /// <summary>
+    /// Everything a completion of a call inserts after the name.
+    /// </summary>
+    Call = MaskParentheses,
+    DocBlock = GenerateDocBlock,
+    ShowNamespace = EnableNamespaceLabel,
 }

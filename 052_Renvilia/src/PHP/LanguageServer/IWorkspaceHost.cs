@@ -3,7 +3,6 @@ using System.Threading;
 using Renvilia.LanguageServer;
 using Renvilia.LanguageServer.Protocol;
 using Renvilia.LanguageServer.TextDocument;
-using Renvilia.PHP.DocComments.Resolvers;
 using Renvilia.PHP.LanguageServer.Project;
 using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.PHP.Text;

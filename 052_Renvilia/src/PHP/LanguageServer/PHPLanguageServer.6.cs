@@ -7,22 +7,17 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvilia.LanguageServer;
-using Renvilia.LanguageServer.Extensions;
 using Renvilia.LanguageServer.Helpers;
-using Renvilia.LanguageServer.Infrastructure.Protocol;
 using Renvilia.LanguageServer.JsonRpc;
 using Renvilia.LanguageServer.Protocol;
-using Renvilia.LanguageServer.Protocol.Server;
 using Renvilia.LanguageServer.TextDocument;
 using Renvilia.LanguageServer.Utils;
 using Renvilia.PHP.CodeSense;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.Formatter.Blade;
-using Renvilia.PHP.Formatter.Code;
 using Renvilia.PHP.Formatter.Helpers;
 using Renvilia.PHP.Formatter.Settings;
-using Renvilia.PHP.LanguageServer.Composer;
 using Renvilia.PHP.LanguageServer.MCP;
 using Renvilia.PHP.LanguageServer.Project;
 using Renvilia.PHP.LanguageServer.Project.Errors;
@@ -32,24 +27,16 @@ using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.PHP.LanguageServer.Workers;
 using Renvilia.PHP.LSP.Protocol;
-using Renvilia.PHP.LSP.Server;
 using Renvilia.PHP.LSP.Services;
 using Renvilia.PHP.LSP.Text;
 using Renvilia.PHP.LSP.Workers;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Collections;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Refactoring;
-using Renvilia.PHP.Refactoring.NodeActions;
 using Renvilia.PHP.Syntax;
-using Renvilia.PHP.Utils;
-using Renvilia.PHP.Workspaces.NodeResolution;
 using Renvilia.Text.Snapshot;
 using Renvilia.Text.Tracking;
 using Renvilia.Utils.EditorConfig;
-using Renvilia.Utils.EditorConfig.ParsedSettings;
-using Renvilia.Utils.EditorConfig.Rules;
-using global::PHP.Core;
 using global::PHP.VisualStudio.Language.Nodes;
 using global::PHP.VisualStudio.Language.Nodes.Helpers;
 using global::PHP.VisualStudio.Language.Nodes.Project;
@@ -140,11 +127,9 @@ public partial class PhpLanguageServer : CommonLanguageServer, ITextDocumentFact
                 case NodeKind.VariableDecl:
                 case NodeKind.Object:
                 case NodeKind.Type:
-                case NodeKind.TypeDecl:
                 case NodeKind.Element: // StringElement
                 case NodeKind.Name: // e.g. INamedNode.NameWs is not an Element, but it represents a name
                 case NodeKind.Function:
-                case NodeKind.FunctionDecl:
 
                     // A renameable node without an active license shows the license message and
                     // returns null, so the editor refuses the rename.
@@ -186,8 +171,8 @@ public partial class PhpLanguageServer : CommonLanguageServer, ITextDocumentFact
     IEnumerable<DocumentHighlight> ProcessHighlight(TextDocumentPositionParams position, CancellationToken cancellation)
     {
         var refs = NodeUtils.ResolveReferences(this, position, EnsureProject(position.TextDocument), out var inodelocal,
-            ResolveScope.ThisFileOnly, includeNoncontextual: true,
-            condition: (info) => info.NodeKind != NodeKind.AliasRef /* aliases shouldn't be highlighted/renamed */);
+            ResolveScope.ThisFileOnly, true,
+            (info) => info.NodeKind != NodeKind.AliasRef /* aliases shouldn't be highlighted/renamed */);
 
         // Linked editing applies only to variables, so any other highlight target resets the
         // session that ProcessLinkedEditingRange reuses.
@@ -321,7 +306,7 @@ public partial class PhpLanguageServer : CommonLanguageServer, ITextDocumentFact
                 var fileUnit = new PhpSourceUnit(new PhpTextDocument(projectContainer, fileInfo.FileName, phpEditorSnapshot, unit.Code.LanguageFeatures, new VersionStamp(DateTime.UtcNow, -1)));
 
                 // parse tree without incomplete semantic analysis (no symbols required)
-                _ = PhpSourceUnit.ParseUnit(fileUnit, projectContainer, semanticAnalysis: true, out _);
+                _ = PhpSourceUnit.ParseUnit(fileUnit, projectContainer, true, out _);
 
                 // When the whole file is formatted, Span.Invalid is passed instead of a range;
                 // otherwise the requested range is tracked forward onto the snapshot that already
@@ -505,7 +490,7 @@ public partial class PhpLanguageServer : CommonLanguageServer, ITextDocumentFact
         else
         {
             // defer update until workspace is reparsed
-            _fsChangesWorker.ProcessDocumentChange(project, uri, unsavedchanges: true);
+            _fsChangesWorker.ProcessDocumentChange(project, uri, true);
         }
 
         // cleanup file errors related to this document

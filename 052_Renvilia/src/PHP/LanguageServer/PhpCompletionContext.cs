@@ -19,6 +19,7 @@ using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
+using Range = Renvilia.LanguageServer.Protocol.Range;
 
 namespace Renvilia.PHP.LanguageServer
 {
@@ -189,6 +190,30 @@ namespace Renvilia.PHP.LanguageServer
         }
 
         /// <summary>
+        /// Turns the resolved nodes into completion items. Each item keeps the index of its node
+        /// in <c>data</c>, so <see cref="GetFullCompletionItem"/> finds the node again. Names in a
+        /// use clause are matched on their qualified name, PHPDoc tags replace the typed tag; an
+        /// item reset to default (a hidden deprecated node) is left out.
+        /// </summary>
+        private void PopulateCompletionItems()
+        {
+            var usage = _context.Usage;
+
+            _items_count = ParallelCollect.Invoke(_nodes.Nodes, ref _items_array, (NodeItem node, long index, Action<CompletionItem> add) =>
+            {
+                var item = (usage & NodeUsage.Use) != 0 ? this.GetNodeCompletion_Use(node)
+                    : (usage & NodeUsage.PHPDoc) != 0 ? this.GetNodeCompletion_PHPDoc(node)
+                    : this.GetNodeCompletion(node);
+
+                if (item.Label != null)
+                {
+                    item.data = (int)index;
+                    add(item);
+                }
+            });
+        }
+
+        /// <summary>
         /// Sets tag completion items.
         /// </summary>
         internal void ResolveBladeCompletionItems(IFileInfo containingFile, PhpSourceUnit unit, Span range, IEnumerable<CompletionItem> items)
@@ -266,12 +291,12 @@ namespace Renvilia.PHP.LanguageServer
                     null,
                     out var cs_value,
                     out var short_description,
-                    include_short_description: true,
-                    include_inherited_text: true,
-                    include_full_signature: options.HoverFullParameterTypeName,
-                    include_reason: false,
-                    include_also_on: false,
-                    include_also_on_details: true))
+                    true,
+                    true,
+                    options.HoverFullParameterTypeName,
+                    false,
+                    false,
+                    true))
                 {
                     // Hover text is shown as a code block of the symbol followed by its short
                     // description; if no hover is found the documentation is an empty markdown
@@ -299,7 +324,7 @@ namespace Renvilia.PHP.LanguageServer
                     // Names already imported in the current naming scope, or shown with a global
                     // qualifier, need neither an import statement nor qualification.
                     if (!NamingContextLookup.IsImportedInNaming(ni.Node) &&
-                        (ni.DisplayFlags & (DisplayFlags.HasGlobalQualifier)) == 0)
+                        (ni.DisplayFlags & NodeItem.Flags.FullyQualify) == 0)
                     {
                         var naming = _context.Context.Naming;
 

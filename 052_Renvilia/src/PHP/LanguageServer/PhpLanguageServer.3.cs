@@ -5,6 +5,7 @@ using Renvilia.LanguageServer.JsonRpc;
 using Renvilia.LanguageServer.Utils;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
+using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.Formatter;
 using Renvilia.PHP.Formatter.Settings;
@@ -30,10 +31,11 @@ using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Builtin;
 using PHP.VisualStudio.Language.Nodes.Helpers;
-using LSP = Renvilia.LanguageServer.Protocol;
 
 namespace Renvilia.PHP.LanguageServer
 {
+    using LSP = global::Renvilia.LanguageServer.Protocol;
+
     /// <summary>
     /// Implements LSP server.
     /// </summary>
@@ -69,12 +71,18 @@ namespace Renvilia.PHP.LanguageServer
 
         protected override bool ProcessRequest(RpcRequest req)
         {
-            // Unhandled requests are only logged; returning true always marks the request as
-            // consumed.
+            // Unhandled messages are logged, and a request (one with an id) is answered with
+            // MethodNotFound so the client does not wait for it; returning true always marks the
+            // message as consumed.
             if (base.ProcessRequest(req) != true)
             {
                 // unprocessable:
                 MessageWriter.WriteMessage($"Request '{req.Method}' was not handled.", MessageType.Log);
+
+                if (req.Id.ValueKind is not JsonValueKind.Undefined and not JsonValueKind.Null)
+                {
+                    MessageWriter.WriteErrorResponse(req.Id, LSP.ErrorCodes.MethodNotFound, $"Method '{req.Method}' not found.");
+                }
             }
 
             return true;

@@ -9,7 +9,6 @@ using Renvilia.LanguageServer.Protocol;
 using Renvilia.LanguageServer;
 using Renvilia.LanguageServer.Utils;
 using Renvilia.LanguageServer.Helpers;
-using Renvilia.LanguageServer.Exceptions;
 using Renvilia.LanguageServer.Protocol.Renvilia;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.LanguageServer;
@@ -19,64 +18,39 @@ using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax.Query;
-using Renvilia.PHP.Syntax.Lexer;
+using static Renvilia.PHP.Syntax.Lexer;
 using Renvilia.PHP.Text;
-using Theme = Renvilia.PHP.LanguageServer.Utils.Theme;
 using Renvilia.PHP.Manual;
 using Renvilia.PHP.LanguageServer.Project;
 using Renvilia.PHP.Nodes;
 using System.Text.Json;
 using Renvilia.PHP.LSP.Text;
-using Renvilia.PHP.LSP.Analysis;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Phar;
 using Renvilia.PHP.LSP.Threading;
-using Renvilia.PHP.BuildTimes;
 using Renvilia.IntelliPhp.DeepRerank;
-using Renvilia.PHP.LanguageServer.Language.Helpers;
 using Renvilia.PHP.LSP.Utils;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.VisualStudio.Language.Helpers;
-using Renvilia.VisualStudio.Language.Text;
-using Composer;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia;
-using Renvilia.PHP.LanguageServer.Settings;
-using Renvilia.PHP.LSP.Protocol.Server.Request;
+using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using Renvilia.VisualStudio.Features;
-using Renvilia.PHP.LanguageServer.Syntax.Blade;
 using Renvilia.PHP.LSP;
 using Renvilia.Utils;
 using Renvilia.PHP.LanguageServer.Services;
-using Renvilia.PHP.Nodes.Project.Internal;
 using Renvilia.PHP.Refactoring;
-using Renvilia.PHP.Nodes.NodesFactories;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using Renvilia.PHP.Nodes.Misc;
-using Renvilia.PHP.BuildTimes.Modules;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.Nodes.TypeRef;
-using Renvilia.PHP.DocComments.Ast;
 using Renvilia.PHP.DocComments.ObjectPool;
-using EnumerableExtensions = PHP.VisualStudio.Language.Nodes.EnumerableExtension;
-using Renvilia.PHP.LSP.Protocol.Server.Request.CodeLens;
-using Renvilia.PHP.LanguageServer.NativeFunctions;
-using Renvilia.PHP.Nodes.Diagnostics;
 using Renvilia.PHP.ControlFlow.Collections;
-using Renvilia.Html.Services;
-using Renvilia.PHP.Errors.Helpers;
-using Renvilia.PHP.LSP.Protocol.Server.Request.Definition;
 using Path = System.IO.Path;
 using Version = System.Version;
-using Renvilia.PHP.LanguageServer.Models.ModelInference;
-using Renvilia.PHP.Nodes.ElementSpan;
-using Renvilia.PHP.LSP.Commands;
 using Debugger = System.Diagnostics.Debugger;
-using Constants = Renvilia.PHP.LanguageServer.Models.Constants;
-using Renvilia.Editor.VisionFlows.Predictions.Providers;
+using ProjectTypesHelper = PHP.VisualStudio.Language.Refactoring.RefactoringTypeProvider;
 
 namespace Renvilia.PHP.LanguageServer
 {
@@ -86,7 +60,7 @@ namespace Renvilia.PHP.LanguageServer
         /// Retrieves all folding ranges available for the document.
         /// </summary>
         [RpcMethod(LanguageServerMethods.FoldingRange)]
-        IEnumerable<Protocol.FoldingRange> ProcessFoldingRange(FoldingRangeParams foldingRangeParams, CancellationToken cancellation)
+        IEnumerable<Protocol.FoldingRange> ProcessFoldingRange(Protocol.FoldingRangeParams foldingRangeParams, CancellationToken cancellation)
         {
             // Folding is gated by a feature switch; a null result tells the client no ranges are
             // offered, which is distinct from an empty list.
@@ -164,13 +138,13 @@ namespace Renvilia.PHP.LanguageServer
 
             var hoverStrings = new HashSet<MarkedString>();
             var plainhoverString = string.Empty;
-            Protocol.Range nodeSpanRange = default(Protocol.Range);
+            Renvilia.LanguageServer.Protocol.Range nodeSpanRange = default(Renvilia.LanguageServer.Protocol.Range);
 
             var hintTexts = new List<object>();
 
             // Name matching is used so every binding of the name under the cursor can add a hover;
             // Blade is skipped here and handled in the else branch.
-            var nodeInfoMatches = NodeUtils.ResolveNode(position, EnsureProject(position.TextDocument), out var originalNodeInfo, out var nodeContext, MatchMode.NameMatch, ignoreBlade: true, deferredBuild: false);
+            var nodeInfoMatches = NodeUtils.ResolveNode(position, EnsureProject(position.TextDocument), out var originalNodeInfo, out var nodeContext, MatchMode.NameMatch, true, false);
 
             if (nodeInfoMatches.Count > 0)
             {
@@ -178,7 +152,7 @@ namespace Renvilia.PHP.LanguageServer
                 {
                     // The structured hover of each match goes into a set, so identical entries
                     // from several matches appear once.
-                    if (NodeUtils.GetNodeHover(this, originalNodeInfo, match.OriginalNode, match.Binding, out var hover1, out var hover2, _options.HoverShowParameters, includeReturnType: true, _options.HoverFullParameterTypeName, _options.HoverShowContainingClassName, _options.HoverShowFullName, _options.ShowDocumentationLink))
+                    if (NodeUtils.GetNodeHover(this, originalNodeInfo, match.OriginalNode, match.Binding, out var hover1, out var hover2, _options.HoverShowParameters, true, _options.HoverFullParameterTypeName, _options.HoverShowContainingClassName, _options.HoverShowFullName, _options.ShowDocumentationLink))
                     {
                         hoverStrings.Add(hover1);
 
@@ -209,7 +183,7 @@ namespace Renvilia.PHP.LanguageServer
             else
             {
                 //if available, resolve the Blade to HTML symbols
-                if (GetService<BladeFeature>()?.TryResolveDefinition(nodeContext.node, position.Position, out nodeSpanRange, out var doc1, out plainhoverString, out _) == true && doc1 != null)
+                if (this.GetService<BladeFeature>()?.TryResolveDefinition(nodeContext.node, position.Position, out nodeSpanRange, out var doc1, out plainhoverString, out _) == true && doc1 != null)
                     hintTexts.Add(doc1);
             }
 
@@ -269,7 +243,7 @@ namespace Renvilia.PHP.LanguageServer
                     }
             }
             //handle blade completions
-            else if (GetService<BladeFeature>()?.TryResolveCompletion(_completionContext, node, completionParams) == true)
+            else if (this.GetService<BladeFeature>()?.TryResolveCompletion(_completionContext, node, completionParams) == true)
                 completions = _completionContext.CompletionItems;
 
             // The edit range comes from the shared context filled by the last resolve, so all
@@ -304,15 +278,15 @@ namespace Renvilia.PHP.LanguageServer
         }
 
         [RpcMethod(LanguageServerMethods.TextDocumentDefinition)]
-        IEnumerable<Protocol.Location> HandleGotoDefinition(TextDocumentPositionParams position, CancellationToken cancellation)
+        IEnumerable<Location> HandleGotoDefinition(TextDocumentPositionParams position, CancellationToken cancellation)
         {
-            IReadOnlyList<Protocol.Location> locations = default;
+            IReadOnlyList<Location> locations = default;
             if (!VsCodeFeatures.GoToDefinition.IsActive()) return null;
             var project = EnsureProject(position.TextDocument);
 
             // Matches without a span fall back to their original node; nodes still without a span
             // or without a file Uri are dropped.
-            var defs = NodeUtils.ResolveNode(position, project, out var nodeInfo, out var nodeContext, MatchMode.PointAndCallback, ignoreBlade: true, deferredBuild: true)
+            var defs = NodeUtils.ResolveNode(position, project, out var nodeInfo, out var nodeContext, MatchMode.PointAndCallback, true, true)
                 .Select(bound => bound.OriginalNode).Select(node => node as INodeWithSpan ?? node.Original())
                 .OfType<INodeWithSpan>()
                 .Select(x => NodeUtils.ToLocation(x, true))
@@ -329,12 +303,12 @@ namespace Renvilia.PHP.LanguageServer
                 {
                     // An "@inheritdoc" tag in a method doc comment goes to the doc block the
                     // method inherits its documentation from.
-                    var expectResolution = ExpectedRoutineDocType.Resolve(null, project.Tables, methodDecl, ExpectedRoutineDocType.RoutineDocUse.None);
+                    var expectResolution = ExpectedRoutineDocType.Resolve(null, project.Tables, methodDecl, ExpectedRoutineDocType.RoutineDocUse.Any);
                     if (NodeUtils.TryGetLocation(expectResolution.DocBlock, out var location1))
                         defs = [location1];
                 }
                 //try resolving blade to html
-                else if (GetService<BladeFeature>()?.TryResolveDefinition(GetNode(position.TextDocument, AstVersionContract.LatestValid, LanguageServerMethods.TextDocumentDefinition), position.Position, out _, out _, out _, out locations) == true && locations != null)
+                else if (this.GetService<BladeFeature>()?.TryResolveDefinition(GetNode(position.TextDocument, AstVersionContract.LatestValid, LanguageServerMethods.TextDocumentDefinition), position.Position, out _, out _, out _, out locations) == true && locations != null)
                     defs = locations.ToArray();
             }
 
@@ -343,17 +317,17 @@ namespace Renvilia.PHP.LanguageServer
 
             // Excluded locations such as vendor files are dropped only when something else is
             // left; if all are excluded they are still returned.
-            return (allowedLocations.Length != 0 ? allowedLocations : defs).Distinct(Protocol.LocationEqualityComparer.SimilarComparer);
+            return (allowedLocations.Length != 0 ? allowedLocations : defs).Distinct(LocationEqualityComparer.SimilarComparer);
         }
 
         [RpcMethod(LanguageServerMethods.TextDocumentTypeDefinition)]
-        Protocol.Location[] HandleGotoTypeDefinition(TypeDefinitionParams position, CancellationToken cancellation)
+        Location[] HandleGotoTypeDefinition(TypeDefinitionParams position, CancellationToken cancellation)
         {
             if (!VsCodeFeatures.Navigation.IsActive()) return null;
 
             // Only matches that are type nodes with a span are kept; Blade is not ignored here,
             // unlike definition and hover.
-            return NodeUtils.ResolveNode(position, EnsureProject(position.TextDocument), out _, out _, MatchMode.PointAndCallback, ignoreBlade: false, deferredBuild: true)
+            return NodeUtils.ResolveNode(position, EnsureProject(position.TextDocument), out _, out _, MatchMode.PointAndCallback, false, true)
                     .Select(bound => bound.OriginalNode).OfType<ITypeNode>()
                 .OfType<INodeWithSpan>()
                 .Select(x => NodeUtils.ToLocation(x, true))
@@ -362,13 +336,13 @@ namespace Renvilia.PHP.LanguageServer
         }
 
         [RpcMethod(LanguageServerMethods.TextDocumentReferences)]
-        IEnumerable<Protocol.Location> HandleFindReferences(ReferenceParams referenceParams, CancellationToken cancellation)
+        IEnumerable<Location> HandleFindReferences(ReferenceParams referenceParams, CancellationToken cancellation)
         {
             // References share the go-to-definition feature switch rather than having their own.
             if (!VsCodeFeatures.GoToDefinition.IsActive()) return null;
 
             var nodeReferences = NodeUtils.ResolveReferences(this, referenceParams, EnsureProject(referenceParams.TextDocument),
-                out var nodeInfo);
+                out var nodeInfo, ResolveScope.EntireWorkspace);
 
             nodeReferences = nodeReferences.ConcatSafe(EnumerateAdditionalReferences(nodeInfo));
 
@@ -376,7 +350,7 @@ namespace Renvilia.PHP.LanguageServer
             if (_options.ReferencesScope == ReferencesScope.Strict)
                 nodeReferences = nodeReferences.Where(r => r.IsSafe);
 
-            return NodeUtils.ToLocation(nodeReferences).Distinct(Protocol.LocationEqualityComparer.SimilarComparer).Where(x => x.Uri != null);
+            return NodeUtils.ToLocation(nodeReferences).Distinct(LocationEqualityComparer.SimilarComparer).Where(x => x.Uri != null);
         }
 
         static IEnumerable<NodeReference> EnumerateAdditionalReferences(INodeInfo nodeInfo)
@@ -402,7 +376,7 @@ namespace Renvilia.PHP.LanguageServer
                         {
                             // The span covers just the three characters of the "new" keyword,
                             // starting at the expression.
-                            result.Add(new NodeReference(span: new Span(node.Span.Start, 3) /* the "new" keyword span */, file, node, safe: true, assigned: false, isNamedArgument: false, isNamedAttributeArgument: false));
+                            result.Add(new NodeReference(new Span(node.Span.Start, 3) /* the "new" keyword span */, file, node, safe: true, isDeclaration: false));
                         }
                     }
                 }
@@ -412,7 +386,7 @@ namespace Renvilia.PHP.LanguageServer
         }
 
         [RpcMethod(LanguageServerMethods.TextDocumentImplementation)]
-        IEnumerable<Protocol.Location> HandleFindImplementation(ImplementationParams implParams, CancellationToken cancellation)
+        IEnumerable<Location> HandleFindImplementation(ImplementationParams implParams, CancellationToken cancellation)
         {
             if (!VsCodeFeatures.Navigation.IsActive()) return null;
 
@@ -429,7 +403,7 @@ namespace Renvilia.PHP.LanguageServer
                     var tableNode = RefactoringFactory.FindNodeAt(fileInfo, sIndex, helper);
                     return RefactoringFactory.FindImplementationsAt(project.Files, helper, tableNode)
                         .ToLocation()
-                        .Distinct(Protocol.LocationEqualityComparer.SimilarComparer);
+                        .Distinct(LocationEqualityComparer.SimilarComparer);
                 }
             }
 
@@ -440,7 +414,7 @@ namespace Renvilia.PHP.LanguageServer
         /// Retrieves all symbols available in the document.
         /// </summary>
         [RpcMethod(LanguageServerMethods.DocumentSymbol)]
-        IEnumerable<Protocol.DocumentSymbol> ProcessDocumentSymbol(DocumentSymbolParams documentSymbolParams, CancellationToken cancellation)
+        IEnumerable<DocumentSymbol> ProcessDocumentSymbol(DocumentSymbolParams documentSymbolParams, CancellationToken cancellation)
         {
             var fileInfo = GetNode(documentSymbolParams.TextDocument, AstVersionContract.LatestValid, LanguageServerMethods.DocumentSymbol);
 
@@ -454,7 +428,7 @@ namespace Renvilia.PHP.LanguageServer
         /// Search for symbols matching the search query terms given.
         /// </summary>
         [RpcMethod(LanguageServerMethods.WorkspaceSymbol)]
-        IEnumerable<Protocol.SymbolInformation> ProcessWorkspaceSymbol(WorkspaceSymbolParams workspaceSymbolParams, CancellationToken cancellation)
+        IEnumerable<SymbolInformation> ProcessWorkspaceSymbol(WorkspaceSymbolParams workspaceSymbolParams, CancellationToken cancellation)
         {
             // A null query becomes an empty string, and the search is limited to 10000 results
             // before the exclusions below, so filtering can leave fewer.

@@ -1,26 +1,15 @@
 using Renvilia.LanguageServer;
 using Renvilia.LanguageServer.JsonRpc;
 using Renvilia.LanguageServer.Protocol;
-using Renvilia.PHP.Analysis;
-using Renvilia.PHP.Analysis.Codefix;
-using Renvilia.PHP.LanguageServer.Auth;
+using Renvilia.LanguageServer.Protocol.Renvilia;
 using Renvilia.PHP.LanguageServer.Protocol;
 using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.PHP.LSP;
-using Renvilia.PHP.LSP.Code;
-using Renvilia.PHP.LSP.HoverPreviews;
-using Renvilia.PHP.LSP.Properties;
 using Renvilia.PHP.LSP.Protocol;
 using Renvilia.PHP.LSP.Protocol.Renvilia;
-using Renvilia.PHP.LSP.Refactoring;
-using Renvilia.PHP.LSP.Symbols;
 using Renvilia.PHP.LSP.Text;
-using Renvilia.PHP.Manual.Database;
-using Renvilia.PHP.Manual.Storage;
 using Renvilia.PHP.Phar;
 using Renvilia.PHP.Refactoring;
-using Renvilia.PHP.SignatureHelp;
-using Renvilia.PHP.Suggestions;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.TestAdapter;
 using Renvilia.Text;
@@ -28,7 +17,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
-using SourceRange = Renvilia.Text.Range;
 
 namespace Renvilia.PHP.LanguageServer
 {

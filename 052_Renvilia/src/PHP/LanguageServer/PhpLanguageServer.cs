@@ -160,7 +160,7 @@ namespace Renvilia.PHP.LanguageServer
             {
                 try
                 {
-                    _mcpServer = new MCPServerWorker(this, serverOptions.MCP_Server_Port);
+                    _mcpServer = new MCPServerWorker(this, serverOptions.MCP_Server_Port ?? MCPServerWorker.GetRandomUnusedPort());
                     _workerFactory.StartBackgroundWorker(_mcpServer, CancellationToken);
                 }
                 catch (Exception ex)
@@ -378,6 +378,30 @@ namespace Renvilia.PHP.LanguageServer
             }
         }
 
+        /// <summary>
+        /// The "files.exclude" setting: patterns whose value is true are hidden from the workspace
+        /// (a non-object setting excludes nothing); the project reloads its file list.
+        /// </summary>
+        private Task ProcessFilesExcludeOption(JsonElement excludes)
+        {
+            return _project.SetExclude(excludes.ValueKind == JsonValueKind.Object
+                ? excludes.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.True).Select(p => p.Name).ToArray()
+                : Array.Empty<string>());
+        }
+
+        /// <summary>
+        /// Removes one pair of enclosing quotes (<c>"</c> or <c>'</c>); other text is returned as it is.
+        /// </summary>
+        static string StripQuotes(string value)
+        {
+            if (value != null && value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0])
+            {
+                return value.Substring(1, value.Length - 2);
+            }
+
+            return value;
+        }
+
         private void ProcessSearchExcludeOption(JsonElement excludes)
         {
             _searchExclude.Clear();
@@ -577,7 +601,7 @@ namespace Renvilia.PHP.LanguageServer
             _project.ProblemsAnalysisScope =
                 string.Equals(problems_scope, "none", StringComparison.OrdinalIgnoreCase) ? WorkspaceProject.AnalysisScope.None :
                 string.Equals(problems_scope, "opened", StringComparison.OrdinalIgnoreCase) ? WorkspaceProject.AnalysisScope.Opened :
-                WorkspaceProject.AnalysisScope.WholeProject;
+                WorkspaceProject.AnalysisScope.All;
         }
 
         private void ProcessCodeLensEnable(bool codeLensEnable)

@@ -19,4 +19,9 @@ public enum ReferencesScope
     /// Default scope, same as <see cref="Any"/>.
     /// </summary>
     Default = Any,
+
+    /// <summary>
+    /// The server picks the scope; it searches like <see cref="Default"/>.
+    /// </summary>
+    Auto = Default,
 }

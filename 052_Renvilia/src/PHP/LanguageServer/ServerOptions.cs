@@ -4,14 +4,11 @@ using Renvilia.LanguageServer.Helpers;
 using Renvilia.PHP.CodeSense;
 using Renvilia.PHP.CodeSense.Completion;
 using Renvilia.PHP.CodeSense.InlayHints;
-using Renvilia.PHP.CodeSense.Members;
-using Renvilia.PHP.CodeSense.Outline;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.Formatter.Settings;
 using Renvilia.PHP.LanguageServer;
 using Renvilia.PHP.LanguageServer.CommandLine;
-using Renvilia.PHP.LanguageServer.Diagnostics;
 using Renvilia.PHP.LanguageServer.Project;
 using Renvilia.PHP.Syntax;
 using System;
@@ -23,7 +20,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Renvilia.PHP.Refactoring.CodeActions;
-using Renvilia.PHP.Nodes.Finders;
 
 namespace Renvilia.PHP.LanguageServer;
 

@@ -5,6 +5,7 @@ using Renvilia.PHP.DocComments;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 
 namespace Renvilia.PHP.LanguageServer

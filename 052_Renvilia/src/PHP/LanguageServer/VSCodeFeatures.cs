@@ -74,8 +74,7 @@ namespace Renvilia.PHP.LanguageServer
                 // Skips fields of other types, such as this dictionary itself.
                 if (field.FieldType == typeof(PhpFeature))
                 {
-                    var feature = field.GetValue(null) as PhpFeature;
-                    if (feature != null)
+                    if (field.GetValue(null) is PhpFeature feature)
                     {
                         // Uses the indexer rather than Add, so two features whose Tags match
                         // ignoring case keep the later one instead of throwing.
@@ -102,7 +101,7 @@ namespace Renvilia.PHP.LanguageServer
                 .Select(f => new RenviliaFeature()
                 {
                     title = f.DisplayName,
-                    subtitle = f.Subtitle,
+                    subtitle = f.Description,
                     uri = f.Uri,
                     enabled = Renvilia.LanguageServer.Product.IsActive(f),
                     IsPaid = (f.Availability & LicenseFeatureLevel.FreeMask) == LicenseFeatureLevel.None, // if not FreeMask, the feature requires a Premium license, it's paid by definition

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using Renvilia.LanguageServer.Utils;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.LanguageServer;
-using Renvilia.PHP.LanguageServer.Configuration;
 using Renvilia.PHP.LanguageServer.Protocol;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Symbols;
 using Renvilia.PHP.Text;
 
 namespace Renvilia.PHP.LSP.Services

@@ -1,3 +1,4 @@
+using Renvilia.PHP.Syntax.Query;
 using Renvilia.LanguageServer.Protocol;
 using Renvilia.LanguageServer.Utils;
 using Renvilia.PHP.Ast.DocBlock;
@@ -12,7 +13,6 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel;
-using SemanticTokenModifiers = Renvilia.PHP.LanguageServer.SemanticTokenModifiers;
 
 namespace Renvilia.PHP.LSP.Services;
 
@@ -211,7 +211,7 @@ sealed class SemanticTokensVisitor : Renvilia.PHP.Syntax.TreeVisitor, ITypeNameF
 
     public override void VisitDirectStMtdCall(DirectStMtdCall x)
     {
-        if (LaravelRoute.IsRouteCall(x, out var declaringClassName, out var methodName, out var targetClass, out var methodArgs))
+        if (LaravelRoute.IsRouteCall(x, out var declaringClassName, out _))
         {
             // Route placeholders are only highlighted in files whose path has a "routes" segment,
             // compared case-insensitively. Placeholder spans are relative to the literal and are
@@ -441,7 +441,7 @@ sealed class SemanticTokensVisitor : Renvilia.PHP.Syntax.TreeVisitor, ITypeNameF
         return 0;
     }
 
-    int ITypeNameFactory<int, TAdder>.Offset(TAdder state, int target, Span key, Span keySpan, ReadOnlySpan<char> offset)
+    int Offset(TAdder state, int target, Span key, Span keySpan, ReadOnlySpan<char> offset)
     {
         state.Add(keySpan, SemanticTokenTypes.number);
         return 0;

@@ -4,6 +4,7 @@ using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.PHP.Text;
 using Renvilia.Text.Snapshot;
 using Renvilia.Text.Tracking;
+using Range = Renvilia.LanguageServer.Protocol.Range;
 
 namespace Renvilia.PHP.LSP.Text
 {

@@ -1,3 +1,4 @@
+using Renvilia.PHP.LSP.Threading;
 using Renvilia.PHP.LanguageServer.Project;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.LSP;
@@ -14,6 +15,12 @@ namespace Renvilia.PHP.LSP.Workers
     sealed class AnalysisQueue : QueueBase<IFileInfo>
     {
         public IProjectAnalysis Analysis { get; }
+
+        public AnalysisQueue(IWorkerFactory worker, CancellationToken cancellation, IProjectAnalysis analysis, int? degreeOfParallelism)
+            : base(worker, cancellation, degreeOfParallelism ?? Environment.ProcessorCount * 2)
+        {
+            Analysis = analysis ?? throw new ArgumentNullException(nameof(analysis));
+        }
 
         protected override void Invoke(IFileInfo p)
         {

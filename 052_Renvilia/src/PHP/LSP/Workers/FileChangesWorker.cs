@@ -14,7 +14,6 @@ using Renvilia.PHP.LSP.Threading;
 using Renvilia.PHP.LSP.Utils;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Nodes.Project;
-using Microsoft.WebTools.Languages.Shared.PHP.Exceptions;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Composer;
@@ -219,7 +218,7 @@ namespace Renvilia.PHP.LSP.Workers
                             return;
 
                         // parse the file from file system
-                        project.UpdateFile(uri, deleteFile: false);
+                        project.UpdateFile(uri, false);
                     }
                 }
             }

@@ -1,3 +1,4 @@
+using Renvilia.PHP.LSP.Threading;
 using Renvilia.PHP.LanguageServer.Project;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.LSP;
@@ -34,6 +35,12 @@ namespace Renvilia.PHP.LSP.Workers
         public int PendingLoad => _pending_load;
 
         public WorkspaceProject Project { get; }
+
+        public ParseQueue(IWorkerFactory worker, CancellationToken cancellation, WorkspaceProject project, int? degreeOfParallelism)
+            : base(worker, cancellation, degreeOfParallelism ?? Environment.ProcessorCount * 2)
+        {
+            Project = project ?? throw new ArgumentNullException(nameof(project));
+        }
 
         protected override void Invoke(Data p)
         {

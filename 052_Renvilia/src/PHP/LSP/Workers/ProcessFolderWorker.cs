@@ -7,7 +7,6 @@ using Renvilia.PHP.LanguageServer.Project;
 using Renvilia.PHP.LSP.Threading;
 using Renvilia.PHP.LSP.Utils;
 using Renvilia.PHP.Nodes.Project;
-using Microsoft.WebTools.Languages.Shared.PHP.Exceptions;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 
 namespace Renvilia.PHP.LSP.Workers
@@ -75,7 +74,7 @@ namespace Renvilia.PHP.LSP.Workers
                     {
                         await Project.EnumeratePhpFilesInFolder(fpath, (fname) =>
                         {
-                            Project.UpdateFile(ClientUri.FromLocalPath(fname), deleteFile: true);
+                            Project.UpdateFile(ClientUri.FromLocalPath(fname), true);
                         }, ChangeEvent);
                     }
                     catch (Exception ex)
@@ -96,7 +95,7 @@ namespace Renvilia.PHP.LSP.Workers
 
         void ProcessFile(string fname)
         {
-            Project.UpdateFile(ClientUri.FromLocalPath(fname), deleteFile: true);
+            Project.UpdateFile(ClientUri.FromLocalPath(fname), true);
         }
     }
 }

@@ -1,3 +1,4 @@
+using Renvilia.PHP.LSP.Threading;
 using System;
 using System.IO;
 using System.Threading;
@@ -49,6 +50,18 @@ namespace Renvilia.PHP.LSP.Workers
         }
 
         public WorkspaceProject Project { get; }
+
+        /// <summary>
+        /// Reading is bound by the disk, so at most <see cref="DefaultMaxDegreeOfParallellism"/>
+        /// files are read at once.
+        /// </summary>
+        public ReadFileQueue(IWorkerFactory worker, IFileSystem fs, CancellationToken cancellation, ParseQueue parseQueue, WorkspaceProject project, int? degreeOfParallelism)
+            : base(worker, cancellation, Math.Min(degreeOfParallelism ?? DefaultMaxDegreeOfParallellism, DefaultMaxDegreeOfParallellism))
+        {
+            _fs = fs ?? throw new ArgumentNullException(nameof(fs));
+            _parseQueue = parseQueue ?? throw new ArgumentNullException(nameof(parseQueue));
+            Project = project ?? throw new ArgumentNullException(nameof(project));
+        }
 
         protected override void Invoke(Data a)
         {

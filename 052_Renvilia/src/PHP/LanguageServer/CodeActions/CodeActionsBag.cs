@@ -24,6 +24,8 @@ using NodesStringExtension = PHP.VisualStudio.Language.Nodes.StringExtension;
 
 namespace Renvilia.PHP.LanguageServer.CodeActions
 {
+    using Protocol = global::Renvilia.LanguageServer.Protocol;
+
     internal partial class CodeActionsBag: IDisposable
     {
         private readonly ConcurrentBag<CodeAction> _actions = new();
@@ -40,6 +42,11 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
         readonly Span _lineSpan;
         readonly Span _selectionSpan;
         readonly CancellationToken _cancellation;
+
+        /// <summary>
+        /// Throws once the request that collects the actions is cancelled.
+        /// </summary>
+        public void ThrowIfCancellationRequested() => _cancellation.ThrowIfCancellationRequested();
         public PhpLanguageServer LanguageServer => (PhpLanguageServer)Services.GetServiceOrThrow<ILanguageServer>();
 
         /// <summary>
@@ -133,6 +140,14 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
         public Span GetSelectionSpanForContentSnapshot(ITextProjection? textProjection = null)
             => _selectionSpan.IsValid ? (textProjection ?? File.GetSourceUnit()).MapFromSourceDocument(_selectionSpan) : Span.Invalid;
 
+        public void AddRange(IEnumerable<CodeAction> actions)
+        {
+            foreach (var action in actions)
+            {
+                Add(action);
+            }
+        }
+
         public CodeAction Add(CodeAction action)
         {
             Add(action, null, default);
@@ -153,7 +168,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
                 {
                     action.IsPreferred = true;
                 }
-                else if (ConventionUtils.ParseSeverity(severity) == ErrorSeverity.None)//avoid to show a quickfix suggestion and action that relates to it
+                else if (ConventionUtils.ParseSeverity(severity, ErrorSeverity.Message) == ErrorSeverity.None)//avoid to show a quickfix suggestion and action that relates to it
                 {
                     return false;
                 }

@@ -17,7 +17,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
     internal static class CodeActionsHelper
     {
 
-        public static bool IsTheSameName(Name a, Name b) => StringUtils.EqualsOrdinalIgnoreCase(a.Value, b.Value);
+        public static bool IsTheSameName(Name a, Name b) => Renvilia.PHP.Syntax.StringUtils.EqualsOrdinalIgnoreCase(a.Value, b.Value);
         public static string UseStatement(QualifiedName fullyQualifiedName, AliasKind aliasKind)
         {
             var aliasText = SyntaxFacts.GetAliasKindText(aliasKind);

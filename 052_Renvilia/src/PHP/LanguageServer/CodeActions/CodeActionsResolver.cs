@@ -17,11 +17,11 @@ using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
+using Renvilia.PHP.Refactoring;
 using Renvilia.PHP.Refactoring.CodeActions;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
-using Renvilia.PHP.TypeRef;
 using Renvilia.Utils.EditorConfig;
 using Renvilia.VisualStudio.Resources;
 using PHP.VisualStudio.Language.Nodes.Helpers;
@@ -29,6 +29,8 @@ using static Renvilia.PHP.CodeSense.Parser.QualifiedNameExtension;
 using static Renvilia.PHP.Syntax.SyntaxFacts;
 
 namespace Renvilia.PHP.LanguageServer.CodeActions;
+
+using Protocol = global::Renvilia.LanguageServer.Protocol;
 
 internal static class CodeActionsResolver
 {
@@ -107,7 +109,7 @@ internal static class CodeActionsResolver
                     if (wsEdit != null &&
                         ((wsEdit.DocumentChanges != null && wsEdit.DocumentChanges.Count != 0) ||
                          (wsEdit.Changes != null && wsEdit.Changes.Count != 0)) &&
-                        !IsEmpty(psrClassNameMissmatchError.ExpectedFQN))
+                        !SyntaxFacts.IsEmpty(psrClassNameMissmatchError.ExpectedFQN))
                     {
                         bag.Add(new Protocol.CodeAction(string.Format(Issues.PsrClassNameMissmatchTitle, psrClassNameMissmatchError.ActualFQN.Name.Value, psrClassNameMissmatchError.ExpectedFQN.Name.Value), wsEdit));
                     }
@@ -278,7 +280,7 @@ internal static class CodeActionsResolver
         }
 
         // search for existing alias of the FQN
-        var sameKind =
+        IEnumerable<INodeWithQualifiedName> sameKind =
             kind switch
             {
                 AliasKind.Type => bag.File.Types,

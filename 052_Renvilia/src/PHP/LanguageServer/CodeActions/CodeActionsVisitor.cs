@@ -6,7 +6,6 @@ using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.ControlFlow.Collections;
-using Renvilia.PHP.ControlFlow.NameResolution;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.DocComments.Parser;
 using Renvilia.PHP.DocComments.Tags;
@@ -121,13 +120,13 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
                     bool intersects = intersectingUseSpan.IsValid && intersectingUseSpan.OverlapsWith(Span.FromBounds(groupStart, groupEnd));
 
                     // Do not include code action if group is not in document.
-                    if (_unit.Code.Projection.TryMapToSource(groupStart, out var _, asTextPoint: false))
+                    if (_unit.Code.Projection.TryMapToSource(groupStart, out var _, false))
                     {
                         // An explicit organize-imports request decides the variants from the
                         // request itself instead of from this block's contents.
                         if (_bag.IsRequestingOrganizeImports(out var onlySorting, out var onlyRemoving, out var kind))
                         {
-                            _bag.AddRange(OrganizeUses.Instance.Create(File, containUnused: !onlyRemoving && onlySorting, containUnsorted: onlyRemoving && !onlySorting, containBoth: onlyRemoving && onlySorting, groupEnd).Select(command => new CodeAction(command)
+                            _bag.AddRange(OrganizeUses.Instance.Create(File, !onlyRemoving && onlySorting, onlyRemoving && !onlySorting, onlyRemoving && onlySorting, groupEnd).Select(command => new CodeAction(command)
                             {
                                 kind = kind,
                             }));
@@ -138,7 +137,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
                             // it has more than one statement and whether it overlaps the
                             // unused-uses span. Info is looked up only when the command's first
                             // argument is a known action id string.
-                            _bag.AddRange(OrganizeUses.Instance.Create(File, containUnused: containingUseStmts.Count > 1, containUnsorted: intersects, containBoth: containingUseStmts.Count > 1 && intersects, groupEnd).Select(command => new CodeAction(command)
+                            _bag.AddRange(OrganizeUses.Instance.Create(File, containingUseStmts.Count > 1, intersects, containingUseStmts.Count > 1 && intersects, groupEnd).Select(command => new CodeAction(command)
                             {
                                 kind = CodeActionKind.QuickFix,
                                 Info = command.arguments?.Length > 0 && command.arguments[0] is string actionId && KnownCodeActions.TryGetCodeActionById(actionId, out var info) ? info : default
@@ -663,7 +662,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
         TVoid ITypeNameFactory<TVoid, Span>.Enclosed(Span full, Span type, TVoid of, bool opening) => TVoid.Default;
         TVoid ITypeNameFactory<TVoid, Span>.Literal(Span full, Span type, System.ReadOnlySpan<char> text) => TVoid.Default;
         TVoid ITypeNameFactory<TVoid, Span>.TemplateType(Span full, Span template, TVoid typeBound, TVoid defaultType, System.ReadOnlySpan<char> name, Span position) => TVoid.Default;
-        TVoid ITypeNameFactory<TVoid, Span>.Offset(Span full, TVoid of, Span offset, Span content, System.ReadOnlySpan<char> offsetName) => TVoid.Default;
+        TVoid Offset(Span full, TVoid of, Span offset, Span content, System.ReadOnlySpan<char> offsetName) => TVoid.Default;
 
         #endregion
     }

@@ -23,7 +23,6 @@ using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.PHP.Nodes.Refactoring;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Formatter;
@@ -233,7 +232,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
 
             sb.AppendLine($"interface {name} {{");
 
-            var funcs = targetClass.GetMethods();
+            var funcs = targetClass.GetMethods(null, TypeMemberFilter.Declared);
             foreach (var member in funcs)
             {
                 if (member is INodeWithElement nodeWithElement && nodeWithElement.Element is MethodDecl f && CanBeMovedToInterface(f))
@@ -287,7 +286,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
 
             // The new file goes into the same directory as the class file, named after the
             // interface.
-            string path = PathUtils.GetDirectoryName(document.Uri.Uri.AsSpan()) + "/" + name + ".php";
+            string path = PathUtils.GetDirectoryName(document.Uri.Uri.AsSpan()).ToString() + "/" + name + ".php";
             string text = sb.GetStringAndFree();
 
             // Parse the file first to format.

@@ -10,7 +10,7 @@ using System.Linq;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.CodeSense.Parser;
 
-namespace Renvilia.PHP.LanguageServer.CodeSense
+namespace Renvilia.PHP.LanguageServer.Utils
 {
     /// <summary>
     /// Instance of <see cref="INodeInfo"/>.

@@ -18,6 +18,14 @@ namespace Renvilia.PHP.LanguageServer.CommandLine
         {
         }
 
+        /// <summary>
+        /// A switch that takes no value; a value given to it is ignored.
+        /// </summary>
+        public Parameter(string name, string shortName, Action<TOptions> action, string description = null)
+            : this(name, shortName, action != null ? (options, _) => action(options) : null, description)
+        {
+        }
+
         public Parameter(string name, string shortName, Action<TOptions, string> action, string description = null)
         {
             this.Name = name;

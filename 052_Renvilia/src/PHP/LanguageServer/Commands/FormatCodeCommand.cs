@@ -9,14 +9,13 @@ using Renvilia.LanguageServer.JsonRpc;
 using Renvilia.LanguageServer.Protocol;
 using Renvilia.LanguageServer.TextDocument;
 using Renvilia.LanguageServer.Utils;
+using Renvilia.PHP.LanguageServer.Protocol;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.Text.Snapshot;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using FormattingOptions = Renvilia.LanguageServer.Protocol.FormattingOptions;
-using Renvilia.PHP.Text.Extensions;
 using Renvilia.PHP.Text;
-using Renvilia.PHP.LanguageServer.Configuration;
 
 namespace Renvilia.PHP.LanguageServer.Commands
 {

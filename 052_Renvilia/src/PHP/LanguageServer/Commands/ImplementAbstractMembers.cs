@@ -45,6 +45,17 @@ namespace Renvilia.PHP.LanguageServer.Commands
                 err.Signatures.SelectToArray(s => s.Name));
         }
 
+        /// <summary>
+        /// The same command for the abstract methods the analysis reports.
+        /// </summary>
+        public Command CreateCommand(IFileInfo file, UnimplementedAbstractMethodsError err)
+        {
+            var index = Array.IndexOf(file.Types, err.ContainingType);
+            return new Command(Resources.Resources.ImplementAbstracts, Command, file.FileName,
+                err.ContainingType.QualifiedName, index,
+                err.Signatures.SelectToArray(s => s.FunctionName.Value));
+        }
+
         public override string Command => "renvilia:implementabstracts";
 
         /// <summary>
@@ -102,7 +113,7 @@ namespace Renvilia.PHP.LanguageServer.Commands
                 // Member names are matched case-insensitively, as PHP method names are.
                 var implementsMemberFQNs = new HashSet<string>(nameset, StringComparer.OrdinalIgnoreCase);
 
-                var edits = actions.Where(n => implementsMemberFQNs.Contains(n.Prototype.Name)) // filter actions applied to members we've got called for
+                var edits = actions.Where(n => implementsMemberFQNs.Contains(n.Prototype.MemberName.Value)) // filter actions applied to members we've got called for
                     .SelectMany(o => o.GetTextEdits(unit.TokensBuffer, unit.TextMapping, o.AppliableSpan.Start, out _))
                     .ToArray();
 

@@ -1,3 +1,4 @@
+using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.LanguageServer;
 using Renvilia.LanguageServer.JsonRpc;
 using Renvilia.LanguageServer.Protocol;
@@ -79,7 +80,7 @@ internal class ImplementCtor : CommandHandler
         }
     }
 
-    SnippetContent GenerateCode(IWorkspaceHost host, TypeDecl type, bool constructProperties)
+    PHPDocSnippet.SnippetContent GenerateCode(IWorkspaceHost host, TypeDecl type, bool constructProperties)
     {
         var tags = new List<PHPDocSnippetSetting.Tag>();
 
@@ -90,7 +91,7 @@ internal class ImplementCtor : CommandHandler
                 fields.AddRange(fieldslist.Fields);
         }
 
-        var content = new SnippetContent(host.Options.BaseFormatSettings.NewLineString() ?? "\n")
+        var content = new PHPDocSnippet.SnippetContent(host.Options.BaseFormatSettings.NewLineString() ?? "\n")
         {
             Indentation = host.Options.BaseFormatSettings.GetIndentationString(1)
         };
@@ -190,7 +191,7 @@ internal class ImplementCtor : CommandHandler
                     PathUtils2.ToUri(container.FilePath),
                     new[]
                     {
-                        new TextEdit(new Range(position, 0), $"{lineEnding}{constructorcode}{lineEnding}"),
+                        new TextEdit(new Renvilia.LanguageServer.Protocol.Range(position, 0), $"{lineEnding}{constructorcode}{lineEnding}"),
                     }
             )});
 

@@ -76,7 +76,7 @@ namespace Renvilia.PHP.LanguageServer.Commands
                 {
                     ContainingType = f.ContainingType,
                     Name = f.Name,
-                    IsStatic = SyntaxFacts.IsStatic(l),
+                    IsStatic = l != null && SyntaxFacts.IsStatic(l.Modifiers),
                     Type = l?.Type,
                     DocBlock = l?.PHPDoc,
                 };

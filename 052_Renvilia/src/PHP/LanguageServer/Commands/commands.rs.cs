@@ -105,8 +105,8 @@ namespace Renvilia.PHP.LanguageServer.Commands
                 var flags = host.Options.ResolveSortUsesFlags(
                     host.Options.GetFormatSettings(null, _pending),
                     _pending,
-                    includeUnusedRemoval: codeActionId != Remove.Id,
-                    includeSorting:       codeActionId != Sort.Id);
+                    codeActionId != Remove.Id,
+                    codeActionId != Sort.Id);
 
                 // When the settings give no sort order at all, ascending is used, so sorting
                 // always has a defined direction.
@@ -132,7 +132,7 @@ namespace Renvilia.PHP.LanguageServer.Commands
                     // The replacement text is re-indented to the first line of the replaced span.
                     // The leading whitespace is trimmed because the span already starts after the
                     // existing indentation.
-                    var newText = CodeActionsHelper.AdjustIndent(replacement.NewText, indentation.ToString()).TrimStart();
+                    var newText = Renvilia.PHP.Refactoring.CodeActions.CodeActionsHelper.AdjustIndent(replacement.NewText, indentation.ToString()).TrimStart();
 
                     // we need to make sure the span is in projected source view:
                     var range = file.Projection.MapToSourceDocumentRange(replacement.Span, true);

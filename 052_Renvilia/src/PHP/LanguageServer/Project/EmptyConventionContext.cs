@@ -13,6 +13,7 @@ namespace Renvilia.PHP.LanguageServer.Project
         public static IConventionContext Instance { get; } = new EmptyConventionContext();
         private EmptyConventionContext() { }
         public bool IsEmpty => true;
+        public string FullPath => null;
         public bool TryGetConvention(string convention, out string value)
         {
             value = null;

@@ -26,6 +26,19 @@ namespace Renvilia.PHP.LanguageServer.Project
         public IPhpConfiguration Configuration => null;
 
         /// <summary>
+        /// The environment only describes how sources are read; it has no PHP installation, so
+        /// there is no launcher and scripts cannot run.
+        /// </summary>
+        public IPhpEnvironmentLauncher Launcher => null;
+
+        public IPhpProcess RunScript(string scriptPath, string scriptArguments = null, IEnumerable<KeyValuePair<string, string>> env = null) => throw new NotSupportedException();
+
+        /// <summary>
+        /// Nothing to check without an installation: no issues.
+        /// </summary>
+        public IEnumerable<IEnvironmentIssue> Validate() => Array.Empty<IEnvironmentIssue>();
+
+        /// <summary>
         /// Returns this when the version is unchanged; otherwise it returns a copy, which keeps
         /// instances immutable.
         /// </summary>

@@ -155,9 +155,9 @@ namespace Renvilia.PHP.LanguageServer.Project
         /// Gets the root node of the given library node.
         /// </summary>
         static BaseLibraryNode GetRootNode(BaseLibraryNode node) =>
-            (node.Kind & NodeFlags.HasScopeRef) == 0
-            ? node
-            : ((BaseLibraryNode)node.Scope);
+            node.Scope is BaseLibraryNode scope
+            ? scope
+            : node;
 
         static string GenerateCode(INode node, out int line)
         {

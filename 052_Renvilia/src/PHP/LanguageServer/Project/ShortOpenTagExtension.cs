@@ -10,7 +10,7 @@ namespace Renvilia.PHP.LanguageServer.Project
         /// Only JSON strings and booleans are interpreted; null, numbers, objects and arrays fall
         /// back to Auto.
         /// </summary>
-        public static ShortOpenTagEnum ToEnum(JsonElement data)
+        public static ShortOpenTagEnum ToEnum(this JsonElement data)
         {
             if (data.ValueKind == JsonValueKind.String)
             {

@@ -7,11 +7,9 @@ using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Formatter;
-using Renvilia.PHP.Formatter.Formatting;
 using Renvilia.PHP.LanguageServer.CodeActions;
-using Renvilia.PHP.LanguageServer.Composer;
-using Renvilia.PHP.LanguageServer.FileSystem;
 using Renvilia.PHP.LanguageServer.Protocol;
+using Renvilia.PHP.LanguageServer.Project.EditorConfig;
 using Renvilia.PHP.LanguageServer.Project.Errors;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.LanguageServer.Utils;
@@ -36,7 +34,6 @@ using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Composer;
 using PHP.VisualStudio.Language.Nodes.Composer.References;
 using PHP.VisualStudio.Language.Nodes.Helpers;
-using PHP.VisualStudio.Language.Nodes.Parser.Factories;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using PHP.VisualStudio.Language.Nodes.Validation;
@@ -393,6 +390,8 @@ namespace Renvilia.PHP.LanguageServer.Project
             /// </summary>
             public bool IsEmpty => WorkspaceConventions.IsEmpty && (FolderConventions == null || FolderConventions.IsEmpty);
 
+            public string FullPath => _fullname;
+
             public bool TryGetConvention(string name, out string value)
             {
                 // Folder EditorConfig values take precedence over editor settings; a name found in
@@ -489,7 +488,7 @@ namespace Renvilia.PHP.LanguageServer.Project
 
             if (environment != null)
             {
-                flags = environment.GetLanguageFeaturesForEnvironment(shortOpenTags: sot != false);
+                flags = environment.GetLanguageFeaturesForEnvironment(sot != false);
             }
             else
             {
@@ -1179,7 +1178,7 @@ namespace Renvilia.PHP.LanguageServer.Project
         {
             // For a new root the worker may also include content outside the subtree; subtree-only
             // refreshes stay inside it.
-            _workerFactory.StartBackgroundWorker(new ProcessFolderWorker(this, uri, onlySubtree, evenOutside: !onlySubtree));
+            _workerFactory.StartBackgroundWorker(new ProcessFolderWorker(this, uri, onlySubtree, !onlySubtree));
             _onUpdateAnalyseScope = AnalysisScope.All;
         }
 
@@ -1406,6 +1405,11 @@ namespace Renvilia.PHP.LanguageServer.Project
 
             return result;
         }
+
+        /// <summary>
+        /// The first registered workspace folder; null while there is none.
+        /// </summary>
+        string IProjectFolderContentService.FullPath => _folders.Count != 0 ? _folders[0].Uri.Uri : null;
 
         event EventHandler<FolderContentChangedEventArgs> IProjectFolderContentService.FileEvent { add => _file_event += value; remove => _file_event -= value; }
 

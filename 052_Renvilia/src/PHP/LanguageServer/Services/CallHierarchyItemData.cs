@@ -79,7 +79,7 @@ internal class CallHierarchyItemData {
         // through the null-forgiving operator; ElementName is passed the same way without any
         // check.
         return NodeInfo.Create(
-            project: Uri != null ? workspaceHost.ResolveProjectContainer(Uri) : workspaceHost.RootProject,
-            fileName: Uri!, elementName: ElementName!, typeNames: MemberOf, nodeKind: NodeKind);
+            (global::PHP.VisualStudio.Language.Nodes.Project.Containers.ProjectContainer)(Uri != null ? workspaceHost.ResolveProjectContainer(Uri) : workspaceHost.RootProject),
+            Uri!, ElementName!, MemberOf, NodeKind);
     }
 }

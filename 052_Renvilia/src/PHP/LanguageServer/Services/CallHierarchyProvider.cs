@@ -1,3 +1,4 @@
+using Renvilia.PHP.Syntax.Query;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -12,13 +13,9 @@ using Renvilia.PHP;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
-using Renvilia.PHP.LanguageServer.CodeLens;
-using Renvilia.PHP.LanguageServer.Configuration;
 using Renvilia.PHP.LanguageServer.Protocol;
 using Renvilia.PHP.LanguageServer.Project;
-using Renvilia.PHP.LanguageServer.Properties;
 using Renvilia.PHP.LanguageServer.Services;
-using Renvilia.PHP.LanguageServer.Symbols;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.PHP.LSP.Utils;
@@ -33,6 +30,7 @@ using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using Range = Renvilia.LanguageServer.Protocol.Range;
+using ProjectTypesHelper = PHP.VisualStudio.Language.Refactoring.RefactoringTypeProvider;
 
 namespace Renvilia.PHP.LanguageServer.Services;
 
@@ -72,7 +70,7 @@ internal class CallHierarchyProvider : ICallHierarchyProvider
 		}
 
 		var helper = new ProjectTypesHelper(fileInfo.Project!.Tables, null);
-		var node = RefactoringFactory.FindNodeAt(fileInfo, position, helper, isNameTextSpan: true);
+		var node = RefactoringFactory.FindNodeAt(fileInfo, position, helper);
 
 		// return intersecting function or method
 		if (node is null || !node.NodeKind.HasFlag(NodeKind.Function))
@@ -229,13 +227,13 @@ internal class CallHierarchyProvider : ICallHierarchyProvider
 					To = new CallHierarchyItem()
 					{
 						Kind = containerTypeMember is null ? SymbolKind.Function : SymbolKind.Method,
-						Name = containerTypeMember is not null ? $"{containerTypeMember.MemberOf.Name.Value}::{containerTypeMember.Name}" : ((ITableWithQualifiedName)element).QualifiedName.Name.Value,
+						Name = containerTypeMember is not null ? $"{containerTypeMember.MemberOf.Name.Value}::{containerTypeMember.MemberName.Value}" : ((ITableWithQualifiedName)element).QualifiedName.Name.Value,
 						Range = location.Range,
 						SelectionRange = location.Range,
 						Uri = location.Uri,
 						Data = JsonSerializer.SerializeToElement(new CallHierarchyItemData()
 						{
-							ElementName = containerTypeMember is null ? ((ITableWithQualifiedName)element).QualifiedName.ToString() : containerTypeMember.Name,
+							ElementName = containerTypeMember is null ? ((ITableWithQualifiedName)element).QualifiedName.ToString() : containerTypeMember.MemberName.Value,
 							NodeKind = containerTypeMember is not null ? NodeKind.Method : NodeKind.Function,
 							MemberOf = containerTypeMember is not null ? new[] { containerTypeMember.MemberOf.ToString() } : null,
 							Uri = location.Uri

@@ -13,7 +13,6 @@ using Renvilia.PHP.Text;
 using Renvilia.PHP.LanguageServer.Commands;
 using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.LanguageServer.Utils;
-using Renvilia.PHP.VisualStudio;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Renvilia.PHP.LanguageServer.CodeLens;
-using Renvilia.PHP.LanguageServer.Configuration;
 using Renvilia.PHP.Nodes.Project;
 
 

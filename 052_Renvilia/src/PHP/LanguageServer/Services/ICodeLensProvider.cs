@@ -18,10 +18,8 @@ using Renvilia.PHP.LanguageServer.Text;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.LanguageServer.Project;
 using PHP.VisualStudio.Language.Nodes.Project;
-using PHP.VisualStudio.Language.Nodes.Project.Resolvers;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Ast;
-using PHP.VisualStudio.Language.Nodes.TypeRef;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using Location = Renvilia.LanguageServer.Protocol.Location;
 

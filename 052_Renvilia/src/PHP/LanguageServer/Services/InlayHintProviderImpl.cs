@@ -34,7 +34,7 @@ namespace Renvilia.PHP.LanguageServer.Services
                 (project, routine) =>
                 {
                     if (project == null) return null;
-                    Nodes.TypeRef.AnalysisContext analysisContext = new Nodes.TypeRef.AnalysisContext { Flags = Nodes.TypeRef.AnalysisContext.ContextFlags.SkipCouplingAnalysis };
+                    Nodes.TypeRef.AnalysisContext analysisContext = new Nodes.TypeRef.AnalysisContext { Flags = Nodes.TypeRef.AnalysisContext.ContextFlags.ShallowAnalysis };
                     return ((IProjectContainer)project).Analysis.EnsureRoutineAnalysed(routine, ref analysisContext);
                 },
                 project => project.Tables,

@@ -21,7 +21,7 @@ namespace Renvilia.PHP.LanguageServer.Services
         /// Formats the unit's AST and returns edits against the user's snapshot, which may be newer
         /// than the snapshot the unit was parsed from.
         /// </summary>
-        public static IReadOnlyList<TextSnapChange> ProcessFormatting(IFormatSettings settings, PhpSourceUnit unit, Span range, ITextSnap snapshot, CancellationToken ct)
+        public static IReadOnlyList<TextSnapChange> ProcessFormatting(IFormatSettings settings, PhpSourceUnit unit, Span range, ITextSnap snapshot, CancellationToken token)
         {
             ArgumentNullException.ThrowIfNull(settings, nameof(settings));
             ArgumentNullException.ThrowIfNull(unit, nameof(unit));
@@ -42,7 +42,7 @@ namespace Renvilia.PHP.LanguageServer.Services
             var originalSnapshot = unit.TextSnapshot;
 
             // format:
-            KeyValuePair<Span, string> formattedRange = PhpFormatter.FormatSelection(ast, tokens, settings, range, ct);
+            KeyValuePair<Span, string> formattedRange = PhpFormatter.FormatSelection(ast, tokens, settings, range, token);
 
             // adjust formatted range to user snapshot
             Span trackedRange;
@@ -76,7 +76,7 @@ namespace Renvilia.PHP.LanguageServer.Services
 
             // Compute edits
             return EditHelper
-                .EnumerateEdits(formattedRange.Value, snapshot.GetText(SpanUtils.SanitizeSpan(trackedRange, snapshot)), EditHelper.Flags.VerticalAlignment | EditHelper.Flags.SuppressInvalidExpressions)
+                .EnumerateEdits(formattedRange.Value, snapshot.GetText(SpanUtils.SanitizeSpan(trackedRange, snapshot)), EditHelper.PhpFormatFlags)
                 .Select(x => new TextSnapChange(SpanUtils.OffsetSpan(x.Key, trackedRange.Start), x.Value))
                 .Where(edit => edit.Span.IsValid)
                 .ToList();

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Renvilia.Html.SimpleHtmlScaner;
+using static Renvilia.Html.SimpleHtmlScaner;
 using Renvilia.LanguageServer.Protocol;
 using Renvilia.LanguageServer.Utils;
 using Renvilia.PHP.Blade;
@@ -20,6 +20,7 @@ using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Frameworks;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Blade;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel;
+using Range = Renvilia.LanguageServer.Protocol.Range;
 
 namespace Renvilia.PHP.LanguageServer.Services
 {
@@ -359,7 +360,7 @@ namespace Renvilia.PHP.LanguageServer.Services
                         {
                             // Every component whose id matches contributes a location, so a name
                             // defined in several files yields several definitions.
-                            var locs = locations = new System.Collections.Generic.List<Location>();
+                            var locs = new System.Collections.Generic.List<Location>(); locations = locs;
                             var componentNameSpan = componentName;
                             IEnumerable<BladeComponentMeta.CompletionItem> props = null;
 

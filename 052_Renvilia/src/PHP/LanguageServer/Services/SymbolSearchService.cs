@@ -1,5 +1,6 @@
 using System;
 using Renvilia.PHP.ControlFlow;
+using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.Nodes;
 using Renvilia.LanguageServer.Protocol.Renvilia;
@@ -101,12 +102,12 @@ namespace Renvilia.PHP.LanguageServer.Services
             if (typeNameSeparatorIndex >= 0)
             {
                 var typeNameSpan = symbolName.AsSpan(0, typeNameSeparatorIndex);
-                if (!SyntaxFacts.IsValidIdentifier(typeNameSpan, allowFullyQualified: true))
+                if (!SyntaxFacts.IsValidIdentifier(typeNameSpan, true))
                 {
                     throw new ArgumentException("Symbol type name before :: must be a valid fully qualified type name.");
                 }
 
-                typeName = QualifiedName.Parse(typeNameSpan, aliasAllowed: true);
+                typeName = QualifiedName.Parse(typeNameSpan, true);
                 symbolName = symbolName.Substring(typeNameSeparatorIndex + "::".Length);
             }
 
@@ -134,14 +135,14 @@ namespace Renvilia.PHP.LanguageServer.Services
             // resolve in global scope:
             if (SyntaxFacts.IsEmpty(typeName))
             {
-                var qname = QualifiedName.Parse(symbolName, aliasAllowed: true);
+                var qname = QualifiedName.Parse(symbolName, true);
 
                 if ((kinds & NodeKind.Function) != 0)
                     symbols.AddRange(_host.RootProject.Tables.GetFunction(qname).Split());
                 if ((kinds & NodeKind.Constant) != 0)
                     symbols.AddRange(_host.RootProject.Tables.GetConstant(qname).Split());
                 // Global variables are looked up only for a plain, unqualified identifier.
-                if ((kinds & NodeKind.Variable) != 0 && SyntaxFacts.IsValidIdentifier(symbolName.AsSpan(), allowFullyQualified: false))
+                if ((kinds & NodeKind.Variable) != 0 && SyntaxFacts.IsValidIdentifier(symbolName.AsSpan(), false))
                     symbols.AddRange(_host.RootProject.Tables.GetGlobalVar(new VariableName(symbolName)).Split());
                 // Resources require every ResourcePath flag, unlike the other kinds, where any
                 // overlapping bit is enough.
@@ -163,7 +164,7 @@ namespace Renvilia.PHP.LanguageServer.Services
 
                     // search within the type
                     if ((kinds & (NodeKind.Function | NodeKind.MethodPropertyConst)) == (NodeKind.Function | NodeKind.MethodPropertyConst))
-                        symbols.AddRange(type.GetMethod(new(symbolName), dynamicIfMissing: false, graph, null).Member.Split());
+                        symbols.AddRange(type.GetMethod(new(symbolName), false, graph, null).Member.Split());
 
                     if ((kinds & (NodeKind.Constant | NodeKind.MethodPropertyConst)) == (NodeKind.Constant | NodeKind.MethodPropertyConst))
                         symbols.AddRange(type.GetConstant(new(symbolName), graph).Member.Split());

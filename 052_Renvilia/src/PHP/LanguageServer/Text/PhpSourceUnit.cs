@@ -1,3 +1,4 @@
+using PHP.VisualStudio.Language;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.DocComments.Tags;
 using Renvilia.PHP.Text;
@@ -19,7 +20,6 @@ using PHP.VisualStudio.Language.Nodes.Project;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Renvilia.PHP.ControlFlow.Analysis.TypeAnalysis;
 using Renvilia.LanguageServer.TextDocument;
 using Renvilia.PHP.LSP.Text;
 using Renvilia.Text.Snapshot;

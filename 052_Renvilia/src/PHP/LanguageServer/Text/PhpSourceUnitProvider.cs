@@ -6,7 +6,6 @@ using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Syntax.Ast;
 using PHP.VisualStudio.Language.Ast;
 using System;
-using PHP.VisualStudio.Language.Nodes.FileSystem;
 using PHP.VisualStudio.Language.Nodes.Project;
 
 namespace Renvilia.PHP.LanguageServer.Text

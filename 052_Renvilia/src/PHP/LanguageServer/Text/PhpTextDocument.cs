@@ -66,7 +66,7 @@ internal sealed class PhpTextDocument : TextDocument, ITextProjection
     /// <summary>
     /// Gets the projection.
     /// </summary>
-    public ITextProjection Projection => this._projection ?? this;
+    public ITextProjection Projection => (ITextProjection)this._projection ?? this;
 
     /// <summary>
     /// The project being developed.
@@ -201,13 +201,13 @@ internal sealed class PhpTextDocument : TextDocument, ITextProjection
     /// Creates new <see cref="PhpTextDocument"/> based on known data, <see cref="ITextSnap"/> impl. cannot be replaced.
     /// Primary usage is for consuming the in-memory files synchronized by the client.
     /// </summary>
-    public PhpTextDocument(IProjectContainer project, ClientUri uri, ITextSnap text, LanguageFeatures features, VersionStamp version) : base(uri, text)
+    public PhpTextDocument(IProjectContainer project, ClientUri uri, ITextSnap text, LanguageFeatures languageFeatures, VersionStamp version) : base(uri, text)
     {
         BuildProjection(uri, text, out var contentSnap, out var projection);
 
         this.Project = project;
         this.CurrentSnapshot = contentSnap;
-        this.LanguageFeatures = features;
+        this.LanguageFeatures = languageFeatures;
         this.Version = version;
         this._projection = projection;
     }

@@ -41,7 +41,7 @@ static class BladeProjectionUtils
 
                     // Each PHP block becomes its own "<?php ... ;\n?>" section; the trailing
                     // semicolon closes a bare expression so it parses as a statement.
-                    if (block.Classification == BladeBlockType.Php)
+                    if (block.Classification == BladeBlockType.PHP)
                     {
                         // Prepend opening to prefix
                         sb.Append((string.IsNullOrEmpty(block.Prefix) ? "<?php" : "<?php\n"));
@@ -151,7 +151,7 @@ static class BladeProjectionUtils
             if (gapStartPosition < contextStartPosition)
             {
                 // Scan Html
-                scanner.Initialize(sourceText, gapStartPosition, contextStartPosition);
+                scanner.Initialize(sourceText, gapStartPosition, contextStartPosition, 0);
 
                 while (scanner.TokensAvailable)
                 {

@@ -69,8 +69,8 @@ namespace Renvilia.PHP.LanguageServer.Utils
                 if (System.Enum.TryParse<CodeStyle>(option, true, out var presetValue)) return presetValue;
                 // Short aliases are checked only after the full enum name fails to parse.
                 if (string.Equals(option, "wp", StringComparison.OrdinalIgnoreCase)) return CodeStyle.WordPress;
-                if (string.Equals(option, "psr", StringComparison.OrdinalIgnoreCase)) return CodeStyle.PSR;
-                if (string.Equals(option, "none", StringComparison.OrdinalIgnoreCase)) return CodeStyle.None;
+                if (string.Equals(option, "psr", StringComparison.OrdinalIgnoreCase)) return CodeStyle.PSR12;
+                if (string.Equals(option, "none", StringComparison.OrdinalIgnoreCase)) return CodeStyle.Off;
             }
 
             // Empty or unrecognised names fall back to the default style rather than failing.
@@ -80,7 +80,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
         /// <summary>
         /// Resolves <see cref="SortUsesFlags"/>.
         /// </summary>
-        public static SortUsesFlags ResolveSortUsesFlags(ServerOptions options, IFormatSettings? settings, IFileInfo? fileInfo, bool resolveSortUses, bool resolveRemovalUnused)
+        public static SortUsesFlags ResolveSortUsesFlags(this ServerOptions options, IFormatSettings? settings, IFileInfo? fileInfo, bool resolveSortUses, bool resolveRemovalUnused)
         {
             // When neither sorting nor removal is requested, no flag is set at all, not even case
             // sensitivity.
@@ -157,7 +157,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
                 {
                     { KnownSettings.TabSize, options.TabSize },
                     { KnownSettings.InsertSpaces, options.InsertSpaces },
-                    { KnownSettings.MultilineExprsIndent, MultilineExpression.Align },
+                    { KnownSettings.MultilineExprsIndent, MultilineExpression.Leave },
                 };
 
                 // EndOfLine
@@ -167,10 +167,10 @@ namespace Renvilia.PHP.LanguageServer.Utils
                     switch (eol)
                     {
                         case EndOfLine.LF:
-                            settings.SetSettingValue(KnownSettings.NewLine, NewLineType.Unix);
+                            settings.SetSettingValue(KnownSettings.NewLine, NewLineType.LF);
                             break;
                         case EndOfLine.CRLF:
-                            settings.SetSettingValue(KnownSettings.NewLine, NewLineType.Windows);
+                            settings.SetSettingValue(KnownSettings.NewLine, NewLineType.CRLF);
                             break;
                     }
                 }
@@ -193,7 +193,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
         /// <param name="options">Server PHP options.</param>
         /// <param name="formattingOptions">Formatting options.</param>
         /// <param name="fileInfo">Optional.</param>
-        public static IFormatSettings? GetFormatSettings(ServerOptions options, FormattingOptions formattingOptions, IFileInfo? fileInfo)
+        public static IFormatSettings? GetFormatSettings(this ServerOptions options, FormattingOptions formattingOptions, IFileInfo? fileInfo)
         {
             // Layers are composed from lowest to highest priority, with each later With overriding
             // the ones before it.

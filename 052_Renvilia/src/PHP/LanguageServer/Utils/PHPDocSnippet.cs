@@ -1,3 +1,4 @@
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -86,7 +87,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
 
             // If parsing fails, or either span cannot be mapped between the snippet text and the
             // project, no edit is produced.
-            if (PhpSourceUnit.ParseUnit(snippetSourceUnit, projectContainer, parseText: false,
+            if (PhpSourceUnit.ParseUnit(snippetSourceUnit, projectContainer, false,
                     out CommonError[] errors, out var _) &&
                 //Map current project tracking text snapshot of current position
                 parseDoc.TryMapFromSource(TextUtils.GetLineSpan(parseSnapshot, line + 1),
@@ -170,7 +171,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
 
                 foreach (var exTypeName in types)
                 {
-                    tags.Add(new PHPDocSnippetSetting.Tag("throws", useFullyQualifiedName? exTypeName.ToFQNString() : $"{exTypeName.ToShortString(NamingContext: routine.NamingCtx)} "));
+                    tags.Add(new PHPDocSnippetSetting.Tag("throws", useFullyQualifiedName? exTypeName.ToFQNString() : $"{exTypeName.ToShortString(AliasKind.Type, routine.NamingCtx)} "));
                 }
             }
 
@@ -229,7 +230,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
                     // With yields and no declared type, Generator is used. It is written with the
                     // routine's naming context.
                     if (paramTypeHint == null)
-                        paramTypeHint = NameUtils.SpecialNames.Generator.ToShortString(NamingContext: routine.NamingCtx);
+                        paramTypeHint = NameUtils.SpecialNames.Generator.ToShortString(AliasKind.Type, routine.NamingCtx);
                 }
                 else if (paramTypeHint == null)
                     paramTypeHint = TypeRefMask.MixedTypeName;
@@ -261,7 +262,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
                                            || element is PropertyDecl
                                            || element is NamespaceDecl
                                            || element is DirectVarUse || element is GlobalStmt
-                                           || element.IsDefineCall();
+                                           || (element is LangElement langElement && langElement.IsDefineCall());
         }
 
         public TextEdit? GetTextEdit(IWorkspaceHost workspaceHost, ITextProjection projection, bool isVsCode)
@@ -290,7 +291,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
                 tryGetContainingElement = constDecl.ContainingElement as LangElement;
 
             //Map the current line into the original source layout
-            var position = projection.TryMapToSource(tryGetContainingElement.Span.Start.ToPosition(functionSourceUnit),
+            var position = projection.TryMapToSource(tryGetContainingElement.Span.Start.ToPosition(functionSourceUnit.LineBreaks),
                     out var sourceLineSpan)
                 ? sourceLineSpan.ToPosition(projection.SourceSnapshot)
                 : default(Position);

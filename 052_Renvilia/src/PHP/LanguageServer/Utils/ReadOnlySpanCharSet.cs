@@ -125,7 +125,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
             var bucket = _buckets.AddOrUpdate(
                 GetHashCode(str),
                 _ => new string?[1],
-                (_hash, _old) => Array.IndexOf(_old, null) < 0 ? ArrayUtils.Concat<string?>(_old, null) : _old); // grow bucket, O(N)!
+                (_hash, _old) => Array.IndexOf(_old, null) < 0 ? ArrayUtils.Concat<string?>(_old, (string?)null) : _old); // grow bucket, O(N)!
 
             // Starts at 0 and only moves to free slots, so the check below always holds; a
             // duplicate returns false before any slot is written.

@@ -193,6 +193,11 @@ namespace Renvilia.PHP.LanguageServer.Utils
             public readonly char RangeFrom;
             public readonly char RangeTo;
 
+            /// <summary>
+            /// Nothing was parsed (the default value).
+            /// </summary>
+            public bool IsEmpty => Characters.IsEmpty && RangeFrom == '\0' && RangeTo == '\0';
+
             public bool IsMatch(char ch)
             {
                 return IsNegation ^ IsMatch(ch, Characters, RangeFrom, RangeTo);

@@ -5,6 +5,7 @@ using Renvilia.PHP.Refactoring;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax;
 using PHP.VisualStudio.Language.Nodes.Helpers;
+using ProjectTypesHelper = PHP.VisualStudio.Language.Refactoring.RefactoringTypeProvider;
 
 namespace Renvilia.PHP.LanguageServer.Workers
 {

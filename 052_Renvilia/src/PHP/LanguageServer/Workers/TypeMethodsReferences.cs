@@ -4,6 +4,7 @@ using Renvilia.PHP.Refactoring;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using PHP.VisualStudio.Language.Nodes.Helpers;
+using ProjectTypesHelper = PHP.VisualStudio.Language.Refactoring.RefactoringTypeProvider;
 
 namespace Renvilia.PHP.LanguageServer.Workers;
 

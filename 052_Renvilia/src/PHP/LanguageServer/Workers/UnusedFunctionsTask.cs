@@ -13,7 +13,6 @@ using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes.Ast;
-using PHP.VisualStudio.Language.Nodes.Frameworks.Doctrine;
 using PHP.VisualStudio.Language.Nodes.Frameworks.Laravel;
 using PHP.VisualStudio.Language.Nodes;
 

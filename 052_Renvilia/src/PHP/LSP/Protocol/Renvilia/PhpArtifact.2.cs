@@ -20,11 +20,21 @@ internal enum PhpArtifactLanguage
 internal enum PhpArtifactLocationKind
 {
     /// <summary>
-    /// Numbered from 1, so 0 is not a defined value.
+    /// The location is not known (an artifact of a language that has no HTML context).
     /// </summary>
+    Unknown = 0,
     HTML = 1,
     HtmlAttribute = 2,
     Style = 3,
     Script = 4,
     HTMLComment = 5,
+
+    /// <summary>
+    /// Inside an unfinished HTML tag, among its name and attributes.
+    /// </summary>
+    HtmlTags = 6,
+
+    // names the artifacts provider uses for the kinds above
+    StyleSheet = Style,
+    JScript = Script,
 }

@@ -5,7 +5,7 @@ using Range = Renvilia.LanguageServer.Protocol.Range;
 
 namespace Renvilia.PHP.LSP.Protocol.Renvilia;
 
-readonly struct PhpArtifact
+struct PhpArtifact
 {
     public readonly Range range;
     internal readonly Range innerRange;
@@ -14,19 +14,20 @@ readonly struct PhpArtifact
     public readonly int leftSeparatorLength;
     public readonly int rightSeparatorLength;
 
-    public readonly PhpArtifactLocationKind locationKind;
+    public PhpArtifactLocationKind locationKind;
 
     /// <summary>
     /// Creates artifact from bounds, arranging them so the inner span is non-negative and lies within the outer span.
     /// </summary>
-    public static PhpArtifact CreateSafe(PhpArtifactLanguage lang, int c1, int c3, int c2, int c2b, ILineBreaks lines, PhpArtifactLocationKind locationKind)
+    public static PhpArtifact CreateSafe(PhpArtifactLanguage lang, int outerStart, int outerEnd, int innerSourceStart, int innerSourceEnd, ILineBreaks snapshot, PhpArtifactLocationKind locationKind)
     {
-        // A c2b below c2 is clamped to give an empty inner span at c2 rather than a negative one.
-        Span innerSpan = Span.FromBounds(c2, Math.Max(c2, c2b));
-        // The outer span is widened to contain the inner span. For example, c1=10, c2=8, c2b=12,
-        // c3=11 gives outer [8,12) and inner [8,12).
-        Span outerSpan = Span.FromBounds(Math.Min(c1, c2), Math.Max(innerSpan.End, c3));
-        return new PhpArtifact(lang, outerSpan, innerSpan, lines, locationKind);
+        // An inner end below the inner start is clamped to give an empty inner span at the start
+        // rather than a negative one.
+        Span innerSpan = Span.FromBounds(innerSourceStart, Math.Max(innerSourceStart, innerSourceEnd));
+        // The outer span is widened to contain the inner span. For example, outer 10..11 and
+        // inner 8..12 give outer [8,12) and inner [8,12).
+        Span outerSpan = Span.FromBounds(Math.Min(outerStart, innerSourceStart), Math.Max(innerSpan.End, outerEnd));
+        return new PhpArtifact(lang, outerSpan, innerSpan, snapshot, locationKind);
     }
 
     /// <summary>

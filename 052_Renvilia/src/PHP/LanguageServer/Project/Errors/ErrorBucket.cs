@@ -1,5 +1,4 @@
 using System.Buffers;
-using Renvilia.LanguageServer.Language.Utils;
 using Renvilia.LanguageServer.TextDocument;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.DocComments.ObjectPool;

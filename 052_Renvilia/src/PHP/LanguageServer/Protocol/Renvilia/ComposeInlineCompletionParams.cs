@@ -13,6 +13,6 @@ namespace Renvilia.PHP.LanguageServer.Protocol.Renvilia
         public TextDocumentIdentifier TextDocument { get; set; } = null!;
 
         [JsonPropertyName("position")]
-        public Position Position { get; set; } = null!;
+        public Position Position { get; set; }
     }
 }

@@ -13,6 +13,6 @@ namespace Renvilia.PHP.LanguageServer.Protocol.Renvilia
         /// the enclosing Renvilia namespace.
         /// </summary>
         [JsonPropertyName("range")]
-        public global::Renvilia.LanguageServer.Protocol.Range Range { get; set; } = null!;
+        public global::Renvilia.LanguageServer.Protocol.Range Range { get; set; }
     }
 }

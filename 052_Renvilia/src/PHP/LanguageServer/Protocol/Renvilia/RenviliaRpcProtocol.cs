@@ -3,10 +3,10 @@ using System.Text.Json.Serialization;
 using Renvilia.LanguageServer;
 using Renvilia.LanguageServer.Protocol;
 using Renvilia.LanguageServer.Protocol.Renvilia;
-using Renvilia.LanguageServer.Protocol.Messages;
 using Renvilia.PHP.LanguageServer.Protocol.Renvilia;
 using Renvilia.PHP.LanguageServer.Utils;
 using Renvilia.VisualStudio.Features;
+using Range = Renvilia.LanguageServer.Protocol.Range;
 
 namespace Renvilia.PHP.LanguageServer.Protocol.Renvilia
 {
@@ -167,7 +167,7 @@ namespace Renvilia.PHP.LanguageServer.Protocol.Renvilia
             {
                 // The notification has no payload, so null is serialized through the generic
                 // object writer.
-                server.MessageWriter.WriteNotification("renvilia/triggerSuggestion", null, global::Renvilia.LanguageServer.JsonRpc.CommonRpcContext.Writer.Object);
+                ((ILanguageServer)server).MessageWriter.WriteNotification("renvilia/triggerSuggestion", null, global::Renvilia.LanguageServer.JsonRpc.CommonRpcContext.Writer.Object);
             }
         }
 

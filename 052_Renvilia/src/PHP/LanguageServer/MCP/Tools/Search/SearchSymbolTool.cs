@@ -125,7 +125,7 @@ namespace Renvilia.PHP.LanguageServer.MCP.Tools.Search
                 var kind = n.Kind;
                 // Uses the start of the node's span (max: false), so the reported location points
                 // at where the declaration begins.
-                var locationStart = NodeUtils.ToLocation(n, max: false);
+                var locationStart = NodeUtils.ToLocation(n, false);
 
                 // Functions get a full header with type hints, parameter names and modifiers other
                 // than abstract; every other node uses its generic header.
@@ -147,13 +147,9 @@ namespace Renvilia.PHP.LanguageServer.MCP.Tools.Search
                     Documentation = n.Summary,
 
                     Declaration = n.Original() is IFunctionNode functionNode ? functionNode.HeaderString(
-                        nsAlias: true,
+                        typehint: TypeHintKind.Param,
                         returnTypeHint: TypeHintKind.Return,
-                        parameterTypeHints: TypeHintKind.Param,
-                        moreParameters: true,
-                        writeOnlyMandatoryParams: false,
-                        parameterVariableNames: true,
-                        attributes: PhpMemberAttributes.All - PhpMemberAttributes.Abstract)
+                        modifiersMask: PhpMemberAttributes.All & ~PhpMemberAttributes.Abstract)
                     : n.ConstructNodeHeader(),
                 };
             }
