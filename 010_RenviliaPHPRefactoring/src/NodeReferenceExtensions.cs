@@ -19,7 +19,7 @@ namespace Renvilia.PHP.Refactoring
         /// </summary>
         const NodeKind Mask_Name =
             NodeKind.Variable | NodeKind.VariableName | NodeKind.This | NodeKind.Function | NodeKind.Type |
-            NodeKind.Const | NodeKind.Label | NodeKind.Keyword | NodeKind.Class | NodeKind.Magic;
+            NodeKind.Const | NodeKind.Label | NodeKind.Keyword | NodeKind.Member | NodeKind.Magic;
 
         /// <summary>
         /// Builds the replacement text for one reference when renaming. The kind is masked with
@@ -44,8 +44,6 @@ namespace Renvilia.PHP.Refactoring
                 throw new ArgumentException(nameof(newname));
             }
 
-            // Field is not in Mask_Name, so after masking a Field|Class kind leaves only Class and
-            // does not reach the Field|Class case below.
             switch (kind & Mask_Name)
             {
                 case NodeKind.Label:
@@ -66,16 +64,16 @@ namespace Renvilia.PHP.Refactoring
                 case NodeKind.Keyword: // null, false, true
                     throw new ArgumentException("Keywords constants cannot be renamed.", nameof(kind));
 
-                case NodeKind.Const | NodeKind.Class: // ClassConstants
+                case NodeKind.Const | NodeKind.Member: // ClassConstants
                     return node.GenerateClassConstant(newname);
 
-                case NodeKind.Field | NodeKind.Class:
+                case NodeKind.Field | NodeKind.Member:
                     return node.GenerateField(newname);
 
                 case NodeKind.Function:
                     return node.GenerateFunction(newname);
 
-                case NodeKind.Function | NodeKind.Class:
+                case NodeKind.Function | NodeKind.Member:
                     return node.GenerateFunction(newname);
 
                 case NodeKind.Type:

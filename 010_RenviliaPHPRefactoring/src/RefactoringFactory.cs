@@ -29,7 +29,7 @@ namespace Renvilia.PHP.Refactoring
         /// </summary>
         const NodeKind Mask_NameClassification =
             NodeKind.Variable | NodeKind.VariableName | NodeKind.This | NodeKind.Function | NodeKind.Type |
-            NodeKind.Const | NodeKind.Label | NodeKind.Keyword | NodeKind.Class;
+            NodeKind.Const | NodeKind.Label | NodeKind.Keyword | NodeKind.Member;
 
         /// <summary>
         /// Gets node at specified file position.
@@ -114,18 +114,18 @@ namespace Renvilia.PHP.Refactoring
                 case NodeKind.Const:     // Global constant
                     return FindGlobalConstVisitor.FindReferences(files, types, node);
 
-                case NodeKind.Const | NodeKind.Class:
+                case NodeKind.Const | NodeKind.Member:
                     return FindClassConstVisitor.FindReferences(files, types, node);
 
-                case NodeKind.Field | NodeKind.Class: // member variable
+                case NodeKind.Field | NodeKind.Member: // member variable
                     return FindFieldVisitor.FindReferences(files, types, node);
 
-                case NodeKind.Function | NodeKind.Class: // member function
+                case NodeKind.Function | NodeKind.Member: // member function
                     return FindMethodVisitor.FindReferences(files, types, node);
 
                 // An ambiguous member name is searched as both a method and a class constant, and
                 // the results are joined.
-                case NodeKind.Function | NodeKind.Const | NodeKind.Class:  // member function or class constant
+                case NodeKind.Function | NodeKind.Const | NodeKind.Member:  // member function or class constant
                     return FindMethodVisitor.FindReferences(files, types, node)
                         .ConcatSafe(FindClassConstVisitor.FindReferences(files, types, node));
 
@@ -179,7 +179,7 @@ namespace Renvilia.PHP.Refactoring
                 case NodeKind.Type:
                     return FindImplementationsVisitor.FindImplementations(files, types, node);
 
-                case NodeKind.Function | NodeKind.Class: // member function
+                case NodeKind.Function | NodeKind.Member: // member function
                     return FindImplementationsVisitor.FindImplementations(files, types, node);
 
                 default:

@@ -190,7 +190,7 @@ namespace PHP.Project
             {
                 if (PHPProjectFactory.IsPhalangerProject(this.BuildProject))
                 {
-                    Renvilia.VisualStudio.Shell.Packages.IsPackageInstalled("712C84E3-B447-4283-ABF3-D00B161E63FE");
+                    Renvilia.VisualStudio.Shell.ShellUtils.IsPackageInstalled("712C84E3-B447-4283-ABF3-D00B161E63FE");
 
                     // Replaces the Phalanger type GUID with the PHP one in place, keeping any
                     // other GUIDs in the list. If the Phalanger GUID is not listed, the list

@@ -7,6 +7,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 
 using Microsoft.VisualStudio;
 using PHP.Project.Immutable;
+using Renvilia.PHP.Syntax;
 
 namespace PHP.Project
 {
@@ -272,7 +273,7 @@ namespace PHP.Project
 			var userData = textLines as IVsUserData;
 			if (userData != null)
 			{
-				var phpguid = typeof(PHP.VisualStudio.Language.PhpLanguage).GUID;
+				var phpguid = new Guid(PHP.VisualStudio.Language.Immutable.Constants.PhpLanguageServiceGuidString);
 				if (phpguid != Guid.Empty)
 				{
 					// PHP Language

@@ -22,6 +22,15 @@ namespace Renvilia.LanguageServer
                 TraceLevel = trace;
             }
 
+            // The options the server knows are registered once, before the client's first values.
+            if (_options.Count == 0)
+            {
+                foreach (var option in EnumerateAllOptions())
+                {
+                    RegisterOption(option);
+                }
+            }
+
             ProcessOptions(@params.InitializationOptions, true);
 
             return Initialize(@params);

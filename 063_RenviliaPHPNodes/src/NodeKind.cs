@@ -4,114 +4,132 @@ namespace Renvilia.PHP.Nodes
 {
     /// <summary>
     /// Kind of a node of the code model, as flags.
-    /// The symbol kind (<see cref="MaskSymbolKind"/>) is one of <see cref="Namespace"/>,
-    /// <see cref="Type"/>, <see cref="Function"/>, <see cref="Constant"/> or <see cref="Field"/>
-    /// (a variable); <see cref="Member"/> marks a member of a type, so a method is
-    /// <c>Function | Member</c>. The other bits refine the kind.
+    /// The symbol kind is one of <see cref="Variable"/> (7), <see cref="Function"/> (8), <see cref="Type"/> (16),
+    /// <see cref="Constant"/> (32), <see cref="Label"/> (128) or <see cref="Keyword"/> (256), all under the mask 447,
+    /// and <see cref="Namespace"/> (64); <see cref="Member"/> (512) marks a member of a type, so a method is
+    /// <c>Function | Member</c> (520) and a property <c>Variable | Member</c>. The other bits refine the kind.
+    /// The language server tests these numbers directly (NodeUtils.GetSymbolKind and others).
     /// </summary>
     [Flags]
     public enum NodeKind
     {
         None = 0,
 
-        Namespace = 1 << 0,
+        /// <summary>
+        /// A variable (local, global, parameter, <c>$this</c>); with <see cref="Member"/> a property.
+        /// </summary>
+        Variable = 1 << 0 | 1 << 1 | 1 << 2,
+
+        Function = 1 << 3,
 
         /// <summary>
         /// A class, interface, trait or enum.
         /// </summary>
-        Type = 1 << 1,
+        Type = 1 << 4,
 
-        Function = 1 << 2,
+        Constant = 1 << 5,
 
-        Constant = 1 << 3,
+        Namespace = 1 << 6,
 
-        /// <summary>
-        /// A variable or a property.
-        /// </summary>
-        Field = 1 << 4,
+        Label = 1 << 7,
+
+        Keyword = 1 << 8,
 
         /// <summary>
         /// Member of a type.
         /// </summary>
-        Member = 1 << 5,
-
-        Keyword = 1 << 6,
+        Member = 1 << 9,
 
         /// <summary>
-        /// A referenced library or project.
+        /// An unqualified function or constant name that falls back to the global one.
         /// </summary>
-        Reference = 1 << 7,
+        LocalIsUnqualified = 1 << 10,
 
-        /// <summary>
-        /// The node stands for an expression, e.g. a call.
-        /// </summary>
-        Expression = 1 << 8,
-
-        /// <summary>
-        /// Local variable of a routine.
-        /// </summary>
-        Local = 1 << 9,
-
-        Parameter = 1 << 10 | Field,
-
-        Global = 1 << 11,
+        /// <summary>Marked <c>@internal</c>: not part of the public API of its package.</summary>
+        Internal = 1 << 11,
 
         /// <summary>
         /// <c>$this</c>.
         /// </summary>
-        This = 1 << 12 | Field,
-
-        ReadOnly = 1 << 13,
-
-        Statement = 1 << 14,
-
-        Label = 1 << 15,
+        This = 1 << 12 | Variable,
 
         /// <summary>
-        /// A template type name or a type alias declared in PHPDoc.
+        /// A parameter is a local of its routine; refactoring (010) finds a parameter and a local by the same kind.
         /// </summary>
-        TemplateTypeName = 1 << 16 | Type,
+        Parameter = Variable,
 
-        DocTag = 1 << 17,
-
-        File = 1 << 18,
+        /// <summary>Not offered in completion or navigation (e.g. marked to be ignored).</summary>
+        Ignore = 1 << 14,
 
         /// <summary>
-        /// An alias of another node.
+        /// The node stands for an expression, e.g. a call.
         /// </summary>
-        NameIsAlias = 1 << 19,
+        Expression = 1 << 15,
+
+        ReadOnly = 1 << 16,
 
         /// <summary>
         /// Magic (PHPDoc <c>@method</c>, <c>@property</c>, magic constants).
         /// </summary>
-        Magic = 1 << 20,
+        Magic = 1 << 17,
+
+        /// <summary>
+        /// A template type name or a type alias declared in PHPDoc (a flag on <see cref="Type"/>).
+        /// </summary>
+        TemplateTypeName = 1 << 18,
+
+        File = 1 << 19,
+
+        /// <summary>
+        /// A referenced library or project.
+        /// </summary>
+        Reference = 1 << 20,
+
+        /// <summary>
+        /// An alias of another node.
+        /// </summary>
+        NameIsAlias = 1 << 21,
+
+        DocTag = 1 << 22,
 
         /// <summary>
         /// A WordPress hook name.
         /// </summary>
-        WPHook = 1 << 21,
+        WPHook = 1 << 23,
 
         /// <summary>
         /// A function node made from a callable type reference (a lambda's signature).
         /// </summary>
-        TypeRefNode = 1 << 22 | Function,
+        TypeRefNode = 1 << 24 | Function,
 
         /// <summary>
-        /// A type written by its name.
+        /// A string that names no symbol by itself (numeric-string).
         /// </summary>
-        DirectTypeRef = 1 << 23,
+        DirectTypeRef = 1 << 25,
+
+        /// <summary>Deprecated.</summary>
+        Deprecated = 1 << 26,
 
         /// <summary>
-        /// A string naming a class, <c>class-string&lt;T&gt;</c> (and the interface, trait, enum strings).
+        /// A string naming a class, <c>class-string&lt;T&gt;</c> (and the interface, trait, enum strings): it resolves to a type.
         /// </summary>
-        ClassStringTypeRef = 1 << 24,
+        ClassStringTypeRef = Type,
 
         /// <summary>
-        /// A string naming a function, <c>callable-string</c>.
+        /// A string naming a function, <c>callable-string</c>: it resolves to a function.
         /// </summary>
-        CallableTypeRef = 1 << 25,
+        CallableTypeRef = Function,
 
-        MaskSymbolKind = Namespace | Type | Function | Constant | Field,
+        Local = Variable,
+
+        /// <summary>
+        /// A global variable (super globals, <c>$GLOBALS</c> keys, <c>global $x</c>).
+        /// </summary>
+        Global = LocalIsUnqualified | Variable,
+
+        Statement = Keyword,
+
+        MaskSymbolKind = Namespace | Type | Function | Constant | Variable,
 
         Class = Type,
         TypeDecl = Type,
@@ -121,17 +139,21 @@ namespace Renvilia.PHP.Nodes
         GlobalConstant = Constant,
 
         Method = Function | Member,
-        MethodDecl = Function,
-        Property = Field | Member,
+        MethodDecl = Method,
+
+        /// <summary>
+        /// A property (a variable member of a type).
+        /// </summary>
+        Field = Variable | Member,
+        Property = Field,
         FieldDecl = Field,
-        ReadOnlyField = Field | Member | ReadOnly,
+        ReadOnlyField = Field | ReadOnly,
         ClassConstant = Constant | Member,
-        ClassConstDecl = Constant,
+        ClassConstDecl = ClassConstant,
         TypeAlias = TemplateTypeName,
 
-        Variable = Field | Local,
         LocalVariable = Variable,
-        GlobalVariable = Field | Global,
+        GlobalVariable = Global,
         ThisVariable = This,
 
         /// <summary>
@@ -151,15 +173,6 @@ namespace Renvilia.PHP.Nodes
         /// A magic constant (<c>__FILE__</c>, <c>__LINE__</c>, ...).
         /// </summary>
         PseudoConstant = Magic,
-
-        /// <summary>Marked <c>@internal</c>: not part of the public API of its package.</summary>
-        Internal = 1 << 26,
-
-        /// <summary>Not offered in completion or navigation (e.g. marked to be ignored).</summary>
-        Ignore = 1 << 27,
-
-        /// <summary>Deprecated.</summary>
-        Deprecated = 1 << 28,
 
         /// <summary>The constructor of a class.</summary>
         Constructor = 1 << 29 | Method,
@@ -187,7 +200,7 @@ namespace Renvilia.PHP.Nodes
         Import = File,
         TypeMember = Member,
         AnyNamespaceMember = Member,
-        VariableLike = Field,
+        VariableLike = Variable,
         GlobalVariableUse = GlobalVariable,
         ConstantUse = Constant,
         GlobalConstantUse = GlobalConstant,
@@ -213,7 +226,7 @@ namespace Renvilia.PHP.Nodes
         LabelStatement = NamedArg,
         // Names refactoring (010) uses: kinds of the searched node, of names in strings, and hint masks.
         UNKNOWN = None,
-        VariableName = Field | Expression,
+        VariableName = Variable | Expression,
         FieldConstructUse = Field,
         PropertyVarLikeConstructUse = Member,
         GENERIC_METHOD = Method,
@@ -224,7 +237,8 @@ namespace Renvilia.PHP.Nodes
         ClassConstUse_ClassConstUse = ClassConstant,
         TypeReference = ClassStringTypeRef,
         ClassName = TypeReference,
-        StringTypeName = ClassStringTypeRef,
+        /// <summary>The searched name is written in a string.</summary>
+        StringTypeName = DirectTypeRef,
         Attribute = ClassStringTypeRef,
         Array = CallableTypeRef,
         STRING_LITERAL = DirectTypeRef,
@@ -235,8 +249,6 @@ namespace Renvilia.PHP.Nodes
         AllByNameKind = AnyMask,
         /// <summary>A use of a global constant searched as written (not a declaration).</summary>
         GlobalConstUse = Expression,
-        /// <summary>An unqualified function or constant name that falls back to the global one.</summary>
-        LocalIsUnqualified = Global,
         PseudoConstUse = LocalIsUnqualified,
         /// <summary>An import of the searched name also matches an import of the bare (global) name.</summary>
         StrictImport = LocalIsUnqualified,
@@ -272,7 +284,8 @@ namespace Renvilia.PHP.Nodes
         PropertyUse = Property,
         MemberVariables = Property,
         ClassConstantUse = ClassConstant,
-        Constants = Constant,
+        /// <summary>The global symbols (types, functions, constants) workspace/symbol asks for besides methods and properties.</summary>
+        Constants = Type | Function | Constant,
         STATIC_MEMBER = Member,
         TLANG_RESERVED_NODE_ID_CLASS = Class,
         TLANG_RESERVED_NODE_ID_CLASS_CONST = ClassConstant,

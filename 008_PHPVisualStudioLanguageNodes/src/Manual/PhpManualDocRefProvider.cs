@@ -21,7 +21,7 @@ namespace PHP.VisualStudio.Language.Nodes.Manual
         /// <summary>
         /// Gets the manual page of an auto-global variable (<c>_GET</c> gives <c>reserved.variables.get</c>).
         /// </summary>
-        internal static string GetAutoGlobalVarHelpUrl(string name)
+        public static string GetAutoGlobalVarHelpUrl(string name)
         {
             var sb = new StringBuilder();
             foreach (var ch in name.TrimStart('$', '_'))
@@ -31,6 +31,11 @@ namespace PHP.VisualStudio.Language.Nodes.Manual
 
             return PhpStubsNodesLocation.GetHelpUrlInternal("reserved.variables." + sb.ToString());
         }
+
+        /// <summary>
+        /// Gets the manual page of <c>$this</c>: the basics of classes and objects.
+        /// </summary>
+        public static string GetThisVarHelpUrl() => PhpStubsNodesLocation.GetHelpUrlInternal("language.oop5.basic");
 
         public string GetHelpUrl(string category, string name) => GetHelpUrlInternal(category, name);
 

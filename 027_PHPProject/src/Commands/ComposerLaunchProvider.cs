@@ -11,7 +11,7 @@ using Renvilia.PHP.Nodes.Environments.Config;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.PHP.Composer;
 
 #endregion

@@ -2,7 +2,7 @@ using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Frameworks;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Shell;
-using PHP.Project.ImportWizard;
+using Renvilia.PHP.Nodes.Project;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,7 +39,7 @@ namespace PHP.Project.Commands
         /// <summary>
         /// Requirements are listed one per line.
         /// </summary>
-        public string Requirements => string.Join("\n", _framework.Requirements);
+        public string Requirements => string.Join("\n", _framework.Requirements.AsEnumerable());
 
         /// <summary>
         /// A framework is offered only when every requirement holds for the platform's runtime

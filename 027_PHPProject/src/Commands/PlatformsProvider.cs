@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Project;
-using Renvilia.PHP.Nodes.Project.ProjectProperties;
+using static Renvilia.PHP.Nodes.Project.ProjectProperties;
 using Renvilia.PHP.Nodes.Providers;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using PHP.VisualStudio.Language.Nodes.Project;
 
 

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using Renvilia.PHP.Composer;
 using Renvilia.PHP.Composer.Commands;
 using Renvilia.PHP.Composer.Repositories;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudioTools;
 
 namespace PHP.Project.ComposerUI

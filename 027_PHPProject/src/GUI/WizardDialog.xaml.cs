@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using Debugger;
 using Diagnostics = System.Diagnostics;
 using Renvilia.VisualStudio.Shell;
 using Microsoft.VisualStudioTools;

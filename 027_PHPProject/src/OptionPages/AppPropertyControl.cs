@@ -117,8 +117,8 @@ namespace PHP.Project.OptionPages {
             }
 
             base.Apply();
-            if (env != null) {
-                Project.Environment = env;
+            if (env != null && Project is PHP.VisualStudio.Language.Nodes.Project.Containers.ProjectContainer container) {
+                container.Environment = env;
             }
         }
 

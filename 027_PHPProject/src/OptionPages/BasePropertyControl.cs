@@ -1,6 +1,5 @@
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
-using Renvilia.VisualStudio.ImageCatalog;
 using Renvilia.VisualStudio.Shell;
 using Microsoft.Build.Evaluation;
 using Microsoft.VisualStudio.ComponentModelHost;

@@ -2,7 +2,6 @@ namespace PHP.Project.OptionPages
 {
     using Renvilia.PHP.Nodes.Project;
     using Renvilia.PHP.ProjectEvents;
-    using Renvilia.PHP.ProjectEvents.UI;
     using Renvilia.VisualStudio.ProjectEvents.UI;
     using Renvilia.VisualStudio.Shell;
     using System;

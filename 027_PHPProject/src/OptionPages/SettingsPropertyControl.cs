@@ -39,7 +39,7 @@ namespace PHP.Project.OptionPages
 		/// </summary>
 		IEnumerable<PropertyGridObject.PropertyNode> AsPropertyNodes(string category, IEnumerable<IPropertyKey> properties)
 		{
-			if (properties.IsEmptyForSure())
+			if (properties is ICollection<IPropertyKey> collection && collection.Count == 0)
 				return ArrayUtils<PropertyGridObject.PropertyNode>.Empty;
 
 			return properties.Select(p => new PropertyGridObject.PropertyNode(p, category));
@@ -49,7 +49,7 @@ namespace PHP.Project.OptionPages
 		/// These keys always appear under the "General" category, ahead of any framework
 		/// categories.
 		/// </summary>
-		readonly ICollection<IPropertyKey> GeneralProperties = new[]
+		readonly ICollection<IPropertyKey> GeneralProperties = new IPropertyKey[]
 		{
 			ProjectProperties.IncludePaths,
 			ProjectProperties.EnvironmentVariables,

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudioTools.Project;
 using VSLangProj2;
 
 namespace PHP.Project.Phalanger

@@ -209,15 +209,6 @@ namespace PHP.Project.Phalanger {
                         handled = true;
                         return QueryStatusResult.SUPPORTED | QueryStatusResult.ENABLED;
                 }
-            } else if (cmdGroup == VsMenus.guidStandardCommandSet2K) {
-                var cmdEnum = (VSConstants.VSStd2KCmdID)cmd;
-                switch (cmdEnum) {
-                    case VSConstants.VSStd2KCmdID.PROJSTARTPAGENEW:
-                    case VSConstants.VSStd2KCmdID.PROJSTARTPAGEOPEN:
-                    case VSConstants.VSStd2KCmdID.PROJSTARTPAGEPROPERTIES:
-                        handled = true;
-                        return QueryStatusResult.SUPPORTED | QueryStatusResult.ENABLED;
-                }
             }
             // Commands not listed above keep the base behaviour.
             return base.QueryStatusCommandFromOleCommandTarget(cmdGroup, cmd, out handled);

@@ -369,7 +369,7 @@ namespace PHP.Project.Phalanger {
             set {
                 // The startup object is stored relative to the project home.
                 UIThreadExtensions.GetUIThread(Node.Site).Invoke(() =>
-                    this.Node.ProjectMgr.SetProjectProperty(GeneralPropertyPageTag.StartupObject.ToString(), CommonUtils.GetRelativeFilePath(this.Node.ProjectMgr.ProjectHome, value)));
+                    this.Node.ProjectMgr.SetProjectProperty(GeneralPropertyPageTag.StartupObject.ToString(), Microsoft.VisualStudioTools.CommonUtils.GetRelativeFilePath(this.Node.ProjectMgr.ProjectHome, value)));
             }
         }
 
@@ -377,7 +377,7 @@ namespace PHP.Project.Phalanger {
         public string URL {
             get {
                 // The project URL is returned as an absolute URI string.
-                return CommonUtils.MakeUri(this.Node.ProjectMgr.Url, false).AbsoluteUri;
+                return Microsoft.VisualStudioTools.CommonUtils.MakeUri(this.Node.ProjectMgr.Url, false).AbsoluteUri;
             }
         }
 

@@ -137,21 +137,5 @@ namespace Microsoft.VisualStudioTools.Project
             folders[relativePath] = folder;
             return folder;
         }
-
-        /// <summary>Opens a command prompt in <paramref name="folder"/>, with <paramref name="env"/> added to its environment.</summary>
-        public virtual int OpenCommandPrompt(string folder, IEnumerable<KeyValuePair<string, string>> env)
-        {
-            var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"))
-            {
-                UseShellExecute = false,
-                WorkingDirectory = folder,
-            };
-            if (env != null)
-            {
-                foreach (var pair in env) psi.EnvironmentVariables[pair.Key] = pair.Value;
-            }
-            System.Diagnostics.Process.Start(psi)?.Dispose();
-            return VSConstants.S_OK;
-        }
     }
 }

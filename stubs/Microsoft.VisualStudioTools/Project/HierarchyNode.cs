@@ -12,7 +12,7 @@ namespace Microsoft.VisualStudioTools.Project
     /// A node of the project tree: parent, first child and next sibling, an item id, a caption, and
     /// properties kept in a dictionary by property id.
     /// </summary>
-    public abstract class HierarchyNode : IDisposable
+    public abstract class HierarchyNode
     {
         private readonly Dictionary<int, object> _properties = new Dictionary<int, object>();
         private NodeProperties _nodeProperties;
@@ -152,9 +152,11 @@ namespace Microsoft.VisualStudioTools.Project
         {
         }
 
+        /// <summary>Runs a command on the node; commands the node does not know are not supported.</summary>
         internal virtual int ExecCommandOnNode(Guid cmdGroup, uint cmd, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
             => (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 
+        /// <summary>The status of a command on the node; commands the node does not know are not supported.</summary>
         internal virtual int QueryStatusOnNode(Guid cmdGroup, uint cmd, IntPtr pCmdText, ref QueryStatusResult result)
             => (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 
@@ -164,16 +166,6 @@ namespace Microsoft.VisualStudioTools.Project
             Parent?.RemoveChild(this);
             if (ProjectMgr != null && ID != VSConstants.VSITEMID_NIL) ProjectMgr.ItemIdMap.Remove(this);
             if (removeFromStorage) ItemNode?.RemoveFromProjectFile();
-        }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
         }
 
         public override string ToString() => Caption;

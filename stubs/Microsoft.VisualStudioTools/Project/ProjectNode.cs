@@ -6,6 +6,7 @@ using System.IO;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.OLE.Interop;
 using IOleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 using MSBuild = Microsoft.Build.Evaluation;
 using MSBuildExecution = Microsoft.Build.Execution;
@@ -54,7 +55,7 @@ namespace Microsoft.VisualStudioTools.Project
     /// project, written in memory and to the project), the configurations, the site, and the
     /// hierarchy interface the shell talks to.
     /// </summary>
-    public abstract class ProjectNode : HierarchyNode, IVsHierarchy
+    public abstract class ProjectNode : HierarchyNode, IVsUIHierarchy
     {
         private readonly Dictionary<Type, Guid> _catidMapping = new Dictionary<Type, Guid>();
         private readonly Dictionary<string, string> _propertiesCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -220,6 +221,56 @@ namespace Microsoft.VisualStudioTools.Project
             }
             return null;
         }
+
+        #region IVsUIHierarchy
+
+        /// <summary>
+        /// The status of commands on a node: the project's own answer first (for the project node),
+        /// then the node's.
+        /// </summary>
+        public int QueryStatusCommand(uint itemid, ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
+        {
+            var node = ItemIdMap[itemid];
+            if (node == null) return VSConstants.E_INVALIDARG;
+            for (var i = 0; i < cCmds && i < prgCmds.Length; i++)
+            {
+                var result = QueryStatusResult.NOTSUPPORTED;
+                var handled = false;
+                if (node == this)
+                {
+                    result = QueryStatusCommandFromOleCommandTarget(pguidCmdGroup, prgCmds[i].cmdID, out handled);
+                }
+                if (!handled && ErrorHandler.Failed(node.QueryStatusOnNode(pguidCmdGroup, prgCmds[i].cmdID, pCmdText, ref result)))
+                {
+                    return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
+                }
+                prgCmds[i].cmdf = ToOleCmdf(result);
+            }
+            return VSConstants.S_OK;
+        }
+
+        int IVsUIHierarchy.GetProperty(uint itemid, int propid, out object pvar) => ((IVsHierarchy)this).GetProperty(itemid, propid, out pvar);
+
+        int IVsUIHierarchy.SetProperty(uint itemid, int propid, object var) => ((IVsHierarchy)this).SetProperty(itemid, propid, var);
+
+        public int ExecCommand(uint itemid, ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
+        {
+            var node = ItemIdMap[itemid];
+            return node == null ? VSConstants.E_INVALIDARG : node.ExecCommandOnNode(pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
+        }
+
+        private static uint ToOleCmdf(QueryStatusResult result)
+        {
+            uint cmdf = 0;
+            if ((result & QueryStatusResult.SUPPORTED) != 0) cmdf |= (uint)OLECMDF.OLECMDF_SUPPORTED;
+            if ((result & QueryStatusResult.ENABLED) != 0) cmdf |= (uint)OLECMDF.OLECMDF_ENABLED;
+            if ((result & QueryStatusResult.LATCHED) != 0) cmdf |= (uint)OLECMDF.OLECMDF_LATCHED;
+            if ((result & QueryStatusResult.NINCHED) != 0) cmdf |= (uint)OLECMDF.OLECMDF_NINCHED;
+            if ((result & QueryStatusResult.INVISIBLE) != 0) cmdf |= (uint)OLECMDF.OLECMDF_INVISIBLE;
+            return cmdf;
+        }
+
+        #endregion
 
         #region IVsHierarchy
 

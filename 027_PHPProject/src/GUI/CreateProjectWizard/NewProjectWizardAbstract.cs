@@ -1,9 +1,9 @@
 using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
-using Renvilia.PHP.Nodes.Project.ProjectProperties;
+using static Renvilia.PHP.Nodes.Project.ProjectProperties;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text.Operations;
 using PHP.VisualStudio.Language.Nodes.Project.Helpers;
@@ -25,7 +25,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
     /// <remarks>
     /// These classes maintain a property settings/collection for a Project Wizard.
     /// </remarks>
-    internal abstract class NewProjectWizardAbstract : Renvilia.VisualStudio.Wizards.WizardDialog, IProjectSettingsStorage
+    internal abstract class NewProjectWizardAbstract : PHP.Project.GUI.WizardDialog, IProjectSettingsStorage
     {
         protected abstract string TelemetryEventName { get; }
 
@@ -119,7 +119,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
             // Yields so the progress page can render before the project file is generated.
             await Task.Yield();
 
-            UpdateStatusBar(string.Format(Resources.StatusCreateProjectWizardStarting, Model.ProjectName));
+            UpdateStatusBar(string.Format(PHP.Project.Resources.StatusCreateProjectWizardStarting, Model.ProjectName));
 
             try
             {
@@ -131,7 +131,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
                 if (ErrorHandlerHelpers.IsCancelledException(ex))
                 {
                     progresspage.UpdateStatusText("Cancelled.", "");
-                    UpdateStatusBar(Resources.StatusProjectCreationCancelled);
+                    UpdateStatusBar(PHP.Project.Resources.StatusProjectCreationCancelled);
                 }
                 else
                 {
@@ -142,7 +142,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
 
                     // failed
                     progresspage.ShowErrorText(caption);
-                    UpdateStatusBar(Resources.StatusImportWizardError);
+                    UpdateStatusBar(PHP.Project.Resources.StatusImportWizardError);
                     TrackHelpers.TrackException(ex);
                 }
 

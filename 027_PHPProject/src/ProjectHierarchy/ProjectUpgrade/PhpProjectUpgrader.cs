@@ -26,23 +26,23 @@ namespace PHP.Project.ProjectHierarchy.ProjectUpgrade
         /// Returns null for an empty or missing path. The readers are tried in order, the VsPhp
         /// format first, and the first one that accepts the file wins.
         /// </summary>
-        public static PhpProjectUpgrader TryUpgrade(string filename, IVsUpgradeLogger pLogger)
+        public static PhpProjectUpgrader TryUpgrade(string bstrFileName, IVsUpgradeLogger upgradeLog)
         {
-            if (string.IsNullOrEmpty(filename) || !File.Exists(filename))
+            if (string.IsNullOrEmpty(bstrFileName) || !File.Exists(bstrFileName))
             {
                 return null;
             }
 
-            var vsProject = VsPhpProjectFileReader.TryCreate(filename, pLogger);
+            var vsProject = VsPhpProjectFileReader.TryCreate(bstrFileName, upgradeLog);
             if (vsProject != null)
             {
-                return new PhpProjectUpgrader(filename, vsProject);
+                return new PhpProjectUpgrader(bstrFileName, vsProject);
             }
 
-            var oldProject = OldPhpProjReader.TryCreate(filename);
+            var oldProject = OldPhpProjReader.TryCreate(bstrFileName);
             if (oldProject != null)
             {
-                return new PhpProjectUpgrader(filename, oldProject);
+                return new PhpProjectUpgrader(bstrFileName, oldProject);
             }
 
             return null;

@@ -269,7 +269,7 @@ namespace Renvilia.PHP.LanguageServer
             RegisterNotification<DidReadFileParams>("renvilia/didReadFile", RpcContext.Reader.DidReadFileParams, ProcessDocumentContent);
 
             // notification: workspace/didChangeWorkspaceFolders
-            RegisterNotification<WorkspaceFoldersChangeEvent>("workspace/didChangeWorkspaceFolders", RpcContext.Reader.WorkspaceFoldersChangeEvent, ProcessWorkspaceChangeFolders);
+            RegisterNotification<DidChangeWorkspaceFoldersParams>("workspace/didChangeWorkspaceFolders", RpcContext.Reader.DidChangeWorkspaceFoldersParams, (p, ct) => ProcessWorkspaceChangeFolders(p?.Event, ct));
 
             // This is the standard LSP notification for file-system changes the client watches
             // outside open documents. It is the only registration here without an explanatory

@@ -293,5 +293,36 @@ namespace Renvilia.Text.Snippets
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public override string ToString() => GetTexMateSnippet();
+
+        /// <summary>
+        /// Whether both snippets have the same segments; two empty snippets are equal.
+        /// </summary>
+        public bool Equals(SnippetDefinition other)
+        {
+            var a = _segments ?? Array.Empty<SnippetSegment>();
+            var b = other._segments ?? Array.Empty<SnippetSegment>();
+            if (a.Length != b.Length)
+            {
+                return false;
+            }
+
+            for (int i = 0; i < a.Length; i++)
+            {
+                if (a[i].Type != b[i].Type || a[i].Index != b[i].Index || !string.Equals(a[i].Value, b[i].Value, StringComparison.Ordinal))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        public override bool Equals(object obj) => obj is SnippetDefinition other && Equals(other);
+
+        public override int GetHashCode() => IsEmpty ? 0 : GetTexMateSnippet().GetHashCode();
+
+        public static bool operator ==(SnippetDefinition a, SnippetDefinition b) => a.Equals(b);
+
+        public static bool operator !=(SnippetDefinition a, SnippetDefinition b) => !a.Equals(b);
     }
 }

@@ -25,7 +25,9 @@ namespace Renvilia.PHP.LanguageServer.Protocol;
 // workspace
 [JsonSerializable(typeof(ApplyWorkspaceEditParams))]
 [JsonSerializable(typeof(WorkspaceEdit))]
-[JsonSerializable(typeof(WorkspaceFoldersChangeEvent))]
+[JsonSerializable(typeof(TextDocumentEdit))]
+[JsonSerializable(typeof(RenameFile))]
+[JsonSerializable(typeof(DidChangeWorkspaceFoldersParams))]
 [JsonSerializable(typeof(WorkspaceSymbolParams))]
 [JsonSerializable(typeof(DidChangeWatchedFilesParams))]
 [JsonSerializable(typeof(RegistrationParams<DidChangeWatchedFilesRegistrationOptions>))]

@@ -1,14 +1,13 @@
-using Newtonsoft.Json;
+using System.Text.Json.Serialization;
 
 namespace Renvilia.LanguageServer.Protocol
 {
-    [JsonObject]
     class DidChangeWorkspaceFoldersParams
     {
         /// <summary>
         /// The folders that were added to and removed from the workspace.
         /// </summary>
-        [JsonProperty("event")]
+        [JsonPropertyName("event")]
         public WorkspaceFoldersChangeEvent Event { get; set; }
     }
 }

@@ -1,0 +1,42 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Microsoft.VisualStudio.Shell;
+using PHP.Project.Commands;
+using Renvilia.LicensePackage;
+using Command = Microsoft.VisualStudioTools.Command;
+using Task = System.Threading.Tasks.Task;
+
+namespace PHP.Project
+{
+    /// <summary>
+    /// The PHP tools package: the commands of the PHP menus (the profiler, the about box) and
+    /// the product popup at startup.
+    /// </summary>
+    [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
+    [Guid(GuidList.GuidPhpToolsPkgString)]
+    public sealed class PHPToolsPackage : BasePackage
+    {
+        /// <summary>The command set of the package's commands, which the project wizards raise.</summary>
+        internal static readonly Guid CommandSet = new Guid(Renvilia.VisualStudio.Wizards.BaseWizard.GuidPhpProjectCmdSetString);
+
+        /// <summary>The licensing service of the product, or null while the licensing package is not loaded.</summary>
+        internal LicensingService LicensingSingleton => Renvilia.VisualStudio.Shell.Services.ILicensingService as LicensingService;
+
+        protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
+        {
+            await base.InitializeAsync(cancellationToken, progress);
+            await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+
+            // The wizard commands (NewProjectWizardCommand, ImportWizardCommand, ComposerWizardCommand)
+            // join this list when their files are in the build (see the project file).
+            RegisterCommands(new Command[]
+            {
+                new AboutCommand(this, PkgCmdID.cmdidAbout),
+                new ProfilerCommand(this),
+            }, CommandSet);
+
+            StartupHelper.InstallDialogOnStartup(this);
+        }
+    }
+}

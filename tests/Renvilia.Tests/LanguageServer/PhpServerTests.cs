@@ -1,0 +1,367 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace Renvilia.Tests.LanguageServer
+{
+    /// <summary>
+    /// The language server as its program starts it: LSP messages in, messages out, on a workspace the tests write.
+    /// </summary>
+    public class PhpServerTests : IClassFixture<PhpServerTests.Server>
+    {
+        public const string Greeter = @"<?php
+namespace App;
+
+interface Speaker { public function speak(string $who): string; }
+
+/** A greeter. */
+class Greeter implements Speaker
+{
+    public function speak(string $who): string
+    {
+        return ""Hello "" . $who;
+    }
+}
+
+function main() {
+    $g = new Greeter();
+    echo $g->speak(""world"");
+    undefined_fn();
+}
+";
+
+        public static Dictionary<string, string> Workspace() => new()
+        {
+            ["composer.json"] = @"{ ""name"": ""demo/app"", ""require"": { ""acme/lib"": ""1.0"" }, ""autoload"": { ""psr-4"": { ""App\\"": ""src/"" } } }",
+            ["vendor/composer/installed.json"] = @"{""packages"":[{""name"":""acme/lib"",""version"":""1.0.0"",""type"":""library"",""install-path"":""../acme/lib"",""autoload"":{""psr-4"":{""Acme\\"":""""}}}],""dev"":true,""dev-package-names"":[]}",
+            ["vendor/acme/lib/Util.php"] = "<?php\nnamespace Acme;\nclass Util { public static function id($x) { return $x; } }\n",
+            ["src/Greeter.php"] = Greeter,
+        };
+
+        /// <summary>One server for the requests that change nothing.</summary>
+        public sealed class Server : IDisposable
+        {
+            public LspClient Client { get; } = new LspClient(Workspace());
+
+            public Server() => Client.Open("src/Greeter.php");
+
+            public void Dispose() => Client.Dispose();
+        }
+
+        readonly LspClient _client;
+        readonly string _uri;
+
+        public PhpServerTests(Server server)
+        {
+            _client = server.Client;
+            _uri = _client.Uri("src/Greeter.php");
+        }
+
+        object At(int line, int character) => new { textDocument = new { uri = _uri }, position = new { line, character } };
+
+        object Doc => new { textDocument = new { uri = _uri } };
+
+        static object Range(int l0, int c0, int l1, int c1) => new { start = new { line = l0, character = c0 }, end = new { line = l1, character = c1 } };
+
+        static (int, int, int, int) RangeOf(JsonElement range)
+        {
+            var s = range.GetProperty("start");
+            var e = range.GetProperty("end");
+            return (s.GetProperty("line").GetInt32(), s.GetProperty("character").GetInt32(), e.GetProperty("line").GetInt32(), e.GetProperty("character").GetInt32());
+        }
+
+        [Fact]
+        public void InitializeAnnouncesTheProvidersAndTheCommands()
+        {
+            var capabilities = _client.Initialize.GetProperty("capabilities");
+            Assert.True(capabilities.GetProperty("hoverProvider").GetBoolean());
+            Assert.True(capabilities.GetProperty("documentRangeFormattingProvider").GetBoolean());
+            var commands = capabilities.GetProperty("executeCommandProvider").GetProperty("commands").EnumerateArray().Select(c => c.GetString()).ToList();
+            Assert.Contains("renvilia:organizeUses", commands);
+            Assert.Contains("renvilia:adddocblock", commands);
+        }
+
+        [Fact]
+        public void OpeningAFilePublishesItsProblemsAndDiagnosticsRequestsAnswer()
+        {
+            var published = _client.WaitFor("textDocument/publishDiagnostics", p => p.GetProperty("uri").GetString() == _uri && p.GetProperty("diagnostics").GetArrayLength() > 0);
+            var diagnostic = published.GetProperty("diagnostics")[0];
+            Assert.Equal("PHP0417", diagnostic.GetProperty("code").GetString());
+            Assert.Equal((17, 4, 17, 16), RangeOf(diagnostic.GetProperty("range")));
+
+            var workspace = _client.Request("workspace/diagnostics", new { previousResultIds = Array.Empty<object>() });
+            Assert.Contains(workspace.EnumerateArray(), f => f.GetProperty("uri").GetString() == _uri
+                && f.GetProperty("diagnostics").EnumerateArray().Any(d => d.GetProperty("code").GetString() == "PHP0417"));
+
+            var report = _client.Request("textDocument/diagnostic", Doc);
+            Assert.Equal("full", report.GetProperty("kind").GetString());
+        }
+
+        [Fact]
+        public void HoverShowsTheMethodSignature()
+        {
+            var hover = _client.Request("textDocument/hover", At(16, 14));
+            Assert.Contains("function Greeter::speak(string $who): string", hover.GetProperty("contents").GetRawText());
+        }
+
+        [Fact]
+        public void CompletionAfterTheArrowListsTheMethodAndResolveAddsItsDocumentation()
+        {
+            var list = _client.Request("textDocument/completion", new { textDocument = new { uri = _uri }, position = new { line = 16, character = 13 }, context = new { triggerKind = 1 } });
+            var item = list.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("label").GetString() == "speak");
+
+            var resolved = _client.Request("completionItem/resolve", item);
+            Assert.Contains("function speak(string $who): string", resolved.GetProperty("documentation").GetProperty("value").GetString());
+        }
+
+        [Fact]
+        public void SignatureHelpInsideTheCallNamesTheParameter()
+        {
+            var help = _client.Request("textDocument/signatureHelp", At(16, 20));
+            var signature = help.GetProperty("signatures")[0];
+            Assert.Equal("speak(string $who): string", signature.GetProperty("label").GetString());
+            Assert.Equal(0, help.GetProperty("activeParameter").GetInt32());
+        }
+
+        [Fact]
+        public void DefinitionOfTheInstantiatedClassIsItsDeclaration()
+        {
+            var locations = _client.Request("textDocument/definition", At(15, 14));
+            var location = Assert.Single(locations.EnumerateArray());
+            Assert.Equal(_uri, location.GetProperty("uri").GetString());
+            Assert.Equal((6, 6, 6, 13), RangeOf(location.GetProperty("range")));
+        }
+
+        [Fact]
+        public void NavigationKeptForLicensedUsersAnswersNothingWithoutALicence()
+        {
+            Assert.Equal(JsonValueKind.Null, _client.Request("textDocument/typeDefinition", At(16, 6)).ValueKind);
+            Assert.Equal(JsonValueKind.Null, _client.Request("textDocument/implementation", At(3, 12)).ValueKind);
+            Assert.Equal(JsonValueKind.Null, _client.Request("textDocument/foldingRange", Doc).ValueKind);
+            Assert.Equal(0, _client.Request("textDocument/inlayHint", new { textDocument = new { uri = _uri }, range = Range(0, 0, 19, 0) }).GetArrayLength());
+            Assert.Equal(JsonValueKind.Null, _client.Request("textDocument/prepareCallHierarchy", At(14, 10)).ValueKind);
+            Assert.Equal(JsonValueKind.Null, _client.Request("textDocument/prepareTypeHierarchy", At(6, 8)).ValueKind);
+        }
+
+        [Fact]
+        public void DocumentSymbolsNestTheDeclarationsInTheirNamespace()
+        {
+            var symbols = _client.Request("textDocument/documentSymbol", Doc);
+            var ns = Assert.Single(symbols.EnumerateArray());
+            Assert.Equal("App", ns.GetProperty("name").GetString());
+            var names = ns.GetProperty("children").EnumerateArray().Select(c => c.GetProperty("name").GetString()).ToList();
+            Assert.Equal(new[] { "Speaker", "Greeter", "main()" }, names);
+            var greeter = ns.GetProperty("children").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "Greeter");
+            Assert.Contains(greeter.GetProperty("children").EnumerateArray(), c => c.GetProperty("name").GetString() == "speak()");
+        }
+
+        [Fact]
+        public void WorkspaceSymbolFindsAFunctionByName()
+        {
+            var symbols = _client.Request("workspace/symbol", new { query = "main" });
+            Assert.Contains(symbols.EnumerateArray(), s => s.GetProperty("name").GetString().EndsWith("main", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void RangeFormattingBreaksTheOneLineInterfaceAndOnTypeFormattingAnswers()
+        {
+            var edits = _client.Request("textDocument/rangeFormatting", new { textDocument = new { uri = _uri }, range = Range(0, 0, 9, 0), options = new { tabSize = 4, insertSpaces = true } });
+            Assert.Contains(edits.EnumerateArray(), e => RangeOf(e.GetProperty("range")).Item1 == 3 && e.GetProperty("newText").GetString().StartsWith("\n", StringComparison.Ordinal));
+
+            var typed = _client.Request("textDocument/onTypeFormatting", new { textDocument = new { uri = _uri }, position = new { line = 12, character = 1 }, ch = "}", options = new { tabSize = 4, insertSpaces = true } });
+            Assert.Equal(JsonValueKind.Array, typed.ValueKind);
+        }
+
+        [Fact]
+        public void CodeActionsWithoutALicenceOfferTheNoticeThatItsCommandShows()
+        {
+            var actions = _client.Request("textDocument/codeAction", new { textDocument = new { uri = _uri }, range = Range(17, 4, 17, 16), context = new { diagnostics = Array.Empty<object>() } });
+            var command = actions.EnumerateArray().Select(a => a.GetProperty("command")).First(c => c.GetProperty("command").GetString() == "renvilia:showMessage");
+
+            _client.Request("workspace/executeCommand", new { command = command.GetProperty("command").GetString(), arguments = command.GetProperty("arguments") });
+            var shown = _client.WaitFor("window/showMessage");
+            Assert.Equal(command.GetProperty("arguments")[0].GetString(), shown.GetProperty("message").GetString());
+        }
+
+        [Fact]
+        public void TheDocBlockCommandAsksTheClientToApplyTheEdit()
+        {
+            var offset = Greeter.IndexOf("function main", StringComparison.Ordinal);
+            _client.Request("workspace/executeCommand", new { command = "renvilia:adddocblock", arguments = new object[] { _uri, new { start = offset, length = 0 } } });
+            var edit = _client.WaitFor("workspace/applyEdit");
+            Assert.Contains("/**", edit.GetRawText());
+        }
+
+        [Fact]
+        public void PrepareRenameGivesTheNameAndRenameAnswersWithAnEdit()
+        {
+            var range = _client.Request("textDocument/prepareRename", At(15, 14));
+            Assert.Equal((15, 13, 15, 20), RangeOf(range));
+
+            var edit = _client.Request("textDocument/rename", new { textDocument = new { uri = _uri }, position = new { line = 15, character = 14 }, newName = "Host" });
+            Assert.Equal(JsonValueKind.Object, edit.ValueKind);
+        }
+
+        [Fact]
+        public void SelectionRangesGrowFromTheExpressionToTheClass()
+        {
+            var ranges = _client.Request("textDocument/selectionRange", new { textDocument = new { uri = _uri }, positions = new[] { new { line = 10, character = 27 } } });
+            var chain = new List<(int, int, int, int)>();
+            for (var r = ranges[0]; r.ValueKind == JsonValueKind.Object; r = r.TryGetProperty("parent", out var p) ? p : default)
+            {
+                chain.Add(RangeOf(r.GetProperty("range")));
+            }
+
+            Assert.Equal((10, 8, 10, 31), chain[0]);
+            Assert.Contains((6, 0, 12, 1), chain);
+
+            Assert.Equal(JsonValueKind.Null, _client.Request("textDocument/linkedEditingRange", At(10, 27)).ValueKind);
+        }
+
+        [Fact]
+        public void SemanticTokensMarkTheTypeNamesOfTheFileAndOfARange()
+        {
+            var full = _client.Request("textDocument/semanticTokens/full", Doc).GetProperty("data").EnumerateArray().Select(d => d.GetInt32()).ToArray();
+            Assert.Equal(0, full.Length % 5);
+            Assert.Equal(new[] { 3, 42, 6 }, full.Take(3));   // `string` in the interface, line 3
+
+            var range = _client.Request("textDocument/semanticTokens/range", new { textDocument = new { uri = _uri }, range = Range(8, 0, 9, 0) }).GetProperty("data");
+            Assert.Equal(8, range[0].GetInt32());
+        }
+
+        [Fact]
+        public void CodeLensesStandOnTheDeclarationsAndResolveToAReferenceCount()
+        {
+            var lenses = _client.Request("textDocument/codeLens", Doc);
+            var lens = lenses.EnumerateArray().First(l => l.GetProperty("data").GetProperty("elementName").GetString() == "App\\main");
+
+            var resolved = _client.Request("codeLens/resolve", lens);
+            Assert.EndsWith("references", resolved.GetProperty("command").GetProperty("title").GetString());
+        }
+
+        [Fact]
+        public void InlineCompletionAnswersWithoutAModel()
+        {
+            var result = _client.Request("textDocument/inlineCompletion", new { textDocument = new { uri = _uri }, position = new { line = 17, character = 4 }, context = new { triggerKind = 1 } });
+            Assert.Equal(JsonValueKind.Null, result.ValueKind);
+        }
+
+        [Fact]
+        public void TheWorkspaceIsIndexedWithItsVendorPackage()
+        {
+            var documents = _client.Request("renvilia/project/listDocuments", new { }).EnumerateArray().Select(d => d.GetProperty("uri").GetString()).ToList();
+            Assert.Contains(_uri, documents);
+            Assert.Contains(_client.Uri("vendor/acme/lib/Util.php"), documents);
+        }
+    }
+
+    /// <summary>Jobs that change the workspace or the server, each on a server of its own.</summary>
+    public class PhpServerWorkspaceTests
+    {
+        [Fact]
+        public void EditingTheFileRepublishesItsDiagnosticsAndClosingIsAccepted()
+        {
+            using var client = new LspClient(PhpServerTests.Workspace());
+            var uri = client.Uri("src/Greeter.php");
+            client.Open("src/Greeter.php");
+            client.WaitFor("textDocument/publishDiagnostics", p => p.GetProperty("diagnostics").GetArrayLength() == 1);
+
+            client.Notify("textDocument/didChange", new
+            {
+                textDocument = new { uri, version = 2 },
+                contentChanges = new[] { new { range = new { start = new { line = 17, character = 4 }, end = new { line = 17, character = 16 } }, text = "main" } },
+            });
+            client.WaitFor("textDocument/publishDiagnostics", p => p.GetProperty("uri").GetString() == uri && p.GetProperty("diagnostics").GetArrayLength() == 0);
+
+            client.Notify("textDocument/didClose", new { textDocument = new { uri } });
+            Assert.True(client.ExitedAfterShutdown());
+        }
+
+        [Fact]
+        public void AFileCreatedOnDiskIsIndexedWhenTheWatcherReportsIt()
+        {
+            using var client = new LspClient(PhpServerTests.Workspace());
+            File.WriteAllText(Path.Combine(client.Root, "src/Extra.php"), "<?php\nfunction extra_helper() {}\n");
+            client.Notify("workspace/didChangeWatchedFiles", new { changes = new[] { new { uri = client.Uri("src/Extra.php"), type = 1 } } });
+
+            var documents = Wait(() => client.Request("renvilia/project/listDocuments", new { }).GetRawText(), s => s.Contains("Extra.php"));
+            Assert.Contains("Extra.php", documents);
+        }
+
+        [Fact]
+        public void AnAddedWorkspaceFolderIsIndexed()
+        {
+            using var client = new LspClient(PhpServerTests.Workspace());
+            var other = Directory.CreateDirectory(Path.Combine(client.Root, "..", Path.GetFileName(client.Root) + "-other")).FullName;
+            File.WriteAllText(Path.Combine(other, "Other.php"), "<?php\nclass Other {}\n");
+            try
+            {
+                client.Notify("workspace/didChangeWorkspaceFolders", new { @event = new { added = new[] { new { uri = new Uri(other).AbsoluteUri, name = "other" } }, removed = Array.Empty<object>() } });
+                var documents = Wait(() => client.Request("renvilia/project/listDocuments", new { }).GetRawText(), s => s.Contains("Other.php"));
+                Assert.Contains("Other.php", documents);
+            }
+            finally
+            {
+                Directory.Delete(other, true);
+            }
+        }
+
+        [Fact]
+        public void ConfigurationWithoutNamespacesInTheOutlineListsTheDeclarationsAtTheTop()
+        {
+            using var client = new LspClient(PhpServerTests.Workspace());
+            var doc = new { textDocument = new { uri = client.Uri("src/Greeter.php") } };
+            client.Open("src/Greeter.php");
+            Assert.Equal("App", client.Request("textDocument/documentSymbol", doc)[0].GetProperty("name").GetString());
+
+            client.Notify("workspace/didChangeConfiguration", new { settings = new Dictionary<string, object> { ["outline.showNamespaces"] = false } });
+            var names = Wait(() => client.Request("textDocument/documentSymbol", doc).GetRawText(), s => !s.Contains("\"name\":\"App\""));
+            Assert.Equal(new[] { "Speaker", "Greeter", "main()" }, JsonDocument.Parse(names).RootElement.EnumerateArray().Select(e => e.GetProperty("name").GetString()));
+        }
+
+        [Fact]
+        public void TheMcpServerListsItsToolsAndSearchesSymbols()
+        {
+            using var client = new LspClient(PhpServerTests.Workspace(), arguments: "-mcp");
+            client.Open("src/Greeter.php");
+            var port = client.Initialize.GetProperty("capabilities").GetProperty("mcpServerPort").GetInt32();
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+
+            JsonElement Mcp(string method, object parameters)
+            {
+                var body = JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 1, method, @params = parameters });
+                var content = new StringContent(body);
+                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                var response = http.PostAsync("", content).Result;
+                return JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement.Clone();
+            }
+
+            Mcp("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "test", version = "1" } });
+            var tools = Mcp("tools/list", new { }).GetProperty("result").GetProperty("tools").EnumerateArray().Select(t => t.GetProperty("name").GetString()).ToList();
+            Assert.Contains("php_search_symbol", tools);
+            Assert.Contains("php_get_file_problems", tools);
+
+            var found = Wait(() => Mcp("tools/call", new { name = "php_search_symbol", arguments = new { q = "Greeter" } }).GetRawText(), s => s.Contains("App\\\\Greeter"));
+            Assert.Contains("App\\\\Greeter", found);
+
+            Assert.True(Mcp("tools/call", new { name = "no_such_tool", arguments = new { } }).TryGetProperty("error", out _));
+        }
+
+        static string Wait(Func<string> read, Func<string, bool> done)
+        {
+            string value = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; System.Threading.Thread.Sleep(250))
+            {
+                value = read();
+                if (done(value)) break;
+            }
+
+            return value;
+        }
+    }
+}
