@@ -7,7 +7,6 @@ namespace Renvilia.VisualStudio.Editor.Htmlx
     using Renvilia.PHP.Nodes;
     using Renvilia.PHP.Nodes.Frameworks;
     using Renvilia.PHP.Nodes.Project;
-    using Renvilia.PHP.Symbols;
     using Renvilia.PHP.Syntax;
 
     /// <summary>

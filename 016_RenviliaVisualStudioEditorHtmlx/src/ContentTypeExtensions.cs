@@ -17,7 +17,6 @@ using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.VisualStudio.Utilities;
 using System.Runtime.InteropServices;
 using Microsoft.WebTools.Languages.Html.Editor.Projection;
-using Microsoft.WebTools.Languages.Shared.Utility;
 using Microsoft.WebTools.Languages.Shared.Text;
 using Renvilia.VisualStudio.Shell;
 using Microsoft.VisualStudio;
@@ -61,7 +60,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx
             // Imports every provider registered for the content type, creates one processor from
             // each, then drops the template processor.
             return
-                (from provider in Microsoft.Web.Editor.ComponentLocatorForContentType<IArtifactProcessorProvider, Microsoft.Web.Editor.IComponentContentTypes>.ImportMany(contentType)
+                (from provider in Microsoft.WebTools.Languages.Shared.Editor.ComponentLocatorForContentType<IArtifactProcessorProvider, Microsoft.WebTools.Languages.Shared.Editor.IComponentContentTypes>.ImportMany(contentType)
                  select provider.Value.GetProcessor())
                  .Where(IsNotHtmlTemplateProcessor);
         }
@@ -90,7 +89,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx
         #region OpenF1HelpUrl
 
         [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
-        public static void OpenF1HelpUrl(string url)
+        public static void OpenF1HelpUrl(this string url)
         {
             // A null or empty URL records telemetry and tells the user no help exists instead of
             // starting a process.
@@ -146,6 +145,13 @@ namespace Renvilia.VisualStudio.Editor.Htmlx
         /// base type of the buffer's content type.
         /// </summary>
         public static bool IsOfType(this string contentType, ITextBuffer buffer) => buffer.ContentType.IsOfType(contentType);
+
+        /// <summary>
+        /// The caret of <paramref name="view"/> in its buffer of <paramref name="contentType"/>, or
+        /// null where the caret is not in such a buffer.
+        /// </summary>
+        public static SnapshotPoint? GetCaretPos(this ITextView view, string contentType)
+            => view.Caret.Position.Point.GetPoint(buffer => buffer.ContentType.IsOfType(contentType), PositionAffinity.Successor);
 
         /// <summary>
         /// The span is in the buffer's current snapshot. Returns null when it maps to no projection

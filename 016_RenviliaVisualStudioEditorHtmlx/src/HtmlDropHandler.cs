@@ -1,6 +1,6 @@
 using System.ComponentModel.Composition;
 using System.Linq;
-using Microsoft.Html.Editor.DragDrop;
+using Microsoft.WebTools.Languages.Html.Editor.DragDrop;
 using Microsoft.VisualStudio.Text.Editor.DragDrop;
 using Microsoft.VisualStudio.Text.Projection;
 

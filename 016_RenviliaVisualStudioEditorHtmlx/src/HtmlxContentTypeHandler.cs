@@ -1,8 +1,8 @@
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.WebTools.Languages.Html.Editor.Services;
+using Renvilia.PHP.Editor;
 using Microsoft.WebTools.Languages.Shared.Editor.Services;
-using Microsoft.WebTools.Languages.Shared.Editor.Commanding;
+using Microsoft.WebTools.Languages.Shared.Editor;
 using System;
 using IVsServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 using PHP.VisualStudio.Language.HtmlEditor;

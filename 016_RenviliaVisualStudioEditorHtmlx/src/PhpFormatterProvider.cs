@@ -1,8 +1,7 @@
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Utilities;
-using HtmlEditorSR = Microsoft.Html.Editor.Resources;
 using Microsoft.VisualStudio.Text.Editor;
-using Microsoft.Web.Editor.Formatting;
+using Microsoft.WebTools.Languages.Shared.Editor.Formatting;
 
 namespace Renvilia.VisualStudio.Editor.Htmlx
 {

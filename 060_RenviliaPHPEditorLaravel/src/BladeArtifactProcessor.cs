@@ -11,7 +11,6 @@ using Microsoft.VisualStudio.Utilities;
 using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.WebTools.Languages.Html.Parser.Def;
 using Microsoft.WebTools.Languages.Shared.Text;
-using Microsoft.WebTools.Languages.Shared.Utility;
 
 namespace Renvilia.PHP.Editor.Laravel
 {

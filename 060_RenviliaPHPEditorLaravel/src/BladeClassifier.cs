@@ -4,7 +4,6 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.WebTools.Languages.Html.ContentType.Definitions;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Editor.Laravel.Code;
 using Renvilia.PHP.Blade;
@@ -89,7 +88,7 @@ namespace Renvilia.PHP.Editor.Laravel
 
     [Export(typeof(IClassifierProvider))]
     [ContentType("Blade")]
-    [Order(After = "Microsoft.Html.Editor.Classification.HtmlClassificationProvider")]
+    [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
     class BladeClassifierProvider : IClassifierProvider
     {
         [Import]

@@ -1,4 +1,3 @@
-using Renvilia.PHP.Nodes.Implementation;
 using Renvilia.VisualStudio.Editor.Htmlx;
 using Microsoft.VisualStudio.Text;
 using System;

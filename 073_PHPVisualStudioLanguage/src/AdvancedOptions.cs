@@ -214,8 +214,8 @@ namespace PHP.VisualStudio.Language
                     case DocumentLineEndingSetting.LF: newline = NewLineType.LF; return true;
                     case DocumentLineEndingSetting.CRLF: newline = NewLineType.CRLF; return true;
                     // newline is still assigned on the false path, as the out parameter requires.
-                    // NewLineType.Default has no meaning when false is returned.
-                    default: newline = NewLineType.Default; return false;
+                    // NewLineType.Inherit has no meaning when false is returned.
+                    default: newline = NewLineType.Inherit; return false;
                 }
             }
         }

@@ -14,6 +14,7 @@ using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Ast;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.Syntax;
+using Renvilia.PHP.Syntax.Ast;
 
 namespace PHP.VisualStudio.Language
 {
@@ -49,8 +50,8 @@ namespace PHP.VisualStudio.Language
                 SourceFile(project, document?.FilePath),
                 errorSink,
                 initialState: document.IsWatchWindowFile() ? Renvilia.PHP.Syntax.Lexer.LexicalStates.ST_IN_SCRIPTING : Renvilia.PHP.Syntax.Lexer.LexicalStates.INITIAL,
-                ast: out ast,
-                sink: out sink);
+                out ast,
+                out sink);
 
             // These flags must be set before Parse, since the factory records them while building
             // nodes.
@@ -103,7 +104,7 @@ namespace PHP.VisualStudio.Language
         /// </summary>
         public static GlobalCode CreateEmptyAst(IProjectContainer project, string path, string code, ITextSnapshot snapshot)
         {
-            var ast = new AstSourceUnit(code, SourceFile(project, path));
+            var ast = new AstSourceUnit(code, SourceFile(project, path), project.LanguageFeatures);
             ast.SetEmptyAst();
 
             SetProperties(ast, project, null, null, null, snapshot);

@@ -10,7 +10,6 @@ using Renvilia.PHP.Formatter;
 using Renvilia.VisualStudio.Shell;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.ComponentModelHost;
-using Microsoft.VisualStudio.LanguageServer.Client;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Text;
@@ -158,7 +157,7 @@ namespace PHP.VisualStudio.Language
             ((IServiceContainer)this).AddService(typeof(PhpLanguage), new ServiceCreatorCallback(this.CreateService), true);
             ((IServiceContainer)this).AddService(typeof(PHPProjectionLanguageInfo), new ServiceCreatorCallback(this.CreateService), true);
             ((IServiceContainer)this).AddService(typeof(PhpLibrary), new ServiceCreatorCallback(this.CreateService), true);
-            ((IServiceContainer)this).AddService(typeof(TableDataSource.CommentsTaskTokens), new ServiceCreatorCallback(this.CreateService), true);
+            ((IServiceContainer)this).AddService(typeof(Navigation.TableDataSource.CommentsTaskTokens), new ServiceCreatorCallback(this.CreateService), true);
             ((IServiceContainer)this).AddService(typeof(IIdleHandlerService), new ServiceCreatorCallback(this.CreateService), true);
             ((IServiceContainer)this).AddService(typeof(IOptionsService), new ServiceCreatorCallback(this.CreateService), true);
             ((IServiceContainer)this).AddService(typeof(SolutionHierarchy), new ServiceCreatorCallback(this.CreateService), true);
@@ -203,9 +202,9 @@ namespace PHP.VisualStudio.Language
             {
                 service = new OptionsService(this);
             }
-            else if (typeof(TableDataSource.CommentsTaskTokens) == serviceType)
+            else if (typeof(Navigation.TableDataSource.CommentsTaskTokens) == serviceType)
             {
-                service = TableDataSource.CommentsTaskTokens.GetOrCreateService();
+                service = Navigation.TableDataSource.CommentsTaskTokens.GetOrCreateService();
             }
             else if (typeof(FileExtensionRegistryHelper) == serviceType)
             {

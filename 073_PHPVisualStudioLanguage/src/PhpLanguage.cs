@@ -6,15 +6,11 @@ using System.Linq;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
 using Renvilia.PHP.Syntax;
-using PHP.VisualStudio.Debugger;
-using PHP.VisualStudio.Language.References;
-using PHP.VisualStudio.Language.Commands;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using Renvilia.PHP.Errors;
 using Renvilia.VisualStudio;
-using CTools = Microsoft.Web.Editor.ContainedLanguage.Tools;
 using System.Windows;
 using Renvilia.VisualStudio.Features;
 using Renvilia.VisualStudio.Licensing;
@@ -30,8 +26,9 @@ using PHP.VisualStudio.Language.Classify;
 using Microsoft.VisualStudio.Text.Projection;
 using Microsoft.VisualStudio.Text.Tagging;
 using Renvilia.PHP.CodeSense.Parser;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Span = Renvilia.PHP.Text.Span;
+using Expression = Renvilia.PHP.Syntax.Ast.Expression;
 
 namespace PHP.VisualStudio.Language
 {

@@ -133,8 +133,8 @@ namespace Microsoft.WebTools.Languages.Css.TreeItems
     using Microsoft.WebTools.Languages.Css.Parser;
     using Microsoft.WebTools.Languages.Css.TreeItems.Selectors;
 
-    /// <summary>The root item: the whole text.</summary>
-    public class StyleSheet : ComplexItem
+    /// <summary>The root item: the whole text, a block without braces.</summary>
+    public class StyleSheet : BlockItem
     {
         private readonly int _length;
 

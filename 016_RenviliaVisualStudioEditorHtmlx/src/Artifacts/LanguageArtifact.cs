@@ -1,6 +1,7 @@
+using System.Collections.Generic;
 using Microsoft.WebTools.Languages.Html.Artifacts;
+using Renvilia.PHP.Editor.Language;
 using Microsoft.WebTools.Languages.Shared.Text;
-using Microsoft.WebTools.Languages.Shared.Utility;
 
 namespace Renvilia.VisualStudio.Editor.Htmlx.Artifacts
 {
@@ -24,6 +25,18 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Artifacts
         /// </summary>
         public string Append { get; set; }
 
+        /// <summary>
+        /// Colours of words of the block's language by word ("" colours the whole block), or null.
+        /// </summary>
+        public Dictionary<string, EditorWordColor> WordColors { get; set; }
+
+        /// <summary>
+        /// Creates a new instance of a language artifact whose separators go into the projection.
+        /// </summary>
+        public LanguageArtifact(ITextRange outerRange, int leftLength, int rightLength)
+            : this(outerRange, leftLength, rightLength, true)
+        {
+        }
         /// <summary>
         /// Creates a new instance of a language artifact.
         /// </summary>

@@ -44,7 +44,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Artifacts
         /// <param name="rightLength">The length of the right separator.</param>
         /// <param name="locationKind">Kind of artifact (what tag is used to identify artifacts).</param>
         /// <param name="includeSeparatorsInProjection">Indicates whether php code inbetween <c>&lt;?php</c> and <c>?&gt;</c> is going to be included in the projection.</param>
-        public PhpArtifact(ITextRange outerRange, int leftLength, int rightLength, HtmlLocationKind locationKind = HtmlLocationKind.Unknown, bool includeSeparatorsInProjection = true) :
+        public PhpArtifact(ITextRange outerRange, int leftLength, int rightLength = 0, HtmlLocationKind locationKind = HtmlLocationKind.Unknown, bool includeSeparatorsInProjection = true) :
             base(outerRange, leftLength, rightLength, includeSeparatorsInProjection)
         {
             // The marker comment and trailing newline go around the code in the projection,

@@ -2,9 +2,9 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Artifacts
 {
     using System;
     using System.IO;
-    using Microsoft.Html.Core.Artifacts;
-    using Microsoft.Html.Core.Parser.Def;
-    using Microsoft.Web.Core.Text;
+    using Microsoft.WebTools.Languages.Html.Artifacts;
+    using Microsoft.WebTools.Languages.Html.Parser.Def;
+    using Microsoft.WebTools.Languages.Shared.Text;
     using PHP.Core.Parsers;
 
     /// <summary>

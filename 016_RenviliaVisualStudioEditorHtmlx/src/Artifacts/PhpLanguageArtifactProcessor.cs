@@ -7,7 +7,6 @@ using System;
 using System.Text;
 using PHP.VisualStudio.Language.Editor;
 using PHP.VisualStudio.Language.Nodes;
-using Renvilia.PHP.ErrorReporting;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Text;
 
@@ -146,10 +145,10 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Artifacts {
                                 else
                                     loc = HtmlLocationKind.HTML;
                                 break;
-                            case Renvilia.Html.SimpleHtmlScaner.HtmlTokenCategory.Whitespace:
+                            case Renvilia.Html.SimpleHtmlScaner.HtmlTokenCategory.InTagWhitespace:
                                 priorEquals = false;
                                 break;
-                            case Renvilia.Html.SimpleHtmlScaner.HtmlTokenCategory.Delimiter:
+                            case Renvilia.Html.SimpleHtmlScaner.HtmlTokenCategory.Operator:
                                 priorEquals = true;
                                 break;
                         }

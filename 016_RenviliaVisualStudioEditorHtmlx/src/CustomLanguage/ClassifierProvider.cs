@@ -10,7 +10,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.CustomLanguage
     /// Classifier for projections.
     /// </summary>
     [Export(typeof(IClassifierProvider))]
-    [Order(After = "Microsoft.Html.Editor.Classification.HtmlClassificationProvider")]
+    [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
     [ContentType("XPHP")]
     internal sealed class ClassifierProvider : IClassifierProvider
     {

@@ -1,8 +1,6 @@
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Utilities;
-using HtmlEditorSR = Microsoft.Html.Editor.Resources;
 
-using ContentTypes = Microsoft.Html.Editor.ContentType.ContentTypes;
 
 namespace Renvilia.VisualStudio.Editor.Htmlx.CustomLanguage
 {
@@ -27,7 +25,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.CustomLanguage
         /// </summary>
         internal static IContentType ContentType
         {
-            get { return _contentType ?? (_contentType = Microsoft.Html.Editor.ContentType.ContentTypeManager.GetContentType(XPHP)); }
+            get { return _contentType ?? (_contentType = Microsoft.WebTools.Languages.Html.Editor.ContentType.ContentTypeManager.GetContentType(XPHP)); }
         }
     }
 }

@@ -4,15 +4,14 @@ using Renvilia.PHP.Text;
 using Renvilia.VisualStudio.Editor.Htmlx.Artifacts;
 using Renvilia.VisualStudio.Editor.Htmlx.ContainedLanguage;
 using Renvilia.VisualStudio.Editor.Htmlx.CustomLanguage;
-using Renvilia.VisualStudio.Editor.Htmlx.SyntaxHighlighting;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Editor.ContainedLanguage.Common;
-using Microsoft.Html.Editor.ContainedLanguage.Generators;
-using Microsoft.Html.Editor.ContainedLanguage.Handlers;
-using Microsoft.Html.Editor.Tree;
-using Microsoft.Web.Core.Text;
-using Microsoft.Web.Editor.Services;
-using Microsoft.Web.Editor.Tasks;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Common;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Generators;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Handlers;
+using Microsoft.WebTools.Languages.Html.Editor.Tree;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Editor.Tasks;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
 using PHP.VisualStudio.Language.Editor;
@@ -184,7 +183,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Handlers
         {
             if (EditorTree != null && EditorTree.TextBuffer != null)
             {
-                var document = ServiceManager.GetService<Microsoft.Html.Editor.Document.HtmlEditorDocument>(EditorTree.TextBuffer);
+                var document = ServiceManager.GetService<Microsoft.WebTools.Languages.Html.Editor.Document.HtmlEditorDocument>(EditorTree.TextBuffer);
                 if (document != null)
                 {
                     var frame = global::PHP.VisualStudio.TextViewUtils.GetWindowFrame(HostAdapter.GetTextView(document));

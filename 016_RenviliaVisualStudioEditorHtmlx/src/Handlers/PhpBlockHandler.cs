@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Renvilia.VisualStudio.Editor.Htmlx.Artifacts;
 using Renvilia.VisualStudio.Editor.Htmlx.ContainedLanguage;
@@ -48,6 +49,22 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Handlers
         /// Starts dirty so the first UpdateBuffer builds the block collection.
         /// </summary>
         private bool _dirty = true;
+
+        private List<LanguageBlock> _extraBlocks;
+
+        /// <summary>
+        /// PHP blocks that another handler found (a custom block reported as PHP); projected with
+        /// the PHP artifacts.
+        /// </summary>
+        public List<LanguageBlock> ExtraBlocks
+        {
+            get => _extraBlocks;
+            set
+            {
+                _extraBlocks = value;
+                _dirty = true;
+            }
+        }
 
         void LanguageBlocks_BlockRemoved(object sender, LanguageBlockCollectionEventArgs e)
         {
@@ -101,6 +118,14 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Handlers
 
             // The mappings are produced in block order, so sorting keeps them in ascending source
             // order.
+            if (_extraBlocks != null)
+            {
+                foreach (var block in _extraBlocks)
+                {
+                    blocks.AddBlock(block);
+                }
+            }
+
             blocks.SortByPosition();
             _dirty = false;
         }

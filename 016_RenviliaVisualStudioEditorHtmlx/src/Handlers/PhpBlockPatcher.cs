@@ -6,7 +6,6 @@ using Microsoft.VisualStudio.Utilities;
 using Microsoft.WebTools.Languages.Html.Editor.Projection;
 using Microsoft.WebTools.Languages.Html.Editor.Tree;
 using Microsoft.WebTools.Languages.Shared.Text;
-using Microsoft.WebTools.Languages.Shared.Utility;
 
 namespace Renvilia.VisualStudio.Editor.Htmlx.Handlers
 {

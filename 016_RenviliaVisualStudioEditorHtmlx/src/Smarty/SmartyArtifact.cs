@@ -3,10 +3,10 @@
 using System.Collections.Generic;
 using Renvilia.PHP.Nodes;
 using Renvilia.VisualStudio.Editor.Htmlx.Artifacts;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Tagging;
-using Microsoft.Web.Core.Text;
+using Microsoft.WebTools.Languages.Shared.Text;
 
 #endregion
 

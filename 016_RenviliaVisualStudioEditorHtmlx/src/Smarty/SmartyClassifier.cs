@@ -5,14 +5,14 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using Renvilia.VisualStudio.Editor.Htmlx.Artifacts;
 using Renvilia.VisualStudio.Editor.Htmlx.Smarty.Syntax;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
 using IOleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Core.Text;
-using Microsoft.Web.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
 
 #endregion
 
@@ -23,7 +23,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty
     /// same text.
     /// </summary>
     [Export(typeof(IClassifierProvider))]
-    [Order(After = "Microsoft.Html.Editor.Classification.HtmlClassificationProvider")]
+    [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
     [ContentType("smarty")]
     public class SmartyClassifierProvider : IClassifierProvider
     {

@@ -1,10 +1,10 @@
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 
 namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty
 {
     using Microsoft.VisualStudio.Text;
     using System.Collections.Generic;
-    using Microsoft.Web.Core.Text;
+    using Microsoft.WebTools.Languages.Shared.Text;
 
     public class SmartyCodeArtifactCollection : ArtifactCollection
     {

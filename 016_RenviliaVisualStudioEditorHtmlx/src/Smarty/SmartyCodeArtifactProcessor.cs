@@ -4,13 +4,13 @@ using System.Linq;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Editor.Htmlx.Artifacts;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Core.Parser;
-using Microsoft.Html.Core.Parser.Def;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Parser;
+using Microsoft.WebTools.Languages.Html.Parser.Def;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
-using Microsoft.Web.Core.Text;
-using Microsoft.Web.Editor.Text;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Shared.Editor.Text;
 
 #endregion
 

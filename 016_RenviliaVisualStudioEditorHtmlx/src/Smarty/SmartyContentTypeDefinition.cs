@@ -1,7 +1,7 @@
 namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty
 {
     using System.ComponentModel.Composition;
-    using Microsoft.Html.Editor.ContentType.Def;
+    using Microsoft.WebTools.Languages.Html.Editor.ContentType.Def;
     using Microsoft.VisualStudio.Utilities;
 
     /// <summary>

@@ -1,11 +1,11 @@
 #region Using
 
 using System.ComponentModel.Composition;
-using Microsoft.Html.Editor.ContentType.Def;
-using Microsoft.Html.Editor.ContentType.Handlers;
+using Microsoft.WebTools.Languages.Html.Editor.ContentType.Def;
+using Microsoft.WebTools.Languages.Html.Editor.ContentType.Handlers;
 using Microsoft.VisualStudio.Utilities;
 using Renvilia.PHP.Nodes.Providers;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 
 #endregion
 

@@ -1,7 +1,7 @@
 namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty
 {
     using System.ComponentModel.Composition;
-    using Microsoft.Web.Editor.Formatting;
+    using Microsoft.WebTools.Languages.Shared.Editor.Formatting;
     using Microsoft.VisualStudio.Utilities;
 
     /// <summary>

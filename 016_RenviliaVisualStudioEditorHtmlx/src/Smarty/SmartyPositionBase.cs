@@ -6,16 +6,16 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty
     using Renvilia.PHP.Nodes.Tables;
     using Renvilia.PHP.Syntax;
     using Renvilia.VisualStudio.Editor.Htmlx.Artifacts;
-    using Microsoft.Html.Core.Artifacts;
-    using Microsoft.Html.Editor.Classification;
+    using Microsoft.WebTools.Languages.Html.Artifacts;
+    using Microsoft.WebTools.Languages.Html.Editor.Classification;
     using Microsoft.VisualStudio.Text;
     using Microsoft.VisualStudio.Text.Editor;
     using global::PHP.VisualStudio.Language.Nodes.Project;
     using System;
     using System.Linq;
-    using Microsoft.Web.Core.Text;
-    using Microsoft.Web.Editor.Services;
-    using Microsoft.Web.Editor.Text;
+    using Microsoft.WebTools.Languages.Shared.Text;
+    using Microsoft.WebTools.Languages.Shared.Editor.Services;
+    using Microsoft.WebTools.Languages.Shared.Editor.Text;
 
     /// <summary>
     /// Base for completion and quick-info sources: maps a caret position in a Smarty block to the

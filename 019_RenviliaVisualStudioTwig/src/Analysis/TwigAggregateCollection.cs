@@ -11,6 +11,7 @@ using Renvilia.VisualStudio.Editor.Htmlx;
 using Renvilia.VisualStudio.Twig.Common;
 using Renvilia.VisualStudio.Twig.Completion;
 using Microsoft.VisualStudio.Text;
+using Span = Microsoft.VisualStudio.Text.Span;
 
 namespace Renvilia.VisualStudio.Twig.Analysis
 {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
-using Renvilia.PHP.ControlFlow.Analysis.Types;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;

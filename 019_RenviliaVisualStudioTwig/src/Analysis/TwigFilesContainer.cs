@@ -12,7 +12,7 @@ using Renvilia.PHP.Syntax.Ast;
 using Renvilia.Twig.Parser;
 using Renvilia.Twig.Parser.FilterInterface;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.VisualStudio.Twig.Code;
 using Renvilia.VisualStudio.Twig.Errors;
 using Microsoft.VisualStudio.Shell;
@@ -81,9 +81,9 @@ namespace Renvilia.VisualStudio.Twig.Analysis
                 {
                     switch (e.Type)
                     {
-                        case FolderContentChangedEventArgs.EventType.FileAdded: FileAdded(e.FullPath); break;
-                        case FolderContentChangedEventArgs.EventType.FileRemoved: FileRemoved(e.FullPath); break;
-                        case FolderContentChangedEventArgs.EventType.FileModified: FileModified(e.FullPath); break;
+                        case FolderContentChangedEventArgs.EventType.Added: FileAdded(e.FullPath); break;
+                        case FolderContentChangedEventArgs.EventType.Removed: FileRemoved(e.FullPath); break;
+                        case FolderContentChangedEventArgs.EventType.Modified: FileModified(e.FullPath); break;
                     }
                 };
 
@@ -211,7 +211,7 @@ namespace Renvilia.VisualStudio.Twig.Analysis
                 {
                     // Each parse builds a fresh lexer and template from the text read, and the
                     // result replaces any earlier entry for the same path.
-                    var template = new TwigTemplate("index", null, filename, new CompliantTwigLexer(new TwigLexer(new StringReader(code))), LineBreaks.Create(code), _filters);
+                    var template = new TwigTemplate("index", null, filename, new CompliantTwigLexer(new TwigLexer(new StringReader(code))), Renvilia.PHP.Text.LineBreaks.Create(code), _filters);
                     template.Parse(_factory, new TwigErrorSink());
                     FileOpened(templates, filename, template);
                 });

@@ -81,7 +81,7 @@ namespace Renvilia.VisualStudio.Twig.Analysis
                     var formalParams = new FormalParam[filter.RequiredParamsCount];
                     for (int i = 0; i < formalParams.Length; i++)
                     {
-                        formalParams[i] = FormalParam.Create(new VariableNameRef(Renvilia.PHP.Text.Span.Invalid, filter.GetParameterName(i)));
+                        formalParams[i] = FormalParam.Create(Renvilia.PHP.Text.Span.Invalid, new VariableNameRef(Renvilia.PHP.Text.Span.Invalid, filter.GetParameterName(i)), null, FormalParam.Flags.None, null);
                     }
 
                     return new Signature(false, formalParams, Renvilia.PHP.Text.Span.Invalid);

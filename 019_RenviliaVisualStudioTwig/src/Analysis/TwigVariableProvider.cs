@@ -33,9 +33,10 @@ namespace Renvilia.VisualStudio.Twig.Analysis
 
         static private IEnumerable<INode> EnumerateTwigVariables(IFileInfo file)
         {
-            var visitor = new TwigAssignVisitor(file.Project);
+            var visitor = new TwigAssignVisitor();
+            visitor.SetProject(file.Project);
             file.Ast.VisitMe(visitor);
-            return visitor.Variables;
+            return visitor.Constructs;
         }
 
         /// <summary>

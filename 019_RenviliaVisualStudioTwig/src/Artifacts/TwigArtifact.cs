@@ -3,8 +3,7 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
     using Microsoft.VisualStudio.Text;
     using Microsoft.WebTools.Languages.Html.Artifacts;
     using Microsoft.WebTools.Languages.Shared.Text;
-    using Microsoft.WebTools.Languages.Shared.Utility;
-
+    
     /// <summary>
     /// A template block treated as embedded code by the HTML editor, with the left separator
     /// counted as part of its content.

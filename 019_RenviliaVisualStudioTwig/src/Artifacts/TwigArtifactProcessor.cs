@@ -83,35 +83,35 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
 
                 switch (type)
                 {
-                    case TwigTokens.VARIABLE_BLOCK_END:
+                    case TwigEditorTokens.VARIABLE_BLOCK_END:
                         // Trailing whitespace is cut off the end token, so the range stops at the
                         // closing delimiter; both separators count as two characters.
                         var _varBlockRange = new TextRange(span.Start, text2.TrimEnd(EngineUtils.Whitespaces).Length);
                         artifactCollection.Add(new TwigArtifact(_buffer.CurrentSnapshot, _varBlockRange, 2, 2));
                         break;
 
-                    case TwigTokens.CONTROL_BLOCK_END:
+                    case TwigEditorTokens.CONTROL_BLOCK_END:
                         var _blockRange = new TextRange(span.Start, text2.TrimEnd(EngineUtils.Whitespaces).Length);
                         artifactCollection.Add(new TwigArtifact(_buffer.CurrentSnapshot, _blockRange, 2, 2));
                         break;
 
-                    case TwigTokens.COMMENT_BLOCK_END:
+                    case TwigEditorTokens.COMMENT_BLOCK_END:
                         var _commentRange = new TextRange(span.Start, text2.TrimEnd(EngineUtils.Whitespaces).Length);
                         artifactCollection.Add(new TwigArtifact(_buffer.CurrentSnapshot, _commentRange, 2, 2));
                         break;
 
-                    case TwigTokens.VARIABLE_BLOCK_BEGIN_WITH_TRIM:
-                    case TwigTokens.CONTROL_BLOCK_BEGIN_WITH_TRIM:
-                    case TwigTokens.COMMENT_BLOCK_BEGIN_WITH_TRIM:
+                    case TwigEditorTokens.VARIABLE_BLOCK_BEGIN_WITH_TRIM:
+                    case TwigEditorTokens.CONTROL_BLOCK_BEGIN_WITH_TRIM:
+                    case TwigEditorTokens.COMMENT_BLOCK_BEGIN_WITH_TRIM:
                         // Trimmed begin tokens are remembered so the matching trimmed end can span
                         // from them; the range starts at the begin token, not at the end token's
                         // start.
                         previousSpan = span;
                         break;
 
-                    case TwigTokens.VARIABLE_BLOCK_END_WITH_TRIM:
-                    case TwigTokens.CONTROL_BLOCK_END_WITH_TRIM:
-                    case TwigTokens.COMMENT_BLOCK_END_WITH_TRIM:
+                    case TwigEditorTokens.VARIABLE_BLOCK_END_WITH_TRIM:
+                    case TwigEditorTokens.CONTROL_BLOCK_END_WITH_TRIM:
+                    case TwigEditorTokens.COMMENT_BLOCK_END_WITH_TRIM:
                         // Runs from the remembered begin to the end of the closing token without
                         // trailing whitespace: a begin at 5 and an end token at 20 whose trimmed
                         // text is 3 long give start 5, length 18.

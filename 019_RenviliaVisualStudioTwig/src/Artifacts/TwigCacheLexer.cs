@@ -11,7 +11,7 @@ using ParserErrors = Renvilia.Twig.Parser.Errors.Errors;
 using PHP = Renvilia.PHP;
 using Renvilia.PHP.Errors;
 using Span = Renvilia.PHP.Text.Span;
-using SemanticValueType = Renvilia.Twig.Parser.SemanticValueType;
+using SemanticValueType = Renvilia.PHP.Syntax.SemanticValueType;
 
 namespace Renvilia.VisualStudio.Twig.Artifacts
 {
@@ -136,11 +136,11 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
         {
             switch (t)
             {
-                case TwigTokens.Space:
-                case TwigTokens.Tab:
-                case TwigTokens.ControlReturn:
-                case TwigTokens.NewLine:
-                case TwigTokens.FormFeed:
+                case TwigEditorTokens.Space:
+                case TwigEditorTokens.Tab:
+                case TwigEditorTokens.ControlReturn:
+                case TwigEditorTokens.NewLine:
+                case TwigEditorTokens.FormFeed:
                     return true;
             }
 

@@ -6,6 +6,7 @@ namespace Renvilia.VisualStudio.Twig.Classifier
     using Renvilia.PHP.Text;
     using Renvilia.Twig.Parser;
     using Renvilia.VisualStudio.Editor.Htmlx;
+    using Renvilia.VisualStudio.Shell;
     using Renvilia.VisualStudio.Twig.Code;
     using Renvilia.VisualStudio.Twig.Common;
     using Microsoft.VisualStudio.Text;
@@ -80,63 +81,63 @@ namespace Renvilia.VisualStudio.Twig.Classifier
             switch (token)
             {
                 // operations
-                case TwigTokens.T_MINUS:
-                case TwigTokens.T_PLUS:
-                case TwigTokens.T_MODULUS:
-                case TwigTokens.T_ASTERISK:
-                case TwigTokens.T_DIVIDE:
-                case TwigTokens.T_GREATER:
-                case TwigTokens.T_ASSIGN:
-                case TwigTokens.T_LESS:
-                case TwigTokens.T_BIT_NOT:
+                case TwigEditorTokens.T_MINUS:
+                case TwigEditorTokens.T_PLUS:
+                case TwigEditorTokens.T_MODULUS:
+                case TwigEditorTokens.T_ASTERISK:
+                case TwigEditorTokens.T_DIVIDE:
+                case TwigEditorTokens.T_GREATER:
+                case TwigEditorTokens.T_ASSIGN:
+                case TwigEditorTokens.T_LESS:
+                case TwigEditorTokens.T_BIT_NOT:
 
-                case TwigTokens.T_POWER:
-                case TwigTokens.T_INT_DIVIDE:
-                case TwigTokens.T_MODULUS_ASSIGN:
-                case TwigTokens.T_MUL_ASSIGN:
-                case TwigTokens.T_MINUS_ASSIGN:
-                case TwigTokens.T_PLUS_ASSIGN:
-                case TwigTokens.T_CONCAT_ASSIGN:
+                case TwigEditorTokens.T_POWER:
+                case TwigEditorTokens.T_INT_DIVIDE:
+                case TwigEditorTokens.T_MODULUS_ASSIGN:
+                case TwigEditorTokens.T_MUL_ASSIGN:
+                case TwigEditorTokens.T_MINUS_ASSIGN:
+                case TwigEditorTokens.T_PLUS_ASSIGN:
+                case TwigEditorTokens.T_CONCAT_ASSIGN:
 
-                case TwigTokens.T_REL_NOT_EQUAL2:
-                case TwigTokens.T_REL_NOT_EQUAL:
-                case TwigTokens.T_REL_EQUAL:
-                case TwigTokens.T_REL_SMALLER_OR_EQUAL:
-                case TwigTokens.T_REL_GREATER_OR_EQUAL:
+                case TwigEditorTokens.T_REL_NOT_EQUAL2:
+                case TwigEditorTokens.T_REL_NOT_EQUAL:
+                case TwigEditorTokens.T_REL_EQUAL:
+                case TwigEditorTokens.T_REL_SMALLER_OR_EQUAL:
+                case TwigEditorTokens.T_REL_GREATER_OR_EQUAL:
 
-                case TwigTokens.T_LOG_AND:
-                case TwigTokens.T_LOG_OR:
+                case TwigEditorTokens.T_LOG_AND:
+                case TwigEditorTokens.T_LOG_OR:
 
-                case TwigTokens.T_NULL_COALESCING:
-                case TwigTokens.T_SPACESHIP:
+                case TwigEditorTokens.T_NULL_COALESCING:
+                case TwigEditorTokens.T_SPACESHIP:
                     return _operator;
 
                 // keywords
-                case TwigTokens.T_AND:
-                case TwigTokens.T_OR:
-                case TwigTokens.T_XOR:
-                case TwigTokens.T_NOT:
+                case TwigEditorTokens.T_AND:
+                case TwigEditorTokens.T_OR:
+                case TwigEditorTokens.T_XOR:
+                case TwigEditorTokens.T_NOT:
 
-                case TwigTokens.T_AS:
-                case TwigTokens.T_IN:
+                case TwigEditorTokens.T_AS:
+                case TwigEditorTokens.T_IN:
 
-                case TwigTokens.T_EMBED:
-                case TwigTokens.T_ENDSPACELESS:
-                case TwigTokens.T_AUTOESCAPE:
-                case TwigTokens.T_ENDAUTOESCAPE:
-                case TwigTokens.T_FILTER:
-                case TwigTokens.T_ENDFILTER:
-                case TwigTokens.T_WITH:
-                case TwigTokens.T_ENDWITH:
-                case TwigTokens.T_SPACELESS:
-                case TwigTokens.T_OUT:
-                case TwigTokens.T_INCLUDE:
-                case TwigTokens.T_IMPORT:
-                case TwigTokens.T_ENDFOR:
-                case TwigTokens.T_FOR:
-                case TwigTokens.T_ENDIF:
-                case TwigTokens.T_ELSE:
-                case TwigTokens.T_IF:
+                case TwigEditorTokens.T_EMBED:
+                case TwigEditorTokens.T_ENDSPACELESS:
+                case TwigEditorTokens.T_AUTOESCAPE:
+                case TwigEditorTokens.T_ENDAUTOESCAPE:
+                case TwigEditorTokens.T_FILTER:
+                case TwigEditorTokens.T_ENDFILTER:
+                case TwigEditorTokens.T_WITH:
+                case TwigEditorTokens.T_ENDWITH:
+                case TwigEditorTokens.T_SPACELESS:
+                case TwigEditorTokens.T_OUT:
+                case TwigEditorTokens.T_INCLUDE:
+                case TwigEditorTokens.T_IMPORT:
+                case TwigEditorTokens.T_ENDFOR:
+                case TwigEditorTokens.T_FOR:
+                case TwigEditorTokens.T_ENDIF:
+                case TwigEditorTokens.T_ELSE:
+                case TwigEditorTokens.T_IF:
                     // A keyword token used where the AST records a name, such as a variable called
                     // "for", is coloured as a variable.
                     if (_ast.Names.IsName(text, position.ToVsSpan()))
@@ -145,36 +146,36 @@ namespace Renvilia.VisualStudio.Twig.Classifier
 
                 // delimiters
                 case TwigTokens.T_COLON:
-                case TwigTokens.T_QUESTION_MARK:
+                case TwigEditorTokens.T_QUESTION_MARK:
                 case TwigTokens.T_DOT:
                 case TwigTokens.T_COMMA:
-                case TwigTokens.T_SEMI:
-                case TwigTokens.T_CLOSE_PARENTHESIS:
-                case TwigTokens.T_OPEN_BRACKET:
-                case TwigTokens.T_CLOSE_CURLY:
-                case TwigTokens.T_OPEN_PARENTHESIS:
-                case TwigTokens.T_CLOSE_BRACKET:
-                case TwigTokens.T_OPEN_CURLY:
+                case TwigEditorTokens.T_SEMI:
+                case TwigEditorTokens.T_CLOSE_PARENTHESIS:
+                case TwigEditorTokens.T_OPEN_BRACKET:
+                case TwigEditorTokens.T_CLOSE_CURLY:
+                case TwigEditorTokens.T_OPEN_PARENTHESIS:
+                case TwigEditorTokens.T_CLOSE_BRACKET:
+                case TwigEditorTokens.T_OPEN_CURLY:
                     return _delimiter;
 
                 // strings
-                case TwigTokens.T_START_STRING:
+                case TwigEditorTokens.T_START_STRING:
                     return _string;
-                case TwigTokens.T_ENCAPSULATED_AND_WHITESPACE:
-                case TwigTokens.T_ES_COMPLETE_EXPANSION:
-                case TwigTokens.T_END_STRING:
+                case TwigEditorTokens.T_ENCAPSULATED_AND_WHITESPACE:
+                case TwigEditorTokens.T_ES_COMPLETE_EXPANSION:
+                case TwigEditorTokens.T_END_STRING:
                     return _string;
 
                 // Whitespace, content and HTML tokens get comment colouring. T_HTML tokens never
                 // reach this method because GetClassificationSpans filters them out.
-                case TwigTokens.T_WHITESPACE:
-                case TwigTokens.T_CONTENT:
-                case TwigTokens.T_HTML:
+                case TwigEditorTokens.T_WHITESPACE:
+                case TwigEditorTokens.T_CONTENT:
+                case TwigEditorTokens.T_HTML:
                     return _comment;
 
-                case TwigTokens.T_NAME:
+                case TwigEditorTokens.T_NAME:
                     return _variable;
-                case TwigTokens.T_NUMBER:
+                case TwigEditorTokens.T_NUMBER:
                     return _number;
             }
 
@@ -207,7 +208,7 @@ namespace Renvilia.VisualStudio.Twig.Classifier
             // HTML tokens are left unclassified so that the HTML classifier's colouring shows
             // through.
             return _tokens.GetTokens(span)
-                .Where(t => t.Token != TwigTokens.T_HTML)
+                .Where(t => t.Token != TwigEditorTokens.T_HTML)
                 .Select(t => new ClassificationSpan(
                     new SnapshotSpan(span.Snapshot, t.Position),
                     TokenToClassification(

@@ -11,7 +11,7 @@ namespace Renvilia.VisualStudio.Twig.Classifier
     /// </summary>
     [Export(typeof(IClassifierProvider))]
     [ContentType("Twigx")]
-    [Order(After = "Microsoft.Html.Editor.Classification.HtmlClassificationProvider")]
+    [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
     internal class TwigClassifierProvider : IClassifierProvider
     {
         [Import]

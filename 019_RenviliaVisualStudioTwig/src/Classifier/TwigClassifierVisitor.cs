@@ -141,7 +141,7 @@ namespace Renvilia.VisualStudio.Twig.Classifier
         /// </summary>
         public override void VisitBinaryEx(BinaryEx x)
         {
-            if (x.Operation == Operations.Var)
+            if (x.Operation == Operations.Assign)
             {
                 if (x.LeftExpr is ArrayEx innerk && x.LeftExpr.Operation == Operations.Array)
                 {

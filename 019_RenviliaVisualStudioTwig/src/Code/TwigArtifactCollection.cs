@@ -1,6 +1,6 @@
 using Renvilia.VisualStudio.Editor.Htmlx;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Web.Core.Text;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Shared.Text;
 using System;
 using System.Collections.Generic;
 

@@ -2,7 +2,7 @@ using Renvilia.PHP.Errors;
 using Renvilia.PHP.Syntax;
 using Renvilia.Twig.Parser;
 using Renvilia.VisualStudio.Twig.Common;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.VisualStudio.Text;
 using System;
 using System.Collections.Generic;

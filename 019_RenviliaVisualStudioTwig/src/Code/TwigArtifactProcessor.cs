@@ -4,9 +4,9 @@ using System.IO;
 
 using Microsoft.VisualStudio.Text;
 
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Web.Core.Text;
-using Microsoft.Html.Core.Parser.Def;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Html.Parser.Def;
 using Renvilia.PHP.Errors;
 using Renvilia.Twig.Parser;
 using Renvilia.VisualStudio.Twig.Common;

@@ -16,7 +16,6 @@ using PHP.VisualStudio.Language.Nodes.Project;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Providers;
 using Microsoft.VisualStudio.Language.Intellisense;
-using Renvilia.VisualStudio.Twig.LanguageService;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Errors;
 
@@ -126,7 +125,7 @@ namespace Renvilia.VisualStudio.Twig.Code
             // delay only pushes that parse back.
             buffer.Changed += Buffer_Changed;
             _templateVersion = buffer.CurrentSnapshot.Version;
-            _path = buffer.TextDocument()?.FilePath;
+            _path = Renvilia.VisualStudio.Editor.Htmlx.ContentTypeExtensions.GetTextDocument(buffer)?.FilePath;
             _filters = new TwigFilterInterface(_tables.Tables);
             _lexer = new TwigCacheLexer(buffer);
             // The lexer is passed twice and also owns the current snapshot, so each parse reads

@@ -1,12 +1,12 @@
 using Renvilia.VisualStudio.Twig.Common;
 using Renvilia.Web.DefaultEditor.Classification;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
-using Microsoft.Web.Core.Text;
+using Microsoft.WebTools.Languages.Shared.Text;
 
 namespace Renvilia.VisualStudio.Twig.Code
 {

@@ -39,19 +39,19 @@ namespace Renvilia.VisualStudio.Twig.Code
                 switch (this.Token)
                 {
                     //delimiters (e.g. operators)
-                    case TwigTokens.T_PERCENT:
+                    case TwigEditorTokens.T_PERCENT:
                     case TwigTokens.T_LPAREN:
                     case TwigTokens.T_RPAREN:
-                    case TwigTokens.T_STAR:
-                    case TwigTokens.T_PLUS:
+                    case TwigEditorTokens.T_STAR:
+                    case TwigEditorTokens.T_PLUS:
                     case TwigTokens.T_COMMA:
-                    case TwigTokens.T_MINUS:
+                    case TwigEditorTokens.T_MINUS:
                     case TwigTokens.T_DOT:
-                    case TwigTokens.T_SLASH:
+                    case TwigEditorTokens.T_SLASH:
                     case TwigTokens.T_COLON:
-                    case TwigTokens.T_LT:
-                    case TwigTokens.T_ASSIGN:
-                    case TwigTokens.T_GT:
+                    case TwigEditorTokens.T_LT:
+                    case TwigEditorTokens.T_ASSIGN:
+                    case TwigEditorTokens.T_GT:
                     case TwigTokens.T_QUESTION:
                     case TwigTokens.T_LBRACKET:
                     case TwigTokens.T_RBRACKET:
@@ -75,13 +75,13 @@ namespace Renvilia.VisualStudio.Twig.Code
             {
                 switch (this.Token)
                 {
-                    case TwigTokens.T_BLOCK_START:
-                    case TwigTokens.T_BLOCK_END:
-                    case TwigTokens.T_VARIABLE_START:
-                    case TwigTokens.T_VARIABLE_END:
-                    case TwigTokens.T_COMMENT_START:
-                    case TwigTokens.T_COMMENT_END:
-                    case TwigTokens.T_EOL:
+                    case TwigEditorTokens.T_BLOCK_START:
+                    case TwigEditorTokens.T_BLOCK_END:
+                    case TwigEditorTokens.T_VARIABLE_START:
+                    case TwigEditorTokens.T_VARIABLE_END:
+                    case TwigEditorTokens.T_COMMENT_START:
+                    case TwigEditorTokens.T_COMMENT_END:
+                    case TwigEditorTokens.T_EOL:
                         return true;
                 }
                 return false;
@@ -227,7 +227,7 @@ namespace Renvilia.VisualStudio.Twig.Code
 
                         // End-of-line tokens, empty spans and invalid positions never enter the
                         // list, so the stored tokens have non-empty spans.
-                        if (tt != TwigTokens.T_EOL && span.IsValid && span.Length > 0 && span.Start >= 0)
+                        if (tt != TwigEditorTokens.T_EOL && span.IsValid && span.Length > 0 && span.Start >= 0)
                         {
                             this._tokens.Add(new TwigToken(
                                 tt,
@@ -240,12 +240,12 @@ namespace Renvilia.VisualStudio.Twig.Code
 
                     // When the text ends in raw data, a T_ECHO token spanning from offset 0 to the
                     // start of that raw data is inserted just before it.
-                    if (_tokens.Count != 0 && _tokens[_tokens.Count - 1].Token == TwigTokens.T_RAW_DATA)
+                    if (_tokens.Count != 0 && _tokens[_tokens.Count - 1].Token == TwigEditorTokens.T_RAW_DATA)
                     {
                         var fakesp = Microsoft.VisualStudio.Text.Span.FromBounds(0, _tokens[_tokens.Count - 1].Position.Start);
                         // Inserting shifts the final token one index up, so the state rule is
                         // checked against the count before the insert.
-                        _tokens.Insert(_tokens.Count - 1, new TwigToken(TwigTokens.T_ECHO, fakesp, phpText.Substring(fakesp.Start, fakesp.Length), default, _tokens.Count % _stateCount == 0 ? new TwigLexerState<TwigLexer.LexicalStates>?(lexer.CompleteState) : null));
+                        _tokens.Insert(_tokens.Count - 1, new TwigToken(TwigEditorTokens.T_ECHO, fakesp, phpText.Substring(fakesp.Start, fakesp.Length), default, _tokens.Count % _stateCount == 0 ? new TwigLexerState<TwigLexer.LexicalStates>?(lexer.CompleteState) : null));
                     }
 
                     _errors = errors.Errors;
@@ -293,7 +293,7 @@ namespace Renvilia.VisualStudio.Twig.Code
                 {
                     if (result_token.Position.Start == point.Position)
                     {
-                        if (result_token.Token == TwigTokens.T_COMMENT_END || result_token.Token == TwigTokens.T_BLOCK_END)
+                        if (result_token.Token == TwigEditorTokens.T_COMMENT_END || result_token.Token == TwigEditorTokens.T_BLOCK_END)
                         {
                             if (_tokens[index - 1].Position.ContainsInclusive(point.Position))
                             {

@@ -10,13 +10,13 @@ using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Shell;
 using Renvilia.VisualStudio.Shell.Services;
 using Renvilia.VisualStudio.Twig.Common;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
-using Microsoft.Web.Core.Text;
-using Microsoft.Web.Editor;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Shared.Editor;
 using PHP.VisualStudio.Language.Navigation;
 
 namespace Renvilia.VisualStudio.Twig.Code

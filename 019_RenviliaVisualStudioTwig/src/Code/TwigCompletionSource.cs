@@ -1,7 +1,7 @@
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.PHP.Syntax;
 using Renvilia.VisualStudio.Twig.Common;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using PHP.VisualStudio.Language.Nodes;
@@ -10,10 +10,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Text.Classification;
-using Microsoft.Web.Core;
+using Microsoft.WebTools.Languages.Shared;
 using Renvilia.PHP.Syntax.Ast;
-using Microsoft.Web.Core.Text;
-using Microsoft.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
 
 
 namespace Renvilia.VisualStudio.Twig.Code

@@ -1,15 +1,15 @@
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Core.Collections.Generic;
-using Microsoft.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Collections.Generic;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor;
-using Microsoft.Web.Editor.Controller;
-using Microsoft.Web.Editor.Document;
-using Microsoft.Web.Editor.Outlining;
-using Microsoft.Web.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Editor;
+using Microsoft.WebTools.Languages.Shared.Editor.Controller;
+using Microsoft.WebTools.Languages.Shared.Editor.Document;
+using Microsoft.WebTools.Languages.Shared.Editor.Outlining;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 

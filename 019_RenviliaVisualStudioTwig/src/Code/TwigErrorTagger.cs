@@ -1,7 +1,7 @@
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Tagging;
 using Renvilia.VisualStudio.Twig.Common;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using System;
 using System.Linq;
 using System.Collections.Generic;

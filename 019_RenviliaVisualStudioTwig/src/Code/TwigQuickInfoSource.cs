@@ -6,11 +6,11 @@ using Renvilia.PHP.Nodes.Providers;
 using Renvilia.PHP.Syntax;
 using Renvilia.Twig.Parser;
 using Renvilia.VisualStudio.Twig.Code;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
-using Microsoft.Web.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
 using PHP.VisualStudio.Language.Nodes.Project;
 
 namespace Renvilia.VisualStudio.Twig.Code

@@ -18,8 +18,8 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor;
-using Microsoft.Web.Editor.BraceMatching;
+using Microsoft.WebTools.Languages.Shared.Editor;
+using Microsoft.WebTools.Languages.Shared.Editor.BraceMatching;
 using Renvilia.VisualStudio.Utilities;
 using Span = Microsoft.VisualStudio.Text.Span;
 

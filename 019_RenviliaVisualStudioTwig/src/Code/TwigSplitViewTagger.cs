@@ -1,7 +1,11 @@
 using Renvilia.PHP.Text;
 using Renvilia.Twig.Parser.Compiler;
 using Renvilia.VisualStudio.Shell;
+using Renvilia.VisualStudio.Editor.Htmlx;
+using Renvilia.VisualStudio.Twig.Code;
 using Renvilia.VisualStudio.Twig.Common;
+using Renvilia.VisualStudio.Twig.SplitView;
+using Span = Renvilia.PHP.Text.Span;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
@@ -11,7 +15,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Renvilia.VisualStudio.Twig.Code
+namespace Renvilia.VisualStudio.Twig.SplitView
 {
     /// <summary>
     /// Highlights, in this buffer, the code that maps to the caret position in either the template
@@ -53,7 +57,7 @@ namespace Renvilia.VisualStudio.Twig.Code
             // buffer exist; if either is missing at that moment, no retry is made here.
             if (EnsureMargin())
             {
-                if (TwigAstProvider.ContainsProvider(_margin.OriginBuffer))
+                if (TwigAstProvider.ContainsProvider(_margin.OriginBuffer, out _))
                 {
                     TwigAstProvider.GetProvider(_margin.OriginBuffer).AstChanged += TwigSplitViewTagger_AstChanged;
                 }
@@ -75,7 +79,7 @@ namespace Renvilia.VisualStudio.Twig.Code
         {
             _tag = CalculateTag(true);
             EnsureVisible();
-            this.TagsChanged.RaiseEvent(this, new SnapshotSpanEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Span(0, _buffer.CurrentSnapshot.Length))));
+            GuardedOperations.RaiseEvent(this, this.TagsChanged, new SnapshotSpanEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Microsoft.VisualStudio.Text.Span(0, _buffer.CurrentSnapshot.Length))));
         }
 
         /// <summary>
@@ -86,7 +90,7 @@ namespace Renvilia.VisualStudio.Twig.Code
         {
             _tag = CalculateTag(true);
             EnsureVisible();
-            this.TagsChanged.RaiseEvent(this, new SnapshotSpanEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Span(0, _buffer.CurrentSnapshot.Length))));
+            GuardedOperations.RaiseEvent(this, this.TagsChanged, new SnapshotSpanEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Microsoft.VisualStudio.Text.Span(0, _buffer.CurrentSnapshot.Length))));
         }
 
         /// <summary>
@@ -96,7 +100,7 @@ namespace Renvilia.VisualStudio.Twig.Code
         private void SplitView_PositionChanged(object sender, CaretPositionChangedEventArgs e)
         {
             _tag = CalculateTag(false);
-            this.TagsChanged.RaiseEvent(this, new SnapshotSpanEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Span(0, _buffer.CurrentSnapshot.Length))));
+            GuardedOperations.RaiseEvent(this, this.TagsChanged, new SnapshotSpanEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Microsoft.VisualStudio.Text.Span(0, _buffer.CurrentSnapshot.Length))));
         }
 
         private bool EnsureMargin()

@@ -21,7 +21,7 @@ namespace Renvilia.VisualStudio.Twig.Code
         /// <summary>
         /// The Artifact Collection
         /// </summary>
-        private Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> _artifactsGetter;
+        private Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> _artifactsGetter;
 
         /// <summary>
         /// The text buffer
@@ -45,7 +45,7 @@ namespace Renvilia.VisualStudio.Twig.Code
         /// </summary>
         /// <param name="view">The text view</param>
         /// <param name="buffer">The text buffer</param>
-        public TwigWordHighlightTagger(ITextView view, ITextBuffer buffer, Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> artifactsGetter)
+        public TwigWordHighlightTagger(ITextView view, ITextBuffer buffer, Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> artifactsGetter)
         {
             _view = view;
             _buffer = buffer;

@@ -14,7 +14,6 @@ using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
 using PHP.VisualStudio.Language.Nodes;
 using Renvilia.Twig.Parser;
-using PHP.VisualStudio.Language.Completion;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Text;
 using Renvilia.PHP.Syntax;
@@ -23,7 +22,6 @@ using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
 using PHP.VisualStudio.Language.Nodes.Ast;
-using Renvilia.PHP.Nodes.Visitors;
 using System.Windows;
 
 namespace Renvilia.VisualStudio.Twig.Completion
@@ -128,7 +126,7 @@ namespace Renvilia.VisualStudio.Twig.Completion
                 {
                     // The hint is nullable when the parameter's initial value is null; this calls
                     // IsNull on InitValue directly, so InitValue must not be null here.
-                    return new TypeHintValue(param.TypeHint, param.InitValue.IsNull());
+                    return new TypeHintValue(param.TypeHint, param.InitValue.IsNull(), null);
                 }
             }
             return TypeHintValue.Default;
@@ -156,7 +154,7 @@ namespace Renvilia.VisualStudio.Twig.Completion
         {
             if (kind.IsTypeHint() && _macro.ReturnType != null)
             {
-                return new TypeHintValue(_macro.ReturnType, false);
+                return new TypeHintValue(_macro.ReturnType, false, null);
             }
 
             return TypeHintValue.Default;
@@ -172,7 +170,7 @@ namespace Renvilia.VisualStudio.Twig.Completion
         /// <summary>
         /// A macro with no containing namespace gets a name with no namespace part.
         /// </summary>
-        public QualifiedName QualifiedName => new QualifiedName((Renvilia.PHP.Syntax.Name)_macro.Name, _macro.ContainingNamespace?.QualifiedName.QualifiedName.Namespaces);
+        public QualifiedName QualifiedName => new QualifiedName((Renvilia.PHP.Syntax.Name)_macro.Name, _macro.LookupContainingElement<NamespaceDecl>()?.QualifiedName.QualifiedName.Namespaces);
         public string Name => _macro.Name.Name.Value;
         public string Summary => string.Empty;
         public NodeKind Kind => NodeKind.Function;

@@ -35,6 +35,11 @@ namespace Renvilia.VisualStudio.Twig.Completion
             get { return NodeKind.Keyword; }
         }
 
+        /// <summary>
+        /// Template keywords apply anywhere in a template.
+        /// </summary>
+        public bool IsApplicableIn(Renvilia.PHP.Syntax.Ast.IAstNode routine, Renvilia.PHP.Syntax.Ast.TypeDecl typeCtx) => true;
+
         #endregion
 
         #region INodeWithHelp Members

@@ -1,10 +1,13 @@
 #nullable disable
 using Renvilia.VisualStudio.Twig.Common;
-using Renvilia.VisualStudio.Twig.Formatting;
 using Renvilia.VisualStudio.Twig.SplitView;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Def;
+using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Handlers;
+using Microsoft.WebTools.Languages.Html.Editor.Tree;
+using Renvilia.VisualStudio.Editor.Htmlx;
 
 namespace Renvilia.VisualStudio.Twig.ContentType
 {
@@ -15,5 +18,13 @@ namespace Renvilia.VisualStudio.Twig.ContentType
     [Export(typeof(ILanguageBlockHandlerProvider))]
     internal class TwigBlockHandlerProvider : ILanguageBlockHandlerProvider
     {
+        /// <summary>
+        /// The Twig artifacts of the document go into the Twig language buffer, where the
+        /// classifier, outlining, completion and quick info work on them.
+        /// </summary>
+        public IEnumerable<LanguageBlockHandler> GetLanguageBlockHandlers(HtmlEditorTree tree)
+        {
+            return new LanguageBlockHandler[] { new CustomBlockHandler(tree, TwigConstants.ContentType, null, null) };
+        }
     }
 }

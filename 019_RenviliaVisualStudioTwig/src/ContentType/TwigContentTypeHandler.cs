@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor;
 using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor.Def;
 using Microsoft.WebTools.Languages.Html.Editor.ContentType.Def;
 using Microsoft.WebTools.Languages.Html.Editor.ContentType.Handlers;
@@ -28,6 +29,14 @@ namespace Renvilia.VisualStudio.Twig.ContentType
         public IRazorCodeGenerator RazorCodeGenerator => null;
 
         public bool IsReady => true;
+
+        /// <summary>
+        /// The Twig code ranges of the document, tracked as it changes.
+        /// </summary>
+        public IEnumerable<RazorRange> CurrentRanges => EditorTree.ArtifactCollection
+            .Where(TwigArtifact.IsTwigArtifact)
+            .Select(a => new RazorRange(a.TreatAs, a.Start, a.Length, a.ContentInclusion, RazorSpanType.BothTags,
+                EditorTree.TextSnapshot.CreateTrackingSpan(new Microsoft.VisualStudio.Text.Span(a.Start, a.Length), Microsoft.VisualStudio.Text.SpanTrackingMode.EdgeExclusive)));
 
         /// <summary>
         /// Subscriptions are dropped, so this event never fires and callers can't rely on

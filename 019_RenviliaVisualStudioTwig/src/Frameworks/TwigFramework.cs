@@ -10,7 +10,10 @@ using Renvilia.Twig.Parser.FilterInterface;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Renvilia.PHP.Nodes.Environments;
+using Renvilia.VisualStudio.Twig.Analysis;
 
 namespace Renvilia.VisualStudio.Twig.Frameworks
 {
@@ -35,7 +38,7 @@ namespace Renvilia.VisualStudio.Twig.Frameworks
 
         public string[] PhpFileExtensions => Array.Empty<string>();
 
-        public object Requirements => null;
+        public IPhpFrameworkRequirement[] Requirements => null;
 
         public IEnumerable<PhpEnvironmentId> SupportedEnvironments => Enumerable.Empty<PhpEnvironmentId>();
 
@@ -47,7 +50,7 @@ namespace Renvilia.VisualStudio.Twig.Frameworks
 
         public string Description => null;
 
-        public Task CreateNewProjectAsync(INewPhpProjectHost host)
+        public Task CreateNewProjectAsync(INewPhpProjectHost host, CancellationToken cancellationToken)
         {
             return null;
         }
@@ -68,12 +71,9 @@ namespace Renvilia.VisualStudio.Twig.Frameworks
                     .SourceFileAnalysed += TwigVariableProvider.SourceFileAnalysed;
                 // Each existing file is passed once as if it had just been analysed, so variables
                 // are known right after hooking.
-                for (int i = 0; i < session.Project.FilesCount; i++)
+                foreach (var file in session.Project.Files)
                 {
-                    TwigVariableProvider.SourceFileAnalysed(session, new SourceFileAnalysedEventArgs()
-                    {
-                        SourceFile = session.Project.Files[i]
-                    });
+                    TwigVariableProvider.SourceFileAnalysed(session, new SourceFileAnalysedEventArgs(file));
                 }
             }
         }

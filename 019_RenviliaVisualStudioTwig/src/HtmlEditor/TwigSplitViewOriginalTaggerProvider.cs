@@ -4,7 +4,7 @@ using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.VisualStudio.Text.Editor;
 using System.Windows;
-using Microsoft.Html.Editor;
+using Microsoft.WebTools.Languages.Html.Editor;
 
 namespace Renvilia.VisualStudio.Twig.HtmlEditor
 {

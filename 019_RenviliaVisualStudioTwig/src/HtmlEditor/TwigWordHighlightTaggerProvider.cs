@@ -3,10 +3,10 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.VisualStudio.Text.Editor;
-using Microsoft.Web.Editor.Services;
-using Microsoft.Html.Editor;
-using Microsoft.Html.Editor.Classification;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
+using Microsoft.WebTools.Languages.Html.Editor;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 
 namespace Renvilia.VisualStudio.Twig.HtmlEditor
 {

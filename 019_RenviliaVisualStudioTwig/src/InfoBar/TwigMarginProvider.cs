@@ -2,7 +2,7 @@ using System.ComponentModel.Composition;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Editor.Htmlx;
-using Renvilia.VisualStudio.Twig.Framework;
+using Renvilia.VisualStudio.Twig.Frameworks;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
 using global::PHP.Project.Immutable;

@@ -20,7 +20,7 @@ namespace Renvilia.VisualStudio.Twig.Outlining
         {
             // This cast only works when T is the outlining tag type declared by TagType; a new
             // tagger is made on every call.
-            return (ITagger<T>)(new TwigOutliningTagger(buffer));
+            return (ITagger<T>)(object)(new TwigOutliningTagger(buffer));
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Symbols;
 using Renvilia.PHP.Text;
 using Renvilia.Twig.Parser;
 using Renvilia.Twig.Parser.Compiler;

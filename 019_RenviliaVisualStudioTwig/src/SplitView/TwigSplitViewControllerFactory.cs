@@ -4,8 +4,8 @@ using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor;
-using Microsoft.Web.Editor.Controller;
+using Microsoft.WebTools.Languages.Shared.Editor;
+using Microsoft.WebTools.Languages.Shared.Editor.Controller;
 using Renvilia.PHP.Nodes.Providers;
 
 namespace Renvilia.VisualStudio.Twig.SplitView

@@ -31,19 +31,6 @@ using Span = Microsoft.VisualStudio.Text.Span;
 namespace Renvilia.VisualStudio.Twig.SplitView
 {
     /// <summary>
-    /// Implemented by the split view margin so the corner control can reach it through the Twig
-    /// buffer's property bag without depending on the concrete margin type.
-    /// </summary>
-    public interface ITwigSplitViewMargin
-    {
-        /// <summary>
-        /// Setting this value resizes the preview column, shows or hides the panel, and regenerates
-        /// the preview content.
-        /// </summary>
-        bool Enable { get; set; }
-    }
-
-    /// <summary>
     /// Adds a Html Block SplitView
     /// </summary>
     public class TwigSplitViewMargin : DockPanel, ITwigSplitViewMargin, IWpfTextViewMargin, ITextViewMargin, IDisposable

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Language.NavigateTo.Interfaces;
 using Microsoft.VisualStudio.Utilities;
-using PHP.Core;
 using PHP.VisualStudio.Language.Navigation.NavigateTo;
 
 namespace PHP.VisualStudio.Language.MEF

@@ -9,7 +9,6 @@ namespace PHP.VisualStudio.Language.MEF
     [Export(typeof(IAsyncQuickInfoSourceProvider))]
     [Name("PHP QuickInfo Provider")]
     [ContentType("Phalanger")]
-    [Order(Before = PredefinedQuickInfoPresenterNames.DefaultQuickInfoPresenter)]
     internal sealed class PhpQuickInfoSourceProvider : IAsyncQuickInfoSourceProvider
     {
         /// <summary>

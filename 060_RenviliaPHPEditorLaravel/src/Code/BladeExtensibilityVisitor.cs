@@ -31,7 +31,7 @@ namespace Renvilia.PHP.Editor.Laravel.Code
         static readonly Name _if = new Name("if");
         public static readonly QualifiedName BladeClass = new QualifiedName(
                 new Name("Blade"),
-                new Name("Illuminate"), new Name("Support"), new Name("Facades"));
+                new[] { new Name("Illuminate"), new Name("Support"), new Name("Facades") });
 
         readonly Stack<IRoutine> _routines = new Stack<IRoutine>();
         readonly Stack<TypeDecl> _types = new Stack<TypeDecl>();

@@ -1,4 +1,3 @@
-using Microsoft.WebTools.Languages.Html.Editor.Text;
 using Microsoft.WebTools.Languages.Shared.Text;
 using PHP.VisualStudio.Language.Nodes;
 using Renvilia.PHP.Blade;

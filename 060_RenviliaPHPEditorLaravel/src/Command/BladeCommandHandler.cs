@@ -140,7 +140,7 @@ namespace Renvilia.PHP.Editor.Laravel.Command
             {
                 if (BladeTokenCache.GetInstance(caretPos.Snapshot.TextBuffer).GetTokenAt(caretPos.Snapshot, caretPos.Position) is { } token)
                 {
-                    if (token.Classification == BladeBlockType.DirectiveName)
+                    if (token.Classification == BladeBlockType.Directive)
                     {
                         string name = caretPos.Snapshot.GetText(token.InnerSpan);
                         // GetDirectives returns null for projects that are not a common project
@@ -164,7 +164,7 @@ namespace Renvilia.PHP.Editor.Laravel.Command
             var caretPos = view.GetCaretPos("Blade").GetValueOrDefault();
             if (caretPos.Snapshot != null && BladeTokenCache.GetInstance(caretPos.Snapshot.TextBuffer).GetTokenAt(caretPos.Snapshot, caretPos.Position) is { } token)
             {
-                if (token.Classification == BladeBlockType.DirectiveName)
+                if (token.Classification == BladeBlockType.Directive)
                 {
                     string name = caretPos.Snapshot.GetText(token.InnerSpan);
                     var def = proj.GetDirectives().FirstOrDefault(k => k.Name == name) as INodeWithHelp;

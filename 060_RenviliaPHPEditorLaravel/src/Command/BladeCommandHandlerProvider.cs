@@ -2,7 +2,7 @@ using Renvilia.PHP.Nodes.Providers;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor;
+using Microsoft.WebTools.Languages.Shared.Editor;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 
@@ -11,9 +11,9 @@ namespace Renvilia.PHP.Editor.Laravel.Command
     /// <summary>
     /// Provides list of typing command handlers.
     /// </summary>
-    [Export(typeof(Microsoft.Web.Editor.Controller.IControllerFactory))]
+    [Export(typeof(Microsoft.WebTools.Languages.Shared.Editor.Controller.IControllerFactory))]
     [Name("BladeController"), ContentType("htmlx"), Order]
-    public class BladeCommandHandlerProvider : Microsoft.Web.Editor.Controller.IControllerFactory
+    public class BladeCommandHandlerProvider : Microsoft.WebTools.Languages.Shared.Editor.Controller.IControllerFactory
     {
         /// <summary>
         /// Gets the specialized completion broker for this editor.

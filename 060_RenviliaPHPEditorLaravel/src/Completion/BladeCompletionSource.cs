@@ -9,7 +9,6 @@ using Renvilia.PHP.Nodes.Providers;
 using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Text;
 using PHP.VisualStudio.Language;
-using PHP.VisualStudio.Language.IntelliSense.Completion;
 using PHP.VisualStudio.Language.IntelliSense.QuickInfo;
 using Renvilia.VisualStudio.Editor.Htmlx;
 

@@ -1,17 +1,14 @@
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
-using Renvilia.PHP.ControlFlow.Analysis.SSA;
-using Renvilia.PHP.ControlFlow.Construction;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using Renvilia.PHP.Syntax.Lexer;
-using Renvilia.PHP.VisualStudio;
+using static Renvilia.PHP.Syntax.Lexer;
 using Renvilia.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;
 using PHP.VisualStudio.Language.Ast.Analysis;
 using PHP.VisualStudio.Language.Editor;
-using PHP.VisualStudio.Language.EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
@@ -587,7 +584,8 @@ namespace PHP.VisualStudio.Language.Ast
                     // create empty one otherwise:
                     if (result == null)
                     {
-                        result = CodeParserHelper.CreateEmptyAst(project, this.FilePath, _buffer.CurrentSnapshot.GetText());
+                        var snapshot = _buffer.CurrentSnapshot;
+                        result = CodeParserHelper.CreateEmptyAst(project, this.FilePath, snapshot.GetText(), snapshot);
                     }
 
                     _ast = result;

@@ -235,7 +235,7 @@ namespace PHP.VisualStudio.Language.Ast
             ExceptionUtils.ThrowIfNull(p);
 
             // Shortcut for the plain case; avoids borrowing a pooled builder.
-            if (!showTypeHint && !showInitialValue && !p.IsOut && !p.PassedByRef && !p.IsVariadic)
+            if (!showTypeHint && !showInitialValue && !p.PassedByRef && !p.IsVariadic)
                 return "$" + p.Name.Name.Value;
 
             // The pooled builder must be returned through GetStringAndFree at the end.
@@ -259,7 +259,7 @@ namespace PHP.VisualStudio.Language.Ast
                 sb.Append("...");
 
             // &
-            if (p.PassedByRef || p.IsOut)
+            if (p.PassedByRef)
                 sb.Append('&');
 
             // $a

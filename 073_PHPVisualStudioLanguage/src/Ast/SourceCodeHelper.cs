@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using Renvilia.PHP.Errors;
-using Renvilia.PHP.Nodes.Declarations;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
@@ -16,6 +15,7 @@ using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Ast.Analysis;
 using Microsoft.VisualStudio.Text.Projection;
+using Span = Renvilia.PHP.Text.Span;
 
 namespace PHP.VisualStudio.Language.Ast
 {

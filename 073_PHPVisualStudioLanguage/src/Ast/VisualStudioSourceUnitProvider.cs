@@ -1,6 +1,7 @@
 using Renvilia.PHP.Nodes;
+using Renvilia.PHP.Errors;
 using Renvilia.PHP.Syntax;
-using Renvilia.PHP.Syntax.Lexer;
+using static Renvilia.PHP.Syntax.Lexer;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Projection;
 using Microsoft.VisualStudio.Text.Tagging;
@@ -34,7 +35,7 @@ namespace PHP.VisualStudio.Language.Ast
     /// <summary>
     /// Implements a Visual Studio source unit.
     /// </summary>
-    sealed class VisualStudioSourceUnit : Renvilia.PHP.Syntax.AstSourceUnit, Renvilia.PHP.Nodes.ISpanMapping
+    sealed class VisualStudioSourceUnit : AstSourceUnit, Renvilia.PHP.Nodes.ISpanMapping
     {
         /// <summary>
         /// The snapshot is read from the property collection on every access and may be absent.

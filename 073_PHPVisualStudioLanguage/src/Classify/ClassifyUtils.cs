@@ -85,7 +85,7 @@ namespace PHP.VisualStudio.Language.Classify
             return null;
         }
 
-        public static int MapSourcePosition(ITextView view, int position, ITextBuffer buffer)
+        public static int MapSourcePosition(this ITextView view, int position, ITextBuffer buffer)
         {
             return MapSourcePosition(view.TextBuffer, position, buffer);
         }

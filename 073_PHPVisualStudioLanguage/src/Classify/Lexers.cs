@@ -250,7 +250,7 @@ namespace PHP.VisualStudio.Language.Classify
                 var list = x.MultipleTypes;
                 if (list != null)
                 {
-                    for (int i = 0; i < list.Length; i++)
+                    for (int i = 0; i < list.Count; i++)
                     {
                         var tref = list[i];
                         // null, false and true inside a union are colored as keywords. The other
@@ -309,7 +309,7 @@ namespace PHP.VisualStudio.Language.Classify
             {
                 // Decided to not color names of enum cases, these do not represent types and are usually just uppercased constant names.
 
-                this.Visit(x.Expression);
+                this.VisitElement(x.Expression);
 
                 // enum case attributes:
                 VisitAttributes(x);
@@ -357,7 +357,7 @@ namespace PHP.VisualStudio.Language.Classify
                     var containingFilepath = x.ContainingSourceUnit.FilePath.AsSpan();
                     // Route parameters are colored only in files that have a "routes" path
                     // segment, compared with case-sensitive ordinal matching.
-                    if (PathUtils.IndexOfPathSegment(containingFilepath, "routes".AsSpan(), StringComparison.Ordinal) >= 0)
+                    if (Renvilia.PHP.ControlFlow.PathUtils.IndexOfPathSegment(containingFilepath, "routes".AsSpan(), StringComparison.Ordinal) >= 0)
                     {
                         foreach (var routeParam in LaravelRoute.GetRouteParametersFromUri(routeUri.SourceText))
                         {
@@ -409,15 +409,11 @@ namespace PHP.VisualStudio.Language.Classify
                     }
                     else if (x.OpenToken == Tokens.T_START_HEREDOC)
                     {
-                        if (x is Encapsed.HereDocExpression)
-                        {
-                            newflag = true;
-                        }
-                        else if (x is Encapsed.NowDocExpression nowdoc)
+                        if (x is Encapsed.HereDocExpression heredoc)
                         {
                             // A nowdoc's opening label is quoted, as in <<<'EOT'; escapes are
                             // recognized only when the label has no single quote.
-                            newflag = nowdoc.OpenLabel != null && nowdoc.OpenLabel.IndexOf('\'') < 0;
+                            newflag = heredoc.OpenLabel == null || heredoc.OpenLabel.IndexOf('\'') < 0;
                         }
                         else
                         {
@@ -451,7 +447,7 @@ namespace PHP.VisualStudio.Language.Classify
                     // Needs more than two chars, so an empty "" is never scanned. Double-quoted
                     // literals inside an encapsed expression, or in HTML echo, are excluded here
                     // because their quoting is decided by InDoubleQuoted instead.
-                    if (text.Length > 2 && text[0] == NamingContext.DOUBLEQUOTE_CHAR && text.LastCharacter() == NamingContext.DOUBLEQUOTE_CHAR)
+                    if (text.Length > 2 && text[0] == '"' && text.LastCharacter() == '"')
                     {
                         return !(x.ContainingElement is EchoStmt echo && echo.IsHtmlCode) && !(x.ContainingElement is Encapsed);
                     }

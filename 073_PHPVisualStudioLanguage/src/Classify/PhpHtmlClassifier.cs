@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.VisualStudio.Text;
-using Renvilia.Html.SimpleHtmlScaner;
+using Renvilia.Html;
+using static Renvilia.Html.SimpleHtmlScaner;
 using Microsoft.VisualStudio.Text.Classification;
 using Renvilia.PHP.CodeSense.Parser.Fragments;
 using Renvilia.PHP.Syntax;
@@ -186,14 +187,14 @@ namespace PHP.VisualStudio.Language.Classify
         {
             switch (t.Category)
             {
-                // Delimiters, element names and prefixes share the tag delimiter color, while
-                // Markup gets the element name color. Categories not listed return null and are
+                // The tag delimiters '<', '>' and '/' share the tag delimiter color, while tag
+                // names get the element name color. Categories not listed return null and are
                 // left uncolored.
-                case HtmlTokenCategory.Delimiter:
-                case HtmlTokenCategory.ElementName:
-                case HtmlTokenCategory.ElementPrefix:
+                case HtmlTokenCategory.StartTag:
+                case HtmlTokenCategory.EndTag:
+                case HtmlTokenCategory.ClosingTagSign:
                     return PhpClassificationRegistry.HtmlTagDelimiter;
-                case HtmlTokenCategory.Markup:
+                case HtmlTokenCategory.TagName:
                     return PhpClassificationRegistry.HtmlElementName;
                 case HtmlTokenCategory.Comment:
                     return PhpClassificationRegistry.HtmlComment;

@@ -106,7 +106,7 @@ namespace PHP.VisualStudio.Language.Classify
 
         private static void ClassifyPatternString(ref ValueList<ClassificationSpan> result, string pattern, ITextSnapshot snapshot, Span span)
         {
-            var tokens = PcreToken.Tokenize(pattern, showCaptures: false);
+            var tokens = PcreToken.Tokenize(pattern);
 
             foreach (var token in tokens)
             {
@@ -210,9 +210,9 @@ namespace PHP.VisualStudio.Language.Classify
                 {
                     offset++;
                 }
-                // Plain strings count only when the tokenizer marks a regex suffix after the
-                // literal, skipping whitespace and comments.
-                if (tokens[offset].Category != TokenCategory.RegularExpressionSuffix)
+                // Plain strings count only when the literal is the whole first argument: a comma
+                // follows it, skipping whitespace and comments.
+                if (tokens[offset].Token != Tokens.T_COMMA)
                 {
                     // warning can be emited
                     return false;

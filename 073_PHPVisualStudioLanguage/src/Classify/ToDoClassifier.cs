@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Utilities;
-using SR = Renvilia.PHP.Resources.ParserResources;
 using PHP.VisualStudio.Language.Ast;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;

@@ -4,12 +4,13 @@ using System.Linq;
 using Microsoft.VisualStudio.Text;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.CodeSense.Parser;
-using Renvilia.PHP.Syntax.Lexer;
+using static Renvilia.PHP.Syntax.Lexer;
 using Renvilia.Text.Snapshot;
 using Renvilia.PHP.Text;
 using Microsoft.VisualStudio.Text.Projection;
 using Renvilia.PHP.Nodes.Project;
 using PHP.VisualStudio.Language.Editor;
+using Span = Renvilia.PHP.Text.Span;
 
 namespace PHP.VisualStudio.Language.Classify
 {

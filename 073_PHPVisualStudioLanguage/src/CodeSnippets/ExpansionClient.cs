@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 
 using Renvilia.VisualStudio;
-using EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Shell;
@@ -313,7 +313,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets {
                         // Tab falls through to normal handling when the shortcut is unknown or the
                         // feature is not licensed.
                         if (buffer.GetBufferAdapter() is IVsExpansion expansion && SnippetsEnumerator.GetSnippets(LanguageGuid).TryGetExpansion(shortcut, out var snippetInfo)
-                            && PhpLanguage.IsPackageLicensed(KnownPhpFeatures.CodeSnippets, showMessage: false)) {
+                            && PhpLanguage.IsPackageLicensed(KnownPhpFeatures.CodeSnippets, quiet: true)) {
                             var tspan = Utils.ToVsTextSpan(buffer.CurrentSnapshot, mapping[0].Span);
                             int result = expansion.InsertNamedExpansion(snippetInfo.title, snippetInfo.path, tspan, this, LanguageGuid, 1, out _session);
                             if (_earlyEndHappened) {

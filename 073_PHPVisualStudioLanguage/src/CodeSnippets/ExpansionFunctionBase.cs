@@ -1,4 +1,4 @@
-using EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
 using System.Linq;
@@ -212,7 +212,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets {
             }
 
             // A null declaration gives the naming context outside any namespace.
-            return NameUtils.GetNamingContext(current, _ast);
+            return Renvilia.PHP.ControlFlow.NameUtils.GetNamingContext(current, _ast);
         }
 
         /// <summary>

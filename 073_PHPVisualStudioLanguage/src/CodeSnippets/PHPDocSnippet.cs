@@ -6,13 +6,11 @@ using Renvilia.PHP.Text;
 using System.Collections.Generic;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Errors;
-using Renvilia.PHP.Nodes.Visitor;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
-using PHP.VisualStudio.Language.Intellisense.QuickInfo;
 using Renvilia.PHP.Syntax;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes;
@@ -22,14 +20,6 @@ using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.ControlFlow.TypeRef;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Ast;
-using PHP.VisualStudio.Language.Nodes.Docs;
-using PHP.VisualStudio.Composer;
-using PHP.VisualStudio.Language.Intellisense;
-using PHP.VisualStudio.Language.Project;
-using PHP.VisualStudio.Language.Nodes.Analysis;
-using PHP.VisualStudio.Language.Nodes.TypeRef;
-using Renvilia.PHP.Syntax.Ast.Execution;
-using Microsoft.VisualStudio.Language.Intellisense.Utilities;
 
 namespace PHP.VisualStudio.Language.CodeSnippets
 {
@@ -528,7 +518,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
         static void BuildPHPDoc(SnippetContent snippet, IRoutine/*!*/routine, IProjectContainer project, List<Expression> returnExpressions, List<ThrowEx> throwStatements, List<IYieldLikeEx> yields)
         {
             LocalsTable localsTable = null;
-            var aflags = new AnalysisContext() { Flags = AnalysisContext.ContextFlags.QualifyClassNames };
+            var aflags = new AnalysisContext() { Flags = AnalysisContext.ContextFlags.AnalysisOnly };
             var tctx = new TypeRefContext();
 
             var syntaxFormalParams = routine.Signature;
@@ -604,7 +594,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
                 foreach (var throwEx in throwStatements)
                 {
                     // Falls back to the base Exception name when the thrown class cannot be named.
-                    var name = NameUtils.SpecialNames.Exception;
+                    var name = Renvilia.PHP.ControlFlow.NameUtils.SpecialNames.Exception;
 
                     if (throwEx.Expression is NewEx newEx)
                     {
@@ -647,7 +637,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
                 template.AppendLine(" * @return $returnType$");
                 snippet.AddLiteral(new SnippetLiteral(
                     "returnType",
-                    NameUtils.SpecialNames.Generator.WithFullyQualified(true).ToShortString(Renvilia.PHP.Syntax.AliasKind.Type, routine.NamingCtx),
+                    Renvilia.PHP.ControlFlow.NameUtils.SpecialNames.Generator.WithFullyQualified(true).ToShortString(Renvilia.PHP.Syntax.AliasKind.Type, routine.NamingCtx),
                     "Generator return type."
                     ));
             }
@@ -699,7 +689,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
             }
 
 
-            var declres = new DeclarationResolver(line, gcode.ContainingSourceUnit);
+            var declres = new DeclarationResolver(line, gcode.ContainingSourceUnit.LineBreaks);
             declres.VisitGlobalCode(gcode);
 
             //
@@ -708,7 +698,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
                 var snippet = new SnippetContent(newline);
                 // Default indent comes from the result's own first line. Constants, enum cases and
                 // fields override it below.
-                string indent = GetPositionIndent(code, gcode.ContainingSourceUnit, declres.Result.Span);
+                string indent = GetPositionIndent(code, gcode.ContainingSourceUnit.LineBreaks, declres.Result.Span);
 
                 if (declres.Result is FunctionDecl syntaxFunction)
                 {
@@ -736,7 +726,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
                 {
                     // For a grouped "const A = 1, B = 2;" the indent is taken from the list, so
                     // the comment aligns with the "const" line.
-                    indent = GetPositionIndent(code, gcode.ContainingSourceUnit, (syntaxConstantDeclaration.ContainingElement is ConstDeclList cl ? (LangElement)cl : syntaxConstantDeclaration).Span);
+                    indent = GetPositionIndent(code, gcode.ContainingSourceUnit.LineBreaks, (syntaxConstantDeclaration.ContainingElement is ConstDeclList cl ? (LangElement)cl : syntaxConstantDeclaration).Span);
 
                     var template = snippet.Builder;
 
@@ -748,7 +738,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
                 }
                 else if (declres.Result is EnumCaseDecl enumCase)
                 {
-                    indent = GetPositionIndent(code, gcode.ContainingSourceUnit, enumCase.Span);
+                    indent = GetPositionIndent(code, gcode.ContainingSourceUnit.LineBreaks, enumCase.Span);
 
                     var template = snippet.Builder;
 
@@ -777,7 +767,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
                     {
                         // The indent is taken from the field list so that several properties
                         // declared in one statement share one comment position.
-                        indent = GetPositionIndent(code, gcode.ContainingSourceUnit, (fieldsList != null ? (LangElement)(fieldsList) : (LangElement)syntaxField).Span);
+                        indent = GetPositionIndent(code, gcode.ContainingSourceUnit.LineBreaks, (fieldsList != null ? (LangElement)(fieldsList) : (LangElement)syntaxField).Span);
 
                         if (fieldsList.Type != null)
                         {

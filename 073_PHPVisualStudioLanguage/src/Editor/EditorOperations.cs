@@ -207,7 +207,7 @@ namespace PHP.VisualStudio.Language.Editor
 
                 // PHP commenting applies only when no token across the selected lines is a block
                 // comment, an open tag or inline HTML.
-                if (tokens.GetTokens(Renvilia.PHP.Text.Span.FromBounds(lines[0].Start, lines.Last().End)).All(
+                if (tokens.GetTokens(Renvilia.PHP.Text.Span.FromBounds(lines[0].Start, lines.Last().End)).ToArray().All(
                     t => t.Category != TokenCategory.BlockComment && t.Token != Tokens.T_OPEN_TAG && t.Token != Tokens.T_INLINE_HTML && t.Token != Tokens.T_OPEN_TAG_WITH_ECHO
                     ))
                 {
@@ -236,7 +236,7 @@ namespace PHP.VisualStudio.Language.Editor
                 
                 // Looks at two characters at each end of the selection. HTML commenting is used
                 // only if all of those tokens are block comments.
-                if (tokens.GetTokens(new Renvilia.PHP.Text.Span(span.Start, 2)).Concat(tokens.GetTokens(new Renvilia.PHP.Text.Span(span.End - 1, 2)))
+                if (tokens.GetTokens(new Renvilia.PHP.Text.Span(span.Start, 2)).ToArray().Concat(tokens.GetTokens(new Renvilia.PHP.Text.Span(span.End - 1, 2)).ToArray())
                     .All(t => t.Category == TokenCategory.BlockComment)
                     )
                 {

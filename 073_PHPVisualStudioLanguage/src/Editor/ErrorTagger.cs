@@ -50,19 +50,19 @@ namespace PHP.VisualStudio.Language.Editor
 		{
 			get
 			{
-				// Analysis severities map onto the editor's predefined error types; Hint and None
+				// Analysis severities map onto the editor's predefined error types; Hint and Suppressed
 				// both show as a hinted suggestion rather than a squiggle.
 				switch (Err.Severity)
 				{
 					case Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.Hint:
-					case Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.None:
+					case Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.Suppressed:
 						return PredefinedErrorTypeNames.HintedSuggestion;
 					case Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.Warning:
 						return PredefinedErrorTypeNames.Warning;
 					case Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.Error:
 					// Error and Fatal share the syntax-error style, so both draw the same red
 					// underline.
-					case Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.Fatal:
+					case Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorSeverity.FatalError:
 						return PredefinedErrorTypeNames.SyntaxError;
 
 					default:
@@ -281,8 +281,8 @@ namespace PHP.VisualStudio.Language.Editor
 
                 switch (severity)
                 {
-                    // A convention resolving to None hides the error entirely.
-                    case ErrorSeverity.None:
+                    // A convention resolving to Suppressed hides the error entirely.
+                    case ErrorSeverity.Suppressed:
                         break;
 
                     default:

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Analysis;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Refactoring;
 using Renvilia.PHP.Syntax;
@@ -13,11 +12,8 @@ using Renvilia.PHP.Syntax.Ast;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Tagging;
-using PHP.Core;
 using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Ast.Analysis;
-using PHP.VisualStudio.Language.Editor.Completion.Statements;
-using PHP.VisualStudio.Language.Editor.Formatting;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
@@ -209,7 +205,7 @@ namespace PHP.VisualStudio.Language.Editor
             var prev = _nodeAt;
 
             Debug.Assert(version == _version);
-            Debug.Assert(Thread.CurrentThread.ManagedThreadId == _view.VisualElement.Dispatcher.Thread.ManagedThreadId);
+            Debug.Assert(Thread.CurrentThread.ManagedThreadId == ((IWpfTextView)_view).VisualElement.Dispatcher.Thread.ManagedThreadId);
 
             if (ReferenceEquals(prev, nodeAt))
                 return false;
@@ -244,7 +240,7 @@ namespace PHP.VisualStudio.Language.Editor
                 return;
 
             Debug.Assert(version == _version);
-            Debug.Assert(Thread.CurrentThread.ManagedThreadId == _view.VisualElement.Dispatcher.Thread.ManagedThreadId);
+            Debug.Assert(Thread.CurrentThread.ManagedThreadId == ((IWpfTextView)_view).VisualElement.Dispatcher.Thread.ManagedThreadId);
 
             var prev = _tags;
 
@@ -327,7 +323,7 @@ namespace PHP.VisualStudio.Language.Editor
 			INodeInfo nodeAt = RefactoringFactory.FindNodeAt(node, astposition, types, true);
 
 			// A break-target keyword is renamed to "break" so the lookup matches it as a break.
-			if (nodeAt != null && nodeAt.NodeKind == RefactoredElement.Keyword &&
+			if (nodeAt != null && nodeAt.NodeKind == NodeKind.Keyword &&
 				RefactoringFacts.IsBreakTargetKeyword(nodeAt.ElementName))
 			{
 				// FindNodeAt gives us the wrong node for break targets

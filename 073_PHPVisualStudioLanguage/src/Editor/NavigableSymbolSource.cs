@@ -35,7 +35,7 @@ namespace PHP.VisualStudio.Language.Editor
             // Declarations and base-type names are not offered as navigable symbols. The symbol
             // span is the node's name span, not the trigger span.
             var info = CodeSenseHelpers.FindNodeAt(triggerSpan.Start, MatchMode.PositionInclusive | MatchMode.EnclosingOrPrevious);
-            if (info != null && info.NodeKind != NodeKinds.BaseTypeName && info.Usage != MemberUsageKind.Declaration)
+            if (info != null && (info.Usage & (NodeUsage.Extends | NodeUsage.Implements | NodeUsage.IsDeclaration)) == 0)
             {
                 return new NavigableSymbol(new SnapshotSpan(triggerSpan.Snapshot, info.NameSpan.Start, info.NameSpan.Length), info);
             }

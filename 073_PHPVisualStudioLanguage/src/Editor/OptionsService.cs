@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Renvilia.PHP.Formatting;
 using Renvilia.PHP.Refactoring;
 using Renvilia.PHP.Syntax;
 using Microsoft.VisualStudio;

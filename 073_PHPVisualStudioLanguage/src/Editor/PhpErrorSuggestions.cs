@@ -103,7 +103,7 @@ namespace PHP.VisualStudio.Language.Editor
             {
                 var qnameSuggestion = new AddQualificationSuggestion(qname, _provider, span, version);
 
-                var shortNameSuggestion = new AddShortNameSuggestion(qname, _provider, span, version, NameUtils.ToShortString(qname, AliasKind.Type, naming));
+                var shortNameSuggestion = new AddShortNameSuggestion(qname, _provider, span, version, Renvilia.PHP.ControlFlow.NameUtils.ToShortString(qname, AliasKind.Type, naming));
 
                 Suggestions.Add(qnameSuggestion);
 
@@ -160,7 +160,7 @@ namespace PHP.VisualStudio.Language.Editor
                                 Suggestions.Add(new AddUseSuggestion(q, _provider, tref.Span.Start));
 
                                 // add "ClassName" suggestion
-                                IncludeAddNameSuggestion(q, tref.Span.ToVsSpan(), _provider.Ast.Ast.GetTextVersion(), NameUtils.GetNamingContext(tref));
+                                IncludeAddNameSuggestion(q, tref.Span.ToVsSpan(), _provider.Ast.Ast.GetTextVersion(), Renvilia.PHP.ControlFlow.NameUtils.GetNamingContext(tref));
                             }
                         }
                     }

@@ -693,7 +693,7 @@ namespace PHP.VisualStudio.Language.Editor
             if (indentStyle == vsIndentStyle.vsIndentStyleNone)
                 return null;
 
-            if (indentStyle == vsIndentStyle.vsIndentStyleSmart && PhpLanguage.IsPackageLicensed(KnownPhpFeatures.SmartIndent, feature: true))
+            if (indentStyle == vsIndentStyle.vsIndentStyleSmart && PhpLanguage.IsPackageLicensed(KnownPhpFeatures.SmartIndent, quiet: true))
             {
                 TrackHelpers.TrackFeature(KnownPhpFeatures.SmartIndent);
                 // If indentation fails, the guard returns 0 rather than passing the exception to

@@ -68,7 +68,7 @@ namespace PHP.VisualStudio.Language.Editor
             return Renvilia.PHP.Syntax.LanguageFeatures.Default;
         }
 
-        internal static bool IsWatchWindowFile(ITextBuffer buffer)
+        internal static bool IsWatchWindowFile(this ITextBuffer buffer)
         {
             ITextDocument document = null;
             if (buffer != null)
@@ -79,7 +79,7 @@ namespace PHP.VisualStudio.Language.Editor
             return IsWatchWindowFile(document);
         }
 
-        internal static bool IsWatchWindowFile(ITextDocument document)
+        internal static bool IsWatchWindowFile(this ITextDocument document)
         {
             // The debugger watch window is recognized only by the exact file path "Temp.txt". The
             // comparison is ordinal and case-sensitive.

@@ -1,6 +1,7 @@
 #nullable enable
 
 using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Language.StandardClassification;
 using Microsoft.VisualStudio.Text.Classification;
 using System.Collections.Generic;
 
@@ -22,7 +23,7 @@ namespace PHP.VisualStudio.Language.Editor
                 // A token with no classification falls back to the plain Text classification type.
                 classifications[i] = new ClassificationSpan(
                     span: new SnapshotSpan(snapshot, index, tokens[i].Text.Length),
-                    classificationType: tokens[i].Classification ?? txtClassification);
+                    classification: tokens[i].Classification ?? txtClassification);
 
                 index += tokens[i].Text.Length;
             }

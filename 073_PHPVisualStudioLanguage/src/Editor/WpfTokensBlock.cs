@@ -10,6 +10,7 @@ using PHP.VisualStudio.Language.IntelliSense;
 using PHP.VisualStudio.Language.Resources;
 using PHP.VisualStudio.Language.Nodes.Project;
 using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Language.StandardClassification;
 using Microsoft.VisualStudio.Text.Classification;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Nodes.Project;
@@ -143,7 +144,7 @@ namespace PHP.VisualStudio.Language.Editor
                         catch (Exception ex)
                         {
                             ExceptionUtils.HandleException(ex);
-                            MessageBox.Show(string.Format(Resources.Resources.UrlCouldNotBeOpened, link.NavigateUri.ToString(), ex.Message), "Microsoft Visual Studio", MessageBoxButton.OK, MessageBoxImage.Error);
+                            MessageBox.Show(string.Format(PHP.VisualStudio.Language.Resources.Resources.UrlCouldNotBeOpened, link.NavigateUri.ToString(), ex.Message), "Microsoft Visual Studio", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                 });

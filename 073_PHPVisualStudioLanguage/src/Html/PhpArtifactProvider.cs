@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Ast.DocBlock;
-using Renvilia.PHP.Factories;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Text;
 using HtmlAgilityPack.Artifacts;

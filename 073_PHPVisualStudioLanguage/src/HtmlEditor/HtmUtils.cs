@@ -7,7 +7,6 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.VisualStudio.Web.HTML;
 using System.Diagnostics.CodeAnalysis;
-using Tokens = PHP.VisualStudio.Language.ContainedLanguage.Tokens;
 using PHP.VisualStudio.Language.Classify;
 
 namespace PHP.VisualStudio.Language.HtmlEditor

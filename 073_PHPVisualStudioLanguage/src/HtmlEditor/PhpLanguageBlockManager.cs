@@ -11,7 +11,6 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.VisualStudio.Web.HTML;
 using Microsoft.VisualStudio.Web.HTML.Projection;
-using Microsoft.WebTools.Languages.Shared.Utility;
 using Microsoft.VisualStudio.Text;
 using VS = Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Operations;

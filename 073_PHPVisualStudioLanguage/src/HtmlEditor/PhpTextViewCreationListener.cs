@@ -1,5 +1,4 @@
 using Microsoft.VisualStudio;
-using Microsoft.VisualStudio.Editor.DragDrop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;

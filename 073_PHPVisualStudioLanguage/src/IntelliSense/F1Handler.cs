@@ -89,7 +89,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
 		{
 			// Variables are looked up by name only: superglobals and $this have manual pages, and
 			// other variables get none.
-			if (nodeinfo.NodeKind.HasFlag(PHPDocType.Var))
+			if ((nodeinfo.NodeKind & Renvilia.PHP.Nodes.NodeKind.Variable) != 0)
 			{
 				var varname = new Renvilia.PHP.Syntax.VariableName(nodeinfo.ElementName);
 				if (varname.IsAutoGlobal)

@@ -22,6 +22,8 @@ namespace PHP.VisualStudio.Language.IntelliSense
 	using PHP.VisualStudio.Language.Refactoring;
     using Renvilia.VisualStudio.Features;
 	using Renvilia.PHP.Syntax;
+	using Renvilia.PHP.ControlFlow;
+using Span = Renvilia.PHP.Text.Span;
     using Renvilia.PHP.Text;
     using Renvilia.VisualStudio.Shell;
     using Renvilia.PHP.Syntax.Ast;

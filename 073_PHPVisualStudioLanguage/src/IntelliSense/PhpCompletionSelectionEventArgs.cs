@@ -5,7 +5,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
     using Microsoft.VisualStudio.Language.Intellisense;
 
     /// <summary>
-    /// Event args for <see cref="IPhpCompletionSession.Selected"/>.
+    /// Event args for <see cref="IPhpCompletionSession.SelectionChanged"/>.
     /// </summary>
     public sealed class PhpCompletionSelectionEventArgs : EventArgs
     {

@@ -20,7 +20,6 @@ using System.Linq.Expressions;
 using System.Windows;
 using PHP.VisualStudio.Language.IntelliSense.QuickInfo;
 using PHP.VisualStudio.Language.Nodes.Helpers;
-using PhpSignature;
 using Microsoft.VisualStudio.Imaging.Interop;
 using Microsoft.VisualStudio.Imaging;
 
@@ -87,7 +86,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
                     // Only functions and type declarations are grouped by name; the tooltip merges
                     // this node with the same-kind nodes under its name, compared
                     // case-insensitively.
-                    if ((node.Kind & (NodeKinds.Function | NodeKinds.TypeDeclaration)) != 0 && _list.Duplicities.TryGetValue(((IHasName)node).Name, out overloads))
+                    if ((node.Kind & (NodeKind.Function | NodeKind.Type)) != 0 && _list.Duplicities.TryGetValue(((IHasName)node).Name, out overloads))
                     {
                         BoundNode[] boundNodes = new[] { node }
                             .Concat(overloads.Where(n => n.Kind == _node.Kind))
@@ -103,7 +102,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
                         overloadsCount = boundNodes.Length - 1;
                     }
 
-                    return Language.IntelliSense.QuickInfo.QuickInfoContentHelper.GetQuickInfoContent(node, _list.NamingContext, null, QuickInfoFeatures.AsWpf, overloadsCount, _list.Context.File.Project);
+                    return Language.IntelliSense.QuickInfo.QuickInfoContentHelper.GetQuickInfoContent(node, _list.NamingContext, null, QuickInfoFeatures.AsWpf, overloadsCount, _list.Context.File.Project) as UIElement;
                 }
             }
 
@@ -126,7 +125,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
                     int overloadsCount = 0;
 
                     List<INode> overloads;
-                    if ((_node.Kind & (NodeKinds.Function | NodeKinds.TypeDeclaration)) != 0 && _list.Duplicities.TryGetValue(((IHasName)_node).Name, out overloads))
+                    if ((_node.Kind & (NodeKind.Function | NodeKind.Type)) != 0 && _list.Duplicities.TryGetValue(((IHasName)_node).Name, out overloads))
                     {
                         overloadsCount = overloads.Count(n => n.Kind == _node.Kind);
                     }
@@ -173,9 +172,9 @@ namespace PHP.VisualStudio.Language.IntelliSense
             {
                 get
                 {
-                    // Items flagged with HasError show a single shared warning icon instead of the
+                    // Inaccessible items show a single shared warning icon instead of the
                     // base icons.
-                    return (NodeItemFlags & NodeFlags.HasError) == 0
+                    return (NodeItemFlags & NodeFlags.IsInaccessible) == 0
                         ? base.AttributeIcons
                         : s_AttributeIconsWithExclamation;
                 }
@@ -511,7 +510,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
                 // allows/denies preselect
                 var usage = _usage;
                 // Member and type contexts never preselect, whatever the score.
-                if ((usage & (NodeUsage.ClassContext | NodeUsage.New | NodeUsage.MemberOperator | NodeUsage.MemberOperatorWithDelimiter | NodeUsage.MemberOperatorWithoutDelimiter)) != 0)
+                if ((usage & (NodeUsage.Type | NodeUsage.New | NodeUsage.MemberAccess)) != 0)
                 {
                     // for member or type usage just recommend variables:
                     allowselect = false;
@@ -532,7 +531,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
                         // text matches nothing or the best match does not contain the text:
                         allowselect = false;
                     }
-                    else if (text.IsEmpty && (usage & (NodeUsage.Catch | NodeUsage.Function | NodeUsage.Interface | NodeUsage.Trait)) != 0)
+                    else if (text.IsEmpty && (usage & (NodeUsage.Exception | NodeUsage.FunctionDeclaration | NodeUsage.Interface | NodeUsage.Trait)) != 0)
                     {
                         // do not select when text is empty
                         allowselect = false;
@@ -864,7 +863,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
             // For a function call argument, the expected parameter type hints from open
             // signature-help sessions are appended after the recent members, which gives them
             // priority in the recent-names pass.
-            if (_list.Usage == NodeUsage.FunctionCall
+            if (_list.Usage == NodeUsage.Name
                 && _signatureBroker != null)
             {
                 foreach (var sigsession in _signatureBroker.GetSessions(_session.TextView))
@@ -907,12 +906,12 @@ namespace PHP.VisualStudio.Language.IntelliSense
     /// </summary>
     internal static class NodeFlagsExtension
     {
-        public static bool IsAccessible(this NodeItem.Flags flags) => (flags & NodeItem.Flags.NotAccessible) == 0;
+        public static bool IsAccessible(this NodeItem.Flags flags) => (flags & NodeItem.Flags.IsInaccessible) == 0;
 
         /// <summary>
         /// Yields 0 for an accessible item and the flag's own value otherwise, which acts as a
         /// score penalty.
         /// </summary>
-        public static int InitialMatchValue(this NodeItem.Flags flags) => (int)(flags & NodeItem.Flags.NotAccessible);
+        public static int InitialMatchValue(this NodeItem.Flags flags) => (int)(flags & NodeItem.Flags.IsInaccessible);
     }
 }

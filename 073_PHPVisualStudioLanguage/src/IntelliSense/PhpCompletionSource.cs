@@ -392,7 +392,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
         {
             // Maps a declaration kind to the alias table it lives in: constants and functions have
             // their own tables, and every other kind is treated as a type.
-            return (kind == NodeKind.ConstantDeclaration ? AliasKind.Constant :
+            return (kind == NodeKind.Constant ? AliasKind.Constant :
                    (kind == NodeKind.FunctionDecl ? AliasKind.Function :
                                                      AliasKind.Type));
         }
@@ -445,7 +445,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
 
                             // A namespace completion gets a ':' appended unless the user typed ':'
                             // to commit or a ':' already follows the span.
-                            if (completion.Node.Kind == Renvilia.PHP.Nodes.NodeKind.NamespaceDecl &&
+                            if (completion.Node.Kind == Renvilia.PHP.Nodes.NodeKind.Namespace &&
                                 commitchar != ':')
                             {
                                 // commit it to '::' if not explicitly typed
@@ -456,8 +456,9 @@ namespace PHP.VisualStudio.Language.IntelliSense
                                 }
                             }
 
-                            // Dynamically resolve naming corresponding to the options. 
-                            if (completion.NodeItemFlags == (Renvilia.PHP.CodeSense.Completion.NodeItem.Flags.IsAlias | Renvilia.PHP.CodeSense.Completion.NodeItem.Flags.IsReal))
+                            // Dynamically resolve naming corresponding to the options, for types
+                            // outside the current naming context (auto import).
+                            if ((completion.NodeItemFlags & Renvilia.PHP.CodeSense.Completion.NodeItem.Flags.IsNotInNamingContext) == Renvilia.PHP.CodeSense.Completion.NodeItem.Flags.IsNotInNamingContext)
                             {
                                 INodeWithQualifiedName nodeWithQN = completion.Node as INodeWithQualifiedName;
                                 if (nodeWithQN != null)
@@ -483,7 +484,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
 
                                     // Without a licence, which may show a message box, the plain
                                     // name is inserted unchanged.
-                                    if (PhpLanguage.IsPackageLicensed(KnownPhpFeatures.AutoImport, showMessageBox: true))
+                                    if (PhpLanguage.IsPackageLicensed(KnownPhpFeatures.AutoImport, quiet: false))
                                     {
                                         if (options.AutoImportCompletionAction == NamespaceCompletionAction.Auto)
                                         {
@@ -631,10 +632,10 @@ namespace PHP.VisualStudio.Language.IntelliSense
             {
                 case NamespaceCompletionAction.Auto:
                 case NamespaceCompletionAction.HideInaccessible:
-                    return (nodeinfo.Usage != NodeUsage.TypeDeclaration) ? NodeItemList2.DuplicityHandling.HideUnresolvedAbstractNames : NodeItemList2.DuplicityHandling.ShowFullName;
+                    return (nodeinfo.Usage != NodeUsage.TypeDeclaration) ? NodeItemList2.DuplicityHandling.Display : NodeItemList2.DuplicityHandling.FullName;
 
                 default:
-                    return NodeItemList2.DuplicityHandling.ShowFullName;
+                    return NodeItemList2.DuplicityHandling.FullName;
             }
         }
 
@@ -703,7 +704,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
             ExceptionUtils.ThrowIfNull(completionSets);
 
             // Without a licence no sets are added, so the session shows nothing.
-            if (!PhpLanguage.IsPackageLicensed(KnownPhpFeatures.CodeCompletion, showMessageBox: true))
+            if (!PhpLanguage.IsPackageLicensed(KnownPhpFeatures.CodeCompletion, quiet: false))
             {
                 return;
             }
@@ -832,7 +833,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
                 TriggerPoint = triggerPoint;
 
                 // attach context object for this tracker to the popup tracking it
-                PropertyCollection props = session.Properties;
+                Microsoft.VisualStudio.Utilities.PropertyCollection props = session.Properties;
                 if (props != null)
                 {
                     // close another tracker

@@ -7,7 +7,6 @@ using Renvilia.PHP.CodeSense.Parser;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
-using Phalanger.LanguageService;
 using PHP.VisualStudio.Language.Classify;
 using PHP.VisualStudio.Language.Editor;
 using Renvilia.PHP.ControlFlow.TypeRef;

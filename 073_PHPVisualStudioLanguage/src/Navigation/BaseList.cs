@@ -194,44 +194,44 @@ namespace PHP.VisualStudio.Language.Navigation {
 		protected static _LIBCAT_MEMBERACCESS GlyphToMemberAccessCategoryField(int glyph) {
 			var visibility = GlyphFactory.VisibilityGlyph(glyph);
 			return visibility == GlyphFactory.Visibility.Private
-				? _LIBCAT_MEMBERACCESS.LMA_PRIVATE :
+				? _LIBCAT_MEMBERACCESS.LCMA_PRIVATE :
 				visibility == GlyphFactory.Visibility.Protected
-				? _LIBCAT_MEMBERACCESS.LMA_PROTECTED :
+				? _LIBCAT_MEMBERACCESS.LCMA_PROTECTED :
 				visibility == GlyphFactory.Visibility.Internal ?
-				_LIBCAT_MEMBERACCESS.LMA_PACKAGE
-				: _LIBCAT_MEMBERACCESS.LMA_PUBLIC;
+				_LIBCAT_MEMBERACCESS.LCMA_PACKAGE
+				: _LIBCAT_MEMBERACCESS.LCMA_PUBLIC;
 		}
 
 		/// <summary>
 		/// The order of the checks matters: method and property bits win over the type check, and
 		/// type-member constants are tested before type-member traits. A null node or a kind
-		/// matching no branch gives LMT_MISC.
+		/// matching no branch gives no member type (0).
 		/// </summary>
 		protected static _LIBCAT_MEMBERTYPE NodeTypeToMemberType(BaseNode node) {
 			if (node != null) {
 				var kind = node.Kind;
-				if ((kind & NodeKind.MethodNodes) != 0) {
-					return _LIBCAT_MEMBERTYPE.LMT_CONSTANT;
+				if ((kind & NodeKind.Method) != 0) {
+					return _LIBCAT_MEMBERTYPE.LCMT_CONSTANT;
 				}
-				if ((kind & NodeKind.PropertyNodes) != 0) {
-					return _LIBCAT_MEMBERTYPE.LMT_OPERATOR;
+				if ((kind & NodeKind.Property) != 0) {
+					return _LIBCAT_MEMBERTYPE.LCMT_OPERATOR;
 				}
-				if ((kind & NodeKind.TypeNodes) == 0) {
-					if ((kind & NodeKind.FunctionNodes) != 0) {
-						return _LIBCAT_MEMBERTYPE.LMT_VARIABLE;
+				if ((kind & NodeKind.Type) == 0) {
+					if ((kind & NodeKind.Function) != 0) {
+						return _LIBCAT_MEMBERTYPE.LCMT_VARIABLE;
 					}
 					if ((kind & NodeKind.Constant) != 0) {
-						return _LIBCAT_MEMBERTYPE.LMT_FUNCTION;
+						return _LIBCAT_MEMBERTYPE.LCMT_FUNCTION;
 					}
 				} else {
-					if ((kind & (NodeKind.TypeMemberNodes | NodeKind.Constant)) == (NodeKind.TypeMemberNodes | NodeKind.Constant))
-						return _LIBCAT_MEMBERTYPE.LMT_FIELD;
-					if ((kind & (NodeKind.TypeMemberNodes | NodeKind.TraitNode)) == (NodeKind.TypeMemberNodes | NodeKind.TraitNode))
-						return _LIBCAT_MEMBERTYPE.LMT_METHOD;
+					if ((kind & (NodeKind.Member | NodeKind.Constant)) == (NodeKind.Member | NodeKind.Constant))
+						return _LIBCAT_MEMBERTYPE.LCMT_FIELD;
+					if ((kind & (NodeKind.Member | NodeKind.Trait)) == (NodeKind.Member | NodeKind.Trait))
+						return _LIBCAT_MEMBERTYPE.LCMT_METHOD;
 				}
 			}
 
-			return _LIBCAT_MEMBERTYPE.LMT_MISC;
+			return default(_LIBCAT_MEMBERTYPE);
 		}
 
 		/// <summary>

@@ -18,7 +18,6 @@ using Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Text;
-using Renvilia.PHP.Nodes.Builders;
 
 namespace PHP.VisualStudio.Language.Navigation
 {
@@ -218,7 +217,7 @@ namespace PHP.VisualStudio.Language.Navigation
             // Grey text marks references that are not safe to change; force-select is always set
             // so the reference part is highlighted.
             if (!ref_.IsSafe) state |= _VSTREEDISPLAYSTATE.TDS_GRAYTEXT;
-            pData[0].Mask = (uint)(_VSTREEDISPLAYDATAMASK.TDM_IMAGE | _VSTREEDISPLAYDATAMASK.TDM_SELECTEDIMAGE | _VSTREEDISPLAYDATAMASK.TDM_STATE | _VSTREEDISPLAYDATAMASK.TDM_FORCESELECT);
+            pData[0].Mask = (uint)(_VSTREEDISPLAYMASK.TDM_IMAGE | _VSTREEDISPLAYMASK.TDM_SELECTEDIMAGE | _VSTREEDISPLAYMASK.TDM_STATE | _VSTREEDISPLAYMASK.TDM_FORCESELECT);
             pData[0].State = pData[0].StateMask = (uint)state;
 
             return VSConstants.S_OK;

@@ -1,6 +1,5 @@
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
-using PHP.VisualStudio.Language.Intellisense;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Helpers;
@@ -153,7 +152,7 @@ namespace PHP.VisualStudio.Language.Navigation
 													// Drops the last namespace segment and keeps the
 													// name fully qualified, so the next pass tests the
 													// parent namespace.
-													fqn = new QualifiedName(Name.EmptyBaseName, fqn.Namespaces.TakeArray(0, fqn.Namespaces.Length - 1), isFullyQualified: true);
+													fqn = new QualifiedName(Name.EmptyBaseName, fqn.Namespaces.TakeArray(0, fqn.Namespaces.Length - 1), fullyQualified: true);
 												}
 											}
 										}
@@ -183,7 +182,7 @@ namespace PHP.VisualStudio.Language.Navigation
 							// order: it resolves the global namespace to index 0 and starts
 							// searching the root at index 1.
 							var anonymousns = new NamespaceNode(GlobalNamespaceNodeLabel, (GlobalCodeNode)null);
-							array = ArrayUtils.Concat<INode>(anonymousns, array);
+							array = ArrayUtils.Concat<INode>(new INode[] { anonymousns }, array);
 						}
 
 						// Only fills _nodes if it is still null. The child arrays below are sized
@@ -506,7 +505,7 @@ namespace PHP.VisualStudio.Language.Navigation
 							{
 								var target = classesList._nodes;
 
-								foreach (var node in symbols.Where(x => (x.Kind & (NodeKinds.ActsOnAType)) != 0))
+								foreach (var node in symbols.Where(x => (x.Kind & (NodeKind.Member)) != 0))
 								{
 									int memberindex;
 
@@ -534,7 +533,7 @@ namespace PHP.VisualStudio.Language.Navigation
 
 							if (members is object && members.IsSymbolsInitialized)
 							{
-								foreach (var node in symbols.Where(x => (x.Kind & (NodeKinds.Function | NodeKinds.Constant)) != 0))
+								foreach (var node in symbols.Where(x => (x.Kind & (NodeKind.Function | NodeKind.Constant)) != 0))
 								{
 									var target = members.Nodes;
 

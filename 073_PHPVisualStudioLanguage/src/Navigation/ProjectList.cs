@@ -121,7 +121,7 @@ namespace PHP.VisualStudio.Language.Navigation
                     return (uint)_LIBCAT_PHYSICALCONTAINERTYPE.LCPT_PROJECT;
 
                 case LIB_CATEGORY.LC_NODETYPE:
-                    return (uint)_LIBCAT_NODETYPE.LNT_NAMESPACE;
+                    return (uint)_LIBCAT_NODETYPE.LCNT_PROJECT;
 
                 case (LIB_CATEGORY)_LIB_CATEGORY2.LC_HIERARCHYTYPE:
                     return (uint)_LIBCAT_HIERARCHYTYPE.LCHT_UNKNOWN;
@@ -130,7 +130,7 @@ namespace PHP.VisualStudio.Language.Navigation
                     return (uint)GlyphToMemberAccessCategoryField(this.GetItemGlyph(index));
 
                 case LIB_CATEGORY.LC_VISIBILITY:
-                    return (uint)_LIBCAT_VISIBILITY.LV_USERVISIBLE;
+                    return (uint)_LIBCAT_VISIBILITY.LCV_VISIBLE;
 
                 case LIB_CATEGORY.LC_LISTTYPE:
                     // Children of a project are namespace lists, which matches the only list type

@@ -8,8 +8,8 @@ using System.Windows.Forms;
 using Renvilia.PHP.Formatter.Settings;
 using PHP.VisualStudio.Language.Editor;
 using PHP.VisualStudio.Language.Editor.Formatter;
-using static PHP.VisualStudio.Language.OptionPages.ReformatterOptions;
-using static PHP.VisualStudio.Language.OptionPages.ReformatterOptions.GeneralPage;
+using static PHP.VisualStudio.Language.ReformatterOptions;
+using static PHP.VisualStudio.Language.ReformatterOptions.GeneralPage;
 
 namespace PHP.VisualStudio.Language.OptionPages
 {
@@ -28,9 +28,9 @@ namespace PHP.VisualStudio.Language.OptionPages
 		}
 
 		/// <summary>
-		/// Self and None are neither listed nor matched as presets.
+		/// Off and Count (not a style) are neither listed nor matched as presets.
 		/// </summary>
-		static bool IsIgnored(Renvilia.PHP.Formatter.Settings.CodeStyle style) => style == Renvilia.PHP.Formatter.Settings.CodeStyle.Self || style == Renvilia.PHP.Formatter.Settings.CodeStyle.None;
+		static bool IsIgnored(Renvilia.PHP.Formatter.Settings.CodeStyle style) => style == Renvilia.PHP.Formatter.Settings.CodeStyle.Off || style == Renvilia.PHP.Formatter.Settings.CodeStyle.Count;
 
 		// combo box item
 		private class ComboItemInaccessibleAction
@@ -44,7 +44,7 @@ namespace PHP.VisualStudio.Language.OptionPages
 
 			public override string ToString()
 			{
-				return PHP.VisualStudio.Language.OptionPages.IntelliSenseOptions.NamespaceCompletionActionConvertor.GetLocalizedText(Value);
+				return PHP.VisualStudio.Language.IntelliSenseOptions.NamespaceCompletionActionConvertor.GetLocalizedText(Value);
 			}
 		}
 
@@ -175,9 +175,9 @@ namespace PHP.VisualStudio.Language.OptionPages
 				var x = setting.Definition.GetValueOrDefault(o1);
 				var y = setting.Definition.GetValueOrDefault(o2);
 
-				// Differences in settings of the Unknown group are ignored, so they never make a
+				// Differences in settings of no group are ignored, so they never make a
 				// preset count as different.
-				if (!Equals(x, y) && setting.Definition.Group != Renvilia.PHP.Formatter.Settings.FormatSettingGroup.Unknown)
+				if (!Equals(x, y) && setting.Definition.Group != Renvilia.PHP.Formatter.Settings.FormatSettingGroup.None)
 				{
 					return false;
 				}

@@ -35,7 +35,7 @@ namespace PHP.VisualStudio.Language.OptionPages
 				{
 					// The licence tier is added only for features that are not community and not
 					// licensed; an unknown tag leaves the name unchanged.
-					if (!feature.Availability.IsCommunity() && !PhpLanguage.IsPackageLicensed(feature, fallbackToCommunity: true))
+					if (!feature.Availability.IsCommunity() && !PhpLanguage.IsPackageLicensed(feature, quiet: true))
 					{
 						// add license category:
 						value += " (" + feature.DisplayLicenseCategory.ToUpper() + ")";

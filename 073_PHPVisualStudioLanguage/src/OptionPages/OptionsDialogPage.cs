@@ -150,10 +150,7 @@ namespace PHP.VisualStudio.Language.OptionPages
             }
             else if (prop.PropertyType.IsEnum)
             {
-                // Wrap.Word is left out of the choices, so a stored Wrap.Word value matches no
-                // item.
                 var options = prop.PropertyType.GetEnumValues().Cast<object>()
-                    .Where(obj => !(obj is Wrap && ((Wrap)obj) == Wrap.Word)) // This option is Obsolete
                     .Select(obj => new cbItem { Prefix = text, Value = obj, EnumType = prop.PropertyType }).ToArray();
 
                 var combo = new DropDownTreeNode($"{text}: {propValue}");

@@ -1,6 +1,5 @@
 using Microsoft.VisualStudio.GraphModel;
 using Microsoft.VisualStudio.Language.Intellisense;
-using PHP.VisualStudio.Language.Classification;
 using System;
 using System.Collections.Concurrent;
 using System.IO;

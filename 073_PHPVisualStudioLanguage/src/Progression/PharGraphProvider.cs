@@ -3,8 +3,6 @@ using Microsoft.VisualStudio.GraphModel.CodeSchema;
 using Microsoft.VisualStudio.GraphModel.Schemas;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Shell.Interop;
-using PHP.VisualStudio.Language.Ast.Tasks;
-using PHP.VisualStudio.Language.Classification;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
@@ -151,7 +149,7 @@ namespace PHP.VisualStudio.Language.Progression
         /// </summary>
         Renvilia.PHP.Nodes.Project.IPharProject EnsurePharProject(IGraphContext context, GraphNode node)
         {
-            var phar = node.GetValue<Renvilia.PHP.Nodes.Project.IPharProject>(PharGraphScheme.PharProjectProperty, null);
+            var phar = node.GetValue<Renvilia.PHP.Nodes.Project.IPharProject>(PharGraphScheme.PharProjectProperty, default(Renvilia.PHP.Nodes.Project.IPharProject));
             if (phar == null)
             {
                 var pfilename = node.GetNodeUri().LocalPath;
@@ -159,7 +157,7 @@ namespace PHP.VisualStudio.Language.Progression
                 {
                     // When no project lists the file, null is stored and the path is still
                     // tracked, so the parse completion event can supply the project later.
-                    phar = _projectmanager.Projects.Select(p => p.GetPharFile(pfilename)).WhereNotNull().FirstOrDefault();
+                    phar = _projectmanager.Projects.Select(p => (p as PHP.VisualStudio.Language.Nodes.Project.IProjectWithPharFiles)?.GetPharFile(pfilename)).WhereNotNull().FirstOrDefault();
 
                     node.SetValue(PharGraphScheme.PharProjectProperty, phar);
                     lock (_trackedFiles) // keep weak reference to any requested PHAR file (while DGML window is open to get parse complete event)
@@ -220,7 +218,7 @@ namespace PHP.VisualStudio.Language.Progression
             if (pharnode == null)
             {
                 // get analysis from the File node
-                pharnode = node.GetValue<Renvilia.PHP.Nodes.Project.IPharProject>(PharGraphScheme.PharProjectProperty, null) as PharProject;
+                pharnode = node.GetValue<Renvilia.PHP.Nodes.Project.IPharProject>(PharGraphScheme.PharProjectProperty, default(Renvilia.PHP.Nodes.Project.IPharProject)) as PharProject;
             }
 
             if (pharnode == null)

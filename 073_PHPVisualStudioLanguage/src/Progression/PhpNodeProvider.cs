@@ -19,7 +19,6 @@ using Microsoft.VisualStudio.GraphModel;
 using Microsoft.VisualStudio.GraphModel.Schemas;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Renvilia.PHP.Syntax.Ast;
-using PHP.VisualStudio.Language.Ast.Tasks;
 using PHP.VisualStudio.Language.Navigation;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Ast;
@@ -133,8 +132,8 @@ namespace PHP.VisualStudio.Language.Progression
                         // same time.
                         lock (ctx)
                         {
-                            // NoTransaction keeps this background refresh out of the undo history.
-                            using (var scope = ctx.Graph.BeginUpdate(null, "File Changed", UndoOption.NoTransaction))
+                            // Disable keeps this background refresh out of the undo history.
+                            using (var scope = ctx.Graph.BeginUpdate(null, "File Changed", UndoOption.Disable))
                             {
                                 // The new parse result is stored before SetupNode, because
                                 // SetupFileInfo reads this property first and would otherwise
@@ -261,7 +260,7 @@ namespace PHP.VisualStudio.Language.Progression
         {
             if (finfo != null)
             {
-                return finfo.Types.ConcatSafe(finfo.Functions);
+                return finfo.Types.ConcatSafe<INode>(finfo.Functions);
             }
 
             return ArrayUtils<INode>.Empty;
@@ -269,7 +268,7 @@ namespace PHP.VisualStudio.Language.Progression
 
         private IEnumerable<INode> GetContainedSymbols(INode? node)
         {
-            return (node is ITypeNode type) ? type.Fields.ConcatSafe(type.Constants).ConcatSafe(type.Methods) : ArrayUtils<INode>.Empty;
+            return (node is ITypeNode type) ? type.Fields.ConcatSafe<INode>(type.Constants).ConcatSafe(type.Methods) : ArrayUtils<INode>.Empty;
         }
 
         /// <summary>
@@ -493,7 +492,7 @@ namespace PHP.VisualStudio.Language.Progression
             var tdesc = p.GetExpectedType(ctx, null, true);
             if (!tdesc.IsAnyType && !tdesc.IsVoid)
             {
-                label += ": " + ctx.ToString(tdesc, shortname: true, intFullName: false, boolFullName: true, nullTypeSyntax: default(TypeRefContext.NullTypeSyntax));
+                label += ": " + ctx.ToString(tdesc, preferShortTypeNames: true, nullTypeSyntax: default(TypeRefContext.NullTypeSyntax));
             }
 
             return label;
@@ -528,11 +527,8 @@ namespace PHP.VisualStudio.Language.Progression
                 var nodeId = GraphNodeId.GetNested(parentId, GraphNodeId.GetPartial(CodeGraphNodeIdName.Member, $"f:{func.Name}"));
                 var n = context.Graph.Nodes.GetOrCreate(nodeId);
                 n.Label = FunctionHelpers.HeaderString(func,
-                    shortFormat: false,
-                    default(TypeHintKind), TypeHintKind.ParameterTypePlusReturn,
-                    showFQN: false,
-                    showOverridingInfo: false,
-                    showAttributes: true);
+                    functionKeyword: false,
+                    default(TypeHintKind), TypeHintKind.ParameterTypePlusReturn);
 
                 n.AddCategory(CodeNodeCategories.Method);
                 n.AddCategory(PhpNodeScheme.PhpFunctionCategory);
@@ -607,7 +603,7 @@ namespace PHP.VisualStudio.Language.Progression
                 GraphCommandDefinition.Contains,
                 targetCategories: null,
                 linkCategories: null,
-                isPrimaryInvoke: true);
+                trackChanges: true);
         }
 
         /// <summary>
@@ -634,7 +630,7 @@ namespace PHP.VisualStudio.Language.Progression
             // silently ignored.
             if (graphObject != null && graphObject[PhpNodeScheme.NodeProperty] is INodeWithSpan spannable)
             {
-                NavigationHelpers.NavigateTo(spannable.NodeSpan, openRelativeDocument: false);
+                NavigationHelpers.NavigateTo(spannable.NodeSpan, preview: false);
             }
         }
 

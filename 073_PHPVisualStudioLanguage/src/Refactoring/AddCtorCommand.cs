@@ -10,16 +10,13 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Visitors;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Ast.Analysis;
 
 using PHP.VisualStudio.Language.HtmlEditor;
 using PHP.VisualStudio.Language.Editor;
-using PHP.VisualStudio.Language.Navigation.LibrarySchema;
 using PHP.VisualStudio.Language.Navigation;
-using PHP.VisualStudio.Language.Windows;
 using Renvilia.PHP.Text;
 using Renvilia.Text;
 

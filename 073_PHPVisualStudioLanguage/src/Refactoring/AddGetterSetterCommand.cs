@@ -14,6 +14,7 @@ using PHP.VisualStudio.Language.Editor;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
+using Renvilia.PHP.DocComments;
 using static Renvilia.PHP.Syntax.SyntaxFacts;
 
 namespace PHP.VisualStudio.Language.Refactoring
@@ -62,14 +63,14 @@ namespace PHP.VisualStudio.Language.Refactoring
 
         static void ResolveFieldType(FieldDecl field, out string? typeHint, out string? phpDocTypeHint)
         {
-            var src = NameUtils.GetNamingContext(field);
+            var src = Renvilia.PHP.ControlFlow.NameUtils.GetNamingContext(field);
             // The cast assumes every field is contained in a FieldDeclList. Any other container
             // throws InvalidCastException.
             var list = (FieldDeclList)field.ContainingElement;
             // type hint
             if (list.Type != null)
             {
-                typeHint = NameUtils.ToShortString(list.Type, src);
+                typeHint = Renvilia.PHP.ControlFlow.NameUtils.ToShortString(list.Type, src);
             }
             else
             {
@@ -123,7 +124,7 @@ namespace PHP.VisualStudio.Language.Refactoring
         {
             var name = field.Name.Value;
             var list = (FieldDeclList)field.ContainingElement;
-            var isstatic = Renvilia.PHP.Syntax.SyntaxFacts.IsStatic(list);
+            var isstatic = Renvilia.PHP.Syntax.SyntaxFacts.IsStatic(list.Modifiers);
 
             ResolveFieldType(field, out var typehint, out var phpdocTypeHint);
             // Falls back to the mixed type name so the @return tag is never empty.

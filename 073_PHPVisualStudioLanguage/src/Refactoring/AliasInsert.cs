@@ -15,6 +15,7 @@ using PHP.VisualStudio.Language.Classify;
 using PHP.VisualStudio.Language.Editor;
 using PHP.VisualStudio.Language.Editor.Formatter;
 using PHP.VisualStudio.Language.Nodes.Ast;
+using Span = Microsoft.VisualStudio.Text.Span;
 
 namespace PHP.VisualStudio.Language.Refactoring
 {

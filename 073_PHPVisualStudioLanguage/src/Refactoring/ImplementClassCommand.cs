@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text;
+using ObjectPool = Renvilia.PHP.DocComments.ObjectPool;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.DocComments;
 using Renvilia.PHP.Nodes;
@@ -63,7 +64,7 @@ namespace PHP.VisualStudio.Language.Refactoring
         private static bool IsMethodToImplement(ITableTypeMember method, ImplementClassMode mode)
         {
             // Methods that cannot be overridden are never generated, whatever the mode.
-            if (!((method as IMethodNode).IsOverrideable()))
+            if (!FunctionHelpers.IsOverrideable(method as IMethodNode))
             {
                 return false;
             }

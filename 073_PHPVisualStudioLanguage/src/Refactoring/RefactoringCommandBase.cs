@@ -55,7 +55,7 @@ namespace PHP.VisualStudio.Language.Refactoring
                         {
                             len++;
                         }
-                        formatter.FormatPhp(new Span(insertAt, len), formatIndentation: true);
+                        formatter.FormatPhp(new Span(insertAt, len), false);
                     }
                 }
             }

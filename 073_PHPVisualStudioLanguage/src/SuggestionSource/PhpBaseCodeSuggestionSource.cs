@@ -10,7 +10,7 @@ using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Ast.Analysis;
 using PHP.VisualStudio.Language.Classify;
 
-namespace PHP.VisualStudio.Language.SuggestionSource
+namespace PHP.VisualStudio.Language.Editor
 {
 	internal abstract class PhpBaseCodeSuggestionSource : SuggestionSource
 	{
@@ -188,7 +188,7 @@ namespace PHP.VisualStudio.Language.SuggestionSource
 						if (applicableSpan == this._applicableSpan)
 						{
 							// Tags and suggestion state are set on the UI thread.
-							await ShellUtils.GetUIThread().InvokeAsync(() =>
+							await Renvilia.VisualStudio.Shell.ShellUtils.GetUIThread().InvokeAsync(() =>
                             {
                                 SetTags(result.Actions, applicableSpan.Snapshot);
                                 EnableSuggestions(applicableSpan.Snapshot.CreateTrackingSpan(result.ApplicableSpan, SpanTrackingMode.EdgeInclusive));

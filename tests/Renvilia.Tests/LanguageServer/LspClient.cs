@@ -59,6 +59,7 @@ namespace Renvilia.Tests.LanguageServer
                 workspaceFolders = new[] { new { uri = Uri(""), name = "ws" } },
             });
             Notify("initialized", new { });
+            WaitFor("window/logMessage", p => p.GetProperty("message").GetString() == "Indexing done.");
         }
 
         public JsonElement Initialize { get; }

@@ -198,13 +198,29 @@ function main() {
         }
 
         [Fact]
-        public void PrepareRenameGivesTheNameAndRenameAnswersWithAnEdit()
+        public void ReferencesOfAMethodAreTheInterfaceTheClassAndTheCall()
+        {
+            var locations = _client.Request("textDocument/references", new { textDocument = new { uri = _uri }, position = new { line = 16, character = 14 }, context = new { includeDeclaration = true } });
+            Assert.Equal(new[] { 3, 8, 16 }, locations.EnumerateArray().Select(l => RangeOf(l.GetProperty("range")).Item1).OrderBy(l => l));
+        }
+
+        [Fact]
+        public void DocumentHighlightOfAParameterMarksItsUses()
+        {
+            var highlights = _client.Request("textDocument/documentHighlight", At(10, 27));
+            Assert.Equal(new[] { 8, 10 }, highlights.EnumerateArray().Select(h => RangeOf(h.GetProperty("range")).Item1).OrderBy(l => l));
+        }
+
+        [Fact]
+        public void RenamingTheClassEditsItsDeclarationAndItsUse()
         {
             var range = _client.Request("textDocument/prepareRename", At(15, 14));
             Assert.Equal((15, 13, 15, 20), RangeOf(range));
 
-            var edit = _client.Request("textDocument/rename", new { textDocument = new { uri = _uri }, position = new { line = 15, character = 14 }, newName = "Host" });
-            Assert.Equal(JsonValueKind.Object, edit.ValueKind);
+            var edit = _client.Request("textDocument/rename", new { textDocument = new { uri = _uri }, position = new { line = 15, character = 14 }, newName = "Welcomer" });
+            var edits = edit.GetProperty("documentChanges").EnumerateArray().Where(c => c.TryGetProperty("edits", out _)).SelectMany(c => c.GetProperty("edits").EnumerateArray()).ToList();
+            Assert.Equal(new[] { 6, 15 }, edits.Select(e => RangeOf(e.GetProperty("range")).Item1).OrderBy(l => l));
+            Assert.All(edits, e => Assert.EndsWith("Welcomer", e.GetProperty("newText").GetString()));
         }
 
         [Fact]

@@ -16,12 +16,12 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty.Completion
     /// </summary>
     internal class SmartyCompletionSource : SmartyPositionBase, ICompletionSource
     {
-        private readonly Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> _artifactsGetter;
+        private readonly Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> _artifactsGetter;
 
         private List<SmartyCompletion> _completions;
         private ICompletionSession _session;
 
-        public SmartyCompletionSource(Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> artifactsGetter, IProjectManagerService service, SmartyServiceProvider smarty)
+        public SmartyCompletionSource(Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> artifactsGetter, IProjectManagerService service, SmartyServiceProvider smarty)
             : base(service, smarty)
         {
             _artifactsGetter = artifactsGetter;
@@ -77,7 +77,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty.Completion
         /// position. The set drops duplicates using SmartyCompletion.Comparer, so the first entry
         /// with a given key is kept.
         /// </summary>
-        private IEnumerable<SmartyCompletion> WithSmartyVariables(int position, Microsoft.Html.Core.Artifacts.ArtifactCollection artifacts, List<SmartyCompletion> completions)
+        private IEnumerable<SmartyCompletion> WithSmartyVariables(int position, Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection artifacts, List<SmartyCompletion> completions)
         {
             var variables = new HashSet<SmartyCompletion>(completions, SmartyCompletion.Comparer);
             SmartyCodeArtifactProcessor artifactProcessor = SmartyCodeArtifactProcessor.GetArtifactProcessor(artifacts);

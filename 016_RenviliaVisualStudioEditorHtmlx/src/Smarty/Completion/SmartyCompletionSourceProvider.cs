@@ -1,12 +1,12 @@
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Providers;
-using Microsoft.Html.Editor.Classification;
-using Microsoft.Html.Editor.Tree;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Html.Editor.Tree;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor.Services;
-using Microsoft.Web.Editor.Tree;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Editor.Tree;
 using PHP.VisualStudio.Language.IntelliSense.QuickInfo;
 using System;
 using System.ComponentModel.Composition;
@@ -33,7 +33,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty.Completion
             HtmlClassifier classifier = null;
             // Resolves the HTML classifier on first use and then caches it, so it is looked up
             // only when artifacts are first needed.
-            Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> artifactsGetter = () => (classifier ?? (classifier = ServiceManager.GetService<HtmlClassifier>(textBuffer))).ArtifactCollection;
+            Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> artifactsGetter = () => (classifier ?? (classifier = ServiceManager.GetService<HtmlClassifier>(textBuffer))).ArtifactCollection;
             // One completion source per buffer, stored in its property bag, so later calls reuse
             // the same instance and its cached list.
             return textBuffer.Properties.GetOrCreateSingletonProperty<SmartyCompletionSource>(() => new SmartyCompletionSource(artifactsGetter, _service, _smarty));

@@ -1,22 +1,22 @@
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Providers;
-using Microsoft.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
 using PHP.VisualStudio.Language.IntelliSense.QuickInfo;
 using PHP.VisualStudio.Language.Nodes;
 using Renvilia.PHP.Nodes.Project;
-using Microsoft.Web.Core.Text;
-using Microsoft.Web.Editor.Services;
-using Microsoft.Web.Editor.Tree;
-using Microsoft.Web.Editor.Tree.Expressions;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Editor.Tree;
+using Microsoft.WebTools.Languages.Shared.Editor.Tree.Expressions;
 using System;
 
 using System.ComponentModel.Composition;
-using Microsoft.Html.Editor.Tree;
-using Microsoft.Html.Core.Tree;
-using Microsoft.Html.Core.Tree.Nodes;
+using Microsoft.WebTools.Languages.Html.Editor.Tree;
+using Microsoft.WebTools.Languages.Html.Tree;
+using Microsoft.WebTools.Languages.Html.Tree.Nodes;
 using Renvilia.PHP.Syntax;
 
 namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty.QuickInfo
@@ -42,7 +42,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty.QuickInfo
             HtmlClassifier classifier = null;
             // Classifier lookup is deferred and then cached, the same as in the completion
             // provider.
-            Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> artifactsGetter = () => (classifier ?? (classifier = ServiceManager.GetService<HtmlClassifier>(textBuffer))).ArtifactCollection;
+            Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> artifactsGetter = () => (classifier ?? (classifier = ServiceManager.GetService<HtmlClassifier>(textBuffer))).ArtifactCollection;
             // A single quick info source per buffer, kept in the buffer's property bag.
             return textBuffer.Properties.GetOrCreateSingletonProperty<SmartyQuickInfoSource>(() => new SmartyQuickInfoSource(artifactsGetter, _service, _smarty));
         }

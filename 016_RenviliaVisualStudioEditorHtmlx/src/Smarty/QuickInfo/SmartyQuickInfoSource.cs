@@ -17,9 +17,9 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty.QuickInfo
     /// </summary>
     internal class SmartyQuickInfoSource : SmartyPositionBase, IQuickInfoSource
     {
-        private readonly Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> _artifactsGetter;
+        private readonly Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> _artifactsGetter;
 
-        public SmartyQuickInfoSource(Func<Microsoft.Html.Core.Artifacts.ArtifactCollection> artifactsGetter, IProjectManagerService service, SmartyServiceProvider smarty)
+        public SmartyQuickInfoSource(Func<Microsoft.WebTools.Languages.Html.Artifacts.ArtifactCollection> artifactsGetter, IProjectManagerService service, SmartyServiceProvider smarty)
             : base(service, smarty)
         {
             _artifactsGetter = artifactsGetter;

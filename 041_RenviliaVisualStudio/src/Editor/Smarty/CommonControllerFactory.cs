@@ -5,9 +5,9 @@ using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor;
-using Microsoft.Web.Editor.Controller;
-using Microsoft.Web.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Editor;
+using Microsoft.WebTools.Languages.Shared.Editor.Controller;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
 
 namespace Renvilia.VisualStudio.Editor.Smarty
 {
@@ -32,9 +32,9 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 		public IEnumerable<ICommandTarget> GetControllers(ITextView textView, ITextBuffer textBuffer)
 		{
 			// Obtain classifier
-			Microsoft.Html.Editor.Classification.HtmlClassifier classifier = null;
+			Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassifier classifier = null;
 
-			return new List<ICommandTarget>() { new SmartyCommandHandler(() => (classifier ?? (classifier = ServiceManager.GetService<Microsoft.Html.Editor.Classification.HtmlClassifier>(textBuffer))).ArtifactCollection, _service, textView, _completion) };
+			return new List<ICommandTarget>() { new SmartyCommandHandler(() => (classifier ?? (classifier = ServiceManager.GetService<Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassifier>(textBuffer))).ArtifactCollection, _service, textView, _completion) };
 		}
 	}
 }

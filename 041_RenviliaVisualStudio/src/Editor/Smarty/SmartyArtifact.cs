@@ -1,6 +1,6 @@
 using Renvilia.PHP.Nodes;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Web.Core.Text;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Shared.Text;
 using Microsoft.VisualStudio.Text.Tagging;
 using System.Collections.Generic;
 

@@ -1,7 +1,7 @@
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Text;
 using Renvilia.VisualStudio.Editor.Smarty.Syntax;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;

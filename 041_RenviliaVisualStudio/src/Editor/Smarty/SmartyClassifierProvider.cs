@@ -3,20 +3,20 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using PHP.VisualStudio.Language.Nodes;
 using Microsoft.VisualStudio.Text.Tagging;
-using Microsoft.Html.Core.Artifacts;
+using Microsoft.WebTools.Languages.Html.Artifacts;
 using Renvilia.PHP.Nodes.Project;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
-using Microsoft.Html.Editor.Classification;
-using Microsoft.Html.Core.Document;
-using Microsoft.Web.Editor.Settings;
+using Microsoft.WebTools.Languages.Html.Editor.Classification;
+using Microsoft.WebTools.Languages.Html.Document;
+using Microsoft.WebTools.Languages.Shared.Editor.Settings;
 using Renvilia.PHP.Syntax.Ast;
 using Microsoft.VisualStudio.Shell;
 using PHP.VisualStudio.Language.Persistance;
 using PHP.VisualStudio.Language.Nodes.Project;
 using Renvilia.PHP.Syntax;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor.Services;
+using Microsoft.WebTools.Languages.Shared.Editor.Services;
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Text.Classification;
 
@@ -24,7 +24,7 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 {
     [ContentType("Smarty Templates")]
     [Export(typeof(IClassifierProvider))]
-    [Order(After = "Microsoft.Html.Editor.Classification.HtmlClassificationProvider")]
+    [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
     public class SmartyClassifierProvider : IClassifierProvider
     {
         /// <summary>

@@ -1,5 +1,5 @@
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Web.Core.Text;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Shared.Text;
 using System;
 using System.Collections.Generic;
 

@@ -1,8 +1,8 @@
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.VisualStudio.Shell;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Core.Parser.Def;
-using Microsoft.Web.Core.Text;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Parser.Def;
+using Microsoft.WebTools.Languages.Shared.Text;
 using System;
 using System.Linq;
 using Microsoft.VisualStudio.Text;

@@ -2,8 +2,8 @@ using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Editor.Smarty.Syntax;
 using Renvilia.VisualStudio.Shell;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Editor;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Editor;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
@@ -12,7 +12,7 @@ using PHP.VisualStudio.Language.Navigation;
 using System;
 using System.Linq;
 using Microsoft.VisualStudio.Language.Intellisense;
-using Microsoft.Web.Editor;
+using Microsoft.WebTools.Languages.Shared.Editor;
 using PHP.VisualStudio.Language.Intellisense;
 
 namespace Renvilia.VisualStudio.Editor.Smarty

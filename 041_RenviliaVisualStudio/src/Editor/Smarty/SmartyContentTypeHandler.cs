@@ -4,18 +4,18 @@ using System.Linq;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Shell.Services;
-using Microsoft.Html.Core.Artifacts;
-using Microsoft.Html.Editor.ContainedLanguage.Razor;
-using Microsoft.Html.Editor.ContainedLanguage.Razor.Def;
-using Microsoft.Html.Editor.ContentType;
-using Microsoft.Html.Editor.ContentType.Def;
-using Microsoft.Html.Editor.ContentType.Handlers;
-using Microsoft.Html.Editor.Projection;
+using Microsoft.WebTools.Languages.Html.Artifacts;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor.Def;
+using Microsoft.WebTools.Languages.Html.Editor.ContentType;
+using Microsoft.WebTools.Languages.Html.Editor.ContentType.Def;
+using Microsoft.WebTools.Languages.Html.Editor.ContentType.Handlers;
+using Microsoft.WebTools.Languages.Html.Editor.Projection;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Core.Text;
-using Microsoft.Web.Editor;
+using Microsoft.WebTools.Languages.Shared.Text;
+using Microsoft.WebTools.Languages.Shared.Editor;
 
 namespace Renvilia.VisualStudio.Editor.Smarty
 {
@@ -56,7 +56,7 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 			return EditorTree.TextSnapshot.CreateTrackingSpan(((ITextRange)artifact).Start, ((ITextRange)artifact).Length, SpanTrackingMode.EdgeExclusive);
 		}
 
-		private Microsoft.Html.Editor.ContainedLanguage.Razor.RazorRange ArtifactToRazorRange(IArtifact a)
+		private Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor.RazorRange ArtifactToRazorRange(IArtifact a)
 		{
 			return new RazorRange(
 				a.TreatAs,
@@ -68,7 +68,7 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 				RazorBlockType.Statement);
 		}
 
-		public IEnumerable<Microsoft.Html.Editor.ContainedLanguage.Razor.RazorRange> CurrentRanges
+		public IEnumerable<Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor.RazorRange> CurrentRanges
 		{
 			get
 			{
@@ -113,7 +113,7 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 			}));
 		}
 
-		public override void Init(Microsoft.Html.Editor.Tree.HtmlEditorTree editorTree)
+		public override void Init(Microsoft.WebTools.Languages.Html.Editor.Tree.HtmlEditorTree editorTree)
 		{
 			base.Init(editorTree);
 

@@ -1,4 +1,4 @@
-using Microsoft.Html.Editor.ContentType.Def;
+using Microsoft.WebTools.Languages.Html.Editor.ContentType.Def;
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.VisualStudio.Text.Editor;

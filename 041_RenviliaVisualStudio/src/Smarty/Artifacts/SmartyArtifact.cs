@@ -1,6 +1,5 @@
 using Microsoft.WebTools.Languages.Html.Artifacts;
 using Microsoft.WebTools.Languages.Shared.Text;
-using Microsoft.WebTools.Languages.Shared.Utility;
 
 namespace Renvilia.VisualStudio.Smarty.Artifacts
 {

@@ -10,7 +10,7 @@ namespace Renvilia.VisualStudio.Smarty.Classification
     /// Ordered after the HTML classifier so Smarty colours are applied over HTML colours.
     /// </summary>
     [Export(typeof(IClassifierProvider))]
-    [Order(After = "Microsoft.Html.Editor.Classification.HtmlClassificationProvider")]
+    [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
     [ContentType("Smarty")]
     public class SmartyClassifierProvider : IClassifierProvider
     {

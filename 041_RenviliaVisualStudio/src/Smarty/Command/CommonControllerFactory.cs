@@ -4,8 +4,8 @@ using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
-using Microsoft.Web.Editor;
-using Microsoft.Web.Editor.Controller;
+using Microsoft.WebTools.Languages.Shared.Editor;
+using Microsoft.WebTools.Languages.Shared.Editor.Controller;
 using Microsoft.VisualStudio.Language.Intellisense;
 
 namespace Renvilia.VisualStudio.Smarty.Command

@@ -3,7 +3,7 @@ using Renvilia.PHP.Nodes.Providers;
 using Renvilia.PHP.Smarty;
 using Renvilia.VisualStudio.Editor.Htmlx;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.VisualStudio.Smarty.Utils;
 using Microsoft.VisualStudio.Commanding;
 using Microsoft.VisualStudio.Language.Intellisense;

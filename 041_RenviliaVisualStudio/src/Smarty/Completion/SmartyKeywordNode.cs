@@ -20,11 +20,16 @@ namespace Renvilia.VisualStudio.Smarty.Completion
 
         public string Summary { get { return _name; } }
 
+        /// <summary>
+        /// Template keywords apply anywhere in a template.
+        /// </summary>
+        public bool IsApplicableIn(Renvilia.PHP.Syntax.Ast.IAstNode routine, Renvilia.PHP.Syntax.Ast.TypeDecl typeCtx) => true;
+
         #endregion
 
         #region INode Members
 
-        public NodeKind Kind { get { return NodeKind.KeywordNode; } }
+        public NodeKind Kind { get { return NodeKind.Keyword; } }
 
         #endregion
     }

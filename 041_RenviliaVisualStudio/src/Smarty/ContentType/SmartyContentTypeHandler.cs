@@ -1,7 +1,7 @@
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Editor.Htmlx;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.VisualStudio.Smarty.Artifacts;
 using Renvilia.VisualStudio.Smarty.Errors;
 using Renvilia.VisualStudio.Smarty.Utils;
@@ -12,7 +12,6 @@ using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Razor.Def;
 using Microsoft.WebTools.Languages.Html.Editor.ContentType.Def;
 using Microsoft.WebTools.Languages.Html.Editor.ContentType.Handlers;
 using Microsoft.WebTools.Languages.Html.Editor.Projection;
-using Microsoft.WebTools.Languages.Html.Editor.Text;
 using Microsoft.WebTools.Languages.Html.Editor.Tree;
 using System;
 using System.Collections.Generic;

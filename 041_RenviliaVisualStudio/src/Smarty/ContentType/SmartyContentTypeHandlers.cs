@@ -6,8 +6,10 @@ using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Def;
 using Microsoft.WebTools.Languages.Html.Editor.ContentType.Def;
-using Microsoft.WebTools.Languages.Shared.Editor.Models;
-using Microsoft.WebTools.Languages.Shared.Parser.Block;
+using Microsoft.WebTools.Languages.Html.Editor.ContainedLanguage.Handlers;
+using Microsoft.WebTools.Languages.Html.Editor.Tree;
+using Renvilia.VisualStudio.Editor.Htmlx;
+using System.Collections.Generic;
 using System.ComponentModel.Composition;
 
 namespace Renvilia.VisualStudio.Smarty.ContentType
@@ -20,6 +22,14 @@ namespace Renvilia.VisualStudio.Smarty.ContentType
     [ContentType("Smarty")]
     internal class SmartyBlockHandlerProvider : ILanguageBlockHandlerProvider
     {
+        /// <summary>
+        /// The Smarty artifacts of the document go into the Smarty language buffer, where the
+        /// classifier, the error tagger, completion and quick info work on them.
+        /// </summary>
+        public IEnumerable<LanguageBlockHandler> GetLanguageBlockHandlers(HtmlEditorTree tree)
+        {
+            return new LanguageBlockHandler[] { new CustomBlockHandler(tree, SmartyConstants.ContentType, null, null) };
+        }
     }
 
     /// <summary>

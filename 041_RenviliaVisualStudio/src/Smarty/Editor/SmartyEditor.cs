@@ -2,7 +2,6 @@ using Renvilia.VisualStudio.Editor.Htmlx;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.WebTools.Languages.Html.VS.Package.Common;
-using Microsoft.WebTools.Languages.Shared.Package.Editor;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Runtime.InteropServices;

@@ -85,7 +85,7 @@ namespace Renvilia.VisualStudio.Smarty.Utils
             }
 
             return container.GetFrameworkSession<SmartyFramework>()
-                .SelectMany(f => SmartyAssignVisitor.GetConstructs(f).
+                .SelectMany(f => ConstructProvider<SmartyAssignVisitor>.GetConstructs(f).
                         OfType<SmartyVariableNode>());
         }
     }

@@ -16,7 +16,7 @@ namespace PHP.VisualStudio.Language.MEF.Editor
     [Export(typeof(IDropHandlerProvider))]
     [Name("PHP.FileDropHandlerProvider")]
     [Order(Before = "DefaultFileDropHandler")]
-    [DropFormat(DataFormats.FileDrop)]
+    [DropFormat("FileDrop")]
     [ContentType("Phalanger")]
     [ContentType("PHPProjection")]
     internal class FileDropHandlerProvider : IDropHandlerProvider

@@ -6,7 +6,6 @@ using Microsoft.VisualStudio.Text.Adornments;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Tagging;
-using PHP.VisualStudio.Language.Navigation.CallHierarchy;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -60,7 +60,7 @@ namespace PHP.VisualStudio.Language.Editor.CodeLens
                     {
                         File = file,
                         ElementName = function.Name.Name.Value,
-                        NodeKind = PhpNodeTypes.Function,
+                        NodeKind = NodeKind.Function,
                         ElementSpan = function.HeadingSpan,
                     }
                 };
@@ -76,7 +76,7 @@ namespace PHP.VisualStudio.Language.Editor.CodeLens
                     {
                         File = file,
                         ElementName = type.QualifiedName.ToString(),
-                        NodeKind = PhpNodeTypes.Type,
+                        NodeKind = NodeKind.Type,
                         ElementSpan = type.HeadingSpan,
                     }
                 };
@@ -114,19 +114,19 @@ namespace PHP.VisualStudio.Language.Editor.CodeLens
             {
                 case FunctionDecl function:
                     info.ElementName = function.Name.Name.Value;
-                    info.NodeKind = PhpNodeTypes.Function;
+                    info.NodeKind = NodeKind.Function;
                     info.ElementSpan = function.HeadingSpan;
                     break;
 
                 case TypeDecl type:
                     info.ElementName = type.QualifiedName.ToString();
-                    info.NodeKind = PhpNodeTypes.Type;
+                    info.NodeKind = NodeKind.Type;
                     info.ElementSpan = type.HeadingSpan;
                     break;
 
                 case MethodDecl method:
                     info.ElementName = method.Name.Name.Value;
-                    info.NodeKind = PhpNodeTypes.Method;
+                    info.NodeKind = NodeKind.Method;
                     info.ElementSpan = method.HeadingSpan;
                     // Methods, fields, class constants and enum cases carry their containing
                     // type's name so that equal member names in different types stay apart.
@@ -137,7 +137,7 @@ namespace PHP.VisualStudio.Language.Editor.CodeLens
                 // returns null, because one span cannot stand for several fields.
                 case FieldDeclList fieldDecl when fieldDecl.Fields.Count == 1:
                     info.ElementName = fieldDecl.Fields[0].Name.Value;
-                    info.NodeKind = PhpNodeTypes.Property;
+                    info.NodeKind = NodeKind.Property;
                     // Fields and constants use the whole declaration span, since they have no
                     // heading span.
                     info.ElementSpan = fieldDecl.Span;
@@ -148,21 +148,21 @@ namespace PHP.VisualStudio.Language.Editor.CodeLens
                 // null.
                 case ConstDeclList { Constants: { Count: 1 } } constDecl:
                     info.ElementName = constDecl.Constants[0].Name.Value;
-                    info.NodeKind = PhpNodeTypes.ClassConstant;
+                    info.NodeKind = NodeKind.ClassConstant;
                     info.ElementSpan = constDecl.Span;
                     info.TypeNames = new[] { constDecl.ContainingType.QualifiedName };
                     break;
 
                 case GlobalConstDeclList { Constants: { Count: 1 } } constDecl:
                     info.ElementName = constDecl.Constants[0].Name.Value;
-                    info.NodeKind = PhpNodeTypes.Constant;
+                    info.NodeKind = NodeKind.Constant;
                     info.ElementSpan = constDecl.Span;
                     break;
 
                 case EnumCaseDecl enumCase:
                     info.ElementName = enumCase.Name.Name.Value;
                     // Enum cases are reported as class constants.
-                    info.NodeKind = PhpNodeTypes.ClassConstant;
+                    info.NodeKind = NodeKind.ClassConstant;
                     info.ElementSpan = enumCase.Span;
                     info.TypeNames = new[] { enumCase.ContainingType.QualifiedName };
                     break;

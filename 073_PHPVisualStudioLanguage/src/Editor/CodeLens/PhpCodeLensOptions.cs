@@ -19,7 +19,7 @@ namespace PHP.VisualStudio.Language.Editor.CodeLens
         /// </summary>
         /// <remarks>The value is copied from "Microsoft.VisualStudio.Language.Intellisense.CodeLensOptions.IsCodeLensEnabledOptionKey"
         /// so user does not have to change any settings just because this already exists in VS>= 16.9 or newer.</remarks>
-        public static EditorOptionKey<bool> IsCodeLensEnabledOptionKey => Microsoft.VisualStudio.Language.Intellisense.CodeLensOptions.IsCodeLensEnabledOptionKey;
+        public static EditorOptionKey<bool> IsCodeLensEnabledOptionKey { get; } = new EditorOptionKey<bool>(IsCodeLensEnabledOptionId);
 
         /// <summary>
         /// Determines whether CodeLens should be enabled based on the given option.

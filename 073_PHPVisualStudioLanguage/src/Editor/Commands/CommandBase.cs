@@ -68,11 +68,11 @@ namespace PHP.VisualStudio.Language.Editor.Commands
 			if (frame != null)
 			{
 				object nextCmd;
-				if (ErrorHandler.Succeeded(frame.GetProperty((int)__VSFPROPID.VSFPROPID_CmdTarget, out nextCmd)) && nextCmd != null)
+				if (ErrorHandler.Succeeded(frame.GetProperty((int)__VSFPROPID.VSFPROPID_ViewHelper, out nextCmd)) && nextCmd != null)
 				{
 					_nextCmd = nextCmd as IOleCommandTarget;
 				}
-				ErrorHandler.ThrowOnFailure(frame.SetProperty((int)__VSFPROPID.VSFPROPID_CmdTarget, this));
+				ErrorHandler.ThrowOnFailure(frame.SetProperty((int)__VSFPROPID.VSFPROPID_ViewHelper, this));
 			}
 			if (_view != null)
 			{
@@ -92,7 +92,7 @@ namespace PHP.VisualStudio.Language.Editor.Commands
 			{
 				CommandBase previous = null;
 				object nextCmd;
-				ErrorHandler.Succeeded(_frame.GetProperty((int)__VSFPROPID.VSFPROPID_CmdTarget, out nextCmd));
+				ErrorHandler.Succeeded(_frame.GetProperty((int)__VSFPROPID.VSFPROPID_ViewHelper, out nextCmd));
 				while (true)
 				{
 					var nextCmdBase = nextCmd as CommandBase;
@@ -110,7 +110,7 @@ namespace PHP.VisualStudio.Language.Editor.Commands
 						{
 							// This filter is the head of the chain, so its successor becomes the
 							// frame's target.
-							_frame.SetProperty((int)__VSFPROPID.VSFPROPID_CmdTarget, nextCmdBase._nextCmd);
+							_frame.SetProperty((int)__VSFPROPID.VSFPROPID_ViewHelper, nextCmdBase._nextCmd);
 						}
 						return;
 					}

@@ -398,7 +398,7 @@ namespace PHP.VisualStudio.Language.Editor.Commands
         {
             _completionBroker.DismissAllSessions(_view);
 
-            if (!PhpLanguage.IsPackageLicensed(KnownPhpFeatures.CodeFormatting, interactiveMessage: true))
+            if (!PhpLanguage.IsPackageLicensed(KnownPhpFeatures.CodeFormatting, quiet: false))
             {
                 return;
             }

@@ -46,7 +46,7 @@ namespace PHP.VisualStudio.Language.Editor.Commands
         protected override int ExecCommand(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
         {
             bool selection = nCmdID == (uint)VSConstants.VSStd2KCmdID.FORMATSELECTION;
-            using (new UndoAction(VsTextView, selection ? Resources.FormatSelection : Resources.FormatDocument))
+            using (new UndoAction(VsTextView, selection ? Resources.Resources.FormatSelection : Resources.Resources.FormatDocument))
             {
                 var phpBuffer = TextView.BufferGraph.GetTextBuffers(b => b.IsPhpBuffer()).FirstOrDefault();
                 if (phpBuffer != null)

@@ -5,7 +5,6 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
 using System.ComponentModel.Composition;
-using PHP.VisualStudio.Language.IntelliSense.Jobs;
 using PHP.VisualStudio.Language.Editor.ComposeLens;
 
 namespace PHP.VisualStudio.Language.Editor.Commands

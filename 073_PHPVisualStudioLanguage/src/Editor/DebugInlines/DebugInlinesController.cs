@@ -8,18 +8,17 @@ using Renvilia.PHP.CodeSense.DebugInlines;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services;
+using PHP.VisualStudio.Debugger;
+using static Renvilia.VisualStudio.Shell.Services;
 using EnvDTE;
 using EnvDTE90a;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
-using PHP.VisualStudio.Debugger;
 using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Ast.Analysis;
 using PHP.VisualStudio.Language.Classify;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using Renvilia.VisualStudio.Features;
-using DTE = Renvilia.VisualStudio.Shell.Services.DTE;
 
 namespace PHP.VisualStudio.Language.Editor.DebugInlines
 {
@@ -128,7 +127,7 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
 
             try
             {
-                var process = DTE.Debugger.CurrentProcess;
+                var process = Services.DTE.Debugger.CurrentProcess;
                 if (process == null)
                 {
                     return null;
@@ -167,7 +166,7 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
         /// </summary>
         private DebugInlinesController()
         {
-            _debuggerEvents = DTE.Events.DebuggerEvents;
+            _debuggerEvents = Services.DTE.Events.DebuggerEvents;
             _debuggerEvents.OnContextChanged += DebuggerEvents_OnContextChanged;
             _options = OptionsService.GetOptions();
             if (_options != null)

@@ -78,7 +78,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 			// parses the already re-indented buffer.
 			if (IsHtmlFormatNeeded(view))
 			{
-				using (new AutomaticCaretTracker(view, withIndentation: true))
+				using (new AutomaticCaretTracker(view, startTracking: true))
 				{
 					var preScrollLeft = view.ViewportLeft;
 
@@ -106,7 +106,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 
 			if (IsHtmlFormatNeeded(view))
 			{
-				using (new AutomaticCaretTracker(view, withIndentation: true))
+				using (new AutomaticCaretTracker(view, startTracking: true))
 				{
 					var preScrollLeft = view.ViewportLeft;
 					var formatter = new HtmlReformatter(view, view.TextBuffer.CurrentSnapshot, this._options);

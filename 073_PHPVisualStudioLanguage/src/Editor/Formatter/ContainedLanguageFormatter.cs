@@ -1,4 +1,3 @@
-using Microsoft.CodeAnalysis.Text;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Projection;
@@ -106,8 +105,8 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 
 		public string FormatAttributeValue(HtmlAgilityPack.HtmlAttribute attribute)
 		{
-			int start = attribute.ValueRange.Start;
-			int length = (attribute.ValueRange.End - start);
+			int start = attribute.ValueStartIndex;
+			int length = attribute.ValueLength;
 
 			string formattedValue = attribute.Value;
 			if (length > 0)
@@ -122,8 +121,9 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 		{
 			// The range is clamped to the element's inner range; a range wholly outside it gives
 			// length zero and keeps the unformatted inner text.
-			int start = System.Math.Max(element.InnerRange.Start, System.Math.Min(element.InnerRange.End, range.Start));
-			int end = System.Math.Max(element.InnerRange.Start, System.Math.Min(element.InnerRange.End, range.End));
+			int innerStart = element.InnerStartIndex, innerEnd = element.InnerStartIndex + element.InnerLength;
+			int start = System.Math.Max(innerStart, System.Math.Min(innerEnd, range.Start));
+			int end = System.Math.Max(innerStart, System.Math.Min(innerEnd, range.End));
 			int length = end - start;
 
 			string formattedValue = element.InnerText;

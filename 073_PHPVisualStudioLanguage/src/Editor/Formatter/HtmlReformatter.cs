@@ -4,7 +4,6 @@ using HtmlAgilityPack.Artifacts;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using PHP.VisualStudio.Language.Html;
-using PHP.VisualStudio.PhpPackage;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.CodeAnalysis.Text;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.CodeAnalysis.Text;
 
 #nullable enable
 
@@ -61,7 +61,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 
 			// Spans are kept in script-buffer coordinates; MapChangesFromSourceSnapshot later
 			// translates them to projection positions.
-			return textChanges.Select(vsTextChange => new PHP.VisualStudio.Language.Editor.Formatter.TextChange(vsTextChange.Span.Start, vsTextChange.Span.Length, vsTextChange.NewText));
+			return textChanges.Select(vsTextChange => new PHP.VisualStudio.Language.TextChange(vsTextChange.Span.Start, vsTextChange.Span.Length, vsTextChange.NewText));
 		}
 	}
 }

@@ -74,9 +74,9 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 					oldContent = fullScriptText;
 				}
 
-                // Line-level differences keep unchanged lines untouched. Offsets are relative to
-                // oldContent, so they are shifted by its start.
-                IEnumerable<Edit> edits = EditHelper.EnumerateEdits(edit.Value, oldContent, EditHelper.Flags.LineDifferences).
+                // Only the differing characters are edited, so unchanged lines stay untouched. Offsets
+                // are relative to oldContent, so they are shifted by its start.
+                IEnumerable<Edit> edits = EditHelper.EnumerateEdits(edit.Value, oldContent, EditHelper.PhpFormatFlags).
                     Select(change => new Edit(new Renvilia.PHP.Text.Span(oldContentSpan.Start + change.Key.Start, change.Key.Length), change.Value));
 
                 ApplyEdits(_view.TextBuffer, edits);

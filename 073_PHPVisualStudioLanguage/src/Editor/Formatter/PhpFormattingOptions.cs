@@ -1,12 +1,12 @@
 using System.Linq;
 
 using PHP.VisualStudio.Language;
-using PHP.VisualStudio.Language.Settings;
 
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Formatter.Settings;
 
 using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.Text.Editor.OptionsExtensionMethods;
 
 namespace PHP.VisualStudio.Language.Editor.Formatter
 {

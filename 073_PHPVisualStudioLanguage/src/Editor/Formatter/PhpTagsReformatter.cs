@@ -68,8 +68,8 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
             foreach (var pos in _codeComments.PhpOpenTags)
             {
                 int start_line, start_column;
-                TextUtils.GetLineColumnFromPosition(linebreaks, pos.phpOpenTag.Start, out start_line, out start_column);
-                int end_line = TextUtils.GetLineFromPosition(linebreaks, pos.phpCloseTag.Start);
+                TextUtils.GetLineColumnFromPosition(linebreaks, pos.Item1.Start, out start_line, out start_column);
+                int end_line = TextUtils.GetLineFromPosition(linebreaks, pos.Item2.Start);
 
                 // Only lines where the matching token is the first non-whitespace token get
                 // re-indented; a tag following other code on its line is left alone.

@@ -20,6 +20,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 	using PHP.VisualStudio.Language.Nodes.Ast;
     using Renvilia.PHP.Formatter.Settings;
 	using System.Diagnostics;
+using Span = Renvilia.PHP.Text.Span;
 
 	/// <summary>
 	/// Helper that takes care about text reformatting.
@@ -178,7 +179,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
         /// <returns>TextSpan of first/last found token</returns>
         internal TextSpan GetTokenPos(ShortPosition initPos, bool reverse, bool excludeFirstToken, params Tokens[] tokens)
         {
-            return ToVsTextSpanCorrected(GetTokenInfo(initPos, reverse, excludeFirstToken, tokens).Span, this.ast.ContainingSourceUnit);
+            return ToVsTextSpanCorrected(GetTokenInfo(initPos, reverse, excludeFirstToken, tokens).Span, this.ast.ContainingSourceUnit.LineBreaks);
         }
 
         /// <summary>
@@ -191,7 +192,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
         /// <returns>TextSpan of first/last found token</returns>
         internal TokenInfo GetTokenInfo(ShortPosition initPos, bool reverse, bool excludeFirstToken, params Tokens[] tokens)
         {
-            var position = Utils.ToPosition(initPos, this.ast.ContainingSourceUnit);
+            var position = Utils.ToPosition(initPos, this.ast.ContainingSourceUnit.LineBreaks);
             return GetTokenInfo(position, reverse, excludeFirstToken, tokens);
         }
 
@@ -248,7 +249,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
             if (!pos.IsValid)
                 return false;
 
-            var position = Utils.ToPosition(pos, this.ast.ContainingSourceUnit);
+            var position = Utils.ToPosition(pos, this.ast.ContainingSourceUnit.LineBreaks);
             int position_index = this.tokens.FindTokenAt(position);
             int increment = reverse ? -1 : 1;
             if (excludeFirst)
@@ -263,7 +264,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
                     for (int i = 0; i < tokens.Length; i++)
                         if (token.Token == tokens[i])
                         {
-                            tag = ToVsTextSpanCorrected(token.Span, this.ast.ContainingSourceUnit);
+                            tag = ToVsTextSpanCorrected(token.Span, this.ast.ContainingSourceUnit.LineBreaks);
                             return true;
                         }
 
@@ -445,7 +446,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 
         private int GetColumnIndexForFirstElementAfterPhpOpenTagOnThisLine(int line, int column)
         {
-            var position = Utils.ToPosition(new ShortPosition(line, column), this.ast.ContainingSourceUnit);
+            var position = Utils.ToPosition(new ShortPosition(line, column), this.ast.ContainingSourceUnit.LineBreaks);
             int tokenIndex = tokens.FindTokenAt(position);
             TokenInfo token;
             TokenInfo? result = null;
@@ -792,7 +793,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 				if (!IsPhpOnly()) {
 					var phpReformatter = new PhpTagsReformatter(this, codeComments);
 
-					foreach (var formattedText in phpReformatter.FormatSpan(span, this.ast.ContainingSourceUnit))
+					foreach (var formattedText in phpReformatter.FormatSpan(span, this.ast.ContainingSourceUnit.LineBreaks))
 						yield return formattedText;
 				}
 			}
@@ -844,7 +845,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
         private LineInfo[] Initialize(ref TextSpan span)
         {
             this.reformatSpan = span;
-            var visitor = new IndentVisitor(this, this.ast.ContainingSourceUnit);
+            var visitor = new IndentVisitor(this, this.ast.ContainingSourceUnit.LineBreaks);
             visitor.VisitGlobalCode(this.ast);
             var lines = visitor.Lines;
 
@@ -1034,6 +1035,11 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
             protected IAstNode previousElement, previousNonHtmlElement;
 
             protected abstract Span GetPosition(IAstNode node);
+
+            /// <summary>
+            /// Whether <paramref name="node"/> starts in inline HTML (outside the PHP code).
+            /// </summary>
+            protected bool IsHtml(IAstNode node) => this.reformatter.IsHtml(GetPosition(node).Start.ToShortPosition(this.linebreaks));
             public LineInfo[] Lines { get { Bake(); return this.lines; } }
 
             protected LineInfo[] lines;
@@ -1132,12 +1138,12 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 			/// <param name="endpos">Block end position.</param>
 			protected void EnterBlock(int startpos, int endpos)
 			{
-                ShortPosition blockPositionStart = default;
-                TextUtils.GetLineColumnFromPosition(this.linebreaks, startpos, out blockPositionStart.Line, out blockPositionStart.Column);
+                TextUtils.GetLineColumnFromPosition(this.linebreaks, startpos, out int startLine, out int startColumn);
+                ShortPosition blockPositionStart = new ShortPosition(startLine, startColumn);
 
 
-                ShortPosition blockPositionEnd = default;
-                TextUtils.GetLineColumnFromPosition(this.linebreaks, endpos, out blockPositionEnd.Line, out blockPositionEnd.Column);
+                TextUtils.GetLineColumnFromPosition(this.linebreaks, endpos, out int endLine, out int endColumn);
+                ShortPosition blockPositionEnd = new ShortPosition(endLine, endColumn);
 
                 EnterBlock(blockPositionStart, blockPositionEnd.Line, blockPositionEnd.Column);
 			}
@@ -1771,7 +1777,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 
             public override void VisitTraitsUse(TraitsUse x)
             {
-                SetDeclarationHeading(x.Span.Start, x.HeadingEndPosition, BehaveMultine(x));
+                SetDeclarationHeading(x.Span.Start, x.TraitAdaptationBlock != null ? x.TraitAdaptationBlock.Span.Start : x.Span.End, BehaveMultine(x));
 
                 if (x.TraitAdaptationBlock != null)
                 {

@@ -3,7 +3,7 @@ using Renvilia.VisualStudio.Html.Formatting;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.WebTools.Languages.Css.Format;
-using Microsoft.WebTools.Languages.Html.Format.Def;
+using Casing = Microsoft.WebTools.Languages.Css.Format.Casing;
 using PHP.VisualStudio.Language.Editor.Formatter.Css;
 
 namespace PHP.VisualStudio.Language.Editor.Formatter

@@ -59,7 +59,7 @@ namespace PHP.VisualStudio.Language.Editor.InlayHints
         readonly InlayHintsResolver _resolver = new InlayHintsResolver(
             (project, routine) =>
             {
-                var context = new AnalysisContext() { Flags = AnalysisContext.ContextFlags.CollectExceptions };
+                var context = new AnalysisContext() { Flags = AnalysisContext.ContextFlags.AnalysisOnly };
                 return ((IProjectContainer)project).Analysis.EnsureRoutineAnalysed(routine, ref context);
             },
             project => ((IProject)project).Tables,
@@ -136,13 +136,13 @@ namespace PHP.VisualStudio.Language.Editor.InlayHints
         {
             InlayHintsFeatures features = 0;
 
-            if (_options.InlayParameterNameHints) { features |= InlayHintsFeatures.ParameterName; }
+            if (_options.InlayParameterNameHints) { features |= InlayHintsFeatures.NamedParameter; }
             if (_options.InlayParameterByRefHints) { features |= InlayHintsFeatures.ParameterByRef; }
-            if (_options.InlayReturnTypeHints) { features |= InlayHintsFeatures.ReturnType; }
-            if (_options.InlayAnonymousFnReturnTypeHints) { features |= InlayHintsFeatures.AnonymousFunctionReturn; }
-            if (_options.InlayVariableType) { features |= InlayHintsFeatures.VariableType; }
-            if (_options.InlayInferredLambdaParameterType) { features |= InlayHintsFeatures.InferredLambdaParameterType; }
-            if (_options.InlayInferredPropertyType) { features |= InlayHintsFeatures.InferredPropertyType; }
+            if (_options.InlayReturnTypeHints) { features |= InlayHintsFeatures.ReturnTypeHint; }
+            if (_options.InlayAnonymousFnReturnTypeHints) { features |= InlayHintsFeatures.AnonymousFnReturnTypeHint; }
+            if (_options.InlayVariableType) { features |= InlayHintsFeatures.VariableTypes; }
+            if (_options.InlayInferredLambdaParameterType) { features |= InlayHintsFeatures.InferedParameterType; }
+            if (_options.InlayInferredPropertyType) { features |= InlayHintsFeatures.InferedPropertyType; }
             if (_options.InlaySuppressParameterNameMatchingArgument) { features |= InlayHintsFeatures.SuppressParameterNameMatchingArgument; }
             if (_options.InlaySuppressVariableTypesFromLiterals) { features |= InlayHintsFeatures.SuppressVariableTypesFromLiterals; }
 

@@ -6,7 +6,6 @@ using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Editor.Outlining;
 using PHP.VisualStudio.Language.Editor.Structure;
 using PHP.VisualStudio.Language.Editor;
-using PHP.VisualStudio.Language.Editor.Intellisense;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using PHP.VisualStudio.Language.Nodes.Ast;
@@ -245,7 +244,7 @@ namespace PHP.VisualStudio.Language.Editor.Outlining
 
                         if (SpanUtils.IsMultiline(whole, snapshot))
                         {
-                            tags.Add(new PhpBlockTag(snapshot, whole.ToVsSpan(), whole.ToVsSpan(), collapsed: false, false, "<?php ?>", HintText(snapshot, whole), BlockTypes.ScriptBlock));
+                            tags.Add(new PhpBlockTag(snapshot, whole.ToVsSpan(), whole.ToVsSpan(), defaultCollapsed: false, false, "<?php ?>", HintText(snapshot, whole), BlockTypes.ScriptBlock));
                         }
                     }
             }
@@ -789,7 +788,7 @@ namespace PHP.VisualStudio.Language.Editor.Outlining
                     else if (fragment is HereDocFragment hdoc)
                     {
                         // Heredocs are added regardless of options and never start collapsed.
-                        tags.Add(new PhpBlockTag(snapshot, hdoc.Span.ToVsSpan(), hdoc.Span.ToVsSpan(), collapsed: false, false, $"<<<{hdoc.Name}", tokens.GetText(hdoc.TextSpan), BlockTypes.Code));
+                        tags.Add(new PhpBlockTag(snapshot, hdoc.Span.ToVsSpan(), hdoc.Span.ToVsSpan(), defaultCollapsed: false, false, $"<<<{hdoc.Name}", tokens.GetText(hdoc.TextSpan), BlockTypes.Code));
                     }
                     else if (fragment is RegionFragment region && options.OutlineRegions)
                     {

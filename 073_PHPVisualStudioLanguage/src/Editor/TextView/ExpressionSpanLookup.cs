@@ -17,7 +17,7 @@ using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Utilities;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.TextManager.Interop;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Drawing = System.Drawing;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Ast;
@@ -27,17 +27,15 @@ using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using PHP.VisualStudio.Language.Navigation;
 using PHP.VisualStudio.Language.Navigation.CodeDefView;
 using PHP.VisualStudio.Language.Editor.Commands;
-using PHP.VisualStudio.Language.Editor.Tasks;
 using PHP.VisualStudio.Language.Editor.Structure;
 using PHP.VisualStudio.Language.Editor.Outlining;
-using PHP.VisualStudio.Language.Editor.Helpers;
 using PHP.VisualStudio.Language.Classify;
 using PHP.VisualStudio.Language.Ast.Analysis;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
-using PHP.VisualStudio.Language.Ast.Tasks;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
+using Expression = Renvilia.PHP.Syntax.Ast.Expression;
 
 namespace PHP.VisualStudio.Language.Editor.TextView
 {
@@ -198,7 +196,7 @@ namespace PHP.VisualStudio.Language.Editor.TextView
 			{
                 // is it a direct function call or some reference to a type?
                 if ((AllowFunctionCall && element is DirectFcnCall fcall && fcall.NameSpan.Contains(pos)) ||
-                    element is DirectStFldUse || element is DirectVarUse || element is ItemUse || element is ConstantUse || element is PseudoConstUse || element is ArrayEx || element is Literal)
+                    element is DirectStFldUse || element is DirectVarUse || element is ItemUse || element is GlobalConstUse || element is ClassConstUse || element is PseudoConstUse || element is ArrayEx || element is Literal)
                 {
                     VarLikeConstructUse vlcuse;
                     Expression memberof = (vlcuse = element as VarLikeConstructUse) != null ? vlcuse.IsMemberOf : null;

@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.Utilities;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudio.TextManager.Interop;
 using PHP.VisualStudio.Language.Classify;
 

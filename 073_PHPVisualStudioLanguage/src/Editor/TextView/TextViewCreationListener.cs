@@ -15,16 +15,13 @@ using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using PHP.VisualStudio.Language.Ast;
-using PHP.VisualStudio.Language.Ast.Tasks;
 using PHP.VisualStudio.Language.Navigation;
 using PHP.VisualStudio.Language.Navigation.CodeDefView;
 using PHP.VisualStudio.Language.Editor.Commands;
-using PHP.VisualStudio.Language.Editor.Tasks;
 using PHP.VisualStudio.Language.Editor.Outlining;
-using PHP.VisualStudio.Language.Editor.Helpers;
 using PHP.VisualStudio.Language.Classify;
 using Renvilia.PHP.Nodes.Tables;
-using Renvilia.VisualStudio.Shell.Services;
+using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.VisualStudio.Shell;
 
 namespace PHP.VisualStudio.Language.Editor.TextView

@@ -10,8 +10,10 @@ using Microsoft.VisualStudio.Utilities;
 using PHP.VisualStudio.Language.Nodes.Project;
 using Microsoft.VisualStudio.Shell.Interop;
 using PHP.VisualStudio.Language.Nodes;
+using PHP.VisualStudio.Language.Refactoring;
 using PHP.VisualStudio.Language.Refactoring.Implementation;
 using Renvilia.PHP.CodeSense.Parser;
+using Renvilia.PHP.Nodes;
 
 namespace PHP.VisualStudio.Language.IntelliSense.CodeLens
 {
@@ -63,7 +65,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.CodeLens
 
                             // A routine whose name is a constructor name or equals its simple
                             // class name also counts new expressions of that class as references.
-                            if (NodeInfo.NodeKind == NodeKinds.ROUTINE && NodeInfo.TypeNames?.Count == 1)
+                            if (NodeInfo.NodeKind == NodeKind.Function && NodeInfo.TypeNames?.Count == 1)
                             {
                                 // check for reference to new class
                                 var elemname = new Renvilia.PHP.Syntax.Name(NodeInfo.ElementName);
@@ -86,7 +88,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.CodeLens
 
             static IEnumerable<NodeReference> ResolveReferencesToNewClass(IEnumerable<Renvilia.PHP.Nodes.Project.IFileInfo> files, Renvilia.PHP.Refactoring.ITypeProvider types, Renvilia.PHP.Syntax.QualifiedName classname)
             {
-                var info = new NodeInfo() { ElementName = classname.ToString(), NodeKind = NodeKinds.TYPE };
+                var info = new NodeInfo() { ElementName = classname.ToString(), NodeKind = NodeKind.Type };
                 return Renvilia.PHP.Refactoring.RefactoringFactory.FindReferencesAt(files, types, info)
                     .Where(r => r.Element != null && (r.Element.ContainingElement is Renvilia.PHP.Syntax.Ast.NewEx || r.Element.ContainingElement?.ContainingElement is Renvilia.PHP.Syntax.Ast.NewEx));
             }

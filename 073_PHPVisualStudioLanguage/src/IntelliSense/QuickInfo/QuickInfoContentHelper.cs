@@ -8,12 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Globalization;
 using Renvilia.VisualStudio;
-using Renvilia.PHP.C5;
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Analysis;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
-using Renvilia.PHP.Nodes.Typed;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Imaging;
 using Microsoft.VisualStudio.Imaging.Interop;
@@ -26,12 +23,10 @@ using Microsoft.VisualStudio.Text.Tagging;
 using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Nodes;
 using PHP.VisualStudio.Language.Editor;
-using PHP.VisualStudio.Language.Nodes.Analysis;
 using Renvilia.PHP.Nodes.TypeRef;
 using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.ControlFlow.TypeRef;
-using Renvilia.PHP.Nodes.TypeRef.Analysis;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Query;
 using Renvilia.PHP.Ast.DocBlock;
@@ -39,8 +34,9 @@ using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.ControlFlow.Collections;
 using Renvilia.PHP.ControlFlow;
-using PHP.VisualStudio.Language.IntelliSense.Snippets;
+using Renvilia.PHP.DocComments;
 using Renvilia.PHP.DocComments.Text;
+using Span = Microsoft.VisualStudio.Text.Span;
 
 namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 {
@@ -163,7 +159,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 		private static WpfToken QualifiedNameAsWpfToken(QualifiedName qname, NamingContext naming)
 		{
 			// short qualified name:
-			if (NameUtils.TryGetShortName(qname, naming, AliasKind.Type, out var shortname, out var enforcefq) && shortname.Namespaces.Length < 2)
+			if (Renvilia.PHP.ControlFlow.NameUtils.TryGetShortName(qname, naming, AliasKind.Type, out var shortname, out var enforcefq) && shortname.Namespaces.Length < 2)
 			{
 				// enforcefq means the short form would resolve to another type, so a leading
 				// backslash marks it as fully qualified.
@@ -542,7 +538,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 			if (node.BaseClassName.HasValue)
 			{
 				yield return new WpfToken(" extends ", WpfTokenType.Keyword);
-				yield return QualifiedNameAsWpfToken(node.BaseClassName.Value, naming);
+				yield return QualifiedNameAsWpfToken(node.BaseClassName.QualifiedName, naming);
 			}
 
 			// implements Type
@@ -622,7 +618,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 				yield return new WpfToken("::", WpfTokenType.Text);
 			}
 
-			if (variable.Kind == NodeKind.ENUM_CASE_DECL)
+			if (variable is IEnumCaseNode)
 			{
 				// enum case
 				yield return new WpfToken(variable.Name, WpfTokenType.Name);
@@ -670,7 +666,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 				}
 
 				// value:
-				if (expressionValue == null && variable.Kind == NodeKind.ENUM_CASE_DECL)  // [ expression|value ]
+				if (expressionValue == null && variable is IEnumCaseNode)  // [ expression|value ]
 				{
 					expressionValue = variable.InitialValue;
 				}
@@ -725,7 +721,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 				}
 
 				// Class constants are styled as names; global constants are styled as code.
-				yield return new WpfToken(node.Name, ((node.Kind & NodeKind.CLSCONST) != 0 ? WpfTokenType.Name : WpfTokenType.Code));
+				yield return new WpfToken(node.Name, ((node.Kind & NodeKind.ClassConstant) != 0 ? WpfTokenType.Name : WpfTokenType.Code));
 
 				// = value
 				if (expressionValue == null)
@@ -752,10 +748,10 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 			{
 				switch (node.Kind)
 				{
-					case NodeKind.NAMESPACE_DECL:
+					case NodeKind.Namespace:
 						yield return new WpfToken("namespace ", WpfTokenType.Keyword);
 						break;
-					case NodeKind.LABEL:
+					case NodeKind.Label:
 						yield return new WpfToken("label ", WpfTokenType.Keyword);
 						break;
 				}
@@ -790,18 +786,18 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 				// not read again.
 				switch (nodeplatform.CheckTargetPlatform(ref platform, out var since, out var documentation))
 				{
-					case TargetPlatformResult.Supported_added:
+					case TargetPlatformResult.DefinedInCurrentPlatform:
 						// The version is formatted with invariant culture, so the separator does
 						// not depend on the UI locale.
 						message = $"Added in PHP {FormattableString.Invariant($"{since}")}.";
 						break;
-					case TargetPlatformResult.Unsupported_removed:
+					case TargetPlatformResult.VersionPlatformIsHigherThanMin:
 						message = $"Not available since PHP {FormattableString.Invariant($"{since}")}.";
 						break;
-					case TargetPlatformResult.Unsupported_deprecated:
+					case TargetPlatformResult.DeprecatedInVersion:
 						message = $"Deprecated since PHP {FormattableString.Invariant($"{since}")}.";
 						break;
-					case TargetPlatformResult.Unsupported_always:
+					case TargetPlatformResult.Deprecated:
 						message = "Deprecated. " + documentation;
 						break;
 				}
@@ -829,7 +825,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 			{
 				// A namespace has no doc block of its own, so its summary is looked up in other
 				// declarations of the same namespace across the referenced projects.
-				if (node.Kind == NodeKind.NAMESPACE_DECL)
+				if (node.Kind == NodeKind.Namespace)
 				{
 					if (node is INodeWithQualifiedName namenode)
 					{
@@ -838,7 +834,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 				}
 
 				// A constructor without a summary borrows the summary of its declaring class.
-				if (node.Kind == NodeKind.METHOD_DECL && Renvilia.PHP.Syntax.Name.SpecialMethodNames.Construct.Equals(node.Name))
+				if (node.Kind == NodeKind.Method && Renvilia.PHP.Syntax.Name.SpecialMethodNames.Construct.Equals(node.Name))
 				{
 					// use class description
 					if ((node as BaseNode)?.Scope is ITypeNode ctorType)
@@ -882,41 +878,36 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 						tokens.Add(new WpfToken(t.Text, WpfTokenType.Doc));
 						break;
 
-					case DocBlockTextTokens.NewLine:
-						tokens.Add(new WpfToken("\n\n", WpfTokenType.Doc));
-						break;
-
 					case DocBlockTextTokens.Separator:
 						tokens.Add(new WpfToken("\n- " + t.Text + "\n", WpfTokenType.Doc));
 						break;
 
-					case DocBlockTextTokens.CodeInline:
+					case DocBlockTextTokens.SinglelineCode:
 						tokens.Add(new WpfToken(t.Text, WpfTokenType.Code));
 						break;
 
-					case DocBlockTextTokens.CodeBlock:
+					case DocBlockTextTokens.MultilineCode:
 						tokens.Add(new WpfToken("\n" + t.Text + "\n", WpfTokenType.Code));
 						break;
 
-					case DocBlockTextTokens.LinkExplicit:
+					case DocBlockTextTokens.Link:
 						// Explicit links that contain "::" or "->", or that are not absolute URIs,
 						// are treated as symbol references and use the symbol scheme instead of
 						// the web.
 						if (t.Text.IndexOf("::", StringComparison.Ordinal) >= 0 || t.Text.IndexOf("->", StringComparison.Ordinal) >= 0 ||
 							!Uri.TryCreate(t.Text, UriKind.Absolute, out _))
 						{
-							goto case DocBlockTextTokens.LinkSymbol;
+							goto case DocBlockTextTokens.SeeLink;
 						}
 
 						tokens.Add(new WpfToken(TrimUrlPrefix(t.Text), WpfTokenType.Doc) { Link = t.Url });
 						break;
 
-					case DocBlockTextTokens.LinkSymbol:
+					case DocBlockTextTokens.SeeLink:
 						tokens.Add(new WpfToken(TrimUrlPrefix(t.Text), WpfTokenType.Doc) { Link = WpfToken.SymbolScheme + "://#" + t.Url });
 						break;
 
-					case DocBlockTextTokens.Ignore:
-					case DocBlockTextTokens.BackRef:
+					case DocBlockTextTokens.Empty:
 						break;
 
 					default:
@@ -1002,7 +993,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 
 		internal static TextBlock BuildTextBlock(IProject project, IEnumerable<WpfToken> tokens, QuickInfoFeatures features, NamingContext naming = null)
 		{
-			return new WpfTokensBlock(project, tokens, clickableSymbols: (features & QuickInfoFeatures.ClickableSymbols) != 0, naming);
+			return new WpfTokensBlock(project, tokens, clickable: (features & QuickInfoFeatures.ClickableSymbols) != 0, naming);
 		}
 
 		/// <summary>
@@ -1126,7 +1117,7 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 		private static ImageMoniker GetImage(ErrorSeverity severity) => severity switch
 		{
 			ErrorSeverity.Error => KnownMonikers.StatusError,
-			ErrorSeverity.Fatal => KnownMonikers.StatusError,
+			ErrorSeverity.FatalError => KnownMonikers.StatusError,
 			ErrorSeverity.Warning => KnownMonikers.StatusWarning,
 			_ => KnownMonikers.StatusInformation,
 		};

@@ -106,7 +106,7 @@ namespace PHP.VisualStudio.Language.Navigation.NavigateTo
             var hideExternalItems = options.HideExternalItems;
 
             // NodeKind to search for
-            var includeKind = NodeKind.All;
+            var includeKind = NodeKind.AnyMask;
 
             // If the name contains a "::", the left hand part of it is the
             // containing class or interface name. We only want to search for matching
@@ -134,16 +134,16 @@ namespace PHP.VisualStudio.Language.Navigation.NavigateTo
                         memberOf = "";
                         break;
                     case 'x':
-                        includeKind = NodeKind.Unknown;
+                        includeKind = NodeKind.None;
                         break;
                     case 'f':
-                        includeKind = NodeKind.Unknown;
+                        includeKind = NodeKind.None;
                         break;
                     case 'p':
                         includeKind = NodeKind.Field | NodeKind.Property;
                         break;
                     case '#':
-                        // '#' keeps NodeKind.All but still strips the two-character prefix.
+                        // '#' keeps NodeKind.AnyMask but still strips the two-character prefix.
                         break;
                     default:
                         // Any other first letter is not a prefix, so "ab cd" stays whole and both

@@ -182,7 +182,7 @@ namespace PHP.VisualStudio.Language.Navigation.NavigateTo
                     {
                         // Only the kind set bits are compared; variables get their '$' back for
                         // display.
-                        switch (Node.Kind & NodeKind.Set)
+                        switch (Node.Kind & (NodeKind.MaskSymbolKind | NodeKind.Local))
                         {
                             case NodeKind.Variable:
                                 return "$" + ((IHasName)Node).Name;

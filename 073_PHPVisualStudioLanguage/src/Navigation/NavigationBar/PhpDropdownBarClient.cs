@@ -1,6 +1,5 @@
 using Renvilia.VisualStudio.Features;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Threading;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Imaging;
 using Microsoft.VisualStudio.Imaging.Interop;
@@ -25,7 +24,6 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.DocComments;
 using PHP.VisualStudio.Language.Resources;
 using System.Runtime.InteropServices;
-using PHP.VisualStudio.Language.IdleProcessing;
 using Microsoft.VisualStudio.TextManager;
 using Renvilia.PHP.Text;
 
@@ -87,7 +85,7 @@ namespace PHP.VisualStudio.Language.Navigation.NavigationBar
                     // shows should repaint the combos.
                     if (ReferenceEquals(sender, client.ActiveList))
                     {
-                        client.RefreshCombo(client.RowType);
+                        client.RefreshCombo(PhpDropdownBarClient.RowType);
                     }
                 };
 
@@ -95,7 +93,7 @@ namespace PHP.VisualStudio.Language.Navigation.NavigationBar
                 {
                     if (ReferenceEquals(sender, client.ActiveList))
                     {
-                        client.RefreshCombo(client.RowMethod);
+                        client.RefreshCombo(PhpDropdownBarClient.RowMethod);
                     }
                 };
 

@@ -16,7 +16,6 @@ using PHP.VisualStudio.Language.Nodes.Ast;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using PHP.VisualStudio.Language.IdleProcessing;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 
@@ -215,8 +214,8 @@ namespace PHP.VisualStudio.Language.Navigation.NavigationBar
             {
                 var item = items[i];
                 // Names in signatures are shown relative to the function's own namespace.
-                var ctx = NameUtils.GetNamingContext(item.ContainingNamespace, ast);
-                var label = item.Name.Name.Value + AstUtils.ToString(item.Signature, wannaClosingBracket: true, wannakeywords: true, wannaResourceNames: true, plainText: true, context: ctx, doc: item.GetPHPDoc());
+                var ctx = Renvilia.PHP.ControlFlow.NameUtils.GetNamingContext(item.ContainingNamespace, ast);
+                var label = item.Name.Name.Value + AstUtils.ToString(item.Signature, showInitialValue: true, showPhpDocType: true, showTypeHint: true, braceOptionalArgs: false, naming: ctx, phpdoc: item.GetPHPDoc());
 
                 result[i] = new PhpDropDownMember(
                     label,
@@ -236,7 +235,7 @@ namespace PHP.VisualStudio.Language.Navigation.NavigationBar
         static List<PhpDropDownMember> CollectMembers(TypeDecl t)
         {
             var result = new List<PhpDropDownMember>();
-            var ctx = NameUtils.GetNamingContext(t);
+            var ctx = Renvilia.PHP.ControlFlow.NameUtils.GetNamingContext(t);
 
             var members = t.Members;
             for (int i = 0; i < members.Count; i++)
@@ -247,7 +246,7 @@ namespace PHP.VisualStudio.Language.Navigation.NavigationBar
                 var method = member as MethodDecl;
                 if (method != null)
                 {
-                    var label = method.Name.Name.Value + AstUtils.ToString(method.Signature, wannaClosingBracket: true, wannakeywords: true, wannaResourceNames: true, plainText: true, context: ctx, doc: method.GetPHPDoc());
+                    var label = method.Name.Name.Value + AstUtils.ToString(method.Signature, showInitialValue: true, showPhpDocType: true, showTypeHint: true, braceOptionalArgs: false, naming: ctx, phpdoc: method.GetPHPDoc());
 
                     result.Add(new PhpDropDownMember(
                         label,

@@ -55,7 +55,7 @@ namespace PHP.VisualStudio.Language.Navigation.Peek
                     var x = peekResultFactory.Create(displayInfo,
                         GlyphFactory.ImageMoniker(node),
                         nodespan.FileName, primaryPos.Line, primaryPos.Column,
-                        primaryPos.Line, primaryPos.Column, primaryPos.Line, primaryPos.Column,
+                        primaryPos.Line, primaryPos.Column, primaryPos.Line, primaryPos.Column, primaryPos.Line, primaryPos.Column,
                         nodespan.LibraryName != null, 
                         Immutable.Constants.EditorFactoryGuid,
                         (p, o1, o2) => { /*n.B. We don't need this right now but need to not be null as it getts faulty */});

@@ -35,7 +35,7 @@ namespace PHP.VisualStudio.Language.Navigation.Peek
 
         IPersistentSpan _span;
 
-        static Guid PeekedEditor => Constants.EditorFactoryGuid;
+        static Guid PeekedEditor => PHP.VisualStudio.Language.Immutable.Constants.EditorFactoryGuid;
 
         public string FilePath
         {
@@ -90,7 +90,7 @@ namespace PHP.VisualStudio.Language.Navigation.Peek
 
             // The span is built on the UI thread because opening documents and reading buffers
             // through the running document table and the editor adapters must happen there.
-            ShellUtils.GetUIThread().Invoke(new Action(() =>
+            Renvilia.VisualStudio.Shell.ShellUtils.GetUIThread().Invoke(new Action(() =>
             {
                 var factory = EditorParts.ComponentModel.GetService<IPersistentSpanFactory>();
 
@@ -142,7 +142,7 @@ namespace PHP.VisualStudio.Language.Navigation.Peek
                     // uint.MaxValue is passed as the item id with no hierarchy, because the file
                     // is only attached to a project later in TakeDocumentLock.
                     PhpEditorFactory.CreateEditorInstance(
-                        (uint)__CREATEEDITORFLAGS.CEF_OPENFILE,
+                        (uint)__VSCREATEEDITORFLAGS.CEF_OPENFILE,
                         FilePath,
                         null,
                         null,

@@ -61,7 +61,7 @@ namespace PHP.VisualStudio.Language.Navigation.TableDataSource
                         // The copy is made only when the first ignored error appears; the earlier
                         // errors are copied unchanged. For example, if error 2 of 5 is ignored,
                         // errors 0 and 1 are copied and error 2 is skipped.
-                        if (modified == null && severity == ErrorSeverity.Ignored)
+                        if (modified == null && severity == ErrorSeverity.Suppressed)
                         {
                             // first item we have to ignore, switch to LINQ
 
@@ -74,14 +74,14 @@ namespace PHP.VisualStudio.Language.Navigation.TableDataSource
                         // not applied.
                         error = error.WithSeverity(severity);
 
-                        if (modified != null && severity != ErrorSeverity.Ignored)
+                        if (modified != null && severity != ErrorSeverity.Suppressed)
                         {
                             modified.Add(error);
                         }
                     }
 
                     // When no error was ignored, the raw array itself is returned.
-                    _lazyErrors = modified ?? raw;
+                    _lazyErrors = (IList<CommonError>)modified ?? raw;
                 }
 
                 return _lazyErrors;

@@ -1,6 +1,5 @@
 using Microsoft.VisualStudio.TextManager.Interop;
 using PHP.VisualStudio.Language.CodeSnippets;
-using PHP.VisualStudio.Language.Manual;
 using PHP.VisualStudio.Language.Nodes.Library;
 using PHP.VisualStudio.Language.Nodes.Manual;
 using System;

@@ -1,8 +1,6 @@
 using Microsoft.VisualStudio.TextManager.Interop;
 using PHP.VisualStudio.Language.CodeSnippets;
-using PHP.VisualStudio.Language.Intellisense;
 using PHP.VisualStudio.Language.Nodes.Manual;
-using PHP.VisualStudio.Library;
 
 namespace PHP.VisualStudio.Language.Nodes.Builtin
 {
@@ -21,7 +19,7 @@ namespace PHP.VisualStudio.Language.Nodes.Builtin
 		{
 
 		}
-		public PhpDocKeywordNode(BasePhpDocKeywordNode node)
+		public PhpDocKeywordNode(Renvilia.PHP.Nodes.IKeywordNode node)
 			: this(node.Name, node.Summary)
 		{
 		}

@@ -248,7 +248,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 
 			// Namespace is tested as a bit in Kind, so it matches even when other kind bits are
 			// also set.
-			if ((node.Kind & NodeKinds.Namespace) != 0)
+			if ((node.Kind & NodeKind.Namespace) != 0)
 			{
 				return Namespace;
 			}
@@ -396,13 +396,13 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 				return Microsoft.VisualStudio.Imaging.KnownMonikers.IntellisenseKeyword;
 			}
 
-			if ((node.Kind & NodeKinds.Namespace) != 0)
+			if ((node.Kind & NodeKind.Namespace) != 0)
 			{
 				return Microsoft.VisualStudio.Imaging.KnownMonikers.NamespacePublic;
 			}
 
 			// Unlike the Namespace bit test, this requires Kind to equal FormalParam exactly.
-			if (node.Kind == NodeKinds.FormalParam)
+			if (node.Kind == NodeKind.Parameter)
 			{
 				return Microsoft.VisualStudio.Imaging.KnownMonikers.Parameter;
 			}

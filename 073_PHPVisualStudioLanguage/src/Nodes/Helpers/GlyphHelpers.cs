@@ -106,7 +106,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             // Background flag so the color is applied.
             if (background != 0)
             {
-                attributes.Flags |= (uint)_ImageAttributesFlags.IAF_Background;
+                attributes.Flags |= unchecked((uint)_ImageAttributesFlags.IAF_Background);
                 attributes.Background = background;
             }
 

@@ -163,12 +163,12 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                     if (fullpath != null)
                     {
                         yield return _nodesFactoryService.CreateReferenceFromFolder(
-                            directory: fullpath,
-                            relativePath: portablePath,
+                            path: fullpath,
+                            name: portablePath,
                             settings: null,
-                            absolutePath: fullpath,
-                            addToProject: true,
-                            ignoredExtensions: null);
+                            projectDir: fullpath,
+                            includeSubdirectories: true,
+                            includedFiles: null);
                     }
                 }
             }

@@ -11,7 +11,6 @@ namespace PHP.VisualStudio.Language.Nodes.Project
     using Renvilia.PHP.Syntax;
     using Renvilia.VisualStudio.Composer;
     using PHP.VisualStudio.Language.Nodes.Project.Containers;
-    using PHP.VisualStudio.Language.Ast.Tasks;
 
     /// <summary>
     /// Gets <see cref="IPharProject"/> instances representing PHARs in the project.

@@ -10,7 +10,7 @@ using Renvilia.PHP.Nodes.Environments;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Shell;
-using Renvilia.VisualStudio.Shell.Services.ComponentModel;
+using static Renvilia.VisualStudio.Shell.Services;
 using Microsoft.VisualStudio.Utilities;
 using PHP.Project.Immutable;
 
@@ -85,7 +85,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             if (hostName.IsEmpty || runtimeVersion == null)
             {
                 // prefer the latest binary available
-                foreach (var env in Orderer.Order(DefaultExportProvider.GetExports<IDefaultPhpEnvironmentProvider, IOrderable>())
+                foreach (var env in Orderer.Order(ComponentModel.DefaultExportProvider.GetExports<IDefaultPhpEnvironmentProvider, IOrderable>())
                     .Select(x => x.Value)
                     .Select(p => GuardedOperations.Call(p, () => p.GetDefaultId(project), default(PhpEnvironmentId?)))
                     .Where(x => x.HasValue)
@@ -198,7 +198,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                             }
                         }
 
-                        if (x.IsInstalled && x_id.RuntimeVersion != null)
+                        if (x.IsInstalled() && x_id.RuntimeVersion != null)
                         {
                             if (maxAvail is null || maxAvail.Id.RuntimeVersion < x_id.RuntimeVersion)
                             {
@@ -216,7 +216,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                             }
                             bool isWellKnown = x_id.RuntimeVersion != null && well?.IsWellKnown == true;
 
-                            if (x.IsInstalled || isWellKnown)
+                            if (x.IsInstalled() || isWellKnown)
                             {
                                 // A path that equals the requested one wins at once and ends both
                                 // loops, so it beats every other candidate, including a well-known
@@ -283,7 +283,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                 // through to the providers.
                 if (File.Exists(full_path))
                 {
-                    return new PhpExecutable(full_path, id.RuntimeVersion, true, Renvilia.PHP.Nodes.Environments.Config.PhpVersion.Is64Bit(full_path), isByAbsolutePath: false, isDevelopment: false);
+                    return new PhpExecutable(full_path, id.RuntimeVersion, true, Renvilia.PHP.Nodes.Environments.Config.PhpVersion.Is64Bit(full_path), isDevelopment: false);
                 }
 
                 PhpExecutable? bestExec = null;

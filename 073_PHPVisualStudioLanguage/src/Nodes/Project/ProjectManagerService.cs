@@ -213,7 +213,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                 }
 
                 var runtime = p.Environment;
-                if (!runtime.Id.IsPhp || !runtime.IsInstalled)
+                if (!runtime.Id.IsPhp || !runtime.IsInstalled())
                 {
                     continue; // skip PHP projects with invalid runtime
                 }

@@ -109,7 +109,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                                 && (ProjectHierarchy.IsPhpProjectInternal(r.SourceProject)
                                  || ProjectHierarchy.IsPhalangerProjectInternal(r.SourceProject)))
                             {
-                                IVsHierarchy hier = ShellUtils.GetIVsHierarchy(_project.SolutionHierarchy.VsSolution, r.SourceProject);
+                                IVsHierarchy hier = PHP.VisualStudio.ShellUtils.GetIVsHierarchy(_project.SolutionHierarchy.VsSolution, r.SourceProject);
                                 var proj = _project.SolutionHierarchy.LookupProjectByHierarchy(hier, false);
                                 if (proj != null)
                                 {

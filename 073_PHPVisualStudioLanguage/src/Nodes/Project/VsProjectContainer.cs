@@ -8,11 +8,9 @@ using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Shell;
 using PHP.VisualStudio.Language.Ast.Analysis;
-using PHP.VisualStudio.Language.Ast.Tasks;
 using PHP.VisualStudio.Language.Nodes.Builtin;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
-using PHP.VisualStudio.Language.Nodes.Project.Containers.Framework;
 
 namespace PHP.VisualStudio.Language.Nodes.Project
 {

@@ -11,7 +11,12 @@ namespace PHP.VisualStudio
 {
     internal static class ShellUtils
     {
-        public static IVsHierarchy GetIVsHierarchy(IVsSolution solution, Project project)
+        /// <summary>
+        /// The UI thread of the IDE.
+        /// </summary>
+        public static Microsoft.VisualStudioTools.UIThreadBase GetUIThread() => Renvilia.VisualStudio.Shell.ShellUtils.GetUIThread();
+
+        public static IVsHierarchy GetIVsHierarchy(IVsSolution solution, EnvDTE.Project project)
         {
             // The HRESULT is ignored; the result is whatever the solution wrote to the out value
             // for the project's full name.
@@ -19,7 +24,7 @@ namespace PHP.VisualStudio
             return ivshierarchy;
         }
 
-        internal static IVsTextView OpenDocument(IServiceProvider provider, string fullPath, int line, int col)
+        internal static IVsTextView OpenDocument(IServiceProvider provider, string fullPath, int line = -1, int col = -1)
         {
             return Renvilia.VisualStudio.Shell.DocumentUtils.OpenDocument(provider, fullPath, line, col);
         }
@@ -85,7 +90,7 @@ namespace PHP.VisualStudio
         /// Prefers the hierarchy of the window frame hosting the view and falls back to a lookup by
         /// the view's file path; any exception yields false.
         /// </summary>
-        public static bool GetIVsHierarchy(IVsTextView view, out IVsHierarchy hierarchy, out uint itemid)
+        public static bool GetIVsHierarchy(this IVsTextView view, out IVsHierarchy hierarchy, out uint itemid)
         {
             hierarchy = null;
             itemid = VSConstants.VSITEMID_NIL;
@@ -173,7 +178,13 @@ namespace PHP.VisualStudio
         /// <returns>reference to the <seealso cref="ToolWindowPane"/> object</returns>
         public static void ShowToolWindow<TType>(out TType toolWindowPane) where TType : ToolWindowPane
         {
-            Renvilia.VisualStudio.Shell.ShellUtils.ShowToolWindow(out toolWindowPane);
+            ThreadHelper.ThrowIfNotOnUIThread();
+            // The package creates the single instance of the window on first use.
+            toolWindowPane = (TType)Language.PhalangerPackage.Instance.FindToolWindow(typeof(TType), 0, true);
+            if (toolWindowPane?.Frame is IVsWindowFrame frame)
+            {
+                ErrorHandler.ThrowOnFailure(frame.Show());
+            }
         }
     }
 }

@@ -18,30 +18,30 @@ namespace PHP.VisualStudio
         /// Maps a span between two versions of one buffer, in whichever direction the version
         /// numbers imply.
         /// </summary>
-        public static Span TrackSpan(this Span span, ITextVersion versionFrom, ITextVersion versionTo, SpanTrackingMode spanTrackingMode)
+        public static Span TrackSpan(this Span astSpan, ITextVersion astVersion, ITextVersion resultVersion, SpanTrackingMode trackingMode = SpanTrackingMode.EdgeExclusive)
         {
             // Same version needs no mapping, and this check runs before the buffer check, so equal
             // version numbers from different buffers are not rejected.
-            if (versionFrom.VersionNumber == versionTo.VersionNumber)
+            if (astVersion.VersionNumber == resultVersion.VersionNumber)
             {
-                return span;
+                return astSpan;
             }
 
-            if (versionFrom.TextBuffer != versionTo.TextBuffer)
+            if (astVersion.TextBuffer != resultVersion.TextBuffer)
             {
                 // Versions from different buffers cannot be related by tracking.
                 throw new ArgumentException();
             }
 
-            return versionTo.VersionNumber > versionFrom.VersionNumber ?
-                Tracking.TrackSpanForwardInTime(spanTrackingMode, span, versionFrom, versionTo) :
-                Tracking.TrackSpanBackwardInTime(spanTrackingMode, span, versionFrom, versionTo);
+            return resultVersion.VersionNumber > astVersion.VersionNumber ?
+                Tracking.TrackSpanForwardInTime(trackingMode, astSpan, astVersion, resultVersion) :
+                Tracking.TrackSpanBackwardInTime(trackingMode, astSpan, astVersion, resultVersion);
         }
 
         /// <summary>
         /// Same rules as TrackSpan, applied to a single position.
         /// </summary>
-        public static int TrackPosition(this int position, ITextVersion versionFrom, ITextVersion versionTo, PointTrackingMode pointTrackingMode)
+        public static int TrackPosition(this int position, ITextVersion versionFrom, ITextVersion versionTo, PointTrackingMode pointTrackingMode = PointTrackingMode.Positive)
         {
             if (versionFrom.VersionNumber == versionTo.VersionNumber)
             {
@@ -67,7 +67,7 @@ namespace PHP.VisualStudio
         /// Combines two spans where either may be invalid; an invalid span is ignored, so two
         /// invalid spans return span2.
         /// </summary>
-        public static Renvilia.PHP.Text.Span CombineSafe(Renvilia.PHP.Text.Span span1, Renvilia.PHP.Text.Span span2)
+        public static Renvilia.PHP.Text.Span CombineSafe(this Renvilia.PHP.Text.Span span1, Renvilia.PHP.Text.Span span2)
         {
             if (!span1.IsValid)
             {

@@ -1,6 +1,5 @@
 using Renvilia.PHP.Text;
 using Renvilia.PHP.Syntax;
-using Renvilia.PHP.Diagnostics;
 using System;
 using System.Linq;
 using PHP.VisualStudio.Language.Nodes;
@@ -9,6 +8,32 @@ namespace PHP.VisualStudio
 {
     static class StringUtils
     {
+        /// <summary>
+        /// Upper case of an ASCII letter; other characters are returned unchanged.
+        /// </summary>
+        public static char ToUpperAsciiInvariant(char ch) => Renvilia.PHP.Syntax.StringUtils.ToUpperAsciiInvariant(ch);
+
+        /// <summary>
+        /// Upper case of <paramref name="ch"/> for culture-insensitive comparison.
+        /// </summary>
+        public static char UpperCaseOrdinal(this char ch) => char.ToUpperInvariant(ch);
+
+        /// <summary>
+        /// Index of the first character that is not white space, or -1.
+        /// </summary>
+        public static int IndexOfNonWhiteSpace(this ReadOnlySpan<char> text)
+        {
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (!char.IsWhiteSpace(text[i]))
+                {
+                    return i;
+                }
+            }
+
+            return -1;
+        }
+
         /// <summary>
         /// Test for culture-insensitive equality.
         /// </summary>

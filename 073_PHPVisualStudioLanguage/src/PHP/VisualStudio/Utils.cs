@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.TextManager.Interop;
-using PHP.VisualStudio.Language.EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using PHP.VisualStudio.Language.Editor;
 using PHP.VisualStudio.Language.Immutable;
 using PHP.VisualStudio.Language.Nodes;
@@ -775,10 +775,9 @@ namespace PHP.VisualStudio
             if (position < 0)
                 return ShortPosition.Invalid;
 
-            ShortPosition result = new ShortPosition();
-            TextUtils.GetLineColumnFromPosition(linebreaks, position, out result.Line, out result.Column);
+            TextUtils.GetLineColumnFromPosition(linebreaks, position, out int line, out int column);
 
-            return result;
+            return new ShortPosition(line, column);
         }
 
         public static ShortPosition ToShortPosition(this int position, ITextSnapshot snapshot)
@@ -786,11 +785,10 @@ namespace PHP.VisualStudio
             if (position < 0)
                 return ShortPosition.Invalid;
 
-            ShortPosition result = new ShortPosition();
-            // The result is ignored; past the snapshot's end the fields are -1.
-            snapshot.TryGetLineColFromPosition(position, out result.Line, out result.Column);
+            // The result is ignored; past the snapshot's end the line and column are -1.
+            snapshot.TryGetLineColFromPosition(position, out int line, out int column);
 
-            return result;
+            return new ShortPosition(line, column);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using Renvilia.PHP.Nodes;
-using Renvilia.PHP.Nodes.Helpers;
 using Microsoft.Internal.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Imaging;
 using Microsoft.VisualStudio.Imaging.Interop;

@@ -16,7 +16,7 @@ using Microsoft.VisualStudio.Utilities;
 using PHP.Project.Immutable;
 using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Ast.Analysis;
-using PHP.VisualStudio.Language.EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using PHP.VisualStudio.Language.HtmlEditor;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
@@ -116,19 +116,19 @@ namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 			{
 				switch (CheckState)
 				{
-					case __PREVIEWCHANGESITEMCHECKSTATE.PCICS_UNCHECKED:
-					case __PREVIEWCHANGESITEMCHECKSTATE.PCICS_PARTIALLYCHECKED:
+					case __PREVIEWCHANGESITEMCHECKSTATE.PCCS_Unchecked:
+					case __PREVIEWCHANGESITEMCHECKSTATE.PCCS_PartiallyChecked:
 						// An unchecked or partial file becomes fully checked, so only the
 						// unchecked children are flipped.
 						foreach (var item in Items)
 						{
-							if (item.CheckState == __PREVIEWCHANGESITEMCHECKSTATE.PCICS_UNCHECKED)
+							if (item.CheckState == __PREVIEWCHANGESITEMCHECKSTATE.PCCS_Unchecked)
 							{
 								item.ToggleState();
 							}
 						}
 						break;
-					case __PREVIEWCHANGESITEMCHECKSTATE.PCICS_CHECKED:
+					case __PREVIEWCHANGESITEMCHECKSTATE.PCCS_Checked:
 						foreach (var item in Items)
 						{
 							item.ToggleState();
@@ -148,18 +148,18 @@ namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 		{
 			get
 			{
-				// With no children the state stays PCICS_NONE. The first mismatch settles it as
+				// With no children the state stays PCCS_None. The first mismatch settles it as
 				// partially checked.
-				__PREVIEWCHANGESITEMCHECKSTATE state = __PREVIEWCHANGESITEMCHECKSTATE.PCICS_NONE;
+				__PREVIEWCHANGESITEMCHECKSTATE state = __PREVIEWCHANGESITEMCHECKSTATE.PCCS_None;
 				foreach (var item in Items)
 				{
-					if (state == __PREVIEWCHANGESITEMCHECKSTATE.PCICS_NONE)
+					if (state == __PREVIEWCHANGESITEMCHECKSTATE.PCCS_None)
 					{
 						state = item.CheckState;
 					}
 					else if (state != item.CheckState)
 					{
-						state = __PREVIEWCHANGESITEMCHECKSTATE.PCICS_PARTIALLYCHECKED;
+						state = __PREVIEWCHANGESITEMCHECKSTATE.PCCS_PartiallyChecked;
 						break;
 					}
 				}
@@ -262,7 +262,7 @@ namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 		private void CreateTempFile()
 		{
 			// Only checked locations are applied. Unchecked ones keep their original text.
-			var workItems = Items.OfType<LocationPreviewItem>().Where(x => x.CheckState == __PREVIEWCHANGESITEMCHECKSTATE.PCICS_CHECKED).ToList();
+			var workItems = Items.OfType<LocationPreviewItem>().Where(x => x.CheckState == __PREVIEWCHANGESITEMCHECKSTATE.PCCS_Checked).ToList();
 
 			var replacements = new List<Tuple<Span, string>>();
 

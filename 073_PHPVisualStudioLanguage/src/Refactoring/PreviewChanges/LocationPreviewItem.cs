@@ -5,9 +5,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.TextManager.Interop;
 using PHP.VisualStudio.Language.Ast;
-using PHP.VisualStudio.Language.Ast.Editing;
-using PHP.VisualStudio.Language.Debugger;
-using PHP.VisualStudio.Language.EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using TextSpan = Microsoft.VisualStudio.TextManager.Interop.TextSpan;
 
 namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
@@ -111,9 +109,9 @@ namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 			get
 			{
 				if (_checked)
-					return __PREVIEWCHANGESITEMCHECKSTATE.PCICS_CHECKED;
+					return __PREVIEWCHANGESITEMCHECKSTATE.PCCS_Checked;
 				else
-					return __PREVIEWCHANGESITEMCHECKSTATE.PCICS_UNCHECKED;
+					return __PREVIEWCHANGESITEMCHECKSTATE.PCCS_Unchecked;
 			}
 		}
 

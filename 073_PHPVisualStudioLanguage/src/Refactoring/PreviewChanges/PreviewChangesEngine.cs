@@ -9,10 +9,8 @@ using Renvilia.PHP.Syntax.Ast;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using PHP.VisualStudio.Language.Ast;
-using PHP.VisualStudio.Language.Ast.Editing;
-using PHP.VisualStudio.Language.EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using PHP.VisualStudio.Language.Resources;
-using PHP.VisualStudio.Language.Utilities.VisualStudio;
 
 namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 {
@@ -92,7 +90,7 @@ namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 			{
 				foreach (FilePreviewItem fileItem in _list.Items)
 				{
-					var things = fileItem.Items.Cast<LocationPreviewItem>().Where(x => x.CheckState == __PREVIEWCHANGESITEMCHECKSTATE.PCICS_CHECKED).ToList();
+					var things = fileItem.Items.Cast<LocationPreviewItem>().Where(x => x.CheckState == __PREVIEWCHANGESITEMCHECKSTATE.PCCS_Checked).ToList();
 					// Files with no checked location are not opened for editing.
 					if (things.Count == 0) continue;
 
@@ -160,7 +158,7 @@ namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 					return "global variable";
 				case NodeKind.TypeDecl:
 					return "class or interface";
-				case NodeKind.ClassConstantName:
+				case NodeKind.ClassConstant:
 					return "class constant";
 				default:
 					// Other kinds fall back to the lower-cased enum name.

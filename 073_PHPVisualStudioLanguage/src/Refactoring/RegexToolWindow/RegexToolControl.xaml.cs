@@ -6,7 +6,7 @@ using System.Windows.Media;
 using Peachpie.Library.RegularExpressions;
 
 using PHP.VisualStudio.Language.Classify;
-using PHP.VisualStudio.Language.EditorParts;
+using static PHP.VisualStudio.Language.EditorParts;
 using System.Collections.Generic;
 
 namespace PHP.VisualStudio.Language.Refactoring.RegexToolWindow

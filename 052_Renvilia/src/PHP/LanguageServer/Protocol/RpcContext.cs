@@ -27,6 +27,7 @@ namespace Renvilia.PHP.LanguageServer.Protocol;
 [JsonSerializable(typeof(WorkspaceEdit))]
 [JsonSerializable(typeof(TextDocumentEdit))]
 [JsonSerializable(typeof(RenameFile))]
+[JsonSerializable(typeof(CreateFile))]
 [JsonSerializable(typeof(DidChangeWorkspaceFoldersParams))]
 [JsonSerializable(typeof(WorkspaceSymbolParams))]
 [JsonSerializable(typeof(DidChangeWatchedFilesParams))]

@@ -776,7 +776,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter.Css
             }
         }
 
-        internal void AppendItem(ParseItem item, Casing casing)
+        internal void AppendItem(ParseItem item, Casing casing = default)
         {
             string text;
             switch (casing)

@@ -2,7 +2,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter.Css
 {
     using Microsoft.WebTools.Languages.Css.Format;
     using Renvilia.VisualStudio.Html.Formatting;
-    using Microsoft.WebTools.Languages.Html.Format.Def;
+    using Casing = Microsoft.WebTools.Languages.Css.Format.Casing;
 
     /// <summary>
     /// Defines instance of the ICssFormattingOptions.
