@@ -68,14 +68,20 @@ namespace Renvilia.Tests.LanguageServer
 
         public JsonElement Request(string method, object parameters, int timeoutSeconds = 60)
         {
+            var response = Call(method, parameters, timeoutSeconds);
+            Assert.False(response.TryGetProperty("error", out var error), method + " answered " + error);
+            return response.GetProperty("result");
+        }
+
+        /// <summary>Sends a request and gives the whole response, a result or an error.</summary>
+        public JsonElement Call(string method, object parameters, int timeoutSeconds = 60)
+        {
             var id = Interlocked.Increment(ref _nextId);
             var tcs = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
             _pending[id] = tcs;
             Send(new { jsonrpc = "2.0", id, method, @params = parameters });
             Assert.True(tcs.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)), method + " got no answer");
-            var response = tcs.Task.Result;
-            Assert.False(response.TryGetProperty("error", out var error), method + " answered " + error);
-            return response.GetProperty("result");
+            return tcs.Task.Result;
         }
 
         public void Notify(string method, object parameters) => Send(new { jsonrpc = "2.0", method, @params = parameters });

@@ -188,12 +188,50 @@ function main() {
             Assert.Equal(command.GetProperty("arguments")[0].GetString(), shown.GetProperty("message").GetString());
         }
 
+        [Theory]
+        [InlineData("renvilia:formatCode", null)]
+        [InlineData("renvilia:organizeUses", null)]
+        [InlineData("renvilia:implementabstracts", "Feature Code Actions is not licensed.")]
+        [InlineData("renvilia:implementctor", null)]
+        [InlineData("renvilia:implementgettersetter", null)]
+        [InlineData("renvilia:extractfn", "Command is uninitialized.")]   // runs only after its code action was offered
+        [InlineData("renvilia:peekReferences", null)]
+        [InlineData("renvilia:peekImplementations", null)]
+        [InlineData("renvilia:peekTraitUses", null)]
+        [InlineData("renvilia:peekBaseImplementation", null)]
+        [InlineData("renvilia:executeBladeSwitchViewClass", null)]
+        public void EachOfferedCommandIsHandled(string command, string error)
+        {
+            var cls = Greeter.IndexOf("class Greeter", StringComparison.Ordinal);
+            object[] arguments = command switch
+            {
+                "renvilia:formatCode" => new object[] { _uri, new { start = 0, length = Greeter.Length } },
+                "renvilia:organizeUses" => new object[] { "sort", 0 },
+                "renvilia:implementabstracts" => new object[] { _uri, "App\\Greeter", 0, new[] { "speak" } },
+                "renvilia:implementctor" => new object[] { "Construct", $"App\\Greeter:{cls}" },
+                "renvilia:implementgettersetter" => new object[] { "Getter", $"App\\Greeter:{cls}", "x" },
+                "renvilia:extractfn" => new object[] { _uri, Greeter.IndexOf("echo", StringComparison.Ordinal), "extract_function" },
+                "renvilia:executeBladeSwitchViewClass" => new object[] { _uri },
+                _ => new object[] { _uri, new { line = 14, character = 9 }, "", "", 4 },
+            };
+
+            var response = _client.Call("workspace/executeCommand", new { command, arguments });
+            if (error == null)
+            {
+                Assert.True(response.TryGetProperty("result", out _), response.GetRawText());
+            }
+            else
+            {
+                Assert.EndsWith(error, response.GetProperty("error").GetProperty("message").GetString());
+            }
+        }
+
         [Fact]
         public void TheDocBlockCommandAsksTheClientToApplyTheEdit()
         {
             var offset = Greeter.IndexOf("function main", StringComparison.Ordinal);
             _client.Request("workspace/executeCommand", new { command = "renvilia:adddocblock", arguments = new object[] { _uri, new { start = offset, length = 0 } } });
-            var edit = _client.WaitFor("workspace/applyEdit");
+            var edit = _client.WaitFor("workspace/applyEdit", p => !p.GetRawText().Contains("Format Code"));
             Assert.Contains("/**", edit.GetRawText());
         }
 
