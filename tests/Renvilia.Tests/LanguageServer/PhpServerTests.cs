@@ -400,8 +400,18 @@ function main() {
             Assert.Contains("php_search_symbol", tools);
             Assert.Contains("php_get_file_problems", tools);
 
-            var found = Wait(() => Mcp("tools/call", new { name = "php_search_symbol", arguments = new { q = "Greeter" } }).GetRawText(), s => s.Contains("App\\\\Greeter"));
-            Assert.Contains("App\\\\Greeter", found);
+            string Tool(string name, object arguments) => Mcp("tools/call", new { name, arguments }).GetProperty("result").GetProperty("structuredContent").GetRawText();
+
+            var found = Wait(() => Tool("php_search_symbol", new { q = "Greeter" }), s => s.Contains("App\\\\Greeter"));
+            Assert.Contains("\"kind\":\"class\"", found);
+            Assert.Contains("App\\\\Greeter::speak", Tool("php-search-symbol-at", new { textDocument = new { uri = client.Uri("src/Greeter.php") }, position = new { line = 16, character = 14 } }));
+            Assert.Contains("\"line\":15", Tool("php_find_occurences", new { symbolFqn = "App\\Greeter", kind = "class" }));
+            var calls = Tool("php_analyze_calls", new { symbolFqn = "App\\Greeter::speak", direction = "incoming" });
+            Assert.Contains("\"symbolKind\":\"Method\"", calls);
+            Assert.Contains("App\\\\main", calls);
+            Assert.Contains("PHP0417", Tool("php_get_file_problems", new { filePath = Path.Combine(client.Root, "src", "Greeter.php") }));
+            Assert.Matches("\"version\":\"\\d+\\.\\d+", Tool("php_version", new { }));
+            Assert.Equal(JsonValueKind.Array, JsonDocument.Parse(Tool("get_composer_dependencies", new { nameFilter = (string)null })).RootElement.ValueKind);
 
             Assert.True(Mcp("tools/call", new { name = "no_such_tool", arguments = new { } }).TryGetProperty("error", out _));
         }
