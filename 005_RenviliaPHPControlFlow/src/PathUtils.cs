@@ -156,9 +156,16 @@ namespace Renvilia.PHP.ControlFlow
         /// <summary>
         /// Whether <paramref name="path"/> is <paramref name="root"/> or lies below it (either kind of slash);
         /// <paramref name="relative"/> gets the rest of the path, without the leading slash.
+        /// A <c>file://</c> URI and a local path are compared by the URI's path.
         /// </summary>
         public static bool IsSubPath(this ReadOnlySpan<char> root, ReadOnlySpan<char> path, out ReadOnlySpan<char> relative, StringComparison comparison)
         {
+            if (root.StartsWith(FileScheme.AsSpan(), StringComparison.OrdinalIgnoreCase) != path.StartsWith(FileScheme.AsSpan(), StringComparison.OrdinalIgnoreCase))
+            {
+                root = root.TrimFileScheme();
+                path = path.TrimFileScheme();
+            }
+
             root = root.TrimEnd("/\\".AsSpan());
 
             if (path.Length >= root.Length && IsEqual(path.Slice(0, root.Length), root, comparison)

@@ -85,7 +85,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
         /// already follows the typed character. For example, with "$a-&gt;" the caret is at 4, the
         /// typed '&gt;' is at 3 and '-' at 2.
         /// </summary>
-        static bool CanTriggerCompletion(SnapshotPoint pt, char ch)
+        internal static bool CanTriggerCompletion(SnapshotPoint pt, char ch)
         {
             // At positions 0 and 1 there is no earlier character to inspect, so every candidate is
             // allowed through to the token checks.
@@ -626,7 +626,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
         /// names that cannot be resolved are hidden, except where a type is being declared. Every
         /// other case shows full names.
         /// </summary>
-        static NodeItemList2.DuplicityHandling DuplicityHandling(IIntelliSenseOptions options, ICodeSenseNodeInfo nodeinfo)
+        internal static NodeItemList2.DuplicityHandling DuplicityHandling(IIntelliSenseOptions options, ICodeSenseNodeInfo nodeinfo)
         {
             switch (options.AutoImportCompletionAction)
             {

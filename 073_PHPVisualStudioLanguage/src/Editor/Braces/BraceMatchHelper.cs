@@ -164,7 +164,7 @@ namespace PHP.VisualStudio.Language.Editor.Braces
             view.Caret.EnsureVisible();
         }
 
-        static int FindBraceAt(TokensBuffer tokens, int index, int position, out BraceInfo brace)
+        internal static int FindBraceAt(TokensBuffer tokens, int index, int position, out BraceInfo brace)
         {
             brace = index >= 0 && index < tokens.Count && tokens[index].Span.Contains(position) ? BraceMatchHelper.GetBraceInfo(tokens[index]) : null;
             return brace != null ? BraceMatchHelper.FindPair(tokens, index) : -1;
