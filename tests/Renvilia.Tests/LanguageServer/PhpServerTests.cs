@@ -38,7 +38,7 @@ function main() {
         public static Dictionary<string, string> Workspace() => new()
         {
             ["composer.json"] = @"{ ""name"": ""demo/app"", ""require"": { ""acme/lib"": ""1.0"" }, ""autoload"": { ""psr-4"": { ""App\\"": ""src/"" } } }",
-            ["vendor/composer/installed.json"] = @"{""packages"":[{""name"":""acme/lib"",""version"":""1.0.0"",""type"":""library"",""install-path"":""../acme/lib"",""autoload"":{""psr-4"":{""Acme\\"":""""}}}],""dev"":true,""dev-package-names"":[]}",
+            ["vendor/composer/installed.json"] = @"{""packages"":[{""name"":""acme/lib"",""version"":""dev-main"",""type"":""library"",""install-path"":""../acme/lib"",""autoload"":{""psr-4"":{""Acme\\"":""""}}}],""dev"":true,""dev-package-names"":[]}",
             ["vendor/acme/lib/Util.php"] = "<?php\nnamespace Acme;\nclass Util { public static function id($x) { return $x; } }\n",
             ["src/Greeter.php"] = Greeter,
         };
@@ -306,11 +306,14 @@ function main() {
         }
 
         [Fact]
-        public void TheWorkspaceIsIndexedWithItsVendorPackage()
+        public void TheWorkspaceIsIndexedWithItsComposerPackage()
         {
-            var documents = _client.Request("renvilia/project/listDocuments", new { }).EnumerateArray().Select(d => d.GetProperty("uri").GetString()).ToList();
-            Assert.Contains(_uri, documents);
-            Assert.Contains(_client.Uri("vendor/acme/lib/Util.php"), documents);
+            Assert.Contains(_uri, _client.Request("renvilia/project/listDocuments", new { }).GetRawText());
+
+            // the vendor package is read as a Composer package, through vendor/composer/installed.json
+            var vendor = _client.Uri("vendor/acme/lib/Util.php");
+            var symbols = PhpServerWorkspaceTests.Wait(() => _client.Request("workspace/symbol", new { query = "Util" }).GetRawText(), s => s.Contains(vendor));
+            Assert.Contains(vendor, symbols);
         }
     }
 
@@ -409,14 +412,15 @@ function main() {
             var calls = Tool("php_analyze_calls", new { symbolFqn = "App\\Greeter::speak", direction = "incoming" });
             Assert.Contains("\"symbolKind\":\"Method\"", calls);
             Assert.Contains("App\\\\main", calls);
-            Assert.Contains("PHP0417", Tool("php_get_file_problems", new { filePath = Path.Combine(client.Root, "src", "Greeter.php") }));
+            Assert.Contains("PHP0417", Wait(() => Tool("php_get_file_problems", new { filePath = Path.Combine(client.Root, "src", "Greeter.php") }), s => s.Contains("PHP0417")));
             Assert.Matches("\"version\":\"\\d+\\.\\d+", Tool("php_version", new { }));
-            Assert.Equal(JsonValueKind.Array, JsonDocument.Parse(Tool("get_composer_dependencies", new { nameFilter = (string)null })).RootElement.ValueKind);
+            Assert.Contains("\"packageName\":\"acme/lib\"", Wait(() => Tool("get_composer_dependencies", new { nameFilter = "acme" }), s => s.Contains("acme/lib")));
 
             Assert.True(Mcp("tools/call", new { name = "no_such_tool", arguments = new { } }).TryGetProperty("error", out _));
         }
 
-        static string Wait(Func<string> read, Func<string, bool> done)
+        /// <summary>Reads until <paramref name="done"/> holds or 30 seconds pass: the server indexes and analyses in the background.</summary>
+        internal static string Wait(Func<string> read, Func<string, bool> done)
         {
             string value = null;
             for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; System.Threading.Thread.Sleep(250))

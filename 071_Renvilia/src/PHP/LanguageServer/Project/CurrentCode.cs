@@ -1,4 +1,5 @@
 using PHP.VisualStudio.Language.Ast;
+using Renvilia.PHP.LanguageServer.Text;
 
 namespace Renvilia.PHP.LanguageServer.Project
 {

@@ -35,7 +35,7 @@ namespace Renvilia.PHP.LanguageServer.Project
         {
             // Converts the parser's error info into the analyser's form, mapping severity and
             // leaving the group at its default.
-            Error (CommonError.Create (span, new Renvilia.PHP.ControlFlow.Analysis.Errors.ErrorInfo(info.Id, info.FormatString, info.Severity.ToErrorSeverity(), default(ErrorGroup)), argsOpt));
+            Error (CommonError.Create (span, info, argsOpt));
         }
     }
 }

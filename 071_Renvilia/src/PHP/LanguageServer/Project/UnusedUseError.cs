@@ -18,7 +18,7 @@ namespace Renvilia.PHP.LanguageServer.Project
         /// matched on it.
         /// </summary>
         private UnusedUseError()
-            : base(ErrorId, nameof(UnusedUseError), ErrorSeverity.Info, ErrorGroup.SEMANTIC_ERROR)
+            : base(ErrorId, nameof(UnusedUseError), ErrorSeverity.Info, ErrorGroup.None)
         {
         }
 
