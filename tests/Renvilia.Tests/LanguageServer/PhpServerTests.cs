@@ -173,6 +173,10 @@ function main() {
             var edits = _client.Request("textDocument/rangeFormatting", new { textDocument = new { uri = _uri }, range = Range(0, 0, 9, 0), options = new { tabSize = 4, insertSpaces = true } });
             Assert.Contains(edits.EnumerateArray(), e => RangeOf(e.GetProperty("range")).Item1 == 3 && e.GetProperty("newText").GetString().StartsWith("\n", StringComparison.Ordinal));
 
+            // the whole document is formatted as a range: the server announces no formatting provider and refuses the request
+            Assert.False(_client.Initialize.GetProperty("capabilities").GetProperty("documentFormattingProvider").GetBoolean());
+            Assert.Equal(-32601, _client.Call("textDocument/formatting", new { textDocument = new { uri = _uri }, options = new { tabSize = 4, insertSpaces = true } }).GetProperty("error").GetProperty("code").GetInt32());
+
             var typed = _client.Request("textDocument/onTypeFormatting", new { textDocument = new { uri = _uri }, position = new { line = 12, character = 1 }, ch = "}", options = new { tabSize = 4, insertSpaces = true } });
             Assert.Equal(JsonValueKind.Array, typed.ValueKind);
         }
