@@ -230,6 +230,53 @@ function main() {
             }
         }
 
+        /// <summary>The definition of a built-in function is a page of the manual.</summary>
+        string ManualUriOfStrlen()
+        {
+            _client.Open("src/Manual.php", "<?php\nstrlen('x');\n");
+            var location = _client.Request("textDocument/definition", new { textDocument = new { uri = _client.Uri("src/Manual.php") }, position = new { line = 1, character = 2 } })[0];
+            return location.GetProperty("uri").GetString();
+        }
+
+        [Theory]
+        [InlineData("renvilia/features", "\"features\"")]
+        [InlineData("renvilia/phpArtifacts", "\"language\"")]
+        [InlineData("renvilia/stubs", "\"defaults\"")]
+        [InlineData("renvilia/conventions", "php_fqn_function")]
+        [InlineData("renvilia/importClassCheck", "[")]
+        [InlineData("renvilia/importClassResolve", "[")]
+        [InlineData("renvilia/resolveToken", "\"Line\":6")]
+        [InlineData("renvilia/phpManual", "strlen(")]
+        [InlineData("renvilia/discoverTests", "[")]
+        [InlineData("renvilia/discoverTodos", "[")]
+        [InlineData("renvilia/resolveAutos", "[")]
+        [InlineData("renvilia/validateExpression", "$a")]
+        [InlineData("renvilia/phpRangeFormatting", "newText")]
+        [InlineData("codeAction/resolve", "\"title\":\"x\"")]
+        [InlineData("inlayHint/resolve", "\"label\":\"who:\"")]
+        public void TheServersOwnRequestsAnswer(string method, string expected)
+        {
+            var doc = new { uri = _uri };
+            object parameters = method switch
+            {
+                "renvilia/phpArtifacts" or "renvilia/discoverTodos" => new { textDocument = doc },
+                "renvilia/conventions" => new { projectRoot = _client.Root },
+                "renvilia/importClassCheck" or "renvilia/importClassResolve" => new { document = doc, range = Range(15, 13, 15, 20) },
+                "renvilia/resolveToken" => new { textDocument = doc, position = new { line = 6, character = 8 } },
+                "renvilia/phpManual" => new { uri = ManualUriOfStrlen() },
+                "renvilia/discoverTests" => new { phpunitxml = (string)null },
+                "renvilia/resolveAutos" => new { uri = _uri, position = new { line = 16, character = 4 } },
+                "renvilia/validateExpression" => new { expression = "$a + 1" },
+                "renvilia/phpRangeFormatting" => new { textDocument = doc, range = Range(0, 0, 9, 0), options = new { tabSize = 4, insertSpaces = true } },
+                "codeAction/resolve" => new { title = "x", kind = "refactor" },
+                "inlayHint/resolve" => new { position = new { line = 16, character = 19 }, label = "who:" },
+                _ => new { },
+            };
+
+            var result = _client.Request(method, parameters);
+            Assert.True((result.ValueKind == JsonValueKind.String ? result.GetString() : result.GetRawText()).Contains(expected), result.GetRawText());
+        }
+
         [Fact]
         public void TheDocBlockCommandAsksTheClientToApplyTheEdit()
         {

@@ -155,9 +155,9 @@ namespace Renvilia.PHP.LanguageServer.Project
         /// Gets the root node of the given library node.
         /// </summary>
         static BaseLibraryNode GetRootNode(BaseLibraryNode node) =>
-            node.Scope is BaseLibraryNode scope
-            ? scope
-            : node;
+            (node.Kind & NodeKind.Member) == 0
+            ? node
+            : ((BaseLibraryNode)node.Scope);
 
         static string GenerateCode(INode node, out int line)
         {
