@@ -1,3 +1,4 @@
+// Stand-in: the IDE's test window interfaces (test containers, their discoverers), which no registry serves.
 using System;
 using System.Collections.Generic;
 

@@ -1,3 +1,4 @@
+// Stand-in: the PCRE regular expression library, which no registry serves; it works on .NET's regular expressions.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
