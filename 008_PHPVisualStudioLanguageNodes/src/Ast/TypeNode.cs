@@ -838,7 +838,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// Extensions always run and apply the filter themselves. The filter is also passed to each
         /// extension.
         /// </summary>
-        public IEnumerable<IMethodNode> GetMethods(HashSet<QualifiedName> visited, TypeMemberFilter filter)
+        public IEnumerable<IMethodNode> GetMethods(HashSet<QualifiedName> visited = null, TypeMemberFilter filter = TypeMemberFilter.DefaultFlags)
         {
             IEnumerable<IMethodNode> result = EmptyArray<IMethodNode>.Instance;
 

@@ -232,7 +232,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
 
             sb.AppendLine($"interface {name} {{");
 
-            var funcs = targetClass.GetMethods(null, TypeMemberFilter.Declared);
+            var funcs = targetClass.GetMethods();
             foreach (var member in funcs)
             {
                 if (member is INodeWithElement nodeWithElement && nodeWithElement.Element is MethodDecl f && CanBeMovedToInterface(f))
