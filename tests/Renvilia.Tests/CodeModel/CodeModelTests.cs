@@ -14,25 +14,6 @@ namespace Renvilia.Tests.CodeModel
 {
     public class CodeModelTests
     {
-        sealed class TestProject : ProjectContainer
-        {
-            readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cm-" + Guid.NewGuid().ToString("N"))).FullName;
-
-            public override string ProjectName => "test";
-            public override string ProjectDir => _dir;
-            protected override bool ContentServiceCanWatch => false;
-
-            public void AddFile(string fname, string code)
-            {
-                var errors = new ErrorSink();
-                AstHelpers.CreateUnit(this, code, fname, errors, Lexer.LexicalStates.INITIAL, out var unit, out var factory);
-                unit.Parse(factory, errors);
-                AstHelpers.FinalizeSourceUnitProperties(unit, this, factory, null);
-                factory.Dispose();
-                UpdateNode(GlobalCodeNode.GetNode(unit.Ast), code, ContainerUpdateFlags.None);
-            }
-        }
-
         [Fact]
         public void AClassIsResolvedWithItsBaseAndInterfacesAcrossFiles()
         {

@@ -20,7 +20,6 @@ namespace Renvilia.Tests.LanguageServer
         readonly Process _process;
         readonly Stream _input;
         readonly ConcurrentDictionary<int, TaskCompletionSource<JsonElement>> _pending = new();
-        readonly BlockingCollection<JsonElement> _notifications = new();
         readonly List<JsonElement> _seen = new();
         int _nextId;
 
@@ -84,6 +83,19 @@ namespace Renvilia.Tests.LanguageServer
             return tcs.Task.Result;
         }
 
+        /// <summary>Reads until <paramref name="done"/> holds or 30 seconds pass: the server indexes and analyses in the background.</summary>
+        public static T Wait<T>(Func<T> read, Func<T, bool> done)
+        {
+            T value = default;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(250))
+            {
+                value = read();
+                if (done(value)) break;
+            }
+
+            return value;
+        }
+
         public void Notify(string method, object parameters) => Send(new { jsonrpc = "2.0", method, @params = parameters });
 
         /// <summary>Opens a document of the workspace with its text on disk.</summary>
@@ -93,24 +105,23 @@ namespace Renvilia.Tests.LanguageServer
             Notify("textDocument/didOpen", new { textDocument = new { uri = Uri(relative), languageId = "php", version = 1, text } });
         }
 
-        /// <summary>Waits for a notification of the given method that matches <paramref name="match"/>.</summary>
+        /// <summary>Waits for a notification of the given method that matches <paramref name="match"/>; one that came earlier counts.</summary>
         public JsonElement WaitFor(string method, Func<JsonElement, bool> match = null, int timeoutSeconds = 60)
         {
+            var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
             lock (_seen)
             {
-                foreach (var n in _seen)
+                for (int checkedCount = 0; ; )
                 {
-                    if (IsMatch(n, method, match)) return n.GetProperty("params");
+                    for (; checkedCount < _seen.Count; checkedCount++)
+                    {
+                        if (IsMatch(_seen[checkedCount], method, match)) return _seen[checkedCount].GetProperty("params");
+                    }
+
+                    var left = deadline - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero || !Monitor.Wait(_seen, left)) throw new TimeoutException("no " + method);
                 }
             }
-
-            var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
-            while (_notifications.TryTake(out var n, deadline - DateTime.UtcNow > TimeSpan.Zero ? deadline - DateTime.UtcNow : TimeSpan.Zero))
-            {
-                if (IsMatch(n, method, match)) return n.GetProperty("params");
-            }
-
-            throw new TimeoutException("no " + method);
         }
 
         static bool IsMatch(JsonElement n, string method, Func<JsonElement, bool> match)
@@ -160,8 +171,11 @@ namespace Renvilia.Tests.LanguageServer
                             Send(new { jsonrpc = "2.0", id = JsonNode.Parse(requestId.GetRawText()), result = (object)null });
                         }
 
-                        lock (_seen) _seen.Add(message);
-                        _notifications.Add(message);
+                        lock (_seen)
+                        {
+                            _seen.Add(message);
+                            Monitor.PulseAll(_seen);
+                        }
                     }
                     else if (message.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.Number && _pending.TryRemove(id.GetInt32(), out var tcs))
                     {
@@ -194,12 +208,7 @@ namespace Renvilia.Tests.LanguageServer
         {
             try
             {
-                if (!_process.HasExited)
-                {
-                    Request("shutdown", null, 10);
-                    Notify("exit", null);
-                    if (!_process.WaitForExit(5000)) _process.Kill(true);
-                }
+                if (!_process.HasExited && !ExitedAfterShutdown()) _process.Kill(true);
             }
             catch (Exception)
             {

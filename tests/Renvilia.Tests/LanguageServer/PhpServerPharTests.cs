@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 
 namespace Renvilia.Tests.LanguageServer
@@ -77,12 +76,7 @@ namespace Renvilia.Tests.LanguageServer
             client.Open("src/UsesPhar.php");
 
             var at = new { textDocument = new { uri = client.Uri("src/UsesPhar.php") }, position = new { line = 4, character = 26 } };
-            JsonElement locations = default;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(250))
-            {
-                locations = client.Request("textDocument/definition", at);
-                if (locations.ValueKind == JsonValueKind.Array && locations.GetArrayLength() > 0) break;
-            }
+            var locations = LspClient.Wait(() => client.Request("textDocument/definition", at), l => l.ValueKind == JsonValueKind.Array && l.GetArrayLength() > 0);
 
             var uri = Assert.Single(locations.EnumerateArray()).GetProperty("uri").GetString();
             Assert.StartsWith("phar://", uri);

@@ -363,7 +363,7 @@ function main() {
 
             // the vendor package is read as a Composer package, through vendor/composer/installed.json
             var vendor = _client.Uri("vendor/acme/lib/Util.php");
-            var symbols = PhpServerWorkspaceTests.Wait(() => _client.Request("workspace/symbol", new { query = "Util" }).GetRawText(), s => s.Contains(vendor));
+            var symbols = LspClient.Wait(() => _client.Request("workspace/symbol", new { query = "Util" }).GetRawText(), s => s.Contains(vendor));
             Assert.Contains(vendor, symbols);
         }
     }
@@ -397,7 +397,7 @@ function main() {
             File.WriteAllText(Path.Combine(client.Root, "src/Extra.php"), "<?php\nfunction extra_helper() {}\n");
             client.Notify("workspace/didChangeWatchedFiles", new { changes = new[] { new { uri = client.Uri("src/Extra.php"), type = 1 } } });
 
-            var documents = Wait(() => client.Request("renvilia/project/listDocuments", new { }).GetRawText(), s => s.Contains("Extra.php"));
+            var documents = LspClient.Wait(() => client.Request("renvilia/project/listDocuments", new { }).GetRawText(), s => s.Contains("Extra.php"));
             Assert.Contains("Extra.php", documents);
         }
 
@@ -410,7 +410,7 @@ function main() {
             try
             {
                 client.Notify("workspace/didChangeWorkspaceFolders", new { @event = new { added = new[] { new { uri = new Uri(other).AbsoluteUri, name = "other" } }, removed = Array.Empty<object>() } });
-                var documents = Wait(() => client.Request("renvilia/project/listDocuments", new { }).GetRawText(), s => s.Contains("Other.php"));
+                var documents = LspClient.Wait(() => client.Request("renvilia/project/listDocuments", new { }).GetRawText(), s => s.Contains("Other.php"));
                 Assert.Contains("Other.php", documents);
             }
             finally
@@ -428,7 +428,7 @@ function main() {
             Assert.Equal("App", client.Request("textDocument/documentSymbol", doc)[0].GetProperty("name").GetString());
 
             client.Notify("workspace/didChangeConfiguration", new { settings = new Dictionary<string, object> { ["outline.showNamespaces"] = false } });
-            var names = Wait(() => client.Request("textDocument/documentSymbol", doc).GetRawText(), s => !s.Contains("\"name\":\"App\""));
+            var names = LspClient.Wait(() => client.Request("textDocument/documentSymbol", doc).GetRawText(), s => !s.Contains("\"name\":\"App\""));
             Assert.Equal(new[] { "Speaker", "Greeter", "main()" }, JsonDocument.Parse(names).RootElement.EnumerateArray().Select(e => e.GetProperty("name").GetString()));
         }
 
@@ -456,31 +456,18 @@ function main() {
 
             string Tool(string name, object arguments) => Mcp("tools/call", new { name, arguments }).GetProperty("result").GetProperty("structuredContent").GetRawText();
 
-            var found = Wait(() => Tool("php_search_symbol", new { q = "Greeter" }), s => s.Contains("App\\\\Greeter"));
+            var found = LspClient.Wait(() => Tool("php_search_symbol", new { q = "Greeter" }), s => s.Contains("App\\\\Greeter"));
             Assert.Contains("\"kind\":\"class\"", found);
             Assert.Contains("App\\\\Greeter::speak", Tool("php-search-symbol-at", new { textDocument = new { uri = client.Uri("src/Greeter.php") }, position = new { line = 16, character = 14 } }));
             Assert.Contains("\"line\":15", Tool("php_find_occurences", new { symbolFqn = "App\\Greeter", kind = "class" }));
             var calls = Tool("php_analyze_calls", new { symbolFqn = "App\\Greeter::speak", direction = "incoming" });
             Assert.Contains("\"symbolKind\":\"Method\"", calls);
             Assert.Contains("App\\\\main", calls);
-            Assert.Contains("PHP0417", Wait(() => Tool("php_get_file_problems", new { filePath = Path.Combine(client.Root, "src", "Greeter.php") }), s => s.Contains("PHP0417")));
+            Assert.Contains("PHP0417", LspClient.Wait(() => Tool("php_get_file_problems", new { filePath = Path.Combine(client.Root, "src", "Greeter.php") }), s => s.Contains("PHP0417")));
             Assert.Matches("\"version\":\"\\d+\\.\\d+", Tool("php_version", new { }));
-            Assert.Contains("\"packageName\":\"acme/lib\"", Wait(() => Tool("get_composer_dependencies", new { nameFilter = "acme" }), s => s.Contains("acme/lib")));
+            Assert.Contains("\"packageName\":\"acme/lib\"", LspClient.Wait(() => Tool("get_composer_dependencies", new { nameFilter = "acme" }), s => s.Contains("acme/lib")));
 
             Assert.True(Mcp("tools/call", new { name = "no_such_tool", arguments = new { } }).TryGetProperty("error", out _));
-        }
-
-        /// <summary>Reads until <paramref name="done"/> holds or 30 seconds pass: the server indexes and analyses in the background.</summary>
-        internal static string Wait(Func<string> read, Func<string, bool> done)
-        {
-            string value = null;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; System.Threading.Thread.Sleep(250))
-            {
-                value = read();
-                if (done(value)) break;
-            }
-
-            return value;
         }
     }
 }

@@ -14,6 +14,7 @@ using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using Renvilia.Text.Snapshot;
+using Renvilia.Tests.CodeModel;
 using Xunit;
 
 namespace Renvilia.Tests.Refactoring
@@ -254,26 +255,6 @@ namespace Renvilia.Tests.Refactoring
             var action = CodeActionAt(code, "array", KnownCodeActions.ShortArraySyntax);
 
             Assert.Equal("<?php\n$a = [1, 2];\n", action.Apply(Tokens(code), code.IndexOf("array")).Apply(code));
-        }
-
-        sealed class TestProject : ProjectContainer
-        {
-            readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rf-" + Guid.NewGuid().ToString("N"))).FullName;
-
-            public override string ProjectName => "test";
-            public override string ProjectDir => _dir;
-            protected override bool ContentServiceCanWatch => false;
-
-            public GlobalCodeNode AddFile(string fname, string code)
-            {
-                var errors = new ErrorSink();
-                AstHelpers.CreateUnit(this, code, fname, errors, Lexer.LexicalStates.INITIAL, out var unit, out var factory);
-                unit.Parse(factory, errors);
-                AstHelpers.FinalizeSourceUnitProperties(unit, this, factory, null);
-                factory.Dispose();
-                UpdateNode(GlobalCodeNode.GetNode(unit.Ast), code, ContainerUpdateFlags.None);
-                return GlobalCodeNode.GetNode(unit.Ast);
-            }
         }
 
         [Fact]
