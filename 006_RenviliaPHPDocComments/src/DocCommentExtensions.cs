@@ -19,7 +19,7 @@ namespace Renvilia.PHP.DocComments
         /// <summary>
         /// The entries of type <typeparamref name="T"/>, none if <paramref name="phpdoc"/> is <c>null</c>.
         /// </summary>
-        public static DocBlockEntriesEnumerator<T> OfType<T>(IDocBlock phpdoc) => new DocBlockEntriesEnumerator<T>(phpdoc?.Entries);
+        public static DocBlockEntriesEnumerator<T> OfType<T>(IDocBlock phpdoc) => Syntax.Ast.PHPDocHelpers.OfType<T>(phpdoc);
 
         /// <summary>
         /// The <c>@return</c> tag, or <c>null</c>.

@@ -390,9 +390,6 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         }
 
         /// <summary>
-        /// Checks whether the element is <c>define('name', value)</c>.
-        /// </summary>
-        /// <summary>
         /// Gets the span of the method modifiers (<c>public static</c>): the heading before the <c>function</c> keyword.
         /// Without the source text, the whole heading before the name.
         /// </summary>
@@ -427,6 +424,9 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// </summary>
         public static bool IsPhp5Constructor(this MethodDecl method) => method.Name.Name == Renvilia.PHP.Syntax.Name.SpecialMethodNames.Construct;
 
+        /// <summary>
+        /// Checks whether the element is <c>define('name', value)</c>.
+        /// </summary>
         public static bool IsDefineCall(this LangElement element) => IsDefineCall(element, out _, out _);
 
         public static bool IsDefineCall(this LangElement element, out QualifiedNameRef constname, out Expression constvalue)

@@ -254,9 +254,6 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         }
 
         /// <summary>
-        /// Check whether the given function is marked as ignored in PHPDoc (@ignore).
-        /// </summary>
-        /// <summary>
         /// The constant of the given name (case-sensitive, as PHP constants are), or <c>null</c>.
         /// </summary>
         public static IConstantNode FirstOrDefault(this IEnumerable<IConstantNode> constants, string name) => constants?.FirstOrDefault(c => c.Name == name);
@@ -276,6 +273,9 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         /// </summary>
         public static IFunctionNode FirstOrDefault(this IEnumerable<IFunctionNode> functions, QualifiedName name) => functions?.FirstOrDefault(f => f.QualifiedName == name);
 
+        /// <summary>
+        /// Check whether the given function is marked as ignored in PHPDoc (@ignore).
+        /// </summary>
         public static bool IsIgnored(this BaseFunctionNode node) => node.Element.GetPHPDoc().HasIgnoreTag() || IsPolyfill(node);
 
         /// <summary>

@@ -166,9 +166,6 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         }
 
         /// <summary>
-        /// Determines whether specified type is <c>static</c>.
-        /// </summary>
-        /// <summary>
         /// Whether the type is <c>null</c>, <c>false</c> or <c>true</c> (pseudo types allowed in unions only).
         /// </summary>
         public static bool IsNullPseudoType(this TypeRef t) => t is PrimitiveTypeRef pt && pt.PrimitiveTypeName == PrimitiveTypeRef.PrimitiveType.@null;
@@ -193,6 +190,9 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         /// </summary>
         public static bool IsStatic(this MethodDecl method) => method.Modifiers.IsStatic();
 
+        /// <summary>
+        /// Determines whether specified type is <c>static</c>.
+        /// </summary>
         public static bool IsStatic(this TypeRef returnType) => returnType.IsReservedType(ReservedTypeRef.ReservedType.Static, lookupOriginalType: true, out _);
 
         /// <summary>

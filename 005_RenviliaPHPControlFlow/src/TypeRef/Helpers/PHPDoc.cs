@@ -367,16 +367,9 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// </summary>
         public static IEnumerable<TemplateTag> TemplateVars(IAstNode context)
         {
-            var phpdoc = context.GetPHPDoc();
-            if (phpdoc != null)
+            foreach (var tag in context.GetPHPDoc().OfType<TemplateTag>())
             {
-                foreach (var entry in phpdoc)
-                {
-                    if (entry is TemplateTag tag)
-                    {
-                        yield return tag;
-                    }
-                }
+                yield return tag;
             }
         }
 

@@ -103,21 +103,7 @@ namespace Renvilia.PHP.Syntax.Ast
         public abstract void VisitMe(TreeVisitor visitor);
 
         /// <summary>The type declaration containing this element, the element itself when it is a type; <c>null</c> outside types.</summary>
-        public TypeDecl ContainingType
-        {
-            get
-            {
-                for (ILangElement e = this; e != null; e = e.ContainingElement)
-                {
-                    if (e is TypeDecl type)
-                    {
-                        return type;
-                    }
-                }
-
-                return null;
-            }
-        }
+        public TypeDecl ContainingType => this.LookupContainingElement<TypeDecl>();
 
         /// <summary>The source unit of the tree containing this element, <c>null</c> outside a tree.</summary>
         public virtual SourceUnit ContainingSourceUnit
