@@ -30,11 +30,7 @@ namespace Renvilia.Twig.Parser
         /// </summary>
         private static bool IsSimpleTernaryLiteral(Expression obj)
         {
-            while (obj is EncapsedExpression encapsed)
-            {
-                obj = encapsed.Expression;
-            }
-            return obj is ConditionalEx conditional
+            return Unwrap(obj) is ConditionalEx conditional
                 && Unwrap(conditional.TrueExpr) is Literal
                 && Unwrap(conditional.FalseExpr) is Literal;
         }

@@ -51,34 +51,8 @@ namespace Renvilia.PHP.Formatter.Helpers
                 case Operations.ArrayCast: return Tokens.T_ARRAY_CAST;
                 case Operations.UnsetCast: return Tokens.T_UNSET_CAST;
 
-                // binary
-                case Operations.Xor: return Tokens.T_LOGICAL_XOR;
-                case Operations.Or: return Tokens.T_BOOLEAN_OR;
-                case Operations.And: return Tokens.T_BOOLEAN_AND;
-                case Operations.BitOr: return Tokens.T_PIPE;
-                case Operations.BitXor: return Tokens.T_CARET;
-                case Operations.BitAnd: return Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG;
-                case Operations.Equal: return Tokens.T_IS_EQUAL;
-                case Operations.NotEqual: return Tokens.T_IS_NOT_EQUAL;
-                case Operations.Identical: return Tokens.T_IS_IDENTICAL;
-                case Operations.NotIdentical: return Tokens.T_IS_NOT_IDENTICAL;
-                case Operations.LessThan: return Tokens.T_LT;
-                case Operations.GreaterThan: return Tokens.T_GT;
-                case Operations.LessThanOrEqual: return Tokens.T_IS_SMALLER_OR_EQUAL;
-                case Operations.GreaterThanOrEqual: return Tokens.T_IS_GREATER_OR_EQUAL;
-                case Operations.ShiftLeft: return Tokens.T_SL;
-                case Operations.ShiftRight: return Tokens.T_SR;
-                case Operations.Add: return Tokens.T_PLUS;
-                case Operations.Sub: return Tokens.T_MINUS;
-                case Operations.Mul: return Tokens.T_MUL;
-                case Operations.Pow: return Tokens.T_POW;
-                case Operations.Div: return Tokens.T_SLASH;
-                case Operations.Mod: return Tokens.T_PERCENT;
-                case Operations.Concat:
+                // binary operators: SyntaxFacts.GetBinaryOperatorToken, below
                 case Operations.ConcatN: return Tokens.T_DOT;
-                case Operations.Coalesce: return Tokens.T_COALESCE;
-                case Operations.Spaceship: return Tokens.T_SPACESHIP;
-                case Operations.InstanceOf: return Tokens.T_INSTANCEOF;
                 case Operations.Conditional: return Tokens.T_QUESTION;
 
                 // assignments
@@ -118,7 +92,8 @@ namespace Renvilia.PHP.Formatter.Helpers
                 case Operations.Parenthesis: return Tokens.T_LPAREN;
 
                 default:
-                    throw new ArgumentOutOfRangeException(nameof(operation), operation, null);
+                    var token = SyntaxFacts.GetBinaryOperatorToken(operation);
+                    return token != Tokens.EOF ? token : throw new ArgumentOutOfRangeException(nameof(operation), operation, null);
             }
         }
     }
