@@ -14,7 +14,7 @@ namespace PHP.VisualStudio.Language.Editor.MEF
     /// applied over the HTML ones.
     /// </summary>
     [Export(typeof(IClassifierProvider))]
-    [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
+    [Order(After = "Microsoft.Html.Editor.Classification.HtmlClassificationProvider")]
     [Order(After = "Microsoft.WebTools.Languages.Html.Editor.Classification.HtmlClassificationProvider")]
     [Order(After = "Microsoft.WebTools.Languages.Extensions.HtmlTemplates.Classify.HtmlTemplatesClassifierProvider")]    
     [ContentType("Phalanger")]

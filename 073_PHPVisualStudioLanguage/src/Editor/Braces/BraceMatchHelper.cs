@@ -127,15 +127,7 @@ namespace PHP.VisualStudio.Language.Editor.Braces
             var point = caret.Value;
             var tokens = point.Snapshot.TextBuffer.GetTokens();
 
-            // the brace after the caret first, then the one before it
-            int index = tokens.FindTokenAt(point.Position);
-            int pair = FindBraceAt(tokens, index, point.Position, out var brace);
-            if (pair < 0 && point.Position > 0)
-            {
-                index = tokens.FindTokenAt(point.Position - 1);
-                pair = FindBraceAt(tokens, index, point.Position - 1, out brace);
-            }
-
+            int pair = FindBraceNear(tokens, point.Position, out _, out var brace);
             if (pair < 0)
             {
                 return;
@@ -164,7 +156,23 @@ namespace PHP.VisualStudio.Language.Editor.Braces
             view.Caret.EnsureVisible();
         }
 
-        internal static int FindBraceAt(TokensBuffer tokens, int index, int position, out BraceInfo brace)
+        /// <summary>
+        /// The brace at <paramref name="position"/> (the one after the caret first, then the one before it): its token
+        /// <paramref name="index"/> and the index of its matching brace, which is returned; -1 when there is none.
+        /// </summary>
+        internal static int FindBraceNear(TokensBuffer tokens, int position, out int index, out BraceInfo brace)
+        {
+            index = tokens.FindTokenAt(position);
+            int pair = FindBraceAt(tokens, index, position, out brace);
+            if (pair < 0 && position > 0)
+            {
+                index = tokens.FindTokenAt(position - 1);
+                pair = FindBraceAt(tokens, index, position - 1, out brace);
+            }
+            return pair;
+        }
+
+        static int FindBraceAt(TokensBuffer tokens, int index, int position, out BraceInfo brace)
         {
             brace = index >= 0 && index < tokens.Count && tokens[index].Span.Contains(position) ? BraceMatchHelper.GetBraceInfo(tokens[index]) : null;
             return brace != null ? BraceMatchHelper.FindPair(tokens, index) : -1;

@@ -69,15 +69,7 @@ namespace PHP.VisualStudio.Language.Editor.Braces
                 var point = caret.Value;
                 var tokens = _buffer.GetTokens();
 
-                // the brace after the caret first, then the one before it
-                int index = tokens.FindTokenAt(point.Position);
-                int pair = GotoBrace.FindBraceAt(tokens, index, point.Position, out _);
-                if (pair < 0 && point.Position > 0)
-                {
-                    index = tokens.FindTokenAt(point.Position - 1);
-                    pair = GotoBrace.FindBraceAt(tokens, index, point.Position - 1, out _);
-                }
-
+                int pair = GotoBrace.FindBraceNear(tokens, point.Position, out int index, out _);
                 if (pair >= 0)
                 {
                     braces = new[]

@@ -32,12 +32,10 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
             "li", "option", "tr", "td", "th", "dt", "dd", "p",
         };
 
-        readonly HtmlExternalFormatters _externalFormatters;
         readonly IHtmlFormattingOptions _options;
 
         public HtmlFormatter(HtmlExternalFormatters externalFormatters, IHtmlFormattingOptions options)
         {
-            _externalFormatters = externalFormatters;
             _options = options ?? throw new ArgumentNullException(nameof(options));
         }
 
@@ -56,8 +54,8 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
             string source = text.GetText(new TextRange(0, text.Length));
             int start = Math.Max(0, Math.Min(range.Start, source.Length));
             int end = Math.Max(start, Math.Min(range.End, source.Length));
-            while (start > 0 && source[start - 1] != '\n' && source[start - 1] != '\r') start--;
-            while (end < source.Length && source[end] != '\n' && source[end] != '\r') end++;
+            while (start > 0 && !NewLineUtils.IsNewLineCharacter(source[start - 1])) start--;
+            while (end < source.Length && !NewLineUtils.IsNewLineCharacter(source[end])) end++;
 
             actualRange = new TextRange(start, end);
             originalText = source.Substring(start, end - start);
@@ -68,9 +66,8 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
             while (lineStart <= source.Length)
             {
                 int lineEnd = lineStart;
-                while (lineEnd < source.Length && source[lineEnd] != '\n' && source[lineEnd] != '\r') lineEnd++;
-                int next = lineEnd;
-                if (next < source.Length) next += source[next] == '\r' && next + 1 < source.Length && source[next + 1] == '\n' ? 2 : 1;
+                while (lineEnd < source.Length && !NewLineUtils.IsNewLineCharacter(source[lineEnd])) lineEnd++;
+                int next = lineEnd + NewLineUtils.NewLineLength(source, lineEnd);
 
                 if (lineStart >= start && lineStart <= end)
                 {
@@ -125,8 +122,6 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
                     : artifacts.Cast<ITextRange>().Where(a => a.Length > 0).OrderBy(a => a.Start).ToList<ITextRange>();
             }
 
-            public int Depth => _open.Count;
-
             /// <summary>Whether <paramref name="position"/> (reached by <see cref="Advance"/>) is inside text kept as written.</summary>
             public bool IsVerbatimAt(int position) => _verbatimEnd > position;
 
@@ -145,13 +140,18 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
                 }
                 if (closing)
                 {
-                    int i = _open.FindLastIndex(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+                    int i = LastOpen(name);
                     return i >= 0 ? i : _open.Count;
                 }
-                return s_selfNestingClosed.Contains(name) && _open.Count > 0 && string.Equals(_open[_open.Count - 1], name, StringComparison.OrdinalIgnoreCase)
-                    ? _open.Count - 1
-                    : _open.Count;
+                return ClosesLastOpen(name) ? _open.Count - 1 : _open.Count;
             }
+
+            /// <summary>Index of the innermost open element named <paramref name="name"/>, or -1.</summary>
+            int LastOpen(string name) => _open.FindLastIndex(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+
+            /// <summary>Whether an opening tag named <paramref name="name"/> implicitly closes the innermost open element.</summary>
+            bool ClosesLastOpen(string name) =>
+                s_selfNestingClosed.Contains(name) && _open.Count > 0 && string.Equals(_open[_open.Count - 1], name, StringComparison.OrdinalIgnoreCase);
 
             /// <summary>Scans the text up to <paramref name="position"/>.</summary>
             public void Advance(int position)
@@ -201,12 +201,12 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
                     int tagEnd = TagEnd(_pos);
                     if (closing)
                     {
-                        int i = _open.FindLastIndex(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+                        int i = LastOpen(name);
                         if (i >= 0) _open.RemoveRange(i, _open.Count - i);
                     }
                     else if (!s_voidElements.Contains(name) && !(tagEnd >= 2 && _text[tagEnd - 2] == '/'))
                     {
-                        if (s_selfNestingClosed.Contains(name) && _open.Count > 0 && string.Equals(_open[_open.Count - 1], name, StringComparison.OrdinalIgnoreCase))
+                        if (ClosesLastOpen(name))
                         {
                             _open.RemoveAt(_open.Count - 1);
                         }

@@ -178,13 +178,7 @@ namespace PHP.VisualStudio
         /// <returns>reference to the <seealso cref="ToolWindowPane"/> object</returns>
         public static void ShowToolWindow<TType>(out TType toolWindowPane) where TType : ToolWindowPane
         {
-            ThreadHelper.ThrowIfNotOnUIThread();
-            // The package creates the single instance of the window on first use.
-            toolWindowPane = (TType)Language.PhalangerPackage.Instance.FindToolWindow(typeof(TType), 0, true);
-            if (toolWindowPane?.Frame is IVsWindowFrame frame)
-            {
-                ErrorHandler.ThrowOnFailure(frame.Show());
-            }
+            Renvilia.VisualStudio.Shell.ShellUtils.ShowToolWindow(out toolWindowPane);
         }
     }
 }
