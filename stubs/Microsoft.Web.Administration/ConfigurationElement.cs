@@ -44,11 +44,6 @@ namespace Microsoft.Web.Administration
         internal TEnum GetEnum<TEnum>(string name, TEnum defaultValue) where TEnum : struct
             => Enum.TryParse((string)Element.Attribute(name), true, out TEnum value) ? value : defaultValue;
 
-        /// <summary>
-        /// The child element of the given name, added when missing.
-        /// </summary>
-        public ConfigurationElement GetChildElement(string elementName) => new ConfigurationElement(GetOrAddChild(elementName));
-
         internal XElement GetOrAddChild(string elementName)
         {
             var child = Element.Element(elementName);

@@ -22,7 +22,7 @@ namespace Microsoft.VisualStudioTools.Project
             {
                 var include = ItemNode.GetMetadata("Include");
                 var home = ProjectMgr.ProjectHome ?? string.Empty;
-                return Path.IsPathRooted(include) ? include : Path.GetFullPath(Path.Combine(home, include));
+                return Path.IsPathRooted(include) ? include : CommonUtils.GetAbsoluteFilePath(home, include);
             }
         }
 
@@ -81,7 +81,7 @@ namespace Microsoft.VisualStudioTools.Project
             {
                 var include = ItemNode.GetMetadata("Include");
                 var home = ProjectMgr.ProjectHome ?? string.Empty;
-                return CommonUtils.EnsureEndSeparator(Path.GetFullPath(Path.Combine(home, include)));
+                return CommonUtils.EnsureEndSeparator(CommonUtils.GetAbsoluteFilePath(home, include));
             }
         }
 

@@ -115,7 +115,7 @@ namespace Microsoft.VisualStudioTools.Project
             {
                 var home = GetProjectProperty(ProjectFileConstants.ProjectHome);
                 if (string.IsNullOrEmpty(home)) return ProjectFolder;
-                return CommonUtils.EnsureEndSeparator(Path.GetFullPath(Path.Combine(ProjectFolder ?? string.Empty, home)));
+                return CommonUtils.EnsureEndSeparator(CommonUtils.GetAbsoluteFilePath(ProjectFolder ?? string.Empty, home));
             }
         }
 
