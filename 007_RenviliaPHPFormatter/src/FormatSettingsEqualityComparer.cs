@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
+using Renvilia.PHP.Formatter.Settings;
 
 namespace Renvilia.PHP.Formatter
 {
