@@ -10,11 +10,12 @@ using Task = System.Threading.Tasks.Task;
 namespace PHP.Project
 {
     /// <summary>
-    /// The PHP tools package: the commands of the PHP menus (the profiler, the about box) and
-    /// the product popup at startup.
+    /// The PHP tools package: the commands of the PHP menus (the profiler, the about box), the
+    /// profiler tool window that its command opens, and the product popup at startup.
     /// </summary>
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [Guid(GuidList.GuidPhpToolsPkgString)]
+    [ProvideToolWindow(typeof(Renvilia.VisualStudio.Profiler.ToolWindow.ProfilerToolWindowPane))]
     public sealed class PHPToolsPackage : BasePackage
     {
         /// <summary>The command set of the package's commands, which the project wizards raise.</summary>

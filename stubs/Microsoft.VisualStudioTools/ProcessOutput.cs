@@ -66,9 +66,9 @@ namespace Microsoft.VisualStudioTools.Infrastructure
 
         /// <summary>
         /// Quotes an argument for a Windows command line so that it is read back as one argument:
-        /// an argument without white space or quotes stays as it is; otherwise it is enclosed in
-        /// quotes, inner quotes are escaped, and the backslashes before a quote or the closing
-        /// quote are doubled.
+        /// an argument without white space or quotes, or one already enclosed in quotes, stays as
+        /// it is; otherwise it is enclosed in quotes, inner quotes are escaped, and the backslashes
+        /// before a quote or the closing quote are doubled.
         /// </summary>
         public static string QuoteSingleArgument(string arg)
         {
@@ -77,7 +77,7 @@ namespace Microsoft.VisualStudioTools.Infrastructure
                 return "\"\"";
             }
 
-            if (arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            if (arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0 || (arg.Length > 1 && arg[0] == '"' && arg[arg.Length - 1] == '"'))
             {
                 return arg;
             }
