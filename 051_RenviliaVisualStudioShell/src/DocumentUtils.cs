@@ -1,7 +1,10 @@
 using System;
+using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.TextManager.Interop;
+using Renvilia.PHP.Nodes.Project;
 
 namespace Renvilia.VisualStudio.Shell
 {
@@ -29,6 +32,41 @@ namespace Renvilia.VisualStudio.Shell
                 view.CenterLines(line, 1);
             }
 
+            return view;
+        }
+
+        /// <summary>
+        /// Opens <paramref name="fullPath"/> like <see cref="OpenDocument(IServiceProvider, string, int, int)"/> and calls
+        /// <paramref name="onSaved"/> each time the document is saved to the file, and <paramref name="onClosed"/> once when
+        /// its view is closed. The file lies outside <paramref name="project"/> (a copy of one of its remote files), so the
+        /// shell opens it as a miscellaneous file.
+        /// </summary>
+        public static IVsTextView OpenDocument(string fullPath, IProject project, int line, Action<ITextDocument> onSaved, Action<ITextDocument> onClosed)
+        {
+            var view = OpenDocument(null, fullPath, line);
+            var textView = view != null ? Services.ComponentModel.GetService<IVsEditorAdaptersFactoryService>().GetWpfTextView(view) : null;
+            if (textView == null || !textView.TextBuffer.Properties.TryGetProperty(typeof(ITextDocument), out ITextDocument document))
+            {
+                return view;
+            }
+
+            void OnFileAction(object sender, TextDocumentFileActionEventArgs e)
+            {
+                if ((e.FileActionType & FileActionTypes.ContentSavedToDisk) != 0)
+                {
+                    onSaved?.Invoke(document);
+                }
+            }
+
+            void OnClosed(object sender, EventArgs e)
+            {
+                document.FileActionOccurred -= OnFileAction;
+                textView.Closed -= OnClosed;
+                onClosed?.Invoke(document);
+            }
+
+            document.FileActionOccurred += OnFileAction;
+            textView.Closed += OnClosed;
             return view;
         }
     }

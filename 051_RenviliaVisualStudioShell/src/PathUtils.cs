@@ -11,6 +11,36 @@ namespace Renvilia.VisualStudio.Shell
     public static class PathUtils
     {
         /// <summary>
+        /// The separator of the segments of a URL path.
+        /// </summary>
+        public const string UriPathSeparatorString = "/";
+
+        /// <summary>
+        /// Gives a URL path with forward slashes only, no repeated slash and none at either end
+        /// (<c>\a//b/</c> gives <c>a/b</c>).
+        /// </summary>
+        public static string NormalizeUriSlashes(string path)
+        {
+            return string.Join(UriPathSeparatorString, (path ?? string.Empty).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        /// <summary>
+        /// Deletes the file if it is there; false when it could not be deleted.
+        /// </summary>
+        public static bool TryDeleteFile(string path)
+        {
+            try
+            {
+                File.Delete(path);
+                return true;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Appends a backslash unless the path already ends with a directory separator; <c>null</c> and empty paths are returned as they are.
         /// </summary>
         public static string EnsureTrailingBackSlash(string path)

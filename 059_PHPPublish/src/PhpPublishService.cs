@@ -94,10 +94,23 @@ namespace PHP.Publish
         }
 
         /// <summary>
-        /// The remote explorer window is kept out of this build (its pending changes model is
-        /// missing), so there is nothing to show.
+        /// Shows the remote explorer window, switched to the given project and profile when a
+        /// project is given.
         /// </summary>
-        public bool ShowRemoteExplorer(object projectObj = null, string selectedProfile = null, bool createProfileIfNoneExists = false) => false;
+        public bool ShowRemoteExplorer(object projectObj = null, string selectedProfile = null, bool createProfileIfNoneExists = false)
+        {
+            Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread();
+
+            var window = (RemoteExplorer.RemoteExplorer)PhpPublishPackage.Instance.FindToolWindow(typeof(RemoteExplorer.RemoteExplorer), 0, true);
+            ErrorHandler.ThrowOnFailure(((IVsWindowFrame)window.Frame).Show());
+
+            if (projectObj != null)
+            {
+                window.SwitchTo(projectObj, selectedProfile, createProfileIfNoneExists);
+            }
+
+            return true;
+        }
 
         /// <summary>
         /// Downloads the remote folder (relative to the profile's root) into the same folder of the

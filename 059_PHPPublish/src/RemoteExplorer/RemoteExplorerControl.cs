@@ -25,6 +25,7 @@ using Renvilia.PHP.Nodes.Providers;
 using Renvilia.PHP.ProjectEvents;
 using Renvilia.VisualStudio.ProjectEvents.UI;
 using Renvilia.VisualStudio.Shell;
+using DifferenceOptions = Microsoft.VisualStudio.Shell.Interop.__VSDIFFSERVICEOPTIONS;
 
 namespace PHP.Publish.RemoteExplorer
 {
@@ -441,7 +442,7 @@ namespace PHP.Publish.RemoteExplorer
                 GuardedOperations.Call(this, () => // guard this action in case user has corrupt VS installation:
                 {
                     // The GUID selects the project property page that hosts project events.
-                    CurrentProject.GetService<IVsHierarchy>().OpenProjectPropertyPage(new Guid("E1EA136E-5A43-43CE-BA2B-5AFAF397B1B2"));
+                    ShellUtils.OpenProjectPropertyPage(CurrentProject.GetService<IVsHierarchy>(), new Guid("E1EA136E-5A43-43CE-BA2B-5AFAF397B1B2"));
                 });
             }
 

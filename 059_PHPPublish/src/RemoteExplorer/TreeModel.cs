@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace PHP.Publish.RemoteExplorer
@@ -40,6 +41,11 @@ namespace PHP.Publish.RemoteExplorer
         }
 
         /// <summary>
+        /// The icon of the node (<see cref="ImageSources"/>).
+        /// </summary>
+        public ImageSource Image => ImageSources.GetImage(this);
+
+        /// <summary>
         /// Whether files can be dropped on the node.
         /// </summary>
         public virtual bool AllowDrop => false;
@@ -50,6 +56,18 @@ namespace PHP.Publish.RemoteExplorer
         }
 
         protected virtual void OnIsRefreshingChanged() => OnPropertyChanged(nameof(IsRefreshing));
+
+        /// <summary>
+        /// Has the icons of the node and of all nodes below it drawn again.
+        /// </summary>
+        public void RefreshImageRecursively()
+        {
+            OnPropertyChanged(nameof(Image));
+            foreach (var item in Items)
+            {
+                item.RefreshImageRecursively();
+            }
+        }
 
         /// <summary>
         /// Whether both nodes stand for the same file or folder.
@@ -148,9 +166,18 @@ namespace PHP.Publish.RemoteExplorer
         /// </summary>
         public int Count => CountFiles(Items);
 
+        /// <summary>
+        /// The publish service of the loaded package.
+        /// </summary>
+        protected static PhpPublishService PublishService => PhpPublishPackage.Instance.PublishService;
+
+        /// <summary>
+        /// A root is shown expanded: its <see cref="TreeNodeModel.Items"/> are the top level of its tree view.
+        /// </summary>
         protected TreeModel(string name, string kind) : base(name)
         {
             this.Kind = kind;
+            this.IsExpanded = true;
         }
 
         private static int CountFiles(IEnumerable<TreeNodeModel> items)

@@ -26,6 +26,16 @@ namespace Renvilia.PHP.Nodes.Providers
         /// Gets whether <paramref name="project"/> is a PHP project (and not, for example, a folder of another project type).
         /// </summary>
         bool IsPhpProject(IProject project);
+
+        /// <summary>
+        /// Raised when a project of the solution is opened.
+        /// </summary>
+        event System.EventHandler<ProjectEvent> ProjectOpened;
+
+        /// <summary>
+        /// Raised when a project of the solution is closed.
+        /// </summary>
+        event System.EventHandler<ProjectEvent> ProjectClosed;
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 // A stand-in for the IDE's project framework (Microsoft.VisualStudioTools.Wpf), which no registry
-// serves: resource keys of the shell's theme colours, written from the PHP project package's calls.
+// serves: resource keys of the shell's theme colours, written from the PHP project and publish packages' calls.
 using System.Windows;
 using Microsoft.VisualStudio.PlatformUI;
 
@@ -10,5 +10,6 @@ namespace Microsoft.VisualStudioTools.Wpf
     {
         public static readonly object BackgroundKey = EnvironmentColors.ToolWindowBackgroundBrushKey;
         public static readonly object ForegroundKey = EnvironmentColors.ToolWindowTextBrushKey;
+        public static readonly object TreeViewItemSelectedBackgroundKey = TreeViewColors.SelectedItemActiveBrushKey;
     }
 }

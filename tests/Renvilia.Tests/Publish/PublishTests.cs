@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Web.Administration;
 using PHP.Publish;
+using PHP.Publish.RemoteExplorer;
 using Renvilia.PHP.Config.IISExpress;
 using Xunit;
 
@@ -272,6 +273,45 @@ namespace Renvilia.Tests.Publish
         public void FileSizesUseTheLargestFittingUnit(double size, string text)
         {
             Assert.Equal(text, FileUtils.ToFileSize(size));
+        }
+    }
+
+    /// <summary>
+    /// 059: the remote explorer's remote tree and pending changes, against a folder profile.
+    /// </summary>
+    public class RemoteExplorerTests
+    {
+        [Fact]
+        public async Task TheRemoteTreeListsEveryFileAndFolder()
+        {
+            using var remote = new TempDir();
+            remote.File("index.php");
+            remote.File(Path.Combine("src", "a.php"));
+            Directory.CreateDirectory(Path.Combine(remote.Path, "empty"));
+
+            var tree = await PendingChangesModel.ListRemoteTreeAsync(new FileSystemPublisher(new FileSystemPublishProfile { PublishUrl = remote.Path }), "", CancellationToken.None);
+
+            Assert.Equal(new[] { "empty/", "index.php", "src/", "src/a.php" }, tree.Select(f => f.Name + (f.IsFolder ? "/" : "")).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public async Task PendingChangesAreTheAddedChangedAndRemoteOnlyFiles()
+        {
+            using var remote = new TempDir();
+            using var local = new TempDir();
+            remote.File("same.php", "<?php");
+            remote.File("changed.php", "<?php // old");
+            remote.File(Path.Combine("src", "old.php"), "<?php");
+            var root = new PublishFolder("", "");
+            root.AddFile(new PublishFileInfo(local.File("same.php", "<?php"), "same.php", false));
+            root.AddFile(new PublishFileInfo(local.File("changed.php", "<?php // new"), "changed.php", false));
+            root.AddFolder("src").AddFile(new PublishFileInfo(local.File(Path.Combine("src", "new.php"), "<?php"), "new.php", false));
+
+            var changes = await PendingChangesModel.GetChangesAsync(new FileSystemPublisher(new FileSystemPublishProfile { PublishUrl = remote.Path }), root, local.Path, CancellationToken.None);
+
+            Assert.Equal(new[] { "changed.php", "src/new.php", "src/old.php (deleted)" }, changes.Select(c => c.RelativeUri + (c.IsDeleted ? " (deleted)" : "")).OrderBy(n => n, StringComparer.Ordinal));
+            var old = changes.Single(c => c.IsDeleted).AsRemoteFileNode(null);
+            Assert.Equal(("src", "old.php"), (old.RelativeDir, old.Name));
         }
     }
 }
