@@ -19,7 +19,7 @@ namespace PHP.VisualStudio.TestAdapter
         /// <summary>
         /// The pipe name includes the host process id, so each IDE instance serves its own pipe.
         /// </summary>
-        static string GetPipeName(int processId) => $"{typeof(ProcessPipe).FullName}.{processId}";
+        internal static string GetPipeName(int processId) => $"{typeof(ProcessPipe).FullName}.{processId}";
 
         public static class PipeClient
         {

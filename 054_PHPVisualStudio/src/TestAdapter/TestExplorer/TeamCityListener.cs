@@ -261,7 +261,8 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
 
         /// <summary>
         /// Goes through open suites from the outside in and keeps the first config name, the
-        /// generated suite and the first class-like name with a backslash.
+        /// generated suite and the first class name: a name with a backslash, or the first suite
+        /// inside the generated one (a class without a namespace).
         /// </summary>
         private void GetCurrentSuite(out string phpunitxml, out string suitename, out string classname)
         {
@@ -278,7 +279,7 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
                 {
                     test = name;
                 }
-                else if (cls == null && name.IndexOf('\\') >= 0)
+                else if (cls == null && (name.IndexOf('\\') >= 0 || test != null))
                 {
                     cls = name;
                 }
