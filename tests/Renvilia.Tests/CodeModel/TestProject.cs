@@ -4,6 +4,7 @@ using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
+using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Syntax;
 
 namespace Renvilia.Tests.CodeModel
@@ -18,6 +19,11 @@ namespace Renvilia.Tests.CodeModel
         public override string ProjectName => "test";
         public override string ProjectDir => _dir;
         protected override bool ContentServiceCanWatch => false;
+
+        public TestProject(IProjectSettingsStorage settings = null)
+        {
+            Settings = settings;
+        }
 
         public GlobalCodeNode AddFile(string fname, string code)
         {
