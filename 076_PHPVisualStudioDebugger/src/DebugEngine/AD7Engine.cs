@@ -36,6 +36,12 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
 
         private BaseProcess _process;
         private IDebugEventCallback2 _callback;
+
+        /// <summary>
+        /// Events the process raised before the IDE attached (Xdebug may connect first); Attach
+        /// sends them, in order, after the program create event.
+        /// </summary>
+        private readonly Queue<Action> _unsent = new Queue<Action>();
         private Guid _programId;
         private bool _terminateOnStop;
 
@@ -70,6 +76,14 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
 
         internal void Send(IDebugEvent2 eventObject, Guid iidEvent, IDebugProgram2 program, IDebugThread2 thread)
         {
+            lock (_unsent)
+            {
+                if (_callback == null)
+                {
+                    _unsent.Enqueue(() => Send(eventObject, iidEvent, program, thread));
+                    return;
+                }
+            }
             EngineUtils.CheckOk(eventObject.GetAttributes(out uint attributes));
             EngineUtils.CheckOk(_callback.Event(this, null, program, thread, eventObject, ref iidEvent, attributes));
         }
@@ -251,15 +265,21 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
             }
 
             EngineUtils.CheckOk(rgpPrograms[0].GetProgramId(out _programId));
-            _callback = pCallback;
-            Subscribe();
             lock (s_engines)
             {
                 s_engines.Add(this);
             }
 
-            Send(new AD7EngineCreateEvent(this), AD7EngineCreateEvent.IID, null);
-            Send(new AD7ProgramCreateEvent(), AD7ProgramCreateEvent.IID, null);
+            lock (_unsent)
+            {
+                _callback = pCallback;
+                Send(new AD7EngineCreateEvent(this), AD7EngineCreateEvent.IID, null);
+                Send(new AD7ProgramCreateEvent(), AD7ProgramCreateEvent.IID, null);
+                while (_unsent.Count > 0)
+                {
+                    _unsent.Dequeue()();
+                }
+            }
             return VSConstants.S_OK;
         }
 
@@ -397,6 +417,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
                 {
                     return VSConstants.E_INVALIDARG;
                 }
+                Subscribe();
             }
             else
             {
@@ -404,9 +425,10 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
                 bool createNoWindow = !options.ContainsKey("CREATE_NO_WINDOW") || IsOptionSet(options, "CREATE_NO_WINDOW");
                 var process = new PhpProcess(pszExe, pszArgs, pszDir, bstrEnv, interpreterOptions ?? string.Empty,
                     options: createNoWindow ? PhpDebugOptions.CreateNoWindow : PhpDebugOptions.None);
+                _process = process;
+                Subscribe();
                 // The reader starts when Xdebug connects (Connected).
                 process.Start(startListening: false);
-                _process = process;
                 _terminateOnStop = true;
             }
 
