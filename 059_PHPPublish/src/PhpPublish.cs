@@ -75,10 +75,11 @@ namespace PHP.Publish
         /// Gets a project configuration for given <paramref name="project"/>.
         /// </summary>
         /// <param name="project">Project.</param>
+        /// <param name="profileName">The profile to publish with; by default the last used one.</param>
         /// <returns>Project configuration.</returns>
-        public static IVsPublishableProjectCfg GetPublishProjectCfg(IPhpPublishableProject project)
+        public static IVsPublishableProjectCfg GetPublishProjectCfg(IPhpPublishableProject project, string profileName = null)
         {
-            return new PublishProjectCfg(project);
+            return new PublishProjectCfg(project, profileName);
         }
     }
 }

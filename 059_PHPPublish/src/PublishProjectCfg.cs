@@ -8,20 +8,22 @@ using Microsoft.VisualStudio.Shell.Interop;
 namespace PHP.Publish
 {
     /// <summary>
-    /// The project configuration's publish step: publishes the project with its last used profile
-    /// in the background and tells the advised callbacks when it starts and ends.
+    /// The project configuration's publish step: publishes the project with the given profile, or its
+    /// last used one, in the background and tells the advised callbacks when it starts and ends.
     /// </summary>
     internal sealed class PublishProjectCfg : IVsPublishableProjectCfg
     {
         private readonly IPhpPublishableProject _project;
+        private readonly string _profileName;
         private readonly Dictionary<uint, IVsPublishableProjectStatusCallback> _callbacks = new Dictionary<uint, IVsPublishableProjectStatusCallback>();
         private uint _nextCookie = 1;
         private CancellationTokenSource _cancellation;
         private Task _publishing = Task.CompletedTask;
 
-        public PublishProjectCfg(IPhpPublishableProject project)
+        public PublishProjectCfg(IPhpPublishableProject project, string profileName = null)
         {
             _project = project ?? throw new ArgumentNullException(nameof(project));
+            _profileName = profileName;
         }
 
         public int AdvisePublishStatusCallback(IVsPublishableProjectStatusCallback pIVsPublishStatusCallback, out uint pdwCookie)
@@ -43,6 +45,8 @@ namespace PHP.Publish
             return VSConstants.S_OK;
         }
 
+        private string ProfileName => _profileName ?? _project.LastUsedProfileName;
+
         private IVsPublishableProjectStatusCallback[] Callbacks
         {
             get
@@ -61,7 +65,7 @@ namespace PHP.Publish
         {
             if (pfCanPublish != null && pfCanPublish.Length > 0)
             {
-                pfCanPublish[0] = _publishing.IsCompleted && !string.IsNullOrEmpty(_project.LastUsedProfileName) ? 1 : 0;
+                pfCanPublish[0] = _publishing.IsCompleted && !string.IsNullOrEmpty(ProfileName) ? 1 : 0;
             }
             return VSConstants.S_OK;
         }
@@ -74,7 +78,7 @@ namespace PHP.Publish
 
         public int StartPublish(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions)
         {
-            var profileName = _project.LastUsedProfileName;
+            var profileName = ProfileName;
             var logger = new PublishLogger(pIVsOutputWindowPane);
             if (string.IsNullOrEmpty(profileName))
             {

@@ -37,6 +37,8 @@ namespace PHP.Publish
             set => _project.Settings.SetProperty(s_lastUsedProfileName, value, true);
         }
 
+        public string ActiveProfileName { get; set; }
+
         /// <summary>
         /// The project setting; both enumerations number their values alike.
         /// </summary>

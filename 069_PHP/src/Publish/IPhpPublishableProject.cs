@@ -59,6 +59,12 @@ namespace PHP.Publish
         string LastUsedProfileName { get; set; }
 
         /// <summary>
+        /// The profile the next build publishes with, once (the build clears it); null publishes
+        /// with the project's publish-before-run profile.
+        /// </summary>
+        string ActiveProfileName { get; set; }
+
+        /// <summary>
         /// One of the options in <see cref="PublishEventEnum"/> value.
         /// If the value is <see cref="PublishEventEnum.None"/> the code should NOT publish the project before run.
         /// If the value is <see cref="PublishEventEnum.AfterSave"/> and the file was just saved successfully automatic publishing should be made.

@@ -104,8 +104,8 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                 {
                     // if publish before debug -> invoke publish
                     if (
-                            (PHPProjectPropertiesHelper.GetPublishEventProperty(project) == PublishEventEnum.BeforeRun &&
-                            PHPProjectPropertiesHelper.GetDebugServerProperty(project) == ServerEnum.Custom)
+                            (project.PublishableProject.PublishEvent == global::PHP.Publish.PublishEventEnum.BeforeRun &&
+                            project.Project.Environment?.Id.HostName == Renvilia.PHP.Nodes.Project.ProjectProperties.KnownHost.Custom)
                             ||
                             project.PublishableProject.ActiveProfileName != null)
                     {
@@ -116,7 +116,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
                         // The active profile is cleared after being read, so it is used for one
                         // build only.
                         project.PublishableProject.ActiveProfileName = null;// publish using default settings if not set
-                        _publishableCfg = PWAPackage.Instance.PublishService.GetPublishProjectCfg(project.PublishableProject, profileName);
+                        _publishableCfg = global::PHP.Publish.PhpPublish.GetPublishProjectCfg(project.PublishableProject, profileName);
 
                         // When publishing, the build end is reported from this callback when the
                         // publish finishes, not below, so subscribers see the publish result.

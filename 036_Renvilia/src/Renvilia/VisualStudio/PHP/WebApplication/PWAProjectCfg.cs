@@ -7,13 +7,15 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 {
     /// <summary>
     /// The flavor's configuration object for one configuration of the inner project. It launches
-    /// the project through the PHP web launcher; everything else is answered by the inner
-    /// configuration.
+    /// the project through the PHP web launcher and builds it through
+    /// <see cref="PWABuildableProjectConfig"/> (which publishes before run); everything else is
+    /// answered by the inner configuration.
     /// </summary>
     internal sealed class PWAProjectCfg : IVsProjectFlavorCfg, IVsDebuggableProjectCfg
     {
         private readonly IVsCfg _baseCfg;
         private readonly IVsProjectFlavorCfg _innerFlavorCfg;
+        private PWABuildableProjectConfig _buildableCfg;
 
         public PWAProjectCfg(PWAProject project, IVsCfg baseCfg, IVsProjectFlavorCfg innerFlavorCfg)
         {
@@ -33,6 +35,13 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             if (iidCfg == typeof(IVsDebuggableProjectCfg).GUID)
             {
                 ppCfg = Marshal.GetComInterfaceForObject(this, typeof(IVsDebuggableProjectCfg));
+                return VSConstants.S_OK;
+            }
+
+            if (iidCfg == typeof(IVsBuildableProjectCfg).GUID)
+            {
+                get_BuildableProjectCfg(out var buildableCfg);
+                ppCfg = Marshal.GetComInterfaceForObject(buildableCfg, typeof(IVsBuildableProjectCfg));
                 return VSConstants.S_OK;
             }
 
@@ -81,7 +90,14 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 
         public int get_ProjectCfgProvider(out IVsProjectCfgProvider ppIVsProjectCfgProvider) => BaseProjectCfg.get_ProjectCfgProvider(out ppIVsProjectCfgProvider);
 
-        public int get_BuildableProjectCfg(out IVsBuildableProjectCfg ppIVsBuildableProjectCfg) => BaseProjectCfg.get_BuildableProjectCfg(out ppIVsBuildableProjectCfg);
+        /// <summary>
+        /// One per configuration, so the build callbacks advised on it reach the build it runs.
+        /// </summary>
+        public int get_BuildableProjectCfg(out IVsBuildableProjectCfg ppIVsBuildableProjectCfg)
+        {
+            ppIVsBuildableProjectCfg = _buildableCfg ??= new PWABuildableProjectConfig(this);
+            return VSConstants.S_OK;
+        }
 
         public int get_CanonicalName(out string pbstrCanonicalName) => BaseProjectCfg.get_CanonicalName(out pbstrCanonicalName);
 
