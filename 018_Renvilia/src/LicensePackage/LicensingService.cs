@@ -161,6 +161,22 @@ namespace Renvilia.LicensePackage
             }
         }
 
+        /// <summary>
+        /// The installed packages, as the start page shows them.
+        /// </summary>
+        internal IEnumerable<RENVILIA.LicensePackage.StartPage.LicensedPackage> GetLocalPackages()
+        {
+            _rwlock.EnterReadLock();
+            try
+            {
+                return _packages.Select(p => new RENVILIA.LicensePackage.StartPage.LicensedPackage(p)).ToArray();
+            }
+            finally
+            {
+                _rwlock.ExitReadLock();
+            }
+        }
+
         public bool RequestActivation(Guid productGuid, string? messageText = null)
         {
             return _requestActivation(productGuid, messageText);

@@ -275,5 +275,184 @@ namespace Renvilia.LicensePackage {
                 return ResourceManager.GetString("trialWillExpireSoon", resourceCulture);
             }
         }
-    }
+            /// <summary>
+        ///   Looks up a localized string similar to Cannot open the mail client: {0}.
+        /// </summary>
+        internal static string StartPage_CannotOpenMailFmt {
+            get {
+                return ResourceManager.GetString("StartPage_CannotOpenMailFmt", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to No license was found for this computer..
+        /// </summary>
+        internal static string StartPage_LicenseNotFound {
+            get {
+                return ResourceManager.GetString("StartPage_LicenseNotFound", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Invalid license: {0}.
+        /// </summary>
+        internal static string StartPage_LicenseStatusFmt {
+            get {
+                return ResourceManager.GetString("StartPage_LicenseStatusFmt", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to The license server cannot be reached. Please, try again later..
+        /// </summary>
+        internal static string StartPage_ServerUnavailableFmt {
+            get {
+                return ResourceManager.GetString("StartPage_ServerUnavailableFmt", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Trial license.
+        /// </summary>
+        internal static string StartPage_TrialLicenseLabledComponent {
+            get {
+                return ResourceManager.GetString("StartPage_TrialLicenseLabledComponent", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Unknown license status ({0}).
+        /// </summary>
+        internal static string StartPage_UnknownLicenseStatusFmt {
+            get {
+                return ResourceManager.GetString("StartPage_UnknownLicenseStatusFmt", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Update the license of {0}.
+        /// </summary>
+        internal static string StartPage_UpdateLicenseHeadingTextFmt {
+            get {
+                return ResourceManager.GetString("StartPage_UpdateLicenseHeadingTextFmt", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to License.
+        /// </summary>
+        internal static string StartPage_ValidLicenseLabeledComponent {
+            get {
+                return ResourceManager.GetString("StartPage_ValidLicenseLabeledComponent", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to What's new.
+        /// </summary>
+        internal static string StartPage_WhatsNew2 {
+            get {
+                return ResourceManager.GetString("StartPage_WhatsNew2", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to &lt;/ul&gt;.
+        /// </summary>
+        internal static string StartPage_WhatsNewFooterTemplate {
+            get {
+                return ResourceManager.GetString("StartPage_WhatsNewFooterTemplate", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to &lt;h3&gt;Version {0}.
+        /// </summary>
+        internal static string StartPage_WhatsNewHeadingTemplate {
+            get {
+                return ResourceManager.GetString("StartPage_WhatsNewHeadingTemplate", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to &lt;/h3&gt;&lt;ul&gt;.
+        /// </summary>
+        internal static string StartPage_WhatsNewHeadingTemplateClose {
+            get {
+                return ResourceManager.GetString("StartPage_WhatsNewHeadingTemplateClose", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to  ({0}).
+        /// </summary>
+        internal static string StartPage_WhatsNewHeadingTemplateDatePart {
+            get {
+                return ResourceManager.GetString("StartPage_WhatsNewHeadingTemplateDatePart", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to &lt;li&gt;{0}&lt;/li&gt;.
+        /// </summary>
+        internal static string StartPage_WhatsNewItemTemplate {
+            get {
+                return ResourceManager.GetString("StartPage_WhatsNewItemTemplate", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to mailto:support@vendor.example?subject=Support%20request%20v.
+        /// </summary>
+        internal static string Str_URL_Support {
+            get {
+                return ResourceManager.GetString("Str_URL_Support", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to https://www.vendor.example/purchase/.
+        /// </summary>
+        internal static string URL_Purchase {
+            get {
+                return ResourceManager.GetString("URL_Purchase", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   The icon of a start page link; null while the resources hold no image named Cart.
+        /// </summary>
+        internal static System.Drawing.Bitmap Cart {
+            get {
+                return (System.Drawing.Bitmap)ResourceManager.GetObject("Cart", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   The icon of a start page link; null while the resources hold no image named Key.
+        /// </summary>
+        internal static System.Drawing.Bitmap Key {
+            get {
+                return (System.Drawing.Bitmap)ResourceManager.GetObject("Key", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   The icon of a start page link; null while the resources hold no image named Mail.
+        /// </summary>
+        internal static System.Drawing.Bitmap Mail {
+            get {
+                return (System.Drawing.Bitmap)ResourceManager.GetObject("Mail", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   The icon of a start page link; null while the resources hold no image named Settings.
+        /// </summary>
+        internal static System.Drawing.Bitmap Settings {
+            get {
+                return (System.Drawing.Bitmap)ResourceManager.GetObject("Settings", resourceCulture);
+            }
+        }
+}
 }

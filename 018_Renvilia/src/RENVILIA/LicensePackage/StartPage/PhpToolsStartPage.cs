@@ -11,6 +11,7 @@ namespace RENVILIA.LicensePackage.StartPage {
     using System.Threading;
     using System.Windows.Forms;
     using System.Xml;
+    using Renvilia.LicensePackage;
 
     /// <summary>
     /// Start page control.
