@@ -53,6 +53,7 @@ namespace Renvilia.Tests.TestAdapter
             public T GetService<T>() where T : class => this as T;
             public IEnumerable<IProject> Projects => PhpProjects.Concat(OtherProjects);
             public bool IsPhpProject(IProject project) => PhpProjects.Contains(project);
+            public event EventHandler<ProjectEvent> ProjectOpened, ProjectClosed;
             public PhpExecutable ResolveExecutable(IProjectFolder folder) => new PhpExecutable(Path.Combine(folder.ProjectDir, "php"), new Version(8, 2), true, true);
 
             public ComposablePartCatalog DefaultCatalog => throw new NotSupportedException();
