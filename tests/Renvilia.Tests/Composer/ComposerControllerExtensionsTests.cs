@@ -15,6 +15,12 @@ namespace Renvilia.Tests.Composer
             public IRootPackage RootPackage { get; set; }
 
             public event EventHandler FinishedRefresh;
+            public event EventHandler CommandStarted;
+            public event EventHandler<ComposerLogEventArgs> OutputLogged, ErrorLogged;
+            public event EventHandler<ComposerExceptionEventArgs> ExceptionLogged;
+            public event EventHandler<ComposerCommandCompletedEventArgs> CommandCompleted;
+            public Renvilia.PHP.Composer.Commands.IComposerCommander CreateComposerCommander() => throw new NotSupportedException();
+            public void Dispose() { }
 
             public bool HasSubscribers => FinishedRefresh != null;
 
