@@ -5,7 +5,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Renvilia.VisualStudio.Composer
 {
-    class ComposerManager
+    public class ComposerManager
     {
         /// <summary>
         /// Recomputed on each access; LocalApplicationData is per user, so each user gets a
