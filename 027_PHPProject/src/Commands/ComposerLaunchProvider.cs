@@ -13,6 +13,7 @@ using Renvilia.PHP.Nodes.Providers;
 using Renvilia.VisualStudio.Shell;
 using static Renvilia.VisualStudio.Shell.Services;
 using Renvilia.PHP.Composer;
+using PHP.VisualStudio.Language.Nodes;
 
 #endregion
 

@@ -15,6 +15,7 @@ using System.Windows;
 using PHP.Project.Composer;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Providers;
+using PHP.VisualStudio.Language.Nodes;
 
 namespace PHP.Project.Commands
 {
@@ -126,7 +127,7 @@ namespace PHP.Project.Commands
             // The folder must exist before the controller and the launch provider are created,
             // because both are handed this path.
             Directory.CreateDirectory(importSettings.SourcePath);
-            var controller = Renvilia.PHP.Composer.ComposerControllerFactory.Create(importSettings.SourcePath, ComposerManager.ComposerCachePath, false, new ComposerLaunchProvider(importSettings.SourcePath), composerFilename: null);
+            var controller = Renvilia.PHP.Composer.ComposerControllerFactory.Create(importSettings.SourcePath, Renvilia.VisualStudio.Composer.ComposerManager.ComposerCachePath, false, new ComposerLaunchProvider(importSettings.SourcePath), composerFilename: null);
 
             _executeVm = new ComposerOutputViewModel(controller);
             _outputWindow = new ComposerOutputWindow()

@@ -12,7 +12,6 @@ using Renvilia.PHP.Composer;
 using Renvilia.PHP.Composer.Commands;
 using Renvilia.VisualStudio.Shell;
 using PHP.Project.Composer;
-using PHP.Project.Project.Composer;
 using ShellResources = Renvilia.VisualStudio.Resources;
 
 namespace PHP.Project.ComposerUI

@@ -1,4 +1,3 @@
-using PHP.Project.Project.Composer;
 namespace PHP.Project.ComposerUI
 {
 

@@ -39,7 +39,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
             // launches asks GetConfigurationAsync for the PHP executable and php.ini.
             Controller = ComposerControllerFactory.Create(
                 projectDir,
-                Renvilia.VisualStudio.Composer.Constants.ComposerCachePath,
+                Renvilia.VisualStudio.Composer.ComposerManager.ComposerCachePath,
                 isPrivateLookup: false,
                 configurationProvider: this,
                 repositoryCachePath: null);
@@ -140,7 +140,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
             {
                 return Services.OutputPaneProvider.GetOrCreatePane(
                     new Guid(StandardOutputPane.ComposerPaneGuid),
-                    Renvilia.VisualStudio.Resources.Composer.ComposerOutputPaneTitle,
+                    PHP.Project.Resources.ComposerOutputPaneTitle,
                     null);
             }
             catch
@@ -178,7 +178,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
 
         void ComposerController_ExceptionLogged(object sender, ComposerExceptionEventArgs e)
         {
-            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => WriteComposerLogToOutputWindow(Renvilia.VisualStudio.Composer.ErrorHelper.GetExceptionDetailsText(e.Exception))));
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => WriteComposerLogToOutputWindow(PHP.Project.Composer.ErrorHelper.GetExceptionDetailsText(e.Exception))));
         }
 
         /// <summary>

@@ -15,6 +15,50 @@ namespace PHP.Project.GUI.CreateProjectWizard
 {
     class NewProjectFromComposerFramework : IPhpFramework, IEquatable<IPhpFramework>, INotifyPropertyChanged
     {
+        public NewProjectFromComposerFramework(IRepository repository, string vendor, string name)
+        {
+            Vendor = vendor;
+            Name = name;
+
+            _ = LoadPackageAsync(repository);
+        }
+
+        /// <summary>
+        /// Fills the description of the package from the repository. A package the repository does
+        /// not know keeps it empty; a failed request is shown as the status.
+        /// </summary>
+        async Task LoadPackageAsync(IRepository repository)
+        {
+            IPackage package;
+            try
+            {
+                package = await repository.GetPackageAsync(Vendor + "/" + Name);
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus(ex.Message);
+                return;
+            }
+
+            if (package == null)
+            {
+                return;
+            }
+
+            var metadata = package as IPackageMetadata;
+            Description = package.Description;
+            Version = package.Version;
+            Keywords = package.Keywords != null ? string.Join(", ", package.Keywords) : null;
+            Authors = package.Authors != null ? string.Join(", ", package.Authors) : null;
+            Type = metadata?.Type;
+            Homepage = metadata?.Homepage;
+            License = metadata?.License;
+            Released = metadata?.Released;
+            FirePropertyChanged(string.Empty);
+
+            UpdateRequirements(package as IComposerJson);
+        }
+
         public string Name { get; }
 
         public string Vendor { get; }

@@ -38,6 +38,22 @@ namespace PHP.Project
 			return path.TrimEnd('/');
 		}
 
+		/// <summary>
+		/// Removes one trailing line break ("\r\n", "\r" or "\n"); null gives an empty string.
+		/// </summary>
+		public static string TrimLastNewline(string text)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				return string.Empty;
+			}
+			if (text.EndsWith("\r\n"))
+			{
+				return text.Remove(text.Length - 2);
+			}
+			return text.EndsWith("\r") || text.EndsWith("\n") ? text.Remove(text.Length - 1) : text;
+		}
+
 		///
 		/// True when the whole expression (surrounding white space aside) is one object ID.
 		///
