@@ -10,10 +10,11 @@ using Task = System.Threading.Tasks.Task;
 namespace PHP.Project
 {
     /// <summary>
-    /// The PHP tools package: the commands of the PHP menus (the profiler, the about box) and
-    /// the product popup at startup.
+    /// The PHP tools package: the commands of the PHP menus (the profiler, the about box), the new
+    /// project wizard commands, the project creator service and the product popup at startup.
     /// </summary>
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
+    [ProvideService(typeof(IProjectCreatorService), IsAsyncQueryable = true)]
     [Guid(GuidList.GuidPhpToolsPkgString)]
     public sealed class PHPToolsPackage : BasePackage
     {
@@ -28,13 +29,18 @@ namespace PHP.Project
             await base.InitializeAsync(cancellationToken, progress);
             await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 
-            // The wizard commands (NewProjectWizardCommand, ImportWizardCommand, ComposerWizardCommand)
-            // join this list when their files are in the build (see the project file).
+            // The project wizards of 055 raise the three wizard commands on CommandSet, and ask for the
+            // project creator service.
             RegisterCommands(new Command[]
             {
                 new AboutCommand(this, PkgCmdID.cmdidAbout),
                 new ProfilerCommand(this),
+                new NewProjectWizardCommand(this),
+                new ImportWizardCommand(this),
+                new ComposerWizardCommand(this),
             }, CommandSet);
+
+            AddService(typeof(IProjectCreatorService), (container, ct, type) => Task.FromResult<object>(new ProjectCreatorService(this)), promote: true);
 
             StartupHelper.InstallDialogOnStartup(this);
         }

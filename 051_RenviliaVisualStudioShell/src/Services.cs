@@ -62,6 +62,8 @@ namespace Renvilia.VisualStudio.Shell
 
         public static IVsShell IVsShell => GetService<IVsShell, SVsShell>();
 
+        public static IVsStatusbar IVsStatusbar => GetService<IVsStatusbar, SVsStatusbar>();
+
         public static IVsUIShell IVsUIShell => GetService<IVsUIShell, SVsUIShell>();
 
         public static IVsMonitorSelection IVsMonitorSelection => GetService<IVsMonitorSelection, SVsShellMonitorSelection>();

@@ -77,7 +77,7 @@ namespace PHP.Project.Commands
             IVsStatusbar statusBar = (IVsStatusbar)Package.GetGlobalService(typeof(SVsStatusbar));
             statusBar.SetText(Resources.StatusImportWizardStarting);
 
-            string publishFolder = null;
+            string projectName = null;
             string inputPath = null;
             int commandIdToRaise = (int)VSConstants.VSStd97CmdID.OpenProject;
 
@@ -86,19 +86,19 @@ namespace PHP.Project.Commands
                 var inString = oleActionEventArgs.InValue as string;
                 if (inString != null)
                 {
-                    // Expected shape is "publishFolder|inputPath|commandId"; other shapes leave
-                    // both paths null. A non-numeric command id throws.
+                    // Expected shape is "projectName|inputPath|commandId" (as the import template
+                    // wizard sends it); other shapes leave both null. A non-numeric command id throws.
                     String[] data = inString.Split('|');
                     if (data.Length == 3)
                     {
-                        publishFolder = data[0];
+                        projectName = data[0];
                         inputPath = data[1];
                         commandIdToRaise = int.Parse(data[2]);
                     }
                 }
             }
 
-            var dlg = new Project.ImportWizard.ImportWizard(_package, inputPath, publishFolder);
+            var dlg = new Project.ImportWizard.ImportWizard(_package, inputPath, projectName);
 
             var dlgResult = dlg.ShowModal();
 

@@ -14,6 +14,9 @@ using Microsoft.VisualStudioTools;
 using Microsoft.VisualStudioTools.Infrastructure;
 using PHP.Project.ImportWizard;
 using PHP.VisualStudio.Language.Nodes.Project;
+using PHP.VisualStudio.Language.Nodes.Project.Helpers;
+using PHP.Project.Composer;
+using Renvilia.VisualStudio.Elevator;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,7 +56,7 @@ namespace PHP.Project.Commands
         public string ProjectDir => _importSettings.SourcePath;
         public string SolutionName => _solutionName;
         public string SolutionDirectory => _solutionDirectory;
-        private INewProjectComposerSession ComposerSession { get; set; }
+        private NewProjectComposerSession ComposerSession { get; set; }
         public NewProjectSessionOutputWindow ProjectCreationProcess => _projectCreationProcess;
         #endregion
         public IProjectSettingsStorage Settings => this;
@@ -160,7 +163,7 @@ namespace PHP.Project.Commands
                 if (ct.IsCancellationRequested) throw new OperationCanceledException();
 
                 // create the project:
-                await CreateProjectFromFramework(framework);
+                await CreateProjectFromFramework(framework, ct);
             }
             catch (WebPlatformException ex)
             {
@@ -225,7 +228,10 @@ namespace PHP.Project.Commands
 
                     try
                     {
-                        await issue.TryFixAsync();
+                        using (var elevator = ElevatedHostProvider.CreateHost())
+                        {
+                            await issue.TryFixAsync(elevator);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -255,9 +261,9 @@ namespace PHP.Project.Commands
         /// The framework first fills the folder and settings; the project file is written from the
         /// collected settings afterward.
         /// </summary>
-        async Task CreateProjectFromFramework(IPhpFramework framework)
+        async Task CreateProjectFromFramework(IPhpFramework framework, CancellationToken ct)
         {
-            await framework.CreateNewProjectAsync(this);
+            await framework.CreateNewProjectAsync(this, ct);
 
             var projectFilePath = _importSettings.CreateProject(settings);
             // If no project file was written, nothing is opened or added and the status text stays
@@ -266,7 +272,7 @@ namespace PHP.Project.Commands
             {
                 if (_commandIdToRaise != CmdNewProjectFromExistingCode)
                 {
-                    var root = CommonUtils.GetParent(projectFilePath);
+                    var root = Microsoft.VisualStudioTools.CommonUtils.GetParent(projectFilePath);
                     // Blank solution name or folder falls back to the project name and the folder
                     // holding the project file.
                     var solutionName = string.IsNullOrWhiteSpace(_solutionName) ? _importSettings.ProjectName : _solutionName.Trim();
@@ -295,7 +301,7 @@ namespace PHP.Project.Commands
         private void OpenStartupFileInEditor(string path)
         {
             object emptyParam = null;
-            string projectDir = CommonUtils.GetParent(path);
+            string projectDir = Microsoft.VisualStudioTools.CommonUtils.GetParent(path);
             if (!string.IsNullOrEmpty(projectDir) && Directory.Exists(projectDir))
             {
                 string webroot = this.GetProperty(ProjectProperties.WebRoot) ?? string.Empty;
@@ -422,7 +428,7 @@ namespace PHP.Project.Commands
                 this._phpExe = phpExe;
 
                 // Composer runs in the new project folder and uses the shared package cache.
-                Controller = ComposerControllerFactory.Create(session.ProjectDir, Constants.ComposerCachePath, false, configurationProvider: this, phpIni: null);
+                Controller = ComposerControllerFactory.Create(session.ProjectDir, ComposerManager.ComposerCachePath, false, configurationProvider: this, phpIni: null);
 
                 // attach handlers to composer controller
                 Controller.CommandStarted += ComposerController_CommandStarted;
@@ -447,9 +453,9 @@ namespace PHP.Project.Commands
                 }
             }
 
-            public async Task<bool> CreateProjectAsync(string vendor, string name)
+            public async Task<bool> CreateProjectAsync(string vendor, string name, CancellationToken cancellationToken)
             {
-                return await ExecuteCommandAsync(async (commander) =>
+                return await ExecuteCommandAsync(cancellationToken, async (commander) =>
                 {
                     // Prefer-dist and no-interaction keep Composer from prompting inside the
                     // dialog.
@@ -457,9 +463,9 @@ namespace PHP.Project.Commands
                 });
             }
 
-            public async Task<bool> InstallPackageAsync(string vendor, string name, bool development)
+            public async Task<bool> InstallPackageAsync(string vendor, string name, bool development, CancellationToken cancellationToken)
             {
-                return await ExecuteCommandAsync(async (commander) =>
+                return await ExecuteCommandAsync(cancellationToken, async (commander) =>
                 {
                     return await commander.InstallPackageByVersionAsync(vendor + "/" + name, null, development);
                 });
@@ -473,7 +479,7 @@ namespace PHP.Project.Commands
                 ShowAndActivateComposerOutputPane();
             }
 
-            private async Task<bool> ExecuteCommandAsync(Func<IComposerCommander, Task<bool>> action)
+            private async Task<bool> ExecuteCommandAsync(CancellationToken cancellationToken, Func<IComposerCommander, Task<bool>> action)
             {
                 if (action == null)
                 {
@@ -497,7 +503,11 @@ namespace PHP.Project.Commands
                         this._commander = commander;
                     }
 
-                    result = await action(commander);
+                    // The framework's token cancels the command as the wizard's Cancel does.
+                    using (cancellationToken.Register(Cancel))
+                    {
+                        result = await action(commander);
+                    }
 
                     // A cancelled command may still return; the flag turns that into a
                     // cancellation for the caller.

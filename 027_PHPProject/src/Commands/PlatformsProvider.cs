@@ -7,6 +7,7 @@ using static Renvilia.PHP.Nodes.Project.ProjectProperties;
 using Renvilia.PHP.Nodes.Providers;
 using static Renvilia.VisualStudio.Shell.Services;
 using PHP.VisualStudio.Language.Nodes.Project;
+using PHP.VisualStudio.Language.Nodes.Project.Helpers;
 
 
 namespace PHP.Project.Commands
@@ -74,8 +75,8 @@ namespace PHP.Project.Commands
                     continue;
 
                 // don't use remote env as LocalPath and RelativePath are required
-                if (env.Id.TargetName == KnownEnvironmentEnum.RemoteExternal.ToString() ||
-                    env.Id.TargetName == KnownEnvironmentEnum.RemoteMapped.ToString())
+                if (env.Id.HostName == KnownEnvironmentEnum.RemoteExternal.ToString() ||
+                    env.Id.HostName == KnownEnvironmentEnum.RemoteMapped.ToString())
                 {
                     continue;
                 }

@@ -13,6 +13,11 @@ namespace Renvilia.PHP.Nodes.Environments
         PhpEnvironmentId Id { get; }
 
         /// <summary>
+        /// The environment's PHP is present on this machine (an environment that is not is offered for installation).
+        /// </summary>
+        bool IsInstalled { get; }
+
+        /// <summary>
         /// The PHP configuration, or <c>null</c> if not known.
         /// </summary>
         IPhpConfiguration Configuration { get; }
@@ -116,6 +121,39 @@ namespace Renvilia.PHP.Nodes.Environments
 
         WebApplication = Web,
         ConsoleApplication = Console,
+    }
+
+    /// <summary>
+    /// Targets of environments that run on another machine.
+    /// </summary>
+    public enum KnownEnvironmentEnum
+    {
+        /// <summary>
+        /// A remote server reached by its URL only.
+        /// </summary>
+        RemoteExternal,
+
+        /// <summary>
+        /// A remote server whose files are mapped to local paths.
+        /// </summary>
+        RemoteMapped,
+    }
+
+    /// <summary>
+    /// Failure of the Web Platform Installer while it installs an environment.
+    /// </summary>
+    public class WebPlatformException : System.Exception
+    {
+        /// <summary>
+        /// The installer's log of the failure, or <c>null</c>.
+        /// </summary>
+        public string LogPath { get; }
+
+        public WebPlatformException(string message, string logPath, System.Exception innerException = null)
+            : base(message, innerException)
+        {
+            LogPath = logPath;
+        }
     }
 
     /// <summary>

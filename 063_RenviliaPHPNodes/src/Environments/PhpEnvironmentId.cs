@@ -22,7 +22,7 @@ namespace Renvilia.PHP.Nodes.Environments
         /// </summary>
         public bool IsPhp => string.IsNullOrEmpty(RuntimeName) || string.Equals(RuntimeName, DefaultRuntimeName, StringComparison.OrdinalIgnoreCase);
 
-        public PhpEnvironmentId(EnvironmentType type, string host, string runtime, Version runtimeVersion, string path)
+        public PhpEnvironmentId(EnvironmentType type, string host, string runtime, Version runtimeVersion, string path = null)
         {
             // Clears every field first so the struct is fully assigned before the property setters
             // run.

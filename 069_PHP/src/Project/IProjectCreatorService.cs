@@ -30,6 +30,16 @@ namespace PHP.Project
         /// CPS project (.pharp).
         /// </summary>
         CpsProject = 2,
+
+        /// <summary>
+        /// The project file of the newer project system (<see cref="CpsProject"/>).
+        /// </summary>
+        Cps = CpsProject,
+
+        /// <summary>
+        /// The MPF project file (<see cref="MpfProject"/>).
+        /// </summary>
+        Legacy = MpfProject,
     }
 
     /// <summary>

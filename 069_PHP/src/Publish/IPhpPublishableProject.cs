@@ -29,6 +29,11 @@ namespace PHP.Publish
         /// Always publish after change.
         /// </summary>
         AfterChange = 3,
+
+        /// <summary>
+        /// Only a staging copy is published to (a temporary project that downloads a remote folder).
+        /// </summary>
+        PublishToStaging = 4,
     }
 
     /// <summary>

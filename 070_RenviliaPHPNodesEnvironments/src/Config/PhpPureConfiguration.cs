@@ -66,6 +66,30 @@ namespace Renvilia.PHP.Nodes.Environments.Config
         /// The php.ini issues as environment issues; each one with a recommended value is fixed by
         /// applying it. A php.ini that cannot be read gives one issue without a fix.
         /// </summary>
+        /// <summary>
+        /// Prepares a php.ini for command line tasks (Composer): a copy of the loaded php.ini in the temporary
+        /// folder, without its <c>zend_extension</c> lines (debuggers and profilers slow such tasks down).
+        /// The copy is written where no elevation is needed, so <paramref name="host"/> is not used.
+        /// </summary>
+        /// <returns>Path of the prepared file, or <c>null</c> when PHP loads no php.ini.</returns>
+        public string PreparePHPIniForCliTasks(IElevatedHost host = null)
+        {
+            var source = TryGetPhpIniPath();
+            if (source == null || !File.Exists(source))
+            {
+                return null;
+            }
+
+            var lines = File.ReadAllLines(source)
+                .Where(line => !line.TrimStart().StartsWith("zend_extension", StringComparison.OrdinalIgnoreCase));
+
+            var dir = Path.Combine(Path.GetTempPath(), "php-cli-tasks", ((uint)source.ToLowerInvariant().GetHashCode()).ToString("x8"));
+            Directory.CreateDirectory(dir);
+            var target = Path.Combine(dir, "php.ini");
+            File.WriteAllLines(target, lines);
+            return target;
+        }
+
         public IEnumerable<IEnvironmentIssue> Validate()
         {
             IList<PHPConfigIssue> issues;

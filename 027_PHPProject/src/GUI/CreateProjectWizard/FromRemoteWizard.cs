@@ -62,7 +62,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
 
             if (RemoteSourceModel.PublishOnSave)
             {
-                SetProperty(ProjectProperties.PublishEvent, ProjectProperties.PublishEventEnum.AfterFileSave);
+                SetProperty(ProjectProperties.PublishEvent, ProjectProperties.PublishEventEnum.AfterSave);
             }
 
             if (RemoteSourceModel.PublicUrl != null)

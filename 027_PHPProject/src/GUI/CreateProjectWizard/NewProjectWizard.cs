@@ -5,7 +5,6 @@ namespace PHP.Project.GUI.CreateProjectWizard
 	using System.Threading;
 	using System.Threading.Tasks;
 	using System.Windows.Controls;
-	using NavigationBarResources = PHP.Project.GUI.Resources.NavigationBarResources;
 	using WizardDialogResources = PHP.Project.GUI.Resources.WizardDialogResources;
 	using Renvilia.PHP.Nodes.Project;
 	using Renvilia.PHP.Nodes.Frameworks;
@@ -102,7 +101,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
 
 				// Only issues flagged both as fixable and as auto-fixable are attempted; others
 				// are left for the user.
-				if ((issue.Flags & EnvironmentIssueFlags.CanFix) != 0 && (issue.Flags & EnvironmentIssueFlags.AutoFix) != 0)
+				if ((issue.Flags & IssueFlags.CanFix) != 0 && (issue.Flags & IssueFlags.AutoFix) != 0)
 				{
 					// The count is of attempts, not successes, so a fix that fails still triggers
 					// another validation pass until the limit.

@@ -75,7 +75,7 @@ namespace PHP.Project.GUI.CreateProjectWizard
             ResolveService = ComponentModel.GetService<IPhpEnvironmentResolverService>() ?? throw new InvalidOperationException($"Cannot get {nameof(IPhpEnvironmentResolverService)} component.");
         }
 
-        private void UpdateStatusBar(string status) => IVsStatusBar.SetText(status);
+        private void UpdateStatusBar(string status) => IVsStatusbar.SetText(status);
 
         /// <summary>
         /// Update the message in the indeterminate progress window.

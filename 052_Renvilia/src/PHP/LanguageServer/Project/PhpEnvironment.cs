@@ -31,6 +31,11 @@ namespace Renvilia.PHP.LanguageServer.Project
         /// </summary>
         public IPhpEnvironmentLauncher Launcher => null;
 
+        /// <summary>
+        /// Reported as installed so that callers do not offer to install it.
+        /// </summary>
+        public bool IsInstalled => true;
+
         public IPhpProcess RunScript(string scriptPath, string scriptArguments = null, IEnumerable<KeyValuePair<string, string>> env = null) => throw new NotSupportedException();
 
         /// <summary>

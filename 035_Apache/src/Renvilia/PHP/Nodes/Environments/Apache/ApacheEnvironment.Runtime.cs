@@ -28,6 +28,11 @@ namespace Renvilia.PHP.Nodes.Environments.Apache
         /// </summary>
         public IPhpEnvironmentLauncher Launcher => null;
 
+        /// <summary>
+        /// The server runs on its own; there is nothing to install.
+        /// </summary>
+        public bool IsInstalled => true;
+
         public string PhpIniFile => null;
 
         public string PhpErrorLogFile => null;
