@@ -49,6 +49,8 @@ namespace PHP.Project.GUI
 		/// </summary>
 		public IVsHierarchy VsHier => throw new NotSupportedException();
 
+		public string ActiveProfileName { get; set; }
+
 		public string LastUsedProfileName { get; set; }
 
 		public PublishEventEnum PublishEvent => PublishEventEnum.PublishToStaging;
