@@ -9,11 +9,26 @@ namespace PHP.VisualStudio.Language.Ast
     /// <summary>
     /// A PHP file in memory that is parsed into an AST (see <see cref="SourceUnitProvider"/>).
     /// </summary>
-    public class AstSourceUnit : CodeSourceUnit
+    public class AstSourceUnit : CodeSourceUnit, ICodeCommentsProvider
     {
+        TokensCollection _tokens;
+
+        /// <summary>The comments, open tags and doc blocks of the last parse.</summary>
+        public ICodeComments CodeComments { get; private set; } = global::PHP.VisualStudio.Language.Ast.CodeComments.Empty;
+
         public AstSourceUnit(string code, string fileName, LanguageFeatures features, Lexer.LexicalStates initialState = Lexer.LexicalStates.INITIAL)
             : base(code, fileName, Encoding.UTF8, initialState, features)
         {
+        }
+
+        protected override ITokenProvider<SemanticValueType, Span> Tokens(Lexer lexer, INodesFactory<LangElement, Span> factory)
+            => _tokens = new TokensCollection(lexer, factory as IDocBlocksContainer);
+
+        public override void Parse(INodesFactory<LangElement, Span> factory, Renvilia.PHP.Errors.IErrorSink<Span> errors)
+        {
+            base.Parse(factory, errors);
+            CodeComments = _tokens.ToImmutableCollection();
+            _tokens = null;
         }
 
         /// <summary>

@@ -122,12 +122,15 @@ namespace Renvilia.PHP.Syntax
             using (var lexer = new Lexer(Code.AsMemory(), Encoding, sink, LanguageFeatures, factory as Renvilia.PHP.Ast.DocBlock.IDocBlockFactory<Span>, PositionShift, InitialState))
             {
                 var parser = new Parser();
-                Ast = parser.Parse(lexer, factory, LanguageFeatures, sink) as GlobalCode;
+                Ast = parser.Parse(Tokens(lexer, factory), factory, LanguageFeatures, sink) as GlobalCode;
                 parser.Clear();
             }
 
             HasSyntaxError = sink.HasErrors;
         }
+
+        /// <summary>The tokens the parser reads: the lexer itself, unless a derived unit watches them on the way.</summary>
+        protected virtual ITokenProvider<SemanticValueType, Span> Tokens(Lexer lexer, INodesFactory<LangElement, Span> factory) => lexer;
 
         public override void Close()
         {

@@ -1,18 +1,17 @@
 using System;
 using System.Collections.Generic;
-using PHP.VisualStudio.Language.Ast;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Text;
 
-namespace Renvilia.PHP.LanguageServer.Text;
+namespace PHP.VisualStudio.Language.Ast;
 
 /// <summary>
 /// Passes the lexer's tokens to the parser and collects what the parser skips: the PHP open and
 /// close tags, the line and block comments and the directives written in comments
 /// (<c>// region</c>, <c>phpcs:</c>, ...). The doc blocks are the ones the nodes factory created.
 /// </summary>
-internal sealed class TokensCollection : ITokenProvider<SemanticValueType, Span>
+public sealed class TokensCollection : ITokenProvider<SemanticValueType, Span>
 {
     readonly ITokenProvider<SemanticValueType, Span> _lexer;
     readonly IDocBlocksContainer? _docBlocks;
