@@ -75,6 +75,41 @@ namespace Renvilia.Tests.Composer
             Assert.NotNull(controller.RootPackage);
         }
 
+        /// <summary>
+        /// A new project from a Composer package, with the arguments the new-project session passes; the
+        /// package comes from a path repository that Composer's home configuration lists (no network).
+        /// </summary>
+        [Fact]
+        public async Task CreateProjectFromAPackage()
+        {
+            var dir = TempDir();
+            var skeleton = Path.Combine(dir, "skeleton");
+            Directory.CreateDirectory(Path.Combine(skeleton, "public"));
+            File.WriteAllText(Path.Combine(skeleton, "composer.json"), "{\"name\":\"acme/skeleton\",\"version\":\"1.0.0\"}");
+            File.WriteAllText(Path.Combine(skeleton, "public", "index.php"), "<?php");
+            Directory.CreateDirectory(Path.Combine(dir, "home"));
+            File.WriteAllText(Path.Combine(dir, "home", "config.json"),
+                "{\"repositories\":[{\"type\":\"path\",\"url\":\"" + skeleton + "\",\"options\":{\"symlink\":false}},{\"packagist.org\":false}]}");
+            var project = Directory.CreateDirectory(Path.Combine(dir, "Demo")).FullName; // the wizard makes the folder first
+
+            var home = Environment.GetEnvironmentVariable("COMPOSER_HOME");
+            Environment.SetEnvironmentVariable("COMPOSER_HOME", Path.Combine(dir, "home"));
+            try
+            {
+                using var controller = ComposerControllerFactory.Create(project, Path.Combine(dir, "cache"), false, new Php());
+                var log = new Log(controller);
+                using var commander = controller.CreateComposerCommander();
+                Assert.True(await commander.ExecuteComposerCommandAsync(
+                    Renvilia.PHP.Composer.Commands.ComposerArgumentBuilder.GetCreateProjectArguments("acme/skeleton", null, project, "--prefer-dist --no-interaction")), log.Text.ToString());
+                Assert.Equal(new[] { 0 }, log.Completed);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("COMPOSER_HOME", home);
+            }
+            Assert.True(File.Exists(Path.Combine(project, "public", "index.php")));
+        }
+
         [Fact]
         public async Task FailuresCompleteWithFalse()
         {
