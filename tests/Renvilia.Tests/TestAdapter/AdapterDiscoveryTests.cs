@@ -11,33 +11,9 @@ using Xunit;
 
 namespace Renvilia.Tests.TestAdapter
 {
-    public class AdapterDiscoveryTests : IDisposable
+    public class AdapterDiscoveryTests : TestFolder
     {
-        readonly string _root = Path.Combine(Path.GetTempPath(), "adapter-discovery-" + Guid.NewGuid().ToString("N"));
-
-        public AdapterDiscoveryTests()
-        {
-            Directory.CreateDirectory(_root);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        string Write(string relativePath, string content)
-        {
-            var path = Path.Combine(_root, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content);
-            return path;
-        }
-
-        sealed class Sink : ITestCaseDiscoverySink
-        {
-            public readonly List<TestCase> Tests = new List<TestCase>();
-            public void SendTestCase(TestCase discoveredTest) => Tests.Add(discoveredTest);
-        }
+        public AdapterDiscoveryTests() : base("adapter-discovery-") { }
 
         const string ShopTest = @"<?php
 namespace Shop\Tests;

@@ -6,26 +6,11 @@ using Xunit;
 
 namespace Renvilia.Tests.TestAdapter
 {
-    public class PhpUnitDiscoveryTests : IDisposable
+    public class PhpUnitDiscoveryTests : TestFolder
     {
-        readonly string _root = Path.Combine(Path.GetTempPath(), "phpunit-discovery-" + Guid.NewGuid().ToString("N"));
-
-        public PhpUnitDiscoveryTests()
+        public PhpUnitDiscoveryTests() : base("phpunit-discovery-")
         {
             Directory.CreateDirectory(Path.Combine(_root, "tests", "Unit"));
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        string Write(string relativePath, string content)
-        {
-            var path = Path.Combine(_root, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content);
-            return path;
         }
 
         string Config(string suites = "<testsuite name=\"unit\"><directory suffix=\"Test.php\">tests</directory></testsuite>")

@@ -25,22 +25,9 @@ namespace Renvilia.Tests.TestAdapter
     /// <summary>
     /// The adapter's pipe client against the IDE's pipe server, and a PHPUnit run (Debian's php and phpunit).
     /// </summary>
-    public class ProcessPipeTests : IDisposable
+    public class ProcessPipeTests : TestFolder
     {
-        readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "process-pipe-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        string Write(string relativePath, string content)
-        {
-            var path = Path.Combine(_root, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content);
-            return path;
-        }
+        public ProcessPipeTests() : base("process-pipe-") { }
 
         /// <summary>The IDE's services: the licensing service and the MEF exports the server asks for.</summary>
         sealed class Ide : IServiceProvider, IComponentModel, IProjectManagerService, IPhpEnvironmentResolverService
@@ -140,12 +127,6 @@ namespace Renvilia.Tests.TestAdapter
             public void RecordAttachments(IList<AttachmentSet> attachmentSets) { }
             public void SendMessage(TestMessageLevel testMessageLevel, string message) { }
             public int LaunchProcessWithDebuggerAttached(string filePath, string workingDirectory, string arguments, IDictionary<string, string> environmentVariables) => 0;
-        }
-
-        sealed class Sink : ITestCaseDiscoverySink
-        {
-            public readonly List<TestCase> Tests = new List<TestCase>();
-            public void SendTestCase(TestCase discoveredTest) => Tests.Add(discoveredTest);
         }
 
         /// <summary>
