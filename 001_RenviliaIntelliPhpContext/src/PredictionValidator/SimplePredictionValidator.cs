@@ -81,7 +81,7 @@ namespace Renvilia.IntelliPhp.Context.PredictionValidator
             do
             {
                 this._currentPredictionToken = this._tokenizer.GetNextToken();
-            } while (this._currentPredictionToken == PhpTokens.T_WHITESPACE && !Done);
+            } while (Skip(this._currentPredictionToken) && !Done);
 
             // Every call is counted, so the first non-whitespace prediction token has count 1.
             this._predictionNonWhitespaceTokens++;
