@@ -126,13 +126,11 @@ namespace Renvilia.PHP.Blade
                         if (TryConsumeTagArgument(source, ref y, '(', ')', out argspan))
                         {
                             x = y;
-                            at = x;
                         }
                         else
                         {
                             // Without arguments, at stops right after the name, leaving any
                             // skipped whitespace unconsumed.
-                            at = x;
                             argspan = Text.Span.Invalid;
                         }
 
@@ -141,6 +139,7 @@ namespace Renvilia.PHP.Blade
                         // "@foo1" is rejected because a digit follows the letters.
                         if (terminator == '\0' || terminator.IsTabOrSpace() || terminator.IsNewLineCharacter() || char.IsPunctuation(terminator) || char.IsSymbol(terminator))
                         {
+                            at = x;
                             return true;
                         }
                     }
@@ -319,9 +318,9 @@ namespace Renvilia.PHP.Blade
                             // read from the second '@'.
                             if (TryConsume(state.source, "@@", ref i, BladeTokenType.HTML, out token, BladeTokenType.EOL))
                             {
-                                // TryConsume already advanced i by two, so i now sits four past x,
+                                // TryConsume already advanced i by two, so i now sits two past x,
                                 // and the end of loop increment does not run because of continue.
-                                i = i + 2;
+                                i = x + 2;
                                 continue;
                             }
                             else if (expected == BladeTokenType.EOL && InitializeHtmlState(ref state, x) == HtmlState.NoQuoteAttributeValue)
@@ -444,7 +443,7 @@ namespace Renvilia.PHP.Blade
                         // "::" is skipped as a pair so its second colon cannot start an attribute.
                         if (TryConsume(state.source, "::", ref i, BladeTokenType.HTML, out token, BladeTokenType.EOL))
                         {
-                            i = i + 2;
+                            i = x + 2;
                             continue;
                         }
                         else if (expected == BladeTokenType.EOL && at < 0 && x > 0 && char.IsWhiteSpace(state.source[x - 1]) &&
