@@ -141,7 +141,7 @@ namespace Renvilia.PHP.Blade.Keywords
             new BladeKeywordMeta("can", "https://laravel.com/docs/"),
             new BladeKeywordMeta("endcan", "https://laravel.com/docs/"),
             new BladeKeywordMeta("break", "https://laravel.com/docs/5.6/blade#loops"),
-            new BladeKeywordMeta("php", "https://laravel.com/docs/5.6/blade#php", snippet:"@php\n$0\n@endphp", surroundWith: "@php\nTM_SELECTED_TEXT\n@endphp"),
+            new BladeKeywordMeta("php", "https://laravel.com/docs/5.6/blade#php", snippet:"@php\n$0\n@endphp", surroundWith: "@php\n$TM_SELECTED_TEXT\n@endphp"),
             new BladeKeywordMeta("endphp", "https://laravel.com/docs/5.6/blade#php"),
             new BladeKeywordMeta("include", "https://laravel.com/docs/5.6/blade#including-sub-views"),
             new BladeKeywordMeta("includeIf", "https://laravel.com/docs/5.6/blade#including-sub-views"),
