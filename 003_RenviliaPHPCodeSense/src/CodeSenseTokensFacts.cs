@@ -166,10 +166,15 @@ namespace Renvilia.PHP.CodeSense
                         break;
 
                     case Tokens.T_LPAREN:
-                    // The `array` keyword also closes the level, since `array(` is treated as an
-                    // argument list opening.
+                    // The `array` keyword also closes the level when its '(' was not already met
+                    // in the scan, since `array(` is treated as an argument list opening.
                     case Tokens.T_ARRAY: // array(
                         {
+                            // a '(' right after the keyword has already lowered the depth
+                            int next = index + 1;
+                            while (next <= orig && (tokens[next].IsWhitespace || tokens[next].IsComment)) next++;
+                            if (token == Tokens.T_ARRAY && next <= orig && tokens[next].Token == Tokens.T_LPAREN) break;
+
                             depth--;
 
                             if (depth == 0)
