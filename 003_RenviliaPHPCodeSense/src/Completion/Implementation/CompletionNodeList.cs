@@ -275,7 +275,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             // The first typed segment may be a type alias, as in `use X\Y as Z;` followed by
             // typing `Z\`. Nodes under X\Y are then rewritten to start with Z, so X\Y\W\f becomes
             // Z\W\f, and matched against ns = [Z, ...].
-            if (naming.Aliases != null && ns.Length != 0 && naming.TryGetAlias(ns[0], AliasKind.Type, out qname))
+            if (naming != null && naming.Aliases != null && ns.Length != 0 && naming.TryGetAlias(ns[0], AliasKind.Type, out qname))
             {
                 // Namespace => <qname>
 
