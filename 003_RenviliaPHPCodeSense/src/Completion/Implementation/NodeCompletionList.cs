@@ -177,6 +177,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
 
             // Exclusion and sorting run on the final contents, so the namespace entries appended
             // after the parallel pass are covered too.
+            RemoveDuplicities(k);
             FinalizeList(f, m);
             if (o != _version)
             {
@@ -222,7 +223,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         private void PopulateNamespacedNodes(IEnumerable<INode> b, ICodeSenseNodeInfo f, Name[] k, bool m)
         {
             Name[] prefix = k;
-            NamingContext naming = f.Context.Naming;
+            NamingContext naming = f.Context.Naming ?? new NamingContext(default(QualifiedName?));
             Name[] currentns = (naming.CurrentNamespace.GetValueOrDefault().Namespaces) ?? Name.EmptyNames;
             ConcurrentDictionary<Name, bool> rootnamespaces = new ConcurrentDictionary<Name, bool>();
             // In the fully qualified case, members directly under the prefix and members in deeper
@@ -411,6 +412,41 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     Add(new NodeItem(item.Value, new NamespaceNode(new QualifiedName(item)), NodeItem.Flags.None));
                 }
             }
+        }
+
+        private void RemoveDuplicities(DuplicityHandling b)
+        {
+            // First and Last compare by display text, as Display does; Last keeps the later item.
+            NodeItemComparer f = b == DuplicityHandling.Simple ? NodeItemComparer.EqualitySimple : b == DuplicityHandling.FullName ? NodeItemComparer.EqualityFullName : NodeItemComparer.EqualityDisplay;
+            HashSet<NodeItem> k = f.HashSetPool.Allocate();
+            int m = 0;
+            if (b == DuplicityHandling.Last)
+            {
+                // The kept items are gathered at the end in their order, then moved to the front.
+                m = _count;
+                for (int n = _count - 1; n >= 0; n--)
+                {
+                    if (k.Add(_array[n]))
+                    {
+                        _array[--m] = _array[n];
+                    }
+                }
+                Array.Copy(_array, m, _array, 0, _count - m);
+                m = _count - m;
+            }
+            else
+            {
+                for (int n = 0; n < _count; n++)
+                {
+                    if (k.Add(_array[n]))
+                    {
+                        _array[m++] = _array[n];
+                    }
+                }
+            }
+            f.HashSetPool.Free(k);
+            Array.Clear(_array, m, _count - m);
+            _count = m;
         }
 
         private void FinalizeList(ICodeSenseNodeInfo b, bool f)
