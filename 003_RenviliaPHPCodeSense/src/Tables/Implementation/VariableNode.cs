@@ -142,7 +142,7 @@ namespace Renvilia.PHP.CodeSense.Tables.Implementation
             if (_state == null && _routine != null)
             {
                 _state = State.AnalyseStateAt(null, this._position, this._routine, _tables);
-                _locals = _state.Table;
+                _locals = _state?.Table ?? _locals;
             }
 
             state = _state;
