@@ -387,7 +387,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                             return new NodeInfo(ctx, Language.QualifiedNameString(fqn), span, NodeKind.Type)
                             {
                                 Usage = NodeUsage.PHPDoc,
-                                NameSpan = revNsIndex < 0 ? span : new Span(unkTag.Span.Start + revNsIndex + 1, unkTag.Name.Length - revNsIndex),
+                                NameSpan = revNsIndex < 0 ? span : new Span(unkTag.Span.Start + 1 + revNsIndex + 1, unkTag.Name.Length - revNsIndex - 1),
                             };
                         }
                     }
