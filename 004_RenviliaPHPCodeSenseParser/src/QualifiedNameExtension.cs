@@ -157,9 +157,8 @@ namespace Renvilia.PHP.CodeSense.Parser
                 }
             }
 
-            // The global candidate built above is not passed on here, so the fallback name is
-            // always null for constants.
-            return new TranslatedQualifiedName(name, span, qname, null);
+            // The global candidate built above is passed on as the fallback name for constants.
+            return new TranslatedQualifiedName(name, span, qname, fullName);
         }
 
         /// <summary>
