@@ -798,7 +798,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
         /// <c>6609</c> PsrClassNameMismatch class name should have PascalCase style following to PSR-
         /// </summary>
         public static readonly ErrorInfo
-            PsrClassNameMismatch = new ErrorInfo(6609, "PsrClassNameMismatch", ErrorSeverity.Error, ErrorGroup.Suggestion);
+            PsrClassNameMismatch = new ErrorInfo(6609, "PsrClassNameMismatch", ErrorSeverity.Message, ErrorGroup.Suggestion);
 
         #region Suggested improvements
 
