@@ -193,9 +193,9 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                     var index = state.Common.GetVarIndex(dstVar.VarName);
                     if (branch == ConditionBranch.ToTrue ^ expr.Operation == Operations.NotEqual)
                     {
-                        // Loose equality fixes the variable's value only for null, integer, string
-                        // or float constants; other values leave the state alone.
-                        if (value == null || value is int || value is long || value is string || value is double)
+                        // Loose equality fixes the variable's value only for integer constants
+                        // compared with a variable already of the same type; other values leave the state alone.
+                        if ((value is int || value is long) && AstUtils.TypeRefMask(dstVar).Equals(AstUtils.TypeRefMask(valueExpression)))
                         {
                             state.SetVarInternal(index, AstUtils.TypeRefMask(valueExpression));
                             state.SetVarValueInternal(index, value);
