@@ -542,7 +542,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                         {
                             if (vartype.IsVoidOrAnyType)
                             {
-                                newtype = state.TypeRefContext.GetIntTypeMask() | state.TypeRefContext.GetStringTypeMask();
+                                newtype = state.TypeRefContext.GetIntTypeMask() | state.TypeRefContext.GetDoubleTypeMask() | state.TypeRefContext.GetStringTypeMask();
                             }
                             else
                             {
