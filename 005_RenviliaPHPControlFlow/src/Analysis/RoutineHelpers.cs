@@ -189,8 +189,8 @@ namespace Renvilia.PHP.ControlFlow.Analysis
         public static IDocBlock ?GetContainingRoutinePHPDoc(this ILangElement element)
         {
             // Walks outward and returns the first doc block found. The walk ends at the first
-            // Statement or TypeMemberDecl that has none, so it never climbs into global code or a
-            // namespace.
+            // FunctionDecl, TypeMemberDecl or NamespaceDecl that has none, so it never climbs into
+            // global code or a namespace.
             for (var e = element; e != null; e = e.ContainingElement)
             {
                 var phpDoc = e.GetPHPDoc();
@@ -198,7 +198,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
                 {
                     return phpDoc;
                 }
-                else if (e is Statement || e is TypeMemberDecl)
+                else if (e is FunctionDecl || e is TypeMemberDecl || e is NamespaceDecl)
                 {
                     // Do not fall into the global code element or namespace:
                     break;
