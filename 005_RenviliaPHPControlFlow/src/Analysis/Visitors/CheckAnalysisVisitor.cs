@@ -541,6 +541,12 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     // only the results of this analysis remain.
                     _lazyErrorsBucket.Clear(); // clear errors, allow to be re-checked
                 }
+
+                // A reused bucket is recorded as well, so ReportErrors merges it with the others.
+                if (_errorBuckets == null)
+                    _errorBuckets = new List<List<CommonError>>();
+                if (!_errorBuckets.Contains(_lazyErrorsBucket))
+                    _errorBuckets.Add(_lazyErrorsBucket);
             }
         }
 
