@@ -458,7 +458,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             else
             {
                 // Add newly created array item into the set
-                if (!access.IsWrite && access.IsCheck &&
+                if (!access.IsWrite && access.IsCheck && strLiteral != null &&
                     AstUtils.IsLocalVarUse(varuse, out var lvarUse) &&
                     TypeRefContext.GetArrayTypes((TypeRefMask)varuse.TypeInfoValue)
                         .Any(t => !t.ArrayItems.IsEmpty()))
@@ -1117,8 +1117,11 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                 case Operations.AssignSub:
                 case Operations.AssignMul:
                 case Operations.AssignPow:
-                case Operations.AssignDiv:
                     retType = GetNumberOperationType((TypeRefMask)lValue.TypeInfoValue, rValueType);
+                    value = ExpressionValue.UnknownValue;
+                    break;
+                case Operations.AssignDiv:
+                    retType = TypeRefContext.GetNumberTypeMask();
                     value = ExpressionValue.UnknownValue;
                     break;
                 case Operations.AssignMod:
