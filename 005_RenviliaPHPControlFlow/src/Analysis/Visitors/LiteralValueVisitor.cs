@@ -82,7 +82,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             try
             {
                 // If decoding throws, Value keeps the UnknownValue set by GetValue.
-                this.Value = Encoding.UTF8.GetString(x.Value);
+                this.Value = new UTF8Encoding(false, true).GetString(x.Value);
             }
             catch
             {
