@@ -271,8 +271,13 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                 }
             }
 
+            var processed = new HashSet<Block>();
+
             while (queue.TryDequeue(out var block))
             {
+                if (!processed.Add(block))
+                    continue;
+
                 if (IsEmptyBlock(block))
                 {
                     blocks.Remove(block);
