@@ -604,7 +604,12 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
 
         MemberValue<ITableConstant> ResolveConstant(VariableName name, ClassRefGraph graph)
         {
-            // Requires TypeInfo to be set.
+            // Without TypeInfo the constant cannot be resolved.
+            if (this.TypeInfo == null)
+            {
+                return default;
+            }
+
             var value = this.TypeInfo.GetConstant(name);
             if (value != null)
             {
