@@ -39,9 +39,9 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
                 }
                 else
                 {
-                    // This is reached with a non-null scope, but typeCtx is still dereferenced
-                    // here, so the caller must supply a type context.
-                    return IsProtectedVisible(member, declaringClass, typeCtx.QualifiedName, graph);
+                    // This is reached with a non-null scope, so the target scope is checked
+                    // rather than the type context.
+                    return IsProtectedVisible(member, declaringClass, targetscope, graph);
                 }
             }
             else
