@@ -76,7 +76,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         {
             bool added = true;
 
-            TypeRefHelpers.IsAssignableFrom(typeCtx, TypeArgument, classTypeMask, null, classGraphObj, ref binding);
+            added = TypeRefHelpers.IsAssignableFrom(typeCtx, TypeArgument, classTypeMask, null, classGraphObj, ref binding);
 
             return added;
         }
