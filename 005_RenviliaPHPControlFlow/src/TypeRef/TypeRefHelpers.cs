@@ -173,9 +173,8 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
             {
                 for (int i = 0; i < Properties.Length; i++)
                 {
-                    // Only the keys are compared here; the property types take no part in
-                    // equality.
-                    if (Properties[i].Key != t.Properties[i].Key)
+                    // Both the keys and the property types are compared here.
+                    if (Properties[i].Key != t.Properties[i].Key || Properties[i].Value != t.Properties[i].Value)
                     {
                         return false;
                     }
