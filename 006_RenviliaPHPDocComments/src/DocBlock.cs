@@ -49,13 +49,12 @@ namespace Renvilia.PHP.DocComments
                 // produces its own result.
                 DocParser.Parse(src, this.Span.Start, this.GetNamingContext(), out var summary, out var firstTag);
 
+                // Every thread writes the summary of its own parse before the exchange. Parses of
+                // the same text give the same summary, so it is set before any thread reads it.
+                _summary = CompressedString.Create(summary, summary.Length < 128);
+
                 // atomically replace the parsed tags:
-                if (Interlocked.CompareExchange(ref _entries, firstTag, null) == null)
-                {
-                    // Only the thread that published its entries writes the summary, so the
-                    // summary and the entries come from the same parse.
-                    _summary = CompressedString.Create(summary, summary.Length < 128);
-                }
+                Interlocked.CompareExchange(ref _entries, firstTag, null);
 
                 // Once the source is cleared, later calls skip parsing. Threads that lost the
                 // exchange also reach this line.
