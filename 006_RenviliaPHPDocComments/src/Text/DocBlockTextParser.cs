@@ -11,7 +11,7 @@ namespace Renvilia.PHP.DocComments.Text
     /// </summary>
     internal static class DocBlockTextParser
     {
-        static readonly Regex s_urlregexp = new Regex(@"http(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&%\$#_]*)?",
+        static readonly Regex s_urlregexp = new Regex(@"http(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&%\$#_=]*)?",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.CultureInvariant);
         /// <summary>
         /// Group 1 is link or see, group 2 is the destination, and group 3 is the optional
