@@ -234,6 +234,9 @@ namespace Renvilia.PHP.Formatter
                 // before "=>".
                 int matchLength = CountMaxItemLength<MatchArm>(match.MatchItems.AsSpan(), matchArm => matchArm.GetFullLValueLength(Context));
                 base.ConsumeToken(Tokens.T_WHITESPACE, (matchLength - _previousMatchItem.GetFullLValueLength(Context)).SpaceString(), Span.Invalid);
+                // Cleared after padding so that a later arrow in the same arm is not padded
+                // again.
+                _previousMatchItem = null;
             }
         }
 
