@@ -196,7 +196,7 @@ namespace Renvilia.PHP.Formatter
                 {
                     _blankLines1 = Math.Max(_blankLines1, _settings.BlankLinesBetweenUseTypes());
                 }
-                else if (token == Tokens.T_IMPORT && statement.IsNamespaceDecl(out _) && _settings.BlankLinesBeforeNamespace() != -1)
+                else if (token == Tokens.T_NAMESPACE && statement.IsNamespaceDecl(out _) && _settings.BlankLinesBeforeNamespace() != -1)
                 {
                     _blankLines1 = Math.Max(_blankLines1, _settings.BlankLinesBeforeNamespace());
                 }
@@ -205,10 +205,10 @@ namespace Renvilia.PHP.Formatter
                     _blankLines0 = Math.Max(_blankLines0, _settings.BlankLinesBeforeClass());
                     _currentClassSpan = span;
                 }
-                else if (_lookbackToken1 != Tokens.T_LBRACE && !_lookbackToken1.IsComment() && head is JumpStmt el && el.Type == JumpStmt.Types.Return && (token == Tokens.T_RETURN || token.IsComment()) && _currentReturnSpan != span && _settings.BlankLinesBeforeReturn() != -1)
+                else if (_lookbackToken1 != Tokens.T_LBRACE && !_lookbackToken1.IsComment() && head is JumpStmt el && el.Type == JumpStmt.Types.Return && (token == Tokens.T_RETURN || token.IsComment()) && _currentReturnSpan != el.Span && _settings.BlankLinesBeforeReturn() != -1)
                 {
                     _blankLines1 = Math.Max(_blankLines1, _settings.BlankLinesBeforeReturn());
-                    _currentReturnSpan = span;
+                    _currentReturnSpan = el.Span;
                 }
                 else if (token == Tokens.T_RBRACE && statement.IsTypeDecl(out _) && _settings.BlankLinesAfterClassBody() != -1)
                 {
