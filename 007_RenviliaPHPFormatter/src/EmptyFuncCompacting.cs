@@ -90,10 +90,15 @@ namespace Renvilia.PHP.Formatter
                 else if (token == Tokens.T_RBRACE && _compacting)
                 {
                     // Only '{' is replayed from the buffer and the '}' follows right after, so
-                    // whitespace between them is dropped and the body becomes '{}'.
-                    var lbrace = _previousTokens.Find(x => x.token == Tokens.T_LBRACE);
+                    // whitespace between them is dropped and the body becomes '{}'. After a comment
+                    // (passed on or held) the held tokens before '{' are replayed too, so the comment
+                    // stays and a line comment keeps its line end instead of swallowing the braces.
+                    var lbraceIndex = _previousTokens.FindIndex(x => x.token == Tokens.T_LBRACE);
+                    var commentIndex = _previousTokens.FindIndex(x => x.token.IsComment());
+                    var afterComment = _lookbackToken1.IsComment() || (commentIndex >= 0 && commentIndex < lbraceIndex);
 
-                    base.ConsumeToken(Tokens.T_LBRACE, lbrace.text, lbrace.Item3);
+                    for (int i = afterComment ? 0 : Math.Max(lbraceIndex, 0); i <= lbraceIndex; i++)
+                        base.ConsumeToken(_previousTokens[i].token, _previousTokens[i].text, _previousTokens[i].Item3);
 
                     _compacting = false;
                     _afterRBrace = true;
