@@ -41,7 +41,7 @@ namespace Renvilia.PHP.Formatter
         Tokens Peek() => _tokenIndex < 0 ? TokensBuffer[0].Token : TokensBuffer[_tokenIndex].Token;
 
         /// <summary>
-        /// Consumes the token only when it matches, after skipping comments; otherwise the position
+        /// Consumes the token only when it matches, after skipping whitespace and comments; otherwise the position
         /// stays where it was.
         /// </summary>
         bool Read(Tokens t)
@@ -90,7 +90,7 @@ namespace Renvilia.PHP.Formatter
             if (!Skip(Peek()))
                 return;
 
-            // Stops on the first token that is not a comment and steps back so it is read again.
+            // Stops on the first token that is not whitespace or a comment and steps back so it is read again.
             while (TokensAvailable)
             {
                 if (!Skip(Read()))
@@ -103,7 +103,7 @@ namespace Renvilia.PHP.Formatter
 
         static bool Skip(Tokens t)
         {
-            if ((t == Tokens.T_COMMENT) || (t == Tokens.T_DOC_COMMENT))
+            if ((t == Tokens.T_WHITESPACE) || (t == Tokens.T_COMMENT) || (t == Tokens.T_DOC_COMMENT))
                 return true;
 
             return false;
