@@ -42,6 +42,7 @@ namespace Renvilia.PHP.Formatter.Helpers
         int offset;
         int interpolationDepth;
         int braces;
+        readonly System.Collections.Generic.Stack<int> outerBraces = new System.Collections.Generic.Stack<int>();
         int stringQuoteChar;
         int index;
         int start;
@@ -198,6 +199,13 @@ namespace Renvilia.PHP.Formatter.Helpers
             }
             while (nextChar != Backtick);
 
+            if (index - 1 > start)
+            {
+                // Plain code precedes the backtick; return it alone and leave the backtick for the next token.
+                Back();
+                return JavascriptTokenCategory.Text;
+            }
+
             innerState = JavascriptState.InBacktickString;
 
             return JavascriptTokenCategory.BacktickString;
@@ -298,8 +306,9 @@ namespace Renvilia.PHP.Formatter.Helpers
                 else if (nextChar == '$' && Peek() == '{')
                 {
                     Skip();
-                    // Nested interpolation resets braces to 0, so plain braces still open in the
-                    // outer level are not counted afterwards.
+                    // Nested interpolation saves the outer brace count and starts at 0; the
+                    // outer count is restored when the nested level closes.
+                    outerBraces.Push(braces);
                     braces = 0;
                     interpolationDepth++;
                 }
@@ -318,7 +327,11 @@ namespace Renvilia.PHP.Formatter.Helpers
                     }
 
                     interpolationDepth--;
-                    if (interpolationDepth != 0) continue;
+                    if (interpolationDepth != 0)
+                    {
+                        braces = outerBraces.Count > 0 ? outerBraces.Pop() : 0;
+                        continue;
+                    }
 
                     // The state stays InBacktickString; with depth back at 0, the next call scans
                     // template text.
