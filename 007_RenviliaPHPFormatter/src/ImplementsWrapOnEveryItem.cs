@@ -33,7 +33,7 @@ namespace Renvilia.PHP.Formatter
         /// <summary>
         /// The list of interfaces ends at the brace of the body.
         /// </summary>
-        public override Tokens RightDelimiter => Tokens.T_RBRACE;
+        public override Tokens RightDelimiter => Tokens.T_LBRACE;
 
         public override bool ShouldWrap(LangElement element, Tokens token, Span position)
         {
@@ -76,7 +76,7 @@ namespace Renvilia.PHP.Formatter
 
         public override bool NewLineAfterLeftDelimiter => this.Settings.GetSettingValue(KnownSettings.NewLineAfterImplements);
         /// <summary>
-        /// The closing brace belongs to the body, so no break is forced before it.
+        /// The opening brace belongs to the body, so no break is forced before it.
         /// </summary>
         public override bool NewLineBeforeRightDelimiter => false;
     }
