@@ -152,6 +152,8 @@ namespace Renvilia.PHP.Formatter
             _end = TokensBuffer.FindTokenAt(end);
             _line = _startLine = getLineFromPos(_start);
             _getLineFromPos = getLineFromPos;
+            _indent = 0;
+            _nextLineIndent = 0;
         }
 
         /// <summary>
