@@ -281,13 +281,13 @@ namespace Renvilia.PHP.Formatter
             }
             else if (IsLeftBrace(token))
             {
-                // A block brace that stays on the same line gets no whitespace before it, unlike
-                // the single space used above.
+                // A block brace that stays on the same line gets a single space before it, like
+                // the braces above.
                 _whitespace =
                     (Settings.GetSettingValue<bool>(KnownSettings.OpenBraceOnNewLineForBlocks) &&
                      !newLineRollback)
                         ? NewLine
-                        : "";
+                        : " ";
             }
             else if (!_lookbackToken1.IsOpenTag() && (token == Tokens.T_ELSE || token == Tokens.T_ELSEIF))
             {
@@ -330,6 +330,10 @@ namespace Renvilia.PHP.Formatter
                     _whitespace = _whitespace.TrimEnd(' ', '\t') + NewLine;
                 }
             }
+
+            // A line comment runs to its line end, so what follows it stays on the next line.
+            if (_lookbackToken1 == Tokens.T_COMMENT && !newLineRollback && !_lookbackText1.StartsWith("/*") && !_whitespace.Contains('\n'))
+                _whitespace = NewLine;
 
             PrintWhitespace();
             base.ConsumeToken(token, text, position);
