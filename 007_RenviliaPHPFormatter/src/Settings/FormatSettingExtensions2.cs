@@ -72,7 +72,7 @@ namespace Renvilia.PHP.Formatter.Settings
                         { KnownSettings.OpenBraceOnNewLineForTypes, false },
                         { KnownSettings.OpenBraceOnNewLineForFunctions, false },
                         { KnownSettings.OpenBraceOnNewLineForLambdas, false },
-                        { KnownSettings.OpenBraceOnNewLineForLambdas, false },
+                        { KnownSettings.OpenBraceOnNewLineForAnonymousClasses, false },
                         { KnownSettings.ElseOnNewLine, false },
                         { KnownSettings.CatchOnNewLine, false },
                         { KnownSettings.FinallyOnNewLine, false },
