@@ -108,7 +108,7 @@ namespace Renvilia.PHP.Formatter.Settings
                 // BraceStyle:    next_line
                 {
                     KnownSettings.OpenBraceOnNewLineForAnonymousClasses,
-                    "ij_php_anonymous_brace_style"
+                    new IntelliJRuleMeta("ij_php_anonymous_brace_style", TransformBraceStyle)
                 },
                 {
                     KnownSettings.ArrayInitializersNewLineBeforeFirstElement,
