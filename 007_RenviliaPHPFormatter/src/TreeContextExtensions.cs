@@ -277,13 +277,13 @@ namespace Renvilia.PHP.Formatter
         }
 
         /// <summary>
-        /// Performs the same test as IsInAnonymousType: a `new` with an anonymous class reference.
+        /// Tests whether the context is inside a closure or an arrow function.
         /// </summary>
         public static bool IsInLambda(this ITreeContext context, out Span position)
         {
             VerifyContext(context);
-            var newEx = context.Get<NewEx>();
-            position = newEx?.ClassNameRef is AnonymousTypeRef ? newEx.Span : Span.Invalid;
+            var lam = context.Get<LambdaFunctionExpr>();
+            position = lam != null ? lam.Span : Span.Invalid;
             return position.IsValid;
         }
 
