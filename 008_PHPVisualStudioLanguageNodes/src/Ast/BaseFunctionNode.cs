@@ -930,7 +930,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 			var function = new Function
 			{
 				Name = this.Name,
-				Summary = routinePhpDoc.GetSummary().AsLocalizedString("en"),
+				Summary = routinePhpDoc?.GetSummary().AsLocalizedString("en"),
 				ReturnSummary = returnTag?.Description.AsLocalizedString("en"),
 				TypeArguments = this.GetTypeArgumentsName(),
 				Parameters = this.GetFunctionParametersModel(),
