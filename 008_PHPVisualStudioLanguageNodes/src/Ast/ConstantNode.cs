@@ -259,9 +259,13 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         TypeRefMask ITableConstant.GetType(ITypeRefContext ctx, ICallSiteContext binding) => GetTypeInternal(ctx, binding);
 
         /// <summary>
-        /// Initializer can be null for an abstract constant; this call does not check for that.
+        /// Initializer can be null for an abstract constant; then no value is available.
         /// </summary>
-        bool ITableConstant.TryGetValue(out object value) => Initializer.TryGetValue(out value);
+        bool ITableConstant.TryGetValue(out object value)
+        {
+            value = null;
+            return Initializer != null && Initializer.TryGetValue(out value);
+        }
 
         #endregion
 
