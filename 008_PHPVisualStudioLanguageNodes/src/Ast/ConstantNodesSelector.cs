@@ -54,6 +54,16 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 
         }
 
+        void VisitDeclBody(FunctionDecl x)
+        {
+            base.VisitFunctionDecl(x);
+        }
+
+        void VisitDeclBody(MethodDecl x)
+        {
+            base.VisitMethodDecl(x);
+        }
+
         #endregion
 
         #region Definitions
@@ -97,10 +107,10 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
             // bodies are counted once.
             node.Ast.VisitMe(new ConstantNodesSelector(node, node, result));    // DECLARED CONSTANTS
             foreach (var f in node.Functions)
-                f.FunctionDecl.VisitMe(new ConstantNodesSelector(node, f, result));
+                new ConstantNodesSelector(node, f, result).VisitDeclBody(f.FunctionDecl);
             foreach (var t in node.Types)
                 foreach (var m in t.MethodsFromDecls)
-                    m.MethodDecl.VisitMe(new ConstantNodesSelector(node, m, result));
+                    new ConstantNodesSelector(node, m, result).VisitDeclBody(m.MethodDecl);
 
             // When nothing is found, the shared empty array is returned rather than a new one.
             return (result.Count != 0) ? result.ToArray() : EmptyArray<ConstantNode>.Instance;
