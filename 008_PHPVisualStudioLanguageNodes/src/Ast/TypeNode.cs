@@ -813,8 +813,8 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
             {
                 using (HashSetPool<QualifiedName>.Scoped(out var trait_stack))
                 {
-                    // The trait fields are not copied to an array as the trait methods are.
-                    // Enumeration may happen after the pooled set has been returned to the pool.
+                    // The trait fields are copied eagerly with ToArraySafe, as the trait methods are,
+                    // so the pooled set is not used after it has been returned to the pool.
                     return GetFields(trait_stack, TypeMemberFilter.DefaultFlags);
                 }
             }
@@ -877,7 +877,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
             // from traits
             if ((filter & TypeMemberFilter.Traits) != TypeMemberFilter.Reset && Traits.Length != 0)
             {
-                result = result.ConcatSafe(this.GetMembersFromTraits<IFieldNode>(TypeHelpers.EnumerateTraitFields, visited));
+                result = result.ConcatSafe(this.GetMembersFromTraits<IFieldNode>(TypeHelpers.EnumerateTraitFields, visited).ToArraySafe());
             }
 
             for (var extension = _nodeExtensions; extension != null; extension = extension.Next)
@@ -901,7 +901,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
             // from traits
             if ((filter & TypeMemberFilter.Traits) != TypeMemberFilter.Reset && Traits.Length != 0)
             {
-                result = result.ConcatSafe(this.GetMembersFromTraits<IConstantNode>(TypeHelpers.EnumerateTraitConstants, visited));
+                result = result.ConcatSafe(this.GetMembersFromTraits<IConstantNode>(TypeHelpers.EnumerateTraitConstants, visited).ToArraySafe());
             }
 
             return result;
@@ -971,6 +971,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
                 }
 
             // type aliases
+            if (PHPDocBlock != null)
             foreach (var typeAlias in PHPDocBlock.OfType<TypeAliasTag>())
             {
                 if (!typeAlias.IsTemplateTypeArgument)
