@@ -58,7 +58,7 @@ namespace PHP.VisualStudio.Language.Nodes.Common
 
         public string Summary { get; } = null;
 
-        public NodeKind Kind => NodeKind.FieldDeconstruct;
+        public NodeKind Kind => NodeKind.Field;
 
         public string Name => MemberName.Value;
 
