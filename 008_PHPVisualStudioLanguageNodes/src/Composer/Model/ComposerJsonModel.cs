@@ -163,20 +163,29 @@ namespace PHP.VisualStudio.Language.Nodes.Composer.Model
                             {
                                 if (path.ValueKind == JsonValueKind.String)
                                 {
-                                    // The namespace is appended without a separator, so the path
-                                    // value must already end with one for the result to be a
-                                    // usable directory.
-                                    yield return new PsrRule(PsrVersion.Psr0, psr0Key, path.GetString().Trim() + ns);
+                                    // The namespace is appended after a separator, which is added
+                                    // when the path value does not already end with one.
+                                    yield return new PsrRule(PsrVersion.Psr0, psr0Key, AppendPsr0Namespace(path.GetString().Trim(), ns));
                                 }
                             }
                         }
                         else if (mapping.Value.ValueKind == JsonValueKind.String)
                         {
-                            yield return new PsrRule(PsrVersion.Psr0, psr0Key, mapping.Value.GetString().Trim() + ns);
+                            yield return new PsrRule(PsrVersion.Psr0, psr0Key, AppendPsr0Namespace(mapping.Value.GetString().Trim(), ns));
                         }
                     }
                 }
             }
+        }
+
+        private static string AppendPsr0Namespace(string path, string ns)
+        {
+            if (ns.Length == 0 || path.Length == 0 || path.EndsWith("/") || path.EndsWith("\\"))
+            {
+                return path + ns;
+            }
+
+            return path + "/" + ns;
         }
 
         /// <summary>
