@@ -321,7 +321,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
                         path.IndexOfPathSegment("livewire".AsSpan(), StringComparison.Ordinal) >= 0 ? BladeComponentMeta.BladeComponentType.LivewireView :
                             (path.IndexOfPathSegment("components".AsSpan(), StringComparison.Ordinal) >= 0 ? BladeComponentMeta.BladeComponentType.ViewComponent : BladeComponentMeta.BladeComponentType.View),
                         null,
-                        PathUtils.GetFileName(path).ToString().Replace('\\', '/'),
+                        path.ToString().Replace('\\', '/'),
                         null,
                         node.FileName,
                         ShortPosition.Invalid,
