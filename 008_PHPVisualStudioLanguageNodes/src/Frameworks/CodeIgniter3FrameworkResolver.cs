@@ -210,8 +210,9 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                                             // "models" segment.
                                             path = path.Substring(models_index + models.Length + 1);
                                             // The directory of a file directly under "models" is
-                                            // empty, so such classes get a prefix of just "/".
-                                            prefix = PathUtils.GetDirectoryName(path.AsSpan()).ToString() + "/";
+                                            // empty, so such classes get no prefix.
+                                            var dir = PathUtils.GetDirectoryName(path.AsSpan()).ToString();
+                                            prefix = dir.Length != 0 ? dir + "/" : "";
                                         }
                                     }
 
