@@ -384,12 +384,15 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                 var originalCaseId = meta.OriginalCaseId;
 
                 // The kebab-case entry is always added. Whether it is shown depends on the Kebab
-                // flag in the project's component display setting, read when the filter runs.
-                result.Add(CreateBladeComponentExpression(kebabCaseId, meta, (_, _f) => _f.Project.GetSetting(ProjectProperties.Laravel_ComponentDisplay).HasFlag(ProjectProperties.LaravelComponentDisplay.Kebab)));
+                // flag in the project's component display setting, read when the filter runs; when
+                // both ids are the same, it is the only entry and either flag shows it.
+                var sameId = string.Equals(kebabCaseId, originalCaseId, StringComparison.Ordinal);
+                var kebabFlags = sameId ? ProjectProperties.LaravelComponentDisplay.Both : ProjectProperties.LaravelComponentDisplay.Kebab;
+                result.Add(CreateBladeComponentExpression(kebabCaseId, meta, (_, _f) => (_f.Project.GetSetting(ProjectProperties.Laravel_ComponentDisplay) & kebabFlags) != 0));
 
-                // A second entry in original case is added only when the two ids differ by more
-                // than letter case, so ids that differ only in case give one entry.
-                if (!string.Equals(kebabCaseId, originalCaseId, StringComparison.OrdinalIgnoreCase))
+                // A second entry in original case is added whenever the two ids differ, including
+                // ids that differ only in letter case.
+                if (!sameId)
                 {
                     result.Add(CreateBladeComponentExpression(originalCaseId, meta, (_, _f) => _f.Project.GetSetting(ProjectProperties.Laravel_ComponentDisplay).HasFlag(ProjectProperties.LaravelComponentDisplay.OrigianlCase)));
                 }
