@@ -575,9 +575,11 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                                 mname.Equals("charset") ||
                                 mname.Equals("collation") ||
                                 mname.Equals("comment") ||
-                                mname.Value.EndsWithOrdinalIgnoreCase("index") || // unique(), index(), ...
-                                mname.Equals("fullText") ||
-                                mname.Equals("foreign")
+                                mname.Value.EndsWithOrdinalIgnoreCase("index") || // index(), dropIndex(), spatialIndex(), ...
+                                mname.Value.EndsWithOrdinalIgnoreCase("fullText") || // fullText(), dropFullText()
+                                mname.Value.EndsWithOrdinalIgnoreCase("unique") || // unique(), dropUnique()
+                                mname.Value.EndsWithOrdinalIgnoreCase("primary") || // primary(), dropPrimary()
+                                mname.Value.EndsWithOrdinalIgnoreCase("foreign") // foreign(), dropForeign()
                                 )
                             {
                                 // do nothing, ignore
