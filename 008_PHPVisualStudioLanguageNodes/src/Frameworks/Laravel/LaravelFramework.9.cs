@@ -61,7 +61,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Laravel
                         if (t.Name.Name.Value.AsSpan().EndsWith("Factory".AsSpan(), StringComparison.Ordinal))
                         {
                             var defmethod = t.LookupMethod(new Name("definition"));
-                            if (defmethod != null)
+                            if (defmethod != null && defmethod.Body != null)
                             {
                                 foreach (var ret in defmethod.Body.ElementsInScope<JumpStmt>())
                                 {
