@@ -71,14 +71,21 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             /// </summary>
             bool TryGetPhpStanNeonFileAt(ReadOnlyMemory<char> dir, out INeonValue node)
             {
+                // known to not exist
+                if (_dirs.TryGetValue(dir, out var files) && files == null)
+                {
+                    node = null;
+                    return false;
+                }
+
                 if (TryGetPhpStanNeonFile(dir, s_phpstanNeonFileNames.AsSpan(), out node))
                 {
                     return true;
                 }
                 else
                 {
-                    // cache failure too:
-                    _dirs[dir] = null;
+                    // cache failure too, keeping names already cached for this directory:
+                    _dirs.TryAdd(dir, null);
 
                     node = null;
                     return false;
@@ -94,11 +101,9 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                     return false;
                 }
 
-                // known to not exist
-                if (_dirs.TryGetValue(dir, out var files) && files == null)
-                {
-                    return false;
-                }
+                // A directory cached as null has none of the standard names; a name included
+                // from another config is still looked up.
+                _dirs.TryGetValue(dir, out var files);
 
                 foreach (var fname in fnames)
                 {
@@ -172,6 +177,11 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                 readonly PhpStanFramework _self;
                 readonly ReadOnlyMemory<char> _dir;
 
+                /// <summary>
+                /// Files on the current include chain.
+                /// </summary>
+                readonly HashSet<INeonValue> _reading = new HashSet<INeonValue>();
+
                 private TypeAliasTag[] _typeDefs;
                 /// <summary>
                 /// Rebuilt lazily when the framework's version differs from the one seen at the
@@ -223,7 +233,10 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                                 {
                                     var parameters = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
 
+                                    _reading.Clear();
+                                    _reading.Add(node);
                                     ReadParameters(dir.Span, node, parameters);
+                                    _reading.Remove(node);
                                     ApplyParameters(parameters);
                                     // The nearest directory with a config wins. Configs in parent
                                     // directories are not merged in.
@@ -269,11 +282,13 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
 
                                                     if (!string.IsNullOrEmpty(fn) &&
                                                         _self.TryGetPhpStanNeonFile(nd, new[] { fn }, out var inode) &&
-                                                        inode != node)   // remove self
+                                                        inode != node &&   // remove self
+                                                        _reading.Add(inode))
                                                     {
                                                         // Includes resolve relative to the included file's
                                                         // own directory.
                                                         ReadParameters(nd.Span, inode, parameters);
+                                                        _reading.Remove(inode);
                                                     }
                                                 }
                                             }
