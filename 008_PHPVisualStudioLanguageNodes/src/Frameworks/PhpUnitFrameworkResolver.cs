@@ -106,7 +106,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             /// </summary>
             public string DisplayName => ContainingClass.QualifiedName.ToString(TestMethod.Name.Name, false);
 
-            public string FullyQualifiedName => TestCaseKey.GetFullyQualifiedName(ContainingClass.QualifiedName, TestMethod.Name);
+            public string FullyQualifiedName => TestCaseKey.GetFullyQualifiedName(ContainingClass.QualifiedName, TestMethod.Name.Name);
 
             public int LineNumber => TestMethod.ContainingSourceUnit.GetLineFromPosition(TestMethod.Span.Start);
 
