@@ -10,10 +10,20 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.WordPress
         /// </summary>
         private static ModelContext s_Instance;
 
+        private static readonly object s_InstanceLock = new object();
+
         /// <summary>
-        /// Lazy init without locking: concurrent first calls may each build a context, last write
-        /// wins.
+        /// Lazy init under a lock: only one context is ever built and bound to the shared options.
         /// </summary>
-        public static ModelContext Instance => s_Instance ?? (s_Instance = new ModelContext(global::PHP.VisualStudio.Language.Nodes.Frameworks.WordPress.JsonHooksModel.s_Options));
+        public static ModelContext Instance
+        {
+            get
+            {
+                lock (s_InstanceLock)
+                {
+                    return s_Instance ?? (s_Instance = new ModelContext(global::PHP.VisualStudio.Language.Nodes.Frameworks.WordPress.JsonHooksModel.s_Options));
+                }
+            }
+        }
     }
 }
