@@ -54,14 +54,22 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 return Task.FromResult(true);
             }
 
-            if (_lazyTask == null)
+            var tcs = _lazyTask;
+            if (tcs == null)
             {
                 // Only the first racing caller installs its source; the others return the one
                 // already stored.
-                Interlocked.CompareExchange(ref _lazyTask, new TaskCompletionSource<bool>(), null);
+                var created = new TaskCompletionSource<bool>();
+                tcs = Interlocked.CompareExchange(ref _lazyTask, created, null) ?? created;
             }
 
-            return _lazyTask.Task;
+            // The count may have reached zero before the source was installed.
+            if (Volatile.Read(ref _count) <= 0)
+            {
+                tcs.TrySetResult(true);
+            }
+
+            return tcs.Task;
         }
 
         /// <summary>
