@@ -30,6 +30,11 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             QualifiedName.False.Name.Value,
             QualifiedName.Array.Name.Value,
             QualifiedName.Callable.Name.Value,
+            "int",
+            "float",
+            "bool",
+            "string",
+            "object",
         };
 
         /// <summary>
