@@ -156,8 +156,9 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             // The ordering also depends on the Comparison of the derived class.
             if (c != 0) return c;
             
-            // qualified name is shorter:
-            return xeparts.Length < yeparts.Length ? 1 : 0;
+            // qualified name is shorter (a prefix of the other), it sorts first, as it does when
+            // the loop above meets Name.EmptyBaseName in its place:
+            return xeparts.Length.CompareTo(yeparts.Length);
         }
 
         /// <summary>
