@@ -727,7 +727,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         public static int CountBits(this ulong n)
         {
             if (n == ulong.MaxValue)
-                return 8;
+                return 64;
 
             int c = 0;
             // Clearing bit 0 before the shift keeps the loop a plain logical shift; it ends once
