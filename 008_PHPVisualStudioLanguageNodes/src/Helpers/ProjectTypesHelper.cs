@@ -151,7 +151,8 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             if (b.IsEmpty() || a.IsEmpty()) return false;
 
             // processed_classes stops cycles in trait use; a class seen before under a, in any
-            // branch, is not examined again and gives false.
+            // branch, is not examined again and gives false, except that a is examined again
+            // against each new user of b.
             if (processed_classes.Add(a))
             {
                 // a <- b (a is inheritted from b)
@@ -190,8 +191,16 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                             {
                                 // Both sides are walked: a may be a trait used by b's hierarchy,
                                 // or b a trait used by a's.
-                                if (a == user.QualifiedName || this.IsSameMemberOf(processed_classes, a, user.QualifiedName, methodName, castObjects, processTraits: true))
+                                if (a == user.QualifiedName)
                                     return true;
+
+                                // each user of b is walked once; a is released so it can be compared with it
+                                if (processed_classes.Add(user.QualifiedName))
+                                {
+                                    processed_classes.Remove(a);
+                                    if (this.IsSameMemberOf(processed_classes, a, user.QualifiedName, methodName, castObjects, processTraits: true))
+                                        return true;
+                                }
                             }
                         }
                     }
