@@ -171,7 +171,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                         if (alias.NewName.HasValue)
                         {
                             // Foo::bar as echo; // methods need to be accessible under an alias
-                            if (!alias.NewName.Name.Equals(m.Name))
+                            if (!alias.NewName.Name.Equals(m.Name) && !adaptation.IsHidden(m.MemberOf, m.MemberName))
                             {
                                 // add symbol alias if the method name is really different
                                 yield return TraitMethod.Create(m, containingType, mtuple.tnode, qname, null);
