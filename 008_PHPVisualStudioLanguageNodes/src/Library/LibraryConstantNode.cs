@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 
 using Renvilia.PHP.ControlFlow;
 using Renvilia.PHP.ControlFlow.Analysis.Helpers;
@@ -197,12 +198,14 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 
                 if (value[0] == '\"')
                 {
-                    svalue = value.Substring(1, value.Length - 2)
-                        .Replace("\\\n", "\n")
-                        .Replace("\\\r", "\r")
-                        .Replace("\\\t", "\t")
-                        .Replace("\\\"", "\"")
-                        .Replace("\\\\", "\\");
+                    // decoded in one pass, so "\\n" gives a backslash and 'n', not a line break
+                    svalue = Regex.Replace(value.Substring(1, value.Length - 2), @"\\([nrt""\\])", m => m.Groups[1].Value switch
+                    {
+                        "n" => "\n",
+                        "r" => "\r",
+                        "t" => "\t",
+                        var c => c,
+                    });
                     return true;
                 }
             }
