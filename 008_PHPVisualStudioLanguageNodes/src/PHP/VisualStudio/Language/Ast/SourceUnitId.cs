@@ -40,5 +40,10 @@ namespace PHP.VisualStudio.Language.Ast
         {
             return other.HashCode == HashCode;
         }
+
+        public override int GetHashCode()
+        {
+            return HashCode;
+        }
     }
 }
