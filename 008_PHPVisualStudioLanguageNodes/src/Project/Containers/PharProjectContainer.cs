@@ -148,7 +148,12 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Containers
                 return null;
             }
 
-            // remove the project path prefix:
+            // remove the scheme and the project path prefix:
+            if (fakeFullPath.StartsWith(PharFileScheme, StringComparison.OrdinalIgnoreCase))
+            {
+                fakeFullPath = fakeFullPath.Substring(PharFileScheme.Length);
+            }
+
             if (PathUtils.IsSubPath(PharFilePath.AsSpan(), fakeFullPath.AsSpan(), out var relative, StringComparison.InvariantCultureIgnoreCase))
             {
                 fakeFullPath = relative.ToString();
