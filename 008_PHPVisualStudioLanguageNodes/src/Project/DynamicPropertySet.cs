@@ -231,9 +231,9 @@ namespace PHP.VisualStudio.Language.Nodes.Project
 						Cleanup();
 					}
 
-					// The sequence is lazy and is enumerated after the lock is released, so it
-					// reads the live dictionaries without the lock.
-					return clz.Properties.Values.Where(p => p.PropertyType.Count != 0).Select(p => new KeyValuePair<VariableName, DynamicPropertyType[]>(p.PropertyName, p.PropertyType.ToArray()));
+					// The sequence is built while the lock is held, so callers never read
+					// the live dictionaries.
+					return clz.Properties.Values.Where(p => p.PropertyType.Count != 0).Select(p => new KeyValuePair<VariableName, DynamicPropertyType[]>(p.PropertyName, p.PropertyType.ToArray())).ToArray();
 				}
 
 				return null;
