@@ -303,11 +303,11 @@ namespace PHP.VisualStudio.Language.Nodes.Project.Helpers
                         Cleanup();
                     }
 
-                    // The sequence is evaluated lazily after the lock is released, so it reads the
-                    // live dictionaries without the lock.
+                    // The sequence is evaluated while the lock is held, so callers get a snapshot.
                     return props.Properties
                         .Where(p => p.Value.PropertyType.Count != 0)
-                        .Select(p => new DynamicPropertyVar(props.TypeRefContext, new DynamicPropertyKey(className, p.Key), p.Value.PropertyType));
+                        .Select(p => new DynamicPropertyVar(props.TypeRefContext, new DynamicPropertyKey(className, p.Key), p.Value.PropertyType))
+                        .ToList();
                 }
 
                 return Enumerable.Empty<DynamicPropertyVar>();
