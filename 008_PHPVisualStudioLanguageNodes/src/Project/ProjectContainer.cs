@@ -1013,6 +1013,8 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             _analysis.SourceFileAnalysed -= Analysis_SourceFileAnalysed;
             _frameworks.CollectionChanged -= Frameworks_CollectionChanged;
             _frameworks.Clear();
+            _frameworkSessions.Values.ForEach(session => session.Dispose());
+            _frameworkSessions = new Dictionary<IPhpFramework, IPhpFrameworkProjectSession>();
             _tables.Dispose();
             _analysis.Dispose();
 
