@@ -210,14 +210,23 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         }
 
         /// <summary>
-        /// Walks the list without taking the lock, so it can run while a writer changes the list.
+        /// Copies the list under the read lock and walks the copy, so writers may change the list meanwhile.
         /// </summary>
         internal IEnumerable<T> EnumerateNodes()
         {
-            var lnode = _list.First;
-            while (lnode != null)
+            object[] items;
+            _rwLock.EnterReadLock();
+            try
             {
-                var item = lnode.Value;
+                items = _list.ToArray();
+            }
+            finally
+            {
+                _rwLock.ExitReadLock();
+            }
+
+            foreach (var item in items)
+            {
                 if (item is T[] array)
                 {
                     for (int i = 0; i < array.Length; i++)
@@ -227,10 +236,8 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                 }
                 else
                 {
-                    yield return (T)lnode.Value;
+                    yield return (T)item;
                 }
-
-                lnode = lnode.Next;
             }
         }
 
