@@ -67,7 +67,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
 
             public void Dispose()
             {
-                _project.Frameworks.CollectionChanged -= Frameworks_CollectionChanged;
+                _project.FrameworksInternal.CollectionChanged -= Frameworks_CollectionChanged;
             }
 
             /// <summary>
