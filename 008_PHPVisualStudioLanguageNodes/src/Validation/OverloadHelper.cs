@@ -184,9 +184,8 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                 {
                     for (int i = 0; i < members.Count; i++)
                     {
-                        // The merged base itself is passed on every iteration, so each pass checks
-                        // the same node.
-                        CheckOverrides(@base, overrideMethod, traitUseSpan, out err);
+                        // Each pass checks one candidate declaration of the merged base.
+                        CheckOverrides((IMethodNode)members[i], overrideMethod, traitUseSpan, out err);
 
                         if (err == null)
                         {
@@ -278,7 +277,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                 {
                     for (int i = 0; i < members.Count; i++)
                     {
-                        CheckOverrides(@base, overrideField, traitUseSpan, out err);
+                        CheckOverrides(members[i], overrideField, traitUseSpan, out err);
 
                         if (err == null)
                         {
@@ -343,11 +342,12 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
         {
             switch (overrideAttrs.Visibility())
             {
-                // Visibility may only widen. A public override needs a public base, and a
-                // protected override fails only against a private base. Private or unspecified
-                // visibility never fails.
-                case PhpMemberAttributes.Public: return baseAttrs.Visibility() == PhpMemberAttributes.Public;
-                case PhpMemberAttributes.Protected: return baseAttrs.Visibility() != PhpMemberAttributes.Private;
+                // Visibility may only widen. A public override always passes, a protected
+                // override fails only against a public base, and a private override needs a
+                // private base. Unspecified visibility never fails.
+                case PhpMemberAttributes.Public: return true;
+                case PhpMemberAttributes.Protected: return baseAttrs.Visibility() != PhpMemberAttributes.Public;
+                case PhpMemberAttributes.Private: return baseAttrs.Visibility() == PhpMemberAttributes.Private;
                 default: return true;
             }
         }
