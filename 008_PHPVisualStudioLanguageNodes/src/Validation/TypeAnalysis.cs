@@ -132,13 +132,12 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                             checker.AddBase(baseref, tdecl.BaseClass);
                         }
                     }
-                    else if (_reportUnknown)
+                    else
                     {
-                        // Marking the base as unknown is only done when unknown types are
-                        // reported; otherwise a missing parent is silently ignored and the type is
-                        // checked as if it had no base.
+                        // A missing parent always marks the base as unknown; the error itself is
+                        // only reported when unknown types are reported.
                         checker.MarkUnknownBase();
-                        OnError(new UnknownTypeError(tdecl.BaseClass));
+                        if (_reportUnknown) OnError(new UnknownTypeError(tdecl.BaseClass));
                     }
                 }
             }
