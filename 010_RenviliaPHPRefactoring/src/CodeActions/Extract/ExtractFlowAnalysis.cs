@@ -155,6 +155,11 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Extract
                     // ignored entirely.
                     if (x.ContainingElement is IAssignmentEx asgn && asgn.Target == x)
                     {
+                        if (asgn is ValueAssignEx compound && compound.Operation != Operations.AssignValue)
+                        {
+                            Read(x.VarName);
+                        }
+
                         Write(x.VarName);
                     }
                     else
