@@ -41,12 +41,17 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                         // when there were no index:
                         if (AstUtils.IsAllWithoutIndex(arrayExpr.Items))
                         {
-                            // Drops the one-character brackets at each end; a long array(...)
-                            // literal would leave different text, so this relies on short syntax.
-                            var items_span = arrayExpr.Span.Slice(1, arrayExpr.Span.Length - 2);
+                            // Drops everything up to the opening bracket or parenthesis and the
+                            // closing character, so both [...] and array(...) literals work.
+                            var array_span = arrayExpr.Span;
                             // Trimming spaces, tabs and commas removes a trailing comma, so "[1,
                             // 2,]" yields "1, 2".
-                            result.Add(new SimpleCodeAction("spread operator is unnecessary", KnownCodeActions.RemoveUnnecessarySpread, param.Span, (tokens) => tokens.GetTextAsSpan(items_span).Trim(" \t,".AsSpan()).ToString()));
+                            result.Add(new SimpleCodeAction("spread operator is unnecessary", KnownCodeActions.RemoveUnnecessarySpread, param.Span, (tokens) =>
+                            {
+                                var text = tokens.GetTextAsSpan(array_span);
+                                int open = text.IndexOfAny('[', '(');
+                                return text.Slice(open + 1, text.Length - open - 2).Trim(" \t,".AsSpan()).ToString();
+                            }));
                         }
                     }
                 }
