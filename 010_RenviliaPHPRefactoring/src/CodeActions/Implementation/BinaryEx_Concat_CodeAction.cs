@@ -225,9 +225,11 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                     AppendAsStringInterpolation(sb, exprs, from + 1, tokens);
 
                     var last = curlen < sb.Length ? sb[curlen] : '\0';
-                    // If the following text starts with an identifier character or bracket, braces
+                    // If the following text starts with an identifier character, bracket, "->" or "?->", braces
                     // are needed, e.g. $a . "b" gives "{$a}b" rather than "$ab".
-                    bool isIdentifier = (last == '_' || char.IsLetterOrDigit(last) || last == '[' || last == '{');
+                    bool isIdentifier = (last == '_' || char.IsLetterOrDigit(last) || last == '[' || last == '{'
+                        || (last == '-' && curlen + 1 < sb.Length && sb[curlen + 1] == '>')
+                        || (last == '?' && curlen + 2 < sb.Length && sb[curlen + 1] == '-' && sb[curlen + 2] == '>'));
 
                     if (varuse.IsMemberOf != null)
                     {
