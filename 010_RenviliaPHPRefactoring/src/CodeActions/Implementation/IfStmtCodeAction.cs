@@ -145,7 +145,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
         }
 
         /// <summary>
-        /// Parses the body alone and shifts every break that would leave it by one level, because
+        /// Parses the body alone and shifts every break or continue that would leave it by one level, because
         /// the new switch adds a level.
         /// </summary>
         private static string AddBreakLevel(string code)
@@ -168,8 +168,8 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
 
             List<(Span, string)> list = new();
 
-            // Only break statements are adjusted; continue statements are left as they are.
-            var breaks = ast.ElementsInScope<JumpStmt>().Where(x => x.Type == JumpStmt.Types.Break);
+            // Break and continue statements are adjusted.
+            var breaks = ast.ElementsInScope<JumpStmt>().Where(x => x.Type == JumpStmt.Types.Break || x.Type == JumpStmt.Types.Continue);
             foreach (var b in breaks)
             {
                 var loops = 0;
