@@ -128,12 +128,14 @@ namespace Renvilia.PHP.Refactoring
             {
                 if (node.TypeNames.Count > 0)
                 {
-                    // Every iteration writes the same key, so with several type names only the
-                    // last base found is kept.
+                    // Every iteration uses the same key, so the bases found for all type names
+                    // are collected into one scope.
                     for (int i = 0; i < node.TypeNames.Count; ++i)
                     {
                         VariableName fieldName = new VariableName(node.ElementName);
-                        members[fieldName] = new MemberScope(new HashSet<QualifiedName> { types.FindBaseWithField(node.TypeNames[i], node.ElementName) }, privateMatch: node.IsPrivate());
+                        if (!members.TryGetValue(fieldName, out MemberScope fieldScope))
+                            members[fieldName] = fieldScope = new MemberScope(new HashSet<QualifiedName>(), privateMatch: node.IsPrivate());
+                        fieldScope.MemberOf.Add(types.FindBaseWithField(node.TypeNames[i], node.ElementName));
                     }
                 }
                 else
@@ -194,12 +196,14 @@ namespace Renvilia.PHP.Refactoring
             Dictionary<VariableName, MemberScope> members = new(1);
             if (node.TypeNames != null)
             {
-                // As with fields, the same key is overwritten per type name; an empty list gives
-                // an empty context, unlike the method and field cases.
+                // As with fields, the bases for all type names are collected under one key; an
+                // empty list gives an empty context, unlike the method and field cases.
                 for (int i = 0; i < node.TypeNames.Count; ++i)
                 {
                     VariableName constName = new VariableName(node.ElementName);
-                    members[constName] = new MemberScope(new HashSet<QualifiedName> { types.FindBaseWithConstant(node.TypeNames[i], node.ElementName) }, privateMatch: node.IsPrivate());
+                    if (!members.TryGetValue(constName, out MemberScope constScope))
+                        members[constName] = constScope = new MemberScope(new HashSet<QualifiedName>(), privateMatch: node.IsPrivate());
+                    constScope.MemberOf.Add(types.FindBaseWithConstant(node.TypeNames[i], node.ElementName));
                 }
             }
             return new FindMemberSearchContext<VariableName>(members);
