@@ -122,7 +122,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                 if ((_node.NodeKind & NodeKind.FunctionDecl) != 0)
                 {
                     // user is interested in exact reference, we have to check full name
-                    if (x.FullName.OriginalName == _qname)
+                    if (x.FullName.OriginalName == _qname || x.FullName.Name.QualifiedName == _qname)
                     {
                         AddReference(x.NameSpan, x, ContextVisitor.TypeNameMatch.Safe);
                     }
