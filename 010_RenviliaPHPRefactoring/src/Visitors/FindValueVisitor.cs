@@ -39,10 +39,10 @@ namespace Renvilia.PHP.Refactoring.Visitors
             if (node.Value == _value)
             {
                 // A literal that resolves to a symbol counts only when its category equals the one
-                // searched for; a null category matches only a null category.
+                // searched for; an uncategorised search accepts any category.
                 if (TryResolveSymbol(node, out var targetKind, out _, out var category, NodeKind.AllByNameKind))
                 {
-                    if (category == _category)
+                    if (_category == null || category == _category)
                     {
                         AddReference(node.Span, node);
                     }
