@@ -289,7 +289,7 @@ namespace Renvilia.PHP.TestAdapter.PHPUnit
 						ILangElement testsBody = testsFunc.Body;
 						// Tests nested in describe carry the backquoted description as a prefix;
 						// nested describes add their prefixes one after another.
-						SelectPestTestsToList(list, sourcepath, testsBody ?? testsFunc.Expression, testSuites, $"`{describeArg.Value}` → ");
+						SelectPestTestsToList(list, sourcepath, testsBody ?? testsFunc.Expression, testSuites, $"{prefix}`{describeArg.Value}` → ");
 					}
 				}
 			}
