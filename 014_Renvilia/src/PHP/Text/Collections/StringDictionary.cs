@@ -108,6 +108,8 @@ namespace Renvilia.PHP.Text.Collections
         /// </summary>
         bool Add(ReadOnlySpan<char> key, StringComparison comparison, TValue value, bool overwrite = false)
         {
+            lock (_dict)
+            {
             // The bound only grows. It is reset only by Clear.
             _maxKeyLength = Math.Max(_maxKeyLength, key.Length);
 
@@ -158,6 +160,7 @@ namespace Renvilia.PHP.Text.Collections
                 _dict[hash] = list = new Entry[2];
                 list[0] = new Entry(key.ToString(), value, comparison);
                 return true;
+            }
             }
         }
 
