@@ -58,7 +58,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.ContainedLanguage
         public Microsoft.VisualStudio.TextManager.Interop.IVsLanguageContextProvider ContainedLanguageContextProvider { get; set; }
 
         /// <inheritdoc cref="IContainedLanguageHost.DocumentPath"/>
-        public string DocumentPath => Document.Url.AbsolutePath;
+        public string DocumentPath => Document.Url.LocalPath;
 
         /// <inheritdoc cref="IContainedLanguageHost.BufferGraph"/>
         public IBufferGraph BufferGraph => this.TextView.BufferGraph;
