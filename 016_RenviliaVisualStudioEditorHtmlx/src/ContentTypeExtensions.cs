@@ -195,11 +195,14 @@ namespace Renvilia.VisualStudio.Editor.Htmlx
                 ProjectionMapping onGoingMapping = mapping;
                 var mappingEnd = onGoingMapping.SourceStart + onGoingMapping.Length;
 
-                // Artifacts are consumed in order and never revisited. Each one starting before
-                // this mapping ends is cut from the remaining piece.
+                // Artifacts are consumed in order. Each one starting before this mapping ends is
+                // cut from the remaining piece; one running past the end is kept for the next
+                // mapping.
                 while (enumerator.Current != null && enumerator.Current.Start < mappingEnd)
                 {
                     onGoingMapping = SplitMapping(onGoingMapping, new TextRange(enumerator.Current.Start, enumerator.Current.Length), splitMappings);
+                    if (enumerator.Current.Start + enumerator.Current.Length > mappingEnd)
+                        break;
                     enumerator.MoveNext();
                 }
 
