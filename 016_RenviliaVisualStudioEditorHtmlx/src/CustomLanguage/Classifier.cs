@@ -131,6 +131,14 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.CustomLanguage
                                 }
                             }
                         }
+                        else
+                        {
+                            var ct = GetClassificationTypeFromFriendlyName(x.Artifact.ClassificationType);
+                            if (ct != null)
+                            {
+                                list.Add(new ClassificationSpan(new SnapshotSpan(span.Snapshot, artifactSpan), ct));
+                            }
+                        }
                     }
                     
                     // Moves past the append text so that the next block starts at its own prepend.
