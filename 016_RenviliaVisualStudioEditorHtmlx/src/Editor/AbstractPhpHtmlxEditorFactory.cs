@@ -53,9 +53,9 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Editor
             // need it.
             var result = base.CreateEditorInstance(createEditorFlags, documentMoniker, physicalView, hierarchy, itemid, docDataExisting, out docView, out docData, out editorCaption, out commandUIGuid, out createDocumentWindowFlags);
 
-            // The cast yields null when docData is not a text buffer; the null-conditional calls
-            // below allow for that.
-            var textLines = System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(docData) as IVsTextLines;
+            // The cast yields null when docData is zero or not a text buffer; the null-conditional
+            // calls below allow for that.
+            var textLines = docData == IntPtr.Zero ? null : System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(docData) as IVsTextLines;
             SetContentType(textLines);
 
             // Metadata files must lie under the temp path and contain the metadata directory name;
