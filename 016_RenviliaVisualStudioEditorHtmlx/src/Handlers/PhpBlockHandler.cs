@@ -212,7 +212,8 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Handlers
 
                 // Skips reading text for a range that no longer fits the current snapshot, which
                 // keeps GetText within bounds.
-                if (projectedrange.Length >= 0 && projectedrange.End <= text.Length)
+                var fits = projectedrange.Length >= 0 && projectedrange.End <= text.Length;
+                if (fits)
                 {
                     // append
                     codebuilder.Append(text.GetText(projectedrange.Start, projectedrange.Length));
@@ -221,7 +222,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Handlers
                 codebuilder.Append(blk.Artifact.Append);
 
                 // Map location mapping [source range] => [projection range]
-                mappings[i] = new ProjectionMapping(projectedrange.Start, projectionOffset, projectedrange.Length, blk.ContentInclusion);
+                mappings[i] = new ProjectionMapping(projectedrange.Start, projectionOffset, fits ? projectedrange.Length : 0, blk.ContentInclusion);
             }
 
             // index to artifact corresponding to the <?php #n part of buffer
