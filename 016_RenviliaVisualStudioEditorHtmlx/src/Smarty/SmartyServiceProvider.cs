@@ -100,18 +100,21 @@ namespace Renvilia.VisualStudio.Editor.Htmlx.Smarty
             {
                 if (_smartyVariables != null)
                 {
-                    // Compute keys to return
-                    List<IFileInfo> keys = new List<IFileInfo>();
-                    foreach (IFileInfo file in _smartyVariables.Keys)
+                    lock (_smartyVariables)
                     {
-                        if (file.Project == project)
+                        // Compute keys to return
+                        List<IFileInfo> keys = new List<IFileInfo>();
+                        foreach (IFileInfo file in _smartyVariables.Keys)
                         {
-                            keys.Add(file);
+                            if (file.Project == project)
+                            {
+                                keys.Add(file);
+                            }
                         }
-                    }
-                    foreach (IFileInfo file in keys)
-                    {
-                        _smartyVariables.Remove(file);
+                        foreach (IFileInfo file in keys)
+                        {
+                            _smartyVariables.Remove(file);
+                        }
                     }
                 }
                 var analyze = project as ICommonProjectAnalysis;
