@@ -308,6 +308,10 @@ internal sealed class ElementIndex
         foreach (ElementScope scope in schema.GetScopes().Values)
         {
             string id = scope.GetValue2(30);
+            if (id == null)
+            {
+                continue;
+            }
             string name = scope.GetValue2(17);
             if (name == null)
             {
