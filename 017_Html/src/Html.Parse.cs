@@ -236,7 +236,7 @@ internal sealed class IndentedWriter
 
     internal void WriteLine()
     {
-        AppendNewLine(true, true);
+        AppendNewLine(true, false);
     }
 
     internal void WriteBreak()
