@@ -223,7 +223,7 @@ namespace Renvilia.VisualStudio.Html.Formatting
         /// </summary>
         private void FormatExternalContent(HtmlNode element, ITextRange range)
         {
-            string scriptStyleText = element.InnerText;
+            string scriptStyleText = null;
 
             if (_externalFormatters != null)
             {
