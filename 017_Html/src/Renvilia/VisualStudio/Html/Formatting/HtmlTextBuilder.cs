@@ -245,7 +245,7 @@ namespace Renvilia.VisualStudio.Html.Formatting
 
         internal void SoftLineBreak()
         {
-            AppendNewLine(trimTrailingSpaces: true, forceNewLine: true);
+            AppendNewLine(trimTrailingSpaces: true, forceNewLine: false);
         }
 
         internal void HardLineBreak()
