@@ -138,6 +138,10 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 			foreach (ElementType value2 in schemaItem.ElementTypes.Values)
 			{
 				string text = value2[30];
+				if (text == null)
+				{
+					continue;
+				}
 				string text2 = value2[17];
 				if (text2 == null)
 				{
