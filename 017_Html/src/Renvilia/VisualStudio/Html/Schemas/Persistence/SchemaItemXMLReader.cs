@@ -133,7 +133,10 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 				return;
 			}
 			XmlNode complexTypeNode = curNode.SelectSingleNode("./xsd:complexType", _nsmgr);
-			elementInfo.ElementType = ReadElementType(complexTypeNode);
+			if (complexTypeNode != null)
+			{
+				elementInfo.ElementType = ReadElementType(complexTypeNode);
+			}
 		}
 
 		private void ReadAttributeInfo(IDictionary<string, AttributeInfo> attrInfos, XmlNode xmlAttrNode)
