@@ -295,8 +295,8 @@ namespace Renvilia.VisualStudio.Twig.Analysis
             }
 
             /// <summary>
-            /// Returns the only stored path that ends with the requested one; if two paths match,
-            /// SingleOrDefault throws, and no match gives a default pair with a null Key.
+            /// Returns a stored path that ends with the requested one; if several paths match,
+            /// the first one found is returned, and no match gives a default pair with a null Key.
             /// </summary>
             public KeyValuePair<string, TwigTemplate>? GetMatchingTemplate(string fname)
             {
@@ -310,7 +310,7 @@ namespace Renvilia.VisualStudio.Twig.Analysis
                 {
                     // EndsWith here is culture-sensitive and case-sensitive, although the outer
                     // key ignores case.
-                    return templates.Where(t => t.Key.EndsWith(fname)).SingleOrDefault();
+                    return templates.Where(t => t.Key.EndsWith(fname)).FirstOrDefault();
                 }
 
                 return null;
