@@ -150,8 +150,11 @@ namespace Renvilia.VisualStudio.Twig.Analysis
         {
             // Both lookups return null when no path or more than one path ends with the name, so
             // an ambiguous name never resolves.
-            var openTemplate = _openTemplates.GetMatchingTemplate(fname);
-            var fileTemplate = _fileTemplates.GetMatchingTemplate(fname);
+            KeyValuePair<string, Renvilia.Twig.Parser.TwigTemplate>? openTemplate, fileTemplate;
+            lock (_openTemplates)
+                openTemplate = _openTemplates.GetMatchingTemplate(fname);
+            lock (_fileTemplates)
+                fileTemplate = _fileTemplates.GetMatchingTemplate(fname);
             if (openTemplate != null)
             {
                 // The open template is passed over only when the file match ends with the exact
