@@ -16,7 +16,7 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
 
         static bool IsClose(char c) => c == '}' || c == '%';
 
-        static bool IsOther(char c) => c != '{' && c != '%' && c != '}';
+        static bool IsOther(char c) => c != '{' && c != '%' && c != '}' && c != '#' && c != '-';
 
         /// <summary>
         /// Two-character window holding an opening or closing half of a delimiter next to ordinary
@@ -24,7 +24,7 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
         /// </summary>
         static bool IsReduced(string str)
         {
-            return str.Length == 2 && ((IsOpen(str[0]) && IsClose(str[1])) || (IsOther(str[0]) && IsClose(str[1])) || (IsOpen(str[0]) && IsOther(str[1])));
+            return str.Length == 2 && ((str[0] == '{' && str[1] == '}') || (IsOther(str[0]) && IsClose(str[1])) || (IsOpen(str[0]) && IsOther(str[1])));
         }
 
         /// <summary>
