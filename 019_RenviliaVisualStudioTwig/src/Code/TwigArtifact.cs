@@ -140,8 +140,8 @@ namespace Renvilia.VisualStudio.Twig.Code
                 if (l.Count == 1 && l[0].Token == TwigTokens.T_START_END)
                 {
                     // Rebuilds the HTML gap between the previous region's end and this tag, as
-                    // GetArtifacts does. This assumes a previous artifact exists.
-                    Span startEnd = Span.FromBounds(_previous._position.End.Position, l[0].Position.Start);
+                    // GetArtifacts does. With no previous artifact the gap starts at the document start.
+                    Span startEnd = Span.FromBounds(_previous != null ? _previous._position.End.Position : 0, l[0].Position.Start);
                     TwigArtifactToken startEndToken = new TwigArtifactToken(TwigTokens.T_INLINE_HTML, startEnd,
                         version.GetText(startEnd), new SemanticValueType(), version);
                     l.Insert(0, startEndToken);
