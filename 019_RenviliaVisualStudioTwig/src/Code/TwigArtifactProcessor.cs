@@ -124,9 +124,9 @@ namespace Renvilia.VisualStudio.Twig.Code
                     fullStart = fullEnd;
 
                     var completeRange = new TextRange(pos.Start, text2.TrimEnd(EngineUtils.Whitespaces).Length);
-                    // Uses the end of the last artifact and so needs at least one artifact before
-                    // it. The gap from there to this tag becomes an inline HTML token.
-                    var rangeBetween = Microsoft.VisualStudio.Text.Span.FromBounds(artifactCollection.Last().End, pos.Start);
+                    // Uses the end of the last artifact, or the buffer start when there is none.
+                    // The gap from there to this tag becomes an inline HTML token.
+                    var rangeBetween = Microsoft.VisualStudio.Text.Span.FromBounds(artifactCollection.Any() ? artifactCollection.Last().End : 0, pos.Start);
                     artifactCollection.Add(previousArtifact = new TwigArtifact(_buffer.CurrentSnapshot, completeRange, 2, 2, lexer, sink, previousArtifact, fullStart, lexer.CompleteState, new List<TwigArtifactToken> { new TwigArtifactToken(TwigTokens.T_INLINE_HTML, rangeBetween, originalContent.Substring(rangeBetween.Start, rangeBetween.Length), lexer.TokenValue, _buffer.CurrentSnapshot), new TwigArtifactToken(t, pos.ToVsSpan(), lexer.TokenText, lexer.TokenValue, _buffer.CurrentSnapshot) }));
                     fullEnd = lexer.CompleteState;
                 }
