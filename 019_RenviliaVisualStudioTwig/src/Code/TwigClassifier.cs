@@ -63,8 +63,8 @@ namespace Renvilia.VisualStudio.Twig.Code
             _ast.AstChanged += (a, b) =>
             {
                 // Raises the event for the whole current snapshot, because the changed range is
-                // not known. This throws if no one has subscribed to ClassificationChanged.
-                this.ClassificationChanged(this, new ClassificationChangedEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Span(0, _buffer.CurrentSnapshot.Length))));
+                // not known. Nothing is raised if no one has subscribed to ClassificationChanged.
+                this.ClassificationChanged?.Invoke(this, new ClassificationChangedEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, new Span(0, _buffer.CurrentSnapshot.Length))));
 
             };
         }
