@@ -188,11 +188,12 @@ namespace Renvilia.VisualStudio.Twig.Code
 
                     var lexer = new global::Renvilia.Twig.Parser.TwigLexer(new StringReader(phpText), errors);
 
-                    int dirtyfrom = BinarySearch(_tokens, this._dirtyFrom); // index of token at {_dirtyfrom}
+                    // index of token at {_dirtyfrom} - 1: a token ending where the edit starts may be extended by it
+                    int dirtyfrom = BinarySearch(_tokens, this._dirtyFrom - 1);
                     // Saved lexer states live only on indices that are multiples of _stateCount,
-                    // so rounding down lands on a token that carries one. Example: dirty token
-                    // index 27 becomes 20.
-                    dirtyfrom -= dirtyfrom % _stateCount; // indices which store state
+                    // so stepping down to the nearest such index below the dirty token lands on a
+                    // token that carries one. Example: dirty token index 27 becomes 20.
+                    dirtyfrom -= (dirtyfrom - 1) % _stateCount + 1; // indices which store state
                     // Index 0 is never resumed from; it and a token without a saved state both
                     // fall back to a full rescan from the start of the snapshot.
                     if (dirtyfrom > 0 && _tokens[dirtyfrom].State is TwigLexerState<TwigLexer.LexicalStates> state) // remove dirty tokens and initialize lexer in once of previous states
@@ -315,12 +316,12 @@ namespace Renvilia.VisualStudio.Twig.Code
             int si = this.BinarySearch(_tokens, position.Start);
             if (si >= 0)
             {
-                int ei = this.BinarySearch(_tokens, position.End);
-                // The segment covers si up to but not including ei, so the token containing the
-                // end position is left out.
-                if (ei > si)
+                int ei = this.BinarySearch(_tokens, position.End.Position - 1);
+                // The segment covers si through ei, the token containing the last position of the
+                // span.
+                if (ei >= si)
                 {
-                    return new IListSegment<TwigToken>(_tokens, si, ei - si);
+                    return new IListSegment<TwigToken>(_tokens, si, ei - si + 1);
                 }
             }
 
@@ -367,7 +368,7 @@ namespace Renvilia.VisualStudio.Twig.Code
         private void Buffer_Changed(object sender, Microsoft.VisualStudio.Text.TextContentChangedEventArgs e)
         {
             if (sender is ITextBuffer)
-                _dirtyFrom = (e.Changes.Count != 0) ? /*range*/ e.Changes.Min(c => c.OldSpan.Start) : 0;
+                _dirtyFrom = Math.Min(object.ReferenceEquals(e.Before, _currentVersion) ? int.MaxValue : _dirtyFrom, (e.Changes.Count != 0) ? /*range*/ e.Changes.Min(c => c.OldSpan.Start) : 0);
         }
     }
 }
