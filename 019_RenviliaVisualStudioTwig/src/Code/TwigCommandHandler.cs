@@ -291,9 +291,9 @@ namespace Renvilia.VisualStudio.Twig.Code
                 {
                     // No next block => we need to insert complete snippet (params + end)
                     edit.Insert(position, construct.Complete);
-                    // The caret is then measured from the insertion point, not from a "%}" that
-                    // may not exist.
-                    anchor = position;
+                    // The caret is then measured from the insertion point plus the space before
+                    // the inserted "%}", not from a "%}" that may not exist.
+                    anchor = position + 1;
                 }
                 else if (bufferContent.Substring(position, block - position).All(EngineUtils.IsWhitespace))
                 {
@@ -307,6 +307,8 @@ namespace Renvilia.VisualStudio.Twig.Code
                 {
                     // insert everything before end delimiter
                     edit.Insert(block + "%}".Length, construct.End);
+                    // Params are not inserted, so the caret lands just past the existing "%}".
+                    anchor = block - construct.Params.Length - construct.CaretOffset;
                 }
 
                 // Nothing changes in the buffer until Apply; the caret math below uses the new
@@ -315,8 +317,8 @@ namespace Renvilia.VisualStudio.Twig.Code
             }
 
             bufferContent = this._buffer.CurrentSnapshot.GetText(position, this._buffer.CurrentSnapshot.Length - position);
-            // Example: "if" inserted at 10 gives 10 + 2 + 2 - 3 = 11, the middle of the two spaces
-            // after "if".
+            // Example: "if" inserted at 10 gives 11 + 2 + 2 - 3 = 12, just past the two parameter
+            // spaces after "if".
             int caret = anchor + construct.Params.Length + "%}".Length + construct.CaretOffset;
             // A caret outside the new snapshot is skipped rather than moved, so the edit stays and
             // the caret stays put.
