@@ -72,7 +72,7 @@ namespace Renvilia.VisualStudio.Twig.Code
             var artifacts = this._artifactsGetter();
 
             // Find the mach in case 
-            int itemUnder = artifacts.GetItemContainingUsingInclusion(point.Value);
+            int itemUnder = point.HasValue ? artifacts.GetItemContainingUsingInclusion(point.Value) : -1;
             TwigArtifact match = itemUnder < 0 ? null : artifacts[itemUnder] as TwigArtifact;
 
             if (point != null && !session.IsDismissed && match != null && match.IsRangeValid)
