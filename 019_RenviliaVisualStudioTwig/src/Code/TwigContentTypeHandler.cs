@@ -59,9 +59,10 @@ namespace Renvilia.VisualStudio.Twig.Code
                     return list;
                 }));
 
-            // This relies on the factory above having set _processor; it runs only the first time
-            // the list is made for the buffer, so a fresh handler on a buffer that already holds
-            // the list would find _processor null.
+            // The factory above runs only the first time the list is made for the buffer, so a
+            // fresh handler on a buffer that already holds the list takes the processor from it.
+            if (_processor == null)
+                _processor = EditorTree.TextBuffer.Properties.GetProperty<List<IArtifactProcessor>>(typeof(List<IArtifactProcessor>)).OfType<TwigArtifactProcessor>().First();
             _processor.ArtifactsChanged += _processor_AtifactsChanged;
 
             return result;
