@@ -81,7 +81,7 @@ namespace Renvilia.VisualStudio.Twig.Code
             // Registering the margin on both the preview buffer and the template buffer lets code
             // holding either buffer find this margin under the ITwigSplitViewMargin key.
             this._buffer.Properties.AddProperty(typeof(ITwigSplitViewMargin), this);
-            this._twigBuffer.Properties.AddProperty(typeof(ITwigSplitViewMargin), this);
+            this._twigBuffer.Properties[typeof(ITwigSplitViewMargin)] = this;
 
             this._buffer.Properties[typeof(IProject)] = _project;
 
