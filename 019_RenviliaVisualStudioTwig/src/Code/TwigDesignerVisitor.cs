@@ -312,8 +312,12 @@ namespace Renvilia.VisualStudio.Twig.Code
             return false;
         }
 
+        HashSet<Statement> _inlining = new HashSet<Statement>();
+
         void VisitExternal(Statement stmt, Span span)
         {
+            if (!_inlining.Add(stmt))
+                return;
             // Saves and restores the mapping flag rather than setting it back to true, so nested
             // inlining keeps mapping off until the outermost call finishes. The single span added
             // afterwards covers everything appended, e.g. start 10 and end length 50 gives
@@ -322,8 +326,10 @@ namespace Renvilia.VisualStudio.Twig.Code
             int start = _builder.Length;
             _applyMapping = false;
             VisitElement(stmt);
+            _inlining.Remove(stmt);
             _applyMapping = oldMapping;
-            _mapping.AddSpan(span, new Span(start, _builder.Length - start));
+            if (oldMapping)
+                _mapping.AddSpan(span, new Span(start, _builder.Length - start));
         }
 
         public override void VisitDirectFcnCall(DirectFcnCall x)
