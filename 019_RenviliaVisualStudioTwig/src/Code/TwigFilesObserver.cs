@@ -135,8 +135,11 @@ namespace Renvilia.VisualStudio.Twig.Code
 
         public TwigTemplate ResolveTemplate(string fname)
         {
-            var file = _openTemplates.GetMatchingTemplate(fname);
-            var proj = _fileTemplates.GetMatchingTemplate(fname);
+            KeyValuePair<string, TwigTemplate>? file, proj;
+            lock (_openTemplates)
+                file = _openTemplates.GetMatchingTemplate(fname);
+            lock (_fileTemplates)
+                proj = _fileTemplates.GetMatchingTemplate(fname);
 
             if (file.HasValue)
             {
@@ -154,14 +157,18 @@ namespace Renvilia.VisualStudio.Twig.Code
         {
             string text = File.ReadAllText(filename);
             // _errors and _factory are shared between background parses that may run concurrently.
-            _errors.Clear();
+            TwigTemplate template;
+            lock (_errors)
+            {
+                _errors.Clear();
 
-            TwigTemplate template = new TwigTemplate("index", null, filename,
+                template = new TwigTemplate("index", null, filename,
                                                         new CompliantTwigLexer(new TwigLexer(new StringReader(text), _errors)),
                                                         LineBreaks.Create(text),
                                                         _filters);
 
-            template.Parse(_factory, _errors, null);
+                template.Parse(_factory, _errors, null);
+            }
 
             FileOpened(templates, filename, template);
         }
@@ -169,7 +176,7 @@ namespace Renvilia.VisualStudio.Twig.Code
         void FileOpened(TemplateDictionary templates, string fname, TwigTemplate template)
         {
             // The lock guards the dictionary against concurrent background parses and editor
-            // events. Readers in ResolveTemplate do not take it.
+            // events. Readers in ResolveTemplate take it as well.
             lock (templates)
             {
                 templates.AddTemplate(fname, template);
