@@ -112,6 +112,8 @@ namespace Renvilia.VisualStudio.Twig.Code
 
         public void Dispose()
         {
+            _project.Frameworks.CollectionChanged -= Frameworks_CollectionChanged;
+            _timer.Dispose();
         }
 
         public ITextViewMargin GetTextViewMargin(string marginName) => this;
