@@ -117,9 +117,9 @@ namespace Renvilia.VisualStudio.Twig.Code
         #region IFunctionNode Members
 
         /// <summary>
-        /// Throws if the macro has no return type.
+        /// Returns null if the macro has no return type.
         /// </summary>
-        public string ReturnType { get { return this._macro.ReturnType.QualifiedName.Value.Name.Value; } }
+        public string ReturnType { get { var returnType = this._macro.ReturnType; return returnType == null ? null : returnType.QualifiedName.Value.Name.Value; } }
 
         public string ReturnSummary { get { return string.Empty; } }
 
