@@ -111,10 +111,10 @@ namespace Renvilia.VisualStudio.Twig.Code
                 _twigBuffer = twigBuffers.First();
 
                 var provider = TwigAstProvider.GetProvider(_twigBuffer);
-                provider.AstChanged += Ast_AstChanged;
-                // Subscribing before Update means the AST built by this call already raises
-                // AstChanged into this margin.
                 provider.Update();
+                // Subscribing after Update means the AST built by this call does not raise
+                // AstChanged into this margin before it is fully constructed.
+                provider.AstChanged += Ast_AstChanged;
             }
 
             _buffer = textBufferFactoryService.CreateTextBuffer(html, contentTypeRegistryService.GetContentType("GeneratedPhp"));
@@ -221,7 +221,7 @@ namespace Renvilia.VisualStudio.Twig.Code
                     var compiler = new TwigCompiler();
                     // The line breaks of the Twig text are stored in _lines while they are passed
                     // to the compiler.
-                    var compiled = compiler.Compile(provider.Template, _lines = LineBreaks.Create(_textView.TextBuffer.CurrentSnapshot.GetText()), new List<CompliantTwigLexer.LineBlock>());
+                    var compiled = compiler.Compile(provider.Template, _lines = LineBreaks.Create(_twigBuffer.CurrentSnapshot.GetText()), new List<CompliantTwigLexer.LineBlock>());
                     _mapping = compiler.SpanMapping;
 
                     _buffer.Replace(new Span(0, _buffer.CurrentSnapshot.Length), compiled);
@@ -384,6 +384,11 @@ namespace Renvilia.VisualStudio.Twig.Code
 
         public void Dispose()
         {
+            TwigAstProvider.GetProvider(_twigBuffer).AstChanged -= Ast_AstChanged;
+            _textView.LayoutChanged -= _textView_LayoutChanged;
+            _view.LayoutChanged -= _view_LayoutChanged;
+            _textView.ViewportWidthChanged -= FixWidth;
+            ViewHost.Close();
         }
 
         #endregion
