@@ -215,9 +215,10 @@ namespace Renvilia.VisualStudio.Twig.SplitView
 
         public IEnumerable<ITagSpan<TextMarkerTag>> GetTags(NormalizedSnapshotSpanCollection spans)
         {
-            // Returns the single cached tag whatever spans are asked for; it may be null when
-            // nothing matched.
-            return new ITagSpan<TextMarkerTag>[] { _tag };
+            // Returns the single cached tag whatever spans are asked for; nothing is returned
+            // when nothing matched.
+            var tag = _tag;
+            return tag == null ? Enumerable.Empty<ITagSpan<TextMarkerTag>>() : new ITagSpan<TextMarkerTag>[] { tag };
         }
 
     }
