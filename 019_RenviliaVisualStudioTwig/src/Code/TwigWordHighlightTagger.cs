@@ -127,8 +127,8 @@ namespace Renvilia.VisualStudio.Twig.Code
                     }
                 }
             }
-            // Returning null, not an empty list, when the caret is not on a known variable.
-            return null;
+            // Returning an empty list when the caret is not on a known variable.
+            return new List<ITagSpan<TextMarkerTag>>();
         }
 
         internal class TwigHighlightedReferenceTag : TextMarkerTag
