@@ -273,13 +273,24 @@ namespace Renvilia.VisualStudio.Twig.Command
 
             // For example, caret 10, "%}" at d = 11 and Params " condition " (11 chars) with
             // offset -3 gives 11 + 11 + 2 - 3 = 21. That puts the caret inside the inserted
-            // parameters. When d is -1 the result has no such meaning, and the range check below
-            // is the only guard.
+            // parameters.
             int caret_pos = d + construct.Params.Length + 2 + construct.CaretOffset;
 
-            // point.Snapshot is still the pre-edit snapshot, so this bound does not include the
-            // inserted text.
-            if (caret_pos >= 0 && caret_pos <= point.Snapshot.Length)
+            if (d < 0 || (b >= 0 && d >= b))
+            {
+                // The whole construct was inserted at the caret, so the closing "%}" lies inside it.
+                int e = construct.Complete.IndexOf("%}", StringComparison.Ordinal);
+                caret_pos = e < 0 ? -1 : point.Position + e + 2 + construct.CaretOffset;
+            }
+            else if (!text.Substring(0, d - point.Position).All(EngineUtils.IsWhitespace))
+            {
+                // Params were not inserted, so the caret goes just past the existing "%}".
+                caret_pos = d + 2;
+            }
+
+            // The bound is taken from the buffer's current snapshot, so it includes the inserted
+            // text.
+            if (caret_pos >= 0 && caret_pos <= point.Snapshot.TextBuffer.CurrentSnapshot.Length)
             {
                 SetCaretPos(view, caret_pos);
             }
