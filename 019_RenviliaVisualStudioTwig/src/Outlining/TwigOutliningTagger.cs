@@ -169,7 +169,7 @@ namespace Renvilia.VisualStudio.Twig.Outlining
 
             PHP.Text.Span position = template.Position;
 
-            if (template.Parent == null || template.Blocks.Count == 0 || position.Length <= 0)
+            if (template.Parent == null || template.Blocks.Count == 0 || position.Length <= 0 || position.Start + position.Length > text.Length)
             {
                 return;
             }
@@ -197,7 +197,7 @@ namespace Renvilia.VisualStudio.Twig.Outlining
         {
             PHP.Text.Span position = block.Span;
 
-            if (position.Length <= 0)
+            if (position.Length <= 0 || position.Start + position.Length > text.Length)
             {
                 return;
             }
@@ -226,7 +226,8 @@ namespace Renvilia.VisualStudio.Twig.Outlining
             // The macro name is needed so the region can start after it.
             PHP.Text.Span identifier = macro.Name.Span;
 
-            if (position.Length <= 0 || identifier.Length <= 0)
+            if (position.Length <= 0 || identifier.Length <= 0
+                || position.Start + position.Length > text.Length || identifier.Start + identifier.Length > text.Length)
             {
                 return;
             }
@@ -235,8 +236,9 @@ namespace Renvilia.VisualStudio.Twig.Outlining
 
             string txt = text.Substring(position.Start, position.Length).TrimEnd(_whitespace);
 
-            // The shift uses the name length from the start of the macro span, e.g. a span at 100
-            // with name "foo" starts the region at 103.
+            // The parser gives the name the span of the whole opening tag, which starts with the
+            // macro span, so the region starts right after its "%}": "{% macro foo() %}" at 100
+            // starts the region at 117.
             Span shiftedPosition = new Span(position.Start + identifierText.Length, txt.Length - identifierText.Length);
 
             tags.Add(new TagSpan<PhpBlockTag>(
