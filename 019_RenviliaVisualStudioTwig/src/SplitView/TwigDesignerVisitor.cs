@@ -413,7 +413,7 @@ namespace Renvilia.VisualStudio.Twig.SplitView
                     if (x.FullName.Name.QualifiedName == Parent && x.IsMemberOf != null)
                     {
                         var block = ResolveBlock(_template.Blocks, method.Name.Name.ToString());
-                        if (block != null)
+                        if (block != null && block != method)
                         {
                             VisitExternal(block.Body, x.Span);
                         }
@@ -471,9 +471,14 @@ namespace Renvilia.VisualStudio.Twig.SplitView
         bool IsParamOfEscape(LangElement x) =>
             x.ContainingElement is DirectFcnCall parent && StringUtils.EqualsOrdinalIgnoreCase(parent.FullName.Name.QualifiedName.Name.Value, "twig_escape_filter");
 
+        /// <summary>
+        /// Bodies being inlined, so a template that includes itself is not inlined again.
+        /// </summary>
+        private readonly HashSet<Statement> _inlining = new HashSet<Statement>();
+
         void VisitExternal(Statement stmt, Span span)
         {
-            if (stmt != null)
+            if (stmt != null && _inlining.Add(stmt))
             {
                 // The previous flag is restored rather than set to true, so nested external visits
                 // stay unmapped until the outermost one ends.
@@ -483,10 +488,12 @@ namespace Renvilia.VisualStudio.Twig.SplitView
                 // do not apply mapping when visiting external scripts as their spans are in different context
                 _applyMapping = false;
                 VisitElement(stmt);
+                _inlining.Remove(stmt);
                 _applyMapping = applymapping;
 
-                // {fieldName} -> external source code
-                _mapping.AddSpan(span, new Span(startText, _builder.Length - startText));
+                // {fieldName} -> external source code; a nested call's span is in the other file
+                if (applymapping)
+                    _mapping.AddSpan(span, new Span(startText, _builder.Length - startText));
             }
         }
         #endregion
