@@ -101,8 +101,8 @@ namespace Renvilia.VisualStudio.Twig.SplitView
             // buffer's file, such as completion, treat it like a PHP file.
             _buffer.Properties[typeof(ITextDocument)] = textDocumentFactoryService.CreateTextDocument(_buffer,document.FilePath + ".generated.php");
 
-            //Supports Intellisense
-            _twigBuffer.Properties.AddProperty(typeof(TwigSplitViewMargin), this);
+            //Supports Intellisense; another view of the same document may have registered already
+            _twigBuffer.Properties[typeof(TwigSplitViewMargin)] = this;
 
             //Creates the textview
             _view = textEditorFactoryService.CreateTextView(_buffer, textEditorFactoryService.DefaultRoles);
@@ -113,8 +113,7 @@ namespace Renvilia.VisualStudio.Twig.SplitView
 
             //listen to ast changes
             var provider = Renvilia.VisualStudio.Twig.Code.TwigAstProvider.GetProvider(_twigBuffer);
-            // This subscription is never removed, and Dispose is empty, so the provider keeps a
-            // reference to the margin for as long as it lives.
+            // Dispose removes this subscription, so the provider does not keep the margin alive.
             provider.AstChanged += Ast_AstChanged;
 
             var opt = _view.Options;
@@ -219,7 +218,7 @@ namespace Renvilia.VisualStudio.Twig.SplitView
                     var compiler = new TwigCompiler();
                     // The line breaks are taken from the full Twig source and kept in _lines while
                     // compiling.
-                    string code = compiler.Compile(template, _lines = LineBreaks.Create(_textView.TextBuffer.CurrentSnapshot.GetText()), new List<CompliantTwigLexer.LineBlock>());
+                    string code = compiler.Compile(template, _lines = LineBreaks.Create(_twigBuffer.CurrentSnapshot.GetText()), new List<CompliantTwigLexer.LineBlock>());
 
                     _mapping = compiler.SpanMapping;
                     SetBuffer(code);
@@ -418,8 +417,8 @@ namespace Renvilia.VisualStudio.Twig.SplitView
         /// </summary>
         public bool Enable
         {
-            // A column width of exactly 0 counts as disabled.
-            get => !(this._grid.ColumnDefinitions[SplitViewIndex].Width.Value == 0d);
+            // The panel counts as enabled while it is visible.
+            get => this.Visibility == Visibility.Visible;
             set
             {
                 if (value)
@@ -440,6 +439,10 @@ namespace Renvilia.VisualStudio.Twig.SplitView
         #region IDisposable Members
         public void Dispose()
         {
+            Renvilia.VisualStudio.Twig.Code.TwigAstProvider.GetProvider(_twigBuffer).AstChanged -= Ast_AstChanged;
+            if (_twigBuffer.Properties.TryGetProperty(typeof(TwigSplitViewMargin), out object margin) && margin == this)
+                _twigBuffer.Properties.RemoveProperty(typeof(TwigSplitViewMargin));
+            ViewHost.Close();
         }
         #endregion
     }
