@@ -295,7 +295,7 @@ namespace Renvilia.PHP.WebPISetup
             var response = WebRequest.Create(webpiSetup).GetResponse();
             var stream = response.GetResponseStream();
 
-            using (var stressedFile = File.OpenWrite(webpiMsi))
+            using (var stressedFile = File.Create(webpiMsi))
             {
                 byte[] buffer = new byte[4096];
                 int bytesRead;
