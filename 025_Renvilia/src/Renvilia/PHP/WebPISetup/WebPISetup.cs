@@ -255,7 +255,7 @@ namespace Renvilia.PHP.WebPISetup
                     exepath += $@"PHP\v{flags.GetPhpMajorVersion()}.{flags.GetPhpMinorVersion()}\ext\php_xdebug.dll";
                     break;
                 case ProductIdFlags.IisExpress:
-                    exepath += @"iisexpress.exe";
+                    exepath = @"IIS Express\iisexpress.exe";
                     break;
             }
 
