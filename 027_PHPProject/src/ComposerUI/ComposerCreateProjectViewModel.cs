@@ -190,6 +190,7 @@ namespace PHP.Project.ComposerUI
             // Output cannot be cancelled while the catalog loads; finally always turns it back on.
             _executeViewModel.SetCancellableSafe(false);
 
+            var phpNotFound = false;
             try
             {
                 using (var executor = commander.CreateComposerCommander())
@@ -205,6 +206,7 @@ namespace PHP.Project.ComposerUI
             {
                 // PHP was not found, most likely
                 LastMessage = LastMessageProvider.PhpNotFound;
+                phpNotFound = true;
             }
             catch (Exception ex)
             {
@@ -231,7 +233,8 @@ namespace PHP.Project.ComposerUI
             LoadingRepositoryControlVisibility = Visibility.Collapsed;
             FilteredRepositoryListVisibility = Visibility.Visible;
 
-            StartFilter();
+            if (!phpNotFound)
+                StartFilter();
         }
 
         private static bool IsCriticalException(Exception ex)
@@ -362,7 +365,8 @@ namespace PHP.Project.ComposerUI
                 return;
             }
 
-            var filter = this._filterText.Trim();
+            var filterText = this._filterText;
+            var filter = filterText.Trim();
 
             IPackagesProvider packages = null;
             // An empty filter leaves packages null and returns, so the old result list stays and
@@ -396,17 +400,17 @@ namespace PHP.Project.ComposerUI
             var catalogItems = new PackageViewModelVirtualizingCollection(packages, rootPackage);
 
             // continue only if the filter value is the same
-            if (filter != this._filterText)
+            if (filterText != this._filterText)
                 return;
 
             await _dispatcher.BeginInvoke(new Action(() =>
             {
                 // continue only if the filter value is the same
-                if (filter != this._filterText)
+                if (filterText != this._filterText)
                     return;
 
                 this.FilteredPackages = catalogItems;
-                this._currentFilter = filter;
+                this._currentFilter = filterText;
 
                 // The first result's details are loaded so the right panel is filled before the
                 // user selects anything.
