@@ -284,7 +284,7 @@ namespace PHP.Project.ComposerUI
             lock (_lock) {
                 // A command equal to one already queued or the one running now is dropped instead
                 // of running twice.
-                if (_commandQueue.Contains(info) || info.Equals(_currentCommand))
+                if (_commandQueue.Contains(info) || (_isExecutingCommand && info.Equals(_currentCommand)))
                     // redundant command
                     return;
                 _commandQueue.Enqueue(info);
@@ -393,7 +393,7 @@ namespace PHP.Project.ComposerUI
 
         /// <summary>
         /// Runs on the UI thread. Every line becomes a paragraph; a line starting "composer " with
-        /// "&lt;error&gt;" or "&lt;warning&gt;" next gets its next few characters colored.
+        /// "&lt;error&gt;" or "&lt;warning&gt;" next gets that tag colored.
         /// </summary>
         private void WriteLines(string text, bool forceError)
         {
@@ -408,8 +408,8 @@ namespace PHP.Project.ComposerUI
                 var processedLine = line;
                 var paragraph = new Paragraph();
                 if (processedLine.StartsWith("composer ")) {
-                    paragraph.Inlines.Add(new Run(processedLine.Substring(0, 4)));
-                    processedLine = processedLine.Length > 4 ? processedLine.Substring(4) : string.Empty;
+                    paragraph.Inlines.Add(new Run(processedLine.Substring(0, 9)));
+                    processedLine = processedLine.Length > 9 ? processedLine.Substring(9) : string.Empty;
 
                     if (processedLine.StartsWith("<error>")) {
                         this.WithErrors = true;
@@ -420,15 +420,15 @@ namespace PHP.Project.ComposerUI
                             _failedCommands.Add(arguments[1]);
                         }
 
-                        paragraph.Inlines.Add(new Run(processedLine.Substring(0, 4)) {
+                        paragraph.Inlines.Add(new Run(processedLine.Substring(0, 7)) {
                             Foreground = Brushes.Red
                         });
-                        processedLine = processedLine.Length > 4 ? processedLine.Substring(4) : string.Empty;
+                        processedLine = processedLine.Length > 7 ? processedLine.Substring(7) : string.Empty;
                     } else if (processedLine.StartsWith("<warning>")) {
-                        paragraph.Inlines.Add(new Run(processedLine.Substring(0, 4)) {
+                        paragraph.Inlines.Add(new Run(processedLine.Substring(0, 9)) {
                             Foreground = Brushes.Yellow
                         });
-                        processedLine = processedLine.Length > 4 ? processedLine.Substring(4) : string.Empty;
+                        processedLine = processedLine.Length > 9 ? processedLine.Substring(9) : string.Empty;
                     }
                 }
                 paragraph.Inlines.Add(new Run(processedLine));
