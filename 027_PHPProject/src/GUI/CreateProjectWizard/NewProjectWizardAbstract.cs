@@ -205,11 +205,10 @@ namespace PHP.Project.GUI.CreateProjectWizard
         /// </summary>
         public T GetProperty<T>(PropertyKey<T> key)
         {
-            // A missing key leaves value null, so for a non-nullable value type T the cast throws
-            // instead of returning a default.
+            // A missing key leaves value null, which is returned as the default of T.
             _settingsDictionary.TryGetValue(key.Key, out var value);
 
-            return (T)value;
+            return value == null ? default : (T)value;
         }
 
         /// <summary>
