@@ -238,8 +238,8 @@ namespace PHP.Project.GUI
 		}
 
 		/// <summary>
-		/// This is async void, so exceptions from OnFinishAsync are tracked here. The dialog still
-		/// closes afterwards unless Cancel was set.
+		/// This is async void, so exceptions from OnFinishAsync are tracked here. The dialog stays
+		/// open when one is thrown or when Cancel was set.
 		/// </summary>
 		private async void Finish_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
@@ -252,6 +252,7 @@ namespace PHP.Project.GUI
 			catch (Exception ex)
 			{
 				TrackHelpers.TrackException(ex);
+				return;
 			}
 
 			if (args.Cancel == true)
