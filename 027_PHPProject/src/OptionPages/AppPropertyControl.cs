@@ -214,6 +214,15 @@ namespace PHP.Project.OptionPages {
                     else {
                         // On cancel the previous item is restored. If no runtime had been selected
                         // yet, IndexOf(null) returns -1 and the selection is cleared.
+                        if (_selectedRuntime != null) {
+                            if (string.IsNullOrEmpty(_selectedRuntime.RuntimeName) || _selectedRuntime.RuntimeName == "PHP") {
+                                Settings.RemoveProperty(ProjectProperties.RuntimeName);
+                            }
+                            else {
+                                Settings.SetProperty(ProjectProperties.RuntimeName, _selectedRuntime.RuntimeName);
+                            }
+                            Settings.SetProperty(ProjectProperties.RuntimeVersion, _selectedRuntime.Version);
+                        }
                         comboRuntime.SelectedIndex = comboRuntime.Items.IndexOf(_selectedRuntime);
                     }
                 }
