@@ -100,7 +100,7 @@ namespace PHP.Project.ProjectHierarchy.ProjectUpgrade
             public const string Success = "IconSuccessEncoded";
             public const string Info = "IconInfoEncoded";
             public const string Warning = "IconWarningEncoded";
-            public const string Error = "IconWarningEncoded";
+            public const string Error = "IconErrorEncoded";
         }
     }
 }
