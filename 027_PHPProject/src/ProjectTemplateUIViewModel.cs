@@ -29,6 +29,9 @@ namespace PHP.Project
 				{
 					NotifyPropertyChanged(nameof(Name));
 					NotifyPropertyChanged(nameof(Icon));
+					NotifyPropertyChanged(nameof(Description));
+					NotifyPropertyChanged(nameof(LearnMoreLink));
+					NotifyPropertyChanged(nameof(Requirements));
 					// "IsVisible" is raised though this type has no such property.
 					NotifyPropertyChanged("IsVisible");
 					// IsEnabled is a plain auto-property, so this notification is the only one it
