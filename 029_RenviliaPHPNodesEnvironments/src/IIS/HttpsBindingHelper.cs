@@ -167,7 +167,7 @@ namespace Renvilia.PHP.Nodes.Environments.IIS
 
         public void RemoveHttpsBinding()
         {
-            foreach (Binding binding in this._site.Bindings)
+            foreach (Binding binding in this._site.Bindings.ToList())
             {
                 if (binding.Protocol.Equals("https", StringComparison.OrdinalIgnoreCase))
                 {
