@@ -36,7 +36,11 @@ namespace Renvilia.PHP.Nodes.Environments.IIS
 			checkEnableSSL.Visible = isIisEx;
 			textIISProjectSSLUrl.Visible = isIisEx;
 
-			textIISProjectUrl.Text = _settings.IISProjectUrl;
+			// The URL box is filled only on first load so the user's typing is not overwritten.
+			if (!_initialized)
+			{
+				textIISProjectUrl.Text = _settings.IISProjectUrl;
+			}
 			checkEnableSSL.Checked = _settings.IsSslEnabled || _settings.IsSSLImplicitlyEnabled;
 			// An https project URL forces the box to be checked and locks it.
 			checkEnableSSL.Enabled = !_settings.IsSSLImplicitlyEnabled;
