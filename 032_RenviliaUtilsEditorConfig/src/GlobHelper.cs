@@ -15,7 +15,7 @@ namespace Renvilia.Utils.EditorConfig
         /// <summary>
         /// Any of these characters rules out the plain-name shortcut.
         /// </summary>
-        static readonly char[] s_globChars = new[] { '\\', '/', '*' };
+        static readonly char[] s_globChars = new[] { '\\', '/', '*', '?', '[', '{' };
 
         /// <summary>
         /// Checks if given <paramref name="c"/> is either <c>\</c> or <c>/</c>.
@@ -121,7 +121,7 @@ namespace Renvilia.Utils.EditorConfig
 
             // check whether the first element can be strictly matched to the start of a path:
             var i = glob.IndexOfAny(new[] { '/', @"\"[0] }, 1);  // check the first path segment
-            if (i > 0)
+            if (i > 0 && glob.IndexOfAny(s_globChars, 0, i) < 0)
             {
                 var more = glob.Substring(i + 1);
                 if (more == "**" || more == "*" || more == "")
@@ -198,10 +198,18 @@ namespace Renvilia.Utils.EditorConfig
                         if (braceCount > 0) result.Append('|');
                         break;
 
+                    case '?':
+                        result.Append(@"[^/\\]");
+                        break;
+
                     // escaped characters:
                     case '(':
                     case ')':
                     case '.':
+                    case '+':
+                    case '^':
+                    case '$':
+                    case '|':
                         result.Append('\\');
                         result.Append(glob[i]);
                         break;
@@ -212,8 +220,9 @@ namespace Renvilia.Utils.EditorConfig
                 }
             }
 
-            // The result is not anchored, so IsMatch finds the pattern anywhere from the given
-            // start offset.
+            // The result is not anchored at the start, so IsMatch finds the pattern anywhere from
+            // the given start offset; the match must end at a separator or the end of the path.
+            result.Append(@"(?=[/\\]|$)");
             return new Regex(result.ToString(), RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.CultureInvariant);
         }
     }
