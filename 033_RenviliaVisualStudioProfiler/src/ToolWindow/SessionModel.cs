@@ -56,9 +56,10 @@ namespace Renvilia.VisualStudio.Profiler.ToolWindow
         /// </summary>
         void UpdateTask(object stateObj)
         {
-            // Polling continues while the process runs or any discovered file has no parsed model
-            // yet, so files written just before exit are still read.
+            // Polling continues while the process runs, plus one final pass after exit when any
+            // discovered file has no parsed model yet, so files written just before exit are still read.
             bool isWaitingForRequests;
+            bool wasRunning;
 
             // while IDE can enumerate profiling files of the session
             do
@@ -67,6 +68,7 @@ namespace Renvilia.VisualStudio.Profiler.ToolWindow
                 // write output before the first enumeration.
                 Thread.Sleep(1000);
 
+                wasRunning = this.Session.IsRunning;
                 isWaitingForRequests = false;
 
                 // enumerate profiling output files
@@ -103,13 +105,13 @@ namespace Renvilia.VisualStudio.Profiler.ToolWindow
                     }
                     else if (r.Value.Model == null)
                     {
-                        // A file is known but has no model yet, which keeps the loop alive even
-                        // after the process exits.
+                        // A file is known but has no model yet, which keeps the loop alive for
+                        // one more pass after the process exits.
                         isWaitingForRequests = true;
                     }
                 }
 
-            } while (isWaitingForRequests || this.Session.IsRunning);
+            } while ((isWaitingForRequests && wasRunning) || this.Session.IsRunning);
         }
 
         /// <summary>
