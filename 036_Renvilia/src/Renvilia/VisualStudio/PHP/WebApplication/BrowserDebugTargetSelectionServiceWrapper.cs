@@ -34,7 +34,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 
                 Type tBrowserDebugTargetSelection =
                             assembly.GetType("Microsoft.VisualStudio.Web.Application.BrowserDebugTargetSelection");
-                if (tBrowserDebugTargetSelection is null)
+                if (tBrowserDebugTargetSelection is null || !tBrowserDebugTargetSelection.IsInstanceOfType(bdts))
                 {
                     return null;
                 }
