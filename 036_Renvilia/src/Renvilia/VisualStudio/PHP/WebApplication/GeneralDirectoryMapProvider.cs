@@ -90,10 +90,11 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             // Leading empty segments come from an absolute path's leading "/", so matching starts
             // at the first real name.
             int nullOrEmptyCount = GetIndexOfFirstNotNullOrEmpty(path2Parts);
+            _remoteProjectPart = nullOrEmptyCount - 1;
 
             if (TryMapRootFolder(projectFolder, nullOrEmptyCount, path2Parts))
             {
-                var partialPath = GetPartialPath(normalizedPath2, _remoteProjectPart);
+                var partialPath = _remoteProjectPart < 0 ? string.Empty : GetPartialPath(normalizedPath2, _remoteProjectPart);
                 return new DirectoryMap(_projectFolder, partialPath);
             }
             return null;
