@@ -129,7 +129,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
         }
 
         /// <summary>
-        /// Dispose holds no work, so the finalizer and Close do not release any resources.
+        /// Dispose releases the selection and solution event subscriptions; the finalizer and Close call it.
         /// </summary>
         ~PWAProject()
         {
@@ -154,6 +154,18 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 
         public void Dispose()
         {
+            if (_dwMonSelCookie != VSConstants.VSCOOKIE_NIL)
+            {
+                IVsMonitorSelection monSel = Shell.Services.IVsMonitorSelection;
+                if (monSel != null)
+                {
+                    monSel.UnadviseSelectionEvents(_dwMonSelCookie);
+                }
+                _dwMonSelCookie = VSConstants.VSCOOKIE_NIL;
+            }
+
+            (_projectSolutionEvents as IDisposable)?.Dispose();
+            _projectSolutionEvents = null;
         }
 
         #endregion
