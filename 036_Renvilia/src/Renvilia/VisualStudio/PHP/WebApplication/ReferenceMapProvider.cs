@@ -139,6 +139,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             var map = _mainMapProvider.GetMapping(remotePath);
             if (map == null || _referenceMappingFailed) return null;
             if (_referenceMapping == null) Initialize();
+            if (_referenceMappingFailed) return null;
             var resultMapping = new List<DirectoryMap>();
             // Outside the "Custom" host, having no reference mappings produces a single empty
             // DirectoryMap in place of the main mapping.
@@ -161,6 +162,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
         {
             // Each reference's SubPath is resolved relative to the main remote root. For example,
             // root "/var/www/" with SubPath "lib" gives "/var/www/lib".
+            if (_referenceMapping == null) return;
             var remoteMainUri = Microsoft.VisualStudioTools.CommonUtils.MakeUri(mainMapping.RemotePath, true, UriKind.RelativeOrAbsolute, "path");
             foreach (var map in _referenceMapping)
             {
