@@ -55,13 +55,14 @@ public partial class CommonRpcContext : JsonSerializerContext, IJsonTypeInfoReso
             return;
         }
 
-        // Properties are written in this order: triggerCharacters, then completionItem. Both are
-        // always written, even when they are null.
+        // Properties are written in this order: triggerCharacters, completionItem, then
+        // resolveProvider. All are always written, even when they are null.
         writer.WriteStartObject();
         writer.WritePropertyName(PropName_triggerCharacters);
         CharArraySerializeHandler(writer, value.TriggerCharacters);
         writer.WritePropertyName(PropName_completionItem);
         CompletionItemOptionsSerializeHandler(writer, value.CompletionItem);
+        writer.WriteBoolean("resolveProvider", value.ResolveProvider);
         writer.WriteEndObject();
     }
 
