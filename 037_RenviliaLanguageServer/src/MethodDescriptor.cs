@@ -39,8 +39,9 @@ namespace Renvilia.LanguageServer
                         try
                         {
                             // A failure here is reported with the parameter type name, so the
-                            // payload shape that failed can be identified.
-                            param = JsonSerializer.Deserialize<TParam>(request.Params, paramTypeInfo);
+                            // payload shape that failed can be identified. Absent params
+                            // (Undefined) give default instead of a parse error.
+                            param = (request.Params.ValueKind != JsonValueKind.Undefined) ? JsonSerializer.Deserialize<TParam>(request.Params, paramTypeInfo) : default;
                         }
                         catch (Exception ex)
                         {
@@ -166,9 +167,9 @@ namespace Renvilia.LanguageServer
 
                         try
                         {
-                            // Unlike the synchronous overload, Undefined params are not checked
-                            // for before deserializing.
-                            param = JsonSerializer.Deserialize<TParam>(request.Params, paramType);
+                            // As in the synchronous overload, absent params (Undefined) give
+                            // default instead of a parse error.
+                            param = (request.Params.ValueKind != JsonValueKind.Undefined) ? JsonSerializer.Deserialize<TParam>(request.Params, paramType) : default;
                         }
                         catch (Exception ex)
                         {
