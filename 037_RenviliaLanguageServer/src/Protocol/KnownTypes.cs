@@ -503,12 +503,10 @@ namespace Renvilia.LanguageServer.Protocol
                     // stringified.
                     case JsonTokenType.Number: return reader.GetInt32().ToString(CultureInfo.InvariantCulture);
                     case JsonTokenType.String: return reader.GetString();
-                    // These cases advance the reader past the token while the Number and String
-                    // cases do not. Callers therefore see a different reader position depending on
-                    // the token type.
-                    case JsonTokenType.Null: reader.Read(); return null;
-                    case JsonTokenType.True: reader.Read(); return bool.TrueString;
-                    case JsonTokenType.False: reader.Read(); return bool.FalseString;
+                    // Like the Number and String cases, these leave the reader on the token.
+                    case JsonTokenType.Null: return null;
+                    case JsonTokenType.True: return bool.TrueString;
+                    case JsonTokenType.False: return bool.FalseString;
                 }
                 // Objects and arrays are returned as their JSON text rather than rejected.
                 var element = JsonElement.ParseValue(ref reader);
@@ -561,18 +559,20 @@ namespace Renvilia.LanguageServer.JsonRpc
         /// </returns>
         public async Task<bool> WaitForRequestAsync(int msTimeout)
         {
-            // Count is read without the lock. A request enqueued between this check and the reset
-            // below completes the old task before the exchange, so the wait may miss it until the
-            // timeout (or forever when msTimeout <= 0).
+            // Count is read without the lock as a fast path. The reset below checks it again under
+            // the lock, so a request enqueued in between is not missed.
             if (_requests.Count == 0)
             {
                 // Reset the task when no requests are available
-                if (_hasTask.Task.IsCompleted)
+                lock (_requests)
                 {
-                    // A completed task would make every later wait return at once. It is replaced
-                    // only when the queue looked empty, so a pending signal for queued work is not
-                    // lost.
-                    Interlocked.Exchange(ref _hasTask, new());
+                    if (_requests.Count == 0 && _hasTask.Task.IsCompleted)
+                    {
+                        // A completed task would make every later wait return at once. It is replaced
+                        // only when the queue is empty, so a pending signal for queued work is not
+                        // lost.
+                        Interlocked.Exchange(ref _hasTask, new());
+                    }
                 }
 
                 if (msTimeout > 0)
