@@ -51,7 +51,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Commands
 			var projectTree = nodes.First();
 			// The status check enables this only for one selected root or folder node, so the
 			// first node is the folder to open.
-			return OpenCommandPrompt(projectTree.FilePath);
+			return OpenCommandPrompt(projectTree.IsRoot() ? Path.GetDirectoryName(projectTree.FilePath) : projectTree.FilePath);
 		}
 
 		public override Task<CommandStatusResult> GetCommandStatusAsync(System.Collections.Immutable.IImmutableSet<Microsoft.VisualStudio.ProjectSystem.IProjectTree> nodes, long commandId, bool focused, string commandText, CommandStatus progressiveStatus)
