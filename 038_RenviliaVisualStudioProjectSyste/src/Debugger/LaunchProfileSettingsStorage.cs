@@ -35,13 +35,17 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
         }
 
         /// <summary>
-        /// Sets only the lowercase fields; GetProperty and event forwarding use the underscored
-        /// fields, which stay null with this constructor.
+        /// Sets the lowercase fields and also the underscored fields used by GetProperty and
+        /// event forwarding.
         /// </summary>
         public LaunchProfileSettingsStorage(IProjectSettingsStorage settings, object currentSnapshot)
         {
             this.settings = settings;
             this.currentSnapshot = currentSnapshot;
+
+            _settings = settings;
+            _settings.PropertyChanged += _settings_PropertyChanged;
+            _launchSettings = currentSnapshot as ILaunchSettings;
         }
 
         void _settings_PropertyChanged(object sender, ProjectPropertyChangedEventArgs e)
