@@ -17,7 +17,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.FileNesting
         public string GroupName { get { return "Web"; } }
 
         /// <summary>
-        /// Offers the PHP Web profile only when .filenesting.json sits beside the calling assembly;
+        /// Offers the PHP Web profile only when .filenesting.json sits beside this provider's assembly;
         /// otherwise yields nothing.
         /// </summary>
         public IEnumerable<INestingProfileInfo> GetProfiles()
@@ -33,7 +33,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.FileNesting
         {
             // An empty Location, as with an assembly loaded from bytes, gives an empty path, which
             // File.Exists rejects.
-            var path = Assembly.GetCallingAssembly().Location;
+            var path = typeof(PhpWebNestingProfileProvider).Assembly.Location;
             return string.IsNullOrEmpty(path) 
                 ? string.Empty 
                 : Path.Combine(Path.GetDirectoryName(path), SettingsFileName);
