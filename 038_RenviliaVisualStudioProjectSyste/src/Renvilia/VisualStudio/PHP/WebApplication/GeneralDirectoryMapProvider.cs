@@ -93,10 +93,11 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 
 			// Skip empty items(OS root for remote host) '/'.
 			var startLocalProjectPart = GetIndexOfFirstNotNullOrEmpty(remoteFoldersSplitted);
+			_remoteProjectPart = startLocalProjectPart - 1;
 			// Starts at the first non-empty segment, so a leading '/' does not count as a folder.
 			if (TryMapRootFolder(path1, startLocalProjectPart, remoteFoldersSplitted))
 			{
-				var partialRemotePath = GetPartialPath(path2Normalized, _remoteProjectPart);
+				var partialRemotePath = _remoteProjectPart < 0 ? string.Empty : GetPartialPath(path2Normalized, _remoteProjectPart);
 
 				// Pairs the local folder with the remote prefix it corresponds to.
 				return new DirectoryMap(_projectFolder, partialRemotePath);
