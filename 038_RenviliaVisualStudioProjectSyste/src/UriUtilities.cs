@@ -152,7 +152,7 @@ namespace Renvilia.VisualStudio.ProjectSystem
             if (UriIsBaseOfOtherUri(oldBase, input))
             {
                 string baseString = newBase.ToString();
-                string relativeString = input.ToString().Substring(oldBase.ToString().Length);
+                string relativeString = input.ToString().Substring(Math.Min(oldBase.ToString().Length, input.ToString().Length));
                 // Strip off leading '/' if there is one - we're about to ensure newBase ends with a '/', 
                 // so we don't want one beginning the relative path too
                 if ((relativeString.Length > 0) && (relativeString[0] == '/'))
