@@ -304,9 +304,9 @@ namespace Renvilia.VisualStudio.ProjectSystem
 			if (_shellWrapper == null) return;
 
 			var packageGuid = new Guid(package.GuidString);
-			// The returned task is not awaited; a non-null result is treated as the package having
+			// The returned task is awaited; a non-null result is treated as the package having
 			// loaded.
-			var result = _shellWrapper.LoadPackageAsync(packageGuid);
+			var result = await _shellWrapper.LoadPackageAsync(packageGuid);
 			if (result != null)
 			{
 				// Mutates _webToolsPackages, so callers must not be enumerating that list when

@@ -78,7 +78,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Wrappers
 
         void UpdateCommandUIAsync(bool immediate);
 
-        Task LoadPackageAsync(Guid pkgGuid);
+        Task<object> LoadPackageAsync(Guid pkgGuid);
     }
 
     /// <summary>

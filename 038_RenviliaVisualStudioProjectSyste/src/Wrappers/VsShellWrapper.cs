@@ -119,15 +119,26 @@ namespace Renvilia.VisualStudio.ProjectSystem.Wrappers
             UIShell.UpdateCommandUI(immediate ? 1 : 0);
         }
         
-        public async Task LoadPackageAsync(Guid pkgGuid)
+        /// <summary>
+        /// The loaded package, or null when it did not load or the shell does not support IVsShell7.
+        /// </summary>
+        public async Task<object> LoadPackageAsync(Guid pkgGuid)
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
-            // Does nothing, without reporting it, when the shell does not support IVsShell7.
             if (Shell is IVsShell7 shell)
             {
-                await shell.LoadPackageAsync(ref pkgGuid);
+                try
+                {
+                    return await shell.LoadPackageAsync(ref pkgGuid);
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
             }
+
+            return null;
         }
     }
 }
