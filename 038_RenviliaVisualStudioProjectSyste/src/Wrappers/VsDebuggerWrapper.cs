@@ -18,9 +18,9 @@ namespace Renvilia.VisualStudio.ProjectSystem.Wrappers
             {
                 if (_debugger == null)
                 {
-                    // The debugger is requested by its interface type, and a null result is not
+                    // The debugger is requested by its shell service type, and a null result is not
                     // cached.
-                    _debugger = ServiceProvider.GetService<IVsDebugger, IVsDebugger>();
+                    _debugger = ServiceProvider.GetService<IVsDebugger, SVsShellDebugger>();
                 }
 
                 return _debugger;
