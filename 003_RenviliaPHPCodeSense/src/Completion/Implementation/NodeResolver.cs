@@ -443,7 +443,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                             {
                                 // The typed name is translated through the current aliases and
                                 // namespace before it is compared with the trait's qualified name.
-                                var qname = QualifiedName.TranslateAlias(new QualifiedName(name), AliasKind.Type, info.Context.Naming.Aliases, info.Context.Naming.CurrentNamespace);
+                                var qname = QualifiedName.TranslateAlias(new QualifiedName(name), AliasKind.Type, info.Context.Naming?.Aliases, info.Context.Naming?.CurrentNamespace);
                                 if (qname == trait.QualifiedName)
                                 {
                                     MergedTableNode<MergedClass, ITableType>.SplitToList(trait, result); // Type can refer to the Trait itself as well as "insteadof" can resolve its own type
