@@ -45,15 +45,15 @@ namespace Renvilia.PHP.Formatter
         }
 
         /// <summary>
-        /// Same test as IsInAnonymousType: true only inside a new expression whose class is
-        /// anonymous, with position set to that expression's span.
+        /// True only inside a closure or an arrow function, with position set to that
+        /// function's span.
         /// </summary>
         public static bool IsInLambda(this ITreeContext context, out Span position)
         {
-            var newEx = context.Get<NewEx>();
-            if (newEx?.ClassNameRef is AnonymousTypeRef)
+            var lam = context.Get<LambdaFunctionExpr>();
+            if (lam != null)
             {
-                return (position = newEx.Span).IsValid;
+                return (position = lam.Span).IsValid;
             }
             else
             {
