@@ -11,11 +11,21 @@ namespace PHP.VisualStudio.Language.Nodes.Composer.Model
     {
         private static ComposerJsonModelContext? s_Instance;
 
+        private static readonly object s_InstanceLock = new object();
+
         /// <summary>
-        /// Created on first use with ComposerJsonModel.s_Options; the unsynchronized ??= may build
-        /// more than one context under concurrent first access.
+        /// Created on first use with ComposerJsonModel.s_Options, under a lock: only one context is
+        /// ever built and bound to the shared options.
         /// </summary>
         public static ComposerJsonModelContext Instance
-            => s_Instance ??= new ComposerJsonModelContext(global::PHP.VisualStudio.Language.Nodes.Composer.Model.ComposerJsonModel.s_Options);
+        {
+            get
+            {
+                lock (s_InstanceLock)
+                {
+                    return s_Instance ??= new ComposerJsonModelContext(global::PHP.VisualStudio.Language.Nodes.Composer.Model.ComposerJsonModel.s_Options);
+                }
+            }
+        }
     }
 }
