@@ -32,14 +32,14 @@ namespace Renvilia.VisualStudio.Twig.Code
 
         private static bool IsOther(char c)
         {
-            return c != '{' && c != '%' && c != '}';
+            return c != '{' && c != '%' && c != '}' && c != '#' && c != '-';
         }
 
         private static bool IsReduced(string str)
         {
             // Two chars where at most one more char turns them into an open/other/close shape,
             // e.g. "{}" reduced from "{x}".
-            return str.Length == 2 && ((IsOpen(str[0]) && IsClose(str[1])) || (IsOther(str[0]) && IsClose(str[1])) || (IsOpen(str[0]) && IsOther(str[1])));
+            return str.Length == 2 && ((str[0] == '{' && str[1] == '}') || (IsOther(str[0]) && IsClose(str[1])) || (IsOpen(str[0]) && IsOther(str[1])));
         }
 
         private static bool IsExtended(string str)
