@@ -118,8 +118,8 @@ namespace Renvilia.VisualStudio.Twig.WordTagger
                 }
             }
 
-            // Returns null instead of an empty sequence when nothing is highlighted.
-            return null;
+            // Returns an empty sequence when nothing is highlighted.
+            return new List<ITagSpan<TextMarkerTag>>();
         }
     }
 }
