@@ -390,6 +390,7 @@ namespace Renvilia.LanguageServer.Protocol
     public class CompletionOptions
     {
         [JsonPropertyName("resolveProvider")]
+        [JsonInclude]
         public bool ResolveProvider;
 
         [JsonPropertyName("triggerCharacters")]
