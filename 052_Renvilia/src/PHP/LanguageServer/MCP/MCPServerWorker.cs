@@ -95,7 +95,7 @@ namespace Renvilia.PHP.LanguageServer.MCP
                 new RpcResponse<TResult>
                 {
                     Id = rpc_request.Id,
-                    Result = await handler(rpc_request.Params.Deserialize<TParam>(paramType)!, cancellation),
+                    Result = await handler((rpc_request.Params.ValueKind != JsonValueKind.Undefined ? rpc_request.Params.Deserialize<TParam>(paramType) : default)!, cancellation),
                     Error = null
                 }.Serialize(writer, resultType);
             });
