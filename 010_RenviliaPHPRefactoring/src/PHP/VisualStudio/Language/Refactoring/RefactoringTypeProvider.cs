@@ -181,7 +181,8 @@ namespace PHP.VisualStudio.Language.Refactoring
                 return false;
             }
             // The visited set stops the recursion through trait users from looping on cyclic trait
-            // use; a type already seen returns false.
+            // use; a type already seen returns false, except that memberOf is examined again
+            // against each new user of the type hint.
             if (visited.Add(memberOf))
             {
                 if (traverseTypeHierarchy && _graph.IsAssignableFrom(memberOf, typeHint))
@@ -215,9 +216,18 @@ namespace PHP.VisualStudio.Language.Refactoring
                         {
                             if (!methodName.HasValue || !TypeNodeHelpers.IsMethodAliased(traitUser, typeHint, methodName.Value, out _))
                             {
-                                if (memberOf == traitUser.QualifiedName || IsSameMemberOf(visited, memberOf, traitUser.QualifiedName, methodName, traverseTypeHierarchy, true))
+                                if (memberOf == traitUser.QualifiedName)
                                 {
                                     return true;
+                                }
+                                // each user of the type hint is walked once; memberOf is released so it can be compared with it
+                                if (visited.Add(traitUser.QualifiedName))
+                                {
+                                    visited.Remove(memberOf);
+                                    if (IsSameMemberOf(visited, memberOf, traitUser.QualifiedName, methodName, traverseTypeHierarchy, true))
+                                    {
+                                        return true;
+                                    }
                                 }
                             }
                         }
