@@ -138,6 +138,12 @@ namespace Renvilia.Tests.IntelliPhp
         }
 
         [Fact]
+        public void CommentBeforeTheFirstPredictedTokenIsSkipped()
+        {
+            Assert.Contains("unreachable code", Validate("<?php\nfunction f() {\n    |$x = 1;\n}", "// done\nreturn 1;"));
+        }
+
+        [Fact]
         public void ElseNotAfterABlockIsRejected()
         {
             Assert.Contains("unreachable code", Validate("<?php\n$x = 1;\n|$y = 2;", "else { }"));
