@@ -82,6 +82,16 @@ namespace Renvilia.Tests.Templates
         }
 
         [Fact]
+        public void TextAfterStaticAccessAndAfterAFailedDirectiveIsRead()
+        {
+            // "::" skips no more than itself, so the echo closer right after it is read.
+            Assert.Equal(new[] { "{{", "}}", "@csrf" }, Tokens("{{ Status::A}} @csrf").Select(t => t.Item2));
+
+            // An "@" that starts no directive stands at its own position.
+            Assert.Equal((BladeTokenType.At, "@", null), Assert.Single(Tokens("mail x@host1.com", allowStandaloneAtToken: true)));
+        }
+
+        [Fact]
         public void HtmlAndPhpContextDecideWhatIsBlade()
         {
             // An "@" inside an unquoted attribute value is text, elsewhere it starts a directive.
