@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Renvilia.PHP.CodeSense;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Nodes;
@@ -169,6 +170,18 @@ namespace Renvilia.Tests.CodeSense
 
             Assert.Equal(NodeUsage.Label, node.Usage);
             Assert.Equal(NodeKind.Label, node.NodeKind);
+        }
+
+        [Fact]
+        public void SignatureAroundAnArrayArgumentIsTheCall()
+        {
+            const string code = "<?php foo(array(1, 2), ";
+            var tokens = new TokensBuffer(TextSnapFactory.CreateTextSnapshot(null, code), LanguageFeatures.Latest);
+
+            int start = tokens.FindSignatureStart(tokens.FindTokenAt(code.Length - 1), out var argument, out _, out _);
+
+            Assert.Equal("foo", tokens.GetText(tokens[start].Span));
+            Assert.Equal(1, argument);
         }
 
         /// <summary>
