@@ -59,6 +59,22 @@ namespace Renvilia.Tests.CodeSense
         }
 
         [Fact]
+        public void CompletionListHoldsOneItemOfEachName()
+        {
+            // the language server appends the expected nodes to the completed ones, so a name comes twice
+            const string code = Declarations + "$acc = new Account; $acc->|";
+            var tables = new SourceTables(Parse(code.Replace("|", "")).Ast);
+            var info = CompletionContextTests.At(code);
+
+            foreach (var handling in new[] { NodeCompletionList.DuplicityHandling.First, NodeCompletionList.DuplicityHandling.Last })
+            {
+                var list = new NodeCompletionList();
+                list.PopulateNodes(NodeCompletion.CompleteNodes(tables, info).Concat(NodeCompletion.CompleteNodes(tables, info)), info, handling);
+                Assert.Single(list.Nodes, n => n.DisplayText == "deposit");
+            }
+        }
+
+        [Fact]
         public void DollarListsVariablesInScope()
         {
             var names = Complete("<?php $outer = 1; function f($param) { $inner = 2; echo $|; }");
