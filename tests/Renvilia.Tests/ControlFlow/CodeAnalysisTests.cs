@@ -80,6 +80,14 @@ namespace Renvilia.Tests.ControlFlow
         }
 
         [Fact]
+        public void EndlessLoopAfterReturnIsAnalysed()
+        {
+            var analysis = System.Threading.Tasks.Task.Run(() => Analyse("<?php function f() { return 1; for (;;) { } }"));
+
+            Assert.True(analysis.Wait(System.TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
         public void CleanCodeHasNoErrors()
         {
             Assert.Empty(Analyse("<?php function f($a) { $b = $a + 1; if ($b > 2) { return $b; } return 0; }"));
