@@ -97,6 +97,15 @@ namespace Renvilia.Tests.ControlFlow
         }
 
         [Fact]
+        public void LooseComparisonWithAConstantKeepsTheVariablesType()
+        {
+            var analysis = AnalyseFunction("<?php function f(string $s) { if ($s == 0) { $t = $s; return $t; } return ''; }");
+
+            // "0", " 0" and "0.0" all equal 0: $s is still a string
+            Assert.Contains("string", TypeOf(analysis, "t"));
+        }
+
+        [Fact]
         public void CallOfIntrinsicFunctionGivesItsType()
         {
             var analysis = AnalyseFunction("<?php function f($v) { $b = isset($v); return $b; }");
