@@ -63,6 +63,19 @@ namespace Renvilia.Tests.Refactoring
         }
 
         [Fact]
+        public void ExtractFunctionPassesAVariableThatACompoundAssignmentReads()
+        {
+            var code = "<?php\nfunction f($a) {\n    $a .= 'x';\n    echo $a;\n}\n";
+            var selection = SpanOf(code, "$a .= 'x';\n    echo $a;");
+
+            Assert.True(RefactoringFactory.TryGetExtractCodeAction(Parse(code), selection, out var action));
+
+            var result = ApplyAll(code, action.Apply(Tokens(code), selection.Start));
+            Assert.Contains("function __new_func_name__($a) {", result);
+            Assert.Contains("    __new_func_name__($a);", result);
+        }
+
+        [Fact]
         public void ExtractConstantInClassDeclaresClassConstant()
         {
             var code = "<?php\nclass A {\n    function f() {\n        return 42;\n    }\n}\n";
@@ -240,6 +253,18 @@ namespace Renvilia.Tests.Refactoring
         }
 
         [Fact]
+        public void IfChainBecomesSwitchWithItsContinueOneLevelUp()
+        {
+            var code = "<?php\nforeach ($l as $a) {\n    if ($a == 1) {\n        continue;\n    } else {\n        echo $a;\n    }\n}\n";
+
+            var action = CodeActionAt(code, "if", KnownCodeActions.ReplaceWithSwitch);
+
+            Assert.Equal(
+                "<?php\nforeach ($l as $a) {\n    switch ($a) {\n        case 1:\n            continue 2;\n        default:\n            echo $a;\n            break;\n    }\n}\n",
+                action.Apply(Tokens(code), code.IndexOf("if")).Apply(code).Replace("\r\n", "\n"));
+        }
+
+        [Fact]
         public void SwitchIsNotOfferedForAConditionThatIsNoEqualityTest()
         {
             var code = "<?php\nif ($a > 1) {\n    echo 1;\n} else {\n    echo 2;\n}\n";
@@ -255,6 +280,16 @@ namespace Renvilia.Tests.Refactoring
             var action = CodeActionAt(code, "array", KnownCodeActions.ShortArraySyntax);
 
             Assert.Equal("<?php\n$a = [1, 2];\n", action.Apply(Tokens(code), code.IndexOf("array")).Apply(code));
+        }
+
+        [Fact]
+        public void SpreadOfALongSyntaxArrayIsReplacedWithItsItems()
+        {
+            var code = "<?php\nf(...array(1, 2));\n";
+
+            var action = CodeActionAt(code, "f(", KnownCodeActions.RemoveUnnecessarySpread);
+
+            Assert.Equal("<?php\nf(1, 2);\n", action.Apply(Tokens(code), code.IndexOf("f(")).Apply(code));
         }
 
         [Fact]
