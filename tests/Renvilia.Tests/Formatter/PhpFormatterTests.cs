@@ -268,6 +268,17 @@ namespace Renvilia.Tests.Formatter
         }
 
         [Fact]
+        public void BracesStayAfterALineComment()
+        {
+            var code = "<?php\nfunction a() // c\n{\n}\nfunction e()\n{\n}\n";
+
+            Assert.Equal("<?php\n\nfunction a() // c\n{}\nfunction e() {}\n", Format(code, (FormatSettings)new FormatSettings().With(CodeStyle.PER)));
+
+            var block = "<?php\nif ($a) // c\n{\n    echo 1;\n}\n";
+            Assert.Equal(block, Format(block));
+        }
+
+        [Fact]
         public void ParameterTypesAreSpacedFromVariadicAndReferenceParameters()
         {
             var code = "<?php\nfunction h(int...$a, string   &$b): void\n{\n}\n";
