@@ -4,6 +4,8 @@ using System.Linq;
 using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Builtin;
+using PHP.VisualStudio.Language.Nodes.Frameworks;
+using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
@@ -59,6 +61,20 @@ namespace Renvilia.Tests.CodeModel
             Assert.Equal("null", strReplace.GetParameterInitValue(3));
 
             Assert.Contains(manual.Types, t => t.Name == "Exception");
+        }
+
+        [Fact]
+        public void PhpStanTypeAliasesComeFromIncludedConfigsThatIncludeEachOtherBack()
+        {
+            var project = new TestProject();
+            Directory.CreateDirectory(Path.Combine(project.ProjectDir, "conf"));
+            File.WriteAllText(Path.Combine(project.ProjectDir, "phpstan.neon"), "includes:\n    - conf/custom.neon\nparameters:\n    level: 5\n");
+            // the included file is in a folder without a config of its own, and includes the first one back
+            File.WriteAllText(Path.Combine(project.ProjectDir, "conf", "custom.neon"), "includes:\n    - ../phpstan.neon\nparameters:\n    typeAliases:\n        UserId: 'int'\n");
+
+            var phpstan = project.TryGetFramework<IPhpStanFramework>();
+            var alias = Assert.Single(phpstan.GetContext(Path.Combine(project.ProjectDir, "conf").AsMemory()).TypeDefs);
+            Assert.Equal("int", alias.TypeName);
         }
 
         [Fact]
