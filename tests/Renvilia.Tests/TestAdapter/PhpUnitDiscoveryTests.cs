@@ -167,5 +167,19 @@ helper('not a test', function () {});
             Assert.Equal(2, adds.LineNumber);
             Assert.Equal("tests\\Unit\\MathTest", adds.FakeContainerQN.ToString());
         }
+
+        [Fact]
+        public void NestedPestDescribesKeepEveryPrefix()
+        {
+            Write(Path.Combine("tests", "Unit", "MathTest.php"), @"<?php
+describe('math', function () {
+    describe('division', function () {
+        it('divides', function () {});
+    });
+});
+");
+            var tests = new PestDiscoverer(Config()).EnumerateTests().ToList();
+            Assert.Equal("`math` → `division` → it divides", Assert.Single(tests).Name);
+        }
     }
 }
