@@ -34,6 +34,23 @@ namespace Renvilia.Tests.Engine
         }
 
         [Fact]
+        public void BraceAndQuestionMarkGlobsMatchWholeNames()
+        {
+            var root = Directory.CreateTempSubdirectory("editorconfig").FullName;
+            File.WriteAllText(Path.Combine(root, ".editorconfig"),
+                "root = true\n[*.{php,phtml}]\nindent_size = 4\n[v?.txt]\nindent_size = 3\n");
+
+            using var provider = new ConventionProviderFactory(null, path => File.Exists(path) ? new StreamReader(path) : null)
+                .CreateConventionProvider(root);
+
+            Assert.True(provider.GetContext(Path.Combine(root, "index.php")).TryGetConvention("indent_size", out var php));
+            Assert.Equal("4", php);
+            Assert.True(provider.GetContext(Path.Combine(root, "v1.txt")).TryGetConvention("indent_size", out var txt));
+            Assert.Equal("3", txt);
+            Assert.True(provider.GetContext(Path.Combine(root, "index.phpx")).IsEmpty);
+        }
+
+        [Fact]
         public void InvalidatingAFileRereadsIt()
         {
             var root = Directory.CreateTempSubdirectory("editorconfig").FullName;
