@@ -34,9 +34,19 @@ namespace Renvilia.Tests.LanguageServer
                 base.RegisterMethods();
                 RegisterRequest("test/fail", CommonRpcContext.Reader.TextDocumentPositionParams, CommonRpcContext.Writer.Hover,
                     (Func<TextDocumentPositionParams, CancellationToken, Hover>)((p, ct) => throw new ErrorResponseException("not here") { ErrorCode = ErrorCodes.RequestFailed }));
+                RegisterRequest("test/ping", CommonRpcContext.Reader.JsonElement, CommonRpcContext.Writer.Boolean,
+                    (Func<JsonElement, CancellationToken, ValueTask<bool>>)((p, ct) => new ValueTask<bool>(true)));
             }
 
             public bool Process(RpcRequest request) => ProcessRequest(request);
+
+            public bool Disposed { get; private set; }
+
+            public override void Dispose()
+            {
+                Disposed = true;
+                base.Dispose();
+            }
         }
 
         static byte[] Frame(string json)
@@ -147,6 +157,38 @@ namespace Renvilia.Tests.LanguageServer
                 // unknown methods are left to the caller
                 var unknown = await ReceiveAsync(reader, input, Frame("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"test/unknown\"}"));
                 Assert.False(server.Process(unknown));
+            }
+        }
+
+        [Fact]
+        public async Task MessagesWithoutParamsReachTheirHandlers()
+        {
+            var output = new MemoryStream();
+            var writer = new MessageStreamWriter(output);
+            var (reader, input) = OpenReader(writer);
+            using (input)
+            using (reader)
+            {
+                var server = new TestServer(reader, writer);
+
+                // an async request without params is answered (its handler runs on the thread pool)
+                var ping = await ReceiveAsync(reader, input, Frame("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"test/ping\"}"));
+                Assert.True(server.Process(ping));
+                JsonElement answer = default;
+                for (int i = 0; i < 200 && answer.ValueKind == JsonValueKind.Undefined; i++)
+                {
+                    await Task.Delay(50);
+                    try { answer = ReadFrames(output.ToArray()).FirstOrDefault(f => f.TryGetProperty("id", out _)); }
+                    catch (Exception) { } // a frame still being written
+                }
+
+                Assert.Equal(3, answer.GetProperty("id").GetInt32());
+                Assert.True(answer.GetProperty("result").GetBoolean());
+
+                // exit without params ends the server
+                var exit = await ReceiveAsync(reader, input, Frame("{\"jsonrpc\":\"2.0\",\"method\":\"exit\"}"));
+                Assert.True(server.Process(exit));
+                Assert.True(server.Disposed);
             }
         }
     }

@@ -81,6 +81,7 @@ function main() {
             var capabilities = _client.Initialize.GetProperty("capabilities");
             Assert.True(capabilities.GetProperty("hoverProvider").GetBoolean());
             Assert.True(capabilities.GetProperty("documentRangeFormattingProvider").GetBoolean());
+            Assert.True(capabilities.GetProperty("completionProvider").GetProperty("resolveProvider").GetBoolean());
             var commands = capabilities.GetProperty("executeCommandProvider").GetProperty("commands").EnumerateArray().Select(c => c.GetString()).ToList();
             Assert.Contains("renvilia:organizeUses", commands);
             Assert.Contains("renvilia:adddocblock", commands);
