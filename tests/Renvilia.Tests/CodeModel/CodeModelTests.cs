@@ -9,6 +9,7 @@ using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
+using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Syntax;
 using Xunit;
 
@@ -75,6 +76,16 @@ namespace Renvilia.Tests.CodeModel
             var phpstan = project.TryGetFramework<IPhpStanFramework>();
             var alias = Assert.Single(phpstan.GetContext(Path.Combine(project.ProjectDir, "conf").AsMemory()).TypeDefs);
             Assert.Equal("int", alias.TypeName);
+        }
+
+        [Fact]
+        public void TheManualLibraryDecodesTheEscapesOfAStringConstant()
+        {
+            Assert.True(LibraryNodesProvider.Instance.TryGetBook(LibraryNodesProvider.DefaultBookName, out var manual));
+
+            var eol = (ITableConstant)manual.Constants.Single(c => c.Name == "PHP_EOL");
+            Assert.True(eol.TryGetValue(out var value));
+            Assert.Equal("\n", value);
         }
 
         [Fact]
