@@ -392,6 +392,20 @@ function main() {
         }
 
         [Fact]
+        public void ReferencesOfAMethodIncludeItsCallInATraitThatASubclassUses()
+        {
+            using var client = new LspClient(new Dictionary<string, string>
+            {
+                ["src/Store.php"] = "<?php\nnamespace App;\n\nclass Record { public function save() {} }\n\ntrait Saves { function store() { $this->save(); } }\n\nclass Item extends Record { use Saves; }\n",
+            });
+            var uri = client.Uri("src/Store.php");
+            client.Open("src/Store.php");
+
+            var locations = client.Request("textDocument/references", new { textDocument = new { uri }, position = new { line = 3, character = 32 }, context = new { includeDeclaration = true } });
+            Assert.Equal(new[] { 3, 5 }, locations.EnumerateArray().Select(l => l.GetProperty("range").GetProperty("start").GetProperty("line").GetInt32()).OrderBy(l => l));
+        }
+
+        [Fact]
         public void AFileCreatedOnDiskIsIndexedWhenTheWatcherReportsIt()
         {
             using var client = new LspClient(PhpServerTests.Workspace());
