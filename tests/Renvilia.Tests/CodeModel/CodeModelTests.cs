@@ -51,6 +51,16 @@ namespace Renvilia.Tests.CodeModel
         }
 
         [Fact]
+        public void ATraitMethodLeftOutByInsteadofIsListedOnlyUnderItsAlias()
+        {
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/Greets.php", "<?php namespace App; trait Hello { function greet() {} } trait Hi { function greet() {} } class Greeter { use Hello, Hi { Hello::greet insteadof Hi; Hi::greet as wave; } }");
+
+            var greeter = (TypeNode)project.Tables.GetClass(QualifiedName.Parse("App\\Greeter", true));
+            Assert.Equal(new[] { "greet", "wave" }, greeter.GetMethods().Select(m => m.Name).OrderBy(n => n));
+        }
+
+        [Fact]
         public void TheManualLibraryGivesAFunctionSignature()
         {
             Assert.True(LibraryNodesProvider.Instance.TryGetBook(LibraryNodesProvider.DefaultBookName, out var manual));
