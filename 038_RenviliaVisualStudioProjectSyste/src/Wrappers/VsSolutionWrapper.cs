@@ -130,9 +130,9 @@ namespace Renvilia.VisualStudio.ProjectSystem.Wrappers
                 UpdateSolutionFile(GetSolutionFile());
             }
 
-            // Exchanging the field with itself gives an interlocked read. The value returned is
+            // A volatile read gives the latest stored value without writing to the field. The value returned is
             // the cached path, or an empty string when no solution is open.
-            return Interlocked.Exchange(ref _solutionFile, _solutionFile ?? string.Empty);
+            return Volatile.Read(ref _solutionFile) ?? string.Empty;
         }
 
         /// <summary>
