@@ -218,12 +218,13 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 								int localStart = artifact.Start - map.SourceStart;
 
 								int cStart = map.ProjectionStart + Math.Max(0, localStart);
-								int cEnd = map.ProjectionStart + Math.Min(map.ProjectionRange.End, localStart + artifact.Length);
+								int cEnd = Math.Min(map.ProjectionRange.End, map.ProjectionStart + localStart + artifact.Length);
 
-								// Length is kept equal to the artifact. For example, a 6 character
+								// Length is kept equal to the replaced region. For example, a 6 character
 								// artifact becomes the 2 asterisk comment opener, two asterisks
 								// and the closer; artifacts shorter than 4 become spaces.
-								string replacement = (artifact.End - artifact.Start >= 4) ? "/*" + new string('*', artifact.Length - 4) + "*/" : new string(' ', artifact.Length);
+								int cLength = cEnd - cStart;
+								string replacement = (cLength >= 4) ? "/*" + new string('*', cLength - 4) + "*/" : new string(' ', cLength);
 								text = text.Remove(cStart) + replacement + text.Substring(cEnd);
 
 								mappings.RemoveAt(i);
