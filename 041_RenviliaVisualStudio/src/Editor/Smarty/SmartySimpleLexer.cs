@@ -134,7 +134,7 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 			while (pos < _text.Length && _text[pos] != terminal)
 			{
 				// Skip escaped characters
-				if (_text[pos++] == '\\')
+				if (_text[pos++] == '\\' && pos < _text.Length)
 				{
 					pos++;
 				}
