@@ -112,7 +112,7 @@ namespace Renvilia.VisualStudio.Smarty.Syntax {
             // A backslash skips the next character, so an escaped quote does not end the string;
             // an unterminated string runs to the end of the text.
             while (position < _text.Length && _text[position] != terminal) {
-                if (_text[position++] == '\\') {
+                if (_text[position++] == '\\' && position < _text.Length) {
                     position++;
                 }
             }
