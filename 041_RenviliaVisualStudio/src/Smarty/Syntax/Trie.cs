@@ -32,9 +32,8 @@ namespace Renvilia.VisualStudio.Smarty.Syntax {
 				if (trie._child.TryGetValue(words[i], out subTrie)) {
 					trie = subTrie;
 				} else {
-					// A node added mid-path for a longer entry keeps this entry's token, so a
-					// shorter entry added later only sets Terminal and reports the longer entry's
-					// token.
+					// A node added mid-path for a longer entry keeps this entry's token until a
+					// shorter entry ending there sets Terminal and its own token below.
 					trie._child.Add(words[i], trie = new Trie(i == words.Length - 1, token));
 				}
 			}
@@ -42,6 +41,7 @@ namespace Renvilia.VisualStudio.Smarty.Syntax {
 			// Marks an existing node reached by a shorter phrase as terminal; an empty or
 			// all-whitespace text marks the root itself.
 			trie._terminal = true;
+			trie._match = token;
 			return root;
 		}
 
