@@ -48,7 +48,7 @@ namespace Renvilia.PHP.Nodes.Environments.CLI
         public static string[] GetInterpretersArray()
         {
             var phpOptionsService = Services.PhpOptionsService;
-            return phpOptionsService.GlobalPhpExecutables ?? new string[] { };
+            return phpOptionsService?.GlobalPhpExecutables ?? new string[] { };
         }
 
         /// <summary>
