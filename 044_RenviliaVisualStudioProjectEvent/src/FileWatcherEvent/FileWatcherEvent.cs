@@ -106,11 +106,18 @@ namespace Renvilia.VisualStudio.ProjectEvents.FileWatcherEvent
                             {
                                 // Bindings run one after another; each is awaited before the next
                                 // is matched.
-                                await Task.Run(() =>
+                                try
                                 {
-                                    return Controller.InvokeAsync(
-                                        binding: binding);
-                                });
+                                    await Task.Run(() =>
+                                    {
+                                        return Controller.InvokeAsync(
+                                            binding: binding);
+                                    });
+                                }
+                                catch (Exception)
+                                {
+                                    // A failing binding must not stop the remaining bindings or later runs.
+                                }
                             }
                         }
                     }
