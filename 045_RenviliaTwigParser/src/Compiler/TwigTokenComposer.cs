@@ -338,6 +338,11 @@ namespace Renvilia.Twig.Parser.Compiler
 
 			{
 
+				while (_lines.Count < _line)
+				{
+					_lines.Add(-1);
+				}
+
 				_lines.Add(startOfToken);
 
 			}
