@@ -32,7 +32,7 @@ namespace Renvilia.Twig.Parser.FilterInterface
 
             _register["twig_date_converter"] = new Signature(byReference: false, new[] {
                 FormalParam.Create(Span.Invalid, new VariableNameRef(Span.Invalid, "env"), new ClassTypeRef(Span.Invalid, TwigParser.Twig_Environment_2), FormalParam.Flags.None, null),
-                FormalParam.Create(Span.Invalid, new VariableNameRef(Span.Invalid, "date"), null, FormalParam.Flags.None, null),
+                FormalParam.Create(Span.Invalid, new VariableNameRef(Span.Invalid, "date"), null, FormalParam.Flags.None, new NullLiteral(Span.Invalid)),
                 FormalParam.Create(Span.Invalid, new VariableNameRef(Span.Invalid, "timezone"), null, FormalParam.Flags.None, new NullLiteral(Span.Invalid)),
             }, Span.Invalid);
 
