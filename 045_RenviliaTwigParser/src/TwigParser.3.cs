@@ -180,20 +180,27 @@ namespace Renvilia.Twig.Parser
                 Param(position, ParametersToArray(position, parametersOpt))
             };
 
-            // Optional arguments are appended in positional order: the type text, then a true for
-            // isDefined, then a true for ignoreCheck.
+            // Optional arguments are appended in positional order: the type text, then isDefined,
+            // then a true for ignoreCheck; earlier slots are filled when a later one is needed.
             if (type != AttributeType.none)
             {
                 parameters.Add(Param(position, Literal(position, AttributeText[type], $"\"{AttributeText[type]}\"")));
+            }
+            else if (isDefined || ignoreCheck)
+            {
+                parameters.Add(Param(position, Literal(position, "any", "\"any\"")));
             }
 
             if (isDefined)
             {
                 parameters.Add(Param(position, Literal(position, true, "true")));
             }
+            else if (ignoreCheck)
+            {
+                parameters.Add(Param(position, Literal(position, false, "false")));
+            }
 
-            // When isDefined is false but ignoreCheck is true, this true sits where the isDefined
-            // argument would be.
+            // The isDefined slot is always filled before this true is added.
             if (ignoreCheck)
             {
                 parameters.Add(Param(position, Literal(position, true, "true")));
