@@ -294,7 +294,7 @@ namespace Renvilia.Twig.Parser
         {
             // Backslashes must be doubled first. If quotes were escaped first, their added
             // backslashes would be doubled too. Example: a"b\ becomes a\"b\\.
-            return text.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            return text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$");
         }
 
         #region Twig additional methods
