@@ -436,6 +436,8 @@ namespace PHP.VisualStudio.Configuration
                 Path.GetFullPath(localPhysicalPath).TrimEnd('\\'),
                 StringComparison.InvariantCultureIgnoreCase) != 0)
             {
+                if (check)
+                    return false;
                 // set physicalPath to the given
                 dirElement.Properties["physicalPath"].Value = localPhysicalPath;
                 SetDirty();
@@ -502,7 +504,7 @@ namespace PHP.VisualStudio.Configuration
         }
 
         /// <summary>
-        /// Reads the "Id" property of each site and casts it to int.
+        /// Reads the "Id" property of each site and converts it to a number for comparison.
         /// </summary>
         private bool ExistsSiteId(int siteID)
         {
@@ -510,7 +512,7 @@ namespace PHP.VisualStudio.Configuration
             for (int i = 0; i < sitesCount; i++)
             {
                 IAppHostElement siteElement = _sites[i];
-                if (siteID == (int)siteElement.Properties["Id"].Value)
+                if (siteID == Convert.ToInt64(siteElement.Properties["Id"].Value))
                     return true;
             }
             return false;
