@@ -31,14 +31,14 @@ namespace PHP.VisualStudio.Configuration
     
         public static IEnumerable<IAppHostElement> GetApplicationEnumerator(this IAppHostElement site)
         {
-            var bindigsCollection = site.ChildElements["application"].Collection;
+            var bindigsCollection = site.Collection;
             var bindingsCount = (int)bindigsCollection.Count;
             for (int i = 0; i < bindingsCount; i++)
                 yield return bindigsCollection[i];
         }
         public static IEnumerable<IAppHostElement> GetVirtualDirectoryEnumerator(this IAppHostElement application)
         {
-            var bindigsCollection = application.ChildElements["virtualDirectory"].Collection;
+            var bindigsCollection = application.Collection;
             var bindingsCount = (int)bindigsCollection.Count;
             for (int i = 0; i < bindingsCount; i++)
                 yield return bindigsCollection[i];
