@@ -147,6 +147,7 @@ namespace PHP.VisualStudio.Configuration
             catch (Exception ex)
             {
                 // On failure the dialog stays open so the user can change the selection and retry.
+                this.DialogResult = System.Windows.Forms.DialogResult.None;
                 MessageBox.Show(this, ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
