@@ -9,6 +9,7 @@ namespace PHP.VisualStudio.Language.MEF.IntelliSense
     /// <summary>
     /// Provides actual instances of the PHP completion source for a text view.
     /// </summary>
+    [Export(typeof(IAsyncCompletionSourceProvider))]
     [Name("PHP Completion Source Provider")]
     [ContentType("Phalanger")]
     internal sealed class CompletionSourceProvider : IAsyncCompletionSourceProvider
