@@ -24,6 +24,6 @@ namespace PHP.VisualStudio.Language.MEF
     /// Casting through object lets this compile for any T; if the editor asks for an incompatible
     /// tag type, the cast throws at run time.
     /// </summary>
-    ITagger<T> IViewTaggerProvider.CreateTagger<T>(ITextView view, ITextBuffer buffer) => (ITagger<T>)(object)PhpImplementSuggestionsProvider.CreateTagger(view, buffer);
+    ITagger<T> IViewTaggerProvider.CreateTagger<T>(ITextView view, ITextBuffer buffer) => (ITagger<T>)(object)global::PHP.VisualStudio.Language.Editor.PhpImplementSuggestionsProvider.CreateTagger(view, buffer);
 	}
 }
