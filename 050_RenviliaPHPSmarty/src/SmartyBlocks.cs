@@ -48,7 +48,7 @@ namespace Renvilia.PHP.Smarty
             {
                 // A quote preceded by a backslash does not toggle string state, so escaped quotes
                 // stay inside the string.
-                if (code.ContainsAt(_stringSeparator, index))
+                if (start != -1 && code.ContainsAt(_stringSeparator, index))
                 {
                     if (index == 0 || !code.ContainsAt(_stringEscape, index - 1))
                     {
