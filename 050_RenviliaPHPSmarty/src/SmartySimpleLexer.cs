@@ -165,7 +165,7 @@ namespace Renvilia.PHP.Smarty
             {
                 // A backslash skips the next character, so an escaped terminal does not end the
                 // string.
-                if (_text[end++] == '\\')
+                if (_text[end++] == '\\' && end < _text.Length)
                 {
                     end++;
                 }
