@@ -127,9 +127,13 @@ namespace Renvilia.VisualStudio.Shell.LanguageClient
             switch (InitializeResult?.capabilities?.textDocumentSync?.change)
             {
                 case TextDocumentSyncKind.Full:
-                    // Full sync sends the document with no change list.
-                    Notify_TextDocument_DidChange(e.Document.TryCreateTextDocument(true), null);
-                    break;
+                    {
+                        // Full sync sends the whole document text as the single change.
+                        var json = e.Document.TryCreateTextDocument(true);
+                        Notify_TextDocument_DidChange(json,
+                            json != null ? new TextDocumentContentChangeEvent[] { new TextDocumentContentChangeEvent { text = json.text } } : null);
+                        break;
+                    }
                 case TextDocumentSyncKind.Incremental:
                     {
                         var change = e.Change;
