@@ -65,6 +65,7 @@ namespace Renvilia.VisualStudio.Shell.LanguageClient
                 {
                     // The failure is logged and not rethrown.
                     Output.WriteLine("Error starting language server. " + ex.Message);
+                    _connection = null;
                 }
             }
 
