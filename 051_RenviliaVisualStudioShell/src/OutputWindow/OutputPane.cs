@@ -111,7 +111,7 @@ namespace Renvilia.VisualStudio.Shell.OutputWindow
         public void Show()
         {
             // Activation is handed to the provider's dispatcher rather than run on the calling
-            // thread, unlike Clear.
+            // thread.
             Provider.Dispatch(() => GetPane()?.Activate());
         }
 
@@ -120,9 +120,9 @@ namespace Renvilia.VisualStudio.Shell.OutputWindow
         /// </summary>
         public void Clear()
         {
-            // Runs directly on the calling thread, so it may create the native pane as a side
+            // Handed to the provider's dispatcher, so it may create the native pane as a side
             // effect of clearing.
-            GetPane()?.Clear();
+            Provider.Dispatch(() => GetPane()?.Clear());
         }
 
         #endregion
