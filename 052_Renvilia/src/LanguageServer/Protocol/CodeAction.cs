@@ -121,8 +121,7 @@ namespace Renvilia.LanguageServer.Protocol
         }
 
         /// <summary>
-        /// Titles are compared after trimming, but GetHashCode uses the untrimmed title. Equal
-        /// actions whose titles differ only in whitespace can therefore hash differently.
+        /// Titles are compared after trimming, and GetHashCode uses the trimmed title as well.
         /// </summary>
         public bool Equals([System.Diagnostics.CodeAnalysis.AllowNull] CodeAction a, [System.Diagnostics.CodeAnalysis.AllowNull] CodeAction b)
         {
@@ -139,7 +138,7 @@ namespace Renvilia.LanguageServer.Protocol
             return false;
         }
 
-        public int GetHashCode([System.Diagnostics.CodeAnalysis.DisallowNull] CodeAction a) => a == null ? 0 : System.StringComparer.Ordinal.GetHashCode(a.title);
+        public int GetHashCode([System.Diagnostics.CodeAnalysis.DisallowNull] CodeAction a) => a == null ? 0 : string.GetHashCode(a.title.AsSpan().Trim());
     }
 
     internal static class CodeActionExtensions
