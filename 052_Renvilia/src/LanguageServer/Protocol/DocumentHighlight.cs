@@ -7,9 +7,9 @@ namespace Renvilia.LanguageServer.Protocol
         public Range Range { get; set; }
 
         /// <summary>
-        /// Serialized as "number"; when null it is written as null.
+        /// Serialized as "kind"; when null it is written as null.
         /// </summary>
-        [JsonPropertyName("number")]
+        [JsonPropertyName("kind")]
         public int? Number { get; set; }
     }
 }
