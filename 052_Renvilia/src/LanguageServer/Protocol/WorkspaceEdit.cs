@@ -65,8 +65,9 @@ namespace Renvilia.LanguageServer.Protocol
                     }
                     else
                     {
-                        // Assumes the existing list can grow; a fixed-size IList such as an array
-                        // would throw here.
+                        // A read-only or fixed-size list such as an array is copied into a growable list first.
+                        if (DocumentChanges.IsReadOnly)
+                            DocumentChanges = new List<object>(DocumentChanges);
                         DocumentChanges.AddRange(a.DocumentChanges);
                     }
                 }
