@@ -54,7 +54,7 @@ namespace Renvilia.LanguageServer.Utils
                     }
                     else if (span.Equals(Big5Span, StringComparison.Ordinal))
                     {
-                        encoding = Encoding.BigEndianUnicode;
+                        encoding = CodePagesEncodingProvider.Instance.GetEncoding("big5");
                     }
                     else if (span.StartsWith(WindowsDotSpan, StringComparison.Ordinal) && int.TryParse(span.Slice(WindowsDotSpan.Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out int windowscodepage))
                     {
