@@ -721,7 +721,7 @@ namespace Renvilia.LanguageServer.Utils
                 // text. The column is clamped to the line length, so column 10 on a line of length
                 // 4 maps to the line start plus 4.
                 TextUtils.GetLineColumnFromPosition(buffer.Source, offset, out var lineIndex, out var columnIndex);
-                Span lineSpan = TextUtils.GetLineSpan(buffer.Source.LineBreaks, lineIndex);
+                Span lineSpan = TextUtils.GetLineSpan((ILineBreaks)unit.TextSnapshot, lineIndex);
                 position = lineSpan.Start + Math.Min(columnIndex, lineSpan.Length);
             }
 
