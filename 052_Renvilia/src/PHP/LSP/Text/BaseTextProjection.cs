@@ -21,12 +21,12 @@ namespace Renvilia.PHP.LSP.Text
         public IReadOnlyList<ProjectionArtifact> ProjectionMapping { get; }
 
         /// <summary>
-        /// All three arguments are required; an empty mapping is allowed, and only a null one means
+        /// Source and content are required; an empty mapping is allowed, and only a null one means
         /// identity.
         /// </summary>
         public BaseTextProjection(IReadOnlyList<ProjectionArtifact> mapping, TSnapshot source, TSnapshot content)
         {
-            ProjectionMapping = mapping ?? throw new System.ArgumentNullException(nameof(mapping));
+            ProjectionMapping = mapping;
             SourceSnapshot = source ?? throw new System.ArgumentNullException(nameof(source));
             ContentSnapshot = content ?? throw new System.ArgumentNullException(nameof(content));
         }
