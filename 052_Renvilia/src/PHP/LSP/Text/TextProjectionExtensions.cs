@@ -131,9 +131,9 @@ namespace Renvilia.PHP.LSP.Text
                 var targetSpan = new Span(artifact.innerTargetPosition, artifact.innerSourceSpan.Length);
                 var delta = targetPos - targetSpan.Start;
 
-                // Forward excludes both ends of a region, so a position on a boundary only maps
-                // with backward set, which includes both ends.
-                if (backward ? delta >= 0 && delta <= targetSpan.Length : delta > 0 && delta < targetSpan.Length)
+                // Forward includes the start and excludes the end of a region, so a position on
+                // the end only maps with backward set, which includes both ends.
+                if (backward ? delta >= 0 && delta <= targetSpan.Length : delta >= 0 && delta < targetSpan.Length)
                 {
                     sourcePos = artifact.innerSourceSpan.Start + (targetPos - targetSpan.Start);
                     return true;
