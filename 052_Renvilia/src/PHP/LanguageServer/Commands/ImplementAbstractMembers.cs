@@ -89,7 +89,7 @@ namespace Renvilia.PHP.LanguageServer.Commands
             ITypeNode ctype;
             // Uses the index only when it is in range and names the same type; otherwise it
             // searches by qualified name, since types may have shifted after edits.
-            if (index < file.Types.Length && file.Types[index].QualifiedName == containingTypeFQN)
+            if (index >= 0 && index < file.Types.Length && file.Types[index].QualifiedName == containingTypeFQN)
             {
                 ctype = file.Types[index];
             }
