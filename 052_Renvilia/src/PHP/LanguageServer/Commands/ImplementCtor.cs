@@ -39,9 +39,9 @@ internal class ImplementCtor : CommandHandler
     }
 
     /// <summary>
-    /// Holds the type passed to the latest Create call. Invoke generates code for this type, not
-    /// for the type named in the command id. It is cleared once the edit is sent, so a second
-    /// Invoke without a new Create reports an unexpected order.
+    /// Holds the type passed to the latest Create call. Invoke generates code for this type only
+    /// when the command id names it. It is cleared once the edit is sent, so a second Invoke
+    /// without a new Create, or one for an earlier offered type, reports an unexpected order.
     /// </summary>
     TypeDecl? _pending;
 
@@ -164,6 +164,12 @@ internal class ImplementCtor : CommandHandler
         // round-trips it. param[1] is the id built by BuildId.
         var features = Enum.Parse<FeaturesEnum>(JsonHelper.ReadString(param[0]));
         ParseId(JsonHelper.ReadString(param[1]), out string typeName, out int typeSpanStart);
+
+        if (typeName != $"{_pending.Name}" || typeSpanStart != _pending.Span.Start)
+        {
+            host.MessageWriter.WriteMessage($"Command '{Command}' failed. It has been called in an unexpected order.", MessageType.Error);
+            return;
+        }
 
         var type = _pending!;
 
