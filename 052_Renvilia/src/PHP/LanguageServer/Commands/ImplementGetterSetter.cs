@@ -433,6 +433,12 @@ namespace Renvilia.PHP.LanguageServer.Commands
                 }
             }
 
+            if (type == null)
+            {
+                host.MessageWriter.WriteMessage($"Command '{Command}' failed. No matching field was found.", MessageType.Warning);
+                return;
+            }
+
             // Falls back to "\n" when the formatter settings give no newline string.
             var newline = options.BaseFormatSettings.NewLineString() ?? "\n";
             // Each generated line gets one more tab of indentation as a class member and ends with
