@@ -174,7 +174,7 @@ namespace Renvilia.PHP.LanguageServer
         private static Position AdjustOpeningPosition(TokensBuffer tokens, int index)
         {
             TokenInfo token; do { token = tokens[--index]; } while (token.IsWhitespace || token.IsComment);
-            return new Position(token.Line, token.Span.End - tokens.Source.GetLineSpan(token.Line).End);
+            return new Position(token.Line, token.Span.End - tokens.Source.GetLineSpan(token.Line).Start);
         }
 
         /// <summary>
@@ -370,9 +370,9 @@ namespace Renvilia.PHP.LanguageServer
                                 wasRegion = true;
 
                                 // The region ends at the end of the line before the endregion
-                                // comment. Offset-1 is the column just before that line's first
-                                // token, so the closing marker stays visible.
-                                result.Add(CreateFolding(s, new Position(token.Line - 1, offset - 1), mapping, "region"));
+                                // comment. The column is the length of that previous line without
+                                // its line break, so the closing marker stays visible.
+                                result.Add(CreateFolding(s, new Position(token.Line - 1, snapshot.GetLineAsSpan(token.Line - 1).Length), mapping, "region"));
                             }
                             break;
 
