@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
 using Renvilia.PHP.LanguageServer.MCP;
 using Renvilia.PHP.LanguageServer.MCP.Tools.Analysis;
 using Renvilia.PHP.LanguageServer.MCP.Tools.Search;
@@ -13,8 +14,9 @@ internal class McpToolsCatalog : IMcpToolProvider
 {
     readonly IWorkspaceHost _host;
     /// <summary>
-    /// Shared by every catalog instance, so each ToolMeta and the tool it caches are shared across
-    /// hosts too. Names must stay unique: building the lookup dictionary throws on a duplicate.
+    /// Shared by every catalog instance, so each ToolMeta is shared across hosts too, while the
+    /// tools it caches are kept per provider. Names must stay unique: building the lookup
+    /// dictionary throws on a duplicate.
     /// </summary>
     public static readonly IReadOnlyList<ToolMeta> s_ToolsMeta = [
         new ToolMeta("php_find_occurences", "Finds all occurrences of a symbol in the workspace. Use it for semantic symbol search across the workspace. This tool understands PHP semantics, infers types to provide better results, and looks semantically into documentary comments and string literals.",
@@ -119,30 +121,17 @@ internal class ToolMeta
     public bool IsListed { get; }
     public string[] Keywords { set => _keywords = value; }
 
-    ICommonMcpTool? _instance;
+    readonly ConditionalWeakTable<IMcpToolProvider, ICommonMcpTool> _instances = new();
     CommonMcpToolFactory? _factory;
 
     /// <summary>
-    /// Creates the tool lazily on first use. Concurrent callers may each run the factory, but
-    /// CompareExchange keeps only the first stored instance and every caller returns that one.
+    /// Creates the tool lazily on first use for each provider. Concurrent callers may each run the
+    /// factory, but the table keeps only the first stored instance per provider and every caller
+    /// returns that one.
     /// </summary>
     public ICommonMcpTool GetOrCreate(IMcpToolProvider host)
     {
-        var instance = _instance;
-        if (instance == null)
-        {
-            // Null when the factory was already cleared, which only happens after an instance
-            // exists.
-            instance = _factory?.Invoke(host);
-            Interlocked.CompareExchange(ref _instance, instance, null);
-        }
-        else
-        {
-            // Drops the factory once an instance is known, so its captured state can be released.
-            _factory = null;
-        }
-
-        return _instance;
+        return _instances.GetValue(host, h => _factory!.Invoke(h));
     }
 
     string[] _keywords = [];
