@@ -1221,10 +1221,10 @@ namespace Renvilia.PHP.LanguageServer.Project
         /// </summary>
         internal void UpdateFolders(ClientUri[] uris)
         {
-            // A null or empty list clears the project's files but keeps the folder objects.
+            // A null or empty list removes every folder and clears the project's files.
             if (uris == null || uris.Length == 0)
             {
-                base.Clear();
+                Clear();
                 return;
             }
 
