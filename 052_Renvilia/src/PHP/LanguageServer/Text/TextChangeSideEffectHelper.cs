@@ -141,7 +141,7 @@ internal static class TextChangeSideEffectHelper
                     effect |= TextChangeSideEffect.BracesDiffer;
                 }
             }
-            else if (i > 2 && t1.Span.Length != t2.Span.Length)
+            else if (t1.Span.Length != t2.Span.Length)
             {
                 // as per assumption, tokens with token type match differ (may be a literal interpolation, identifier or something...)
                 effect |= TextChangeSideEffect.TokensDiffer;
