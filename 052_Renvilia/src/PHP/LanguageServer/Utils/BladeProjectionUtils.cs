@@ -44,7 +44,7 @@ static class BladeProjectionUtils
                     if (block.Classification == BladeBlockType.PHP)
                     {
                         // Prepend opening to prefix
-                        sb.Append((string.IsNullOrEmpty(block.Prefix) ? "<?php" : "<?php\n"));
+                        sb.Append((string.IsNullOrEmpty(block.Prefix) ? "<?php " : "<?php\n"));
 
                         // Append any prefix
                         sb.Append(block.Prefix);
