@@ -268,9 +268,9 @@ namespace Renvilia.PHP.LanguageServer.Utils
             // apply format settings from the client
             settings = settings.With(GetFormatSettings(formattingOptions, options.BaseFormatSettings));
 
-            // The cast assumes that any file passed in belongs to a workspace project; language
-            // features are taken from that project when a file is given.
-            return new FormatSettings(settings, false, fileInfo != null ? ((WorkspaceProject)fileInfo.Project).LanguageFeatures : default(Renvilia.PHP.Syntax.LanguageFeatures?));
+            // Language features are taken from the file's project when it is a workspace project;
+            // otherwise the default language features are used.
+            return new FormatSettings(settings, false, fileInfo?.Project is WorkspaceProject workspaceProject ? workspaceProject.LanguageFeatures : default(Renvilia.PHP.Syntax.LanguageFeatures?));
         }
     }
 }
