@@ -620,9 +620,9 @@ namespace Renvilia.PHP.LanguageServer
         #region IPHPDocSetting
 
         /// <summary>
-        /// Package is write-only; its value is kept in _phpDocPackage.
+        /// Package's value is kept in _phpDocPackage.
         /// </summary>
-        PHPDocSnippetSetting IPHPDocSetting.Package { set => _phpDocPackage = value; }
+        PHPDocSnippetSetting IPHPDocSetting.Package { get => _phpDocPackage; set => _phpDocPackage = value; }
         PHPDocSnippetSetting IPHPDocSetting.Class { get; set; }
         PHPDocSnippetSetting IPHPDocSetting.Property { get; set; }
         PHPDocSnippetSetting IPHPDocSetting.Function { get; set; }

@@ -10,7 +10,7 @@ internal interface IPHPDocSetting
     /// <summary>
     /// Package PHPDoc snippet setting.
     /// </summary>
-    PHPDocSnippetSetting/*!*/Package { set; }
+    PHPDocSnippetSetting/*!*/Package { get; set; }
 
     /// <summary>
     /// Class PHPDoc snippet setting.
