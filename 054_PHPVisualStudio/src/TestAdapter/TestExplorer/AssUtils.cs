@@ -59,7 +59,10 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
                         }
 
                     }
-                    resAss = Assembly.Load(dllname);
+                    if (resAss == null)
+                    {
+                        resAss = Assembly.Load(dllname);
+                    }
                 }
             }
             catch (Exception) { }
