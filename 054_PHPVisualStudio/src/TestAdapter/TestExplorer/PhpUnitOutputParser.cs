@@ -60,9 +60,9 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
 
                 var matchedTestCase = _config.GetTestCaseByQualifiedName(fullName);
 
-                // With no configured test matching the name, the source is empty rather than null,
-                // since TestCase needs a source string.
-                _current = new TestCase(fullName, Constants.ExecutorUri, matchedTestCase?.Source ?? string.Empty);
+                // With no configured test matching the name, the test name stands in as the source,
+                // since TestCase needs a non-empty source string.
+                _current = new TestCase(fullName, Constants.ExecutorUri, string.IsNullOrEmpty(matchedTestCase?.Source) ? fullName : matchedTestCase.Source);
 
                 // Results start as Passed; only FAIL, SKIPPED or a fatal/parse error line changes
                 // the outcome.
