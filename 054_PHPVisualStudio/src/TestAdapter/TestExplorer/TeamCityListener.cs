@@ -114,11 +114,9 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
                 {
                     // path/file.php:line
                     var idx = bestline.LastIndexOf(':');
-                    if (idx > 0)
+                    if (idx > 0 && int.TryParse(bestline.Substring(idx + 1), out int linum))
                     {
-                        // A frame whose text after the last ':' is not a number makes int.Parse
-                        // throw, which stops Parse.
-                        int linum = int.Parse(bestline.Substring(idx + 1));
+                        // A frame whose text after the last ':' is not a number gives no trace.
                         var file = bestline.Substring(0, idx);
 
                         // The trace is shaped as "at {name} in {file}:line {n}" so it reads like a
