@@ -157,14 +157,23 @@ namespace Renvilia.VisualStudio.Wizards.ImportProjectWizard
 
             // Begin a new download task.
             _cancellation = new CancellationTokenSource();
+            var cancellation = _cancellation;
+            var previous = _pendingTask;
             _pendingTask = Task.Run(async () =>
             {
                 try
                 {
-                    return await DownloadAsync(profile, _cancellation.Token);
+                    // The previous download must wind down before this one writes the same folder.
+                    if (previous != null)
+                        await Task.WhenAny(previous);
+
+                    return await DownloadAsync(profile, cancellation.Token);
                 }
                 catch (Exception ex)
                 {
+                    // A cancelled download must not touch the UI of a download that replaced it.
+                    if (cancellation.IsCancellationRequested)
+                        return false;
                     // Any exception from the download ends here, so the task yields false and
                     // Finish stays disabled.
                     Progress("Failed.\n" + ex.Message, true);
@@ -178,7 +187,7 @@ namespace Renvilia.VisualStudio.Wizards.ImportProjectWizard
 
                     return false;
                 }
-            }, _cancellation.Token);
+            }, cancellation.Token);
 
 
             // Finish stays disabled until DownloadAsync re-enables it on success.
@@ -246,8 +255,8 @@ namespace Renvilia.VisualStudio.Wizards.ImportProjectWizard
                 return;
 
             ImportDialog.NextEnabled = false;
-            // Result does not block here, because it is read only after IsCompleted.
-            ImportDialog.FinishEnabled = _pendingTask?.IsCompleted == true && _pendingTask.Result;
+            // Result does not block here, because it is read only after the task ran to completion.
+            ImportDialog.FinishEnabled = _pendingTask?.Status == TaskStatus.RanToCompletion && _pendingTask.Result;
         }
 
         /// <summary>
