@@ -86,7 +86,14 @@ namespace Renvilia.VisualStudio.Wizards
 
 		private static async void DoNotWait(Task task)
 		{
-			await task;
+			try
+			{
+				await task;
+			}
+			catch (Exception ex)
+			{
+				System.Diagnostics.Debug.WriteLine(ex);
+			}
 		}
 
 		#region OnEnterPage
