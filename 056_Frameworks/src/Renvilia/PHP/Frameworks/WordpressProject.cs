@@ -98,7 +98,14 @@ namespace Renvilia.PHP.Frameworks
                         }
                     }
 
-                    // A cancelled or failed task is already complete here, so its exception is
+                    // A cancelled task carries no exception, so it is reported as a cancelled request.
+                    if (task.IsCanceled)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        throw new WebException("The download was cancelled.", WebExceptionStatus.RequestCanceled);
+                    }
+
+                    // A failed task is already complete here, so its exception is
                     // rethrown to reach the handlers below.
                     if (task.Exception != null)
                     {
