@@ -84,7 +84,9 @@ namespace PHP.Debugger.Server
             // With the key "abc", port 9000 and multiple sessions on, this yields "proxyinit -k
             // abc -p 9000 -m 1".
             var command = string.Format("proxyinit -k {0} -p {1} -m {2}", this.IdeKey, this.IdePort, multiSession);
-            sendCommand(command);
+            var response = sendCommand(command);
+            if (!response.Success)
+                throw new InvalidOperationException("proxyinit failed: " + response.ErrorMessage);
         }
 
         public void Unregister()
@@ -155,8 +157,9 @@ namespace PHP.Debugger.Server
             {
                 get
                 {
-                    // The comparison ignores case, so "TRUE" and "True" also count as success.
-                    return string.Equals(getRootAttribute("success"), "true", StringComparison.InvariantCultureIgnoreCase);
+                    // DBGp proxies answer success="1"; "true" is also accepted, ignoring case.
+                    var success = getRootAttribute("success");
+                    return success == "1" || string.Equals(success, "true", StringComparison.InvariantCultureIgnoreCase);
                 }
             }
 
