@@ -254,7 +254,7 @@ namespace PHP.Debugger.Server
         }
 
         /// <summary>
-        /// Hands each accepted engine connection to the IDE, then always re-arms the accept.
+        /// Hands each accepted engine connection to the IDE, then re-arms the accept unless the listener was closed.
         /// </summary>
         private void AcceptCallback(IAsyncResult ar)
         {
@@ -299,8 +299,9 @@ namespace PHP.Debugger.Server
             {
                 // ObjectDisposedException is expected once Dispose closes the listener, so it is
                 // not logged.
-                if (!(ex is ObjectDisposedException))
-                    DumpException(ex);
+                if (ex is ObjectDisposedException)
+                    return;
+                DumpException(ex);
             }
             finally
             {
@@ -323,7 +324,8 @@ namespace PHP.Debugger.Server
                 }
             }
 
-            // Re-arming after every callback, even a failed one, keeps the listener accepting.
+            // Re-arming after every callback, even a failed one, keeps the listener accepting
+            // until it is closed.
             StartListening(listener);
         }
 
