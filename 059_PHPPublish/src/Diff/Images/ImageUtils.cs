@@ -439,10 +439,11 @@ namespace PHP.Publish.Diff.Images
         static int GetIndexToByteArray(int x, int y, int width, int bitsPerPixel, double bytesPerPixel, int bitsPerColorMask,
             out int rest, int shift = 0)
         {
-            // Bit offset of the pixel plus the channel: pixels are packed with no row padding.
+            // Bit offset of the pixel plus the channel: each row is padded to whole bytes.
             // Example: x=3, y=2, width=10, 24 bits per pixel, shift 1 with 8 bits per mask gives
             // (23*24)+8 = 560, byte 70, rest 0.
-            var bitIndex = ((y * width) + x) * bitsPerPixel + shift * bitsPerColorMask;
+            var strideBytesPerRow = (int)Math.Ceiling(width * bytesPerPixel);
+            var bitIndex = (y * strideBytesPerRow * 8) + x * bitsPerPixel + shift * bitsPerColorMask;
             rest = (int)(bitIndex % 8);
             return (int)Math.Floor((bitIndex / 8.0));
         }
@@ -473,8 +474,12 @@ namespace PHP.Publish.Diff.Images
             }
             else
             {
-                // For depths above one bit only a single byte is read per channel, so each channel
-                // is assumed to occupy exactly one whole byte.
+                // Depths below eight bits take only this pixel's bits from the byte; otherwise a
+                // single byte is read per channel, assumed to occupy exactly one whole byte.
+                if (bitsPerPixel < 8)
+                {
+                    return (pixels[index] >> (8 - bitsPerPixel - rest)) & ((1 << bitsPerPixel) - 1);
+                }
                 return pixels[index];
             }
         }
