@@ -72,9 +72,9 @@ namespace PHP.Publish
 
                     if (!FileSetPublisher.TryGetSelectedProfileName(publishableProject, out profileName))
                     {
-                        // Reaching this with a null logger throws, which the catch turns into a
-                        // plain failure.
-                        logger.LogMessage("Publish can't start. No publish profile selected.");
+                        // With a null logger the message is skipped and the result is a plain
+                        // failure.
+                        logger?.LogMessage("Publish can't start. No publish profile selected.");
                     }
                     else
                     {
@@ -96,7 +96,7 @@ namespace PHP.Publish
                                 activeConfiguration.Name, activeConfiguration.PlatformName)
                             : " ------";
 
-                        logger.LogMessageWithNoPrefix(string.Format("------ Publish started: Project: {0} {1}", publishableProject.Caption, activeConfigurationString));
+                        logger?.LogMessageWithNoPrefix(string.Format("------ Publish started: Project: {0} {1}", publishableProject.Caption, activeConfigurationString));
 
                         if (publisher.PublishSelection(selectedItems))
                         {
