@@ -305,7 +305,7 @@ namespace PHP.Publish.RemoteExplorer
             // select first one if none selected
             if (ProfileComboBox.SelectedItem == null)
             {
-                string activeprofile = publishableproj.LastUsedProfileName;
+                string activeprofile = publishableproj?.LastUsedProfileName;
                 ProfileComboBox.SelectedItem = remoteExplorerItemCollection
                     .OfType<RemoteProfileModel>()
                     .Where(p => p.IsManageCommand == false) // not Manage cmd
