@@ -311,7 +311,7 @@ namespace PHP.Publish.RemoteExplorer
                     if (remotefolder != null)
                     {
                         // A folder is downloaded as one recursive entry whose target is targetDir.
-                        await publisher.GetFilesAsync(remotefolder.RelativePath, new PublishFileInfo[] { new PublishFileInfo(targetDir, remotefolder.RelativePath, true) }, default(CancellationToken));
+                        await publisher.GetFilesAsync(string.Empty, new PublishFileInfo[] { new PublishFileInfo(targetDir, remotefolder.RelativePath, true) }, default(CancellationToken));
                         continue;
                     }
 
@@ -406,7 +406,7 @@ namespace PHP.Publish.RemoteExplorer
 
                     case RemoteFileNodeModel remotefile:
 
-                        await publisher.DeleteFilesAsync(string.Empty, new PublishFileInfo[] { new PublishFileInfo(remotefile.RelativeDir, remotefile.Name, false) }, cancellation);
+                        await publisher.DeleteFilesAsync(remotefile.RelativeDir, new PublishFileInfo[] { new PublishFileInfo(null, remotefile.Name, false) }, cancellation);
                         break;
                 }
 
