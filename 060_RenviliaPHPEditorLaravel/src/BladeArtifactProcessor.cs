@@ -89,10 +89,10 @@ namespace Renvilia.PHP.Editor.Laravel
                         artifact.Prepend = $"<?php use {QualifiedName.Separator}";
                         if (alias.HasValue)
                         {
-                            artifact.Prepend += " as " + alias.Name.Value;
+                            artifact.Append = " as " + alias.Name.Value;
                         }
 
-                        artifact.Append = "; ?>\n";
+                        artifact.Append += "; ?>\n";
                         artifactCollection.Add(artifact);
                         // A projected use block is already covered, so it must not also get the
                         // generic artifact below. A use block that fails to project falls through
