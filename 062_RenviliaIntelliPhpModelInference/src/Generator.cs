@@ -107,12 +107,12 @@ namespace Renvilia.IntelliPhp.ModelInference
                     unfinishedSents,
                     new[] { batchSize, beamSize })));
 
-            // The width uses contextLengths[0] for every row. This assumes all rows share the same
-            // context length, which holds for a single-context batch.
+            // The width uses maxContextLength for every row, since all rows are left-padded to
+            // the longest context.
             onnxInputContainer.InputContainer.Add(
                 NamedOnnxValue.CreateFromTensor<long>("prev_step_results", new DenseTensor<long>(
                     pastStepsResults,
-                    new[] { batchSize * beamSize, contextLengths[0] + step - 1 })));
+                    new[] { batchSize * beamSize, maxContextLength + step - 1 })));
 
             onnxInputContainer.InputContainer.Add(
                 NamedOnnxValue.CreateFromTensor<float>("prev_step_scores", new DenseTensor<float>(
@@ -191,8 +191,10 @@ namespace Renvilia.IntelliPhp.ModelInference
             {
                 var inputLength = batchedInputIds[batchIdx].Length;
 
-                tokenIds[batchIdx] = batchedInputIds[batchIdx].ToArray();
-                positionIds[batchIdx] = positionIdRange.Take(inputLength).ToArray(); //creates [0,1,2,3,...n-1]
+                tokenIds[batchIdx] = Enumerable.Repeat(0L, maxInputLength - inputLength)
+                    .Concat(batchedInputIds[batchIdx]).ToArray();
+                positionIds[batchIdx] = Enumerable.Repeat(0L, maxInputLength - inputLength)
+                    .Concat(positionIdRange.Take(inputLength)).ToArray(); //creates [0,...,0,0,1,2,3,...n-1]
 
                 //Attention Mask are 1s without paddings. Then we fill the gap with zeros.
                 attentionMask[batchIdx] = Enumerable.Repeat(0F, maxInputLength - inputLength)
@@ -564,6 +566,7 @@ namespace Renvilia.IntelliPhp.ModelInference
             List<List<List<float>>> subtokenScores,
             int step)
         {
+            int paddedContextLength = contextLengths.Max();
             for (int i = 0; i < length; ++i)
             {
                 for (int k = 0; k < beamSize; ++k)
@@ -577,14 +580,13 @@ namespace Renvilia.IntelliPhp.ModelInference
                     if (predictions[i][k].Count == 0)
                     {
                         // This slices the generated tokens for beam k out of the flattened
-                        // history, where each row holds the context plus step - 1 generated
-                        // tokens. The offset combines i and k without multiplying i by beamSize,
-                        // so it lines up only when batchSize is 1.
+                        // history, where each row holds the padded context plus step - 1
+                        // generated tokens. The row index is i * beamSize + k.
                         List<long> currentPreds = pastStepResults.ToList()
-                            .GetRange((i + k + 1) * contextLengths[i] + (i + k) * (step - 1),
+                            .GetRange((i * beamSize + k) * (paddedContextLength + step - 1) + paddedContextLength,
                             step - 1);
                         List<float> currentScores = pastLogProbs.ToList()
-                            .GetRange(i + k + 1 + (i + k) * (step - 1),
+                            .GetRange((i * beamSize + k) * step + 1,
                             step - 1);
 
                         // The completion is cut at the first end-of-sequence token, which is kept.
