@@ -14,10 +14,23 @@ namespace Renvilia.PHP.Nodes.Project
             if (string.IsNullOrEmpty(ideKey))
             {
                 // derive a default from path and machine name
-                ideKey = (projectDir.GetHashCode() ^ Environment.MachineName.GetHashCode()).ToString("X");
+                ideKey = (StableHash(projectDir) ^ StableHash(Environment.MachineName)).ToString("X");
             }
 
             return ideKey;
+        }
+
+        private static int StableHash(string s)
+        {
+            unchecked
+            {
+                int h = 23;
+                foreach (char c in s)
+                {
+                    h = h * 31 + c;
+                }
+                return h;
+            }
         }
 
         /// <summary>
