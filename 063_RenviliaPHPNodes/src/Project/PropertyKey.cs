@@ -105,6 +105,6 @@ namespace Renvilia.PHP.Nodes.Project
         public override bool Equals(object obj)
             => obj is IPropertyKey key && this == key;
 
-        public override int GetHashCode() => _key.GetHashCode();
+        public override int GetHashCode() => _key == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(_key);
     }
 }
