@@ -90,10 +90,11 @@ namespace PHP.VisualStudio.TestAdapter.Dialogs
                     var attr = Dlg.DocumentElement.Attributes[_attrName];
                     
                     // Blank or whitespace input removes the attribute so the default applies; that
-                    // path does not call OnChanged.
+                    // path calls OnChanged only when an attribute was present.
                     if (string.IsNullOrWhiteSpace(value))
                     {
                         Dlg.DocumentElement.RemoveAttribute(_attrName);
+                        if (attr != null) Dlg.OnChanged();
                     }
                     else if (attr == null)
                     {
@@ -187,11 +188,11 @@ namespace PHP.VisualStudio.TestAdapter.Dialogs
                 num.Location = new System.Drawing.Point(130, y);
                 num.Font = Dlg.Font;
                 num.AutoSize = false;
-                // Minimum and Maximum are set before Value; a stored value outside min..max makes
-                // the NumericUpDown throw when Value is set.
+                // Minimum and Maximum are set before Value; a stored value outside min..max is
+                // clamped into that range for display.
                 num.Minimum = _min;
                 num.Maximum = _max;
-                num.Value = IntValue;
+                num.Value = Math.Max(num.Minimum, Math.Min(num.Maximum, IntValue));
                 num.TextAlign = HorizontalAlignment.Right;
                 // The handler is attached after the initial value, so filling in the control does
                 // not write back to the document.
