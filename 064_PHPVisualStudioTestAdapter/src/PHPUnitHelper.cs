@@ -190,10 +190,10 @@ namespace PHP.VisualStudio.TestAdapter
                         var elements = n.ChildNodes.OfType<XmlNode>().ToArray();
 
                         // File entries containing '*' are dropped. The rest are joined to the
-                        // config directory as written, without being made absolute.
+                        // config directory and made absolute.
                         var files = elements
                             .Where(c => c.Name == "file" && c.InnerText.IndexOf('*') < 0)
-                            .Select(c => System.IO.Path.Combine(configDir, c.InnerText.Trim())).ToArray();
+                            .Select(c => System.IO.Path.GetFullPath(System.IO.Path.Combine(configDir, c.InnerText.Trim()))).ToArray();
 
                         var directories = elements
                             .Where(c => c.Name == "directory");
