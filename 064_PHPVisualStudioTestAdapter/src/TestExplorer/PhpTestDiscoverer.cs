@@ -105,8 +105,8 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
             {
                 try
                 {
-                    // The returned sequence is lazy, so an exception thrown while enumerating test
-                    // cases escapes this try block and reaches the caller.
+                    // The test cases are built into a list here, so an exception thrown while
+                    // creating them is caught by this try block.
                     var unit = CodeSourceUnit.ParseCode(code, sourcepath, null, null, (LanguageFeatures)496, Lexer.LexicalStates.INITIAL);
                     if (unit != null && unit.Ast != null)
                     {
@@ -114,7 +114,7 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
                         // May yield null when the file belongs to no configured suite;
                         // AddCategoryTraits then adds no Suite trait.
                         var testSuite = PHPUnitHelper.FindTestSuite(sourcepath, testSuites);
-                        return types.SelectMany(t => GetTestCases(t, unit, sourcepath, testSuite));
+                        return types.SelectMany(t => GetTestCases(t, unit, sourcepath, testSuite)).ToList();
                     }
                 }
                 catch { }
