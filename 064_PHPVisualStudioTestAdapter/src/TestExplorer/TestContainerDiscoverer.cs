@@ -353,6 +353,7 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
 				}
 				Dispose(ref _suoFileWatcher);
 				Dispose(ref _phpunitConfigFileWatcher);
+				_phpunitConfigFilePath = null;
 				return VSConstants.S_OK;
 			}
 
