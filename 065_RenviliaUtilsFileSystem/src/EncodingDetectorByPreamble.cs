@@ -8,9 +8,9 @@ namespace Renvilia.Utils.FileSystem
 
         /// <summary>
         /// Order matters: the UTF-16 LE mark FF FE is a prefix of the UTF-32 LE mark FF FE 00 00,
-        /// so UTF-32 LE content matches Unicode first.
+        /// so UTF-32 is checked before Unicode.
         /// </summary>
-        readonly System.Text.Encoding[] s_encodings = new[] { System.Text.Encoding.UTF8, System.Text.Encoding.Unicode, System.Text.Encoding.UTF32, System.Text.Encoding.BigEndianUnicode };
+        readonly System.Text.Encoding[] s_encodings = new[] { System.Text.Encoding.UTF8, System.Text.Encoding.UTF32, System.Text.Encoding.Unicode, System.Text.Encoding.BigEndianUnicode };
 
         private EncodingDetectorByPreamble() { }
 
@@ -28,8 +28,8 @@ namespace Renvilia.Utils.FileSystem
                 // try detect encoding with specified preambles
                 foreach (var enc in s_encodings)
                 {
-                    // With this order, FF FE 00 00 returns Unicode because that check comes before
-                    // UTF32.
+                    // With this order, FF FE 00 00 returns UTF32 because that check comes before
+                    // Unicode.
                     if (PreambleMatches(enc.GetPreamble(), bytes))
                     {
                         return enc;
