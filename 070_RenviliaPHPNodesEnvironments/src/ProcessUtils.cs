@@ -31,8 +31,8 @@ namespace Renvilia.PHP.Nodes.Environments
                 }
             }
 
-            // let OS to start the PHP process, if there is no handler
-            process.StartInfo.UseShellExecute = (standardOutputHandler == null && errorOutputHandler == null);
+            // let OS to start the PHP process, if there is no handler and no environment variable
+            process.StartInfo.UseShellExecute = (standardOutputHandler == null && errorOutputHandler == null && (envvars == null || envvars.Count == 0));
 
             if (standardOutputHandler != null)
             {
