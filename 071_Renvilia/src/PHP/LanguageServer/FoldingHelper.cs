@@ -41,6 +41,18 @@ namespace Renvilia.PHP.LanguageServer
             return Tokens.UNKNOWN;
         }
 
+        private static void AdvanceTo(LanguageServer.Project.TextSource src, int position, ref int scanned, ref int line, ref int lineStart)
+        {
+            for (; scanned < position; scanned++)
+            {
+                if (src[scanned] == '\n')
+                {
+                    line++;
+                    lineStart = scanned + 1;
+                }
+            }
+        }
+
         // Maximum depth for blocks, after that we stop creating fold ranges
         // This prevents strange outlines in deeply nested code
         const int MaxLevel = 16;
@@ -234,10 +246,14 @@ namespace Renvilia.PHP.LanguageServer
                     case Tokens.T_INLINE_HTML:
 
                         htmlScanner.Initialize(src.GetText(token.Span), token.Span.Start);
+                        int htmlLine = currentLine;
+                        int htmlLineStart = currentLineStart;
+                        int htmlScanned = token.Span.Start;
 
                         while (htmlScanner.TokensAvailable)
                         {
                             var item = htmlScanner.GetNextToken();
+                            AdvanceTo(src, item.Span.Start, ref htmlScanned, ref htmlLine, ref htmlLineStart);
 
                             switch (item.Category)
                             {
@@ -249,8 +265,8 @@ namespace Renvilia.PHP.LanguageServer
                                     {
                                         openingItemStack.Push(new FoldingStart
                                         {
-                                            Line = currentLine,
-                                            Column = item.Span.Start - currentLineStart,
+                                            Line = htmlLine,
+                                            Column = item.Span.Start - htmlLineStart,
                                             TagName = src.GetText(name.Span),
                                         });
                                     }
@@ -264,14 +280,14 @@ namespace Renvilia.PHP.LanguageServer
                                     if (item.Span.Length == 2
                                         && openingItemStack.TryPop(out starter))
                                     {
-                                        if (starter.Line < currentLine)
+                                        if (starter.Line < htmlLine)
                                         {
                                             result.Add(new FoldingRange
                                             {
                                                 startLine = starter.Line,
                                                 startCharacter = starter.Column,
-                                                endLine = currentLine,
-                                                endCharacter = item.Span.End - currentLineStart + 1
+                                                endLine = htmlLine,
+                                                endCharacter = item.Span.End - htmlLineStart + 1
                                             });
                                         }
                                     }
@@ -303,14 +319,14 @@ namespace Renvilia.PHP.LanguageServer
                                             continue;
                                         }
 
-                                        if (starter.Line < currentLine)
+                                        if (starter.Line < htmlLine)
                                         {
                                             result.Add(new FoldingRange
                                             {
                                                 startLine = starter.Line,
                                                 startCharacter = starter.Column,
-                                                endLine = currentLine,
-                                                endCharacter = tag.Span.End + 1 - currentLineStart + 1
+                                                endLine = htmlLine,
+                                                endCharacter = tag.Span.End + 1 - htmlLineStart + 1
                                             });
                                         }
 
