@@ -44,7 +44,7 @@ namespace Renvilia.PHP.LanguageServer.JsonRpc
                 Thread.CurrentThread.Priority = ThreadPriority.AboveNormal; // boost for smoother responses
 
                 // A request that fails to read or parse is dropped and reading goes on; the loop
-                // ends only after disposal.
+                // ends after disposal or at end of input.
                 while (!_disposed)
                 {
                     try
@@ -52,6 +52,10 @@ namespace Renvilia.PHP.LanguageServer.JsonRpc
                         var req = ReadRequest();
                         lock (_requests) { _requests.Enqueue(req); }
                         _hasreqEvent.Set();
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break; // end of input
                     }
                     catch
                     {
