@@ -165,7 +165,8 @@ namespace Renvilia.PHP.LanguageServer
             ClosingTagName,
             CData,
             AttributeBeforeEqual,
-            NoQuoteAttributeValue
+            NoQuoteAttributeValue,
+            ScriptAttributeBeforeEqual
         }
 
         public enum HtmlTokenCategory
@@ -248,6 +249,10 @@ namespace Renvilia.PHP.LanguageServer
                     specialTag = true;
                     innerState = HtmlState.AttributeValue;
                     break;
+                case HtmlState.ScriptAttributeBeforeEqual:
+                    specialTag = true;
+                    innerState = HtmlState.AttributeBeforeEqual;
+                    break;
                 default:
                     specialTag = false;
                     break;
@@ -309,6 +314,9 @@ namespace Renvilia.PHP.LanguageServer
                         break;
                     case HtmlState.OutOfTag:
                         innerState = HtmlState.ScriptInside;
+                        break;
+                    case HtmlState.AttributeBeforeEqual:
+                        innerState = HtmlState.ScriptAttributeBeforeEqual;
                         break;
                 }
             }
@@ -686,13 +694,13 @@ namespace Renvilia.PHP.LanguageServer
                 {
                     Back(8);
                     specialTag = false;
-                    return ParseOutsideOfTag();
+                    return HtmlTokenCategory.Text;
                 }
                 else if (Read("tyle"))
                 {
                     Back(7);
                     specialTag = false;
-                    return ParseOutsideOfTag();
+                    return HtmlTokenCategory.Text;
                 }
             }
             return HtmlTokenCategory.Text;
