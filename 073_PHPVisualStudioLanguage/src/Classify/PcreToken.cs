@@ -763,9 +763,9 @@ namespace PHP.VisualStudio.Language.Classify
                         iter += 1;
                 }
 
-                // After the comma loop, iter can equal literal.Length, and this index would then
-                // be out of range.
-                if (literal[iter] == '}')
+                // After the comma loop, iter can equal literal.Length, so the bound is checked
+                // before reading.
+                if (iter < literal.Length && literal[iter] == '}')
                 {
                     index = iter;
                     return true;
