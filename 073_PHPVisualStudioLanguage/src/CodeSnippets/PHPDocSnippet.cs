@@ -47,6 +47,9 @@ namespace PHP.VisualStudio.Language.CodeSnippets
             /// <summary>Span of the line.</summary>
             private readonly Span _linespan;
 
+            /// <summary>Whether the visitor is inside the body of the <see cref="Result"/> routine.</summary>
+            private bool _inResultRoutine;
+
             /// <summary>
             /// line is the line whose declaration is documented. Every match requires the
             /// declaration's start to fall inside that line's span.
@@ -87,7 +90,9 @@ namespace PHP.VisualStudio.Language.CodeSnippets
             {
                 if (!IsInPosition(x.Span)) return;
 
-                if (_linespan.Contains(x.Span.Start))
+                var outer = _inResultRoutine;
+                _inResultRoutine = _linespan.Contains(x.Span.Start);
+                if (_inResultRoutine)
                 {
                     // Return and throw lists are reset when a routine starting on the line is
                     // found, so expressions collected before it are not attributed to it. Yield
@@ -97,19 +102,31 @@ namespace PHP.VisualStudio.Language.CodeSnippets
                     this.ThrowExpressions = null;
                 }
                 base.VisitMethodDecl(x);
+                _inResultRoutine = outer;
             }
 
             public override void VisitFunctionDecl(FunctionDecl x)
             {
                 if (!IsInPosition(x.Span)) return;
 
-                if (_linespan.Contains(x.Span.Start))
+                var outer = _inResultRoutine;
+                _inResultRoutine = _linespan.Contains(x.Span.Start);
+                if (_inResultRoutine)
                 {
                     this.Result = x;
                     this.ReturnExpressions = null;
                     this.ThrowExpressions = null;
                 }
                 base.VisitFunctionDecl(x);
+                _inResultRoutine = outer;
+            }
+
+            public override void VisitLambdaFunctionExpr(LambdaFunctionExpr x)
+            {
+                var outer = _inResultRoutine;
+                _inResultRoutine = false;
+                base.VisitLambdaFunctionExpr(x);
+                _inResultRoutine = outer;
             }
 
             /// <summary>
@@ -118,7 +135,7 @@ namespace PHP.VisualStudio.Language.CodeSnippets
             /// </summary>
             public override void VisitJumpStmt(JumpStmt x)
             {
-                if (x.Type == JumpStmt.Types.Return)
+                if (x.Type == JumpStmt.Types.Return && _inResultRoutine)
                 {
                     (ReturnExpressions ?? (ReturnExpressions = new List<Expression>())).Add(x.Expression);
                 }
@@ -136,7 +153,9 @@ namespace PHP.VisualStudio.Language.CodeSnippets
 
             public override void VisitThrowEx(ThrowEx x)
             {
-                (ThrowExpressions ?? (ThrowExpressions = new List<ThrowEx>())).Add(x);
+                if (_inResultRoutine)
+                    (ThrowExpressions ?? (ThrowExpressions = new List<ThrowEx>())).Add(x);
+                base.VisitThrowEx(x);
             }
 
 
