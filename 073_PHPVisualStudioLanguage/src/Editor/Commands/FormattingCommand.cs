@@ -22,6 +22,8 @@ namespace PHP.VisualStudio.Language.Editor.Commands
         {
         }
 
+        private bool forwardingFormat;
+
         #endregion
 
         #region CommandBase
@@ -35,8 +37,9 @@ namespace PHP.VisualStudio.Language.Editor.Commands
 
         protected override bool IsAcceptedCommand(uint cmdId)
         {
-            return cmdId == (uint)VSConstants.VSStd2KCmdID.FORMATSELECTION
-                || cmdId == (uint)VSConstants.VSStd2KCmdID.FORMATDOCUMENT;
+            return !forwardingFormat
+                && (cmdId == (uint)VSConstants.VSStd2KCmdID.FORMATSELECTION
+                || cmdId == (uint)VSConstants.VSStd2KCmdID.FORMATDOCUMENT);
         }
 
         /// <summary>
@@ -78,7 +81,15 @@ namespace PHP.VisualStudio.Language.Editor.Commands
                 if (target != null)
                 {
                     var cmdGrp = VSConstants.CMDSETID.StandardCommandSet2K_guid;
-                    target.Exec(ref cmdGrp, nCmdID, 0, IntPtr.Zero, IntPtr.Zero);
+                    forwardingFormat = true;
+                    try
+                    {
+                        target.Exec(ref cmdGrp, nCmdID, 0, IntPtr.Zero, IntPtr.Zero);
+                    }
+                    finally
+                    {
+                        forwardingFormat = false;
+                    }
                 }
             }
         }
