@@ -48,9 +48,10 @@ namespace PHP.VisualStudio.Language.Editor.Commands
                 case VSConstants.VSStd2KCmdID.OUTLN_START_AUTOHIDING:
                     return OLECMDF.OLECMDF_SUPPORTED | (OutliningManager.Enabled ? OLECMDF.OLECMDF_LATCHED : OLECMDF.OLECMDF_ENABLED);
                 case VSConstants.VSStd2KCmdID.OUTLN_COLLAPSE_TO_DEF:
+                case VSConstants.VSStd2KCmdID.OUTLN_TOGGLE_ALL:
                     return OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED;
             }
-            // Commands with no case here, including toggle-all, report invisible rather than a
+            // Commands with no case here report invisible rather than a
             // failure, so they are not passed on in QueryStatus.
             return OLECMDF.OLECMDF_INVISIBLE;
         }
