@@ -23,6 +23,11 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
         /// the dispatcher runs collapse into one evaluation pass.
         /// </summary>
         int _dirty = 0;
+        /// <summary>
+        /// Incremented by every Update call; an evaluation pass only writes its text if no newer
+        /// Update happened while it was awaiting results.
+        /// </summary>
+        int _generation = 0;
         public TimeSpan EvaluateTimeOut = TimeSpan.FromSeconds(3);
 
         public DebugInlineAdornment(DebugInlinesController controller, IWpfTextView view)
@@ -67,6 +72,7 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
 
         public void Update()
         {
+            Interlocked.Increment(ref _generation);
             Interlocked.Exchange(ref _dirty, 1);
             Dispatcher.BeginInvoke(new Func<Task>(async () =>
             {
@@ -74,6 +80,7 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
                 // see 0 and do nothing.
                 if (Interlocked.Exchange(ref _dirty, 0) == 1)
                 {
+                    var generation = Volatile.Read(ref _generation);
                     var text = string.Empty;
                     foreach (var pair in _expressions)
                     {
@@ -85,6 +92,11 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
                             if (text.Length != 0) text += ", ";
                             text += pair.Key + " = " + value;
                         }
+                    }
+
+                    if (generation != Volatile.Read(ref _generation))
+                    {
+                        return;
                     }
 
                     _text.Text = text;
