@@ -65,15 +65,24 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
         private void UpdateInlines()
         {
             // Cleared first so a failed or disabled resolve leaves no stale values displayed.
-            _valuesTextSnapshot = null;
-            _values.Clear();
+            lock (_values)
+            {
+                _valuesTextSnapshot = null;
+                _values.Clear();
+            }
 
             if (_controller.IsInBreakMode && _controller.CurrentLine > 0 && _controller.IsEnabled)
             {
                 var ast = _astProvider.Ast;
-                _values.AddRange(_controller.ResolveInlineValues(_view, ast));
+                var resolved = new List<InlineValuesResolver.InlineValue>(_controller.ResolveInlineValues(_view, ast));
                 // Remembered so value spans can later be tracked forward to newer snapshots.
-                _valuesTextSnapshot = ast.GetTextSnapshot();
+                var resolvedSnapshot = ast.GetTextSnapshot();
+                lock (_values)
+                {
+                    _values.Clear();
+                    _values.AddRange(resolved);
+                    _valuesTextSnapshot = resolvedSnapshot;
+                }
             }
 
             RefreshVisuals(); // visualize
@@ -84,7 +93,13 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
             HashSet<UIElement> usedAdornments = null;
             var bufferGraph = _view.BufferGraph;
 
-            var valuesTextSnapshot = _valuesTextSnapshot;
+            ITextSnapshot valuesTextSnapshot;
+            InlineValuesResolver.InlineValue[] values;
+            lock (_values)
+            {
+                valuesTextSnapshot = _valuesTextSnapshot;
+                values = _values.ToArray();
+            }
             // Consumed once per render; any later render only appends to existing adornments.
             var changes = Interlocked.Exchange(ref _valuesDirty, 0);
 
@@ -93,9 +108,9 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
             {
                 var textSnapshot = valuesTextSnapshot.TextBuffer.CurrentSnapshot;
 
-                for (int i = 0; i < _values.Count; i++)
+                for (int i = 0; i < values.Length; i++)
                 {
-                    var value = _values[i];
+                    var value = values[i];
                     // Value spans refer to the AST's snapshot, so they are tracked forward to the
                     // buffer's current one before mapping into the view.
                     var spanEndPosition = new SnapshotPoint(/*snapshot:*/textSnapshot, value.Span.End.TrackPosition(valuesTextSnapshot.Version, textSnapshot.Version, PointTrackingMode.Positive));
