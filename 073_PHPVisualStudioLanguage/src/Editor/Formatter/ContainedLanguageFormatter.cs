@@ -173,8 +173,8 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 
 		internal static string GetFirstNonWhitespaceLine(IList<string> lines)
 		{
-			// First throws if every line is empty, since there is no non-blank line to measure.
-			return lines.First(line => !string.IsNullOrEmpty(line));
+			// An empty string is returned if every line is blank, since there is no non-blank line to measure.
+			return lines.FirstOrDefault(line => !string.IsNullOrWhiteSpace(line)) ?? string.Empty;
 		}
 
 		internal static string GetLeadingWhitespace(string s)
