@@ -42,9 +42,9 @@ namespace PHP.VisualStudio.Language.Editor.Formatter.Css
                 TokenItem token = InternalPropertyAccessor.GetInternalPropertyValue<TokenItem>(item, "Comment");
                 if (token != null)
                 {
-                    // Block comments reached through the internal CommentTokenItem type never use
-                    // the legacy same-line layout.
-                    if (token.TokenType == CssTokenType.BlockComment)
+                    // Comments reached through the internal CommentTokenItem type that are not block
+                    // comments never use the legacy same-line layout.
+                    if (token.TokenType != CssTokenType.BlockComment)
                     {
                         useLegacyFormatting = false;
                     }
