@@ -38,10 +38,10 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 			int indentSize = Options.IndentSize;
 			string newLine = Options.NewLine;
 
-			// UseTabs receives !useTabsInsteadSpaces, the negation of the tabs setting, which is
+			// UseTabs receives useTabsInsteadSpaces, the tabs setting, which is
 			// passed through exactly as written.
 			var workspaceOptions = document.Project.Solution.Workspace.Options
-				.WithChangedOption(Microsoft.CodeAnalysis.Formatting.FormattingOptions.UseTabs, language, !useTabsInsteadSpaces)
+				.WithChangedOption(Microsoft.CodeAnalysis.Formatting.FormattingOptions.UseTabs, language, useTabsInsteadSpaces)
 				.WithChangedOption(Microsoft.CodeAnalysis.Formatting.FormattingOptions.TabSize, language, tabSize)
 				.WithChangedOption(Microsoft.CodeAnalysis.Formatting.FormattingOptions.IndentationSize, language, indentSize)
 				.WithChangedOption(Microsoft.CodeAnalysis.Formatting.FormattingOptions.NewLine, language, newLine);
