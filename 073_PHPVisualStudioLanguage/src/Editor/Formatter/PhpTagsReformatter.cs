@@ -73,7 +73,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter
 
                 // Only lines where the matching token is the first non-whitespace token get
                 // re-indented; a tag following other code on its line is left alone.
-                TokenInfo? tInfo_start = GetFirstNonWhitespaceToken(end_line, Tokens.T_OPEN_TAG);
+                TokenInfo? tInfo_start = GetFirstNonWhitespaceToken(end_line, Tokens.T_CLOSE_TAG);
 
                 // Tags whose closing line falls outside the formatted lines are skipped.
                 if (tInfo_start.HasValue && IsWithinRange(end_line, span.iStartLine, span.iEndLine))
