@@ -674,7 +674,7 @@ using Span = Renvilia.PHP.Text.Span;
             // changes the document.
             try
 			{
-                return FormatSpanInner(span);
+                return FormatSpanInner(span).ToList();
             }
             catch (Exception e)
 			{
