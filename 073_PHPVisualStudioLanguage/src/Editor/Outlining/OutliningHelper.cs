@@ -716,11 +716,12 @@ namespace PHP.VisualStudio.Language.Editor.Outlining
 
                 if (IsInvalidBlockStmt(x.Body))
                 {
-                    if (x.ValueVariable != null)
+                    var valueElement = x.ValueVariable?.Variable ?? (LangElement)x.ValueVariable?.List;
+                    if (valueElement != null)
                     {
                         // The search starts after the value variable or list. With neither, no
                         // region is made, but the body is still visited.
-                        VisitColonBlock(x.Span, (x.ValueVariable.Variable ?? (LangElement)x.ValueVariable.List).Span.End, x.Body);
+                        VisitColonBlock(x.Span, valueElement.Span.End, x.Body);
                     }
                 }
                 else
