@@ -252,8 +252,8 @@ namespace PHP.VisualStudio.Language.Editor
             // newName and oldName are read before the replace, since afterwards the span holds the
             // original name again.
             var span = _span.GetSpan(_buffer.CurrentSnapshot);
-            var newName = _identifierValue;
-            var oldName = span.GetText();
+            var newName = span.GetText();
+            var oldName = _identifierValue;
 
             // replace token with new name
             _buffer.Replace(span.Span, _identifierValue);
