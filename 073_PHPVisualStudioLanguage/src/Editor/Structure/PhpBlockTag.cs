@@ -95,6 +95,8 @@ namespace PHP.VisualStudio.Language.Editor.Structure
 				// When the body starts before the element span, the statement span is empty at the
 				// body start; otherwise it runs from element start up to the body, for example 10
 				// to 25 gives length 15.
+				if (OutlineSpan.IsEmpty)
+					return Span;
 				return OutlineSpan.Start < Span.Start
 					? new SnapshotSpan(Span.Snapshot, OutlineSpan.Start, 0)
 					: new SnapshotSpan(Span.Snapshot, Span.Start, OutlineSpan.Start - Span.Start);
