@@ -462,7 +462,7 @@ namespace PHP.VisualStudio.Language.Editor
 						{
 							// format from the token start to the char we typed so far
 							Span span = Span.FromBounds(position, line.Start + col);
-							Format(view, new SnapshotSpan(caretPosition.Snapshot, span));
+							Format(view, new SnapshotSpan(line.Snapshot, span));
 							TrackHelpers.TrackFeature(KnownPhpFeatures.CodeFormatting);
 						}
 					}
@@ -504,7 +504,7 @@ namespace PHP.VisualStudio.Language.Editor
 
 				var tokens = caretPosition.Snapshot.TextBuffer.GetTokens();
 				int tokenIndex = tokens.FindTokenAt(caretPosition.Position - 1);
-				if (tokenIndex >= 0 && tokens[tokenIndex].Category == TokenCategory.CurlyBrace)
+				if (tokenIndex >= 0 && tokens[tokenIndex].Token == Tokens.T_SEMI)
 				{
 					Span span = SpanToFormatAfterSemi(caretPosition.Snapshot.TextBuffer, tokens, tokenIndex);
 
