@@ -91,8 +91,8 @@ namespace PHP.VisualStudio.Language.Navigation.Editor
                     // Argument 0 is the proxy itself, so the method's parameters start at 1.
                     methodIL.Emit(OpCodes.Ldarg_1);
                     methodIL.Emit(OpCodes.Ldarg_3);
-                    methodIL.Emit(OpCodes.Ldarg, 4);
-                    methodIL.Emit(OpCodes.Ldarg, 5);
+                    methodIL.Emit(OpCodes.Ldarg, (short) 4);
+                    methodIL.Emit(OpCodes.Ldarg, (short) 5);
                     var findMethod = typeof(DocumentOpeningServiceFixed).GetMethod(nameof(FindAndLockDocumentFixed),
                         BindingFlags.Public | BindingFlags.Static);
                     methodIL.Emit(OpCodes.Call, findMethod);
@@ -111,7 +111,7 @@ namespace PHP.VisualStudio.Language.Navigation.Editor
                 methodIL.Emit(OpCodes.Ldfld, objFieldBuilder);
                 for (var i = 0; i < parameters.Length; i++)
                 {
-                    methodIL.Emit(OpCodes.Ldarg, i + 1);
+                    methodIL.Emit(OpCodes.Ldarg, (short) (i + 1));
                 }
                 methodIL.Emit(OpCodes.Callvirt, pi);
                 methodIL.Emit(OpCodes.Ret);
@@ -154,15 +154,15 @@ namespace PHP.VisualStudio.Language.Navigation.Editor
                         // provider.
                         tbp.GetTextBuffer(out textLines);
                     }
+                }
 
-                    // Without an editor buffer the caller cannot use the lines, so the lock taken
-                    // above is undone.
-                    if (textLines == null || EditorParts.EditorAdaptersFactoryService.GetDocumentBuffer(textLines) == null)
-                    {
-                        rdt.UnlockDocument((uint) lockType, docLockCookie);
-                        docLockCookie = 0;
-                        return null;
-                    }
+                // Without an editor buffer the caller cannot use the lines, so the lock taken
+                // above is undone.
+                if (textLines == null || EditorParts.EditorAdaptersFactoryService.GetDocumentBuffer(textLines) == null)
+                {
+                    rdt.UnlockDocument((uint) lockType, docLockCookie);
+                    docLockCookie = 0;
+                    return null;
                 }
                 return textLines;
             }
