@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
@@ -41,6 +42,9 @@ namespace PHP.VisualStudio.Language.Navigation.NavigateTo
             private sealed class NavigateToItemDisplay : INavigateToItemDisplay2
             {
                 private Icon _icon;
+
+                [DllImport("user32.dll")]
+                private static extern bool DestroyIcon(IntPtr hIcon);
 
                 /// <summary>
                 /// The node which this display represents.
@@ -163,7 +167,16 @@ namespace PHP.VisualStudio.Language.Navigation.NavigateTo
                                 if (GlyphFactory.GetImageList().Images[glyph] is System.Drawing.Bitmap image)
                                 {
                                     // Create the icon from the bitmap
-                                    _icon = Icon.FromHandle(image.GetHicon());
+                                    var hIcon = image.GetHicon();
+                                    try
+                                    {
+                                        using (var temp = Icon.FromHandle(hIcon))
+                                            _icon = (Icon)temp.Clone();
+                                    }
+                                    finally
+                                    {
+                                        DestroyIcon(hIcon);
+                                    }
                                 }
                             }
                             catch
