@@ -185,10 +185,6 @@ namespace PHP.VisualStudio.Language.Navigation
 							array = ArrayUtils.Concat<INode>(new INode[] { anonymousns }, array);
 						}
 
-						// Only fills _nodes if it is still null. The child arrays below are sized
-						// from the same array, so their indexes match _nodes.
-						System.Threading.Interlocked.CompareExchange(ref _nodes, array, null);
-
 						var n = array.Length;
 
 						// Child lists start empty and are created lazily by GetList. Each slot
@@ -196,6 +192,10 @@ namespace PHP.VisualStudio.Language.Navigation
 						_nsNodes = new ProjectContentList[n];
 						_classNodes = new ProjectContentList[n];
 						this._memberNodes = new NodeList[n];
+
+						// Only fills _nodes if it is still null. The child arrays above are sized
+						// from the same array, so their indexes match _nodes.
+						System.Threading.Interlocked.CompareExchange(ref _nodes, array, null);
 					}
 				}
 			}
