@@ -320,7 +320,11 @@ namespace PHP.VisualStudio.Language.Navigation
             int i = IndexOfProjectIfInitialized(project);
             var projectNodes = _projectNodes;
 
-            if (i >= 0 && projectNodes != null && i < projectNodes.Length && projectNodes[i] != null)
+            // A project missing from an existing snapshot was filtered out for having no PHP files;
+            // rebuild so it is listed now.
+            if (i < 0 && this._projects != null && project != null)
+                this.UpdateList();
+            else if (i >= 0 && projectNodes != null && i < projectNodes.Length && projectNodes[i] != null)
                 projectNodes[i].OnFileAdded(project, ast);
         }
 
