@@ -76,17 +76,22 @@ namespace PHP.VisualStudio.Language.Navigation.TableDataSource
 
         Task _update_task = System.Threading.Tasks.Task.CompletedTask;
 
+        readonly object _update_lock = new object();
+
         /// <summary>
-        /// Runs in the background; a second call can overlap a running one.
+        /// Runs in the background; a second call runs after a running one completes.
         /// </summary>
         public void Update()
         {
-            System.Threading.Tasks.Task.Run(() =>  // do not block UI thread while updating
+            lock (_update_lock)
             {
+                _update_task = _update_task.ContinueWith(_ =>  // do not block UI thread while updating
+                {
 
-                StandardErrors.UpdateSnapshots();
-                AnalysisErrors.UpdateSnapshots();
-            });
+                    StandardErrors.UpdateSnapshots();
+                    AnalysisErrors.UpdateSnapshots();
+                }, TaskScheduler.Default);
+            }
         }
     }
 }
