@@ -99,6 +99,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 Format = (uint)_UIDataFormat.DF_WPF,
                 LogicalHeight = size,
                 LogicalWidth = size,
+                Dpi = 96,
                 StructSize = Marshal.SizeOf(typeof(ImageAttributes))
             };
 
