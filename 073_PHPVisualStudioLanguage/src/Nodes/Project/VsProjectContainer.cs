@@ -28,7 +28,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             // project that holds phar files; returns null if none matches.
             return
                 PharReferences?.GetPharByFileName(pharFilePath) ??
-                References.OfType<IProjectWithPharFiles>().Select(p => p.GetPharFile(pharFilePath)).FirstOrDefault();
+                References.OfType<IProjectWithPharFiles>().Select(p => p.GetPharFile(pharFilePath)).FirstOrDefault(p => p != null);
         }
 
         #region DelayActions
