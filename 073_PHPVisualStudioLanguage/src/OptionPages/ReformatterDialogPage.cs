@@ -169,6 +169,8 @@ namespace PHP.VisualStudio.Language.OptionPages
                         {
                             return Enum.ToObject(pd.PropertyType, FalseValue);
                         }
+
+                        return base.ConvertFrom(context, culture, value);
                     }
                 }
 
