@@ -142,7 +142,7 @@ namespace PHP.VisualStudio
 
                 // "getUserName" with "gUN" gives true; word starts that are not letters, such as
                 // digits, are ignored.
-                return true;
+                return abbrindex >= abbrevation.Length;
             }
 
             return false;
