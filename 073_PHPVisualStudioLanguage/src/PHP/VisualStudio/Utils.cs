@@ -637,7 +637,14 @@ namespace PHP.VisualStudio
             if (ErrorHandler.Failed(windowFrame.QueryViewInterface(ref guidIVsCodeWindow, out docView)) || docView == IntPtr.Zero)
                 return null;
 
-            return Marshal.GetObjectForIUnknown(docView) as IVsCodeWindow;
+            try
+            {
+                return Marshal.GetObjectForIUnknown(docView) as IVsCodeWindow;
+            }
+            finally
+            {
+                Marshal.Release(docView);
+            }
         }
 
         public static bool TryGetWindowFrame(this ITextView view, out IVsWindowFrame frame)
