@@ -245,7 +245,8 @@ namespace PHP.VisualStudio.Language.Progression
             {
                 // Entries without code are skipped; names are compared with backslashes, e.g.
                 // prefix "src" matches "src/a.php".
-                if (!string.IsNullOrEmpty(e.Code) && e.Name.Replace('/', '\\').StartsWith(nodefileprefix, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(e.Code) && e.Name.Replace('/', '\\').StartsWith(nodefileprefix, StringComparison.OrdinalIgnoreCase) &&
+                    (nodefileprefix.Length == 0 || (e.Name.Length > nodefileprefix.Length && (e.Name[nodefileprefix.Length] == '/' || e.Name[nodefileprefix.Length] == '\\'))))
                 {
                     // entry is under folder:
                     var entryselector = e.Name.Substring(nodefileprefix.Length).TrimStart('\\', '/').Split('\\', '/');  // portion of the name not matching directory prefix
