@@ -373,11 +373,11 @@ namespace PHP.VisualStudio.Language.Progression
                     if (depth == 0 || (_trackedNodes.TryGetValue(n.Id, out var ctx_ref) && ctx_ref.TryGetTarget(out context)))
                     {
                         var graph = new Graph();
-                        // Snapshot the links before this node is expanded. After the new children
-                        // are built, any old link whose target or link is not in the fresh result
-                        // counts as stale and is removed, so re-parsing a file drops declarations
-                        // that were deleted.
-                        var oldLinks = new HashSet<GraphLink>(context.Graph.Links);
+                        // Snapshot this node's contains links before it is expanded. After the new
+                        // children are built, any old link whose target or link is not in the fresh
+                        // result counts as stale and is removed, so re-parsing a file drops
+                        // declarations that were deleted.
+                        var oldLinks = new HashSet<GraphLink>(n.OutgoingLinks.Where(l => l.HasCategory(GraphCommonSchema.Contains)));
                         IEnumerable<INode> contained_nodes;
 
                         if (n.HasCategory(CodeNodeCategories.ProjectItem))
@@ -442,7 +442,7 @@ namespace PHP.VisualStudio.Language.Progression
                         // remove nodes contained:
                         foreach (var link in oldLinks)
                         {
-                            // Every old link in the graph is checked, not only links from n.
+                            // Only the old contains links from n are checked.
                             // Targets not produced for n in this pass are removed along with their
                             // tracking entries.
                             if (graph.Nodes.Contains(link.Target) == false)
