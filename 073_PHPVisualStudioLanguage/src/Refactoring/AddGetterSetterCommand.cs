@@ -162,7 +162,7 @@ namespace PHP.VisualStudio.Language.Refactoring
             // Produces, for example, "function getName(): string {" for an instance field typed
             // string.
             writer.Add((isstatic ? "static " : "") + "function " + BuildName("get", name) + $"(){typehint} {{");
-            writer.Add("\treturn " + (isstatic ? "self::" : "$this->") + name + ";");
+            writer.Add("\treturn " + (isstatic ? "self::$" : "$this->") + name + ";");
             writer.Add("}");
 
 
@@ -217,7 +217,7 @@ namespace PHP.VisualStudio.Language.Refactoring
             writer.Add((isstatic ? "static " : "") + "function " + BuildName("set", name) + $"({typehint}" + (string.IsNullOrEmpty(typehint) ? "" : " ") + $"${name}){returntype} {{");
             if (isstatic)
             {
-                writer.Add("\tself::" + name + " = $" + name + ";");
+                writer.Add("\tself::$" + name + " = $" + name + ";");
             }
             else
             {
