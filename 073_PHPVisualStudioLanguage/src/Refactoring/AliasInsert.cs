@@ -25,10 +25,10 @@ namespace PHP.VisualStudio.Language.Refactoring
     public static class AliasInsert
     {
         /// <summary>
-        /// Only line feeds are stripped by the trims below, so a carriage return before one stays
-        /// inside the measured text.
+        /// Carriage returns and line feeds are both stripped by the trims below, so the measured
+        /// text ends before the line break.
         /// </summary>
-        const string _newline = "\n";
+        const string _newline = "\r\n";
 
         static bool IsPosInStatement(this int pos, LangElement statement)
         {
@@ -153,7 +153,7 @@ namespace PHP.VisualStudio.Language.Refactoring
             }
             else
             {
-                return snapshot.TrimmedSpan(span.Start, maxCommentEnd);
+                return snapshot.TrimmedSpan(span.Start, Math.Max(span.End, maxCommentEnd));
             }
         }
 
@@ -214,7 +214,7 @@ namespace PHP.VisualStudio.Language.Refactoring
                 extraNamingAliases = new ParserFactory.ExtraNamingAlias[0];
             }
 
-            ast.SetProperty((extraNamingAliases.Append(new ParserFactory.ExtraNamingAlias(qname, kind))));
+            ast.SetProperty((extraNamingAliases.Append(new ParserFactory.ExtraNamingAlias(qname, kind)).ToArray()));
 
             // The returned span covers the inserted text in the buffer, which the caller uses for
             // reformatting.
