@@ -56,11 +56,10 @@ namespace PHP.VisualStudio.Language.Refactoring
                 if (list.Count == 0)
                     return;
 
-                // Positions are taken from the snapshot before the edit, so each message adds the
-                // net length change of the earlier replacements; with ascending order that gives
-                // the position in the edited text. For example, replacing three characters with
+                // Positions are taken from the snapshot before the edit and are moved forward to
+                // the edited text once it has been applied, so each message follows the net length
+                // change of the earlier replacements. For example, replacing three characters with
                 // seven shifts every later message by four.
-                int displacement = 0;
                 var messages = new List<Tuple<SnapshotPoint, string>>(list.Count);
 
                 ITextSnapshot editedSnapshot = _buffer.CurrentSnapshot;
@@ -83,10 +82,9 @@ namespace PHP.VisualStudio.Language.Refactoring
                         SnapshotSpan snapSpan = new SnapshotSpan(editedSnapshot, span);
 
                         messages.Add(new Tuple<SnapshotPoint, string>(
-                            ((projectedSnapshot != null) ? projectedSnapshot.MapToSourceSnapshot(snapSpan.Start) : snapSpan.Start) + displacement,
+                            ((projectedSnapshot != null) ? projectedSnapshot.MapToSourceSnapshot(snapSpan.Start) : snapSpan.Start),
                             x.Key.IsDeclaration ? Resources.Resources.RefactorUpdatedDefinition : Resources.Resources.RefactorUpdatedReference));
 
-                        displacement += x.Value.Length - span.Length;
                         // All replacements go into one edit, so every span is read against the
                         // same pre-edit snapshot.
                         edit.Replace(span, x.Value);
@@ -101,9 +99,10 @@ namespace PHP.VisualStudio.Language.Refactoring
                     try
                     {
                         // - Find the containing file
-                        ITextSnapshotLine containingLine = t.Item1.GetContainingLine();
+                        var point = t.Item1.TranslateTo(t.Item1.Snapshot.TextBuffer.CurrentSnapshot, PointTrackingMode.Negative);
+                        ITextSnapshotLine containingLine = point.GetContainingLine();
                         int lineNumber = containingLine.LineNumber;
-                        int column = t.Item1 - containingLine.Start;
+                        int column = point - containingLine.Start;
 
                         // - Write the message
                         IdeHelper.OutputOperation(_view.GetFilePath(), lineNumber, column, t.Item2);
