@@ -46,9 +46,9 @@ namespace PHP.VisualStudio.Language.Refactoring.RegexToolWindow
             var result = new StringBuilder(literal.Length);
             while (start < end)
             {
-                // Only quoted strings (quote != 0) get escape handling; a heredoc body is copied
-                // char by char.
-                if (literal[start] == '\\' && start + 1 < end && quote != 0)   // escape sequence in consumed "double-quoted" string
+                // Only double-quoted strings drop these escapes; other bodies go straight to
+                // ConsumeChar.
+                if (literal[start] == '\\' && start + 1 < end && quote == '"')   // escape sequence in consumed "double-quoted" string
                 {
                     if ("rnfvtexu".IndexOf(literal[start + 1]) >= 0 || char.IsNumber(literal[start + 1]))
                     {
@@ -75,11 +75,12 @@ namespace PHP.VisualStudio.Language.Refactoring.RegexToolWindow
         private string CreateLiteral(string text)
         {
             // Non-heredoc values are always written back single-quoted, whatever the original
-            // quote was, so only the single quote needs escaping.
+            // quote was, so the single quote and a backslash before a backslash, a quote or the
+            // end need escaping; other backslashes are kept as written.
             if (HeredocLabel == null)
             {
-                // escape the quote
-                var escapedtext = text.Replace("'", "\\'");
+                // escape such backslashes and the quote
+                var escapedtext = System.Text.RegularExpressions.Regex.Replace(text, @"\\(?=[\\']|\z)", @"\\").Replace("'", "\\'");
                 return "'" + escapedtext + "'";
             }
             else
