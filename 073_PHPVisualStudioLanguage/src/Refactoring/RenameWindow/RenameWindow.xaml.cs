@@ -9,10 +9,11 @@ namespace PHP.VisualStudio.Language.Refactoring.RenameWindow
     internal partial class RenameWindow : DialogWindowVersioningWorkaround
     {
         /// <summary>
-        /// InitializeComponent is never called, so the XAML content is not loaded.
+        /// Creates the window and loads its XAML content.
         /// </summary>
         public RenameWindow()
         {
+            InitializeComponent();
         }
     }
 }
