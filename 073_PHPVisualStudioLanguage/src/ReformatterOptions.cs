@@ -37,6 +37,7 @@ namespace PHP.VisualStudio.Language
             var settings = ((IFormatSettings)null).With(style);
             Wrapping.SetSettings(settings);
             Spacing.SetSettings(settings);
+            BlankLines.SetSettings(settings);
             NewLines.SetSettings(settings);
             Indentation.SetSettings(settings);
             Conversions.SetSettings(settings);
