@@ -105,7 +105,7 @@ namespace PHP.TestAdapter
                 };
                 // Lets PEAR-style phpunit scripts find the same PHP binary that the adapter
                 // starts.
-                si.EnvironmentVariables.Add("PHP_PEAR_PHP_BIN", config.PhpExePath);
+                si.EnvironmentVariables["PHP_PEAR_PHP_BIN"] = config.PhpExePath;
 
                 Process debugProcess = null;
 
