@@ -29,13 +29,13 @@ namespace PHP.TestAdapter {
         }
 
         /// <summary>
-        /// Decides by extension alone, ignoring case, and never opens the file. ".php" and ".test"
-        /// are PhpUnit candidates; every other extension, ".phpt" included, gives None.
+        /// Decides by extension alone, ignoring case, and never opens the file. ".phpt" is a PHPT
+        /// candidate, ".php" and ".test" are PhpUnit candidates; every other extension gives None.
         /// </summary>
         public static TestType IsTestFile(string filename) {
             var ext = Path.GetExtension(filename);
             if (string.Equals(ext, ".phpt", System.StringComparison.OrdinalIgnoreCase))
-                return TestType.None;
+                return TestType.PHPT;
             else if (string.Equals(ext, ".php", System.StringComparison.OrdinalIgnoreCase) || 
                      string.Equals(ext, ".test", System.StringComparison.OrdinalIgnoreCase))
                 return TestType.PhpUnit;
