@@ -101,8 +101,13 @@ namespace PHP.TestAdapter
                 }
                 else if (line.IndexOf("Fatal Error", StringComparison.OrdinalIgnoreCase) != -1)
                 {
-                    // Throws if a fatal error comes before any "test:" line, because no result
-                    // exists yet.
+                    // A fatal error before any "test:" line has no result yet, so it goes to the
+                    // log as an error.
+                    if (this.currentResult == null)
+                    {
+                        handle.SendMessage(TestMessageLevel.Error, line);
+                        continue;
+                    }
                     currentResult.Outcome = TestOutcome.Failed;
                     this.currentResult.ErrorMessage = line + "\nDue to fatal error PhpUnit might not finish execution of some other tests. \nPlease correct the error above and re-run the tests.";
                     this.handle.RecordResult(this.currentResult);
