@@ -102,7 +102,7 @@ namespace PHP.Utils
                     return null;
                 }
 
-                if(_expression is DirectVarUse)
+                if(_expression is DirectVarUse && ((DirectVarUse)_expression).IsMemberOf != null)
                 {
                     var x = (DirectVarUse)_expression;
                     Span span = x.IsMemberOf.Span;
@@ -442,7 +442,7 @@ namespace PHP.Utils
 
     /// <summary>
     /// Flags an expression as unsafe to evaluate automatically if it contains any assignment, call,
-    /// eval, exit, include, new or shell command.
+    /// eval, exit, include, new, increment, decrement or shell command.
     /// </summary>
     internal class SideEfectsAnalyzer : TreeVisitor
     {
@@ -488,6 +488,11 @@ namespace PHP.Utils
         }
 
         public override void VisitShellEx(ShellEx x)
+        {
+            _sideEfects = true;
+        }
+
+        public override void VisitIncDecEx(IncDecEx x)
         {
             _sideEfects = true;
         }
