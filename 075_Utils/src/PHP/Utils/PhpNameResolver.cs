@@ -92,12 +92,13 @@ namespace PHP.Utils
                 yield break;
             }
 
-            // For "A::m", only types named A are searched. The full "A::m" string is still
-            // compared against member names below.
+            // For "A::m", only types named A are searched, and "m" is compared against member
+            // names below.
             int index = name.IndexOf("::");
             if (index >= 0)
             {
                 typename = name.Substring(0, index);
+                name = name.Substring(index + 2);
             }
 
             foreach (var project in ProjectManagerService.Projects)
@@ -117,8 +118,8 @@ namespace PHP.Utils
 
                         foreach (var method in type.Methods)
                         {
-                            // Final methods are skipped.
-                            if ((method.MemberAttributes & Renvilia.PHP.Syntax.PhpMemberAttributes.Final) == 0)
+                            // Abstract methods are skipped.
+                            if ((method.MemberAttributes & Renvilia.PHP.Syntax.PhpMemberAttributes.Abstract) == 0)
                             {
                                 // An aliased method matches on either its alias or its original
                                 // name, and it is reported under the original name.
