@@ -179,12 +179,16 @@ namespace PHP.VisualStudio.Debugger
                 {
                     // query Superglobals
                     PhpEvaluationResult[] children = EnumContextProperties(ContextId.Superglobals, timeOut);
+                    if (children == null)
+                        return new PhpLocalsEnum(new PhpEvaluationResult[0]);
                     _childrenEnum = new PhpLocalsEnum(children);
                 }
                 else if (IsConstantsContainer)
                 {
                     // query Constants
                     PhpEvaluationResult[] children = EnumContextProperties(ContextId.UserDefinedConstants, timeOut);
+                    if (children == null)
+                        return new PhpLocalsEnum(new PhpEvaluationResult[0]);
                     _childrenEnum = new PhpLocalsEnum(children);
                 }
                 else if (_isLocals)
