@@ -179,7 +179,8 @@ namespace PHP.VisualStudio.Debugger
                     {
                         // Waits until SendResumeThread signals the load, but no more than 5000 ms;
                         // after a timeout the launch goes on anyway.
-                        _loadComplete.WaitOne(5000);
+                        await System.Threading.Tasks.Task.Run(() => _loadComplete.WaitOne(5000));
+                        await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
                         // When the attach result is not None nothing here cleans up; the socket
                         // and process are released only on the failed-launch and exception paths.
                         if (LaunchProcessDebug(process, _killChildProcessesOnStop))
