@@ -260,6 +260,11 @@ namespace PHP.VisualStudio.Debugger
         /// </summary>
         private void SendExceptionInfo(PhpExceptionInfo exception)
         {
+            // Without a socket nothing is sent. Connected sends every entry of _breakOn later.
+            if (_socket == null)
+            {
+                return;
+            }
             lock (_exceptionBrekpointIds)
             {
                 if (!_exceptionBrekpointIds.ContainsKey(exception.Id))
@@ -1477,7 +1482,8 @@ namespace PHP.VisualStudio.Debugger
 
             // The break decision needs the condition's value, so this blocks until the evaluation
             // reply comes in.
-            PeekDebugEventHandler((response) => result != null);
+            if (result == null)
+                PeekDebugEventHandler((response) => result != null);
 
             // Let's remember if the condition is met first time, or if the value has changed, break, otherwise, 
             // continue further execution
