@@ -372,8 +372,8 @@ namespace PHP.VisualStudio.Debugger.XDebug
             if (contextId != ContextId.None)
                 Add(string.Format(" -c {0}", (int)contextId));
 
-            // The data is wrapped in braces after "--" and must be the final argument.
-            Add(" -- {" + data + "}");
+            // The data follows "--" and must be the final argument.
+            Add(" -- " + data);
         }
     }
 
