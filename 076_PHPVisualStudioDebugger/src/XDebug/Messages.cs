@@ -196,7 +196,7 @@ namespace PHP.VisualStudio.Debugger.XDebug
         /// <summary>
         /// Only the first child node is checked for an exception attribute.
         /// </summary>
-        internal bool IsException => ChildNodes.Count > 0 && ChildNodes[0].Attributes["exception"] != null;
+        internal bool IsException => ChildNodes.Count > 0 && ChildNodes[0].Attributes?["exception"] != null;
     }
 
     internal class NotifyMessage : BaseMessage
