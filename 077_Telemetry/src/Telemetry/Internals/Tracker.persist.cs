@@ -51,7 +51,9 @@ namespace Telemetry.Internals
             // Once the cache holds more than MaxRecords files, new records are silently dropped.
             if (GetRecordsCount() > MaxRecords) return;
 
-            var file = Path.Combine(CacheFolder.FullName, Guid.NewGuid().ToString() + ".json");
+            var folder = CacheFolder;
+            if (folder == null) return;
+            var file = Path.Combine(folder.FullName, Guid.NewGuid().ToString() + ".json");
             var text = JsonConvert.SerializeObject(t, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore });
             try
             {
@@ -85,7 +87,9 @@ namespace Telemetry.Internals
 
         private IEnumerable<FileInfo> EnumerateRecords()
         {
-            return CacheFolder.EnumerateFiles("*.json", SearchOption.TopDirectoryOnly);
+            var folder = CacheFolder;
+            if (folder == null) return Enumerable.Empty<FileInfo>();
+            return folder.EnumerateFiles("*.json", SearchOption.TopDirectoryOnly);
         }
 
         private int GetRecordsCount()
@@ -157,8 +161,8 @@ namespace Telemetry.Internals
 
                             if (!string.IsNullOrEmpty(data))
                             {
-                                // Blocks until the push finishes, so a file is deleted only after
-                                // its record has been handed on without throwing.
+                                // Blocks until the push finishes, so a file holding a valid record is
+                                // deleted only after it has been handed on without throwing.
                                 _tracker.PushAsync(JsonConvert.DeserializeObject<JsonTelemetry>(data)).Wait();
                             }
                             file.Delete();
@@ -166,7 +170,21 @@ namespace Telemetry.Internals
                             // Paces sending to at most about 20 records per second.
                             delay = TimeSpan.FromMilliseconds(50);
                         }
-                        catch { }
+                        catch (JsonException)
+                        {
+                            // A record that cannot be read can never be sent, so its file is dropped.
+                            try
+                            {
+                                file.Delete();
+                                Interlocked.Decrement(ref _records);
+                            }
+                            catch { }
+                            delay = TimeSpan.FromMilliseconds(50);
+                        }
+                        catch
+                        {
+                            delay = TimeSpan.FromMilliseconds(50);
+                        }
                     }
                     else
                         delay = TimeSpan.FromSeconds(10);
