@@ -9,9 +9,9 @@ namespace Renvilia.LanguageServer.Protocol
         public Range Range { get; set; }
 
         /// <summary>
-        /// Serialized under the name "number".
+        /// Serialized under the name "kind".
         /// </summary>
-        [JsonProperty("number")]
+        [JsonProperty("kind")]
         public int? Number { get; set; }
     }
 }
