@@ -406,6 +406,14 @@ function main() {
         }
 
         [Fact]
+        public void AFileNamedForTheBig5EncodingIsReadAndIndexed()
+        {
+            using var client = new LspClient(new Dictionary<string, string> { ["src/from.big5.php"] = "<?php\nfunction big5_helper() {}\n" });
+            var symbols = LspClient.Wait(() => client.Request("workspace/symbol", new { query = "big5_helper" }).GetRawText(), s => s.Contains("big5_helper"));
+            Assert.Contains(client.Uri("src/from.big5.php"), symbols);
+        }
+
+        [Fact]
         public void AFileCreatedOnDiskIsIndexedWhenTheWatcherReportsIt()
         {
             using var client = new LspClient(PhpServerTests.Workspace());
