@@ -414,6 +414,19 @@ function main() {
         }
 
         [Fact]
+        public void TypingOntoAFunctionNameInAFileWithASyntaxErrorRenamesItsSymbol()
+        {
+            using var client = new LspClient(new Dictionary<string, string> { ["src/Broken.php"] = "<?php\nfunction foo() {}\nfunction bar( {\n" });
+            var uri = client.Uri("src/Broken.php");
+            var doc = new { textDocument = new { uri } };
+            client.Open("src/Broken.php");
+            Assert.Equal("foo()", client.Request("textDocument/documentSymbol", doc)[0].GetProperty("name").GetString());
+
+            client.Notify("textDocument/didChange", new { textDocument = new { uri, version = 2 }, contentChanges = new[] { new { range = new { start = new { line = 1, character = 12 }, end = new { line = 1, character = 12 } }, text = "x" } } });
+            Assert.Contains("\"foox()\"", LspClient.Wait(() => client.Request("textDocument/documentSymbol", doc).GetRawText(), s => s.Contains("\"foox()\"")));
+        }
+
+        [Fact]
         public void AFileCreatedOnDiskIsIndexedWhenTheWatcherReportsIt()
         {
             using var client = new LspClient(PhpServerTests.Workspace());
