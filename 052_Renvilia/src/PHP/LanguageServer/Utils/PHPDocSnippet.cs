@@ -457,11 +457,14 @@ namespace Renvilia.PHP.LanguageServer.Utils
 
         /// <summary>
         /// Walks the parsed snippet and records the handled declaration starting on the given line.
-        /// Along the way it collects the returns, throws and yields seen during the visit.
+        /// Along the way it collects the returns and throws of that routine's own body, and the
+        /// yields seen during the visit.
         /// </summary>
         internal class DeclarationResolver : TreeVisitor
         {
             private readonly Span _linespan;
+            /// <summary>Whether the visitor is inside the body of the <see cref="Result"/> routine.</summary>
+            private bool _inResultRoutine;
             private TypeDecl? _typeDeclCtx;
             private TypeDecl TypeDeclCtx { set => _typeDeclCtx = value; }
 
@@ -507,9 +510,11 @@ namespace Renvilia.PHP.LanguageServer.Utils
             public override void VisitMethodDecl(MethodDecl x)
             {
                 var attributeGroups = x.GetAttributes();
+                var outer = _inResultRoutine;
                 // A method preceded by attributes also matches when the first attribute group
                 // starts on the line, since the block goes above the attributes.
-                if (_linespan.Contains(x.Span.Start) || (attributeGroups.Count > 0 && _linespan.Contains(attributeGroups[0].Span.Start)))
+                _inResultRoutine = _linespan.Contains(x.Span.Start) || (attributeGroups.Count > 0 && _linespan.Contains(attributeGroups[0].Span.Start));
+                if (_inResultRoutine)
                 {
                     Result = x;
                     // Returns and throws collected before the match belong to other code and are
@@ -522,12 +527,15 @@ namespace Renvilia.PHP.LanguageServer.Utils
                 // collected.
                 if (IsInPosition(x.Span))
                     base.VisitMethodDecl(x);
+                _inResultRoutine = outer;
             }
 
             public override void VisitFunctionDecl(FunctionDecl x)
             {
                 if (!IsInPosition(x.Span)) return;
-                if (_linespan.Contains(x.Span.Start))
+                var outer = _inResultRoutine;
+                _inResultRoutine = _linespan.Contains(x.Span.Start);
+                if (_inResultRoutine)
                 {
                     Result = x;
                     ReturnExpressions = null;
@@ -535,11 +543,20 @@ namespace Renvilia.PHP.LanguageServer.Utils
                 }
 
                 base.VisitFunctionDecl(x);
+                _inResultRoutine = outer;
+            }
+
+            public override void VisitLambdaFunctionExpr(LambdaFunctionExpr x)
+            {
+                var outer = _inResultRoutine;
+                _inResultRoutine = false;
+                base.VisitLambdaFunctionExpr(x);
+                _inResultRoutine = outer;
             }
 
             public override void VisitJumpStmt(JumpStmt x)
             {
-                if (x.Type == JumpStmt.Types.Return)
+                if (x.Type == JumpStmt.Types.Return && _inResultRoutine)
                 {
                     (ReturnExpressions ??= new()).Add(x.Expression);
                 }
@@ -547,7 +564,8 @@ namespace Renvilia.PHP.LanguageServer.Utils
 
             public override void VisitThrowEx(ThrowEx x)
             {
-                (ThrowEx ??= new()).Add(x);
+                if (_inResultRoutine)
+                    (ThrowEx ??= new()).Add(x);
                 base.VisitThrowEx(x);
             }
 
