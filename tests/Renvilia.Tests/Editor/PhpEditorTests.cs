@@ -6,6 +6,7 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Ast;
+using PHP.VisualStudio.Language.Classify;
 using PHP.VisualStudio.Language.Editor;
 using PHP.VisualStudio.Language.Editor.MEF;
 using PHP.VisualStudio.Language.IntelliSense.QuickInfo;
@@ -73,6 +74,13 @@ namespace Renvilia.Tests.Editor
             Assert.Equal("Adds one.", string.Concat(QuickInfoContentHelper.BuildDescription(node.OriginalNode, info.Context.Naming, project).Select(t => t.Text)));
 
             Assert.False(PhpQuickInfoSource.TryGetNode(new SnapshotPoint(buffer.CurrentSnapshot, 2), out _, out _, out _));
+        }
+
+        [Fact]
+        public void PcreTokens_OfAPatternEndingInAnUnclosedCountedQuantifier()
+        {
+            var token = Assert.Single(PcreToken.Tokenize("/^a{1,2", raw: true));
+            Assert.Equal(PcreToken.KindEnum.Anchor, token.Kind);
         }
     }
 }
