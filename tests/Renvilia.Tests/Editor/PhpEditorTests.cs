@@ -7,6 +7,7 @@ using Microsoft.VisualStudio.Text.Classification;
 using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Ast;
 using PHP.VisualStudio.Language.Classify;
+using PHP.VisualStudio.Language.CodeSnippets;
 using PHP.VisualStudio.Language.Editor;
 using PHP.VisualStudio.Language.Editor.MEF;
 using PHP.VisualStudio.Language.IntelliSense.QuickInfo;
@@ -81,6 +82,14 @@ namespace Renvilia.Tests.Editor
         {
             var token = Assert.Single(PcreToken.Tokenize("/^a{1,2", raw: true));
             Assert.Equal(PcreToken.KindEnum.Anchor, token.Kind);
+        }
+
+        [Fact]
+        public void PhpDocSnippet_OfAFunction_TakesNoThrowFromOutsideItsBody()
+        {
+            var code = "<?php\nfunction f()\n{\n}\nthrow new \\LogicException();\n";
+            var snippet = PHPDocSnippet.BuildPHPDocSnippet(code, 1, "\n", new TestProject()).ToString();
+            Assert.Equal("/**\n * Summary of f\n */", snippet.Replace("\r\n", "\n"));
         }
     }
 }
