@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
+using PHP.VisualStudio.Language.Refactoring;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Refactoring;
@@ -331,6 +333,16 @@ namespace Renvilia.Tests.Refactoring
         {
             Assert.Equal("abXc", TextReplacement.Insert("X", 2).Apply("abc"));
             Assert.Equal("ac", TextReplacement.Remove(new Span(1, 1)).Apply("abc"));
+        }
+
+        [Fact]
+        public void GetterAndSetterOfAStaticFieldUseTheStaticProperty()
+        {
+            var field = Parse("<?php\nclass A {\n    static $count = 0;\n}\n").Statements.OfType<TypeDecl>().Single().Members.OfType<FieldDeclList>().Single().Fields.Single();
+            IEnumerable<string> Implement(string name) => (IEnumerable<string>)typeof(AddGetterSetterCommand).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { field });
+
+            Assert.Contains("\treturn self::$count;", Implement("ImplementGetter"));
+            Assert.Contains("\tself::$count = $count;", Implement("ImplementSetter"));
         }
     }
 }
