@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Microsoft.VisualStudio.Text;
 using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Nodes.Ast;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using PHP.VisualStudio.Language.Refactoring;
+using PHP.VisualStudio.Language.Refactoring.RegexToolWindow;
 using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.Errors;
 using Renvilia.PHP.Refactoring;
@@ -17,7 +19,9 @@ using Renvilia.PHP.Syntax.Ast;
 using Renvilia.PHP.Text;
 using Renvilia.Text.Snapshot;
 using Renvilia.Tests.CodeModel;
+using Renvilia.Tests.Editor;
 using Xunit;
+using Span = Renvilia.PHP.Text.Span;
 
 namespace Renvilia.Tests.Refactoring
 {
@@ -343,6 +347,40 @@ namespace Renvilia.Tests.Refactoring
 
             Assert.Contains("\treturn self::$count;", Implement("ImplementGetter"));
             Assert.Contains("\tself::$count = $count;", Implement("ImplementSetter"));
+        }
+
+        /// <summary>The regex tool window's value of <paramref name="literal"/>; a write gives the literal it leaves in the buffer to <paramref name="written"/>.</summary>
+        static PcreLiteralMapping RegexLiteral(string literal, Action<string> written = null)
+        {
+            var snapshot = TestTextBuffer.Create(literal).CurrentSnapshot;
+            ITextSnapshot Replace(Microsoft.VisualStudio.Text.Span span, string text)
+            {
+                written(literal.Remove(span.Start, span.Length).Insert(span.Start, text));
+                return snapshot;
+            }
+            var buffer = Fake.Of<ITextBuffer>((m, a) => m switch
+            {
+                "get_CurrentSnapshot" => snapshot,
+                "Replace" => Replace((Microsoft.VisualStudio.Text.Span)a[0], (string)a[1]),
+                _ => Fake.Unknown(m),
+            });
+            return PcreLiteralMapping.Create(Fake.Of<ITrackingSpan>((m, a) => m switch
+            {
+                "get_TextBuffer" => buffer,
+                "GetText" => literal,
+                "GetSpan" => new SnapshotSpan(snapshot, 0, literal.Length),
+                _ => Fake.Unknown(m),
+            }));
+        }
+
+        [Fact]
+        public void RegexLiteralInSingleQuotesKeepsItsBackslashesBothWays()
+        {
+            Assert.Equal(@"/(a)\1\n/", RegexLiteral(@"'/(a)\1\n/'").Text);
+
+            string written = null;
+            RegexLiteral("'/a/'", text => written = text).Text = @"/\w+\\/";
+            Assert.Equal(@"'/\w+\\\/'", written);
         }
     }
 }
