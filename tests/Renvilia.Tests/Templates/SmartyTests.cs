@@ -81,9 +81,9 @@ namespace Renvilia.Tests.Templates
             const string code = "<p>{$a}</p>{literal}{b}{/literal}<i title=\"{c}\">{* x *}{d";
             var blocks = SmartyBlocks.LocateSmartyBlocks(code);
 
-            Assert.Equal(new[] { "{$a}", "{literal}", "{/literal}", "{* x *}", "{d" },
+            Assert.Equal(new[] { "{$a}", "{literal}", "{/literal}", "{c}", "{* x *}", "{d" },
                 blocks.Select(b => code.Substring(b.Range.Start, b.Range.Length)));
-            Assert.Equal(new[] { 1, 1, 1, 1, 0 }, blocks.Select(b => b.RightSeparatorLength));
+            Assert.Equal(new[] { 1, 1, 1, 1, 1, 0 }, blocks.Select(b => b.RightSeparatorLength));
 
             // Other separators are honoured.
             var custom = SmartyBlocks.LocateSmartyBlocks("a {{$x}} {b}", "{{", "}}");
