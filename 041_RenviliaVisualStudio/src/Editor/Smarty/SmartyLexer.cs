@@ -40,7 +40,7 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 				else
 				{
 					// Only the node for the last word starts as terminal; intermediate nodes keep
-					// the token of the first entry that created them.
+					// the token of the first entry that created them until an entry ends on them.
 					cur._child.Add(words[i], cur = new Trie(i == words.Length - 1, token));
 				}
 			}
@@ -48,6 +48,7 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 			// Marks prefixes too. For example, "is" then "is not" leave "is not" terminal when
 			// added later, even if it was first made as an intermediate node.
 			cur._terminal = true;
+			cur._match = token;
 
 			return root;
 		}
