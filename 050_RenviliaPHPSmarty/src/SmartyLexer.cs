@@ -60,6 +60,7 @@ namespace Renvilia.PHP.Smarty
             // Marks the final node even when the path already existed, so a shorter entry that is
             // a prefix of a longer one still matches.
             trie._terminal = true;
+            trie._match = token;
 
             return root;
         }
