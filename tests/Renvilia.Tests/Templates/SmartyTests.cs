@@ -69,6 +69,8 @@ namespace Renvilia.Tests.Templates
             }, Lex("0x1f 07 'it\\'s' `open"));
 
             Assert.Equal((SmartyTokens.Comment, "{* never closed"), Assert.Single(Lex("{* never closed")));
+            // A string left open by a final backslash ends with the text.
+            Assert.Equal((SmartyTokens.String, "\"a\\"), Assert.Single(Lex("\"a\\")));
 
             // "section" is a keyword at the start of a block, not as a property.
             Assert.Equal((SmartyTokens.Keyword, "section"), Lex("{section name=i loop=$items}")[1]);
