@@ -221,6 +221,7 @@ namespace Renvilia.Tests.Twig
         [InlineData("1..3", "range(1, 3)")]
         [InlineData("a[1:2]", "twig_slice($this->env, a, 1, 2)")]
         [InlineData("\"n=#{n + 1}!\"", "(Concat (Concat 'n=' (Add n 1)) '!')")]
+        [InlineData("'a$b'", "'a\\$b'")]
         public void ExpressionsFollowTwigPrecedence(string expression, string expected)
         {
             Assert.Equal(expected, Printed("{{ " + expression + " }}"));
