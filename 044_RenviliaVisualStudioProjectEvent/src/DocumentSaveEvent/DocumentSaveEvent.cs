@@ -111,13 +111,20 @@ namespace Renvilia.VisualStudio.ProjectEvents.DocumentSaveEvent
                 // A binding with no matching saved file is not invoked.
                 if (concatfiles.Length != 0)
                 {
-                    await System.Threading.Tasks.Task.Run(() =>
+                    try
                     {
-                        return Controller.InvokeAsync(
-                            binding: binding,
-                            additionalParameters: new[] { new KeyValuePair<string, string>(FilesParameterName, concatfiles) }
-                        );
-                    });
+                        await System.Threading.Tasks.Task.Run(() =>
+                        {
+                            return Controller.InvokeAsync(
+                                binding: binding,
+                                additionalParameters: new[] { new KeyValuePair<string, string>(FilesParameterName, concatfiles) }
+                            );
+                        });
+                    }
+                    catch (Exception)
+                    {
+                        // A failing binding must not stop the remaining bindings or escape the async void handler.
+                    }
                 }
             }
         }
