@@ -36,9 +36,16 @@ namespace Renvilia.VisualStudio.Wizards
         /// <param name="task">Task, which does not need to be awaited</param>
         public static async void DoNotWait(Task task)
         {
-            // The caller gets no exception. A task failure is rethrown through the synchronization
-            // context that was current when this was called.
-            await task;
+            // The caller gets no exception. A task failure is only traced, so it cannot crash the
+            // host through the synchronization context that was current when this was called.
+            try
+            {
+                await task;
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine(ex);
+            }
         }
     }
 }
