@@ -80,6 +80,19 @@ namespace Renvilia.Tests.Server
         }
 
         [Fact]
+        public async Task FailureReplyFailsTheRegistration()
+        {
+            using var proxy = new FakeProxy();
+            var handler = ServerProcess.CreateDBGpProxyObject("127.0.0.1", proxy.Port, "abc", 9000);
+
+            var served = proxy.ServeAsync("<?xml version=\"1.0\" encoding=\"UTF-8\"?><proxyinit success=\"0\"><error id=\"1\"><message>key in use</message></error></proxyinit>");
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => Task.Run(handler.Register));
+            await served;
+
+            Assert.Contains("key in use", ex.Message);
+        }
+
+        [Fact]
         public async Task ReplyThatIsNotXmlFailsTheRegistration()
         {
             using var proxy = new FakeProxy();
