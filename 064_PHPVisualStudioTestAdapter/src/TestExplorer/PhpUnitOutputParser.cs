@@ -79,9 +79,9 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
                     .Replace('\\', '.') // proper separator
                     .Replace("::", "."); // proper separator;
                 TestCase tc = _config.GetTestCaseByQualifiedName(name);
-                // A new TestCase is built rather than reusing the discovered one, so its source is
-                // empty when the name is not found.
-                _current = new TestCase(name, Constants.ExecutorUri, tc != null ? tc.Source : string.Empty);
+                // A new TestCase is built rather than reusing the discovered one; the name stands
+                // in as its source when the name is not found, since TestCase needs a source.
+                _current = new TestCase(name, Constants.ExecutorUri, tc != null ? tc.Source : name);
                 // Starts as passed; only failure, skip or fatal markers change it.
                 _currentResult = new TestResult(_current) { Outcome = TestOutcome.Passed };
                 _handle.RecordStart(_current);
