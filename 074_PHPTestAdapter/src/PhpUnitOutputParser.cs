@@ -55,8 +55,8 @@ namespace PHP.TestAdapter
                     var testCase = config.GetTestCaseByQualifiedName(testFQN);
 
                     // A new TestCase is created rather than reusing the discovered one, so the
-                    // result is matched by name; the source is empty when that name is unknown.
-                    this.current = new TestCase(testFQN, Constants.ExecutorUri, testCase != null ? testCase.Source : String.Empty);
+                    // result is matched by name; the name stands in as the source when it is unknown.
+                    this.current = new TestCase(testFQN, Constants.ExecutorUri, testCase != null ? testCase.Source : testFQN);
 
                     this.currentResult = new TestResult(current)
                     {
