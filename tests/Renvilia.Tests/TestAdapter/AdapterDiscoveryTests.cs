@@ -171,5 +171,28 @@ class CartTest extends TestCase
             // lines that are no service messages are passed on as they are
             Assert.Contains("PHPUnit 9.6.19 by Sebastian Bergmann and contributors.", handle.Messages);
         }
+
+        [Fact]
+        public void AFailureWhoseFrameHasNoLineNumberDoesNotStopTheRun()
+        {
+            var (xml, source, _) = Project();
+            var config = new PhpTestingConfig().WithPhpUnit(new PhpUnitConfig(xml), new TestCase[0], source);
+            var output = string.Join("\n", new[]
+            {
+                "##teamcity[testStarted name='testAddsItems' locationHint='php_qn://CartTest.php::testAddsItems' flowId='1']",
+                "##teamcity[testFailed name='testAddsItems' message='Failed' details=' C:\\p\\tests\\CartTest.php|n' duration='1' flowId='1']",
+                "##teamcity[testStarted name='removes_items' locationHint='php_qn://CartTest.php::removes_items' flowId='1']",
+                "##teamcity[testFinished name='removes_items' duration='1' flowId='1']",
+            });
+
+            var handle = new Handle();
+            using (var reader = new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(output))))
+            {
+                new TeamCityListener(reader, handle, config, xml + ".tmp") { CanceledFunc = () => false }.Parse();
+            }
+
+            // the failure has no trace, and the tests after it still report
+            Assert.Equal(new[] { TestOutcome.Failed, TestOutcome.Passed }, handle.Results.Select(r => r.Outcome).ToArray());
+        }
     }
 }
