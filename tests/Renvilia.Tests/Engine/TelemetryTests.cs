@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Telemetry;
 using Telemetry.Internals;
@@ -37,6 +39,25 @@ namespace Renvilia.Tests.Engine
                 Assert.Contains("\"Text\":\"hello\"", body);
                 Assert.Contains("\"User\":\"someone\"", body);
                 Assert.Contains(client.ApplicationId, body);
+            }
+        }
+
+        [Fact]
+        public void AnUnreadableQueuedRecordIsDropped()
+        {
+            var temp = Directory.CreateTempSubdirectory("telemetry").FullName;
+            Environment.SetEnvironmentVariable("TEMP", temp);
+            var client = new ClientInfo { ApplicationId = "tests-" + Guid.NewGuid() };
+            var name = (string)typeof(TrackerFactory).GetMethod("UniqueFolderName", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { client });
+            // a record cut short, as a write that never finished leaves it
+            var record = Path.Combine(Directory.CreateDirectory(Path.Combine(temp, @"Telemetry\PersistCache", name)).FullName, "cut.json");
+            File.WriteAllText(record, "{\"Text\":");
+
+            using (TrackerFactory.CreateSession(client, "http://127.0.0.1:9/"))
+            {
+                for (var i = 0; i < 100 && File.Exists(record); i++)
+                    Thread.Sleep(50);
+                Assert.False(File.Exists(record));
             }
         }
 
