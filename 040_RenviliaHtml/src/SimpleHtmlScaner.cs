@@ -60,7 +60,8 @@ namespace Renvilia.Html
             ClosingTagName,
             CData,
             AttributeBeforeEqual,
-            NoQuoteAttributeValue
+            NoQuoteAttributeValue,
+            ScriptAttributeBeforeEqual
         }
 
         #endregion
@@ -365,6 +366,10 @@ namespace Renvilia.Html
                     specialTag = true;
                     innerState = HtmlState.AttributeValueStart;
                     break;
+                case HtmlState.ScriptAttributeBeforeEqual:
+                    specialTag = true;
+                    innerState = HtmlState.AttributeBeforeEqual;
+                    break;
                 default:
                     specialTag = false;
                     break;
@@ -430,6 +435,9 @@ namespace Renvilia.Html
                         break;
                     case HtmlState.OutOfTag:
                         innerState = HtmlState.ScriptInside;
+                        break;
+                    case HtmlState.AttributeBeforeEqual:
+                        innerState = HtmlState.ScriptAttributeBeforeEqual;
                         break;
                 }
             }
