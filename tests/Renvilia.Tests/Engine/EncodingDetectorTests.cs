@@ -27,6 +27,14 @@ namespace Renvilia.Tests.Engine
         }
 
         [Fact]
+        public void Utf32MarkIsNotTakenForTheUtf16One()
+        {
+            var utf32 = Detect(Encoding.UTF32.GetPreamble().Concat(Encoding.UTF32.GetBytes("<?php")), out var text);
+            Assert.Equal(Encoding.UTF32.WebName, utf32.WebName);
+            Assert.Equal("<?php", text);
+        }
+
+        [Fact]
         public void InvalidUtf8FallsBackToTheCallersEncodingOrUtf8()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
