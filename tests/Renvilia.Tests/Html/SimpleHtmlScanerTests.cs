@@ -55,6 +55,15 @@ namespace Renvilia.Tests.Html
         }
 
         [Fact]
+        public void ScriptWithAValuelessAttributeKeepsItsBodyAsText()
+        {
+            var tokens = Scan("<script async src=\"a.js\">a<b</script>");
+
+            Assert.Contains((Category.Text, "a<"), tokens);
+            Assert.DoesNotContain((Category.TagName, "b"), tokens);
+        }
+
+        [Fact]
         public void OffsetMovesSpansAndStateResumesAcrossCalls()
         {
             var scanner = new SimpleHtmlScaner().Initialize("<a href='x'>", 100);
