@@ -53,6 +53,7 @@ namespace Renvilia.Tests.Editor
         [InlineData("$a = 1", true)]
         [InlineData("f($a)", true)]
         [InlineData("new A()", true)]
+        [InlineData("$i++", true)]
         [InlineData("$a->b[0] + 1", false)]
         public void HasSideEfects_FlagsAssignmentsCallsAndNew(string expression, bool expected)
         {
