@@ -473,6 +473,9 @@ namespace Renvilia.PHP.LanguageServer.Project
             /// </summary>
             private readonly Text.Span _linespan;
 
+            /// <summary>Whether the visitor is inside the body of the <see cref="Result"/> routine.</summary>
+            private bool _inResultRoutine;
+
             /// <summary>
             /// Gets a declaration element at given location.
             /// </summary>
@@ -539,7 +542,10 @@ namespace Renvilia.PHP.LanguageServer.Project
                     ReturnExpressions = null;
                     ThrowStmts = null;
 
+                    var outer = _inResultRoutine;
+                    _inResultRoutine = true;
                     base.VisitMethodDecl(x);
+                    _inResultRoutine = outer;
                 }
             }
 
@@ -555,13 +561,24 @@ namespace Renvilia.PHP.LanguageServer.Project
                     ReturnExpressions = null;
                     ThrowStmts = null;
 
+                    var outer = _inResultRoutine;
+                    _inResultRoutine = true;
                     base.VisitFunctionDecl(x);
+                    _inResultRoutine = outer;
                 }
+            }
+
+            public override void VisitLambdaFunctionExpr(LambdaFunctionExpr x)
+            {
+                var outer = _inResultRoutine;
+                _inResultRoutine = false;
+                base.VisitLambdaFunctionExpr(x);
+                _inResultRoutine = outer;
             }
 
             public override void VisitJumpStmt(JumpStmt x)
             {
-                if (x.Type == JumpStmt.Types.Return)
+                if (x.Type == JumpStmt.Types.Return && _inResultRoutine)
                 {
                     (ReturnExpressions ?? (ReturnExpressions = new List<Expression>())).Add(x.Expression);
                 }
@@ -569,7 +586,8 @@ namespace Renvilia.PHP.LanguageServer.Project
 
             public override void VisitThrowStmt(ThrowStmt x)
             {
-                (ThrowStmts ?? (ThrowStmts = new List<ThrowStmt>())).Add(x);
+                if (_inResultRoutine)
+                    (ThrowStmts ?? (ThrowStmts = new List<ThrowStmt>())).Add(x);
             }
 
             /// <summary>
