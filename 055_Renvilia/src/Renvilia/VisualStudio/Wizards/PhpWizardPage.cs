@@ -84,17 +84,7 @@ namespace Renvilia.VisualStudio.Wizards
 		}
         #endregion
 
-		private static async void DoNotWait(Task task)
-		{
-			try
-			{
-				await task;
-			}
-			catch (Exception ex)
-			{
-				System.Diagnostics.Debug.WriteLine(ex);
-			}
-		}
+		private static void DoNotWait(Task task) => Utils.DoNotWait(task);
 
 		#region OnEnterPage
 		protected override void OnEnterPage(EventArgs e)
