@@ -151,6 +151,9 @@ namespace Telemetry.Internals
                         // A vanished file is skipped with no wait, and the next one is taken
                         // straight away.
                         if (!file.Exists) continue;
+                        // Paces sending to at most about 20 records per second.
+                        // A failed push is retried at the same pace.
+                        delay = TimeSpan.FromMilliseconds(50);
                         try
                         {
                             string data;
@@ -167,8 +170,6 @@ namespace Telemetry.Internals
                             }
                             file.Delete();
                             Interlocked.Decrement(ref _records);
-                            // Paces sending to at most about 20 records per second.
-                            delay = TimeSpan.FromMilliseconds(50);
                         }
                         catch (JsonException)
                         {
@@ -179,12 +180,8 @@ namespace Telemetry.Internals
                                 Interlocked.Decrement(ref _records);
                             }
                             catch { }
-                            delay = TimeSpan.FromMilliseconds(50);
                         }
-                        catch
-                        {
-                            delay = TimeSpan.FromMilliseconds(50);
-                        }
+                        catch { }
                     }
                     else
                         delay = TimeSpan.FromSeconds(10);
