@@ -124,6 +124,17 @@ class CartTest extends TestCase
             public int LaunchProcessWithDebuggerAttached(string filePath, string workingDirectory, string arguments, IDictionary<string, string> environmentVariables) => 0;
         }
 
+        /// <summary>Parses TeamCity <paramref name="output"/> of a run of <paramref name="xml"/> as the adapter does.</summary>
+        static Handle Listen(string output, PhpTestingConfig config, string xml)
+        {
+            var handle = new Handle();
+            using (var reader = new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(output))))
+            {
+                new TeamCityListener(reader, handle, config, xml + ".tmp") { CanceledFunc = () => false }.Parse();
+            }
+            return handle;
+        }
+
         [Fact]
         public void TeamCityOutputIsReportedAsResultsOfTheDiscoveredTests()
         {
@@ -147,11 +158,7 @@ class CartTest extends TestCase
                 "##teamcity[testCount count='2' flowId='1']",
             });
 
-            var handle = new Handle();
-            using (var reader = new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(output))))
-            {
-                new TeamCityListener(reader, handle, config, xml + ".tmp") { CanceledFunc = () => false }.Parse();
-            }
+            var handle = Listen(output, config, xml);
 
             // each result names a discovered test, a data set folds into its test
             Assert.Equal(2, handle.Results.Count);
@@ -185,11 +192,7 @@ class CartTest extends TestCase
                 "##teamcity[testFinished name='removes_items' duration='1' flowId='1']",
             });
 
-            var handle = new Handle();
-            using (var reader = new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(output))))
-            {
-                new TeamCityListener(reader, handle, config, xml + ".tmp") { CanceledFunc = () => false }.Parse();
-            }
+            var handle = Listen(output, config, xml);
 
             // the failure has no trace, and the tests after it still report
             Assert.Equal(new[] { TestOutcome.Failed, TestOutcome.Passed }, handle.Results.Select(r => r.Outcome).ToArray());
