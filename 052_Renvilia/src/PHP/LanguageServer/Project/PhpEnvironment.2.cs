@@ -1,1 +1,0 @@
-namespace Renvilia.PHP.LanguageServer.Project;
