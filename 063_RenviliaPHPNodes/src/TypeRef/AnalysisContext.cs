@@ -74,9 +74,9 @@ public struct AnalysisContext
         EnableAnaliseLocalClassConstants = 32,
 
         /// <summary>
-        /// The name 010's RefactoringTypeProvider uses (after the issue the flag was added for) when it analyses the
+        /// The name 010's RefactoringTypeProvider uses when it analyses the
         /// routine of an element for its locals, as <c>ProjectTypesHelper</c> does with <see cref="EnableAnaliseLocalClassConstants"/>.
         /// </summary>
-        github783 = EnableAnaliseLocalClassConstants,
+        ResolveRoutineLocals = EnableAnaliseLocalClassConstants,
     }
 }

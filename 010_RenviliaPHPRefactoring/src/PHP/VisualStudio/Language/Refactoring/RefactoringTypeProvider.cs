@@ -126,7 +126,7 @@ namespace PHP.VisualStudio.Language.Refactoring
                     IRoutine? routine = NodeHelpers.GetContainingRoutine(element);
                     // Each call builds a fresh context, so flags set by one analysis do not carry
                     // over to the next.
-                    AnalysisContext analysisContext = new AnalysisContext { Flags = AnalysisContext.ContextFlags.github783 };
+                    AnalysisContext analysisContext = new AnalysisContext { Flags = AnalysisContext.ContextFlags.ResolveRoutineLocals };
                     locals = analysis.EnsureRoutineAnalysed(routine, ref analysisContext);
                 }
             }
