@@ -77,9 +77,9 @@ namespace Renvilia.Utils.FileSystem
             {
                 // The clone keeps the caller's encoding unchanged while the strict fallback is
                 // applied to the copy.
-                var ename = (Encoding)enc.Clone();
-                ename.DecoderFallback = DecoderFallback.ExceptionFallback;   // good to know about encodings deficit
-                text = ename.GetString(content, offset, count);
+                var strictEncoding = (Encoding)enc.Clone();
+                strictEncoding.DecoderFallback = DecoderFallback.ExceptionFallback;   // good to know about encodings deficit
+                text = strictEncoding.GetString(content, offset, count);
                 // The caller's own instance is returned, not the clone with the exception
                 // fallback.
                 return enc;
