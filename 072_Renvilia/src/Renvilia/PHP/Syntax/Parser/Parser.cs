@@ -80,8 +80,7 @@ namespace Renvilia.PHP.Syntax
             ParseTopStatements(statements);
 
             var end = _tokens[_tokens.Count - 1].Span.End;
-            var code = _factory.GlobalCode(Span.FromBounds(_textStart, Math.Max(_textStart, end)), statements.ToArray(), _naming);
-            return code;
+            return _factory.GlobalCode(Span.FromBounds(_textStart, Math.Max(_textStart, end)), statements.ToArray(), _naming);
         }
 
         /// <summary>
