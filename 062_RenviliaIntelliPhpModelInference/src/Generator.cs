@@ -705,8 +705,7 @@ namespace Renvilia.IntelliPhp.ModelInference
             try
             {
                 var response = ExecuteRequest(input, config, timer, cancellationToken);
-                var t5 = timer.Elapsed.TotalMilliseconds;
-                response.DebugInfo.Total = t5;
+                response.DebugInfo.Total = timer.Elapsed.TotalMilliseconds;
                 return response;
             }
             catch
