@@ -456,8 +456,7 @@ namespace Renvilia.PHP.Nodes.Environments.Config
 		{
 			// FileVersionInfo.GetVersionInfo throws FileNotFoundException when the executable does
 			// not exist. PhpVersion calls this on every access.
-			var texts = FileVersionInfo.GetVersionInfo(phpexePath);
-			return texts.ProductVersion;
+			return FileVersionInfo.GetVersionInfo(phpexePath).ProductVersion;
 		}
 
 		public PHPIniFile GetPHPIniFile()
