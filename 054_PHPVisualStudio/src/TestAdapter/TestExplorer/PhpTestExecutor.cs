@@ -223,8 +223,7 @@ namespace PHP.VisualStudio.TestAdapter.TestExplorer
         {
             // Quotes and backslashes become the regex wildcard ".". For example, Ns\Cls::testA
             // becomes ^(Ns.Cls::testA(\s.*)?)$, and the optional suffix admits data-set names.
-            string pattern = "^(" + test.DisplayName.Replace('"', '.').Replace('\\', '.') + "(\\s.*)?)$";
-            return pattern;
+            return "^(" + test.DisplayName.Replace('"', '.').Replace('\\', '.') + "(\\s.*)?)$";
         }
 
         private string GetPhpUnitPath(PhpTestingConfig config)
