@@ -650,11 +650,11 @@ namespace Renvilia.VisualStudio.Feedback
             {
                 // "B" wraps the GUID in braces, with hyphens.
                 var key = @"\Packages\" + type.ToString("B") + @"\";
-                var data1 = Registry.GetConfigRegistryValue(key, null);
-                var data2 = Registry.GetConfigRegistryValue(key, "CompanyName");
-                var data3 = Registry.GetConfigRegistryValue(key, "ProductName");
-                var data4 = Registry.GetConfigRegistryValue(key, "ProductVersion");
-                result += ";" + (data1 != null ? data1.ToString() : null) + ";" + (data2 != null ? data2.ToString() : null) + ";" + (data3 != null ? data3.ToString() : null) + ";" + (data4 != null ? data4.ToString() : null);
+                var defaultValue = Registry.GetConfigRegistryValue(key, null);
+                var companyName = Registry.GetConfigRegistryValue(key, "CompanyName");
+                var productName = Registry.GetConfigRegistryValue(key, "ProductName");
+                var productVersion = Registry.GetConfigRegistryValue(key, "ProductVersion");
+                result += ";" + (defaultValue != null ? defaultValue.ToString() : null) + ";" + (companyName != null ? companyName.ToString() : null) + ";" + (productName != null ? productName.ToString() : null) + ";" + (productVersion != null ? productVersion.ToString() : null);
             }
             catch { }
 
