@@ -218,12 +218,12 @@ namespace PHP.Publish.Diff.Images
             // Row stride rounded up to whole bytes. Example: a 1-bit image 10 pixels wide gives
             // ceil(1.25) = 2 bytes per row.
             var strideBytesPerRow = (int)Math.Ceiling(source1.PixelWidth * bytesPerPixel1);
-            var totalBytesOfPixels = (int)(source1.PixelHeight * strideBytesPerRow);
+            var totalBytesOfPixels = source1.PixelHeight * strideBytesPerRow;
             pixels1 = new byte[totalBytesOfPixels];
             source1.CopyPixels(pixels1, strideBytesPerRow, 0);
 
             strideBytesPerRow = (int)Math.Ceiling(source2.PixelWidth * bytesPerPixel2);
-            totalBytesOfPixels = (int)(source2.PixelHeight * strideBytesPerRow);
+            totalBytesOfPixels = source2.PixelHeight * strideBytesPerRow;
             pixels2 = new byte[totalBytesOfPixels];
             source2.CopyPixels(pixels2, strideBytesPerRow, 0);
 
@@ -444,7 +444,7 @@ namespace PHP.Publish.Diff.Images
             // (23*24)+8 = 560, byte 70, rest 0.
             var strideBytesPerRow = (int)Math.Ceiling(width * bytesPerPixel);
             var bitIndex = (y * strideBytesPerRow * 8) + x * bitsPerPixel + shift * bitsPerColorMask;
-            rest = (int)(bitIndex % 8);
+            rest = bitIndex % 8;
             return (int)Math.Floor((bitIndex / 8.0));
         }
 
