@@ -108,22 +108,22 @@ namespace Renvilia.VisualStudio.IntelliPhp
 
                 foreach (var prediction in sortedFilteredPredictionsList)
                 {
-                    var result1 = prediction.AsSnippet(out var placeholders);
+                    var snippet = prediction.AsSnippet(out var placeholders);
                     // Validation uses the plain text, with placeholders left out, and drops a
                     // prediction that repeats the code after the cursor.
-                    var validator = new SimplePredictionValidator(context, result1.GetPlainText(false), duplicateFilter: true);
+                    var validator = new SimplePredictionValidator(context, snippet.GetPlainText(false), duplicateFilter: true);
                     if (validator.Validate(out var errorMessage))
                     {
                         // The score is confidence as a percent, so 0.87 becomes 87. In the snippet
                         // form, "$" in the suffix is escaped so it is not read as a tab stop.
                         var item = placeholders > 0
-                            ? new ComposeItem(SnippetDefinition.FromTexMate(suffix.Replace("$", "\\$") + result1.GetTexMateSnippet()), (int)(prediction.Confidence * 100), null)
-                            : new ComposeItem(suffix + result1.GetPlainText(false), (int)(prediction.Confidence * 100), null);
+                            ? new ComposeItem(SnippetDefinition.FromTexMate(suffix.Replace("$", "\\$") + snippet.GetTexMateSnippet()), (int)(prediction.Confidence * 100), null)
+                            : new ComposeItem(suffix + snippet.GetPlainText(false), (int)(prediction.Confidence * 100), null);
                         item.EnablePredicate = _ =>
                                 // either confidence is high enough
                                 prediction.Confidence >= ConfidenceThreshold
                                 // or there is an applicable suggestion
-                                || (!_.IsEmpty && !(_.Length == 1 && _[0] == '$') && result1.GetPlainText(false).AsSpan().Trim().StartsWith(_, StringComparison.OrdinalIgnoreCase));
+                                || (!_.IsEmpty && !(_.Length == 1 && _[0] == '$') && snippet.GetPlainText(false).AsSpan().Trim().StartsWith(_, StringComparison.OrdinalIgnoreCase));
                         result.Add(item);
                         itemsAdded++;
                     }
