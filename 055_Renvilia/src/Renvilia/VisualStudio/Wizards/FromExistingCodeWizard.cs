@@ -35,7 +35,7 @@ namespace Renvilia.VisualStudio.Wizards
 
             // The command raised depends on whether the project is being added to an already open
             // solution.
-            int commandId = addingNewProject ? 773 : 217;
+            int commandId = addingNewProject ? (int)VSConstants.VSStd97CmdID.AddExistingProject : (int)VSConstants.VSStd97CmdID.OpenProject;
             var creator = (IProjectCreatorService)ServiceProvider.GetService(typeof(IProjectCreatorService))
                 ?? throw new InvalidOperationException("Service 'IProjectCreatorService' cannot be resolved.");
             string openFile = await creator
