@@ -331,7 +331,7 @@ namespace Renvilia.VisualStudio.Feedback
                 var menuService = await GetServiceAsync(typeof(IMenuCommandService)) as OleMenuCommandService;
                 if (menuService != null)
                 {
-                    AddMenuHandler(menuService, 257, OnGiveFeedback);
+                    AddMenuHandler(menuService, Constants.cmdidGiveFeedback, OnGiveFeedback);
                 }
 
                 // report unhandled exceptions
