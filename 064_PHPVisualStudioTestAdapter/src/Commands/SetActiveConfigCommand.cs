@@ -21,7 +21,7 @@ namespace PHP.VisualStudio.TestAdapter.Commands
 			return string.Equals(_package.PHPUnitConfigFile, fname, StringComparison.CurrentCultureIgnoreCase);
 		}
 
-		public override int CommandID => 0x0101;
+		public override int CommandID => Constants.cmdSetActiveConfigId;
 
 		protected override void QueryStatus(OleMenuCommand olemenu)
 		{

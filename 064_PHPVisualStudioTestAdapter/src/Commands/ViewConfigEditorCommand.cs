@@ -10,7 +10,7 @@ namespace PHP.VisualStudio.TestAdapter.Commands
 		/// <summary>
 		/// Must match the ID assigned to this command in the package's command table.
 		/// </summary>
-		public override int CommandID => 0x0102;
+		public override int CommandID => Constants.cmdidViewConfigEditor;
 
 		private readonly PhpTestPackage _package;
 
