@@ -16,7 +16,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
 
         public ChromeDebugTarget() : base(DebugTargetType.Chrome) { }
 
-        // WEB-32955: when launching from VS, Chrome won't inherit the new web client experimental arguments,
+        // When launching from VS, Chrome won't inherit the new web client experimental arguments,
         // so we need to add it explicitly by using the new-windows option.
         public override string GetNewWindowCommandLineArgument()
         {

@@ -129,7 +129,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
 
         public MSEdgeDebugTarget() : base(DebugTargetType.MSEdge) { }
 
-        // WEB-32955: when launching from VS, MS Edge won't inherit the new web client experimental arguments,
+        // When launching from VS, MS Edge won't inherit the new web client experimental arguments,
         // so we need to add it explicitly by using the new-windows option.
         public override string GetNewWindowCommandLineArgument()
         {
