@@ -192,7 +192,7 @@ namespace Renvilia.PHP.LanguageServer.Services
             // An empty query limits the search to types, functions and constants, so traits,
             // properties and variables are not enumerated.
             if (query.Length == 0)
-                kinds = NodeKind.TypeFunctionConstant; // Reduce stub file usage by requiring non-empty query for traits, properties, and variables (#3622)
+                kinds = NodeKind.TypeFunctionConstant; // Reduce stub file usage by requiring non-empty query for traits, properties, and variables
 
             int memberOfIndex = query.IndexOf("::", StringComparison.Ordinal);
             if (memberOfIndex >= 0)
