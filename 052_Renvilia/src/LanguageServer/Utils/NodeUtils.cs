@@ -145,11 +145,11 @@ namespace Renvilia.LanguageServer.Utils
                 // Anything the switch does not list is checked for the namespace bit and then the
                 // file bit. It becomes Null when neither bit is set.
                 default:
-                    if ((kind & (NodeKind)64) != 0)
+                    if ((kind & NodeKind.Namespace) != 0)
                     {
                         return SymbolKind.Namespace;
                     }
-                    else if ((kind & (NodeKind)524288) != 0)
+                    else if ((kind & NodeKind.File) != 0)
                     {
                         return SymbolKind.File;
                     }
@@ -157,8 +157,8 @@ namespace Renvilia.LanguageServer.Utils
                     {
                         return SymbolKind.Null;
                     }
-                case (NodeKind)7:
-                    if ((kind & (NodeKind)512) == 0)
+                case NodeKind.Variable:
+                    if ((kind & NodeKind.Member) == 0)
                     {
                         return SymbolKind.Variable;
                     }
@@ -166,8 +166,8 @@ namespace Renvilia.LanguageServer.Utils
                     {
                         return SymbolKind.Field;
                     }
-                case (NodeKind)8:
-                    if ((kind & (NodeKind)512) == 0)
+                case NodeKind.Function:
+                    if ((kind & NodeKind.Member) == 0)
                     {
                         return SymbolKind.Function;
                     }
@@ -175,12 +175,12 @@ namespace Renvilia.LanguageServer.Utils
                     {
                         return SymbolKind.Method;
                     }
-                case (NodeKind)16:
+                case NodeKind.Type:
                     return SymbolKind.Class;
-                case (NodeKind)32:
+                case NodeKind.Constant:
                     return SymbolKind.Constant;
-                case (NodeKind)128:
-                case (NodeKind)256:
+                case NodeKind.Label:
+                case NodeKind.Keyword:
                     return SymbolKind.Key;
             }
         }
@@ -204,7 +204,7 @@ namespace Renvilia.LanguageServer.Utils
             header = new MarkedString("phpx", TryGetUri(node));
             summary = GetSummary(node, includeDetails, false);
             // Nodes with this kind bit and no summary get no hover at all.
-            if (string.IsNullOrEmpty(summary) && (node.Kind & (NodeKind)256) != 0)
+            if (string.IsNullOrEmpty(summary) && (node.Kind & NodeKind.Keyword) != 0)
             {
                 return false;
             }
@@ -269,7 +269,7 @@ namespace Renvilia.LanguageServer.Utils
 
             // Nodes marked internal always get an @internal line. The tag text is appended only
             // when the doc block has a non-empty internal tag.
-            if (includeDetails && (node.Kind & (NodeKind)2048) != 0)
+            if (includeDetails && (node.Kind & NodeKind.Internal) != 0)
             {
                 InternalTag tag = null;
                 bool hasTag = node is INodeWithDocBlock docBlockNode && docBlockNode.DocBlock.HasInternalTag(out tag);
@@ -349,7 +349,7 @@ namespace Renvilia.LanguageServer.Utils
             string summary = (node.Summary ?? string.Empty).Trim();
             // This check applies only to a constructor with an empty summary. The class doc then
             // stands in for it.
-            if (string.IsNullOrEmpty(summary) && node.Kind == (NodeKind)520 && Name.SpecialMethodNames.Construct.Equals(((IHasName)node).Name))
+            if (string.IsNullOrEmpty(summary) && node.Kind == NodeKind.Method && Name.SpecialMethodNames.Construct.Equals(((IHasName)node).Name))
             {
                 if ((node as BaseNode)?.Scope is ITypeNode typeNode)
                 {
@@ -522,7 +522,7 @@ namespace Renvilia.LanguageServer.Utils
         {
             // Flag bits are removed first so that the kind name reflects only the base kind.
             NodeKind nodeKind = node.Kind & ~(NodeKind)393728;
-            string text = (node as ExpectedArgumentNode)?.Category ?? ((string)null).AdjustIdentifier(nodeKind.ToString(), (StringExtension.NamingConvention)4);
+            string text = (node as ExpectedArgumentNode)?.Category ?? ((string)null).AdjustIdentifier(nodeKind.ToString(), StringExtension.NamingConvention.UpperFirstChar);
             return "(" + text + ") " + ((IHasName)node).Name;
         }
 
@@ -548,7 +548,7 @@ namespace Renvilia.LanguageServer.Utils
         /// </summary>
         public static bool IsUserVisible(this INode node)
         {
-            return (node.Kind & (NodeKind)16384) == 0;
+            return (node.Kind & NodeKind.Ignore) == 0;
         }
 
         /// <summary>
@@ -569,7 +569,7 @@ namespace Renvilia.LanguageServer.Utils
             ValueList<BoundNode> hidden = default(ValueList<BoundNode>);
             foreach (BoundNode item in NodeResolver.ResolveNodes(nodes, info, skipUnrelatedNodes))
             {
-                if (!IsUserVisible(item.OriginalNode) || ((item.OriginalNode.Kind & (NodeKind)2048) != 0))
+                if (!IsUserVisible(item.OriginalNode) || ((item.OriginalNode.Kind & NodeKind.Internal) != 0))
                 {
                     hidden.Add(item);
                     continue;
@@ -1044,7 +1044,7 @@ namespace Renvilia.LanguageServer.Utils
                 TextMapping textMapping = unit.TextMapping;
                 if (textMapping.TryMapFromSource(request.Position, out var position, SnapshotContext.LatestSnapshot, false))
                 {
-                    ICodeSenseNodeInfo codeSenseNodeInfo = node.FindNodeAt(buffer, position, (MatchMode)6);
+                    ICodeSenseNodeInfo codeSenseNodeInfo = node.FindNodeAt(buffer, position, MatchMode.Default);
                     foreach (BoundNode boundNode in ResolveVisibleNodes(codeSenseNodeInfo, container.Tables, false, false))
                     {
                         if (boundNode.OriginalNode is ITypeNode typeNode)
@@ -1252,7 +1252,7 @@ namespace Renvilia.LanguageServer.Utils
                 {
                     types = new ProjectTypesHelper((ITables)container.Tables, (ClassRefGraph)null);
                     info = RefactoringFactory.FindNodeAt(fileInfo, position, types, forReference);
-                    if (info != null && (int)info.NodeKind == 256 && RefactoringFacts.IsBreakTargetKeyword(info.ElementName))
+                    if (info != null && info.NodeKind == NodeKind.Keyword && RefactoringFacts.IsBreakTargetKeyword(info.ElementName))
                     {
                         info = Renvilia.PHP.LanguageServer.Utils.NodeInfo.FromNodeInfo(info).WithElementName("break");
                     }
@@ -1613,12 +1613,12 @@ namespace Renvilia.LanguageServer.Utils
             // Variables get a "$" prefix and functions get "()". An empty name becomes "_".
             string text = ((node is INodeWithQualifiedName iNodeWithQualifiedName) ? iNodeWithQualifiedName.QualifiedName.Name.Value : ((IHasName)node).Name);
             NodeKind kind = node.Kind & (NodeKind)447;
-            if (kind == (NodeKind)7)
+            if (kind == NodeKind.Variable)
             {
                 return "$" + text;
             }
 
-            if (kind == (NodeKind)8)
+            if (kind == NodeKind.Function)
             {
                 return text + "()";
             }
@@ -1628,12 +1628,12 @@ namespace Renvilia.LanguageServer.Utils
 
         private static string DocumentSymbolDetails(INode node)
         {
-            if ((node.Kind & (NodeKind)512) != 0 && node is ITableTypeMember member)
+            if ((node.Kind & NodeKind.Member) != 0 && node is ITableTypeMember member)
             {
                 return SyntaxFacts.VisibilityString(member.MemberAttributes);
             }
 
-            if ((node.Kind & (NodeKind)447) == (NodeKind)16 && node is ITableType tableType)
+            if ((node.Kind & (NodeKind)447) == NodeKind.Type && node is ITableType tableType)
             {
                 // Only the first matching modifier is reported. For example, an abstract final
                 // class shows as "abstract".
@@ -1649,9 +1649,9 @@ namespace Renvilia.LanguageServer.Utils
             {
                 IEnumerable<INode> nodes = global::Renvilia.PHP.LanguageServer.EnumerationUtils.ConcatSafe<INode>(
                     global::Renvilia.PHP.LanguageServer.EnumerationUtils.ConcatSafe<INode>(
-                        typeNodeEx.GetMethods(null, (TypeMemberFilter)1),
-                        typeNodeEx.GetFields(null, (TypeMemberFilter)1)),
-                    typeNodeEx.GetConstants(null, (TypeMemberFilter)1));
+                        typeNodeEx.GetMethods(null, TypeMemberFilter.Declared),
+                        typeNodeEx.GetFields(null, TypeMemberFilter.Declared)),
+                    typeNodeEx.GetConstants(null, TypeMemberFilter.Declared));
                 if (nodes != null)
                 {
                     List<DocumentSymbol> list = new List<DocumentSymbol>();
@@ -1674,7 +1674,7 @@ namespace Renvilia.LanguageServer.Utils
         {
             string memberOf = (node as ITableTypeMember)?.MemberOf.ToString();
             string name = ((IHasName)node).Name;
-            if ((node.Kind & (NodeKind)447) == (NodeKind)7)
+            if ((node.Kind & (NodeKind)447) == NodeKind.Variable)
             {
                 name = "$" + name;
             }
@@ -1693,16 +1693,16 @@ namespace Renvilia.LanguageServer.Utils
         /// </summary>
         public static string GetSymbolFqn(this INodeInfo n)
         {
-            string typeName = (((n.NodeKind & (NodeKind)512) != 0 && n.TypeNames != null && n.TypeNames.Count != 0) ? n.TypeNames[0].ToString() : null);
+            string typeName = (((n.NodeKind & NodeKind.Member) != 0 && n.TypeNames != null && n.TypeNames.Count != 0) ? n.TypeNames[0].ToString() : null);
             string name = n.ElementName;
             switch (n.NodeKind & (NodeKind)447)
             {
-                case (NodeKind)7:
+                case NodeKind.Variable:
                     name = "$" + name;
                     break;
-                case (NodeKind)128:
-                case (NodeKind)256:
-                case (NodeKind)0:
+                case NodeKind.Label:
+                case NodeKind.Keyword:
+                case NodeKind.None:
                     return name;
             }
 
@@ -2005,7 +2005,7 @@ namespace Renvilia.LanguageServer.Utils
                     {
                         if ((object)types[i].TypeDecl == (object)typeDecl)
                         {
-                            foreach (IMethodNode method in types[i].GetMethods(null, (TypeMemberFilter)1))
+                            foreach (IMethodNode method in types[i].GetMethods(null, TypeMemberFilter.Declared))
                             {
                                 if (method is INodeWithElement iNodeWithElement && (object)iNodeWithElement.Element == (object)declaration)
                                 {

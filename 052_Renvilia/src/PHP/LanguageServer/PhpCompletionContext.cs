@@ -253,7 +253,7 @@ namespace Renvilia.PHP.LanguageServer
             if (autoimport is AutoImportOption.NewLine or AutoImportOption.AutoImport or AutoImportOption.AutoImportAndCreateGroups)
             {
                 // only one using statement can be added:
-                if (info.Usage != (NodeUsage)0x1000000)
+                if (info.Usage != NodeUsage.IsTypeMember)
                 {
                     return NodeCompletionList.DuplicityHandling.Last; // "bar" vs "Foo\bar"
                 }

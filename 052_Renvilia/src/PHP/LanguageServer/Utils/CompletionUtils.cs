@@ -128,7 +128,7 @@ namespace Renvilia.PHP.LanguageServer.Utils
                 // Items that are already reachable by short name sort first. These come from usage
                 // bit 0x1000000, an imported alias, or an import in the current naming context.
                 // Names starting with '_' sort last within that group ("9").
-                if (((long)context.Usage & 0x1000000) != 0 || (node.DisplayFlags & NodeItem.Flags.ImportedAlias) != 0 || context.NamingContextLookup.IsImportedInNaming(node.Node))
+                if ((context.Usage & NodeUsage.IsTypeMember) != 0 || (node.DisplayFlags & NodeItem.Flags.ImportedAlias) != 0 || context.NamingContextLookup.IsImportedInNaming(node.Node))
                 {
                     item._sortTextPrefix = (ch == '_' ? "9" : "1");
                     item._FilterTextSuffix = null;
