@@ -117,11 +117,11 @@ namespace PHP.VisualStudio.Configuration
                 }
 
                 var uniqueSiteName = siteName;
-                int num = 1;
+                int suffix = 1;
                 while (!SiteNameGeneratorHelper.IsSiteNameUnique(siteCollection, uniqueSiteName))
                 {
-                    uniqueSiteName = siteName + num.ToString();
-                    ++num;
+                    uniqueSiteName = siteName + suffix.ToString();
+                    ++suffix;
                 }
                 return uniqueSiteName;
             }
@@ -548,20 +548,20 @@ namespace PHP.VisualStudio.Configuration
         private int GenerateNewSiteIDIncremental()
         {
             var siteID = (int)_sites.Count + 1;
-            long[] numArray = new long[siteID];
-            int index1 = 1;
+            long[] siteIds = new long[siteID];
+            int filledSlots = 1;
             for (int i = 1; i < siteID; ++i)
             {
-                long num = Convert.ToInt64(_sites[i - 1].Properties["Id"].Value);
-                if (num != 0L)
+                long id = Convert.ToInt64(_sites[i - 1].Properties["Id"].Value);
+                if (id != 0L)
                 {
-                    numArray[index1++] = num;
+                    siteIds[filledSlots++] = id;
                 }
             }
-            Array.Sort<long>(numArray, 0, index1);
+            Array.Sort<long>(siteIds, 0, filledSlots);
             for (int i = 1; i < siteID; ++i)
             {
-                if (numArray[i] != (long)i)
+                if (siteIds[i] != (long)i)
                     return i;
             }
             return siteID;
