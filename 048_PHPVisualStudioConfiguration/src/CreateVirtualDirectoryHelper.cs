@@ -157,7 +157,7 @@ namespace PHP.VisualStudio.Configuration
                 registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\InetMgr\\Parameters", false);
                 if (registryKey == null)
                     return false;
-                if ((int)registryKey.GetValue("IncrementalSiteIDCreation", (object)0) == 1)
+                if ((int)registryKey.GetValue("IncrementalSiteIDCreation", 0) == 1)
                     return true;
             }
             catch
@@ -561,7 +561,7 @@ namespace PHP.VisualStudio.Configuration
             Array.Sort<long>(siteIds, 0, filledSlots);
             for (int i = 1; i < siteID; ++i)
             {
-                if (siteIds[i] != (long)i)
+                if (siteIds[i] != i)
                     return i;
             }
             return siteID;
