@@ -1851,7 +1851,7 @@ namespace Renvilia.LanguageServer.Utils
         {
             int depth = 0;
             int count = 0;
-            bool flag = false;
+            bool atArgumentStart = false;
             name = null;
             for (int i = startIndex; i < buffer.Count; i++)
             {
@@ -1875,7 +1875,7 @@ namespace Renvilia.LanguageServer.Utils
                 // The flag survives only while it is directly followed by a name. It is set right
                 // after the opening "(" or a comma, so only the first name of an argument counts
                 // as a named argument.
-                flag &= tokenInfo.Token == Tokens.T_STRING;
+                atArgumentStart &= tokenInfo.Token == Tokens.T_STRING;
                 switch (tokenInfo.Token)
                 {
                     case Tokens.T_OPEN_BRACES:
@@ -1883,7 +1883,7 @@ namespace Renvilia.LanguageServer.Utils
                     case Tokens.T_OPEN_CURLY_BRACES:
                     case Tokens.T_CURLY_OPEN:
                     case Tokens.T_DOLLAR_OPEN_CURLY_BRACES:
-                        flag |= (tokenInfo.Token == Tokens.T_OPEN_BRACES && depth == 0);
+                        atArgumentStart |= (tokenInfo.Token == Tokens.T_OPEN_BRACES && depth == 0);
                         depth++;
                         break;
                     case Tokens.T_CLOSE_BRACES:
@@ -1895,13 +1895,13 @@ namespace Renvilia.LanguageServer.Utils
                         if (depth == 1)
                         {
                             count++;
-                            flag = true;
+                            atArgumentStart = true;
                             name = null;
                         }
 
                         break;
                     case Tokens.T_STRING:
-                        if (flag && buffer[i + 1].Token == Tokens.T_COLON)
+                        if (atArgumentStart && buffer[i + 1].Token == Tokens.T_COLON)
                         {
                             name = buffer.GetText(tokenInfo.Span);
                         }

@@ -60,18 +60,18 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
         /// </summary>
         public bool IsRequestingOrganizeImportsOnly()
         {
-            var array = this._only;
-            if (array != null)
+            var requestedKinds = this._only;
+            if (requestedKinds != null)
             {
-                bool flag = true;
-                for (int i = 0; i < array.Length; i++)
+                bool onlyImportKinds = true;
+                for (int i = 0; i < requestedKinds.Length; i++)
                 {
-                    string text = array[i];
-                    if (!string.IsNullOrEmpty(text))
+                    string requestedKind = requestedKinds[i];
+                    if (!string.IsNullOrEmpty(requestedKind))
                     {
-                        if (string.Equals(text, Protocol.CodeActionKind.OrganizeImports, StringComparison.Ordinal) || string.Equals(text, "source.sortImports", StringComparison.Ordinal) || string.Equals(text, "source.sortAndRemoveImports", StringComparison.Ordinal))
+                        if (string.Equals(requestedKind, Protocol.CodeActionKind.OrganizeImports, StringComparison.Ordinal) || string.Equals(requestedKind, "source.sortImports", StringComparison.Ordinal) || string.Equals(requestedKind, "source.sortAndRemoveImports", StringComparison.Ordinal))
                         {
-                            flag = true;
+                            onlyImportKinds = true;
                         }
                         else
                         {
@@ -79,7 +79,7 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
                         }
                     }
                 }
-                return flag;
+                return onlyImportKinds;
             }
             return false;
         }
@@ -390,19 +390,19 @@ namespace Renvilia.PHP.LanguageServer.CodeActions
         /// </summary>
         public bool IsRequestingKind(string? kind)
         {
-            var array = this._only;
-            if (array != null && kind != null)
+            var requestedKinds = this._only;
+            if (requestedKinds != null && kind != null)
             {
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < requestedKinds.Length; i++)
                 {
-                    string text = array[i];
-                    if (text != null)
+                    string requestedKind = requestedKinds[i];
+                    if (requestedKind != null)
                     {
-                        if (kind.Length == 0 && text.Length == 0)
+                        if (kind.Length == 0 && requestedKind.Length == 0)
                         {
                             return true;
                         }
-                        if (kind.Length != 0 && text.StartsWith(kind, StringComparison.Ordinal))
+                        if (kind.Length != 0 && requestedKind.StartsWith(kind, StringComparison.Ordinal))
                         {
                             return true;
                         }
