@@ -17,7 +17,7 @@ namespace Renvilia.VisualStudio.ProjectSystem
         internal static string GetWebRoot(this Renvilia.PHP.Nodes.Project.IProjectFolder project)
         {
             // The property may come back null or empty, and in that case it is returned unchanged.
-            var webRoot = (string)project.Settings.GetProperty<string>(ProjectProperties.WebRoot);
+            var webRoot = project.Settings.GetProperty<string>(ProjectProperties.WebRoot);
 
             // Normalizing only non-empty values keeps an undefined web root distinguishable from
             // the root path.
