@@ -24,7 +24,7 @@ namespace Renvilia.VisualStudio.Smarty.InfoBar
         {
             // No margin is created for views outside a project or in projects without Composer
             // support, since the banner offers a Composer install.
-            var project = _service.TryGetProjectFromObject((object)wpfTextViewHost.TextView);
+            var project = _service.TryGetProjectFromObject(wpfTextViewHost.TextView);
             if (project == null || project.GetService<IComposerEnabledProject>() == null)
                 return null;
             // The banner is for the "smarty/smarty" package, remembers dismissal under the given
