@@ -349,7 +349,7 @@ namespace Renvilia.LanguageServer.Utils
             string summary = (node.Summary ?? string.Empty).Trim();
             // This check applies only to a constructor with an empty summary. The class doc then
             // stands in for it.
-            if (string.IsNullOrEmpty(summary) && node.Kind == NodeKind.Method && Name.SpecialMethodNames.Construct.Equals(((IHasName)node).Name))
+            if (string.IsNullOrEmpty(summary) && node.Kind == NodeKind.Method && Name.SpecialMethodNames.Construct.Equals(node.Name))
             {
                 if ((node as BaseNode)?.Scope is ITypeNode typeNode)
                 {
@@ -465,7 +465,7 @@ namespace Renvilia.LanguageServer.Utils
             {
                 BaseAstNode baseAstNode = node as BaseAstNode;
                 NamingContext naming = baseAstNode?.Element?.GetNamingContext();
-                INodesCollection tables = ((INodeInfo)info).File.Project.Tables;
+                INodesCollection tables = info.File.Project.Tables;
                 result = string.Empty;
                 if (url.Length > 0)
                 {
@@ -523,7 +523,7 @@ namespace Renvilia.LanguageServer.Utils
             // Flag bits are removed first so that the kind name reflects only the base kind.
             NodeKind nodeKind = node.Kind & ~(NodeKind)393728;
             string text = (node as ExpectedArgumentNode)?.Category ?? ((string)null).AdjustIdentifier(nodeKind.ToString(), StringExtension.NamingConvention.UpperFirstChar);
-            return "(" + text + ") " + ((IHasName)node).Name;
+            return "(" + text + ") " + node.Name;
         }
 
         internal static CompletionItemLabelDetails GetLabelDetails(this BladeKeywordMeta keyword)
@@ -969,7 +969,7 @@ namespace Renvilia.LanguageServer.Utils
                 {
                     info = context.node.FindNodeAt(buffer, position, mode);
                     context.naming = info?.Context.Naming;
-                    context.elementSpan = info != null ? ((INodeInfo)info).ElementSpan : Span.Invalid;
+                    context.elementSpan = info != null ? info.ElementSpan : Span.Invalid;
                     if (TryResolveNamedArgument(context.node, buffer, position, out var namedArgument))
                     {
                         return new BoundNode[1]
@@ -1547,7 +1547,7 @@ namespace Renvilia.LanguageServer.Utils
         public static TypeHierarchyItem ToTypeHierarchyItem(ICodeSenseNodeInfo info, ITableVar variable)
         {
             PhpSourceUnit sourceUnit = info.Context.Routine.SourceUnit as PhpSourceUnit;
-            Range item = sourceUnit.TextMapping.MapToSourceRange(((INodeInfo)info).ElementSpan, false, false);
+            Range item = sourceUnit.TextMapping.MapToSourceRange(info.ElementSpan, false, false);
             TypeRefContext typeRefContext = new TypeRefContext();
             TypeRefMask expectedType = variable.GetExpectedType(typeRefContext, EmptyCallSiteContext.GetOrCreate());
             return new TypeHierarchyItem
@@ -1611,7 +1611,7 @@ namespace Renvilia.LanguageServer.Utils
         private static string DocumentSymbolName(INode node)
         {
             // Variables get a "$" prefix and functions get "()". An empty name becomes "_".
-            string text = ((node is INodeWithQualifiedName iNodeWithQualifiedName) ? iNodeWithQualifiedName.QualifiedName.Name.Value : ((IHasName)node).Name);
+            string text = ((node is INodeWithQualifiedName iNodeWithQualifiedName) ? iNodeWithQualifiedName.QualifiedName.Name.Value : node.Name);
             NodeKind kind = node.Kind & (NodeKind)447;
             if (kind == NodeKind.Variable)
             {
@@ -1673,7 +1673,7 @@ namespace Renvilia.LanguageServer.Utils
         public static string GetSymbolFqn(INode node)
         {
             string memberOf = (node as ITableTypeMember)?.MemberOf.ToString();
-            string name = ((IHasName)node).Name;
+            string name = node.Name;
             if ((node.Kind & (NodeKind)447) == NodeKind.Variable)
             {
                 name = "$" + name;
@@ -1735,7 +1735,7 @@ namespace Renvilia.LanguageServer.Utils
         public static void GetSignatures(this IFunctionNode fctnode, NamingContext naming, bool hoverFullParameterTypeName, ICallSiteContext callSite, List<SignatureInformation> addInto, int ignoreParameterIndex = -1)
         {
             int variadicIndex = -1;
-            int paramsCount = ((ITableFunction)fctnode).ParamsCount;
+            int paramsCount = fctnode.ParamsCount;
             List<ParameterInformation> list = new List<ParameterInformation>(paramsCount);
             for (int i = 0; i < paramsCount; i++)
             {
@@ -1744,7 +1744,7 @@ namespace Renvilia.LanguageServer.Utils
                     continue;
                 }
 
-                if (((ITableFunction)fctnode).IsParamVariadic(i))
+                if (fctnode.IsParamVariadic(i))
                 {
                     variadicIndex = i;
                 }
@@ -1759,18 +1759,18 @@ namespace Renvilia.LanguageServer.Utils
             }
 
             StringBuilder signature = StringBuilderPool.Allocate();
-            signature.Append(((IHasName)fctnode).Name);
+            signature.Append(fctnode.Name);
             signature.Append('(');
             signature.AppendJoin(", ", list.Select((ParameterInformation p) => p.Label));
             signature.Append(')');
             // A static return takes priority, and then the never-return flags. The inferred type
             // is used only when neither applies.
-            if (((ITableFunction)fctnode).ReturnsStatic)
+            if (fctnode.ReturnsStatic)
             {
                 signature.Append(": ");
                 signature.Append("static");
             }
-            else if (((int)((ITableFunction)fctnode).NoReturnFlags & 12) != 0)
+            else if (((int)fctnode.NoReturnFlags & 12) != 0)
             {
                 signature.Append(": ");
                 signature.Append("never");
@@ -1781,7 +1781,7 @@ namespace Renvilia.LanguageServer.Utils
                 AnalysisContext analysis = default(AnalysisContext);
                 TypeRefMask returnType = ((ITableFunction)fctnode).GetReturnType(context, callSite, ref analysis);
                 // A void result is shown as never when the function may never return.
-                if (returnType.IsVoid && ((ITableFunction)fctnode).NoReturnFlags.MayNeverReturn())
+                if (returnType.IsVoid && fctnode.NoReturnFlags.MayNeverReturn())
                 {
                     signature.Append(": ");
                     signature.Append("never");
@@ -1805,7 +1805,7 @@ namespace Renvilia.LanguageServer.Utils
             addInto.Add(new SignatureInformation
             {
                 Label = signature.GetStringAndFree(),
-                Documentation = (((INode)fctnode).Summary ?? string.Empty),
+                Documentation = (fctnode.Summary ?? string.Empty),
                 Parameters = list.ToArray()
             });
         }

@@ -33,7 +33,7 @@ namespace Renvilia.PHP.LanguageServer.Services
         {
             if (node != null)
             {
-                var name = ((IHasName)node).Name;
+                var name = node.Name;
                 var matchIndex = name.LastIndexOf(query, System.StringComparison.OrdinalIgnoreCase);
                 if (matchIndex >= 0)
                 {
@@ -62,7 +62,7 @@ namespace Renvilia.PHP.LanguageServer.Services
         /// </summary>
         public static bool IsQueryMatch(INode node, string query)
         {
-            var s = ((IHasName)node).Name.AsSpan();
+            var s = node.Name.AsSpan();
 
             for (int i = 0; i < query.Length; i++)
             {

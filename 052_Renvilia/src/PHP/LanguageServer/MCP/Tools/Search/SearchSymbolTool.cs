@@ -32,7 +32,7 @@ namespace Renvilia.PHP.LanguageServer.MCP.Tools.Search
             // Zero or negative limits fall back to 100, so a client sending 0 gets the default
             // rather than an empty result.
             var limit = arguments.Limit > 0
-                ? (int)arguments.Limit
+                ? arguments.Limit
                 : 100;
 
             // Results that do not carry a span are dropped before the limit is applied, so the
