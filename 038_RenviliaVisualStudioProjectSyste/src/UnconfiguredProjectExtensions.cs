@@ -14,8 +14,7 @@ namespace Renvilia.VisualStudio.ProjectSystem
         public static string GetProjectFolder(this UnconfiguredProject project)
         {
             // Example: "C:\src\App\App.phpproj" gives "C:\src\App".
-            var path = Path.GetDirectoryName(project.FullPath);
-            return path;
+            return Path.GetDirectoryName(project.FullPath);
         }
 
         /// <summary>
@@ -26,8 +25,7 @@ namespace Renvilia.VisualStudio.ProjectSystem
         public static string GetProjectName(this UnconfiguredProject project)
         {
             // Example: "C:\src\App\App.phpproj" gives "App".
-            var path = Path.GetFileNameWithoutExtension(project.FullPath);
-            return path;
+            return Path.GetFileNameWithoutExtension(project.FullPath);
         }
 
         // Checks whether the project is a web project

@@ -151,8 +151,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Commands
 		/// </summary>
 		public string EnsurePhpInterpreterPath()
 		{
-			var path = GetPhpInterpreterPathInternal(verify: true);
-			return path;
+			return GetPhpInterpreterPathInternal(verify: true);
 		}
 
 		private string GetPhpInterpreterPathInternal(bool verify = false)

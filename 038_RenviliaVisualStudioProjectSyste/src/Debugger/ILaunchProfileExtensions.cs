@@ -41,8 +41,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
             object ret = null;
             profile?.OtherSettings?.TryGetValue("Port", out ret);
             // A missing or non-int Port gives -1, which PHPDevAutoPort treats as automatic.
-            int res = ret as int? ?? -1;
-            return (T)(object)res;
+            return (T)(object)(ret as int? ?? -1);
         }
 
         public static T PHPDevAutoPort<T>(this ILaunchProfile profile)
@@ -71,8 +70,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
             object ret = null;
             profile?.OtherSettings?.TryGetValue("XdebugPort", out ret);
             // A missing or non-int value falls back to port 9000.
-            int res = ret as int? ?? 9000;
-            return (T)(object)res;
+            return (T)(object)(ret as int? ?? 9000);
         }
 
         /// <summary>
