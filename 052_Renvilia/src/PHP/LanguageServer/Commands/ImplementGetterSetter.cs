@@ -239,8 +239,7 @@ namespace Renvilia.PHP.LanguageServer.Commands
 
             bldr.Add("}");
 
-            var x = bldr.AsReadOnly();
-            return x;
+            return bldr.AsReadOnly();
         }
 
         IReadOnlyList<string> ImplementSetter(FieldDesc p, ServerOptions serverOptions, IPHPDocSetting phpdocSetting, string snippet)
