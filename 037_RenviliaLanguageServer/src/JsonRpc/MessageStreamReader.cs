@@ -64,13 +64,13 @@ public sealed class MessageStreamReader : CommonMessageReader
     /// </summary>
     RpcRequest ReadRequest()
     {
-        int num = ReadHeader();
-        if (num <= 0)
+        int contentLength = ReadHeader();
+        if (contentLength <= 0)
         {
-            throw new InvalidDataException($"Unexpected Content-Length: {num}");
+            throw new InvalidDataException($"Unexpected Content-Length: {contentLength}");
         }
 
-        var body = ReadBytes(num);
+        var body = ReadBytes(contentLength);
 
         // The span points into the reused buffer, so the logger must not keep it after returning.
         _messageLogger?.Invoke(body);   // LOG message
@@ -86,23 +86,23 @@ public sealed class MessageStreamReader : CommonMessageReader
     }
 
     // reads a given number of bytes from the stream, an oversized buffer is shrunk back to 1M after it was not needed for a while
-    private ReadOnlySpan<byte> ReadBytes(int num)
+    private ReadOnlySpan<byte> ReadBytes(int count)
     {
-        if (num <= 0)
+        if (count <= 0)
         {
             return ReadOnlySpan<byte>.Empty;
         }
 
-        if (_readbytes_buffer.Length < num)
+        if (_readbytes_buffer.Length < count)
         {
             // range up the buffer, allow some space
-            Array.Resize(ref _readbytes_buffer, (num + 2) * 4);
+            Array.Resize(ref _readbytes_buffer, (count + 2) * 4);
         }
         else if (_readbytes_buffer.Length > 1024 * 1024)
         {
             // Any message over 1 MiB resets the counter, so shrinking happens only after more than
             // 100 consecutive smaller messages.
-            if (num > 1024 * 1024)
+            if (count > 1024 * 1024)
             {
                 _redbytes_buffer_toolarge_counter = 0;
             }
@@ -116,11 +116,11 @@ public sealed class MessageStreamReader : CommonMessageReader
         }
 
         var offset = 0;
-        while (offset < num)
+        while (offset < count)
         {
             // Stream.Read may return fewer bytes than requested, so reading repeats until the full
             // body has arrived.
-            var added = _stream.Read(_readbytes_buffer, offset: offset, count: num - offset);
+            var added = _stream.Read(_readbytes_buffer, offset: offset, count: count - offset);
             if (added <= 0)
             {
                 throw new EndOfStreamException();
@@ -129,7 +129,7 @@ public sealed class MessageStreamReader : CommonMessageReader
             offset += added;
         }
 
-        return _readbytes_buffer.AsSpan(0, num);
+        return _readbytes_buffer.AsSpan(0, count);
     }
 
     private ReadOnlySpan<char> ReadAsciiLine()
