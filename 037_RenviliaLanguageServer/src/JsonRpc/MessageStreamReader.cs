@@ -76,8 +76,7 @@ public sealed class MessageStreamReader : CommonMessageReader
         _messageLogger?.Invoke(body);   // LOG message
 
         var reader = new Utf8JsonReader(body);
-        var request = JsonSerializer.Deserialize<RpcRequest>(ref reader, CommonRpcContext.Default.RpcRequest);
-        return request;
+        return JsonSerializer.Deserialize<RpcRequest>(ref reader, CommonRpcContext.Default.RpcRequest);
     }
 
     private int ReadByte()
