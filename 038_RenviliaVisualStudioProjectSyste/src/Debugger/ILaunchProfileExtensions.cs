@@ -70,7 +70,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger
             object ret = null;
             profile?.OtherSettings?.TryGetValue("XdebugPort", out ret);
             // A missing or non-int value falls back to port 9000.
-            return (T)(object)(ret as int? ?? 9000);
+            return (T)(object)(ret as int? ?? Renvilia.PHP.Nodes.Environments.Constants.DefaultXDebugPort);
         }
 
         /// <summary>

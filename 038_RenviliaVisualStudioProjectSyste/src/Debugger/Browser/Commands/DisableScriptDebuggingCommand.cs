@@ -8,7 +8,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser.Commands
         /// <summary>
         /// Uses command ID 1795, which ScriptDebuggingCommand treats as the disable choice.
         /// </summary>
-        public DisableScriptDebuggingCommand() : base(1795)
+        public DisableScriptDebuggingCommand() : base(PackageIds.cmdidDisableScriptDebugging)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser.Commands
         /// <summary>
         /// Uses command ID 1794, the only ID ScriptDebuggingCommand treats as enable.
         /// </summary>
-        public EnableScriptDebuggingCommand() : base(1794)
+        public EnableScriptDebuggingCommand() : base(PackageIds.cmdidEnableScriptDebugging)
         {
         }
     }

@@ -32,7 +32,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser.Commands
             if (WebBrowsersMenuCommand.StartupProjectsContainWebProject(VsWrappers))
             {
                 // Passes true for ID 1794 and false for 1795.
-                VsWrappers.GetVsDebuggerWrapper().SetEnableJavaScriptDebuggingOnLaunch(CommandID.ID == 1794);
+                VsWrappers.GetVsDebuggerWrapper().SetEnableJavaScriptDebuggingOnLaunch(CommandID.ID == PackageIds.cmdidEnableScriptDebugging);
             }
         }
 
@@ -56,8 +56,8 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser.Commands
 
                 // Exactly one of the pair shows a check mark, matching the current debugger
                 // setting.
-                this.Checked = (isEnabled && this.CommandID.ID == 1794)
-                    || (!isEnabled && this.CommandID.ID == 1795);
+                this.Checked = (isEnabled && this.CommandID.ID == PackageIds.cmdidEnableScriptDebugging)
+                    || (!isEnabled && this.CommandID.ID == PackageIds.cmdidDisableScriptDebugging);
             }
         }
     }

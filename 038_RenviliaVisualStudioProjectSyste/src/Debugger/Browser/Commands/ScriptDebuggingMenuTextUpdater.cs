@@ -11,7 +11,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser.Commands
     internal class ScriptDebuggingMenuTextUpdater : OleMenuCommand
     {
         public ScriptDebuggingMenuTextUpdater() : 
-            base(ExecHandler, (_, __) => { } , QueryStatusHandler, new System.ComponentModel.Design.CommandID(PackageGuids.guidPHPWebProjectSystemCommandSet, 272))
+            base(ExecHandler, (_, __) => { } , QueryStatusHandler, new System.ComponentModel.Design.CommandID(PackageGuids.guidPHPWebProjectSystemCommandSet, PackageIds.ScriptDebuggingMenu))
         {
         }
 

@@ -12,7 +12,7 @@ namespace Renvilia.VisualStudio.ProjectSystem.Debugger.Browser.Commands
     internal class WebBrowserMenuTextUpdater : OleMenuCommand
     {
         public WebBrowserMenuTextUpdater() :
-            base(ExecHandler, (_, __) => { }, QueryStatusHandler, new System.ComponentModel.Design.CommandID(PackageGuids.guidPHPWebProjectSystemCommandSet, 256))
+            base(ExecHandler, (_, __) => { }, QueryStatusHandler, new System.ComponentModel.Design.CommandID(PackageGuids.guidPHPWebProjectSystemCommandSet, PackageIds.DebugTargetMenuWebBrowsersMenu))
         {
         }
 
