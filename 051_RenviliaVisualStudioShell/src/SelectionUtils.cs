@@ -38,7 +38,7 @@ namespace Renvilia.VisualStudio.Shell
             var monitorSelection = Services.IVsMonitorSelection;
             if (monitorSelection == null)
             {
-                return unchecked((int)0x80004005); // E_FAIL
+                return VSConstants.E_FAIL;
             }
 
             // The hierarchy and the selection container come back as raw COM pointers, each
