@@ -236,9 +236,9 @@ namespace Renvilia.VisualStudio.Editor.Smarty
 
             //place caret to the place specified in Construct description
             fragment = _view.TextBuffer.CurrentSnapshot.GetText(position, _view.TextBuffer.CurrentSnapshot.Length - position);
-            var temp = fragment.IndexOf(processor.RightSeparator, StringComparison.OrdinalIgnoreCase);
-            var newPos = position + temp + processor.RightSeparator.Length + construct.CaretOffset;
-            if (temp >= 0 &&  newPos <= _view.TextBuffer.CurrentSnapshot.Length)
+            var separatorIndex = fragment.IndexOf(processor.RightSeparator, StringComparison.OrdinalIgnoreCase);
+            var newPos = position + separatorIndex + processor.RightSeparator.Length + construct.CaretOffset;
+            if (separatorIndex >= 0 &&  newPos <= _view.TextBuffer.CurrentSnapshot.Length)
             {
                 SetCaretPos(newPos);
             }
