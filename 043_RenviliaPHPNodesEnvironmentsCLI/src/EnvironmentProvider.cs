@@ -225,10 +225,10 @@ namespace Renvilia.PHP.Nodes.Environments.CLI
                     var php_exe_path = Path.Combine(p, PhpExe);
                     if (File.Exists(php_exe_path))
                     {
-                        var f = PhpVersion.Is64Bit(php_exe_path);
+                        var is64Bit = PhpVersion.Is64Bit(php_exe_path);
                         var version = PhpVersion.ProductVersion(FileVersionInfo.GetVersionInfo(php_exe_path));
 
-                        lst.Add(new PhpExecutable(php_exe_path, version, true, f, false, false));
+                        lst.Add(new PhpExecutable(php_exe_path, version, true, is64Bit, false, false));
                     }
                 }
             }
