@@ -8,7 +8,7 @@ namespace Renvilia.PHP.Nodes
     /// <see cref="Constant"/> (32), <see cref="Label"/> (128) or <see cref="Keyword"/> (256), all under the mask 447,
     /// and <see cref="Namespace"/> (64); <see cref="Member"/> (512) marks a member of a type, so a method is
     /// <c>Function | Member</c> (520) and a property <c>Variable | Member</c>. The other bits refine the kind.
-    /// The language server tests these numbers directly (NodeUtils.GetSymbolKind and others).
+    /// The language server tests these kinds and the mask 447 (NodeUtils.GetSymbolKind and others).
     /// </summary>
     [Flags]
     public enum NodeKind
