@@ -595,7 +595,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
             // $this with no known type, in a routine that has $this, takes the class type.
             if (varuse.VarName.IsThisVariableName && vartype.IsVoidOrAnyType && Routine.HasThisVariable())
             {
-                // Use class type for $this (Issue #278)
+                // Use class type for $this
                 vartype = Routine.GetSelfTypeRef(TypeRefContext);
             }
 
@@ -1374,7 +1374,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                 }
             }
 
-            // Non-recursive visit: QC#871
+            // Non-recursive visit
             var stack = StackPool<BinaryEx>.Allocate();
             // Long chains such as $a . $b . $c nest BinaryEx deeply, so they are walked with
             // explicit stacks instead of recursion. Operand leaves are visited from exprStack, and
