@@ -89,13 +89,13 @@ namespace Renvilia.PHP.Blade.Helpers
         public int Read(Span<char> buffer)
         {
             // Clamps to the characters left, so a buffer larger than the remainder reads only up
-            // to the end; e.g. 10 chars, _pos 7, buffer 5 gives num 3.
-            int num = Math.Min(buffer.Length, _string.Length - _pos);
-            if (num > 0)
+            // to the end; e.g. 10 chars, _pos 7, buffer 5 gives count 3.
+            int count = Math.Min(buffer.Length, _string.Length - _pos);
+            if (count > 0)
             {
-                _string.AsSpan(_pos, num).CopyTo(buffer);
-                _pos += num;
-                return num;
+                _string.AsSpan(_pos, count).CopyTo(buffer);
+                _pos += count;
+                return count;
             }
             else
             {
