@@ -8,14 +8,14 @@ namespace Renvilia.PHP.CodeSense.Collections
 {
     public sealed class ParallelCollect
     {
-        public static int Invoke<TSource, TResult>(IEnumerable<TSource> b, ref TResult[] f, Action<TSource, long, Action<TResult>> k)
+        public static int Invoke<TSource, TResult>(IEnumerable<TSource> source, ref TResult[] buffer, Action<TSource, long, Action<TResult>> body)
         {
             // The index starts at -1 so the first Interlocked.Increment returns slot 0; the final
             // count is the last index plus one.
             int idx = -1;
             // When the caller passes no buffer, a pooled one is rented; otherwise the caller's
             // buffer is filled from index 0.
-            TResult[] array = f ?? ArrayPool<TResult>.Shared.Rent(16);
+            TResult[] array = buffer ?? ArrayPool<TResult>.Shared.Rent(16);
             object lockObj = new object();
             int version = 0;
             System.Action<TResult> addfunc = (TResult item) =>
@@ -77,11 +77,11 @@ namespace Renvilia.PHP.CodeSense.Collections
                 }
             };
             // Items are added in completion order, not source order.
-            Parallel.ForEach(b, (item, state, index) => k.Invoke(item, index, addfunc));
-            int num = idx + 1;
+            Parallel.ForEach(source, (item, state, index) => body.Invoke(item, index, addfunc));
+            int count = idx + 1;
             // The caller's reference is updated because growth may have replaced the buffer.
-            f = array;
-            return num;
+            buffer = array;
+            return count;
         }
     }
 }

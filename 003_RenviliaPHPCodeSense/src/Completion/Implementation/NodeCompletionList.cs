@@ -32,7 +32,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         /// <summary>
         /// Gets the node item at the given index.
         /// </summary>
-        NodeItem IReadOnlyList<NodeItem>.this[int b] => _array[b];
+        NodeItem IReadOnlyList<NodeItem>.this[int index] => _array[index];
         int IReadOnlyCollection<NodeItem>.Count => _count;
 
         IEnumerator<NodeItem> IEnumerable<NodeItem>.GetEnumerator() => Nodes.GetEnumerator();
@@ -46,18 +46,18 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         /// <summary>
         /// Whether the namespace contains a qualified name.
         /// </summary>
-        private static bool IsInNamespace(Name[] b, QualifiedName f)
+        private static bool IsInNamespace(Name[] prefix, QualifiedName name)
         {
             // A qualified name with fewer namespace segments than the prefix can never lie inside
             // it; an empty prefix matches every name.
-            if (f.Namespaces.Length < b.Length)
+            if (name.Namespaces.Length < prefix.Length)
             {
                 return false;
             }
 
-            for (int k = 0; k < b.Length; k++)
+            for (int i = 0; i < prefix.Length; i++)
             {
-                if (b[k] != f.Namespaces[k])
+                if (prefix[i] != name.Namespaces[i])
                 {
                     return false;
                 }
@@ -66,23 +66,23 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             return true;
         }
 
-        private static Name[] ResolveNamespace(Name[] b, NamingContext f)
+        private static Name[] ResolveNamespace(Name[] prefix, NamingContext naming)
         {
             // A leading "namespace" segment means relative to the current namespace, so it is
             // replaced by that namespace's segments. For example, with current namespace A\B and
             // input namespace\C, the result is A\B\C.
-            if (b.Length != 0 && b[0].Value == "namespace")
+            if (prefix.Length != 0 && prefix[0].Value == "namespace")
             {
                 // With no naming context or no current namespace, the prefix resolves against the
                 // global namespace.
-                Name[] k = f?.CurrentNamespace.HasValue == true ? f.CurrentNamespace.Value.Namespaces : Name.EmptyNames;
-                Name[] m = new Name[k.Length + b.Length - 1];
-                Array.Copy(k, m, k.Length);
-                Array.Copy(b, 1, m, k.Length, b.Length - 1);
-                b = m;
+                Name[] current = naming?.CurrentNamespace.HasValue == true ? naming.CurrentNamespace.Value.Namespaces : Name.EmptyNames;
+                Name[] resolved = new Name[current.Length + prefix.Length - 1];
+                Array.Copy(current, resolved, current.Length);
+                Array.Copy(prefix, 1, resolved, current.Length, prefix.Length - 1);
+                prefix = resolved;
             }
 
-            return b;
+            return prefix;
         }
 
         public void Clear()
@@ -95,111 +95,110 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             _count = 0;
         }
 
-        private void Add(NodeItem b)
+        private void Add(NodeItem item)
         {
-            ref NodeItem[] f = ref _array;
-            if (_count == f.Length)
+            ref NodeItem[] array = ref _array;
+            if (_count == array.Length)
             {
                 // Growth doubles the rented size, and the old buffer goes back to the shared pool.
                 // Pool buffers may be larger than requested, so Length, not the requested size, is
                 // the capacity.
-                NodeItem[] k = ArrayPool<NodeItem>.Shared.Rent(f.Length * 2);
-                Array.Copy(f, k, f.Length);
-                ArrayPool<NodeItem>.Shared.Return(f);
-                f = k;
+                NodeItem[] grown = ArrayPool<NodeItem>.Shared.Rent(array.Length * 2);
+                Array.Copy(array, grown, array.Length);
+                ArrayPool<NodeItem>.Shared.Return(array);
+                array = grown;
             }
-            f[_count++] = b;
+            array[_count++] = item;
         }
 
-        private void Except(HashSet<string> b)
+        private void Except(HashSet<string> excluded)
         {
-            if (b != null && b.Count != 0)
+            if (excluded != null && excluded.Count != 0)
             {
                 // Walking backwards lets a removed slot be filled from the tail without skipping
                 // an unchecked item. Order is not kept, so sorting happens afterwards.
-                for (int f = _count - 1; f >= 0; f--)
+                for (int i = _count - 1; i >= 0; i--)
                 {
-                    if (b.Contains(_array[f].DisplayText))
+                    if (excluded.Contains(_array[i].DisplayText))
                     {
                         // The last live item moves into the hole and the count shrinks, which is
                         // O(1) per removal.
-                        _array[f] = _array[--_count];
+                        _array[i] = _array[--_count];
                     }
                 }
             }
         }
 
-        public int PopulateNodes(IEnumerable<INode> b, ICodeSenseNodeInfo f, NodeCompletionList.DuplicityHandling k, bool m = false)
+        public int PopulateNodes(IEnumerable<INode> nodes, ICodeSenseNodeInfo ctx, NodeCompletionList.DuplicityHandling duplicityHandling, bool sort = false)
         {
-            if (b == null)
+            if (nodes == null)
             {
                 throw new ArgumentNullException("nodes");
             }
-            if (f == null)
+            if (ctx == null)
             {
                 throw new ArgumentNullException("ctx");
             }
-            QualifiedName n = QualifiedName.Parse(f.ElementName, false);
+            QualifiedName name = QualifiedName.Parse(ctx.ElementName, false);
             // The version taken here is compared after filling. Any Clear or PopulateNodes in
             // between makes this call throw rather than return mixed results.
-            int o = Interlocked.Increment(ref _version);
+            int version = Interlocked.Increment(ref _version);
             // The old count and buffer are kept so that leftover references past the new count can
             // be cleared when the same buffer is reused.
-            int t = _count;
-            NodeItem[] s = _array;
+            int oldCount = _count;
+            NodeItem[] oldArray = _array;
             _count = 0;
             // This combined usage flag outside a type declaration asks only for namespace names
             // under the typed prefix, not their members.
-            if (f.Usage == (CompletionUsage.UsageClassConstant | CompletionUsage.UsageUse) && !f.Context.IsInTypeDeclaration)
+            if (ctx.Usage == (CompletionUsage.UsageClassConstant | CompletionUsage.UsageUse) && !ctx.Context.IsInTypeDeclaration)
             {
-                PopulateNamespaces(b, f, n.Namespaces);
+                PopulateNamespaces(nodes, ctx, name.Namespaces);
             }
-            else if (n.IsFullyQualifiedName)
+            else if (name.IsFullyQualifiedName)
             {
-                PopulateNamespacedNodes(b, f, n.Namespaces, true);
+                PopulateNamespacedNodes(nodes, ctx, name.Namespaces, true);
             }
-            else if (n.Namespaces.Length != 0)
+            else if (name.Namespaces.Length != 0)
             {
-                PopulateNamespacedNodes(b, f, n.Namespaces, false);
+                PopulateNamespacedNodes(nodes, ctx, name.Namespaces, false);
             }
-            else if (f.Usage == CompletionUsage.UsageType && !f.Context.IsInTypeDeclaration)
+            else if (ctx.Usage == CompletionUsage.UsageType && !ctx.Context.IsInTypeDeclaration)
             {
-                PopulateDefault(b, f);
+                PopulateDefault(nodes, ctx);
             }
-            else if ((f.Usage & CompletionUsage.UsageNamespace) == CompletionUsage.UsageNamespace)
+            else if ((ctx.Usage & CompletionUsage.UsageNamespace) == CompletionUsage.UsageNamespace)
             {
-                PopulateDefault(b, f);
+                PopulateDefault(nodes, ctx);
             }
             else
             {
-                PopulateDefault(b, f);
+                PopulateDefault(nodes, ctx);
             }
 
             // Exclusion and sorting run on the final contents, so the namespace entries appended
             // after the parallel pass are covered too.
-            RemoveDuplicities(k);
-            FinalizeList(f, m);
-            if (o != _version)
+            RemoveDuplicities(duplicityHandling);
+            FinalizeList(ctx, sort);
+            if (version != _version)
             {
                 throw new InvalidOperationException("Collection was modified by a different thread");
             }
             // Clearing only applies when the buffer was not replaced; a grown buffer holds nothing
             // stale beyond the count.
-            if (s == _array && t > _count)
+            if (oldArray == _array && oldCount > _count)
             {
                 // Math.Min guards against an old count larger than the buffer.
-                Array.Clear(s, _count, Math.Min(t, s.Length) - _count);
+                Array.Clear(oldArray, _count, Math.Min(oldCount, oldArray.Length) - _count);
             }
-            return o;
+            return version;
         }
 
-        private void PopulateNamespaces(IEnumerable<INode> b, ICodeSenseNodeInfo f, Name[] k)
+        private void PopulateNamespaces(IEnumerable<INode> nodes, ICodeSenseNodeInfo ctx, Name[] prefix)
         {
-            Name[] prefix = k;
             // The dictionary acts as a concurrent set, so each child namespace is suggested once
             // no matter how many symbols live in it.
             ConcurrentDictionary<Name, bool> rootnamespaces = new ConcurrentDictionary<Name, bool>();
-            _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+            _count = ParallelCollect.Invoke(nodes, ref _array, (INode n, long index, Action<NodeItem> add) =>
             {
                 if (n is INodeWithQualifiedName t)
                 {
@@ -220,17 +219,16 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
         }
 
-        private void PopulateNamespacedNodes(IEnumerable<INode> b, ICodeSenseNodeInfo f, Name[] k, bool m)
+        private void PopulateNamespacedNodes(IEnumerable<INode> nodes, ICodeSenseNodeInfo ctx, Name[] prefix, bool fullyQualified)
         {
-            Name[] prefix = k;
-            NamingContext naming = f.Context.Naming ?? new NamingContext(default(QualifiedName?));
+            NamingContext naming = ctx.Context.Naming ?? new NamingContext(default(QualifiedName?));
             Name[] currentns = (naming.CurrentNamespace.GetValueOrDefault().Namespaces) ?? Name.EmptyNames;
             ConcurrentDictionary<Name, bool> rootnamespaces = new ConcurrentDictionary<Name, bool>();
             // In the fully qualified case, members directly under the prefix and members in deeper
             // namespaces are both added, each marked to be inserted fully qualified.
-            if (m)
+            if (fullyQualified)
             {
-                _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+                _count = ParallelCollect.Invoke(nodes, ref _array, (INode n, long index, Action<NodeItem> add) =>
                 {
                     NodeKind node_kind = n.Kind;
                     if (NodeItemExtensions.TryGetAliasKind(node_kind, out var aliaskind))
@@ -262,7 +260,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                 // "namespace", which ResolveNamespace expands instead. For example, current A and
                 // prefix B give A\B.
                 Name[] currentns_prefix = prefix[0].Equals("namespace") ? ResolveNamespace(prefix, naming) : ArrayUtils.Concat(currentns, prefix);
-                _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+                _count = ParallelCollect.Invoke(nodes, ref _array, (INode n, long index, Action<NodeItem> add) =>
                 {
                     NodeKind node_kind = n.Kind;
                     if (NodeItemExtensions.TryGetAliasKind(node_kind, out AliasKind aliaskind))
@@ -314,9 +312,8 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             new Name("include_once"),
         };
 
-        private void PopulateDefault(IEnumerable<INode> b, ICodeSenseNodeInfo f)
+        private void PopulateDefault(IEnumerable<INode> nodes, ICodeSenseNodeInfo ctx)
         {
-            ICodeSenseNodeInfo ctx = f;
             // A missing naming context is treated as the global namespace with no aliases.
             NamingContext naming = ctx.Context.Naming ?? new NamingContext(default(QualifiedName?));
             ConcurrentDictionary<Name, bool> namespaces = new ConcurrentDictionary<Name, bool>();
@@ -332,7 +329,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     namespaces_from_aliases[item.Name] = true;
                 }
             }
-            _count = ParallelCollect.Invoke(b, ref _array, (INode n, long index, Action<NodeItem> add) =>
+            _count = ParallelCollect.Invoke(nodes, ref _array, (INode n, long index, Action<NodeItem> add) =>
             {
                 NodeKind node_kind = n.Kind;
                 NodeItem.Flags flags = NodeItem.Flags.None;
@@ -404,55 +401,55 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             int num = namespaces.Count + namespaces_from_aliases.Count;
             if (num > 0)
             {
-                HashSet<Name> hashSet = new HashSet<Name>();
-                hashSet.UnionWith(namespaces.Keys);
-                hashSet.UnionWith(namespaces_from_aliases.Keys);
-                foreach (Name item in hashSet)
+                HashSet<Name> mergedNamespaces = new HashSet<Name>();
+                mergedNamespaces.UnionWith(namespaces.Keys);
+                mergedNamespaces.UnionWith(namespaces_from_aliases.Keys);
+                foreach (Name item in mergedNamespaces)
                 {
                     Add(new NodeItem(item.Value, new NamespaceNode(new QualifiedName(item)), NodeItem.Flags.None));
                 }
             }
         }
 
-        private void RemoveDuplicities(DuplicityHandling b)
+        private void RemoveDuplicities(DuplicityHandling handling)
         {
             // First and Last compare by display text, as Display does; Last keeps the later item.
-            NodeItemComparer f = b == DuplicityHandling.Simple ? NodeItemComparer.EqualitySimple : b == DuplicityHandling.FullName ? NodeItemComparer.EqualityFullName : NodeItemComparer.EqualityDisplay;
-            HashSet<NodeItem> k = f.HashSetPool.Allocate();
-            int m = 0;
-            if (b == DuplicityHandling.Last)
+            NodeItemComparer comparer = handling == DuplicityHandling.Simple ? NodeItemComparer.EqualitySimple : handling == DuplicityHandling.FullName ? NodeItemComparer.EqualityFullName : NodeItemComparer.EqualityDisplay;
+            HashSet<NodeItem> set = comparer.HashSetPool.Allocate();
+            int count = 0;
+            if (handling == DuplicityHandling.Last)
             {
                 // The kept items are gathered at the end in their order, then moved to the front.
-                m = _count;
-                for (int n = _count - 1; n >= 0; n--)
+                count = _count;
+                for (int i = _count - 1; i >= 0; i--)
                 {
-                    if (k.Add(_array[n]))
+                    if (set.Add(_array[i]))
                     {
-                        _array[--m] = _array[n];
+                        _array[--count] = _array[i];
                     }
                 }
-                Array.Copy(_array, m, _array, 0, _count - m);
-                m = _count - m;
+                Array.Copy(_array, count, _array, 0, _count - count);
+                count = _count - count;
             }
             else
             {
-                for (int n = 0; n < _count; n++)
+                for (int i = 0; i < _count; i++)
                 {
-                    if (k.Add(_array[n]))
+                    if (set.Add(_array[i]))
                     {
-                        _array[m++] = _array[n];
+                        _array[count++] = _array[i];
                     }
                 }
             }
-            f.HashSetPool.Free(k);
-            Array.Clear(_array, m, _count - m);
-            _count = m;
+            comparer.HashSetPool.Free(set);
+            Array.Clear(_array, count, _count - count);
+            _count = count;
         }
 
-        private void FinalizeList(ICodeSenseNodeInfo b, bool f)
+        private void FinalizeList(ICodeSenseNodeInfo ctx, bool sort)
         {
-            Except(b.Except);
-            if (f)
+            Except(ctx.Except);
+            if (sort)
             {
                 // The sort is case-insensitive by display text and then by the first namespace
                 // levels. EqualitySimple is passed only as the comparer; its equality rule does
@@ -470,7 +467,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
         {
             public readonly ObjectPool<HashSet<NodeItem>> HashSetPool;
 
-            public abstract bool Equals(NodeItem b, NodeItem f);
+            public abstract bool Equals(NodeItem x, NodeItem y);
 
             protected NodeItemComparer()
             {
@@ -481,23 +478,23 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            private static int Compare(string b, string f) => string.Compare(b, f, StringComparison.OrdinalIgnoreCase);
+            private static int Compare(string x, string y) => string.Compare(x, y, StringComparison.OrdinalIgnoreCase);
 
-            public int Compare(NodeItem b, NodeItem f)
+            public int Compare(NodeItem left, NodeItem right)
             {
                 // Only the first three namespace segments break ties; names that differ only
                 // deeper compare as equal.
                 const int Levels = 3;
-                string k = b.DisplayText, m = f.DisplayText;
-                int n = Compare(k, m);
-                if (n != 0)
+                string leftText = left.DisplayText, rightText = right.DisplayText;
+                int result = Compare(leftText, rightText);
+                if (result != 0)
                 {
-                    return n;
+                    return result;
                 }
-                if (b.Node is INodeWithQualifiedName o && f.Node is INodeWithQualifiedName t)
+                if (left.Node is INodeWithQualifiedName leftName && right.Node is INodeWithQualifiedName rightName)
                 {
-                    Name[] @as = o.QualifiedName.Namespaces;
-                    Name[] qs = t.QualifiedName.Namespaces;
+                    Name[] @as = leftName.QualifiedName.Namespaces;
+                    Name[] qs = rightName.QualifiedName.Namespaces;
                     for (int i = 0; i < Levels; i++)
                     {
                         if (i < @as.Length)
@@ -508,9 +505,9 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                                 // The hash check is only a shortcut. Segments with different
                                 // hashes that compare equal ignoring case fall through to the next
                                 // level.
-                                if (x.GetHashCode() != y.GetHashCode() && (n = Compare(x.Value, y.Value)) != 0)
+                                if (x.GetHashCode() != y.GetHashCode() && (result = Compare(x.Value, y.Value)) != 0)
                                 {
-                                    return n;
+                                    return result;
                                 }
                             }
                             else
@@ -530,14 +527,14 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                         }
                     }
                 }
-                return n;
+                return result;
             }
 
             /// <summary>
             /// Precedence makes this the text hash XOR (kind AND 447), so only the kind bits in
             /// that mask affect the hash.
             /// </summary>
-            public int GetHashCode(NodeItem b) => StringComparer.Ordinal.GetHashCode(b.DisplayText) ^ (int)b.Node.Kind & 447;
+            public int GetHashCode(NodeItem obj) => StringComparer.Ordinal.GetHashCode(obj.DisplayText) ^ (int)obj.Node.Kind & 447;
 
             /// <summary>Equality comparator of nodes that compares node references.</summary>
             public static readonly NodeItemComparer EqualitySimple = new ComparerSimple();
@@ -551,7 +548,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             /// <summary>Equality comparator of nodes that ignores node details.</summary>
             internal sealed class ComparerSimple : NodeItemComparer
             {
-                public override bool Equals(NodeItem b, NodeItem f) => b.Node == f.Node;
+                public override bool Equals(NodeItem x, NodeItem y) => x.Node == y.Node;
             }
 
             /// <summary>Equality comparator of nodes based on their DisplayText values. That means,
@@ -559,19 +556,19 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             /// NodeItems representing the same object has to be also accounted as equal.</summary>
             internal class ComparerDisplay : NodeItemComparer
             {
-                public override bool Equals(NodeItem b, NodeItem f) => (b.Node.Kind & NodeKind.HiddenAttributes) == (f.Node.Kind & NodeKind.HiddenAttributes) && string.Equals(b.DisplayText, f.DisplayText, StringComparison.Ordinal);
+                public override bool Equals(NodeItem x, NodeItem y) => (x.Node.Kind & NodeKind.HiddenAttributes) == (y.Node.Kind & NodeKind.HiddenAttributes) && string.Equals(x.DisplayText, y.DisplayText, StringComparison.Ordinal);
             }
 
             /// <summary>More narrow comparison of two nodes by their DisplayText value and FullName value.</summary>
             internal sealed class ComparerFullName : ComparerDisplay
             {
-                public override bool Equals(NodeItem b, NodeItem f) => base.Equals(b, f) && EqualsFQN(b.Node as INodeWithQualifiedName, f.Node as INodeWithQualifiedName);
+                public override bool Equals(NodeItem x, NodeItem y) => base.Equals(x, y) && EqualsFQN(x.Node as INodeWithQualifiedName, y.Node as INodeWithQualifiedName);
 
-                private static bool EqualsFQN(INodeWithQualifiedName b, INodeWithQualifiedName f) => b == f || (b != null && f != null && EqualsFQN(b.QualifiedName, f.QualifiedName));
+                private static bool EqualsFQN(INodeWithQualifiedName x, INodeWithQualifiedName y) => x == y || (x != null && y != null && EqualsFQN(x.QualifiedName, y.QualifiedName));
 
-                private static bool EqualsFQN(QualifiedName b, QualifiedName f)
+                private static bool EqualsFQN(QualifiedName x, QualifiedName y)
                 {
-                    Name[] @as = b.Namespaces, qs = f.Namespaces;
+                    Name[] @as = x.Namespaces, qs = y.Namespaces;
                     if (@as.Length != qs.Length)
                     {
                         return false;
@@ -585,7 +582,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                             return false;
                         }
                     }
-                    return b.Equals(f);
+                    return x.Equals(y);
                 }
             }
         }
