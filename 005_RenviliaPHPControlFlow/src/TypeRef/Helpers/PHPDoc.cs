@@ -154,11 +154,11 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// </summary>
         static bool IsStringType(ReadOnlySpan<char> tname)
         {
-            // LastIndexOf returns -1 when there is no dash, so num becomes 0 and the whole name is
+            // LastIndexOf returns -1 when there is no dash, so start becomes 0 and the whole name is
             // compared. For example, "string" matches and "strings" does not. For
-            // "non-empty-string", num is 10 and the slice is "string".
-            int num = tname.LastIndexOf('-') + 1;
-            return tname.Slice(num).Equals("string".AsSpan(), StringComparison.Ordinal);
+            // "non-empty-string", start is 10 and the slice is "string".
+            int start = tname.LastIndexOf('-') + 1;
+            return tname.Slice(start).Equals("string".AsSpan(), StringComparison.Ordinal);
         }
 
         /// <summary>
