@@ -651,7 +651,7 @@ internal static class TypeNameParserMethods<TElement, TArgument>
 
 		if (lexer.TryConsume(opening, out var start))
 		{
-			var num = 0;
+			var position = 0;
 			var args = ObjectPool.ListPool<NameElementPair<TElement>>.Allocate();
 
 			try
@@ -686,7 +686,7 @@ internal static class TypeNameParserMethods<TElement, TArgument>
 						// Positional entries are named by a running count, starting at 0, that
 						// ignores keyed entries. The span comes from the last key token tried,
 						// which is default when no key token matched.
-						args.Add(new NameElementPair<TElement>(TextUtils.GetNumeral(num++), name.Span, element, false, false, false));
+						args.Add(new NameElementPair<TElement>(TextUtils.GetNumeral(position++), name.Span, element, false, false, false));
 					}
 					else if (lexer.TryConsume(TypeNameToken.ELLIPSIS, out _))
 					{
