@@ -398,8 +398,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
             });
             // A namespace reached both through a symbol and through an alias is merged into one
             // entry by the set.
-            int num = namespaces.Count + namespaces_from_aliases.Count;
-            if (num > 0)
+            if (namespaces.Count + namespaces_from_aliases.Count > 0)
             {
                 HashSet<Name> mergedNamespaces = new HashSet<Name>();
                 mergedNamespaces.UnionWith(namespaces.Keys);
