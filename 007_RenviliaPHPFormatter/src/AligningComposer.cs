@@ -263,9 +263,7 @@ namespace Renvilia.PHP.Formatter
                 }
             }
 
-            int max = leftSideMaxLength;
-
-            return max;
+            return leftSideMaxLength;
         }
 
         int LineNo<T>(T assign)

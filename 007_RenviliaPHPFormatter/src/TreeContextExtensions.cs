@@ -448,8 +448,7 @@ namespace Renvilia.PHP.Formatter
         public static bool IsInForeachHeader(this ITreeContext context, out Span header)
         {
             VerifyContext(context);
-            var tmp = context.Get<Statement>();
-            if (tmp is ForeachStmt fes)
+            if (context.Get<Statement>() is ForeachStmt fes)
             {
                 // The header runs from `foreach` to the start of the body, or to the statement end
                 // when there is no body.
@@ -463,8 +462,7 @@ namespace Renvilia.PHP.Formatter
         public static bool IsInConditionHeader(this ITreeContext context, Span position, out Span headerSpan)
         {
             VerifyContext(context);
-            var tmp = context.Get<Statement>();
-            if (tmp is IfStmt ifs)
+            if (context.Get<Statement>() is IfStmt ifs)
             {
                 foreach (var condition in ifs.Conditions)
                 {
@@ -494,8 +492,7 @@ namespace Renvilia.PHP.Formatter
         public static bool IsInCatchHeader(this ITreeContext context, Span position, out Span header)
         {
             VerifyContext(context);
-            var tmp = context.Get<Statement>();
-            if (tmp is TryStmt ts)
+            if (context.Get<Statement>() is TryStmt ts)
             {
                 // A catch header ends at its variable name, or at its type when the variable is
                 // omitted.
