@@ -318,18 +318,18 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                         (ctx.Usage == NodeUsage.VariableName || ctx.Usage == NodeUsage.VarPropertyName))
                     {
                         // $variable
-                        name = "$" + ((IHasName)node).Name;
+                        name = "$" + node.Name;
                     }
                     else
                     {
                         // name
-                        name = ((IHasName)node).Name;
+                        name = node.Name;
                     }
                 }
                 else if ((kind & (NodeKind.Keyword | NodeKind.DocTag | NodeKind.BuiltInMember)) != 0)
                 {
                     // globals
-                    name = ((IHasName)node).Name;
+                    name = node.Name;
 
                     // The built-in TRUE, FALSE and NULL are offered in lowercase as extra items.
                     // Every keyword, doc tag and built-in still gets its own item under its
@@ -349,20 +349,20 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                 }
                 else if ((kind & NodeKind.Variable) != 0)
                 {
-                    name = "$" + ((IHasName)node).Name;
+                    name = "$" + node.Name;
                 }
                 else if ((kind & NodeKind.ConstantField) == NodeKind.ConstantField)
                 {
-                    name = ((IHasName)node).Name + ":";
+                    name = node.Name + ":";
                 }
                 else if ((kind & NodeKind.NamedArgument) == NodeKind.NamedArgument)
                 {
-                    name = ((IHasName)node).Name;
+                    name = node.Name;
                 }
                 else if (kind == NodeKind.Import)
                 {
                     // Imports are shown by file name only.
-                    name = PathUtils.GetFileName(((IHasName)node).Name.AsSpan()).ToString();
+                    name = PathUtils.GetFileName(node.Name.AsSpan()).ToString();
                 }
                 else
                 {

@@ -339,16 +339,16 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     // Parameter contexts want variables spelled with their "$" sigil.
                     if ((node_kind & NodeKind.VariableLike) != NodeKind.None && (ctx.Usage == CompletionUsage.UsageParameters || ctx.Usage == CompletionUsage.UsageFunctionParameterType))
                     {
-                        text = "$" + ((IHasName)n).Name;
+                        text = "$" + n.Name;
                     }
                     else
                     {
-                        text = ((IHasName)n).Name;
+                        text = n.Name;
                     }
                 }
                 else if ((node_kind & NodeKind.SymbolName) != NodeKind.None)
                 {
-                    QualifiedName qn = ((ITableWithQualifiedName)(INodeWithQualifiedName)n).QualifiedName;
+                    QualifiedName qn = ((INodeWithQualifiedName)n).QualifiedName;
                     text = qn.Name.Value;
                     if (qn.Namespaces.Length > currentns.Length && IsInNamespace(currentns, qn))
                     {
@@ -371,24 +371,24 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                 }
                 else if ((node_kind & NodeKind.VariableLike) != NodeKind.None)
                 {
-                    text = "$" + ((IHasName)n).Name;
+                    text = "$" + n.Name;
                 }
                 else if ((node_kind & NodeKind.Executable) != NodeKind.None)
                 {
-                    text = ((IHasName)n).Name;
+                    text = n.Name;
                 }
                 else if ((node_kind & NodeKind.LabelStatement) == NodeKind.LabelStatement)
                 {
-                    text = ((IHasName)n).Name + ":";
+                    text = n.Name + ":";
                 }
                 else if ((node_kind & NodeKind.StaticMethodName) == NodeKind.StaticMethodName)
                 {
-                    text = ((IHasName)n).Name;
+                    text = n.Name;
                 }
                 else if (node_kind == NodeKind.File)
                 {
                     // Files are shown by their file name only, without the directory part.
-                    text = PathUtils.GetFileName(((IHasName)n).Name.AsSpan()).ToString();
+                    text = PathUtils.GetFileName(n.Name.AsSpan()).ToString();
                 }
                 else
                 {

@@ -115,7 +115,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
 			var overloads = new HashSet<NodeItem>(NodeItemComparer.Ordinal);
             foreach (var item in nodes)
 			{
-                if (!overloads.Add(new NodeItem(((IHasName)item).Name, item, NodeItem.Flags.None)))
+                if (!overloads.Add(new NodeItem(item.Name, item, NodeItem.Flags.None)))
 				{
 					if (duplicities == null) duplicities = new List<INode>();
 					duplicities.Add(item);

@@ -236,7 +236,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                                             }
                                         }
 
-                                        result.Add(new Tables.Implementation.ExpectedArgumentNode(((ILangElement)arg).GenerateCode(info.Context.Naming))
+                                        result.Add(new Tables.Implementation.ExpectedArgumentNode(arg.GenerateCode(info.Context.Naming))
                                         {
                                             NodeSpan = arg.Properties.GetProperty<INodeSpan>(),
                                             Summary = arg.Properties.GetProperty<string>(),
