@@ -141,7 +141,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                 yield return new KeyValuePair<string, BaseRule>("isMemberOf", new SymbolsRule("expression ->", (Func<Expression, object, Expression>)((expr, objOperator) => expr)));
                 // For "} ->" the expression inside the braces is not rebuilt. It is replaced by an
                 // indirect variable use with an empty name and an invalid span.
-                yield return new KeyValuePair<string, BaseRule>("isMemberOf", new SymbolsRule("} ->", (Func<string, object, Expression>)((brace, objOperator) => new IndirectVarUse(Span.Invalid, (Expression)StringLiteral.Create(Span.Invalid, string.Empty), (Expression)null))));
+                yield return new KeyValuePair<string, BaseRule>("isMemberOf", new SymbolsRule("} ->", (Func<string, object, Expression>)((brace, objOperator) => new IndirectVarUse(Span.Invalid, StringLiteral.Create(Span.Invalid, string.Empty), (Expression)null))));
                 yield return new KeyValuePair<string, BaseRule>("isStaticMemberOf", new SymbolsRule("expression ::", (Func<Expression, object, TypeRef>)((expr, opStaticSpan) =>
                 {
                     GlobalConstUse con;
@@ -210,7 +210,7 @@ namespace Renvilia.PHP.CodeSense.Parser
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("isMemberOf T_VARIABLE@", (Func<Expression, string, Span, IndirectVarUse>)((expr, name, namePos) =>
                 {
                     return AstNodeText.SetText(new IndirectVarUse(Span.Combine(expr.Span, namePos),
-                        (Expression)StringLiteral.Create(expr.Span, name.Substring(1)), expr),
+                        StringLiteral.Create(expr.Span, name.Substring(1)), expr),
                         AstNodeText.GetText(expr) + name);
                 })));
                 yield return new KeyValuePair<string, BaseRule>("expression", new SymbolsRule("T_VARIABLE@", (Func<string, Span, DirectVarUse>)((name, namePos) =>
