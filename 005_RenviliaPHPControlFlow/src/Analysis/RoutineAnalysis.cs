@@ -262,7 +262,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis
                     var p = parameters[i];
                     if (p != null && p.Name.Name == name)
                     {
-                        var ptag = PHPDoc.GetParamTag(((IAstNode)Routine.Element).GetPHPDoc(), i, name);
+                        var ptag = PHPDoc.GetParamTag(Routine.Element.GetPHPDoc(), i, name);
                         var type = ptag?.TypeName != null
                             ? PHPDoc.GetTypeMask(TypeRefContext, ptag.TypeName, Routine.NamingCtx, Routine)
                             : p.TypeHint != null ? TypeRefContext.GetTypeMask(p.TypeHint, Routine) : TypeRefMask.AnyType;

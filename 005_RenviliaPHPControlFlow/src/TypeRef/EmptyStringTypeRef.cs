@@ -48,7 +48,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
             return TypeHelpers.IsImplicitConversionToString(tmask, (TypeRefContext)typeCtx, (ClassRefGraph)classGraphObj);
         }
 
-        public override int GetHashCode() => unchecked((int)0x4343);
+        public override int GetHashCode() => 0x4343;
         public override bool Equals(object obj) => ReferenceEquals(this, obj) || this.Equals(obj as EmptyStringTypeRef);
         public bool Equals(ITypeRef other) => Equals(other as EmptyStringTypeRef);
         /// <summary>

@@ -455,7 +455,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         /// The type is stored in this lambda's context, so it is re-added into the caller's context
         /// before being returned.
         /// </summary>
-        TypeRefMask ITableFunction.GetExpectedParamType(ITypeRefContext typeCtx, int index, ICallSiteContext binding) => typeCtx.AddToContext(this.TypeRefContext, ((ICallableTypeRef)this).GetParameterType(index), 0);
+        TypeRefMask ITableFunction.GetExpectedParamType(ITypeRefContext typeCtx, int index, ICallSiteContext binding) => typeCtx.AddToContext(this.TypeRefContext, this.GetParameterType(index), 0);
 
         bool ITableFunction.IsParamByRef(int index) => (GetParameterOrDefault(index).Flags & FormalParam.Flags.IsReference) != 0;
 

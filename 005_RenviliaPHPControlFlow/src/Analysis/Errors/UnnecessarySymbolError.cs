@@ -25,7 +25,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
             // Only the first declared field or constant names the error, even when the list
             // declares several.
             if (member is FieldDeclList fl) return fl.Fields[0].Name.Value;
-            if (member is ConstDeclList cl) return ((ConstantDecl)cl.Constants[0]).Name.Value;
+            if (member is ConstDeclList cl) return cl.Constants[0].Name.Value;
 
             // An unrecognized member kind gives a null name in the message.
             return null;

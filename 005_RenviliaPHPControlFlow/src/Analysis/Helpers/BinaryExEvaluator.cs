@@ -230,7 +230,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                         if (SyntaxFacts.IsClassConstUse(valueExpression, out var ctype)
                             && ctype is INamedTypeRef ctypens)
                         {
-                            state.SetVarInternal(index, ctx.GetTypeMask(new ClassStringTypeRef(ctx.GetTypeMask(ctypens.ClassName, ((ILangElement)valueExpression).Create()))));
+                            state.SetVarInternal(index, ctx.GetTypeMask(new ClassStringTypeRef(ctx.GetTypeMask(ctypens.ClassName, valueExpression.Create()))));
                         }
                         else
                         {

@@ -26,12 +26,12 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
 
             // The cast assumes every ILangElement passed here is also an IAstNode; an element that
             // is not throws InvalidCastException rather than ArgumentNullException.
-            if (!((IAstNode)routine).Properties.TryGetProperty<NoReturnsFlagsProperty>(out var property))
+            if (!routine.Properties.TryGetProperty<NoReturnsFlagsProperty>(out var property))
             {
                 // A new property starts with default NoReturnFlags; later calls return this same
                 // instance, so flags set on it stay with the node.
                 property = new NoReturnsFlagsProperty();
-                ((IAstNode)routine).Properties.SetProperty(property);
+                routine.Properties.SetProperty(property);
             }
 
             return property;
@@ -44,7 +44,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
         public static bool TryGet(ILangElement routine, out NoReturnsFlagsProperty property)
         {
             property = null;
-            return routine != null && ((IAstNode)routine).Properties.TryGetProperty<NoReturnsFlagsProperty>(out property);
+            return routine != null && routine.Properties.TryGetProperty<NoReturnsFlagsProperty>(out property);
         }
 
         #endregion

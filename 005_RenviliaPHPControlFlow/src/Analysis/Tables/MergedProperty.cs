@@ -18,7 +18,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Tables
             TypeRefMask result = 0;
             var nodes = Nodes;
             for (int i = 0; i < nodes.Count; i++)
-                result = TypeRefContextExtensions.MergeMixedAware(ctx, result, ((ITableVar)nodes[i]).GetExpectedType(ctx, binding, declared));
+                result = TypeRefContextExtensions.MergeMixedAware(ctx, result, nodes[i].GetExpectedType(ctx, binding, declared));
 
             return result;
         }
@@ -27,29 +27,29 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Tables
         /// Attributes, names and keyword come from the first declaration only; other declarations
         /// are assumed to agree on them.
         /// </summary>
-        PhpMemberAttributes ITableTypeMember.MemberAttributes => ((ITableTypeMember)Nodes[0]).MemberAttributes;
+        PhpMemberAttributes ITableTypeMember.MemberAttributes => Nodes[0].MemberAttributes;
 
-        Name ITableTypeMember.MemberName => ((ITableTypeMember)Nodes[0]).MemberName;
+        Name ITableTypeMember.MemberName => Nodes[0].MemberName;
 
-        QualifiedName ITableTypeMember.MemberOf => ((ITableTypeMember)Nodes[0]).MemberOf;
+        QualifiedName ITableTypeMember.MemberOf => Nodes[0].MemberOf;
 
-        string IHasName.Name => ((IHasName)Nodes[0]).Name;
+        string IHasName.Name => Nodes[0].Name;
 
         /// <summary>
         /// Takes the first non-empty summary in declaration order, so a documented declaration wins
         /// over an undocumented one.
         /// </summary>
-        string INode.Summary => Nodes.Select(n => ((INode)n).Summary).FirstOrDefault(value => !string.IsNullOrEmpty(value));
+        string INode.Summary => Nodes.Select(n => n.Summary).FirstOrDefault(value => !string.IsNullOrEmpty(value));
 
         NodeKind INode.Kind => NodeKind.Field;
 
-        string IVariableNode.VariableKeyword => ((IVariableNode)Nodes[0]).VariableKeyword;
+        string IVariableNode.VariableKeyword => Nodes[0].VariableKeyword;
 
         /// <summary>
         /// Unlike the summary, an empty string counts here; only null initial values are skipped.
         /// </summary>
         string IVariableNode.InitialValue
-            => Nodes.Select(n => ((IVariableNode)n).InitialValue).FirstOrDefault(value => value != null);
+            => Nodes.Select(n => n.InitialValue).FirstOrDefault(value => value != null);
 
         /// <summary>
         /// True if any single declaration carries a type hint.

@@ -494,7 +494,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Tables
             return changed;
         }
 
-        QualifiedName ITableWithQualifiedName.QualifiedName => ((ITableWithQualifiedName)this.Nodes[0]).QualifiedName;
+        QualifiedName ITableWithQualifiedName.QualifiedName => this.Nodes[0].QualifiedName;
     }
 
     public sealed class MergedConstant : MergedTableNode<MergedConstant, ITableConstant>, ITableConstant

@@ -1177,7 +1177,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                     if (Routine.Element is MethodDecl method)
                     {
                         // Static methods and static closures have no $this.
-                        thisOutsideObject = ((TypeMemberDecl)method).Modifiers.IsStatic();
+                        thisOutsideObject = method.Modifiers.IsStatic();
                     }
                     else if (Routine.Element is LambdaFunctionExpr lambda)
                     {
@@ -1416,7 +1416,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
 
                     // lower severity based on other checks conditions
                     if (this.State.ClassExists(qname.ToString()) == true ||
-                        (((ILangElement)(tref as ILangElement)?.ContainingElement as PseudoClassConstUse)?.ContainingElement as IExpression).IsFunctionCall(NameUtils.SpecialNames.class_exists, out var _))
+                        (((tref as ILangElement)?.ContainingElement as PseudoClassConstUse)?.ContainingElement as IExpression).IsFunctionCall(NameUtils.SpecialNames.class_exists, out var _))
                     {
                         // we are able to resolve something or the developer has checked the value explicitly
                         err.WithSeverity(ErrorSeverity.Hint);

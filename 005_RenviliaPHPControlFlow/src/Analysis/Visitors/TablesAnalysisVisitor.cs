@@ -1192,7 +1192,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
 
             if (item.IsSpreadItem)
             {
-                CheckArgumentUnpack(this, (Expression)item.Value);
+                CheckArgumentUnpack(this, item.Value);
             }
 
             return result;
@@ -2098,7 +2098,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Visitors
                                     resolvedResultType |= callableTypeRef.LambdaReturnType;
                                     HandleCallSignature(
                                         this,
-                                        new FunctionCallContext(Tables, EnvironmentId, (ITableFunction)callableTypeRef, TypeRefContext, fcn.CallSignature.Parameters),
+                                        new FunctionCallContext(Tables, EnvironmentId, callableTypeRef, TypeRefContext, fcn.CallSignature.Parameters),
                                         new QualifiedNameRef(fcn.NameSpan, QualifiedName.Callable));
                                 }
                             }

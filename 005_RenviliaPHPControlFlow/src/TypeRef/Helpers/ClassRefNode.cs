@@ -309,7 +309,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// </remarks>
         public virtual TypeRefMask GetTypeRefMask(ITypeRefContext ctx, TypeRefMask[] typeArgs)
         {
-            var retval = ctx.GetTypeMask(QualifiedName, (ITypeContext)this, (ICallSiteContext)null, typeArgs);
+            var retval = ctx.GetTypeMask(QualifiedName, this, (ICallSiteContext)null, typeArgs);
 
             // A final class cannot have subclasses, so the mask excludes them. Every other class,
             // including one with no TypeInfo, keeps them.
@@ -409,10 +409,10 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
                     // AnyType.
                     return this.IsTrait
                         ? TypeRefMask.AnyType // ~static within Traits
-                        : ctx.GetTypeMask(((ITableType)node).BaseClassName, NameUtils.CreateNamingContext(node), (ITypeContext)node, (ICallSiteContext)this);
+                        : ctx.GetTypeMask(node.BaseClassName, NameUtils.CreateNamingContext(node), node, this);
                 }
 
-                return ((ITypeContext)this.TypeInfo).GetParentTypeRef(ctx);
+                return this.TypeInfo.GetParentTypeRef(ctx);
             }
 
             //
@@ -436,7 +436,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         {
             if (TypeInfo != null)
             {
-                return ((ITypeContext)TypeInfo).TryGetTypeArgument(ctx, name, binding, out tmask);
+                return TypeInfo.TryGetTypeArgument(ctx, name, binding, out tmask);
             }
             else
             {

@@ -748,9 +748,9 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
                         // Imported aliases and template arguments keep the name as written.
                         if (!tvar.Tag.IsImportType(out var importTypeNaming, out var importTypeClassName) &&
                             tvar.Tag.IsTypeAliasDefinition &&
-                            ((TypeVarDescTag)tvar.Tag).TypeName != null)
+                            tvar.Tag.TypeName != null)
                         {
-                            var typeDesc = ((TypeVarDescTag)tvar.Tag).TypeName;
+                            var typeDesc = tvar.Tag.TypeName;
                             return ReduceTypeSpec(new TypeSpec(typeDesc), langElement);
                         }
 

@@ -151,7 +151,7 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
             // Unnamed entries with a null type are written as the PHPDoc mixed type name; named
             // entries are quoted, e.g. "array{ 'id': int, string }". With consolidateArrays or no
             // items only "array" is returned.
-            if (items != null && items.Length != 0 && !arg.consolidateArrays) return typename + "{ " + string.Join(", ", items.Select(pair => pair.HasName ? "'" + pair.name + "': " + pair.type : pair.type ?? (string)PHPDoc.MixedTypeName)) + " }";
+            if (items != null && items.Length != 0 && !arg.consolidateArrays) return typename + "{ " + string.Join(", ", items.Select(pair => pair.HasName ? "'" + pair.name + "': " + pair.type : pair.type ?? PHPDoc.MixedTypeName)) + " }";
             return typename;
         }
 
