@@ -54,7 +54,7 @@ namespace Renvilia.PHP.Formatter.Validation
 
                 // The replacement span reaches the end of the text so trailing whitespace is
                 // removed along with the tag.
-                var textEnd = ((ILineBreaks)tokens.Source).TextLength;
+                var textEnd = tokens.Source.TextLength;
                 if (textEnd >= closingTagSpan.End)
                 {
                     var spanMapping = AstHelpers.TryGetProjectionMapping(source);

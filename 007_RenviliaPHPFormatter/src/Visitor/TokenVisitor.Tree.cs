@@ -425,7 +425,7 @@ partial class TokenVisitor
             if (x.BaseClass != null)
             {
                 ConsumeToken(Tokens.T_EXTENDS, x.Span);
-                VisitElement(x.BaseClass as ILangElement);
+                VisitElement(x.BaseClass);
             }
 
             if (x.ImplementsList.Length != 0)
@@ -434,7 +434,7 @@ partial class TokenVisitor
                 for (int i = 0; i < x.ImplementsList.Length; i++)
                 {
                     if (i != 0) ConsumeToken(Tokens.T_COMMA, x.Span);
-                    VisitElement(x.ImplementsList[i] as ILangElement);
+                    VisitElement(x.ImplementsList[i]);
                 }
             }
         }
