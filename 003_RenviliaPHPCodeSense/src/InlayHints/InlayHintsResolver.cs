@@ -128,11 +128,11 @@ namespace Renvilia.PHP.CodeSense.InlayHints
                             {
                                 for (int i = 0; i < prop.PropertyHooks.Count; i++)
                                 {
-                                    var victim = prop.PropertyHooks[i];
+                                    var hook = prop.PropertyHooks[i];
 
                                     // Hooks get an invalid heading so that HandleRoutine takes the
                                     // property hook path instead of the return type path.
-                                    HandleRoutine(inlays, span, file.Project, RoutineFactory.CreateRoutine(victim), Span.Invalid, features);
+                                    HandleRoutine(inlays, span, file.Project, RoutineFactory.CreateRoutine(hook), Span.Invalid, features);
                                 }
                             }
                         }
