@@ -16,12 +16,12 @@ namespace Renvilia.PHP.ControlFlow.TypeRef
         /// <summary>
         /// The mask argument is ignored, so every copy starts again from AnyType.
         /// </summary>
-        protected override StringTypeRef Create(TypeRefMask a) => new NumericStringTypeRef();
+        protected override StringTypeRef Create(TypeRefMask typeArgument) => new NumericStringTypeRef();
 
         /// <summary>
         /// Equality needs the same subtype and the same TypeArgument; an ordinary StringTypeRef
         /// never equals this one.
         /// </summary>
-        public override bool Equals(ITypeRef a) => (a is NumericStringTypeRef other) && other.TypeArgument == TypeArgument;
+        public override bool Equals(ITypeRef other) => (other is NumericStringTypeRef other2) && other2.TypeArgument == TypeArgument;
     }
 }
