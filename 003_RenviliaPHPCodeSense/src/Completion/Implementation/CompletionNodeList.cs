@@ -78,9 +78,9 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
 
             public abstract bool Equals(NodeItem x, NodeItem y);
 
-            public static NodeItemComparer GetComparer(DuplicityHandling comparer)
+            public static NodeItemComparer GetComparer(DuplicityHandling duplicityHandling)
             {
-                switch (comparer)
+                switch (duplicityHandling)
                 {
                     case DuplicityHandling.Simple: return EqualitySimple;
                     case DuplicityHandling.Display: return EqualityDisplay;
