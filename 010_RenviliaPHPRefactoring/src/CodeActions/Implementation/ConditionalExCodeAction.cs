@@ -46,7 +46,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                     // suggestion.
                     if (project.IsPhp80OrGreater() != false)
                     {
-                        // nullsafe operator is new in PHP 8.0 #217
+                        // nullsafe operator is new in PHP 8.0
                         var fncall_span = Span.FromBounds(fncall.NameSpan.Start, fncall.Span.End);
 
                         // The text keeps everything from the method name to the call end, so
@@ -59,7 +59,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                 {
                     if (project.IsPhp80OrGreater() != false)
                     {
-                        // nullsafe operator is new in PHP 8.0 #217
+                        // nullsafe operator is new in PHP 8.0
                         result.Add(new SimpleCodeAction("Simplify with ?->", KnownCodeActions.SimplifyWithNullSafe, expr.Span,
                             (buffer) => AstUtils.GetText(buffer, field.IsMemberOf) + "?->" + buffer.GetText(field.NameSpan)));
                     }

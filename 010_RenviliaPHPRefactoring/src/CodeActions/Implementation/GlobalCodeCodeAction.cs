@@ -23,12 +23,12 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
             {
                 if (closingTagSpan.IntersectsWith(range))
                 {
-                    // remove redundant closing tag (at the end of file) #199
+                    // remove redundant closing tag (at the end of file)
                     result.Add(new SimpleCodeAction("Remove redundant closing tag ?>", KnownCodeActions.RemoveRedundantClosingTag, closingTagSpan, (tokens) => replacement ?? string.Empty));
                 }
             }
 
-            // replace short opening syntax #290
+            // replace short opening syntax
             if (element.ContainingSourceUnit is ICodeCommentsProvider src && src.CodeComments.PhpOpenTags is { } open_tags)
             {
                 for (int i = 0; i < open_tags.Length; i++)
