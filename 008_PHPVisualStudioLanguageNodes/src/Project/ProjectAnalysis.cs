@@ -358,16 +358,13 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// </remarks>
         bool AnalyseRoutine(IRoutine routine, LocalsState? callState, TypeRefMask expectedLambdaType, ref AnalysisContext context)
         {
-            // The first out value is the locals table, which is bound to the name "analysed". The
-            // boolean result is bound to "table". The names look swapped, but the code works by
-            // position.
-            var table = RoutineAnalysis.IsAnalysed(routine, ((ITables)Tables).Version, out var analysed, out var pending);
+            var analysed = RoutineAnalysis.IsAnalysed(routine, ((ITables)Tables).Version, out var table, out var pending);
             // Lambdas always run again, because the call state and expected type can differ at
             // each use.
-            if (table && !pending && !RoutineHelpers.IsLambda(routine))
+            if (analysed && !pending && !RoutineHelpers.IsLambda(routine))
                 return true; // the method has been already analysed at all
 
-            if (analysed != null)
+            if (table != null)
             {
                 // only produce errors available:
                 if (context.Flags.HasFlag(AnalysisContext.ContextFlags.ShallowAnalysis))
@@ -1033,7 +1030,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                 // The footprint combines function names, type names, base class names, the count
                 // of implemented interfaces and method names. XOR is order-independent, so
                 // renaming a declaration normally changes the hash.
-                var num = 0;
+                var hash = 0;
                 var decls = node.Ast.GetDeclaredFunctions();
 
                 // functions
@@ -1041,20 +1038,20 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                 {
                     // Two functions with the same name cancel each other under XOR, and equal
                     // hashes can hide a change.
-                    num ^= f.Name.Name.GetHashCode();
+                    hash ^= f.Name.Name.GetHashCode();
                 }
 
                 foreach (var t in node.Ast.GetDeclaredTypes())
                 {
-                    num ^= t.QualifiedName.GetHashCode();
+                    hash ^= t.QualifiedName.GetHashCode();
                     if (t.BaseClass != null)
                     {
-                        num += t.BaseClass.ClassName.GetHashCode();
+                        hash += t.BaseClass.ClassName.GetHashCode();
                     }
 
                     // Only the number of interfaces is counted. Swapping one interface for another
                     // of the same count leaves the footprint unchanged.
-                    num += t.ImplementsList.Length;
+                    hash += t.ImplementsList.Length;
 
                     // methods
                     var members = t.Members;
@@ -1062,14 +1059,14 @@ namespace PHP.VisualStudio.Language.Nodes.Project
                     {
                         if (members[i] is MethodDecl m)
                         {
-                            num ^= m.Name.Name.GetHashCode();
+                            hash ^= m.Name.Name.GetHashCode();
                         }
                     }
                 }
 
                 return new NodeFootPrint()
                 {
-                    HashCode = num
+                    HashCode = hash
                 };
             }
 
