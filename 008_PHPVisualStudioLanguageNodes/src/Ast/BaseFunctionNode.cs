@@ -752,7 +752,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 					else if (rt == null && SemanticUtils.NeverReturns(this.PHPDocBlock))
 					{
 						// @return never
-						flags |= SemanticUtils.CanBeOverriden((ITableFunction)this) ? NoReturnFlags.AbstractLike : NoReturnFlags.NeverReturns;
+						flags |= SemanticUtils.CanBeOverriden(this) ? NoReturnFlags.AbstractLike : NoReturnFlags.NeverReturns;
 					}
 					else if (NoReturnsFlagsProperty.TryGet(this.Element, out var prop))
 					{

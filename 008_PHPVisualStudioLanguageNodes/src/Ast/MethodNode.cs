@@ -42,7 +42,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
             {
                 // The doc block is resolved through the project tables rather than read from
                 // MethodDecl.PHPDoc directly.
-                return ExpectedRoutineDocType.Resolve(null, ((IProject)this.Project).Tables, this.MethodDecl).DocBlock;
+                return ExpectedRoutineDocType.Resolve(null, this.Project.Tables, this.MethodDecl).DocBlock;
             }
         }
 

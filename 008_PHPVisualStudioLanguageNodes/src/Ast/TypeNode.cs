@@ -241,7 +241,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         /// </summary>
         public TraitsUse[] Traits { get; }
 
-        INodesCollection ITypeNodeWithTraits.Tables => ((IProject)this.Project).Tables;
+        INodesCollection ITypeNodeWithTraits.Tables => this.Project.Tables;
 
         public override LangElement Element => TypeDecl;
 

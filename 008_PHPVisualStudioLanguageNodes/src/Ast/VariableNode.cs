@@ -278,7 +278,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
                 var tcansstate = new Renvilia.PHP.Nodes.TypeRef.AnalysisContext();
                 // The analysis state records routines in progress, so reentrant analysis can be
                 // detected below.
-                var analysis = (this.Project as PHP.VisualStudio.Language.Nodes.Project.IProjectContainer).Analysis.EnsureRoutineAnalysed(getterRoutine, ref tcansstate);
+                var analysis = this.Project.Analysis.EnsureRoutineAnalysed(getterRoutine, ref tcansstate);
                 if (analysis != null)
                 {
                     result = ctx.AddToContext(analysis.TypeRefContext, analysis.GetResolvedResultType(getterRoutine), 0);
@@ -308,7 +308,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
                 {
                     if (dtables.GetDynamicProperty(new Renvilia.PHP.ControlFlow.Analysis.Dynamic.DynamicPropertyKey(this.TypeNode.TypeDecl.QualifiedName, new VariableName(this.Name))) is IVariableNode dynproperty)
                     {
-                        var dyntype = ((ITableVar)dynproperty).GetExpectedType(ctx, binding, false);
+                        var dyntype = dynproperty.GetExpectedType(ctx, binding, false);
                         // A dynamic assignment such as $this->prop = value replaces any getter
                         // result.
                         result = dyntype;

@@ -88,7 +88,7 @@ namespace PHP.VisualStudio.Language.Nodes.Common
         /// </summary>
         public TypeRefMask GetReturnType(ITypeRefContext ctx, ICallSiteContext binding, ref AnalysisContext state) =>
             ctx.GetTypeMask(LaravelFrameworkExtensions.s_Illuminate_Database_Eloquent_Builder, null, null,
-                new[] { ctx.GetTypeMask(TypeNode.QualifiedName, (ITypeContext)TypeNode) });
+                new[] { ctx.GetTypeMask(TypeNode.QualifiedName, TypeNode) });
 
         /// <summary>
         /// Text form of the same Builder&lt;Model&gt; type, used for display.

@@ -30,7 +30,7 @@ namespace PHP.VisualStudio.Language.Nodes.Common
 		public PhpMemberAttributes MemberAttributes => 0;
 
 		/// <inheritdoc/>
-		public QualifiedName MemberOf => ((ITableTypeMember)_method).MemberOf;
+		public QualifiedName MemberOf => _method.MemberOf;
 
 		#endregion
 
@@ -55,7 +55,7 @@ namespace PHP.VisualStudio.Language.Nodes.Common
 
 		#region INode
 
-		public string Summary => ((INode)_method).Summary;
+		public string Summary => _method.Summary;
 		public NodeKind Kind => NodeKind.Field;
 
 		#endregion
@@ -93,7 +93,7 @@ namespace PHP.VisualStudio.Language.Nodes.Common
 			// A fresh analysis context is passed each time; the field's type is the method's
 			// return type.
 			var a = default(AnalysisContext);
-			return ((ITableFunction)_method).GetReturnType(ctx, binding, ref a);
+			return _method.GetReturnType(ctx, binding, ref a);
 		}
 
 		#endregion

@@ -174,7 +174,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                     // An empty name means neither form matched, so the class table is not queried.
                     if (!className.Name.IsEmpty())
                     {
-                        var storeClass = ((ITables)_project).GetClass(className);
+                        var storeClass = _project.GetClass(className);
                         // The result becomes the entity's repository class only when the entity
                         // element declares one; otherwise the call is left to normal inference.
                         if (storeClass is INodeWithElement nodeWithElement &&
@@ -356,7 +356,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
             /// </summary>
             private void FireFrameworksChanged()
             {
-                FrameworksChanged?.Invoke(this, new FrameworksChangedEventArgs((IProject)_project));
+                FrameworksChanged?.Invoke(this, new FrameworksChangedEventArgs(_project));
             }
             #endregion
         }

@@ -41,7 +41,7 @@ namespace PHP.VisualStudio.Language.Nodes.Generators
                     {
                         CreateNoWindow = true,
                         UseShellExecute = false,
-                        WorkingDirectory = ((IProjectFolder)project).ProjectDir,
+                        WorkingDirectory = project.ProjectDir,
                         FileName = cmd,
                         Arguments = string.Join(" ", cmdargs.Select(QuoteArgument)),
                     };

@@ -73,7 +73,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
             // the last item otherwise.
             if (this.currentEnumerator != null && this.currentEnumerator is IDisposable)
             {
-                ((IDisposable)this.currentEnumerator).Dispose();
+                this.currentEnumerator.Dispose();
                 this.currentEnumerator = null;
                 this.currentValue = default;
             }
@@ -211,7 +211,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 this.list = null;
             }
 
-            object System.Collections.IEnumerator.Current => ((IEnumerator<T>)this).Current;
+            object System.Collections.IEnumerator.Current => Current;
 
             /// <summary>
             /// list.Count is read on each step, so items added during enumeration are visited.
@@ -243,7 +243,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 this.array = null;
             }
 
-            object System.Collections.IEnumerator.Current => ((IEnumerator<T>)this).Current;
+            object System.Collections.IEnumerator.Current => Current;
 
             public bool MoveNext() => ++this.index < array.Length;
 

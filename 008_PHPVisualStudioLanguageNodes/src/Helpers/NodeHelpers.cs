@@ -128,7 +128,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
 
                 // A constant's evaluated value is preferred when one can be taken; otherwise the
                 // text from KnownValue is used.
-                initialValue = (o as ITableConstant).TryGetValue(out object k) ? AstHelpers.ValueToString(k) : o.KnownValue;
+                initialValue = o.TryGetValue(out object k) ? AstHelpers.ValueToString(k) : o.KnownValue;
             }
             else
             {

@@ -86,7 +86,7 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
         {
             // Locals cached on the node are used first; the routine is analysed on demand only
             // when they are missing.
-            locals = ((IAstNode)node).Properties.GetProperty<LocalsTable>();
+            locals = node.Properties.GetProperty<LocalsTable>();
 
             if (locals == null)
             {

@@ -90,7 +90,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             public bool TryBindTemplateType(Name name, ITypeRefContext ctx, out TypeRefMask tref)
             {
                 // Assumes the trait node carries type arguments; the cast throws if it does not.
-                var traitArgs = ((ITableWithTypeArguments)_trait_typeNode).TypeArguments;
+                var traitArgs = _trait_typeNode.TypeArguments;
                 var i = Array.FindIndex(traitArgs, a => a.Name.Equals(name));
                 if (i >= 0)
                 {

@@ -121,7 +121,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
 
         Name ITableTypeMember.MemberName => new Name(this.Name);
 
-        QualifiedName ITableTypeMember.MemberOf => ((ITableWithQualifiedName)TypeNode).QualifiedName;
+        QualifiedName ITableTypeMember.MemberOf => TypeNode.QualifiedName;
 
         #endregion
 
@@ -143,7 +143,7 @@ namespace PHP.VisualStudio.Language.Nodes.Library
             {
                 // A declared type is returned with the hint flag set; without one, any type is
                 // allowed.
-                return PHPDoc.GetTypeMask(ctx, _type, null, (ITypeContext)this.TypeNode, binding).WithHintFlag;
+                return PHPDoc.GetTypeMask(ctx, _type, null, this.TypeNode, binding).WithHintFlag;
             }
 
             return TypeRefMask.AnyType;

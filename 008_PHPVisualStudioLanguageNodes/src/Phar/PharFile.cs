@@ -94,7 +94,7 @@ namespace Renvilia.PHP.Phar
 
             var reader = new Reader(data, offset);
             var manifestLength = reader.UInt32();
-            var manifestEnd = reader.Position + (long)manifestLength;
+            var manifestEnd = reader.Position + manifestLength;
             if (manifestEnd > data.Length) throw new InvalidDataException("Truncated phar manifest.");
 
             var count = reader.UInt32();

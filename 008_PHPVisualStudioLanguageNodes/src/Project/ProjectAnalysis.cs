@@ -105,7 +105,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
 
             project.NodeUpdated += project_NodeUpdated;
             project.NodeRemoved += project_NodeRemoved;
-            ((IProject)project).EnvironmentChanged += project_EnvironmentChanged;
+            project.EnvironmentChanged += project_EnvironmentChanged;
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// </remarks>
         bool AnalyseRoutine(IRoutine routine, LocalsState? callState, TypeRefMask expectedLambdaType, ref AnalysisContext context)
         {
-            var analysed = RoutineAnalysis.IsAnalysed(routine, ((ITables)Tables).Version, out var table, out var pending);
+            var analysed = RoutineAnalysis.IsAnalysed(routine, Tables.Version, out var table, out var pending);
             // Lambdas always run again, because the call state and expected type can differ at
             // each use.
             if (analysed && !pending && !RoutineHelpers.IsLambda(routine))
@@ -396,7 +396,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             try
             {
                 // analyse treenode and process errors:
-                var analysis = State.CreateAnalysis(routine, (ITables)Tables, GetErrorAnalysisSettings(routine.SourceUnit), _handleLambdaExpr, context, WellKnownLibraryTables.Instance);
+                var analysis = State.CreateAnalysis(routine, Tables, GetErrorAnalysisSettings(routine.SourceUnit), _handleLambdaExpr, context, WellKnownLibraryTables.Instance);
 
                 if (analysis.AnalyseRoutine(RoutineHelpers.IsLambda(routine), out var need2ndPass, callState, expectedLambdaType))
                 {
@@ -497,10 +497,10 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         {
             // The first out value is a locals table, although it is named "table". The meaning
             // comes from its position.
-            var analysed = RoutineAnalysis.IsAnalysed(routine, ((ITables)Tables).Version, out var table, out var pending);
+            var analysed = RoutineAnalysis.IsAnalysed(routine, Tables.Version, out var table, out var pending);
             if (!analysed && !pending)
             {
-                var analysis = State.CreateAnalysis(routine, (ITables)Tables, GetErrorAnalysisSettings(routine.SourceUnit), _handleLambdaExpr, context, WellKnownLibraryTables.Instance);
+                var analysis = State.CreateAnalysis(routine, Tables, GetErrorAnalysisSettings(routine.SourceUnit), _handleLambdaExpr, context, WellKnownLibraryTables.Instance);
 
                 // Routines that need a second pass add no errors yet. Their errors are collected
                 // after Analyse2ndPass.

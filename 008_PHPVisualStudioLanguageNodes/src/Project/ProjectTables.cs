@@ -70,7 +70,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         /// <summary>
         /// The version comes from the project, not from the individual caches.
         /// </summary>
-        int ITables.Version => ((ITables)_project).Version;
+        int ITables.Version => _project.Version;
 
         public ITableType GetClass(QualifiedName qname)
         {
@@ -94,7 +94,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
 
         public IFileInfo GetFile(string fname)
         {
-            return ((ITables)_project).GetFile(fname);
+            return _project.GetFile(fname);
         }
 
         public void SetDynamicProperty(DynamicPropertyKey property, string sourceFile, string routineId, TypeRefContext ctx, TypeRefMask type)
@@ -201,7 +201,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             project.NodeRemoved += project_NodeRemoved;
 
             // initialize nodes in this cache
-            foreach (var f in ((IProject)project).Files)
+            foreach (var f in project.Files)
             {
                 // Every file already in the project is loaded at construction with the Added flag;
                 // files added later arrive through NodeUpdated.
@@ -511,7 +511,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         {
             // Goes through object because a generic T cannot be cast straight to an interface it
             // is not constrained to.
-            return ((ITableWithQualifiedName)(INodeWithQualifiedName)(object)node).QualifiedName;
+            return ((INodeWithQualifiedName)(object)node).QualifiedName;
         }
     }
 
@@ -575,11 +575,11 @@ namespace PHP.VisualStudio.Language.Nodes.Project
 
             foreach (ITypeNode type in node.Types)
             {
-                QualifiedNameSpec basename = ((ITableType)type).BaseClassName;
+                QualifiedNameSpec basename = type.BaseClassName;
                 if (basename.HasValue)
                     Add(ref entries, type, (QualifiedName)basename);
 
-                foreach (var iface in ((ITableType)type).Implements)
+                foreach (var iface in type.Implements)
                     Add(ref entries, type, (QualifiedName)iface);
             }
 

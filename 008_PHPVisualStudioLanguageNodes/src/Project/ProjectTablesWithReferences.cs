@@ -103,7 +103,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
             _project = project ?? throw new ArgumentNullException(nameof(project));
             // The factory captures this object, so every per-thread graph resolves classes through
             // the merged project and reference tables.
-            _graph_factory = _ => new ClassRefGraph((ITables)this);
+            _graph_factory = _ => new ClassRefGraph(this);
             project.ReferencesChanged += Project_ReferencesChanged;
             project.NodeUpdated += project_NodeUpdated;
             project.NodeRemoved += project_NodeRemoved;
@@ -236,7 +236,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         public PhpEnvironmentId? PhpEnvironmentId => _project.Environment?.Id;
 
         void IDynamicTables.SetDynamicProperty(DynamicPropertyKey property, string sourceFile, string routineId, TypeRefContext ctx, TypeRefMask type)
-            => ((IDynamicTables)_project).SetDynamicProperty(property, sourceFile, routineId, ctx, type); // allows Collection[props]->property=...
+            => _project.SetDynamicProperty(property, sourceFile, routineId, ctx, type); // allows Collection[props]->property=...
 
         public ITableVar GetDynamicProperty(DynamicPropertyKey property)
         {
@@ -246,7 +246,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
         }
 
         public IEnumerable<ITableVar> EnumerateDynamicProperties(QualifiedName typeName)
-            => ((IDynamicTables)_project).EnumerateDynamicProperties(typeName);
+            => _project.EnumerateDynamicProperties(typeName);
 
         #region INodesCollection
 

@@ -474,7 +474,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
 
                         // check the order of the modifier
                         int current_modifier_index = (int)modifierKindToken;
-                        uint current_modifier = (uint)(1u << current_modifier_index);
+                        uint current_modifier = 1u << current_modifier_index;
                         // Since the mask holds only lower-or-equal kinds when in order, a value
                         // below the mask means a higher kind already appeared.
                         if (current_modifier < modifierMask)

@@ -305,7 +305,7 @@ namespace PHP.VisualStudio.Language.Nodes.Validation
                     var element = arg.phpdoc.ContainingElement;
 
                     // the PHPDoc has to belong to the containing function or method
-                    var elementDoc = element != null ? ((IAstNode)element).GetPHPDoc() : null;
+                    var elementDoc = element != null ? element.GetPHPDoc() : null;
                     // A block attached to something else, such as a class, has no parameters to
                     // check against.
                     if ((object)elementDoc != arg.phpdoc)
