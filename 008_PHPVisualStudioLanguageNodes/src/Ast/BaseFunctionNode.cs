@@ -190,8 +190,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 
 			// ensures the routine is analysed,
 			// returns null if the routine cannot be analysed
-			var locals = proj.Analysis.EnsureRoutineAnalysed(routine, ref context);
-			return locals;
+			return proj.Analysis.EnsureRoutineAnalysed(routine, ref context);
 		}
 
 		private TypeAliasRef/*>!*/[] CollectTypeArguments()

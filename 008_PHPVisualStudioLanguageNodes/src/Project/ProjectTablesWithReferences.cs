@@ -240,9 +240,7 @@ namespace PHP.VisualStudio.Language.Nodes.Project
 
         public ITableVar GetDynamicProperty(DynamicPropertyKey property)
         {
-            var result = _project.GetDynamicProperty(property);
-
-            return result;
+            return _project.GetDynamicProperty(property);
         }
 
         public IEnumerable<ITableVar> EnumerateDynamicProperties(QualifiedName typeName)

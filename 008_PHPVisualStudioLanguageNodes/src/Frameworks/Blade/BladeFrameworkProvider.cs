@@ -164,10 +164,8 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks.Blade
         /// </summary>
         internal static IEnumerable<ITableFunction> ResolveComponentActions(ITypeNode tnode)
         {
-            var actions = tnode is not ITypeNodeEx tex ? EmptyArray<ITableFunction>.Instance
+            return tnode is not ITypeNodeEx tex ? EmptyArray<ITableFunction>.Instance
                 : tex.GetMethods().Where(f => ((int)f.MemberAttributes & ExcludedMemberAttributesMask) == 0).OfType<ITableFunction>();
-
-            return actions;
         }
 
         /// <inheritdoc />
