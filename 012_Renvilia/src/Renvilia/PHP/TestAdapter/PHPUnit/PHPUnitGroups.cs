@@ -37,15 +37,15 @@ namespace Renvilia.PHP.TestAdapter.PHPUnit
                         if (ugt != null)
                         {
                             // SizeTest
-                            if (string.Equals(((CommonTag)ugt).Name, "large", StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(ugt.Name, "large", StringComparison.OrdinalIgnoreCase))
                             {
                                 result.Add("large");
                             }
-                            else if (string.Equals(((CommonTag)ugt).Name, "medium", StringComparison.OrdinalIgnoreCase))
+                            else if (string.Equals(ugt.Name, "medium", StringComparison.OrdinalIgnoreCase))
                             {
                                 result.Add("medium");
                             }
-                            else if (string.Equals(((CommonTag)ugt).Name, "small", StringComparison.OrdinalIgnoreCase))
+                            else if (string.Equals(ugt.Name, "small", StringComparison.OrdinalIgnoreCase))
                             {
                                 result.Add("small");
                             }
@@ -116,7 +116,7 @@ namespace Renvilia.PHP.TestAdapter.PHPUnit
             // tags too.
             if (ReferenceEquals(type, element) == false)
             {
-                GetGroups(result, (LangElement)type);
+                GetGroups(result, type);
             }
         }
     }
