@@ -25,7 +25,7 @@ namespace PHP.Publish
             if (hierarchy != null && hierarchy is IVsAggregatableProject aggregableHierachy)
             {
                 // Zero is S_OK; any failure code leaves the list unread and the result false.
-                if (aggregableHierachy.GetAggregateProjectTypeGuids(out var projectTypeGuidsString) == 0)
+                if (aggregableHierachy.GetAggregateProjectTypeGuids(out var projectTypeGuidsString) == VSConstants.S_OK)
                 {
                     string[] projectTypeGuids = projectTypeGuidsString.Split(';');
                     foreach (string projectTypeGuid in projectTypeGuids)
