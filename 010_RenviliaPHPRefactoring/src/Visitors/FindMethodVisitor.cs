@@ -26,7 +26,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
         /// only when the resolved kind equals ResolvedSymbolKind.
         /// </summary>
         const NodeKind SymbolKindHint = (NodeKind)447;
-        const NodeKind ResolvedSymbolKind = (NodeKind)520;
+        const NodeKind ResolvedSymbolKind = NodeKind.Method;
 
 
         #region Match functions
