@@ -63,7 +63,7 @@ namespace PHP.VisualStudio.Language.HtmlEditor
         }
 
         /// <summary>
-        /// Workaround for bug 413697 "HTML Editor's Navigation Bar is full of PHP function names"
+        /// Workaround for bug "HTML Editor's Navigation Bar is full of PHP function names"
         /// In case WebTools fails to hide the nnavigation bar, we know for sure it's useless for PHP projection buffers.
         /// Yes, this is ugly . . .
         /// </summary>
