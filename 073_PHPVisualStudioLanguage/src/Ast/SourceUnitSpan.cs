@@ -69,7 +69,7 @@ namespace PHP.VisualStudio.Language.Ast
                 {
                     // With no text version attached, the start offset is resolved against the
                     // unit's own line breaks, so edits made after parsing are not reflected.
-                    return ((int)_span.Start).ToShortPosition(this.LineBreaks);
+                    return _span.Start.ToShortPosition(this.LineBreaks);
                 }
             }
             else

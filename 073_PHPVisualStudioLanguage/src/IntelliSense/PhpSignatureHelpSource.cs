@@ -255,7 +255,7 @@ namespace PHP.VisualStudio.Language.IntelliSense
                 var triggerPt = textBuffer.CurrentSnapshot.CreateTrackingPoint(caretPoint.Value.Position, PointTrackingMode.Negative);
 
                 //---
-                int tokenIndex = tokens.FindTokenAt((int)caretPoint.Value.Position - 1); // last typed token
+                int tokenIndex = tokens.FindTokenAt(caretPoint.Value.Position - 1); // last typed token
                 // The token ending at the caret is the character just typed.
                 switch (tokens[tokenIndex].Token)
                 {

@@ -36,7 +36,7 @@ namespace PHP.VisualStudio.Language.Navigation
 
         static void ShowFindSymbolResults(IVsNavInfo info, string expressionString)
         {
-            var vsFindSymbol = (IVsFindSymbol)Renvilia.VisualStudio.Shell.Services.GetService<IVsFindSymbol, SVsObjectSearch>();
+            var vsFindSymbol = Renvilia.VisualStudio.Shell.Services.GetService<IVsFindSymbol, SVsObjectSearch>();
 
             // need to display the results -> use the VS search interface
             VSOBSEARCHCRITERIA2 obsrch = new VSOBSEARCHCRITERIA2();

@@ -227,7 +227,7 @@ namespace PHP.VisualStudio.Language.Progression
             }
 
             // node file path
-            var nodefilepath = (string)node.GetNodeUri().LocalPath;
+            var nodefilepath = node.GetNodeUri().LocalPath;
             System.Diagnostics.Debug.Assert(nodefilepath.StartsWith(pharnode.PharFilePath, StringComparison.OrdinalIgnoreCase));
 
             // Part of the node path inside the archive; empty for the PHAR file node itself.

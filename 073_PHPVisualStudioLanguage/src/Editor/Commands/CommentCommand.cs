@@ -39,7 +39,7 @@ namespace PHP.VisualStudio.Language.Editor.Commands
 
         protected override OLECMDF QueryCommandStatus(uint cmdId)
         {
-            return (OLECMDF)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
+            return OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED;
         }
 
         protected override int ExecCommand(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)

@@ -218,7 +218,7 @@ namespace PHP.VisualStudio.Language.Editor.DebugInlines
             {
                 CurrentFileName = newStackFrame2.FileName;
                 // Frames that are not StackFrame2 leave the previous file and line unchanged.
-                CurrentLine = (uint)newStackFrame2.LineNumber;
+                CurrentLine = newStackFrame2.LineNumber;
             }
 
             IsClr = IsClrStackFrame(NewStackFrame);

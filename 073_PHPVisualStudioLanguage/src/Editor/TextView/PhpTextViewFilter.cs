@@ -105,7 +105,7 @@ namespace PHP.VisualStudio.Language.Editor.TextView
 
         int IVsTextViewFilter.GetPairExtents(int iLine, int iIndex, TextSpan[] pSpan)
         {
-            return (int)VSConstants.E_NOTIMPL;
+            return VSConstants.E_NOTIMPL;
         }
 
         int IVsTextViewFilter.GetWordExtent(int iLine, int iIndex, uint dwFlags, TextSpan[] pSpan)

@@ -91,7 +91,7 @@ namespace PHP.VisualStudio.Language.Navigation.TableDataSource
         struct Boxes2
         {
             // we use this as object ~ no boxing ~ one instance
-            public static readonly object VSTASKCATEGORY_CAT_COMMENTS = (Microsoft.VisualStudio.Shell.Interop.VSTASKCATEGORY)Microsoft.VisualStudio.Shell.Interop.VSTASKCATEGORY.CAT_COMMENTS;
+            public static readonly object VSTASKCATEGORY_CAT_COMMENTS = Microsoft.VisualStudio.Shell.Interop.VSTASKCATEGORY.CAT_COMMENTS;
         }
 
         #endregion

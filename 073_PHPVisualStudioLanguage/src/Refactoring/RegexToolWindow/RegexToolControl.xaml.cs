@@ -409,7 +409,7 @@ namespace PHP.VisualStudio.Language.Refactoring.RegexToolWindow
                     var match_items = match.Items;
                     
                     int g_i = 0;
-                    foreach (var g in ((PcreGroupCollection)m.PcreGroups))
+                    foreach (var g in m.PcreGroups)
                     {
                         // reuse or create TreeViewItem
                         var group = (g_i < match_items.Count) ? (TreeViewItem)match_items[g_i] : new TreeViewItem();
