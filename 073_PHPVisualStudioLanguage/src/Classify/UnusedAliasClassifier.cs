@@ -158,10 +158,8 @@ namespace PHP.VisualStudio.Language.Classify
                 if (tagsversion.TextBuffer == _buffer)
                 {
                     // create classification spans for all tags
-                    var results = tags.SelectToArray(s =>
+                    return tags.SelectToArray(s =>
                     Create(span.Snapshot, tagsversion, s, /*classification:*/PhpClassificationRegistry.UnnecessaryCode));
-
-                    return results;
                 }
             }
 

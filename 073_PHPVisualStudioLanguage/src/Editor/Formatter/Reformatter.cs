@@ -337,8 +337,7 @@ using Span = Renvilia.PHP.Text.Span;
                 Span elsePos = token_info.Span;
                 //searching for control brace start
                 Span preOpenBrace = GetTokenInfoR(elsePos.End, Tokens.T_COLON, Tokens.T_OPEN_CURLY_BRACES, Tokens.T_SEMI).Span;
-                ShortPosition preOpenBracePos = Utils.ToShortPosition(preOpenBrace.Start, this.snapshot);
-                return preOpenBracePos;
+                return Utils.ToShortPosition(preOpenBrace.Start, this.snapshot);
             }
 
             Span end = token_info.Span;
@@ -353,8 +352,7 @@ using Span = Renvilia.PHP.Text.Span;
             if (start.IsValid)
             {
                 Span begin = GetTokenInfoR(start.End, Tokens.T_COLON, Tokens.T_OPEN_CURLY_BRACES).Span;
-                ShortPosition endGenPos = Utils.ToShortPosition(begin.Start, this.snapshot);
-                return endGenPos;
+                return Utils.ToShortPosition(begin.Start, this.snapshot);
             }
 
             //fail case
@@ -440,8 +438,7 @@ using Span = Renvilia.PHP.Text.Span;
             int tknStart = t.Span.Start;
             // The column is a character offset, so a tab counts as one here, unlike
             // CountBaseIndentation.
-            int column = tknStart - lineSpan.Start;
-            return column;
+            return tknStart - lineSpan.Start;
         }
 
         private int GetColumnIndexForFirstElementAfterPhpOpenTagOnThisLine(int line, int column)

@@ -112,8 +112,7 @@ namespace PHP.VisualStudio.Language.Navigation.NavigationBar
             var view = (ITextView)sender;
             // GetProperty throws if the key is missing; the list was stored under
             // typeof(TypesMembersList) before this handler was attached.
-            var list = view.Properties.GetProperty<TypesMembersList>(typeof(TypesMembersList));
-            this.ActiveList = list;
+            this.ActiveList = view.Properties.GetProperty<TypesMembersList>(typeof(TypesMembersList));
         }
 
         static IVsDropdownBarManager GetVsDropdownBarManager(IVsWindowFrame frame)
