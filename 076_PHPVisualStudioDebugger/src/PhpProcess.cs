@@ -658,15 +658,13 @@ namespace PHP.VisualStudio.Debugger
         public static string EncodeTo64(string toEncode)
         {
             byte[] toEncodeAsBytes = Encoding.UTF8.GetBytes(toEncode);
-            string returnValue = Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return Convert.ToBase64String(toEncodeAsBytes);
         }
 
         internal static string DecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes = Convert.FromBase64String(encodedData);
-            string returnValue = Encoding.UTF8.GetString(encodedDataAsBytes);
-            return returnValue;
+            return Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         private string ReadPhpObjectValue(XmlElement el, out long size)
@@ -1800,8 +1798,7 @@ namespace PHP.VisualStudio.Debugger
                         {
                             shift++;
                         }
-                        var tmp = Path.Combine(targetStr, file.Substring(shift));
-                        file = tmp;
+                        file = Path.Combine(targetStr, file.Substring(shift));
                     }
                 }
             }
