@@ -74,7 +74,7 @@ namespace PHP.VisualStudio.Debugger
 
             public override int GetHashCode()
             {
-                return (int)((uint)(LineNumber << 16) ^ Path.GetHashCode());
+                return (int)((LineNumber << 16) ^ Path.GetHashCode());
             }
 
             public override string ToString() => $"({Path?.ToString()},{LineNumber.ToString()})";
