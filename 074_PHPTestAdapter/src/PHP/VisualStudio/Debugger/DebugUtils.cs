@@ -34,13 +34,13 @@ namespace PHP.VisualStudio.Debugger {
                 // Some of the environment variables created at this point trigger PHP warnings, 
                 // so we just take the originals and add them to PHP environment, but only those 
                 // that are missing.
-                var env1 = Environment.GetEnvironmentVariables();
+                var originalVariables = Environment.GetEnvironmentVariables();
 
-                foreach (var key in env1.Keys) {
-                    var key1 = (string)key;
+                foreach (var key in originalVariables.Keys) {
+                    var name = (string)key;
 
-                    if (!processInfo.EnvironmentVariables.ContainsKey(key1)) {
-                        processInfo.EnvironmentVariables[key1] = (string)env1[key];
+                    if (!processInfo.EnvironmentVariables.ContainsKey(name)) {
+                        processInfo.EnvironmentVariables[name] = (string)originalVariables[key];
                     }
                 }
             }
