@@ -269,16 +269,16 @@ using Span = Renvilia.PHP.Text.Span;
             {
                 // Without "::" the name is tried both as a function and, unless followed by '(',
                 // as a class. One name can therefore give several results.
-                var name2 = name.ToString().MakeQualifiedName(false);
+                var qualifiedName = name.ToString().MakeQualifiedName(false);
 
                 // function or function()
-                var qualifiedFunction = name2.TranslateFunctionName(Span.Invalid, naming);
+                var qualifiedFunction = qualifiedName.TranslateFunctionName(Span.Invalid, naming);
                 symbols.Add(project.Tables.GetFunction(qualifiedFunction.Name.QualifiedName));
 
                 if (!functionOnly)
                 {
                     // type
-                    var qualifiedType = name2.TranslateTypeName(naming);
+                    var qualifiedType = qualifiedName.TranslateTypeName(naming);
                     symbols.Add(project.Tables.GetClass(qualifiedType));
                 }
             }

@@ -594,8 +594,8 @@ namespace PHP.VisualStudio.Language.IntelliSense
                 {
                     for (int i = 0; i < filtered.Count; i++)
                     {
-                        var item2 = _nodes[filtered[i]];
-                        if (item2.Node == pc.Node && item2.DisplayText == pc.DisplayText)
+                        var nodeItem = _nodes[filtered[i]];
+                        if (nodeItem.Node == pc.Node && nodeItem.DisplayText == pc.DisplayText)
                         {
                             return i;
                         }

@@ -449,8 +449,8 @@ namespace PHP.VisualStudio.Language.IntelliSense
                                 commitchar != ':')
                             {
                                 // commit it to '::' if not explicitly typed
-                                var pt2 = trackingSpan.GetEndPoint(trackingSpan.TextBuffer.CurrentSnapshot);
-                                if (pt2.GetChar() != ':')
+                                var spanEnd = trackingSpan.GetEndPoint(trackingSpan.TextBuffer.CurrentSnapshot);
+                                if (spanEnd.GetChar() != ':')
                                 {
                                     status.Completion.InsertionText = insertionText = insertionText + ":";
                                 }

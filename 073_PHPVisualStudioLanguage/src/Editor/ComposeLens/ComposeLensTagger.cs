@@ -1066,7 +1066,7 @@ namespace PHP.VisualStudio.Language.Editor.ComposeLens
                             // Looks up to 8 characters past the span end so the remaining
                             // suggestion can interleave with closing characters already in the
                             // buffer.
-                            var text2 = snapshot.GetText(applicableToEnd, Math.Min(8, snapshot.Length - applicableToEnd));
+                            var followingText = snapshot.GetText(applicableToEnd, Math.Min(8, snapshot.Length - applicableToEnd));
 
                             var j = 0; // position in the text following the span
                             var k = 0; // position in the remaining suggestion
@@ -1076,10 +1076,10 @@ namespace PHP.VisualStudio.Language.Editor.ComposeLens
                             // the remaining suggestion, inserting the text before each such
                             // character ahead of it. Example: remains "$b)" before an existing ")"
                             // gives part "$b" at that ")" and nothing after it.
-                            while (k < remains.Length && j < text2.Length)
+                            while (k < remains.Length && j < followingText.Length)
                             {
                                 var ch = remains[k];
-                                var lastch = text2[j];
+                                var lastch = followingText[j];
                                 if (ALLOWED_SUFFIXES.IndexOf(lastch) < 0)
                                 {
                                     break;  // wrong suffix, insert at the end
@@ -1292,9 +1292,9 @@ namespace PHP.VisualStudio.Language.Editor.ComposeLens
                             var span = new SnapshotSpan(pos, 0);
 
                             // magic \u1234 to split the text on <placeholders>
-                            foreach (var text2 in SlitMagicChar(element.Text, magic))
+                            foreach (var piece in SlitMagicChar(element.Text, magic))
                             {
-                                list.Add(new ComposeLensTag(span, GetComposeLensAdornment(text2.Item1, text2.Item2), _AdornmentRemovedCallback));
+                                list.Add(new ComposeLensTag(span, GetComposeLensAdornment(piece.Item1, piece.Item2), _AdornmentRemovedCallback));
                             }
                             
                             last = span;

@@ -462,10 +462,10 @@ using Span = Renvilia.PHP.Text.Span;
             if (result != null)
             {
                 var max_column = GetColumn(result.Value);
-                var result2 = MapToViewBuffer(line, max_column);
-                if (result2 != null)
+                var viewPosition = MapToViewBuffer(line, max_column);
+                if (viewPosition != null)
                 {
-                    return result2.Value.Column;
+                    return viewPosition.Value.Column;
                 }
                 // Returns 0 when there is no such token or it cannot be mapped into the view
                 // buffer, so indentation is then measured from the start of the line.

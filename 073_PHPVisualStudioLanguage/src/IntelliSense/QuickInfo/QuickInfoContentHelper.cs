@@ -214,20 +214,20 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 					{
 						var typeref_Token = TypeRefAsWpfToken(t, naming);
 
-						var tokens3 = new ValueList<WpfToken>();
-						tokens3.Add(typeref_Token);
-						tokens3.Add(new WpfToken("<"));
+						var groupTokens = new ValueList<WpfToken>();
+						groupTokens.Add(typeref_Token);
+						groupTokens.Add(new WpfToken("<"));
 						for (int i = 0; i < typeargs.Length; i++)
 						{
-							if (i > 0) tokens3.Add(new WpfToken(", "));
-							tokens3.AddRange(ConstructTypeName(tctx, typeargs[i], naming));
+							if (i > 0) groupTokens.Add(new WpfToken(", "));
+							groupTokens.AddRange(ConstructTypeName(tctx, typeargs[i], naming));
 						}
-						tokens3.Add(new WpfToken(">"));
+						groupTokens.Add(new WpfToken(">"));
 
 						// The sort key is only the generic's base name, so two generics with the
 						// same base but different arguments collapse to the first one after
 						// sorting.
-						tokens.Add(new WpfTokenGroup(typeref_Token.Text, tokens3));
+						tokens.Add(new WpfTokenGroup(typeref_Token.Text, groupTokens));
 					}
 					else if (t.IsLambda && t is ICallableTypeRef lambda)
 					{
@@ -244,28 +244,28 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 						{
 							// Callable((T,T,T):T)
 
-							var tokens2 = new ValueList<WpfToken>();
+							var groupTokens = new ValueList<WpfToken>();
 
 
-							tokens2.Add(new WpfToken("("));
+							groupTokens.Add(new WpfToken("("));
 
-							tokens2.Add(typeref_Token);   // Callable
+							groupTokens.Add(typeref_Token);   // Callable
 
-							tokens2.Add(new WpfToken("("));   // Callable (
+							groupTokens.Add(new WpfToken("("));   // Callable (
 							for (int i = 0, count = lambda.ParamsCount; i < count; i++)
 							{
-								if (i != 0) tokens2.Add(new WpfToken(","));
-								tokens2.AddRange(ConstructTypeName(tctx, lambda.GetParameterType(i), naming));
+								if (i != 0) groupTokens.Add(new WpfToken(","));
+								groupTokens.AddRange(ConstructTypeName(tctx, lambda.GetParameterType(i), naming));
 							}
-							tokens2.Add(new WpfToken(")"));   // Callable (T, T, T)
+							groupTokens.Add(new WpfToken(")"));   // Callable (T, T, T)
 
-							tokens2.Add(new WpfToken(":"));
-							tokens2.AddRange(ConstructTypeName(tctx, t.LambdaReturnType, naming));
+							groupTokens.Add(new WpfToken(":"));
+							groupTokens.AddRange(ConstructTypeName(tctx, t.LambdaReturnType, naming));
 
-							tokens2.Add(new WpfToken(")"));   // Callable (T, T, T) : T
+							groupTokens.Add(new WpfToken(")"));   // Callable (T, T, T) : T
 							// The sort key is "callable", so several callable signatures in one
 							// union are shown as only one of them.
-							tokens.Add(new WpfTokenGroup(typeref_Token.Text, tokens2));
+							tokens.Add(new WpfTokenGroup(typeref_Token.Text, groupTokens));
 						}
 					}
 					else if (t is IStringLikeTypeRef stringliketype)
@@ -282,12 +282,12 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 						else
 						{
 							// e.g. ?? ternary operator resulting in typical `file-string|null` value:
-							var tokens2 = new ValueList<WpfToken>();
-							tokens2.Add(typename);
-							tokens2.Add(new WpfToken("<"));
-							tokens2.AddRange(ConstructTypeName(tctx, stringliketype.TypeArgument, naming));
-							tokens2.Add(new WpfToken(">"));
-							tokens.Add(new WpfTokenGroup(typename.Text, tokens2));
+							var groupTokens = new ValueList<WpfToken>();
+							groupTokens.Add(typename);
+							groupTokens.Add(new WpfToken("<"));
+							groupTokens.AddRange(ConstructTypeName(tctx, stringliketype.TypeArgument, naming));
+							groupTokens.Add(new WpfToken(">"));
+							tokens.Add(new WpfTokenGroup(typename.Text, groupTokens));
 						}
 					}
 					else
@@ -311,25 +311,25 @@ namespace PHP.VisualStudio.Language.IntelliSense.QuickInfo
 					// untyped element.
 					if (arrElementTypeMask.IsSingleType && !hasArrayMixed) // T[]
 					{
-						var tokens2 = new ValueList<WpfToken>(ConstructTypeName(tctx, arrElementTypeMask, naming));
-						tokens2.Add(new WpfToken("[]"));
-						tokens.Add(new WpfTokenGroup(PHPDoc.ArrayTypeName, tokens2));
+						var groupTokens = new ValueList<WpfToken>(ConstructTypeName(tctx, arrElementTypeMask, naming));
+						groupTokens.Add(new WpfToken("[]"));
+						tokens.Add(new WpfTokenGroup(PHPDoc.ArrayTypeName, groupTokens));
 					}
 					else
 					{
-						var tokens2 = new ValueList<WpfToken>();
+						var groupTokens = new ValueList<WpfToken>();
 
-						tokens2.Add(new WpfToken(PHPDoc.ArrayTypeName, WpfTokenType.Keyword));
-						tokens2.Add(new WpfToken("<"));
-						tokens2.AddRange(ConstructTypeName(tctx, arrElementTypeMask, naming));
+						groupTokens.Add(new WpfToken(PHPDoc.ArrayTypeName, WpfTokenType.Keyword));
+						groupTokens.Add(new WpfToken("<"));
+						groupTokens.AddRange(ConstructTypeName(tctx, arrElementTypeMask, naming));
 						if (hasArrayMixed)
 						{
-							tokens2.Add(new WpfToken(PHPDoc.TypeNamesSeparatorString));
-							tokens2.Add(new WpfToken(PHPDoc.MixedTypeName, WpfTokenType.Keyword));
+							groupTokens.Add(new WpfToken(PHPDoc.TypeNamesSeparatorString));
+							groupTokens.Add(new WpfToken(PHPDoc.MixedTypeName, WpfTokenType.Keyword));
 						}
-						tokens2.Add(new WpfToken(">"));
+						groupTokens.Add(new WpfToken(">"));
 
-						tokens.Add(new WpfTokenGroup(PHPDoc.ArrayTypeName, tokens2));
+						tokens.Add(new WpfTokenGroup(PHPDoc.ArrayTypeName, groupTokens));
 					}
 				}
 				else

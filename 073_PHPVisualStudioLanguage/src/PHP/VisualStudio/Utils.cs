@@ -994,8 +994,8 @@ namespace PHP.VisualStudio
         {
             // The int packs group and item: the remainder mod 6 is the item and the rest is the
             // group, so 13 means group 12 with item 1.
-            var item0 = (StandardGlyphItem)(glyph % 6);
-            return GlyphService.GetGlyph((StandardGlyphGroup)(glyph - (int)item0), item0);
+            var glyphItem = (StandardGlyphItem)(glyph % 6);
+            return GlyphService.GetGlyph((StandardGlyphGroup)(glyph - (int)glyphItem), glyphItem);
         }
 
         /// <summary>

@@ -37,8 +37,8 @@ namespace PHP.VisualStudio.Language.Refactoring.PreviewChanges
 			_sources = sources;
 
 			var fileItems = CreatePreviewItems(items);
-			IPreviewItem[] items3 = fileItems.ToArray();
-			_list = new PreviewList(items3);
+			IPreviewItem[] previewItems = fileItems.ToArray();
+			_list = new PreviewList(previewItems);
 		}
 
 		private List<FilePreviewItem> CreatePreviewItems(IEnumerable<Tuple<NodeReference, string>> items)

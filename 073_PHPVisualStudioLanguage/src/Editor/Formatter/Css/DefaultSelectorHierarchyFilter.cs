@@ -75,8 +75,8 @@ namespace PHP.VisualStudio.Language.Editor.Formatter.Css
                 && parentTokens[0].StyleSheet != null
                 && tokens[0].StyleSheet != null)
             {
-                ITextProvider textProvider = parentTokens[0].StyleSheet.TextProvider;
-                ITextProvider textProvider2 = tokens[0].StyleSheet.TextProvider;
+                ITextProvider parentTextProvider = parentTokens[0].StyleSheet.TextProvider;
+                ITextProvider textProvider = tokens[0].StyleSheet.TextProvider;
 
                 for (int i = 0; i < parentTokens.Count; i++)
                 {
@@ -103,7 +103,7 @@ namespace PHP.VisualStudio.Language.Editor.Formatter.Css
 
                         // Both the lengths and the text must match; the trailing true argument is
                         // passed to the text comparison for every token.
-                        areTokensEqual = parentLength == length && textProvider.CompareTo(parentStart, textProvider2, start, length, true);
+                        areTokensEqual = parentLength == length && parentTextProvider.CompareTo(parentStart, textProvider, start, length, true);
                     }
 
                     if (!areTokensEqual)
