@@ -75,12 +75,12 @@ namespace PHP.VisualStudio.Language.Editor
                 if (visitor.HasUses > 0)
                 {
                     // Always offered when a use statement touches the applicable span, even if
-                    // nothing needs reordering; the flags value is passed as a raw number and must
+                    // nothing needs reordering; the flags value must
                     // match the one given to the remove-unused check below.
-                    visitor.AddAction(PhpSuggestionAction.FromCodeAction(view, Resources.Resources.Action_SortUses, RefactoringFactory.GetSortUsesCodeAction((SortUsesFlags)17), buffer, applicableTo.Start, false));
+                    visitor.AddAction(PhpSuggestionAction.FromCodeAction(view, Resources.Resources.Action_SortUses, RefactoringFactory.GetSortUsesCodeAction(SortUsesFlags.Default), buffer, applicableTo.Start, false));
 
                     // Refactoring, global - remove unused
-                    if (RefactoringFactory.TryGetRemoveUnusedUsesCodeAction(ast, (SortUsesFlags)17, out var removeUsesCommand, out var _))
+                    if (RefactoringFactory.TryGetRemoveUnusedUsesCodeAction(ast, SortUsesFlags.Default, out var removeUsesCommand, out var _))
                     {
                         visitor.AddAction(PhpSuggestionAction.FromCodeAction(view, Resources.Resources.Action_RemoveSortUses, removeUsesCommand, buffer, applicableTo.Start, false));
                     }

@@ -87,7 +87,7 @@ namespace PHP.VisualStudio.Language.Html
             {
                 // On the closing tag, the trailing whitespace the lexer includes in the token is
                 // trimmed so the artifact ends right after the tag itself.
-                if (token == (Tokens)384)
+                if (token == Tokens.T_CLOSE_TAG)
                 {
                     var tokenText = _lexer.TokenText.TrimEnd();
                     endPhp = _currentPosition + tokenText.Length;
@@ -124,7 +124,7 @@ namespace PHP.VisualStudio.Language.Html
             int endTokenLength = 0;
             // If the token after the open tag matches this value, PhpCode is skipped and end and
             // endTokenLength stay 0.
-            if (GetNextToken() != (Tokens)321)
+            if (GetNextToken() != Tokens.T_INLINE_HTML)
                 PhpCode(out end, out endTokenLength);
 
             return new Artifact(start, end, startTokenLength, endTokenLength);

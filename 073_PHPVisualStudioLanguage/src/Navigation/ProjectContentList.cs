@@ -277,7 +277,7 @@ namespace PHP.VisualStudio.Language.Navigation
 					return 8;
 
 				case LIB_CATEGORY.LC_VISIBILITY:
-					return 1;
+					return (uint)_LIBCAT_VISIBILITY.LCV_VISIBLE;
 
 				case LIB_CATEGORY.LC_LISTTYPE:
 					return (uint)(_LIB_LISTTYPE.LLT_NAMESPACES | _LIB_LISTTYPE.LLT_CLASSES | _LIB_LISTTYPE.LLT_MEMBERS);

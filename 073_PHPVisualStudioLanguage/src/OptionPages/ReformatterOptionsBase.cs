@@ -77,7 +77,7 @@ namespace PHP.VisualStudio.Language.OptionPages
         }
 
         public static IFormatSettings DefaultSettings { get; }
-            = FormatSettingExtensions2.With((IFormatSettings)null, (CodeStyle)6);
+            = FormatSettingExtensions2.With((IFormatSettings)null, CodeStyle.Default);
     }
 
     /// <summary>

@@ -82,9 +82,9 @@ namespace PHP.VisualStudio.Language.Editor.Formatter.Css
         private static bool AllowSpaceBeforeToken(TokenItem tokenItem)
         {
             CssTokenType type = tokenItem.TokenType;
-            // Token types 11 and 12 are written with no space before them; every other type keeps
+            // Commas and semicolons are written with no space before them; every other type keeps
             // the original whitespace reduced to a single space.
-            return (int)type < 11 || (int)type > 12;
+            return type < CssTokenType.Comma || type > CssTokenType.Semicolon;
         }
 
         #endregion
