@@ -30,9 +30,9 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 			{
 				list.Add(value);
 			}
-			foreach (AttributeGroup value2 in AttributeGroups.Values)
+			foreach (AttributeGroup attributeGroup in AttributeGroups.Values)
 			{
-				IList<AttributeInfo> attributes = value2.GetAttributes();
+				IList<AttributeInfo> attributes = attributeGroup.GetAttributes();
 				list.AddRange(attributes);
 			}
 			return list;
@@ -45,9 +45,9 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 			// returned, null if none.
 			if (!AttributeInfos.TryGetValue(attrName, out value))
 			{
-				foreach (AttributeGroup value2 in AttributeGroups.Values)
+				foreach (AttributeGroup attributeGroup in AttributeGroups.Values)
 				{
-					value = value2.GetAttribute(attrName);
+					value = attributeGroup.GetAttribute(attrName);
 					if (value != null)
 					{
 						break;

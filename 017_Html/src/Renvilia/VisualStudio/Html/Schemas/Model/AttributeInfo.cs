@@ -63,10 +63,10 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 
 		public IHtmlAttributeValue GetValue(string value)
 		{
-			AttributeValueInfo value2 = null;
+			AttributeValueInfo valueInfo = null;
 			IDictionary<string, AttributeValueInfo> dictionary = (AttributeType == null) ? (dictionary = new Dictionary<string, AttributeValueInfo>()) : AttributeType.Values;
-			dictionary.TryGetValue(value, out value2);
-			return value2;
+			dictionary.TryGetValue(value, out valueInfo);
+			return valueInfo;
 		}
 
 		bool IHtmlAttribute.IsExclusive()

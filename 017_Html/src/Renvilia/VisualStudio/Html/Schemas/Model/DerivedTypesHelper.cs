@@ -64,19 +64,19 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 			{
 				// Index 30 holds the type's qualified name and 29 its base type's; types lacking
 				// either form no edge.
-				string text = elementType[30];
-				if (text != null)
+				string qualTypeName = elementType[30];
+				if (qualTypeName != null)
 				{
-					string text2 = elementType[29];
-					if (text2 != null)
+					string baseQualTypeName = elementType[29];
+					if (baseQualTypeName != null)
 					{
 						List<string> value;
-						if (!dictionary.TryGetValue(text2, out value))
+						if (!dictionary.TryGetValue(baseQualTypeName, out value))
 						{
 							value = new List<string>();
-							dictionary[text2] = value;
+							dictionary[baseQualTypeName] = value;
 						}
-						value.Add(text);
+						value.Add(qualTypeName);
 					}
 				}
 			}
@@ -103,31 +103,31 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 			HashSet<string> hashSet = new HashSet<string>();
 			for (int i = 0; i < list.Count; i++)
 			{
-				string text = list[i];
-				if (allDirectDerivedTypes.TryGetValue(text, out List<string> value))
+				string derivedTypeName = list[i];
+				if (allDirectDerivedTypes.TryGetValue(derivedTypeName, out List<string> value))
 				{
 					list.AddRange(value);
 				}
-				hashSet.Add(text);
+				hashSet.Add(derivedTypeName);
 			}
 			return hashSet;
 		}
 
 		private void AppendSelfToDerivedTypes(IEnumerable<ElementType> allElementTypes, Dictionary<string, HashSet<string>> qualNameToDerivedTypes)
 		{
-			foreach (ElementType allElementType in allElementTypes)
+			foreach (ElementType elementType in allElementTypes)
 			{
-				string text = allElementType[30];
-				if (text != null)
+				string qualTypeName = elementType[30];
+				if (qualTypeName != null)
 				{
-					if (!qualNameToDerivedTypes.TryGetValue(text, out HashSet<string> value))
+					if (!qualNameToDerivedTypes.TryGetValue(qualTypeName, out HashSet<string> value))
 					{
 						value = new HashSet<string>();
-						qualNameToDerivedTypes[text] = value;
+						qualNameToDerivedTypes[qualTypeName] = value;
 					}
 					// Every named type counts as derived from itself, so IsDerivedFrom(x, x) is
 					// true.
-					value.Add(text);
+					value.Add(qualTypeName);
 				}
 			}
 		}
@@ -135,26 +135,26 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 		private void PopulateDerivedElements()
 		{
 			_qualNameToElemInfo = new Dictionary<string, ElementInfo>(StringComparer.OrdinalIgnoreCase);
-			foreach (ElementType value2 in schemaItem.ElementTypes.Values)
+			foreach (ElementType elementType in schemaItem.ElementTypes.Values)
 			{
-				string text = value2[30];
-				if (text == null)
+				string qualTypeName = elementType[30];
+				if (qualTypeName == null)
 				{
 					continue;
 				}
-				string text2 = value2[17];
-				if (text2 == null)
+				string displayName = elementType[17];
+				if (displayName == null)
 				{
 					// Without a display name, the short type name is cut from the qualified name:
 					// "A.B.Button, Asm" gives "Button". Assumes the name has a comma.
-					string text3 = text.Substring(0, text.IndexOf(','));
-					int startIndex = text3.LastIndexOf('.');
-					text2 = text3.Substring(startIndex + 1);
+					string typeName = qualTypeName.Substring(0, qualTypeName.IndexOf(','));
+					int startIndex = typeName.LastIndexOf('.');
+					displayName = typeName.Substring(startIndex + 1);
 				}
 				ElementInfo value = new ElementInfo(schemaItem);
-				value.ElementType = value2;
-				value.Attributes[4] = text2;
-				_qualNameToElemInfo[text] = value;
+				value.ElementType = elementType;
+				value.Attributes[4] = displayName;
+				_qualNameToElemInfo[qualTypeName] = value;
 			}
 		}
 

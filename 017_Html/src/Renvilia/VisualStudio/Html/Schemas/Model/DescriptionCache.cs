@@ -59,38 +59,38 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 				XmlNodeList xmlNodeList = xmlDocument.SelectNodes("root/*");
 				foreach (XmlNode item in xmlNodeList)
 				{
-					XmlAttribute xmlAttribute = item.Attributes["id"];
-					XmlAttribute xmlAttribute2 = item.Attributes["url"];
-					if (xmlAttribute != null)
+					XmlAttribute idAttribute = item.Attributes["id"];
+					XmlAttribute urlAttribute = item.Attributes["url"];
+					if (idAttribute != null)
 					{
 						string value = string.Empty;
-						if (int.TryParse(xmlAttribute.Value, out int result))
+						if (int.TryParse(idAttribute.Value, out int result))
 						{
 							string text = item.InnerText.Trim();
 							StringBuilder stringBuilder = new StringBuilder();
 							// Seeded with a non-space so a first whitespace run would still
 							// collapse; each run of spaces, tabs and line breaks becomes one
 							// space.
-							char c = 'X';
+							char previous = 'X';
 							for (int i = 0; i < text.Length; i++)
 							{
-								char c2 = text[i];
-								if (c2 == '\r' || c2 == '\n' || c2 == '\t' || c2 == ' ')
+								char current = text[i];
+								if (current == '\r' || current == '\n' || current == '\t' || current == ' ')
 								{
-									if (!char.IsWhiteSpace(c))
+									if (!char.IsWhiteSpace(previous))
 									{
 										stringBuilder.Append(' ');
 									}
 								}
 								else
 								{
-									stringBuilder.Append(c2);
+									stringBuilder.Append(current);
 								}
-								c = c2;
+								previous = current;
 							}
-							if (xmlAttribute2 != null && xmlAttribute2.Value != null)
+							if (urlAttribute != null && urlAttribute.Value != null)
 							{
-								value = xmlAttribute2.Value;
+								value = urlAttribute.Value;
 							}
 							DescriptionsMap[result] = new ItemDescription(stringBuilder.ToString(), value);
 						}

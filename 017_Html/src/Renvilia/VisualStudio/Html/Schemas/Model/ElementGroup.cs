@@ -29,9 +29,9 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 			{
 				list.Add(value);
 			}
-			foreach (ElementGroup value2 in ElementGroups.Values)
+			foreach (ElementGroup elementGroup in ElementGroups.Values)
 			{
-				IList<ElementInfo> elements = value2.GetElements();
+				IList<ElementInfo> elements = elementGroup.GetElements();
 				list.AddRange(elements);
 			}
 			return list;
@@ -43,9 +43,9 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 			// Direct elements win; otherwise the first nested group with a match, or null.
 			if (!ElementInfos.TryGetValue(elemName, out value))
 			{
-				foreach (ElementGroup value2 in ElementGroups.Values)
+				foreach (ElementGroup elementGroup in ElementGroups.Values)
 				{
-					value = value2.GetElement(elemName);
+					value = elementGroup.GetElement(elemName);
 					if (value != null)
 					{
 						break;

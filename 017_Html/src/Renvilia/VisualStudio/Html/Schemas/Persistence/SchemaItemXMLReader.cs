@@ -61,7 +61,7 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 			foreach (XmlAttribute attribute in _rootElement.Attributes)
 			{
 				string curAttrName = attribute.Name.ToLowerInvariant();
-				string text2 = attribute.Value;
+				string attrValue = attribute.Value;
 				// Namespace declarations are registered so the "xsd:" XPath queries below can
 				// resolve their prefix.
 				if (curAttrName.StartsWith("xmlns", StringComparison.Ordinal))
@@ -69,17 +69,17 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 					if (curAttrName.StartsWith("xmlns:", StringComparison.Ordinal))
 					{
 						string prefix = curAttrName.Substring(6);
-						_nsmgr.AddNamespace(prefix, text2);
+						_nsmgr.AddNamespace(prefix, attrValue);
 					}
 					else if (curAttrName == "xmlns")
 					{
-						_nsmgr.AddNamespace("", text2);
+						_nsmgr.AddNamespace("", attrValue);
 					}
 				}
 				// Every root attribute, namespace declarations included, is also stored as a
 				// header property; a name absent from PropertyNames gives index -1.
-				int num = Array.FindIndex(SchemaItemPropertyNames.PropertyNames, (string s) => string.Compare(curAttrName, s, StringComparison.OrdinalIgnoreCase) == 0);
-				base.SchemaItem[num] = text2;
+				int propertyIndex = Array.FindIndex(SchemaItemPropertyNames.PropertyNames, (string s) => string.Compare(curAttrName, s, StringComparison.OrdinalIgnoreCase) == 0);
+				base.SchemaItem[propertyIndex] = attrValue;
 			}
 		}
 
@@ -183,15 +183,15 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 				case "xsd:group":
 				{
 					XmlAttribute xmlAttribute = childNode.Attributes["ref"];
-					string name2 = xmlAttribute.Value;
-					UnsatisifedLinks.Add(new UnsatisfiedLink(elemType, name2, LinkType.ELEMENT_GROUP_REF));
+					string refName = xmlAttribute.Value;
+					UnsatisifedLinks.Add(new UnsatisfiedLink(elemType, refName, LinkType.ELEMENT_GROUP_REF));
 					break;
 				}
 				case "xsd:attributeGroup":
 				{
 					XmlAttribute xmlAttribute = childNode.Attributes["ref"];
-					string name2 = xmlAttribute.Value;
-					UnsatisifedLinks.Add(new UnsatisfiedLink(elemType, name2, LinkType.ATTRIBUTE_GROUP_REF));
+					string refName = xmlAttribute.Value;
+					UnsatisifedLinks.Add(new UnsatisfiedLink(elemType, refName, LinkType.ATTRIBUTE_GROUP_REF));
 					break;
 				}
 				case "xsd:element":
@@ -238,8 +238,8 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 					case "xsd:group":
 					{
 						XmlAttribute xmlAttribute = childNode.Attributes["ref"];
-						string name2 = xmlAttribute.Value;
-						UnsatisifedLinks.Add(new UnsatisfiedLink(elementGroup, name2, LinkType.ELEMENT_GROUP_REF));
+						string refName = xmlAttribute.Value;
+						UnsatisifedLinks.Add(new UnsatisfiedLink(elementGroup, refName, LinkType.ELEMENT_GROUP_REF));
 						break;
 					}
 					}
@@ -298,8 +298,8 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 					case "xsd:attributeGroup":
 					{
 						XmlAttribute xmlAttribute = childNode.Attributes["ref"];
-						string name2 = xmlAttribute.Value;
-						UnsatisifedLinks.Add(new UnsatisfiedLink(attributeGroup, name2, LinkType.ATTRIBUTE_GROUP_REF));
+						string refName = xmlAttribute.Value;
+						UnsatisifedLinks.Add(new UnsatisfiedLink(attributeGroup, refName, LinkType.ATTRIBUTE_GROUP_REF));
 						break;
 					}
 					}
@@ -314,8 +314,8 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 		private T ReadAttributes<T>(XmlNode xmlNode, IDictionary<string, T> container, T t) where T : BaseInfo
 		{
 			ReadAttributes(xmlNode, t);
-			int num = Array.FindIndex(t.AttributeNames, (string s) => string.Compare(s, "name", StringComparison.OrdinalIgnoreCase) == 0);
-			container[t[num]] = t;
+			int nameIndex = Array.FindIndex(t.AttributeNames, (string s) => string.Compare(s, "name", StringComparison.OrdinalIgnoreCase) == 0);
+			container[t[nameIndex]] = t;
 			return t;
 		}
 
@@ -327,8 +327,8 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 				string value = attribute.Value;
 				// Attribute names are matched case-insensitively against the item's property list;
 				// unknown names give index -1.
-				int num = Array.FindIndex(t.AttributeNames, (string s) => string.Compare(s, attrName, StringComparison.OrdinalIgnoreCase) == 0);
-				t[num] = value;
+				int propertyIndex = Array.FindIndex(t.AttributeNames, (string s) => string.Compare(s, attrName, StringComparison.OrdinalIgnoreCase) == 0);
+				t[propertyIndex] = value;
 			}
 			return t;
 		}

@@ -31,17 +31,17 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 
 		internal void Read(Func<string> readString, Func<int> readInt)
 		{
-			int num = readInt();
-			_sortedStrings = new List<string>(num);
-			for (int i = 0; i < num; i++)
+			int count = readInt();
+			_sortedStrings = new List<string>(count);
+			for (int i = 0; i < count; i++)
 			{
-				int num2 = readInt();
+				int prefixLength = readInt();
 				string text = readString();
 				// Each entry stores the length shared with the previous string plus its own
 				// suffix, e.g. "table","tbody" is written as (0,"table"),(1,"body").
-				if (num2 > 0)
+				if (prefixLength > 0)
 				{
-					text = _sortedStrings[i - 1].Substring(0, num2) + text;
+					text = _sortedStrings[i - 1].Substring(0, prefixLength) + text;
 				}
 				_sortedStrings.Add(text);
 			}
@@ -70,31 +70,31 @@ namespace Renvilia.VisualStudio.Html.Schemas.Persistence
 			for (int j = 0; j < _sortedStrings.Count; j++)
 			{
 				string s = _sortedStrings[j];
-				int num = 0;
+				int prefixLength = 0;
 				if (j != 0)
 				{
-					string s2 = _sortedStrings[j - 1];
-					num = GetMatchingPrefixLen(s2, s);
+					string previous = _sortedStrings[j - 1];
+					prefixLength = GetMatchingPrefixLen(previous, s);
 				}
-				writeInt(num);
-				string s3 = s.Substring(num);
-				writeString(s3);
+				writeInt(prefixLength);
+				string suffix = s.Substring(prefixLength);
+				writeString(suffix);
 			}
 		}
 
 		private int GetMatchingPrefixLen(string s1, string s2)
 		{
-			int num = 0;
-			int num2 = Math.Min(s1.Length, s2.Length);
-			while (num < num2)
+			int length = 0;
+			int maxLength = Math.Min(s1.Length, s2.Length);
+			while (length < maxLength)
 			{
-				if (s1[num] != s2[num])
+				if (s1[length] != s2[length])
 				{
 					break;
 				}
-				num++;
+				length++;
 			}
-			return num;
+			return length;
 		}
 
 		internal string GetString(int id)
