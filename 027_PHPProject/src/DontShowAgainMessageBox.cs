@@ -161,7 +161,7 @@ namespace PHP.Project
             {
                 DialogResult = result;
             }
-            catch (System.InvalidOperationException)   // Ignoring exception, fixes TFS bug 771117
+            catch (System.InvalidOperationException)   // Ignoring exception
             {
             }
         }
