@@ -57,13 +57,13 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
             {
                 return true;
             }
-            string str = oldText.GetText_Workaround(oldRange.Start, oldRange.Length);
-            string str2 = newText.GetText_Workaround(newRange.Start, newRange.Length);
-            var oldMeaningChar = str.IndexOfAny(TwigArtifactProcessor.DelimiterCharacters) >= 0;
-            var newMeaningChar = str2.IndexOfAny(TwigArtifactProcessor.DelimiterCharacters) >= 0;
+            string oldRangeText = oldText.GetText_Workaround(oldRange.Start, oldRange.Length);
+            string newRangeText = newText.GetText_Workaround(newRange.Start, newRange.Length);
+            var oldMeaningChar = oldRangeText.IndexOfAny(TwigArtifactProcessor.DelimiterCharacters) >= 0;
+            var newMeaningChar = newRangeText.IndexOfAny(TwigArtifactProcessor.DelimiterCharacters) >= 0;
 
-            var added = IsAdded(str, str2);
-            var removed = IsRemoved(str, str2);
+            var added = IsAdded(oldRangeText, newRangeText);
+            var removed = IsRemoved(oldRangeText, newRangeText);
 
             // A change touching delimiter characters forces a rescan, unless it only types or
             // deletes one ordinary character inside or beside a delimiter.

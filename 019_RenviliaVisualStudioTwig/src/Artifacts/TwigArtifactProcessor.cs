@@ -78,7 +78,7 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
             while ((type = (TwigTokens)lexer.GetNextToken()) != 0)
             {
                 var span = lexer.TokenPosition; ;
-                var text2 = lexer.TokenText;
+                var tokenText = lexer.TokenText;
 
 
                 switch (type)
@@ -86,19 +86,19 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
                     case TwigEditorTokens.VARIABLE_BLOCK_END:
                         // Trailing whitespace is cut off the end token, so the range stops at the
                         // closing delimiter; both separators count as two characters.
-                        var _varBlockRange = new TextRange(span.Start, text2.TrimEnd(EngineUtils.Whitespaces).Length);
+                        var _varBlockRange = new TextRange(span.Start, tokenText.TrimEnd(EngineUtils.Whitespaces).Length);
                         artifactCollection.Add(new TwigArtifact(_buffer.CurrentSnapshot, _varBlockRange, 2, 2));
                         previousSpan = Span.Invalid;
                         break;
 
                     case TwigEditorTokens.CONTROL_BLOCK_END:
-                        var _blockRange = new TextRange(span.Start, text2.TrimEnd(EngineUtils.Whitespaces).Length);
+                        var _blockRange = new TextRange(span.Start, tokenText.TrimEnd(EngineUtils.Whitespaces).Length);
                         artifactCollection.Add(new TwigArtifact(_buffer.CurrentSnapshot, _blockRange, 2, 2));
                         previousSpan = Span.Invalid;
                         break;
 
                     case TwigEditorTokens.COMMENT_BLOCK_END:
-                        var _commentRange = new TextRange(span.Start, text2.TrimEnd(EngineUtils.Whitespaces).Length);
+                        var _commentRange = new TextRange(span.Start, tokenText.TrimEnd(EngineUtils.Whitespaces).Length);
                         artifactCollection.Add(new TwigArtifact(_buffer.CurrentSnapshot, _commentRange, 2, 2));
                         previousSpan = Span.Invalid;
                         break;
@@ -119,12 +119,12 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
                         // trailing whitespace: a begin at 5 and an end token at 20 whose trimmed
                         // text is 3 long give start 5, length 18.
                         var _trimStart = previousSpan.Equals(Span.Invalid) ? span : previousSpan;
-                        var _trimcommentRange = new TextRange(_trimStart.Start, span.Start + text2.TrimEnd(EngineUtils.Whitespaces).Length - _trimStart.Start);
+                        var _trimcommentRange = new TextRange(_trimStart.Start, span.Start + tokenText.TrimEnd(EngineUtils.Whitespaces).Length - _trimStart.Start);
 
                         var startDelimitierLength = previousSpan.Equals(Span.Invalid) ? 2 : previousSpan.Length;
                         // The separator lengths follow the real trimmed tokens, so a
                         // three-character form like "{%-" is counted as three.
-                        var endDelimitierLenght = text2.Trim(EngineUtils.Whitespaces).Length;
+                        var endDelimitierLenght = tokenText.Trim(EngineUtils.Whitespaces).Length;
                         artifactCollection.Add(new TwigArtifact(_buffer.CurrentSnapshot, _trimcommentRange, startDelimitierLength, endDelimitierLenght));
                         previousSpan = Span.Invalid;
                         break;
