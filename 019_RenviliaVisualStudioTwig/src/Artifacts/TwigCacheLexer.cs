@@ -129,7 +129,7 @@ namespace Renvilia.VisualStudio.Twig.Artifacts
                     return (int)type;
                 }
             }
-            return (int)0;
+            return 0;
         }
 
         private static bool IsIgnoredToken(TwigTokens t)
