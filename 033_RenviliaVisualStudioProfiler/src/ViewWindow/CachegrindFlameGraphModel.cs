@@ -67,7 +67,7 @@ namespace Renvilia.VisualStudio.Profiler.ViewWindow
         /// </summary>
         public double ValueToSeconds(long weight)
         {
-            return _file.TimeToSeconds((double)weight);
+            return _file.TimeToSeconds(weight);
         }
 
         /// <summary>
