@@ -42,8 +42,7 @@ namespace Renvilia.VisualStudio.Profiler.Session
             {
                 // Each launch profile gets its own subfolder here, named after profile.Name;
                 // RestoreSession expects one of those folders as its path.
-                var directory = Path.Combine(Path.GetTempPath(), "Renvilia", "Profiling");
-                return directory;
+                return Path.Combine(Path.GetTempPath(), "Renvilia", "Profiling");
             }
         }
 
