@@ -5,8 +5,7 @@ internal static class VisualStudioHelper
 {
     public static EnvDTE.DTE GetDte()
     {
-        EnvDTE.DTE dte = (EnvDTE.DTE)Package.GetGlobalService(typeof(EnvDTE.DTE));
-        return dte;
+        return (EnvDTE.DTE)Package.GetGlobalService(typeof(EnvDTE.DTE));
     }
 
     /// <summary>

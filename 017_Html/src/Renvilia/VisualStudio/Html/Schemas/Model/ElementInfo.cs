@@ -87,8 +87,7 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
         {
             if (this.ElementType == null)
             {
-                IList<IHtmlElement> emptyList = new List<IHtmlElement>();
-                return emptyList;
+                return new List<IHtmlElement>();
             }
 
             return this.ElementType.GetElements();
@@ -101,16 +100,14 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
                 return null;
             }
 
-            ElementInfo childElementInfo = this.ElementType.GetElement(pszChildName);
-            return childElementInfo;
+            return this.ElementType.GetElement(pszChildName);
         }
 
         public ICollection<IHtmlAttribute> GetAttributes()
         {
             if (this.ElementType == null)
             {
-                IList<IHtmlAttribute> emptyList = new List<IHtmlAttribute>();
-                return emptyList;
+                return new List<IHtmlAttribute>();
             }
 
             return this.ElementType.GetAttributes();
@@ -123,14 +120,12 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
                 return null;
             }
 
-            AttributeInfo attributeInfo = this.ElementType.GetAttribute(attrName);
-            return attributeInfo;
+            return this.ElementType.GetAttribute(attrName);
         }
 
         public string GetPropertyValue(ElementProperty prop)
         {
-            var value = this[(int)prop];
-            return value;
+            return this[(int)prop];
         }
 
         public IHtmlSchema GetSchemaItem()

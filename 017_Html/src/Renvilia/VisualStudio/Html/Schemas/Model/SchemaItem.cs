@@ -107,8 +107,7 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 
         public string GetPropertyValue(SchemaItemProperty mdpv)
         {
-            var value = this[(int)mdpv];
-            return value;
+            return this[(int)mdpv];
         }
 
         /// <summary>
