@@ -502,7 +502,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             defBrowserArgs += "}";
 
             // Always returns 0, so the caller's error code is never a failure from here.
-            return (int) 0;
+            return 0;
         }
 
         private bool IsJsCdpDebuggingSupported()

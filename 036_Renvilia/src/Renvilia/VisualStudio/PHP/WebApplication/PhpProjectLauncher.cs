@@ -300,7 +300,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             targetInfo.guidLaunchDebugEngine = phpEngineGuid;
             targetInfo.LaunchFlags = (uint)(__VSDBGLAUNCHFLAGS.DBGLAUNCH_StopDebuggingOnEnd | __VSDBGLAUNCHFLAGS.DBGLAUNCH_WaitForAttachComplete);
             // The count has to match the single GUID copied into pDebugEngines below.
-            targetInfo.dwDebugEngineCount = (uint)1;
+            targetInfo.dwDebugEngineCount = 1;
 
             // allocate an array to deliver with the VsDebugTargetInfo3 struct
             IntPtr ptrEngines = Marshal.AllocCoTaskMem(Marshal.SizeOf(phpEngineGuid));
