@@ -17,8 +17,7 @@ internal static class PHPProjectPropertiesHelper
     internal static StartActionEnum GetStartActionProperty(this PWAProject project)
     {
         // Parsing ignores case, and a missing or unknown value falls back to CurrentPage.
-        var action = Enum.TryParse<StartActionEnum>(project.GetUserProjectProperty(StartOptionsPropertyPageTag.StartAction.ToString()), true, out var __action) ? __action : StartActionEnum.CurrentPage;
-        return action;
+        return Enum.TryParse<StartActionEnum>(project.GetUserProjectProperty(StartOptionsPropertyPageTag.StartAction.ToString()), true, out var __action) ? __action : StartActionEnum.CurrentPage;
     }
 
     internal static string GetStartUrlProperty(this PWAProject project)
