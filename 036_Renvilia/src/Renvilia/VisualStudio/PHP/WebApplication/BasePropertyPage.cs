@@ -188,15 +188,15 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
         int IPropertyPage.TranslateAccelerator(MSG[] pMsg)
         {
             global::PHP.Project.Utils.ArgumentNotNull("pMsg", pMsg);
-            MSG pMsg2 = pMsg[0];
+            MSG msg = pMsg[0];
             // Only keyboard and mouse messages are offered to the dialog for processing;
             // everything else is reported as not handled.
-            if ((pMsg2.message < WM_KEYFIRST || pMsg2.message > WM_KEYLAST) &&
-                (pMsg2.message < WM_MOUSEFIRST || pMsg2.message > WM_MOUSELAST))
+            if ((msg.message < WM_KEYFIRST || msg.message > WM_KEYLAST) &&
+                (msg.message < WM_MOUSEFIRST || msg.message > WM_MOUSELAST))
             {
                 return VSConstants.S_FALSE;
             }
-            return NativeMethods.IsDialogMessageA(Control.Handle, ref pMsg2) ? VSConstants.S_OK : VSConstants.S_FALSE;
+            return NativeMethods.IsDialogMessageA(Control.Handle, ref msg) ? VSConstants.S_OK : VSConstants.S_FALSE;
         }
     }
 }

@@ -82,19 +82,19 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
             return null;
         }
 
-        internal DirectoryMap? CreateMapping(string path2)
+        internal DirectoryMap? CreateMapping(string remotePath)
         {
             string projectFolder = NormalizeSlashes(_projectFolder);
-            var normalizedPath2 = NormalizeSlashes(path2);
-            var path2Parts = normalizedPath2.Split('/');
+            var normalizedRemotePath = NormalizeSlashes(remotePath);
+            var remotePathParts = normalizedRemotePath.Split('/');
             // Leading empty segments come from an absolute path's leading "/", so matching starts
             // at the first real name.
-            int nullOrEmptyCount = GetIndexOfFirstNotNullOrEmpty(path2Parts);
+            int nullOrEmptyCount = GetIndexOfFirstNotNullOrEmpty(remotePathParts);
             _remoteProjectPart = nullOrEmptyCount - 1;
 
-            if (TryMapRootFolder(projectFolder, nullOrEmptyCount, path2Parts))
+            if (TryMapRootFolder(projectFolder, nullOrEmptyCount, remotePathParts))
             {
-                var partialPath = _remoteProjectPart < 0 ? string.Empty : GetPartialPath(normalizedPath2, _remoteProjectPart);
+                var partialPath = _remoteProjectPart < 0 ? string.Empty : GetPartialPath(normalizedRemotePath, _remoteProjectPart);
                 return new DirectoryMap(_projectFolder, partialPath);
             }
             return null;
