@@ -235,8 +235,7 @@ namespace Renvilia.VisualStudio.Editor.Htmlx
                     // This is the offset of the intersection end inside the mapping, so the
                     // projection start moves by the same amount.
                     var remainingLength = intersection.End - mapping.SourceStart;
-                    var newMapping = new ProjectionMapping(intersection.End, mapping.ProjectionStart + remainingLength, mapping.Length - remainingLength, AdditionalContentInclusion.None);
-                    return newMapping;
+                    return new ProjectionMapping(intersection.End, mapping.ProjectionStart + remainingLength, mapping.Length - remainingLength, AdditionalContentInclusion.None);
                 }
 
                 return null;
