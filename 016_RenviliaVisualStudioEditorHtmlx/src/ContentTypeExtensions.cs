@@ -248,27 +248,27 @@ namespace Renvilia.VisualStudio.Editor.Htmlx
         public static object GetService(Microsoft.VisualStudio.OLE.Interop.IServiceProvider serviceProvider, Guid guidService, bool unique)
         {
             Guid riid = VSConstants.IID_IUnknown;
-            IntPtr zero = IntPtr.Zero;
+            IntPtr punk = IntPtr.Zero;
             object obj = null;
             // A failing HRESULT or a null pointer yields null.
-            if (serviceProvider.QueryService(ref guidService, ref riid, out zero) >= 0 && zero != IntPtr.Zero)
+            if (serviceProvider.QueryService(ref guidService, ref riid, out punk) >= 0 && punk != IntPtr.Zero)
             {
                 try
                 {
                     if (unique)
                     {
-                        obj = Marshal.GetUniqueObjectForIUnknown(zero);
+                        obj = Marshal.GetUniqueObjectForIUnknown(punk);
                     }
                     else
                     {
-                        obj = Marshal.GetObjectForIUnknown(zero);
+                        obj = Marshal.GetObjectForIUnknown(punk);
                     }
                 }
                 finally
                 {
                     // Balances the reference QueryService returned; the runtime wrapper holds its
                     // own.
-                    Marshal.Release(zero);
+                    Marshal.Release(punk);
                 }
             }
             return obj;
