@@ -281,13 +281,13 @@ namespace Renvilia.VisualStudio.Twig.Completion
             // name and not the filter or function form.
             if (node is TwigMacroNode)
             {
-                DisplayText = InsertionText = TwigAstUtils.ShortMacroName(((IHasName)node).Name);
+                DisplayText = InsertionText = TwigAstUtils.ShortMacroName(node.Name);
             }
             else if (node.Kind == NodeKind.Function)
             {
                 // The short filter name is tried first, then the short function name, and the full
                 // name is the fallback when both return null.
-                string text = TwigAstUtils.ShortFilterName(((IHasName)node).Name) ?? TwigAstUtils.ShortFunctionName(((IHasName)node).Name) ?? ((IHasName)node).Name;
+                string text = TwigAstUtils.ShortFilterName(node.Name) ?? TwigAstUtils.ShortFunctionName(node.Name) ?? node.Name;
                 
                 var insert = text;
                 
