@@ -152,8 +152,7 @@ namespace Renvilia.PHP.Editor.Extension.PhpProxy
                 // all the known extension interfaces
                 var et = ExtensionType.None;
 
-                // Assumes every type node is an ITableType; any other node makes this cast throw.
-                foreach (var gqname in ((ITableType)type).Implements)
+                foreach (var gqname in type.Implements)
                 {
                     // The namespace is compared first, so interface names are compared only for
                     // the extension namespace.
@@ -175,7 +174,7 @@ namespace Renvilia.PHP.Editor.Extension.PhpProxy
                     exts.Add(new ExtensionPoint()
                     {
                         FileName = fname,
-                        ClassName = ((INodeWithQualifiedName)type).QualifiedName,
+                        ClassName = type.QualifiedName,
                         Type = et,
                     });
                 }
