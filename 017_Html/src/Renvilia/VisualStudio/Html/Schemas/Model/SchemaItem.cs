@@ -56,9 +56,7 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
                     return 0;
                 }
 
-                int htmlVersion = ((IHtmlSchema)this).GetPropertyValue(SchemaItemProperty.HtmlFlavor)[0] - '0';
-
-                return htmlVersion;
+                return ((IHtmlSchema)this).GetPropertyValue(SchemaItemProperty.HtmlFlavor)[0] - '0';
             }
         }
 
