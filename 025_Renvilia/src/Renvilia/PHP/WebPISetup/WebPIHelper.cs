@@ -251,9 +251,7 @@ namespace Renvilia.PHP.WebPISetup
                 defaultFolder = defaultTempFolder;
             }
 
-            var tempFolder = defaultFolder;
-
-            return tempFolder;
+            return defaultFolder;
         }
 
 
