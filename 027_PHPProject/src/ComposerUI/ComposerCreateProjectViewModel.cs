@@ -622,9 +622,7 @@ namespace PHP.Project.ComposerUI
         internal async Task<IPackage> GetFullPackageAsync(string name)
         {
             // This throws if the catalog failed to load, since _repository is then null.
-            var metadata = await _repository.GetPackageAsync(name);
-
-            return metadata;
+            return await _repository.GetPackageAsync(name);
         }
 
         internal async Task SelectFullPackageAsync(string name)
