@@ -57,7 +57,7 @@ namespace PHP.Project.OptionPages {
             ProjectChanged += (_sender, _args) => {
                 var autoComplete = new AutoCompleteStringCollection();
                 if (Project != null) {
-                    var dir = ((IProjectFolder)Project).ProjectDir;
+                    var dir = Project.ProjectDir;
                     try {
                         foreach (var d in Directory.GetDirectories(dir, "*.*", SearchOption.AllDirectories)) {
                             // Paths are stored relative to the project folder; the +1 drops the
@@ -125,7 +125,7 @@ namespace PHP.Project.OptionPages {
         void InitControls() {
             // The id is resolved before the rest of the page is filled, because the output type,
             // the web root enabling and the runtime list all read it.
-            this._id = _resolver.ResolveId((IProjectFolder)Project);
+            this._id = _resolver.ResolveId(Project);
 
             this.textRootNamespace.Text = Settings.GetProperty<string>(ProjectProperties.RootNamespace) ?? "";
             this.textWebRoot.Text = Settings.GetProperty<string>(ProjectProperties.WebRoot) ?? "";
@@ -233,7 +233,7 @@ namespace PHP.Project.OptionPages {
             // The first selection, with no previous runtime, skips the upgrade prompt and is
             // always accepted.
             if (_page.Project is IPhpProject project && _selectedRuntime != null) {
-                var oldId = _resolver.ResolveId((IProjectFolder)Project);
+                var oldId = _resolver.ResolveId(Project);
                 var newId = _resolver.ResolveId(FolderInfo);
                 newId.RuntimeName = newruntime.RuntimeName;
                 newId.RuntimeVersion = newruntime.Version;
@@ -275,7 +275,7 @@ namespace PHP.Project.OptionPages {
                     // and does not stop the others.
                     var control = Shell.GuardedOperations.Call(
                         this,
-                        () => provider.CreateControl(type, runtime.RuntimeName, runtime.Version, (IProjectSettingsStorage)Settings),
+                        () => provider.CreateControl(type, runtime.RuntimeName, runtime.Version, Settings),
                         null
                     );
                     if (control != null) flowPanel.Controls.Add(control);
