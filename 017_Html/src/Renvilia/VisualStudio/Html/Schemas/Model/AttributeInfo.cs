@@ -57,14 +57,14 @@ namespace Renvilia.VisualStudio.Html.Schemas.Model
 		{
 			// Without an AttributeType an empty dictionary is used, so callers get no values
 			// instead of null.
-			IDictionary<string, AttributeValueInfo> dictionary = (AttributeType == null) ? (dictionary = new Dictionary<string, AttributeValueInfo>()) : AttributeType.Values;
+			IDictionary<string, AttributeValueInfo> dictionary = (AttributeType == null) ? new Dictionary<string, AttributeValueInfo>() : AttributeType.Values;
 			return dictionary.Values.ToList<IHtmlAttributeValue>();
 		}
 
 		public IHtmlAttributeValue GetValue(string value)
 		{
 			AttributeValueInfo valueInfo = null;
-			IDictionary<string, AttributeValueInfo> dictionary = (AttributeType == null) ? (dictionary = new Dictionary<string, AttributeValueInfo>()) : AttributeType.Values;
+			IDictionary<string, AttributeValueInfo> dictionary = (AttributeType == null) ? new Dictionary<string, AttributeValueInfo>() : AttributeType.Values;
 			dictionary.TryGetValue(value, out valueInfo);
 			return valueInfo;
 		}
