@@ -42,7 +42,7 @@ namespace Renvilia.VisualStudio.Twig.Editor
         public int GetFileExtensions(out string pbstrExtensions)
         {
             pbstrExtensions = TwigConstants.FileExtension;
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int GetLanguageName(out string bstrName)
@@ -50,7 +50,7 @@ namespace Renvilia.VisualStudio.Twig.Editor
             // The language service name matches the container content type, so registrations keyed
             // by that name line up with the content type without any extra mapping.
             bstrName = TwigConstants.TopContentType; // the same as content type so it can work outside of the box
-            return 0;
+            return VSConstants.S_OK;
         }
 
         /// <summary>
