@@ -187,7 +187,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Tables
             {
                 // Parent types of all declarations are unioned, since each may extend a different
                 // class.
-                result |= ((ITypeContext)nodes[i]).GetParentTypeRef(ctx);
+                result |= nodes[i].GetParentTypeRef(ctx);
             }
 
             return result;
@@ -201,7 +201,7 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Tables
             {
                 // The first declaration that knows the type argument wins; later ones are not
                 // consulted.
-                if (((ITypeContext)nodes[i]).TryGetTypeArgument(ctx, name, binding, out tmask))
+                if (nodes[i].TryGetTypeArgument(ctx, name, binding, out tmask))
                 {
                     return true;
                 }
