@@ -83,13 +83,13 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 			return null;
 		}
 
-		internal DirectoryMap? CreateMapping(string path2)
+		internal DirectoryMap? CreateMapping(string remotePath)
 		{
 			var path1 = NormalizeSlashes(_projectFolder);
-			var path2Normalized = NormalizeSlashes(path2);
+			var normalizedRemotePath = NormalizeSlashes(remotePath);
 
 			// Split remote path and try to find equality to the local path.
-			var remoteFoldersSplitted = path2Normalized.Split(new char[] { '/' });
+			var remoteFoldersSplitted = normalizedRemotePath.Split(new char[] { '/' });
 
 			// Skip empty items(OS root for remote host) '/'.
 			var startLocalProjectPart = GetIndexOfFirstNotNullOrEmpty(remoteFoldersSplitted);
@@ -97,7 +97,7 @@ namespace Renvilia.VisualStudio.PHP.WebApplication
 			// Starts at the first non-empty segment, so a leading '/' does not count as a folder.
 			if (TryMapRootFolder(path1, startLocalProjectPart, remoteFoldersSplitted))
 			{
-				var partialRemotePath = _remoteProjectPart < 0 ? string.Empty : GetPartialPath(path2Normalized, _remoteProjectPart);
+				var partialRemotePath = _remoteProjectPart < 0 ? string.Empty : GetPartialPath(normalizedRemotePath, _remoteProjectPart);
 
 				// Pairs the local folder with the remote prefix it corresponds to.
 				return new DirectoryMap(_projectFolder, partialRemotePath);
