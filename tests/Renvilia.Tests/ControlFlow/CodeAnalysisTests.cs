@@ -21,10 +21,10 @@ namespace Renvilia.Tests.ControlFlow
             }
         }
 
-        static List<CommonError> Analyse(string code)
+        static List<CommonError> Analyse(string code, ErrorAnalysisSettings.Flags flags = ErrorAnalysisSettings.Flags.All)
         {
             var errors = new ErrorList();
-            TypeAnalysisTests.AnalyseFunction(code, errors);
+            TypeAnalysisTests.AnalyseFunction(code, errors, flags);
             Assert.True(errors.Handled);
             return errors.Errors;
         }
@@ -85,6 +85,15 @@ namespace Renvilia.Tests.ControlFlow
             var analysis = System.Threading.Tasks.Task.Run(() => Analyse("<?php function f() { return 1; for (;;) { } }"));
 
             Assert.True(analysis.Wait(System.TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
+        public void ParenthesesAroundOrInsideAndAreKept()
+        {
+            const ErrorAnalysisSettings.Flags flags = ErrorAnalysisSettings.Flags.All | ErrorAnalysisSettings.Flags.ReportUnnecessaryParentheses;
+
+            Assert.DoesNotContain(Analyse("<?php function f($a, $b, $c) { return ($a || $b) && $c; }", flags), e => e is UnnecessaryParenthesesError);
+            Assert.Contains(Analyse("<?php function f($a, $b, $c) { return ($a && $b) || $c; }", flags), e => e is UnnecessaryParenthesesError);
         }
 
         [Fact]

@@ -36,13 +36,13 @@ namespace Renvilia.Tests.ControlFlow
         }
 
         /// <summary>Parses the code and analyses its first function.</summary>
-        internal static RoutineAnalysis AnalyseFunction(string code, IErrorsHandler handler = null)
+        internal static RoutineAnalysis AnalyseFunction(string code, IErrorsHandler handler = null, ErrorAnalysisSettings.Flags flags = ErrorAnalysisSettings.Flags.All)
         {
             var unit = new CodeSourceUnit(code, "test.php", Encoding.UTF8, Lexer.LexicalStates.INITIAL, LanguageFeatures.Latest);
             unit.Parse(new DocNodesFactory(unit), null);
             var function = unit.Ast.Statements.OfType<FunctionDecl>().First();
             var analysis = State.CreateAnalysis(RoutineFactory.CreateRoutine(function), new NoTables(),
-                new ErrorAnalysisSettings(ErrorAnalysisSettings.Flags.All, handler), null, default(AnalysisContext));
+                new ErrorAnalysisSettings(flags, handler), null, default(AnalysisContext));
 
             analysis.AnalyseRoutine(false, out var need2ndPass);
             if (need2ndPass)

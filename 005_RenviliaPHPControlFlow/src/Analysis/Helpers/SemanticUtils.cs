@@ -636,9 +636,9 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                         case Tokens.T_AMPERSAND_FOLLOWED_BY_VAR_OR_VARARG:
                         case Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG:
                             return new OperationPrecedenceInfo(65, reduceIfSame: true);
-                        case Tokens.T_BOOLEAN_OR:
-                            return new OperationPrecedenceInfo(60, reduceIfSame: true);
                         case Tokens.T_BOOLEAN_AND:
+                            return new OperationPrecedenceInfo(60, reduceIfSame: true);
+                        case Tokens.T_BOOLEAN_OR:
                             return new OperationPrecedenceInfo(50, reduceIfSame: true);
                         case Tokens.T_LOGICAL_OR:
                         case Tokens.T_LOGICAL_XOR:
