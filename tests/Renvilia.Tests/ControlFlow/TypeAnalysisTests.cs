@@ -3,6 +3,7 @@ using System.Text;
 using Renvilia.PHP.Ast.DocBlock;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
+using Renvilia.PHP.ControlFlow.TypeRef.Helpers;
 using Renvilia.PHP.Nodes.Project;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Nodes.TypeRef;
@@ -111,6 +112,16 @@ namespace Renvilia.Tests.ControlFlow
             var analysis = AnalyseFunction("<?php function f($v) { $b = isset($v); return $b; }");
 
             Assert.Equal("bool", TypeOf(analysis, "b"));
+        }
+
+        [Fact]
+        public void PrivateBaseMethodIsNoPrototype()
+        {
+            var project = new CodeModel.TestProject();
+            project.AddFile(project.ProjectDir + "/A.php", "<?php class Top { private function run() {} } class Mid extends Top { function run() {} } class Low extends Mid { function run() {} }");
+
+            var prototype = Assert.Single(ClassRefGraph.Get(project.Tables).TryFindPrototypes(QualifiedName.Parse("Low", true), new Name("run")));
+            Assert.Equal("Mid", prototype.MemberOf.ToString());
         }
     }
 }

@@ -205,16 +205,16 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
                                 continue;
                             }
 
-                            // Each later class match replaces the earlier one, so the last
-                            // non-private class method reached before a private one wins.
-                            missingtypeprototype = prototype;
-
                             // A private method cannot be overridden further up, so the walk stops
                             // here.
                             if ((prototype.MemberAttributes).Visibility() == PhpMemberAttributes.Private)
                             {
                                 break;
                             }
+
+                            // Each later class match replaces the earlier one, so the last
+                            // non-private class method reached before a private one wins.
+                            missingtypeprototype = prototype;
                         }
                     }
                 }
