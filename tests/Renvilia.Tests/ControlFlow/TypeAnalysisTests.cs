@@ -90,6 +90,14 @@ namespace Renvilia.Tests.ControlFlow
         }
 
         [Fact]
+        public void TypeKeywordInATagIgnoresCase()
+        {
+            var analysis = AnalyseFunction("<?php /** @param Int $n */ function f($n) { $m = $n; return $m; }");
+
+            Assert.Equal("int", TypeOf(analysis, "m"));
+        }
+
+        [Fact]
         public void CallOfLambdaGivesItsReturnType()
         {
             var analysis = AnalyseFunction("<?php function f() { $g = function (): float { return 1.5; }; $r = $g(); return $r; }");

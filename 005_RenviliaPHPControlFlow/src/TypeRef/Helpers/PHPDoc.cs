@@ -16,7 +16,8 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
 {
     /// <summary>
     /// Maps PHPDoc type keywords to type masks and locates documentation tags by variable name or
-    /// position. Keyword lookups are ordinal, so "Int" or "STRING" are not known types.
+    /// position. PHP's own type keywords are looked up ignoring case, as PHP does, so "Int" is int;
+    /// the other names are ordinal, so "Number" stays a class name.
     /// </summary>
     public static class PHPDoc
     {
@@ -68,29 +69,29 @@ namespace Renvilia.PHP.ControlFlow.TypeRef.Helpers
         /// </summary>
         static readonly StringDictionary<TypeMaskGetter> s_knownTypes = new StringDictionary<TypeMaskGetter>(StringComparison.Ordinal)
         {
-            { "int", (ctx, targs) => ctx.GetIntTypeMask() },
+            { "int", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetIntTypeMask() },
             { "integer", (ctx, targs) => ctx.GetIntTypeMask() },
             { "number", (ctx, targs) => ctx.GetNumberTypeMask() },
             { "numeric", (ctx, targs) => ctx.GetNumberTypeMask() },
-            { "string", (ctx, targs) => ctx.GetStringTypeMask() },
-            { "bool", (ctx, targs) => ctx.GetBooleanTypeMask() },
+            { "string", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetStringTypeMask() },
+            { "bool", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetBooleanTypeMask() },
             { "boolean", (ctx, targs) => ctx.GetBooleanTypeMask() },
-            { "true", (ctx, targs) => ctx.GetBooleanTypeMask() },
-            { "false", (ctx, targs) => ctx.GetBooleanTypeMask() },
-            { "float", (ctx, targs) => ctx.GetDoubleTypeMask() },
+            { "true", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetBooleanTypeMask() },
+            { "false", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetBooleanTypeMask() },
+            { "float", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetDoubleTypeMask() },
             { "double", (ctx, targs) => ctx.GetDoubleTypeMask() },
-            { "array", (ctx, targs) => ctx.GetArrayTypeMask(targs) },
+            { "array", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetArrayTypeMask(targs) },
             { "list", (ctx, targs) => ctx.GetArrayTypeMask(targs) },
             { "resource", (ctx, targs) => ctx.GetTypeMask(TypeRefContext.ResourceTypeRef) },
-            { "null", (ctx, targs) => ctx.GetNullTypeMask() },
-            { "void", (ctx,targs) => default },
-            { NeverTypeName, (ctx,targs) => default },
+            { "null", StringComparison.OrdinalIgnoreCase, (ctx, targs) => ctx.GetNullTypeMask() },
+            { "void", StringComparison.OrdinalIgnoreCase, (ctx,targs) => default },
+            { NeverTypeName, StringComparison.OrdinalIgnoreCase, (ctx,targs) => default },
             { "none", (ctx,targs) => default },
-            { "callable", (ctx,targs) => ctx.GetTypeMask(TypeRefContext.CallableTypeRef) },
+            { "callable", StringComparison.OrdinalIgnoreCase, (ctx,targs) => ctx.GetTypeMask(TypeRefContext.CallableTypeRef) },
             { "callback", (ctx,targs) => ctx.GetTypeMask(TypeRefContext.CallableTypeRef) },
-            { "iterable", (ctx,targs) => ctx.GetTypeMask(NameUtils.SpecialNames.Traversable, TypeContextExtensions.EmptyTypeContext, binding: null, typeargs: targs).WithSubClasses | ctx.GetArrayTypeMask(targs) },
-            { "object", (ctx,targs) => ctx.GetTypeMask(TypeRefContext.ObjectTypeRef) },
-        { MixedTypeName, (ctx,targs) => TypeRefMask.AnyType },
+            { "iterable", StringComparison.OrdinalIgnoreCase, (ctx,targs) => ctx.GetTypeMask(NameUtils.SpecialNames.Traversable, TypeContextExtensions.EmptyTypeContext, binding: null, typeargs: targs).WithSubClasses | ctx.GetArrayTypeMask(targs) },
+            { "object", StringComparison.OrdinalIgnoreCase, (ctx,targs) => ctx.GetTypeMask(TypeRefContext.ObjectTypeRef) },
+        { MixedTypeName, StringComparison.OrdinalIgnoreCase, (ctx,targs) => TypeRefMask.AnyType },
             { "dynamic",(ctx,targs) => TypeRefMask.AnyType },
             { "positive-int",(ctx,targs) => ctx.GetIntTypeMask() },
             { "int<0, max>",(ctx,_) => ctx.GetIntTypeMask() },
