@@ -97,6 +97,14 @@ namespace Renvilia.Tests.ControlFlow
         }
 
         [Fact]
+        public void ParenthesesThatChangeTheResultAreKept()
+        {
+            const ErrorAnalysisSettings.Flags flags = ErrorAnalysisSettings.Flags.All | ErrorAnalysisSettings.Flags.ReportUnnecessaryParentheses;
+
+            Assert.DoesNotContain(Analyse("<?php function f($a, $b, $c) { return ($a | $b) & $c; }", flags), e => e is UnnecessaryParenthesesError);
+        }
+
+        [Fact]
         public void CleanCodeHasNoErrors()
         {
             Assert.Empty(Analyse("<?php function f($a) { $b = $a + 1; if ($b > 2) { return $b; } return 0; }"));

@@ -631,10 +631,12 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                         case Tokens.T_IS_NOT_EQUAL:
                         case Tokens.T_IS_EQUAL:
                             return new OperationPrecedenceInfo(70);
-                        case Tokens.T_CARET:
-                        case Tokens.T_PIPE:
                         case Tokens.T_AMPERSAND_FOLLOWED_BY_VAR_OR_VARARG:
                         case Tokens.T_AMPERSAND_NOT_FOLLOWED_BY_VAR_OR_VARARG:
+                            return new OperationPrecedenceInfo(67, reduceIfSame: true);
+                        case Tokens.T_CARET:
+                            return new OperationPrecedenceInfo(66, reduceIfSame: true);
+                        case Tokens.T_PIPE:
                             return new OperationPrecedenceInfo(65, reduceIfSame: true);
                         case Tokens.T_BOOLEAN_AND:
                             return new OperationPrecedenceInfo(60, reduceIfSame: true);
