@@ -102,6 +102,7 @@ namespace Renvilia.Tests.ControlFlow
             const ErrorAnalysisSettings.Flags flags = ErrorAnalysisSettings.Flags.All | ErrorAnalysisSettings.Flags.ReportUnnecessaryParentheses;
 
             Assert.DoesNotContain(Analyse("<?php function f($a, $b, $c) { return ($a | $b) & $c; }", flags), e => e is UnnecessaryParenthesesError);
+            Assert.DoesNotContain(Analyse("<?php function f($a, $b, $c) { return $a - ($b + $c); }", flags), e => e is UnnecessaryParenthesesError);
         }
 
         [Fact]

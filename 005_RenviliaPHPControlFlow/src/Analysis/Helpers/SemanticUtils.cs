@@ -589,7 +589,8 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Helpers
                 {
                     // (n > 0) && (m > 0) 
                     // (a) + (b)
-                    if (srcOp.ReduceIfSame && destOp.ReduceIfSame)
+                    // but not $a - ($b + $c), which differs from $a - $b + $c
+                    if (srcOp.ReduceIfSame && destOp.ReduceIfSame && !(destEle is BinaryEx { Token: Tokens.T_MINUS } minus && minus.RightExpr == expr))
                         return srcOp.Priority >= destOp.Priority;
                     else
                         return srcOp.Priority > destOp.Priority;
