@@ -108,9 +108,10 @@ public class FormatSettings : IFormatSettings, IFormatCodeActions, IEnumerable<K
 
     public void Add(ErrorInfo err)
     {
-        // Error entries are keyed by convention name, not by the error id, in both dictionaries.
+        // As for code actions, the recommendation is keyed by the error code (which
+        // IsRecommendedCodeAction is asked with) and the setting by the convention name.
         var name = ConventionUtils.ConventionName(err.Id);
-        _recommendedCodeActions[name] = true;
+        _recommendedCodeActions[err.ErrorCode] = true;
         this._settings[name] = "warning";
     }
 

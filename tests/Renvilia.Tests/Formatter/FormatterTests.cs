@@ -1,4 +1,5 @@
 using System;
+using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.Formatter.Blade;
 using Renvilia.PHP.Formatter.Helpers;
 using Renvilia.PHP.Formatter.Settings;
@@ -90,6 +91,14 @@ namespace Renvilia.Tests.Formatter
 
             Assert.Throws<InvalidOperationException>(() => settings.SetSettingValue(KnownSettings.TabSize.Name, 8));
             Assert.Equal(4, settings.GetSettingValue(KnownSettings.TabSize));
+        }
+
+        [Fact]
+        public void AnAddedErrorIsARecommendedCodeActionByItsCode()
+        {
+            IFormatSettings settings = new FormatSettings { Err.RedundantClosingTag };
+
+            Assert.True(settings.IsRecommendedCodeAction(Err.RedundantClosingTag.ErrorCode));
         }
 
         [Fact]
