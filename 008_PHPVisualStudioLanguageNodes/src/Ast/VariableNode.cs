@@ -140,7 +140,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
         {
         }
 
-        public override NodeKind Kind => NodeKind.ClassConstant;
+        public override NodeKind Kind => NodeKind.Field;
 
         #endregion
 

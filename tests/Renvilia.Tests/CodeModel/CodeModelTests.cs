@@ -9,6 +9,7 @@ using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
+using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Syntax;
 using Xunit;
@@ -58,6 +59,16 @@ namespace Renvilia.Tests.CodeModel
 
             var greeter = (TypeNode)project.Tables.GetClass(QualifiedName.Parse("App\\Greeter", true));
             Assert.Equal(new[] { "greet", "wave" }, greeter.GetMethods().Select(m => m.Name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void APropertyIsOfTheFieldKind()
+        {
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/User.php", "<?php class User { public $name; }");
+
+            var user = project.Tables.GetClass(QualifiedName.Parse("User", true));
+            Assert.Equal(NodeKind.Field, ((INode)user.GetField(new VariableName("name"))).Kind);
         }
 
         [Fact]
