@@ -43,7 +43,7 @@ namespace PHP.VisualStudio.Language.Nodes.Ast
 
         #region Node, IFieldNode
 
-        public override NodeKind Kind => NodeKind.ClassConstant;
+        public override NodeKind Kind => NodeKind.Field;
 
         Span Span => PropertyTag.Span;
         public override INodeSpan NodeSpan => Language.Nodes.NodeSpanFactory.CreateSpanRef(TypeNode.GlobalCode, Span);

@@ -62,13 +62,14 @@ namespace Renvilia.Tests.CodeModel
         }
 
         [Fact]
-        public void APropertyIsOfTheFieldKind()
+        public void DeclaredAndDocPropertiesAreOfTheFieldKind()
         {
             var project = new TestProject();
-            project.AddFile(project.ProjectDir + "/User.php", "<?php class User { public $name; }");
+            project.AddFile(project.ProjectDir + "/User.php", "<?php /** @property int $age */ class User { public $name; }");
 
             var user = project.Tables.GetClass(QualifiedName.Parse("User", true));
             Assert.Equal(NodeKind.Field, ((INode)user.GetField(new VariableName("name"))).Kind);
+            Assert.Equal(NodeKind.Field, ((INode)user.GetField(new VariableName("age"))).Kind);
         }
 
         [Fact]
