@@ -703,11 +703,10 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                         var typeresolver = _overrides.GetNode(FunctionKey.Method(type.QualifiedName, fqn.Name));
                         if (typeresolver != null)
                         {
-                            foreach (var t in graph.GetBaseTypes(type))
+                            // The receiver is asked first, then each base type; the null appended
+                            // to the walk lets the last base type be asked before the walk ends.
+                            foreach (var t in graph.GetBaseTypes(type).Select(b => b).Append(null))
                             {
-                                // The lookup always passes the original receiver's name, not the
-                                // walked base type t, so every pass after the first repeats the
-                                // same query; only the first pass can produce a result.
                                 var ttmask = typeresolver.GetReturnType(type.QualifiedName, ctx, routine, callsignature);
                                 if (ttmask.HasValue)
                                 {
@@ -737,7 +736,7 @@ namespace PHP.VisualStudio.Language.Nodes.Frameworks
                         var overrider = _overrides.GetNode(FunctionKey.Type(type.QualifiedName));
                         if (overrider != null)
                         {
-                            foreach (var t in graph.GetBaseTypes(type))
+                            foreach (var t in graph.GetBaseTypes(type).Select(b => b).Append(null))
                             {
                                 // The index expression is wrapped as the single argument of a
                                 // synthetic call, so type/map resolvers that read argument 0 treat

@@ -8,11 +8,13 @@ using PHP.VisualStudio.Language.Nodes.Frameworks;
 using PHP.VisualStudio.Language.Nodes.Helpers;
 using PHP.VisualStudio.Language.Nodes.Project;
 using PHP.VisualStudio.Language.Nodes.Project.Containers;
+using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.ControlFlow.Analysis.Tables;
 using Renvilia.PHP.Nodes;
 using Renvilia.PHP.Nodes.Tables;
 using Renvilia.PHP.Syntax;
 using Xunit;
+using State = Renvilia.PHP.ControlFlow.Analysis.State;
 
 namespace Renvilia.Tests.CodeModel
 {
@@ -70,6 +72,20 @@ namespace Renvilia.Tests.CodeModel
             var user = project.Tables.GetClass(QualifiedName.Parse("User", true));
             Assert.Equal(NodeKind.Field, ((INode)user.GetField(new VariableName("name"))).Kind);
             Assert.Equal(NodeKind.Field, ((INode)user.GetField(new VariableName("age"))).Kind);
+        }
+
+        [Fact]
+        public void PhpStormMetaOverridesApplyToTheClassAndItsSubclasses()
+        {
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/.phpstorm.meta.php", "<?php namespace PHPSTORM_META { override(\\Box::get(0), type(0)); override(new \\Box, map(['k' => \\Foo::class])); }");
+            project.AddFile(project.ProjectDir + "/a.php", "<?php class Box { function get($n) {} } class Crate extends Box {} class Foo {} function f() { $a = (new Crate)->get(Foo::class); $b = (new Box)['k']; }");
+
+            var f = (BaseFunctionNode)project.Tables.GetFunction(QualifiedName.Parse("f", true));
+            var analysis = State.CreateAnalysis(f.Routine, project.Tables, new ErrorAnalysisSettings(ErrorAnalysisSettings.Flags.All, null), null, default);
+            analysis.AnalyseRoutine(false, out _);
+            Assert.Equal("\\Foo", analysis.TypeRefContext.ToString(analysis.Table.GetVarType(new VariableName("a"))));
+            Assert.Equal("\\Foo", analysis.TypeRefContext.ToString(analysis.Table.GetVarType(new VariableName("b"))));
         }
 
         [Fact]
