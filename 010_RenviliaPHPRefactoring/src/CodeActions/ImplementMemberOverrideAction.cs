@@ -189,9 +189,9 @@ namespace Renvilia.PHP.Refactoring.CodeActions
                     // The call is prefixed with "return" only when a value can come back; never,
                     // void, an unknown return type and the constructor forward without it.
                     var return_ = (returntype.HasValue && !TypeHelpers.IsNever(returntype) && !TypeHelpers.IsVoid(returntype) && prototype.MemberName != Name.SpecialMethodNames.Construct) ? "return " : null;
-                    // The forwarding call is built from the header without type hints or
-                    // modifiers, giving the call form "parent::name(...)".
-                    text.AppendLine(tabString + tabString + return_ + "parent::" + method.HeaderString(functionKeyword: false, TypeHintKind.None, TypeHintKind.None, showInitialValue: false, braceOptionalArgs: false, phpDocSyntax: true, modifiersMask: PhpMemberAttributes.None, modifiersEnablePublicKeyword: false, containingClass: false, functionName: true, templateTypeArgs: false, splitParametersMaxLineLength: int.MaxValue, naming: null, TypeRefContext.QualifiedNameToStringType.Default) + ";");
+                    // The forwarding call is built from the header without type hints,
+                    // modifiers or '&' markers, giving the call form "parent::name(...)".
+                    text.AppendLine(tabString + tabString + return_ + "parent::" + method.HeaderString(functionKeyword: false, TypeHintKind.None, TypeHintKind.None, showInitialValue: false, braceOptionalArgs: false, phpDocSyntax: true, modifiersMask: PhpMemberAttributes.None, modifiersEnablePublicKeyword: false, containingClass: false, functionName: true, templateTypeArgs: false, splitParametersMaxLineLength: int.MaxValue, naming: null, TypeRefContext.QualifiedNameToStringType.Default).Replace("&", "") + ";");
                 }
                 text.AppendLine($"{tabString}}}");                          // }
             }

@@ -212,7 +212,7 @@ namespace Renvilia.PHP.Refactoring.CodeActions
                         false,
                         true,
                         false,
-                        int.MaxValue)+";");
+                        int.MaxValue).Replace("&", "")+";");
                 }
                 builder.AppendLine(tabString+"}");
 

@@ -317,6 +317,20 @@ namespace Renvilia.Tests.Refactoring
         }
 
         [Fact]
+        public void OverrideOfAReferenceMethodCallsTheParentWithoutReferenceMarkers()
+        {
+            var code = "<?php\nclass A {\n    function &items(array &$a): array { return $a; }\n}\nclass B extends A {\n}\n";
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/B.php", code);
+            var b = (TypeNode)project.Tables.GetClass(QualifiedName.Parse("B", true));
+
+            var text = Assert.Single(ImplementMemberOverrideAction.ResolveMethodOverrideActions(b, false)).Replacement.NewText;
+
+            Assert.Contains("public function &items(array &$a): array {", text);
+            Assert.Contains("return parent::items($a);", text);
+        }
+
+        [Fact]
         public void ControlKeywordsAreFoundWhereTheyAreWritten()
         {
             var code = "<?php\nwhile ($a):\n  if ($a) { echo 1; } else { echo 2; }\n  switch ($a):\n  case 1: break;\n  endswitch;\nendwhile;\ndo { $a--; } while ($a);\n";
