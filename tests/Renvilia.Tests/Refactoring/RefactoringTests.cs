@@ -299,6 +299,16 @@ namespace Renvilia.Tests.Refactoring
         }
 
         [Fact]
+        public void ArrayMergeIsReplacedWithAnArrayLiteralOfSpreads()
+        {
+            var code = "<?php\n$x = array_merge([1], [2, 3]);\n";
+
+            var action = (ICompoundCodeAction)CodeActionAt(code, "array_merge", KnownCodeActions.ReplaceWithSpread);
+
+            Assert.Equal("<?php\n$x = [...[1], ...[2, 3]];\n", ApplyAll(code, action.Apply(Tokens(code), code.IndexOf("array_merge"))));
+        }
+
+        [Fact]
         public void ImplementAbstractMembersAddsStubsBeforeTheClosingBrace()
         {
             var code = "<?php\nnamespace App;\nabstract class Shape {\n    abstract public function area(int $scale): float;\n    public function name(): string { return 'x'; }\n}\n" +

@@ -95,14 +95,17 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
         }
 
         /// <summary>
-        /// Empty array literals are removed with their parameter span; every other argument gets a
-        /// "..." prefix, so "array_merge($a, [])" turns into "[...$a]" once the compound edit
-        /// completes.
+        /// The name and its parentheses become brackets. Empty array literals are removed with
+        /// their parameter span; every other argument gets a "..." prefix, so
+        /// "array_merge($a, [1])" turns into "[...$a, ...[1]]" once the compound edit completes.
         /// </summary>
         private static IEnumerable<TextReplacement> array_merge_to_spread(TokensBuffer buffer, DirectFcnCall array_merge)
         {
             var sig = array_merge.CallSignature;
             var ps = sig.Parameters;
+
+            // array_merge( => [
+            yield return new TextReplacement { Span = Text.Span.FromBounds(array_merge.Span.Start, sig.Span.Start + 1), NewText = "[" };
 
             for (int i = 0; i < ps.Length; i++)
             {
@@ -129,6 +132,9 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                     yield return TextReplacement.Insert("...", p.Expression.Span.Start);
                 }
             }
+
+            // ) => ]
+            yield return new TextReplacement { Span = new Text.Span(sig.Span.End - 1, 1), NewText = "]" };
         }
 
         /// <summary>
