@@ -301,11 +301,14 @@ namespace Renvilia.Tests.Refactoring
         [Fact]
         public void ArrayMergeIsReplacedWithAnArrayLiteralOfSpreads()
         {
-            var code = "<?php\n$x = array_merge([1], [2, 3]);\n";
+            foreach (var (call, literal) in new[] { ("array_merge([1], [2, 3])", "[...[1], ...[2, 3]]"), ("array_merge([], [1])", "[...[1]]") })
+            {
+                var code = "<?php\n$x = " + call + ";\n";
 
-            var action = (ICompoundCodeAction)CodeActionAt(code, "array_merge", KnownCodeActions.ReplaceWithSpread);
+                var action = (ICompoundCodeAction)CodeActionAt(code, "array_merge", KnownCodeActions.ReplaceWithSpread);
 
-            Assert.Equal("<?php\n$x = [...[1], ...[2, 3]];\n", ApplyAll(code, action.Apply(Tokens(code), code.IndexOf("array_merge"))));
+                Assert.Equal("<?php\n$x = " + literal + ";\n", ApplyAll(code, action.Apply(Tokens(code), code.IndexOf("array_merge"))));
+            }
         }
 
         [Fact]

@@ -96,8 +96,9 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
 
         /// <summary>
         /// The name and its parentheses become brackets. Empty array literals are removed with
-        /// their parameter span; every other argument gets a "..." prefix, so
-        /// "array_merge($a, [1])" turns into "[...$a, ...[1]]" once the compound edit completes.
+        /// their parameter span, up to the next argument if any; every other argument gets a
+        /// "..." prefix, so "array_merge([], $a, [1])" turns into "[...$a, ...[1]]" once the
+        /// compound edit completes.
         /// </summary>
         private static IEnumerable<TextReplacement> array_merge_to_spread(TokensBuffer buffer, DirectFcnCall array_merge)
         {
@@ -123,7 +124,8 @@ namespace Renvilia.PHP.Refactoring.CodeActions.Implementation
                     }
                     else
                     {
-                        yield return TextReplacement.Remove(p.Span);
+                        // [] => removed with the comma after it, up to the next argument
+                        yield return TextReplacement.Remove(i + 1 < ps.Length ? Text.Span.FromBounds(p.Span.Start, ps[i + 1].Span.Start) : p.Span);
                     }
                 }
                 else
