@@ -11,7 +11,7 @@ namespace Renvilia.PHP.WebPISetup
 		/// <summary>
 		/// The URL of the Renvilia gallery feed.
 		/// </summary>
-		public const string RenviliaFeedUrl = @"http://api.feed.example/webpi/3.0/webproducts.xml";
+		public const string RenviliaFeedUrl = @"https://api.feed.example/webpi/3.0/webproducts.xml";
 
 		/// <summary>
 		/// Determines a Xdebug version corresponding to the given PHP product.

@@ -180,7 +180,7 @@ namespace Renvilia.PHP.WebPISetup
         /// <summary>
         /// Actual public WebPI feed URL.
         /// </summary>
-        public const string RenviliaFeedUrl = "http://api.vendor.example/webpi/3.0/webproducts.xml";
+        public const string RenviliaFeedUrl = "https://api.vendor.example/webpi/3.0/webproducts.xml";
 
         public static Version XdebugVersion241 = new Version(2, 4, 1);// latest version supporting PHP 5.4
         public static Version XdebugVersion25 = new Version(2, 5, 5);// latest version supporting PHP 5.5-5.6
