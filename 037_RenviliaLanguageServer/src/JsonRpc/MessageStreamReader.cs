@@ -22,8 +22,7 @@ public sealed class MessageStreamReader : CommonMessageReader
         _messageLogger = messageLogger;
 
         // The read loop runs on a pool thread and ends once the reader is disposed; end of input
-        // and cancellation end it quietly, while any other exception is logged and rethrown after
-        // disposal.
+        // and cancellation end it quietly, while any other exception is logged before disposal.
         ThreadPool.QueueUserWorkItem((_) =>
         {
             while (!_disposed)
@@ -49,10 +48,9 @@ public sealed class MessageStreamReader : CommonMessageReader
                 catch (Exception ex)
                 {
                     Log(ex);
-                    Dispose();
 
                     // notify connection is interrupted
-                    throw;
+                    Dispose();
                 }
             }
         });

@@ -121,6 +121,25 @@ namespace Renvilia.Tests.LanguageServer
         }
 
         [Fact]
+        public async Task AMessageThatIsNoJsonClosesTheReaderAndIsReported()
+        {
+            var output = new MemoryStream();
+            var writer = new MessageStreamWriter(output);
+            var (reader, input) = OpenReader(writer);
+            using (input)
+            using (reader)
+            {
+                input.Write(Frame("{bad}"));
+                input.Flush();
+                for (int i = 0; i < 200 && !reader.IsDisposed; i++) await Task.Delay(50);
+                await Task.Delay(500); // the read loop ends on its pool thread
+
+                Assert.True(reader.IsDisposed);
+                Assert.Equal("telemetry/event", Assert.Single(ReadFrames(output.ToArray())).GetProperty("method").GetString());
+            }
+        }
+
+        [Fact]
         public async Task RequestIsDispatchedToItsHandlerAndAnswered()
         {
             var output = new MemoryStream();
