@@ -11,6 +11,7 @@ using Renvilia.LanguageServer;
 using Renvilia.LanguageServer.Helpers;
 using Renvilia.LanguageServer.JsonRpc;
 using Renvilia.LanguageServer.Protocol;
+using Renvilia.PHP.LSP.Text;
 using Xunit;
 
 namespace Renvilia.Tests.LanguageServer
@@ -176,6 +177,27 @@ namespace Renvilia.Tests.LanguageServer
                 // unknown methods are left to the caller
                 var unknown = await ReceiveAsync(reader, input, Frame("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"test/unknown\"}"));
                 Assert.False(server.Process(unknown));
+            }
+        }
+
+        [Fact]
+        public void AChangedDocumentKeepsTheVersionTheClientGaveIt()
+        {
+            var writer = new MessageStreamWriter(new MemoryStream());
+            var (reader, input) = OpenReader(writer);
+            using (input)
+            using (reader)
+            {
+                var server = new TestServer(reader, writer);
+                var documents = new TextDocumentCollection(server);
+                RpcRequest Parse(string json) => JsonSerializer.Deserialize(json, CommonRpcContext.Default.RpcRequest);
+
+                server.Process(Parse("{\"jsonrpc\":\"2.0\",\"method\":\"textDocument/didOpen\",\"params\":{\"textDocument\":{\"uri\":\"file:///a.php\",\"languageId\":\"php\",\"version\":1,\"text\":\"<?php\"}}}"));
+                server.Process(Parse("{\"jsonrpc\":\"2.0\",\"method\":\"textDocument/didChange\",\"params\":{\"textDocument\":{\"uri\":\"file:///a.php\",\"version\":2},\"contentChanges\":[{\"text\":\"<?php echo 1;\"}]}}"));
+
+                Assert.True(documents.TryGetDocument("file:///a.php", out var document));
+                Assert.Equal("<?php echo 1;", document.SourceSnapshot.GetText());
+                Assert.Equal(2, document.SourceSnapshot.Version.VersionNumber);
             }
         }
 

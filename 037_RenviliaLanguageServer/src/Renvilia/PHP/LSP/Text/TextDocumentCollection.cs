@@ -150,9 +150,9 @@ namespace Renvilia.PHP.LSP.Text
                         // the new snapshot.
                         ITextSnap oldSnapshot = document.SourceSnapshot;
 
-                        // The client version is passed as Version + 1. Subscribers are notified
-                        // only when ApplyChanges reports success.
-                        if (document.ApplyChanges(args.TextDocument.Version + 1, args.ContentChanges))
+                        // The client version is passed as it is. Subscribers are notified only
+                        // when ApplyChanges reports success.
+                        if (document.ApplyChanges(args.TextDocument.Version, args.ContentChanges))
                         {
                             DocumentChanged?.Invoke(this, new TextDocumentEditEventArgs(document, oldSnapshot, document.SourceSnapshot));
                         }
