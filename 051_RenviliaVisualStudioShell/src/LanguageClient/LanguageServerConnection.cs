@@ -140,7 +140,7 @@ namespace Renvilia.VisualStudio.Shell.LanguageClient
                         var changeLine = new Range(new Position(change.iStartLine, change.iStartIndex), new Position(change.iOldEndLine, change.iOldEndIndex));
 
                         Notify_TextDocument_DidChange(e.Document.TryCreateTextDocument(false),
-                            new TextDocumentContentChangeEvent[] { new TextDocumentContentChangeEvent { range = changeLine, text = e.NewText, rangeLength = e.NewText.Length } });
+                            new TextDocumentContentChangeEvent[] { new TextDocumentContentChangeEvent { range = changeLine, text = e.NewText, rangeLength = change.iStartLine == change.iOldEndLine ? change.iOldEndIndex - change.iStartIndex : (int?)null } });
                         break;
                     }
                 default:

@@ -55,9 +55,11 @@ namespace Renvilia.VisualStudio.Shell.LanguageClient.Protocol
         public Range range { get; set; }
 
         /// <summary>
-        /// Length of the replaced range in characters, sent next to the range itself.
+        /// Length of the replaced range in characters, sent next to the range itself. Null (left
+        /// out) when the range spans lines: the buffer no longer holds the replaced lines when the
+        /// change is reported, so their length is unknown.
         /// </summary>
-        public int rangeLength { get; set; }
+        public int? rangeLength { get; set; }
 
         public string text { get; set; }
     }
