@@ -150,6 +150,16 @@ function main() {
         }
 
         [Fact]
+        public void TheSupertypesOfTheClassAreItsInterfaceAndTheSubtypesOfTheInterfaceAreTheClass()
+        {
+            object Item(string name, int kind, int line, string data) => new { item = new { name, kind, uri = _uri, range = Range(line, 0, line, 1), selectionRange = Range(line, 0, line, 1), data } };
+            string Names(JsonElement items) => string.Join(",", items.EnumerateArray().Select(i => i.GetProperty("name").GetString()));
+
+            Assert.Equal("Speaker", Names(_client.Request("typeHierarchy/supertypes", Item("Greeter", 5, 6, "App\\Greeter"))));
+            Assert.Equal("Greeter", Names(_client.Request("typeHierarchy/subtypes", Item("Speaker", 11, 3, "App\\Speaker"))));
+        }
+
+        [Fact]
         public void DocumentSymbolsNestTheDeclarationsInTheirNamespace()
         {
             var symbols = _client.Request("textDocument/documentSymbol", Doc);

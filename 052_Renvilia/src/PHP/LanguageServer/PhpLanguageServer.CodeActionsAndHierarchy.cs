@@ -453,8 +453,8 @@ namespace Renvilia.PHP.LanguageServer
             }
         }
 
-        [RpcMethod("typeHierarchy/supertypes")]
-        async ValueTask<TypeHierarchyItem[]> TypeHierarchySupertypes(TypeHierarchyParams p, CancellationToken cancellation)
+        [RpcMethod("typeHierarchy/subtypes")]
+        async ValueTask<TypeHierarchyItem[]> TypeHierarchySubtypes(TypeHierarchyParams p, CancellationToken cancellation)
         {
             cancellation.ThrowIfCancellationRequested();
 
@@ -464,8 +464,8 @@ namespace Renvilia.PHP.LanguageServer
             }
 
             var sups = new List<TypeHierarchyItem>();
-            // Despite the method name, the graph is walked for subtypes (or trait users when the
-            // node is a trait), so "supertypes" here lists derived types.
+            // The graph is walked for subtypes (or trait users when the node is a trait), so the
+            // derived types are listed.
             var graph = _project.GetClassRefGraph();
 
             foreach (var tref in NodeUtils.EnumerateTypeHierarchyTypes(p.Item, out var tyctx, out _))
@@ -499,8 +499,8 @@ namespace Renvilia.PHP.LanguageServer
             return sups.ToArray();
         }
 
-        [RpcMethod("typeHierarchy/subtypes")]
-        async ValueTask<TypeHierarchyItem[]> TypeHierarchySubtypes(TypeHierarchyParams p, CancellationToken cancellation)
+        [RpcMethod("typeHierarchy/supertypes")]
+        async ValueTask<TypeHierarchyItem[]> TypeHierarchySupertypes(TypeHierarchyParams p, CancellationToken cancellation)
         {
             cancellation.ThrowIfCancellationRequested();
 
