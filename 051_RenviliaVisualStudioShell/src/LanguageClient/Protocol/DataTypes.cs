@@ -52,7 +52,7 @@ namespace Renvilia.VisualStudio.Shell.LanguageClient.Protocol
 
     internal class TextDocumentContentChangeEvent
     {
-        public Range range { get; set; }
+        public Range? range { get; set; }
 
         /// <summary>
         /// Length of the replaced range in characters, sent next to the range itself. Null (left
