@@ -146,11 +146,11 @@ namespace Renvilia.PHP.ProjectEvents
                 var parameters = binding.Parameters;
                 if (additionalParameters != null && additionalParameters.Count != 0)
                 {
-                    // The copy keeps the binding's own parameters unchanged. It also drops their
-                    // case-insensitive comparer, so a key differing only in case is added beside
-                    // the bound one instead of overwriting it. With no additional parameters, the
-                    // binding's dictionary itself reaches the action.
-                    parameters = new Dictionary<string, string>(parameters); // copy bound params
+                    // The copy keeps the binding's own parameters unchanged, and their
+                    // case-insensitive comparer, so a key differing only in case overwrites the
+                    // bound one. With no additional parameters, the binding's dictionary itself
+                    // reaches the action.
+                    parameters = new Dictionary<string, string>(parameters, StringComparer.InvariantCultureIgnoreCase); // copy bound params
                     for (int i = 0; i < additionalParameters.Count; i++)
                     {
                         var kvp = additionalParameters[i];

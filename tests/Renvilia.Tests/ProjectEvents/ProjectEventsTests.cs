@@ -70,6 +70,22 @@ namespace Renvilia.Tests.ProjectEvents
         }
 
         [Fact]
+        public async Task AdditionalParametersReplaceBoundOnesIgnoringCase()
+        {
+            var controller = new Controller();
+            var publish = new Action { Identifier = "publish", Run = _ => ProjectActionResult.Success };
+            controller.ActionList.Add(publish);
+            var binding = new ProjectActionBinding("afterbuild", "publish", new Dictionary<string, string> { ["ProfileName"] = "live", ["Files"] = "a.php" });
+
+            await controller.InvokeAsync(binding, new[] { new KeyValuePair<string, string>("files", "b.php") });
+
+            var call = Assert.Single(publish.Calls);
+            Assert.Equal(2, call.Count);
+            Assert.Equal("b.php", call["files"]);
+            Assert.Equal("live", call["profilename"]);
+        }
+
+        [Fact]
         public void BindingsAreQueriedReplacedAndRemovedByEventAndAction()
         {
             var controller = new Controller();
