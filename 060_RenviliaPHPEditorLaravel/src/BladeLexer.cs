@@ -207,11 +207,11 @@ namespace Renvilia.PHP.Editor.Laravel
 
 
                                     case "@for":
-                                    case "@forelse":
                                         tokens.Add(new BladeToken(BladeType.PHP, pos + 1, i2 - pos - 1, "for(", ") ;"));
                                         break;
 
                                     case "@foreach":
+                                    case "@forelse":
                                         tokens.Add(new BladeToken(BladeType.PHP, pos + 1, i2 - pos - 1, "foreach(", ") ;"));
                                         break;
 
