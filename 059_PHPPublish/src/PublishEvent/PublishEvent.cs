@@ -88,11 +88,11 @@ namespace PHP.Publish.PublishEvent
             // hierarchy matches the controller's is handled.
             if (e.PublishableProject.VsHier == Controller.Project.GetService<IVsHierarchy>())
             {
-                // Runs on the thread pool so the publish that raised the event is not blocked;
-                // only bindings whose profile parameter equals the published profile, ignoring
-                // case, are invoked.
+                // Runs on the thread pool, and the publish that raised the event waits for it, so
+                // its exceptions reach the publish; only bindings whose profile parameter equals
+                // the published profile, ignoring case, are invoked.
                 Task.Run(() =>
-                    Controller.InvokeAsync(this.Identifier, binding => binding.TryGetParameter(PublishEventConstants.ProfileParameter, out var profile) && string.Equals(profile, e.ProfileName, StringComparison.InvariantCultureIgnoreCase)));
+                    Controller.InvokeAsync(this.Identifier, binding => binding.TryGetParameter(PublishEventConstants.ProfileParameter, out var profile) && string.Equals(profile, e.ProfileName, StringComparison.InvariantCultureIgnoreCase))).GetAwaiter().GetResult();
             }
         }
 
