@@ -118,13 +118,13 @@ namespace Renvilia.LanguageServer.Utils
                 switch (token.Token)
                 {
                     case Tokens.T_RBRACE:
+                        levelBrace++;
+                        break;
+                    case Tokens.T_LBRACE:
                     case Tokens.T_DOLLAR_OPEN_CURLY_BRACES:
                     case Tokens.T_CURLY_OPEN:
                         // Interpolation openers inside strings are closed by a right brace too, so
                         // they count as opening braces.
-                        levelBrace++;
-                        break;
-                    case Tokens.T_LBRACE:
                         levelBrace--;
                         break;
                 }
@@ -179,11 +179,11 @@ namespace Renvilia.LanguageServer.Utils
                 switch (token.Token)
                 {
                     case Tokens.T_RBRACE:
-                    case Tokens.T_DOLLAR_OPEN_CURLY_BRACES:
-                    case Tokens.T_CURLY_OPEN:
                         levelBrace++;
                         break;
                     case Tokens.T_LBRACE:
+                    case Tokens.T_DOLLAR_OPEN_CURLY_BRACES:
+                    case Tokens.T_CURLY_OPEN:
                         levelBrace--;
                         break;
                 }
