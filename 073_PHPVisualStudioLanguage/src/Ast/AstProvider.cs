@@ -312,13 +312,9 @@ namespace PHP.VisualStudio.Language.Ast
         private void buffer_PostChanged(object sender, EventArgs e)
         {
             var snapshot = _buffer.CurrentSnapshot;
-            // Only edits that produce new content are queued. Undo or redo back to an earlier
-            // version keeps its reiterated version number and is skipped, although the timer still
-            // restarts.
-            if (snapshot.Version.ReiteratedVersionNumber == snapshot.Version.VersionNumber)
-            {
-                EnqueueChange(snapshot);
-            }
+            // Every change is queued, undo and redo back to earlier content too, so the AST and
+            // errors follow the text the buffer shows.
+            EnqueueChange(snapshot);
 
             _delay.InvokeAfter(ProcessBufferDelay);
         }

@@ -4,8 +4,10 @@ using System.Reflection;
 using System.Threading;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
+using Microsoft.VisualStudio.Utilities;
 using PHP.VisualStudio.Language;
 using PHP.VisualStudio.Language.Ast;
+using PHP.VisualStudio.Language.Ast.Analysis;
 using PHP.VisualStudio.Language.Classify;
 using PHP.VisualStudio.Language.CodeSnippets;
 using PHP.VisualStudio.Language.Editor;
@@ -59,6 +61,32 @@ namespace Renvilia.Tests.Editor
 
             var todo = new PhpToDoClassifierProvider().GetClassifier(buffer).GetClassificationSpans(all);
             Assert.Equal("TODO: remove", Assert.Single(todo).Span.GetText());
+        }
+
+        [Fact]
+        public void AstProvider_AfterAnUndo_ParsesTheRestoredText()
+        {
+            // an edit (version 1), then an undo back to the text of version 0
+            var current = TestTextBuffer.Create("<?php\nfunction b() {}\n", versionNumber: 1, reiterated: 1).CurrentSnapshot;
+            var properties = new PropertyCollection();
+            properties[typeof(IProjectContainer)] = null;
+            var buffer = Fake.Of<ITextBuffer>((m, a) => m switch
+            {
+                "get_Properties" => properties,
+                "get_CurrentSnapshot" => current,
+                "get_ContentType" => current.ContentType,
+                _ => Fake.Unknown(m),
+            });
+            var provider = AstProvider.GetProvider(buffer);
+            using var parsed = new ManualResetEventSlim();
+            provider.AstChanged += (s, e) => parsed.Set();
+            Assert.True(parsed.Wait(TimeSpan.FromSeconds(10)));
+
+            parsed.Reset();
+            current = TestTextBuffer.Create("<?php\nfunction a() {}\n", versionNumber: 2, reiterated: 0).CurrentSnapshot;
+            typeof(AstProvider).GetMethod("buffer_PostChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(provider, new object[] { buffer, EventArgs.Empty });
+            parsed.Wait(TimeSpan.FromSeconds(1));
+            Assert.Same(current, provider.CurrentSnapshotAst?.GetTextSnapshot());
         }
 
         [Fact]

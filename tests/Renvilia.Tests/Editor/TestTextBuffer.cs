@@ -28,11 +28,12 @@ namespace Renvilia.Tests.Editor
     }
 
     /// <summary>
-    /// A test double of the editor's text buffer: one snapshot of a text that never changes.
+    /// A test double of the editor's text buffer: one snapshot of a text that never changes, by default
+    /// version 0 reiterating version 0.
     /// </summary>
     static class TestTextBuffer
     {
-        public static ITextBuffer Create(string text, string contentType = "Phalanger")
+        public static ITextBuffer Create(string text, string contentType = "Phalanger", int versionNumber = 0, int reiterated = 0)
         {
             ITextBuffer buffer = null;
             ITextSnapshot snapshot = null;
@@ -46,7 +47,8 @@ namespace Renvilia.Tests.Editor
             });
             var version = Fake.Of<ITextVersion>((m, a) => m switch
             {
-                "get_VersionNumber" or "get_ReiteratedVersionNumber" => 0,
+                "get_VersionNumber" => versionNumber,
+                "get_ReiteratedVersionNumber" => reiterated,
                 "get_TextBuffer" => buffer,
                 "get_Length" => text.Length,
                 _ => Fake.Unknown(m),
