@@ -61,7 +61,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
             if (IsMatch(x.PropertyName, out var scope) &&
                 TypeNameMatches(scope, ToFullName(x.TargetType)) is var match && match != TypeNameMatch.None)
             {
-                AddReference(x.NameSpan, x, match, flagIsInstance: true, identifier: x.PropertyName.Value);
+                AddReference(x.NameSpan, x, match, identifier: x.PropertyName.Value);
             }
 
             base.VisitDirectStFldUse(x);
@@ -76,7 +76,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                 if (x.IsMemberOf != null &&
                     TypeNameMatches(scope, ToFullName(x.IsMemberOf)) is var match && match != TypeNameMatch.None)
                 {
-                    AddReference(x.NameSpan, x, match, identifier: x.VarName.Value);
+                    AddReference(x.NameSpan, x, match, flagIsInstance: true, identifier: x.VarName.Value);
                 }
                 else if (x.IsMemberOf == null && TypeContext != null &&
                          LocalsScope is INamedFunctionDeclaration func &&
@@ -84,7 +84,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
                          func.Signature.FormalParams[propertyIndex] is var param &&
                          TypeNameMatches(scope, new[] { TypeContext.FullTypeName() }, null, param.ConstructorPropertyFlags.Visibility() == PhpMemberAttributes.Private) is var propertyMatch && propertyMatch != TypeNameMatch.None)
                 {
-                    AddReference(x.NameSpan, x, propertyMatch, flagIsInstance: true, identifier: x.VarName.Value);
+                    AddReference(x.NameSpan, x, propertyMatch, identifier: x.VarName.Value);
                 }
             }
 
@@ -157,7 +157,7 @@ namespace Renvilia.PHP.Refactoring.Visitors
             {
                 if (paramTag.Variable == paramName)
                 {
-                    AddReference(paramTag.VariableNameSpan, docblock, match, flagIsInstance: true, identifier: paramName.Value);
+                    AddReference(paramTag.VariableNameSpan, docblock, match, identifier: paramName.Value);
                 }
             }
         }

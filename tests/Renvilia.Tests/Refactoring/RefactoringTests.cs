@@ -344,6 +344,22 @@ namespace Renvilia.Tests.Refactoring
         }
 
         [Fact]
+        public void RenamingAPropertyKeepsTheDollarOnlyWhereItIsWritten()
+        {
+            var code = "<?php\nclass A {\n    public $x;\n    public static $s;\n    /** @param int $p */\n    function __construct(public $p) { echo $p . $this->x . A::$s; }\n}\n";
+            var project = new TestProject();
+            var file = project.AddFile(project.ProjectDir + "/A.php", code);
+
+            foreach (var use in new[] { "->x", "::$s", "echo $p" })
+            {
+                var references = RefactoringFactory.FindReferencesAt(new[] { file }, new RefactoringTypeProvider(project.Tables), file, code.IndexOf(use) + use.Length - 1, out var node).ToList();
+
+                Assert.True(references.Count > 1);
+                Assert.All(references, r => Assert.Equal(code[r.Span.Start] == '$', r.GenerateRename(node.NodeKind, "y").StartsWith("$")));
+            }
+        }
+
+        [Fact]
         public void ControlKeywordsAreFoundWhereTheyAreWritten()
         {
             var code = "<?php\nwhile ($a):\n  if ($a) { echo 1; } else { echo 2; }\n  switch ($a):\n  case 1: break;\n  endswitch;\nendwhile;\ndo { $a--; } while ($a);\n";
