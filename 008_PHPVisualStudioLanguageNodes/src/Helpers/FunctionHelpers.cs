@@ -389,14 +389,14 @@ namespace PHP.VisualStudio.Language.Nodes.Helpers
                 }
             }
 
-            // Write variadic ...
+            if (func.IsParamByRef(parameter))
+                result.Append('&');
+
+            // Write variadic ..., after the '&' as PHP writes &...$name
             if (func.IsParamVariadic(parameter) && func.ParamsCount == parameter + 1)
             {
                 result.Append("...");
             }
-
-            if (func.IsParamByRef(parameter))
-                result.Append('&');
 
             // Write proper parameter name
             result.Append('$');

@@ -228,7 +228,7 @@ namespace PHP.VisualStudio.Language.Ast
         }
 
         /// <summary>
-        /// Formats one parameter as "type ...&amp;$name = value", omitting parts per the flags.
+        /// Formats one parameter as "type &amp;...$name = value", omitting parts per the flags.
         /// </summary>
         static string ToString(this FormalParam p, string docTypeHint, bool showTypeHint = true, bool showInitialValue = true, NamingContext naming = null)
         {
@@ -255,12 +255,12 @@ namespace PHP.VisualStudio.Language.Ast
                 }
             }
 
-            if (p.IsVariadic)   // "..." prefix
-                sb.Append("...");
-
             // &
             if (p.PassedByRef)
                 sb.Append('&');
+
+            if (p.IsVariadic)   // "..." prefix
+                sb.Append("...");
 
             // $a
             sb.Append('$');

@@ -332,15 +332,15 @@ namespace Renvilia.Tests.Refactoring
         [Fact]
         public void OverrideOfAReferenceMethodCallsTheParentWithoutReferenceMarkers()
         {
-            var code = "<?php\nclass A {\n    function &items(array &$a): array { return $a; }\n}\nclass B extends A {\n}\n";
+            var code = "<?php\nclass A {\n    function &items(array &$a, &...$rest): array { return $a; }\n}\nclass B extends A {\n}\n";
             var project = new TestProject();
             project.AddFile(project.ProjectDir + "/B.php", code);
             var b = (TypeNode)project.Tables.GetClass(QualifiedName.Parse("B", true));
 
             var text = Assert.Single(ImplementMemberOverrideAction.ResolveMethodOverrideActions(b, false)).Replacement.NewText;
 
-            Assert.Contains("public function &items(array &$a): array {", text);
-            Assert.Contains("return parent::items($a);", text);
+            Assert.Contains("public function &items(array &$a, &...$rest): array {", text);
+            Assert.Contains("return parent::items($a, ...$rest);", text);
         }
 
         [Fact]

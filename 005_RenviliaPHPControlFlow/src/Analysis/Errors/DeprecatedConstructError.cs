@@ -34,10 +34,10 @@ namespace Renvilia.PHP.ControlFlow.Analysis.Errors
                 {
                     if (i != 0) sb.Append(',');
                     
-                    // The variadic marker precedes the reference marker, matching PHP syntax
-                    // "...&$x".
-                    if (fn.IsParamVariadic(i)) sb.Append("...");
+                    // The reference marker precedes the variadic marker, matching PHP syntax
+                    // "&...$x".
                     if (fn.IsParamByRef(i)) sb.Append('&');
+                    if (fn.IsParamVariadic(i)) sb.Append("...");
                     sb.Append('$');
                     sb.Append(fnode.GetParameterName(i));
                 }
