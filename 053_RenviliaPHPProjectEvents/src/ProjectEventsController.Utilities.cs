@@ -150,7 +150,7 @@ namespace Renvilia.PHP.ProjectEvents
                     // case-insensitive comparer, so a key differing only in case overwrites the
                     // bound one. With no additional parameters, the binding's dictionary itself
                     // reaches the action.
-                    parameters = new Dictionary<string, string>(parameters, StringComparer.InvariantCultureIgnoreCase); // copy bound params
+                    parameters = new Dictionary<string, string>(parameters, parameters.Comparer); // copy bound params
                     for (int i = 0; i < additionalParameters.Count; i++)
                     {
                         var kvp = additionalParameters[i];
