@@ -20,6 +20,9 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
 
         private List<AD7BoundBreakpoint> _boundBreakpoints;
 
+        // Runtime breakpoints added by Bind that have not bound yet.
+        private List<PhpBreakpoint> _pendingRuntimeBreakpoints;
+
         private bool _enabled;
         private bool _deleted;
 
@@ -39,6 +42,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
             _bpManager = bpManager;
 
             _boundBreakpoints = new List<AD7BoundBreakpoint>();
+            _pendingRuntimeBreakpoints = new List<PhpBreakpoint>();
 
             _enabled = true;
             _deleted = false;
@@ -213,6 +217,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
                 // Registered before Add() so the runtime breakpoint can be matched to this pending
                 // breakpoint through TryGetPendingBreakpoint as soon as it is added.
                 _bpManager.AddPendingBindingBreakpoint(bp, this);
+                _pendingRuntimeBreakpoints.Add(bp);
                 bp.Add();
             }
         }
@@ -225,6 +230,7 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
                 // phar flag, not from the original request.
                 var res = new AD7BreakpointResolution(_engine, bp, GetDocumentContext(bp));
                 var boundBp = new AD7BoundBreakpoint(_engine, bp, this, res, _enabled);
+                _pendingRuntimeBreakpoints.Remove(bp);
                 _boundBreakpoints.Add(boundBp);
                 _bpManager.AddBoundBreakpoint(bp, boundBp);
                 return boundBp;
@@ -340,14 +346,18 @@ namespace PHP.VisualStudio.Debugger.DebugEngine
                     _bpRequestInfo.bpCondition = bpCondition;
                     _bpRequestInfo.dwFields |= enum_BPREQI_FIELDS.BPREQI_CONDITION;
                     lock (_boundBreakpoints) {
-                        // With nothing bound yet, a full Bind with the new condition replaces
-                        // pushing it to bound breakpoints. Bind's result is returned as is.
-                        if (_boundBreakpoints.Count == 0) {
+                        // With no runtime breakpoint added yet, a full Bind with the new condition
+                        // replaces pushing it to bound and still unbound ones. Bind's result is
+                        // returned as is.
+                        if (_boundBreakpoints.Count == 0 && _pendingRuntimeBreakpoints.Count == 0) {
                             return ((IDebugPendingBreakpoint2)this).Bind();
                         }
 
                         for (int i = 0; i < _boundBreakpoints.Count; i++) {
                             ((IDebugBoundBreakpoint2)_boundBreakpoints[i]).SetCondition(bpCondition);
+                        }
+                        foreach (var bp in _pendingRuntimeBreakpoints) {
+                            bp.SetCondition(bpCondition.bstrCondition, bpCondition.styleCondition.ToPhp());
                         }
                     }
                 }
