@@ -86,9 +86,9 @@ namespace PHP.VisualStudio.Language.Editor.TextView
 				}
 				else
 				{
-					// A closed dirty document is reanalysed only when saved; an unchanged one is
-					// queued for reanalysis from disk.
-					ProcessPhpQueue.Enqueue(filename, project, true, e.TextDocument.IsDirty ? ContainerUpdateFlags.None : ContainerUpdateFlags.Reanalyse);
+					// A document closed dirty had its edits discarded, so its file is reread from disk
+					// and reanalysed; an unchanged one matches the disk and needs no forced reanalysis.
+					ProcessPhpQueue.Enqueue(filename, project, true, e.TextDocument.IsDirty ? ContainerUpdateFlags.Reanalyse : ContainerUpdateFlags.None);
 				}
 			}
 		}
