@@ -443,16 +443,16 @@ namespace PHP.VisualStudio.Language.IntelliSense
                             // We keep a list of words completed in particular context. 
                             PhpCompletionSource.RecentMembersCache.RememberRecentMember(completion.Usage, completion.Node.Name);
 
-                            // A namespace completion gets a ':' appended unless the user typed ':'
-                            // to commit or a ':' already follows the span.
+                            // A namespace completion gets a '\' appended unless the user typed '\'
+                            // to commit or a '\' already follows the span.
                             if (completion.Node.Kind == Renvilia.PHP.Nodes.NodeKind.Namespace &&
-                                commitchar != ':')
+                                commitchar != '\\')
                             {
-                                // commit it to '::' if not explicitly typed
+                                // commit it to the namespace separator if not explicitly typed
                                 var spanEnd = trackingSpan.GetEndPoint(trackingSpan.TextBuffer.CurrentSnapshot);
-                                if (spanEnd.GetChar() != ':')
+                                if (spanEnd.GetChar() != '\\')
                                 {
-                                    status.Completion.InsertionText = insertionText = insertionText + ":";
+                                    status.Completion.InsertionText = insertionText = insertionText + "\\";
                                 }
                             }
 
