@@ -210,8 +210,8 @@ namespace PHP.VisualStudio.Language.Navigation {
 		protected static _LIBCAT_MEMBERTYPE NodeTypeToMemberType(BaseNode node) {
 			if (node != null) {
 				var kind = node.Kind;
-				if ((kind & NodeKind.Method) != 0) {
-					return _LIBCAT_MEMBERTYPE.LCMT_CONSTANT;
+				if ((kind & NodeKind.Method) == NodeKind.Method) {
+					return _LIBCAT_MEMBERTYPE.LCMT_METHOD;
 				}
 				if ((kind & NodeKind.Property) != 0) {
 					return _LIBCAT_MEMBERTYPE.LCMT_OPERATOR;
