@@ -213,8 +213,8 @@ namespace PHP.VisualStudio.Language.Navigation {
 				if ((kind & NodeKind.Method) == NodeKind.Method) {
 					return _LIBCAT_MEMBERTYPE.LCMT_METHOD;
 				}
-				if ((kind & NodeKind.Property) != 0) {
-					return _LIBCAT_MEMBERTYPE.LCMT_OPERATOR;
+				if ((kind & NodeKind.Property) == NodeKind.Property) {
+					return _LIBCAT_MEMBERTYPE.LCMT_PROPERTY;
 				}
 				if ((kind & NodeKind.Type) == 0) {
 					if ((kind & NodeKind.Function) != 0) {

@@ -98,7 +98,7 @@ namespace PHP.VisualStudio.Language.Navigation
             switch (Category)
             {
                 case (int)LIB_CATEGORY.LC_MEMBERTYPE:
-                    pgrfCatField = (uint)(_LIBCAT_MEMBERTYPE.LCMT_METHOD | _LIBCAT_MEMBERTYPE.LCMT_FUNCTION | _LIBCAT_MEMBERTYPE.LCMT_OPERATOR |
+                    pgrfCatField = (uint)(_LIBCAT_MEMBERTYPE.LCMT_METHOD | _LIBCAT_MEMBERTYPE.LCMT_FUNCTION | _LIBCAT_MEMBERTYPE.LCMT_PROPERTY |
                         _LIBCAT_MEMBERTYPE.LCMT_FIELD | _LIBCAT_MEMBERTYPE.LCMT_VARIABLE | _LIBCAT_MEMBERTYPE.LCMT_CONSTANT);
                     break;
                 case (int)LIB_CATEGORY.LC_MEMBERACCESS:
