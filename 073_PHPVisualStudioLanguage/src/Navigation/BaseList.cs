@@ -218,10 +218,10 @@ namespace PHP.VisualStudio.Language.Navigation {
 				}
 				if ((kind & NodeKind.Type) == 0) {
 					if ((kind & NodeKind.Function) != 0) {
-						return _LIBCAT_MEMBERTYPE.LCMT_VARIABLE;
+						return _LIBCAT_MEMBERTYPE.LCMT_FUNCTION;
 					}
 					if ((kind & NodeKind.Constant) != 0) {
-						return _LIBCAT_MEMBERTYPE.LCMT_FUNCTION;
+						return _LIBCAT_MEMBERTYPE.LCMT_CONSTANT;
 					}
 				} else {
 					if ((kind & (NodeKind.Member | NodeKind.Constant)) == (NodeKind.Member | NodeKind.Constant))
