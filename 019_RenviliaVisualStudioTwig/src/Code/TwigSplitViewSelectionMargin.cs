@@ -27,6 +27,7 @@ namespace Renvilia.VisualStudio.Twig.Code
 
         const int MarginHeightShow = 16;
         const int MarginHeightHide = 0;
+        public const string MarginName = "Twig SplitViewSelection";
         private const string RadioGroup = "TwigRadioGroup";
         private const string TwigDesignerTooltip = "TwigDesignerTooltip";
         private const string TwigPhpCodeTooltip = "TwigPhpCodeTooltip";
@@ -62,11 +63,11 @@ namespace Renvilia.VisualStudio.Twig.Code
         }
 
         /// <summary>
-        /// Answers every margin name with itself, whatever name is asked for.
+        /// Answers its own margin name with itself, any other name with null.
         /// </summary>
         public ITextViewMargin GetTextViewMargin(string marginName)
         {
-            return this;
+            return string.Equals(marginName, MarginName, System.StringComparison.OrdinalIgnoreCase) ? this : null;
         }
 
 

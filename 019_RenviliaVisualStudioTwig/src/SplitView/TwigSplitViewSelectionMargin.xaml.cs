@@ -30,6 +30,8 @@ namespace Renvilia.VisualStudio.Twig.SplitView
         /// </summary>
         const int MarginHeightShow = 16, MarginHeightHide = 0;
 
+        public const string MarginName = "Twig SplitViewSelection";
+
         const string RadioGroup = "TwigRadioGroup";
         const string TwigDesignerTooltip = "TwigDesignerTooltip";
         const string TwigPhpCodeTooltip = "TwigPhpCodeTooltip";
@@ -101,7 +103,7 @@ namespace Renvilia.VisualStudio.Twig.SplitView
 
         #region IWpfTextViewMargin Members
 
-        public ITextViewMargin GetTextViewMargin(string marginName) => this;
+        public ITextViewMargin GetTextViewMargin(string marginName) => string.Equals(marginName, MarginName, StringComparison.OrdinalIgnoreCase) ? this : null;
 
         #endregion
 
