@@ -51,6 +51,8 @@ namespace Renvilia.VisualStudio.Twig.Code
 
         public IWpfTextViewHost ViewHost{ get; private set; }
 
+        public const string MarginName = "Twig Split View";
+
         /// <summary>
         /// Column 2 holds the side view, so a zero pixel width there means the pane is off.
         /// </summary>
@@ -313,7 +315,7 @@ namespace Renvilia.VisualStudio.Twig.Code
 
         public ITextViewMargin GetTextViewMargin(string marginName)
         {
-            return this;
+            return string.Equals(marginName, MarginName, StringComparison.OrdinalIgnoreCase) ? this : null;
         }
 
         #endregion

@@ -57,6 +57,8 @@ namespace Renvilia.VisualStudio.Twig.SplitView
 
         public IWpfTextViewHost ViewHost { get; private set; }
 
+        public const string MarginName = "Twig Split View";
+
         const double _minWidth = 150;
 
         /// <summary>
@@ -317,13 +319,13 @@ namespace Renvilia.VisualStudio.Twig.SplitView
         /// <summary>
         /// Gets a margin that corresponds to <paramref name="marginName"/>.
         /// </summary>
-        /// <returns>The named margin.</returns>
+        /// <returns>The named margin, or null if the name is not this margin's.</returns>
         /// <param name="marginName">
         /// The name of the margin to return.
         /// </param>
         public ITextViewMargin GetTextViewMargin(string marginName)
         {
-            return this;
+            return string.Equals(marginName, MarginName, StringComparison.OrdinalIgnoreCase) ? this : null;
         }
 
         private double RatioWidth
