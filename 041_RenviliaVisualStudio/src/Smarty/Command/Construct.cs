@@ -19,8 +19,7 @@ namespace Renvilia.VisualStudio.Smarty.Command
         public readonly int CaretOffset;
 
         /// <summary>
-        /// Empty for single tags such as include. The closing tag is built from the start delimiter
-        /// only; Complete supplies the end delimiter.
+        /// Empty for single tags such as include; otherwise the closing tag, such as "{/if}".
         /// </summary>
         public string End
         {
@@ -29,13 +28,13 @@ namespace Renvilia.VisualStudio.Smarty.Command
                 var start = "{";
                 var end = "}";
                 SmartyUtils.GetSmartyDelimiters(_project, ref start, ref end);
-                return _isPair ? (start + "/" + Keyword) : string.Empty;
+                return _isPair ? (start + "/" + Keyword + end) : string.Empty;
             }
         }
 
         /// <summary>
         /// Example with default delimiters: keyword "if", params " $name == 'name'" gives " $name
-        /// == 'name'}{/if".
+        /// == 'name'}{/if}".
         /// </summary>
         public string Complete
         {
