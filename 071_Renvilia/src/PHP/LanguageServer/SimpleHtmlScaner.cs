@@ -499,8 +499,8 @@ namespace Renvilia.PHP.LanguageServer
             return ParseNoQuoteAttributeValue();
         }
         /// <summary>
-        /// An unquoted value runs to the next whitespace, so "a=b&gt;" takes "b&gt;" as the value,
-        /// including the '&gt;'.
+        /// An unquoted value runs to the next whitespace or the tag end, so "a=b&gt;" takes "b" as
+        /// the value and leaves the '&gt;' to end the tag.
         /// </summary>
         HtmlTokenCategory ParseNoQuoteAttributeValue()
         {
@@ -513,7 +513,7 @@ namespace Renvilia.PHP.LanguageServer
                     return HtmlTokenCategory.AttributeValue;
 
                 }
-            } while (!Char.IsWhiteSpace((char)c));
+            } while (!Char.IsWhiteSpace((char)c) && c != EndTag);
             innerState = HtmlState.InTag;
             Back();
             return HtmlTokenCategory.AttributeValue;
