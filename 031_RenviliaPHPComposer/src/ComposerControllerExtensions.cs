@@ -16,6 +16,8 @@ namespace Renvilia.PHP.Composer
 
             try
             {
+                // Subscribed before the read, so a refresh that finishes right after it still ends the wait.
+                controller.FinishedRefresh += finishcallback;
                 var root = controller.RootPackage; // Project root composer.json
                 if (root == null)
                 {
@@ -23,7 +25,6 @@ namespace Renvilia.PHP.Composer
                     // cancelled caller gets whatever RootPackage holds then, possibly null.
                     using (var cancellation = cancellationToken.Register(() => { tcsFinishedRefresh.TrySetResult(false); }))
                     {
-                        controller.FinishedRefresh += finishcallback;
                         await tcsFinishedRefresh.Task;
                     }
 
@@ -35,7 +36,6 @@ namespace Renvilia.PHP.Composer
             }
             finally
             {
-                // Unsubscribing a handler that was never added has no effect.
                 controller.FinishedRefresh -= finishcallback;
             }
         }

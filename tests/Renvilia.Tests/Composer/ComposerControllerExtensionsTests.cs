@@ -57,6 +57,41 @@ namespace Renvilia.Tests.Composer
             Assert.False(controller.HasSubscribers);
         }
 
+        sealed class LateController : IComposerController
+        {
+            IRootPackage root;
+            public IRootPackage Root = new RootPackage();
+
+            // The first read sees no package yet, and the refresh finishes right after it.
+            public IRootPackage RootPackage
+            {
+                get
+                {
+                    var read = root;
+                    if (read == null) { root = Root; FinishedRefresh?.Invoke(this, EventArgs.Empty); }
+                    return read;
+                }
+            }
+
+            public event EventHandler FinishedRefresh;
+            public event EventHandler CommandStarted;
+            public event EventHandler<ComposerLogEventArgs> OutputLogged, ErrorLogged;
+            public event EventHandler<ComposerExceptionEventArgs> ExceptionLogged;
+            public event EventHandler<ComposerCommandCompletedEventArgs> CommandCompleted;
+            public Renvilia.PHP.Composer.Commands.IComposerCommander CreateComposerCommander() => throw new NotSupportedException();
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public async Task RefreshFinishingRightAfterTheReadEndsTheWait()
+        {
+            var controller = new LateController();
+            var pending = controller.GetRootPackageAsync();
+
+            Assert.True(pending.IsCompleted);
+            Assert.Same(controller.Root, await pending);
+        }
+
         [Fact]
         public async Task CancelledWaitGivesNull()
         {
