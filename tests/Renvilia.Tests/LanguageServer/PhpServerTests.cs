@@ -221,7 +221,7 @@ function main() {
             object[] arguments = command switch
             {
                 "renvilia:formatCode" => new object[] { _uri, new { start = 0, length = Greeter.Length } },
-                "renvilia:organizeUses" => new object[] { "sort", 0 },
+                "renvilia:organizeUses" => new object[] { "sort", 0, _client.Uri("src/Closed.php") },   // a document that is not open: nothing to sort
                 "renvilia:implementabstracts" => new object[] { _uri, "App\\Greeter", 0, new[] { "speak" } },
                 "renvilia:implementctor" => new object[] { "Construct", $"App\\Greeter:{cls}" },
                 "renvilia:implementgettersetter" => new object[] { "Getter", $"App\\Greeter:{cls}", "x" },
@@ -399,6 +399,22 @@ function main() {
 
             client.Notify("textDocument/didClose", new { textDocument = new { uri } });
             Assert.True(client.ExitedAfterShutdown());
+        }
+
+        [Fact]
+        public void OrganizeUsesEditsTheFileItsCommandWasOfferedForAfterAnotherFileWasAsked()
+        {
+            const string text = "<?php\nuse Acme\\Zed;\nuse Acme\\Alpha;\n\nnew Zed(); new Alpha();\n";
+            using var client = new LspClient(new Dictionary<string, string> { ["src/A.php"] = text, ["src/B.php"] = text });
+            foreach (var name in new[] { "src/A.php", "src/B.php" })
+            {
+                client.Open(name);
+                client.Request("textDocument/codeAction", new { textDocument = new { uri = client.Uri(name) }, range = new { start = new { line = 1, character = 0 }, end = new { line = 1, character = 0 } }, context = new { diagnostics = Array.Empty<object>() } });
+            }
+
+            var blockEnd = text.IndexOf("Alpha;", StringComparison.Ordinal) + "Alpha;".Length;
+            client.Request("workspace/executeCommand", new { command = "renvilia:organizeUses", arguments = new object[] { "SortUses", blockEnd, client.Uri("src/A.php") } });
+            Assert.Contains(client.Uri("src/A.php"), client.WaitFor("workspace/applyEdit").GetRawText());
         }
 
         [Fact]

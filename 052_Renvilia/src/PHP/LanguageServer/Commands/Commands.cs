@@ -41,17 +41,7 @@ namespace Renvilia.PHP.LanguageServer.Commands
     /// </summary>
     class OrganizeUses : CommandHandler
     {
-        /// <summary>
-        /// Single shared instance, so Create and Invoke work on the same handler and the file
-        /// stashed by Create is the one Invoke acts on.
-        /// </summary>
         public static readonly OrganizeUses Instance = new OrganizeUses();
-
-        /// <summary>
-        /// File captured by the last Create call. Invoke reads it and clears it, so a second
-        /// invocation without a fresh Create does nothing.
-        /// </summary>
-        IFileInfo _pending;
 
         private OrganizeUses()
         {
@@ -69,42 +59,42 @@ namespace Renvilia.PHP.LanguageServer.Commands
         static CodeActionInfo Remove => KnownCodeActions.RemoveUnusedUses;
 
         /// <summary>
-        /// Can yield up to three commands. Each carries its code action id and blockEnd as the
-        /// arguments that Invoke reads back at index 0 and 1.
+        /// Can yield up to three commands. Each carries its code action id, blockEnd and the file
+        /// name as the arguments that Invoke reads back at index 0, 1 and 2.
         /// </summary>
         public IEnumerable<Command> Create(IFileInfo node, bool sortUses, bool removeUnused, bool removeUnusedAndSort, int blockEnd)
         {
-            _pending = node;
-            if (removeUnusedAndSort) yield return new Command("Remove Unused Uses and Sort", Command, SortAndRemove.Id, blockEnd);
-            if (removeUnused) yield return new Command("Remove Unused Uses", Command, Remove.Id, blockEnd);
-            if (sortUses) yield return new Command(SortUsesLabel, Command, Sort.Id, blockEnd);
+            if (removeUnusedAndSort) yield return new Command("Remove Unused Uses and Sort", Command, SortAndRemove.Id, blockEnd, node.FileName);
+            if (removeUnused) yield return new Command("Remove Unused Uses", Command, Remove.Id, blockEnd, node.FileName);
+            if (sortUses) yield return new Command(SortUsesLabel, Command, Sort.Id, blockEnd, node.FileName);
         }
 
         public override string Command => "renvilia:organizeUses";
 
         public override void Invoke(IWorkspaceHost host, JsonElement[] args)
         {
-            // With no pending file, from a stale or repeated invocation, the command is ignored
-            // rather than guessing a document.
-            if (_pending == null) return;
+            // The file named by the command itself, so each command acts on its own document. One
+            // that is no longer open is ignored rather than guessing a document.
+            var pending = host.TryGetOpenedDocument((ClientUri)args[2].ReadString(), out var document) ? document.GetOrParse(AstVersionContract.LatestValid, nameof(OrganizeUses)) : null;
+            if (pending == null) return;
 
             // parse:
-            if (!_pending.TryGetTokensBuffer(out var file, out _, out var tokens) || file.HasIncompleteAst)
+            if (!pending.TryGetTokensBuffer(out var file, out _, out var tokens) || file.HasIncompleteAst)
             {
                 host.MessageWriter.SendShowMessage("Cannot apply the code action if source contains syntax errors.", MessageType.Info);
             }
             else
             {
                 // The argument order must match the Command built in Create: the code action id
-                // first, then blockEnd.
+                // first, then blockEnd, then the file.
                 string codeActionId = args[0].ReadString();
                 int blockEnd = args[1].ReadInt();
 
                 // Plain "Remove" turns sorting off and plain "Sort" turns removal off. The
                 // combined action keeps both.
                 var flags = host.Options.ResolveSortUsesFlags(
-                    host.Options.GetFormatSettings(null, _pending),
-                    _pending,
+                    host.Options.GetFormatSettings(null, pending),
+                    pending,
                     codeActionId != Remove.Id,
                     codeActionId != Sort.Id);
 
@@ -117,7 +107,7 @@ namespace Renvilia.PHP.LanguageServer.Commands
 
                 // Removal of unused uses is preferred when it is available. Otherwise the code
                 // falls back to sort-only with the same flags.
-                var action = (RefactoringFactory.TryGetRemoveUnusedUsesCodeAction(_pending.Ast, flags, out var removeUnused, out _)
+                var action = (RefactoringFactory.TryGetRemoveUnusedUsesCodeAction(pending.Ast, flags, out var removeUnused, out _)
                     ? removeUnused
                     : RefactoringFactory.GetSortUsesCodeAction(flags));
 
@@ -154,10 +144,6 @@ namespace Renvilia.PHP.LanguageServer.Commands
                     host.MessageWriter.SendShowMessage("Nothing to sort.", MessageType.Info);
                 }
             }
-
-            // Cleared on every path, including the syntax-error path, so the captured file does
-            // not outlive one invocation.
-            _pending = null;
         }
     }
 
