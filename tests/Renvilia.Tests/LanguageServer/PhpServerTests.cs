@@ -289,6 +289,14 @@ function main() {
         }
 
         [Fact]
+        public void APhpBlockInsideAStyleElementIsLocatedInTheStyle()
+        {
+            _client.Open("src/Styled.php", "<p title=\"x\"></p>\n<style>p { color: <?php echo 'red'; ?>; }</style>\n");
+            var artifact = _client.Request("renvilia/phpArtifacts", new { textDocument = new { uri = _client.Uri("src/Styled.php") } })[0];
+            Assert.Equal(3, artifact.GetProperty("locationKind").GetInt32());   // Style
+        }
+
+        [Fact]
         public void TheDocBlockCommandAsksTheClientToApplyTheEdit()
         {
             var offset = Greeter.IndexOf("function main", StringComparison.Ordinal);

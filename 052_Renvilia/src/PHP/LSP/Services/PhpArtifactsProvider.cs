@@ -237,8 +237,10 @@ namespace Renvilia.PHP.LSP.Services
                                 nextKind = HtmlAttribute; // next span will be HTML tag attribute
                                 break;
                             case HtmlTokenCategory.TagName:
-                                // Compares the attribute name captured earlier against the tag
-                                // name, to spot style and script.
+                                // The tag's own name spots style and script. Only an opening
+                                // style or script tag leaves the scanner in ScriptInTag; a closing
+                                // one counts as any other tag.
+                                attributeOrTagName = scanner.State == HtmlState.ScriptInTag ? snapshot.GetTextAsSpan(token.Span) : default;
                                 if (attributeOrTagName.Equals("style".AsSpan(), StringComparison.OrdinalIgnoreCase))
                                 {
                                     nextKind = inAttribute ? HTML : StyleSheet; // next span will be CSS
