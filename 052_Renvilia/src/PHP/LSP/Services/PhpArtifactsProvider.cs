@@ -255,10 +255,10 @@ namespace Renvilia.PHP.LSP.Services
                                 }
                                 break;
                             case HtmlTokenCategory.AttributeValueStart:
-                                inAttribute = false;
+                                inAttribute = true;
                                 break;
                             case HtmlTokenCategory.AttributeValueEnd:
-                                inAttribute = true;
+                                inAttribute = false;
                                 break;
                             default:
                                 break;
