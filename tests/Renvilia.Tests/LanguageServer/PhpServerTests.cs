@@ -426,6 +426,19 @@ function main() {
         }
 
         [Fact]
+        public void HoverOnAWireClickValueShowsTheLivewireComponentsMethod()
+        {
+            using var client = new LspClient(new Dictionary<string, string>
+            {
+                ["app/Livewire/Counter.php"] = "<?php\nnamespace App\\Livewire;\n\nclass Counter extends \\Livewire\\Component\n{\n    public $count = 0;\n    public function increment() {}\n}\n",
+                ["resources/views/livewire/counter.blade.php"] = "<div>\n    <button wire:click=\"increment\">+</button>\n</div>\n",
+            });
+            client.Open("resources/views/livewire/counter.blade.php");
+            var at = new { textDocument = new { uri = client.Uri("resources/views/livewire/counter.blade.php") }, position = new { line = 1, character = 26 } };
+            Assert.Contains("function increment()", LspClient.Wait(() => client.Request("textDocument/hover", at).GetRawText(), s => s.Contains("increment")));
+        }
+
+        [Fact]
         public void ReferencesOfAMethodIncludeItsCallInATraitThatASubclassUses()
         {
             using var client = new LspClient(new Dictionary<string, string>

@@ -523,7 +523,7 @@ namespace Renvilia.PHP.LanguageServer.Services
                 if (TryFindComponentByFilePath(file.Project, out var allcomps, file.FileName, out var comp))
                 {
                     kind = CompletionItemKind.Function;
-                    items = SelectOtherComponentsWithTheSameId(allcomps, comp).SelectMany(component => component.GetAttributes());
+                    items = SelectOtherComponentsWithTheSameId(allcomps, comp).SelectMany(component => component.LazyActions?.Value?.Select(BladeComponentMeta.CompletionItem.FromNode) ?? Enumerable.Empty<BladeComponentMeta.CompletionItem>());
                 }
             }
 
