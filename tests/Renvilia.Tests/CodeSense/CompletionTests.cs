@@ -75,6 +75,17 @@ namespace Renvilia.Tests.CodeSense
         }
 
         [Fact]
+        public void StaticFieldIsListedWithDollar()
+        {
+            const string code = "<?php class Counter { public static $count; public $name; } Counter::|";
+            var fields = new SourceTables(Parse(code.Replace("|", "")).Ast).Types.Single().Fields;
+
+            var items = NodeItemList.CreateDeclarations(fields, "", CompletionContextTests.At(code).Context).Items;
+
+            Assert.Equal(new[] { "$count", "name" }, items.Select(i => i.DisplayText));
+        }
+
+        [Fact]
         public void DollarListsVariablesInScope()
         {
             var names = Complete("<?php $outer = 1; function f($param) { $inner = 2; echo $|; }");

@@ -206,7 +206,7 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
 					resultbuffer[resultCount++] = (nodeName);
 				}
 			}
-			else if (kind == NodeKind.ClassConstDecl && node is ITableTypeMember ytm && ytm.MemberAttributes.IsStatic())
+			else if (kind == NodeKind.FieldDecl && node is ITableTypeMember ytm && ytm.MemberAttributes.IsStatic())
 			{
 				// fields should be prefixed with '$'
 				resultbuffer[resultCount++] = ("$" + nodeName);
