@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Renvilia.PHP.CodeSense.Completion.Implementation;
 using Renvilia.PHP.CodeSense.InlayHints;
+using Renvilia.PHP.CodeSense.Parser;
 using Renvilia.PHP.ControlFlow.Analysis;
 using Renvilia.PHP.ControlFlow.Analysis.Errors;
 using Renvilia.PHP.Errors;
@@ -83,6 +84,17 @@ namespace Renvilia.Tests.CodeSense
             var items = NodeItemList.CreateDeclarations(fields, "", CompletionContextTests.At(code).Context).Items;
 
             Assert.Equal(new[] { "$count", "name" }, items.Select(i => i.DisplayText));
+        }
+
+        [Fact]
+        public void DocMemberOfQualifiedClassNameInNamespaceResolves()
+        {
+            const string code = "<?php namespace App\\Models; class Account { public static $count; } namespace App; /** @see Models\\Account::co|unt */ function f() {}";
+            var tables = new SourceTables(Parse(code.Replace("|", "")).Ast);
+
+            var nodes = NodeResolver.ResolveNodes(tables, CompletionContextTests.At(code, MatchMode.Default));
+
+            Assert.Equal("count", Assert.Single(nodes).Name);
         }
 
         [Fact]

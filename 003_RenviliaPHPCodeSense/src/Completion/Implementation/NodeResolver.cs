@@ -1260,9 +1260,9 @@ namespace Renvilia.PHP.CodeSense.Completion.Implementation
                     foreach (var qname in info.TypeNames)
                     {
                         var translatedQName = qname;
-                        // Only simple, unqualified names are translated. Fully qualified names are
-                        // looked up as written.
-                        if (qname.IsSimpleName && qname.IsFullyQualifiedName == false)
+                        // Names that are not fully qualified are translated through the namespace
+                        // and aliases. Fully qualified names are looked up as written.
+                        if (qname.IsFullyQualifiedName == false)
                         {
                             translatedQName = qname.Translate(info.Context.Naming).TranslateReserved(info.Context.TypeDecl);    // translate "self" or "Type"
                             if (translatedQName.IsReservedClassName)
