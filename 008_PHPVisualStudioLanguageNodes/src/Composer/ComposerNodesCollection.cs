@@ -633,7 +633,7 @@ namespace PHP.VisualStudio.Language.Nodes.Composer
                 if (installed_exists)
                 {
                     // Try create a new composer node with the installed file. If it fails, keep the old one if there was one.
-                    TryCreateNode(installedJsonPath, vendorPath, out newnode);
+                    if (!TryCreateNode(installedJsonPath, vendorPath, out newnode) && oldnode != null) return;
                 }
 
                 // Try updating the collection of composer nodes.

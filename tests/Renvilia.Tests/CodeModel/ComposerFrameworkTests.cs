@@ -62,5 +62,33 @@ namespace Renvilia.Tests.CodeModel
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void AnInstalledJsonThatNoLongerParsesKeepsThePackagesReadBefore()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cf-" + Guid.NewGuid().ToString("N"))).FullName;
+            var installed = Path.Combine(dir, "vendor", "composer", "installed.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(installed));
+            File.WriteAllText(Path.Combine(dir, "composer.json"), @"{ ""name"": ""demo/app"" }");
+            File.WriteAllText(installed, @"{""packages"":[]}");
+
+            var project = new ComposerProject(dir);
+            try
+            {
+                var nodes = project.ComposerNodesCollection;
+                nodes.TryHandle(installed, true);
+                Assert.Equal(1, nodes.Nodes.Length);
+
+                File.WriteAllText(installed, "{");  // a half-written file
+                File.SetLastWriteTimeUtc(installed, DateTime.UtcNow.AddMinutes(1));
+                nodes.TryHandle(installed, true);
+                Assert.Equal(1, nodes.Nodes.Length);
+            }
+            finally
+            {
+                project.Dispose();
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
