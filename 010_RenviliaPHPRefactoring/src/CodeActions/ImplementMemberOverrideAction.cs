@@ -206,8 +206,9 @@ namespace Renvilia.PHP.Refactoring.CodeActions
                     headerstring += " " + propnode.Type.ToShortString(naming: naming);
 
                 headerstring += " $" + property.MemberName.Value + "";
-                // The redeclared property is emitted in hooked form, with get and set.
-                headerstring += " { get; set; }";
+                // The property is redeclared as a plain declaration; hooks without bodies are
+                // allowed on abstract properties only.
+                headerstring += ";";
                 text.AppendLine($"{tabString}{headerstring}");
             }
             else

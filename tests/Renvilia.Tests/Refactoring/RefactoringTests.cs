@@ -344,6 +344,19 @@ namespace Renvilia.Tests.Refactoring
         }
 
         [Fact]
+        public void OverrideOfAPropertyIsAPlainDeclaration()
+        {
+            var code = "<?php\nclass A {\n    protected $size;\n}\nclass B extends A {\n}\n";
+            var project = new TestProject();
+            project.AddFile(project.ProjectDir + "/B.php", code);
+            var b = (TypeNode)project.Tables.GetClass(QualifiedName.Parse("B", true));
+
+            var text = Assert.Single(ImplementMemberOverrideAction.ResolveMethodOverrideActions(b, false)).Replacement.NewText;
+
+            Assert.Equal("protected $size;", text.Trim());
+        }
+
+        [Fact]
         public void RenamingAPropertyKeepsTheDollarOnlyWhereItIsWritten()
         {
             var code = "<?php\nclass A {\n    public $x;\n    public static $s;\n    /** @param int $p */\n    function __construct(public $p) { echo $p . $this->x . A::$s; }\n}\n";
