@@ -198,12 +198,15 @@ namespace Renvilia.PHP.Refactoring.CodeActions
             else if (prototype is IFieldNode property)
             {
                 headerstring = SyntaxFacts.VisibilityString(property.MemberAttributes);
+                if (property.MemberAttributes.IsStatic())
+                    headerstring += " static";
 
-                // The declared type is copied only when the prototype comes from a property
-                // declaration that has an explicit type.
+                // The declared type is copied when the prototype's declaration, hooked or plain,
+                // has an explicit type.
                 var propnode = (property as BaseAstNode)?.Element as PropertyDecl;
-                if (propnode is not null && propnode.Type is not null)
-                    headerstring += " " + propnode.Type.ToShortString(naming: naming);
+                var type = propnode?.Type ?? (((property as BaseAstNode)?.Element as FieldDecl)?.ContainingElement as FieldDeclList)?.Type;
+                if (type is not null)
+                    headerstring += " " + type.ToShortString(naming: naming);
 
                 headerstring += " $" + property.MemberName.Value + "";
                 // The property is redeclared as a plain declaration; hooks without bodies are

@@ -346,14 +346,14 @@ namespace Renvilia.Tests.Refactoring
         [Fact]
         public void OverrideOfAPropertyIsAPlainDeclaration()
         {
-            var code = "<?php\nclass A {\n    protected $size;\n}\nclass B extends A {\n}\n";
+            var code = "<?php\nclass A {\n    protected static int $size;\n}\nclass B extends A {\n}\n";
             var project = new TestProject();
             project.AddFile(project.ProjectDir + "/B.php", code);
             var b = (TypeNode)project.Tables.GetClass(QualifiedName.Parse("B", true));
 
             var text = Assert.Single(ImplementMemberOverrideAction.ResolveMethodOverrideActions(b, false)).Replacement.NewText;
 
-            Assert.Equal("protected $size;", text.Trim());
+            Assert.Equal("protected static int $size;", text.Trim());
         }
 
         [Fact]
