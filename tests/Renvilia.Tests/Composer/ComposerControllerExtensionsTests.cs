@@ -12,7 +12,21 @@ namespace Renvilia.Tests.Composer
 
         sealed class Controller : IComposerController
         {
-            public IRootPackage RootPackage { get; set; }
+            IRootPackage root;
+
+            /// <summary>A package whose refresh finishes right after the next read, which still sees the old one.</summary>
+            public IRootPackage Late;
+
+            public IRootPackage RootPackage
+            {
+                get
+                {
+                    var read = root;
+                    if (Late != null) { var late = Late; Late = null; Refresh(late); }
+                    return read;
+                }
+                set => root = value;
+            }
 
             public event EventHandler FinishedRefresh;
             public event EventHandler CommandStarted;
@@ -57,39 +71,15 @@ namespace Renvilia.Tests.Composer
             Assert.False(controller.HasSubscribers);
         }
 
-        sealed class LateController : IComposerController
-        {
-            IRootPackage root;
-            public IRootPackage Root = new RootPackage();
-
-            // The first read sees no package yet, and the refresh finishes right after it.
-            public IRootPackage RootPackage
-            {
-                get
-                {
-                    var read = root;
-                    if (read == null) { root = Root; FinishedRefresh?.Invoke(this, EventArgs.Empty); }
-                    return read;
-                }
-            }
-
-            public event EventHandler FinishedRefresh;
-            public event EventHandler CommandStarted;
-            public event EventHandler<ComposerLogEventArgs> OutputLogged, ErrorLogged;
-            public event EventHandler<ComposerExceptionEventArgs> ExceptionLogged;
-            public event EventHandler<ComposerCommandCompletedEventArgs> CommandCompleted;
-            public Renvilia.PHP.Composer.Commands.IComposerCommander CreateComposerCommander() => throw new NotSupportedException();
-            public void Dispose() { }
-        }
-
         [Fact]
         public async Task RefreshFinishingRightAfterTheReadEndsTheWait()
         {
-            var controller = new LateController();
+            var root = new RootPackage();
+            var controller = new Controller { Late = root };
             var pending = controller.GetRootPackageAsync();
 
             Assert.True(pending.IsCompleted);
-            Assert.Same(controller.Root, await pending);
+            Assert.Same(root, await pending);
         }
 
         [Fact]
