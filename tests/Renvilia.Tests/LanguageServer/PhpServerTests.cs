@@ -289,11 +289,12 @@ function main() {
         }
 
         [Fact]
-        public void APhpBlockInsideAStyleElementIsLocatedInTheStyle()
+        public void APhpBlockIsLocatedInTheElementThatHoldsIt()
         {
-            _client.Open("src/Styled.php", "<p title=\"x\"></p>\n<style>p { color: <?php echo 'red'; ?>; }</style>\n");
-            var artifact = _client.Request("renvilia/phpArtifacts", new { textDocument = new { uri = _client.Uri("src/Styled.php") } })[0];
-            Assert.Equal(3, artifact.GetProperty("locationKind").GetInt32());   // Style
+            _client.Open("src/Styled.php", "<p title=\"x\"></p>\n<style media=\"all\">p { color: <?php echo 'red'; ?>; }</style>\n<p title=\"x\"><?php echo 1; ?></p>\n");
+            var artifacts = _client.Request("renvilia/phpArtifacts", new { textDocument = new { uri = _client.Uri("src/Styled.php") } });
+            Assert.Equal(3, artifacts[0].GetProperty("locationKind").GetInt32());   // Style
+            Assert.Equal(1, artifacts[1].GetProperty("locationKind").GetInt32());   // HTML, after the tag's attribute
         }
 
         [Fact]

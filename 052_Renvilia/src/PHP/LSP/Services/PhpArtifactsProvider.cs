@@ -206,6 +206,8 @@ namespace Renvilia.PHP.LSP.Services
             //
             var scanner = new SimpleHtmlScaner();
             PhpArtifactLocationKind nextKind = HTML;
+            // the kind that the open tag gives its content, once the tag ends
+            PhpArtifactLocationKind tagKind = HTML;
             // current span start position
             var nextStart = 0;
 
@@ -253,6 +255,11 @@ namespace Renvilia.PHP.LSP.Services
                                 {
                                     nextKind = HTML;
                                 }
+                                tagKind = nextKind;
+                                break;
+                            case HtmlTokenCategory.EndTag:
+                                // The tag ends, and with it its attributes.
+                                nextKind = tagKind;
                                 break;
                             case HtmlTokenCategory.AttributeValueStart:
                                 inAttribute = true;
