@@ -8,7 +8,7 @@ using Renvilia.VisualStudio.Utilities;
 namespace Renvilia.VisualStudio.Twig.Code
 {
     [Export(typeof(IWpfTextViewMarginProvider))]
-    [Name("Twig Split View")]
+    [Name(TwigSplitViewMargin.MarginName)]
     [Order(After = "RightControl")]
     [MarginContainer("Right")]
     [ContentType("Twig Templates")]

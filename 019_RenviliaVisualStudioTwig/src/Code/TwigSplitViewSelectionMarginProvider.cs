@@ -14,7 +14,7 @@ namespace Renvilia.VisualStudio.Twig.Code
     [Export(typeof(IWpfTextViewMarginProvider))]
     [MarginContainer(PredefinedMarginNames.BottomRightCorner)]
     [Order(Before = "BottomRightCorner")]
-    [Name("Twig SplitViewSelection")]
+    [Name(TwigSplitViewSelectionMargin.MarginName)]
     [TextViewRole(PredefinedTextViewRoles.Interactive)]
     [ContentType("Twig Templates")]
     internal class TwigSplitViewSelectionMarginProvider : IWpfTextViewMarginProvider

@@ -14,7 +14,7 @@ namespace Renvilia.VisualStudio.Twig.SplitView
     /// Exports a <see cref="IWpfTextViewMarginProvider"/>, which returns an instance of the margin for the editor to use.
     /// </summary>
     [Export(typeof(IWpfTextViewMarginProvider))]
-    [Name("Twig Split View")]
+    [Name(TwigSplitViewMargin.MarginName)]
     [Order(After = PredefinedMarginNames.RightControl)]
     [MarginContainer(PredefinedMarginNames.Right)]
     [ContentType("Twigx")]

@@ -14,7 +14,7 @@ namespace Renvilia.VisualStudio.Twig.SplitView
     [Order(Before = PredefinedMarginNames.BottomRightCorner)]
     [MarginContainer(PredefinedMarginNames.BottomRightCorner)]
     [ContentType("Twigx")]
-    [Name("Twig SplitViewSelection")]
+    [Name(TwigSplitViewSelectionMargin.MarginName)]
     [TextViewRole(PredefinedTextViewRoles.Interactive)]
     internal class TwigSplitViewSelectionMarginProvider : IWpfTextViewMarginProvider
     {
